@@ -8,7 +8,7 @@ namespace BelleRia
 	/// <summary>
 	///　此类用于提供日志记录功能
 	/// </summary>
-	public class Logger
+	public partial class Logger
 	{
 		/// <summary>
 		/// Exists returns null when "WyglLogger" is not configured, and every log call then throws.

@@ -615,7 +615,7 @@ namespace BelleRia.Ado
             }
 
             if(!OldPWD.Equals(oldPassWord)){
-                if (!BelleRia.Base.Util.Encode(OldPWD).Equals(oldPassWord))
+                if (!Util.Encode(OldPWD).Equals(oldPassWord))
                 {
                     rc.Code = -100;
                     rc.Summary = "原密码和系统密码不一致";
@@ -791,7 +791,7 @@ namespace BelleRia.Ado
                string trainingClassIDs, string specialFunction, string opIP, long opUserID, Hashtable ht)
         {
             //记录新旧密码
-            string passwordNoEnt = BelleRia.Base.Util.Decode(password);
+            string passwordNoEnt = Util.Decode(password);
 
             //生成参数
             ParameterList pl = BelleRia.Base.PublicFunction.Hashtable2Pl(ht);

@@ -1,0 +1,5 @@
+namespace BelleRia.Tools.NSCache.CacheKey
+{
+    /// <summary>Kinds of cached data.</summary>
+    public enum SystemCacheKey { DepartmentUser }
+}
