@@ -1,5 +1,6 @@
 -- Tables that the running jobs use, in their plainest form: only the columns that the code names.
 -- The SQL Server stand-in (stubs/SqlServer) runs this file at start. One section an area.
+-- SQLite takes the types as written but only numbers in a type's brackets: nvarchar(4000) or ntext, not nvarchar(max).
 
 -- == Framework (001_BelleRia) ==
 

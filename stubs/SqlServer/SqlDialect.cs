@@ -1,0 +1,120 @@
+// Stand-in for SQL Server: the few T-SQL idioms rewritten for SQLite, the batch split into statements, SQLite errors as SQL Server's.
+using System;
+using System.Collections.Generic;
+using System.Text;
+using System.Text.RegularExpressions;
+using Mono.Data.Sqlite;
+
+namespace Stubs.SqlServer
+{
+    static class SqlDialect
+    {
+        const RegexOptions I = RegexOptions.IgnoreCase;
+        static readonly Regex Literal = new Regex(@"'(?:[^']|'')*'?|--[^\n]*|/\*.*?(?:\*/|$)", RegexOptions.Singleline);
+        static readonly Regex Placeholder = new Regex("\u0001(\\d+)\u0002");
+        static readonly Regex Top = new Regex(@"\bselect\s+(distinct\s+)?top\s*(?:\(\s*([\w@]+)\s*\)|(\d+))\s*", I);
+        static readonly Regex Identity = new Regex(@"(\[[^\]]+\]|\w+)\s+(\w+(?:\s*\([^)]*\))?)\s+(?:not\s+null\s+)?identity\s*\(\s*\d+\s*,\s*\d+\s*\)(?:\s+not\s+null)?", I);
+        static readonly Regex CreateTable = new Regex(@"^\s*create\s+table\s+(\[[^\]]+\]|\w+)", I);
+
+        static readonly KeyValuePair<Regex, string>[] Rewrites =
+        {
+            Pair(@"\s*\bwith\s*\(\s*nolock\s*\)|\s*\(\s*nolock\s*\)", ""),
+            Pair(@"(\[[^\]]+\]|\b\w+)\.(\.|\[dbo\]\.|dbo\.)", ""),
+            Pair(@"(?<![\w.\]])(\[dbo\]|dbo)\.", ""),
+            Pair(@"\bgetdate\s*\(\s*\)", "strftime('%Y-%m-%d %H:%M:%f','now','localtime')"),
+            Pair(@"\bisnull\s*\(", "ifnull("),
+            Pair(@"\bscope_identity\s*\(\s*\)|@@identity\b", "last_insert_rowid()"),
+            Pair("(?<![\\w@#$.])N(?=\u0001)", ""),
+        };
+
+        static KeyValuePair<Regex, string> Pair(string pattern, string replacement)
+        {
+            return new KeyValuePair<Regex, string>(new Regex(pattern, I), replacement);
+        }
+
+        /// <summary>Splits a T-SQL batch at ';' into SQLite statements, rewriting only the idioms above.</summary>
+        public static List<string> Statements(string sql)
+        {
+            var literals = new List<string>();
+            string masked = Literal.Replace(sql, m =>
+            {
+                if (!m.Value.StartsWith("'")) return " ";
+                literals.Add(m.Value);
+                return "\u0001" + (literals.Count - 1) + "\u0002";
+            });
+            foreach (var rewrite in Rewrites) masked = rewrite.Key.Replace(masked, rewrite.Value);
+            var statements = new List<string>();
+            foreach (string part in masked.Split(';'))
+            {
+                if (part.Trim().Length == 0) continue;
+                string statement = MoveTop(part);
+                string trigger = null;
+                Match table = CreateTable.Match(statement);
+                if (table.Success)
+                {
+                    Match identity = Identity.Match(statement);
+                    if (identity.Success)
+                    {
+                        statement = statement.Remove(identity.Index, identity.Length).Insert(identity.Index, identity.Groups[1].Value + " " + identity.Groups[2].Value);
+                        trigger = IdentityTrigger(table.Groups[1].Value.Trim('[', ']'), identity.Groups[1].Value.Trim('[', ']'));
+                    }
+                }
+                statements.Add(Placeholder.Replace(statement, m => literals[int.Parse(m.Groups[1].Value)]).Trim());
+                if (trigger != null) statements.Add(trigger);
+            }
+            return statements;
+        }
+
+        // IDENTITY(1,1): the column keeps its declared type and takes the row's rowid when inserted without a value.
+        static string IdentityTrigger(string table, string column)
+        {
+            return "CREATE TRIGGER [" + table + "_identity] AFTER INSERT ON [" + table + "] WHEN NEW.[" + column + "] IS NULL BEGIN "
+                + "UPDATE [" + table + "] SET [" + column + "] = NEW.rowid WHERE rowid = NEW.rowid; END";
+        }
+
+        // SELECT TOP n ... becomes SELECT ... LIMIT n, the LIMIT closing the same parenthesis level as the SELECT.
+        static string MoveTop(string statement)
+        {
+            MatchCollection tops = Top.Matches(statement);
+            for (int k = tops.Count - 1; k >= 0; k--)
+            {
+                Match m = tops[k];
+                int depth = 0, end = m.Index + m.Length;
+                for (; end < statement.Length; end++)
+                {
+                    if (statement[end] == '(') depth++;
+                    else if (statement[end] == ')' && depth-- == 0) break;
+                }
+                string count = m.Groups[2].Success ? m.Groups[2].Value : m.Groups[3].Value;
+                statement = statement.Insert(end, " LIMIT " + count + " ");
+                statement = statement.Remove(m.Index, m.Length).Insert(m.Index, "select " + m.Groups[1].Value);
+            }
+            return statement;
+        }
+
+        /// <summary>The DONE token's current-command code for a statement that returns no rows (0: no count).</summary>
+        public static ushort CommandCode(string statement)
+        {
+            string verb = Regex.Match(statement, @"^\s*(\w+)").Groups[1].Value.ToLowerInvariant();
+            return verb == "insert" ? (ushort)0xC3 : verb == "update" ? (ushort)0xC5 : verb == "delete" ? (ushort)0xC4 : (ushort)0;
+        }
+
+        public static string Message(Exception e)
+        {
+            string message = e.Message;
+            int line = message.IndexOf('\n');
+            return e is SqliteException && line >= 0 ? message.Substring(line + 1).Trim() : message;
+        }
+
+        /// <summary>SQL Server's error number for a SQLite failure, where one matches.</summary>
+        public static int Number(string message)
+        {
+            if (message.StartsWith("no such table")) return 208;
+            if (message.StartsWith("no such column")) return 207;
+            if (message.StartsWith("UNIQUE constraint")) return 2627;
+            if (message.StartsWith("NOT NULL constraint")) return 515;
+            if (message.Contains("syntax error")) return 102;
+            return 50000;
+        }
+    }
+}

@@ -1,0 +1,106 @@
+// Stand-in for SQL Server: a TDS 7.4 listener on 127.0.0.1 whose sessions hand each statement on to one SQLite database.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text.RegularExpressions;
+using System.Threading;
+using Mono.Data.Sqlite;
+
+namespace Stubs.SqlServer
+{
+    public class TdsServer
+    {
+        readonly int port;
+        readonly string schemaPath;
+        readonly List<TcpClient> clients = new List<TcpClient>();
+        TcpListener listener;
+
+        public TdsServer(int port, string schemaPath)
+        {
+            this.port = port;
+            this.schemaPath = schemaPath;
+        }
+
+        /// <summary>The SQLite file that all sessions share; each session opens its own connection to it.</summary>
+        public string DatabaseFile { get; private set; }
+
+        public void Start()
+        {
+            DatabaseFile = Path.Combine(Path.GetTempPath(), "sqlserver-standin-" + port + "-" + Guid.NewGuid().ToString("N") + ".db");
+            using (SqliteConnection db = Open())
+            {
+                using (var cmd = new SqliteCommand("PRAGMA journal_mode=WAL", db)) cmd.ExecuteNonQuery();
+                if (!string.IsNullOrEmpty(schemaPath)) LoadSchema(db);
+            }
+            listener = new TcpListener(IPAddress.Loopback, port);
+            listener.Start();
+            new Thread(Accept) { IsBackground = true, Name = "SqlServer stand-in" }.Start();
+        }
+
+        public void Stop()
+        {
+            if (listener == null) return;
+            listener.Stop();
+            listener = null;
+            lock (clients) foreach (TcpClient c in clients) c.Close();
+            foreach (string suffix in new[] { "", "-wal", "-shm" })
+                try { File.Delete(DatabaseFile + suffix); } catch (IOException) { }
+        }
+
+        internal SqliteConnection Open()
+        {
+            var db = new SqliteConnection("Data Source=" + DatabaseFile + ";Default Timeout=15");
+            db.Open();
+            return db;
+        }
+
+        // Runs db/schema.sql: T-SQL CREATE TABLE statements, with or without ';' or GO between them.
+        void LoadSchema(SqliteConnection db)
+        {
+            string text = File.ReadAllText(schemaPath);
+            text = Regex.Replace(text, @"(?im)^\s*go\s*$", ";");
+            text = Regex.Replace(text, @"(?im)^(\s*create\s)", ";$1");
+            foreach (string statement in SqlDialect.Statements(text))
+            {
+                try
+                {
+                    using (var cmd = new SqliteCommand(statement, db)) cmd.ExecuteNonQuery();
+                }
+                catch (SqliteException e)
+                {
+                    throw new InvalidDataException(schemaPath + ": " + SqlDialect.Message(e) + " in: " + statement, e);
+                }
+            }
+        }
+
+        void Accept()
+        {
+            while (true)
+            {
+                TcpClient client;
+                try { client = listener.AcceptTcpClient(); }
+                catch (Exception) { return; }
+                lock (clients) clients.Add(client);
+                new Thread(() => Serve(client)) { IsBackground = true, Name = "SqlServer stand-in session" }.Start();
+            }
+        }
+
+        void Serve(TcpClient client)
+        {
+            try
+            {
+                using (var session = new TdsSession(this, client.GetStream())) session.Run();
+            }
+            catch (IOException) { }
+            catch (ObjectDisposedException) { }
+            catch (Exception e) { Console.Error.WriteLine("SQL Server stand-in: " + e); }
+            finally
+            {
+                client.Close();
+                lock (clients) clients.Remove(client);
+            }
+        }
+    }
+}
