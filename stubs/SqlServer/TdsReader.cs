@@ -59,7 +59,8 @@ namespace Stubs.SqlServer
                 case 0xE7: case 0xEF: size = U16(); Bytes(5); break;
                 case 0xA7: case 0xAF: size = U16(); encoding = Collation(Bytes(5)); break;
                 case 0xA5: case 0xAD: size = U16(); encoding = null; break;
-                case 0x23: case 0x63: I32(); encoding = Collation(Bytes(5)); break;
+                case 0x23: I32(); encoding = Collation(Bytes(5)); break;
+                case 0x63: I32(); Bytes(5); break;
                 case 0x22: I32(); encoding = null; break;
                 default: throw new NotSupportedException("The SQL Server stand-in does not read parameter type 0x" + type.ToString("X2") + ".");
             }

@@ -145,8 +145,7 @@ namespace Stubs.SqlServer
                 }
                 else
                 {
-                    string procedure = name ?? "#" + id;
-                    reply.Error(2812, 16, "Could not find stored procedure '" + procedure + "'.", procedure);
+                    UnknownProcedure(name ?? "#" + id, reply);
                     reply.Done(0xFE, 0x02, 0xE0, 0);
                 }
             }
@@ -157,6 +156,13 @@ namespace Stubs.SqlServer
         {
             foreach (string statement in SqlDialect.Statements(sql))
             {
+                Match exec = Regex.Match(statement, @"^exec(ute)?\s+([\w.\[\]]+)", RegexOptions.IgnoreCase);
+                if (exec.Success)
+                {
+                    UnknownProcedure(exec.Groups[2].Value, reply);
+                    reply.Done(done, 0x02, 0, 0);
+                    return false;
+                }
                 try
                 {
                     using (var cmd = new SqliteCommand(statement, db))
@@ -202,6 +208,11 @@ namespace Stubs.SqlServer
             return true;
         }
 
+        static void UnknownProcedure(string procedure, TdsWriter reply)
+        {
+            reply.Error(2812, 16, "Could not find stored procedure '" + procedure + "'.", procedure);
+        }
+
         // T-SQL parameters are named without regard to case; each statement gets those it names.
         static void Bind(SqliteCommand cmd, string statement, Dictionary<string, object> parameters)
         {
@@ -212,7 +223,7 @@ namespace Stubs.SqlServer
                 object value;
                 if (!bound.Add(m.Value) || !parameters.TryGetValue(m.Value, out value)) continue;
                 if (value is DateTime) value = ((DateTime)value).ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture);
-                else if (value is decimal) value = ((decimal)value).ToString(CultureInfo.InvariantCulture);
+                else if (value is decimal) value = (double)(decimal)value;
                 else if (value is bool) value = (bool)value ? 1 : 0;
                 else if (value is float) value = (double)(float)value;
                 cmd.Parameters.Add(new SqliteParameter(m.Value, value));
