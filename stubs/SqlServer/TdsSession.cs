@@ -37,7 +37,7 @@ namespace Stubs.SqlServer
             bool reset;
             while ((message = Read(out type, out reset)) != null)
             {
-                if (reset && transaction != null) EndTransaction("ROLLBACK");
+                if (reset) Reset();
                 var reply = new TdsWriter();
                 switch (type)
                 {
@@ -255,6 +255,14 @@ namespace Stubs.SqlServer
                 reply.Error(3902, 16, SqlDialect.Message(e), null);
                 reply.Done(0xFD, 0x02, 0, 0);
             }
+        }
+
+        // The pool hands the connection out again: a transaction left open, by a request or by BEGIN TRANSACTION in a batch, is rolled back.
+        void Reset()
+        {
+            transaction = null;
+            try { Run("ROLLBACK"); }
+            catch (SqliteException) { }
         }
 
         void EndTransaction(string sql)
