@@ -13,7 +13,7 @@ namespace Stubs.SqlServer
         static readonly Regex Literal = new Regex(@"'(?:[^']|'')*'?|--[^\n]*|/\*.*?(?:\*/|$)", RegexOptions.Singleline);
         static readonly Regex Placeholder = new Regex("\u0001(\\d+)\u0002");
         static readonly Regex Top = new Regex(@"\bselect\s+(distinct\s+)?top\s*(?:\(\s*([\w@]+)\s*\)|(\d+))\s*", I);
-        static readonly Regex Identity = new Regex(@"(\[[^\]]+\]|\w+)\s+(\w+(?:\s*\([^)]*\))?)\s+(?:not\s+null\s+)?identity\s*\(\s*\d+\s*,\s*\d+\s*\)(?:\s+not\s+null)?", I);
+        static readonly Regex Identity = new Regex(@"(\[[^\]]+\]|\w+)\s+(\[?\w+\]?(?:\s*\([^)]*\))?)\s+(?:not\s+null\s+)?identity\s*\(\s*\d+\s*,\s*\d+\s*\)(?:\s+not\s+null)?", I);
         static readonly Regex CreateTable = new Regex(@"^\s*create\s+table\s+(\[[^\]]+\]|\w+)", I);
 
         static readonly KeyValuePair<Regex, string>[] Rewrites =

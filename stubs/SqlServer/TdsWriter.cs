@@ -118,7 +118,7 @@ namespace Stubs.SqlServer
         static Column Describe(string name, string declared, List<object[]> rows, int i)
         {
             var c = new Column { Name = name, Type = 0xE7 };
-            Match m = Regex.Match((declared ?? "").ToLowerInvariant(), @"^\s*(\w*)\s*(?:\(\s*(\d+)?\s*(?:,\s*(\d+))?)?");
+            Match m = Regex.Match((declared ?? "").ToLowerInvariant().Replace("[", "").Replace("]", ""), @"^\s*(\w*)\s*(?:\(\s*(\d+)?\s*(?:,\s*(\d+))?)?");
             switch (m.Groups[1].Value)
             {
                 case "tinyint": c.Type = 0x26; c.Size = 1; break;
