@@ -6,6 +6,33 @@
 
 
 -- == PrideNex (002_PrideNex) ==
+-- Workflow engine's tables (read by NSTask and the handlers through BPMDBSetting's prefix)
+CREATE TABLE BPMInstTasks (TaskID INT, ProcessName NVARCHAR(100), OwnerAccount NVARCHAR(50), AgentAccount NVARCHAR(50), CreateAt DATETIME, Description NVARCHAR(500), SerialNum NVARCHAR(100), UrgentLevel INT, State NVARCHAR(20), ExtRecipient NVARCHAR(50));
+CREATE TABLE BPMInstProcSteps (StepID INT, TaskID INT, NodeName NVARCHAR(100), ReceiveAt DATETIME, FinishAt DATETIME, Share INT, TimeoutFirstNotifyDate DATETIME, TimeoutDeadline DATETIME, TimeoutNotifyCount INT, NodePath NVARCHAR(200), OwnerPositionID NVARCHAR(100), OwnerAccount NVARCHAR(50), AgentAccount NVARCHAR(50), HumanStep INT, ExtYear INT, Context NVARCHAR(500), SelAction NVARCHAR(50));
+CREATE TABLE BPMSysMemberIDMap (ID NVARCHAR(100), MemberFullName NVARCHAR(200));
+CREATE TABLE YZV_ShareTask (TaskID INT, UserAccount NVARCHAR(100), OwnerAccount NVARCHAR(50), ProcessName NVARCHAR(100), SerialNum NVARCHAR(100), StepID INT, StepName NVARCHAR(100));
+CREATE TABLE BPM_ProcessMobileMap (ProcessName NVARCHAR(100), IsNewMobile VARCHAR(1));
+CREATE TABLE BPM_ThirdSystemTask (SystemType INT, Account NVARCHAR(50), TaskID INT, StepID INT, ProcessName NVARCHAR(100), StepName NVARCHAR(100), Description NVARCHAR(500), ReceiveAt DATETIME, State NVARCHAR(20));
+-- Workflow forms
+CREATE TABLE BPM_物品领用单的流程 (TaskID INT, StoreHouseBillID BIGINT, DraftAccount NVARCHAR(50), DepartmentFullName NVARCHAR(200), CostDepartmentID NVARCHAR(200), CreateDate DATETIME);
+CREATE TABLE BPM_标准_物料申购审核 (TaskID INT, RecordID BIGINT, IsEditMaterial VARCHAR(1), Number NVARCHAR(50), 备注 NVARCHAR(500), 合计金额 DECIMAL(18,2));
+-- Business tables the handlers change
+CREATE TABLE Sales_ManagerMonthOpLog (ID BIGINT IDENTITY(1,1), UserID BIGINT, TaskID INT, OpDate DATETIME);
+CREATE TABLE Wygl_Equip_MaintainPlanPrimary (ID BIGINT, IsAudit INT, CheckTaskID INT, AuditDate VARCHAR(50));
+CREATE TABLE SH_StoreHouseBill (ID BIGINT, StoreHouseID BIGINT, TaskID VARCHAR(50), TaskCheckStatus INT, IsCheck INT, CheckUserID VARCHAR(50), CheckDate DATETIME, DrawUserID BIGINT, DrawUName NVARCHAR(100), DrawDepartmentID VARCHAR(100), CostDeparmetID VARCHAR(100), InOutOpdate VARCHAR(10));
+CREATE TABLE SH_StoreHouseBillDetail (ID BIGINT, StoreHouseBillID BIGINT, MaterialID BIGINT, Amount DECIMAL(18,4), FromDetialID BIGINT, BatchNo VARCHAR(100));
+CREATE TABLE SH_MaterialBalance (StoreHouseID BIGINT, MaterialID BIGINT, BatchNo VARCHAR(100), FreezeAmount DECIMAL(18,4));
+CREATE TABLE SH_MaterialApplyBuyBill (ID BIGINT, TaskID INT, IsCheck INT, CheckDate DATETIME, CheckerID BIGINT, ApproveDate DATETIME, ApproveResult INT, ApproverID BIGINT, BudgetPlanID NVARCHAR(50), BudgetPlanName NVARCHAR(100), BudgetItemCode NVARCHAR(50), BudgetItemName NVARCHAR(100));
+CREATE TABLE SH_MaterialApplyBuyBillDetail (ID BIGINT, MaterialApplyBuyBillID BIGINT, Price DECIMAL(18,4), CheckPrice DECIMAL(18,4));
+CREATE TABLE Wygl_BPM_ShouldChargeDiscount (TaskID INT, DBID INT);
+CREATE TABLE Wygl_BPM_ShouldChargeDiscountBack (TaskID INT, Title NVARCHAR(200), IsSubmitCheck INT, DBID INT);
+CREATE TABLE Wygl_BPM_ShouldChargeDiscountBackInfo (TaskID INT, ChargeID BIGINT, Amount DECIMAL(18,2));
+-- Stand-ins' stores (stubs/BPMClient, stubs/ObtelixInterface, stubs/AgileCostControl)
+CREATE TABLE BPMStoreProcess (FolderPath NVARCHAR(200), ProcessName NVARCHAR(100));
+CREATE TABLE BPMStoreACL (ProcessName NVARCHAR(100), Account NVARCHAR(50), Permision NVARCHAR(20));
+CREATE TABLE YZStoreProcess (FolderPath NVARCHAR(200), ProcessName NVARCHAR(100));
+CREATE TABLE Fin_ForeignBudget (PlanID NVARCHAR(50), ItemCode NVARCHAR(50), Amount DECIMAL(18,2), FrozenAmount DECIMAL(18,2), UsedAmount DECIMAL(18,2));
+CREATE TABLE Fin_ForeignBudgetFrozen (ForeignID NVARCHAR(50), PlanID NVARCHAR(50), ItemCode NVARCHAR(50), Money DECIMAL(18,2));
 
 
 -- == StoreHouse ==

@@ -91,7 +91,7 @@ namespace PrideNex.Process
             string sql = @"INSERT INTO dbo.System_OperationLog( UserID ,Summary ,OperatorDate ,IP ,TypeID )
                             VALUES (@UserID,@Summary,GETDATE(),'',0)";
             ParameterList pList = new ParameterList();
-            pList.addParameter("@UserID", SqlDbType.BigInt, 0, Ado.SystemUsers.UserID);
+            pList.addParameter("@UserID", SqlDbType.BigInt, 0, BelleRia.Ado.SystemUsers.UserID);
             pList.addParameter("@Summary", SqlDbType.VarChar, 500, msg);
             DataSource.Execute(sql, pList);
         }

@@ -132,7 +132,7 @@ namespace PrideNex.Process
             // before any database call is made.
             if (ht["@UserID"] == null) 
             {
-                if (Ado.SystemUsers.UserID > 0)
+                if (BelleRia.Ado.SystemUsers.UserID > 0)
                 {
                     ht.Add("@UserID", BelleRia.Ado.SystemUsers.UserID);
                 }
