@@ -789,18 +789,18 @@ namespace PrideNex.Client
         }
 
         /// <summary>
-        /// This method adds names without checking for duplicates. Each catalog item queries the
-        /// same path and then recurses with "\\" plus item.path appended.
+        /// This method adds names without checking for duplicates. Each catalog item below path adds
+        /// its own processes and then recurses with "\\" plus item.path appended.
         /// </summary>
         public List<string> EachFolderProcessNameNew(Obtelix.Interface.YzInterface yzInterface, List<string> processNameList, string path)
         {   
-            Obtelix.Interface.YzInterface.Catalog p = yzInterface.QueryBPMCatalog("root");
+            Obtelix.Interface.YzInterface.Catalog p = yzInterface.QueryBPMCatalog(path);
             Obtelix.Interface.YzInterface.ProcessDetail pr;
             foreach (Obtelix.Interface.YzInterface.CatalogChildrenItem item in p.children)
             {
                 pr = new Obtelix.Interface.YzInterface.ProcessDetail();
                 
-                pr = yzInterface.QueryBPMProcess(path);
+                pr = yzInterface.QueryBPMProcess(path + "\\" + item.path);
                 foreach (Obtelix.Interface.YzInterface.ProcessDetailChildrenItem p2 in pr.children)
                 {
                     processNameList.Add(p2.ProcessName);

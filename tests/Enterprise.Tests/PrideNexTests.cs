@@ -1,0 +1,293 @@
+using System;
+using System.Collections.Generic;
+using System.Configuration;
+using System.Data;
+using System.Xml;
+using BelleRia;
+using BelleRia.Base;
+using BelleRia.BPMWorkFlow;
+using PrideNex.Client;
+using PrideNex.Process;
+using Xunit;
+
+namespace Enterprise.Tests
+{
+    /// <summary>The workflow engine's part: a handler made with a task id, then the member of the event.</summary>
+    public class PrideNexTests
+    {
+        static readonly string StandIn = ConfigurationManager.AppSettings["YzBPMConnection"];
+
+        public PrideNexTests()
+        {
+            TestHost.Start();
+            WebHost.SignIn(6601, "流程测试员", "pn.user");
+            Param("100801", "2", "BPM");      // workflow database name
+            Param("100801", "5", StandIn);    // the older engine's store
+            Param("100801", "6", "0");
+        }
+
+        static void Param(string type, string id, string value)
+        {
+            Exec("delete from System_ParamValue where ParamTypeID=@0 and ParamValueID=@1", type, id);
+            Exec("insert into System_ParamValue(ParamTypeID,ParamValueID,ParamValue,ParamValueName) values(@0,@1,@2,@1)", type, id, value);
+        }
+
+        static void Exec(string sql, params object[] values)
+        {
+            ParameterList pl = new ParameterList();
+            for (int i = 0; i < values.Length; i++) pl.addParameter("@" + i, values[i]);
+            ReturnCode rc = DataSource.Execute(sql, pl);
+            Assert.True(rc.Code > 0, rc.Summary);
+        }
+
+        static DataTable Rows(string sql, params object[] values)
+        {
+            ParameterList pl = new ParameterList();
+            for (int i = 0; i < values.Length; i++) pl.addParameter("@" + i, values[i]);
+            DataTable dt = new DataTable();
+            ReturnCode rc = DataSource.Query(sql, pl, dt);
+            Assert.True(rc.Code > 0, rc.Summary);
+            return dt;
+        }
+
+        static object Cell(string sql, params object[] values)
+        {
+            DataTable dt = Rows(sql, values);
+            return dt.Rows.Count > 0 ? dt.Rows[0][0] : null;
+        }
+
+        static void Task(int taskId, string process, string state, string owner, DateTime createAt, string recipient = null)
+        {
+            Exec("insert into BPMInstTasks(TaskID,ProcessName,OwnerAccount,CreateAt,State,SerialNum,ExtRecipient) values(@0,@1,@2,@3,@4,@5,@6)",
+                taskId, process, owner, createAt, state, "SN" + taskId, (object)recipient ?? DBNull.Value);
+        }
+
+        static void Step(int stepId, int taskId, string node)
+        {
+            Exec("insert into BPMInstProcSteps(StepID,TaskID,NodeName,HumanStep) values(@0,@1,@2,1)", stepId, taskId, node);
+        }
+
+        static XmlDocument Form(string table, string fields)
+        {
+            XmlDocument doc = new XmlDocument();
+            doc.LoadXml("<XForm><FormData><" + table + ">" + fields + "</" + table + "></FormData></XForm>");
+            return doc;
+        }
+
+        // ---- NSTask: the mobile task client ----
+
+        [Fact]
+        public void MobileMapListsOnlyNewMobileProcesses()
+        {
+            Exec("insert into BPM_ProcessMobileMap(ProcessName,IsNewMobile) values('PN移动流程','1'),('PN旧流程','0')");
+            DataTable dt = new NSTask().QueryProcessMobileMap();
+            List<string> names = new List<string>();
+            foreach (DataRow r in dt.Rows) names.Add(r[0].ToString());
+            Assert.Contains("PN移动流程", names);
+            Assert.DoesNotContain("PN旧流程", names);
+        }
+
+        [Fact]
+        public void MyTaskOnCallersConnectionTakesOwnerAndAgentSteps()
+        {
+            Task(66101, "PN请假", "Running", "pn.a", DateTime.Now);
+            Task(66102, "PN请假", "Approved", "pn.a", DateTime.Now);
+            Exec("insert into BPMInstProcSteps(StepID,TaskID,NodeName,HumanStep,OwnerAccount) values(661011,66101,'审核',1,'pn.todo'),(661021,66102,'审核',1,'pn.todo')");
+            Exec("insert into BPMInstProcSteps(StepID,TaskID,NodeName,HumanStep,OwnerAccount,AgentAccount) values(661012,66101,'复核',1,'pn.other','pn.todo')");
+            NSBPMTaskListCollection coll = new NSTask().QueryMyTask("pn.todo", new System.Data.SqlClient.SqlConnection(StandIn));
+            Assert.Equal(new[] { 661012, 661011 }, coll.ConvertAll(t => t.StepID).ToArray());
+            Assert.Equal("复核", coll[0].StepName);
+        }
+
+        [Fact]
+        public void MyTaskAddsTheThirdSystemsTasksOfTheSignedInUser()
+        {
+            Exec("insert into BPM_ThirdSystemTask(SystemType,Account,TaskID,ProcessName,StepName,State,ReceiveAt) values(1,'pn.user',99001,'外部报修','处理','Running',@0),(1,'pn.user',99002,'外部报修','处理','Finished',@0)", DateTime.Now);
+            NSBPMTaskListCollection coll = new NSTask().QueryMyTask("pn.user");
+            NSTaskEntity third = coll.Find(t => t.TaskID == 99001);
+            Assert.NotNull(third);
+            Assert.Equal(1, third.SystemType);
+            Assert.Null(coll.Find(t => t.TaskID == 99002));
+        }
+
+        [Fact]
+        public void SharedTasksOfAnAccount()
+        {
+            Task(66201, "PN共享", "Running", "pn.owner", DateTime.Now);
+            Exec("insert into YZV_ShareTask(TaskID,UserAccount,OwnerAccount,ProcessName) values(66201,'pn.share','pn.owner','PN共享')");
+            NSBPMTaskListCollection coll = new NSTask().QueryMyShareTask("pn.share");
+            Assert.True(coll.IsShareTask);
+            Assert.Equal(66201, Assert.Single(coll).TaskID);
+        }
+
+        [Fact]
+        public void HistoryNeedsTheQueryProcedure()
+        {
+            // BPM_TaskQuery is the workflow database's procedure; without its two result tables the query gives null.
+            Assert.Null(new NSTask().QueryHistory("", "", "", "", "", "", "", "", "", "", "", "", 0L, false, 0, 1, 20));
+        }
+
+        [Fact]
+        public void TasksByIdListKeepsOnlyNumbers()
+        {
+            Task(66301, "PN按号", "Running", "pn.a", DateTime.Now);
+            Task(66302, "PN按号", "Running", "pn.a", DateTime.Now);
+            NSList<NSTaskEntity> list = new NSTask().QueryByTaskIDs(",'66301', x ,66302; drop table BPMInstTasks,");
+            Assert.Empty(list);
+            list = new NSTask().QueryByTaskIDs(",'66301', x ,66302,");
+            Assert.Equal(2, list.Count);
+        }
+
+        [Fact]
+        public void ReminderCheckTakesRecentRunningComplaints()
+        {
+            Task(66401, "投诉单", "Running", "pn.a", DateTime.Now.AddDays(-3), "pn.zx");
+            Task(66402, "投诉单", "Running", "pn.a", DateTime.Now.AddMonths(-7), "pn.zx");
+            Task(66403, "请假单", "Running", "pn.a", DateTime.Now, "pn.zx");
+            Step(664011, 66401, "处理"); Step(664021, 66402, "处理"); Step(664031, 66403, "处理");
+            DataTable dt = new NSTask().GetZxzgTixing("pn.zx", StandIn);
+            Assert.Equal(66401, Convert.ToInt32(Assert.Single(dt.Select()).ItemArray[0]));
+        }
+
+        [Fact]
+        public void ProcessCatalogueOfBothEngines()
+        {
+            Exec("insert into BPMStoreProcess(FolderPath,ProcessName) values('PN行政','PN用车'),('PN行政/PN后勤','PN维修'),('PN行政','PN无权')");
+            Exec("insert into BPMStoreACL(ProcessName,Account,Permision) values('PN用车','pn.user','Run'),('PN维修','pn.user','Run')");
+            Exec("insert into YZStoreProcess(FolderPath,ProcessName) values('PN行政','PN新用车'),('PN行政/PN新后勤','PN新维修')");
+            NSTask nst = new NSTask();
+
+            List<string> names = nst.GetProcessNames("pn.user").ConvertAll(p => p.ProcessName);
+            Assert.Contains("PN无权", names);
+            Assert.Contains("PN新维修", names);
+
+            List<MobileProcessListEntity> level = nst.GetProcessListType("PN行政", "");
+            Assert.Equal(new[] { "PN后勤|1|4.7", "PN用车|0|4.7", "PN新后勤|1|5.8", "PN新用车|0|5.8" },
+                level.ConvertAll(e => e.ProcessName + "|" + e.HasChild + "|" + e.BpmVersion).ToArray());
+
+            Assert.Equal("'PN用车','PN维修','PN新用车','PN新维修'", nst.GetFolderProcessNames("", "PN行政", "", "1"));
+            Assert.Equal("PN用车", nst.GetFolderProcessNames("PN用车", "PN行政", "", "0"));
+        }
+
+        [Fact]
+        public void NewEngineWalkEndsAtTheLeaves()
+        {
+            Exec("insert into YZStoreProcess(FolderPath,ProcessName) values('PN树/PN甲','PN甲流程'),('PN树/PN甲/PN乙','PN乙流程')");
+            List<string> names = new NSTask().EachFolderProcessNameNew(new Obtelix.Interface.YzInterface(), new List<string>(), "PN树");
+            Assert.Equal(new[] { "PN甲流程", "PN乙流程" }, names.ToArray());
+        }
+
+        // ---- Handlers ----
+
+        [Fact]
+        public void ManagerMonthReportLogsEachPass()
+        {
+            string r = new ManagerMonthReport(66501).DoCustomBusiness("66501", "3", "Post", "0", null, "0");
+            Assert.Equal("", r);
+            Assert.Equal(6601L, Convert.ToInt64(Cell("select UserID from Sales_ManagerMonthOpLog where TaskID=66501")));
+        }
+
+        [Fact]
+        public void ChangePhoneRunsItsProcedureWhenTheFlowEnds()
+        {
+            changePhone h = new changePhone(66601);
+            Assert.Equal("", h.DoCustomBusiness("66601", "2", "Post", "0", null, "0"));
+            NSBPMException e = Assert.Throws<NSBPMException>(() => h.Approved());
+            Assert.Contains("changePhone_BPM", e.Message);
+
+            System.Web.HttpContext.Current = null;
+            e = Assert.Throws<NSBPMException>(() => h.DoCustomBusiness("66601", "2", "Post", "1", null, "0"));
+            Assert.Contains("读取不到当前操作员信息", e.Message);
+        }
+
+        [Fact]
+        public void ChangeTombPassesTheProceduresAnswerOn()
+        {
+            ChangeTomb h = new ChangeTomb(66701);
+            Assert.Contains("Sales_ChangeTomb_BPM_Reject", h.Reject(true));
+            Assert.Contains("Sales_ChangeTomb_BPM_BeforeDelete", Assert.Throws<NSBPMException>(() => h.BeforeDelete(true)).Message);
+            Assert.Equal("", h.DoCustomBusiness("66701", "", "Post", "0", null, "0"));
+        }
+
+        [Fact]
+        public void MaintainPlanAuditFollowsTheFlow()
+        {
+            Exec("insert into Wygl_Equip_MaintainPlanPrimary(ID,IsAudit) values(66801,0)");
+            Task(66801, "设施设备维保计划审核流程", "Running", "pn.a", DateTime.Now);
+            MaintainPlanPrimaryCheck h = new MaintainPlanPrimaryCheck(66801);
+            Func<object> audit = () => Cell("select IsAudit from Wygl_Equip_MaintainPlanPrimary where ID=66801");
+
+            Assert.True(h.BeforeDelete(true));
+            h.DoCustomBusiness("66801", "", "Post", "0", Form("BPM_LC_设施设备维保计划审核", "<PlanID>66801</PlanID>"), "0");
+            Assert.Equal(2L, Convert.ToInt64(audit()));
+            Assert.Equal(66801L, Convert.ToInt64(Cell("select CheckTaskID from Wygl_Equip_MaintainPlanPrimary where ID=66801")));
+            Assert.False(h.BeforeDelete(true));
+
+            h.Reject(true); Assert.Equal(3L, Convert.ToInt64(audit()));
+            h.Abort(true); Assert.Equal(4L, Convert.ToInt64(audit()));
+            h.Continue(true); Assert.Equal(2L, Convert.ToInt64(audit()));
+            h.DoCustomBusiness("66801", "7", "Post", "1", Form("BPM_LC_设施设备维保计划审核", "<PlanID>66801</PlanID>"), "0");
+            Assert.Equal(1L, Convert.ToInt64(audit()));
+
+            Assert.True(h.BeforeAbort(true));
+            Exec("update BPMInstTasks set State='Aborted' where TaskID=66801");
+            Assert.False(h.BeforeAbort(true));
+        }
+
+        [Fact]
+        public void MaterialApplyLinksTheBillToTheTask()
+        {
+            Exec("insert into SH_StoreHouseBill(ID,TaskCheckStatus) values(66901,0)");
+            Exec("insert into BPM_物品领用单的流程(TaskID,StoreHouseBillID) values(66901,66901)");
+            Step(669011, 66901, "开始");
+            MaterialApplyUser h = new MaterialApplyUser(66901);
+            Func<string> bill = () => { DataRow r = Rows("select TaskCheckStatus,TaskID,CheckUserID from SH_StoreHouseBill where ID=66901").Rows[0]; return r[0] + "|" + r[1] + "|" + r[2]; };
+
+            // Back at the start node (StepName from the workflow database) the bill is linked again with status 1.
+            h.DoCustomBusiness("66901", "669011", "Post", "0", null, "0");
+            Assert.Equal("1|66901|", bill());
+            Assert.True(string.IsNullOrEmpty(h.Reject(true)));
+            Assert.Equal("3|66901|6601", bill());
+            Assert.True(string.IsNullOrEmpty(h.RecedeRestart(true)));
+            Assert.StartsWith("4|", bill());
+            Assert.True(string.IsNullOrEmpty(h.TaskDelete(true)));
+            Assert.StartsWith("0|0|", bill());
+        }
+
+        [Fact]
+        public void ChargeBackMoneyRunsOnTheMainDatabaseAndRefusesTakeBackAndAbort()
+        {
+            ChargeBackMoneyProcess h = new ChargeBackMoneyProcess(67001);
+            Assert.Equal("", h.DoCustomBusiness("67001", "", "Post", "0", null, "0"));
+            Assert.NotNull(Cell("select Summary from System_OperationLog where Summary like '%TaskID=67001 dbAccess=null%'"));
+            Assert.Contains("Wygl_ChargeBackMoneyProcess_BPM_CustomBusiness", h.Reject(true));
+            Assert.Throws<NSBPMException>(() => h.BeforeRecedeBack(2, new[] { 1 }));
+            Assert.Throws<NSBPMException>(() => h.BeforeAbort(true));
+        }
+
+        [Fact]
+        public void MaterialBuyFreezesAndReleasesBudget()
+        {
+            Param("30502020", "5", "1");
+            Exec("insert into Fin_ForeignBudget(PlanID,ItemCode,Amount,FrozenAmount,UsedAmount) values('PN2026','PN-OFFICE',1000,0,0)");
+            Exec("insert into SH_MaterialApplyBuyBill(ID,IsCheck,BudgetPlanID,BudgetItemCode,BudgetItemName) values(67101,0,'PN2026','PN-OFFICE','办公'),(67102,0,'PN2026','PN-OFFICE','办公')");
+            Exec("insert into BPM_标准_物料申购审核(TaskID,RecordID,IsEditMaterial,Number,备注,合计金额) values(67101,67101,'1','CG-1','打印纸\\A4',600),(67102,67102,'1','CG-2','硒鼓',600)");
+            Task(67101, "物料申购", "Running", "pn.a", DateTime.Now);
+            Task(67102, "物料申购", "Running", "pn.a", DateTime.Now);
+            Func<decimal> frozen = () => Convert.ToDecimal(Cell("select FrozenAmount from Fin_ForeignBudget where PlanID='PN2026'"));
+            XmlDocument form = Form("BPM_标准_物料申购审核", "<RecordID>67101</RecordID><IsEditMaterial>1</IsEditMaterial>");
+
+            new MaterialApplyBuyBill(67101).DoCustomBusiness("67101", "", "Post", "0", form, "0");
+            Assert.Equal(600m, frozen());
+            Assert.Equal(67101L, Convert.ToInt64(Cell("select TaskID from SH_MaterialApplyBuyBill where ID=67101")));
+
+            // The second bill finds too little left: the budget system's refusal stops the step before the bill is linked.
+            string refused = new MaterialApplyBuyBill(67102).DoCustomBusiness("67102", "", "Post", "0", Form("BPM_标准_物料申购审核", "<RecordID>67102</RecordID>"), "0");
+            Assert.Contains("不足", refused);
+            Assert.True(Cell("select TaskID from SH_MaterialApplyBuyBill where ID=67102") is DBNull);
+
+            new MaterialApplyBuyBill(67101).Reject(true);
+            Assert.Equal(0m, frozen());
+        }
+    }
+}
