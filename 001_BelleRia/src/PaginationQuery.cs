@@ -17,6 +17,8 @@ namespace BelleRia
         public string FromAndJoinSql { get; private set; }
         public string WhereSql { get; set; }
         public string OrderSql { get; private set; }
+        /// <summary>The user the list is drawn up for.</summary>
+        public string UserID { get; set; }
 
         public void DefineBusinessKey(string key) { BusinessKey = key; }
         public void DefineSelectKeySql(string sql) { SelectKeySql = sql; }
