@@ -122,7 +122,7 @@ namespace BelleRia.Base
             pl.addParameter("@CodeTypeID", SqlDbType.VarChar, 50, codeTypeID);
             pl.addParameter("@CurrentDate", SqlDbType.VarChar, 20, today);
             DataTable dt = new DataTable();
-            DataSource.Query("Update System_CodeRole Set CurrentNo=Case When CurrentDate=@CurrentDate Then IsNull(CurrentNo,0)+1 Else 1 End,CurrentDate=@CurrentDate Where CodeTypeID=@CodeTypeID\n"
+            DataSource.Query("Update System_CodeRole Set CurrentNo=Case When CurrentDate=@CurrentDate Then IsNull(CurrentNo,0)+1 Else 1 End,CurrentDate=@CurrentDate Where CodeTypeID=@CodeTypeID;\n"
                 + "Select CurrentNo From System_CodeRole Where CodeTypeID=@CodeTypeID", pl, dt);
             long no = dt.Rows.Count > 0 ? CNullToInt64(dt.Rows[0][0]) : 1;
             if (string.IsNullOrEmpty(prefix) && string.IsNullOrEmpty(date))

@@ -1,0 +1,44 @@
+using System.Configuration;
+using System.IO;
+using System.Reflection;
+using System.Web;
+using System.Web.Configuration;
+using System.Web.SessionState;
+
+namespace Enterprise.Tests
+{
+    /// <summary>The web front end's part: a request of a signed-in user, with the session the framework reads.</summary>
+    public static class WebHost
+    {
+        // Mono's System.Web, once started outside a web server, sends every ConfigurationManager and
+        // ConfigurationSettings read to web.config files that don't exist here. The settings stay where the host keeps them.
+        static WebHost()
+        {
+            const BindingFlags Static = BindingFlags.Static | BindingFlags.NonPublic;
+            var unused = ConfigurationManager.AppSettings;
+            FieldInfo system = typeof(ConfigurationManager).GetField("configSystem", Static);
+            object saved = system == null ? null : system.GetValue(null);
+            NewContext();
+            if (saved != null) system.SetValue(null, saved);
+            FieldInfo old = typeof(WebConfigurationManager).GetField("oldConfig", Static);
+            FieldInfo settings = typeof(ConfigurationSettings).GetField("config", Static);
+            if (old != null && settings != null && old.GetValue(null) != null) settings.SetValue(null, old.GetValue(null));
+        }
+
+        static HttpContext NewContext()
+        {
+            return new HttpContext(new HttpRequest("", "http://localhost/CallData.aspx", ""), new HttpResponse(new StringWriter()));
+        }
+
+        public static void SignIn(long userId, string userName, string account)
+        {
+            HttpContext ctx = NewContext();
+            SessionStateUtility.AddHttpSessionStateToContext(ctx, new HttpSessionStateContainer("test", new SessionStateItemCollection(),
+                new HttpStaticObjectsCollection(), 20, true, HttpCookieMode.UseUri, SessionStateMode.InProc, false));
+            ctx.Session["UserID"] = userId;
+            ctx.Session["UserName"] = userName;
+            ctx.Session["Account"] = account;
+            HttpContext.Current = ctx;
+        }
+    }
+}
