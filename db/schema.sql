@@ -3,6 +3,7 @@
 -- SQLite takes the types as written but only numbers in a type's brackets: nvarchar(4000) or ntext, not nvarchar(max).
 
 -- == Framework (001_BelleRia) ==
+CREATE TABLE BPM_投诉处理单 (WorkOrderID varchar(20), ServicesID varchar(20), CustomerRoomID bigint, CreateDate datetime);
 
 
 -- == PrideNex (002_PrideNex) ==
