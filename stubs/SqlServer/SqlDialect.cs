@@ -114,6 +114,7 @@ namespace Stubs.SqlServer
             if (message.StartsWith("UNIQUE constraint")) return 2627;
             if (message.StartsWith("NOT NULL constraint")) return 515;
             if (message.Contains("syntax error")) return 102;
+            if (message.StartsWith("database is locked")) return 1222;
             return 50000;
         }
     }

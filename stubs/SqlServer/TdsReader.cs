@@ -108,7 +108,7 @@ namespace Stubs.SqlServer
                 case 0x29: case 0x2A:
                     long time = Int(type == 0x29 ? n : n - 3);
                     for (int i = scale; i < 7; i++) time *= 10;
-                    value = (type == 0x2A ? DateTime.MinValue.AddDays(Int(3)) : DateTime.MinValue).AddTicks(time);
+                    value = type == 0x2A ? DateTime.MinValue.AddDays(Int(3)).AddTicks(time) : (object)new TimeSpan(time);
                     break;
                 default: throw new NotSupportedException();
             }

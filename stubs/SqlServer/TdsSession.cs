@@ -39,15 +39,24 @@ namespace Stubs.SqlServer
             {
                 if (reset) Reset();
                 var reply = new TdsWriter();
-                switch (type)
+                try
                 {
-                    case 0x12: Send(PreLogin()); continue;
-                    case 0x10: Login(message, reply); break;
-                    case 0x01: Execute(TdsReader.AfterHeaders(message).Rest(), null, reply, 0xFD); break;
-                    case 0x03: Rpc(TdsReader.AfterHeaders(message), reply); break;
-                    case 0x0E: Transaction(TdsReader.AfterHeaders(message), reply); break;
-                    case 0x06: reply.Done(0xFD, 0x20, 0, 0); break;
-                    default: reply.Error(40000, 20, "The SQL Server stand-in does not serve TDS packet type " + type + ".", null); break;
+                    switch (type)
+                    {
+                        case 0x12: Send(PreLogin()); continue;
+                        case 0x10: Login(message, reply); break;
+                        case 0x01: Execute(TdsReader.AfterHeaders(message).Rest(), null, reply, 0xFD); break;
+                        case 0x03: Rpc(TdsReader.AfterHeaders(message), reply); break;
+                        case 0x0E: Transaction(TdsReader.AfterHeaders(message), reply); break;
+                        case 0x06: reply.Done(0xFD, 0x20, 0, 0); break;
+                        default: throw new NotSupportedException("The SQL Server stand-in does not serve TDS packet type " + type + ".");
+                    }
+                }
+                catch (NotSupportedException e)
+                {
+                    reply = new TdsWriter();
+                    reply.Error(8016, 16, e.Message, null);
+                    reply.Done(0xFD, 0x02, 0, 0);
                 }
                 Send(reply.Finish());
             }
@@ -226,6 +235,7 @@ namespace Stubs.SqlServer
                 else if (value is decimal) value = (double)(decimal)value;
                 else if (value is bool) value = (bool)value ? 1 : 0;
                 else if (value is float) value = (double)(float)value;
+                else if (value is TimeSpan) value = value.ToString();
                 cmd.Parameters.Add(new SqliteParameter(m.Value, value));
             }
         }
