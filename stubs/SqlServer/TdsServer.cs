@@ -28,14 +28,18 @@ namespace Stubs.SqlServer
 
         public void Start()
         {
-            DatabaseFile = Path.Combine(Path.GetTempPath(), "sqlserver-standin-" + port + "-" + Guid.NewGuid().ToString("N") + ".db");
+            listener = new TcpListener(IPAddress.Loopback, port);
+            listener.Start();
+            // The port is ours, so a database file left for it by an earlier run that was not stopped is no one's.
+            string prefix = "sqlserver-standin-" + port + "-";
+            foreach (string stale in Directory.GetFiles(Path.GetTempPath(), prefix + "*"))
+                try { File.Delete(stale); } catch (IOException) { }
+            DatabaseFile = Path.Combine(Path.GetTempPath(), prefix + Guid.NewGuid().ToString("N") + ".db");
             using (SqliteConnection db = Open())
             {
                 using (var cmd = new SqliteCommand("PRAGMA journal_mode=WAL", db)) cmd.ExecuteNonQuery();
                 if (!string.IsNullOrEmpty(schemaPath)) LoadSchema(db);
             }
-            listener = new TcpListener(IPAddress.Loopback, port);
-            listener.Start();
             new Thread(Accept) { IsBackground = true, Name = "SqlServer stand-in" }.Start();
         }
 

@@ -19,6 +19,7 @@ namespace Enterprise.Tests
                 var started = new TdsServer(int.Parse(ConfigurationManager.AppSettings["SqlServerPort"]), FindSchema());
                 started.Start();
                 AppDomain.CurrentDomain.ProcessExit += (s, e) => started.Stop();
+                AppDomain.CurrentDomain.DomainUnload += (s, e) => started.Stop();
                 server = started;
             }
         }
