@@ -35,10 +35,18 @@ namespace Stubs.SqlServer
             foreach (string stale in Directory.GetFiles(Path.GetTempPath(), prefix + "*"))
                 try { File.Delete(stale); } catch (IOException) { }
             DatabaseFile = Path.Combine(Path.GetTempPath(), prefix + Guid.NewGuid().ToString("N") + ".db");
-            using (SqliteConnection db = Open())
+            try
             {
-                using (var cmd = new SqliteCommand("PRAGMA journal_mode=WAL", db)) cmd.ExecuteNonQuery();
-                if (!string.IsNullOrEmpty(schemaPath)) LoadSchema(db);
+                using (SqliteConnection db = Open())
+                {
+                    using (var cmd = new SqliteCommand("PRAGMA journal_mode=WAL", db)) cmd.ExecuteNonQuery();
+                    if (!string.IsNullOrEmpty(schemaPath)) LoadSchema(db);
+                }
+            }
+            catch (Exception)
+            {
+                Stop();
+                throw;
             }
             new Thread(Accept) { IsBackground = true, Name = "SqlServer stand-in" }.Start();
         }
