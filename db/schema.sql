@@ -25,7 +25,7 @@ CREATE TABLE System_RoleSpecialValue (RoleID bigint, TypeID varchar(50), TypeVal
 CREATE TABLE HR_SalaryInfoLog (ID bigint IDENTITY(1,1), UserID bigint, CreateUserID bigint, CreateTime datetime);
 CREATE TABLE System_StartAppPicture (ID bigint IDENTITY(1,1), CreateUserID bigint, StartDate datetime, EndDate datetime, Title nvarchar(200), FileID bigint,
   IsStop int, Category int);
-CREATE TABLE BPM_投诉处理单 (WorkOrderID varchar(20), ServicesID varchar(20), CustomerRoomID varchar(20), CreateDate datetime);
+CREATE TABLE BPM_投诉处理单 (WorkOrderID varchar(20), ServicesID varchar(20), CustomerRoomID bigint, CreateDate datetime);
 CREATE TABLE BPM_CompFW (Number varchar(20), NumYear varchar(20));
 CREATE TABLE BPM_CommentsHandle (ServicesID varchar(20));
 CREATE TABLE BPM_Consult (ServicesID varchar(20));

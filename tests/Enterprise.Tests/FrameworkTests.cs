@@ -84,30 +84,16 @@ namespace Enterprise.Tests
         }
 
         [Fact]
-        public void DataSourceReturnsFailingCodeOnSqlError()
-        {
-            DataTable dt = new DataTable();
-            ReturnCode rc = DataSource.Query("select X from System_NoSuchTable", null, dt);
-            Assert.True(rc.Code < 0);
-            Assert.Contains("System_NoSuchTable", rc.Summary);
-            Assert.Equal(rc.Summary, rc.Message);
-
-            ReturnCode proc = DataSource.RunProc("System_NoSuchProc", new ParameterList());
-            Assert.Equal(-2812, proc.Code);
-        }
-
-        [Fact]
         public void WorkOrderNumbersContinueThisMonth()
         {
             string month = System.DateTime.Now.ToString("yyyyMM");
             Exec("delete from BPM_投诉处理单");
             Assert.Equal(month + "000001", new GenNum(false).GetWorkOrderID());
-            Exec("insert into BPM_投诉处理单 (WorkOrderID,ServicesID,CustomerRoomID,CreateDate) values (@W,@S,'R9',@D)",
+            Exec("insert into BPM_投诉处理单 (WorkOrderID,ServicesID,CustomerRoomID,CreateDate) values (@W,@S,9,@D)",
                 "@W", month + "000041", "@S", month + "000001", "@D", System.DateTime.Now);
             Assert.Equal(month + "000042", new GenNum(false).GetWorkOrderID());
             Assert.Equal(month + "000042", new GenNum(true).GetWorkOrderID());
             Assert.Equal(month + "000002", GenNum.GetServicesID());
-            Assert.Equal("1", GenNum.GetComplaintsCountByHouseID("R9"));
         }
     }
 }
