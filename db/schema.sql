@@ -36,7 +36,7 @@ CREATE TABLE BPM_ComplaintReport (Number varchar(20));
 
 -- == PrideNex (002_PrideNex) ==
 -- Workflow engine's tables (read by NSTask and the handlers through BPMDBSetting's prefix)
-CREATE TABLE BPMInstTasks (TaskID INT, ProcessName NVARCHAR(100), OwnerAccount NVARCHAR(50), AgentAccount NVARCHAR(50), CreateAt DATETIME, Description NVARCHAR(500), SerialNum NVARCHAR(100), UrgentLevel INT, State NVARCHAR(20), ExtRecipient NVARCHAR(50));
+CREATE TABLE BPMInstTasks (TaskID INT, ProcessName NVARCHAR(100), OwnerAccount NVARCHAR(50), AgentAccount NVARCHAR(50), CreateAt DATETIME, Description NVARCHAR(500), SerialNum NVARCHAR(100), UrgentLevel INT, State NVARCHAR(20), ExtRecipient NVARCHAR(50), Context NVARCHAR(500));
 CREATE TABLE BPMInstProcSteps (StepID INT, TaskID INT, NodeName NVARCHAR(100), ReceiveAt DATETIME, FinishAt DATETIME, Share INT, TimeoutFirstNotifyDate DATETIME, TimeoutDeadline DATETIME, TimeoutNotifyCount INT, NodePath NVARCHAR(200), OwnerPositionID NVARCHAR(100), OwnerAccount NVARCHAR(50), AgentAccount NVARCHAR(50), HumanStep INT, ExtYear INT, Context NVARCHAR(500), SelAction NVARCHAR(50));
 CREATE TABLE BPMSysMemberIDMap (ID NVARCHAR(100), MemberFullName NVARCHAR(200));
 CREATE TABLE YZV_ShareTask (TaskID INT, UserAccount NVARCHAR(100), OwnerAccount NVARCHAR(50), ProcessName NVARCHAR(100), SerialNum NVARCHAR(100), StepID INT, StepName NVARCHAR(100));

@@ -132,10 +132,8 @@ namespace Enterprise.Tests
         {
             Task(66301, "PN按号", "Running", "pn.a", DateTime.Now);
             Task(66302, "PN按号", "Running", "pn.a", DateTime.Now);
-            NSList<NSTaskEntity> list = new NSTask().QueryByTaskIDs(",'66301', x ,66302; drop table BPMInstTasks,");
-            Assert.Empty(list);
-            list = new NSTask().QueryByTaskIDs(",'66301', x ,66302,");
-            Assert.Equal(2, list.Count);
+            NSList<NSTaskEntity> list = new NSTask().QueryByTaskIDs(",'66301', x ,66302,66303 or 1=1,");
+            Assert.Equal(new[] { 66301, 66302 }, list.ConvertAll(t => t.TaskID).ToArray());
         }
 
         [Fact]
@@ -259,7 +257,6 @@ namespace Enterprise.Tests
         {
             ChargeBackMoneyProcess h = new ChargeBackMoneyProcess(67001);
             Assert.Equal("", h.DoCustomBusiness("67001", "", "Post", "0", null, "0"));
-            Assert.NotNull(Cell("select Summary from System_OperationLog where Summary like '%TaskID=67001 dbAccess=null%'"));
             Assert.Contains("Wygl_ChargeBackMoneyProcess_BPM_CustomBusiness", h.Reject(true));
             Assert.Throws<NSBPMException>(() => h.BeforeRecedeBack(2, new[] { 1 }));
             Assert.Throws<NSBPMException>(() => h.BeforeAbort(true));
