@@ -16,6 +16,8 @@ namespace Enterprise.Tests
     public class PrideNexTests
     {
         static readonly string StandIn = ConfigurationManager.AppSettings["YzBPMConnection"];
+        static readonly object gate = new object();
+        static Stubs.EventService.EventServiceListener eventSite;
 
         public PrideNexTests()
         {
@@ -176,6 +178,27 @@ namespace Enterprise.Tests
         }
 
         // ---- Handlers ----
+
+        [Fact]
+        public void EventSiteRunsTheNamedHandler()
+        {
+            lock (gate)
+            {
+                if (eventSite == null)
+                {
+                    eventSite = new Stubs.EventService.EventServiceListener(int.Parse(ConfigurationManager.AppSettings["EventServicePort"]), "AES_KEY_PLACEHOLDER_000000000000");
+                    eventSite.Start();
+                }
+            }
+            Exec("insert into Wygl_Equip_MaintainPlanPrimary(ID,IsAudit,CheckTaskID) values(67201,2,67201)");
+            string code = "", msg = "";
+            GenNum.EventPublicServiceNet("PrideNex.Process.MaintainPlanPrimaryCheck", "Approved", 67201, 3, "6601", ref code, ref msg);
+            Assert.True(code == "0000", code + " " + msg);
+            Assert.Equal(1L, Convert.ToInt64(Cell("select IsAudit from Wygl_Equip_MaintainPlanPrimary where ID=67201")));
+            GenNum.EventPublicServiceNet("PrideNex.Process.ChargeBackMoneyProcess", "BeforeAbort", 67202, 3, "6601", ref code, ref msg);
+            Assert.Equal("9999", code);
+            Assert.Contains("不能撤销", msg);
+        }
 
         [Fact]
         public void ManagerMonthReportLogsEachPass()
