@@ -570,8 +570,8 @@ namespace PrideNex.Client
 			 }
 
 			
-			// Less than 72 hours gives "1"; otherwise the result is "2", including when no steps
-			// match, because that counts as 0 hours.
+			// Less than 72 hours gives "1", including when no steps match, because that counts as
+			// 0 hours; otherwise the result is "2".
 			if(dHour<72)
 			{
 				return "1";
