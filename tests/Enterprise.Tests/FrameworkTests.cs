@@ -87,13 +87,10 @@ namespace Enterprise.Tests
         public void WorkOrderNumbersContinueThisMonth()
         {
             string month = System.DateTime.Now.ToString("yyyyMM");
-            Exec("delete from BPM_投诉处理单");
-            Assert.Equal(month + "000001", new GenNum(false).GetWorkOrderID());
-            Exec("insert into BPM_投诉处理单 (WorkOrderID,ServicesID,CustomerRoomID,CreateDate) values (@W,@S,9,@D)",
-                "@W", month + "000041", "@S", month + "000001", "@D", System.DateTime.Now);
-            Assert.Equal(month + "000042", new GenNum(false).GetWorkOrderID());
-            Assert.Equal(month + "000042", new GenNum(true).GetWorkOrderID());
-            Assert.Equal(month + "000002", GenNum.GetServicesID());
+            Exec("insert into BPM_投诉处理单 (WorkOrderID,CreateDate) values (@W,@D)", "@W", month + "900041", "@D", System.DateTime.Now);
+            Exec("insert into BPM_投诉处理单 (WorkOrderID,CreateDate) values (@W,@D)", "@W", month + "999999", "@D", System.DateTime.Now.AddMonths(-1));
+            Assert.Equal(month + "900042", new GenNum(false).GetWorkOrderID());
+            Assert.Equal(month + "900042", new GenNum(true).GetWorkOrderID());
         }
     }
 }

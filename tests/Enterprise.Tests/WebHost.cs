@@ -25,6 +25,13 @@ namespace Enterprise.Tests
             if (old != null && settings != null && old.GetValue(null) != null) settings.SetValue(null, old.GetValue(null));
         }
 
+        // Before any test runs, so that no test reads a setting while the configuration is switched.
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void Prepare()
+        {
+            System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(WebHost).TypeHandle);
+        }
+
         static HttpContext NewContext()
         {
             return new HttpContext(new HttpRequest("", "http://localhost/CallData.aspx", ""), new HttpResponse(new StringWriter()));
@@ -41,4 +48,11 @@ namespace Enterprise.Tests
             HttpContext.Current = ctx;
         }
     }
+}
+
+namespace System.Runtime.CompilerServices
+{
+    /// <summary>The compiler's marker for Prepare (net48 lacks it).</summary>
+    [AttributeUsage(AttributeTargets.Method, Inherited = false)]
+    internal sealed class ModuleInitializerAttribute : Attribute { }
 }
