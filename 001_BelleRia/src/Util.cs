@@ -15,11 +15,17 @@ namespace BelleRia
             return Convert.ToBase64String(Encoding.UTF8.GetBytes(text ?? ""));
         }
 
-        /// <summary>Reverses Encode; "" when the text is not an encoded one.</summary>
+        /// <summary>Reverses Encode; "" when the text is not an encoded one (so a plain password stays as it is).</summary>
         public static string Decode(string text)
         {
-            try { return Encoding.UTF8.GetString(Convert.FromBase64String(text ?? "")); }
+            try
+            {
+                string plain = new UTF8Encoding(false, true).GetString(Convert.FromBase64String(text ?? ""));
+                foreach (char c in plain) if (char.IsControl(c)) return "";
+                return Encode(plain) == text ? plain : "";
+            }
             catch (FormatException) { return ""; }
+            catch (ArgumentException) { return ""; }
         }
 
         /// <summary>MD5 of the UTF-8 text as 32 lower-case hex digits.</summary>

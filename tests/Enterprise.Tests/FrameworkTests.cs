@@ -92,5 +92,26 @@ namespace Enterprise.Tests
             Assert.Equal(month + "900042", new GenNum(false).GetWorkOrderID());
             Assert.Equal(month + "900042", new GenNum(true).GetWorkOrderID());
         }
+
+        [Fact]
+        public void ForgottenPasswordIsResetWithTheCodeSentBySms()
+        {
+            Exec("delete from System_Users where UserID=8801");
+            Exec("delete from System_UserPermission where UserID=8801");
+            Exec("insert into System_Users (UserID,Account,UserName,UserStatus,MobilePhone,Password) values (8801,'fw.sms','Sms',1,'13900008801','old')");
+            Exec("insert into System_UserPermission (UserID) values (8801)");
+            SystemUsers u = new SystemUsers();
+
+            Assert.Equal(100, u.SendResetPassWord("13900008801").Code);
+            DataTable dt = new DataTable();
+            DataSource.Query("select P.CheckCode,M.Content from System_UserPermission P, System_SendMobile M where P.UserID=8801 and M.Mobile='13900008801'", null, dt);
+            string code = dt.Rows[0]["CheckCode"].ToString();
+            Assert.Contains(code, dt.Rows[0]["Content"].ToString());
+
+            Assert.Equal("校验码错误", u.SendResetPassWord("13900008801", code == "0000" ? "0001" : "0000").Summary);
+            Assert.Equal("手机号码没有对应的员工", u.SendResetPassWord("13900000000", code).Summary);
+            Assert.Equal(100, u.SendResetPassWord("13900008801", code, "Hx7mP2kd").Code);
+            Assert.Equal(Util.Encode("Hx7mP2kd"), new SystemUsers().findUser("8801").Rows[0]["Password"]);
+        }
     }
 }
