@@ -309,5 +309,31 @@ namespace Enterprise.Tests
             new MaterialApplyBuyBill(67101).Reject(true);
             Assert.Equal(0m, frozen());
         }
+
+        [Fact]
+        public void MaterialBuyReleasesOnRecedeToStartAndSpendsOnApproval()
+        {
+            Param("30502020", "5", "1");
+            Exec("insert into Fin_ForeignBudget(PlanID,ItemCode,Amount,FrozenAmount,UsedAmount) values('PN2027','PN-TOOL',500,0,0)");
+            Exec("insert into SH_MaterialApplyBuyBill(ID,IsCheck,BudgetPlanID,BudgetItemCode,BudgetItemName) values(67301,0,'PN2027','PN-TOOL','工具')");
+            Exec("insert into BPM_标准_物料申购审核(TaskID,RecordID,IsEditMaterial,Number,备注,合计金额) values(67301,67301,'0','CG-3','扳手',200)");
+            Task(67301, "物料申购", "Running", "pn.a", DateTime.Now);
+            Step(673011, 67301, "开始"); Step(673012, 67301, "部门审核");
+            Func<string> budget = () => { DataRow r = Rows("select FrozenAmount,UsedAmount from Fin_ForeignBudget where PlanID='PN2027'").Rows[0]; return Convert.ToDecimal(r[0]).ToString("0") + "|" + Convert.ToDecimal(r[1]).ToString("0"); };
+            MaterialApplyBuyBill h = new MaterialApplyBuyBill(67301);
+            XmlDocument form = Form("BPM_标准_物料申购审核", "<RecordID>67301</RecordID>");
+
+            Assert.Equal("", h.DoCustomBusiness("67301", "", "Post", "0", form, "0"));
+            Assert.Equal("200|0", budget());
+            Assert.Equal("", h.RecedeBack(true, 673013, new[] { 673012 }));
+            Assert.Equal("200|0", budget());
+            h.RecedeBack(true, 673013, new[] { 673011 });
+            Assert.Equal("0|0", budget());
+
+            h.DoCustomBusiness("67301", "", "Post", "0", form, "0");
+            Exec("update BPMInstTasks set State='Approved' where TaskID=67301");
+            h.Approved();
+            Assert.Equal("0|200", budget());
+        }
     }
 }
