@@ -5,8 +5,6 @@ using System.Data;
 using BelleRia.Ado;
 using BelleRia;
 using BelleRia.Base;
-using BelleRia.Ado.SocketCommand;
-using WyglClass.Charge.Base;
 
 namespace WyglClass.Charge
 {

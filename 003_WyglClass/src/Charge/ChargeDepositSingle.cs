@@ -4,7 +4,6 @@ using BelleRia;
 using BelleRia.Base;
 using BelleRia.Ado;
 using System.Data.SqlClient;
-using Aspose.Words;
 using System.Collections;
 
 namespace WyglClass.Charge

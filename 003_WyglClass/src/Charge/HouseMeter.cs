@@ -5,10 +5,7 @@ using BelleRia;
 using BelleRia.Base;
 using System.Data;
 using System.Xml;
-using WyglClass.UserInfo;
-using WyglClass.MyOA;
 using BelleRia.Ado;
-using WyglClass.Finance;
 
 namespace WyglClass.Charge
 {

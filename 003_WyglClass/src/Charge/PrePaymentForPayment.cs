@@ -3,7 +3,6 @@ using System.Text;
 using BelleRia;
 using System.Data;
 using BelleRia.Base;
-using BelleRia.EntityTransaction.Database;
 
 namespace WyglClass.Charge
 {
