@@ -54,3 +54,7 @@ CREATE TABLE BPM_ComplaintReport (Number varchar(20));
 
 -- == Charging ==
 
+CREATE TABLE Wygl_Charge_Orders (ID bigint IDENTITY(1,1), OrderNo varchar(200), OrderAmount decimal(18,2), PrecinctShortName nvarchar(200), UserID bigint,
+  SquareTypeID varchar(20), OrderStatus int, OrderType int);
+CREATE TABLE Wygl_Charge_Alipay (ID bigint IDENTITY(1,1), OrderID bigint);
+CREATE TABLE Wygl_Charge_AlipayRelation (ID bigint IDENTITY(1,1), AlipayID bigint, ChargePaymentID bigint);
