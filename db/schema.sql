@@ -58,3 +58,53 @@ CREATE TABLE Wygl_Charge_Orders (ID bigint IDENTITY(1,1), OrderNo varchar(200), 
   SquareTypeID varchar(20), OrderStatus int, OrderType int);
 CREATE TABLE Wygl_Charge_Alipay (ID bigint IDENTITY(1,1), OrderID bigint);
 CREATE TABLE Wygl_Charge_AlipayRelation (ID bigint IDENTITY(1,1), AlipayID bigint, ChargePaymentID bigint);
+CREATE TABLE CRM_HouseInfo (ID bigint IDENTITY(1,1), ParentID bigint, AncestorID varchar(500), HouseName nvarchar(200), HouseShortName nvarchar(200),
+  ResID varchar(50), ResName nvarchar(100), OrderStr varchar(200), OrderID int);
+CREATE TABLE Wygl_Tenement_CustomerInfo (ID bigint IDENTITY(1,1), CustomerName nvarchar(100), HouseID bigint, SubCustomerInfoID bigint);
+CREATE TABLE Wygl_Charge_ChargeItem (ID bigint IDENTITY(1,1), ChargeItemName nvarchar(100), ChargeItemTypeID varchar(10));
+CREATE TABLE Wygl_Charge_ChargeStandard (ID bigint IDENTITY(1,1), ChargeItemID bigint, ChargeName nvarchar(100));
+CREATE TABLE Wygl_Charge_CustomerChargeDetail (ID bigint IDENTITY(1,1), HouseID bigint, CustomerID bigint, ChargeID bigint, ChargeItemID bigint, MeterID bigint,
+  IsPaid int, IsCheck int, IsPush int, CalcStartDate datetime, CalcEndDate datetime, ShouldChargeDate datetime, ActualChargeSum decimal(18,2),
+  PaidChargeSum decimal(18,2), FrozenChargeSum decimal(18,2), DelaySum decimal(18,2), DelayDiscount decimal(18,2), DelayPaidSum decimal(18,2),
+  Discount decimal(18,2), Amount decimal(18,4), Price decimal(18,4), CheckUserID bigint, CheckDate datetime, ChargeSource varchar(50));
+CREATE TABLE Wygl_Charge_HouseChargeStandard (ID bigint IDENTITY(1,1), HouseID bigint, ChargeID bigint, MeterID bigint, BeginDate datetime, EndDate datetime,
+  Remark nvarchar(500));
+CREATE TABLE Wygl_Charge_HouseMeter (ID bigint IDENTITY(1,1), MeterID varchar(100), MeterTypeID int, HouseID bigint, ChargeID bigint, ChargeID2 bigint,
+  ChargeID3 bigint, ChargeID4 bigint, InstallDate datetime, BaseDate datetime, Specification nvarchar(100), Position nvarchar(100), Dynameter decimal(18,4),
+  BaseDegree decimal(18,4), MaxDegree decimal(18,4), MeterKindID int, IsUsing int, Remark nvarchar(500), OrderID int, MeterName nvarchar(100),
+  LineName nvarchar(100), HouseholdsNumber nvarchar(100), LicenseNumber nvarchar(100), MenuType varchar(10), PrimaryMeterID bigint, RefMeterID bigint);
+CREATE TABLE Wygl_Equip_HouseMeter (ID bigint IDENTITY(1,1), MeterID varchar(100), MeterTypeID int, HouseID bigint, ChargeID bigint, ChargeID2 bigint,
+  ChargeID3 bigint, InstallDate datetime, BaseDate datetime, Specification nvarchar(100), Position nvarchar(100), Dynameter decimal(18,4),
+  BaseDegree decimal(18,4), MaxDegree decimal(18,4), MeterKindID int, IsUsing int, Remark nvarchar(500), OrderID int, MeterName nvarchar(100),
+  LineName nvarchar(100), HouseholdsNumber nvarchar(100), LicenseNumber nvarchar(100), MenuType varchar(10), PrimaryMeterID bigint, RefMeterID bigint);
+CREATE TABLE Bill_BillInfo (ID bigint IDENTITY(1,1), BatchName nvarchar(200), BuyDate datetime, FromCompany nvarchar(200), UserID bigint, IsCalcTax int,
+  BillCode varchar(100));
+CREATE TABLE Bill_BillInfoDetail (ID bigint IDENTITY(1,1), BillID bigint, BillDetailName nvarchar(200), BillType varchar(10), FromNum varchar(40),
+  ToNum varchar(40), PreNum int, BillCode varchar(100), CheckedNum int, CNPrefix varchar(20));
+CREATE TABLE Bill_BillUsed (ID bigint IDENTITY(1,1), BillDetailID bigint, BillType varchar(10), BillNum varchar(100), BillCode varchar(100),
+  BillTitle nvarchar(1000), UsedDate datetime, BillFund decimal(18,2), Remark nvarchar(1000), IsUsed int, IsCheck int, CheckUserID bigint, CheckDate datetime,
+  DealUserID bigint, OpDate datetime, IsDestroy int, DestroyDate datetime, DestroyUserID varchar(100), BatchDestoryId int, CustomerID bigint,
+  HouseList nvarchar(1000), IsChange int, ChangeDate datetime, ChangeUserID bigint, IsDayClosing int);
+CREATE TABLE Bill_BillUsedDetail (ID bigint IDENTITY(1,1), BillUsedID bigint, Content nvarchar(1000), Amount varchar(100), Price varchar(100),
+  BillFund decimal(18,2), HouseID bigint);
+CREATE TABLE Bill_BillDetailBusiness (ID bigint IDENTITY(1,1), BillDetailID bigint, TableName varchar(100), BusinessID bigint);
+CREATE TABLE Wygl_Charge_ChargePayment (ID bigint IDENTITY(1,1), IsClosing int, IsDayClosing int, IsCanceled int, SubjectCode varchar(20),
+  IsEnterAccount int);
+CREATE TABLE Wygl_Charge_PrePaymentDetail (ID bigint IDENTITY(1,1), IsClosing int, IsDayClosing int, IsCanceled int, SubjectCode varchar(20));
+CREATE TABLE Wygl_Charge_ChargeDepositDetail (ID bigint IDENTITY(1,1), IsClosing int, IsDayClosing int, IsCanceled int, SubjectCode varchar(20));
+CREATE TABLE Card_CustomerCardDetail (ID bigint IDENTITY(1,1), IsClosing int, IsDayClosing int, IsCanceled int, SubjectCode varchar(20));
+CREATE TABLE Wygl_Charge_PreShouldPayment (ID bigint IDENTITY(1,1), CustomerID bigint, HouseID bigint, ChargeItemID int, CalcStartDate varchar(20),
+  CalcEndDate varchar(20), ShouldPaid decimal(18,2), PaidChargeSum decimal(18,2), IsPaid int, IsUse int, ChargeSource varchar(50), Remark nvarchar(1000),
+  UserID bigint, PrecinctID bigint, UpdateTime datetime, PaidDate datetime);
+CREATE TABLE Wygl_Charge_PreShouldPayOpLog (ID bigint IDENTITY(1,1), HouseID bigint, Summary nvarchar(1000), UserID bigint, CreateTime datetime,
+  PreShouldPayID bigint);
+CREATE TABLE Wygl_Equip_MaintainPlan (ID bigint IDENTITY(1,1), PrimaryPlanID bigint, EquipID bigint, EquipStatus int, FinishStatus int, Status int,
+  UnusualFinishReason nvarchar(500));
+CREATE TABLE Wygl_Equip_MaintainPlanPrimary (ID bigint IDENTITY(1,1), IsAudit int);
+CREATE TABLE Wygl_Equip_Equip (ID bigint IDENTITY(1,1), EquipName nvarchar(200), EquipID varchar(50));
+CREATE TABLE Wygl_Equip_Maintenance (ID bigint IDENTITY(1,1), PlanID bigint, CheckContent nvarchar(1000), CheckDate datetime, CheckUserID bigint,
+  CheckUserName nvarchar(100), MaintainContent nvarchar(1000), MaintainCompanyID bigint, MaintainCompanyName nvarchar(200), MaintainUserName nvarchar(100),
+  MaintainUserID bigint, MaintainBeginDate datetime, MaintainEndDate datetime, ManHour varchar(20), MonitorContent nvarchar(1000), MonitorUserID bigint,
+  MonitorDate datetime, Attachment nvarchar(500), BatchNo varchar(50), FileID bigint, ReMark nvarchar(1000), IsReCheckPass int, FileID2 bigint);
+CREATE TABLE Sales_Bill_BillUsed (ID bigint IDENTITY(1,1), BillDetailID bigint, BillCode varchar(100));
+CREATE TABLE Bill_BillTaxDetail (ID bigint IDENTITY(1,1), BillUsedID bigint, BillCode varchar(100));

@@ -120,5 +120,190 @@ namespace Enterprise.Tests
             Assert.Equal("CT-C1", posPay.QueryOrderByPayId("9101, x,9102"));
             Assert.Equal("", posPay.QueryOrderByPayId("x"));
         }
+
+        static long Insert(string sql, params object[] nameValues)
+        {
+            Exec(sql, nameValues);
+            string table = sql.Split(' ')[2];
+            return Convert.ToInt64(Rows("select max(ID) from " + table).Rows[0][0]);
+        }
+
+        // CH-25: receivables of a house for a move-in: only the customer's unpaid, checked ordinary items.
+        [Fact]
+        public void MoveInChargesAreTheCustomersOpenOrdinaryItems()
+        {
+            long house = Insert("insert into CRM_HouseInfo (HouseName,ResID,OrderStr,OrderID) values ('A-101','A101','001',1)");
+            long cust = Insert("insert into Wygl_Tenement_CustomerInfo (CustomerName,HouseID) values ('张三',@H)", "@H", house);
+            long item = Insert("insert into Wygl_Charge_ChargeItem (ChargeItemName,ChargeItemTypeID) values ('物业费','1')");
+            long other = Insert("insert into Wygl_Charge_ChargeItem (ChargeItemName,ChargeItemTypeID) values ('押金','3')");
+            long std = Insert("insert into Wygl_Charge_ChargeStandard (ChargeItemID,ChargeName) values (@I,'物业费标准')", "@I", item);
+            long std2 = Insert("insert into Wygl_Charge_ChargeStandard (ChargeItemID,ChargeName) values (@I,'押金标准')", "@I", other);
+            const string detail = "insert into Wygl_Charge_CustomerChargeDetail (HouseID,CustomerID,ChargeID,IsPaid,IsCheck,CalcStartDate,ActualChargeSum) values (@H,@C,@S,@P,1,'2026-06-01',300)";
+            long open = Insert(detail, "@H", house, "@C", cust, "@S", std, "@P", 0);
+            Insert(detail, "@H", house, "@C", cust, "@S", std, "@P", 2);
+            Insert(detail, "@H", house, "@C", cust + 1000, "@S", std, "@P", 0);
+            Insert(detail, "@H", house, "@C", cust, "@S", std2, "@P", 0);
+
+            DataTable dt = new CustomerChargeTransfer().QueryGeneralChargeForMoveIn(house.ToString(), cust.ToString(), "2026-06-11");
+            Assert.Single(dt.Rows);
+            Assert.Equal(open, Convert.ToInt64(dt.Rows[0]["ID"]));
+            Assert.Equal("张三", dt.Rows[0]["CustomerName"]);
+            Assert.Equal("物业费标准", dt.Rows[0]["ChargeName"]);
+        }
+
+        // CH-28: the old occupant's share is prorated by whole days before the transfer date, over the inclusive period.
+        [Fact]
+        public void OldCustomerShareIsProratedByDays()
+        {
+            Assert.Equal(100.0m, CustomerChargeTransfer.CalcOldCustomerCharge(300m, new DateTime(2026, 6, 1), new DateTime(2026, 6, 30), new DateTime(2026, 6, 11)));
+            Assert.Equal(33.3m, CustomerChargeTransfer.CalcOldCustomerCharge(100m, new DateTime(2026, 6, 1), new DateTime(2026, 6, 30), new DateTime(2026, 6, 11)));
+        }
+
+        static string MeterXml(long house, string meterId, string orderId, string radioOrderID)
+        {
+            return "<Root><Item><MeterID>" + meterId + "</MeterID><MeterTypeID>7</MeterTypeID><HouseID>" + house + "</HouseID><ChargeID>0</ChargeID>"
+                + "<InstallDate>2026-01-01</InstallDate><BaseDate></BaseDate><Specification>DN20</Specification><Position>厨房</Position><Dynameter>1</Dynameter>"
+                + "<BaseDegree>0</BaseDegree><MaxDegree>99999</MaxDegree><MeterKindID>2</MeterKindID><IsUsing>1</IsUsing><Remark></Remark><OrderID>" + orderId + "</OrderID>"
+                + "<MeterName>水表</MeterName><radioOrderID>" + radioOrderID + "</radioOrderID></Item></Root>";
+        }
+
+        // CH-29..31: meters of the charge module: add from XML, duplicate and order checks, primary meter links, delete.
+        [Fact]
+        public void ChargeMeterIsAddedCheckedAndDeleted()
+        {
+            Exec("delete from Wygl_Charge_HouseMeter where MeterTypeID=7");
+            var meter = new WyglClass.Charge.HouseMeter();
+            Assert.Equal(100, meter.add(MeterXml(11, "CT-W1", "1", "")));
+            Assert.Equal(100, meter.add(MeterXml(11, "CT-W2", "2", "")));
+            Assert.Equal(-11, meter.add(MeterXml(11, "", "3", "")));
+            // "0" inserts at the position and moves the others down.
+            Assert.Equal(100, meter.add(MeterXml(11, "CT-W3", "1", "0")));
+            Assert.Equal("2", Rows("select OrderID from Wygl_Charge_HouseMeter where MeterID='CT-W1'").Rows[0][0].ToString());
+            Assert.Equal("4", meter.GetMaxOrderIDByMeterType("7"));
+            Assert.Equal("1", meter.TestIsExistsOrderID("7", "3"));
+            Assert.Equal("0", meter.TestIsExistsOrderID("7", "9"));
+
+            long w1 = Convert.ToInt64(Rows("select ID from Wygl_Charge_HouseMeter where MeterID='CT-W1'").Rows[0][0]);
+            Assert.True(meter.testMeterID("CT-W1", ""));
+            Assert.False(meter.testMeterID("CT-W1", w1.ToString()));
+            Exec("update Wygl_Charge_HouseMeter set PrimaryMeterID=@P where MeterID='CT-W2'", "@P", w1);
+            Assert.Equal(2, meter.TestPrimaryMeterID(0, w1));
+
+            Assert.Equal(100, meter.delete(w1.ToString()));
+            Assert.False(meter.testMeterID("CT-W1", ""));
+        }
+
+        // CH-29..31 for the equipment module's meters (parameterized order statements).
+        [Fact]
+        public void EquipMeterIsAddedCheckedAndDeleted()
+        {
+            Exec("delete from Wygl_Equip_HouseMeter where MeterTypeID=7");
+            var meter = new WyglClass.Equip.HouseMeter();
+            Assert.Equal(100, meter.add(MeterXml(12, "CT-E1", "1", "")));
+            Assert.Equal(100, meter.add(MeterXml(12, "CT-E2", "1", "1")));
+            // "1" gives the row that held the position the next free number.
+            Assert.Equal("2", Rows("select OrderID from Wygl_Equip_HouseMeter where MeterID='CT-E1'").Rows[0][0].ToString());
+            Assert.Equal("1", meter.TestIsExistsOrderID("7", "1"));
+            Assert.True(meter.testMeterID("CT-E2", ""));
+            long e1 = Convert.ToInt64(Rows("select ID from Wygl_Equip_HouseMeter where MeterID='CT-E1'").Rows[0][0]);
+            Assert.Equal(100, meter.delete(e1.ToString()));
+            Assert.False(meter.testMeterID("CT-E1", ""));
+        }
+
+        // CH-32: a house's charge standard: add, change the begin date, close it, delete.
+        [Fact]
+        public void HouseChargeStandardIsAddedChangedAndDeleted()
+        {
+            var ch = new ChargeHouse();
+            Assert.Equal(100, ch.add("21", "5", "2026-01-01", "首次"));
+            DataTable dt = Rows("select ID,HouseID,ChargeID,Remark from Wygl_Charge_HouseChargeStandard where HouseID=21 order by ID desc");
+            long id = Convert.ToInt64(dt.Rows[0]["ID"]);
+            Assert.Equal("5", dt.Rows[0]["ChargeID"].ToString());
+            Assert.Equal(100, new ChargeHouse().update("21", "5", "2026-02-01", "改期", id.ToString()));
+            Assert.Equal(100, new ChargeHouse().update2("21", "5", "2026-12-31", "停用", id.ToString()));
+            dt = Rows("select BeginDate,EndDate,Remark from Wygl_Charge_HouseChargeStandard where ID=" + id);
+            Assert.Equal(new DateTime(2026, 2, 1), Convert.ToDateTime(dt.Rows[0]["BeginDate"]));
+            Assert.Equal("停用", dt.Rows[0]["Remark"]);
+            Assert.Equal(100, new ChargeHouse().delete(id.ToString()));
+            Assert.Empty(Rows("select ID from Wygl_Charge_HouseChargeStandard where ID=" + id).Rows);
+        }
+
+        // CH-33: receipt books: batch names are unique, a duplicate batch is refused before anything is written; code changes reach the books.
+        [Fact]
+        public void ReceiptBookBatchRules()
+        {
+            var bb = new BillBuy();
+            Exec("delete from Bill_BillInfo where BatchName='CT-批次1'");
+            long info = Insert("insert into Bill_BillInfo (BatchName,BuyDate,FromCompany,UserID,IsCalcTax) values ('CT-批次1','2026-01-05','税务局',1,0)");
+            Insert("insert into Bill_BillInfoDetail (BillID,BillDetailName,BillType,FromNum,ToNum,PreNum) values (@B,'本1','1','0001','0050',50)", "@B", info);
+            Assert.True(bb.IsBatchNameExist("CT-批次1", ""));
+            Assert.False(bb.IsBatchNameExist("CT-批次1", info.ToString()));
+            Assert.False(bb.IsBatchNameExist("CT-批次2", ""));
+            var ex = Assert.Throws<Exception>(() => bb.InsertData("CT-批次1§2026-01-06§税务局§§0", "1"));
+            Assert.Contains("已存在", ex.Message);
+            Assert.Equal("100000000000000000001", BillBuy.TwoBigNumAdd("99999999999999999999", "2"));
+        }
+
+        // CH-34/37: a receipt is voided unless its business is closed.
+        [Fact]
+        public void ReceiptIsUsedThenVoidedUnlessClosed()
+        {
+            var bu = new BillUse();
+            long used = Insert("insert into Bill_BillUsed (BillNum,BillType,BillCode,BillFund,IsUsed,IsDestroy) values ('CT-0001','1','C1',150,1,0)");
+            Assert.Equal(150m, Convert.ToDecimal(bu.GetBillFund("CT-0001", "1", "C1")));
+            Assert.Equal("0.00", bu.GetBillFund("CT-0001", "1", "C2"));
+
+            bu.DoDestroy("", "", "", "作废", "", "1", used.ToString());
+            Assert.Equal("1", Rows("select IsDestroy from Bill_BillUsed where ID=" + used).Rows[0][0].ToString());
+
+            long closed = Insert("insert into Bill_BillUsed (BillNum,BillType,IsUsed,IsDestroy) values ('CT-0002','1',1,0)");
+            long line = Insert("insert into Bill_BillUsedDetail (BillUsedID,Content,BillFund) values (@U,'物业费',80)", "@U", closed);
+            long pay = Insert("insert into Wygl_Charge_ChargePayment (IsClosing,IsDayClosing,IsCanceled,SubjectCode) values (1,1,0,'300101')");
+            Exec("insert into Bill_BillDetailBusiness (BillDetailID,TableName,BusinessID) values (@D,'Wygl_Charge_ChargePayment',@P)", "@D", line, "@P", pay);
+            Assert.True(bu.IsBusinessClosed(closed.ToString()));
+            var ex = Assert.Throws<Exception>(() => bu.DoDestroy("", "", "", "", "", "1", closed.ToString()));
+            Assert.Equal("业务已结账！禁止票据操作！", ex.Message);
+        }
+
+        // CH-36: handing receipts in runs through a procedure; its failure reaches the caller.
+        [Fact]
+        public void ReceiptCheckReportsTheProcedureFailure()
+        {
+            var ex = Assert.Throws<Exception>(() => new BillUse().CheckBill("1", "", "1", "", "2026-06-01"));
+            Assert.Contains("Charge_Calc_BillCheck", ex.Message);
+        }
+
+        // CH-42: pre-receivables: edit logs and recalculates the paid state; existence check; delete retires the row.
+        [Fact]
+        public void PreShouldPaymentEditCheckAndDelete()
+        {
+            var ps = new PreShouldPayment();
+            long id = Insert("insert into Wygl_Charge_PreShouldPayment (CustomerID,HouseID,ChargeItemID,CalcStartDate,CalcEndDate,ShouldPaid,PaidChargeSum,IsPaid,IsUse) values (31,32,5,'2026-07-01','2026-07-31',100,60,1,1)");
+            Assert.Single(ps.CheckExistPreShouldPay(32, 31, 5, "2026-07-01", "2026-07-31").Rows);
+            Assert.True(ps.AddOrEdit(id, 31, 32, 5, "2026-07-01", "2026-07-31", 50m, "下调") > 0);
+            DataTable dt = Rows("select ShouldPaid,IsPaid,Remark from Wygl_Charge_PreShouldPayment where ID=" + id);
+            Assert.Equal("2", dt.Rows[0]["IsPaid"].ToString());
+            Assert.Single(Rows("select ID from Wygl_Charge_PreShouldPayOpLog where PreShouldPayID=" + id).Rows);
+            // Fully paid rows no longer count as an open pre-receivable.
+            Assert.Empty(ps.CheckExistPreShouldPay(32, 31, 5, "2026-07-01", "2026-07-31").Rows);
+            Assert.True(ps.Delete(id.ToString()) > 0);
+            Assert.Equal("0", Rows("select IsUse from Wygl_Charge_PreShouldPayment where ID=" + id).Rows[0][0].ToString());
+        }
+
+        // CH-43: a maintenance record of a plan, listed with the plan.
+        [Fact]
+        public void MaintenanceRecordIsListedWithItsPlan()
+        {
+            long equip = Insert("insert into Wygl_Equip_Equip (EquipName,EquipID) values ('水泵','E-01')");
+            long plan = Insert("insert into Wygl_Equip_MaintainPlan (EquipID,EquipStatus,FinishStatus,Status) values (@E,0,0,0)", "@E", equip);
+            var m = new WyglClass.Equip.Maintenance();
+            Assert.Equal("-1", m.add("x", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "1", "", "", ""));
+            m.add(plan.ToString(), "检查正常", "2026-06-01", "1", "tester", "更换轴承", "", "", "", "", "", "", "2", "", "", "", "", "", "B1", "1", "备注", "1", "");
+            DataTable dt = m.getMaintenanceByPlanID(plan.ToString());
+            Assert.Single(dt.Rows);
+            Assert.Equal("水泵", dt.Rows[0]["EquipName"]);
+            Assert.Equal("更换轴承", dt.Rows[0]["MaintainContent"]);
+            Assert.Null(m.getMaintenanceByPlanID("1 or 1=1"));
+        }
     }
 }

@@ -537,6 +537,9 @@ namespace WyglClass.Charge
         }
         public int add(string HouseID, string ChargeID, string BeginDate, string Remark)
         {
+            Parameters.addParameter("@HouseID", HouseID);
+            Parameters.addParameter("@ChargeID", ChargeID);
+            Parameters.addParameter("@BeginDate", BeginDate);
             if (Remark != null)
                 Parameters.addParameter("@Remark", Remark);
 
