@@ -80,7 +80,7 @@ CREATE TABLE Wygl_Equip_HouseMeter (ID bigint IDENTITY(1,1), MeterID varchar(100
 CREATE TABLE Bill_BillInfo (ID bigint IDENTITY(1,1), BatchName nvarchar(200), BuyDate datetime, FromCompany nvarchar(200), UserID bigint, IsCalcTax int,
   BillCode varchar(100));
 CREATE TABLE Bill_BillInfoDetail (ID bigint IDENTITY(1,1), BillID bigint, BillDetailName nvarchar(200), BillType varchar(10), FromNum varchar(40),
-  ToNum varchar(40), PreNum int, BillCode varchar(100), CheckedNum int, CNPrefix varchar(20));
+  ToNum varchar(40), PreNum int, BillCode varchar(100), CheckedNum int, CNPrefix varchar(20), IsDraw int, UserID bigint, PageBalance int);
 CREATE TABLE Bill_BillUsed (ID bigint IDENTITY(1,1), BillDetailID bigint, BillType varchar(10), BillNum varchar(100), BillCode varchar(100),
   BillTitle nvarchar(1000), UsedDate datetime, BillFund decimal(18,2), Remark nvarchar(1000), IsUsed int, IsCheck int, CheckUserID bigint, CheckDate datetime,
   DealUserID bigint, OpDate datetime, IsDestroy int, DestroyDate datetime, DestroyUserID varchar(100), BatchDestoryId int, CustomerID bigint,

@@ -235,13 +235,21 @@ namespace Enterprise.Tests
             var bb = new BillBuy();
             Exec("delete from Bill_BillInfo where BatchName='CT-批次1'");
             long info = Insert("insert into Bill_BillInfo (BatchName,BuyDate,FromCompany,UserID,IsCalcTax) values ('CT-批次1','2026-01-05','税务局',1,0)");
-            Insert("insert into Bill_BillInfoDetail (BillID,BillDetailName,BillType,FromNum,ToNum,PreNum) values (@B,'本1','1','0001','0050',50)", "@B", info);
+            Insert("insert into Bill_BillInfoDetail (BillID,BillDetailName,BillType,FromNum,ToNum,PreNum,IsDraw,UserID,BillCode) values (@B,'本1','1','0001','0050',50,0,7,'C-77')", "@B", info);
             Assert.True(bb.IsBatchNameExist("CT-批次1", ""));
             Assert.False(bb.IsBatchNameExist("CT-批次1", info.ToString()));
             Assert.False(bb.IsBatchNameExist("CT-批次2", ""));
             var ex = Assert.Throws<Exception>(() => bb.InsertData("CT-批次1§2026-01-06§税务局§§0", "1"));
             Assert.Contains("已存在", ex.Message);
             Assert.Equal("100000000000000000001", BillBuy.TwoBigNumAdd("99999999999999999999", "2"));
+
+            // Books in a number range; with param 303535 = "0" only the signed-in user's books.
+            Exec("delete from System_ParamValue where ParamTypeID='303535'");
+            Assert.Single(bb.GetBillInfoDetail("CT-批次1", "1", "0040", "0060", "", "", "", "", "C-77").Rows);
+            Assert.Empty(bb.GetBillInfoDetail("CT-批次1", "1", "0051", "0060", "", "", "", "", "C-77").Rows);
+            Param("303535", "0", "0");
+            try { Assert.Empty(bb.GetBillInfoDetail("CT-批次1", "1", "", "", "", "", "", "", "C-77").Rows); }
+            finally { Exec("delete from System_ParamValue where ParamTypeID='303535'"); }
         }
 
         // CH-34/37: a receipt is voided unless its business is closed.
