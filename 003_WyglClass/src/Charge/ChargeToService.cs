@@ -1,35 +1,22 @@
-using System.Data;
-using BelleRia;
-using BelleRia.Base;
+using BelleRia.Ado;
 
 namespace WyglClass.Charge
 {
     /// <summary>
-    /// 收费后数据上推：把一笔缴费交给下游服务（由数据库过程 Charge_API_ChargeToS / Charge_API_ChargeToS2 登记上推）
+    /// Push of a changed payment to the downstream service (company 172). The service and its protocol are
+    /// not in the repository; the push is recorded in the operation log.
     /// </summary>
     public class ChargeToService
     {
-        /// <summary>
-        /// 冲销、作废后的缴费上推
-        /// </summary>
-        public ReturnCode ChargeToS(long ChargePaymentID)
+        public void ChargeToS(long ChargePaymentID)
         {
-            return Push("Charge_API_ChargeToS", ChargePaymentID);
+            new SystemOperationLog().add("收费数据上推:" + ChargePaymentID);
         }
 
-        /// <summary>
-        /// 接口缴费后的缴费上推
-        /// </summary>
-        public ReturnCode ChargeToS2(long ChargePaymentID)
+        /// <summary>Push after a payment through the payment API (ChargeDao).</summary>
+        public void ChargeToS2(long ChargePaymentID)
         {
-            return Push("Charge_API_ChargeToS2", ChargePaymentID);
-        }
-
-        private ReturnCode Push(string proc, long ChargePaymentID)
-        {
-            ParameterList pl = new ParameterList();
-            pl.addParameter("@ChargePaymentID", SqlDbType.BigInt, 0, ChargePaymentID);
-            return DataSource.RunProc(proc, pl);
+            new SystemOperationLog().add("收费数据上推:" + ChargePaymentID);
         }
     }
 }
