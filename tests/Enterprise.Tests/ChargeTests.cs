@@ -159,9 +159,9 @@ namespace Enterprise.Tests
             Assert.Equal(33.3m, CustomerChargeTransfer.CalcOldCustomerCharge(100m, new DateTime(2026, 6, 1), new DateTime(2026, 6, 30), new DateTime(2026, 6, 11)));
         }
 
-        static string MeterXml(long house, string meterId, string orderId, string radioOrderID)
+        static string MeterXml(long house, string meterId, string orderId, string radioOrderID, long id = 0)
         {
-            return "<Root><Item><MeterID>" + meterId + "</MeterID><MeterTypeID>7</MeterTypeID><HouseID>" + house + "</HouseID><ChargeID>0</ChargeID>"
+            return "<Root><Item><ID>" + id + "</ID><MeterID>" + meterId + "</MeterID><MeterTypeID>7</MeterTypeID><HouseID>" + house + "</HouseID><ChargeID>0</ChargeID>"
                 + "<InstallDate>2026-01-01</InstallDate><BaseDate></BaseDate><Specification>DN20</Specification><Position>厨房</Position><Dynameter>1</Dynameter>"
                 + "<BaseDegree>0</BaseDegree><MaxDegree>99999</MaxDegree><MeterKindID>2</MeterKindID><IsUsing>1</IsUsing><Remark></Remark><OrderID>" + orderId + "</OrderID>"
                 + "<MeterName>水表</MeterName><radioOrderID>" + radioOrderID + "</radioOrderID></Item></Root>";
@@ -188,6 +188,12 @@ namespace Enterprise.Tests
             Assert.False(meter.testMeterID("CT-W1", w1.ToString()));
             Exec("update Wygl_Charge_HouseMeter set PrimaryMeterID=@P where MeterID='CT-W2'", "@P", w1);
             Assert.Equal(2, meter.TestPrimaryMeterID(0, w1));
+
+            // Change: another meter's number is refused; the meter's own number is kept.
+            long w2 = Convert.ToInt64(Rows("select ID from Wygl_Charge_HouseMeter where MeterID='CT-W2'").Rows[0][0]);
+            Assert.Equal(-24, meter.update(MeterXml(11, "CT-W3", "3", "", w2)));
+            Assert.Equal(100, meter.update(MeterXml(11, "CT-W2", "9", "", w2)));
+            Assert.Equal("9", Rows("select OrderID from Wygl_Charge_HouseMeter where ID=" + w2).Rows[0][0].ToString());
 
             Assert.Equal(100, meter.delete(w1.ToString()));
             Assert.False(meter.testMeterID("CT-W1", ""));
