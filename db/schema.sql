@@ -47,7 +47,7 @@ CREATE TABLE BPM_物品领用单的流程 (TaskID INT, StoreHouseBillID BIGINT, 
 CREATE TABLE BPM_标准_物料申购审核 (TaskID INT, RecordID BIGINT, IsEditMaterial VARCHAR(1), Number NVARCHAR(50), 备注 NVARCHAR(500), 合计金额 DECIMAL(18,2));
 -- Business tables the handlers change
 CREATE TABLE Sales_ManagerMonthOpLog (ID BIGINT IDENTITY(1,1), UserID BIGINT, TaskID INT, OpDate DATETIME);
-CREATE TABLE Wygl_Equip_MaintainPlanPrimary (ID BIGINT, IsAudit INT, CheckTaskID INT, AuditDate VARCHAR(50));
+CREATE TABLE Wygl_Equip_MaintainPlanPrimary (ID BIGINT IDENTITY(1,1), IsAudit INT, CheckTaskID INT, AuditDate VARCHAR(50));
 CREATE TABLE SH_StoreHouseBill (ID BIGINT, StoreHouseID BIGINT, TaskID VARCHAR(50), TaskCheckStatus INT, IsCheck INT, CheckUserID VARCHAR(50), CheckDate DATETIME, DrawUserID BIGINT, DrawUName NVARCHAR(100), DrawDepartmentID VARCHAR(100), CostDeparmetID VARCHAR(100), InOutOpdate VARCHAR(10));
 CREATE TABLE SH_StoreHouseBillDetail (ID BIGINT, StoreHouseBillID BIGINT, MaterialID BIGINT, Amount DECIMAL(18,4), FromDetialID BIGINT, BatchNo VARCHAR(100));
 CREATE TABLE SH_MaterialBalance (StoreHouseID BIGINT, MaterialID BIGINT, BatchNo VARCHAR(100), FreezeAmount DECIMAL(18,4));
@@ -127,7 +127,6 @@ CREATE TABLE Wygl_Charge_PreShouldPayOpLog (ID bigint IDENTITY(1,1), HouseID big
   PreShouldPayID bigint);
 CREATE TABLE Wygl_Equip_MaintainPlan (ID bigint IDENTITY(1,1), PrimaryPlanID bigint, EquipID bigint, EquipStatus int, FinishStatus int, Status int,
   UnusualFinishReason nvarchar(500));
-CREATE TABLE Wygl_Equip_MaintainPlanPrimary (ID bigint IDENTITY(1,1), IsAudit int);
 CREATE TABLE Wygl_Equip_Equip (ID bigint IDENTITY(1,1), EquipName nvarchar(200), EquipID varchar(50));
 CREATE TABLE Wygl_Equip_Maintenance (ID bigint IDENTITY(1,1), PlanID bigint, CheckContent nvarchar(1000), CheckDate datetime, CheckUserID bigint,
   CheckUserName nvarchar(100), MaintainContent nvarchar(1000), MaintainCompanyID bigint, MaintainCompanyName nvarchar(200), MaintainUserName nvarchar(100),
