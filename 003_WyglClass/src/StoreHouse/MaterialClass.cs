@@ -6,7 +6,6 @@ using System.Data;
 using System.Web.UI.WebControls;
 using System.Collections;
 using BelleRia.Ado;
-using System.Web.UI;
 
 namespace WyglClass.StoreHouse
 {

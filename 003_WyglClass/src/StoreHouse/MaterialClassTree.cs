@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using BelleRia;
 using BelleRia.Base;
 using System.Diagnostics;
 using System.Text;

@@ -2,7 +2,6 @@ using System;
 using System.Data;
 using System.Collections;
 using System.Collections.Generic;
-using System.Web.UI.WebControls;
 using BelleRia.Base;
 
 namespace WyglClass.StoreHouse

@@ -16,13 +16,13 @@ namespace WyglClass.StoreHouse
         {
             // Numeric inputs are normalised before being concatenated into SQL. A null or
             // non-numeric value throws FormatException, so nothing runs.
-            ID = SqlNumber(ID);
-            Flag = SqlNumber(Flag);
-            StoreHouseID = SqlNumber(StoreHouseID);
-            PurveyID = SqlNumber(PurveyID);
-            IsEstimated = SqlNumber(IsEstimated);
-            InOutUserID = SqlNumber(InOutUserID);
-            UpdateUserID = SqlNumber(UpdateUserID);
+            ID = SqlInvariantNumber(ID);
+            Flag = SqlInvariantNumber(Flag);
+            StoreHouseID = SqlInvariantNumber(StoreHouseID);
+            PurveyID = SqlInvariantNumber(PurveyID);
+            IsEstimated = SqlInvariantNumber(IsEstimated);
+            InOutUserID = SqlInvariantNumber(InOutUserID);
+            UpdateUserID = SqlInvariantNumber(UpdateUserID);
             #region 月度结账判断
             string IsOpenMonthClosing = new BelleRia.Ado.SystemParamValue().getParamValue("30502020", "4");
 
@@ -113,11 +113,11 @@ namespace WyglClass.StoreHouse
                     string nMaterialCode = tRowText.Split('∴').First(p => p.StartsWith("MaterialCode⊙")).Split("⊙".ToCharArray())[1];//物资编码
                     pushLogMaterialCode = pushLogMaterialCode + "'" + EscapeSqlText(nMaterialCode) + "',";
                     string sBillNo = BillNo;
-                    string sPrice = SqlNumber(tRowText.Split('∴').First(p => p.StartsWith("Price⊙")).Split("⊙".ToCharArray())[1]);//单价
-                    string sMount = SqlNumber(tRowText.Split('∴').First(p => p.StartsWith("Mount⊙")).Split("⊙".ToCharArray())[1]);//数量
-                    string sTotalPrice = SqlNumber(tRowText.Split('∴').First(p => p.StartsWith("TotalPrice⊙")).Split("⊙".ToCharArray())[1]);//金额
-                    string sNoTaxPrice = SqlNumber(tRowText.Split('∴').First(p => p.StartsWith("NoTaxPrice⊙")).Split("⊙".ToCharArray())[1]);//未税单价
-                    string sNoTaxAmount = SqlNumber(tRowText.Split('∴').First(p => p.StartsWith("NoTaxAmount⊙")).Split("⊙".ToCharArray())[1]);//未税金额
+                    string sPrice = SqlInvariantNumber(tRowText.Split('∴').First(p => p.StartsWith("Price⊙")).Split("⊙".ToCharArray())[1]);//单价
+                    string sMount = SqlInvariantNumber(tRowText.Split('∴').First(p => p.StartsWith("Mount⊙")).Split("⊙".ToCharArray())[1]);//数量
+                    string sTotalPrice = SqlInvariantNumber(tRowText.Split('∴').First(p => p.StartsWith("TotalPrice⊙")).Split("⊙".ToCharArray())[1]);//金额
+                    string sNoTaxPrice = SqlInvariantNumber(tRowText.Split('∴').First(p => p.StartsWith("NoTaxPrice⊙")).Split("⊙".ToCharArray())[1]);//未税单价
+                    string sNoTaxAmount = SqlInvariantNumber(tRowText.Split('∴').First(p => p.StartsWith("NoTaxAmount⊙")).Split("⊙".ToCharArray())[1]);//未税金额
                     string sTaxRate = tRowText.Split('∴').First(p => p.StartsWith("TaxRate⊙")).Split("⊙".ToCharArray())[1];//税率
                     string sApplication = tRowText.Split('∴').First(p => p.StartsWith("Application⊙")).Split("⊙".ToCharArray())[1];//规格型号
                     string sRemark = tRowText.Split('∴').First(p => p.StartsWith("Remark⊙")).Split("⊙".ToCharArray())[1];//备注
@@ -214,7 +214,7 @@ namespace WyglClass.StoreHouse
         /// Parses with invariant culture and thousands separators allowed. For example, "1,234.50"
         /// becomes "1234.50", and "abc" throws.
         /// </summary>
-        private static string SqlNumber(string value)
+        private static string SqlInvariantNumber(string value)
         {
             decimal d;
             if (value == null || !decimal.TryParse(value, NumberStyles.Number, CultureInfo.InvariantCulture, out d))

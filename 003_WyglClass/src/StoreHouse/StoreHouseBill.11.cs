@@ -88,8 +88,8 @@ namespace WyglClass.StoreHouse
                 }
             
             //编辑单据主体
-            string strTemp = "UPDATE SH_StoreHouseBill SET BillNo=" + SqlString(BillNo) + ",BuyBillID=0,BusinessFlag=" + SqlNumber(Flag) +
-                                ",StoreHouseID=" + SqlNumber(StoreHouseID) + ",InOutOpdate=" + SqlString(InOutOpDate) + "," 
+            string strTemp = "UPDATE SH_StoreHouseBill SET BillNo=" + SqlString(BillNo) + ",BuyBillID=0,BusinessFlag=" + SqlNumberOrText(Flag) +
+                                ",StoreHouseID=" + SqlNumberOrText(StoreHouseID) + ",InOutOpdate=" + SqlString(InOutOpDate) + "," 
                             + (string.IsNullOrEmpty(CloseAccountDate) ? " CloseAccountDate=null,"
                             : "CloseAccountDate=" + SqlString(CloseAccountDate) + ",")
                             + (string.IsNullOrEmpty(BalanceDate) ? " BalanceDate=null,"
@@ -97,17 +97,17 @@ namespace WyglClass.StoreHouse
                             + (string.IsNullOrEmpty(InvoiceDate) ? " InvoiceDate=null,"
                             : "InvoiceDate=" + SqlString(InvoiceDate) + ",")
                 + " BillType=" + SqlString(sBillType)
-                                + ",InOutUserID=" + SqlNumber(InOutUserID) + ",PurveyID=" + SqlNumber(PurveyID) + ",PurveyCompanyName=" + SqlString(PurveyCompanyName)
-                                + ",UpdateUserID=" + SqlNumber(UpdateUserID) + ",UpdateDate=" + SqlString(UpdateDate) + ",Remark=" + SqlString(Remark)
+                                + ",InOutUserID=" + SqlNumberOrText(InOutUserID) + ",PurveyID=" + SqlNumberOrText(PurveyID) + ",PurveyCompanyName=" + SqlString(PurveyCompanyName)
+                                + ",UpdateUserID=" + SqlNumberOrText(UpdateUserID) + ",UpdateDate=" + SqlString(UpdateDate) + ",Remark=" + SqlString(Remark)
                                 + ",InvoiceNo=" + SqlString(InvoiceNo)
-                                + ",IsEstimated=" + SqlNumber(IsEstimated) + ",ManuBillNo=" + SqlString(ManuBillNo) + ",BillSource='" + BillSource 
+                                + ",IsEstimated=" + SqlNumberOrText(IsEstimated) + ",ManuBillNo=" + SqlString(ManuBillNo) + ",BillSource='" + BillSource 
                                 + "',RelateDepartmentID=" + SqlString(RelateDepartmentID) + ",BuyBillNo=" + SqlString(BuyBillNo) + ",SSBFinanceCompany=" + SqlString(SSBFinanceCompany) 
                                 + ",SSBNCProjectName=" + SqlString(SSBNCProjectName) + ",SSBNCProjectCode=" + SqlString(SSBNCProjectCode)
-                                + "  WHERE ID=" + SqlNumber(ID) + " \r\n";
+                                + "  WHERE ID=" + SqlNumberOrText(ID) + " \r\n";
             //清除原单据明细
             string strSQL = "declare @MaterialID bigint \r\n" +
                               "declare @BillID bigint \r\n" + "declare @RefPrice money  \r\n" + "declare @count int \r\n" + "declare @MaterialCategory int \r\n" +
-                              " DELETE FROM Sh_StoreHouseBillDetail WHERE StoreHouseBillID=" + SqlNumber(ID);
+                              " DELETE FROM Sh_StoreHouseBillDetail WHERE StoreHouseBillID=" + SqlNumberOrText(ID);
             string o;
             if (BillDetails != null)
             {
@@ -154,17 +154,17 @@ namespace WyglClass.StoreHouse
                     }
                     strSQL += "  SELECT @BillID=ID FROM SH_StoreHouseBill   with (nolock) where BillNo=" + SqlString(BillNo) + " " +
                         "INSERT INTO Sh_StoreHouseBillDetail(StoreHouseBillID,OrderID,MaterialID,BatchNo,Price,Amount,Balance,NoTaxPrice,NoTaxAmount,TaxRate,Application,UpdateUserID,Remark,Purvey,PurveyPhone,ProductDate,ValidDate,PurveyID,ActualUnit,ActualAmount,ActualPrice,ActualNoTaxPrice,MaterialCategory,Usage,UseDepartment)Values(@BillID," + i +
-                        ",@MaterialID," + SqlString(BatchNo) + "," + SqlNumber(Price) + "," + SqlNumber(Mount) + "," + SqlNumber(TotalPrice) + "," + SqlNumber(NoTaxPrice) + "," + SqlNumber(NoTaxAmount) + "," + SqlString(TaxRate) + "," + SqlString(Application) + "," + SqlNumber(UpdateUserID) +
+                        ",@MaterialID," + SqlString(BatchNo) + "," + SqlNumberOrText(Price) + "," + SqlNumberOrText(Mount) + "," + SqlNumberOrText(TotalPrice) + "," + SqlNumberOrText(NoTaxPrice) + "," + SqlNumberOrText(NoTaxAmount) + "," + SqlString(TaxRate) + "," + SqlString(Application) + "," + SqlNumberOrText(UpdateUserID) +
                         "," + SqlString(DetailRemark) + "," + SqlString(Brand) + "," + SqlString(sPhone) + "," + SqlString(sProductDate) + "," + SqlString(sValidDate) + "," + SqlString(sPurveyCompany)
-                        + "," + SqlString(sActualUnit) + "," + SqlNumber(sActualAmount)
-                        + "," + SqlNumber(sActualPrice) + "," + SqlNumber(sActualNoTaxPrice) + ",@MaterialCategory," + SqlString(sUsage) + "," + SqlString(sUseDepartment) + ") ";
+                        + "," + SqlString(sActualUnit) + "," + SqlNumberOrText(sActualAmount)
+                        + "," + SqlNumberOrText(sActualPrice) + "," + SqlNumberOrText(sActualNoTaxPrice) + ",@MaterialCategory," + SqlString(sUsage) + "," + SqlString(sUseDepartment) + ") ";
                     if (sChangePrice == "1")
                     {
                         strSQL += " select @RefPrice = RefPrice from Sh_Material WHERE MaterialCode=" + SqlString(MaterialCode) + " ";
                         //修改物资参考价格
-                        strSQL += " Update Sh_Material set RefPrice=" + SqlNumber(Price) + " WHERE MaterialCode=" + SqlString(MaterialCode) + " And isnull(RefPrice,0)<>" + SqlNumber(Price);
+                        strSQL += " Update Sh_Material set RefPrice=" + SqlNumberOrText(Price) + " WHERE MaterialCode=" + SqlString(MaterialCode) + " And isnull(RefPrice,0)<>" + SqlNumberOrText(Price);
                         strSQL += "" +
-                            " IF (@RefPrice<>" + SqlNumber(Price) + ") BEGIN " +
+                            " IF (@RefPrice<>" + SqlNumberOrText(Price) + ") BEGIN " +
                             " INSERT INTO System_OperationLog(UserID,Summary,OperatorDate,IP,TypeID) " +
                             " SELECT " + SystemUsers.UserID + ",'员工['+A.UserName+']修改物资编号['+" + SqlString(MaterialCode) + "+']的单价，从['+CONVERT(VARCHAR(50),@RefPrice)+']修改为['+" + SqlString(Price) + "+']'" +
                             ",getdate()," + SqlString(System.Web.HttpContext.Current.Request.UserHostAddress) + ",null " +
@@ -241,13 +241,13 @@ namespace WyglClass.StoreHouse
             else
             {
                 //编辑单据主体
-                string strSQL = "UPDATE SH_StoreHouseBill SET BillNo=" + SqlString(BillNo) + ",StoreHouseID=" + SqlNumber(StoreHouseID) + ",InOutOpdate=" + SqlString(InOutOpDate) + ",BusinessFlag=" + SqlString(Flag)
-                                + ",InOutUserID=" + SqlNumber(InOutUserID) + ",DrawUserID=" + SqlNumber(DrawUserID) + ",DrawDepartmentID=" + SqlString(DrawDepartmentID) + ",IsRed=" + SqlNumber(IsRed)
-                                + ",UpdateUserID=" + SqlNumber(UpdateUserID) + ",UpdateDate=" + SqlString(UpdateDate) + ",Remark=" + SqlString(Remark) + ",MaterialUsage=" + SqlString(Usage) + ",ManuBillNo=" + SqlString(ManuBillNo) + " WHERE ID=" + SqlNumber(ID) + " \r\n";
+                string strSQL = "UPDATE SH_StoreHouseBill SET BillNo=" + SqlString(BillNo) + ",StoreHouseID=" + SqlNumberOrText(StoreHouseID) + ",InOutOpdate=" + SqlString(InOutOpDate) + ",BusinessFlag=" + SqlString(Flag)
+                                + ",InOutUserID=" + SqlNumberOrText(InOutUserID) + ",DrawUserID=" + SqlNumberOrText(DrawUserID) + ",DrawDepartmentID=" + SqlString(DrawDepartmentID) + ",IsRed=" + SqlNumberOrText(IsRed)
+                                + ",UpdateUserID=" + SqlNumberOrText(UpdateUserID) + ",UpdateDate=" + SqlString(UpdateDate) + ",Remark=" + SqlString(Remark) + ",MaterialUsage=" + SqlString(Usage) + ",ManuBillNo=" + SqlString(ManuBillNo) + " WHERE ID=" + SqlNumberOrText(ID) + " \r\n";
                 //清除原单据明细
                 string strSQL2 = "declare @MaterialID bigint \r\n" +
                                     "declare @BillID bigint \r\n" + "declare @count int \r\n" +
-                                    " DELETE FROM Sh_StoreHouseBillDetail WHERE StoreHouseBillID=" + SqlNumber(ID);
+                                    " DELETE FROM Sh_StoreHouseBillDetail WHERE StoreHouseBillID=" + SqlNumberOrText(ID);
                 string strOldStoreHouseID = "0", strOldIsRed = "0";
                 {
                     //原领用单据主体信息
@@ -273,8 +273,8 @@ namespace WyglClass.StoreHouse
                     {
                         if (strOldIsRed != "1")
                         {
-                            strSQL2 += " UPDATE SH_MaterialBalance SET FreezeAmount=FreezeAmount-" + SqlNumber(dt.Rows[i]["Amount"].ToString())
-                                    + " WHERE MaterialID=" + SqlNumber(dt.Rows[i]["MaterialID"].ToString()) + " AND StoreHouseID=" + SqlNumber(strOldStoreHouseID)
+                            strSQL2 += " UPDATE SH_MaterialBalance SET FreezeAmount=FreezeAmount-" + SqlNumberOrText(dt.Rows[i]["Amount"].ToString())
+                                    + " WHERE MaterialID=" + SqlNumberOrText(dt.Rows[i]["MaterialID"].ToString()) + " AND StoreHouseID=" + SqlNumberOrText(strOldStoreHouseID)
                                     + " AND BatchNo=" + SqlString(dt.Rows[i]["BatchNo"].ToString()) + " ";
                         }
                     }
@@ -300,10 +300,10 @@ namespace WyglClass.StoreHouse
                         strSQL2 += " SELECT @MaterialID=ID FROM Sh_Material WHERE MaterialCode=" + SqlString(MaterialCode) +
                             " SELECT @BillID=ID FROM SH_StoreHouseBill where BillNo=" + SqlString(BillNo) + " " +
                             "INSERT INTO Sh_StoreHouseBillDetail(StoreHouseBillID,OrderID,MaterialID,BatchNo,Price,Amount,Balance,UpdateUserID,Remark,CostCheckItemID,DrawUserID,FromDetialID)Values(@BillID," + i +
-                            ",@MaterialID," + SqlString(BatchNo) + "," + SqlNumber(Price) + "," + SqlNumber(Mount) + "," + SqlNumber(TotalPrice) + "," + SqlNumber(UpdateUserID) + "," + SqlString(Application) + "," + SqlNumber(CostCheckItemID) + "," + SqlNumber(DetailDrawUserID) + "," + SqlNumber(FromDetialID) + ") ";
+                            ",@MaterialID," + SqlString(BatchNo) + "," + SqlNumberOrText(Price) + "," + SqlNumberOrText(Mount) + "," + SqlNumberOrText(TotalPrice) + "," + SqlNumberOrText(UpdateUserID) + "," + SqlString(Application) + "," + SqlNumberOrText(CostCheckItemID) + "," + SqlNumberOrText(DetailDrawUserID) + "," + SqlNumberOrText(FromDetialID) + ") ";
                         if (IsRed != "1")
                         {
-                            strSQL2 += "UPDATE SH_MaterialBalance SET FreezeAmount=FreezeAmount+" + SqlNumber(Mount) + " WHERE MaterialID=@MaterialID AND StoreHouseID=" + SqlNumber(StoreHouseID)
+                            strSQL2 += "UPDATE SH_MaterialBalance SET FreezeAmount=FreezeAmount+" + SqlNumberOrText(Mount) + " WHERE MaterialID=@MaterialID AND StoreHouseID=" + SqlNumberOrText(StoreHouseID)
                                    + " AND BatchNo=" + SqlString(BatchNo) + " \r\n";
                         }
                     }
@@ -414,7 +414,7 @@ namespace WyglClass.StoreHouse
             return "'" + (value ?? "").Replace("'", "''") + "'";
         }
 
-        private static string SqlNumber(string value)
+        private static string SqlNumberOrText(string value)
         {
             string v = (value ?? "").Trim();
             if (string.Equals(v, "null", StringComparison.OrdinalIgnoreCase)) return "null";

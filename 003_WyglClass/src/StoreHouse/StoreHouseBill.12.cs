@@ -2,7 +2,6 @@ using System;
 using System.Globalization;
 using System.Linq;
 using System.Data;
-using WyglClass.StoreHouse.FaceInterface;
 
 namespace WyglClass.StoreHouse
 {
@@ -289,7 +288,7 @@ namespace WyglClass.StoreHouse
             return res.Code;
             #endregion
         }
-        private static string ToSqlNumber(string value)
+        private static string ToInvariantNumber(string value)
         {
             return decimal.Parse(value, NumberStyles.Float, CultureInfo.InvariantCulture).ToString(CultureInfo.InvariantCulture);
         }
@@ -424,21 +423,21 @@ namespace WyglClass.StoreHouse
                     string MaterialID = BillDetail.Split('&')[0];
                     string MaterialCode = BillDetail.Split('&')[1].Replace("'", "''");
                     string OldBatchNo = BillDetail.Split('&')[2].Replace("'", "''");
-                    string Price = ToSqlNumber(BillDetail.Split('&')[3]);
-                    string Amount = ToSqlNumber(BillDetail.Split('&')[4]);
-                    string Quantity = ToSqlNumber(BillDetail.Split('&')[5]);
+                    string Price = ToInvariantNumber(BillDetail.Split('&')[3]);
+                    string Amount = ToInvariantNumber(BillDetail.Split('&')[4]);
+                    string Quantity = ToInvariantNumber(BillDetail.Split('&')[5]);
                     string DetailRemark = BillDetail.Split('&')[6].Replace("'", "''");
                     string ID2 = BillDetail.Split('&')[7];
                     string NoTaxPrice = "0";
                     string NoTaxAmount = "0";
                     if (BillDetail.Split('&').Length > 8)
                     {
-                        NoTaxPrice = ToSqlNumber(BillDetail.Split('&')[8]);
-                        NoTaxAmount = ToSqlNumber(BillDetail.Split('&')[9]);
+                        NoTaxPrice = ToInvariantNumber(BillDetail.Split('&')[8]);
+                        NoTaxAmount = ToInvariantNumber(BillDetail.Split('&')[9]);
                     }
                     int fromDetialId = BillDetail.Split('&')[10].CNullToInt(); //移出的ID
                      int inFromDetialId = BillDetail.Split('&')[11].CNullToInt();//移入的ID
-                    NoTaxAmount = ToSqlNumber(GetResidueNoTaxAmount(MaterialID, ID2, Amount, NoTaxAmount, 0));
+                    NoTaxAmount = ToInvariantNumber(GetResidueNoTaxAmount(MaterialID, ID2, Amount, NoTaxAmount, 0));
 
                     //1.更新移出库 更新库存
                     message2 += " SELECT @MaterialID=ID FROM Sh_Material   with (nolock) WHERE MaterialCode='" + MaterialCode + "'";

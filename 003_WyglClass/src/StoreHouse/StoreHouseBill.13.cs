@@ -5,12 +5,9 @@ using System.Globalization;
 using BelleRia.Ado;
 using BelleRia.Base;
 using BelleRia;
-using BelleRia.Services;
-using System.Web.SessionState;
 using System.Security.Policy;
 using System.Web;
 using WyglClass;
-using BelleRia.ReportClass;
 
 namespace WyglClass.StoreHouse
 {
@@ -51,7 +48,7 @@ declare @BillID bigint
 declare @count int 
 ";
                 SubSql = SubSql + " DELETE FROM Sh_StoreHouseBillDetail WHERE StoreHouseBillID=" + ID;
-                BelleRia.DataSource objDs = new BelleRia.DataSource();
+                InstanceDataSource objDs = new InstanceDataSource();
                 string BillStoreHouseID = "0";
                 string query = "SELECT * FROM Sh_StoreHouseBill   with (nolock) WHERE ID=" + ID;
                 DataTable dt = new DataTable();
@@ -245,7 +242,7 @@ COMMIT TRANSACTION";
 " + query + @" 
 COMMIT TRANSACTION";
 
-            BelleRia.DataSource objDsExecute = new BelleRia.DataSource();
+            InstanceDataSource objDsExecute = new InstanceDataSource();
             DataTable dtExecute = new DataTable();
             objDsExecute.Query(query, null, dtExecute);
             if (DelCount == 0)
@@ -347,7 +344,7 @@ COMMIT TRANSACTION";
 " + query + @" 
 COMMIT TRANSACTION";
 
-            BelleRia.DataSource objDsExecute = new BelleRia.DataSource();
+            InstanceDataSource objDsExecute = new InstanceDataSource();
             DataTable dtExecute = new DataTable();
             objDsExecute.Query(query, null, dtExecute);
             if (DelCount == 0)
@@ -439,7 +436,7 @@ COMMIT TRANSACTION";
             query = @"BEGIN TRANSACTION 
 " + query + @" 
 COMMIT TRANSACTION";
-            BelleRia.DataSource objDsExecute = new BelleRia.DataSource();
+            InstanceDataSource objDsExecute = new InstanceDataSource();
             DataTable dtExecute = new DataTable();
             objDsExecute.Query(query, null, dtExecute);
             if (DelCount == 0)
@@ -536,7 +533,7 @@ COMMIT TRANSACTION";
             query = @"BEGIN TRANSACTION 
 " + query + @" 
 COMMIT TRANSACTION";
-            BelleRia.DataSource objDsExecute = new BelleRia.DataSource();
+            InstanceDataSource objDsExecute = new InstanceDataSource();
             DataTable dtExecute = new DataTable();
             objDsExecute.Query(query, null, dtExecute);
             if (DelCount == 0)
@@ -618,7 +615,7 @@ COMMIT TRANSACTION";
             query = @"BEGIN TRANSACTION 
 " + query + @" 
 COMMIT TRANSACTION";
-            BelleRia.DataSource objDsExecute = new BelleRia.DataSource();
+            InstanceDataSource objDsExecute = new InstanceDataSource();
             DataTable dtExecute = new DataTable();
             objDsExecute.Query(query, null, dtExecute);
             if (DelCount == 0)

@@ -1,15 +1,9 @@
 using System;
 using System.Data;
-using WyglPubFunction;
 using System.Web.UI.WebControls;
 using System.Web.UI;
 using BelleRia.Ado;
 using BelleRia.Base;
-using WyglClass.PropertyFees;
-using WyglClass.InvoiceManage;
-using WyglClass.InvoiceChrage;
-using Aspose.Words;
-using WyglClass.Communication.WorkLog;
 using System.Collections.Generic;
 
 
@@ -307,7 +301,7 @@ namespace WyglClass.StoreHouse
                 {
                     foreach (DataRow drNcFile in ncFileDT.Rows)
                     {
-                        delNcFile(PublicFuction.CNullToInt64(drNcFile["NcFileID"]), false);
+                        gp.DelGeneratePDF(PublicFuction.CNullToInt64(drNcFile["NcFileID"]), false);
                     }
                 }
             }
@@ -407,7 +401,7 @@ namespace WyglClass.StoreHouse
                 {
                     foreach (DataRow dr in ncFileDT.Rows)
                     {
-                        delNcFile(PublicFuction.CNullToInt64(dr["NcFileID"]),false);
+                        gp.DelGeneratePDF(PublicFuction.CNullToInt64(dr["NcFileID"]),false);
                     }
                 }
             }

@@ -5,8 +5,6 @@ using BelleRia.Base;
 using System.Data;
 using BelleRia;
 using System.Collections;
-using WyglClass.HXMail;
-using WyglClass.SbManger;
 
 namespace WyglClass.StoreHouse
 {

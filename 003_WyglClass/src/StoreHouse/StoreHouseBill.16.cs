@@ -9,10 +9,6 @@ using WyglClass.StoreHouse.Model;
 using WyglClass.StoreHouse.Common;
 using System.Data.SqlClient;
 using WyglClass.StoreHouse;
-using QRCodeLib;
-using ThoughtWorks.QRCode.Codec;
-using System.Drawing.Imaging;
-using Aspose.Words;
 
 namespace WyglClass.StoreHouse
 {

@@ -3,13 +3,8 @@ using System.Collections.Generic;
 using System.Data.SqlClient;
 using BelleRia;
 using BelleRia.Base;
-using System.Data.OleDb;
 using System.Data;
-using WyglClass.Cm;
-using System.Xml.Serialization;
-using ICSharpCode.SharpZipLib.Zip;
 using System.Linq;
-using System.Security.Cryptography;
 namespace WyglClass.StoreHouse
 {
     //出入库单

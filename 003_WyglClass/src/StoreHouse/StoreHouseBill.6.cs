@@ -2,25 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using BelleRia.Base;
-using BelleRia.SystemParam;
-using BelleRia.SystemData;
 using System.Data;
 using BelleRia;
-using BelleRia.SystemSet;
-using WyglClass.MainData;
-using BelleRia.Collection;
-using BelleRia.Report;
 using System.Web;
-using System.Drawing.Imaging;
-using CYSecretery;
-using CommonClass;
-using BelleRia.ZCGL;
 using WyglClass.StoreHouse.Model;
-using System.Web.Script.Serialization;
-using CYFuctionFile.ClassEntity;
 using Newtonsoft.Json;
 using System.Linq;
-using Obtelix.Interface;
 
 namespace WyglClass.StoreHouse
 {

@@ -7,10 +7,7 @@ using System.Web;
 using WyglClass.StoreHouse.Model;
 using BelleRia.Ado;
 using Newtonsoft.Json;
-using WyglClass.Model;
 using System.Data.SqlClient;
-using Aspose.Words;
-using Aspose.Words.Drawing;
 namespace WyglClass.StoreHouse
 {
     /// <summary>

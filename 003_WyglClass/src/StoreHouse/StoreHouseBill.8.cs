@@ -4,7 +4,6 @@ using BelleRia.Base;
 using BelleRia;
 using System.Web;
 using BelleRia.Ado;
-using InvoiceBaiWang;
 using Newtonsoft.Json;
 namespace WyglClass.StoreHouse
 {
@@ -177,7 +176,7 @@ namespace WyglClass.StoreHouse
                         {
                             foreach (DataRow dr in dt.Rows)
                             {
-                                delNcFile(PublicFuction.CNullToInt64(dr["NcFileID"]), false);
+                                GeneratePDF.DelGeneratePDF(PublicFuction.CNullToInt64(dr["NcFileID"]), false);
                             }
                         }
 

@@ -3,18 +3,12 @@ using System;
 using BelleRia;
 using BelleRia.Ado;
 using BelleRia.Base;
-using Aspose.Cells;
-using Aspose.Cells.Charts;
 using System.Data;
-using BelleRia.CommonTable;
 using System.Web;
-using BelleRia.BusinessPoss;
 using System.Linq;
 using System.Data.SqlClient;
 using Newtonsoft.Json;
-using System.ServiceModel.Syndication;
 using WyglClass;
-using Newtonsoft.Json.Linq;
 
 namespace WyglClass.StoreHouse
 {

@@ -2,7 +2,6 @@ using System;
 using System.Data;
 using BelleRia;
 using BelleRia.Base;
-using ICSharpCode.SharpZipLib.Zip;  //导入后面需要的命名空间
 using System.Net;           //导入后面需要的命名空间
 
 namespace WyglClass.StoreHouse

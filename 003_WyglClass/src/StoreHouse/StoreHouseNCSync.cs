@@ -9,7 +9,7 @@ using System.Data;
 using System.Text;
 using System.Xml;
 using WyglClass.Charge;
-using WyglClass.StoreHouse.Common.Enums;
+using static WyglClass.StoreHouse.Common.Enums;
 using WyglClass.StoreHouse.Model;
 
 namespace WyglClass.StoreHouse

@@ -14,7 +14,7 @@ namespace WyglClass.StoreHouse.Model
     /// Reply to a file upload. Property names are lower-case so they line up with the reply's field
     /// names when it is mapped by name.
     /// </summary>
-    public class NcFileUploadResponse
+    public partial class NcFileUploadResponse
     {
         private int _code;
         private string _msg;
