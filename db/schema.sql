@@ -38,6 +38,35 @@ CREATE TABLE BPM_ComplaintReport (Number varchar(20));
 
 
 -- == StoreHouse ==
+CREATE TABLE SH_StoreHouse (ID bigint IDENTITY(1,1), StoreHouseCode varchar(50), StoreHouseName nvarchar(200), DepartmentID varchar(16),
+  ManagerUserID bigint, SHManageUserID bigint, ServiceDepartmentID varchar(2000), IsAutoSyncNc int, NCProjectCode varchar(50), Status int);
+CREATE TABLE System_MonthClosing (ID bigint IDENTITY(1,1), DepartmentID varchar(16), ClosingType varchar(10), ClosingYear int, ClosingMonth int,
+  IsClosing int, UpdateUserID bigint, UpdateDate datetime);
+CREATE TABLE SH_MaterialClass (ID bigint IDENTITY(1,1), Code varchar(50), ClassName nvarchar(200), ParentID bigint, LayerID int, AncestorID varchar(1000),
+  AncestorName nvarchar(2000), OrderID int, BusinessLineType varchar(50), BudgetSubjects varchar(200), Remark nvarchar(500), CreateUserID bigint,
+  UpdateUserID bigint, CreateDate datetime DEFAULT CURRENT_TIMESTAMP, UpdateDate datetime);
+CREATE TABLE SH_Material (ID bigint IDENTITY(1,1), MaterialCode varchar(50), MaterialName nvarchar(200), MaterialClassID bigint, Spec nvarchar(200),
+  Unit nvarchar(50), CostArithmetic varchar(20), RefPrice decimal(18,4), MaterialType varchar(20), AmountLow decimal(18,4), AmountHigh decimal(18,4),
+  MaterialBarCode varchar(100), FileID varchar(50), Brand nvarchar(100), Package varchar(50), MinOrder varchar(50), IsDisable int, ischeck int,
+  MaterialCategory int, ApplyRange varchar(200), ECommerceID varchar(50), OtherMaterialCode varchar(50), SupplierFlag varchar(20), FileURL nvarchar(500),
+  Remark nvarchar(500), CreateUserID bigint, UpdateUserID bigint, CreateDate datetime DEFAULT CURRENT_TIMESTAMP, UpdateDate datetime);
+CREATE TABLE SH_StoreHouseBill (ID bigint IDENTITY(1,1), BillNo varchar(50), BuyBillID bigint, MaterialBuyBillID bigint, StoreHouseID bigint,
+  InStoreHouseID bigint, InOutOpdate datetime, BusinessFlag varchar(10), InOutUserID bigint, DrawUserID bigint, DrawDepartmentID varchar(16),
+  PurveyID bigint, PurveyCompanyName nvarchar(200), IsRed int, IsEstimated int, IsCheck int, CheckUserID bigint, CheckDate datetime,
+  TaskCheckStatus int, TaskID bigint, InvoiceNo varchar(50), BillType varchar(20), ManuBillNo varchar(50), ArrivalBillID bigint, FileID bigint,
+  RelateDepartmentID varchar(16), BuyBillNo varchar(50), Remark nvarchar(500), CreateUserID bigint, UpdateUserID bigint,
+  CreateDate datetime DEFAULT CURRENT_TIMESTAMP, UpdateDate datetime, NCSyncStatus int, FSUploadStatus int, PushNCBillNo varchar(50));
+CREATE TABLE SH_StoreHouseBillDetail (ID bigint IDENTITY(1,1), StoreHouseBillID bigint, OrderID int, MaterialID bigint, BatchNo varchar(50),
+  Price decimal(18,6), Amount decimal(18,4), Balance decimal(18,4), NoTaxAmount decimal(18,4), TaxRate varchar(20), NoTaxPrice decimal(18,6),
+  MaterialCategory int, FromDetialID bigint, Remark nvarchar(500), UpdateUserID bigint);
+CREATE TABLE SH_MaterialBalance (ID bigint IDENTITY(1,1), MaterialID bigint, StoreHouseID bigint, BatchNo varchar(50), Amount decimal(18,4),
+  FreezeAmount decimal(18,4) DEFAULT 0, Balance decimal(18,4), Price decimal(18,6), MaterialCategory int, UpdateUserID bigint, UpdateDate datetime);
+CREATE TABLE SH_Material_Returned (ID bigint IDENTITY(1,1), ReturnBillNo varchar(50), IsCheck int, NCSyncStatus int);
+CREATE TABLE SH_Material_Returned_Detail (ID bigint IDENTITY(1,1), ReturnedID bigint, StoreHouseBillDetailID bigint, Amount decimal(18,4));
+CREATE TABLE SH_InterfaceLog (ID bigint IDENTITY(1,1), BillID bigint, BillNo varchar(100), BillType int, BillTypeName varchar(100), InterfaceType int,
+  InterfaceTypeName nvarchar(50), RequestURL varchar(500), RequestTime datetime, RequestMsg ntext, ResponseTime datetime, ResponseMsg ntext, IsSuccess int,
+  IsRepushed int DEFAULT 0, CreateTime datetime DEFAULT CURRENT_TIMESTAMP);
+CREATE TABLE System_MobileTokenKey (UserID varchar(50), UserIDMac varchar(100), NWExID varchar(500), KeyTime datetime);
 
 
 -- == Tenement, House, HR, Quality, Survey ==

@@ -1,0 +1,172 @@
+using System;
+using System.Data;
+using System.Linq;
+using BelleRia;
+using BelleRia.Base;
+using WyglClass.StoreHouse;
+using Xunit;
+
+namespace Enterprise.Tests
+{
+    public class StoreHouseTests
+    {
+        public StoreHouseTests()
+        {
+            TestHost.Start();
+            WebHost.SignIn(1, "tester", "tester");
+        }
+
+        static ReturnCode Exec(string sql, params object[] nameValues)
+        {
+            ParameterList pl = new ParameterList();
+            for (int i = 0; i < nameValues.Length; i += 2) pl.addParameter((string)nameValues[i], nameValues[i + 1]);
+            return DataSource.Execute(sql, pl);
+        }
+
+        static DataTable Query(string sql, params object[] nameValues)
+        {
+            ParameterList pl = new ParameterList();
+            for (int i = 0; i < nameValues.Length; i += 2) pl.addParameter((string)nameValues[i], nameValues[i + 1]);
+            DataTable dt = new DataTable();
+            DataSource.Query(sql, pl, dt);
+            return dt;
+        }
+
+        static int Count(string sql) { return Convert.ToInt32(Query(sql).Rows[0][0]); }
+
+        static void SetParam(string type, string id, string value)
+        {
+            Exec("delete from System_ParamValue where ParamTypeID=@t and ParamValueID=@i", "@t", type, "@i", id);
+            if (value != null) Exec("insert into System_ParamValue (ParamTypeID,ParamValueID,ParamValue) values (@t,@i,@v)", "@t", type, "@i", id, "@v", value);
+        }
+
+        /// <summary>A store house of its own department; returns its ID.</summary>
+        static long NewStoreHouse(string department)
+        {
+            Exec("insert into SH_StoreHouse (StoreHouseCode,StoreHouseName,DepartmentID,Status) values (@c,@c,@d,0)", "@c", "SH" + department, "@d", department);
+            return Convert.ToInt64(Query("select max(ID) from SH_StoreHouse").Rows[0][0]);
+        }
+
+        static void Closing(string department, DateTime month, int isClosing)
+        {
+            Exec("insert into System_MonthClosing (DepartmentID,ClosingType,ClosingYear,ClosingMonth,IsClosing) values (@d,'SH',@y,@m,@c)",
+                "@d", department, "@y", month.Year, "@m", month.Month, "@c", isClosing);
+        }
+
+        [Fact]
+        public void MaterialClassTree()
+        {
+            MaterialClass mc = new MaterialClass();
+            Assert.Equal(100, mc.add("MCT1", "五金", "0", "1", "1", "1", null, "1", ""));
+            string rootId = mc.GetMaterialClass(" AND Code='MCT1'").Rows[0]["ID"].ToString();
+            Assert.Equal(100, new MaterialClass().add("MCT2", "螺丝", rootId, "1", "1", "1", null, "1", ""));
+
+            DataRow child = new MaterialClass().GetMaterialClass(" AND Code='MCT2'").Rows[0];
+            Assert.Equal("2", child["LayerID"].ToString());
+            Assert.Equal("|0|" + rootId + "|", child["AncestorID"].ToString());
+            Assert.Equal("五金->螺丝", child["AncestorName"].ToString());
+            Assert.Equal(1, new MaterialClass().GetMaterialClassSonNode(long.Parse(rootId)));
+        }
+
+        [Fact]
+        public void MaterialAddRefusesDuplicates()
+        {
+            Material m = new Material();
+            Assert.Equal(100, m.add("MAT-A1", true, "扳手", "1", "8寸", "把", "1", "12.5", "1", "1", "1", "", "0", "BAR-A1", "", "", "", ""));
+            DataTable dt = Query("select MaterialName, RefPrice from SH_Material where MaterialCode='MAT-A1'");
+            Assert.Equal("扳手", dt.Rows[0]["MaterialName"].ToString());
+            Assert.Equal(12.5m, Convert.ToDecimal(dt.Rows[0]["RefPrice"]));
+            // The same bar code, then the same material code, are refused before anything is written.
+            Assert.Equal(-1000, new Material().add("MAT-A2", true, "扳手", "1", "", "", "", "", "", "1", "1", "", "", "BAR-A1", "", "", "", ""));
+            Assert.Equal(-3, new Material().add("MAT-A1", true, "扳手", "1", "", "", "", "", "", "1", "1", "", "", "BAR-A2", "", "", "", ""));
+            Assert.Equal(1, Count("select count(*) from SH_Material where MaterialName='扳手'"));
+        }
+
+        [Fact]
+        public void StockInRefusedByMonthClosing()
+        {
+            SetParam("30502020", "4", "1");
+            long sh = NewStoreHouse("SHIN");
+            DateTime date = new DateTime(2026, 5, 10);
+            string[] lines = { "0&MAT-X&&10&2&20&&&0&&2026-05-01&2026-12-31" };
+            Closing("SHIN", date, 1);
+            Assert.Equal(-1, new StoreHouseBill().add("RK-IN-1", true, "0", "2026-05-10", "9001", sh.ToString(), "0", "", "0", "1", "1", "1", "", "", lines, "", "1", 0, "", ""));
+
+            long sh2 = NewStoreHouse("SHIN2");
+            Closing("SHIN2", date.AddMonths(-1), 0);
+            Assert.Equal(-2, new StoreHouseBill().add("RK-IN-2", true, "0", "2026-05-10", "9001", sh2.ToString(), "0", "", "0", "1", "1", "1", "", "", lines, "", "1", 0, "", ""));
+            Assert.Equal(0, Count("select count(*) from SH_StoreHouseBill where BillNo like 'RK-IN-%'"));
+            SetParam("30502020", "4", null);
+        }
+
+        [Fact]
+        public void StockOutRefusals()
+        {
+            SetParam("30502020", "4", "1");
+            long sh = NewStoreHouse("SHOUT");
+            Closing("SHOUT", new DateTime(2026, 6, 1), 1);
+            string summary;
+            Assert.Equal(-1, new StoreHouseBill().addDrawOut("CK-1", true, "2026-06-15", "9005", sh.ToString(), "0", "1", "1", "", "1", "1", "", new string[0],
+                "", "", "", "", "", "", "", "", "", null, out summary));
+            Assert.Equal("本月已经结账,不能操作", summary);
+
+            // An open month passes the closing checks; a bill number already used is refused.
+            SetParam("30502020", "4", null);
+            Exec("insert into SH_StoreHouseBill (BillNo,StoreHouseID,BusinessFlag) values ('CK-2',@s,'9005')", "@s", sh);
+            Assert.Equal(-3, new StoreHouseBill().addDrawOut("CK-2", true, "2026-07-15", "9005", sh.ToString(), "0", "1", "1", "", "1", "1", "", new string[0],
+                "", "", "", "", "", "", "", "", "", null, out summary));
+            Assert.Equal("单据号已存在", summary);
+        }
+
+        [Fact]
+        public void MonthClosingRules()
+        {
+            long sh = NewStoreHouse("SHMC");
+            long other = NewStoreHouse("SHMC2");
+            DateTime may = new DateTime(2025, 5, 3);
+            Assert.False(WyglClass.MonthClosing.IsThisMonthClosing("2025-05-03", sh.ToString(), "0"));
+            Assert.True(WyglClass.MonthClosing.IsLastMonthClosing("2025-05-03", sh.ToString(), "0"));
+
+            // Opening a month adds one unclosed row for the store house's department, once.
+            new WyglClass.MonthClosing().DoPreMonthClosing("2025", "04", "1", sh.ToString());
+            new WyglClass.MonthClosing().DoPreMonthClosing("2025", "04", "1", sh.ToString());
+            Assert.Equal(1, Count("select count(*) from System_MonthClosing where DepartmentID='SHMC'"));
+            Assert.False(WyglClass.MonthClosing.IsLastMonthClosing("2025-05-03", sh.ToString(), "0"));
+            Assert.True(WyglClass.MonthClosing.IsLastMonthClosing("2025-05-03", other.ToString(), "0"));
+
+            string id = Query("select ID from System_MonthClosing where DepartmentID='SHMC'").Rows[0][0].ToString();
+            Assert.Equal(1, new WyglClass.MonthClosing().DoMonthClosingByIDs(id, DateTime.Now.ToString(), "1"));
+            Assert.True(WyglClass.MonthClosing.IsLastMonthClosing("2025-05-03", sh.ToString(), "0"));
+            Assert.True(WyglClass.MonthClosing.IsThisMonthClosing("2025-04-30", sh.ToString(), "0"));
+            // The second store house counts too (transfers check both ends).
+            Assert.True(WyglClass.MonthClosing.IsThisMonthClosing("2025-04-30", other.ToString(), sh.ToString()));
+        }
+
+        [Fact]
+        public void AutoMonthClosingClosesLastMonth()
+        {
+            DateTime last = DateTime.Now.AddMonths(-1);
+            Closing("SHAUTO", last, 0);
+            Closing("SHAUTO", DateTime.Now, 0);
+
+            // Not a closing day: nothing is closed.
+            SetParam("30502007", "11", DateTime.Now.Day == 1 ? "2" : "1");
+            Assert.Equal(0, new StoreHouseAutoMonthClosing().AutoMonthClosing(""));
+
+            Assert.True(new StoreHouseAutoMonthClosing().AutoMonthClosing("sdcf") >= 1);
+            DataTable dt = Query("select ClosingMonth, IsClosing from System_MonthClosing where DepartmentID='SHAUTO' order by ClosingYear, ClosingMonth");
+            Assert.Equal("1", dt.Rows[0]["IsClosing"].ToString());
+            Assert.Equal("0", dt.Rows[1]["IsClosing"].ToString());
+            Assert.Equal(0, new StoreHouseAutoMonthClosing().AutoMonthClosing("sdcf"));
+            SetParam("30502007", "11", null);
+        }
+
+        [Fact]
+        public void StoreHouseNamesForPickList()
+        {
+            NewStoreHouse("SHPICK");
+            DataTable dt = new StoreHouseBill().QueryStoreHouseName();
+            Assert.Contains(dt.Rows.Cast<DataRow>(), r => r["StoreHouseName"].ToString() == "SHSHPICK");
+        }
+    }
+}
