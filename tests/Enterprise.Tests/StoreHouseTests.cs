@@ -161,6 +161,56 @@ namespace Enterprise.Tests
             SetParam("30502007", "11", null);
         }
 
+        static long NewBill(string billNo, long fromBillId, params object[] materialOrderPairs)
+        {
+            Exec("insert into SH_StoreHouseBill (BillNo,BusinessFlag,FromBillId) values (@b,'9001',@f)", "@b", billNo, "@f", fromBillId);
+            long id = Convert.ToInt64(Query("select ID from SH_StoreHouseBill where BillNo=@b", "@b", billNo).Rows[0][0]);
+            for (int i = 0; i < materialOrderPairs.Length; i += 2)
+                Exec("insert into SH_StoreHouseBillDetail (StoreHouseBillID,MaterialID,Amount,TaxRate,JCOrderNo,BackflushDetailId) values (@id,@m,-2,'3',@o," +
+                    "(select max(ID) from SH_StoreHouseBillDetail where MaterialID=@m))", "@id", id, "@m", materialOrderPairs[i], "@o", materialOrderPairs[i + 1]);
+            return id;
+        }
+
+        [Fact]
+        public void CentralProcurementSync()
+        {
+            string url = StubListener.StubHttpHost.Start(int.Parse(System.Configuration.ConfigurationManager.AppSettings["StoreHouseStubPort"]));
+            StubJCPlatform.JcPlatform.Register("/jc/inbound", "/jc/red");
+            SetParam("30502009", "1", "1");
+            SetParam("30502009", "2", url + "/jc/inbound");
+            SetParam("30502009", "3", url + "/jc/red");
+
+            long inBill = NewBill("JC-RK-77", 0, 7701L, "PO-1", 7702L, "PO-2");
+            ReturnCode rc = new StoreHouseJCSync().InBillJCSync(inBill);
+            Assert.Equal(100, rc.Code);
+            Assert.Equal(2, StubJCPlatform.JcPlatform.Receipts["JC-RK-77"].Count);
+
+            // The red offset is sent under the original receipt's number with its order numbers.
+            long red = NewBill("JC-HC-77", inBill, 7701L, "PO-1");
+            rc = new StoreHouseJCSync().RedBillJCSync(red);
+            Assert.Equal(100, rc.Code);
+            Assert.Equal("入库单JC-RK-77已红冲", rc.Summary);
+            Assert.Equal(-2, StubJCPlatform.JcPlatform.Receipts["JC-RK-77"][7701L]);
+
+            // A receipt the platform does not know is refused; a bill not numbered JC is not sent.
+            long unknown = NewBill("JC-HC-78", NewBill("JC-RK-78", 0), 7701L, "PO-1");
+            rc = new StoreHouseJCSync().RedBillJCSync(unknown);
+            Assert.Equal(-100, rc.Code);
+            Assert.Equal("入库单JC-RK-78不存在", rc.Summary);
+            Assert.Equal("不是集采入库单！", new StoreHouseJCSync().InBillJCSync(NewBill("RK-79", 0, 7701L, "")).Summary);
+            SetParam("30502009", "1", null);
+        }
+
+        [Fact]
+        public void MaterialQRCodePicture()
+        {
+            Material m = new Material();
+            string qr = m.GenerateMaterialQRCode("MAT-QR-1", "upload/QrCode/StoreHouseTests/", 1);
+            byte[] jpeg = System.IO.File.ReadAllBytes(qr);
+            Assert.Equal(0xFF, jpeg[0]);
+            Assert.Equal(0xD8, jpeg[1]);
+        }
+
         [Fact]
         public void StoreHouseNamesForPickList()
         {
