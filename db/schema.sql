@@ -66,6 +66,7 @@ CREATE TABLE SH_Material_Returned_Detail (ID bigint IDENTITY(1,1), ReturnedID bi
 CREATE TABLE SH_InterfaceLog (ID bigint IDENTITY(1,1), BillID bigint, BillNo varchar(100), BillType int, BillTypeName varchar(100), InterfaceType int,
   InterfaceTypeName nvarchar(50), RequestURL varchar(500), RequestTime datetime, RequestMsg ntext, ResponseTime datetime, ResponseMsg ntext, IsSuccess int,
   IsRepushed int DEFAULT 0, CreateTime datetime DEFAULT CURRENT_TIMESTAMP);
+CREATE TABLE SH_GeneratePDF (ID bigint IDENTITY(1,1), NcFileID bigint, BillID bigint, BillNo varchar(50), BillType int, FileName nvarchar(200), AbsUrl nvarchar(1000));
 CREATE TABLE System_MobileTokenKey (UserID varchar(50), UserIDMac varchar(100), NWExID varchar(500), KeyTime datetime);
 
 

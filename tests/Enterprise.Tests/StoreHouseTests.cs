@@ -212,6 +212,29 @@ namespace Enterprise.Tests
         }
 
         [Fact]
+        public void BillPdfFromWordTemplate()
+        {
+            string folder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "shpdf" + Guid.NewGuid().ToString("N"));
+            SetParam("90100511", "1", folder);
+            GeneratePDF gp = new GeneratePDF();
+            Aspose.Words.Document doc = new Aspose.Words.Document(AppDomain.CurrentDomain.BaseDirectory + @"\StoreHouseManagement\Template\入库单附件模板.doc");
+            DataTable head = new DataTable();
+            head.Columns.Add("BillNo");
+            head.Rows.Add("RK-PDF-1");
+            gp.SaveWordDocumentByAspose(doc, head);
+            Assert.Equal("RK-PDF-1", doc.Range.Bookmarks["BillNo"].Text);
+
+            ReturnCode rc = gp.SavePdf(doc, "RK-PDF-1.pdf", "RK-PDF-1", 8801, 1);
+            Assert.Equal(100, rc.Code);
+            byte[] pdf = System.IO.File.ReadAllBytes(System.IO.Path.Combine(folder, "NcFile", "RK-PDF-1.pdf"));
+            Assert.Equal("%PDF", System.Text.Encoding.ASCII.GetString(pdf, 0, 4));
+            Assert.Equal("RK-PDF-1", gp.QueryGeneratePDF(8801, 1).Rows[0]["BillNo"].ToString());
+            // A second PDF of the same name is not written over.
+            Assert.Equal(-200, gp.SavePdf(doc, "RK-PDF-1.pdf", "RK-PDF-1", 8801, 1).Code);
+            SetParam("90100511", "1", null);
+        }
+
+        [Fact]
         public void StoreHouseNamesForPickList()
         {
             NewStoreHouse("SHPICK");
