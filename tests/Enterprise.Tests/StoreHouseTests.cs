@@ -171,14 +171,20 @@ namespace Enterprise.Tests
             return id;
         }
 
-        [Fact]
-        public void CentralProcurementSync()
+        /// <summary>The central-procurement platform's stand-in on this machine, switched on (params 30502009/1-3).</summary>
+        static void JcPlatformOn()
         {
             string url = StubListener.StubHttpHost.Start(int.Parse(System.Configuration.ConfigurationManager.AppSettings["StoreHouseStubPort"]));
             StubJCPlatform.JcPlatform.Register("/jc/inbound", "/jc/red");
             SetParam("30502009", "1", "1");
             SetParam("30502009", "2", url + "/jc/inbound");
             SetParam("30502009", "3", url + "/jc/red");
+        }
+
+        [Fact]
+        public void CentralProcurementSync()
+        {
+            JcPlatformOn();
 
             long inBill = NewBill("JC-RK-77", 0, 7701L, "PO-1", 7702L, "PO-2");
             ReturnCode rc = new StoreHouseJCSync().InBillJCSync(inBill);
@@ -198,6 +204,26 @@ namespace Enterprise.Tests
             Assert.Equal(-100, rc.Code);
             Assert.Equal("入库单JC-RK-78不存在", rc.Summary);
             Assert.Equal("不是集采入库单！", new StoreHouseJCSync().InBillJCSync(NewBill("RK-79", 0, 7701L, "")).Summary);
+            SetParam("30502009", "1", null);
+        }
+
+        [Fact]
+        public void RepushFailedInterfaceCalls()
+        {
+            JcPlatformOn();
+            long bill = NewBill("JC-RK-90", 0, 9001L, "PO-9");
+            Exec("insert into SH_InterfaceLog (BillID,BillNo,BillType,InterfaceType,IsSuccess,IsRepushed) values (@b,'JC-RK-90',1,1,0,0)", "@b", bill);
+            Exec("insert into SH_InterfaceLog (BillID,BillNo,BillType,InterfaceType,IsSuccess,IsRepushed) values (@b,'JC-RK-90',1,9,0,0)", "@b", bill);
+            DataTable logs = new InterfaceRepush().LogList(" AND a.BillNo='JC-RK-90'");
+            Assert.Equal(2, logs.Rows.Count);
+
+            // The scheduler's batch re-sends every failed call of a known kind.
+            new InterfaceRepush().batchRepushFailed();
+            Assert.True(StubJCPlatform.JcPlatform.Receipts.ContainsKey("JC-RK-90"));
+
+            long unknownKind = Convert.ToInt64(logs.Select("InterfaceType=9")[0]["ID"]);
+            Assert.Equal("未找到相应的业务", new InterfaceRepush().RepushInterface(unknownKind).Summary);
+            Assert.Equal("未找到数据", new InterfaceRepush().RepushInterface(-1).Summary);
             SetParam("30502009", "1", null);
         }
 
