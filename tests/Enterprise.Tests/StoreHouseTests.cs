@@ -4,6 +4,7 @@ using System.Linq;
 using BelleRia;
 using BelleRia.Base;
 using WyglClass.StoreHouse;
+using Model = WyglClass.StoreHouse.Model;
 using Xunit;
 
 namespace Enterprise.Tests
@@ -225,6 +226,35 @@ namespace Enterprise.Tests
             Assert.Equal("未找到相应的业务", new InterfaceRepush().RepushInterface(unknownKind).Summary);
             Assert.Equal("未找到数据", new InterfaceRepush().RepushInterface(-1).Summary);
             SetParam("30502009", "1", null);
+        }
+
+        [Fact]
+        public void PayableBillPushToNC()
+        {
+            string url = StubListener.StubHttpHost.Start(int.Parse(System.Configuration.ConfigurationManager.AppSettings["StoreHouseStubPort"]));
+            StubNCPayable.NcPayableService.Register("/nc/payable");
+            SetParam("30502007", "5", url + "/nc/payable");
+            DataTable rows = new DataTable();
+            foreach (string c in ("AdjustAllotReason AdjustAllotReasonCode AssetCode Balance BillDetailIDs BillID BillNo CostDeparmetID CostDeparmetName FinanceCompany InOutOpdate " +
+                "IsAutoSyncNc MaterialCategory MoveInFinanceCompany MoveInNCProjectName NCBusinessClass NCBusinessDetail NCProjectName NCService NCServiceClass NCUsage NoTaxAmount " +
+                "PushBillNo StoreHouseID StoreHouseName Supplier TaxRate Zdy12").Split(' '))
+                rows.Columns.Add(c);
+            foreach (string amount in new[] { "113.00", "56.50" })
+            {
+                DataRow r = rows.NewRow();
+                r["BillNo"] = "RK-NC-1"; r["IsAutoSyncNc"] = "3"; r["Balance"] = amount; r["NoTaxAmount"] = (decimal.Parse(amount) / 1.13m).ToString("F2");
+                r["TaxRate"] = "13%"; r["StoreHouseID"] = "1"; r["FinanceCompany"] = "F01"; r["InOutOpdate"] = "2026-11-03"; r["BillDetailIDs"] = "1";
+                rows.Rows.Add(r);
+            }
+            // One payable bill of the stock-in lines, pushed under the bill's own number (split mode 3).
+            Model.NCOutput o = new StoreHouseNCSync().BillSubmit(rows.Select(), 1, true);
+            Assert.Equal("1", o.SuccessCode);
+            Assert.Equal(StubNCPayable.NcPayableService.Bills["RK-NC-1"], o.Message);
+
+            o = new StoreHouseNCSync().BillSubmit(rows.Select(), 1, true);
+            Assert.Equal("0", o.SuccessCode);
+            Assert.Equal("1001", o.ErrCode);
+            Assert.Equal("无需要同步信息,请检查同步状态、同步信息、影像上传以及月结情况等", new StoreHouseNCSync().BillSubmit(new DataRow[0], 1, true).Message);
         }
 
         [Fact]
