@@ -67,6 +67,12 @@ namespace Enterprise.Tests
             Assert.Equal("|0|" + rootId + "|", child["AncestorID"].ToString());
             Assert.Equal("五金->螺丝", child["AncestorName"].ToString());
             Assert.Equal(1, new MaterialClass().GetMaterialClassSonNode(long.Parse(rootId)));
+
+            // The tree of one first-layer class, as the pick lists load it.
+            MaterialClassTree tree = new MaterialClassTree(0, 0, "MCT1");
+            Assert.Single(tree.Root.Childs);
+            Assert.Equal("螺丝", tree.Root.Childs[0].Childs[0].ClassName);
+            Assert.Equal("MCT1", tree.findParentById(int.Parse(child["ID"].ToString())).Code);
         }
 
         [Fact]
@@ -117,6 +123,19 @@ namespace Enterprise.Tests
             Assert.Equal(-3, new StoreHouseBill().addDrawOut("CK-2", true, "2026-07-15", "9005", sh.ToString(), "0", "1", "1", "", "1", "1", "", new string[0],
                 "", "", "", "", "", "", "", "", "", null, out summary));
             Assert.Equal("单据号已存在", summary);
+        }
+
+        [Fact]
+        public void BusinessDateCutOff()
+        {
+            SetParam("30502020", "37", "20");
+            StoreHouseBill bill = new StoreHouseBill();
+            Assert.Equal(new DateTime(2026, 3, 20), DateTime.Parse(bill.formartBusinessDate("2026-03-20")));
+            DateTime next = DateTime.Today.AddDays(1 - DateTime.Today.Day).AddMonths(1);
+            Assert.Equal(next.ToString("yyyy-MM-dd"), bill.formartBusinessDate("2026-03-21"));
+            SetParam("30502020", "37", null);
+            Assert.Equal(new DateTime(2026, 3, 26), DateTime.Parse(bill.formartBusinessDate("2026-03-26")));
+            Assert.Equal(next.ToString("yyyy-MM-dd"), bill.formartBusinessDate("2026-03-27"));
         }
 
         [Fact]
