@@ -58,7 +58,7 @@ CREATE TABLE SH_StoreHouseBill (ID bigint IDENTITY(1,1), BillNo varchar(50), Buy
   CreateDate datetime DEFAULT CURRENT_TIMESTAMP, UpdateDate datetime, NCSyncStatus int, FSUploadStatus int, PushNCBillNo varchar(50), FromBillId bigint);
 CREATE TABLE SH_StoreHouseBillDetail (ID bigint IDENTITY(1,1), StoreHouseBillID bigint, OrderID int, MaterialID bigint, BatchNo varchar(50),
   Price decimal(18,6), Amount decimal(18,4), Balance decimal(18,4), NoTaxAmount decimal(18,4), TaxRate varchar(20), NoTaxPrice decimal(18,6),
-  MaterialCategory int, FromDetialID bigint, BackflushDetailId bigint, JCOrderNo varchar(50), Remark nvarchar(500), UpdateUserID bigint);
+  MaterialCategory int, FromDetialID bigint, BackflushDetailId bigint, JCOrderNo varchar(50), AssetCode varchar(50), Remark nvarchar(500), UpdateUserID bigint);
 CREATE TABLE SH_MaterialBalance (ID bigint IDENTITY(1,1), MaterialID bigint, StoreHouseID bigint, BatchNo varchar(50), Amount decimal(18,4),
   FreezeAmount decimal(18,4) DEFAULT 0, Balance decimal(18,4), Price decimal(18,6), MaterialCategory int, UpdateUserID bigint, UpdateDate datetime);
 CREATE TABLE SH_Material_Returned (ID bigint IDENTITY(1,1), ReturnBillNo varchar(50), IsCheck int, NCSyncStatus int);

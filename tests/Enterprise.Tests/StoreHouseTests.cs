@@ -277,6 +277,17 @@ namespace Enterprise.Tests
         }
 
         [Fact]
+        public void AssetCodesUsedOnOtherBills()
+        {
+            long bill = NewBill("CK-AS-1", 0);
+            Exec("insert into SH_StoreHouseBillDetail (StoreHouseBillID,MaterialID,AssetCode) values (@b,1,'ZC-0001')", "@b", bill);
+            StoreHouseBillNew split = new StoreHouseBillNew();
+            Assert.True(split.CheckIsExistAssetCode("'ZC-0002','ZC-0001'", bill + 1));
+            // The bill's own lines do not count, so a bill can be split again.
+            Assert.False(split.CheckIsExistAssetCode("'ZC-0002','ZC-0001'", bill));
+        }
+
+        [Fact]
         public void MaterialQRCodePicture()
         {
             Material m = new Material();
