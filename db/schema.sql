@@ -39,7 +39,8 @@ CREATE TABLE BPM_ComplaintReport (Number varchar(20));
 
 -- == StoreHouse ==
 CREATE TABLE SH_StoreHouse (ID bigint IDENTITY(1,1), StoreHouseCode varchar(50), StoreHouseName nvarchar(200), DepartmentID varchar(16),
-  ManagerUserID bigint, SHManageUserID bigint, ServiceDepartmentID varchar(2000), IsAutoSyncNc int, NCProjectCode varchar(50), Status int);
+  ManagerUserID bigint, SHManageUserID bigint, ServiceDepartmentID varchar(2000), IsAutoSyncNc int, NCProjectCode varchar(50), NCProjectName nvarchar(200),
+  FinanceCompany varchar(50), Status int);
 CREATE TABLE System_MonthClosing (ID bigint IDENTITY(1,1), DepartmentID varchar(16), ClosingType varchar(10), ClosingYear int, ClosingMonth int,
   IsClosing int, UpdateUserID bigint, UpdateDate datetime);
 CREATE TABLE SH_MaterialClass (ID bigint IDENTITY(1,1), Code varchar(50), ClassName nvarchar(200), ParentID bigint, LayerID int, AncestorID varchar(1000),
@@ -55,10 +56,12 @@ CREATE TABLE SH_StoreHouseBill (ID bigint IDENTITY(1,1), BillNo varchar(50), Buy
   PurveyID bigint, PurveyCompanyName nvarchar(200), IsRed int, IsEstimated int, IsCheck int, CheckUserID bigint, CheckDate datetime,
   TaskCheckStatus int, TaskID bigint, InvoiceNo varchar(50), BillType varchar(20), ManuBillNo varchar(50), ArrivalBillID bigint, FileID bigint,
   RelateDepartmentID varchar(16), BuyBillNo varchar(50), Remark nvarchar(500), CreateUserID bigint, UpdateUserID bigint,
-  CreateDate datetime DEFAULT CURRENT_TIMESTAMP, UpdateDate datetime, NCSyncStatus int, FSUploadStatus int, PushNCBillNo varchar(50), FromBillId bigint);
+  CreateDate datetime DEFAULT CURRENT_TIMESTAMP, UpdateDate datetime, NCSyncStatus int, FSUploadStatus int, PushNCBillNo varchar(50), FromBillId bigint,
+  NCBusinessClassCode varchar(50), NCBusinessDetailCode varchar(50), NCService nvarchar(200), NCCostDeparmetName nvarchar(200), CostDeparmetID varchar(16));
 CREATE TABLE SH_StoreHouseBillDetail (ID bigint IDENTITY(1,1), StoreHouseBillID bigint, OrderID int, MaterialID bigint, BatchNo varchar(50),
   Price decimal(18,6), Amount decimal(18,4), Balance decimal(18,4), NoTaxAmount decimal(18,4), TaxRate varchar(20), NoTaxPrice decimal(18,6),
-  MaterialCategory int, FromDetialID bigint, BackflushDetailId bigint, JCOrderNo varchar(50), AssetCode varchar(50), Remark nvarchar(500), UpdateUserID bigint);
+  MaterialCategory int, FromDetialID bigint, BackflushDetailId bigint, JCOrderNo varchar(50), AssetCode varchar(50), MaterialCategoryS int, MaterialRemark nvarchar(500),
+  Remark nvarchar(500), UpdateUserID bigint);
 CREATE TABLE SH_MaterialBalance (ID bigint IDENTITY(1,1), MaterialID bigint, StoreHouseID bigint, BatchNo varchar(50), Amount decimal(18,4),
   FreezeAmount decimal(18,4) DEFAULT 0, Balance decimal(18,4), Price decimal(18,6), MaterialCategory int, UpdateUserID bigint, UpdateDate datetime);
 CREATE TABLE SH_Material_Returned (ID bigint IDENTITY(1,1), ReturnBillNo varchar(50), IsCheck int, NCSyncStatus int);
@@ -66,6 +69,9 @@ CREATE TABLE SH_Material_Returned_Detail (ID bigint IDENTITY(1,1), ReturnedID bi
 CREATE TABLE SH_InterfaceLog (ID bigint IDENTITY(1,1), BillID bigint, BillNo varchar(100), BillType int, BillTypeName varchar(100), InterfaceType int,
   InterfaceTypeName nvarchar(50), RequestURL varchar(500), RequestTime datetime, RequestMsg ntext, ResponseTime datetime, ResponseMsg ntext, IsSuccess int,
   IsRepushed int DEFAULT 0, CreateTime datetime DEFAULT CURRENT_TIMESTAMP);
+CREATE TABLE SH_NCSyncLog (ID bigint IDENTITY(1,1), BillID bigint, BillDetailIDs varchar(4000), StoreHouseID bigint, BillNo varchar(50), PushBillNo varchar(50),
+  BillType varchar(50), URL varchar(500), XMLData ntext, ReturnData ntext, IsSuccess int, ReturnMessage nvarchar(2000), ReturnErrorCode varchar(50),
+  CreateUserID bigint, CreateTime varchar(50));
 CREATE TABLE SH_GeneratePDF (ID bigint IDENTITY(1,1), NcFileID bigint, BillID bigint, BillNo varchar(50), BillType int, FileName nvarchar(200), AbsUrl nvarchar(1000));
 CREATE TABLE System_MobileTokenKey (UserID varchar(50), UserIDMac varchar(100), NWExID varchar(500), KeyTime datetime);
 

@@ -288,6 +288,36 @@ namespace Enterprise.Tests
         }
 
         [Fact]
+        public void AssetCardsPushToNC()
+        {
+            string url = StubListener.StubHttpHost.Start(int.Parse(System.Configuration.ConfigurationManager.AppSettings["StoreHouseStubPort"]));
+            StubNCAsset.NcAssetService.Register("/nc/asset/add", "/nc/asset/del");
+            SetParam("30502007", "9", url + "/nc/asset/add");
+            Exec("insert into System_ParamValue (ParamTypeID,ParamValueID,ParamValue,ParamValueName) values ('3050202008','1','AB1','日常经营'),('3050202009','1','AD1','物资领用'),('3050200525','5','5','低值易耗品')");
+            Exec("insert into System_Department (DepartmentID,DepartmentName,AncestorName) values ('ASD1','工程部','工程部')");
+            long sh = NewStoreHouse("SHASSET");
+            Exec("update SH_StoreHouse set FinanceCompany='F01',NCProjectName='一期',IsAutoSyncNc=1 where ID=@id", "@id", sh);
+            Exec("insert into SH_Material (MaterialCode,MaterialName,Spec) values ('MAT-AS-1','梯子','2米')");
+            long material = Convert.ToInt64(Query("select ID from SH_Material where MaterialCode='MAT-AS-1'").Rows[0][0]);
+            Exec("insert into SH_StoreHouseBill (BillNo,StoreHouseID,BusinessFlag,DrawDepartmentID,NCBusinessClassCode,NCBusinessDetailCode,InOutOpdate) values ('CK-AS-9',@s,'9005','ASD1','AB1','AD1','2026-11-05')", "@s", sh);
+            long bill = Convert.ToInt64(Query("select ID from SH_StoreHouseBill where BillNo='CK-AS-9'").Rows[0][0]);
+            foreach (string code in new[] { "ZC-9001", "ZC-9002" })
+                Exec("insert into SH_StoreHouseBillDetail (StoreHouseBillID,MaterialID,MaterialCategory,AssetCode,Balance,NoTaxAmount) values (@b,@m,5,@c,113,100)", "@b", bill, "@m", material, "@c", code);
+
+            // One asset card per category 4/5 line, logged as a successful push.
+            Model.NCOutput o = new StoreHouseNCAssetSync().OutBillSubmit(bill, true);
+            Assert.Equal("1", o.SuccessCode);
+            Assert.Equal("CK-AS-9", StubNCAsset.NcAssetService.Cards["ZC-9002"]);
+            Assert.Equal("1", Query("select IsSuccess from SH_NCSyncLog where PushBillNo='CK-AS-9'").Rows[0][0].ToString());
+
+            // Pushed again, NC answers that the cards exist; the push is logged as done, not failed.
+            o = new StoreHouseNCAssetSync().OutBillSubmit(bill, true);
+            Assert.Equal("资产编码ZC-9001已存在", o.Message);
+            Assert.Equal(0, Count("select count(*) from SH_NCSyncLog where PushBillNo='CK-AS-9' and IsSuccess=0"));
+            Assert.Equal("没有需要推送NC的资产信息", new StoreHouseNCAssetSync().OutBillSubmit(-1, true).Message);
+        }
+
+        [Fact]
         public void MaterialQRCodePicture()
         {
             Material m = new Material();
