@@ -318,6 +318,26 @@ namespace Enterprise.Tests
         }
 
         [Fact]
+        public void StockLookups()
+        {
+            long sh = NewStoreHouse("SHSTOCK");
+            Exec("insert into SH_Material (MaterialCode,MaterialName) values ('MAT-ST-1','水泥')");
+            long material = Convert.ToInt64(Query("select ID from SH_Material where MaterialCode='MAT-ST-1'").Rows[0][0]);
+            Exec("insert into SH_MaterialBalance (MaterialID,StoreHouseID,BatchNo,Amount,FreezeAmount,Balance,Price) values (@m,@s,'B1',10,3,100,10)", "@m", material, "@s", sh);
+            Exec("insert into SH_MaterialBalance (MaterialID,StoreHouseID,BatchNo,Amount,Balance,Price) values (@m,@s,'B2',4,40,10)", "@m", material, "@s", sh);
+            StoreHouseBill bill = new StoreHouseBill();
+            // Free stock of the batches is what unapproved issue bills have not frozen.
+            Exec("insert into SH_MaterialBalance (MaterialID,StoreHouseID,BatchNo,Amount,FreezeAmount,Balance,Price) values (@m,@s,'B0',5,5,50,10)", "@m", material, "@s", sh);
+            DataTable batches = bill.QueryMaterialBatch(" AND b.MaterialCode='MAT-ST-1'", "ASC");
+            Assert.Equal(new[] { "B1", "B2" }, batches.Rows.Cast<DataRow>().Select(r => r["BatchNo"].ToString()).ToArray());
+            Assert.Equal(7m, Convert.ToDecimal(batches.Rows[0]["AvailableAmount"]));
+            long issue = NewBill("CK-ST-1", 0);
+            Exec("insert into SH_StoreHouseBillDetail (StoreHouseBillID,MaterialID,BatchNo,Amount,Balance) values (@b,@m,'B1',2,20),(@b,@m,'B2',1.5,15)", "@b", issue, "@m", material);
+            Assert.Equal(3.5m, decimal.Parse(bill.GetMaterialAmount(issue.ToString(), "MAT-ST-1")));
+            Assert.Equal(20m, Convert.ToDecimal(bill.GetMaterialByBatch(issue.ToString(), "MAT-ST-1", "B1").Rows[0]["Balance"]));
+        }
+
+        [Fact]
         public void MaterialQRCodePicture()
         {
             Material m = new Material();
