@@ -76,7 +76,7 @@ namespace Enterprise.Tests
         }
 
         [Fact]
-        public void MaterialAddRefusesDuplicates()
+        public void MaterialRecords()
         {
             Material m = new Material();
             Assert.Equal(100, m.add("MAT-A1", true, "扳手", "1", "8寸", "把", "1", "12.5", "1", "1", "1", "", "0", "BAR-A1", "", "", "", ""));
@@ -87,6 +87,13 @@ namespace Enterprise.Tests
             Assert.Equal(-1000, new Material().add("MAT-A2", true, "扳手", "1", "", "", "", "", "", "1", "1", "", "", "BAR-A1", "", "", "", ""));
             Assert.Equal(-3, new Material().add("MAT-A1", true, "扳手", "1", "", "", "", "", "", "1", "1", "", "", "BAR-A2", "", "", "", ""));
             Assert.Equal(1, Count("select count(*) from SH_Material where MaterialName='扳手'"));
+
+            // Editing keeps its own bar code but may not take another material's.
+            Assert.Equal(100, new Material().add("MAT-A3", true, "钳子", "1", "", "", "", "", "", "1", "1", "", "", "BAR-A3", "", "", "", ""));
+            string id = Query("select ID from SH_Material where MaterialCode='MAT-A1'").Rows[0][0].ToString();
+            Assert.Equal(100, new Material().update(id, "MAT-A1", "活动扳手", "1", "", "", "", "13", "", "1", "2026-11-01", "", "", "BAR-A1", "", "", "", ""));
+            Assert.Equal("活动扳手", Query("select MaterialName from SH_Material where ID=" + id).Rows[0][0].ToString());
+            Assert.Equal(-1000, new Material().update(id, "MAT-A1", "活动扳手", "1", "", "", "", "13", "", "1", "2026-11-01", "", "", "BAR-A3", "", "", "", ""));
         }
 
         [Fact]
