@@ -46,6 +46,9 @@ CREATE TABLE System_MonthClosing (ID bigint IDENTITY(1,1), DepartmentID varchar(
 CREATE TABLE SH_MaterialClass (ID bigint IDENTITY(1,1), Code varchar(50), ClassName nvarchar(200), ParentID bigint, LayerID int, AncestorID varchar(1000),
   AncestorName nvarchar(2000), OrderID int, BusinessLineType varchar(50), BudgetSubjects varchar(200), Remark nvarchar(500), CreateUserID bigint,
   UpdateUserID bigint, CreateDate datetime DEFAULT CURRENT_TIMESTAMP, UpdateDate datetime);
+CREATE TABLE SH_MaterialCostCheckItemClass (ID bigint IDENTITY(1,1), Code varchar(50), ClassName nvarchar(200), FullClassName nvarchar(1000), ParentID bigint,
+  LayerID int, OrderID int, AncestorID varchar(1000), Remark nvarchar(500));
+CREATE TABLE SH_MaterialCostCheckItem (ID bigint IDENTITY(1,1), ItemCode varchar(50), ItemName nvarchar(200), ClassID bigint);
 CREATE TABLE SH_Material (ID bigint IDENTITY(1,1), MaterialCode varchar(50), MaterialName nvarchar(200), MaterialClassID bigint, Spec nvarchar(200),
   Unit nvarchar(50), CostArithmetic varchar(20), RefPrice decimal(18,4), MaterialType varchar(20), AmountLow decimal(18,4), AmountHigh decimal(18,4),
   MaterialBarCode varchar(100), FileID varchar(50), Brand nvarchar(100), Package varchar(50), MinOrder varchar(50), IsDisable int, ischeck int,

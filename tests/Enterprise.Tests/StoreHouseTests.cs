@@ -76,6 +76,21 @@ namespace Enterprise.Tests
         }
 
         [Fact]
+        public void CostCheckClassesAndItems()
+        {
+            Exec("insert into SH_MaterialCostCheckItemClass (Code,ClassName,ParentID,LayerID,OrderID) values ('CC1','维修费',0,1,1)");
+            string parent = Query("select ID from SH_MaterialCostCheckItemClass where Code='CC1'").Rows[0][0].ToString();
+            Exec("insert into SH_MaterialCostCheckItemClass (Code,ClassName,ParentID,LayerID,OrderID) values ('CC2','电梯维修',@p,2,1)", "@p", parent);
+            Exec("insert into SH_MaterialCostCheckItem (ItemCode,ItemName,ClassID) values ('CI1','曳引机',@p)", "@p", parent);
+
+            // The pick list shows each class under its parent, indented by layer.
+            System.Web.UI.WebControls.DropDownList list = new System.Web.UI.WebControls.DropDownList();
+            new MaterialCostCheckClass().addTree(list, new MaterialCostCheckClassTree().Root);
+            Assert.Equal(new[] { "(CC1)维修费", "--(CC2)电梯维修" }, list.Items.Cast<System.Web.UI.WebControls.ListItem>().Select(i => i.Text).ToArray());
+            Assert.Equal("维修费", new MaterialCostCheckItem().QueryMaterialCostCheckItem(" AND a.ItemCode='CI1'").Rows[0]["ClassName"].ToString());
+        }
+
+        [Fact]
         public void MaterialRecords()
         {
             Material m = new Material();
