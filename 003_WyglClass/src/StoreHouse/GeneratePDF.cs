@@ -229,7 +229,7 @@ namespace WyglClass.StoreHouse
                         doc_b.Write(BelleRia.Base.PublicFuction.CNullToDec(rw["NoTaxAmount"]).ToString("F2"));
                         doc_b.MoveToCell(idx, insertRow, 9, 0);
                         doc_b.Write(BelleRia.Base.PublicFuction.CNullToDec(rw["TaxMoney"]).ToString("F2"));
-                        doc_b.MoveToCell(idx, insertRow, 9, 0);
+                        doc_b.MoveToCell(idx, insertRow, 10, 0);
                         doc_b.Write(BelleRia.Base.PublicFuction.CNullToStr(rw["Remark"]));
                     }
                     // BillType 1 is stored with the generated-PDF record so DelGeneratePDF knows
