@@ -48,9 +48,6 @@ CREATE TABLE BPM_标准_物料申购审核 (TaskID INT, RecordID BIGINT, IsEditM
 -- Business tables the handlers change
 CREATE TABLE Sales_ManagerMonthOpLog (ID BIGINT IDENTITY(1,1), UserID BIGINT, TaskID INT, OpDate DATETIME);
 CREATE TABLE Wygl_Equip_MaintainPlanPrimary (ID BIGINT IDENTITY(1,1), IsAudit INT, CheckTaskID INT, AuditDate VARCHAR(50));
-CREATE TABLE SH_StoreHouseBill (ID BIGINT, StoreHouseID BIGINT, TaskID VARCHAR(50), TaskCheckStatus INT, IsCheck INT, CheckUserID VARCHAR(50), CheckDate DATETIME, DrawUserID BIGINT, DrawUName NVARCHAR(100), DrawDepartmentID VARCHAR(100), CostDeparmetID VARCHAR(100), InOutOpdate VARCHAR(10));
-CREATE TABLE SH_StoreHouseBillDetail (ID BIGINT, StoreHouseBillID BIGINT, MaterialID BIGINT, Amount DECIMAL(18,4), FromDetialID BIGINT, BatchNo VARCHAR(100));
-CREATE TABLE SH_MaterialBalance (StoreHouseID BIGINT, MaterialID BIGINT, BatchNo VARCHAR(100), FreezeAmount DECIMAL(18,4));
 CREATE TABLE SH_MaterialApplyBuyBill (ID BIGINT, TaskID INT, IsCheck INT, CheckDate DATETIME, CheckerID BIGINT, ApproveDate DATETIME, ApproveResult INT, ApproverID BIGINT, BudgetPlanID NVARCHAR(50), BudgetPlanName NVARCHAR(100), BudgetItemCode NVARCHAR(50), BudgetItemName NVARCHAR(100));
 CREATE TABLE SH_MaterialApplyBuyBillDetail (ID BIGINT, MaterialApplyBuyBillID BIGINT, Price DECIMAL(18,4), CheckPrice DECIMAL(18,4));
 CREATE TABLE Wygl_BPM_ShouldChargeDiscount (TaskID INT, DBID INT);
@@ -65,6 +62,46 @@ CREATE TABLE Fin_ForeignBudgetFrozen (ForeignID NVARCHAR(50), PlanID NVARCHAR(50
 
 
 -- == StoreHouse ==
+CREATE TABLE SH_StoreHouse (ID bigint IDENTITY(1,1), StoreHouseCode varchar(50), StoreHouseName nvarchar(200), DepartmentID varchar(16),
+  ManagerUserID bigint, SHManageUserID bigint, ServiceDepartmentID varchar(2000), IsAutoSyncNc int, NCProjectCode varchar(50), NCProjectName nvarchar(200),
+  FinanceCompany varchar(50), Status int);
+CREATE TABLE System_MonthClosing (ID bigint IDENTITY(1,1), DepartmentID varchar(16), ClosingType varchar(10), ClosingYear int, ClosingMonth int,
+  IsClosing int, UpdateUserID bigint, UpdateDate datetime);
+CREATE TABLE SH_MaterialClass (ID bigint IDENTITY(1,1), Code varchar(50), ClassName nvarchar(200), ParentID bigint, LayerID int, AncestorID varchar(1000),
+  AncestorName nvarchar(2000), OrderID int, BusinessLineType varchar(50), BudgetSubjects varchar(200), Remark nvarchar(500), CreateUserID bigint,
+  UpdateUserID bigint, CreateDate datetime DEFAULT CURRENT_TIMESTAMP, UpdateDate datetime);
+CREATE TABLE SH_MaterialCostCheckItemClass (ID bigint IDENTITY(1,1), Code varchar(50), ClassName nvarchar(200), FullClassName nvarchar(1000), ParentID bigint,
+  LayerID int, OrderID int, AncestorID varchar(1000), Remark nvarchar(500));
+CREATE TABLE SH_MaterialCostCheckItem (ID bigint IDENTITY(1,1), ItemCode varchar(50), ItemName nvarchar(200), ClassID bigint);
+CREATE TABLE SH_Material (ID bigint IDENTITY(1,1), MaterialCode varchar(50), MaterialName nvarchar(200), MaterialClassID bigint, Spec nvarchar(200),
+  Unit nvarchar(50), CostArithmetic varchar(20), RefPrice decimal(18,4), MaterialType varchar(20), AmountLow decimal(18,4), AmountHigh decimal(18,4),
+  MaterialBarCode varchar(100), FileID varchar(50), Brand nvarchar(100), Package varchar(50), MinOrder varchar(50), IsDisable int, ischeck int,
+  MaterialCategory int, ApplyRange varchar(200), ECommerceID varchar(50), OtherMaterialCode varchar(50), SupplierFlag varchar(20), FileURL nvarchar(500),
+  Remark nvarchar(500), CreateUserID bigint, UpdateUserID bigint, CreateDate datetime DEFAULT CURRENT_TIMESTAMP, UpdateDate datetime);
+CREATE TABLE SH_StoreHouseBill (ID bigint IDENTITY(1,1), BillNo varchar(50), BuyBillID bigint, MaterialBuyBillID bigint, StoreHouseID bigint,
+  InStoreHouseID bigint, InOutOpdate datetime, BusinessFlag varchar(10), InOutUserID bigint, DrawUserID bigint, DrawDepartmentID varchar(16),
+  PurveyID bigint, PurveyCompanyName nvarchar(200), IsRed int, IsEstimated int, IsCheck int, CheckUserID bigint, CheckDate datetime,
+  TaskCheckStatus int, TaskID bigint, InvoiceNo varchar(50), BillType varchar(20), ManuBillNo varchar(50), ArrivalBillID bigint, FileID bigint,
+  RelateDepartmentID varchar(16), BuyBillNo varchar(50), Remark nvarchar(500), CreateUserID bigint, UpdateUserID bigint,
+  CreateDate datetime DEFAULT CURRENT_TIMESTAMP, UpdateDate datetime, NCSyncStatus int, FSUploadStatus int, PushNCBillNo varchar(50), FromBillId bigint,
+  NCBusinessClassCode varchar(50), NCBusinessDetailCode varchar(50), NCService nvarchar(200), NCCostDeparmetName nvarchar(200), CostDeparmetID varchar(16),
+  DrawUName nvarchar(100));
+CREATE TABLE SH_StoreHouseBillDetail (ID bigint IDENTITY(1,1), StoreHouseBillID bigint, OrderID int, MaterialID bigint, BatchNo varchar(50),
+  Price decimal(18,6), Amount decimal(18,4), Balance decimal(18,4), NoTaxAmount decimal(18,4), TaxRate varchar(20), NoTaxPrice decimal(18,6),
+  MaterialCategory int, FromDetialID bigint, BackflushDetailId bigint, JCOrderNo varchar(50), AssetCode varchar(50), MaterialCategoryS int, MaterialRemark nvarchar(500),
+  Remark nvarchar(500), UpdateUserID bigint);
+CREATE TABLE SH_MaterialBalance (ID bigint IDENTITY(1,1), MaterialID bigint, StoreHouseID bigint, BatchNo varchar(50), Amount decimal(18,4),
+  FreezeAmount decimal(18,4) DEFAULT 0, Balance decimal(18,4), Price decimal(18,6), MaterialCategory int, UpdateUserID bigint, UpdateDate datetime);
+CREATE TABLE SH_Material_Returned (ID bigint IDENTITY(1,1), ReturnBillNo varchar(50), IsCheck int, NCSyncStatus int);
+CREATE TABLE SH_Material_Returned_Detail (ID bigint IDENTITY(1,1), ReturnedID bigint, StoreHouseBillDetailID bigint, Amount decimal(18,4));
+CREATE TABLE SH_InterfaceLog (ID bigint IDENTITY(1,1), BillID bigint, BillNo varchar(100), BillType int, BillTypeName varchar(100), InterfaceType int,
+  InterfaceTypeName nvarchar(50), RequestURL varchar(500), RequestTime datetime, RequestMsg ntext, ResponseTime datetime, ResponseMsg ntext, IsSuccess int,
+  IsRepushed int DEFAULT 0, CreateTime datetime DEFAULT CURRENT_TIMESTAMP);
+CREATE TABLE SH_NCSyncLog (ID bigint IDENTITY(1,1), BillID bigint, BillDetailIDs varchar(4000), StoreHouseID bigint, BillNo varchar(50), PushBillNo varchar(50),
+  BillType varchar(50), URL varchar(500), XMLData ntext, ReturnData ntext, IsSuccess int, ReturnMessage nvarchar(2000), ReturnErrorCode varchar(50),
+  CreateUserID bigint, CreateTime varchar(50));
+CREATE TABLE SH_GeneratePDF (ID bigint IDENTITY(1,1), NcFileID bigint, BillID bigint, BillNo varchar(50), BillType int, FileName nvarchar(200), AbsUrl nvarchar(1000));
+CREATE TABLE System_MobileTokenKey (UserID varchar(50), UserIDMac varchar(100), NWExID varchar(500), KeyTime datetime);
 
 
 -- == Tenement, House, HR, Quality, Survey ==
