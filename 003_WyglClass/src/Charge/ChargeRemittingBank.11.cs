@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using BelleRia;
 using System.Data.SqlClient;
-using nsWebService;
 namespace WyglClass.Charge
 {
     /// <summary>
