@@ -6,35 +6,20 @@ using System.Net.NetworkInformation;
 using System.Text;
 using System.Threading;
 using System.Collections.Generic;
-using System.Runtime.Serialization.Json;
-using System.ServiceModel;
 using System.ServiceModel.Channels;
 using System.ServiceModel.Dispatcher;
-using System.Web.Services;
-using System.Security.Cryptography;
 using System.Security.Cryptography.Xml;
-using System.Security.Cryptography.X509Certificates;
 using System.Xml;
 using System.Net.Sockets;
 using System.Security.Cryptography.Pkcs;
-using javax.xml.crypto;
 using ikvm.extensions;
 using BelleRia.Base;
 using BelleRia;
-using System.Net.Security;
 using Newtonsoft.Json;
 using cfbs.api;
-using com.ece.ocx.service;
-using Newtonsoft.Json.Linq;
-using Tools.LogCenter;
-using ObteLix.LogCenter;
-using SDKClassLibrary;
-using System.Windows.Forms;
-using com.pay.eba.demo;
 using BelleRia.Ado;
 using System.Web;
 using System.Data.SqlClient;
-using CfbsAPI;
 
 namespace WyglClass.Charge
 {

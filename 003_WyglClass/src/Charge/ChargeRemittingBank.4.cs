@@ -13,7 +13,7 @@ namespace WyglClass.Charge
     using System.Data.SqlClient;
     using System.Text;
 
-    public class ChargeRemittingBank : PaginationQuery
+    public partial class ChargeRemittingBank : PaginationQuery
     {
         private static string ConnectionString;
         private static SqlConnection conn;

@@ -10,14 +10,11 @@ using BelleRia.Ado;
 using System.Xml;
 using System.IO;
 using System.Text;
-using Aspose.Words;
 using cfbs.api;
 using BelleRia.Log;
-using TrustPayClient;
 using BelleRia.Tools;
 using Newtonsoft.Json;
 using System.Linq;
-using WebApiProCli;
 namespace WyglClass.Charge
 {
     public partial class ChargeRemittingBank : BelleRia.PaginationQuery

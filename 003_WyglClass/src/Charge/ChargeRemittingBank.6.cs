@@ -4,70 +4,41 @@ using BelleRia.Base;
 using BelleRia;
 using System.Data.SqlClient;
 using System.Data;
-using CollectionService;
 using System.Data.SqlTypes;
-using Aspose.Cells;
 using System.IO;
 using BelleRia.Log;
 using BelleRia.Ado;
-using BelleRia.Ext;
-using WyglClass.CacheDog;
 using System.Net;
 using System.Net.Http;
 using ikvm.extensions;
 
 using System.Net.Http.Headers;
 using System.Web;
-using System.ServiceModel;
-using ICSharpCode.SharpZipLib.Zip;
 using System.Xml;
 using Newtonsoft.Json;
 using System.Data.Common;
-using System.Web.Services;
-using Newtonsoft.Json.Linq;
-using InvoiceBaiWang;
-using Aspose.Words;
 
-using SODAClass;
 using System.Linq;
-using Microsoft.SqlServer.Server;
-using System.Transactions;
 using BelleRia.Ado;
 using System.Security.Cryptography;
-using THOK.Wsdl;
 
 using System.Net;
 
 
-using com.sun.tools.javac;
 
-using CollectionGateWay;
 
-using System.EnterpriseServices;
 using System.Runtime.InteropServices;
 
-using ThoughtWorks.QRCode.Codec;
-using NuGet;
-using System.Drawing.Imaging;
-using com.sun.org.apache.xpath.@internal.operations;
-using com.sun.org.apache.regexp.@internal;
-using com.sun.corba.se.impl.resolver;
-using com.sun.org.apache.bcel.@internal.generic;
 using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.Security;
 using System.Text;
-using com.sun.xml.@internal.ws.policy;
-using com.sun.xml.@internal.fastinfoset.sax;
 
-using IcbcRateLimit.Client.sdk.response;
 using System.Runtime.CompilerServices;
 
 using Org.BouncyCastle.Crypto;
 using BelleRia.Ado;
 using System.Linq.Expressions;
-using System.Data.Entity;
 
-using WyglClass.Property;
 using sdk_cop;
 using com.abc.trustpay.client;
 using com.abc.trustpay.client.ebus;

@@ -8,17 +8,9 @@ using BelleRia.Base;
 using System.Data;
 using BelleRia;
 using BelleRia.Ado;
-using GetkfxxLib;
-using RemittingLib;
-using AuthUIL;
-using WyglClass.Charge;
 using System.Data.SqlClient;
 using Newtonsoft.Json;
-using ICSharpCode.SharpZipLib.Zip;
-using System.Security.Cryptography;
 using BelleRia.Log;
-using WyglClass.QueryMonths;
-using Wyglf.WebSever;
 using cfbs.api;
 using System.IO;
 using ikvm.extensions;
@@ -779,9 +771,5 @@ namespace WyglClass.Charge
             return dt;
         }
 
-        private static string EscapeSqlText(string value)
-        {
-            return value == null ? null : value.Replace("'", "''");
-        }
     }
 }

@@ -1,6 +1,3 @@
-using java.security;
-using java.security.interfaces;
-using java.security.spec;
 using System;
 using System.Data;
 using System.Data.SqlClient;
@@ -8,22 +5,14 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Runtime.Remoting.Metadata.W3cXsd2001;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Web;
 using System.Xml;
-using System.Xml.XPath;
-using Aspose.Words.Drawing.Charts;
 using BelleRia;
 using BelleRia.Ado;
 using BelleRia.Base;
 using ikvm.extensions;
 using Newtonsoft.Json;
-using SDKClassLibrary;
-using WyglClass.DAO;
-using java.util;
-using WyglClass.Entity;
 namespace WyglClass.Charge
 {
     /// <summary>

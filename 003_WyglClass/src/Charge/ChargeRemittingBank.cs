@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
 using System.Linq;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using BelleRia;
