@@ -626,6 +626,11 @@ namespace WyglClass.Charge
             ReturnCode returnCode = DataSource.Execute(conn, sql);
         }
 
+        public void SetFail(long ID, string connString)
+        {
+            SetFail(ID, new SqlConnection(PublicFuction.Decrypt(connString)));
+        }
+
         /// <summary>
         /// BiztranDelete 托收撤销
         /// </summary>

@@ -20,6 +20,14 @@ namespace WyglClass.Charge
         private static ILogger dbLog;
         private static SystemParamValue sp;
 
+        static ChargeRemittingBank()
+        {
+            ConnectionString = PublicFuction.Decrypt(ConfigurationSettings.AppSettings["ConnectionString"]);
+            conn = new SqlConnection(ConnectionString);
+            dbLog = new DBLogger();
+            sp = new SystemParamValue();
+        }
+
         public string TrustPay(string Condition, int Flag)
         {
             string str_result = "托收单产生成功，请到回盘页面审核确认后发送托收单";
@@ -282,6 +290,26 @@ namespace WyglClass.Charge
             catch (Exception)
             {
             }
+        }
+
+        // The status and remark of every detail of batch ID, in the batch's own database.
+        public void TrustPayFail3(string connString, long ID, string Remark, int KStatus)
+        {
+            try
+            {
+                ParameterList parameterList = new ParameterList();
+                parameterList.addParameter("@Remark", SqlDbType.VarChar, 0, Remark ?? string.Empty);
+                string condition = string.Concat(new object[] { "  update Wygl_Charge_KftRemittingBankDetail  set KStatus=", KStatus, ", UpdateTime=Getdate(),UpdateUserID=", SystemUsers.UserID, ",Remark=@Remark  where KftID=", ID });
+                ReturnCode code = DataSource.Execute(new SqlConnection(PublicFuction.Decrypt(connString)), condition, parameterList);
+            }
+            catch (Exception)
+            {
+            }
+        }
+
+        public void TrustPayFail4(string connString, long ID, string Remark, int KStatus)
+        {
+            this.TrustPayFail3(connString, ID, Remark, KStatus);
         }
 
         public void TrustPayFail(long ID, string Remark, int KStatus)

@@ -18,6 +18,13 @@ namespace WyglClass.Charge
 {
     public partial class ChargeRemittingBank : PaginationQuery
     {
+        // The listening socket, the link to the bank, and the bank's replies by code, shared by all instances.
+        private static Socket ServerSocket;
+        private static Socket ClientSocket;
+        private static List<string> receiveListPay = new List<string>();
+        private static List<string> receiveListLogin = new List<string>();
+        private static List<string> receiveListSign = new List<string>();
+
         public DataTable GetYWDH(SqlConnection conn)
         {
             string sql = "select ParamValue from System_ParamValue with(nolock) where ParamTypeID='3035250520' and ParamValueID=1";

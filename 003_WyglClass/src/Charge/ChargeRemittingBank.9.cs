@@ -1044,7 +1044,7 @@ namespace WyglClass.Charge
                 {
                 Action a = () =>
                 {
-                    AgentPayment11_fiter(url, msg);
+                    AgentPaymentMul(msg, url, port);
                 };
                 a.BeginInvoke(null, null);
                 if (i % 5 == 4)
