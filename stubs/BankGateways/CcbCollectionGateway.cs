@@ -1,5 +1,5 @@
 // Stand-in for CCB's (建行) collection gateway that TrustPaySend2 posts each debit line to (query string:
-// ACCNO, RemittingBankMoney, ...): debits the Ledger and answers {respid, respmsg} ("0000" when debited).
+// ACCNO, RemittingBankMoney, ...): debits the Ledger and answers {respid, respmsg} ("00" when debited).
 using System.Globalization;
 using System.Net;
 using Newtonsoft.Json;
@@ -15,7 +15,7 @@ namespace BankGateways
             decimal amount;
             string error = decimal.TryParse(request.QueryString["RemittingBankMoney"], NumberStyles.Number, CultureInfo.InvariantCulture, out amount)
                 ? Ledger.Debit(request.QueryString["ACCNO"], amount) : "金额错误";
-            return JsonConvert.SerializeObject(new { respid = error == null ? "0000" : "E001", respmsg = error ?? "扣款成功" });
+            return JsonConvert.SerializeObject(new { respid = error == null ? "00" : "E001", respmsg = error ?? "扣款成功" });
         }
     }
 }
