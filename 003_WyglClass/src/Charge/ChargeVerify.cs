@@ -7,6 +7,7 @@ using System.IO;
 using ICSharpCode.SharpZipLib.Zip;
 using ICSharpCode.SharpZipLib;
 using BelleRia.Base;
+using Newtonsoft.Json.Linq;
 using System.Xml;
 
 namespace WyglClass.Charge
