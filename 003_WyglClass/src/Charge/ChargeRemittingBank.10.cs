@@ -372,9 +372,9 @@ namespace WyglClass.Charge
         /// </summary>
         public void AgentPayment2(long ID, DataRow dr, string batno, string connString, string url, string port, string sysID, string key, long UserID)
         {
+            SqlConnection tempConn = new SqlConnection(PublicFuction.Decrypt(connString));
             try
             {
-                SqlConnection tempConn = new SqlConnection(PublicFuction.Decrypt(connString));
                 var contractid = PublicFuction.CNullToStr(dr["ContractNo"]);
                 var custBankno = PublicFuction.CNullToStr(dr["CustBankno"]);//客户联行号
                 var custAccNo = PublicFuction.CNullToStr(dr["CustaccNo"]);//入账账号
@@ -557,9 +557,9 @@ namespace WyglClass.Charge
             }
             catch (System.Exception e)
             {
-                // Any exception marks the detail as failed on the shared conn, without rolling
+                // Any exception marks the detail as failed in the batch's database, without rolling
                 // back the remittance.
-                TrustPayFail(conn, PublicFuction.CNullToInt64(dr["ID"]), e.Message, 2);
+                TrustPayFail(tempConn, PublicFuction.CNullToInt64(dr["ID"]), e.Message, 2);
             }
         }
 

@@ -346,9 +346,9 @@ namespace WyglClass.Charge
 
         public void AgentPayment(DataRow dr, string batno, string connString, long UserID)
         {
+            SqlConnection conn = new SqlConnection(PublicFuction.Decrypt(connString));
             try
             {
-                SqlConnection conn = new SqlConnection(PublicFuction.Decrypt(connString));
                 AgentPaymentRequest request = new AgentPaymentRequest();
                 request.dicRequest["OrderDate"] = DateTime.Now.ToString("yyyy/MM/dd");
                 request.dicRequest["OrderTime"] = DateTime.Now.ToString("HH:mm:ss");
