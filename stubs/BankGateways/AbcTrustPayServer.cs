@@ -21,6 +21,10 @@ namespace BankGateways
         private readonly List<string[]> settled = new List<string[]>();
         private readonly Random random = new Random();
 
+        public AbcTrustPayServer(string url) : base(url)
+        {
+        }
+
         protected override string Handle(HttpListenerRequest request, string body)
         {
             JObject o = JObject.Parse(body);

@@ -15,13 +15,22 @@ namespace BankGateways
 
         public string Url { get; private set; }
 
-        protected GatewayListener()
+        /// <summary>Listens on a free port of 127.0.0.1.</summary>
+        protected GatewayListener() : this(null)
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            Url = "http://127.0.0.1:" + port + "/";
+        }
+
+        /// <summary>Listens on the given http://127.0.0.1:port/ address (a setting's value).</summary>
+        protected GatewayListener(string url)
+        {
+            if (url == null)
+            {
+                var probe = new TcpListener(IPAddress.Loopback, 0);
+                probe.Start();
+                url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
+                probe.Stop();
+            }
+            Url = url;
             listener.Prefixes.Add(Url);
             listener.Start();
             new Thread(Loop) { IsBackground = true }.Start();
