@@ -22,6 +22,7 @@ CREATE TABLE Wygl_Charge_ChargeRemittingBankFileSet (ID bigint IDENTITY(1,1), Pr
   TotalFileName nvarchar(100), TotalFileStyle nvarchar(200), FileType nvarchar(10), FieldNameList varchar(1000), FieldValueList varchar(1000), FieldTypeList varchar(1000),
   FieldLengthList varchar(1000), FieldDecimalList varchar(1000));
 CREATE TABLE CRM_HouseInfo (ID bigint, ResName nvarchar(200), ancestorid varchar(500), SubHouseID bigint, DBID bigint, isdelete int);
+CREATE TABLE Wygl_Charge_ChargeRemittingBank (ID bigint IDENTITY(1,1), KftID bigint, KftDetailID bigint, BankType int);
 CREATE TABLE Wygl_Charge_ChargeRemittingBankExcelSet (ID bigint IDENTITY(1,1), WithholdingUnitID bigint);
 CREATE TABLE Wygl_Charge_KftRemittingBank (ID bigint IDENTITY(1,1), BatNo varchar(50), KStatus int, DBID varchar(20), CreateUserID bigint, totalmoney decimal(18,2), totalNum int);
 CREATE TABLE Wygl_Charge_KftRemittingBankDetail (ID bigint IDENTITY(1,1), KftID bigint, Lstno int, HouseID bigint, ContractNo varchar(100), PayMoney decimal(18,2), KStatus int,

@@ -4,7 +4,7 @@
 using System;
 using System.Collections.Generic;
 using System.Net;
-using System.Web;
+using System.Linq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 
@@ -18,7 +18,8 @@ namespace BankGateways
 
         protected override string Handle(HttpListenerRequest request, string body)
         {
-            var form = HttpUtility.ParseQueryString(body);
+            var form = body.Split('&').Select(p => p.Split(new[] { '=' }, 2))
+                .ToDictionary(p => Uri.UnescapeDataString(p[0]), p => Uri.UnescapeDataString(p.Length > 1 ? p[1].Replace('+', ' ') : ""));
             JObject biz = JObject.Parse(form["biz_content"]);
             Func<string, string> get = k => (string)biz[k] ?? "";
             int code = 0;
