@@ -42,6 +42,20 @@ namespace Enterprise.Tests
             Assert.Equal(-999, rc.Code);
         }
 
+        // BK-18: without a stored layout the bank file is named after the built-in one, detail or total, in the
+        // export folder of the batch date and house.
+        [Fact]
+        public void RemittingFileOfTheDefaultLayout()
+        {
+            WebHost.SignIn(1, "tester", "tester");
+            var item = new ChargeRemittingBankFileSetItem();
+            string detail = item.GetRemittingFile((int)ChargeRemittingBankFileSetItem.RemittingFileStyle.Detail, 3, 12, "2026-03-01");
+            string total = item.GetRemittingFile((int)ChargeRemittingBankFileSetItem.RemittingFileStyle.Total, 3, 12, "2026-03-01");
+            Assert.EndsWith(@"\upload\file\RemittingBank\2026-03-01_12\15010047.dat", detail);
+            Assert.EndsWith(@"\upload\file\RemittingBank\2026-03-01_12\15010047.tot", total);
+            Assert.Equal("txt", item.FileType);
+        }
+
         // BK-19: a run is recorded for the precinct's merchant and day (status 1, started); with that day's statement
         // already imported nothing is fetched again. query lists the runs of that precinct and day, newest first.
         [Fact]
