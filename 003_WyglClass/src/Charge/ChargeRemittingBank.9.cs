@@ -442,12 +442,13 @@ namespace WyglClass.Charge
                         {
                             var dr = dtdetail.Rows[i];
                             var bst = PublicFuction.CNullToStr(dtMaster.Rows[0]["BatNo"]);
+                            string rowUrl = url;
                             Action a = () =>
                             {
                                 try
                                 {
                                     HttpHelper h = new HttpHelper();
-                                    url = url + "?ACCNO=" + PublicFuction.CNullToStr(dr["PaymentBankAccount"])
+                                    rowUrl = rowUrl + "?ACCNO=" + PublicFuction.CNullToStr(dr["PaymentBankAccount"])
                                                                + "&PaymentBankName=" + PublicFuction.CNullToStr(dr["PaymentBankName"])
                                                                + "&PaymentLinkNumber=" + PublicFuction.CNullToStr(dr["PaymentLinkNumber"])
                                                                + "&PaymentAccountName=" + PublicFuction.CNullToStr(dr["PaymentAccountName"])
@@ -466,7 +467,7 @@ namespace WyglClass.Charge
                                                                + "&ChargeItem=" + PublicFuction.CNullToStr(dr["ChargeItem"])
                                                                + "&ID=" + PublicFuction.CNullToStr(dr["ID"]) + "&batno=" + bst;
 
-                                    HttpWebResponse response = h.Post(url, null, "application/json;charset=utf-8", null);
+                                    HttpWebResponse response = h.Post(rowUrl, null, "application/json;charset=utf-8", null);
                                     System.IO.StreamReader sr = new System.IO.StreamReader(response.GetResponseStream(), Encoding.GetEncoding("utf-8"));
                                     string respost = sr.ReadToEnd();
                                     response.Close();
@@ -483,7 +484,7 @@ namespace WyglClass.Charge
                                     {
                                         BelleRia.Base.ParameterList pl = new BelleRia.Base.ParameterList();
                                         pl.addParameter("@ID", SqlDbType.BigInt, 0, ID);
-                                        pl.addParameter("@ReqUrl", SqlDbType.NVarChar, 0, url);
+                                        pl.addParameter("@ReqUrl", SqlDbType.NVarChar, 0, rowUrl);
                                         pl.addParameter("@Content", SqlDbType.NVarChar, 0, "");
                                         pl.addParameter("@RespContent", SqlDbType.NVarChar, 0, respost);
                                         pl.addParameter("@batchid", SqlDbType.NVarChar, 0, bst);
