@@ -182,7 +182,7 @@ namespace WyglClass.Charge
             // not match.
             string parms = "appid=" + appid + "&cusid=" + cusid + "&date=" + date + "&key=" + key + "&randomstr=" + randomstr;
             string sign = BelleRia.Util.MD5_32(parms).ToUpper();
-            parms = parms + "&sign=" + sign;
+            parms = parms.Replace("&key=" + key, "") + "&sign=" + sign;
 
             try
             {
