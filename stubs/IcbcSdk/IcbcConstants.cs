@@ -1,8 +1,0 @@
-// Stand-in for the ICBC open-platform SDK (namespace sdk_cop): only the members the bank code calls.
-namespace sdk_cop
-{
-    public class IcbcConstants
-    {
-        public const string SIGN_TYPE_RSA2 = "RSA2";
-    }
-}
