@@ -383,7 +383,7 @@ namespace WyglClass.Charge
         {
             string re_mes = "托收单产生成功，请到快付通回盘页面确认后发送托收单";
             string batnoString = DateTime.Now.ToString("yyyyMMdd");
-            int acpid = 1;
+            int acpid = 0;
             List<BatchTrnDetailEntity> entitylist = new List<BatchTrnDetailEntity>();
             try
             {

@@ -33,9 +33,9 @@ namespace WyglClass.Charge
             // for example "20240105".
             string result = "";
             string batNo = DateTime.Now.ToString("yyyyMMdd");
-            // ID stays 1 until InsertBatchAcp returns a row. A failure before that point makes
-            // SetFail and SetException act on ID 1.
-            int ID = 1;
+            // ID stays 0 until InsertBatchAcp returns a row, so a failure before that point marks
+            // no order.
+            int ID = 0;
             List<BatchTrnDetailEntity> lstDetail = new List<BatchTrnDetailEntity>();
             try
             {
