@@ -6,35 +6,20 @@ using System.Net.NetworkInformation;
 using System.Text;
 using System.Threading;
 using System.Collections.Generic;
-using System.Runtime.Serialization.Json;
-using System.ServiceModel;
 using System.ServiceModel.Channels;
 using System.ServiceModel.Dispatcher;
-using System.Web.Services;
-using System.Security.Cryptography;
 using System.Security.Cryptography.Xml;
-using System.Security.Cryptography.X509Certificates;
 using System.Xml;
 using System.Net.Sockets;
 using System.Security.Cryptography.Pkcs;
-using javax.xml.crypto;
 using ikvm.extensions;
 using BelleRia.Base;
 using BelleRia;
-using System.Net.Security;
 using Newtonsoft.Json;
 using cfbs.api;
-using com.ece.ocx.service;
-using Newtonsoft.Json.Linq;
-using Tools.LogCenter;
-using ObteLix.LogCenter;
-using SDKClassLibrary;
-using System.Windows.Forms;
-using com.pay.eba.demo;
 using BelleRia.Ado;
 using System.Web;
 using System.Data.SqlClient;
-using CfbsAPI;
 
 namespace WyglClass.Charge
 {
@@ -387,9 +372,9 @@ namespace WyglClass.Charge
         /// </summary>
         public void AgentPayment2(long ID, DataRow dr, string batno, string connString, string url, string port, string sysID, string key, long UserID)
         {
+            SqlConnection tempConn = new SqlConnection(PublicFuction.Decrypt(connString));
             try
             {
-                SqlConnection tempConn = new SqlConnection(PublicFuction.Decrypt(connString));
                 var contractid = PublicFuction.CNullToStr(dr["ContractNo"]);
                 var custBankno = PublicFuction.CNullToStr(dr["CustBankno"]);//客户联行号
                 var custAccNo = PublicFuction.CNullToStr(dr["CustaccNo"]);//入账账号
@@ -572,9 +557,9 @@ namespace WyglClass.Charge
             }
             catch (System.Exception e)
             {
-                // Any exception marks the detail as failed on the shared conn, without rolling
+                // Any exception marks the detail as failed in the batch's database, without rolling
                 // back the remittance.
-                TrustPayFail(conn, PublicFuction.CNullToInt64(dr["ID"]), e.Message, 2);
+                TrustPayFail(tempConn, PublicFuction.CNullToInt64(dr["ID"]), e.Message, 2);
             }
         }
 

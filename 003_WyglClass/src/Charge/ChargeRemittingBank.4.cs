@@ -13,12 +13,20 @@ namespace WyglClass.Charge
     using System.Data.SqlClient;
     using System.Text;
 
-    public class ChargeRemittingBank : PaginationQuery
+    public partial class ChargeRemittingBank : PaginationQuery
     {
         private static string ConnectionString;
         private static SqlConnection conn;
         private static ILogger dbLog;
         private static SystemParamValue sp;
+
+        static ChargeRemittingBank()
+        {
+            ConnectionString = PublicFuction.Decrypt(ConfigurationSettings.AppSettings["ConnectionString"]);
+            conn = new SqlConnection(ConnectionString);
+            dbLog = new DBLogger();
+            sp = new SystemParamValue();
+        }
 
         public string TrustPay(string Condition, int Flag)
         {
@@ -284,6 +292,26 @@ namespace WyglClass.Charge
             }
         }
 
+        // The status and remark of every detail of batch ID, in the batch's own database.
+        public void TrustPayFail3(string connString, long ID, string Remark, int KStatus)
+        {
+            try
+            {
+                ParameterList parameterList = new ParameterList();
+                parameterList.addParameter("@Remark", SqlDbType.VarChar, 0, Remark ?? string.Empty);
+                string condition = string.Concat(new object[] { "  update Wygl_Charge_KftRemittingBankDetail  set KStatus=", KStatus, ", UpdateTime=Getdate(),UpdateUserID=", SystemUsers.UserID, ",Remark=@Remark  where KftID=", ID });
+                ReturnCode code = DataSource.Execute(new SqlConnection(PublicFuction.Decrypt(connString)), condition, parameterList);
+            }
+            catch (Exception)
+            {
+            }
+        }
+
+        public void TrustPayFail4(string connString, long ID, string Remark, int KStatus)
+        {
+            this.TrustPayFail3(connString, ID, Remark, KStatus);
+        }
+
         public void TrustPayFail(long ID, string Remark, int KStatus)
         {
             try
@@ -318,9 +346,9 @@ namespace WyglClass.Charge
 
         public void AgentPayment(DataRow dr, string batno, string connString, long UserID)
         {
+            SqlConnection conn = new SqlConnection(PublicFuction.Decrypt(connString));
             try
             {
-                SqlConnection conn = new SqlConnection(PublicFuction.Decrypt(connString));
                 AgentPaymentRequest request = new AgentPaymentRequest();
                 request.dicRequest["OrderDate"] = DateTime.Now.ToString("yyyy/MM/dd");
                 request.dicRequest["OrderTime"] = DateTime.Now.ToString("HH:mm:ss");

@@ -8,17 +8,9 @@ using BelleRia.Base;
 using System.Data;
 using BelleRia;
 using BelleRia.Ado;
-using GetkfxxLib;
-using RemittingLib;
-using AuthUIL;
-using WyglClass.Charge;
 using System.Data.SqlClient;
 using Newtonsoft.Json;
-using ICSharpCode.SharpZipLib.Zip;
-using System.Security.Cryptography;
 using BelleRia.Log;
-using WyglClass.QueryMonths;
-using Wyglf.WebSever;
 using cfbs.api;
 using System.IO;
 using ikvm.extensions;
@@ -26,6 +18,13 @@ namespace WyglClass.Charge
 {
     public partial class ChargeRemittingBank : PaginationQuery
     {
+        // The listening socket, the link to the bank, and the bank's replies by code, shared by all instances.
+        private static Socket ServerSocket;
+        private static Socket ClientSocket;
+        private static List<string> receiveListPay = new List<string>();
+        private static List<string> receiveListLogin = new List<string>();
+        private static List<string> receiveListSign = new List<string>();
+
         public DataTable GetYWDH(SqlConnection conn)
         {
             string sql = "select ParamValue from System_ParamValue with(nolock) where ParamTypeID='3035250520' and ParamValueID=1";
@@ -779,9 +778,5 @@ namespace WyglClass.Charge
             return dt;
         }
 
-        private static string EscapeSqlText(string value)
-        {
-            return value == null ? null : value.Replace("'", "''");
-        }
     }
 }
