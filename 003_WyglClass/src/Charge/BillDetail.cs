@@ -1,4 +1,3 @@
-using ExtServiceFPQBWS;
 
 namespace WyglClass.Charge
 {

@@ -3,13 +3,10 @@ using BelleRia.Base;
 using System.Configuration;
 using System.Data;
 using System.Data.SqlClient;
-using Aspose.Words;
 using System.Drawing.Imaging;
 using BelleRia.Ado;
-using WyglClass.Class;
 using System.Web;
 using System.Web.Services;
-using SzftInvoiceStandard;
 namespace WyglClass.Charge
 {
     public partial class BillTax

@@ -1,6 +1,6 @@
 using System;
 using System.Linq;
-using BelleRia.DataSource;
+using BelleRia;
 using BelleRia.Base;
 using System.Data.SqlClient;
 using System.Data;
@@ -12,7 +12,7 @@ namespace WyglClass.Charge
     /// prepayments through stored procedures. Most methods can target the default database or a
     /// partition database chosen by DBID.
     /// </summary>
-    public class BillTax
+    public partial class BillTax
     {
 
         /// <summary>
@@ -217,7 +217,7 @@ namespace WyglClass.Charge
             ParamList.addParameter("@PurveyCompanyID", SqlDbType.BigInt, 0, 0);
 
             DataTable dt = new DataTable();
-            ReturnCode rc = BelleRia.DataSource.DataSource.RunProc("Charge_Calc_PaymentCorrect", ParamList, dt);
+            ReturnCode rc = BelleRia.DataSource.RunProc("Charge_Calc_PaymentCorrect", ParamList, dt);
             if (rc.Code < 0)
             {
                 throw new Exception("电子发票红冲失败：" + rc.Summary);
@@ -293,7 +293,7 @@ namespace WyglClass.Charge
             ParamList.addParameter("@PurveyCompanyID", SqlDbType.BigInt, 0, 0);
 
             DataTable dt = new DataTable();
-            ReturnCode rc = BelleRia.DataSource.DataSource.RunProc("Charge_Calc_PrePaymentCorrect", ParamList, dt);
+            ReturnCode rc = BelleRia.DataSource.RunProc("Charge_Calc_PrePaymentCorrect", ParamList, dt);
             if (rc.Code < 0)
             {
                 throw new Exception("电子发票红冲失败：" + rc.Summary);

@@ -1,13 +1,10 @@
-using Aspose.Cells;
-using Aspose.Words;
 using BelleRia;
 using BelleRia.Ado;
 using BelleRia.Base;
-using Obtelix.ElecInvoice;
+using Newsee.ElecInvoice;
 using System;
 using System.Data;
 using System.Web;
-using WyglAppClass;
 using WyglClass.IEInvWebService;
 
 namespace WyglClass.Charge
@@ -16,7 +13,7 @@ namespace WyglClass.Charge
     /// Re-issues electronic invoices whose earlier issue failed. One instance holds no state
     /// between calls, so each call works only from the stored request row and the provider's reply.
     /// </summary>
-    public class BillTax
+    public partial class BillTax
     {
         /// <summary>
         /// 重新生成电子发票

@@ -1,12 +1,8 @@
 using BelleRia;
 using BelleRia.Ado;
 using BelleRia.Base;
-using com.baiwang.bop.request;
-using com.baiwang.bop.response;
 using com.baiwang.bop.response.entity;
-using DESDZFP;
-using Obtelix.ElecInvoice;
-using Obtelix.Interface;
+using Newsee.ElecInvoice;
 using Newtonsoft.Json;
 using System;
 using System.Data;
@@ -16,12 +12,8 @@ using System.Security.Cryptography;
 using System.Web;
 using System.Web.Script.Serialization;
 using System.Web.Services.Description;
-using CfbsAPI;
-using QRCodeLib;
-using TrustPayClient;
 using System.Web.UI;
 using System.ServiceModel;
-using Aspose.Words;
 using System.ServiceModel.Channels;
 using Newtonsoft.Json.Serialization;
 
@@ -386,7 +378,7 @@ namespace WyglClass.Charge
                         {
                             // The customer details from the failed record are passed so the
                             // reissued invoice carries the same buyer data.
-                            Obtelix.ElecInvoice.InvoiceBaiWang Invoice_Bw = new Obtelix.ElecInvoice.InvoiceBaiWang(CustomerTaxCode, CustomerAddressPhone, CustomerBankAccount, BillRemark, "", "", "", MobilePhone);
+                            Newsee.ElecInvoice.InvoiceBaiWang Invoice_Bw = new Newsee.ElecInvoice.InvoiceBaiWang(CustomerTaxCode, CustomerAddressPhone, CustomerBankAccount, BillRemark, "", "", "", MobilePhone);
 
                             // This branch issues the invoice again through the provider rather
                             // than querying an earlier request. A non-empty invoiceNo is the only

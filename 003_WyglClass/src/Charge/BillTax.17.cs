@@ -13,7 +13,6 @@ using Newtonsoft.Json.Linq;
 using System.Security.Cryptography;
 using System.Threading;
 using BelleRia.Log;
-using WSKBillInterface;
 using System.ServiceModel;
 using System.ServiceModel.Channels;
 using System.Drawing.Imaging;

@@ -12,15 +12,9 @@ using System.Threading;
 
 using BelleRia.Base;
 using BelleRia.Ado;
-using BelleRia.Web;
 using DataSource = BelleRia.DataSource;
-using BelleRia.MessageQueue;
-using BelleRia.Excel;
-using BelleRia.Word;
 using System.Xml.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
-using WyglClass.Charge.ChargeMgr;
-using BelleRia.Aop;
 using BelleRia.Log;
 using Newtonsoft.Json;
 

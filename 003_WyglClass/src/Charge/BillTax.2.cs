@@ -10,12 +10,7 @@ using System.Security.Cryptography;
 using BelleRia;
 using BelleRia.Base;
 using BelleRia.Ado;
-using WyglClass.Interface;
-using ChF.BaiWang.Invoice.API.Full;
-using ICSharpCode.SharpZipLib.Zip;
 using System.Data.SqlTypes;
-using SDKClassLibrary;
-using SzfsWebserviceV2Api;
 
 namespace WyglClass.Charge
 {

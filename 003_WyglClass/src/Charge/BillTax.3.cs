@@ -8,8 +8,7 @@ using System.Security;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using BelleRia.Base;
-using WyglClass.ElecInvoice;
-using Obtelix.ElecInvoice;
+using Newsee.ElecInvoice;
 
 
 namespace WyglClass.Charge
@@ -571,10 +570,10 @@ namespace WyglClass.Charge
                     //将发票流水号CustomerCode与返回的Pdfurl
                     ReturnCode rsb = new ReturnCode();
                     // Provider 8 builds its own client with the same customer and signer fields,
-                    // and its response is the Obtelix DZFPResponse type, not the local one.
+                    // and its response is the provider library's DZFPResponse type, not the local one.
                     InvoiceFJBW invoiceFJBW = new InvoiceFJBW(CustomerTaxCode, CustomerAddressPhone, CustomerBankAccount, Remark,
                         kPRUserName, fHRUserName, sKRUserName, MobilePhone);
-                    Obtelix.ElecInvoice.DZFPResponse result = invoiceFJBW.PostDZFPBillInfoFJ(FPQQLSH, CustomerName, ChargePaymentID, ChargePreID, SessionID, 0);
+                    Newsee.ElecInvoice.DZFPResponse result = invoiceFJBW.PostDZFPBillInfoFJ(FPQQLSH, CustomerName, ChargePaymentID, ChargePreID, SessionID, 0);
                     if (result.ReturnCode == 0)
                     {
                         p.addParameter("@BillNum", SqlDbType.VarChar, 1000, PublicFuction.CNullToStr(result.BillNum));
@@ -697,7 +696,7 @@ namespace WyglClass.Charge
                 {
                     //将发票流水号CustomerCode与返回的Pdfurl
                     ReturnCode rsb = new ReturnCode();
-                    Obtelix.ElecInvoice.InvoiceBaiWang invoiceBW = new Obtelix.ElecInvoice.InvoiceBaiWang(CustomerTaxCode, CustomerAddressPhone, CustomerBankAccount, Remark,
+                    Newsee.ElecInvoice.InvoiceBaiWang invoiceBW = new Newsee.ElecInvoice.InvoiceBaiWang(CustomerTaxCode, CustomerAddressPhone, CustomerBankAccount, Remark,
                         kPRUserName, fHRUserName, sKRUserName, MobilePhone);
                     // The trailing empty string and 0 are passed unchanged for every call made
                     // from here.
@@ -898,7 +897,7 @@ namespace WyglClass.Charge
                     // through a separate client. The extra trailing 1 is passed only here.
                     InvoiceNuonuo nuonuo = new InvoiceNuonuo(CustomerTaxCode, CustomerAddressPhone, CustomerBankAccount, Remark,
                         kPRUserName, fHRUserName, sKRUserName, MobilePhone);
-                    Obtelix.ElecInvoice.QueryElectricKpResult result = nuonuo.PostDZFPBillInfoCxfServerKp(FPQQLSH, CustomerName, ChargePaymentID, ChargePreID, SessionID, 0,1);
+                    Newsee.ElecInvoice.QueryElectricKpResult result = nuonuo.PostDZFPBillInfoCxfServerKp(FPQQLSH, CustomerName, ChargePaymentID, ChargePreID, SessionID, 0,1);
 
                     // The result is compared without ToString here. The same empty-list rule as
                     // for provider 3 applies.

@@ -1,5 +1,3 @@
-using DESDZFP;
-using InvoiceBaiWang;
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
 using System.Data;

@@ -8,16 +8,12 @@ using System.Security.Cryptography;
 using System.Data.SqlClient;
 
 using BelleRia.Base;
-using BelleRia.Operation.Transaction;
-using BelleRia.Operation.QueryData;
 using BelleRia.Ado;
 using BelleRia;
 
-using BelleRia.Operation.Business;
 using WyglClass;
 using WyglClass.eliWebService;
 
-using Aspose.Cells;
 
 
 using Newsee.ElecInvoice;

@@ -8,7 +8,6 @@ using BelleRia.Base;
 using BelleRia.Ado;
 using Newtonsoft.Json;
 using System.Security.Cryptography.X509Certificates;
-using ElecInvoice;
 
 using System.Security.Cryptography;
 

@@ -9,7 +9,6 @@ using WyglClass.eliWebService;
 using Newtonsoft.Json;
 using System.Xml;
 
-using TrustPayClient;
 using WyglClass.IEInvWebService;
 using WyglClass.eInvWS;
 
@@ -17,7 +16,6 @@ using System.Security.Cryptography;
 using System.IO.Compression;
 
 using System.Web.Services.Protocols;
-using WyglClass.ElecInvoiceWebReference;
 using System.Security.Cryptography.X509Certificates;
 namespace WyglClass.Charge
 {

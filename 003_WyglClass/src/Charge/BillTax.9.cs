@@ -444,7 +444,7 @@ namespace WyglClass.Charge
             int PDFType = BelleRia.Base.PublicFuction.CNullToInt(sysUtil.getParamValue("3035200605", "8"));
             if (PDFType == 8)//泛捷邦微
             {
-                Obtelix.ElecInvoice.InvoiceFJBW a = new Obtelix.ElecInvoice.InvoiceFJBW();
+                Newsee.ElecInvoice.InvoiceFJBW a = new Newsee.ElecInvoice.InvoiceFJBW();
                 c_url = a.FPCFDZDZPT(BillUsedID);
                 if (c_url != "")
                 {
@@ -457,7 +457,7 @@ namespace WyglClass.Charge
             }
             else if (PDFType == 9)//航信旭丽
             {
-                Obtelix.ElecInvoice.InvoiceHY a = new Obtelix.ElecInvoice.InvoiceHY();
+                Newsee.ElecInvoice.InvoiceHY a = new Newsee.ElecInvoice.InvoiceHY();
                 c_url = a.FPCFDZDZPT(Fpqqlsh, BillUsedID);
                 if (c_url != "")
                 {
@@ -488,7 +488,7 @@ namespace WyglClass.Charge
             }
             else if (PDFType == 10)//百旺
             {
-                Obtelix.ElecInvoice.InvoiceBaiWang a = new Obtelix.ElecInvoice.InvoiceBaiWang();
+                Newsee.ElecInvoice.InvoiceBaiWang a = new Newsee.ElecInvoice.InvoiceBaiWang();
                 c_url = a.FPCFDZDZPT(Fpqqlsh, BillUsedID);
                 if (c_url != "")
                 {
@@ -499,7 +499,7 @@ namespace WyglClass.Charge
             }
             else if (PDFType == 11)//乐税新
             {
-                Obtelix.ElecInvoice.InvoiceLeShui a = new Obtelix.ElecInvoice.InvoiceLeShui();
+                Newsee.ElecInvoice.InvoiceLeShui a = new Newsee.ElecInvoice.InvoiceLeShui();
                 c_url = a.FPCFDZDZPT(Fpqqlsh, BillUsedID);
                 if (c_url != "")
                 {

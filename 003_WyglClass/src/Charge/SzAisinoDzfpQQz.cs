@@ -1,7 +1,5 @@
-using Aisino.Fwkpt.Bizlogic;
 using System.Web.Script.Serialization;
 using Newtonsoft.Json.Linq;
-using FWGLService;
 
 namespace WyglClass.Charge
 {

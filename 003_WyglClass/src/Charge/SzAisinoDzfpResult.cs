@@ -1,20 +1,9 @@
-using Aisino.Fwkpt.Bizlogic;
-using Aisino.ServiceInvoke.Client;
-using Aisino.ServiceInvoke.TaxCtrl.Result;
-using ExtServiceFPQBWS;
-using FWGLService;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Newsee.ElecInvoice.Entity;
-using Newsee.ElecInvoice.Entity.VO;
-using Newsee.ElecInvoice.Service;
-using SDKClassLibrary;
 using System.Data.SqlClient;
 using System.Drawing.Printing;
 using System.Web;
 using System.Web.Script.Serialization;
-using Newsee.Common.UDP.Utility;
-using DESDZFP;
 using System.Xml.Serialization;
 
 namespace WyglClass.Charge

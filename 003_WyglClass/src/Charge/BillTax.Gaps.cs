@@ -1,0 +1,105 @@
+using System;
+using System.Data;
+using System.Data.SqlClient;
+using BelleRia;
+using BelleRia.Ado;
+using BelleRia.Base;
+using Newsee.ElecInvoice;
+
+namespace WyglClass.Charge
+{
+    /// <summary>
+    /// Members of BillTax that the other parts call and no part of the first commit defines.
+    /// </summary>
+    public partial class BillTax
+    {
+        static BelleRia.Log.ILogger dbLog = new BelleRia.Log.DBLogger();
+
+        /// <summary>
+        /// Returns the request serial already stored on the bill (Bill_BillUsed, by number, code and type), so a
+        /// repeated request reuses it; otherwise the serial passed in.
+        /// </summary>
+        private string GetFpqqlshByBillNum(string BillNum, string BillCode, string BillType, string Fpqqlsh, int DBID)
+        {
+            ParameterList ParamList = new ParameterList();
+            ParamList.addParameter("@BillNum", SqlDbType.VarChar, 1000, PublicFuction.CNullToStr(BillNum));
+            ParamList.addParameter("@BillCode", SqlDbType.VarChar, 1000, PublicFuction.CNullToStr(BillCode));
+            ParamList.addParameter("@BillType", SqlDbType.VarChar, 10, PublicFuction.CNullToStr(BillType));
+            string strSql = "SELECT Fpqqlsh FROM Bill_BillUsed WHERE BillType=@BillType AND BillNum=@BillNum AND BillCode=@BillCode";
+            DataTable dt = new DataTable();
+            if (DBID > 1)
+            {
+                string ConnStr = SubConnStringRouteByDBID(DBID);
+                if (ConnStr == "") throw new Exception("参数[" + "分区数据库编号" + "]未找到对应的分区数据库链接");
+                DataSource.Query(new SqlConnection(PublicFuction.Decrypt(ConnStr)), strSql, ParamList, dt);
+            }
+            else
+            {
+                DataSource.Query(strSql, ParamList, dt);
+            }
+            string stored = dt.Rows.Count > 0 ? PublicFuction.CNullToStr(dt.Rows[0]["Fpqqlsh"]) : "";
+            return stored != "" ? stored : Fpqqlsh;
+        }
+
+        /// <summary>
+        /// Write-back of a reversal by a fully digital invoice: the bills of the listed request serials
+        /// (comma-separated) are pointed at the invoice that replaces them.
+        /// </summary>
+        private void ChargeBack(string chargeBacklist, string BillNum, string BillCode, string BillType)
+        {
+            foreach (string fpqqlsh in chargeBacklist.Split(','))
+            {
+                if (fpqqlsh.Trim() == "") continue;
+                ParameterList ParamList = new ParameterList();
+                ParamList.addParameter("@Fpqqlsh", SqlDbType.VarChar, 1000, fpqqlsh.Trim());
+                ParamList.addParameter("@BillNum", SqlDbType.VarChar, 1000, BillNum);
+                ParamList.addParameter("@BillCode", SqlDbType.VarChar, 1000, BillCode);
+                ParamList.addParameter("@BillType", SqlDbType.VarChar, 10, BillType);
+                DataSource.Execute("UPDATE Bill_BillUsed SET ChargeBackBillNum=@BillNum, ChargeBackBillCode=@BillCode, ChargeBackBillType=@BillType WHERE Fpqqlsh=@Fpqqlsh", ParamList);
+            }
+        }
+
+        /// <summary>
+        /// Issues an invoice of the given kind (invType above 1, e.g. a paper or special VAT invoice) through the
+        /// provider's typed call, saves it through Wygl_APP_Bill_InputSave and returns the saved bill's ID.
+        /// Throws with the provider's or the procedure's message on failure.
+        /// </summary>
+        public string PostBillInfo(string FPQQLSH, string CustomerName, string CustomerTaxCode, string CustomerAddressPhone, string CustomerBankAccount,
+            string Remark, string ChargePaymentID, string ChargePreID, string kPRUserName, string fHRUserName, string sKRUserName, string MobilePhone,
+            string SessionID, string UnitValue, int IsAlipayCharge, int invType)
+        {
+            InvoiceGuoxin guoxin = new InvoiceGuoxin(CustomerTaxCode, CustomerAddressPhone, CustomerBankAccount, Remark, kPRUserName, fHRUserName, sKRUserName, MobilePhone);
+            GxDZFPResponse result = guoxin.PostBillInfoSL(FPQQLSH, CustomerName, ChargePaymentID, ChargePreID, SessionID, invType, 0, UnitValue);
+            if (result.ReturnCode != 0)
+            {
+                throw new Exception(result.ReturnMsg + "[" + result.ReturnCode + "]");
+            }
+            ParameterList p = new ParameterList();
+            p.addParameter("@BillNum", SqlDbType.VarChar, 1000, PublicFuction.CNullToStr(result.BillNum));
+            p.addParameter("@BillCode", SqlDbType.VarChar, 1000, PublicFuction.CNullToStr(result.BillCode));
+            p.addParameter("@BillType", SqlDbType.VarChar, 10, GetBillType(invType));
+            p.addParameter("@BillTitle", SqlDbType.VarChar, 1000, PublicFuction.CNullToStr(CustomerName));
+            p.addParameter("@ChargePaymentIDs", SqlDbType.VarChar, 0, ChargePaymentID);
+            p.addParameter("@ChargePreIDs", SqlDbType.VarChar, 0, ChargePreID);
+            p.addParameter("@SessionID", SqlDbType.VarChar, 1000, SessionID);
+            p.addParameter("@BillJPGUrl", SqlDbType.VarChar, 1000, PublicFuction.CNullToStr(result.BillJPGUrl));
+            p.addParameter("@BillPDFUrl", SqlDbType.VarChar, 1000, PublicFuction.CNullToStr(result.BillPDFUrl));
+            p.addParameter("@BillRemark", SqlDbType.VarChar, 1000, PublicFuction.CNullToStr(Remark));
+            p.addParameter("@CustomerTaxCode", SqlDbType.VarChar, 1000, PublicFuction.CNullToStr(CustomerTaxCode));
+            p.addParameter("@CustomerAddressPhone", SqlDbType.VarChar, 1000, PublicFuction.CNullToStr(CustomerAddressPhone));
+            p.addParameter("@CustomerBankAccount", SqlDbType.VarChar, 1000, PublicFuction.CNullToStr(CustomerBankAccount));
+            p.addParameter("@Fpqqlsh", SqlDbType.VarChar, 1000, FPQQLSH);
+            p.addParameter("@OrderNo", SqlDbType.VarChar, 1000, FPQQLSH);
+            p.addParameter("@UserID", SqlDbType.BigInt, 8, SystemUsers.UserID);
+            DataTable dt = new DataTable();
+            ReturnCode rc = DataSource.RunProc("Wygl_APP_Bill_InputSave", p, dt);
+            if (rc.Code <= 0)
+            {
+                DoFailDzBillInfo(FPQQLSH, 0);
+                throw new Exception(rc.Summary);
+            }
+            DeleteSessionID(SessionID);
+            return dt.Rows.Count > 0 ? PublicFuction.CNullToStr(dt.Rows[0][0]) : "";
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace WyglClass.Charge
+{
+    /// <summary>Shared helpers of the charge screens; BillTax only creates one.</summary>
+    public class PublicTools
+    {
+    }
+}
