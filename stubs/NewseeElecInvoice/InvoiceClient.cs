@@ -2,8 +2,6 @@
 // Obtelix.ElecInvoice). The provider and the tax platform behind it are outside; this issues the invoice through
 // the TaxPlatform stand-in from the request it gets and answers in the shape the callers read.
 using System;
-using System.Configuration;
-using System.Data.SqlClient;
 using TaxPlatform;
 
 namespace Newsee.ElecInvoice
@@ -41,21 +39,11 @@ namespace Newsee.ElecInvoice
             return inv == null ? "" : inv.PdfUrl;
         }
 
-        /// <summary>Link of an issued invoice, by the bill it was written to (Bill_BillUsed).</summary>
+        /// <summary>Link of an issued invoice, by the local bill (Bill_BillUsed) it was written to. The provider
+        /// keeps that mapping in its own store, which the stand-in does not have: it finds nothing.</summary>
         public string FPCFDZDZPT(long billUsedID)
         {
-            using (var cnn = new SqlConnection(ConfigurationManager.AppSettings["ConnectionString"]))
-            using (var cmd = new SqlCommand("SELECT BillCode, BillNum FROM Bill_BillUsed WHERE ID=@ID", cnn))
-            {
-                cmd.Parameters.AddWithValue("@ID", billUsedID);
-                cnn.Open();
-                using (var r = cmd.ExecuteReader())
-                {
-                    if (!r.Read()) return "";
-                    var inv = Platform.FindByNumber(Convert.ToString(r[0]), Convert.ToString(r[1]));
-                    return inv == null ? "" : inv.PdfUrl;
-                }
-            }
+            return "";
         }
     }
 }
