@@ -1,5 +1,7 @@
 using System;
+using System.Configuration;
 using System.Data;
+using System.Data.SqlClient;
 using BelleRia;
 using BelleRia.Base;
 using TaxPlatform;
@@ -72,6 +74,110 @@ namespace Enterprise.Tests
             Assert.NotNull(inv);
             Assert.Equal("张三", inv.BuyerName);
             Assert.Equal(0, PublicFuction.CNullToInt(Query("select IsBill from Bill_DzBillInfo where OrderNo=@p0", serial).Rows[0][0]));
+        }
+        // TX-3 error path: a refused request cancels, clears the session's helper rows, marks the request failed
+        // and reports the provider's message behind "获取电子发票失败：".
+        [Fact]
+        public void RefusedRequestIsReportedAndTheSessionCleared()
+        {
+            SetParam("3035200605", "8", "12");
+            string serial = Serial();
+            Exec("insert into Bill_DzBillInfo (OrderNo, Fpqqlsh, IsBill, Remark) values (@p0, @p0, 1, '')", serial);
+            Exec("insert into Wygl_Charge_PaymentHelp (SessionID) values (@p0)", "S" + serial);
+
+            var ex = Assert.Throws<Exception>(() => Buyer().PostDZFPBillInfo(serial, "", "", "", "", "", "1", "", "", "", "", "", "S" + serial));
+
+            Assert.StartsWith("获取电子发票失败：购方名称不能为空[-1]", ex.Message);
+            Assert.Null(Platform.FindBySerial(serial));
+            Assert.Equal(0, Query("select ID from Wygl_Charge_PaymentHelp where SessionID=@p0", "S" + serial).Rows.Count);
+            Assert.Equal(0, PublicFuction.CNullToInt(Query("select IsBill from Bill_DzBillInfo where OrderNo=@p0", serial).Rows[0][0]));
+        }
+
+        // TX-4: the variant used by ChargeDao returns the reason in Message instead of throwing.
+        [Fact]
+        public void InputSaveReportsTheProviderMessage()
+        {
+            SetParam("3035200605", "8", "13");
+            string serial = Serial(), message;
+
+            DataTable saved = new BillTax().DZFPBillInputSave(serial, "", "", "", "", "", "", "", "", "", "", "", "", 0, 0, out message);
+
+            Assert.Equal(0, saved.Rows.Count);
+            Assert.StartsWith("购方名称不能为空[failure]", message);
+        }
+
+        // TX-15: the link of an issued invoice is fetched from the provider and written to the bill.
+        [Fact]
+        public void PdfLinkIsFetchedAndStoredOnTheBill()
+        {
+            SetParam("3035200605", "8", "11");
+            string serial = Serial();
+            Buyer().PostDZFPBillInfo(serial, "李四", "", "", "", "", "", "", "", "", "", "", "");
+            IssuedInvoice inv = Platform.FindBySerial(serial);
+            Exec("insert into Bill_BillUsed (BillType, BillNum, BillCode) values ('DZ', @p0, @p1)", inv.InvoiceNo, inv.InvoiceCode);
+            long id = PublicFuction.CNullToInt64(Query("select max(ID) from Bill_BillUsed").Rows[0][0]);
+
+            string url = new BillTax().GetPDF(serial, id);
+
+            Assert.Equal(inv.PdfUrl, url);
+            DataRow row = Query("select BillJPGUrl, BillPDFUrl from Bill_BillUsed where ID=@p0", id).Rows[0];
+            Assert.Equal(url, row["BillPDFUrl"]);
+            Assert.Equal(url, row["BillJPGUrl"]);
+        }
+
+        // TX-17: re-issuing a failed reversal finds the invoice the provider did issue and books it: links and
+        // serial on the bill, the request marked issued.
+        [Fact]
+        public void ReissueBooksAnInvoiceTheProviderIssued()
+        {
+            SetParam("3035200605", "8", "11");
+            Exec("delete from Bill_BillBookSerailRule where DZTaxType=1");
+            Exec("insert into Bill_BillBookSerailRule (BillType, DZTaxType) values ('DZ', 1)");
+            string serial = Serial();
+            Buyer().PostDZFPBillInfo(serial, "王五", "", "", "", "", "", "", "", "", "", "", "");
+            IssuedInvoice inv = Platform.FindBySerial(serial);
+            Exec("insert into Bill_BillUsed (BillType, BillNum, BillCode) values ('DZ', @p0, @p1)", inv.InvoiceNo, inv.InvoiceCode);
+            Exec("insert into Bill_DzBillInfo (OrderNo, Fpqqlsh, IsBill, InvType, Remark, CustomerName, ChargePaymentID, ChargePreID) values (@p0, @p0, 0, 1, '对应正数发票代码:1号码:2', '王五', '', '')", serial);
+            long dzID = PublicFuction.CNullToInt64(Query("select ID from Bill_DzBillInfo where OrderNo=@p0", serial).Rows[0][0]);
+
+            new BillTax().BillInputAgain(dzID);
+
+            Assert.Equal(1, PublicFuction.CNullToInt(Query("select IsBill from Bill_DzBillInfo where ID=@p0", dzID).Rows[0][0]));
+            DataRow bill = Query("select BillPDFUrl, Fpqqlsh, BillTitle from Bill_BillUsed where BillNum=@p0 and BillCode=@p1", inv.InvoiceNo, inv.InvoiceCode).Rows[0];
+            Assert.Equal(inv.PdfUrl, bill["BillPDFUrl"]);
+            Assert.Equal(serial, bill["Fpqqlsh"]);
+            Assert.Equal("王五", bill["BillTitle"]);
+        }
+
+        // TX-21: a reversal's reference to its source order is saved and found again by order number.
+        [Fact]
+        public void ReferenceOrderIsSavedAndFound()
+        {
+            string serial = Serial();
+            Exec("insert into Bill_DzBillInfo (OrderNo, IsBill, Remark) values (@p0, 0, '')", serial);
+            var bt = new BillTax();
+            Assert.Equal("", bt.IsRefOrderNo(serial));
+
+            bt.SaveRefOrderNo(serial, "R" + serial);
+
+            Assert.Equal("R" + serial, bt.IsRefOrderNo(serial));
+        }
+
+        // TX-22: the cashier's BaiWang bill code; none gives "".
+        [Fact]
+        public void CashierBillCodeIsLookedUp()
+        {
+            Exec("insert into Wygl_Charge_BW_BillCode (UserID, BillCode) values (90001, '144031900111')");
+            Assert.Equal("144031900111", new BillTax().GetBW_BillCode(90001));
+            Assert.Equal("", new BillTax().GetBW_BillCode(90002));
+        }
+
+        // TX-23: the providers' AES-ECB (lower-case hex) and HMAC-SHA1 encodings.
+        [Fact]
+        public void ProviderEncodingsMatchTheStandardAlgorithms()
+        {
+            Assert.Equal("fb4ea370ff9741fd47a457f886fa580a", BillTax.EncryptByAES("{\"GJC1\":\"A1\"}", "abcdefghijklmnop"));
+            Assert.Equal("de7c9b85b8b78aa6bc8a7a36f70a90701c9db4d9", BillTax.HMACSHA1Encrypt("The quick brown fox jumps over the lazy dog", "key"));
         }
     }
 }

@@ -456,9 +456,7 @@ namespace WyglClass.Charge
                                     SearchParam.addParameter("@OrderNo", SqlDbType.VarChar, 1000, OrderNo);
                                     SearchParam.addParameter("@UserID", SqlDbType.BigInt, 8, UserID);
                                     SearchParam.addParameter("@DzID", SqlDbType.BigInt, 0, DzID);
-                                    // The procedure result is loaded into dt, which is the table
-                                    // being looped over.
-                                    DataSource.RunProc(cnn, "Wygl_APP_Bill_InputSave", SearchParam, dt);
+                                    DataSource.RunProc(cnn, "Wygl_APP_Bill_InputSave", SearchParam, new DataTable());
                                 }
                             }
                         }
@@ -573,9 +571,7 @@ namespace WyglClass.Charge
                                 SearchParam.addParameter("@Fpqqlsh", SqlDbType.VarChar, 1000, PublicFuction.CNullToStr(outStr_KpInfo.@object.fpjym));
                                 SearchParam.addParameter("@UserID", SqlDbType.BigInt, 8, UserID);
                                 SearchParam.addParameter("@DzID", SqlDbType.BigInt, 0, DzID);
-                                // The result is loaded into dt, which is the table being looped
-                                // over.
-                                DataSource.RunProc("Wygl_APP_Bill_InputSave", SearchParam, dt);
+                                DataSource.RunProc("Wygl_APP_Bill_InputSave", SearchParam, new DataTable());
                             }
                         }
                     }

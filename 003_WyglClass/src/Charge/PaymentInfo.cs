@@ -1,4 +1,3 @@
-using System;
 using System.Data;
 using BelleRia;
 using BelleRia.Base;
@@ -9,21 +8,17 @@ namespace WyglClass.Charge
     public class PaymentInfo
     {
         /// <summary>
-        /// Reverses a payment, e.g. when its e-invoice could not be issued (OpType "1": by bill). Throws with
-        /// the procedure's summary when it refuses.
+        /// Reverses a payment, e.g. when its e-invoice could not be issued (OpType "1": by bill). The callers
+        /// cancel again on their error paths, so a refusal comes back in the ReturnCode and is not thrown.
         /// </summary>
-        public void PaymentCancel(long PaymentID, string OpType, int UserID)
+        public ReturnCode PaymentCancel(long PaymentID, string OpType, int UserID)
         {
             ParameterList p = new ParameterList();
             p.addParameter("@RowID", SqlDbType.BigInt, 0, PaymentID);
             p.addParameter("@BillFlag", SqlDbType.VarChar, 2, OpType);
             p.addParameter("@ByBill", SqlDbType.Int, 0, 1);
             p.addParameter("@UserID", SqlDbType.Int, 0, UserID);
-            ReturnCode rc = DataSource.RunProc("Charge_Calc_PaymentCancel", p);
-            if (rc.Code <= 0)
-            {
-                throw new Exception(rc.Summary);
-            }
+            return DataSource.RunProc("Charge_Calc_PaymentCancel", p);
         }
     }
 }
