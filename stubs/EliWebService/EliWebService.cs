@@ -86,7 +86,7 @@ namespace WyglClass.eliWebService
             {
                 if (info.details == null || info.details.Length == 0) throw new ArgumentException("发票明细不能为空");
                 var inv = Platform.Issue(info.FPQQLSH, info.XHF_NSRSBH, info.GHF_MC, info.KPLX == "2" ? info.YFP_HM : null,
-                    info.YFP_DM, (decimal)info.KPHJJE);
+                    info.YFP_DM, (decimal)info.KPHJJE, info.KPR);
                 return new ReturnElectronice { returnCode = "0000", returnMsg = "开票成功", FP_HM = inv.InvoiceNo, FP_DM = inv.InvoiceCode,
                     KPRQ = inv.InvoiceDate, PDF_URL = inv.PdfUrl };
             }

@@ -29,7 +29,7 @@ namespace Newsee.ElecInvoice
         /// <summary>Issues through the platform; the refusal message comes back in the exception.</summary>
         protected IssuedInvoice Issue(string serial, string billTitle)
         {
-            return Platform.Issue(serial, null, billTitle, YFPHM, YFPDM, 0);
+            return Platform.Issue(serial, null, billTitle, YFPHM, YFPDM, 0, KPR);
         }
 
         /// <summary>Link of an issued invoice, by request serial.</summary>

@@ -24,9 +24,11 @@ namespace WyglClass.szAisinoDzfp
             try
             {
                 decimal amount = 0;
-                foreach (var d in (JArray)content["details"] ?? new JArray()) amount += decimal.Parse((string)d["RMBJE"] ?? "0");
+                var details = content["details"] as JArray;
+                if (details == null || details.Count == 0) throw new ArgumentException("发票明细不能为空");
+                foreach (var d in details) amount += decimal.Parse((string)d["RMBJE"] ?? "0");
                 var inv = Platform.Issue(serial, (string)JObject.Parse(message)["QYSH"], (string)content["GFQYMC"],
-                    (string)content["HCSDYLZFPHM"], (string)content["HCSDYLZFPDM"], amount);
+                    (string)content["HCSDYLZFPHM"], (string)content["HCSDYLZFPDM"], amount, (string)content["KPR"]);
                 return Answer("0000", "开票成功", serial, inv);
             }
             catch (ArgumentException ex) { return Answer("0108", ex.Message, serial, null); }

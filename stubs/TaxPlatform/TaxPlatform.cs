@@ -14,6 +14,7 @@ namespace TaxPlatform
         public string Serial;
         public string SellerTaxNo;
         public string BuyerName;
+        public string Drawer;
         public string InvoiceCode;
         public string InvoiceNo;
         public string InvoiceDate;
@@ -34,7 +35,7 @@ namespace TaxPlatform
 
         /// <summary>Issues a blue invoice, or a red one when the original number and code are given.
         /// The same serial issued twice returns the first invoice. Throws with the platform's message when refused.</summary>
-        public static IssuedInvoice Issue(string serial, string sellerTaxNo, string buyerName, string yfphm, string yfpdm, decimal amount)
+        public static IssuedInvoice Issue(string serial, string sellerTaxNo, string buyerName, string yfphm, string yfpdm, decimal amount, string drawer = null)
         {
             if (string.IsNullOrEmpty(serial)) throw new ArgumentException("发票请求流水号不能为空");
             if (string.IsNullOrEmpty(buyerName)) throw new ArgumentException("购方名称不能为空");
@@ -55,7 +56,7 @@ namespace TaxPlatform
                 nextNo[code] = no + 1;
                 inv = new IssuedInvoice
                 {
-                    Serial = serial, SellerTaxNo = sellerTaxNo ?? "", BuyerName = buyerName, InvoiceCode = code,
+                    Serial = serial, SellerTaxNo = sellerTaxNo ?? "", BuyerName = buyerName, Drawer = drawer ?? "", InvoiceCode = code,
                     InvoiceNo = no.ToString("00000000"), InvoiceDate = DateTime.Now.ToString("yyyyMMddHHmmss"), Red = red,
                     Amount = red && amount > 0 ? -amount : amount
                 };

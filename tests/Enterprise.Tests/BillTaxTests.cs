@@ -93,7 +93,37 @@ namespace Enterprise.Tests
             Assert.Equal(0, PublicFuction.CNullToInt(Query("select IsBill from Bill_DzBillInfo where OrderNo=@p0", serial).Rows[0][0]));
         }
 
-        // TX-4: the variant used by ChargeDao returns the reason in Message instead of throwing.
+        // TX-8, TX-12: the A9 and SZ Aisino web services get the request and their refusal reaches the cashier (here
+        // the lines, which a stored procedure reads, are empty and the seller's tax number is unknown).
+        [Theory]
+        [InlineData(2, "获取电子发票失败：发票明细不能为空[9999]")]
+        [InlineData(6, "获取电子发票失败：企业未注册[0101]")]
+        public void WebServiceProvidersReportTheirRefusal(int provider, string expected)
+        {
+            SetParam("3035200605", "8", provider.ToString());
+            SetParam("3035200605", "7", "abcdefghijklmnop");
+            string serial = Serial();
+
+            var ex = Assert.Throws<Exception>(() => Buyer().PostDZFPBillInfo(serial, "张三", "", "", "", "", "", "", "", "", "", "", ""));
+
+            Assert.StartsWith(expected, ex.Message);
+        }
+
+        // TX-4: the variant used by ChargeDao issues with the drawer names it is given.
+        [Fact]
+        public void InputSaveIssuesWithTheGivenDrawer()
+        {
+            SetParam("3035200605", "8", "13");
+            string serial = Serial(), message;
+
+            new BillTax().DZFPBillInputSave(serial, "赵六", "", "", "", "", "", "", "钱七", "孙八", "周九", "", "", 0, 0, out message);
+
+            IssuedInvoice inv = Platform.FindBySerial(serial);
+            Assert.Equal("赵六", inv.BuyerName);
+            Assert.Equal("钱七", inv.Drawer);
+        }
+
+        // TX-4 error path: the reason comes back in Message instead of an exception.
         [Fact]
         public void InputSaveReportsTheProviderMessage()
         {

@@ -106,8 +106,8 @@ namespace WyglClass.Charge
             if (NSMChargePrint == 11)
             {
 
-                Newsee.ElecInvoice.InvoiceLeShui kpem = new Newsee.ElecInvoice.InvoiceLeShui(CustomerTaxCode, CustomerAddressPhone, CustomerBankAccount, Remark, KPRUserName,
-                FHRUserName, SKRUserName, Email);
+                Newsee.ElecInvoice.InvoiceLeShui kpem = new Newsee.ElecInvoice.InvoiceLeShui(CustomerTaxCode, CustomerAddressPhone, CustomerBankAccount, Remark, kPRUserName,
+                fHRUserName, sKRUserName, Email);
                 if (dztaxType > 1)
                 {
                     if (IsdztaxType > 0)

@@ -74,7 +74,7 @@ namespace WyglClass.Charge
                 ParameterList TParaList = new ParameterList();
                 if (ToOpenInvoice == (int)EnumElectronicInvoice.NewseeTech)//根据系统配置确认调用何种服务器开票
                 {
-                    InvoiceNuonuo IW = new InvoiceNuonuo(CustomerTaxCode, CustomerAddressPhone, CustomerBankAccount, Remark, KPRUserName, FHRUserName, SKRUserName, MobilePhone);
+                    InvoiceNuonuo IW = new InvoiceNuonuo(CustomerTaxCode, CustomerAddressPhone, CustomerBankAccount, Remark, kPRUserName, fHRUserName, sKRUserName, MobilePhone);
                     Newsee.ElecInvoice.QueryElectricKpResult QueryDZFPResponse = IW.PostDZFPBillInfoCxfServerKp(FPQQLSH, CustomerName, ChargePaymentID, ChargePreID, "", DBID,(int)EnumInvoiceStatus.Invoicing);
 
                     // A "success" result is not enough on its own: the first list entry must also
