@@ -17,10 +17,6 @@ namespace Enterprise.Tests
         public BillTaxTests()
         {
             TestHost.Start();
-            // framework tables that db/schema.sql does not hold yet (an error when they exist is ignored)
-            DataSource.Execute("CREATE TABLE System_ParamValue (ParamTypeID varchar(50), ParamValueID varchar(50), ParamValue nvarchar(4000), ParamValueName nvarchar(200))");
-            DataSource.Execute("CREATE TABLE System_Company (CompanyID int, CompanyName nvarchar(200), SysTitle nvarchar(200))");
-            DataSource.Execute("CREATE TABLE System_OperationLog (ID bigint IDENTITY(1,1) NOT NULL, UserID bigint, Summary ntext, IP varchar(50), OperationType varchar(50), ModuleCode varchar(50), Title nvarchar(200), LogType int, OpTime datetime)");
         }
 
         static void SetParam(string type, string id, string value)
