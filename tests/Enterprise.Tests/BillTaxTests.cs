@@ -14,9 +14,13 @@ namespace Enterprise.Tests
     [Collection("BillTax")]
     public class BillTaxTests
     {
+        static readonly Lazy<Stubs.CxfServerKp.CxfServerKpService> cxf = new Lazy<Stubs.CxfServerKp.CxfServerKpService>(Stubs.CxfServerKp.CxfServerKpService.Start);
+
         public BillTaxTests()
         {
             TestHost.Start();
+            SetParam("3035200605", "5", cxf.Value.Url);
+            SetParam("3035200605", "7", "abcdefghijklmnop");
         }
 
         static void SetParam(string type, string id, string value)
@@ -89,20 +93,38 @@ namespace Enterprise.Tests
             Assert.Equal(0, PublicFuction.CNullToInt(Query("select IsBill from Bill_DzBillInfo where OrderNo=@p0", serial).Rows[0][0]));
         }
 
-        // TX-8, TX-12: the A9 and SZ Aisino web services get the request and their refusal reaches the cashier (here
-        // the lines, which a stored procedure reads, are empty and the seller's tax number is unknown).
+        // TX-8, TX-9, TX-12: the A9, CxfServerKp and SZ Aisino services get the request and their refusal reaches the
+        // cashier (here the lines, which a stored procedure reads, are empty and the seller's tax number is unknown).
         [Theory]
         [InlineData(2, "获取电子发票失败：发票明细不能为空[9999]")]
+        [InlineData(3, "获取电子发票失败：航信错误：发票明细不能为空[9999]")]
         [InlineData(6, "获取电子发票失败：企业未注册[0101]")]
         public void WebServiceProvidersReportTheirRefusal(int provider, string expected)
         {
             SetParam("3035200605", "8", provider.ToString());
-            SetParam("3035200605", "7", "abcdefghijklmnop");
             string serial = Serial();
 
             var ex = Assert.Throws<Exception>(() => Buyer().PostDZFPBillInfo(serial, "张三", "", "", "", "", "", "", "", "", "", "", ""));
 
             Assert.StartsWith(expected, ex.Message);
+        }
+
+        // TX-18: the CxfServerKp service is asked for an invoice by request serial, or by order number when no serial is known.
+        [Fact]
+        public void StatusQueryFindsTheIssuedInvoice()
+        {
+            SetParam("3035200605", "8", "13");
+            string serial = Serial();
+            Buyer().PostDZFPBillInfo(serial, "吴十", "", "", "", "", "", "", "", "", "", "", "");
+            IssuedInvoice inv = Platform.FindBySerial(serial);
+
+            QueryElectricKpResult bySerial = new BillTax().QueryElectricKp("abcdefghijklmnop", serial, "", 0);
+            QueryElectricKpResult byOrder = new BillTax().QueryElectricKp("abcdefghijklmnop", "", serial, 0);
+
+            Assert.Equal("success", bySerial.result);
+            Assert.Equal(inv.InvoiceNo, bySerial.list[0].c_fphm);
+            Assert.Equal(inv.InvoiceCode, byOrder.list[0].c_fpdm);
+            Assert.Equal("failure", new BillTax().QueryElectricKp("abcdefghijklmnop", "", "X" + serial, 0).result);
         }
 
         // TX-4: the variant used by ChargeDao issues with the drawer names it is given.
