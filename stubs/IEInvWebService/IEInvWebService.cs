@@ -23,8 +23,9 @@ namespace WyglClass.IEInvWebService
             var inner = Load(Encoding.UTF8.GetString(Convert.FromBase64String(Text(doc, "//Data/content"))));
             try
             {
+                if (inner.SelectNodes("//FP_KJMX").Count == 0) throw new ArgumentException("发票明细不能为空");
                 decimal amount = decimal.Parse(Text(inner, "//JSHJ"), CultureInfo.InvariantCulture);
-                var inv = Platform.Issue(Text(inner, "//FPQQLSH"), seller, Text(inner, "//GHFMC"), Text(inner, "//YFP_HM"), Text(inner, "//YFP_DM"), amount);
+                var inv = Platform.Issue(Text(inner, "//FPQQLSH"), seller, Text(inner, "//GHFMC"), Text(inner, "//YFP_HM"), Text(inner, "//YFP_DM"), amount, Text(inner, "//KPY"));
                 string hjje = Text(inner, "//HJJE"), hjse = Text(inner, "//HJSE");
                 string content = "<RESPONSE_FPKJ class=\"RESPONSE_FPKJ\"><RETCODE>0000</RETCODE>"
                     + "<FP_DM>" + inv.InvoiceCode + "</FP_DM><FP_HM>" + inv.InvoiceNo + "</FP_HM><KPRQ>" + inv.InvoiceDate + "</KPRQ>"

@@ -98,6 +98,7 @@ namespace Enterprise.Tests
         [Theory]
         [InlineData(2, "获取电子发票失败：发票明细不能为空[9999]")]
         [InlineData(3, "获取电子发票失败：航信错误：发票明细不能为空[9999]")]
+        [InlineData(5, "获取电子发票失败：发票明细不能为空")]
         [InlineData(6, "获取电子发票失败：企业未注册[0101]")]
         public void WebServiceProvidersReportTheirRefusal(int provider, string expected)
         {
