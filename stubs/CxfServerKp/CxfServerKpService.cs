@@ -1,15 +1,10 @@
 // Stand-in for the Aisino CxfServerKp e-invoice web service (provider 3), an outside HTTP service: a small
-// listener on 127.0.0.1. Requests are form posts "order=<com.aisino.DESDZFP-encrypted JSON>":
+// listener on 127.0.0.1 (stubs/HttpStandIn). Requests are form posts "order=<com.aisino.DESDZFP-encrypted JSON>":
 //   .../cxfKp/cxfServerKpOrderSync.action  an order {identity, order{orderno, buyername, fpdm, fphm, clerk, detail[]}}:
 //       issues the invoice through the TaxPlatform stand-in, answers {status, message, fpqqlsh};
 //   .../ecOd/queryElectricKp.action        {identity, fpqqlsh[] | orderno[]}: answers the invoices found
 //       {result, errorMsg, list[{c_fphm, c_fpdm, c_url, c_jpg_url, c_fpqqlsh, c_status, c_resultmsg}]}.
 using System;
-using System.IO;
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
-using System.Threading;
 using com.aisino;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -17,52 +12,28 @@ using TaxPlatform;
 
 namespace Stubs.CxfServerKp
 {
-    public class CxfServerKpService
+    public class CxfServerKpService : Stubs.HttpStandIn.HttpStandIn
     {
-        readonly HttpListener listener = new HttpListener();
-
-        /// <summary>The base URL to put into setting 3035200605/5.</summary>
-        public string Url { get; private set; }
-
         public static CxfServerKpService Start()
         {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            var s = new CxfServerKpService { Url = "http://127.0.0.1:" + port };
-            s.listener.Prefixes.Add(s.Url + "/");
-            s.listener.Start();
-            new Thread(s.Serve) { IsBackground = true }.Start();
+            var s = new CxfServerKpService();
+            s.Listen();
             return s;
         }
 
-        void Serve()
+        protected override string Handle(string path, string body)
         {
-            while (listener.IsListening)
+            try
             {
-                HttpListenerContext ctx;
-                try { ctx = listener.GetContext(); } catch (HttpListenerException) { return; } catch (ObjectDisposedException) { return; }
-                string body;
-                using (var r = new StreamReader(ctx.Request.InputStream, Encoding.UTF8)) body = r.ReadToEnd();
-                string answer;
-                try
-                {
-                    int at = body.IndexOf("order=", StringComparison.Ordinal);
-                    JObject req = JObject.Parse(new DESDZFP().Decrypt(body.Substring(at + 6)));
-                    string path = ctx.Request.Url.AbsolutePath;
-                    answer = path.EndsWith("/cxfKp/cxfServerKpOrderSync.action") ? Order(req)
-                        : path.EndsWith("/ecOd/queryElectricKp.action") ? Query(req)
-                        : "{\"status\":\"9404\",\"message\":\"no such action\"}";
-                }
-                catch (Exception ex) when (ex is FormatException || ex is JsonException || ex is System.Security.Cryptography.CryptographicException)
-                {
-                    answer = "{\"status\":\"9999\",\"message\":\"报文解析失败\"}";
-                }
-                byte[] b = Encoding.UTF8.GetBytes(answer);
-                ctx.Response.ContentType = "application/json;charset=utf-8";
-                ctx.Response.OutputStream.Write(b, 0, b.Length);
-                ctx.Response.Close();
+                int at = body.IndexOf("order=", StringComparison.Ordinal);
+                JObject req = JObject.Parse(new DESDZFP().Decrypt(body.Substring(at + 6)));
+                return path.EndsWith("/cxfKp/cxfServerKpOrderSync.action") ? Order(req)
+                    : path.EndsWith("/ecOd/queryElectricKp.action") ? Query(req)
+                    : "{\"status\":\"9404\",\"message\":\"no such action\"}";
+            }
+            catch (Exception ex) when (ex is FormatException || ex is JsonException || ex is ArgumentException || ex is System.Security.Cryptography.CryptographicException)
+            {
+                return "{\"status\":\"9999\",\"message\":\"报文解析失败\"}";
             }
         }
 
@@ -102,7 +73,5 @@ namespace Stubs.CxfServerKp
         {
             return new JObject { ["status"] = status, ["message"] = message, ["fpqqlsh"] = fpqqlsh }.ToString(Formatting.None);
         }
-
-        public void Stop() { listener.Close(); }
     }
 }

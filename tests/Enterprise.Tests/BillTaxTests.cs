@@ -16,10 +16,13 @@ namespace Enterprise.Tests
     {
         static readonly Lazy<Stubs.CxfServerKp.CxfServerKpService> cxf = new Lazy<Stubs.CxfServerKp.CxfServerKpService>(Stubs.CxfServerKp.CxfServerKpService.Start);
 
+        static readonly Lazy<Stubs.Tcis.TcisService> tcis = new Lazy<Stubs.Tcis.TcisService>(Stubs.Tcis.TcisService.Start);
+
         public BillTaxTests()
         {
             TestHost.Start();
             SetParam("3035200605", "5", cxf.Value.Url);
+            SetParam("3035200605", "6", "app-0001");
             SetParam("3035200605", "7", "abcdefghijklmnop");
         }
 
@@ -93,16 +96,20 @@ namespace Enterprise.Tests
             Assert.Equal(0, PublicFuction.CNullToInt(Query("select IsBill from Bill_DzBillInfo where OrderNo=@p0", serial).Rows[0][0]));
         }
 
-        // TX-8, TX-9, TX-12: the A9, CxfServerKp and SZ Aisino services get the request and their refusal reaches the
-        // cashier (here the lines, which a stored procedure reads, are empty and the seller's tax number is unknown).
+        // TX-7..TX-12: the A9, CxfServerKp, TCIS, WH and SZ Aisino services get the request and their refusal reaches the
+        // cashier (here the lines, which a stored procedure reads, are missing, so TCIS gets an empty request after its
+        // token, and the seller's tax number is unknown); provider 1 stops at reading the lines.
         [Theory]
         [InlineData(2, "获取电子发票失败：发票明细不能为空[9999]")]
         [InlineData(3, "获取电子发票失败：航信错误：发票明细不能为空[9999]")]
         [InlineData(5, "获取电子发票失败：发票明细不能为空")]
+        [InlineData(4, "获取电子发票失败：pkey无效[0]")]
+        [InlineData(1, "获取电子发票失败：Could not find stored procedure 'Charge_Bill_DisplayForDZFP'")]
         [InlineData(6, "获取电子发票失败：企业未注册[0101]")]
         public void WebServiceProvidersReportTheirRefusal(int provider, string expected)
         {
             SetParam("3035200605", "8", provider.ToString());
+            if (provider == 4) SetParam("3035200605", "5", tcis.Value.Url);
             string serial = Serial();
 
             var ex = Assert.Throws<Exception>(() => Buyer().PostDZFPBillInfo(serial, "张三", "", "", "", "", "", "", "", "", "", "", ""));
