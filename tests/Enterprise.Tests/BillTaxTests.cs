@@ -117,6 +117,38 @@ namespace Enterprise.Tests
             Assert.StartsWith(expected, ex.Message);
         }
 
+        // TX-5: a bill is red-flushed: the provider reverses the original invoice and the cashier gets "" back.
+        [Fact]
+        public void InvoicedBillIsRedFlushed()
+        {
+            SetParam("3035200605", "8", "8");
+            string serial = Serial();
+            Buyer().PostDZFPBillInfo(serial, "郑一", "", "", "", "", "", "", "", "", "", "", "");
+            IssuedInvoice blue = Platform.FindBySerial(serial);
+
+            string error = Buyer().PostDZFPBillInfo(blue.InvoiceNo, blue.InvoiceCode, "郑一", "冲红", "", "", "郑一", "", "", "");
+
+            Assert.Equal("", error);
+            Assert.True(blue.Reversed);
+        }
+
+        // TX-6: invoicing with reversal of the source bill issues the reversing and the new invoice under two serials
+        // before the bills are written (here the writing procedure is missing and its error comes back).
+        [Fact]
+        public void BillWithReversalIssuesTwoInvoices()
+        {
+            SetParam("3035200605", "8", "13");
+            string serial = Serial();
+            int before = Platform.CountIssued("");
+
+            var ex = Assert.ThrowsAny<Exception>(() => Buyer().ChargeDzBill(serial, "冯二", "", "", "", "", "", "", "", "", "", "DZ", "1", "2", "", "DZ", "",
+                "1", "DZ", "", "", "1", "0", 0, 1, "", 1, ""));
+
+            Assert.Contains("Charge_Bill_ChargeBillDetail", ex.Message);
+            Assert.Equal("冯二", Platform.FindBySerial(serial).BuyerName);
+            Assert.Equal(before + 2, Platform.CountIssued(""));
+        }
+
         // TX-18: the CxfServerKp service is asked for an invoice by request serial, or by order number when no serial is known.
         [Fact]
         public void StatusQueryFindsTheIssuedInvoice()

@@ -233,7 +233,7 @@ namespace WyglClass.Charge
                         // The last argument, 1, asks this provider to re-issue the original
                         // invoice before the reversal. The main call below passes dztaxType in
                         // that position.
-                        Newsee.ElecInvoice.QueryElectricKpResult resultBill = kpem.PostDZFPBillInfoCxfServerKp(FPQQLSH, CustomerName, ChargePaymentID, ChargePreID, "", 0,1);
+                        Newsee.ElecInvoice.QueryElectricKpResult resultBill = kpem.PostDZFPBillInfoCxfServerKp(serialNo, CustomerName, ChargePaymentID, ChargePreID, "", 0,1);
                         // A "success" result still counts as failed when the first list entry has
                         // no invoice number (c_fphm). list[0] is read without a count check, so a
                         // success result is expected to carry at least one entry.

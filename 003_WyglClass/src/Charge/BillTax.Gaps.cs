@@ -16,16 +16,16 @@ namespace WyglClass.Charge
         static BelleRia.Log.ILogger dbLog = new BelleRia.Log.DBLogger();
 
         /// <summary>
-        /// Returns the request serial already stored on the bill (Bill_BillUsed, by number, code and type), so a
-        /// repeated request reuses it; otherwise the serial passed in.
+        /// Returns the request serial of an earlier reversal of this bill that has not been booked (Bill_DzBillInfo,
+        /// IsBill=0, remark naming the original code and number), so a repeated reversal reuses it at the provider
+        /// instead of issuing a second red invoice; otherwise the serial passed in.
         /// </summary>
         private string GetFpqqlshByBillNum(string BillNum, string BillCode, string BillType, string Fpqqlsh, int DBID)
         {
             ParameterList ParamList = new ParameterList();
-            ParamList.addParameter("@BillNum", SqlDbType.VarChar, 1000, PublicFuction.CNullToStr(BillNum));
-            ParamList.addParameter("@BillCode", SqlDbType.VarChar, 1000, PublicFuction.CNullToStr(BillCode));
-            ParamList.addParameter("@BillType", SqlDbType.VarChar, 10, PublicFuction.CNullToStr(BillType));
-            string strSql = "SELECT Fpqqlsh FROM Bill_BillUsed WHERE BillType=@BillType AND BillNum=@BillNum AND BillCode=@BillCode";
+            ParamList.addParameter("@Code", SqlDbType.VarChar, 1000, "%对应正数发票代码:%" + PublicFuction.CNullToStr(BillCode) + "%");
+            ParamList.addParameter("@Num", SqlDbType.VarChar, 1000, "%号码:%" + PublicFuction.CNullToStr(BillNum) + "%");
+            string strSql = "SELECT Fpqqlsh FROM Bill_DzBillInfo WHERE IsBill=0 AND Fpqqlsh<>'' AND Remark LIKE @Code AND Remark LIKE @Num ORDER BY ID DESC";
             DataTable dt = new DataTable();
             if (DBID > 1)
             {
@@ -37,8 +37,7 @@ namespace WyglClass.Charge
             {
                 DataSource.Query(strSql, ParamList, dt);
             }
-            string stored = dt.Rows.Count > 0 ? PublicFuction.CNullToStr(dt.Rows[0]["Fpqqlsh"]) : "";
-            return stored != "" ? stored : Fpqqlsh;
+            return dt.Rows.Count > 0 ? PublicFuction.CNullToStr(dt.Rows[0]["Fpqqlsh"]) : Fpqqlsh;
         }
 
         /// <summary>
