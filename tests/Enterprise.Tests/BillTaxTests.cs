@@ -237,6 +237,33 @@ namespace Enterprise.Tests
             Assert.Equal("王五", bill["BillTitle"]);
         }
 
+        // TX-1: the lines of a tax-bill detail are searched by the condition string "key￡value§key￡value" (values
+        // URL-encoded) of a signed-in user.
+        [Fact]
+        public void TaxBillLinesAreSearchedByCondition()
+        {
+            WebHost.SignIn(7, "收银员", "c7");
+            Exec("insert into Bill_BillTaxDetail_BillDetail (BillTaxDetailID) values (70001)");
+            Exec("insert into Bill_BillTaxDetail_BillDetail (BillTaxDetailID) values (70001)");
+            Exec("insert into Bill_BillTaxDetail_BillDetail (BillTaxDetailID) values (70002)");
+
+            DataTable lines = new BillTax().BillTaxDetailBillDetailSearch("Title￡%E7%A8%8E§BillTaxDetailID￡70001");
+
+            Assert.Equal(2, lines.Rows.Count);
+        }
+
+        // TX-2: deleting a paper tax record reports the procedure's failure in the ReturnCode, without throwing.
+        [Fact]
+        public void TaxDeleteReportsFailureInTheReturnCode()
+        {
+            WebHost.SignIn(7, "收银员", "c7");
+
+            ReturnCode rc = new BillTax().TaxDelete("5");
+
+            Assert.True(rc.Code < 0);
+            Assert.Contains("Charge_Bill_TaxDelete", rc.Summary);
+        }
+
         // TX-21: a reversal's reference to its source order is saved and found again by order number.
         [Fact]
         public void ReferenceOrderIsSavedAndFound()
