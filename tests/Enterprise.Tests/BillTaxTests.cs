@@ -149,6 +149,51 @@ namespace Enterprise.Tests
             Assert.Equal(before + 2, Platform.CountIssued(""));
         }
 
+        // TX-10: a TCIS reversal takes a token, files the red invoice, finds it in the red list and fetches its link.
+        [Fact]
+        public void TcisReversesAnInvoice()
+        {
+            SetParam("3035200605", "5", tcis.Value.Url);
+            SetParam("3035200625", "1", "1");
+            IssuedInvoice blue = Platform.Issue(Serial(), "", "卫三", null, null, 100m);
+
+            TCISDZFPResponse red = new BillTax(blue.InvoiceNo, blue.InvoiceCode, "", "", "").PostDZFPBillInfoTCIS("卫三", "", "", "");
+
+            Assert.Equal("3", red.code);
+            Assert.True(blue.Reversed);
+            IssuedInvoice issued = Platform.FindByNumber(red.@object.fpdm, red.@object.fphm);
+            Assert.True(issued.Red);
+            Assert.Equal(issued.PdfUrl, red.url);
+        }
+
+        // TX-16: the scheduled retry (company 45: its own database) asks TCIS for a failed reversal, finds the red
+        // invoice and books it: links and title on the bill, the request marked issued.
+        [Fact]
+        public void RetryJobBooksAReversalTheProviderIssued()
+        {
+            SetParam("3035200605", "5", tcis.Value.Url);
+            Exec("delete from System_Company");
+            Exec("insert into System_Company (CompanyID, CompanyName) values (45, '物业')");
+            Exec("delete from Bill_BillBookSerailRule where DZTaxType=1");
+            Exec("insert into Bill_BillBookSerailRule (BillType, DZTaxType) values ('DZ', 1)");
+            IssuedInvoice blue = Platform.Issue(Serial(), "", "蒋四", null, null, 100m);
+            new BillTax(blue.InvoiceNo, blue.InvoiceCode, "", "", "").PostDZFPBillInfoTCIS("蒋四", "", "", "");
+            IssuedInvoice red = Platform.FindBySerial("ZF" + blue.InvoiceCode + blue.InvoiceNo);
+            Exec("insert into Bill_BillUsed (BillType, BillNum, BillCode) values ('DZ', @p0, @p1)", red.InvoiceNo, red.InvoiceCode);
+            string order = Serial();
+            Exec("insert into Bill_DzBillInfo (OrderNo, Fpqqlsh, BillIdentity, TaxNo, IsBill, Remark, CustomerName, ChargePaymentID, ChargePreID) values (@p0, @p1, @p2, '', 0, '对应正数发票代码', '蒋四', '', '')",
+                order, blue.InvoiceNo, blue.InvoiceCode);
+
+            try { new BillTax().FailBillInput(); }
+            finally { Exec("delete from System_Company"); }
+
+            Assert.Equal(1, PublicFuction.CNullToInt(Query("select IsBill from Bill_DzBillInfo where OrderNo=@p0", order).Rows[0][0]));
+            DataRow bill = Query("select BillPDFUrl, BillTitle, BillOrderNo from Bill_BillUsed where BillNum=@p0 and BillCode=@p1", red.InvoiceNo, red.InvoiceCode).Rows[0];
+            Assert.Equal(red.PdfUrl, bill["BillPDFUrl"]);
+            Assert.Equal("蒋四", bill["BillTitle"]);
+            Assert.Equal(order, bill["BillOrderNo"]);
+        }
+
         // TX-18: the CxfServerKp service is asked for an invoice by request serial, or by order number when no serial is known.
         [Fact]
         public void StatusQueryFindsTheIssuedInvoice()
