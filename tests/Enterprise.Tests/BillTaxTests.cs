@@ -18,6 +18,8 @@ namespace Enterprise.Tests
 
         static readonly Lazy<Stubs.Tcis.TcisService> tcis = new Lazy<Stubs.Tcis.TcisService>(Stubs.Tcis.TcisService.Start);
 
+        static readonly Lazy<Stubs.Invoice51.Invoice51Service> inv51 = new Lazy<Stubs.Invoice51.Invoice51Service>(Stubs.Invoice51.Invoice51Service.Start);
+
         public BillTaxTests()
         {
             TestHost.Start();
@@ -96,7 +98,7 @@ namespace Enterprise.Tests
             Assert.Equal(0, PublicFuction.CNullToInt(Query("select IsBill from Bill_DzBillInfo where OrderNo=@p0", serial).Rows[0][0]));
         }
 
-        // TX-7..TX-12: the A9, CxfServerKp, TCIS, WH and SZ Aisino services get the request and their refusal reaches the
+        // TX-7..TX-13: the A9, CxfServerKp, TCIS, WH, SZ Aisino and "51" services get the request and their refusal reaches the
         // cashier (here the lines, which a stored procedure reads, are missing, so TCIS gets an empty request after its
         // token, and the seller's tax number is unknown); provider 1 stops at reading the lines.
         [Theory]
@@ -105,11 +107,18 @@ namespace Enterprise.Tests
         [InlineData(5, "获取电子发票失败：发票明细不能为空")]
         [InlineData(4, "获取电子发票失败：pkey无效[0]")]
         [InlineData(1, "获取电子发票失败：Could not find stored procedure 'Charge_Bill_DisplayForDZFP'")]
+        [InlineData(7, "获取电子发票失败：<RESPONSE><CODE>9999</CODE><ErrData><ERRMSG>发票明细不能为空")]
         [InlineData(6, "获取电子发票失败：企业未注册[0101]")]
         public void WebServiceProvidersReportTheirRefusal(int provider, string expected)
         {
             SetParam("3035200605", "8", provider.ToString());
             if (provider == 4) SetParam("3035200605", "5", tcis.Value.Url);
+            if (provider == 7)
+            {
+                SetParam("3035200605", "5", inv51.Value.Url);
+                SetParam("3035200605", "6", "app-0001app-0001");
+                inv51.Value.Register("", "app-0001app-0001", "abcdefghijklmnop");
+            }
             string serial = Serial();
 
             var ex = Assert.Throws<Exception>(() => Buyer().PostDZFPBillInfo(serial, "张三", "", "", "", "", "", "", "", "", "", "", ""));
