@@ -2,6 +2,7 @@ using System;
 using System.Configuration;
 using System.Data;
 using System.Data.SqlClient;
+using System.IO;
 using BelleRia;
 using BelleRia.Base;
 using TaxPlatform;
@@ -175,6 +176,42 @@ namespace Enterprise.Tests
             Assert.Equal(issued.PdfUrl, red.url);
         }
 
+        // TX-11, TX-15: the link of a WH invoice is signed anew: the stored draft answer is replayed, signed with the
+        // taxpayer's certificate (files under WHinterface, named by settings 3035200605/11-13) and sent to the signing
+        // service, whose signed answer gives the link written to the bill.
+        [Fact]
+        public void WhInvoiceLinkIsSignedAgain()
+        {
+            const string tax = "914201000000WH0001";
+            string dir = AppDomain.CurrentDomain.BaseDirectory + "WHinterface"; // joined as the code joins it
+            Directory.CreateDirectory(dir);
+            File.WriteAllBytes(Path.Combine(dir, "wh.pfx"), Convert.FromBase64String(WhPfx));
+            File.WriteAllText(Path.Combine(dir, "wh.cer"), WhCer);
+            File.WriteAllText(Path.Combine(dir, "trust.txt"), WhCer);
+            SetParam("3035200605", "8", "5");
+            SetParam("3035200605", "11", "wh.cer");
+            SetParam("3035200605", "12", "wh.pfx");
+            SetParam("3035200605", "13", "trust.txt");
+            string serial = Serial();
+            string draftRequest = "<REQUEST_FPKJ><FPQQLSH>" + serial + "</FPQQLSH><GHFMC>褚五</GHFMC><JSHJ>106</JSHJ><HJJE>100</HJJE><HJSE>6</HJSE><FP_KJMXS><FP_KJMX/></FP_KJMXS></REQUEST_FPKJ>";
+            string draftAnswer = new WyglClass.IEInvWebService.IEInvWebService().eiInterface("<interface><globalInfo><userName>" + tax + "</userName></globalInfo><Data><content>"
+                + Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(draftRequest)) + "</content></Data></interface>");
+            IssuedInvoice inv = Platform.FindBySerial(serial);
+            Exec("insert into Bill_DzBillInfo (OrderNo, Fpqqlsh, TaxNo, IsBill, Remark, Xml1, Xml2, Xml3) values (@p0, @p0, @p1, 1, '', @p2, @p3, '')",
+                serial, tax, draftAnswer, "<REQUEST_FPQZ class=\"REQUEST_FPQZ\"><FPQZ_FPT class=\"FPQZ_FPT\"><FPQQLSH>" + serial + "</FPQQLSH>");
+            Exec("insert into Bill_BillUsed (BillType, BillNum, BillCode) values ('DZ', @p0, @p1)", inv.InvoiceNo, inv.InvoiceCode);
+            long id = PublicFuction.CNullToInt64(Query("select max(ID) from Bill_BillUsed").Rows[0][0]);
+
+            string url = new BillTax().GetPDF(serial, id);
+
+            Assert.Equal(inv.PdfUrl, url);
+            Assert.Equal(url, Query("select BillPDFUrl from Bill_BillUsed where ID=@p0", id).Rows[0][0]);
+        }
+
+        // a throwaway self-signed taxpayer certificate for the WH tests; the pfx password is the tax number's last 10 characters
+        const string WhCer = "-----BEGIN CERTIFICATE-----\nMIICLjCCAZegAwIBAgIUHOY5b+6Tv1HQNPvYoXoWIvatIuwwDQYJKoZIhvcNAQELBQAwKTEnMCUGA1UEAwweV0ggdGF4cGF5ZXIgOTE0MjAxMDAwMDAwV0gwMDAxMB4XDTI2MTIxNDAwMDgyOFoXDTM2MTIxMTAwMDgyOFowKTEnMCUGA1UEAwweV0ggdGF4cGF5ZXIgOTE0MjAxMDAwMDAwV0gwMDAxMIGfMA0GCSqGSIb3DQEBAQUAA4GNADCBiQKBgQDPImH0DxuAdxqDr7VT31mfcONXlzdN+HuanVvIQnM/kENnh+oHz8PuIhTH+BJCLObuVTaZkuxARBNnSS2DVcQYALwilT8iji3XKEdsbKLYbKtjZqGzIjbwjyzeucIQjY9Sw14iLSDF5otIsxOMvj033E118QDKf25dTJFFKRFMhwIDAQABo1MwUTAdBgNVHQ4EFgQUyoFZOeQVS+veZDkGXl1jGzB/z1wwHwYDVR0jBBgwFoAUyoFZOeQVS+veZDkGXl1jGzB/z1wwDwYDVR0TAQH/BAUwAwEB/zANBgkqhkiG9w0BAQsFAAOBgQAnBkqW2spaZH05IbZyT2yTN10AOqBKeju/EV2F0LV8o0Q0RTNBOMQYnOHbWVqvkHjAH+cePHHD6Zlif7LgRdtgRpJoyy2Atiq3amObNM/M+zvmlFXzFGfMuh5IkWjKOhxctXfuNa+qlHWKiSy5FWk6nMJ7YSVRyB1+7tHhm3P0UQ==\n-----END CERTIFICATE-----\n";
+        const string WhPfx = "MIIGKQIBAzCCBe8GCSqGSIb3DQEHAaCCBeAEggXcMIIF2DCCAtcGCSqGSIb3DQEHBqCCAsgwggLEAgEAMIICvQYJKoZIhvcNAQcBMBwGCiqGSIb3DQEMAQMwDgQI8bwSu2zjXTECAggAgIICkOJJcpIwlK+e+oRkrGnGamNF/eZ6qYTCQvtst9aPa3Q1Au8afDzaFC32h8sAJeDCmJIjrnhoikLyhq7hVIV9jFk+vm0SqXgESBPJHyK2k4tu9S0QDF7uWF9VbzdTTtCa/h7mztrD89zT8W3CC7bQqakZNBBz5cFnxeN+CEqqiyVvIrRUFiCGLcm+FqEWeOj2rGq3yAOqMetiWb4taCXzFMpo/vx8oi+fSbhW3XWkJ/9Ogw8Gk9e800LNQe2sb2UZqxw+pyE4QaGOurlvD/tyKV6VIPj6S5aj4Q77Ce+AiwQOxP9KZBQorK40F/mvJeZMOSmrGfpQAERtz7mowIn6d6wJsEECDPLvctN7N4EsYY9xLPsVvDT7+3QTUr7yt5hIhdzH8868nUl5xe0tzXeE1VI4Ozt/OO3ijMKNPZmCUGmXxsYCsSAigWYA1TcBeeBiZxRWvoQUFQzqZiQjLspyCJ0vnUXMlNBPpN5yQ8PPM4j68ilA+g6n68POBcEt6zf9WX4oF1jKhBkuALQkdQtTIpze5+vWu62YElTQfWIBLPdlwO5PqN0tNOqiRFPHMBU671xvPC1rNlJCLgNjk1XCVOACElkcS58VHHBqCb+xPgEAeuaeABKIU5JhwKLcqzn+U+BPHTTcgz4fYPc3dbGLX5PJExsKGaIa5g4DRZwLm0tTLt/j6Be0dUqgiKpZ3LK6xmj0IeZc4xL3ZVDrRmRq7DlGHr3btZAY/VyhsehT3hOeXru1NlJjWmB+degQm0v1a+9COR5F05I6z6N2hTG893qsWUtiAVmbHNwe8+AvqJOreLRuPnBA6811T7edtut7zPXextDkTw2/+433eOZZZpOHj6Ikn8Y/zaRynzs6ldhLMIIC+QYJKoZIhvcNAQcBoIIC6gSCAuYwggLiMIIC3gYLKoZIhvcNAQwKAQKgggKmMIICojAcBgoqhkiG9w0BDAEDMA4ECONQN4szXvYTAgIIAASCAoAesskVfpBlLby5B9c6T0YrE7ms78MLSJUc9wCAFt3qCXDOH/gv15mmzy177XHiXONcXQJgp0tlFInD+ZmVwiRdEBeqFsqH2KO+MztI/Wb5+sCmpmmptforeJoUUlnlnyxkxDGStmLNlRXAQLw3NtpsUEaPCDl5IAQNucWiJQHE/0D1T5hW/MbHAIZTvJxAXbJkybFbHjJCNNmikrmFlZgmLOouBdPyCxqajPYnvm9YAJ2xulKP9N/pdhG4aNxLb+DMtc+THb3KSTmEbKVbRCmvMyXYnggQhI/Cv/zqpitBZGzkrAwaRX9gN4lgzUBGc36IWYXZ9Cy317q3nXAwOYvz47xkbvVaH8IsAYe0Wuozbcr0wMUCoibqQhyuq+Sy3geO/SvP9hZGMXCMowaahwguauBb3UwjADMbTxLZfIzKQOiJ466eNzpVVjYuGIng+pv3CsharYNwonwtU8oLTIMTPcwsz1nrwq8PXeiCrgeGKEZi0usq2EFMDHT4tOoOv07vAtqGrz1V1fNsUWfSbXYm/RjQgAFLnrT4aA5n9oTOUlfm0h2zyByNKJpSte/Z41ULOpif+VQ2z3uAcrpOEhFMnme2EScDgVZTdSPAQfOhX3OkcHZxJGN/8kk01v1A6+06Bnl1chmZgLOKovQ0alz7IIjBNTfahT8u5we3SZtKD4qQKYFqT8MQ32Boq+py85Tg6Not+4v3ZpmdfvmJz7eu0cGfTXCI2BCDE4bPrpsFe/UOnEbxKapHxyKMK39QJAnQXHTKh0JrmmQfrc0DIuutIPtMrFJm4zhD8EIeLa+USubo8CdYCF9y520JuCLt7UtPxtL6/5eke/ICaYXZQQ0+MSUwIwYJKoZIhvcNAQkVMRYEFDETGAQEpIjddclWSIgUi1uzbZ89MDEwITAJBgUrDgMCGgUABBTJEU/1rtkiO4gm37oJ2wKfHrfFBgQIRZUdJziz4BkCAggA";
+
         // TX-16: the scheduled retry (company 45: its own database) asks TCIS for a failed reversal, finds the red
         // invoice and books it: links and title on the bill, the request marked issued.
         [Fact]
@@ -260,6 +297,9 @@ namespace Enterprise.Tests
             long id = PublicFuction.CNullToInt64(Query("select max(ID) from Bill_BillUsed").Rows[0][0]);
 
             string url = new BillTax().GetPDF(serial, id);
+            var dbg = Query("select Summary from System_OperationLog order by ID desc");
+            string all = ""; for (int k = 0; k < Math.Min(6, dbg.Rows.Count); k++) all += dbg.Rows[k][0].ToString().Substring(0, Math.Min(300, dbg.Rows[k][0].ToString().Length)) + "\n";
+            Assert.Equal("DBG", all);
 
             Assert.Equal(inv.PdfUrl, url);
             DataRow row = Query("select BillJPGUrl, BillPDFUrl from Bill_BillUsed where ID=@p0", id).Rows[0];
