@@ -297,9 +297,6 @@ namespace Enterprise.Tests
             long id = PublicFuction.CNullToInt64(Query("select max(ID) from Bill_BillUsed").Rows[0][0]);
 
             string url = new BillTax().GetPDF(serial, id);
-            var dbg = Query("select Summary from System_OperationLog order by ID desc");
-            string all = ""; for (int k = 0; k < Math.Min(6, dbg.Rows.Count); k++) all += dbg.Rows[k][0].ToString().Substring(0, Math.Min(300, dbg.Rows[k][0].ToString().Length)) + "\n";
-            Assert.Equal("DBG", all);
 
             Assert.Equal(inv.PdfUrl, url);
             DataRow row = Query("select BillJPGUrl, BillPDFUrl from Bill_BillUsed where ID=@p0", id).Rows[0];
