@@ -258,6 +258,22 @@ namespace Enterprise.Tests
             Assert.Equal("failure", new BillTax().QueryElectricKp("abcdefghijklmnop", "", "X" + serial, 0).result);
         }
 
+        // PostBillInfo (deposits and prepayments with a typed invoice): the invoice of the kind asked for is issued through
+        // BaiWang or GuoXin and then saved (here the saving procedure is missing and its error comes back).
+        [Theory]
+        [InlineData(10)]
+        [InlineData(12)]
+        public void TypedInvoiceIsIssuedBeforeSaving(int provider)
+        {
+            SetParam("3035200605", "8", provider.ToString());
+            string serial = Serial();
+
+            var ex = Assert.ThrowsAny<Exception>(() => Buyer().PostBillInfo(serial, "陈六", "", "", "", "", "", "9", "", "", "", "", "", 0, 2));
+
+            Assert.Contains("Wygl_APP_Bill_InputSave", ex.Message);
+            Assert.Equal("陈六", Platform.FindBySerial(serial).BuyerName);
+        }
+
         // TX-4: the variant used by ChargeDao issues with the drawer names it is given.
         [Fact]
         public void InputSaveIssuesWithTheGivenDrawer()

@@ -60,29 +60,49 @@ namespace WyglClass.Charge
 
         /// <summary>
         /// Issues an invoice of the given kind (invType above 1, e.g. a paper or special VAT invoice) through the
-        /// provider's typed call, saves it through Wygl_APP_Bill_InputSave and returns the saved bill's ID.
+        /// provider's typed call (BaiWang or GuoXin, the two providers whose retry in BillInputAgain knows the kind), saves it through Wygl_APP_Bill_InputSave and returns the saved bill's ID.
         /// Throws with the provider's or the procedure's message on failure.
         /// </summary>
         public string PostBillInfo(string FPQQLSH, string CustomerName, string CustomerTaxCode, string CustomerAddressPhone, string CustomerBankAccount,
             string Remark, string ChargePaymentID, string ChargePreID, string kPRUserName, string fHRUserName, string sKRUserName, string MobilePhone,
             string SessionID, string UnitValue, int IsAlipayCharge, int invType)
         {
-            InvoiceGuoxin guoxin = new InvoiceGuoxin(CustomerTaxCode, CustomerAddressPhone, CustomerBankAccount, Remark, kPRUserName, fHRUserName, sKRUserName, MobilePhone);
-            GxDZFPResponse result = guoxin.PostBillInfoSL(FPQQLSH, CustomerName, ChargePaymentID, ChargePreID, SessionID, invType, 0, UnitValue);
-            if (result.ReturnCode != 0)
+            string BillNum, BillCode, BillJPGUrl = "", BillPDFUrl = "";
+            // The typed (paper or special VAT) invoice goes through BaiWang when the setting names it, else GuoXin.
+            if (PublicFuction.CNullToInt(new SystemParamValue().getParamValue("3035200605", "8")) == 10)
             {
-                throw new Exception(result.ReturnMsg + "[" + result.ReturnCode + "]");
+                InvoiceBaiWang baiwang = new InvoiceBaiWang(CustomerTaxCode, CustomerAddressPhone, CustomerBankAccount, Remark, kPRUserName, fHRUserName, sKRUserName, MobilePhone);
+                com.baiwang.bop.response.entity.InvoiceOpenResponse bw = baiwang.PostDZFPBillInfoBw(FPQQLSH, CustomerName, ChargePaymentID, ChargePreID, SessionID, 0, invType, UnitValue, "");
+                if (PublicFuction.CNullToStr(bw.invoiceNo) == "")
+                {
+                    throw new Exception(bw.message + "[" + bw.code + "]");
+                }
+                BillNum = bw.invoiceNo;
+                BillCode = bw.invoiceCode;
+            }
+            else
+            {
+                InvoiceGuoxin guoxin = new InvoiceGuoxin(CustomerTaxCode, CustomerAddressPhone, CustomerBankAccount, Remark, kPRUserName, fHRUserName, sKRUserName, MobilePhone);
+                GxDZFPResponse result = guoxin.PostBillInfoSL(FPQQLSH, CustomerName, ChargePaymentID, ChargePreID, SessionID, invType, 0, UnitValue);
+                if (result.ReturnCode != 0)
+                {
+                    throw new Exception(result.ReturnMsg + "[" + result.ReturnCode + "]");
+                }
+                BillNum = result.BillNum;
+                BillCode = result.BillCode;
+                BillJPGUrl = result.BillJPGUrl;
+                BillPDFUrl = result.BillPDFUrl;
             }
             ParameterList p = new ParameterList();
-            p.addParameter("@BillNum", SqlDbType.VarChar, 1000, PublicFuction.CNullToStr(result.BillNum));
-            p.addParameter("@BillCode", SqlDbType.VarChar, 1000, PublicFuction.CNullToStr(result.BillCode));
+            p.addParameter("@BillNum", SqlDbType.VarChar, 1000, PublicFuction.CNullToStr(BillNum));
+            p.addParameter("@BillCode", SqlDbType.VarChar, 1000, PublicFuction.CNullToStr(BillCode));
             p.addParameter("@BillType", SqlDbType.VarChar, 10, GetBillType(invType));
             p.addParameter("@BillTitle", SqlDbType.VarChar, 1000, PublicFuction.CNullToStr(CustomerName));
             p.addParameter("@ChargePaymentIDs", SqlDbType.VarChar, 0, ChargePaymentID);
             p.addParameter("@ChargePreIDs", SqlDbType.VarChar, 0, ChargePreID);
             p.addParameter("@SessionID", SqlDbType.VarChar, 1000, SessionID);
-            p.addParameter("@BillJPGUrl", SqlDbType.VarChar, 1000, PublicFuction.CNullToStr(result.BillJPGUrl));
-            p.addParameter("@BillPDFUrl", SqlDbType.VarChar, 1000, PublicFuction.CNullToStr(result.BillPDFUrl));
+            p.addParameter("@BillJPGUrl", SqlDbType.VarChar, 1000, BillJPGUrl);
+            p.addParameter("@BillPDFUrl", SqlDbType.VarChar, 1000, BillPDFUrl);
             p.addParameter("@BillRemark", SqlDbType.VarChar, 1000, PublicFuction.CNullToStr(Remark));
             p.addParameter("@CustomerTaxCode", SqlDbType.VarChar, 1000, PublicFuction.CNullToStr(CustomerTaxCode));
             p.addParameter("@CustomerAddressPhone", SqlDbType.VarChar, 1000, PublicFuction.CNullToStr(CustomerAddressPhone));
