@@ -240,6 +240,15 @@ namespace Enterprise.Tests
             Assert.Equal(order, bill["BillOrderNo"]);
         }
 
+        // TX-19: a payment's red-flush against a new invoice reports the procedure's refusal as "电子发票红冲失败".
+        [Fact]
+        public void PaymentCorrectionReportsTheRefusal()
+        {
+            var ex = Assert.Throws<Exception>(() => new BillTax().PaymentCorrect(7, "101", "冲红", "00000001", "144031900111", "DZ"));
+
+            Assert.StartsWith("电子发票红冲失败：Could not find stored procedure 'Charge_Calc_PaymentCorrect'", ex.Message);
+        }
+
         // TX-18: the CxfServerKp service is asked for an invoice by request serial, or by order number when no serial is known.
         [Fact]
         public void StatusQueryFindsTheIssuedInvoice()
