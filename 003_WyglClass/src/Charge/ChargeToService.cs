@@ -12,5 +12,11 @@ namespace WyglClass.Charge
         {
             new SystemOperationLog().add("收费数据上推:" + ChargePaymentID);
         }
+
+        /// <summary>Push after a payment through the payment API (ChargeDao).</summary>
+        public void ChargeToS2(long ChargePaymentID)
+        {
+            new SystemOperationLog().add("收费数据上推:" + ChargePaymentID);
+        }
     }
 }
