@@ -1,0 +1,414 @@
+using System;
+using System.Configuration;
+using System.Data;
+using System.Data.SqlClient;
+using System.IO;
+using BelleRia;
+using BelleRia.Base;
+using TaxPlatform;
+using WyglClass.Charge;
+using Xunit;
+
+namespace Enterprise.Tests
+{
+    /// <summary>Tax invoices (BillTax): issuing through the providers chosen by setting 3035200605/8, bookkeeping, links.</summary>
+    [Collection("BillTax")]
+    public class BillTaxTests
+    {
+        static readonly Lazy<Stubs.CxfServerKp.CxfServerKpService> cxf = new Lazy<Stubs.CxfServerKp.CxfServerKpService>(Stubs.CxfServerKp.CxfServerKpService.Start);
+
+        static readonly Lazy<Stubs.Tcis.TcisService> tcis = new Lazy<Stubs.Tcis.TcisService>(Stubs.Tcis.TcisService.Start);
+
+        static readonly Lazy<Stubs.Invoice51.Invoice51Service> inv51 = new Lazy<Stubs.Invoice51.Invoice51Service>(Stubs.Invoice51.Invoice51Service.Start);
+
+        public BillTaxTests()
+        {
+            TestHost.Start();
+            SetParam("3035200605", "5", cxf.Value.Url);
+            SetParam("3035200605", "6", "app-0001");
+            SetParam("3035200605", "7", "abcdefghijklmnop");
+        }
+
+        static void SetParam(string type, string id, string value)
+        {
+            var pl = new ParameterList();
+            pl.addParameter("@T", SqlDbType.VarChar, 50, type);
+            pl.addParameter("@V", SqlDbType.VarChar, 50, id);
+            pl.addParameter("@P", SqlDbType.NVarChar, 4000, value);
+            DataSource.Execute("delete from System_ParamValue where ParamTypeID=@T and ParamValueID=@V", pl);
+            DataSource.Execute("insert into System_ParamValue (ParamTypeID, ParamValueID, ParamValue) values (@T, @V, @P)", pl);
+        }
+
+        static DataTable Query(string sql, params object[] args)
+        {
+            var pl = new ParameterList();
+            for (int i = 0; i < args.Length; i++) pl.addParameter("@p" + i, args[i]);
+            var dt = new DataTable();
+            Assert.Equal(100, DataSource.Query(sql, pl, dt).Code);
+            return dt;
+        }
+
+        static void Exec(string sql, params object[] args)
+        {
+            var pl = new ParameterList();
+            for (int i = 0; i < args.Length; i++) pl.addParameter("@p" + i, args[i]);
+            Assert.True(DataSource.Execute(sql, pl).Code > 0, sql);
+        }
+
+        static string Serial() { return Guid.NewGuid().ToString("N").Substring(0, 20); }
+
+        static BillTax Buyer() { return new BillTax("91350100MA0000001X", "福州市鼓楼区 0591-1234567", "建设银行 3500123", "", "", "", "", "13800000000"); }
+
+        // TX-3: the cash desk issues through the provider library that the setting names; when saving the bill fails
+        // the request is marked failed, and a refused request ends in "获取电子发票失败".
+        [Theory]
+        [InlineData(8)]
+        [InlineData(9)]
+        [InlineData(10)]
+        [InlineData(11)]
+        [InlineData(12)]
+        [InlineData(13)]
+        public void CashDeskIssuesThroughTheProviderOfTheSetting(int provider)
+        {
+            SetParam("3035200605", "8", provider.ToString());
+            string serial = Serial();
+            Exec("insert into Bill_DzBillInfo (OrderNo, Fpqqlsh, IsBill, Remark) values (@p0, @p0, 1, '')", serial);
+
+            Buyer().PostDZFPBillInfo(serial, "张三", "", "", "", "", "", "", "", "", "", "", "S" + serial);
+
+            IssuedInvoice inv = Platform.FindBySerial(serial);
+            Assert.NotNull(inv);
+            Assert.Equal("张三", inv.BuyerName);
+            Assert.Equal(0, PublicFuction.CNullToInt(Query("select IsBill from Bill_DzBillInfo where OrderNo=@p0", serial).Rows[0][0]));
+        }
+        // TX-3 error path: a refused request cancels, clears the session's helper rows, marks the request failed
+        // and reports the provider's message behind "获取电子发票失败：".
+        [Fact]
+        public void RefusedRequestIsReportedAndTheSessionCleared()
+        {
+            SetParam("3035200605", "8", "12");
+            string serial = Serial();
+            Exec("insert into Bill_DzBillInfo (OrderNo, Fpqqlsh, IsBill, Remark) values (@p0, @p0, 1, '')", serial);
+            Exec("insert into Wygl_Charge_PaymentHelp (SessionID) values (@p0)", "S" + serial);
+
+            var ex = Assert.Throws<Exception>(() => Buyer().PostDZFPBillInfo(serial, "", "", "", "", "", "1", "", "", "", "", "", "S" + serial));
+
+            Assert.StartsWith("获取电子发票失败：购方名称不能为空[-1]", ex.Message);
+            Assert.Null(Platform.FindBySerial(serial));
+            Assert.Equal(0, Query("select ID from Wygl_Charge_PaymentHelp where SessionID=@p0", "S" + serial).Rows.Count);
+            Assert.Equal(0, PublicFuction.CNullToInt(Query("select IsBill from Bill_DzBillInfo where OrderNo=@p0", serial).Rows[0][0]));
+        }
+
+        // TX-7..TX-13: the A9, CxfServerKp, TCIS, WH, SZ Aisino and "51" services get the request and their refusal reaches the
+        // cashier (here the lines, which a stored procedure reads, are missing, so TCIS gets an empty request after its
+        // token, and the seller's tax number is unknown); provider 1 stops at reading the lines.
+        [Theory]
+        [InlineData(2, "获取电子发票失败：发票明细不能为空[9999]")]
+        [InlineData(3, "获取电子发票失败：航信错误：发票明细不能为空[9999]")]
+        [InlineData(5, "获取电子发票失败：发票明细不能为空")]
+        [InlineData(4, "获取电子发票失败：pkey无效[0]")]
+        [InlineData(1, "获取电子发票失败：Could not find stored procedure 'Charge_Bill_DisplayForDZFP'")]
+        [InlineData(7, "获取电子发票失败：<RESPONSE><CODE>9999</CODE><ErrData><ERRMSG>发票明细不能为空")]
+        [InlineData(6, "获取电子发票失败：企业未注册[0101]")]
+        public void WebServiceProvidersReportTheirRefusal(int provider, string expected)
+        {
+            SetParam("3035200605", "8", provider.ToString());
+            if (provider == 4) SetParam("3035200605", "5", tcis.Value.Url);
+            if (provider == 7)
+            {
+                SetParam("3035200605", "5", inv51.Value.Url);
+                SetParam("3035200605", "6", "app-0001app-0001");
+                inv51.Value.Register("", "app-0001app-0001", "abcdefghijklmnop");
+            }
+            string serial = Serial();
+
+            var ex = Assert.Throws<Exception>(() => Buyer().PostDZFPBillInfo(serial, "张三", "", "", "", "", "", "", "", "", "", "", ""));
+
+            Assert.StartsWith(expected, ex.Message);
+        }
+
+        // TX-5: a bill is red-flushed: the provider reverses the original invoice and the cashier gets "" back.
+        [Fact]
+        public void InvoicedBillIsRedFlushed()
+        {
+            SetParam("3035200605", "8", "8");
+            string serial = Serial();
+            Buyer().PostDZFPBillInfo(serial, "郑一", "", "", "", "", "", "", "", "", "", "", "");
+            IssuedInvoice blue = Platform.FindBySerial(serial);
+
+            string error = Buyer().PostDZFPBillInfo(blue.InvoiceNo, blue.InvoiceCode, "郑一", "冲红", "", "", "郑一", "", "", "");
+
+            Assert.Equal("", error);
+            Assert.True(blue.Reversed);
+        }
+
+        // TX-6: invoicing with reversal of the source bill issues the reversing and the new invoice under two serials
+        // before the bills are written (here the writing procedure is missing and its error comes back).
+        [Fact]
+        public void BillWithReversalIssuesTwoInvoices()
+        {
+            SetParam("3035200605", "8", "13");
+            string serial = Serial();
+            int before = Platform.CountIssued("");
+
+            var ex = Assert.ThrowsAny<Exception>(() => Buyer().ChargeDzBill(serial, "冯二", "", "", "", "", "", "", "", "", "", "DZ", "1", "2", "", "DZ", "",
+                "1", "DZ", "", "", "1", "0", 0, 1, "", 1, ""));
+
+            Assert.Contains("Charge_Bill_ChargeBillDetail", ex.Message);
+            Assert.Equal("冯二", Platform.FindBySerial(serial).BuyerName);
+            Assert.Equal(before + 2, Platform.CountIssued(""));
+        }
+
+        // TX-10: a TCIS reversal takes a token, files the red invoice, finds it in the red list and fetches its link.
+        [Fact]
+        public void TcisReversesAnInvoice()
+        {
+            SetParam("3035200605", "5", tcis.Value.Url);
+            SetParam("3035200625", "1", "1");
+            IssuedInvoice blue = Platform.Issue(Serial(), "", "卫三", null, null, 100m);
+
+            TCISDZFPResponse red = new BillTax(blue.InvoiceNo, blue.InvoiceCode, "", "", "").PostDZFPBillInfoTCIS("卫三", "", "", "");
+
+            Assert.Equal("3", red.code);
+            Assert.True(blue.Reversed);
+            IssuedInvoice issued = Platform.FindByNumber(red.@object.fpdm, red.@object.fphm);
+            Assert.True(issued.Red);
+            Assert.Equal(issued.PdfUrl, red.url);
+        }
+
+        // TX-11, TX-15: the link of a WH invoice is signed anew: the stored draft answer is replayed, signed with the
+        // taxpayer's certificate (files under WHinterface, named by settings 3035200605/11-13) and sent to the signing
+        // service, whose signed answer gives the link written to the bill.
+        [Fact]
+        public void WhInvoiceLinkIsSignedAgain()
+        {
+            const string tax = "914201000000WH0001";
+            string dir = AppDomain.CurrentDomain.BaseDirectory + "WHinterface"; // joined as the code joins it
+            Directory.CreateDirectory(dir);
+            File.WriteAllBytes(Path.Combine(dir, "wh.pfx"), Convert.FromBase64String(WhPfx));
+            File.WriteAllText(Path.Combine(dir, "wh.cer"), WhCer);
+            File.WriteAllText(Path.Combine(dir, "trust.txt"), WhCer);
+            SetParam("3035200605", "8", "5");
+            SetParam("3035200605", "11", "wh.cer");
+            SetParam("3035200605", "12", "wh.pfx");
+            SetParam("3035200605", "13", "trust.txt");
+            string serial = Serial();
+            string draftRequest = "<REQUEST_FPKJ><FPQQLSH>" + serial + "</FPQQLSH><GHFMC>褚五</GHFMC><JSHJ>106</JSHJ><HJJE>100</HJJE><HJSE>6</HJSE><FP_KJMXS><FP_KJMX/></FP_KJMXS></REQUEST_FPKJ>";
+            string draftAnswer = new WyglClass.IEInvWebService.IEInvWebService().eiInterface("<interface><globalInfo><userName>" + tax + "</userName></globalInfo><Data><content>"
+                + Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(draftRequest)) + "</content></Data></interface>");
+            IssuedInvoice inv = Platform.FindBySerial(serial);
+            Exec("insert into Bill_DzBillInfo (OrderNo, Fpqqlsh, TaxNo, IsBill, Remark, Xml1, Xml2, Xml3) values (@p0, @p0, @p1, 1, '', @p2, @p3, '')",
+                serial, tax, draftAnswer, "<REQUEST_FPQZ class=\"REQUEST_FPQZ\"><FPQZ_FPT class=\"FPQZ_FPT\"><FPQQLSH>" + serial + "</FPQQLSH>");
+            Exec("insert into Bill_BillUsed (BillType, BillNum, BillCode) values ('DZ', @p0, @p1)", inv.InvoiceNo, inv.InvoiceCode);
+            long id = PublicFuction.CNullToInt64(Query("select max(ID) from Bill_BillUsed").Rows[0][0]);
+
+            string url = new BillTax().GetPDF(serial, id);
+
+            Assert.Equal(inv.PdfUrl, url);
+            Assert.Equal(url, Query("select BillPDFUrl from Bill_BillUsed where ID=@p0", id).Rows[0][0]);
+        }
+
+        // a throwaway self-signed taxpayer certificate for the WH tests; the pfx password is the tax number's last 10 characters
+        const string WhCer = "-----BEGIN CERTIFICATE-----\nMIICLjCCAZegAwIBAgIUHOY5b+6Tv1HQNPvYoXoWIvatIuwwDQYJKoZIhvcNAQELBQAwKTEnMCUGA1UEAwweV0ggdGF4cGF5ZXIgOTE0MjAxMDAwMDAwV0gwMDAxMB4XDTI2MTIxNDAwMDgyOFoXDTM2MTIxMTAwMDgyOFowKTEnMCUGA1UEAwweV0ggdGF4cGF5ZXIgOTE0MjAxMDAwMDAwV0gwMDAxMIGfMA0GCSqGSIb3DQEBAQUAA4GNADCBiQKBgQDPImH0DxuAdxqDr7VT31mfcONXlzdN+HuanVvIQnM/kENnh+oHz8PuIhTH+BJCLObuVTaZkuxARBNnSS2DVcQYALwilT8iji3XKEdsbKLYbKtjZqGzIjbwjyzeucIQjY9Sw14iLSDF5otIsxOMvj033E118QDKf25dTJFFKRFMhwIDAQABo1MwUTAdBgNVHQ4EFgQUyoFZOeQVS+veZDkGXl1jGzB/z1wwHwYDVR0jBBgwFoAUyoFZOeQVS+veZDkGXl1jGzB/z1wwDwYDVR0TAQH/BAUwAwEB/zANBgkqhkiG9w0BAQsFAAOBgQAnBkqW2spaZH05IbZyT2yTN10AOqBKeju/EV2F0LV8o0Q0RTNBOMQYnOHbWVqvkHjAH+cePHHD6Zlif7LgRdtgRpJoyy2Atiq3amObNM/M+zvmlFXzFGfMuh5IkWjKOhxctXfuNa+qlHWKiSy5FWk6nMJ7YSVRyB1+7tHhm3P0UQ==\n-----END CERTIFICATE-----\n";
+        const string WhPfx = "MIIGKQIBAzCCBe8GCSqGSIb3DQEHAaCCBeAEggXcMIIF2DCCAtcGCSqGSIb3DQEHBqCCAsgwggLEAgEAMIICvQYJKoZIhvcNAQcBMBwGCiqGSIb3DQEMAQMwDgQI8bwSu2zjXTECAggAgIICkOJJcpIwlK+e+oRkrGnGamNF/eZ6qYTCQvtst9aPa3Q1Au8afDzaFC32h8sAJeDCmJIjrnhoikLyhq7hVIV9jFk+vm0SqXgESBPJHyK2k4tu9S0QDF7uWF9VbzdTTtCa/h7mztrD89zT8W3CC7bQqakZNBBz5cFnxeN+CEqqiyVvIrRUFiCGLcm+FqEWeOj2rGq3yAOqMetiWb4taCXzFMpo/vx8oi+fSbhW3XWkJ/9Ogw8Gk9e800LNQe2sb2UZqxw+pyE4QaGOurlvD/tyKV6VIPj6S5aj4Q77Ce+AiwQOxP9KZBQorK40F/mvJeZMOSmrGfpQAERtz7mowIn6d6wJsEECDPLvctN7N4EsYY9xLPsVvDT7+3QTUr7yt5hIhdzH8868nUl5xe0tzXeE1VI4Ozt/OO3ijMKNPZmCUGmXxsYCsSAigWYA1TcBeeBiZxRWvoQUFQzqZiQjLspyCJ0vnUXMlNBPpN5yQ8PPM4j68ilA+g6n68POBcEt6zf9WX4oF1jKhBkuALQkdQtTIpze5+vWu62YElTQfWIBLPdlwO5PqN0tNOqiRFPHMBU671xvPC1rNlJCLgNjk1XCVOACElkcS58VHHBqCb+xPgEAeuaeABKIU5JhwKLcqzn+U+BPHTTcgz4fYPc3dbGLX5PJExsKGaIa5g4DRZwLm0tTLt/j6Be0dUqgiKpZ3LK6xmj0IeZc4xL3ZVDrRmRq7DlGHr3btZAY/VyhsehT3hOeXru1NlJjWmB+degQm0v1a+9COR5F05I6z6N2hTG893qsWUtiAVmbHNwe8+AvqJOreLRuPnBA6811T7edtut7zPXextDkTw2/+433eOZZZpOHj6Ikn8Y/zaRynzs6ldhLMIIC+QYJKoZIhvcNAQcBoIIC6gSCAuYwggLiMIIC3gYLKoZIhvcNAQwKAQKgggKmMIICojAcBgoqhkiG9w0BDAEDMA4ECONQN4szXvYTAgIIAASCAoAesskVfpBlLby5B9c6T0YrE7ms78MLSJUc9wCAFt3qCXDOH/gv15mmzy177XHiXONcXQJgp0tlFInD+ZmVwiRdEBeqFsqH2KO+MztI/Wb5+sCmpmmptforeJoUUlnlnyxkxDGStmLNlRXAQLw3NtpsUEaPCDl5IAQNucWiJQHE/0D1T5hW/MbHAIZTvJxAXbJkybFbHjJCNNmikrmFlZgmLOouBdPyCxqajPYnvm9YAJ2xulKP9N/pdhG4aNxLb+DMtc+THb3KSTmEbKVbRCmvMyXYnggQhI/Cv/zqpitBZGzkrAwaRX9gN4lgzUBGc36IWYXZ9Cy317q3nXAwOYvz47xkbvVaH8IsAYe0Wuozbcr0wMUCoibqQhyuq+Sy3geO/SvP9hZGMXCMowaahwguauBb3UwjADMbTxLZfIzKQOiJ466eNzpVVjYuGIng+pv3CsharYNwonwtU8oLTIMTPcwsz1nrwq8PXeiCrgeGKEZi0usq2EFMDHT4tOoOv07vAtqGrz1V1fNsUWfSbXYm/RjQgAFLnrT4aA5n9oTOUlfm0h2zyByNKJpSte/Z41ULOpif+VQ2z3uAcrpOEhFMnme2EScDgVZTdSPAQfOhX3OkcHZxJGN/8kk01v1A6+06Bnl1chmZgLOKovQ0alz7IIjBNTfahT8u5we3SZtKD4qQKYFqT8MQ32Boq+py85Tg6Not+4v3ZpmdfvmJz7eu0cGfTXCI2BCDE4bPrpsFe/UOnEbxKapHxyKMK39QJAnQXHTKh0JrmmQfrc0DIuutIPtMrFJm4zhD8EIeLa+USubo8CdYCF9y520JuCLt7UtPxtL6/5eke/ICaYXZQQ0+MSUwIwYJKoZIhvcNAQkVMRYEFDETGAQEpIjddclWSIgUi1uzbZ89MDEwITAJBgUrDgMCGgUABBTJEU/1rtkiO4gm37oJ2wKfHrfFBgQIRZUdJziz4BkCAggA";
+
+        // TX-16: the scheduled retry (company 45: its own database) asks TCIS for a failed reversal, finds the red
+        // invoice and books it: links and title on the bill, the request marked issued.
+        [Fact]
+        public void RetryJobBooksAReversalTheProviderIssued()
+        {
+            SetParam("3035200605", "5", tcis.Value.Url);
+            Exec("delete from System_Company");
+            Exec("insert into System_Company (CompanyID, CompanyName) values (45, '物业')");
+            Exec("delete from Bill_BillBookSerailRule where DZTaxType=1");
+            Exec("insert into Bill_BillBookSerailRule (BillType, DZTaxType) values ('DZ', 1)");
+            IssuedInvoice blue = Platform.Issue(Serial(), "", "蒋四", null, null, 100m);
+            new BillTax(blue.InvoiceNo, blue.InvoiceCode, "", "", "").PostDZFPBillInfoTCIS("蒋四", "", "", "");
+            IssuedInvoice red = Platform.FindBySerial("ZF" + blue.InvoiceCode + blue.InvoiceNo);
+            Exec("insert into Bill_BillUsed (BillType, BillNum, BillCode) values ('DZ', @p0, @p1)", red.InvoiceNo, red.InvoiceCode);
+            string order = Serial();
+            Exec("insert into Bill_DzBillInfo (OrderNo, Fpqqlsh, BillIdentity, TaxNo, IsBill, Remark, CustomerName, ChargePaymentID, ChargePreID) values (@p0, @p1, @p2, '', 0, '对应正数发票代码', '蒋四', '', '')",
+                order, blue.InvoiceNo, blue.InvoiceCode);
+
+            try { new BillTax().FailBillInput(); }
+            finally { Exec("delete from System_Company"); }
+
+            Assert.Equal(1, PublicFuction.CNullToInt(Query("select IsBill from Bill_DzBillInfo where OrderNo=@p0", order).Rows[0][0]));
+            DataRow bill = Query("select BillPDFUrl, BillTitle, BillOrderNo from Bill_BillUsed where BillNum=@p0 and BillCode=@p1", red.InvoiceNo, red.InvoiceCode).Rows[0];
+            Assert.Equal(red.PdfUrl, bill["BillPDFUrl"]);
+            Assert.Equal("蒋四", bill["BillTitle"]);
+            Assert.Equal(order, bill["BillOrderNo"]);
+        }
+
+        // TX-19: a payment's red-flush against a new invoice reports the procedure's refusal as "电子发票红冲失败".
+        [Fact]
+        public void PaymentCorrectionReportsTheRefusal()
+        {
+            var ex = Assert.Throws<Exception>(() => new BillTax().PaymentCorrect(7, "101", "冲红", "00000001", "144031900111", "DZ"));
+
+            Assert.StartsWith("电子发票红冲失败：Could not find stored procedure 'Charge_Calc_PaymentCorrect'", ex.Message);
+        }
+
+        // TX-18: the CxfServerKp service is asked for an invoice by request serial, or by order number when no serial is known.
+        [Fact]
+        public void StatusQueryFindsTheIssuedInvoice()
+        {
+            SetParam("3035200605", "8", "13");
+            string serial = Serial();
+            Buyer().PostDZFPBillInfo(serial, "吴十", "", "", "", "", "", "", "", "", "", "", "");
+            IssuedInvoice inv = Platform.FindBySerial(serial);
+
+            QueryElectricKpResult bySerial = new BillTax().QueryElectricKp("abcdefghijklmnop", serial, "", 0);
+            QueryElectricKpResult byOrder = new BillTax().QueryElectricKp("abcdefghijklmnop", "", serial, 0);
+
+            Assert.Equal("success", bySerial.result);
+            Assert.Equal(inv.InvoiceNo, bySerial.list[0].c_fphm);
+            Assert.Equal(inv.InvoiceCode, byOrder.list[0].c_fpdm);
+            Assert.Equal("failure", new BillTax().QueryElectricKp("abcdefghijklmnop", "", "X" + serial, 0).result);
+        }
+
+        // PostBillInfo (deposits and prepayments with a typed invoice): the invoice of the kind asked for is issued through
+        // BaiWang or GuoXin and then saved (here the saving procedure is missing and its error comes back).
+        [Theory]
+        [InlineData(10)]
+        [InlineData(12)]
+        public void TypedInvoiceIsIssuedBeforeSaving(int provider)
+        {
+            SetParam("3035200605", "8", provider.ToString());
+            string serial = Serial();
+
+            var ex = Assert.ThrowsAny<Exception>(() => Buyer().PostBillInfo(serial, "陈六", "", "", "", "", "", "9", "", "", "", "", "", 0, 2));
+
+            Assert.Contains("Wygl_APP_Bill_InputSave", ex.Message);
+            Assert.Equal("陈六", Platform.FindBySerial(serial).BuyerName);
+        }
+
+        // TX-4: the variant used by ChargeDao issues with the drawer names it is given.
+        [Fact]
+        public void InputSaveIssuesWithTheGivenDrawer()
+        {
+            SetParam("3035200605", "8", "13");
+            string serial = Serial(), message;
+
+            new BillTax().DZFPBillInputSave(serial, "赵六", "", "", "", "", "", "", "钱七", "孙八", "周九", "", "", 0, 0, out message);
+
+            IssuedInvoice inv = Platform.FindBySerial(serial);
+            Assert.Equal("赵六", inv.BuyerName);
+            Assert.Equal("钱七", inv.Drawer);
+        }
+
+        // TX-4 error path: the reason comes back in Message instead of an exception.
+        [Fact]
+        public void InputSaveReportsTheProviderMessage()
+        {
+            SetParam("3035200605", "8", "13");
+            string serial = Serial(), message;
+
+            DataTable saved = new BillTax().DZFPBillInputSave(serial, "", "", "", "", "", "", "", "", "", "", "", "", 0, 0, out message);
+
+            Assert.Equal(0, saved.Rows.Count);
+            Assert.StartsWith("购方名称不能为空[failure]", message);
+        }
+
+        // TX-15: the link of an issued invoice is fetched from the provider and written to the bill.
+        [Fact]
+        public void PdfLinkIsFetchedAndStoredOnTheBill()
+        {
+            SetParam("3035200605", "8", "11");
+            string serial = Serial();
+            Buyer().PostDZFPBillInfo(serial, "李四", "", "", "", "", "", "", "", "", "", "", "");
+            IssuedInvoice inv = Platform.FindBySerial(serial);
+            Exec("insert into Bill_BillUsed (BillType, BillNum, BillCode) values ('DZ', @p0, @p1)", inv.InvoiceNo, inv.InvoiceCode);
+            long id = PublicFuction.CNullToInt64(Query("select max(ID) from Bill_BillUsed").Rows[0][0]);
+
+            string url = new BillTax().GetPDF(serial, id);
+
+            Assert.Equal(inv.PdfUrl, url);
+            DataRow row = Query("select BillJPGUrl, BillPDFUrl from Bill_BillUsed where ID=@p0", id).Rows[0];
+            Assert.Equal(url, row["BillPDFUrl"]);
+            Assert.Equal(url, row["BillJPGUrl"]);
+        }
+
+        // TX-17: re-issuing a failed reversal finds the invoice the provider did issue and books it: links and
+        // serial on the bill, the request marked issued.
+        [Fact]
+        public void ReissueBooksAnInvoiceTheProviderIssued()
+        {
+            SetParam("3035200605", "8", "11");
+            Exec("delete from Bill_BillBookSerailRule where DZTaxType=1");
+            Exec("insert into Bill_BillBookSerailRule (BillType, DZTaxType) values ('DZ', 1)");
+            string serial = Serial();
+            Buyer().PostDZFPBillInfo(serial, "王五", "", "", "", "", "", "", "", "", "", "", "");
+            IssuedInvoice inv = Platform.FindBySerial(serial);
+            Exec("insert into Bill_BillUsed (BillType, BillNum, BillCode) values ('DZ', @p0, @p1)", inv.InvoiceNo, inv.InvoiceCode);
+            Exec("insert into Bill_DzBillInfo (OrderNo, Fpqqlsh, IsBill, InvType, Remark, CustomerName, ChargePaymentID, ChargePreID) values (@p0, @p0, 0, 1, '对应正数发票代码:1号码:2', '王五', '', '')", serial);
+            long dzID = PublicFuction.CNullToInt64(Query("select ID from Bill_DzBillInfo where OrderNo=@p0", serial).Rows[0][0]);
+
+            new BillTax().BillInputAgain(dzID);
+
+            Assert.Equal(1, PublicFuction.CNullToInt(Query("select IsBill from Bill_DzBillInfo where ID=@p0", dzID).Rows[0][0]));
+            DataRow bill = Query("select BillPDFUrl, Fpqqlsh, BillTitle from Bill_BillUsed where BillNum=@p0 and BillCode=@p1", inv.InvoiceNo, inv.InvoiceCode).Rows[0];
+            Assert.Equal(inv.PdfUrl, bill["BillPDFUrl"]);
+            Assert.Equal(serial, bill["Fpqqlsh"]);
+            Assert.Equal("王五", bill["BillTitle"]);
+        }
+
+        // TX-1: the lines of a tax-bill detail are searched by the condition string "key￡value§key￡value" (values
+        // URL-encoded) of a signed-in user.
+        [Fact]
+        public void TaxBillLinesAreSearchedByCondition()
+        {
+            WebHost.SignIn(7, "收银员", "c7");
+            Exec("insert into Bill_BillTaxDetail_BillDetail (BillTaxDetailID) values (70001)");
+            Exec("insert into Bill_BillTaxDetail_BillDetail (BillTaxDetailID) values (70001)");
+            Exec("insert into Bill_BillTaxDetail_BillDetail (BillTaxDetailID) values (70002)");
+
+            DataTable lines = new BillTax().BillTaxDetailBillDetailSearch("Title￡%E7%A8%8E§BillTaxDetailID￡70001");
+
+            Assert.Equal(2, lines.Rows.Count);
+        }
+
+        // TX-2: deleting a paper tax record reports the procedure's failure in the ReturnCode, without throwing.
+        [Fact]
+        public void TaxDeleteReportsFailureInTheReturnCode()
+        {
+            WebHost.SignIn(7, "收银员", "c7");
+
+            ReturnCode rc = new BillTax().TaxDelete("5");
+
+            Assert.True(rc.Code < 0);
+            Assert.Contains("Charge_Bill_TaxDelete", rc.Summary);
+        }
+
+        // TX-21: a reversal's reference to its source order is saved and found again by order number.
+        [Fact]
+        public void ReferenceOrderIsSavedAndFound()
+        {
+            string serial = Serial();
+            Exec("insert into Bill_DzBillInfo (OrderNo, IsBill, Remark) values (@p0, 0, '')", serial);
+            var bt = new BillTax();
+            Assert.Equal("", bt.IsRefOrderNo(serial));
+
+            bt.SaveRefOrderNo(serial, "R" + serial);
+
+            Assert.Equal("R" + serial, bt.IsRefOrderNo(serial));
+        }
+
+        // TX-22: the cashier's BaiWang bill code; none gives "".
+        [Fact]
+        public void CashierBillCodeIsLookedUp()
+        {
+            Exec("insert into Wygl_Charge_BW_BillCode (UserID, BillCode) values (90001, '144031900111')");
+            Assert.Equal("144031900111", new BillTax().GetBW_BillCode(90001));
+            Assert.Equal("", new BillTax().GetBW_BillCode(90002));
+        }
+
+        // TX-23: the providers' AES-ECB (lower-case hex) and HMAC-SHA1 encodings.
+        [Fact]
+        public void ProviderEncodingsMatchTheStandardAlgorithms()
+        {
+            Assert.Equal("fb4ea370ff9741fd47a457f886fa580a", BillTax.EncryptByAES("{\"GJC1\":\"A1\"}", "abcdefghijklmnop"));
+            Assert.Equal("de7c9b85b8b78aa6bc8a7a36f70a90701c9db4d9", BillTax.HMACSHA1Encrypt("The quick brown fox jumps over the lazy dog", "key"));
+        }
+    }
+}
