@@ -214,7 +214,7 @@ namespace WyglClass.HumanResource
         /// <param name="ID"></param>
         /// <param name="face_liveness"></param>
         /// <returns></returns>
-        protected ReturnCode UpdateRecord(string ID, Int64 face_liveness)
+        protected ReturnCode UpdateRecord(string ID, double face_liveness)
         {
             ReturnCode result = new ReturnCode();
             string CheckResult = "0";
@@ -325,7 +325,7 @@ SELECT @UserID,@Summary,@CreateUserID,GETDATE()";
     public class result 
     {
         public thresholds thresholds;
-        public Int64 face_liveness;
+        public double face_liveness;
         public List<face_list> face_list;
     }
     public class thresholds

@@ -1,0 +1,9 @@
+namespace WyglClass.Tenement
+{
+    /// <summary>
+    /// Element type of CustomerInfo's customer comparison (its only use).
+    /// </summary>
+    public class CustomerEntityX
+    {
+    }
+}
