@@ -162,17 +162,17 @@ namespace WyglClass.Tenement
                 Pas = string.IsNullOrEmpty(Pas) ? "" : PublicFuction.Encrypt(Pas);
             }
             string sql = "update Wygl_Tenement_CustomerInfo set CustomerName=@CustomerName,CardNumber=@CardNumber,LogName=@LogName,LogPwd=@LogPwd,"
-                + "NickName=@NickName,HouseID=@HouseID,DepartmentID=@DepartmentID,UpdateDate=getdate() where ID=@CustomerID \n"
+                + "NickName=@NickName,HouseID=@HouseID,DepartmentID=@DepartmentID,UpdateDate=getdate() where ID=@CustomerID;\n"
                 + "update Wygl_Tenement_IndividualInfo set CustomerSurName=@CustomerSurName,CustomerFirstName=@CustomerFirstName,Appellation=@Appellation,"
                 + "IDType=@IDType,IDNumber=@IDNumber,Gender=@Gender,Birthday=@Birthday,NativePlace=@NativePlace,CountryID=@CountryID,ProvinceID=@ProvinceID,"
                 + "CityID=@CityID,PostCode=@PostCode,Address=@Address,MailAddress=@MailAddress,IDAddress=@IDAddress,HttpAddress=@HttpAddress,"
                 + "WorkPhone=@WorkPhone,HomePhone=@HomePhone,MobilePhone=@MobilePhone,Pas=@Pas,Email=@Email,Msn=@Msn,QQ=@QQ,LinkMan=@LinkMan,"
-                + "HurryPhone=@HurryPhone,Remark=@Remark,AssociateType=@AssociateType,Fax=@Fax where CustomerID=@CustomerID \n"
-                + "update Wygl_Tenement_RentMaster set IsMainHouse='0' where RentCustomerID=@CustomerID and IsMainHouse='1' \n"
-                + "update Wygl_Tenement_Sales set IsMainHouse='0' where CustomerID=@CustomerID and IsMainHouse='1' \n"
+                + "HurryPhone=@HurryPhone,Remark=@Remark,AssociateType=@AssociateType,Fax=@Fax where CustomerID=@CustomerID;\n"
+                + "update Wygl_Tenement_RentMaster set IsMainHouse='0' where RentCustomerID=@CustomerID and IsMainHouse='1';\n"
+                + "update Wygl_Tenement_Sales set IsMainHouse='0' where CustomerID=@CustomerID and IsMainHouse='1';\n"
                 + (TableFlag == "0"
-                    ? "update Wygl_Tenement_Sales set IsMainHouse='1' where CustomerID=@CustomerID and HouseID=@HouseID and TenementStatus='1' \n"
-                    : "update Wygl_Tenement_RentMaster set IsMainHouse='1' where RentCustomerID=@CustomerID and HouseID=@HouseID and IsCeased='1' \n");
+                    ? "update Wygl_Tenement_Sales set IsMainHouse='1' where CustomerID=@CustomerID and HouseID=@HouseID and TenementStatus='1';\n"
+                    : "update Wygl_Tenement_RentMaster set IsMainHouse='1' where RentCustomerID=@CustomerID and HouseID=@HouseID and IsCeased='1';\n");
             ParameterList pl = new ParameterList();
             string[] names = { "CustomerName", "CardNumber", "LogName", "LogPwd", "NickName", "HouseID", "DepartmentID", "CustomerID",
                 "CustomerSurName", "CustomerFirstName", "Appellation", "IDType", "IDNumber", "Gender", "Birthday", "NativePlace", "CountryID",

@@ -489,7 +489,7 @@ and a.TenementStatus = 1 and x.OperatorCode = @UserID
 
                 if (RC.Code < 0)
                 {
-                    throw new System.Exception();
+                    throw new System.Exception(RC.Message);
                 }
             }
             catch (System.Exception ex)
@@ -897,7 +897,7 @@ delete from [Wygl_Charge_CustomerChargeDetail] where ID =@CustomerChargeDetailID
 
                 if (RC.Code < 0)
                 {
-                    throw new System.Exception();
+                    throw new System.Exception(RC.Message);
                 }
             }
             catch (System.Exception ex)
@@ -969,7 +969,7 @@ delete from [Wygl_Charge_CustomerChargeDetail] where ID =@CustomerChargeDetailID
 
                 if (RC.Code < 0)
                 {
-                    throw new System.Exception();
+                    throw new System.Exception(RC.Message);
                 }
             }
             catch (System.Exception ex)
@@ -1188,7 +1188,7 @@ left join CRM_HouseInfo y with(nolock) on b.HouseID = y.ID
                 pl.clareParameters();
                 if (RC.Code < 0)
                 {
-                    throw new System.Exception();
+                    throw new System.Exception(RC.Message);
                 }
             }
             catch (System.Exception ex)
