@@ -1,0 +1,543 @@
+using System;
+using System.Collections;
+using System.Configuration;
+using System.Data;
+using System.Linq;
+using BelleRia;
+using BelleRia.Ado;
+using BelleRia.Base;
+using WyglClass.House;
+using WyglClass.HumanResource;
+using WyglClass.Quality;
+using WyglClass.Survey;
+using WyglClass.Tenement;
+using Xunit;
+
+namespace Enterprise.Tests
+{
+    /// <summary>Tenants, houses, HR, quality, survey and the ICBC signing requests (TE-n in shared/areas/tenement.md).</summary>
+    public class TenementTests
+    {
+        public TenementTests()
+        {
+            TestHost.Start();
+            WebHost.SignIn(1, "tester", "tester");
+        }
+
+        static void Exec(string sql, params object[] nameValues)
+        {
+            ParameterList pl = new ParameterList();
+            for (int i = 0; i < nameValues.Length; i += 2) pl.addParameter((string)nameValues[i], nameValues[i + 1]);
+            ReturnCode rc = DataSource.Execute(sql, pl);
+            Assert.True(rc.Code > 0, rc.Summary + " " + rc.Message);
+        }
+
+        static DataTable Rows(string sql)
+        {
+            DataTable dt = new DataTable();
+            ReturnCode rc = DataSource.Query(sql, null, dt);
+            Assert.True(rc.Code > 0, rc.Summary + " " + rc.Message);
+            return dt;
+        }
+
+        static DataRow One(DataTable dt)
+        {
+            Assert.Equal(1, dt.Rows.Count);
+            return dt.Rows[0];
+        }
+
+        static void Param(string type, string id, string value)
+        {
+            Exec("delete from System_ParamValue where ParamTypeID=@T and ParamValueID=@I", "@T", type, "@I", id);
+            Exec("insert into System_ParamValue (ParamTypeID,ParamValueID,ParamValue,ParamValueName) values (@T,@I,@V,@V)", "@T", type, "@I", id, "@V", value);
+        }
+
+        static int Port(string key)
+        {
+            return int.Parse(ConfigurationManager.AppSettings[key]);
+        }
+
+        static void Customer(long id, string name, long houseId)
+        {
+            Exec("delete from Wygl_Tenement_CustomerInfo where ID=" + id);
+            Exec("insert into Wygl_Tenement_CustomerInfo (ID,CustomerID,CustomerName,CustomerKind,HouseID) values (" + id + ",'" + id + "',@N,'1'," + houseId + ")", "@N", name);
+        }
+
+        static void House(long id, string name, string helpInput)
+        {
+            Exec("delete from CRM_HouseInfo where ID=" + id);
+            Exec("delete from CRM_RoomInfo where HouseID=" + id);
+            Exec("insert into CRM_HouseInfo (ID,HouseName,ResKind,IsDelete,OrderStr) values (" + id + ",@N,9,0,@N)", "@N", name);
+            Exec("insert into CRM_RoomInfo (HouseID,HelpInput,ChargeArea) values (" + id + ",@H,88.5)", "@H", helpInput);
+        }
+
+        static long Sale(long customerId, long houseId, string status)
+        {
+            Exec("insert into Wygl_Tenement_Sales (CustomerID,HouseID,TenementStatus,IsMainHouse,ContractID) values (" + customerId + "," + houseId + ",'" + status + "','1','HT" + houseId + "')");
+            return Convert.ToInt64(Rows("select max(ID) from Wygl_Tenement_Sales").Rows[0][0]);
+        }
+
+        // ---- CustomerInfo ----
+
+        [Fact]
+        public void EditIndividualStoresTheNewDetailsWithEncryptedPhonesAndMovesTheMainHouse()
+        {
+            Param("30250008", "1", "1");
+            Customer(8101, "旧名", 81011);
+            Exec("insert into Wygl_Tenement_IndividualInfo (CustomerID,CustomerSurName,MobilePhone) values (8101,'旧','139')");
+            Sale(8101, 81011, "1");
+            Sale(8101, 81012, "1");
+            Exec("update Wygl_Tenement_Sales set IsMainHouse='0' where HouseID=81012");
+
+            new CustomerInfo().EditIndividual("王五", "王", "五", "先生", "1", "110", "1", "1980-01-02", "", "", "", "", "", "北京路1号", "", "", "", "",
+                "010-1234", "13900001111", "", "", "", "", "", "", "", "", "", "", "", "", "", "81012", "0", "8101", "D1");
+
+            DataRow c = Rows("select * from Wygl_Tenement_CustomerInfo a join Wygl_Tenement_IndividualInfo b on a.ID=b.CustomerID where a.ID=8101").Rows[0];
+            Assert.Equal("王五", c["CustomerName"]);
+            Assert.Equal("北京路1号", c["Address"]);
+            Assert.NotEqual("13900001111", c["MobilePhone"]);
+            Assert.Equal("13900001111", PublicFuction.Decrypt((string)c["MobilePhone"]));
+            DataTable main = Rows("select HouseID from Wygl_Tenement_Sales where CustomerID=8101 and IsMainHouse='1'");
+            Assert.Equal(81012L, Convert.ToInt64(One(main)[0]));
+        }
+
+        [Fact]
+        public void FindGroupReturnsTheCompanyWithPhonesDecrypted()
+        {
+            Customer(8102, "某公司", 0);
+            Exec("delete from Wygl_Tenement_GroupInfo where CustomerID=8102");
+            Exec("insert into Wygl_Tenement_GroupInfo (CustomerID,Licence,LinkPhone,LinkMobilePhone) values (8102,'L-1',@P,@M)",
+                "@P", PublicFuction.Encrypt("020-555"), "@M", PublicFuction.Encrypt("13700000000"));
+
+            DataRow g = One(new CustomerInfo().FindGroup("8102"));
+
+            Assert.Equal("某公司", g["CustomerName"]);
+            Assert.Equal("020-555", g["LinkPhone"]);
+            Assert.Equal("13700000000", g["LinkMobilePhone"]);
+        }
+
+        [Fact]
+        public void SubDatabaseLookupsFallBackToTheOwnIdAndAnswerMinusOneForUnknownCustomers()
+        {
+            Customer(8103, "分库客户", 0);
+            Customer(8104, "本库客户", 0);
+            Exec("update Wygl_Tenement_CustomerInfo set SubCustomerInfoID=55, DBID=3 where ID=8103");
+            Exec("update Wygl_Tenement_CustomerInfo set SubCustomerInfoID=0 where ID=8104");
+            CustomerInfo ci = new CustomerInfo();
+
+            Assert.Equal(55, ci.GetIDInSubDB(8103));
+            Assert.Equal(3, ci.GetSubDBID(8103));
+            Assert.Equal(8104, ci.GetIDInSubDB(8104));
+            Assert.Equal(-1, ci.GetIDInSubDB(999999));
+            Assert.Equal(-1, ci.GetSubDBID(999999));
+        }
+
+        [Fact]
+        public void FormatAddQuotesValuesWritesEmptyAsNullAndKeepsVariables()
+        {
+            Hashtable ht = new Hashtable { { "CustomerID", "@ID" }, { "CustomerName", "O'Neil" }, { "HouseID", "" }, { "Other", "x" } };
+
+            string sql = new CustomerInfo().FormatAdd(ht, new[] { "CustomerID", "CustomerName", "HouseID", "Missing" });
+
+            Assert.Equal("(CustomerID,CustomerName,HouseID)\nValues\n(@ID,N'O''Neil',Null) \n", sql);
+        }
+
+        [Fact]
+        public void ConditionStringsBecomeKeysAndPhonesAreEncryptedOnlyWhenSwitchedOn()
+        {
+            Hashtable h = new CustomerInfo().ConvertCondition("txtCustomerName=张§CblStatus=1,2§");
+            Assert.Equal("张", h["txtCustomerName"]);
+            Assert.Equal("1,2", h["CblStatus"]);
+
+            Assert.Equal("13800000000", new CustomerInfo { IsPhoneNumberEncrypt = false }.EncryptPhoneForSales("13800000000"));
+            string enc = new CustomerInfo { IsPhoneNumberEncrypt = true }.EncryptPhoneForSales("13800000000");
+            Assert.NotEqual("13800000000", enc);
+
+            DataTable dt = new DataTable();
+            dt.Columns.Add("MobilePhone");
+            dt.Columns.Add("Name");
+            dt.Rows.Add(enc, enc);
+            new CustomerInfo().DecryptPhoneForSales(dt);
+            Assert.Equal("13800000000", dt.Rows[0]["MobilePhone"]);
+            Assert.Equal(enc, dt.Rows[0]["Name"]);
+        }
+
+        // ---- OwnerInfo ----
+
+        [Fact]
+        public void OwnerLookupsTellCurrentFromHistoricalOwners()
+        {
+            House(8201, "1栋101", "1-1-101");
+            Customer(8201, "前业主", 8201);
+            Customer(8202, "现业主", 8201);
+            Exec("delete from Wygl_Tenement_Sales where HouseID=8201");
+            long old = Sale(8201, 8201, "0");
+            long cur = Sale(8202, 8201, "1");
+            OwnerInfo o = new OwnerInfo();
+
+            Assert.Equal("现业主", One(o.FindOwner("8201", "1"))["CustomerName"]);
+            Assert.Equal("前业主", One(o.FindOwner(old.ToString()))["CustomerName"]);
+            Assert.Equal("8202", One(o.FindCurrOwnerByHouseID("8201"))["CustomerID"].ToString());
+            Assert.True(o.IsPreOwnerOfCurrOwner("8201", old.ToString()));
+            Assert.False(o.IsPreOwnerOfCurrOwner("8201", cur.ToString()));
+            Assert.Equal("1", o.FindTenementStatus("8201", "8201"));
+            Assert.Equal("0", o.FindTenementStatus("8201", "8202"));
+        }
+
+        [Fact]
+        public void OwnerProceduresThatFailRaiseTheServersMessageAndQueueNoMessage()
+        {
+            Customer(8203, "新业主", 0);
+            int before = PublicFuction.CNullToInt(Rows("select count(*) from Wygl_MqJsonSend").Rows[0][0]);
+
+            Exception add = Assert.ThrowsAny<Exception>(() => new OwnerInfo().AddOwner("8203", "8203", "1", "HT", "合同", "2024-01-01", "", "2024-01-01",
+                "2025-01-01", "", "", "", 1m, 1m, "", "", "", 0, 1, "0", 0));
+            Exception stop = Assert.ThrowsAny<Exception>(() => new OwnerInfo().StopOwner("8203", "8203", "迁出", 1));
+
+            Assert.Contains("Tenement_Owner_Add", add.Message);
+            Assert.Contains("Tenement_Owner_Stop", stop.Message);
+            Assert.Equal(before, PublicFuction.CNullToInt(Rows("select count(*) from Wygl_MqJsonSend").Rows[0][0]));
+        }
+
+        [Fact]
+        public void MainCentreHouseIsFoundBySubHouseAndDatabase()
+        {
+            Exec("delete from CRM_HouseInfo where ID=8211");
+            Exec("insert into CRM_HouseInfo (ID,HouseName,SubHouseID,DBID) values (8211,'总部房间',8210,2)");
+
+            Assert.Equal("8211", One(new CustomerInfo().FindMasterHouseID("8210", 2))["ID"].ToString());
+            Assert.Empty(new OwnerInfo().FindMasterHouseID("8210", 3).Rows);
+            Assert.Empty(new OwnerInfo().FindMasterHouseID("", 2).Rows);
+        }
+
+        [Fact]
+        public void OpenMeterReadingsOfAHouseAreListed()
+        {
+            Exec("insert into Wygl_Charge_HouseMeterDegrees (HouseID,SalesRecordID,IsClosing,flag) values (8220,1,0,0)");
+            Exec("insert into Wygl_Charge_HouseMeterDegrees (HouseID,SalesRecordID,IsClosing,flag) values (8220,1,1,0)");
+
+            One(new OwnerInfo().IsExistsNotClosingMeterDegreesOnHouse("8220"));
+        }
+
+        // ---- IBMS bridge ----
+
+        [Fact]
+        public void ResidentsAreSyncedToTheBuildingSystemOnlyWhenEnabled()
+        {
+            House(8301, "9栋1单元401", "9栋1单元401");
+            Customer(8301, "业主甲", 8301);
+            Param("90100605", "1", "0");
+            Assert.True(OwnerInfo.IBMS_AddCustomer("8301", "8301"));
+            Assert.False(nwibms.Building.Customers.ContainsKey("8301"));
+
+            Param("90100605", "1", "1");
+            Assert.True(OwnerInfo.IBMS_AddCustomer("8301", "8301"));
+
+            Assert.Equal("9-1-401", nwibms.Building.Customers["8301"]["房间"]);
+            DataRow card = One(OwnerInfo.IBMS_QueryCardInfo("8301"));
+            Assert.Equal("业主甲", card["客户名称"]);
+            string info = "";
+            Assert.True(OwnerInfo.IBMS_SendMessage("9-1-401", "停水通知", ref info));
+            Assert.Contains("9-1-401:停水通知", nwibms.Building.Messages);
+            Assert.False(OwnerInfo.IBMS_SendMessage("9-1-402", "停水通知", ref info));
+        }
+
+        [Fact]
+        public void VehiclesFollowTheirRecordIntoTheBuildingSystem()
+        {
+            Param("90100610", "1", "1");
+            House(8302, "9栋1单元402", "9-1-402");
+            Exec("delete from Wygl_Tenement_AutoRecord where ID=8302");
+            Exec("insert into Wygl_Tenement_AutoRecord (ID,HouseID,AutoID,IsUsing) values (8302,8302,'粤A8302',1)");
+
+            Assert.True(OwnerInfo.IBMS_AddAutoInfo("8302", "白色轿车", "粤A8302", "", ""));
+            Assert.False(OwnerInfo.IBMS_AddAutoInfo("8302", "白色轿车", "粤A8302", "", ""));
+            Assert.True(OwnerInfo.IBMS_UpdateAutoInfo("8302", "粤A8303", "黑色轿车", ""));
+            Assert.Equal("黑色轿车", nwibms.Building.Autos.Select("车牌号='粤A8303'").Single()["车辆描述"]);
+            Exec("update Wygl_Tenement_AutoRecord set AutoID='粤A8303' where ID=8302");
+            Assert.True(OwnerInfo.IBMS_DelAutoInfo("8302"));
+            Assert.Empty(nwibms.Building.Autos.Select("车牌号='粤A8303'"));
+            Assert.False(OwnerInfo.IBMS_DelAutoInfo("8302"));
+
+            nwibms.Building.Passes.Rows.Add("业主乙", "9-1-402", "粤A8303", "入", "2024-05-01 08:00:00");
+            nwibms.Building.Passes.Rows.Add("业主乙", "9-1-402", "粤A8303", "出", "2024-05-03 08:00:00");
+            One(OwnerInfo.IBMS_QueryAutoInOutRecord("", "8302", "", "", "2024-05-01", "2024-05-02"));
+        }
+
+        [Fact]
+        public void BuildingSystemReadsPassStraightThrough()
+        {
+            nwibms.Building.Devices.Rows.Add("1号水泵", "P-1", "10.0.0.1", "9栋", "1单元", "3", "运行状态", "故障", "2024-05-01 09:00:00");
+            nwibms.Building.Alarms.Rows.Add("8301", "2024-05-01 09:00:00", "报修:漏水", "厨房漏水", "", "", "", "", "", "", "未处理", "9", "1", "401");
+
+            One(OwnerInfo.IBMS_GetBAControl("1号水泵", "", "", "故障"));
+            One(OwnerInfo.IBMS_QueryFixInfo("2024-05-01", "2024-05-02", "漏水", "8301"));
+        }
+
+        // ---- AutoRecord ----
+
+        [Fact]
+        public void VehicleRecordsAreReadEditedAndDeleted()
+        {
+            House(8401, "2栋201", "2-1-201");
+            Customer(8401, "车主", 8401);
+            Exec("delete from Wygl_Tenement_Sales where HouseID=8401");
+            Sale(8401, 8401, "1");
+            Exec("delete from Wygl_Tenement_AutoRecord where ID=8401");
+            Exec("insert into Wygl_Tenement_AutoRecord (ID,CustomerID,OwnerCustomerID,HouseID,AutoID,IsUsing,OperatorID) values (8401,8401,8401,8401,'粤B8401',1,1)");
+            AutoRecord a = new AutoRecord();
+
+            Assert.True(a.IsSales(8401));
+            Assert.Equal("车主", One(a.FindAutoRecordByCustomer(8401))["CarCustomerName"]);
+            Assert.Equal("车主", One(a.FindAutoRecord("8401"))["CustomerName"]);
+            a.EditAutoRecord(8401, "S-1", "粤B8402", "", "", "1", "2", 8401, "换车牌");
+            DataRow r = One(a.FindAutoRecord(8401L));
+            Assert.Equal("粤B8402", r["AutoID"]);
+            Assert.Equal("车主", r["OwnerCustomerName"]);
+            a.DeleteAutoRecord(8401);
+            Assert.Empty(a.FindAutoRecord(8401L).Rows);
+        }
+
+        [Fact]
+        public void AReservationIsStored()
+        {
+            Assert.Equal(100, new AutoRecord().AddAutoReservation("粤C8402", "1", "8402", "8402", "2024-06-01 10:00", "2", "访客"));
+            One(Rows("select * from Wygl_Tenement_AutoReservation where AutoID='粤C8402'"));
+        }
+
+        // ---- RoomInfo ----
+
+        [Fact]
+        public void RoomRecordsAreUpdatedReadAndDeleted()
+        {
+            House(8501, "3栋301", "3-1-301");
+            RoomInfo rooms = new RoomInfo();
+            RoomInfoEntity room = rooms.GetEntityByHouseID(8501);
+            room.ChargeArea = 99.25m;
+            room.HouseType = "1";
+            room.DoupBeginDate = new DateTime(2024, 1, 1);
+            room.DoupEndDate = new DateTime(2024, 12, 31);
+
+            Assert.True(rooms.Update(room).Code > 0);
+            RoomInfoEntity back = rooms.GetEntity(room.ID);
+            Assert.Equal(99.25m, back.ChargeArea);
+            Assert.Equal("1", back.HouseType);
+            Assert.True(rooms.Delete(room.ID + ",x").Code > 0);
+            Assert.Null(rooms.GetEntityByHouseID(8501));
+        }
+
+        [Fact]
+        public void HouseRelationsAreListedBothWaysAndDeleted()
+        {
+            House(8511, "主房", "");
+            House(8512, "附房", "");
+            Exec("delete from CRM_HouseInfo_Relation where MainHouseID=8511");
+            Exec("insert into CRM_HouseInfo_Relation (MainHouseID,SubHouseID) values (8511,8512)");
+            RoomInfo rooms = new RoomInfo();
+
+            DataRow sub = One(rooms.GetHouseRelation(8511));
+            Assert.Equal("附房", sub["HouseName"]);
+            DataRow main = One(rooms.GetHouseRelation(8512));
+            Assert.Equal("主房", main["HouseName"]);
+            Assert.True(rooms.DeleteHouseRelation(Convert.ToInt64(sub["RelationID"])).Code > 0);
+            Assert.Empty(rooms.GetHouseRelation(8511).Rows);
+        }
+
+        [Fact]
+        public void QueuedMessagesWaitWhileTheirMainCentreIdsAreMissing()
+        {
+            RoomInfo rooms = new RoomInfo();
+            string pending = "{\"masterDataId\":\"\",\"dataId\":\"8521\",\"custId\":\"\",\"msgId\":\"m1\"}";
+            string complete = "{\"masterDataId\":\"9\",\"dataId\":\"8521\",\"custId\":\"7\",\"msgId\":\"m2\"}";
+
+            rooms.SetMq(8521, "tm-8521-1", pending, 2, 0, "8521");
+            rooms.SetMq(8521, "tm-8521-2", complete, 2, 0, "8521");
+            rooms.SetMq(0, "tm-8521-3", complete, 2, 0);
+
+            DataTable dt = Rows("select msgId,IsSend,UserID,DBID from Wygl_MqJsonSend where msgId like 'tm-8521-%' order by msgId");
+            Assert.Equal(new[] { 2, 0, 2 }, dt.Rows.Cast<DataRow>().Select(r => Convert.ToInt32(r["IsSend"])).ToArray());
+            Assert.Equal(1L, Convert.ToInt64(dt.Rows[0]["UserID"]));
+            Assert.Equal(2L, Convert.ToInt64(dt.Rows[0]["DBID"]));
+        }
+
+        [Fact]
+        public void DocumentMonitorAlertsWhenAPartitionHasUnpushedOrders()
+        {
+            var hook = new WeComRobot.WebhookServer(Port("TenementWebhookPort")).Start();
+            try
+            {
+                Param("303534196", "25", hook.Url);
+                Param("90100585", "2", PublicFuction.Encrypt(DataSourceConnection()));
+                Exec("delete from CRM_HouseInfo where ID in (8531,8532)");
+                Exec("insert into CRM_HouseInfo (ID,HouseName,ResKind) values (8531,'项目甲',1)");
+                Exec("insert into CRM_HouseInfo (ID,HouseName,SubHouseID,DBID) values (8532,'项目甲(总部)',8531,2)");
+                Exec("delete from Wygl_MqJsonSend_Order");
+                Exec("insert into Wygl_MqJsonSend_Order (IsMQ) values (0)");
+
+                new RoomInfo().DjMonitor();
+
+                Assert.Contains(hook.Received, m => m.Contains("补推MQ失败") && m.Contains("分库ID:2"));
+            }
+            finally
+            {
+                hook.Stop();
+                Exec("delete from System_ParamValue where ParamTypeID='90100585'");
+                Exec("delete from Wygl_MqJsonSend_Order");
+            }
+        }
+
+        static string DataSourceConnection()
+        {
+            return PublicFuction.Decrypt(ConfigurationManager.AppSettings["ConnectionString"]);
+        }
+
+        // ---- HumanResource ----
+
+        [Fact]
+        public void LivenessCheckIsSkippedWhenOffAndFailsWhenTheFaceServiceRefusesTheClient()
+        {
+            var face = new BaiduFace.FaceApiServer(Port("TenementFaceApiPort")).Start();
+            try
+            {
+                Param("90100720", "1", "0");
+                Assert.Equal("100", new RecordCheck().CheckIOS());
+
+                Param("90100720", "1", "1");
+                Param("90100720", "2", face.BaseUrl);
+                Param("90100720", "3", "client");
+                Param("90100720", "4", "");
+                Assert.Equal("-100", new RecordCheck().CheckIOS());
+                Assert.Contains(Rows("select Summary from HR_PhoneDevice_CollectLog").Rows.Cast<DataRow>(), r => r[0].ToString().Contains("unknown client id"));
+
+                Param("90100720", "4", "secret");
+                Assert.NotEqual("", new RecordCheck().GetToken());
+            }
+            finally
+            {
+                face.Stop();
+            }
+        }
+
+        [Fact]
+        public void PayrollAndCostSyncFailWithTheirReasonWhenNoVoucherIsPrepared()
+        {
+            SalarySync sync = new SalarySync();
+
+            ReturnCode salary = sync.doSalarySync("2024-03-01", "D-HR", "0", "");
+            ReturnCode bonus = sync.doSalarySync("2024-03-01", "D-HR", "1", "");
+            ReturnCode cost = sync.doCostSync("2024-03-01", "D-HR", "");
+
+            Assert.Equal(-100, salary.Code);
+            Assert.Contains("'2024-03'月", salary.Summary);
+            Assert.Contains("'2024'年", bonus.Summary);
+            Assert.Equal(-100, cost.Code);
+            Assert.Contains("统筹费用", cost.Summary);
+            Assert.Equal(3, PublicFuction.CNullToInt(Rows("select count(*) from BCRM_Salary_Voucher_SyncLog where DepartmentID='D-HR'").Rows[0][0]));
+        }
+
+        // ---- Quality, Survey ----
+
+        [Fact]
+        public void QualityAdviceIsUpdatedPagedCountedAndDeleted()
+        {
+            Exec("delete from Quality_QualityRecordAdvice where QualityRecordDetailID=8601");
+            Exec("insert into Quality_QualityRecordAdvice (QualityRecordDetailID,UserID,Advice) values (8601,1,'一')");
+            Exec("insert into Quality_QualityRecordAdvice (QualityRecordDetailID,UserID,Advice) values (8601,1,'二')");
+            QualityRecordAdvice q = new QualityRecordAdvice();
+            long id = Convert.ToInt64(Rows("select max(ID) from Quality_QualityRecordAdvice").Rows[0][0]);
+
+            Assert.True(q.Update(new Hashtable { { "Advice", "二改" } }, id).Code > 0);
+            Assert.Equal("二改", q.Get(id).Rows[0]["Advice"]);
+            Assert.Equal(2, q.GetByQueryCount(" and a.QualityRecordDetailID=8601"));
+            Assert.Equal("二改", One(q.GetByQuery(1, 0, " and a.QualityRecordDetailID=8601", ""))["Advice"]);
+            Assert.True(q.Delete(id + ",'x'").Code > 0);
+            Assert.Equal(1, q.GetByQueryCount(" and a.QualityRecordDetailID=8601"));
+        }
+
+        [Fact]
+        public void QualityDetailUpdateRunsTheAppendedStatement()
+        {
+            Exec("insert into Quality_QualityRecordDetail (PrecinctID,Content,Status) values (8602,'检查','0')");
+            long id = Convert.ToInt64(Rows("select max(ID) from Quality_QualityRecordDetail").Rows[0][0]);
+
+            Assert.True(new QualityRecordDetail().Update(new Hashtable { { "Status", "1" } }, id, "").Code > 0);
+            Assert.Equal("1", new QualityRecordDetail().Get(id).Rows[0]["Status"]);
+        }
+
+        [Fact]
+        public void ServeTypesComeFromTheirParameterType()
+        {
+            Param("30551556", "1", "保洁");
+
+            Assert.Contains(new QualityRecordForeign().GetServeType().Rows.Cast<DataRow>(), r => r["ParamValueName"].ToString() == "保洁");
+        }
+
+        [Fact]
+        public void SurveyAnswersAreUpdatedCountedAndDeleted()
+        {
+            Exec("delete from Quality_SurveyAnswer where SurveyID=8701");
+            Exec("insert into Quality_SurveyAnswer (SurveyID,QuestionID,Answer) values (8701,1,'满意')");
+            long id = Convert.ToInt64(Rows("select max(ID) from Quality_SurveyAnswer").Rows[0][0]);
+            SurveyAnswer s = new SurveyAnswer();
+
+            Assert.True(s.UpdateSurveyAnswer(new Hashtable { { "Answer", "很满意" } }, id).Code > 0);
+            Assert.Equal("很满意", s.GetSurveyAnswer(id).Rows[0]["Answer"]);
+            Assert.Equal(1, s.GetSurveyAnswerCountByQuery(" and a.SurveyID=8701"));
+            Assert.True(s.DeleteSurveyAnswer(id).Code > 0);
+            Assert.Equal(0, s.GetSurveyAnswerCountByQuery(" and a.SurveyID=8701"));
+        }
+
+        // ---- ICBC signing requests ----
+
+        [Fact]
+        public void SigningCodeIsSentWithV1AndConfirmedWithV2()
+        {
+            Param("30350066", "7", "http://127.0.0.1:1/icbc/v1");
+            Param("30350066", "9", "http://127.0.0.1:1/icbc/v2");
+            var client = new sdk_cop.DefaultIcbcClient("app", sdk_cop.IcbcConstants.SIGN_TYPE_RSA2, "key", "");
+
+            var send = new sdk_cop.PersonalSignVersifyRequestV1();
+            var biz = new sdk_cop.PersonalSignVersifyRequestV1.PersonalSignVersifyRequestV1Biz();
+            biz.setMobile("13800000000");
+            biz.setAcct_name("张三");
+            biz.setAcct_no("6222000000000000");
+            biz.setTrx_type("01");
+            send.setNotifyUrl("");
+            send.setBizContent(biz);
+            var sent = (sdk_cop.PersonalSignVersifyResponseV1)client.execute(send, "order-1");
+
+            Assert.Equal(0, sent.getReturnCode());
+            Assert.Equal("order-1", sent.getMsgId());
+
+            var confirm = new sdk_cop.PersonalSignVersifyRequestV2();
+            var biz2 = new sdk_cop.PersonalSignVersifyRequestV2.PersonalSignVersifyRequestV2Biz();
+            biz2.setmobile("13800000000");
+            biz2.setacct_name("张三");
+            biz2.setacct_no("6222000000000000");
+            biz2.setverify_code("123456");
+            biz2.setsend_no(sent.getSendNo());
+            confirm.setBizContent(biz2);
+            var confirmed = (sdk_cop.PersonalSignVersifyResponseV2)client.execute(confirm, "order-2");
+
+            Assert.Equal(0, confirmed.getReturnCode());
+            Assert.NotEqual(0, ((sdk_cop.PersonalSignVersifyResponseV2)client.execute(confirm, "order-3")).getReturnCode());
+        }
+
+        // ---- StartAppPicture (FW-19, FW-20) ----
+
+        [Fact]
+        public void StartPagePicturesAreReadWithTheirAuthorAndDeleted()
+        {
+            Exec("insert into System_StartAppPicture (CreateUserID,StartDate,EndDate,Title,FileID,IsStop,Category) values (1,'2024-01-01','2024-12-31','春节',0,0,1)");
+            long id = Convert.ToInt64(Rows("select max(ID) from System_StartAppPicture").Rows[0][0]);
+            Exec("delete from System_Users where UserID=1");
+            Exec("insert into System_Users (UserID,UserName,Account) values (1,'tester','tester')");
+            WyglClass.StartAppPicture p = new WyglClass.StartAppPicture();
+
+            WyglClass.StartAppPictureEntity e = p.GetEntity(id);
+            Assert.Equal("春节", e.Title);
+            Assert.Equal("tester", e.CreateUserName);
+            Assert.True(p.Delete(id.ToString()).Code > 0);
+        }
+    }
+}
