@@ -193,9 +193,11 @@ namespace Enterprise.Tests
             Exception add = Assert.ThrowsAny<Exception>(() => new OwnerInfo().AddOwner("8203", "8203", "1", "HT", "合同", "2024-01-01", "", "2024-01-01",
                 "2025-01-01", "", "", "", 1m, 1m, "", "", "", 0, 1, "0", 0));
             Exception stop = Assert.ThrowsAny<Exception>(() => new OwnerInfo().StopOwner("8203", "8203", "迁出", 1));
+            Exception cancel = Assert.ThrowsAny<Exception>(() => new OwnerInfo().CancelSale("8203", "0", "1"));
 
             Assert.Contains("Tenement_Owner_Add", add.Message);
             Assert.Contains("Tenement_Owner_Stop", stop.Message);
+            Assert.Contains("Tenement_CancelSale", cancel.Message);
             Assert.Equal(before, PublicFuction.CNullToInt(Rows("select count(*) from Wygl_MqJsonSend").Rows[0][0]));
         }
 
@@ -208,6 +210,31 @@ namespace Enterprise.Tests
             Assert.Equal("8211", One(new CustomerInfo().FindMasterHouseID("8210", 2))["ID"].ToString());
             Assert.Empty(new OwnerInfo().FindMasterHouseID("8210", 3).Rows);
             Assert.Empty(new OwnerInfo().FindMasterHouseID("", 2).Rows);
+        }
+
+        [Fact]
+        public void MainCentreCustomerIsFoundBySubCustomerAndDatabase()
+        {
+            Customer(8212, "总部客户", 0);
+            Exec("update Wygl_Tenement_CustomerInfo set SubCustomerInfoID=8213, DBID=2 where ID=8212");
+
+            Assert.Equal("8212", One(new RoomInfo().FindMasterCustomerID("8213", 2))["ID"].ToString());
+            Assert.Empty(new RoomInfo().FindMasterCustomerID("8213", 5).Rows);
+        }
+
+        [Fact]
+        public void MessagesQueuedWithoutAHouseTakeTheCustomersHouse()
+        {
+            Customer(8214, "客户", 8215);
+            Exec("delete from Wygl_MqJsonSend where CustomerID='8214'");
+            new RoomInfo().SetMq(0, "tm-8214-1", "{\"masterDataId\":\"\",\"dataId\":\"0\",\"custId\":\"\"}", 1, 0, "8214");
+            new RoomInfo().SetMq(0, "tm-8214-2", "{\"masterDataId\":\"\",\"dataId\":\"0\",\"custId\":\"\"}", 1, 0, "8214");
+
+            new OwnerInfo().UpdateMq("8214");
+
+            DataTable dt = Rows("select HouseID,IsSend,Json from Wygl_MqJsonSend where CustomerID='8214' order by ID");
+            Assert.All(dt.Rows.Cast<DataRow>(), r => Assert.Equal(8215L, Convert.ToInt64(r["HouseID"])));
+            Assert.All(dt.Rows.Cast<DataRow>(), r => Assert.Contains("\"dataId\":\"8215\"", r["Json"].ToString()));
         }
 
         [Fact]
@@ -240,6 +267,26 @@ namespace Enterprise.Tests
             Assert.True(OwnerInfo.IBMS_SendMessage("9-1-401", "停水通知", ref info));
             Assert.Contains("9-1-401:停水通知", nwibms.Building.Messages);
             Assert.False(OwnerInfo.IBMS_SendMessage("9-1-402", "停水通知", ref info));
+        }
+
+        [Fact]
+        public void RelationsReplaceTheResidentsFormerRelationsInTheBuildingSystem()
+        {
+            Param("90100605", "1", "1");
+            House(8303, "9栋1单元403", "9-1-403");
+            Customer(8303, "户主", 8303);
+            Customer(8304, "配偶", 8303);
+            Exec("delete from CRM_CustomerRelationSet where ID=8303");
+            Exec("insert into CRM_CustomerRelationSet (ID,RelationName) values (8303,'夫妻')");
+            Assert.True(OwnerInfo.IBMS_AddCustomer("8303", "8303"));
+
+            Assert.True(OwnerInfo.IBMS_AddRelationCustomer("8303", "8304§8303"));
+            Assert.True(OwnerInfo.IBMS_AddRelationCustomer("8303", "8304§8303"));
+
+            DataRow[] relations = nwibms.Building.CustomerTable.Select("主客户编码='8303'");
+            Assert.Equal("夫妻", Assert.Single(relations)["关系"]);
+            Assert.Equal("配偶", relations[0]["客户名称"]);
+            Assert.Equal(2, OwnerInfo.IBMS_QueryCardInfo("8303").Rows.Count);
         }
 
         [Fact]
@@ -289,6 +336,10 @@ namespace Enterprise.Tests
 
             Assert.True(a.IsSales(8401));
             Assert.Equal("车主", One(a.FindAutoRecordByCustomer(8401))["CarCustomerName"]);
+            Exec("delete from Wygl_System_SubConnConfig where DBID=4");
+            Exec("insert into Wygl_System_SubConnConfig (DBID,ConnString) values (4,@C)", "@C", PublicFuction.Encrypt(DataSourceConnection()));
+            Assert.Equal("粤B8401", One(a.FindAutoRecordByCustomer(8401, 4))["AutoID"]);
+            Assert.Equal("2栋201", One(a.GetHouse("0", "1", "8401"))["HouseName"]);
             Assert.Equal("车主", One(a.FindAutoRecord("8401"))["CustomerName"]);
             a.EditAutoRecord(8401, "S-1", "粤B8402", "", "", "1", "2", 8401, "换车牌");
             DataRow r = One(a.FindAutoRecord(8401L));
@@ -465,6 +516,21 @@ namespace Enterprise.Tests
         }
 
         [Fact]
+        public void ForeignVisitorRecordIsUpdatedWithItsEditorAndDeleted()
+        {
+            Exec("insert into Quality_QualityRecordForeign (PrecinctID,ForeignLinkMan) values (8603,'旧')");
+            long id = Convert.ToInt64(Rows("select max(ID) from Quality_QualityRecordForeign").Rows[0][0]);
+            var e = new QualityRecordForeignEntity { ID = id, PrecinctID = 8603, ForeignLinkMan = "李四", ServeType = 2, BeginServeDate = new DateTime(2024, 1, 1), EndServeDate = new DateTime(2024, 2, 1) };
+
+            Assert.True(new QualityRecordForeign().Update(e).Code > 0);
+            DataRow r = One(Rows("select * from Quality_QualityRecordForeign where ID=" + id));
+            Assert.Equal("李四", r["ForeignLinkMan"]);
+            Assert.Equal(1L, Convert.ToInt64(r["UpdateUserID"]));
+            Assert.True(new QualityRecordForeign().Delete(id).Code > 0);
+            Assert.Empty(Rows("select * from Quality_QualityRecordForeign where ID=" + id).Rows);
+        }
+
+        [Fact]
         public void ServeTypesComeFromTheirParameterType()
         {
             Param("30551556", "1", "保洁");
@@ -537,6 +603,9 @@ namespace Enterprise.Tests
             WyglClass.StartAppPictureEntity e = p.GetEntity(id);
             Assert.Equal("春节", e.Title);
             Assert.Equal("tester", e.CreateUserName);
+            e.Title = "元旦";
+            Assert.True(p.Update(e).Code > 0);
+            Assert.Equal("元旦", p.GetEntity(id).Title);
             Assert.True(p.Delete(id.ToString()).Code > 0);
         }
     }
