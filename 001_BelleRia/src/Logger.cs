@@ -15,10 +15,9 @@ namespace BelleRia
 		/// </summary>
 		private static ILog log = LogManager.Exists("WyglLogger");
 		/// <summary>
-		/// Captured at construction, so a Logger built outside a request throws on
-		/// HttpContext.Current.
+		/// Captured at construction; null outside a request (a scheduled job).
 		/// </summary>
-		HttpSessionState session = System.Web.HttpContext.Current.Session;
+		HttpSessionState session = System.Web.HttpContext.Current == null ? null : System.Web.HttpContext.Current.Session;
 		/// <summary>
 		///　构造函数
 		/// </summary>

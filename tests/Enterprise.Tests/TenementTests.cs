@@ -52,6 +52,12 @@ namespace Enterprise.Tests
             Exec("insert into System_ParamValue (ParamTypeID,ParamValueID,ParamValue,ParamValueName) values (@T,@I,@V,@V)", "@T", type, "@I", id, "@V", value);
         }
 
+        /// <summary>The scheduler runs jobs outside any web request.</summary>
+        static void AsScheduler()
+        {
+            System.Web.HttpContext.Current = null;
+        }
+
         static int Port(string key)
         {
             return int.Parse(ConfigurationManager.AppSettings[key]);
@@ -425,6 +431,7 @@ namespace Enterprise.Tests
                 Exec("delete from Wygl_MqJsonSend_Order");
                 Exec("insert into Wygl_MqJsonSend_Order (IsMQ) values (0)");
 
+                AsScheduler();
                 new RoomInfo().DjMonitor();
 
                 Assert.Contains(hook.Received, m => m.Contains("补推MQ失败") && m.Contains("分库ID:2"));
@@ -451,6 +458,7 @@ namespace Enterprise.Tests
             try
             {
                 Param("90100720", "1", "0");
+                AsScheduler();
                 Assert.Equal("100", new RecordCheck().CheckIOS());
 
                 Param("90100720", "1", "1");
@@ -467,6 +475,26 @@ namespace Enterprise.Tests
             {
                 face.Stop();
             }
+        }
+
+        class LivenessScore : RecordCheck
+        {
+            public ReturnCode Save(string id, double score) { return UpdateRecord(id, score); }
+        }
+
+        [Fact]
+        public void ALivenessScoreOfAtLeastFourTenthsPassesTheCheckRecord()
+        {
+            Exec("delete from HR_WorkCheckRecord where UserID=8801");
+            Exec("insert into HR_WorkCheckRecord (UserID,PhoneType,CheckTime) values (8801,1,'2024-05-01 08:00')");
+            Exec("insert into HR_WorkCheckRecord (UserID,PhoneType,CheckTime) values (8801,1,'2024-05-01 18:00')");
+            DataTable ids = Rows("select ID from HR_WorkCheckRecord where UserID=8801 order by ID");
+
+            new LivenessScore().Save(ids.Rows[0][0].ToString(), 0.45);
+            new LivenessScore().Save(ids.Rows[1][0].ToString(), 0.39);
+
+            DataTable dt = Rows("select CheckResult from HR_WorkCheckRecord where UserID=8801 order by ID");
+            Assert.Equal(new[] { "1", "2" }, dt.Rows.Cast<DataRow>().Select(r => r[0].ToString()).ToArray());
         }
 
         [Fact]
