@@ -544,7 +544,7 @@ and a.TenementStatus = 1 and x.OperatorCode = @UserID
         {
             AddOwner(CustomerID, HouseID, IsMainHouse, ContractID, ContractName, ContractDate, LicenseID, FromDate, ToDate, ReceiveDate,
                 MoveInDate, MortgageFundDate, UnitPrice, Amount, CurrencyID, Remark, ContractText, FileID, DealUserID, BelongHouseID,
-                IsChangeHouseChargeStandardCustomer, "", 0, "", 0, OldContractDate);
+                IsChangeHouseChargeStandardCustomer, BookDate, PayKind, SalesTeam, 0, OldContractDate);
         }
 
         //添加业主2014-8-31
