@@ -477,24 +477,57 @@ namespace Enterprise.Tests
             }
         }
 
-        class LivenessScore : RecordCheck
+        static void Photo(string path, int left, int right)
         {
-            public ReturnCode Save(string id, double score) { return UpdateRecord(id, score); }
+            using (var bmp = new System.Drawing.Bitmap(64, 64))
+            {
+                for (int y = 0; y < 64; y++)
+                    for (int x = 0; x < 64; x++)
+                    {
+                        int v = x < 32 ? left : right;
+                        bmp.SetPixel(x, y, System.Drawing.Color.FromArgb(v, v, v));
+                    }
+                bmp.Save(path, System.Drawing.Imaging.ImageFormat.Png);
+            }
         }
 
         [Fact]
-        public void ALivenessScoreOfAtLeastFourTenthsPassesTheCheckRecord()
+        public void YesterdaysPhonePunchesAreScoredByTheFaceService()
         {
-            Exec("delete from HR_WorkCheckRecord where UserID=8801");
-            Exec("insert into HR_WorkCheckRecord (UserID,PhoneType,CheckTime) values (8801,1,'2024-05-01 08:00')");
-            Exec("insert into HR_WorkCheckRecord (UserID,PhoneType,CheckTime) values (8801,1,'2024-05-01 18:00')");
-            DataTable ids = Rows("select ID from HR_WorkCheckRecord where UserID=8801 order by ID");
+            var face = new BaiduFace.FaceApiServer(Port("TenementFaceApiPort")).Start();
+            string dir = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "tenement-photos-" + Guid.NewGuid().ToString("N"));
+            System.IO.Directory.CreateDirectory(dir);
+            try
+            {
+                Param("90100720", "1", "1");
+                Param("90100720", "2", face.BaseUrl);
+                Param("90100720", "3", "client");
+                Param("90100720", "4", "secret");
+                string yesterday = DateTime.Now.AddDays(-1).ToString("yyyy-MM-dd") + " 09:00:00";
+                string today = DateTime.Now.ToString("yyyy-MM-dd") + " 00:30:00";
+                Exec("delete from HR_WorkCheckRecord where UserID=8802");
+                string[] photos = { "88021", "88022", "88023", "88024" };
+                int[][] shades = { new[] { 70, 185 }, new[] { 128, 128 }, new[] { 0, 255 }, new[] { 0, 255 } };
+                for (int i = 0; i < photos.Length; i++)
+                {
+                    Photo(System.IO.Path.Combine(dir, photos[i] + ".png"), shades[i][0], shades[i][1]);
+                    Exec("delete from System_File where FileID=" + photos[i]);
+                    Exec("insert into System_File (FileID,FileName,URL,SavePath,IsOSS) values (" + photos[i] + ",@N,@N,@D,0)", "@N", photos[i] + ".png", "@D", dir + "/");
+                    Exec("insert into HR_WorkCheckRecord (UserID,PhoneType,CheckTime,AttendanceFileID) values (8802,@T,@C,@F)",
+                        "@T", i == 3 ? 2 : 1, "@C", i == 2 ? today : yesterday, "@F", photos[i]);
+                }
 
-            new LivenessScore().Save(ids.Rows[0][0].ToString(), 0.45);
-            new LivenessScore().Save(ids.Rows[1][0].ToString(), 0.39);
+                AsScheduler();
+                Assert.Equal("100", new RecordCheck().CheckIOS());
 
-            DataTable dt = Rows("select CheckResult from HR_WorkCheckRecord where UserID=8801 order by ID");
-            Assert.Equal(new[] { "1", "2" }, dt.Rows.Cast<DataRow>().Select(r => r[0].ToString()).ToArray());
+                DataTable dt = Rows("select CheckResult from HR_WorkCheckRecord where UserID=8802 order by ID");
+                Assert.Equal(new[] { "1", "2", "", "" }, dt.Rows.Cast<DataRow>().Select(r => r[0].ToString()).ToArray());
+            }
+            finally
+            {
+                face.Stop();
+                System.IO.Directory.Delete(dir, true);
+            }
         }
 
         [Fact]
