@@ -184,6 +184,8 @@ namespace Enterprise.Tests
             Assert.Equal("现业主", One(o.FindOwner("8201", "1"))["CustomerName"]);
             Assert.Equal("前业主", One(o.FindOwner(old.ToString()))["CustomerName"]);
             Assert.Equal("8202", One(o.FindCurrOwnerByHouseID("8201"))["CustomerID"].ToString());
+            Assert.Equal("前业主", One(o.BindOwner("8201"))["CustomerName"]);
+            Assert.Equal("HT8201", One(o.FindOwnerNew(cur.ToString()))["ContractID"]);
             Assert.True(o.IsPreOwnerOfCurrOwner("8201", old.ToString()));
             Assert.False(o.IsPreOwnerOfCurrOwner("8201", cur.ToString()));
             Assert.Equal("1", o.FindTenementStatus("8201", "8201"));
