@@ -4,7 +4,6 @@ using System.Configuration;
 using System.Data;
 using System.Linq;
 using BelleRia;
-using BelleRia.Ado;
 using BelleRia.Base;
 using WyglClass.House;
 using WyglClass.HumanResource;
