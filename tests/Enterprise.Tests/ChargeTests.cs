@@ -123,9 +123,12 @@ namespace Enterprise.Tests
 
         static long Insert(string sql, params object[] nameValues)
         {
-            Exec(sql, nameValues);
-            string table = sql.Split(' ')[2];
-            return Convert.ToInt64(Rows("select max(ID) from " + table).Rows[0][0]);
+            ParameterList pl = new ParameterList();
+            for (int i = 0; i < nameValues.Length; i += 2) pl.addParameter((string)nameValues[i], nameValues[i + 1]);
+            DataTable dt = new DataTable();
+            ReturnCode rc = DataSource.Query(sql + "; select SCOPE_IDENTITY()", pl, dt);
+            Assert.True(rc.Code >= 0, rc.Summary);
+            return Convert.ToInt64(dt.Rows[0][0]);
         }
 
         // CH-25: receivables of a house for a move-in: only the customer's unpaid, checked ordinary items.
