@@ -12,10 +12,11 @@ CREATE TABLE System_UserPermission (UserID bigint, ManageDepartmentsID nvarchar(
   LoginError int, CheckCode varchar(20), CheckCodeTime datetime, CheckCodeRun int);
 CREATE TABLE System_UserAccount (UserID bigint, LoginError int);
 CREATE TABLE System_UserLoginSyslog (ID bigint IDENTITY(1,1), UserID bigint, LoginTime datetime);
-CREATE TABLE System_Department (DepartmentID varchar(16), DepartmentName nvarchar(200), AncestorName nvarchar(2000));
-CREATE TABLE System_ParamValue (ParamTypeID varchar(50), ParamValueID varchar(50), ParamValue nvarchar(4000), ParamValueName nvarchar(200), ParamText nvarchar(4000));
+CREATE TABLE System_Department (DepartmentID varchar(16), DepartmentName nvarchar(200), AncestorName nvarchar(2000), ID varchar(16));
+CREATE TABLE System_ParamValue (ParamTypeID varchar(50), ParamValueID varchar(50), ParamValue nvarchar(4000), ParamValueName nvarchar(200), ParamText nvarchar(4000), OrderID int,
+  BankCode varchar(50), ParamBankGY varchar(50));
 CREATE TABLE System_OperationLog (ID bigint IDENTITY(1,1), UserID bigint, Summary ntext, IP varchar(50), OperationType varchar(50), ModuleCode varchar(50),
-  Title nvarchar(200), LogType int, OpTime datetime);
+  Title nvarchar(200), LogType int, OpTime datetime, OperatorDate datetime, TypeID varchar(50));
 CREATE TABLE System_File (ID bigint IDENTITY(1,1), FileID bigint, FileName nvarchar(500), URL nvarchar(1000), SavePath nvarchar(1000), FileSize bigint,
   CreateUserID bigint, DateTime datetime, IsOSS int, BucketName varchar(200));
 CREATE TABLE System_CodeRole (CodeTypeID varchar(50), Prefix varchar(50), DateFormat varchar(20), Length int, CurrentDate varchar(20), CurrentNo bigint);
