@@ -1,8 +1,11 @@
 using System;
+using System.Configuration;
 using System.Data;
+using System.Threading;
 using BankGateways;
 using BelleRia;
 using BelleRia.Base;
+using Newtonsoft.Json;
 using WyglClass.Charge;
 using Xunit;
 
@@ -10,9 +13,20 @@ namespace Enterprise.Tests
 {
     public class BankTests
     {
+        static readonly string Part2 = PublicFuction.Encrypt(PublicFuction.Decrypt(ConfigurationManager.AppSettings["ConnectionString"]).Replace("Database=Enterprise", "Database=Part2"));
+        static readonly object gate = new object();
+        static AbcTrustPayServer abc;
+
         public BankTests()
         {
             TestHost.Start();
+            lock (gate)
+            {
+                if (abc != null) return;
+                DataSource.Execute("insert into Wygl_System_SubConnConfig (DBID, ConnString) values ('2', '" + Part2 + "')");
+                DataSource.Execute("insert into System_ParamValue (ParamTypeID, ParamValueID, ParamValue, ParamValueName) values ('90100585', 2, '" + Part2 + "', 'Part2')");
+                abc = new AbcTrustPayServer(ConfigurationManager.AppSettings["TrustPayServerURL"]);
+            }
         }
 
         static long Scalar(string sql)
@@ -91,6 +105,110 @@ namespace Enterprise.Tests
                 Assert.Contains("积分不足", client.doRequest("score/use", "{\"member\":\"m1\",\"points\":500}"));
                 Exception ex = Assert.ThrowsAny<Exception>(() => new ChargeScoreBankAgent(agent.Url, "app1", "wrong").doRequest("score/query", "{}"));
                 Assert.Contains("secret", ex.Message);
+            }
+        }
+
+        // BK-7/13/12: two debits on a signed card are sent; the bank takes the one the card covers and refuses the other,
+        // the day's settlement statement marks the taken one settled, and the write-back counts one success, one failure.
+        [Fact]
+        public void AbcPayAndSettle()
+        {
+            var sign = new com.abc.trustpay.client.ebus.QuickAgentSignContractRequest();
+            sign.dicRequest["OrderNo"] = "S8803"; sign.dicRequest["CardNo"] = "6228000055556666"; sign.dicRequest["MobileNo"] = "13700000000";
+            sign.dicRequest["AccName"] = "Wang"; sign.dicRequest["CertificateNo"] = "110101198003031234";
+            sign.postJSONRequest();
+            var confirm = new com.abc.trustpay.client.ebus.QuickAgentSignConfirm();
+            confirm.dicRequest["OrderNo"] = "S8803"; confirm.dicRequest["VerifyCode"] = abc.SentCodes["S8803"];
+            confirm.postJSONRequest();
+            string signNo = com.abc.trustpay.client.JSON.GetKeyValue("AgentSignNo");
+            abc.Ledger.Balances["6228000055556666"] = 150m;
+            DataSource.Execute("insert into Wygl_Charge_KftRemittingBank (BatNo, KStatus, DBID) values ('B8803', 0, '2')");
+            long kft = Scalar("select max(ID) from Wygl_Charge_KftRemittingBank");
+            for (int i = 1; i <= 2; i++)
+                DataSource.Execute("insert into Wygl_Charge_KftRemittingBankDetail (KftID, Lstno, HouseID, ContractNo, PayMoney, KStatus) values (" + kft + ", " + i + ", 8803, 'C8803-" + i + "', " + (i == 1 ? "120.50" : "80.00") + ", 0)");
+            DataTable rows = new DataTable();
+            DataSource.Query("select a.*, '" + signNo + "' CustBankno, '6228000055556666' CustaccNo, '' CertificateNo, '' CommodityType, 'H' HouseName, '物业费' ChargeItemName from Wygl_Charge_KftRemittingBankDetail a where KftID = " + kft + " order by Lstno", null, rows);
+            var bank = new ChargeRemittingBank();
+            foreach (DataRow dr in rows.Rows) bank.AgentPayment(dr, "B8803", Part2, 1);
+            Assert.Equal(1, Scalar("select KStatus from Wygl_Charge_KftRemittingBankDetail where ContractNo = 'C8803-1'"));
+            Assert.Equal(2, Scalar("select KStatus from Wygl_Charge_KftRemittingBankDetail where ContractNo = 'C8803-2'"));
+            Assert.Equal(29.50m, abc.Ledger.Balances["6228000055556666"]);
+            Assert.Equal("", bank.SettleRequest(DateTime.Now.ToString("yyyy-MM-dd")));
+            Assert.Equal(3, Scalar("select KStatus from Wygl_Charge_KftRemittingBankDetail where ContractNo = 'C8803-1'"));
+            Assert.Equal(2, Scalar("select KStatus from Wygl_Charge_KftRemittingBankDetail where ContractNo = 'C8803-2'"));
+            DataSource.Execute("insert into Wygl_Charge_ChargeRemittingBank (KftID, KftDetailID) select KftID, ID from Wygl_Charge_KftRemittingBankDetail where KftID = " + kft);
+            Assert.Equal("回盘完成:成功1,失败1,异常0", bank.TrustPayBack(kft, 1));
+        }
+
+        static void Param(string type, int id, string value)
+        {
+            DataSource.Execute("insert into System_ParamValue (ParamTypeID, ParamValueID, ParamValue) values ('" + type + "', " + id + ", '" + value + "')");
+        }
+
+        // BK-14/15: a sign-up the bank refuses (ABC: data incomplete; ICBC: a mobile that is not 11 digits) keeps no
+        // record; an order with no sign-up is refused before the bank; a recorded ABC order is resent through the bank.
+        // (A sign-up the bank takes, and its confirmation, find the house's DBID through ChargeDao.GetSubHouseID, whose
+        // dbo.f_splitstr the SQL Server stand-in lacks.)
+        [Fact]
+        public void SignUpRefusalsAndResend()
+        {
+            Param("30350066", 5, "PRJ1"); Param("30350066", 7, "http://127.0.0.1/icbc/v1"); Param("30350066", 10, "APP1");
+            var bank = new ChargeRemittingBank();
+            var apply = new AuthApplyEntity { HouseID = "8801", SignType = "1", CardNo = "6228000011112222", MobileNo = "", AccName = "Zhang", CertificateNo = "110101199001011234", CardType = "0", IsSign = "Y" };
+            Assert.Equal("2001", bank.AuthApply(JsonConvert.SerializeObject(apply)).ReturnCode);
+            var icbc = new AuthApplyEntity { HouseID = "8801", SignType = "3", CardNo = "6222000033334444", MobileNo = "1390000", AccName = "Li", CertificateNo = "110101199202021234" };
+            Assert.Equal("1002", bank.AuthApply(JsonConvert.SerializeObject(icbc)).ReturnCode);
+            Assert.Equal(0, Scalar("select count(*) from Wygl_Charge_SignRecord where HouseID = '8801'"));
+            Assert.Equal("9999", bank.AuthConfirm(JsonConvert.SerializeObject(new AuthConfirmEntity { OrderNo = "S8800", VerifyCode = "123456" })).ReturnCode);
+            Assert.Equal("9999", bank.AuthResend(JsonConvert.SerializeObject(new AuthResendEntity { OrderNo = "S8800" })).ReturnCode);
+            var sign = new com.abc.trustpay.client.ebus.QuickAgentSignContractRequest();
+            sign.dicRequest["OrderNo"] = "S8801"; sign.dicRequest["CardNo"] = apply.CardNo; sign.dicRequest["MobileNo"] = apply.MobileNo = "13800000000";
+            sign.dicRequest["AccName"] = apply.AccName; sign.dicRequest["CertificateNo"] = apply.CertificateNo;
+            sign.postJSONRequest();
+            DataSource.Execute("insert into Wygl_Charge_SignRecord (OrderNo, HouseID, JsonData, DBID) values ('S8801', '8801', '" + JsonConvert.SerializeObject(apply) + "', '2')");
+            AuthResendEntityRet resent = bank.AuthResend(JsonConvert.SerializeObject(new AuthResendEntity { OrderNo = "S8801" }));
+            Assert.Equal("0000", resent.ReturnCode);
+            Assert.Equal("S8801", resent.OrderNo);
+        }
+
+        // BK-5: a KFT status query goes to the gateway under the batch number; a batch it never received is reported
+        // as not found and does not count as received.
+        [Fact]
+        public void KftQueryOfAnUnknownBatch()
+        {
+            using (var kft = new KftGateway())
+            {
+                Param("30350065", 1, kft.Url); Param("30350065", 2, "CORP1");
+                var bank = new ChargeRemittingBank();
+                Assert.Equal("批次不存在", bank.BiztranSquery("NOBATCH"));
+                Assert.Equal(0, bank.BiztranSquery2("NOBATCH"));
+            }
+        }
+
+        // BK-16/BK-10: with the listening socket open, a sign-in message goes to the GZ bank over the client socket; the
+        // bank answers on a connection of its own, and the answer is routed by its code to the sign-in reply.
+        [Fact]
+        public void GzSignInOverTheSocketLink()
+        {
+            using (var gz = new GzBankSocket())
+            {
+                var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+                probe.Start();
+                int ours = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+                probe.Stop();
+                gz.ReplyHost = "127.0.0.1"; gz.ReplyPort = ours;
+                Param("30350067", 1, "127.0.0.1"); Param("30350067", 2, ours.ToString());
+                Param("30350067", 3, "127.0.0.1"); Param("30350067", 4, gz.Port.ToString()); Param("30350067", 5, "gzkey");
+                var server = new ChargeRemittingBank();
+                new Thread(() => server.OpenServer()) { IsBackground = true }.Start();
+                Thread.Sleep(1000);
+                Assert.True(server.IsServerOpen());
+                string runNo = "0000001700000001";
+                string msg = "900101" + "1202" + runNo + "20260304" + "ORG001".PadRight(12) + "CH01".PadRight(12) + "".PadRight(20, '0') + "".PadRight(20) + "".PadRight(8);
+                AgentPaymentDataReturn ret = new ChargeRemittingBank().LoginSocket(new AgentPaymentData { DBID = "2", Msg = msg, RunNo = runNo });
+                Assert.Equal("0000", ret.NWRespCode);
+                Assert.Equal(msg.Substring(0, 98) + "CT0I1000", ret.Record[0].Msg);
+                server.CloseServer();
             }
         }
     }
