@@ -217,7 +217,7 @@ CREATE TABLE GyCPLog (ID bigint IDENTITY(1,1), DBID varchar(20), EncodeMsg nvarc
 CREATE TABLE GYTSLog (ID bigint IDENTITY(1,1), NID varchar(50), RunNo varchar(50), RequestDMsg nvarchar(4000), RequestEMsg nvarchar(4000), ReturnMsg nvarchar(4000), AddTime datetime,
   UpdateTime datetime, IsCp int, DBStr varchar(500));
 CREATE TABLE GYTSLog2 (ID bigint IDENTITY(1,1), ReturnMsg nvarchar(4000), AddTime datetime);
-CREATE TABLE Wygl_System_SubPrecinctConfig (PrecinctShortName varchar(50), eID bigint);
+CREATE TABLE Wygl_System_SubPrecinctConfig (PrecinctShortName varchar(50), eID bigint, SubConnConfigID int);
 CREATE TABLE Wygl_System_ESetting (ID bigint IDENTITY(1,1), MerchantId varchar(50), MallId varchar(50), Remark varchar(200));
 CREATE TABLE Wygl_Charge_BankAccount_VerifyRecord (ID bigint IDENTITY(1,1), PrecinctShortName varchar(50), MerchantId varchar(50), TransDate varchar(50), StartTime datetime,
   EndTime datetime, VerifyStatus int, AbnormalMsg varchar(500));
@@ -266,7 +266,10 @@ CREATE TABLE Bill_BillDetailBusiness (ID bigint IDENTITY(1,1), BillDetailID bigi
 CREATE TABLE Wygl_Charge_ChargePayment (ID bigint IDENTITY(1,1), IsClosing int, IsDayClosing int, IsCanceled int, SubjectCode varchar(20),
   IsEnterAccount int);
 CREATE TABLE Wygl_Charge_PrePaymentDetail (ID bigint IDENTITY(1,1), IsClosing int, IsDayClosing int, IsCanceled int, SubjectCode varchar(20));
-CREATE TABLE Wygl_Charge_ChargeDepositDetail (ID bigint IDENTITY(1,1), IsClosing int, IsDayClosing int, IsCanceled int, SubjectCode varchar(20));
+CREATE TABLE Wygl_Charge_ChargeDepositDetail (ID bigint IDENTITY(1,1), IsClosing int, IsDayClosing int, IsCanceled int, SubjectCode varchar(20),
+  MainID bigint);
+CREATE TABLE Wygl_Charge_ChargeDeposit (ID bigint IDENTITY(1,1), CustomerID bigint, ChargeID bigint, ChargeType int, Balance decimal(18,2));
+CREATE TABLE Wygl_Charge_SubOrders (OrderNo varchar(200), DBID int);
 CREATE TABLE Card_CustomerCardDetail (ID bigint IDENTITY(1,1), IsClosing int, IsDayClosing int, IsCanceled int, SubjectCode varchar(20));
 CREATE TABLE Wygl_Charge_PreShouldPayment (ID bigint IDENTITY(1,1), CustomerID bigint, HouseID bigint, ChargeItemID int, CalcStartDate varchar(20),
   CalcEndDate varchar(20), ShouldPaid decimal(18,2), PaidChargeSum decimal(18,2), IsPaid int, IsUse int, ChargeSource varchar(50), Remark nvarchar(1000),

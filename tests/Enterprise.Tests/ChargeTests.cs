@@ -1,6 +1,7 @@
 using System;
 using System.Configuration;
 using System.Data;
+using System.Linq;
 using BelleRia;
 using BelleRia.Base;
 using WyglClass.Charge;
@@ -321,6 +322,70 @@ namespace Enterprise.Tests
             Assert.Equal("水泵", dt.Rows[0]["EquipName"]);
             Assert.Equal("更换轴承", dt.Rows[0]["MaintainContent"]);
             Assert.Null(m.getMaintenanceByPlanID("1 or 1=1"));
+        }
+
+        // CH-1: a precinct's short name and an order number lead to their partition (DBID, and its connection string as
+        // stored); a short name with no mapping gives DBID 0 and no connection. A customer leads to its partition's row.
+        [Fact]
+        public void PartitionIsRoutedByShortNameOrderAndCustomer()
+        {
+            Exec("insert into Wygl_System_SubConnConfig (DBID,ConnString) values (7,'conn-7')");
+            Exec("insert into Wygl_System_SubPrecinctConfig (PrecinctShortName,SubConnConfigID) values ('CT-P7',7)");
+            Exec("insert into Wygl_Charge_SubOrders (OrderNo,DBID) values ('CT-O7',7)");
+            long customer = Insert("insert into Wygl_Tenement_CustomerInfo (CustomerName,SubCustomerInfoID,DBID) values ('CT-C7',70,7)");
+            var dao = new ChargeDao();
+            Assert.Equal("conn-7", dao.SubConnStringRoute("CT-P7"));
+            Assert.Equal(7, dao.SubDBIDRoute("CT-P7"));
+            Assert.Equal("", dao.SubConnStringRoute("CT-NONE"));
+            Assert.Equal(0, dao.SubDBIDRoute("CT-NONE"));
+            Assert.Equal(7, dao.SubDBIDRouteByOrderNo("CT-O7"));
+            DataRow sub = dao.GetSubCustomerID(customer).Rows[0];
+            Assert.Equal(70L, PublicFuction.CNullToInt64(sub["SubCustomerInfoID"]));
+            Assert.Equal(7L, PublicFuction.CNullToInt64(sub["DBID"]));
+        }
+
+        // CH-10: a charge standard is found by its name; unknown standards and items are refused.
+        [Fact]
+        public void ChargeStandardAndItemAreCheckedById()
+        {
+            long item = Insert("insert into Wygl_Charge_ChargeItem (ChargeItemName,ChargeItemTypeID) values ('CT-物业费','1')");
+            long std = Insert("insert into Wygl_Charge_ChargeStandard (ChargeItemID,ChargeName) values (@I,'CT-标准')", "@I", item);
+            var dao = new ChargeDao();
+            Assert.Equal(std, dao.GetChargeID("CT-标准"));
+            Assert.Equal(0, dao.GetChargeID("CT-无"));
+            Assert.True(dao.CheckChargeStandard(std));
+            Assert.False(dao.CheckChargeStandard(std + 1000));
+            Assert.True(dao.CheckChargeItem(item));
+            Assert.False(dao.CheckChargeItem(item + 1000));
+        }
+
+        // CH-8: a cancel runs through its procedure; when the procedure fails, the failing code comes back.
+        [Fact]
+        public void PayCancelReturnsTheProceduresFailure()
+        {
+            ReturnCode rc = new ChargeDao().ChargePayCancel("CT-C1", 1);
+            Assert.True(rc.Code < 0);
+            Assert.Contains("Charge_API_ChargeCancel", rc.Summary);
+        }
+
+        // CH-16: a customer's deposit balances (ordinary ones only, not another customer's), their total, one deposit's
+        // balance, and the latest transfer-to-prepayment (302006) row of that deposit.
+        [Fact]
+        public void DepositBalancesOfACustomer()
+        {
+            long main = Insert("insert into Wygl_Charge_ChargeDeposit (CustomerID,ChargeID,ChargeType,Balance) values (7801,31,0,500)");
+            Exec("insert into Wygl_Charge_ChargeDeposit (CustomerID,ChargeID,ChargeType,Balance) values (7801,32,0,200)");
+            Exec("insert into Wygl_Charge_ChargeDeposit (CustomerID,ChargeID,ChargeType,Balance) values (7801,33,1,90)");
+            Exec("insert into Wygl_Charge_ChargeDeposit (CustomerID,ChargeID,ChargeType,Balance) values (7802,31,0,40)");
+            Insert("insert into Wygl_Charge_ChargeDepositDetail (MainID,SubjectCode) values (@M,'302006')", "@M", main);
+            long last = Insert("insert into Wygl_Charge_ChargeDepositDetail (MainID,SubjectCode) values (@M,'302006')", "@M", main);
+            Exec("insert into Wygl_Charge_ChargeDepositDetail (MainID,SubjectCode) values (@M,'302001')", "@M", main);
+            var deposit = new ChargeDepositSingle("7801");
+            DataTable balances = deposit.GetCollectivityBalance();
+            Assert.Equal(new[] { 31L, 32L }, balances.Rows.Cast<DataRow>().Select(r => PublicFuction.CNullToInt64(r["ChargeID"])).ToArray());
+            Assert.Equal(700m, deposit.GetCustomerTotalDeposit(7801));
+            Assert.Equal(500m, deposit.GetTotalDepositByID(main));
+            Assert.Equal(last, deposit.GetDepositDetailID(main));
         }
     }
 }
