@@ -11,6 +11,7 @@ using Xunit;
 
 namespace Enterprise.Tests
 {
+    [Collection("Partitions")]
     public class BankTests
     {
         static readonly string Part2 = PublicFuction.Encrypt(PublicFuction.Decrypt(ConfigurationManager.AppSettings["ConnectionString"]).Replace("Database=Enterprise", "Database=Part2"));
@@ -22,9 +23,10 @@ namespace Enterprise.Tests
             TestHost.Start();
             lock (gate)
             {
+                DataSource.Execute("delete from System_ParamValue where ParamTypeID = '90100585' and ParamValueID = '2'");
+                DataSource.Execute("insert into System_ParamValue (ParamTypeID, ParamValueID, ParamValue, ParamValueName) values ('90100585', 2, '" + Part2 + "', 'Part2')");
                 if (abc != null) return;
                 DataSource.Execute("insert into Wygl_System_SubConnConfig (DBID, ConnString) values ('2', '" + Part2 + "')");
-                DataSource.Execute("insert into System_ParamValue (ParamTypeID, ParamValueID, ParamValue, ParamValueName) values ('90100585', 2, '" + Part2 + "', 'Part2')");
                 abc = new AbcTrustPayServer(ConfigurationManager.AppSettings["TrustPayServerURL"]);
             }
         }

@@ -15,6 +15,8 @@ using Xunit;
 namespace Enterprise.Tests
 {
     /// <summary>Tenants, houses, HR, quality, survey and the ICBC signing requests (TE-n in shared/areas/tenement.md).</summary>
+    // One collection with BankTests: both set (and this one deletes) the partition list System_ParamValue 90100585.
+    [Collection("Partitions")]
     public class TenementTests
     {
         public TenementTests()
