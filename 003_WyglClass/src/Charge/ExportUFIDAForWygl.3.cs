@@ -1,7 +1,6 @@
 using System.Collections;
 using System.Text;
 using System.Data;
-using Aspose.Cells;
 
 namespace WyglClass.Charge
 {

@@ -8,7 +8,6 @@ using Newtonsoft.Json;
 using BelleRia.Ado;
 using System.Data.SqlClient;
 using BelleRia;
-using WyglClass.QingbeiChongZhiInterface;
 using System.Web;
 using System.Security.Cryptography;
 using WyglClass.EASLogin;

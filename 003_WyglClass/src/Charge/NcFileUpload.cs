@@ -12,10 +12,10 @@ using System.Configuration;
 using System.Collections.Generic;
 using System.Xml;
 using Newtonsoft.Json;
+using WyglClass.StoreHouse.Model;
 
 using WyglClass.ImageService;
 using BelleRia.Log;
-using WyglClass.ViewModel;
 
 namespace WyglClass.Charge
 {

@@ -7,11 +7,8 @@ using System.Security.Cryptography;
 using System.ServiceModel;
 using System.Drawing.Imaging;
 using Newtonsoft.Json;
-using Newsee.Interface.DataModel;
-using Aspose.Cells;
 using System.Web;
 using System.Web.Services.Protocols;
-using DESDZFP.DZFP71;
 
 namespace WyglClass.Charge
 {

@@ -7,12 +7,9 @@ using BelleRia.Base;
 using BelleRia.Log;
 using WyglClass.PushPaymentBillService;
 using WyglClass.PushReceivableBillService;
-using WyglClass.CW;
 using System.Security.Cryptography;
-using ICSharpCode.SharpZipLib.Zip;
 using System.Data.SqlClient;
 using System.Data.Common;
-using Aspose.Cells;
 
 namespace WyglClass.Charge
 {

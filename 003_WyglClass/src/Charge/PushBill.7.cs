@@ -7,7 +7,7 @@ using Aspose.Cells;
 
 namespace WyglClass.Charge
 {
-    public class PushBill
+    public partial class PushBill
     {
         //应收单转Excel表
         public void ToExcelReceivable(string paramString)

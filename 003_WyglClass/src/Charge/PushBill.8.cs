@@ -4,7 +4,6 @@ using System.Text;
 using System.Data;
 using BelleRia.Base;
 using BelleRia;
-using BelleRia.Model;
 using BelleRia.Ado;
 using BelleRia.Tools;
 using Aspose.Cells;
@@ -17,19 +16,15 @@ using System.ServiceModel;
 using System.Security.Cryptography.X509Certificates;
 using System.Net.Sockets;
 using System.Net.Security;
-using ICSharpCode.SharpZipLib.Zip;
 using System.Drawing.Imaging;
 using System.Data.SqlClient;
 using Newtonsoft.Json;
 using System.Web;
-using Newsee.InvoiceBaiWang;
 using Newtonsoft.Json.Linq;
-using Newsee.ElecInvoice;
 
 using System.IO;
 using System.Web;
 using System.Xml;
-using Newsee.ElecInvoice.Model;
 
 namespace WyglClass.Charge
 {

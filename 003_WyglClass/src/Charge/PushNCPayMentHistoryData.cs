@@ -1,5 +1,6 @@
 namespace WyglClass.Charge
 {
+#if PUSH_RECEIPT_DETAIL_SHORT // the fuller copy of PushReceiptDetailList (with costtype, HLBBHL) is in ____-__.cs
     /// <summary>
     /// Holds one receipt detail line for the push. Every field is a plain string, including amounts
     /// and the tax rate, so nothing here parses, rounds or checks values. Callers must supply text
@@ -155,6 +156,7 @@ namespace WyglClass.Charge
         }
     }
 
+#endif
     /// <summary>
     /// Reply to a receivable push. All members are strings and default to null, so a field absent
     /// from the reply reads as null rather than empty.
