@@ -50,7 +50,26 @@ CREATE TABLE BPM_ComplaintReport (Number varchar(20));
 
 
 -- == Finance push ==
-
+CREATE TABLE CRM_HouseInfo (ID bigint, HouseName nvarchar(200), DepartmentID bigint, ResKind int, IsDataSyncToCW int, IsSquareTypeID int, IsPushBill int);
+CREATE TABLE System_NcFile (ID bigint IDENTITY(1,1), BatchNo nvarchar(100), BussinessType nvarchar(20), FileType nvarchar(20), FileName nvarchar(500),
+  CreateUserID bigint, FileID bigint, AbsUrl nvarchar(1000), Attrflag nvarchar(200) DEFAULT '', CreateTime datetime DEFAULT CURRENT_TIMESTAMP);
+CREATE TABLE System_NcReturnLog (ID bigint IDENTITY(1,1), DocNo varchar(100), BillType varchar(20), ReDetails nvarchar(2000), RePerson nvarchar(100),
+  ReNature nvarchar(100), ReTime datetime, StepReason nvarchar(2000), IsPushed int, UpdateTime datetime);
+CREATE TABLE Wygl_Charge_CW_Interface_Main (ID bigint IDENTITY(1,1), VoucherBatchGuid varchar(50), VoucherNo varchar(50), VoucherDate datetime,
+  SquareTypeName nvarchar(100), ReceiveID varchar(100), NcState int);
+CREATE TABLE Wygl_Charge_CW_Interface_Detail (ID bigint IDENTITY(1,1), VoucherBatchGuid varchar(50), CustomerName nvarchar(200), CustomerType int,
+  ChargeItemName nvarchar(200), TotalAmount decimal(18,2), TaxAmount decimal(18,2), NotTaxAmount decimal(18,2), ReceiveID varchar(100));
+CREATE TABLE Wygl_Charge_ChargePayment (ID bigint IDENTITY(1,1), VoucherBatchGuid varchar(50), VoucherBatchID bigint, HouseID bigint, ChargeItemID bigint,
+  SquareTypeID varchar(50), CustomerID bigint, UserID bigint, SubjectCode varchar(50), PayBankNo varchar(100), ChargePaid decimal(18,2),
+  DisCount decimal(18,2), TaxRate decimal(18,2), TaxAmount decimal(18,2), NotTaxAmount decimal(18,2), RealDoDate datetime, BillNo varchar(100));
+CREATE TABLE Wygl_Charge_PrePaymentDetail (ID bigint IDENTITY(1,1), VoucherBatchGuid varchar(50), HouseID bigint, ChargeItemID bigint, SquareTypeID varchar(50),
+  CustomerID bigint, UserID bigint, SubjectCode varchar(50), PayBankNo varchar(100), OccurBalance decimal(18,2), TaxRate decimal(18,2),
+  TaxAmount decimal(18,2), NotTaxAmount decimal(18,2), OperatorDate datetime, BillNo varchar(100));
+CREATE TABLE Wygl_Charge_ChargeDepositDetail (ID bigint IDENTITY(1,1), VoucherBatchGuid varchar(50), HouseID bigint, ChargeID varchar(50), SquareTypeID varchar(50),
+  CustomerID bigint, UserID bigint, SubjectCode varchar(50), PayBankNo varchar(100), OccurBalance decimal(18,2), OperatorDate datetime, BillNum varchar(100));
+CREATE TABLE Wygl_Charge_ChargeItem (ID bigint, ChargeItemName nvarchar(200));
+CREATE TABLE Wygl_Charge_SysSubject (SubjectCode varchar(50), SubjectName nvarchar(200));
+CREATE TABLE Wygl_Tenement_CustomerInfo (ID bigint, CustomerName nvarchar(200));
 
 -- == Charging ==
 

@@ -14,6 +14,7 @@ namespace StubListener
     {
         public string Method, Path, ContentType, Authorization;
         public byte[] Body;
+        public System.Collections.Specialized.NameValueCollection Query, Headers;
         public string Text { get { return Encoding.UTF8.GetString(Body); } }
     }
 
@@ -58,7 +59,7 @@ namespace StubListener
             {
                 var ms = new MemoryStream();
                 ctx.Request.InputStream.CopyTo(ms);
-                var req = new StubRequest { Method = ctx.Request.HttpMethod, Path = ctx.Request.Url.AbsolutePath, ContentType = ctx.Request.ContentType, Authorization = ctx.Request.Headers["Authorization"], Body = ms.ToArray() };
+                var req = new StubRequest { Method = ctx.Request.HttpMethod, Path = ctx.Request.Url.AbsolutePath, ContentType = ctx.Request.ContentType, Authorization = ctx.Request.Headers["Authorization"], Body = ms.ToArray(), Query = ctx.Request.QueryString, Headers = ctx.Request.Headers };
                 Func<StubRequest, string> h;
                 lock (routes) routes.TryGetValue(req.Path, out h);
                 if (h == null) { status = 404; answer = "no such path: " + req.Path; }
@@ -97,7 +98,7 @@ namespace StubListener
                     fileName = head.Substring(f + 10, head.IndexOf('"', f + 10) - f - 10);
                     file = Encoding.UTF8.GetBytes(value);
                 }
-                else fields[name] = value;
+                else fields[name] = value.TrimEnd('\r', '\n');
             }
             return fields;
         }

@@ -23,6 +23,7 @@ namespace Stubs.SqlServer
             Pair(@"(?<![\w.\]])(\[dbo\]|dbo)\.", ""),
             Pair(@"\bgetdate\s*\(\s*\)", "strftime('%Y-%m-%d %H:%M:%f','now','localtime')"),
             Pair(@"\bisnull\s*\(", "ifnull("),
+            Pair(@"\blen\s*\(", "length("),
             Pair(@"\bscope_identity\s*\(\s*\)|@@identity\b", "last_insert_rowid()"),
             Pair("(?<![\\w@#$.])N(?=\u0001)", ""),
         };

@@ -1,0 +1,282 @@
+using System;
+using System.Collections.Generic;
+using System.Configuration;
+using System.Data;
+using System.IO;
+using System.Linq;
+using BelleRia;
+using BelleRia.Base;
+using Newtonsoft.Json.Linq;
+using StubListener;
+using WyglClass.Charge;
+using Xunit;
+
+namespace Enterprise.Tests
+{
+    /// <summary>Finance push: NC image attachments, Excel vouchers, NC "CW" JSON interface, EAS, settlement system.</summary>
+    public class PushTests
+    {
+        static readonly string Url;
+
+        static PushTests()
+        {
+            TestHost.Start();
+            Url = StubHttpHost.Start(int.Parse(ConfigurationManager.AppSettings["PushStubPort"]));
+            StubImageCenter.ImageCenter.Register("/image/upload");
+            StubNcErp.NcCwInterface.Register("/nc");
+            StubSettlement.SettlementSystem.Register("/settle/token", "/settle/saleOrder", "/settle/receipt");
+            StubImageCenter.ImageCenter.TicketKey = "img-key";
+            Param("3035151040", "3", Url + "/image/upload");
+            Param("3035151040", "4", "WYGL");
+            Param("3035151040", "5", "XSC");
+            Param("3035151040", "6", "img-key");
+            Param("30320002", "1", Url + "/nc");
+            Param("3035151070", "1", Url + "/settle/token");
+            Param("3035151070", "2", Url + "/settle/saleOrder");
+            Param("3035151070", "3", Url + "/settle/receipt");
+            Param("90100511", "1", Path.Combine(Path.GetTempPath(), "push-upload"));
+        }
+
+        static void Param(string type, string id, string value)
+        {
+            var pl = new ParameterList();
+            pl.addParameter("@T", SqlDbType.VarChar, 50, type);
+            pl.addParameter("@I", SqlDbType.VarChar, 50, id);
+            pl.addParameter("@V", SqlDbType.NVarChar, 4000, value);
+            DataSource.Execute("DELETE FROM System_ParamValue WHERE ParamTypeID=@T AND ParamValueID=@I", pl);
+            DataSource.Execute("INSERT INTO System_ParamValue (ParamTypeID,ParamValueID,ParamValue) VALUES (@T,@I,@V)", pl);
+        }
+
+        static void Exec(string sql, params object[] values)
+        {
+            var pl = new ParameterList();
+            for (int i = 0; i < values.Length; i++) pl.addParameter("@p" + i, values[i]);
+            ReturnCode rc = DataSource.Execute(sql, pl);
+            Assert.True(rc.Code > 0, rc.Summary );
+        }
+
+        static DataTable Query(string sql, params object[] values)
+        {
+            var pl = new ParameterList();
+            for (int i = 0; i < values.Length; i++) pl.addParameter("@p" + i, values[i]);
+            var dt = new DataTable();
+            ReturnCode rc = DataSource.Query(sql, pl, dt);
+            Assert.True(rc.Code > 0, rc.Summary);
+            return dt;
+        }
+
+        static string Batch() { return Guid.NewGuid().ToString("N").Substring(0, 16); }
+
+        /// <summary>A file on disk registered in System_File and queued in System_NcFile for the batch.</summary>
+        static long QueueFile(string batch, string name, string text)
+        {
+            string path = Path.Combine(Path.GetTempPath(), batch + "-" + name);
+            File.WriteAllText(path, text);
+            long fileId = new BelleRia.Ado.SystemFile().getFileId();
+            new BelleRia.Ado.SystemFile().add(fileId.ToString(), name, "upload/" + name, text.Length);
+            Assert.True(new NcFileUpload().InsertFile(name, fileId, batch, "1", "1", path));
+            return fileId;
+        }
+
+        [Fact]
+        public void FileUpload_SendsEveryQueuedFileOfTheBatch_AndStoresTheAttrflag()
+        {
+            string batch = Batch();
+            QueueFile(batch, "a.pdf", "first");
+            QueueFile(batch, "b.xlsx", "second file");
+
+            string reply = new NcFileUpload().FileUpload(batch, "NC-" + batch, "lisi", "李四", "C01");
+
+            Assert.Equal("1", (string)JObject.Parse(reply)["code"]);
+            var booked = StubImageCenter.ImageCenter.Files.Where(f => f.Barcode == "NC-" + batch).ToList();
+            Assert.Equal(new[] { "a.pdf", "b.xlsx" }, booked.Select(f => f.FileName).OrderBy(n => n));
+            Assert.All(booked, f => { Assert.Equal("lisi", f.UserAccount); Assert.Equal("C01", f.BranchCode); });
+            var flags = Query("SELECT Attrflag FROM System_NcFile WHERE BatchNo=@p0", batch).Rows.Cast<DataRow>().Select(r => (string)r[0]).OrderBy(x => x);
+            Assert.Equal(booked.Select(f => f.Attrflag).OrderBy(x => x), flags);
+
+            // a second run finds nothing left to send
+            Assert.Equal("1", (string)JObject.Parse(new NcFileUpload().FileUpload(batch, "NC-" + batch))["code"]);
+            Assert.Equal(2, StubImageCenter.ImageCenter.Files.Count(f => f.Barcode == "NC-" + batch));
+        }
+
+        [Fact]
+        public void QueryFile_AndFileDelete_AnswerFromTheImageCentre()
+        {
+            string batch = Batch();
+            QueueFile(batch, "q.pdf", "query me");
+            var nc = new NcFileUpload();
+            nc.FileUpload(batch, batch);
+
+            JObject found = JObject.Parse(nc.QueryFile(batch));
+            Assert.Equal("0", (string)found["code"]);
+            Assert.Equal("1", (string)found["msg"]);
+            Assert.Equal("-1", (string)JObject.Parse(nc.QueryFile("no-such-batch"))["code"]);
+
+            string flag = StubImageCenter.ImageCenter.Files.Single(f => f.Barcode == batch).Attrflag;
+            Assert.Equal("0", (string)JObject.Parse(nc.FileDelete(flag, 0))["code"]);
+            JObject again = JObject.Parse(nc.FileDelete(flag, 0));
+            Assert.NotEqual("0", (string)again["code"]);
+            Assert.Contains(flag, (string)again["msg"]);
+        }
+
+        [Fact]
+        public void QueryFile_WithAWrongTicketKey_IsRefused()
+        {
+            string batch = Batch();
+            QueueFile(batch, "t.pdf", "ticket");
+            new NcFileUpload().FileUpload(batch, batch);
+            Param("3035151040", "6", "stale-key");
+            try
+            {
+                JObject r = JObject.Parse(new NcFileUpload().QueryFile(batch));
+                Assert.Equal("-1", (string)r["code"]);
+                Assert.Contains("ticket", (string)r["msg"]);
+            }
+            finally { Param("3035151040", "6", "img-key"); }
+        }
+
+        [Fact]
+        public void ToExcelPayment_WritesTheVoucherWorkbook_UploadsIt_AndMarksTheBatch()
+        {
+            string guid = Batch();
+            Exec("INSERT INTO Wygl_Charge_CW_Interface_Main (VoucherBatchGuid,NcState) VALUES (@p0,0)", guid);
+            long id = Convert.ToInt64(Query("SELECT ID FROM Wygl_Charge_CW_Interface_Main WHERE VoucherBatchGuid=@p0", guid).Rows[0][0]);
+            Exec("INSERT INTO Wygl_Charge_ChargePayment (VoucherBatchGuid,ChargePaid,DisCount,TaxRate,TaxAmount,NotTaxAmount,RealDoDate,BillNo) VALUES (@p0,106,0,6,6,100,@p1,'P1')", guid, DateTime.Today);
+            Exec("INSERT INTO Wygl_Charge_PrePaymentDetail (VoucherBatchGuid,OccurBalance,TaxRate,TaxAmount,NotTaxAmount,OperatorDate,BillNo) VALUES (@p0,50,0,0,50,@p1,'P2')", guid, DateTime.Today);
+
+            new PushBill().ToExcelPayment(id.ToString());
+
+            string file = Path.Combine(Path.GetTempPath(), "push-upload", "NcFile", "付款单单据(" + id + ").xlsx");
+            Assert.True(File.Exists(file), file);
+            using (var book = new ClosedXML.Excel.XLWorkbook(file))
+            {
+                var sheet = book.Worksheet("付款单单据");
+                Assert.Equal("发生额", sheet.Cell("G1").GetString());
+                var amounts = sheet.Column(7).CellsUsed().Skip(1).Select(c => c.GetString()).ToList();
+                Assert.Contains("106.00", amounts.Select(a => decimal.TryParse(a, out var d) ? d.ToString("0.00") : a));
+            }
+            Assert.Single(StubImageCenter.ImageCenter.Files, f => f.Barcode == guid);
+            Assert.Equal(1L, Convert.ToInt64(Query("SELECT NcState FROM Wygl_Charge_CW_Interface_Main WHERE ID=@p0", id).Rows[0][0]));
+        }
+
+        static DataTable SettlementRow(long idPost, string payType)
+        {
+            var dt = new DataTable();
+            foreach (var c in new[] { "VoucherUserID", "VoucherUserName", "PaidDate", "IDPost", "VoucherBatchAmount", "SquareTypeName", "VoucherType", "ChargeItemName", "PayBankNo" })
+                dt.Columns.Add(c);
+            dt.Columns.Add("ChargePayID", typeof(long));
+            dt.Rows.Add("7", "王五", "2026-12-01 10:00:00", idPost.ToString(), "-320.50", payType, "1", "物业费", "", 900L + idPost);
+            return dt;
+        }
+
+        [Fact]
+        public void PushBillELROTIX_PushesTheSaleOrderThenTheReceipt_WithTheBearerToken()
+        {
+            foreach (var p in new[] { "4|client", "5|secret", "6|password", "7|wygl", "8|pwd", "9|SALE01", "10|RCPT01", "13|CO", "14|WY#" })
+                Param("3035151070", p.Split('|')[0], p.Split('|')[1]);
+            var push = new PushBillELROTIX();
+            push.PushBill("");   // fills the pay types and the settlement header (company, source system) before any dispatch
+            long idPost = DateTime.Now.Ticks % 1000000;
+
+            string state = push.PushBillBoth(SettlementRow(idPost, "现金"), "SALE01", "RCPT01");
+
+            Assert.Equal("1", state);
+            var booked = StubSettlement.SettlementSystem.Booked.Where(b => b.SourceSystemNum.EndsWith("#" + idPost)).ToList();
+            Assert.Equal(new[] { "sale", "receipt" }, booked.Select(b => b.Kind));
+            Assert.All(booked, b => Assert.Equal(320.50m, b.Amount));
+        }
+
+        [Fact]
+        public void PushBillELROTIX_WithoutAToken_SendsNothing()
+        {
+            Param("3035151070", "5", "");
+            try
+            {
+                var push = new PushBillELROTIX();
+                push.InitDictionary();
+                Assert.Equal("", push.GetToken());
+                Assert.Equal("", push.ReceiptImport(push.GetReceiptEntity(SettlementRow(424242, "转账"), "RCPT01")));
+            }
+            finally { Param("3035151070", "5", "secret"); }
+        }
+
+        [Fact]
+        public void CancelVoucher_HX_DeletesTheSourceBillInEas()
+        {
+            foreach (var p in new[] { "2|easuser", "3|easpwd", "4|eas", "5|dc01" })
+                Param("30320004", p.Split('|')[0], p.Split('|')[1]);
+            var export = new ExportUFIDAForWygl();
+            StubEas.EasSystem.SourceBills.Add("SRC-1");
+
+            Assert.Equal("删除成功", export.CancelVoucher_HX("SRC-1", "2083"));
+            Assert.DoesNotContain("SRC-1", StubEas.EasSystem.SourceBills);
+            Assert.Equal("删除失败:单据SRC-1不存在", export.CancelVoucher_HX("SRC-1", "2083"));
+
+            Param("30320004", "3", "");
+            try { Assert.Equal("金蝶删除单据接口登录失败", export.CancelVoucher_HX("SRC-1", "2083")); }
+            finally { Param("30320004", "3", "easpwd"); }
+        }
+
+        static DataTable CwMain(string guid, int voucherType, string orgCode)
+        {
+            var dt = new DataTable();
+            foreach (var c in new[] { "VoucherType", "VoucherBatchGuid", "Org_Code", "Dep_Code", "VoucherUserAccount", "VoucherAmount", "BillCount", "VoucherBatchAmount", "ServiceType", "DBID", "ChargeItemBusiness", "IsDz" })
+                dt.Columns.Add(c);
+            dt.Rows.Add(voucherType.ToString(), guid, orgCode, "D01", "lisi", "100", "1", "100", "1", "1", "WY", "0");
+            return dt;
+        }
+
+        static DataTable CwDetail(string guid)
+        {
+            var dt = new DataTable();
+            foreach (var c in new[] { "VoucherBatchGuid", "CustomerType", "ChargeItemCode", "BankAccount", "SquareTypeCode", "CustomerCode", "BillNum", "VoucherType", "FirstQuarter", "SecondQuarter", "ThirdQuarter", "FourthQuarter", "TotalAmount", "TaxRate", "TaxAmount", "BeforeYearAmount", "AfterAmount", "Remark", "PayBillNo", "NotTaxAmount", "PaymentDate", "DepositType", "BillPDFUrl", "BillTypeName", "Fpqqlsh", "BillTaxNo", "BillIdentity" })
+                dt.Columns.Add(c);
+            dt.Rows.Add(guid, "1", "WYF", "", "XJ", "C001", "", "4", "25", "25", "25", "25", "100", "6", "5.66", "0", "0", "", "P1", "94.34", "2026-12-01", "", "", "", "", "", "");
+            return dt;
+        }
+
+        [Fact]
+        public void PostCWToInterface_BooksTheAdvanceReceiptInNc_AndStoresItsKey()
+        {
+            string guid = Batch();
+            var export = new ExportUFIDAForWygl();
+
+            ResultData r = export.PostCWToInterface(CwMain(guid, 4, "ORG1"), CwDetail(guid), "V" + guid, "2026-12-01");
+
+            Assert.Equal("0", r.result);
+            string pk = StubNcErp.NcCwInterface.Bills.Single(b => b.BatchNo == guid).Pk;
+            Assert.Equal("addRecBillInfo", StubNcErp.NcCwInterface.Bills.Single(b => b.BatchNo == guid).Kind);
+            Assert.Equal(pk, r.success.Single().pk);
+            Assert.Equal(pk, export.MappGatherbillPk(guid, Url + "/nc/mappGatherbillPk"));
+
+            ResultData del = export.DelGatherBill(pk, 4);
+            Assert.Equal("0", del.result);
+            Assert.DoesNotContain(StubNcErp.NcCwInterface.Bills, b => b.Pk == pk);
+        }
+
+        [Fact]
+        public void PostCWToInterface_ARefusedBill_LeavesTheKeyUnset()
+        {
+            string guid = Batch();
+            Exec("INSERT INTO Wygl_Charge_CW_Interface_Main (VoucherBatchGuid) VALUES (@p0)", guid);
+
+            ResultData r = new ExportUFIDAForWygl().PostCWToInterface(CwMain(guid, 1, ""), CwDetail(guid), "V" + guid, "2026-12-01");
+
+            Assert.Equal("1", r.result);
+            Assert.Equal("组织编码为空", r.fail.Single().errorinfo);
+            Assert.Equal(DBNull.Value, Query("SELECT ReceiveID FROM Wygl_Charge_CW_Interface_Main WHERE VoucherBatchGuid=@p0", guid).Rows[0][0]);
+        }
+
+        [Fact]
+        public void GetNCData_ReturnsTheCompanysMappedRecords()
+        {
+            StubNcErp.NcCwInterface.MasterData.Add(new StubNcErp.NcMasterRecord { Kind = "orgdept", Company = "ORG9", code = "D900", name = "工程部", pk = "PKD900" });
+            StubNcErp.NcCwInterface.MasterData.Add(new StubNcErp.NcMasterRecord { Kind = "orgdept", Company = "ORG8", code = "D800", name = "工程部", pk = "PKD800" });
+
+            List<DetailData> hits = ExportUFIDAForWygl.GetNCData(2, "ORG9", "工程");
+
+            Assert.Equal(new[] { "PKD900" }, hits.Select(h => h.pk));
+            Assert.Empty(ExportUFIDAForWygl.GetNCData(2, "ORG9", "财务"));
+        }
+    }
+}
