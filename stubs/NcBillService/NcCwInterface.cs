@@ -9,7 +9,7 @@ using Newtonsoft.Json.Linq;
 
 namespace StubNcErp
 {
-    public class NcCwBill { public string Pk, BatchNo, Kind, OrgCode; public int Lines; }
+    public class NcCwBill { public string Pk, BatchNo, Kind, OrgCode; public int Lines; public JObject Main; }
     public class NcMasterRecord { public string Kind, Company, code, name, pk, org_code, org_name; }
 
     public static class NcCwInterface
@@ -53,7 +53,7 @@ namespace StubNcErp
                 {
                     if (err == null && Bills.Any(b => b.BatchNo == batch)) err = "批次" + batch + "已存在";
                     if (err != null) { fail.Add(new JObject { ["batchno"] = batch, ["errorinfo"] = err }); continue; }
-                    var bill = new NcCwBill { Pk = "1001NC" + (++seq).ToString("D8"), BatchNo = batch, Kind = kind, OrgCode = (string)main["org_code"], Lines = lines.Count };
+                    var bill = new NcCwBill { Pk = "1001NC" + (++seq).ToString("D8"), BatchNo = batch, Kind = kind, OrgCode = (string)main["org_code"], Lines = lines.Count, Main = main };
                     Bills.Add(bill);
                     success.Add(new JObject { ["pk"] = bill.Pk, ["batchno"] = batch });
                 }

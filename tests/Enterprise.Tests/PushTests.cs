@@ -217,21 +217,21 @@ namespace Enterprise.Tests
             finally { Param("30320004", "3", "easpwd"); }
         }
 
-        static DataTable CwMain(string guid, int voucherType, string orgCode)
+        static DataTable CwMain(string guid, int voucherType, string orgCode, string isDz = "0")
         {
             var dt = new DataTable();
-            foreach (var c in new[] { "VoucherType", "VoucherBatchGuid", "Org_Code", "Dep_Code", "VoucherUserAccount", "VoucherAmount", "BillCount", "VoucherBatchAmount", "ServiceType", "DBID", "ChargeItemBusiness", "IsDz" })
+            foreach (var c in new[] { "VoucherType", "VoucherBatchGuid", "Org_Code", "Dep_Code", "VoucherUserAccount", "VoucherAmount", "BillCount", "VoucherBatchAmount", "ServiceType", "DBID", "ChargeItemBusiness", "IsDz", "Account" })
                 dt.Columns.Add(c);
-            dt.Rows.Add(voucherType.ToString(), guid, orgCode, "D01", "lisi", "100", "1", "100", "1", "1", "WY", "0");
+            dt.Rows.Add(voucherType.ToString(), guid, orgCode, "D01", "lisi", "100", "1", "100", "1", "1", "WY", isDz, "lisi");
             return dt;
         }
 
         static DataTable CwDetail(string guid)
         {
             var dt = new DataTable();
-            foreach (var c in new[] { "VoucherBatchGuid", "CustomerType", "ChargeItemCode", "BankAccount", "SquareTypeCode", "CustomerCode", "BillNum", "VoucherType", "FirstQuarter", "SecondQuarter", "ThirdQuarter", "FourthQuarter", "TotalAmount", "TaxRate", "TaxAmount", "BeforeYearAmount", "AfterAmount", "Remark", "PayBillNo", "NotTaxAmount", "PaymentDate", "DepositType", "BillPDFUrl", "BillTypeName", "Fpqqlsh", "BillTaxNo", "BillIdentity" })
+            foreach (var c in new[] { "VoucherBatchGuid", "CustomerType", "ChargeItemCode", "BankAccount", "SquareTypeCode", "CustomerCode", "BillNum", "VoucherType", "FirstQuarter", "SecondQuarter", "ThirdQuarter", "FourthQuarter", "TotalAmount", "TaxRate", "TaxAmount", "BeforeYearAmount", "AfterAmount", "Remark", "PayBillNo", "NotTaxAmount", "PaymentDate", "DepositType", "BillPDFUrl", "BillTypeName", "Fpqqlsh", "BillTaxNo", "BillIdentity", "RefBillNum", "RefCustomerCode" })
                 dt.Columns.Add(c);
-            dt.Rows.Add(guid, "1", "WYF", "", "XJ", "C001", "", "4", "25", "25", "25", "25", "100", "6", "5.66", "0", "0", "", "P1", "94.34", "2026-12-01", "", "", "", "", "", "");
+            dt.Rows.Add(guid, "1", "WYF", "", "XJ", "C001", "", "4", "25", "25", "25", "25", "100", "6", "5.66", "0", "0", "", "P1", "94.34", "2026-12-01", "", "", "", "", "", "", "", "");
             return dt;
         }
 
@@ -265,6 +265,23 @@ namespace Enterprise.Tests
             Assert.Equal("1", r.result);
             Assert.Equal("组织编码为空", r.fail.Single().errorinfo);
             Assert.Equal(DBNull.Value, Query("SELECT ReceiveID FROM Wygl_Charge_CW_Interface_Main WHERE VoucherBatchGuid=@p0", guid).Rows[0][0]);
+        }
+
+        [Fact]
+        public void PostCWToInterface_InvoiceBatches_EachCarryTheirOwnBulkSupplyFlag()
+        {
+            string g1 = Batch(), g2 = Batch();
+            DataTable main = CwMain(g1, 10, "ORG1", "0");
+            main.Merge(CwMain(g2, 10, "ORG1", "1"));
+            DataTable detail = CwDetail(g1);
+            detail.Merge(CwDetail(g2));
+
+            ResultData r = new ExportUFIDAForWygl().PostCWToInterface(main, detail, "V" + g1, "2026-12-01");
+
+            Assert.Equal("0", r.result);
+            Assert.Equal("createSubmitBill", StubNcErp.NcCwInterface.Bills.Single(b => b.BatchNo == g2).Kind);
+            Assert.Equal("0", (string)StubNcErp.NcCwInterface.Bills.Single(b => b.BatchNo == g1).Main["zyx18"]);
+            Assert.Equal("1", (string)StubNcErp.NcCwInterface.Bills.Single(b => b.BatchNo == g2).Main["zyx18"]);
         }
 
         [Fact]

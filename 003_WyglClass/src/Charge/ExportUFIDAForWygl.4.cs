@@ -235,7 +235,7 @@ namespace WyglClass.Charge
                         cwSubMain.dbid = PublicFuction.CNullToInt(cwMain.Rows[i]["DBID"]).ToString();//打印交易凭证使用
                         cwSubMain.business = PublicFuction.CNullToStr(cwMain.Rows[i]["ChargeItemBusiness"]);//业态
                         cwSubMain.batchmny = PublicFuction.CNullToStr(cwMain.Rows[i]["VoucherBatchAmount"]);//批次合计
-                        cwSubMain.zyx18 = PublicFuction.CNullToInt(cwMain.Rows[0]["IsDz"]).ToString();//是否大宗供货(1:是 0 否)
+                        cwSubMain.zyx18 = PublicFuction.CNullToInt(cwMain.Rows[i]["IsDz"]).ToString();//是否大宗供货(1:是 0 否)
                         for (int j = 0; j < detail.Rows.Count; j++)
                         {
                             DataRow detailRow = detail.Rows[j];

@@ -338,7 +338,7 @@ namespace WyglClass.Charge
                         main.dbid = PublicFuction.CNullToInt(dtMain.Rows[i]["DBID"]).ToString();
                         main.business = PublicFuction.CNullToStr(dtMain.Rows[i]["ChargeItemBusiness"]);
                         main.batchmny = PublicFuction.CNullToStr(dtMain.Rows[i]["VoucherBatchAmount"]);
-                        main.zyx18 = PublicFuction.CNullToInt(dtMain.Rows[0]["IsDz"]).ToString();
+                        main.zyx18 = PublicFuction.CNullToInt(dtMain.Rows[i]["IsDz"]).ToString();
 
                         for (int j = 0; j < dtDetail.Rows.Count; j++)
                         {
