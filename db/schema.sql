@@ -70,6 +70,7 @@ CREATE TABLE Wygl_Charge_ChargeDepositDetail (ID bigint IDENTITY(1,1), VoucherBa
 CREATE TABLE Wygl_Charge_ChargeItem (ID bigint, ChargeItemName nvarchar(200));
 CREATE TABLE Wygl_Charge_SysSubject (SubjectCode varchar(50), SubjectName nvarchar(200));
 CREATE TABLE Wygl_Tenement_CustomerInfo (ID bigint, CustomerName nvarchar(200));
+CREATE TABLE Wygl_Charge_UfinterfaceForPrecinct (PrecinctID bigint, AttributeKey varchar(50), AttributeValue nvarchar(200));
 
 -- == Charging ==
 

@@ -285,6 +285,39 @@ namespace Enterprise.Tests
         }
 
         [Fact]
+        public void Export_WritesOneUfidaVoucherPerVoucherNumber_WithItsEntries()
+        {
+            WebHost.SignIn(1, "张三", "zs");
+            Exec("DELETE FROM Wygl_Charge_UfinterfaceForPrecinct WHERE PrecinctID IN (0,77)");
+            Exec("INSERT INTO Wygl_Charge_UfinterfaceForPrecinct (PrecinctID,AttributeKey,AttributeValue) VALUES (0,'receiver','BOOK0'),(77,'receiver','BOOK77'),(0,'company','C0'),(77,'sender','S77'),(77,'voucher_type','记')");
+            var dt = new DataTable();
+            foreach (var c in new[] { "VoucherNumber", "UUID", "VoucherDate", "DebitCode", "CreditCode", "Balance", "Remark", "EnterUserCode", "Ass_DepartmentCode", "BankAccountValue", "BankCode", "BeginRealDoDate", "EndRealDoDate", "CalcYear", "CashCode", "CashDepositCode", "CompanyCode", "CustomerID", "DepositCode", "GroupCode", "InOutType", "NC_CustomerCode", "NC_DepartmentCode", "NC_UserCode", "VoucherBatchID", "XJLLCode" })
+                dt.Columns.Add(c);
+            Action<string, string, string, string> add = (no, debit, credit, amount) =>
+            {
+                DataRow r = dt.NewRow();
+                foreach (DataColumn c in dt.Columns) r[c] = "";
+                r["VoucherNumber"] = no; r["UUID"] = "U" + no; r["VoucherDate"] = "2026-11-30"; r["DebitCode"] = debit; r["CreditCode"] = credit; r["Balance"] = amount; r["Remark"] = "物业费" + no;
+                dt.Rows.Add(r);
+            };
+            add("1", "1001", "", "106.00");
+            add("1", "", "6001", "106.00");
+            add("2", "1002", "", "50.00");
+            string file = Path.Combine(Path.GetTempPath(), Batch() + ".xml");
+
+            new ExportUFIDAForWygl(System.Web.HttpContext.Current.Session, "77", "0").Export(dt, file);
+
+            var xml = System.Xml.Linq.XDocument.Load(file).Root;
+            Assert.Equal("BOOK77", (string)xml.Attribute("receiver"));
+            Assert.Equal(new[] { "U1", "U2" }, xml.Elements("voucher").Select(v => (string)v.Attribute("id")));
+            var first = xml.Elements("voucher").First();
+            Assert.Equal("C0", (string)first.Element("voucher_head").Element("company"));
+            Assert.Equal(new[] { "1001", "6001" }, first.Descendants("entry").Select(e => (string)e.Element("account_code")));
+            Assert.Equal("106.00", (string)first.Descendants("entry").Last().Element("primary_credit_amount"));
+            Assert.Null(System.Web.HttpContext.Current.Session["FileHandler"]);
+        }
+
+        [Fact]
         public void GetNCData_ReturnsTheCompanysMappedRecords()
         {
             StubNcErp.NcCwInterface.MasterData.Add(new StubNcErp.NcMasterRecord { Kind = "orgdept", Company = "ORG9", code = "D900", name = "工程部", pk = "PKD900" });

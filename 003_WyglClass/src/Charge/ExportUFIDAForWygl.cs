@@ -102,15 +102,16 @@ namespace WyglClass.Charge
                     if (id != dt.Rows[i]["VoucherNumber"].ToString())
                     {
                         // Before opening the next voucher, the previous one is closed: the body or
-                        // details element (only when entries were written), then voucher_head,
-                        // then voucher. For version 1 voucher_head is never closed by
-                        // WriteFile_voucher_head, so the second close here ends that head instead.
+                        // details element (only when entries were written), then, for version 1
+                        // only, the voucher_head that WriteFile_voucher_head leaves open, then
+                        // voucher, as on the last row below.
                         if (i > 0)
                         {
                             if (IsDelete == "0")
                             {
                                 tw.WriteEndElement();
                             }
+                            if (ISNCVersion == 1)
                             tw.WriteEndElement();
                             tw.WriteEndElement();
                         }
