@@ -56,9 +56,17 @@ CREATE TABLE System_NcFile (ID bigint IDENTITY(1,1), BatchNo nvarchar(100), Buss
 CREATE TABLE System_NcReturnLog (ID bigint IDENTITY(1,1), DocNo varchar(100), BillType varchar(20), ReDetails nvarchar(2000), RePerson nvarchar(100),
   ReNature nvarchar(100), ReTime datetime, StepReason nvarchar(2000), IsPushed int, UpdateTime datetime);
 CREATE TABLE Wygl_Charge_CW_Interface_Main (ID bigint IDENTITY(1,1), VoucherBatchGuid varchar(50), VoucherNo varchar(50), VoucherDate datetime,
-  SquareTypeName nvarchar(100), ReceiveID varchar(100), NcState int);
+  SquareTypeName nvarchar(100), ReceiveID varchar(100), NcState int, VoucherType int, VoucherAmount decimal(18,2), VoucherBatchAmount decimal(18,2),
+  BillCount int, Org_Code varchar(50), Org_Name nvarchar(200), Dep_Code varchar(50), Dept_Name nvarchar(200), ServiceType int, VoucherUserID bigint,
+  VoucherUserAccount varchar(100), VoucherUserName nvarchar(100), ChargeItemBusiness nvarchar(100), IsDz int, IsCharge bigint);
 CREATE TABLE Wygl_Charge_CW_Interface_Detail (ID bigint IDENTITY(1,1), VoucherBatchGuid varchar(50), CustomerName nvarchar(200), CustomerType int,
-  ChargeItemName nvarchar(200), TotalAmount decimal(18,2), TaxAmount decimal(18,2), NotTaxAmount decimal(18,2), ReceiveID varchar(100));
+  ChargeItemName nvarchar(200), TotalAmount decimal(18,2), TaxAmount decimal(18,2), NotTaxAmount decimal(18,2), ReceiveID varchar(100),
+  ChargeItemCode varchar(50), BankAccount varchar(100), SquareTypeCode varchar(50), CustomerCode varchar(50), BillNum varchar(100), VoucherType int,
+  FirstQuarter decimal(18,2), SecondQuarter decimal(18,2), ThirdQuarter decimal(18,2), FourthQuarter decimal(18,2), TaxRate decimal(18,2),
+  BeforeYearAmount decimal(18,2), AfterAmount decimal(18,2), Remark nvarchar(500), PayBillNo varchar(100), PaymentDate datetime, DepositType nvarchar(50),
+  BillPDFUrl nvarchar(500), BillTypeName nvarchar(100), Fpqqlsh varchar(100), BillTaxNo varchar(100), BillIdentity varchar(100), RefBillNum varchar(100),
+  RefCustomerCode varchar(50));
+CREATE TABLE System_Configs (DBPartitionID int);
 CREATE TABLE Wygl_Charge_ChargePayment (ID bigint IDENTITY(1,1), VoucherBatchGuid varchar(50), VoucherBatchID bigint, HouseID bigint, ChargeItemID bigint,
   SquareTypeID varchar(50), CustomerID bigint, UserID bigint, SubjectCode varchar(50), PayBankNo varchar(100), ChargePaid decimal(18,2),
   DisCount decimal(18,2), TaxRate decimal(18,2), TaxAmount decimal(18,2), NotTaxAmount decimal(18,2), RealDoDate datetime, BillNo varchar(100));

@@ -24,6 +24,8 @@ namespace Stubs.SqlServer
             Pair(@"\bgetdate\s*\(\s*\)", "strftime('%Y-%m-%d %H:%M:%f','now','localtime')"),
             Pair(@"\bisnull\s*\(", "ifnull("),
             Pair(@"\blen\s*\(", "length("),
+            // T-SQL runs statements written one after another without ';' (UPDATE a ... UPDATE b ...): end one before each INSERT, UPDATE or DELETE.
+            Pair(@"(?<=\s)(?<!\bon\s+)(?=\b(?:insert|update|delete)\b)", ";"),
             Pair(@"\bscope_identity\s*\(\s*\)|@@identity\b", "last_insert_rowid()"),
             Pair("(?<![\\w@#$.])N(?=\u0001)", ""),
         };

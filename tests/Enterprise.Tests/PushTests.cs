@@ -239,19 +239,26 @@ namespace Enterprise.Tests
         public void PostCWToInterface_BooksTheAdvanceReceiptInNc_AndStoresItsKey()
         {
             string guid = Batch();
+            Exec("INSERT INTO Wygl_Charge_CW_Interface_Main (VoucherBatchGuid,VoucherType,VoucherAmount,VoucherBatchAmount,BillCount,Org_Code,Dep_Code,ServiceType,VoucherUserAccount,ChargeItemBusiness,IsDz,IsCharge) VALUES (@p0,4,100,100,1,'ORG1','D01',1,'lisi','WY',0,0)", guid);
+            Exec("INSERT INTO Wygl_Charge_CW_Interface_Detail (VoucherBatchGuid,CustomerType,ChargeItemCode,CustomerCode,VoucherType,TotalAmount,TaxRate,TaxAmount,NotTaxAmount,FirstQuarter,PayBillNo,PaymentDate) VALUES (@p0,1,'WYF','C001',4,100,6,5.66,94.34,100,'P1','2026-12-01')", guid);
+            string id = Query("SELECT ID FROM Wygl_Charge_CW_Interface_Main WHERE VoucherBatchGuid=@p0", guid).Rows[0][0].ToString();
             var export = new ExportUFIDAForWygl();
 
-            ResultData r = export.PostCWToInterface(CwMain(guid, 4, "ORG1"), CwDetail(guid), "V" + guid, "2026-12-01");
+            ResultData r = export.PostCWToInterface(export.GetCWToInterfaceMain(id), export.GetCWToInterfaceDetail(id), "V" + guid, "2026-12-01");
 
             Assert.Equal("0", r.result);
-            string pk = StubNcErp.NcCwInterface.Bills.Single(b => b.BatchNo == guid).Pk;
-            Assert.Equal("addRecBillInfo", StubNcErp.NcCwInterface.Bills.Single(b => b.BatchNo == guid).Kind);
-            Assert.Equal(pk, r.success.Single().pk);
-            Assert.Equal(pk, export.MappGatherbillPk(guid, Url + "/nc/mappGatherbillPk"));
+            var bill = StubNcErp.NcCwInterface.Bills.Single(b => b.BatchNo == guid);
+            Assert.Equal("addRecBillInfo", bill.Kind);
+            Assert.Equal("100.00", (string)bill.Main["receivdetail"][0]["taxmny"]);
+            DataRow main = Query("SELECT ReceiveID,VoucherNo FROM Wygl_Charge_CW_Interface_Main WHERE VoucherBatchGuid=@p0", guid).Rows[0];
+            Assert.Equal(bill.Pk, main["ReceiveID"]);
+            Assert.Equal("V" + guid, main["VoucherNo"]);
+            Assert.Equal(bill.Pk, Query("SELECT ReceiveID FROM Wygl_Charge_CW_Interface_Detail WHERE VoucherBatchGuid=@p0", guid).Rows[0][0]);
+            Assert.Equal(bill.Pk, export.MappGatherbillPk(guid, Url + "/nc/mappGatherbillPk"));
 
-            ResultData del = export.DelGatherBill(pk, 4);
+            ResultData del = export.DelGatherBill(bill.Pk, 4);
             Assert.Equal("0", del.result);
-            Assert.DoesNotContain(StubNcErp.NcCwInterface.Bills, b => b.Pk == pk);
+            Assert.DoesNotContain(StubNcErp.NcCwInterface.Bills, b => b.Pk == bill.Pk);
         }
 
         [Fact]
