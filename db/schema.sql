@@ -69,12 +69,13 @@ CREATE TABLE Wygl_Charge_CW_Interface_Detail (ID bigint IDENTITY(1,1), VoucherBa
 CREATE TABLE System_Configs (DBPartitionID int);
 CREATE TABLE Wygl_Charge_ChargePayment (ID bigint IDENTITY(1,1), VoucherBatchGuid varchar(50), VoucherBatchID bigint, HouseID bigint, ChargeItemID bigint,
   SquareTypeID varchar(50), CustomerID bigint, UserID bigint, SubjectCode varchar(50), PayBankNo varchar(100), ChargePaid decimal(18,2),
-  DisCount decimal(18,2), TaxRate decimal(18,2), TaxAmount decimal(18,2), NotTaxAmount decimal(18,2), RealDoDate datetime, BillNo varchar(100));
+  DisCount decimal(18,2), TaxRate decimal(18,2), TaxAmount decimal(18,2), NotTaxAmount decimal(18,2), RealDoDate datetime, BillNo varchar(100), IsDayClosing int);
 CREATE TABLE Wygl_Charge_PrePaymentDetail (ID bigint IDENTITY(1,1), VoucherBatchGuid varchar(50), HouseID bigint, ChargeItemID bigint, SquareTypeID varchar(50),
   CustomerID bigint, UserID bigint, SubjectCode varchar(50), PayBankNo varchar(100), OccurBalance decimal(18,2), TaxRate decimal(18,2),
-  TaxAmount decimal(18,2), NotTaxAmount decimal(18,2), OperatorDate datetime, BillNo varchar(100));
+  TaxAmount decimal(18,2), NotTaxAmount decimal(18,2), OperatorDate datetime, BillNo varchar(100), IsDayClosing int);
 CREATE TABLE Wygl_Charge_ChargeDepositDetail (ID bigint IDENTITY(1,1), VoucherBatchGuid varchar(50), HouseID bigint, ChargeID varchar(50), SquareTypeID varchar(50),
-  CustomerID bigint, UserID bigint, SubjectCode varchar(50), PayBankNo varchar(100), OccurBalance decimal(18,2), OperatorDate datetime, BillNum varchar(100));
+  CustomerID bigint, UserID bigint, SubjectCode varchar(50), PayBankNo varchar(100), OccurBalance decimal(18,2), OperatorDate datetime, BillNum varchar(100),
+  IsDayClosing int);
 CREATE TABLE Wygl_Charge_ChargeItem (ID bigint, ChargeItemName nvarchar(200));
 CREATE TABLE Wygl_Charge_SysSubject (SubjectCode varchar(50), SubjectName nvarchar(200));
 CREATE TABLE Wygl_Tenement_CustomerInfo (ID bigint, CustomerName nvarchar(200));

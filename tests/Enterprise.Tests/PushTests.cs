@@ -262,6 +262,40 @@ namespace Enterprise.Tests
         }
 
         [Fact]
+        public void DeleteVoucherBatchGuid_AndDeleteVoucherNo_ReleaseTheBatchsPayments()
+        {
+            string g1 = Batch(), g2 = Batch();
+            Exec("INSERT INTO Wygl_Charge_CW_Interface_Main (VoucherBatchGuid,VoucherNo) VALUES (@p0,@p1)", g2, "V" + g2);
+            foreach (string g in new[] { g1, g2 })
+            {
+                Exec("INSERT INTO Wygl_Charge_ChargePayment (VoucherBatchGuid,IsDayClosing) VALUES (@p0,1)", g);
+                Exec("INSERT INTO Wygl_Charge_PrePaymentDetail (VoucherBatchGuid,IsDayClosing) VALUES (@p0,1)", g);
+                Exec("INSERT INTO Wygl_Charge_ChargeDepositDetail (VoucherBatchGuid,IsDayClosing) VALUES (@p0,1)", g);
+            }
+            var export = new ExportUFIDAForWygl();
+
+            export.DeleteVoucherBatchGuid(g1);
+            export.DeleteVoucherNo("V" + g2);
+
+            foreach (string table in new[] { "Wygl_Charge_ChargePayment", "Wygl_Charge_PrePaymentDetail", "Wygl_Charge_ChargeDepositDetail" })
+                foreach (string g in new[] { g1, g2 })
+                    Assert.Empty(Query("SELECT ID FROM " + table + " WHERE VoucherBatchGuid=@p0", g).Rows);
+        }
+
+        [Fact]
+        public void DeleteBill_RemovesTheBatchFromTheInterfaceTables()
+        {
+            string guid = Batch();
+            Exec("INSERT INTO Wygl_Charge_CW_Interface_Main (VoucherBatchGuid) VALUES (@p0)", guid);
+            Exec("INSERT INTO Wygl_Charge_CW_Interface_Detail (VoucherBatchGuid) VALUES (@p0)", guid);
+
+            Assert.Equal(100, new PushBillELROTIX().DeleteBill(guid));
+
+            Assert.Empty(Query("SELECT ID FROM Wygl_Charge_CW_Interface_Main WHERE VoucherBatchGuid=@p0", guid).Rows);
+            Assert.Empty(Query("SELECT ID FROM Wygl_Charge_CW_Interface_Detail WHERE VoucherBatchGuid=@p0", guid).Rows);
+        }
+
+        [Fact]
         public void PostCWToInterface_ARefusedBill_LeavesTheKeyUnset()
         {
             string guid = Batch();
