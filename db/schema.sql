@@ -67,6 +67,9 @@ CREATE TABLE Wygl_Charge_CW_Interface_Detail (ID bigint IDENTITY(1,1), VoucherBa
   BillPDFUrl nvarchar(500), BillTypeName nvarchar(100), Fpqqlsh varchar(100), BillTaxNo varchar(100), BillIdentity varchar(100), RefBillNum varchar(100),
   RefCustomerCode varchar(50));
 CREATE TABLE System_Configs (DBPartitionID int);
+CREATE TABLE Wygl_Charge_CustomerChargeDetail (ID bigint IDENTITY(1,1), VoucherBatchID bigint, ChargeSum decimal(18,2), TaxAmount decimal(18,2),
+  NotTaxAmount decimal(18,2), CalcStartDate datetime, CalcEndDate datetime, TaxRate decimal(18,2), Remark nvarchar(500));
+CREATE TABLE Wygl_Charge_DiscountDetail (ID bigint IDENTITY(1,1), VoucherBatchID bigint, ChargeDetailID bigint, Discount decimal(18,2), Remark nvarchar(500));
 CREATE TABLE Wygl_Charge_ChargePayment (ID bigint IDENTITY(1,1), VoucherBatchGuid varchar(50), VoucherBatchID bigint, HouseID bigint, ChargeItemID bigint,
   SquareTypeID varchar(50), CustomerID bigint, UserID bigint, SubjectCode varchar(50), PayBankNo varchar(100), ChargePaid decimal(18,2),
   DisCount decimal(18,2), TaxRate decimal(18,2), TaxAmount decimal(18,2), NotTaxAmount decimal(18,2), RealDoDate datetime, BillNo varchar(100), IsDayClosing int);

@@ -26,6 +26,8 @@ namespace Stubs.SqlServer
             Pair(@"\blen\s*\(", "length("),
             // T-SQL runs statements written one after another without ';' (UPDATE a ... UPDATE b ...): end one before each INSERT, UPDATE or DELETE.
             Pair(@"(?<=\s)(?<!\bon\s+)(?=\b(?:insert|update|delete)\b)", ";"),
+            // A number written against the next keyword ("WHERE b.ID =5UNION ALL") is two tokens to SQL Server.
+            Pair(@"(?<=[^\w.]\d+)(?=union\b)", " "),
             Pair(@"\bscope_identity\s*\(\s*\)|@@identity\b", "last_insert_rowid()"),
             Pair("(?<![\\w@#$.])N(?=\u0001)", ""),
         };

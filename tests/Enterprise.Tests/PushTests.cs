@@ -159,6 +159,30 @@ namespace Enterprise.Tests
             Assert.Equal(1L, Convert.ToInt64(Query("SELECT NcState FROM Wygl_Charge_CW_Interface_Main WHERE ID=@p0", id).Rows[0][0]));
         }
 
+        [Fact]
+        public void ToExcelReceivable_TakesTheDiscountsOffTheGrandTotal()
+        {
+            string guid = Batch();
+            Exec("INSERT INTO Wygl_Charge_CW_Interface_Main (VoucherBatchGuid,VoucherDate,NcState) VALUES (@p0,'2026-11-30',0)", guid);
+            Exec("INSERT INTO Wygl_Charge_CW_Interface_Detail (VoucherBatchGuid,CustomerName,ChargeItemName,CustomerType,TotalAmount,TaxAmount,NotTaxAmount) VALUES (@p0,'一期','物业费',1,148.4,8.4,140)", guid);
+            string id = Query("SELECT ID FROM Wygl_Charge_CW_Interface_Main WHERE VoucherBatchGuid=@p0", guid).Rows[0][0].ToString();
+            long detail = Convert.ToInt64(Query("SELECT ID FROM Wygl_Charge_CW_Interface_Detail WHERE VoucherBatchGuid=@p0", guid).Rows[0][0]);
+            Exec("INSERT INTO Wygl_Charge_CustomerChargeDetail (VoucherBatchID,ChargeSum,TaxAmount,NotTaxAmount,TaxRate) VALUES (@p0,106,6,100,0.06)", detail);
+            long charge = Convert.ToInt64(Query("SELECT MAX(ID) FROM Wygl_Charge_CustomerChargeDetail WHERE VoucherBatchID=@p0", detail).Rows[0][0]);
+            Exec("INSERT INTO Wygl_Charge_CustomerChargeDetail (VoucherBatchID,ChargeSum,TaxAmount,NotTaxAmount,TaxRate) VALUES (@p0,53,3,50,0.06)", detail);
+            Exec("INSERT INTO Wygl_Charge_DiscountDetail (VoucherBatchID,ChargeDetailID,Discount) VALUES (@p0,@p1,10.6)", detail, charge);
+
+            new PushBill().ToExcelReceivable(id + ",");
+
+            string file = Path.Combine(Path.GetTempPath(), "push-upload", "NcFile", "应收单单据(" + id + ").xlsx");
+            using (var book = new ClosedXML.Excel.XLWorkbook(file))
+            {
+                var total = book.Worksheet("应收单单据").RowsUsed().Single(r => r.Cell(1).GetString() == "合计");
+                Assert.Equal(148.4m, decimal.Parse(total.Cell(6).GetString()));
+            }
+            Assert.Single(StubImageCenter.ImageCenter.Files, f => f.Barcode == guid);
+        }
+
         static DataTable SettlementRow(long idPost, string payType)
         {
             var dt = new DataTable();
