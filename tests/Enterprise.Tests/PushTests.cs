@@ -35,6 +35,8 @@ namespace Enterprise.Tests
             Param("3035151070", "2", Url + "/settle/saleOrder");
             Param("3035151070", "3", Url + "/settle/receipt");
             Param("90100511", "1", Path.Combine(Path.GetTempPath(), "push-upload"));
+            foreach (var p in new[] { "2|easuser", "3|easpwd", "4|eas", "5|dc01" })
+                Param("30320004", p.Split('|')[0], p.Split('|')[1]);
         }
 
         static void Param(string type, string id, string value)
@@ -227,8 +229,6 @@ namespace Enterprise.Tests
         [Fact]
         public void CancelVoucher_HX_DeletesTheSourceBillInEas()
         {
-            foreach (var p in new[] { "2|easuser", "3|easpwd", "4|eas", "5|dc01" })
-                Param("30320004", p.Split('|')[0], p.Split('|')[1]);
             var export = new ExportUFIDAForWygl();
             StubEas.EasSystem.SourceBills.Add("SRC-1");
 
