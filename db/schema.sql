@@ -67,6 +67,7 @@ CREATE TABLE Wygl_Charge_CW_Interface_Detail (ID bigint IDENTITY(1,1), VoucherBa
   BillPDFUrl nvarchar(500), BillTypeName nvarchar(100), Fpqqlsh varchar(100), BillTaxNo varchar(100), BillIdentity varchar(100), RefBillNum varchar(100),
   RefCustomerCode varchar(50));
 CREATE TABLE System_Configs (DBPartitionID int);
+CREATE TABLE Wygl_Charge_VoucherBatch (ID bigint IDENTITY(1,1), UUID varchar(50), PrecinctID bigint);
 CREATE TABLE Wygl_Charge_CustomerChargeDetail (ID bigint IDENTITY(1,1), VoucherBatchID bigint, ChargeSum decimal(18,2), TaxAmount decimal(18,2),
   NotTaxAmount decimal(18,2), CalcStartDate datetime, CalcEndDate datetime, TaxRate decimal(18,2), Remark nvarchar(500));
 CREATE TABLE Wygl_Charge_DiscountDetail (ID bigint IDENTITY(1,1), VoucherBatchID bigint, ChargeDetailID bigint, Discount decimal(18,2), Remark nvarchar(500));

@@ -383,6 +383,23 @@ namespace Enterprise.Tests
         }
 
         [Fact]
+        public void GetQueryBrasaVioVoucher_AsksTheUfServicesLoadedByClassName()
+        {
+            string uuid = Guid.NewGuid().ToString();
+            Exec("INSERT INTO CRM_HouseInfo (ID,DepartmentID) VALUES (991,5)");
+            Exec("INSERT INTO Wygl_Charge_VoucherBatch (UUID,PrecinctID) VALUES (@p0,991)", uuid);
+            int batch = Convert.ToInt32(Query("SELECT ID FROM Wygl_Charge_VoucherBatch WHERE UUID=@p0", uuid).Rows[0][0]);
+            // the company code comes from procedure Wygl_Charge_GetCompanyCode, which the SQL stand-in has not: ""
+            StubUfMasterData.UfMasterData.Records.Add(new StubUfMasterData.UfRecord { Kind = "voucher", Org = "", Uuid = uuid, pk = "PKV1", code = "记-12" });
+            StubUfMasterData.UfMasterData.Records.Add(new StubUfMasterData.UfRecord { Kind = "dept", Org = "", pk = "PKD1", code = "D1", name = "客服部" });
+            var export = new ExportUFIDAForWygl();
+
+            Assert.Equal("记-12", export.GetQueryBrasaVioVoucher(batch).code);
+            Assert.Equal(new[] { "PKD1" }, export.GetQueryBrasaVioVoucher(2, "", "5", "").Select(d => d.pk));
+            Assert.Null(export.GetQueryBrasaVioVoucher(7, "991", "", ""));
+        }
+
+        [Fact]
         public void GetNCData_ReturnsTheCompanysMappedRecords()
         {
             StubNcErp.NcCwInterface.MasterData.Add(new StubNcErp.NcMasterRecord { Kind = "orgdept", Company = "ORG9", code = "D900", name = "工程部", pk = "PKD900" });
