@@ -68,6 +68,9 @@ CREATE TABLE Wygl_Charge_CW_Interface_Detail (ID bigint IDENTITY(1,1), VoucherBa
   RefCustomerCode varchar(50));
 CREATE TABLE System_Configs (DBPartitionID int);
 CREATE TABLE Wygl_Charge_VoucherBatch (ID bigint IDENTITY(1,1), UUID varchar(50), PrecinctID bigint);
+CREATE TABLE Wygl_Charge_VoucherBatch_HX (ID bigint IDENTITY(1,1), IsCheck int, CheckUserID bigint, CheckUserCode varchar(200), CheckUserName nvarchar(100),
+  CheckDate datetime, VoucherUserID bigint, VoucherUserCode varchar(200), VoucherUserName nvarchar(100), VoucherDate datetime, IsExport int, IsEasVoucher int);
+CREATE TABLE Wygl_Charge_VoucherDetail_HX (ID bigint IDENTITY(1,1), VoucherID bigint);
 CREATE TABLE Wygl_Charge_CustomerChargeDetail (ID bigint IDENTITY(1,1), VoucherBatchID bigint, ChargeSum decimal(18,2), TaxAmount decimal(18,2),
   NotTaxAmount decimal(18,2), CalcStartDate datetime, CalcEndDate datetime, TaxRate decimal(18,2), Remark nvarchar(500));
 CREATE TABLE Wygl_Charge_DiscountDetail (ID bigint IDENTITY(1,1), VoucherBatchID bigint, ChargeDetailID bigint, Discount decimal(18,2), Remark nvarchar(500));
@@ -76,10 +79,10 @@ CREATE TABLE Wygl_Charge_ChargePayment (ID bigint IDENTITY(1,1), VoucherBatchGui
   DisCount decimal(18,2), TaxRate decimal(18,2), TaxAmount decimal(18,2), NotTaxAmount decimal(18,2), RealDoDate datetime, BillNo varchar(100), IsDayClosing int);
 CREATE TABLE Wygl_Charge_PrePaymentDetail (ID bigint IDENTITY(1,1), VoucherBatchGuid varchar(50), HouseID bigint, ChargeItemID bigint, SquareTypeID varchar(50),
   CustomerID bigint, UserID bigint, SubjectCode varchar(50), PayBankNo varchar(100), OccurBalance decimal(18,2), TaxRate decimal(18,2),
-  TaxAmount decimal(18,2), NotTaxAmount decimal(18,2), OperatorDate datetime, BillNo varchar(100), IsDayClosing int);
+  TaxAmount decimal(18,2), NotTaxAmount decimal(18,2), OperatorDate datetime, BillNo varchar(100), IsDayClosing int, VoucherBatchID bigint);
 CREATE TABLE Wygl_Charge_ChargeDepositDetail (ID bigint IDENTITY(1,1), VoucherBatchGuid varchar(50), HouseID bigint, ChargeID varchar(50), SquareTypeID varchar(50),
   CustomerID bigint, UserID bigint, SubjectCode varchar(50), PayBankNo varchar(100), OccurBalance decimal(18,2), OperatorDate datetime, BillNum varchar(100),
-  IsDayClosing int);
+  IsDayClosing int, VoucherBatchID bigint);
 CREATE TABLE Wygl_Charge_ChargeItem (ID bigint, ChargeItemName nvarchar(200));
 CREATE TABLE Wygl_Charge_SysSubject (SubjectCode varchar(50), SubjectName nvarchar(200));
 CREATE TABLE Wygl_Tenement_CustomerInfo (ID bigint, CustomerName nvarchar(200));

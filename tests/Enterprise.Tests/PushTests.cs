@@ -307,6 +307,28 @@ namespace Enterprise.Tests
         }
 
         [Fact]
+        public void CheckVoucher_HX_UnapproveClearsTheChecker_AndDeleteReleasesThePayments()
+        {
+            Exec("INSERT INTO Wygl_Charge_VoucherBatch_HX (IsCheck,CheckUserID,CheckUserName,VoucherUserID) VALUES (1,7,'王五',7)");
+            long id = Convert.ToInt64(Query("SELECT MAX(ID) FROM Wygl_Charge_VoucherBatch_HX").Rows[0][0]);
+            Exec("INSERT INTO Wygl_Charge_VoucherDetail_HX (VoucherID) VALUES (@p0)", id);
+            foreach (string table in new[] { "Wygl_Charge_ChargePayment", "Wygl_Charge_PrePaymentDetail", "Wygl_Charge_ChargeDepositDetail" })
+                Exec("INSERT INTO " + table + " (VoucherBatchID) VALUES (@p0)", id);
+            var export = new ExportUFIDAForWygl();
+
+            Assert.True(export.CheckVoucher_HX(id, 2).Code > 0);
+            DataRow v = Query("SELECT IsCheck,CheckUserID,CheckUserName,VoucherUserID FROM Wygl_Charge_VoucherBatch_HX WHERE ID=@p0", id).Rows[0];
+            Assert.Equal(0L, Convert.ToInt64(v["IsCheck"]));
+            Assert.True(v.IsNull("CheckUserID") && v.IsNull("CheckUserName") && v.IsNull("VoucherUserID"));
+
+            Assert.True(export.CheckVoucher_HX(id, 0).Code > 0);
+            Assert.Empty(Query("SELECT ID FROM Wygl_Charge_VoucherBatch_HX WHERE ID=@p0", id).Rows);
+            Assert.Empty(Query("SELECT ID FROM Wygl_Charge_VoucherDetail_HX WHERE VoucherID=@p0", id).Rows);
+            foreach (string table in new[] { "Wygl_Charge_ChargePayment", "Wygl_Charge_PrePaymentDetail", "Wygl_Charge_ChargeDepositDetail" })
+                Assert.Empty(Query("SELECT ID FROM " + table + " WHERE VoucherBatchID=@p0", id).Rows);
+        }
+
+        [Fact]
         public void DeleteBill_RemovesTheBatchFromTheInterfaceTables()
         {
             string guid = Batch();
