@@ -25,6 +25,7 @@ namespace Enterprise.Tests
             StubImageCenter.ImageCenter.Register("/image/upload");
             StubNcErp.NcCwInterface.Register("/nc");
             StubSettlement.SettlementSystem.Register("/settle/token", "/settle/saleOrder", "/settle/receipt");
+            StubElralor.ElralorApi.Register("/elralor/token");
             StubImageCenter.ImageCenter.TicketKey = "img-key";
             Param("3035151040", "3", Url + "/image/upload");
             Param("3035151040", "4", "WYGL");
@@ -183,6 +184,16 @@ namespace Enterprise.Tests
                 Assert.Equal(148.4m, decimal.Parse(total.Cell(6).GetString()));
             }
             Assert.Single(StubImageCenter.ImageCenter.Files, f => f.Barcode == guid);
+        }
+
+        [Fact]
+        public void PushReceivableForElralor_StopsBeforeAnyBillWithoutAToken()
+        {
+            Param("303534100", "2", Url + "/elralor/token");
+            Assert.Equal("0", new PushBill().PushReceivableForElralor("1,2"));
+            // with a token it goes on to each id (whose bill data comes from procedure Charge_API_GetBillService)
+            Param("303534100", "2", Url + "/elralor/token?appid=wygl");
+            Assert.Equal("1", new PushBill().PushReceivableForElralor("1,2"));
         }
 
         static DataTable SettlementRow(long idPost, string payType)
