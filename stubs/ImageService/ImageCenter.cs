@@ -40,6 +40,8 @@ namespace StubImageCenter
                 string barcode; f.TryGetValue("barcode", out barcode);
                 if (file == null || string.IsNullOrEmpty(barcode))
                     return new JObject { ["Result"] = 1, ["errormsg"] = "缺少附件或条码" }.ToString();
+                if (file.Length == 0)
+                    return new JObject { ["Result"] = 2, ["errormsg"] = "附件" + fileName + "为空" }.ToString();
                 var img = new ImageFile { Attrflag = Guid.NewGuid().ToString("N"), Barcode = barcode, FileName = fileName, Length = file.Length, UserAccount = f.ContainsKey("useraccount") ? f["useraccount"] : "", BranchCode = f.ContainsKey("branchcode") ? f["branchcode"] : "" };
                 Files.Add(img);
                 return new JObject { ["Result"] = 0, ["errormsg"] = "", ["attrflag"] = img.Attrflag }.ToString();

@@ -73,13 +73,13 @@ namespace Enterprise.Tests
         static string Batch() { return Guid.NewGuid().ToString("N").Substring(0, 16); }
 
         /// <summary>A file on disk registered in System_File and queued in System_NcFile for the batch.</summary>
-        static long QueueFile(string batch, string name, string text)
+        static long QueueFile(string batch, string name, string text, string fileType = "1")
         {
             string path = Path.Combine(Path.GetTempPath(), batch + "-" + name);
             File.WriteAllText(path, text);
             long fileId = new BelleRia.Ado.SystemFile().getFileId();
             new BelleRia.Ado.SystemFile().add(fileId.ToString(), name, "upload/" + name, text.Length);
-            Assert.True(new NcFileUpload().InsertFile(name, fileId, batch, "1", "1", path));
+            Assert.True(new NcFileUpload().InsertFile(name, fileId, batch, "1", fileType, path));
             return fileId;
         }
 
@@ -102,6 +102,21 @@ namespace Enterprise.Tests
             // a second run finds nothing left to send
             Assert.Equal("1", (string)JObject.Parse(new NcFileUpload().FileUpload(batch, "NC-" + batch))["code"]);
             Assert.Equal(2, StubImageCenter.ImageCenter.Files.Count(f => f.Barcode == "NC-" + batch));
+        }
+
+        [Fact]
+        public void FileUpload_StopsAtTheFirstFileTheImageCentreRefuses()
+        {
+            string batch = Batch();
+            QueueFile(batch, "empty.pdf", "", "1");
+            QueueFile(batch, "later.pdf", "later", "2");
+
+            JObject r = JObject.Parse(new NcFileUpload().FileUpload(batch, batch));
+
+            Assert.Equal("-1", (string)r["code"]);
+            Assert.Equal("附件empty.pdf为空", (string)r["msg"]);
+            Assert.DoesNotContain(StubImageCenter.ImageCenter.Files, f => f.Barcode == batch);
+            Assert.Equal(new[] { "", "" }, Query("SELECT Attrflag FROM System_NcFile WHERE BatchNo=@p0", batch).Rows.Cast<DataRow>().Select(x => (string)x[0]));
         }
 
         [Fact]
