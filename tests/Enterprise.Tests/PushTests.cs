@@ -57,7 +57,7 @@ namespace Enterprise.Tests
             var pl = new ParameterList();
             for (int i = 0; i < values.Length; i++) pl.addParameter("@p" + i, values[i]);
             ReturnCode rc = DataSource.Execute(sql, pl);
-            Assert.True(rc.Code > 0, rc.Summary );
+            Assert.True(rc.Code > 0, rc.Summary);
         }
 
         static DataTable Query(string sql, params object[] values)
