@@ -1,5 +1,6 @@
 // A small HTTP host on 127.0.0.1 for the outside HTTP services that own code calls by URL from a
-// setting (NC finance JSON interface, settlement system, image service, EAS voucher import).
+// setting (NC finance JSON interface, settlement system, image service, EAS voucher import, central-procurement
+// platform, NC payable and asset services).
 // Each stand-in registers its paths; the test starts the host and points the settings here.
 using System;
 using System.Collections.Generic;

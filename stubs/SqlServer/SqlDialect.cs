@@ -21,6 +21,7 @@ namespace Stubs.SqlServer
             Pair(@"\s*\bwith\s*\(\s*nolock\s*\)|\s*\(\s*nolock\s*\)", ""),
             Pair(@"(\[[^\]]+\]|\b\w+)\.(\.|\[dbo\]\.|dbo\.)", ""),
             Pair(@"(?<![\w.\]])(\[dbo\]|dbo)\.", ""),
+            Pair(@"\bgetdate\s*\(\s*\)\s*([-+])\s*(\d+)(?![\w.])", "strftime('%Y-%m-%d %H:%M:%f','now','localtime','$1$2 days')"),
             Pair(@"\bgetdate\s*\(\s*\)", "strftime('%Y-%m-%d %H:%M:%f','now','localtime')"),
             Pair(@"\bisnull\s*\(", "ifnull("),
             Pair(@"\blen\s*\(", "length("),

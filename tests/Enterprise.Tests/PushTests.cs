@@ -21,8 +21,6 @@ namespace Enterprise.Tests
         static PushTests()
         {
             TestHost.Start();
-            // ASP.NET raises the outgoing connection limit per host (processModel autoConfig); some clients here leave responses open
-            System.Net.ServicePointManager.DefaultConnectionLimit = 48;
             Url = StubHttpHost.Start(int.Parse(ConfigurationManager.AppSettings["PushStubPort"]));
             StubImageCenter.ImageCenter.Register("/image/upload");
             StubNcErp.NcCwInterface.Register("/nc");

@@ -216,7 +216,7 @@ namespace Enterprise.Tests
         /// <summary>The central-procurement platform's stand-in on this machine, switched on (params 30502009/1-3).</summary>
         static void JcPlatformOn()
         {
-            string url = StubListener.StubHttpHost.Start(int.Parse(System.Configuration.ConfigurationManager.AppSettings["StoreHouseStubPort"]));
+            string url = StubListener.StubHttpHost.Start(int.Parse(System.Configuration.ConfigurationManager.AppSettings["PushStubPort"]));
             StubJCPlatform.JcPlatform.Register("/jc/inbound", "/jc/red");
             SetParam("30502009", "1", "1");
             SetParam("30502009", "2", url + "/jc/inbound");
@@ -272,7 +272,7 @@ namespace Enterprise.Tests
         [Fact]
         public void PayableBillPushToNC()
         {
-            string url = StubListener.StubHttpHost.Start(int.Parse(System.Configuration.ConfigurationManager.AppSettings["StoreHouseStubPort"]));
+            string url = StubListener.StubHttpHost.Start(int.Parse(System.Configuration.ConfigurationManager.AppSettings["PushStubPort"]));
             StubNCPayable.NcPayableService.Register("/nc/payable");
             SetParam("30502007", "5", url + "/nc/payable");
             DataTable rows = new DataTable();
@@ -312,7 +312,7 @@ namespace Enterprise.Tests
         [Fact]
         public void AssetCardsPushToNC()
         {
-            string url = StubListener.StubHttpHost.Start(int.Parse(System.Configuration.ConfigurationManager.AppSettings["StoreHouseStubPort"]));
+            string url = StubListener.StubHttpHost.Start(int.Parse(System.Configuration.ConfigurationManager.AppSettings["PushStubPort"]));
             StubNCAsset.NcAssetService.Register("/nc/asset/add", "/nc/asset/del");
             SetParam("30502007", "9", url + "/nc/asset/add");
             Exec("insert into System_ParamValue (ParamTypeID,ParamValueID,ParamValue,ParamValueName) values ('3050202008','1','AB1','日常经营'),('3050202009','1','AD1','物资领用'),('3050200525','5','5','低值易耗品')");

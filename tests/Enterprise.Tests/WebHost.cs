@@ -23,6 +23,9 @@ namespace Enterprise.Tests
             FieldInfo old = typeof(WebConfigurationManager).GetField("oldConfig", Static);
             FieldInfo settings = typeof(ConfigurationSettings).GetField("config", Static);
             if (old != null && settings != null && old.GetValue(null) != null) settings.SetValue(null, old.GetValue(null));
+            // ASP.NET raises the outgoing connection limit per host at start (processModel autoConfig), before any request
+            // makes a host's ServicePoint; some clients here leave responses open
+            System.Net.ServicePointManager.DefaultConnectionLimit = 48;
         }
 
         // Before any test runs, so that no test reads a setting while the configuration is switched.
