@@ -148,7 +148,8 @@ CREATE TABLE Wygl_Tenement_AutoRecord (ID bigint IDENTITY(1,1) PRIMARY KEY, Cust
 CREATE TABLE Wygl_Tenement_AutoReservation (ID bigint IDENTITY(1,1) PRIMARY KEY, CustomerID bigint, HouseID bigint, AutoID varchar(50),
   AutoColorID varchar(20), AutoTypeID varchar(20), AutoDescription nvarchar(200), ReservationTime datetime);
 CREATE TABLE CRM_HouseInfo (ID bigint IDENTITY(1,1) PRIMARY KEY, ParentID bigint, AncestorID varchar(500), HouseName nvarchar(200), ResID varchar(50),
-  ResName nvarchar(100), ResKind int, IsDelete int, OrderStr varchar(200), PrecinctID bigint, DepartmentID varchar(20), SubHouseID bigint, DBID bigint, HouseShortName nvarchar(200), OrderID int);
+  ResName nvarchar(100), ResKind int, IsDelete int, OrderStr varchar(200), PrecinctID bigint, DepartmentID varchar(20), SubHouseID bigint, DBID bigint, HouseShortName nvarchar(200), OrderID int,
+  IsDataSyncToCW int, IsSquareTypeID int, IsPushBill int);
 CREATE TABLE CRM_RoomInfo (ID bigint IDENTITY(1,1) PRIMARY KEY, HouseID bigint, BelongFloor varchar(3), RoomDetailID bigint, HouseType varchar(2),
   OwnerType varchar(2), HelpInput varchar(50), RoomStatus char(10), ChargeArea decimal(18,4), FloorSpace decimal(18,4), HouseKind varchar(2),
   PrecinctID bigint, DoupBeginDate datetime, DoupEndDate datetime, ChargeAreaSecond decimal(18,4), RentStatus int, HouseStatus char(10),
@@ -226,7 +227,45 @@ CREATE TABLE Wygl_Charge_BankAccount (ID bigint IDENTITY(1,1), MerchantId varcha
 
 
 -- == Finance push ==
-
+CREATE TABLE System_NcFile (ID bigint IDENTITY(1,1), BatchNo nvarchar(100), BussinessType nvarchar(20), FileType nvarchar(20), FileName nvarchar(500),
+  CreateUserID bigint, FileID bigint, AbsUrl nvarchar(1000), Attrflag nvarchar(200) DEFAULT '', CreateTime datetime DEFAULT CURRENT_TIMESTAMP);
+CREATE TABLE System_NcReturnLog (ID bigint IDENTITY(1,1), DocNo varchar(100), BillType varchar(20), ReDetails nvarchar(2000), RePerson nvarchar(100),
+  ReNature nvarchar(100), ReTime datetime, StepReason nvarchar(2000), IsPushed int, UpdateTime datetime);
+CREATE TABLE Wygl_Charge_CW_Interface_Main (ID bigint IDENTITY(1,1), VoucherBatchGuid varchar(50), VoucherNo varchar(50), VoucherDate datetime,
+  SquareTypeName nvarchar(100), ReceiveID varchar(100), NcState int, VoucherType int, VoucherAmount decimal(18,2), VoucherBatchAmount decimal(18,2),
+  BillCount int, Org_Code varchar(50), Org_Name nvarchar(200), Dep_Code varchar(50), Dept_Name nvarchar(200), ServiceType int, VoucherUserID bigint,
+  VoucherUserAccount varchar(100), VoucherUserName nvarchar(100), ChargeItemBusiness nvarchar(100), IsDz int, IsCharge bigint);
+CREATE TABLE Wygl_Charge_CW_Interface_Detail (ID bigint IDENTITY(1,1), VoucherBatchGuid varchar(50), CustomerName nvarchar(200), CustomerType int,
+  ChargeItemName nvarchar(200), TotalAmount decimal(18,2), TaxAmount decimal(18,2), NotTaxAmount decimal(18,2), ReceiveID varchar(100),
+  ChargeItemCode varchar(50), BankAccount varchar(100), SquareTypeCode varchar(50), CustomerCode varchar(50), BillNum varchar(100), VoucherType int,
+  FirstQuarter decimal(18,2), SecondQuarter decimal(18,2), ThirdQuarter decimal(18,2), FourthQuarter decimal(18,2), TaxRate decimal(18,2),
+  BeforeYearAmount decimal(18,2), AfterAmount decimal(18,2), Remark nvarchar(500), PayBillNo varchar(100), PaymentDate datetime, DepositType nvarchar(50),
+  BillPDFUrl nvarchar(500), BillTypeName nvarchar(100), Fpqqlsh varchar(100), BillTaxNo varchar(100), BillIdentity varchar(100), RefBillNum varchar(100),
+  RefCustomerCode varchar(50));
+CREATE TABLE System_Configs (DBPartitionID int);
+CREATE TABLE Wygl_Charge_VoucherBatch (ID bigint IDENTITY(1,1), UUID varchar(50), PrecinctID bigint);
+CREATE TABLE Wygl_Charge_VoucherBatch_HX (ID bigint IDENTITY(1,1), IsCheck int, CheckUserID bigint, CheckUserCode varchar(200), CheckUserName nvarchar(100),
+  CheckDate datetime, VoucherUserID bigint, VoucherUserCode varchar(200), VoucherUserName nvarchar(100), VoucherDate datetime, IsExport int, IsEasVoucher int);
+CREATE TABLE Wygl_Charge_VoucherDetail_HX (ID bigint IDENTITY(1,1), VoucherID bigint);
+CREATE TABLE Wygl_Charge_CustomerChargeDetail (ID bigint IDENTITY(1,1), VoucherBatchID bigint, ChargeSum decimal(18,2), TaxAmount decimal(18,2),
+  NotTaxAmount decimal(18,2), CalcStartDate datetime, CalcEndDate datetime, TaxRate decimal(18,2), Remark nvarchar(500),
+  HouseID bigint, CustomerID bigint, ChargeID bigint, ChargeItemID bigint, MeterID bigint, IsPaid int, IsCheck int, IsPush int, ShouldChargeDate datetime, ActualChargeSum decimal(18,2), PaidChargeSum decimal(18,2), FrozenChargeSum decimal(18,2), DelaySum decimal(18,2), DelayDiscount decimal(18,2), DelayPaidSum decimal(18,2), Discount decimal(18,2), Amount decimal(18,4), Price decimal(18,4), CheckUserID bigint, CheckDate datetime, ChargeSource varchar(50));
+CREATE TABLE Wygl_Charge_DiscountDetail (ID bigint IDENTITY(1,1), VoucherBatchID bigint, ChargeDetailID bigint, Discount decimal(18,2), Remark nvarchar(500));
+CREATE TABLE Wygl_Charge_ChargePayment (ID bigint IDENTITY(1,1), VoucherBatchGuid varchar(50), VoucherBatchID bigint, HouseID bigint, ChargeItemID bigint,
+  SquareTypeID varchar(50), CustomerID bigint, UserID bigint, SubjectCode varchar(50), PayBankNo varchar(100), ChargePaid decimal(18,2),
+  DisCount decimal(18,2), TaxRate decimal(18,2), TaxAmount decimal(18,2), NotTaxAmount decimal(18,2), RealDoDate datetime, BillNo varchar(100), IsDayClosing int,
+  IsClosing int, IsCanceled int, IsEnterAccount int);
+CREATE TABLE Wygl_Charge_PrePaymentDetail (ID bigint IDENTITY(1,1), VoucherBatchGuid varchar(50), HouseID bigint, ChargeItemID bigint, SquareTypeID varchar(50),
+  CustomerID bigint, UserID bigint, SubjectCode varchar(50), PayBankNo varchar(100), OccurBalance decimal(18,2), TaxRate decimal(18,2),
+  TaxAmount decimal(18,2), NotTaxAmount decimal(18,2), OperatorDate datetime, BillNo varchar(100), IsDayClosing int, VoucherBatchID bigint,
+  IsClosing int, IsCanceled int);
+CREATE TABLE Wygl_Charge_ChargeDepositDetail (ID bigint IDENTITY(1,1), VoucherBatchGuid varchar(50), HouseID bigint, ChargeID varchar(50), SquareTypeID varchar(50),
+  CustomerID bigint, UserID bigint, SubjectCode varchar(50), PayBankNo varchar(100), OccurBalance decimal(18,2), OperatorDate datetime, BillNum varchar(100),
+  IsDayClosing int, VoucherBatchID bigint,
+  IsClosing int, IsCanceled int,
+  MainID bigint);
+CREATE TABLE Wygl_Charge_SysSubject (SubjectCode varchar(50), SubjectName nvarchar(200));
+CREATE TABLE Wygl_Charge_UfinterfaceForPrecinct (PrecinctID bigint, AttributeKey varchar(50), AttributeValue nvarchar(200));
 
 -- == Charging ==
 
@@ -236,10 +275,6 @@ CREATE TABLE Wygl_Charge_Alipay (ID bigint IDENTITY(1,1), OrderID bigint);
 CREATE TABLE Wygl_Charge_AlipayRelation (ID bigint IDENTITY(1,1), AlipayID bigint, ChargePaymentID bigint);
 CREATE TABLE Wygl_Charge_ChargeItem (ID bigint IDENTITY(1,1), ChargeItemName nvarchar(100), ChargeItemTypeID varchar(10));
 CREATE TABLE Wygl_Charge_ChargeStandard (ID bigint IDENTITY(1,1), ChargeItemID bigint, ChargeName nvarchar(100));
-CREATE TABLE Wygl_Charge_CustomerChargeDetail (ID bigint IDENTITY(1,1), HouseID bigint, CustomerID bigint, ChargeID bigint, ChargeItemID bigint, MeterID bigint,
-  IsPaid int, IsCheck int, IsPush int, CalcStartDate datetime, CalcEndDate datetime, ShouldChargeDate datetime, ActualChargeSum decimal(18,2),
-  PaidChargeSum decimal(18,2), FrozenChargeSum decimal(18,2), DelaySum decimal(18,2), DelayDiscount decimal(18,2), DelayPaidSum decimal(18,2),
-  Discount decimal(18,2), Amount decimal(18,4), Price decimal(18,4), CheckUserID bigint, CheckDate datetime, ChargeSource varchar(50));
 CREATE TABLE Wygl_Charge_HouseChargeStandard (ID bigint IDENTITY(1,1), HouseID bigint, ChargeID bigint, MeterID bigint, BeginDate datetime, EndDate datetime,
   Remark nvarchar(500));
 CREATE TABLE Wygl_Charge_HouseMeter (ID bigint IDENTITY(1,1), MeterID varchar(100), MeterTypeID int, HouseID bigint, ChargeID bigint, ChargeID2 bigint,
@@ -263,11 +298,6 @@ CREATE TABLE Bill_BillUsed (ID bigint IDENTITY(1,1), BillDetailID bigint, BillTy
 CREATE TABLE Bill_BillUsedDetail (ID bigint IDENTITY(1,1), BillUsedID bigint, Content nvarchar(1000), Amount varchar(100), Price varchar(100),
   BillFund decimal(18,2), HouseID bigint);
 CREATE TABLE Bill_BillDetailBusiness (ID bigint IDENTITY(1,1), BillDetailID bigint, TableName varchar(100), BusinessID bigint);
-CREATE TABLE Wygl_Charge_ChargePayment (ID bigint IDENTITY(1,1), IsClosing int, IsDayClosing int, IsCanceled int, SubjectCode varchar(20),
-  IsEnterAccount int);
-CREATE TABLE Wygl_Charge_PrePaymentDetail (ID bigint IDENTITY(1,1), IsClosing int, IsDayClosing int, IsCanceled int, SubjectCode varchar(20));
-CREATE TABLE Wygl_Charge_ChargeDepositDetail (ID bigint IDENTITY(1,1), IsClosing int, IsDayClosing int, IsCanceled int, SubjectCode varchar(20),
-  MainID bigint);
 CREATE TABLE Wygl_Charge_ChargeDeposit (ID bigint IDENTITY(1,1), CustomerID bigint, ChargeID bigint, ChargeType int, Balance decimal(18,2));
 CREATE TABLE Wygl_Charge_SubOrders (OrderNo varchar(200), DBID int);
 CREATE TABLE Card_CustomerCardDetail (ID bigint IDENTITY(1,1), IsClosing int, IsDayClosing int, IsCanceled int, SubjectCode varchar(20));
