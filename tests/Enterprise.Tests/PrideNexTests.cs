@@ -78,6 +78,7 @@ namespace Enterprise.Tests
 
         // ---- NSTask: the mobile task client ----
 
+        // PN-1
         [Fact]
         public void MobileMapListsOnlyNewMobileProcesses()
         {
@@ -89,6 +90,7 @@ namespace Enterprise.Tests
             Assert.DoesNotContain("PN旧流程", names);
         }
 
+        // PN-2
         [Fact]
         public void MyTaskOnCallersConnectionTakesOwnerAndAgentSteps()
         {
@@ -101,6 +103,7 @@ namespace Enterprise.Tests
             Assert.Equal("复核", coll[0].StepName);
         }
 
+        // PN-2
         [Fact]
         public void MyTaskAddsTheThirdSystemsTasksOfTheSignedInUser()
         {
@@ -112,6 +115,7 @@ namespace Enterprise.Tests
             Assert.Null(coll.Find(t => t.TaskID == 99002));
         }
 
+        // PN-3
         [Fact]
         public void SharedTasksOfAnAccount()
         {
@@ -122,6 +126,7 @@ namespace Enterprise.Tests
             Assert.Equal(66201, Assert.Single(coll).TaskID);
         }
 
+        // PN-4
         [Fact]
         public void HistoryNeedsTheQueryProcedure()
         {
@@ -129,6 +134,7 @@ namespace Enterprise.Tests
             Assert.Null(new NSTask().QueryHistory("", "", "", "", "", "", "", "", "", "", "", "", 0L, false, 0, 1, 20));
         }
 
+        // PN-5
         [Fact]
         public void TasksByIdListKeepsOnlyNumbers()
         {
@@ -138,6 +144,7 @@ namespace Enterprise.Tests
             Assert.Equal(new[] { 66301, 66302 }, list.ConvertAll(t => t.TaskID).ToArray());
         }
 
+        // PN-6
         [Fact]
         public void ReminderCheckTakesRecentRunningComplaints()
         {
@@ -149,6 +156,25 @@ namespace Enterprise.Tests
             Assert.Equal(66401, Convert.ToInt32(Assert.Single(dt.Select()).ItemArray[0]));
         }
 
+        // PN-7
+        [Fact]
+        public void TimelinessReadsAFailedGapQueryAsInTime()
+        {
+            DateTime t0 = DateTime.Now.AddDays(-10);
+            Step(674011, 67401, "呼叫中心主管审核"); Step(674012, 67401, "区域负责人处理");
+            Exec("update BPMInstProcSteps set FinishAt=@0 where StepID=674011", t0);
+            Exec("update BPMInstProcSteps set FinishAt=@0 where StepID=674012", t0.AddHours(100));
+            Step(674021, 67402, "送审"); Step(674022, 67402, "分子公司负责人处理");
+            Exec("update BPMInstProcSteps set FinishAt=@0 where StepID=674021", t0);
+            Exec("update BPMInstProcSteps set FinishAt=@0 where StepID=674022", t0.AddHours(5));
+            // Both gap queries use DATEDIFF(HH, ...), which the SQL stand-in does not run: the failed query leaves no
+            // row, the gap counts as 0 hours, and even the 100-hour gap comes back "1" (a real server gives "2").
+            NSTask nst = new NSTask();
+            Assert.Equal("1", nst.IsTimeliness("67401"));
+            Assert.Equal("1", nst.IsTimelinessYY("67402"));
+        }
+
+        // PN-8
         [Fact]
         public void ProcessCatalogueOfBothEngines()
         {
@@ -169,6 +195,7 @@ namespace Enterprise.Tests
             Assert.Equal("PN用车", nst.GetFolderProcessNames("PN用车", "PN行政", "", "0"));
         }
 
+        // PN-8
         [Fact]
         public void NewEngineWalkEndsAtTheLeaves()
         {
@@ -179,6 +206,7 @@ namespace Enterprise.Tests
 
         // ---- Handlers ----
 
+        // PN-12, PN-14 (through GenNum.EventPublicServiceNet)
         [Fact]
         public void EventSiteRunsTheNamedHandler()
         {
@@ -200,6 +228,7 @@ namespace Enterprise.Tests
             Assert.Contains("不能撤销", msg);
         }
 
+        // PN-9
         [Fact]
         public void ManagerMonthReportLogsEachPass()
         {
@@ -208,6 +237,7 @@ namespace Enterprise.Tests
             Assert.Equal(6601L, Convert.ToInt64(Cell("select UserID from Sales_ManagerMonthOpLog where TaskID=66501")));
         }
 
+        // PN-10
         [Fact]
         public void ChangePhoneRunsItsProcedureWhenTheFlowEnds()
         {
@@ -221,6 +251,7 @@ namespace Enterprise.Tests
             Assert.Contains("读取不到当前操作员信息", e.Message);
         }
 
+        // PN-11
         [Fact]
         public void ChangeTombPassesTheProceduresAnswerOn()
         {
@@ -230,6 +261,7 @@ namespace Enterprise.Tests
             Assert.Equal("", h.DoCustomBusiness("66701", "", "Post", "0", null, "0"));
         }
 
+        // PN-12
         [Fact]
         public void MaintainPlanAuditFollowsTheFlow()
         {
@@ -255,6 +287,7 @@ namespace Enterprise.Tests
             Assert.False(h.BeforeAbort(true));
         }
 
+        // PN-13
         [Fact]
         public void MaterialApplyLinksTheBillToTheTask()
         {
@@ -275,6 +308,7 @@ namespace Enterprise.Tests
             Assert.StartsWith("0|0|", bill());
         }
 
+        // PN-14
         [Fact]
         public void ChargeBackMoneyRunsOnTheMainDatabaseAndRefusesTakeBackAndAbort()
         {
@@ -285,6 +319,7 @@ namespace Enterprise.Tests
             Assert.Throws<NSBPMException>(() => h.BeforeAbort(true));
         }
 
+        // PN-15
         [Fact]
         public void MaterialBuyFreezesAndReleasesBudget()
         {
@@ -310,6 +345,7 @@ namespace Enterprise.Tests
             Assert.Equal(0m, frozen());
         }
 
+        // PN-15
         [Fact]
         public void MaterialBuyReleasesOnRecedeToStartAndSpendsOnApproval()
         {
