@@ -213,5 +213,77 @@ namespace Enterprise.Tests
                 server.CloseServer();
             }
         }
+
+        // BK-1: the paged list comes only from its procedure; without it (Msg 2812) the page is empty with a total of 0.
+        [Fact]
+        public void OrderPageWithoutItsProcedureIsEmpty()
+        {
+            int total = -1;
+            DataTable dt = new ChargeRemittingBank().BindDataNew("", 20, 1, 0, out total);
+            Assert.Empty(dt.Rows);
+            Assert.Equal(0, total);
+        }
+
+        // BK-2: the order list is one query on view Wygl_Charge_ChargeRemittingBank_View (not in the schema); its failure is thrown.
+        [Fact]
+        public void OrderListThrowsTheQueryFailure()
+        {
+            Exception ex = Assert.ThrowsAny<Exception>(() => new ChargeRemittingBank().BindData(""));
+            Assert.Contains("Wygl_Charge_ChargeRemittingBank_View", ex.Message);
+        }
+
+        // BK-3: generating orders needs the session's user (-999 without it); the procedure's failure comes back as its code and message.
+        [Fact]
+        public void BatchAddReportsItsFailures()
+        {
+            System.Web.HttpContext.Current = null;
+            Assert.Equal(-999, new ChargeRemittingBank().BatchAdd("12", "3", "2026-03-01", "2026-03-31", "2026-04-05", 0).Code);
+            WebHost.SignIn(1, "tester", "tester");
+            ReturnCode rc = new ChargeRemittingBank().BatchAdd("12", "3", "2026-03-01", "2026-03-31", "2026-04-05", 0);
+            Assert.Equal(-2812, rc.Code);
+            Assert.Contains("Charge_RemittingBankBatchAdd", rc.Summary);
+        }
+
+        // BK-4: the export first loads the house's layout (QueryFileSet, T-SQL with DECLARE); where the database refuses
+        // it, the export stops with that failure.
+        [Fact]
+        public void ExportStopsOnTheLayoutQueryFailure()
+        {
+            WebHost.SignIn(1, "tester", "tester");
+            Exception ex = Assert.ThrowsAny<Exception>(() => new ChargeRemittingBank().Export(12, 3, "2026-03-01", "2026-03-31", ""));
+            Assert.Contains("declare", ex.Message);
+        }
+
+        // BK-6: flags other than 5 hand the batch to Wygl_Charge_BindDataGroupByTrustPayList and report success whatever it
+        // answers; flag 5 groups the orders itself and returns that query's failure; neither creates a batch.
+        [Fact]
+        public void TrustPayBatches()
+        {
+            long before = Scalar("select count(*) from Wygl_Charge_KftRemittingBank");
+            var bank = new ChargeRemittingBank();
+            Assert.Equal("托收单产生成功，请到回盘页面审核确认后发送托收单", bank.TrustPay("", 1));
+            Assert.Contains("Wygl_Charge_ChargeRemittingBank_View", bank.TrustPay("", 5));
+            Assert.Equal(before, Scalar("select count(*) from Wygl_Charge_KftRemittingBank"));
+        }
+
+        // BK-8/9/11: CCB and ICBC refuse to send without their gateway settings; once set, and for 光大, a batch whose detail
+        // procedure is missing is reported sent at once and its status is left as it was.
+        [Fact]
+        public void BankSendsCheckSettingsThenDispatch()
+        {
+            DataSource.Execute("insert into Wygl_Charge_KftRemittingBank (BatNo, KStatus, DBID) values ('B8809', 0, '2')");
+            long id = Scalar("select max(ID) from Wygl_Charge_KftRemittingBank");
+            var bank = new ChargeRemittingBank();
+            Assert.Equal("建行托收接口地址未配置，参数【30350068】", bank.TrustPaySend2(id));
+            Assert.Equal("工行托收接口地址未配置，参数【30350066】", bank.TrustPaySend3(id));
+            Param("30350066", 1, "http://127.0.0.1/icbc");
+            Assert.Equal("工行托收系统号未配置，参数【30350066】", bank.TrustPaySend3(id));
+            Param("30350066", 2, "SYS1"); Param("30350066", 3, "k3y");
+            Param("30350068", 5, "http://127.0.0.1/ccb");
+            Assert.Equal("发送成功", bank.TrustPaySend2(id));
+            Assert.Equal("发送成功", bank.TrustPaySend3(id));
+            Assert.Equal("发送成功", bank.TrustPaySend5(id));
+            Assert.Equal(0, Scalar("select KStatus from Wygl_Charge_KftRemittingBank where ID = " + id));
+        }
     }
 }
