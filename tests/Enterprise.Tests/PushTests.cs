@@ -14,6 +14,8 @@ using Xunit;
 namespace Enterprise.Tests
 {
     /// <summary>Finance push: NC image attachments, Excel vouchers, NC "CW" JSON interface, EAS, settlement system.</summary>
+    // In the collection of BankTests and TenementTests: the scheduled-push test sets the partition list (90100585) too.
+    [Collection("Partitions")]
     public class PushTests
     {
         static readonly string Url;
@@ -81,6 +83,7 @@ namespace Enterprise.Tests
             return fileId;
         }
 
+        // PU-20
         [Fact]
         public void FileUpload_SendsEveryQueuedFileOfTheBatch_AndStoresTheAttrflag()
         {
@@ -117,6 +120,7 @@ namespace Enterprise.Tests
             Assert.Equal(new[] { "", "" }, Query("SELECT Attrflag FROM System_NcFile WHERE BatchNo=@p0", batch).Rows.Cast<DataRow>().Select(x => (string)x[0]));
         }
 
+        // PU-21
         [Fact]
         public void QueryFile_AndFileDelete_AnswerFromTheImageCentre()
         {
@@ -153,6 +157,7 @@ namespace Enterprise.Tests
             finally { Param("3035151040", "6", "img-key"); }
         }
 
+        // PU-7
         [Fact]
         public void ToExcelPayment_WritesTheVoucherWorkbook_UploadsIt_AndMarksTheBatch()
         {
@@ -201,6 +206,7 @@ namespace Enterprise.Tests
             Assert.Single(StubImageCenter.ImageCenter.Files, f => f.Barcode == guid);
         }
 
+        // PU-6
         [Fact]
         public void PushReceivableForElralor_StopsBeforeAnyBillWithoutAToken()
         {
@@ -221,6 +227,7 @@ namespace Enterprise.Tests
             return dt;
         }
 
+        // PU-10
         [Fact]
         public void PushBillELROTIX_PushesTheSaleOrderThenTheReceipt_WithTheBearerToken()
         {
@@ -252,6 +259,7 @@ namespace Enterprise.Tests
             finally { Param("3035151070", "5", "secret"); }
         }
 
+        // PU-15
         [Fact]
         public void CancelVoucher_HX_DeletesTheSourceBillInEas()
         {
@@ -285,6 +293,7 @@ namespace Enterprise.Tests
             return dt;
         }
 
+        // PU-16
         [Fact]
         public void PostCWToInterface_BooksTheAdvanceReceiptInNc_AndStoresItsKey()
         {
@@ -332,6 +341,7 @@ namespace Enterprise.Tests
                     Assert.Empty(Query("SELECT ID FROM " + table + " WHERE VoucherBatchGuid=@p0", g).Rows);
         }
 
+        // PU-14
         [Fact]
         public void CheckVoucher_HX_UnapproveClearsTheChecker_AndDeleteReleasesThePayments()
         {
@@ -354,6 +364,7 @@ namespace Enterprise.Tests
                 Assert.Empty(Query("SELECT ID FROM " + table + " WHERE VoucherBatchID=@p0", id).Rows);
         }
 
+        // PU-11
         [Fact]
         public void DeleteBill_RemovesTheBatchFromTheInterfaceTables()
         {
@@ -397,6 +408,7 @@ namespace Enterprise.Tests
             Assert.Equal("1", (string)StubNcErp.NcCwInterface.Bills.Single(b => b.BatchNo == g2).Main["zyx18"]);
         }
 
+        // PU-12
         [Fact]
         public void Export_WritesOneUfidaVoucherPerVoucherNumber_WithItsEntries()
         {
@@ -430,6 +442,7 @@ namespace Enterprise.Tests
             Assert.Null(System.Web.HttpContext.Current.Session["FileHandler"]);
         }
 
+        // PU-18
         [Fact]
         public void GetQueryBrasaVioVoucher_AsksTheUfServicesLoadedByClassName()
         {
@@ -447,6 +460,7 @@ namespace Enterprise.Tests
             Assert.Null(export.GetQueryBrasaVioVoucher(7, "991", "", ""));
         }
 
+        // PU-17
         [Fact]
         public void GetNCData_ReturnsTheCompanysMappedRecords()
         {
@@ -457,6 +471,133 @@ namespace Enterprise.Tests
 
             Assert.Equal(new[] { "PKD900" }, hits.Select(h => h.pk));
             Assert.Empty(ExportUFIDAForWygl.GetNCData(2, "ORG9", "财务"));
+        }
+
+        static long NewProject()
+        {
+            Exec("INSERT INTO CRM_HouseInfo (HouseName,ResKind,IsDataSyncToCW,IsSquareTypeID,IsPushBill) VALUES ('推送项目',1,1,0,1)");
+            return Convert.ToInt64(Query("SELECT MAX(ID) FROM CRM_HouseInfo WHERE HouseName='推送项目'").Rows[0][0]);
+        }
+
+        // PU-1, PU-2: the scheduler's run over every database of the partition list (90100585); each database's bills come
+        // from procedures Charge_API_Push{Collection,Payment,Receivable}BillService, which the stand-in has not: nothing is sent, 0
+        [Fact]
+        public void ScheduledPushes_ReportFailure_WhenNoDatabaseCanBuildItsBills()
+        {
+            long house = NewProject();
+            DataSource.Execute("DELETE FROM System_ParamValue WHERE ParamTypeID='90100585' AND ParamValueID <> 1");
+            Param("90100585", "3", ConfigurationManager.AppSettings["ConnectionString"]);
+            try
+            {
+                var push = new PushBill();
+                Assert.Equal(0, push.PushCollectionlist());
+                Assert.Equal(0, push.PushPaymentlist());
+                Assert.Equal(0, push.PushReceivablelist());
+            }
+            finally
+            {
+                DataSource.Execute("DELETE FROM System_ParamValue WHERE ParamTypeID='90100585' AND ParamValueID='3'");
+                DataSource.Execute("DELETE FROM CRM_HouseInfo WHERE ID=" + house);
+            }
+        }
+
+        // PU-3: one precinct, one day or a day range; the bill procedures are missing on the stand-in: "0" (nothing pushed)
+        [Fact]
+        public void PushPerPrecinctAndDay_SendsNothingWithoutTheBillProcedures()
+        {
+            long house = NewProject();
+            var push = new PushBill();
+            Assert.Equal("0", push.PushCollection(house, "2026-12-01"));
+            Assert.Equal("0", push.PushPayment(house, "2026-12-01", "2026-12-03"));
+            Assert.Equal("0", push.PushReceivable(house, "2026-12-01", "2026-12-02"));
+            DataSource.Execute("DELETE FROM CRM_HouseInfo WHERE ID=" + house);
+        }
+
+        // PU-4: data preparation only, through the same procedures: none answers a table, so "0" (nothing prepared)
+        [Fact]
+        public void PreparePushData_ReportsNothingPrepared_WithoutTheProcedures()
+        {
+            long house = NewProject();
+            var push = new PushBill();
+            Assert.Equal("0", push.PreCollection(house, "2026-12-01"));
+            Assert.Equal("0", push.PrePayment(house, "2026-12-01"));
+            Assert.Equal("0", push.PreReceivable(house, "2026-12-01", "2026-12-02"));
+            Assert.Equal("0", push.PreDiscount(house, "2026-12-01"));
+            DataSource.Execute("DELETE FROM CRM_HouseInfo WHERE ID=" + house);
+        }
+
+        // PU-5: bills chosen by id: each is marked syncing, then procedure Charge_API_GetBillService (missing) gives no data;
+        // all three report "1" once the id loop has run, whatever each bill gave
+        [Fact]
+        public void PushByIdList_MarksTheBillSyncing_AndReportsTheRunDone()
+        {
+            string guid = Batch();
+            Exec("INSERT INTO Wygl_Charge_CW_Interface_Main (VoucherBatchGuid) VALUES (@p0)", guid);
+            string id = Query("SELECT ID FROM Wygl_Charge_CW_Interface_Main WHERE VoucherBatchGuid=@p0", guid).Rows[0][0].ToString();
+            var push = new PushBill();
+
+            Assert.Equal("1", push.PushCollection2(id));
+            Assert.Equal("1", push.PushPayment2(id));
+            Assert.Equal("1", push.PushReceivable2(id));
+            Assert.Equal("同步中", Query("SELECT ReceiveID FROM Wygl_Charge_CW_Interface_Main WHERE ID=@p0", long.Parse(id)).Rows[0][0]);
+        }
+
+        // PU-8: a rollback waiting in System_NcReturnLog is never posted (the reply read is always ""): -100, the row stays unsent
+        [Fact]
+        public void SubmitReturnToNCCW_FailsForAWaitingRollback_AndLeavesItUnsent()
+        {
+            string batch = Batch();
+            var push = new PushBill();
+            Assert.Equal(100, push.SubmitReturnToNCCW(batch, "1").Code);
+            Exec("INSERT INTO System_NcReturnLog (DocNo,BillType,ReDetails,RePerson,ReNature,ReTime,StepReason,IsPushed) VALUES (@p0,'1','退回','王五','驳回',@p1,'金额不符',0)", batch, DateTime.Now);
+
+            Assert.Equal(-100, push.SubmitReturnToNCCW(batch, "1").Code);
+            Assert.Equal(0L, Convert.ToInt64(Query("SELECT IsPushed FROM System_NcReturnLog WHERE DocNo=@p0", batch).Rows[0][0]));
+        }
+
+        // PU-9: the bill-service log lives in procedure Charge_API_GetBillServiceLog (missing); GetParamValue reads the main database
+        [Fact]
+        public void BillServiceLog_ReportsTheMissingProcedure_AndGetParamValueReadsTheMainDatabase()
+        {
+            var push = new PushBill();
+            Assert.True(push.AddLog(Batch(), 1, 7, "退回") < 0);
+            Assert.Empty(push.GetLog(1, "2026-12-01", "2026-12-31", 10, 1, 1).Tables);
+            Param("303534199", "1", " NC01 ");
+            Assert.Equal("NC01", push.GetParamValue(303534199, 1));
+            Assert.Equal("", push.GetParamValue(303534199, 2));
+        }
+
+        // PU-13: voucher generation calls Charge_UFIDA_ChargePaid_HX, or _JW when param 30320004/6 is 1; the stand-in has neither
+        [Fact]
+        public void DoVoucher_HX_ReturnsTheFailureOfTheHxOrJwProcedure()
+        {
+            var ht = new System.Collections.Hashtable { { "PrecinctID", 1 }, { "ChargeType", 1 }, { "PaidBeginDate", "2026-12-01" }, { "PaidEndDate", "2026-12-31" } };
+            var export = new ExportUFIDAForWygl();
+            try
+            {
+                Param("30320004", "6", "0");
+                ReturnCode rc = export.DoVoucher_HX(ht);
+                Assert.True(rc.Code < 0);
+                Assert.Contains("Could not find stored procedure 'Charge_UFIDA_ChargePaid_HX'", rc.Summary);
+                Param("30320004", "6", "1");
+                Assert.Contains("Could not find stored procedure 'Charge_UFIDA_ChargePaid_JW'", export.DoVoucher_HX(ht).Summary);
+            }
+            finally { DataSource.Execute("DELETE FROM System_ParamValue WHERE ParamTypeID='30320004' AND ParamValueID='6'"); }
+        }
+
+        // PU-19: the discount kinds offered are params 30350016 with value 1 or 2, in OrderId order; the day-closing check
+        // (procedure Charge_DayClosing_CheckBill, missing) gives no message
+        [Fact]
+        public void GetDisCountSelect_OffersOnlyTheTwoDiscountKinds()
+        {
+            DataSource.Execute("DELETE FROM System_ParamValue WHERE ParamTypeID='30350016'");
+            Exec("INSERT INTO System_ParamValue (ParamTypeID,ParamValueID,ParamValue,ParamValueName,OrderId) VALUES ('30350016',1,'2','按比例',2),('30350016',2,'1','按金额',1),('30350016',3,'3','其他',0)");
+            var export = new ExportUFIDAForWygl();
+
+            DataTable kinds = export.GetDisCountSelect();
+
+            Assert.Equal(new[] { "按金额", "按比例" }, kinds.Rows.Cast<DataRow>().Select(r => (string)r["ParamValueName"]));
+            Assert.Equal("", export.DayClosingCheckBill("s1", 1));
         }
     }
 }
