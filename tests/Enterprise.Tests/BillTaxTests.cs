@@ -380,6 +380,40 @@ namespace Enterprise.Tests
             Assert.Contains("Charge_Bill_TaxDelete", rc.Summary);
         }
 
+        // TX-20: number, links and titles are written to the bill of that type, number and code only; a partition
+        // number with no connection configured stops the update with an error.
+        [Fact]
+        public void InvoiceLinksAreWrittenToTheMatchingBill()
+        {
+            string num = Serial().Substring(0, 8);
+            Exec("insert into Bill_BillUsed (BillType, BillNum, BillCode, BillTitle) values ('DZ', @p0, '144031900111', '旧')", num);
+            Exec("insert into Bill_BillUsed (BillType, BillNum, BillCode, BillTitle) values ('DZ', @p0, '144031900222', '旧')", num);
+
+            new BillTax().UpdateCodeJPG(num, "144031900111", "DZ", "", "http://x/a.jpg", "http://x/a.pdf", "刘一", "刘二");
+
+            DataTable rows = Query("select BillCode, BillTitle, NewBillTitle, BillJPGUrl, BillPDFUrl from Bill_BillUsed where BillNum=@p0 order by BillCode", num);
+            Assert.Equal("刘一", rows.Rows[0]["BillTitle"]);
+            Assert.Equal("刘二", rows.Rows[0]["NewBillTitle"]);
+            Assert.Equal("http://x/a.jpg", rows.Rows[0]["BillJPGUrl"]);
+            Assert.Equal("http://x/a.pdf", rows.Rows[0]["BillPDFUrl"]);
+            Assert.Equal("旧", rows.Rows[1]["BillTitle"]);
+            var ex = Assert.Throws<Exception>(() => new BillTax().UpdateCodeJPG(num, "144031900111", "DZ", "", "", "", "", "", 987654));
+            Assert.Equal("参数[分区数据库编号]未找到对应的分区数据库链接", ex.Message);
+        }
+
+        // TX-14: the FJ XML path (no caller) goes on without lines when the lines procedure is missing, and a reply that
+        // is not the platform's XML ends as -200 with that reply and nothing saved.
+        [Fact]
+        public void FjPathReportsAnUnreadableReply()
+        {
+            string serial = Serial();
+
+            DZFPResponse r = Buyer().PostDZFPBillInfoFJ(serial, "黄一", "", "", "S" + serial, 0);
+
+            Assert.Equal(-200, r.ReturnCode);
+            Assert.Equal(0, Query("select ID from Bill_DzBillInfo where OrderNo=@p0", serial).Rows.Count);
+        }
+
         // TX-21: a reversal's reference to its source order is saved and found again by order number.
         [Fact]
         public void ReferenceOrderIsSavedAndFound()
