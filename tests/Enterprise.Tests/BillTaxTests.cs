@@ -401,8 +401,8 @@ namespace Enterprise.Tests
             Assert.Equal("参数[分区数据库编号]未找到对应的分区数据库链接", ex.Message);
         }
 
-        // TX-14: the FJ XML path (no caller) goes on without lines when the lines procedure is missing, and a reply that
-        // is not the platform's XML ends as -200 with that reply and nothing saved.
+        // TX-14: the FJ XML path (no caller) still posts when the lines procedure is missing; the service at setting
+        // 3035200605/5 (here CxfServerKp) cannot read the envelope, and its reply comes back raw as -200, nothing saved.
         [Fact]
         public void FjPathReportsAnUnreadableReply()
         {
@@ -411,6 +411,7 @@ namespace Enterprise.Tests
             DZFPResponse r = Buyer().PostDZFPBillInfoFJ(serial, "黄一", "", "", "S" + serial, 0);
 
             Assert.Equal(-200, r.ReturnCode);
+            Assert.Contains("报文解析失败", r.ReturnMsg);
             Assert.Equal(0, Query("select ID from Bill_DzBillInfo where OrderNo=@p0", serial).Rows.Count);
         }
 
