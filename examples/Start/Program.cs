@@ -1,0 +1,105 @@
+// The start: does the hosts' part (the SQL Server stand-in, a signed-in web session, the workflow engine's call of a
+// handler) and runs a few jobs of each part through the project's classes, printing what they return.
+using System;
+using System.Collections.Generic;
+using System.Configuration;
+using System.Data;
+using System.IO;
+using System.Reflection;
+using System.Text;
+using System.Web;
+using System.Web.Configuration;
+using System.Web.SessionState;
+using BelleRia;
+using BelleRia.Ado;
+using BelleRia.Base;
+using Stubs.SqlServer;
+
+namespace Start
+{
+    public static class Program
+    {
+        public static void Main()
+        {
+            Console.OutputEncoding = new UTF8Encoding(false);
+            // GenNum reads Server.config from the current directory: the program's own, as the host runs it.
+            Environment.CurrentDirectory = AppDomain.CurrentDomain.BaseDirectory;
+            var server = new TdsServer(int.Parse(ConfigurationManager.AppSettings["SqlServerPort"]), FindSchema());
+            server.Start();
+            try
+            {
+                SignIn(1001, "张伟", "zhang.wei");
+                Framework();
+            }
+            finally
+            {
+                server.Stop();
+            }
+        }
+
+        static void Framework()
+        {
+            Console.WriteLine("== BelleRia ==");
+            Exec("insert into System_Users (UserID,CompanyID,Account,UserName,Password,UserStatus,MobilePhone) values (1001,1,'zhang.wei','张伟',@P,1,'13900001001')",
+                "@P", Util.Encode("Lm4kQ8rt"));
+            Exec("insert into System_UserPermission (UserID) values (1001)");
+            string month = DateTime.Now.ToString("yyyyMM");
+            Exec("insert into BPM_投诉处理单 (WorkOrderID,CustomerRoomID,CreateDate) values (@W,30101,@D)", "@W", month + "000006", "@D", DateTime.Now.AddDays(-1));
+            Exec("insert into BPM_投诉处理单 (WorkOrderID,CustomerRoomID,CreateDate) values (@W,30101,@D)", "@W", month + "000007", "@D", DateTime.Now);
+
+            SystemUsers users = new SystemUsers();
+            Print("CheckPass(\"Hx7mP2kd\")", users.CheckPass("Hx7mP2kd"));
+            Print("CheckPass(\"Qwe7Rp5m\")", users.CheckPass("Qwe7Rp5m"));
+            Print("UpdatePassWord(\"Lm4kQ8rt\", \"Hx7mP2kd\")", new SystemUsers().UpdatePassWord("Lm4kQ8rt", "Hx7mP2kd"));
+            DataTable user = new SystemUsers().UpdateByWygl(new Dictionary<string, string> { { "account", "zhang.wei" }, { "companyid", "1" }, { "username", "张伟(客服)" } });
+            Console.WriteLine("UpdateByWygl zhang.wei -> UserID={0} UserName={1}", user.Rows[0]["UserID"], user.Rows[0]["UserName"]);
+            Console.WriteLine("findUser(\"1001\") Password = Encode(\"Hx7mP2kd\"): {0}", new SystemUsers().findUser("1001").Rows[0]["Password"].Equals(Util.Encode("Hx7mP2kd")));
+            Console.WriteLine("GenNum.GetWorkOrderID() = {0}", new GenNum().GetWorkOrderID());
+            Console.WriteLine("GenNum.GetComplaintsCountByHouseID(\"30101\") = {0}", GenNum.GetComplaintsCountByHouseID("30101"));
+        }
+
+        static void Print(string job, ReturnCode rc)
+        {
+            Console.WriteLine("{0} -> {1} {2}", job, rc.Code, rc.Summary);
+        }
+
+        static void Exec(string sql, params object[] nameValues)
+        {
+            ParameterList pl = new ParameterList();
+            for (int i = 0; i < nameValues.Length; i += 2) pl.addParameter((string)nameValues[i], nameValues[i + 1]);
+            ReturnCode rc = DataSource.Execute(sql, pl);
+            if (rc.Code < 0) throw new InvalidOperationException(sql + ": " + rc.Summary);
+        }
+
+        static string FindSchema()
+        {
+            for (var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory); dir != null; dir = dir.Parent)
+            {
+                string path = Path.Combine(dir.FullName, "db", "schema.sql");
+                if (File.Exists(path)) return path;
+            }
+            throw new FileNotFoundException("db/schema.sql not found above " + AppDomain.CurrentDomain.BaseDirectory);
+        }
+
+        // The web front end's part: a request of a signed-in user with the session the framework reads. Mono's System.Web,
+        // once started outside a web server, sends every ConfigurationManager read to web.config files that don't exist
+        // here, so the program's own settings are put back.
+        static void SignIn(long userId, string userName, string account)
+        {
+            const BindingFlags Static = BindingFlags.Static | BindingFlags.NonPublic;
+            FieldInfo system = typeof(ConfigurationManager).GetField("configSystem", Static);
+            object saved = system == null ? null : system.GetValue(null);
+            HttpContext ctx = new HttpContext(new HttpRequest("", "http://localhost/CallData.aspx", ""), new HttpResponse(new StringWriter()));
+            if (saved != null) system.SetValue(null, saved);
+            FieldInfo old = typeof(WebConfigurationManager).GetField("oldConfig", Static);
+            FieldInfo settings = typeof(ConfigurationSettings).GetField("config", Static);
+            if (old != null && settings != null && old.GetValue(null) != null) settings.SetValue(null, old.GetValue(null));
+            SessionStateUtility.AddHttpSessionStateToContext(ctx, new HttpSessionStateContainer("start", new SessionStateItemCollection(),
+                new HttpStaticObjectsCollection(), 20, true, HttpCookieMode.UseUri, SessionStateMode.InProc, false));
+            ctx.Session["UserID"] = userId;
+            ctx.Session["UserName"] = userName;
+            ctx.Session["Account"] = account;
+            HttpContext.Current = ctx;
+        }
+    }
+}
