@@ -4,15 +4,18 @@ using System;
 using System.Collections.Generic;
 using System.Configuration;
 using System.Data;
+using System.Data.SqlClient;
 using System.IO;
 using System.Reflection;
 using System.Text;
 using System.Web;
 using System.Web.Configuration;
 using System.Web.SessionState;
+using System.Xml;
 using BelleRia;
 using BelleRia.Ado;
 using BelleRia.Base;
+using PrideNex.Process;
 using Stubs.SqlServer;
 
 namespace Start
@@ -30,9 +33,11 @@ namespace Start
             {
                 SignIn(1001, "张伟", "zhang.wei");
                 Framework();
+                Workflow();
             }
             finally
             {
+                SqlConnection.ClearAllPools();
                 server.Stop();
             }
         }
@@ -58,6 +63,22 @@ namespace Start
             Console.WriteLine("GenNum.GetComplaintsCountByHouseID(\"30101\") = {0}", GenNum.GetComplaintsCountByHouseID("30101"));
         }
 
+        // The workflow engine's part: it constructs the process's handler with the task id and calls the event's member.
+        static void Workflow()
+        {
+            Console.WriteLine("== PrideNex ==");
+            Exec("insert into Wygl_Equip_MaintainPlanPrimary (ID,IsAudit) values (501,0)");
+            XmlDocument form = new XmlDocument();
+            form.LoadXml("<XForm><FormData><BPM_LC_设施设备维保计划审核><PlanID>501</PlanID></BPM_LC_设施设备维保计划审核></FormData></XForm>");
+            Func<string> plan = () => { DataRow r = Query("select IsAudit,CheckTaskID from Wygl_Equip_MaintainPlanPrimary where ID=501").Rows[0]; return "IsAudit=" + r[0] + " CheckTaskID=" + r[1]; };
+
+            MaintainPlanPrimaryCheck handler = new MaintainPlanPrimaryCheck(7001);
+            Console.WriteLine("MaintainPlanPrimaryCheck(7001).DoCustomBusiness(start step) -> \"{0}\", plan 501 {1}", handler.DoCustomBusiness("7001", "", "Post", "0", form, "0"), plan());
+            Console.WriteLine("MaintainPlanPrimaryCheck(7001).Reject(true) -> \"{0}\", plan 501 {1}", handler.Reject(true), plan());
+            Console.WriteLine("MaintainPlanPrimaryCheck(7001).Continue(true) -> \"{0}\", plan 501 {1}", handler.Continue(true), plan());
+            Console.WriteLine("MaintainPlanPrimaryCheck(7001).DoCustomBusiness(last step) -> \"{0}\", plan 501 {1}", handler.DoCustomBusiness("7001", "3", "Post", "1", form, "0"), plan());
+        }
+
         static void Print(string job, ReturnCode rc)
         {
             Console.WriteLine("{0} -> {1} {2}", job, rc.Code, rc.Summary);
@@ -69,6 +90,13 @@ namespace Start
             for (int i = 0; i < nameValues.Length; i += 2) pl.addParameter((string)nameValues[i], nameValues[i + 1]);
             ReturnCode rc = DataSource.Execute(sql, pl);
             if (rc.Code < 0) throw new InvalidOperationException(sql + ": " + rc.Summary);
+        }
+
+        static DataTable Query(string sql)
+        {
+            DataTable dt = new DataTable();
+            DataSource.Query(sql, null, dt);
+            return dt;
         }
 
         static string FindSchema()
