@@ -47,10 +47,7 @@ CREATE TABLE BPM_物品领用单的流程 (TaskID INT, StoreHouseBillID BIGINT, 
 CREATE TABLE BPM_标准_物料申购审核 (TaskID INT, RecordID BIGINT, IsEditMaterial VARCHAR(1), Number NVARCHAR(50), 备注 NVARCHAR(500), 合计金额 DECIMAL(18,2));
 -- Business tables the handlers change
 CREATE TABLE Sales_ManagerMonthOpLog (ID BIGINT IDENTITY(1,1), UserID BIGINT, TaskID INT, OpDate DATETIME);
-CREATE TABLE Wygl_Equip_MaintainPlanPrimary (ID BIGINT, IsAudit INT, CheckTaskID INT, AuditDate VARCHAR(50));
-CREATE TABLE SH_StoreHouseBill (ID BIGINT, StoreHouseID BIGINT, TaskID VARCHAR(50), TaskCheckStatus INT, IsCheck INT, CheckUserID VARCHAR(50), CheckDate DATETIME, DrawUserID BIGINT, DrawUName NVARCHAR(100), DrawDepartmentID VARCHAR(100), CostDeparmetID VARCHAR(100), InOutOpdate VARCHAR(10));
-CREATE TABLE SH_StoreHouseBillDetail (ID BIGINT, StoreHouseBillID BIGINT, MaterialID BIGINT, Amount DECIMAL(18,4), FromDetialID BIGINT, BatchNo VARCHAR(100));
-CREATE TABLE SH_MaterialBalance (StoreHouseID BIGINT, MaterialID BIGINT, BatchNo VARCHAR(100), FreezeAmount DECIMAL(18,4));
+CREATE TABLE Wygl_Equip_MaintainPlanPrimary (ID BIGINT IDENTITY(1,1), IsAudit INT, CheckTaskID INT, AuditDate VARCHAR(50));
 CREATE TABLE SH_MaterialApplyBuyBill (ID BIGINT, TaskID INT, IsCheck INT, CheckDate DATETIME, CheckerID BIGINT, ApproveDate DATETIME, ApproveResult INT, ApproverID BIGINT, BudgetPlanID NVARCHAR(50), BudgetPlanName NVARCHAR(100), BudgetItemCode NVARCHAR(50), BudgetItemName NVARCHAR(100));
 CREATE TABLE SH_MaterialApplyBuyBillDetail (ID BIGINT, MaterialApplyBuyBillID BIGINT, Price DECIMAL(18,4), CheckPrice DECIMAL(18,4));
 CREATE TABLE Wygl_BPM_ShouldChargeDiscount (TaskID INT, DBID INT);
@@ -65,6 +62,46 @@ CREATE TABLE Fin_ForeignBudgetFrozen (ForeignID NVARCHAR(50), PlanID NVARCHAR(50
 
 
 -- == StoreHouse ==
+CREATE TABLE SH_StoreHouse (ID bigint IDENTITY(1,1), StoreHouseCode varchar(50), StoreHouseName nvarchar(200), DepartmentID varchar(16),
+  ManagerUserID bigint, SHManageUserID bigint, ServiceDepartmentID varchar(2000), IsAutoSyncNc int, NCProjectCode varchar(50), NCProjectName nvarchar(200),
+  FinanceCompany varchar(50), Status int);
+CREATE TABLE System_MonthClosing (ID bigint IDENTITY(1,1), DepartmentID varchar(16), ClosingType varchar(10), ClosingYear int, ClosingMonth int,
+  IsClosing int, UpdateUserID bigint, UpdateDate datetime);
+CREATE TABLE SH_MaterialClass (ID bigint IDENTITY(1,1), Code varchar(50), ClassName nvarchar(200), ParentID bigint, LayerID int, AncestorID varchar(1000),
+  AncestorName nvarchar(2000), OrderID int, BusinessLineType varchar(50), BudgetSubjects varchar(200), Remark nvarchar(500), CreateUserID bigint,
+  UpdateUserID bigint, CreateDate datetime DEFAULT CURRENT_TIMESTAMP, UpdateDate datetime);
+CREATE TABLE SH_MaterialCostCheckItemClass (ID bigint IDENTITY(1,1), Code varchar(50), ClassName nvarchar(200), FullClassName nvarchar(1000), ParentID bigint,
+  LayerID int, OrderID int, AncestorID varchar(1000), Remark nvarchar(500));
+CREATE TABLE SH_MaterialCostCheckItem (ID bigint IDENTITY(1,1), ItemCode varchar(50), ItemName nvarchar(200), ClassID bigint);
+CREATE TABLE SH_Material (ID bigint IDENTITY(1,1), MaterialCode varchar(50), MaterialName nvarchar(200), MaterialClassID bigint, Spec nvarchar(200),
+  Unit nvarchar(50), CostArithmetic varchar(20), RefPrice decimal(18,4), MaterialType varchar(20), AmountLow decimal(18,4), AmountHigh decimal(18,4),
+  MaterialBarCode varchar(100), FileID varchar(50), Brand nvarchar(100), Package varchar(50), MinOrder varchar(50), IsDisable int, ischeck int,
+  MaterialCategory int, ApplyRange varchar(200), ECommerceID varchar(50), OtherMaterialCode varchar(50), SupplierFlag varchar(20), FileURL nvarchar(500),
+  Remark nvarchar(500), CreateUserID bigint, UpdateUserID bigint, CreateDate datetime DEFAULT CURRENT_TIMESTAMP, UpdateDate datetime);
+CREATE TABLE SH_StoreHouseBill (ID bigint IDENTITY(1,1), BillNo varchar(50), BuyBillID bigint, MaterialBuyBillID bigint, StoreHouseID bigint,
+  InStoreHouseID bigint, InOutOpdate datetime, BusinessFlag varchar(10), InOutUserID bigint, DrawUserID bigint, DrawDepartmentID varchar(16),
+  PurveyID bigint, PurveyCompanyName nvarchar(200), IsRed int, IsEstimated int, IsCheck int, CheckUserID bigint, CheckDate datetime,
+  TaskCheckStatus int, TaskID bigint, InvoiceNo varchar(50), BillType varchar(20), ManuBillNo varchar(50), ArrivalBillID bigint, FileID bigint,
+  RelateDepartmentID varchar(16), BuyBillNo varchar(50), Remark nvarchar(500), CreateUserID bigint, UpdateUserID bigint,
+  CreateDate datetime DEFAULT CURRENT_TIMESTAMP, UpdateDate datetime, NCSyncStatus int, FSUploadStatus int, PushNCBillNo varchar(50), FromBillId bigint,
+  NCBusinessClassCode varchar(50), NCBusinessDetailCode varchar(50), NCService nvarchar(200), NCCostDeparmetName nvarchar(200), CostDeparmetID varchar(16),
+  DrawUName nvarchar(100));
+CREATE TABLE SH_StoreHouseBillDetail (ID bigint IDENTITY(1,1), StoreHouseBillID bigint, OrderID int, MaterialID bigint, BatchNo varchar(50),
+  Price decimal(18,6), Amount decimal(18,4), Balance decimal(18,4), NoTaxAmount decimal(18,4), TaxRate varchar(20), NoTaxPrice decimal(18,6),
+  MaterialCategory int, FromDetialID bigint, BackflushDetailId bigint, JCOrderNo varchar(50), AssetCode varchar(50), MaterialCategoryS int, MaterialRemark nvarchar(500),
+  Remark nvarchar(500), UpdateUserID bigint);
+CREATE TABLE SH_MaterialBalance (ID bigint IDENTITY(1,1), MaterialID bigint, StoreHouseID bigint, BatchNo varchar(50), Amount decimal(18,4),
+  FreezeAmount decimal(18,4) DEFAULT 0, Balance decimal(18,4), Price decimal(18,6), MaterialCategory int, UpdateUserID bigint, UpdateDate datetime);
+CREATE TABLE SH_Material_Returned (ID bigint IDENTITY(1,1), ReturnBillNo varchar(50), IsCheck int, NCSyncStatus int);
+CREATE TABLE SH_Material_Returned_Detail (ID bigint IDENTITY(1,1), ReturnedID bigint, StoreHouseBillDetailID bigint, Amount decimal(18,4));
+CREATE TABLE SH_InterfaceLog (ID bigint IDENTITY(1,1), BillID bigint, BillNo varchar(100), BillType int, BillTypeName varchar(100), InterfaceType int,
+  InterfaceTypeName nvarchar(50), RequestURL varchar(500), RequestTime datetime, RequestMsg ntext, ResponseTime datetime, ResponseMsg ntext, IsSuccess int,
+  IsRepushed int DEFAULT 0, CreateTime datetime DEFAULT CURRENT_TIMESTAMP);
+CREATE TABLE SH_NCSyncLog (ID bigint IDENTITY(1,1), BillID bigint, BillDetailIDs varchar(4000), StoreHouseID bigint, BillNo varchar(50), PushBillNo varchar(50),
+  BillType varchar(50), URL varchar(500), XMLData ntext, ReturnData ntext, IsSuccess int, ReturnMessage nvarchar(2000), ReturnErrorCode varchar(50),
+  CreateUserID bigint, CreateTime varchar(50));
+CREATE TABLE SH_GeneratePDF (ID bigint IDENTITY(1,1), NcFileID bigint, BillID bigint, BillNo varchar(50), BillType int, FileName nvarchar(200), AbsUrl nvarchar(1000));
+CREATE TABLE System_MobileTokenKey (UserID varchar(50), UserIDMac varchar(100), NWExID varchar(500), KeyTime datetime);
 
 
 -- == Tenement, House, HR, Quality, Survey ==
@@ -81,3 +118,56 @@ CREATE TABLE Fin_ForeignBudgetFrozen (ForeignID NVARCHAR(50), PlanID NVARCHAR(50
 
 -- == Charging ==
 
+CREATE TABLE Wygl_Charge_Orders (ID bigint IDENTITY(1,1), OrderNo varchar(200), OrderAmount decimal(18,2), PrecinctShortName nvarchar(200), UserID bigint,
+  SquareTypeID varchar(20), OrderStatus int, OrderType int);
+CREATE TABLE Wygl_Charge_Alipay (ID bigint IDENTITY(1,1), OrderID bigint);
+CREATE TABLE Wygl_Charge_AlipayRelation (ID bigint IDENTITY(1,1), AlipayID bigint, ChargePaymentID bigint);
+CREATE TABLE CRM_HouseInfo (ID bigint IDENTITY(1,1), ParentID bigint, AncestorID varchar(500), HouseName nvarchar(200), HouseShortName nvarchar(200),
+  ResID varchar(50), ResName nvarchar(100), OrderStr varchar(200), OrderID int);
+CREATE TABLE Wygl_Tenement_CustomerInfo (ID bigint IDENTITY(1,1), CustomerName nvarchar(100), HouseID bigint, SubCustomerInfoID bigint);
+CREATE TABLE Wygl_Charge_ChargeItem (ID bigint IDENTITY(1,1), ChargeItemName nvarchar(100), ChargeItemTypeID varchar(10));
+CREATE TABLE Wygl_Charge_ChargeStandard (ID bigint IDENTITY(1,1), ChargeItemID bigint, ChargeName nvarchar(100));
+CREATE TABLE Wygl_Charge_CustomerChargeDetail (ID bigint IDENTITY(1,1), HouseID bigint, CustomerID bigint, ChargeID bigint, ChargeItemID bigint, MeterID bigint,
+  IsPaid int, IsCheck int, IsPush int, CalcStartDate datetime, CalcEndDate datetime, ShouldChargeDate datetime, ActualChargeSum decimal(18,2),
+  PaidChargeSum decimal(18,2), FrozenChargeSum decimal(18,2), DelaySum decimal(18,2), DelayDiscount decimal(18,2), DelayPaidSum decimal(18,2),
+  Discount decimal(18,2), Amount decimal(18,4), Price decimal(18,4), CheckUserID bigint, CheckDate datetime, ChargeSource varchar(50));
+CREATE TABLE Wygl_Charge_HouseChargeStandard (ID bigint IDENTITY(1,1), HouseID bigint, ChargeID bigint, MeterID bigint, BeginDate datetime, EndDate datetime,
+  Remark nvarchar(500));
+CREATE TABLE Wygl_Charge_HouseMeter (ID bigint IDENTITY(1,1), MeterID varchar(100), MeterTypeID int, HouseID bigint, ChargeID bigint, ChargeID2 bigint,
+  ChargeID3 bigint, ChargeID4 bigint, InstallDate datetime, BaseDate datetime, Specification nvarchar(100), Position nvarchar(100), Dynameter decimal(18,4),
+  BaseDegree decimal(18,4), MaxDegree decimal(18,4), MeterKindID int, IsUsing int, Remark nvarchar(500), OrderID int, MeterName nvarchar(100),
+  LineName nvarchar(100), HouseholdsNumber nvarchar(100), LicenseNumber nvarchar(100), MenuType varchar(10), PrimaryMeterID bigint, RefMeterID bigint);
+CREATE TABLE Wygl_Equip_HouseMeter (ID bigint IDENTITY(1,1), MeterID varchar(100), MeterTypeID int, HouseID bigint, ChargeID bigint, ChargeID2 bigint,
+  ChargeID3 bigint, InstallDate datetime, BaseDate datetime, Specification nvarchar(100), Position nvarchar(100), Dynameter decimal(18,4),
+  BaseDegree decimal(18,4), MaxDegree decimal(18,4), MeterKindID int, IsUsing int, Remark nvarchar(500), OrderID int, MeterName nvarchar(100),
+  LineName nvarchar(100), HouseholdsNumber nvarchar(100), LicenseNumber nvarchar(100), MenuType varchar(10), PrimaryMeterID bigint, RefMeterID bigint);
+CREATE TABLE Bill_BillInfo (ID bigint IDENTITY(1,1), BatchName nvarchar(200), BuyDate datetime, FromCompany nvarchar(200), UserID bigint, IsCalcTax int,
+  BillCode varchar(100));
+CREATE TABLE Bill_BillInfoDetail (ID bigint IDENTITY(1,1), BillID bigint, BillDetailName nvarchar(200), BillType varchar(10), FromNum varchar(40),
+  ToNum varchar(40), PreNum int, BillCode varchar(100), CheckedNum int, CNPrefix varchar(20), IsDraw int, UserID bigint, PageBalance int);
+CREATE TABLE Bill_BillUsed (ID bigint IDENTITY(1,1), BillDetailID bigint, BillType varchar(10), BillNum varchar(100), BillCode varchar(100),
+  BillTitle nvarchar(1000), UsedDate datetime, BillFund decimal(18,2), Remark nvarchar(1000), IsUsed int, IsCheck int, CheckUserID bigint, CheckDate datetime,
+  DealUserID bigint, OpDate datetime, IsDestroy int, DestroyDate datetime, DestroyUserID varchar(100), BatchDestoryId int, CustomerID bigint,
+  HouseList nvarchar(1000), IsChange int, ChangeDate datetime, ChangeUserID bigint, IsDayClosing int);
+CREATE TABLE Bill_BillUsedDetail (ID bigint IDENTITY(1,1), BillUsedID bigint, Content nvarchar(1000), Amount varchar(100), Price varchar(100),
+  BillFund decimal(18,2), HouseID bigint);
+CREATE TABLE Bill_BillDetailBusiness (ID bigint IDENTITY(1,1), BillDetailID bigint, TableName varchar(100), BusinessID bigint);
+CREATE TABLE Wygl_Charge_ChargePayment (ID bigint IDENTITY(1,1), IsClosing int, IsDayClosing int, IsCanceled int, SubjectCode varchar(20),
+  IsEnterAccount int);
+CREATE TABLE Wygl_Charge_PrePaymentDetail (ID bigint IDENTITY(1,1), IsClosing int, IsDayClosing int, IsCanceled int, SubjectCode varchar(20));
+CREATE TABLE Wygl_Charge_ChargeDepositDetail (ID bigint IDENTITY(1,1), IsClosing int, IsDayClosing int, IsCanceled int, SubjectCode varchar(20));
+CREATE TABLE Card_CustomerCardDetail (ID bigint IDENTITY(1,1), IsClosing int, IsDayClosing int, IsCanceled int, SubjectCode varchar(20));
+CREATE TABLE Wygl_Charge_PreShouldPayment (ID bigint IDENTITY(1,1), CustomerID bigint, HouseID bigint, ChargeItemID int, CalcStartDate varchar(20),
+  CalcEndDate varchar(20), ShouldPaid decimal(18,2), PaidChargeSum decimal(18,2), IsPaid int, IsUse int, ChargeSource varchar(50), Remark nvarchar(1000),
+  UserID bigint, PrecinctID bigint, UpdateTime datetime, PaidDate datetime);
+CREATE TABLE Wygl_Charge_PreShouldPayOpLog (ID bigint IDENTITY(1,1), HouseID bigint, Summary nvarchar(1000), UserID bigint, CreateTime datetime,
+  PreShouldPayID bigint);
+CREATE TABLE Wygl_Equip_MaintainPlan (ID bigint IDENTITY(1,1), PrimaryPlanID bigint, EquipID bigint, EquipStatus int, FinishStatus int, Status int,
+  UnusualFinishReason nvarchar(500));
+CREATE TABLE Wygl_Equip_Equip (ID bigint IDENTITY(1,1), EquipName nvarchar(200), EquipID varchar(50));
+CREATE TABLE Wygl_Equip_Maintenance (ID bigint IDENTITY(1,1), PlanID bigint, CheckContent nvarchar(1000), CheckDate datetime, CheckUserID bigint,
+  CheckUserName nvarchar(100), MaintainContent nvarchar(1000), MaintainCompanyID bigint, MaintainCompanyName nvarchar(200), MaintainUserName nvarchar(100),
+  MaintainUserID bigint, MaintainBeginDate datetime, MaintainEndDate datetime, ManHour varchar(20), MonitorContent nvarchar(1000), MonitorUserID bigint,
+  MonitorDate datetime, Attachment nvarchar(500), BatchNo varchar(50), FileID bigint, ReMark nvarchar(1000), IsReCheckPass int, FileID2 bigint);
+CREATE TABLE Sales_Bill_BillUsed (ID bigint IDENTITY(1,1), BillDetailID bigint, BillCode varchar(100));
+CREATE TABLE Bill_BillTaxDetail (ID bigint IDENTITY(1,1), BillUsedID bigint, BillCode varchar(100));

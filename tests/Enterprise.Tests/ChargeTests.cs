@@ -1,0 +1,323 @@
+using System;
+using System.Configuration;
+using System.Data;
+using BelleRia;
+using BelleRia.Base;
+using WyglClass.Charge;
+using Xunit;
+
+namespace Enterprise.Tests
+{
+    public class ChargeTests
+    {
+        const string PosKey = "ChargeTestPosKey";
+        static readonly object gate = new object();
+        static Stubs.PosGateway.PosGateway pos;
+
+        public ChargeTests()
+        {
+            TestHost.Start();
+            WebHost.SignIn(1, "tester", "tester");
+        }
+
+        static ReturnCode Exec(string sql, params object[] nameValues)
+        {
+            ParameterList pl = new ParameterList();
+            for (int i = 0; i < nameValues.Length; i += 2) pl.addParameter((string)nameValues[i], nameValues[i + 1]);
+            ReturnCode rc = DataSource.Execute(sql, pl);
+            Assert.True(rc.Code >= 0, rc.Summary);
+            return rc;
+        }
+
+        static DataTable Rows(string sql)
+        {
+            DataTable dt = new DataTable();
+            DataSource.Query(sql, null, dt);
+            return dt;
+        }
+
+        static void Param(string type, string id, string value)
+        {
+            Exec("delete from System_ParamValue where ParamTypeID=@T and ParamValueID=@I", "@T", type, "@I", id);
+            Exec("insert into System_ParamValue (ParamTypeID,ParamValueID,ParamValue) values (@T,@I,@V)", "@T", type, "@I", id, "@V", value);
+        }
+
+        /// <summary>The POS gateway stand-in, with params 3035151041/1 (URL) and /2 (AES key) pointing at it.</summary>
+        static Stubs.PosGateway.PosGateway Pos()
+        {
+            lock (gate)
+            {
+                if (pos == null)
+                {
+                    int port = int.Parse(ConfigurationManager.AppSettings["PosGatewayPort"]);
+                    pos = new Stubs.PosGateway.PosGateway(port, PosKey);
+                    pos.Start();
+                    AppDomain.CurrentDomain.DomainUnload += (s, e) => pos.Stop();
+                }
+                Param("3035151041", "1", "http://127.0.0.1:" + ConfigurationManager.AppSettings["PosGatewayPort"] + "/pos");
+                Param("3035151041", "2", PosKey);
+                return pos;
+            }
+        }
+
+        // CH-38: the order procedure is not in the stand-in, so no rows: the empty request still goes out and the gateway's refusal is "-1".
+        [Fact]
+        public void PayByPosWithoutOrderRowsIsRefusedByTheGateway()
+        {
+            var gw = Pos();
+            int before = gw.Calls.Count;
+            Assert.Equal("-1", new ChargePaymentByPosELRALOR().PayByPos("1,2", "1"));
+            Assert.Equal(before + 1, gw.Calls.Count);
+        }
+
+        // CH-39: refund = 5109ABC then 5109 for each order, amounts from Wygl_Charge_Orders.
+        [Fact]
+        public void ChargeRefundAppliesThenRefundsEachOrder()
+        {
+            var gw = Pos();
+            Exec("delete from Wygl_Charge_Orders where OrderNo like 'CT-R%'");
+            Exec("insert into Wygl_Charge_Orders (OrderNo,OrderAmount,PrecinctShortName,UserID,SquareTypeID,OrderStatus,OrderType) values ('CT-R1',120.5,'P1',1,'111',1,8)");
+            Exec("insert into Wygl_Charge_Orders (OrderNo,OrderAmount,PrecinctShortName,UserID,SquareTypeID,OrderStatus,OrderType) values ('CT-R2',79.5,'P1',1,'8',1,8)");
+            gw.AddOrder("CT-R1", 120.5m, "1");
+            gw.AddOrder("CT-R2", 79.5m, "1");
+            var posPay = new ChargePaymentByPosELRALOR();
+            Assert.True(posPay.ChargeRefund("CT-R1,CT-R2", "6222"));
+            Assert.Equal("3", gw.Find("CT-R1").Status);
+            Assert.Equal("3", gw.Find("CT-R2").Status);
+
+            // Refunded already: the application is refused; an amount that differs from the gateway's is refused too.
+            Assert.False(posPay.ChargeRefund("CT-R1", ""));
+            gw.AddOrder("CT-R2", 80m, "1");
+            Assert.False(posPay.ChargeRefund("CT-R2", ""));
+            // An order with no row ends the loop: false.
+            Assert.False(posPay.ChargeRefund("CT-NONE", ""));
+        }
+
+        // CH-39: order lookup (5106, plain JSON) and the local order checks.
+        [Fact]
+        public void PosOrderQueriesAndChecks()
+        {
+            var gw = Pos();
+            gw.AddOrder("CT-Q1", 66m, "1");
+            var posPay = new ChargePaymentByPosELRALOR();
+            var found = posPay.QueryOrder("CT-Q1");
+            Assert.Equal("0000", found.Data.NWRespCode);
+            Assert.Equal("66", found.Data.Record[0].OrderAmount);
+            Assert.Equal("1005", posPay.QueryOrder("CT-Q-NONE").Data.NWRespCode);
+
+            Exec("delete from Wygl_Charge_Orders where OrderNo like 'CT-C%'");
+            Exec("insert into Wygl_Charge_Orders (OrderNo,OrderAmount,OrderStatus,OrderType) values ('CT-C1',1,1,8)");
+            Exec("insert into Wygl_Charge_Orders (OrderNo,OrderAmount,OrderStatus,OrderType) values ('CT-C2',1,0,8)");
+            Assert.True(posPay.CheckOrder("CT-C1"));
+            Assert.False(posPay.CheckOrder("CT-C1|CT-C2"));
+
+            long orderId = Convert.ToInt64(Rows("select ID from Wygl_Charge_Orders where OrderNo='CT-C1'").Rows[0][0]);
+            Exec("delete from Wygl_Charge_AlipayRelation where ChargePaymentID in (9101,9102)");
+            Exec("insert into Wygl_Charge_Alipay (OrderID) values (@O)", "@O", orderId);
+            long alipayId = Convert.ToInt64(Rows("select max(ID) from Wygl_Charge_Alipay").Rows[0][0]);
+            Exec("insert into Wygl_Charge_AlipayRelation (AlipayID,ChargePaymentID) values (@A,9101)", "@A", alipayId);
+            Exec("insert into Wygl_Charge_AlipayRelation (AlipayID,ChargePaymentID) values (@A,9102)", "@A", alipayId);
+            Assert.Equal("CT-C1", posPay.QueryOrderByPayId("9101, x,9102"));
+            Assert.Equal("", posPay.QueryOrderByPayId("x"));
+        }
+
+        static long Insert(string sql, params object[] nameValues)
+        {
+            Exec(sql, nameValues);
+            string table = sql.Split(' ')[2];
+            return Convert.ToInt64(Rows("select max(ID) from " + table).Rows[0][0]);
+        }
+
+        // CH-25: receivables of a house for a move-in: only the customer's unpaid, checked ordinary items.
+        [Fact]
+        public void MoveInChargesAreTheCustomersOpenOrdinaryItems()
+        {
+            long house = Insert("insert into CRM_HouseInfo (HouseName,ResID,OrderStr,OrderID) values ('A-101','A101','001',1)");
+            long cust = Insert("insert into Wygl_Tenement_CustomerInfo (CustomerName,HouseID) values ('张三',@H)", "@H", house);
+            long item = Insert("insert into Wygl_Charge_ChargeItem (ChargeItemName,ChargeItemTypeID) values ('物业费','1')");
+            long other = Insert("insert into Wygl_Charge_ChargeItem (ChargeItemName,ChargeItemTypeID) values ('押金','3')");
+            long std = Insert("insert into Wygl_Charge_ChargeStandard (ChargeItemID,ChargeName) values (@I,'物业费标准')", "@I", item);
+            long std2 = Insert("insert into Wygl_Charge_ChargeStandard (ChargeItemID,ChargeName) values (@I,'押金标准')", "@I", other);
+            const string detail = "insert into Wygl_Charge_CustomerChargeDetail (HouseID,CustomerID,ChargeID,IsPaid,IsCheck,CalcStartDate,ActualChargeSum) values (@H,@C,@S,@P,1,'2026-06-01',300)";
+            long open = Insert(detail, "@H", house, "@C", cust, "@S", std, "@P", 0);
+            Insert(detail, "@H", house, "@C", cust, "@S", std, "@P", 2);
+            Insert(detail, "@H", house, "@C", cust + 1000, "@S", std, "@P", 0);
+            Insert(detail, "@H", house, "@C", cust, "@S", std2, "@P", 0);
+
+            DataTable dt = new CustomerChargeTransfer().QueryGeneralChargeForMoveIn(house.ToString(), cust.ToString(), "2026-06-11");
+            Assert.Single(dt.Rows);
+            Assert.Equal(open, Convert.ToInt64(dt.Rows[0]["ID"]));
+            Assert.Equal("张三", dt.Rows[0]["CustomerName"]);
+            Assert.Equal("物业费标准", dt.Rows[0]["ChargeName"]);
+        }
+
+        // CH-28: the old occupant's share is prorated by whole days before the transfer date, over the inclusive period.
+        [Fact]
+        public void OldCustomerShareIsProratedByDays()
+        {
+            Assert.Equal(100.0m, CustomerChargeTransfer.CalcOldCustomerCharge(300m, new DateTime(2026, 6, 1), new DateTime(2026, 6, 30), new DateTime(2026, 6, 11)));
+            Assert.Equal(33.3m, CustomerChargeTransfer.CalcOldCustomerCharge(100m, new DateTime(2026, 6, 1), new DateTime(2026, 6, 30), new DateTime(2026, 6, 11)));
+        }
+
+        static string MeterXml(long house, string meterId, string orderId, string radioOrderID, long id = 0)
+        {
+            return "<Root><Item><ID>" + id + "</ID><MeterID>" + meterId + "</MeterID><MeterTypeID>7</MeterTypeID><HouseID>" + house + "</HouseID><ChargeID>0</ChargeID>"
+                + "<InstallDate>2026-01-01</InstallDate><BaseDate></BaseDate><Specification>DN20</Specification><Position>厨房</Position><Dynameter>1</Dynameter>"
+                + "<BaseDegree>0</BaseDegree><MaxDegree>99999</MaxDegree><MeterKindID>2</MeterKindID><IsUsing>1</IsUsing><Remark></Remark><OrderID>" + orderId + "</OrderID>"
+                + "<MeterName>水表</MeterName><radioOrderID>" + radioOrderID + "</radioOrderID></Item></Root>";
+        }
+
+        // CH-29..31: meters of the charge module: add from XML, duplicate and order checks, primary meter links, delete.
+        [Fact]
+        public void ChargeMeterIsAddedCheckedAndDeleted()
+        {
+            Exec("delete from Wygl_Charge_HouseMeter where MeterTypeID=7");
+            var meter = new WyglClass.Charge.HouseMeter();
+            Assert.Equal(100, meter.add(MeterXml(11, "CT-W1", "1", "")));
+            Assert.Equal(100, meter.add(MeterXml(11, "CT-W2", "2", "")));
+            Assert.Equal(-11, meter.add(MeterXml(11, "", "3", "")));
+            // "0" inserts at the position and moves the others down.
+            Assert.Equal(100, meter.add(MeterXml(11, "CT-W3", "1", "0")));
+            Assert.Equal("2", Rows("select OrderID from Wygl_Charge_HouseMeter where MeterID='CT-W1'").Rows[0][0].ToString());
+            Assert.Equal("4", meter.GetMaxOrderIDByMeterType("7"));
+            Assert.Equal("1", meter.TestIsExistsOrderID("7", "3"));
+            Assert.Equal("0", meter.TestIsExistsOrderID("7", "9"));
+
+            long w1 = Convert.ToInt64(Rows("select ID from Wygl_Charge_HouseMeter where MeterID='CT-W1'").Rows[0][0]);
+            Assert.True(meter.testMeterID("CT-W1", ""));
+            Assert.False(meter.testMeterID("CT-W1", w1.ToString()));
+            Exec("update Wygl_Charge_HouseMeter set PrimaryMeterID=@P where MeterID='CT-W2'", "@P", w1);
+            Assert.Equal(2, meter.TestPrimaryMeterID(0, w1));
+
+            // Change: another meter's number is refused; the meter's own number is kept.
+            long w2 = Convert.ToInt64(Rows("select ID from Wygl_Charge_HouseMeter where MeterID='CT-W2'").Rows[0][0]);
+            Assert.Equal(-24, meter.update(MeterXml(11, "CT-W3", "3", "", w2)));
+            Assert.Equal(100, meter.update(MeterXml(11, "CT-W2", "9", "", w2)));
+            Assert.Equal("9", Rows("select OrderID from Wygl_Charge_HouseMeter where ID=" + w2).Rows[0][0].ToString());
+
+            Assert.Equal(100, meter.delete(w1.ToString()));
+            Assert.False(meter.testMeterID("CT-W1", ""));
+        }
+
+        // CH-29..31 for the equipment module's meters (parameterized order statements).
+        [Fact]
+        public void EquipMeterIsAddedCheckedAndDeleted()
+        {
+            Exec("delete from Wygl_Equip_HouseMeter where MeterTypeID=7");
+            var meter = new WyglClass.Equip.HouseMeter();
+            Assert.Equal(100, meter.add(MeterXml(12, "CT-E1", "1", "")));
+            Assert.Equal(100, meter.add(MeterXml(12, "CT-E2", "1", "1")));
+            // "1" gives the row that held the position the next free number.
+            Assert.Equal("2", Rows("select OrderID from Wygl_Equip_HouseMeter where MeterID='CT-E1'").Rows[0][0].ToString());
+            Assert.Equal("1", meter.TestIsExistsOrderID("7", "1"));
+            Assert.True(meter.testMeterID("CT-E2", ""));
+            long e1 = Convert.ToInt64(Rows("select ID from Wygl_Equip_HouseMeter where MeterID='CT-E1'").Rows[0][0]);
+            Assert.Equal(100, meter.delete(e1.ToString()));
+            Assert.False(meter.testMeterID("CT-E1", ""));
+        }
+
+        // CH-32: a house's charge standard: add, change the begin date, close it, delete.
+        [Fact]
+        public void HouseChargeStandardIsAddedChangedAndDeleted()
+        {
+            var ch = new ChargeHouse();
+            Assert.Equal(100, ch.add("21", "5", "2026-01-01", "首次"));
+            DataTable dt = Rows("select ID,HouseID,ChargeID,Remark from Wygl_Charge_HouseChargeStandard where HouseID=21 order by ID desc");
+            long id = Convert.ToInt64(dt.Rows[0]["ID"]);
+            Assert.Equal("5", dt.Rows[0]["ChargeID"].ToString());
+            Assert.Equal(100, new ChargeHouse().update("21", "5", "2026-02-01", "改期", id.ToString()));
+            Assert.Equal(100, new ChargeHouse().update2("21", "5", "2026-12-31", "停用", id.ToString()));
+            dt = Rows("select BeginDate,EndDate,Remark from Wygl_Charge_HouseChargeStandard where ID=" + id);
+            Assert.Equal(new DateTime(2026, 2, 1), Convert.ToDateTime(dt.Rows[0]["BeginDate"]));
+            Assert.Equal("停用", dt.Rows[0]["Remark"]);
+            Assert.Equal(100, new ChargeHouse().delete(id.ToString()));
+            Assert.Empty(Rows("select ID from Wygl_Charge_HouseChargeStandard where ID=" + id).Rows);
+        }
+
+        // CH-33: receipt books: batch names are unique, a duplicate batch is refused before anything is written; code changes reach the books.
+        [Fact]
+        public void ReceiptBookBatchRules()
+        {
+            var bb = new BillBuy();
+            Exec("delete from Bill_BillInfo where BatchName='CT-批次1'");
+            long info = Insert("insert into Bill_BillInfo (BatchName,BuyDate,FromCompany,UserID,IsCalcTax) values ('CT-批次1','2026-01-05','税务局',1,0)");
+            Insert("insert into Bill_BillInfoDetail (BillID,BillDetailName,BillType,FromNum,ToNum,PreNum,IsDraw,UserID,BillCode) values (@B,'本1','1','0001','0050',50,0,7,'C-77')", "@B", info);
+            Assert.True(bb.IsBatchNameExist("CT-批次1", ""));
+            Assert.False(bb.IsBatchNameExist("CT-批次1", info.ToString()));
+            Assert.False(bb.IsBatchNameExist("CT-批次2", ""));
+            var ex = Assert.Throws<Exception>(() => bb.InsertData("CT-批次1§2026-01-06§税务局§§0", "1"));
+            Assert.Contains("已存在", ex.Message);
+            Assert.Equal("100000000000000000001", BillBuy.TwoBigNumAdd("99999999999999999999", "2"));
+
+            // Books in a number range; with param 303535 = "0" only the signed-in user's books.
+            Exec("delete from System_ParamValue where ParamTypeID='303535'");
+            Assert.Single(bb.GetBillInfoDetail("CT-批次1", "1", "0040", "0060", "", "", "", "", "C-77").Rows);
+            Assert.Empty(bb.GetBillInfoDetail("CT-批次1", "1", "0051", "0060", "", "", "", "", "C-77").Rows);
+            Param("303535", "0", "0");
+            try { Assert.Empty(bb.GetBillInfoDetail("CT-批次1", "1", "", "", "", "", "", "", "C-77").Rows); }
+            finally { Exec("delete from System_ParamValue where ParamTypeID='303535'"); }
+        }
+
+        // CH-34/37: a receipt is voided unless its business is closed.
+        [Fact]
+        public void ReceiptIsUsedThenVoidedUnlessClosed()
+        {
+            var bu = new BillUse();
+            long used = Insert("insert into Bill_BillUsed (BillNum,BillType,BillCode,BillFund,IsUsed,IsDestroy) values ('CT-0001','1','C1',150,1,0)");
+            Assert.Equal(150m, Convert.ToDecimal(bu.GetBillFund("CT-0001", "1", "C1")));
+            Assert.Equal("0.00", bu.GetBillFund("CT-0001", "1", "C2"));
+
+            bu.DoDestroy("", "", "", "作废", "", "1", used.ToString());
+            Assert.Equal("1", Rows("select IsDestroy from Bill_BillUsed where ID=" + used).Rows[0][0].ToString());
+
+            long closed = Insert("insert into Bill_BillUsed (BillNum,BillType,IsUsed,IsDestroy) values ('CT-0002','1',1,0)");
+            long line = Insert("insert into Bill_BillUsedDetail (BillUsedID,Content,BillFund) values (@U,'物业费',80)", "@U", closed);
+            long pay = Insert("insert into Wygl_Charge_ChargePayment (IsClosing,IsDayClosing,IsCanceled,SubjectCode) values (1,1,0,'300101')");
+            Exec("insert into Bill_BillDetailBusiness (BillDetailID,TableName,BusinessID) values (@D,'Wygl_Charge_ChargePayment',@P)", "@D", line, "@P", pay);
+            Assert.True(bu.IsBusinessClosed(closed.ToString()));
+            var ex = Assert.Throws<Exception>(() => bu.DoDestroy("", "", "", "", "", "1", closed.ToString()));
+            Assert.Equal("业务已结账！禁止票据操作！", ex.Message);
+        }
+
+        // CH-36: handing receipts in runs through a procedure; its failure reaches the caller.
+        [Fact]
+        public void ReceiptCheckReportsTheProcedureFailure()
+        {
+            var ex = Assert.Throws<Exception>(() => new BillUse().CheckBill("1", "", "1", "", "2026-06-01"));
+            Assert.Contains("Charge_Calc_BillCheck", ex.Message);
+        }
+
+        // CH-42: pre-receivables: edit logs and recalculates the paid state; existence check; delete retires the row.
+        [Fact]
+        public void PreShouldPaymentEditCheckAndDelete()
+        {
+            var ps = new PreShouldPayment();
+            long id = Insert("insert into Wygl_Charge_PreShouldPayment (CustomerID,HouseID,ChargeItemID,CalcStartDate,CalcEndDate,ShouldPaid,PaidChargeSum,IsPaid,IsUse) values (31,32,5,'2026-07-01','2026-07-31',100,60,1,1)");
+            Assert.Single(ps.CheckExistPreShouldPay(32, 31, 5, "2026-07-01", "2026-07-31").Rows);
+            Assert.True(ps.AddOrEdit(id, 31, 32, 5, "2026-07-01", "2026-07-31", 50m, "下调") > 0);
+            DataTable dt = Rows("select ShouldPaid,IsPaid,Remark from Wygl_Charge_PreShouldPayment where ID=" + id);
+            Assert.Equal("2", dt.Rows[0]["IsPaid"].ToString());
+            Assert.Single(Rows("select ID from Wygl_Charge_PreShouldPayOpLog where PreShouldPayID=" + id).Rows);
+            // Fully paid rows no longer count as an open pre-receivable.
+            Assert.Empty(ps.CheckExistPreShouldPay(32, 31, 5, "2026-07-01", "2026-07-31").Rows);
+            Assert.True(ps.Delete(id.ToString()) > 0);
+            Assert.Equal("0", Rows("select IsUse from Wygl_Charge_PreShouldPayment where ID=" + id).Rows[0][0].ToString());
+        }
+
+        // CH-43: a maintenance record of a plan, listed with the plan.
+        [Fact]
+        public void MaintenanceRecordIsListedWithItsPlan()
+        {
+            long equip = Insert("insert into Wygl_Equip_Equip (EquipName,EquipID) values ('水泵','E-01')");
+            long plan = Insert("insert into Wygl_Equip_MaintainPlan (EquipID,EquipStatus,FinishStatus,Status) values (@E,0,0,0)", "@E", equip);
+            var m = new WyglClass.Equip.Maintenance();
+            Assert.Equal("-1", m.add("x", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "1", "", "", ""));
+            m.add(plan.ToString(), "检查正常", "2026-06-01", "1", "tester", "更换轴承", "", "", "", "", "", "", "2", "", "", "", "", "", "B1", "1", "备注", "1", "");
+            DataTable dt = m.getMaintenanceByPlanID(plan.ToString());
+            Assert.Single(dt.Rows);
+            Assert.Equal("水泵", dt.Rows[0]["EquipName"]);
+            Assert.Equal("更换轴承", dt.Rows[0]["MaintainContent"]);
+            Assert.Null(m.getMaintenanceByPlanID("1 or 1=1"));
+        }
+    }
+}

@@ -1,0 +1,403 @@
+using System;
+using System.Data;
+using System.Linq;
+using BelleRia;
+using BelleRia.Base;
+using WyglClass.StoreHouse;
+using Model = WyglClass.StoreHouse.Model;
+using Xunit;
+
+namespace Enterprise.Tests
+{
+    public class StoreHouseTests
+    {
+        public StoreHouseTests()
+        {
+            TestHost.Start();
+            WebHost.SignIn(1, "tester", "tester");
+        }
+
+        static ReturnCode Exec(string sql, params object[] nameValues)
+        {
+            ParameterList pl = new ParameterList();
+            for (int i = 0; i < nameValues.Length; i += 2) pl.addParameter((string)nameValues[i], nameValues[i + 1]);
+            return DataSource.Execute(sql, pl);
+        }
+
+        static DataTable Query(string sql, params object[] nameValues)
+        {
+            ParameterList pl = new ParameterList();
+            for (int i = 0; i < nameValues.Length; i += 2) pl.addParameter((string)nameValues[i], nameValues[i + 1]);
+            DataTable dt = new DataTable();
+            DataSource.Query(sql, pl, dt);
+            return dt;
+        }
+
+        static int Count(string sql) { return Convert.ToInt32(Query(sql).Rows[0][0]); }
+
+        static void SetParam(string type, string id, string value)
+        {
+            Exec("delete from System_ParamValue where ParamTypeID=@t and ParamValueID=@i", "@t", type, "@i", id);
+            if (value != null) Exec("insert into System_ParamValue (ParamTypeID,ParamValueID,ParamValue) values (@t,@i,@v)", "@t", type, "@i", id, "@v", value);
+        }
+
+        /// <summary>A store house of its own department; returns its ID.</summary>
+        static long NewStoreHouse(string department)
+        {
+            Exec("insert into SH_StoreHouse (StoreHouseCode,StoreHouseName,DepartmentID,Status) values (@c,@c,@d,0)", "@c", "SH" + department, "@d", department);
+            return Convert.ToInt64(Query("select max(ID) from SH_StoreHouse").Rows[0][0]);
+        }
+
+        static void Closing(string department, DateTime month, int isClosing)
+        {
+            Exec("insert into System_MonthClosing (DepartmentID,ClosingType,ClosingYear,ClosingMonth,IsClosing) values (@d,'SH',@y,@m,@c)",
+                "@d", department, "@y", month.Year, "@m", month.Month, "@c", isClosing);
+        }
+
+        [Fact]
+        public void MaterialClassTree()
+        {
+            MaterialClass mc = new MaterialClass();
+            Assert.Equal(100, mc.add("MCT1", "五金", "0", "1", "1", "1", null, "1", ""));
+            string rootId = mc.GetMaterialClass(" AND Code='MCT1'").Rows[0]["ID"].ToString();
+            Assert.Equal(100, new MaterialClass().add("MCT2", "螺丝", rootId, "1", "1", "1", null, "1", ""));
+
+            DataRow child = new MaterialClass().GetMaterialClass(" AND Code='MCT2'").Rows[0];
+            Assert.Equal("2", child["LayerID"].ToString());
+            Assert.Equal("|0|" + rootId + "|", child["AncestorID"].ToString());
+            Assert.Equal("五金->螺丝", child["AncestorName"].ToString());
+            Assert.Equal(1, new MaterialClass().GetMaterialClassSonNode(long.Parse(rootId)));
+
+            // The tree of one first-layer class, as the pick lists load it.
+            MaterialClassTree tree = new MaterialClassTree(0, 0, "MCT1");
+            Assert.Single(tree.Root.Childs);
+            Assert.Equal("螺丝", tree.Root.Childs[0].Childs[0].ClassName);
+            Assert.Equal("MCT1", tree.findParentById(int.Parse(child["ID"].ToString())).Code);
+        }
+
+        [Fact]
+        public void CostCheckClassesAndItems()
+        {
+            Exec("insert into SH_MaterialCostCheckItemClass (Code,ClassName,ParentID,LayerID,OrderID) values ('CC1','维修费',0,1,1)");
+            string parent = Query("select ID from SH_MaterialCostCheckItemClass where Code='CC1'").Rows[0][0].ToString();
+            Exec("insert into SH_MaterialCostCheckItemClass (Code,ClassName,ParentID,LayerID,OrderID) values ('CC2','电梯维修',@p,2,1)", "@p", parent);
+            Exec("insert into SH_MaterialCostCheckItem (ItemCode,ItemName,ClassID) values ('CI1','曳引机',@p)", "@p", parent);
+
+            // The pick list shows each class under its parent, indented by layer.
+            System.Web.UI.WebControls.DropDownList list = new System.Web.UI.WebControls.DropDownList();
+            new MaterialCostCheckClass().addTree(list, new MaterialCostCheckClassTree().Root);
+            Assert.Equal(new[] { "(CC1)维修费", "--(CC2)电梯维修" }, list.Items.Cast<System.Web.UI.WebControls.ListItem>().Select(i => i.Text).ToArray());
+            Assert.Equal("维修费", new MaterialCostCheckItem().QueryMaterialCostCheckItem(" AND a.ItemCode='CI1'").Rows[0]["ClassName"].ToString());
+        }
+
+        [Fact]
+        public void MaterialRecords()
+        {
+            Material m = new Material();
+            Assert.Equal(100, m.add("MAT-A1", true, "扳手", "1", "8寸", "把", "1", "12.5", "1", "1", "1", "", "0", "BAR-A1", "", "", "", ""));
+            DataTable dt = Query("select MaterialName, RefPrice from SH_Material where MaterialCode='MAT-A1'");
+            Assert.Equal("扳手", dt.Rows[0]["MaterialName"].ToString());
+            Assert.Equal(12.5m, Convert.ToDecimal(dt.Rows[0]["RefPrice"]));
+            // The same bar code, then the same material code, are refused before anything is written.
+            Assert.Equal(-1000, new Material().add("MAT-A2", true, "扳手", "1", "", "", "", "", "", "1", "1", "", "", "BAR-A1", "", "", "", ""));
+            Assert.Equal(-3, new Material().add("MAT-A1", true, "扳手", "1", "", "", "", "", "", "1", "1", "", "", "BAR-A2", "", "", "", ""));
+            Assert.Equal(1, Count("select count(*) from SH_Material where MaterialName='扳手'"));
+
+            // Editing keeps its own bar code but may not take another material's.
+            Assert.Equal(100, new Material().add("MAT-A3", true, "钳子", "1", "", "", "", "", "", "1", "1", "", "", "BAR-A3", "", "", "", ""));
+            string id = Query("select ID from SH_Material where MaterialCode='MAT-A1'").Rows[0][0].ToString();
+            Assert.Equal(100, new Material().update(id, "MAT-A1", "活动扳手", "1", "", "", "", "13", "", "1", "2026-11-01", "", "", "BAR-A1", "", "", "", ""));
+            Assert.Equal("活动扳手", Query("select MaterialName from SH_Material where ID=" + id).Rows[0][0].ToString());
+            Assert.Equal(-1000, new Material().update(id, "MAT-A1", "活动扳手", "1", "", "", "", "13", "", "1", "2026-11-01", "", "", "BAR-A3", "", "", "", ""));
+        }
+
+        [Fact]
+        public void StockInRefusedByMonthClosing()
+        {
+            SetParam("30502020", "4", "1");
+            long sh = NewStoreHouse("SHIN");
+            DateTime date = new DateTime(2026, 5, 10);
+            string[] lines = { "0&MAT-X&&10&2&20&&&0&&2026-05-01&2026-12-31" };
+            Closing("SHIN", date, 1);
+            Assert.Equal(-1, new StoreHouseBill().add("RK-IN-1", true, "0", "2026-05-10", "9001", sh.ToString(), "0", "", "0", "1", "1", "1", "", "", lines, "", "1", 0, "", ""));
+
+            long sh2 = NewStoreHouse("SHIN2");
+            Closing("SHIN2", date.AddMonths(-1), 0);
+            Assert.Equal(-2, new StoreHouseBill().add("RK-IN-2", true, "0", "2026-05-10", "9001", sh2.ToString(), "0", "", "0", "1", "1", "1", "", "", lines, "", "1", 0, "", ""));
+            Assert.Equal(0, Count("select count(*) from SH_StoreHouseBill where BillNo like 'RK-IN-%'"));
+            SetParam("30502020", "4", null);
+        }
+
+        [Fact]
+        public void StockOutRefusals()
+        {
+            SetParam("30502020", "4", "1");
+            long sh = NewStoreHouse("SHOUT");
+            Closing("SHOUT", new DateTime(2026, 6, 1), 1);
+            string summary;
+            Assert.Equal(-1, new StoreHouseBill().addDrawOut("CK-1", true, "2026-06-15", "9005", sh.ToString(), "0", "1", "1", "", "1", "1", "", new string[0],
+                "", "", "", "", "", "", "", "", "", null, out summary));
+            Assert.Equal("本月已经结账,不能操作", summary);
+
+            // An open month passes the closing checks; a bill number already used is refused.
+            SetParam("30502020", "4", null);
+            Exec("insert into SH_StoreHouseBill (BillNo,StoreHouseID,BusinessFlag) values ('CK-2',@s,'9005')", "@s", sh);
+            Assert.Equal(-3, new StoreHouseBill().addDrawOut("CK-2", true, "2026-07-15", "9005", sh.ToString(), "0", "1", "1", "", "1", "1", "", new string[0],
+                "", "", "", "", "", "", "", "", "", null, out summary));
+            Assert.Equal("单据号已存在", summary);
+        }
+
+        [Fact]
+        public void BusinessDateCutOff()
+        {
+            SetParam("30502020", "37", "20");
+            StoreHouseBill bill = new StoreHouseBill();
+            Assert.Equal(new DateTime(2026, 3, 20), DateTime.Parse(bill.formartBusinessDate("2026-03-20")));
+            DateTime next = DateTime.Today.AddDays(1 - DateTime.Today.Day).AddMonths(1);
+            Assert.Equal(next.ToString("yyyy-MM-dd"), bill.formartBusinessDate("2026-03-21"));
+            SetParam("30502020", "37", null);
+            Assert.Equal(new DateTime(2026, 3, 26), DateTime.Parse(bill.formartBusinessDate("2026-03-26")));
+            Assert.Equal(next.ToString("yyyy-MM-dd"), bill.formartBusinessDate("2026-03-27"));
+        }
+
+        [Fact]
+        public void MonthClosingRules()
+        {
+            long sh = NewStoreHouse("SHMC");
+            long other = NewStoreHouse("SHMC2");
+            DateTime may = new DateTime(2025, 5, 3);
+            Assert.False(WyglClass.MonthClosing.IsThisMonthClosing("2025-05-03", sh.ToString(), "0"));
+            Assert.True(WyglClass.MonthClosing.IsLastMonthClosing("2025-05-03", sh.ToString(), "0"));
+
+            // Opening a month adds one unclosed row for the store house's department, once.
+            new WyglClass.MonthClosing().DoPreMonthClosing("2025", "04", "1", sh.ToString());
+            new WyglClass.MonthClosing().DoPreMonthClosing("2025", "04", "1", sh.ToString());
+            Assert.Equal(1, Count("select count(*) from System_MonthClosing where DepartmentID='SHMC'"));
+            Assert.False(WyglClass.MonthClosing.IsLastMonthClosing("2025-05-03", sh.ToString(), "0"));
+            Assert.True(WyglClass.MonthClosing.IsLastMonthClosing("2025-05-03", other.ToString(), "0"));
+
+            string id = Query("select ID from System_MonthClosing where DepartmentID='SHMC'").Rows[0][0].ToString();
+            Assert.Equal(1, new WyglClass.MonthClosing().DoMonthClosingByIDs(id, DateTime.Now.ToString(), "1"));
+            Assert.True(WyglClass.MonthClosing.IsLastMonthClosing("2025-05-03", sh.ToString(), "0"));
+            Assert.True(WyglClass.MonthClosing.IsThisMonthClosing("2025-04-30", sh.ToString(), "0"));
+            // The second store house counts too (transfers check both ends).
+            Assert.True(WyglClass.MonthClosing.IsThisMonthClosing("2025-04-30", other.ToString(), sh.ToString()));
+        }
+
+        [Fact]
+        public void AutoMonthClosingClosesLastMonth()
+        {
+            DateTime last = DateTime.Now.AddMonths(-1);
+            Closing("SHAUTO", last, 0);
+            Closing("SHAUTO", DateTime.Now, 0);
+
+            // Not a closing day: nothing is closed.
+            SetParam("30502007", "11", DateTime.Now.Day == 1 ? "2" : "1");
+            Assert.Equal(0, new StoreHouseAutoMonthClosing().AutoMonthClosing(""));
+
+            Assert.True(new StoreHouseAutoMonthClosing().AutoMonthClosing("sdcf") >= 1);
+            DataTable dt = Query("select ClosingMonth, IsClosing from System_MonthClosing where DepartmentID='SHAUTO' order by ClosingYear, ClosingMonth");
+            Assert.Equal("1", dt.Rows[0]["IsClosing"].ToString());
+            Assert.Equal("0", dt.Rows[1]["IsClosing"].ToString());
+            Assert.Equal(0, new StoreHouseAutoMonthClosing().AutoMonthClosing("sdcf"));
+            SetParam("30502007", "11", null);
+        }
+
+        static long NewBill(string billNo, long fromBillId, params object[] materialOrderPairs)
+        {
+            Exec("insert into SH_StoreHouseBill (BillNo,BusinessFlag,FromBillId) values (@b,'9001',@f)", "@b", billNo, "@f", fromBillId);
+            long id = Convert.ToInt64(Query("select ID from SH_StoreHouseBill where BillNo=@b", "@b", billNo).Rows[0][0]);
+            for (int i = 0; i < materialOrderPairs.Length; i += 2)
+                Exec("insert into SH_StoreHouseBillDetail (StoreHouseBillID,MaterialID,Amount,TaxRate,JCOrderNo,BackflushDetailId) values (@id,@m,-2,'3',@o," +
+                    "(select max(ID) from SH_StoreHouseBillDetail where MaterialID=@m))", "@id", id, "@m", materialOrderPairs[i], "@o", materialOrderPairs[i + 1]);
+            return id;
+        }
+
+        /// <summary>The central-procurement platform's stand-in on this machine, switched on (params 30502009/1-3).</summary>
+        static void JcPlatformOn()
+        {
+            string url = StubListener.StubHttpHost.Start(int.Parse(System.Configuration.ConfigurationManager.AppSettings["StoreHouseStubPort"]));
+            StubJCPlatform.JcPlatform.Register("/jc/inbound", "/jc/red");
+            SetParam("30502009", "1", "1");
+            SetParam("30502009", "2", url + "/jc/inbound");
+            SetParam("30502009", "3", url + "/jc/red");
+        }
+
+        [Fact]
+        public void CentralProcurementSync()
+        {
+            JcPlatformOn();
+
+            long inBill = NewBill("JC-RK-77", 0, 7701L, "PO-1", 7702L, "PO-2");
+            ReturnCode rc = new StoreHouseJCSync().InBillJCSync(inBill);
+            Assert.Equal(100, rc.Code);
+            Assert.Equal(2, StubJCPlatform.JcPlatform.Receipts["JC-RK-77"].Count);
+
+            // The red offset is sent under the original receipt's number with its order numbers.
+            long red = NewBill("JC-HC-77", inBill, 7701L, "PO-1");
+            rc = new StoreHouseJCSync().RedBillJCSync(red);
+            Assert.Equal(100, rc.Code);
+            Assert.Equal("入库单JC-RK-77已红冲", rc.Summary);
+            Assert.Equal(-2, StubJCPlatform.JcPlatform.Receipts["JC-RK-77"][7701L]);
+
+            // A receipt the platform does not know is refused; a bill not numbered JC is not sent.
+            long unknown = NewBill("JC-HC-78", NewBill("JC-RK-78", 0), 7701L, "PO-1");
+            rc = new StoreHouseJCSync().RedBillJCSync(unknown);
+            Assert.Equal(-100, rc.Code);
+            Assert.Equal("入库单JC-RK-78不存在", rc.Summary);
+            Assert.Equal("不是集采入库单！", new StoreHouseJCSync().InBillJCSync(NewBill("RK-79", 0, 7701L, "")).Summary);
+            SetParam("30502009", "1", null);
+        }
+
+        [Fact]
+        public void RepushFailedInterfaceCalls()
+        {
+            JcPlatformOn();
+            long bill = NewBill("JC-RK-90", 0, 9001L, "PO-9");
+            Exec("insert into SH_InterfaceLog (BillID,BillNo,BillType,InterfaceType,IsSuccess,IsRepushed) values (@b,'JC-RK-90',1,1,0,0)", "@b", bill);
+            Exec("insert into SH_InterfaceLog (BillID,BillNo,BillType,InterfaceType,IsSuccess,IsRepushed) values (@b,'JC-RK-90',1,9,0,0)", "@b", bill);
+            DataTable logs = new InterfaceRepush().LogList(" AND a.BillNo='JC-RK-90'");
+            Assert.Equal(2, logs.Rows.Count);
+
+            // The scheduler's batch re-sends every failed call of a known kind.
+            new InterfaceRepush().batchRepushFailed();
+            Assert.True(StubJCPlatform.JcPlatform.Receipts.ContainsKey("JC-RK-90"));
+
+            long unknownKind = Convert.ToInt64(logs.Select("InterfaceType=9")[0]["ID"]);
+            Assert.Equal("未找到相应的业务", new InterfaceRepush().RepushInterface(unknownKind).Summary);
+            Assert.Equal("未找到数据", new InterfaceRepush().RepushInterface(-1).Summary);
+            SetParam("30502009", "1", null);
+        }
+
+        [Fact]
+        public void PayableBillPushToNC()
+        {
+            string url = StubListener.StubHttpHost.Start(int.Parse(System.Configuration.ConfigurationManager.AppSettings["StoreHouseStubPort"]));
+            StubNCPayable.NcPayableService.Register("/nc/payable");
+            SetParam("30502007", "5", url + "/nc/payable");
+            DataTable rows = new DataTable();
+            foreach (string c in ("AdjustAllotReason AdjustAllotReasonCode AssetCode Balance BillDetailIDs BillID BillNo CostDeparmetID CostDeparmetName FinanceCompany InOutOpdate " +
+                "IsAutoSyncNc MaterialCategory MoveInFinanceCompany MoveInNCProjectName NCBusinessClass NCBusinessDetail NCProjectName NCService NCServiceClass NCUsage NoTaxAmount " +
+                "PushBillNo StoreHouseID StoreHouseName Supplier TaxRate Zdy12").Split(' '))
+                rows.Columns.Add(c);
+            foreach (string amount in new[] { "113.00", "56.50" })
+            {
+                DataRow r = rows.NewRow();
+                r["BillNo"] = "RK-NC-1"; r["IsAutoSyncNc"] = "3"; r["Balance"] = amount; r["NoTaxAmount"] = (decimal.Parse(amount) / 1.13m).ToString("F2");
+                r["TaxRate"] = "13%"; r["StoreHouseID"] = "1"; r["FinanceCompany"] = "F01"; r["InOutOpdate"] = "2026-11-03"; r["BillDetailIDs"] = "1";
+                rows.Rows.Add(r);
+            }
+            // One payable bill of the stock-in lines, pushed under the bill's own number (split mode 3).
+            Model.NCOutput o = new StoreHouseNCSync().BillSubmit(rows.Select(), 1, true);
+            Assert.Equal("1", o.SuccessCode);
+            Assert.Equal(StubNCPayable.NcPayableService.Bills["RK-NC-1"], o.Message);
+
+            o = new StoreHouseNCSync().BillSubmit(rows.Select(), 1, true);
+            Assert.Equal("0", o.SuccessCode);
+            Assert.Equal("1001", o.ErrCode);
+            Assert.Equal("无需要同步信息,请检查同步状态、同步信息、影像上传以及月结情况等", new StoreHouseNCSync().BillSubmit(new DataRow[0], 1, true).Message);
+        }
+
+        [Fact]
+        public void AssetCodesUsedOnOtherBills()
+        {
+            long bill = NewBill("CK-AS-1", 0);
+            Exec("insert into SH_StoreHouseBillDetail (StoreHouseBillID,MaterialID,AssetCode) values (@b,1,'ZC-0001')", "@b", bill);
+            StoreHouseBillNew split = new StoreHouseBillNew();
+            Assert.True(split.CheckIsExistAssetCode("'ZC-0002','ZC-0001'", bill + 1));
+            // The bill's own lines do not count, so a bill can be split again.
+            Assert.False(split.CheckIsExistAssetCode("'ZC-0002','ZC-0001'", bill));
+        }
+
+        [Fact]
+        public void AssetCardsPushToNC()
+        {
+            string url = StubListener.StubHttpHost.Start(int.Parse(System.Configuration.ConfigurationManager.AppSettings["StoreHouseStubPort"]));
+            StubNCAsset.NcAssetService.Register("/nc/asset/add", "/nc/asset/del");
+            SetParam("30502007", "9", url + "/nc/asset/add");
+            Exec("insert into System_ParamValue (ParamTypeID,ParamValueID,ParamValue,ParamValueName) values ('3050202008','1','AB1','日常经营'),('3050202009','1','AD1','物资领用'),('3050200525','5','5','低值易耗品')");
+            Exec("insert into System_Department (DepartmentID,DepartmentName,AncestorName) values ('ASD1','工程部','工程部')");
+            long sh = NewStoreHouse("SHASSET");
+            Exec("update SH_StoreHouse set FinanceCompany='F01',NCProjectName='一期',IsAutoSyncNc=1 where ID=@id", "@id", sh);
+            Exec("insert into SH_Material (MaterialCode,MaterialName,Spec) values ('MAT-AS-1','梯子','2米')");
+            long material = Convert.ToInt64(Query("select ID from SH_Material where MaterialCode='MAT-AS-1'").Rows[0][0]);
+            Exec("insert into SH_StoreHouseBill (BillNo,StoreHouseID,BusinessFlag,DrawDepartmentID,NCBusinessClassCode,NCBusinessDetailCode,InOutOpdate) values ('CK-AS-9',@s,'9005','ASD1','AB1','AD1','2026-11-05')", "@s", sh);
+            long bill = Convert.ToInt64(Query("select ID from SH_StoreHouseBill where BillNo='CK-AS-9'").Rows[0][0]);
+            foreach (string code in new[] { "ZC-9001", "ZC-9002" })
+                Exec("insert into SH_StoreHouseBillDetail (StoreHouseBillID,MaterialID,MaterialCategory,AssetCode,Balance,NoTaxAmount) values (@b,@m,5,@c,113,100)", "@b", bill, "@m", material, "@c", code);
+
+            // One asset card per category 4/5 line, logged as a successful push.
+            Model.NCOutput o = new StoreHouseNCAssetSync().OutBillSubmit(bill, true);
+            Assert.Equal("1", o.SuccessCode);
+            Assert.Equal("CK-AS-9", StubNCAsset.NcAssetService.Cards["ZC-9002"]);
+            Assert.Equal("1", Query("select IsSuccess from SH_NCSyncLog where PushBillNo='CK-AS-9'").Rows[0][0].ToString());
+
+            // Pushed again, NC answers that the cards exist; the push is logged as done, not failed.
+            o = new StoreHouseNCAssetSync().OutBillSubmit(bill, true);
+            Assert.Equal("资产编码ZC-9001已存在", o.Message);
+            Assert.Equal(0, Count("select count(*) from SH_NCSyncLog where PushBillNo='CK-AS-9' and IsSuccess=0"));
+            Assert.Equal("没有需要推送NC的资产信息", new StoreHouseNCAssetSync().OutBillSubmit(-1, true).Message);
+        }
+
+        [Fact]
+        public void StockLookups()
+        {
+            long sh = NewStoreHouse("SHSTOCK");
+            Exec("insert into SH_Material (MaterialCode,MaterialName) values ('MAT-ST-1','水泥')");
+            long material = Convert.ToInt64(Query("select ID from SH_Material where MaterialCode='MAT-ST-1'").Rows[0][0]);
+            Exec("insert into SH_MaterialBalance (MaterialID,StoreHouseID,BatchNo,Amount,FreezeAmount,Balance,Price) values (@m,@s,'B1',10,3,100,10)", "@m", material, "@s", sh);
+            Exec("insert into SH_MaterialBalance (MaterialID,StoreHouseID,BatchNo,Amount,Balance,Price) values (@m,@s,'B2',4,40,10)", "@m", material, "@s", sh);
+            StoreHouseBill bill = new StoreHouseBill();
+            // Free stock of the batches is what unapproved issue bills have not frozen.
+            Exec("insert into SH_MaterialBalance (MaterialID,StoreHouseID,BatchNo,Amount,FreezeAmount,Balance,Price) values (@m,@s,'B0',5,5,50,10)", "@m", material, "@s", sh);
+            DataTable batches = bill.QueryMaterialBatch(" AND b.MaterialCode='MAT-ST-1'", "ASC");
+            Assert.Equal(new[] { "B1", "B2" }, batches.Rows.Cast<DataRow>().Select(r => r["BatchNo"].ToString()).ToArray());
+            Assert.Equal(7m, Convert.ToDecimal(batches.Rows[0]["AvailableAmount"]));
+            long issue = NewBill("CK-ST-1", 0);
+            Exec("insert into SH_StoreHouseBillDetail (StoreHouseBillID,MaterialID,BatchNo,Amount,Balance) values (@b,@m,'B1',2,20),(@b,@m,'B2',1.5,15)", "@b", issue, "@m", material);
+            Assert.Equal(3.5m, decimal.Parse(bill.GetMaterialAmount(issue.ToString(), "MAT-ST-1")));
+            Assert.Equal(20m, Convert.ToDecimal(bill.GetMaterialByBatch(issue.ToString(), "MAT-ST-1", "B1").Rows[0]["Balance"]));
+        }
+
+        [Fact]
+        public void MaterialQRCodePicture()
+        {
+            Material m = new Material();
+            string qr = m.GenerateMaterialQRCode("MAT-QR-1", "upload/QrCode/StoreHouseTests/", 1);
+            byte[] jpeg = System.IO.File.ReadAllBytes(qr);
+            Assert.Equal(0xFF, jpeg[0]);
+            Assert.Equal(0xD8, jpeg[1]);
+        }
+
+        [Fact]
+        public void BillPdfFromWordTemplate()
+        {
+            string folder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "shpdf" + Guid.NewGuid().ToString("N"));
+            SetParam("90100511", "1", folder);
+            GeneratePDF gp = new GeneratePDF();
+            Aspose.Words.Document doc = new Aspose.Words.Document(AppDomain.CurrentDomain.BaseDirectory + @"\StoreHouseManagement\Template\入库单附件模板.doc");
+            DataTable head = new DataTable();
+            head.Columns.Add("BillNo");
+            head.Rows.Add("RK-PDF-1");
+            gp.SaveWordDocumentByAspose(doc, head);
+            Assert.Equal("RK-PDF-1", doc.Range.Bookmarks["BillNo"].Text);
+
+            ReturnCode rc = gp.SavePdf(doc, "RK-PDF-1.pdf", "RK-PDF-1", 8801, 1);
+            Assert.Equal(100, rc.Code);
+            byte[] pdf = System.IO.File.ReadAllBytes(System.IO.Path.Combine(folder, "NcFile", "RK-PDF-1.pdf"));
+            Assert.Equal("%PDF", System.Text.Encoding.ASCII.GetString(pdf, 0, 4));
+            Assert.Equal("RK-PDF-1", gp.QueryGeneratePDF(8801, 1).Rows[0]["BillNo"].ToString());
+            // A second PDF of the same name is not written over.
+            Assert.Equal(-200, gp.SavePdf(doc, "RK-PDF-1.pdf", "RK-PDF-1", 8801, 1).Code);
+            SetParam("90100511", "1", null);
+        }
+
+        [Fact]
+        public void StoreHouseNamesForPickList()
+        {
+            NewStoreHouse("SHPICK");
+            DataTable dt = new StoreHouseBill().QueryStoreHouseName();
+            Assert.Contains(dt.Rows.Cast<DataRow>(), r => r["StoreHouseName"].ToString() == "SHSHPICK");
+        }
+    }
+}
