@@ -17,6 +17,7 @@ using BelleRia.Ado;
 using BelleRia.Base;
 using PrideNex.Process;
 using Stubs.SqlServer;
+using WyglClass.StoreHouse;
 
 namespace Start
 {
@@ -34,6 +35,7 @@ namespace Start
                 SignIn(1001, "张伟", "zhang.wei");
                 Framework();
                 Workflow();
+                StoreHouse();
             }
             finally
             {
@@ -77,6 +79,35 @@ namespace Start
             Console.WriteLine("MaintainPlanPrimaryCheck(7001).Reject(true) -> \"{0}\", plan 501 {1}", handler.Reject(true), plan());
             Console.WriteLine("MaintainPlanPrimaryCheck(7001).Continue(true) -> \"{0}\", plan 501 {1}", handler.Continue(true), plan());
             Console.WriteLine("MaintainPlanPrimaryCheck(7001).DoCustomBusiness(last step) -> \"{0}\", plan 501 {1}", handler.DoCustomBusiness("7001", "3", "Post", "1", form, "0"), plan());
+        }
+
+        // WyglClass, store house: a material class and a material, then a stock-in bill approved into the balance.
+        static void StoreHouse()
+        {
+            Console.WriteLine("== WyglClass: StoreHouse ==");
+            Exec("insert into SH_StoreHouse (StoreHouseCode,StoreHouseName,DepartmentID,Status) values ('WH01','一号仓库','D01',0)");
+            string storeHouse = Query("select ID from SH_StoreHouse where StoreHouseCode='WH01'").Rows[0][0].ToString();
+
+            Console.WriteLine("MaterialClass.add(\"WJ\", \"五金\") -> {0}", new MaterialClass().add("WJ", "五金", "0", "1", "1001", "1001", null, "1", ""));
+            string classId = new MaterialClass().GetMaterialClass(" AND Code='WJ'").Rows[0]["ID"].ToString();
+            Console.WriteLine("MaterialClass.add(\"WJ01\", \"螺丝\", parent WJ) -> {0}", new MaterialClass().add("WJ01", "螺丝", classId, "1", "1001", "1001", null, "1", ""));
+            DataRow child = new MaterialClass().GetMaterialClass(" AND Code='WJ01'").Rows[0];
+            Console.WriteLine("GetMaterialClass(WJ01) -> LayerID={0} AncestorName={1}", child["LayerID"], child["AncestorName"]);
+            Console.WriteLine("Material.add(\"M0001\", \"十字螺丝\") -> {0}", new Material().add("M0001", true, "十字螺丝", child["ID"].ToString(), "M6", "盒", "1", "8.5", "1", "1001", "1001", "", "0", "6900000000012", "", "", "", ""));
+
+            // The stock the user has: stock-in bill RK0001 (approved, 20 boxes) and an earlier batch with 4 of 10 boxes frozen by an issue bill.
+            Exec("insert into SH_StoreHouseBill (BillNo,StoreHouseID,BusinessFlag,InOutOpdate,InOutUserID,IsCheck) values ('RK0001',@S,'9001',@D,1001,1)", "@S", storeHouse, "@D", DateTime.Today);
+            long billId = PublicFuction.CNullToInt64(Query("select ID from SH_StoreHouseBill where BillNo='RK0001'").Rows[0][0]);
+            long material = PublicFuction.CNullToInt64(Query("select ID from SH_Material where MaterialCode='M0001'").Rows[0][0]);
+            Exec("insert into SH_StoreHouseBillDetail (StoreHouseBillID,MaterialID,BatchNo,Price,Amount,Balance) values (@B,@M,'RK0001',8.5,20,170)", "@B", billId, "@M", material);
+            Exec("insert into SH_MaterialBalance (MaterialID,StoreHouseID,BatchNo,Amount,FreezeAmount,Balance,Price) values (@M,@S,'RK0000',10,4,80,8),(@M,@S,'RK0001',20,0,170,8.5)",
+                "@M", material, "@S", storeHouse);
+
+            StoreHouseBill bill = new StoreHouseBill();
+            Console.WriteLine("StoreHouseBill.GetMaterialAmount(RK0001, M0001) -> {0}", bill.GetMaterialAmount(billId.ToString(), "M0001"));
+            Console.WriteLine("StoreHouseBill.QueryMaterialBalance(WH01, M0001, RK0001) -> {0}", bill.QueryMaterialBalance(storeHouse, "M0001", "RK0001"));
+            foreach (DataRow r in bill.QueryMaterialBatch(" AND b.MaterialCode='M0001'", "ASC").Rows)
+                Console.WriteLine("StoreHouseBill.QueryMaterialBatch(M0001) -> batch {0} available {1}", r["BatchNo"], r["AvailableAmount"]);
         }
 
         static void Print(string job, ReturnCode rc)
