@@ -17,6 +17,7 @@ using BelleRia.Ado;
 using BelleRia.Base;
 using PrideNex.Process;
 using Stubs.SqlServer;
+using WyglClass.Charge;
 using WyglClass.StoreHouse;
 
 namespace Start
@@ -36,6 +37,7 @@ namespace Start
                 Framework();
                 Workflow();
                 StoreHouse();
+                Charge();
             }
             finally
             {
@@ -110,6 +112,27 @@ namespace Start
                 Console.WriteLine("StoreHouseBill.QueryMaterialBatch(M0001) -> batch {0} available {1}", r["BatchNo"], r["AvailableAmount"]);
         }
 
+        // WyglClass, charging: a house changes hands; the customer's open ordinary charges, and the old customer's share by days.
+        static void Charge()
+        {
+            Console.WriteLine("== WyglClass: Charge ==");
+            long house = Insert("insert into CRM_HouseInfo (HouseName,ResID,OrderStr,OrderID) values ('A-101','A101','001',1)");
+            long customer = Insert("insert into Wygl_Tenement_CustomerInfo (CustomerName,HouseID) values ('张三',@H)", "@H", house);
+            long fee = Insert("insert into Wygl_Charge_ChargeStandard (ChargeItemID,ChargeName) values (@I,'物业费标准')",
+                "@I", Insert("insert into Wygl_Charge_ChargeItem (ChargeItemName,ChargeItemTypeID) values ('物业费','1')"));
+            long deposit = Insert("insert into Wygl_Charge_ChargeStandard (ChargeItemID,ChargeName) values (@I,'押金标准')",
+                "@I", Insert("insert into Wygl_Charge_ChargeItem (ChargeItemName,ChargeItemTypeID) values ('押金','3')"));
+            const string detail = "insert into Wygl_Charge_CustomerChargeDetail (HouseID,CustomerID,ChargeID,IsPaid,IsCheck,CalcStartDate,ActualChargeSum) values (@H,@C,@S,@P,1,'2026-06-01',@A)";
+            Insert(detail, "@H", house, "@C", customer, "@S", fee, "@P", 0, "@A", 300);
+            Insert(detail, "@H", house, "@C", customer, "@S", fee, "@P", 2, "@A", 300);
+            Insert(detail, "@H", house, "@C", customer, "@S", deposit, "@P", 0, "@A", 1000);
+
+            foreach (DataRow r in new CustomerChargeTransfer().QueryGeneralChargeForMoveIn(house.ToString(), customer.ToString(), "2026-06-11").Rows)
+                Console.WriteLine("CustomerChargeTransfer.QueryGeneralChargeForMoveIn(A-101, 张三) -> {0} {1} {2}", r["CustomerName"], r["ChargeName"], r["ActualChargeSum"]);
+            Console.WriteLine("CustomerChargeTransfer.CalcOldCustomerCharge(300, 2026-06-01..30, moved 2026-06-11) -> {0}",
+                CustomerChargeTransfer.CalcOldCustomerCharge(300m, new DateTime(2026, 6, 1), new DateTime(2026, 6, 30), new DateTime(2026, 6, 11)));
+        }
+
         static void Print(string job, ReturnCode rc)
         {
             Console.WriteLine("{0} -> {1} {2}", job, rc.Code, rc.Summary);
@@ -121,6 +144,12 @@ namespace Start
             for (int i = 0; i < nameValues.Length; i += 2) pl.addParameter((string)nameValues[i], nameValues[i + 1]);
             ReturnCode rc = DataSource.Execute(sql, pl);
             if (rc.Code < 0) throw new InvalidOperationException(sql + ": " + rc.Summary);
+        }
+
+        static long Insert(string sql, params object[] nameValues)
+        {
+            Exec(sql, nameValues);
+            return PublicFuction.CNullToInt64(Query("select max(ID) from " + sql.Split(' ')[2]).Rows[0][0]);
         }
 
         static DataTable Query(string sql)
