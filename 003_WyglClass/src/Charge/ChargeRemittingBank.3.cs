@@ -2,14 +2,12 @@ using System;
 using System.Data;
 using System.Data.SqlClient;
 using System.Collections.Generic;
-using System.Xml.Serialization;
 using Newtonsoft.Json;
 using BelleRia.Base;
 using BelleRia.Log;
 using BelleRia.Ado;
 using BelleRia;
 using Newtonsoft.Json.Converters;
-using System.Security.Cryptography;
 using System.Web;
 using SzfsWebserviceV2Api;
 using SzfsWebserviceV2Api.Entity;
@@ -35,9 +33,9 @@ namespace WyglClass.Charge
             // for example "20240105".
             string result = "";
             string batNo = DateTime.Now.ToString("yyyyMMdd");
-            // ID stays 1 until InsertBatchAcp returns a row. A failure before that point makes
-            // SetFail and SetException act on ID 1.
-            int ID = 1;
+            // ID stays 0 until InsertBatchAcp returns a row, so a failure before that point marks
+            // no order.
+            int ID = 0;
             List<BatchTrnDetailEntity> lstDetail = new List<BatchTrnDetailEntity>();
             try
             {
@@ -626,6 +624,11 @@ namespace WyglClass.Charge
             // It sets 4, not -1.
             string sql = "update Wygl_Charge_KftRemittingBank  set KStatus=4  where ID=" + ID;
             ReturnCode returnCode = DataSource.Execute(conn, sql);
+        }
+
+        public void SetFail(long ID, string connString)
+        {
+            SetFail(ID, new SqlConnection(PublicFuction.Decrypt(connString)));
         }
 
         /// <summary>
