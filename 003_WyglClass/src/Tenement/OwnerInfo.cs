@@ -489,7 +489,7 @@ and a.TenementStatus = 1 and x.OperatorCode = @UserID
 
                 if (RC.Code < 0)
                 {
-                    throw new System.Exception();
+                    throw new System.Exception(RC.Message);
                 }
             }
             catch (System.Exception ex)
@@ -544,7 +544,7 @@ and a.TenementStatus = 1 and x.OperatorCode = @UserID
         {
             AddOwner(CustomerID, HouseID, IsMainHouse, ContractID, ContractName, ContractDate, LicenseID, FromDate, ToDate, ReceiveDate,
                 MoveInDate, MortgageFundDate, UnitPrice, Amount, CurrencyID, Remark, ContractText, FileID, DealUserID, BelongHouseID,
-                IsChangeHouseChargeStandardCustomer, "", 0, "", 0, OldContractDate);
+                IsChangeHouseChargeStandardCustomer, BookDate, PayKind, SalesTeam, 0, OldContractDate);
         }
 
         //添加业主2014-8-31
@@ -897,7 +897,7 @@ delete from [Wygl_Charge_CustomerChargeDetail] where ID =@CustomerChargeDetailID
 
                 if (RC.Code < 0)
                 {
-                    throw new System.Exception();
+                    throw new System.Exception(RC.Message);
                 }
             }
             catch (System.Exception ex)
@@ -969,7 +969,7 @@ delete from [Wygl_Charge_CustomerChargeDetail] where ID =@CustomerChargeDetailID
 
                 if (RC.Code < 0)
                 {
-                    throw new System.Exception();
+                    throw new System.Exception(RC.Message);
                 }
             }
             catch (System.Exception ex)
@@ -1188,7 +1188,7 @@ left join CRM_HouseInfo y with(nolock) on b.HouseID = y.ID
                 pl.clareParameters();
                 if (RC.Code < 0)
                 {
-                    throw new System.Exception();
+                    throw new System.Exception(RC.Message);
                 }
             }
             catch (System.Exception ex)
