@@ -19,6 +19,7 @@ using PrideNex.Process;
 using Stubs.SqlServer;
 using WyglClass.Charge;
 using WyglClass.StoreHouse;
+using WyglClass.Tenement;
 
 namespace Start
 {
@@ -37,6 +38,7 @@ namespace Start
                 Framework();
                 Workflow();
                 StoreHouse();
+                Tenement();
                 Charge();
             }
             finally
@@ -112,12 +114,28 @@ namespace Start
                 Console.WriteLine("StoreHouseBill.QueryMaterialBatch(M0001) -> batch {0} available {1}", r["BatchNo"], r["AvailableAmount"]);
         }
 
+        static long house, customer;
+
+        // WyglClass, tenants: the owner of a house changes the plate of the car on record.
+        static void Tenement()
+        {
+            Console.WriteLine("== WyglClass: Tenement ==");
+            house = Insert("insert into CRM_HouseInfo (HouseName,ResID,OrderStr,OrderID) values ('A-101','A101','001',1)");
+            customer = Insert("insert into Wygl_Tenement_CustomerInfo (CustomerID,CustomerName,CustomerKind,HouseID) values ('C0001','张三','1',@H)", "@H", house);
+            Insert("insert into Wygl_Tenement_Sales (CustomerID,HouseID,TenementStatus,IsMainHouse,ContractID) values (@C,@H,'1','1','HT0001')", "@C", customer, "@H", house);
+            long car = Insert("insert into Wygl_Tenement_AutoRecord (CustomerID,OwnerCustomerID,HouseID,AutoID,IsUsing,OperatorID) values (@C,@C,@H,'粤B12345',1,1001)", "@C", customer, "@H", house);
+
+            AutoRecord cars = new AutoRecord();
+            Console.WriteLine("AutoRecord.IsSales(A-101) -> {0}", cars.IsSales(house));
+            cars.EditAutoRecord(car, "P-01", "粤B54321", "", "", "1", "2", customer, "换车牌");
+            DataRow r = cars.FindAutoRecord(car).Rows[0];
+            Console.WriteLine("AutoRecord.EditAutoRecord then FindAutoRecord -> {0} {1} {2} operator {3}", r["AutoID"], r["OwnerCustomerName"], r["Remark"], r["OperatorName"]);
+        }
+
         // WyglClass, charging: a house changes hands; the customer's open ordinary charges, and the old customer's share by days.
         static void Charge()
         {
             Console.WriteLine("== WyglClass: Charge ==");
-            long house = Insert("insert into CRM_HouseInfo (HouseName,ResID,OrderStr,OrderID) values ('A-101','A101','001',1)");
-            long customer = Insert("insert into Wygl_Tenement_CustomerInfo (CustomerName,HouseID) values ('张三',@H)", "@H", house);
             long fee = Insert("insert into Wygl_Charge_ChargeStandard (ChargeItemID,ChargeName) values (@I,'物业费标准')",
                 "@I", Insert("insert into Wygl_Charge_ChargeItem (ChargeItemName,ChargeItemTypeID) values ('物业费','1')"));
             long deposit = Insert("insert into Wygl_Charge_ChargeStandard (ChargeItemID,ChargeName) values (@I,'押金标准')",
