@@ -21,8 +21,14 @@ namespace Stubs.SqlServer
             Pair(@"\s*\bwith\s*\(\s*nolock\s*\)|\s*\(\s*nolock\s*\)", ""),
             Pair(@"(\[[^\]]+\]|\b\w+)\.(\.|\[dbo\]\.|dbo\.)", ""),
             Pair(@"(?<![\w.\]])(\[dbo\]|dbo)\.", ""),
+            Pair(@"\bgetdate\s*\(\s*\)\s*([-+])\s*(\d+)(?![\w.])", "strftime('%Y-%m-%d %H:%M:%f','now','localtime','$1$2 days')"),
             Pair(@"\bgetdate\s*\(\s*\)", "strftime('%Y-%m-%d %H:%M:%f','now','localtime')"),
             Pair(@"\bisnull\s*\(", "ifnull("),
+            Pair(@"\blen\s*\(", "length("),
+            // T-SQL runs statements written one after another without ';' (UPDATE a ... UPDATE b ...): end one before each INSERT, UPDATE or DELETE.
+            Pair(@"(?<=\s)(?<!\bon\s+)(?=\b(?:insert|update|delete)\b)", ";"),
+            // A number written against the next keyword ("WHERE b.ID =5UNION ALL") is two tokens to SQL Server.
+            Pair(@"(?<=[^\w.]\d+)(?=union\b)", " "),
             Pair(@"\bscope_identity\s*\(\s*\)|@@identity\b", "last_insert_rowid()"),
             Pair("(?<![\\w@#$.])N(?=\u0001)", ""),
         };

@@ -8,7 +8,6 @@ using Newtonsoft.Json;
 using BelleRia.Ado;
 using System.Data.SqlClient;
 using BelleRia;
-using WyglClass.QingbeiChongZhiInterface;
 using System.Web;
 using System.Security.Cryptography;
 using WyglClass.EASLogin;
@@ -339,7 +338,7 @@ namespace WyglClass.Charge
                         main.dbid = PublicFuction.CNullToInt(dtMain.Rows[i]["DBID"]).ToString();
                         main.business = PublicFuction.CNullToStr(dtMain.Rows[i]["ChargeItemBusiness"]);
                         main.batchmny = PublicFuction.CNullToStr(dtMain.Rows[i]["VoucherBatchAmount"]);
-                        main.zyx18 = PublicFuction.CNullToInt(dtMain.Rows[0]["IsDz"]).ToString();
+                        main.zyx18 = PublicFuction.CNullToInt(dtMain.Rows[i]["IsDz"]).ToString();
 
                         for (int j = 0; j < dtDetail.Rows.Count; j++)
                         {
