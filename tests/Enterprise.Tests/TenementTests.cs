@@ -86,6 +86,7 @@ namespace Enterprise.Tests
 
         // ---- CustomerInfo ----
 
+        // TE-4
         [Fact]
         public void EditIndividualStoresTheNewDetailsWithEncryptedPhonesAndMovesTheMainHouse()
         {
@@ -108,6 +109,7 @@ namespace Enterprise.Tests
             Assert.Equal(81012L, Convert.ToInt64(One(main)[0]));
         }
 
+        // TE-7
         [Fact]
         public void FindGroupReturnsTheCompanyWithPhonesDecrypted()
         {
@@ -123,6 +125,7 @@ namespace Enterprise.Tests
             Assert.Equal("13700000000", g["LinkMobilePhone"]);
         }
 
+        // TE-10
         [Fact]
         public void SubDatabaseLookupsFallBackToTheOwnIdAndAnswerMinusOneForUnknownCustomers()
         {
@@ -139,6 +142,7 @@ namespace Enterprise.Tests
             Assert.Equal(-1, ci.GetSubDBID(999999));
         }
 
+        // TE-11
         [Fact]
         public void FormatAddQuotesValuesWritesEmptyAsNullAndKeepsVariables()
         {
@@ -149,6 +153,7 @@ namespace Enterprise.Tests
             Assert.Equal("(CustomerID,CustomerName,HouseID)\nValues\n(@ID,N'O''Neil',Null) \n", sql);
         }
 
+        // TE-11
         [Fact]
         public void ConditionStringsBecomeKeysAndPhonesAreEncryptedOnlyWhenSwitchedOn()
         {
@@ -169,8 +174,67 @@ namespace Enterprise.Tests
             Assert.Equal(enc, dt.Rows[0]["Name"]);
         }
 
+        // TE-1, TE-2, TE-3: the create batches use DECLARE/IF, which the stand-in does not run
+        [Fact]
+        public void IndividualCreationBatchesFailWithoutWritingACustomerOrQueueingAMessage()
+        {
+            Param("30250008", "1", "0");
+            int mq = PublicFuction.CNullToInt(Rows("select count(*) from Wygl_MqJsonSend").Rows[0][0]);
+            CustomerInfo ci = new CustomerInfo();
+
+            Assert.ThrowsAny<Exception>(() => ci.InsertIndividual(new Hashtable { { "CustomerName", "新建甲" }, { "HouseID", "0" } }));
+            Assert.Equal(-1, ci.AddIndividual(new Hashtable { { "CustomerName", "新建乙" }, { "HouseID", "0" }, { "DepartmentID", "-1" } }));
+            Exception positional = Assert.ThrowsAny<Exception>(() => ci.AddIndividual("新建丙", "新", "丙", "", "1", "", "1", "", "", "", "", "", "", "", "", "",
+                "", "", "", "13900000000", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "D1", "", "", "", "1", "1", "", "", true, "", "", ""));
+
+            Assert.Contains("declare", positional.Message, StringComparison.OrdinalIgnoreCase);
+            Assert.Empty(Rows("select ID from Wygl_Tenement_CustomerInfo where CustomerName like '新建%'").Rows);
+            Assert.Equal(mq, PublicFuction.CNullToInt(Rows("select count(*) from Wygl_MqJsonSend").Rows[0][0]));
+        }
+
+        // TE-5, TE-6: the company-edit batches use IF @@Error, which the stand-in does not run
+        [Fact]
+        public void CompanyEditsRaiseTheServersErrorAndLeaveTheCustomerAndQueueUnchanged()
+        {
+            Customer(8105, "原公司", 0);
+            int mq = PublicFuction.CNullToInt(Rows("select count(*) from Wygl_MqJsonSend").Rows[0][0]);
+            CustomerInfo ci = new CustomerInfo();
+
+            Exception byArgs = Assert.ThrowsAny<Exception>(() => ci.EditGroupInfo("新公司", "1", 0m, "2024-01-01", "", "", "", "", "", "", "", "", "", "", "", "", "", "",
+                "0", "1", "0", "8105", "", "", "", "", "", "", "", "", "", "", "", "", "D1"));
+            Exception byTable = Assert.ThrowsAny<Exception>(() => ci.EditGroup(new Hashtable { { "CustomerName", "新公司" } }, "8105"));
+
+            Assert.NotEqual("", byArgs.Message);
+            Assert.NotEqual("", byTable.Message);
+            Assert.Equal("原公司", One(Rows("select CustomerName from Wygl_Tenement_CustomerInfo where ID=8105"))[0]);
+            Assert.Equal(mq, PublicFuction.CNullToInt(Rows("select count(*) from Wygl_MqJsonSend").Rows[0][0]));
+        }
+
+        // TE-8: the paged search builds a #temp table; the count runs on the stand-in
+        [Fact]
+        public void CustomerSearchCountsMatchesAndThePagedListComesBackEmptyWhenItsBatchFails()
+        {
+            Customer(8106, "检索客户甲", 0);
+            CustomerInfo ci = new CustomerInfo();
+
+            Assert.Equal(1, ci.GetCustomerCount("txtCustomerName=检索客户甲§", "1"));
+            Assert.Empty(ci.GetCustomer(10, 0, "txtCustomerName=检索客户甲§", "1").Rows);
+        }
+
+        // TE-9
+        [Fact]
+        public void AdvancedSearchReportsTheMissingProcedureAsItsCount()
+        {
+            int total;
+            DataTable dt = new CustomerInfo().GetCustomerByAdvanced(10, 1, "", "ID", "", out total, 0);
+
+            Assert.Equal(-2812, total);
+            Assert.Empty(dt.Rows);
+        }
+
         // ---- OwnerInfo ----
 
+        // TE-13, TE-19
         [Fact]
         public void OwnerLookupsTellCurrentFromHistoricalOwners()
         {
@@ -193,6 +257,7 @@ namespace Enterprise.Tests
             Assert.Equal("0", o.FindTenementStatus("8201", "8202"));
         }
 
+        // TE-14, TE-16, TE-17
         [Fact]
         public void OwnerProceduresThatFailRaiseTheServersMessageAndQueueNoMessage()
         {
@@ -210,6 +275,25 @@ namespace Enterprise.Tests
             Assert.Equal(before, PublicFuction.CNullToInt(Rows("select count(*) from Wygl_MqJsonSend").Rows[0][0]));
         }
 
+        // TE-12, TE-15: CONVERT and IF @@Error are not run by the stand-in
+        [Fact]
+        public void TenementListsAndOwnerEditsRaiseTheServersError()
+        {
+            House(8204, "1栋104", "1-1-104");
+            Customer(8204, "业主丁", 8204);
+            Exec("delete from Wygl_Tenement_Sales where HouseID=8204");
+            long sale = Sale(8204, 8204, "1");
+            OwnerInfo o = new OwnerInfo();
+
+            Assert.ThrowsAny<Exception>(() => o.FindTenement("8204", ""));
+            Assert.ThrowsAny<Exception>(() => o.FindCustomerTenement("8204", "", "", "1", "8204", ""));
+            Exception edit = Assert.ThrowsAny<Exception>(() => o.EditOwner(sale.ToString(), "1", "HT-NEW", "新合同", "2024-01-01", "", "", "", "", "", 1m, 1m, "", "", "", 0));
+
+            Assert.NotEqual("", edit.Message);
+            Assert.Equal("HT8204", One(Rows("select ContractID from Wygl_Tenement_Sales where ID=" + sale))[0]);
+        }
+
+        // TE-19
         [Fact]
         public void MainCentreHouseIsFoundBySubHouseAndDatabase()
         {
@@ -221,6 +305,7 @@ namespace Enterprise.Tests
             Assert.Empty(new OwnerInfo().FindMasterHouseID("", 2).Rows);
         }
 
+        // TE-30
         [Fact]
         public void MainCentreCustomerIsFoundBySubCustomerAndDatabase()
         {
@@ -231,6 +316,7 @@ namespace Enterprise.Tests
             Assert.Empty(new RoomInfo().FindMasterCustomerID("8213", 5).Rows);
         }
 
+        // TE-14 (UpdateMq)
         [Fact]
         public void MessagesQueuedWithoutAHouseTakeTheCustomersHouse()
         {
@@ -246,6 +332,7 @@ namespace Enterprise.Tests
             Assert.All(dt.Rows.Cast<DataRow>(), r => Assert.Contains("\"dataId\":\"8215\"", r["Json"].ToString()));
         }
 
+        // TE-18
         [Fact]
         public void OpenMeterReadingsOfAHouseAreListed()
         {
@@ -257,6 +344,7 @@ namespace Enterprise.Tests
 
         // ---- IBMS bridge ----
 
+        // TE-20, TE-21
         [Fact]
         public void ResidentsAreSyncedToTheBuildingSystemOnlyWhenEnabled()
         {
@@ -278,6 +366,7 @@ namespace Enterprise.Tests
             Assert.False(OwnerInfo.IBMS_SendMessage("9-1-402", "停水通知", ref info));
         }
 
+        // TE-20
         [Fact]
         public void RelationsReplaceTheResidentsFormerRelationsInTheBuildingSystem()
         {
@@ -298,6 +387,7 @@ namespace Enterprise.Tests
             Assert.Equal(2, OwnerInfo.IBMS_QueryCardInfo("8303").Rows.Count);
         }
 
+        // TE-20, TE-21
         [Fact]
         public void VehiclesFollowTheirRecordIntoTheBuildingSystem()
         {
@@ -320,6 +410,7 @@ namespace Enterprise.Tests
             One(OwnerInfo.IBMS_QueryAutoInOutRecord("", "8302", "", "", "2024-05-01", "2024-05-02"));
         }
 
+        // TE-21
         [Fact]
         public void BuildingSystemReadsPassStraightThrough()
         {
@@ -330,8 +421,27 @@ namespace Enterprise.Tests
             One(OwnerInfo.IBMS_QueryFixInfo("2024-05-01", "2024-05-02", "漏水", "8301"));
         }
 
+        // TE-22: the BA batch (IF NOT EXISTS ... BEGIN/END) is not run by the stand-in; the job swallows that and still reports success
+        [Fact]
+        public void BuildingSystemPullsStoreRepairAlarmsAndSwallowTheFailedDeviceInsert()
+        {
+            Param("90100620", "1", "1");
+            Param("90100625", "1", "1");
+            nwibms.Building.Alarms.Rows.Add("8311", "2024-05-02 09:00:00", "报修:停电", "停电", "", "", "", "", "", "", "未处理", "9", "1", "411");
+            nwibms.Building.Devices.Rows.Add("2号水泵", "P-2", "10.0.0.2", "9栋", "1单元", "4", "运行状态", "故障", "2024-05-02 09:00:00");
+
+            AsScheduler();
+            Assert.True(OwnerInfo.IBMS_FixInfoToService());
+            Assert.True(OwnerInfo.IBMS_BAToReminder());
+            Assert.True(OwnerInfo.IBMS_FixInfoToReminder());
+
+            Assert.Equal("报修:停电", One(Rows("select 报警主题 from IBMS_WarningLog where 报警ID='8311'"))[0]);
+            Assert.Empty(Rows("select * from IBMS_BAControlStatus where 设备描述='2号水泵'").Rows);
+        }
+
         // ---- AutoRecord ----
 
+        // TE-23, TE-24, TE-25, TE-26
         [Fact]
         public void VehicleRecordsAreReadEditedAndDeleted()
         {
@@ -358,6 +468,7 @@ namespace Enterprise.Tests
             Assert.Empty(a.FindAutoRecord(8401L).Rows);
         }
 
+        // TE-26
         [Fact]
         public void AReservationIsStored()
         {
@@ -367,6 +478,7 @@ namespace Enterprise.Tests
 
         // ---- RoomInfo ----
 
+        // TE-27
         [Fact]
         public void RoomRecordsAreUpdatedReadAndDeleted()
         {
@@ -386,6 +498,7 @@ namespace Enterprise.Tests
             Assert.Null(rooms.GetEntityByHouseID(8501));
         }
 
+        // TE-29
         [Fact]
         public void HouseRelationsAreListedBothWaysAndDeleted()
         {
@@ -403,6 +516,52 @@ namespace Enterprise.Tests
             Assert.Empty(rooms.GetHouseRelation(8511).Rows);
         }
 
+        // TE-28, TE-29: built on stored procedures
+        [Fact]
+        public void BatchEditsAndHouseBundlingReportTheMissingProcedure()
+        {
+            RoomInfo rooms = new RoomInfo();
+
+            Assert.Empty(rooms.GetBatchUpdateSalesArea(8513, 1).Rows);
+            Assert.Empty(rooms.GetBatchUpdateHouseShortName(8513, 1).Rows);
+            ReturnCode area = rooms.SaveBatchUpdateSalesArea(8513, 1, "8513,90");
+            ReturnCode name = rooms.SaveBatchUpdateHouseShortName(8513, 1, "8513,A");
+            ReturnCode validate = rooms.SalesRelationHouseValidte(8513, 0, 8514);
+            ReturnCode save = rooms.SalesRelationHouseSave(8513, 0, "8514");
+            ReturnCode order = rooms.UpdateOrderID(8513);
+
+            Assert.Equal(-2812, area.Code);
+            Assert.Contains("House_House_SaveBatchUpdateSalesArea", area.Message);
+            Assert.Contains("House_House_SaveBatchUpdateHouseShortName", name.Message);
+            Assert.Contains("CRM_RoomInfo_SalesRelationHouseValidte", validate.Message);
+            Assert.Contains("CRM_RoomInfo_SalesRelationHouseSave", save.Message);
+            Assert.Contains("Crm_houseInfo_UpdateOrderID", order.Message);
+            Assert.Empty(rooms.SalesRelationHouseGet(8513).Rows);
+        }
+
+        // TE-31: the pending-row query uses DATEDIFF, which the stand-in does not run, so rows stay pending
+        [Fact]
+        public void OnTimeMqLeavesPendingRowsWhenItsQueryFails()
+        {
+            Param("303534196", "8", "0");
+            Param("90100585", "2", PublicFuction.Encrypt(DataSourceConnection()));
+            try
+            {
+                new RoomInfo().SetMq(8522, "tm-8522-1", "{\"masterDataId\":\"\",\"dataId\":\"8522\",\"custId\":\"\"}", 2, 0, "8522");
+
+                AsScheduler();
+                new RoomInfo().OnTimeMq();
+
+                Assert.Equal(2, Convert.ToInt32(One(Rows("select IsSend from Wygl_MqJsonSend where msgId='tm-8522-1'"))[0]));
+                Assert.NotEmpty(Rows("select ID from System_OperationLog where Summary like 'MQSQL%'").Rows);
+            }
+            finally
+            {
+                Exec("delete from System_ParamValue where ParamTypeID='90100585'");
+            }
+        }
+
+        // TE-30
         [Fact]
         public void QueuedMessagesWaitWhileTheirMainCentreIdsAreMissing()
         {
@@ -420,6 +579,7 @@ namespace Enterprise.Tests
             Assert.Equal(2L, Convert.ToInt64(dt.Rows[0]["DBID"]));
         }
 
+        // TE-32
         [Fact]
         public void DocumentMonitorAlertsWhenAPartitionHasUnpushedOrders()
         {
@@ -454,6 +614,7 @@ namespace Enterprise.Tests
 
         // ---- HumanResource ----
 
+        // TE-33
         [Fact]
         public void LivenessCheckIsSkippedWhenOffAndFailsWhenTheFaceServiceRefusesTheClient()
         {
@@ -494,6 +655,7 @@ namespace Enterprise.Tests
             }
         }
 
+        // TE-33
         [Fact]
         public void YesterdaysPhonePunchesAreScoredByTheFaceService()
         {
@@ -533,6 +695,7 @@ namespace Enterprise.Tests
             }
         }
 
+        // TE-34, TE-35
         [Fact]
         public void PayrollAndCostSyncFailWithTheirReasonWhenNoVoucherIsPrepared()
         {
@@ -552,6 +715,7 @@ namespace Enterprise.Tests
 
         // ---- Quality, Survey ----
 
+        // TE-36
         [Fact]
         public void QualityAdviceIsUpdatedPagedCountedAndDeleted()
         {
@@ -569,6 +733,7 @@ namespace Enterprise.Tests
             Assert.Equal(1, q.GetByQueryCount(" and a.QualityRecordDetailID=8601"));
         }
 
+        // TE-36
         [Fact]
         public void QualityDetailUpdateRunsTheAppendedStatement()
         {
@@ -579,6 +744,7 @@ namespace Enterprise.Tests
             Assert.Equal("1", new QualityRecordDetail().Get(id).Rows[0]["Status"]);
         }
 
+        // TE-36
         [Fact]
         public void ForeignVisitorRecordIsUpdatedWithItsEditorAndDeleted()
         {
@@ -594,6 +760,7 @@ namespace Enterprise.Tests
             Assert.Empty(Rows("select * from Quality_QualityRecordForeign where ID=" + id).Rows);
         }
 
+        // TE-36
         [Fact]
         public void ServeTypesComeFromTheirParameterType()
         {
@@ -602,6 +769,7 @@ namespace Enterprise.Tests
             Assert.Contains(new QualityRecordForeign().GetServeType().Rows.Cast<DataRow>(), r => r["ParamValueName"].ToString() == "保洁");
         }
 
+        // TE-37
         [Fact]
         public void SurveyAnswersAreUpdatedCountedAndDeleted()
         {
@@ -619,6 +787,7 @@ namespace Enterprise.Tests
 
         // ---- ICBC signing requests ----
 
+        // TE-38
         [Fact]
         public void SigningCodeIsSentWithV1AndConfirmedWithV2()
         {
@@ -655,6 +824,7 @@ namespace Enterprise.Tests
 
         // ---- StartAppPicture (FW-19, FW-20) ----
 
+        // FW-19, FW-20
         [Fact]
         public void StartPagePicturesAreReadWithTheirAuthorAndDeleted()
         {
