@@ -182,7 +182,7 @@ namespace Enterprise.Tests
             int mq = PublicFuction.CNullToInt(Rows("select count(*) from Wygl_MqJsonSend").Rows[0][0]);
             CustomerInfo ci = new CustomerInfo();
 
-            Assert.ThrowsAny<Exception>(() => ci.InsertIndividual(new Hashtable { { "CustomerName", "新建甲" }, { "HouseID", "0" } }));
+            Assert.Throws<IndexOutOfRangeException>(() => ci.InsertIndividual(new Hashtable { { "CustomerName", "新建甲" }, { "HouseID", "0" } }));
             Assert.Equal(-1, ci.AddIndividual(new Hashtable { { "CustomerName", "新建乙" }, { "HouseID", "0" }, { "DepartmentID", "-1" } }));
             Exception positional = Assert.ThrowsAny<Exception>(() => ci.AddIndividual("新建丙", "新", "丙", "", "1", "", "1", "", "", "", "", "", "", "", "", "",
                 "", "", "", "13900000000", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "D1", "", "", "", "1", "1", "", "", true, "", "", ""));
@@ -202,10 +202,10 @@ namespace Enterprise.Tests
 
             Exception byArgs = Assert.ThrowsAny<Exception>(() => ci.EditGroupInfo("新公司", "1", 0m, "2024-01-01", "", "", "", "", "", "", "", "", "", "", "", "", "", "",
                 "0", "1", "0", "8105", "", "", "", "", "", "", "", "", "", "", "", "", "D1"));
-            Exception byTable = Assert.ThrowsAny<Exception>(() => ci.EditGroup(new Hashtable { { "CustomerName", "新公司" } }, "8105"));
+            Exception byTable = Assert.ThrowsAny<Exception>(() => ci.EditGroup(new Hashtable { { "sCustomerName", "新公司" }, { "sLicence", "L-2" } }, "8105"));
 
-            Assert.NotEqual("", byArgs.Message);
-            Assert.NotEqual("", byTable.Message);
+            Assert.Contains("near \"if\": syntax error", byArgs.Message);
+            Assert.Contains("near \"if\": syntax error", byTable.Message);
             Assert.Equal("原公司", One(Rows("select CustomerName from Wygl_Tenement_CustomerInfo where ID=8105"))[0]);
             Assert.Equal(mq, PublicFuction.CNullToInt(Rows("select count(*) from Wygl_MqJsonSend").Rows[0][0]));
         }
@@ -285,11 +285,11 @@ namespace Enterprise.Tests
             long sale = Sale(8204, 8204, "1");
             OwnerInfo o = new OwnerInfo();
 
-            Assert.ThrowsAny<Exception>(() => o.FindTenement("8204", ""));
-            Assert.ThrowsAny<Exception>(() => o.FindCustomerTenement("8204", "", "", "1", "8204", ""));
+            Assert.Contains("no such function: varchar", Assert.ThrowsAny<Exception>(() => o.FindTenement("8204", "")).Message);
+            Assert.Contains("no such function: varchar", Assert.ThrowsAny<Exception>(() => o.FindCustomerTenement("8204", "", "", "1", "8204", "")).Message);
             Exception edit = Assert.ThrowsAny<Exception>(() => o.EditOwner(sale.ToString(), "1", "HT-NEW", "新合同", "2024-01-01", "", "", "", "", "", 1m, 1m, "", "", "", 0));
 
-            Assert.NotEqual("", edit.Message);
+            Assert.Contains("near \"if\": syntax error", edit.Message);
             Assert.Equal("HT8204", One(Rows("select ContractID from Wygl_Tenement_Sales where ID=" + sale))[0]);
         }
 
