@@ -340,6 +340,7 @@ namespace Enterprise.Tests
             Exec("insert into Wygl_Charge_HouseMeterDegrees (HouseID,SalesRecordID,IsClosing,flag) values (8220,1,1,0)");
 
             One(new OwnerInfo().IsExistsNotClosingMeterDegreesOnHouse("8220"));
+            Assert.Contains("syntax error", Assert.ThrowsAny<Exception>(() => new OwnerInfo().DelMeterDegreesOnUpdate("1")).Message);
         }
 
         // ---- IBMS bridge ----
@@ -464,6 +465,7 @@ namespace Enterprise.Tests
             DataRow r = One(a.FindAutoRecord(8401L));
             Assert.Equal("粤B8402", r["AutoID"]);
             Assert.Equal("车主", r["OwnerCustomerName"]);
+            Assert.Contains("near \"declare\": syntax error", Assert.ThrowsAny<Exception>(() => a.AddAutoRecord(8401, 8401, "", "粤B8409", "", "", "", "", 8401, "")).Message);
             a.DeleteAutoRecord(8401);
             Assert.Empty(a.FindAutoRecord(8401L).Rows);
         }
@@ -824,7 +826,7 @@ namespace Enterprise.Tests
 
         // ---- StartAppPicture (FW-19, FW-20) ----
 
-        // FW-19, FW-20
+        // FW-19, FW-20 (GetListByQuery's procedure and Insert's DATEDIFF batch are not run by the stand-in: their error paths)
         [Fact]
         public void StartPagePicturesAreReadWithTheirAuthorAndDeleted()
         {
@@ -841,6 +843,13 @@ namespace Enterprise.Tests
             Assert.True(p.Update(e).Code > 0);
             Assert.Equal("元旦", p.GetEntity(id).Title);
             Assert.True(p.Delete(id.ToString()).Code > 0);
+            int total;
+            Assert.Throws<IndexOutOfRangeException>(() => p.GetListByQuery(10, 1, "", "", out total));
+            long newId;
+            ReturnCode ins = p.Insert(new WyglClass.StartAppPictureEntity { CreateUserID = 1, StartDate = new DateTime(2024, 1, 1), EndDate = new DateTime(2024, 2, 1), Title = "新春", Category = 1 }, out newId);
+            Assert.True(ins.Code < 0);
+            Assert.Contains("syntax error", ins.Message);
+            Assert.Equal(0, newId);
         }
     }
 }
