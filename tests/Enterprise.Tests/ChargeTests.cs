@@ -387,5 +387,112 @@ namespace Enterprise.Tests
             Assert.Equal(500m, deposit.GetTotalDepositByID(main));
             Assert.Equal(last, deposit.GetDepositDetailID(main));
         }
+
+        // CH-2: receivables of a customer come from a procedure; its failure comes back as a negative code and no rows.
+        [Fact]
+        public void UnpaidChargesReturnTheProceduresFailingCode()
+        {
+            int code;
+            DataTable dt = new ChargeDao().QueryUnPaidChargeByCustomer(1, "5", 0, "1", out code);
+            Assert.True(code < 0);
+            Assert.Empty(dt.Rows);
+        }
+
+        // CH-5: paid-bill print data from Charge_API_ChargeResult; its failure comes back as a negative code.
+        [Fact]
+        public void ChargeResultReturnsTheProceduresFailingCode()
+        {
+            int code;
+            DataTable dt = new ChargeDao().ChargeResult("B1", 0, "", "", "2026-01-01", "2026-12-31", 0, "", "", 1, "", "", "10", "1", "", out code);
+            Assert.True(code < 0);
+            Assert.Empty(dt.Rows);
+        }
+
+        // CH-6: the check-file job resumes from the stored last check date.
+        [Fact]
+        public void LastCheckFileDateIsTheStoredOne()
+        {
+            Exec("delete from Wygl_Charge_AlipayCheck");
+            Exec("insert into Wygl_Charge_AlipayCheck (LastCheckFileDate) values ('2026-03-04')");
+            Assert.Equal(new DateTime(2026, 3, 4), new ChargeDao().GetLastCheckFileDate().Date);
+        }
+
+        // CH-7: prepayment search and save through the API procedures; failures come back with their code and the procedure's name.
+        [Fact]
+        public void ApiPrePaymentReturnsTheProceduresFailure()
+        {
+            var dao = new ChargeDao();
+            int code;
+            dao.ChargePrePaymentSearch(1, 5, 6, "", "", 0, "", out code);
+            Assert.True(code < 0);
+            ReturnCode rc = dao.ChargePrePaymentSave(6, 5, 1, 10m, "", "B1", 1, "", "", "", 0, "", "");
+            Assert.True(rc.Code < 0);
+            Assert.Contains("Charge_API_SavePrePayment", rc.Summary);
+        }
+
+        // CH-9: an order without partitioning goes straight to Charge_API_AddOrder; its failure reaches the caller.
+        [Fact]
+        public void AddOrderReturnsTheProceduresFailure()
+        {
+            ReturnCode rc = new ChargeDao().AddOrder("acc", "CT-AO1", "", "C1", "物业费", "addr", 10m, 1, 0);
+            Assert.True(rc.Code < 0);
+            Assert.Contains("Charge_API_AddOrder", rc.Summary);
+        }
+
+        // CH-11: temporary receivables search; the procedure's failure comes back as a negative code.
+        [Fact]
+        public void TempChargeSearchReturnsTheProceduresFailingCode()
+        {
+            int code;
+            new ChargeDao().ChargePaymentTempSearch(6, 5, "2026-01-01", "2026-12-31", out code);
+            Assert.True(code < 0);
+        }
+
+        // CH-19: reversing a deposit and operating its bill run through procedures; their failures are thrown with the
+        // procedure's message; a refund the procedure does not answer gives no new ID.
+        [Fact]
+        public void DepositReversalReportsTheProceduresFailure()
+        {
+            var deposit = new ChargeDepositSingle("7801");
+            Assert.Contains("Charge_Calc_ChargeDepositCancel", Assert.ThrowsAny<Exception>(() => deposit.Cancel("1", "1", "1")).Message);
+            Assert.Contains("Charge_Bill_Operate", Assert.ThrowsAny<Exception>(() => deposit.OpBill("1", "1", "Wygl_Charge_ChargeDepositDetail")).Message);
+            Assert.Equal(0, deposit.ChargeDepositReturned(1, "10", "2026-01-01", 0));
+        }
+
+        // CH-21: a customer's prepayment balances, one row per item ordered by item, with the item's name.
+        [Fact]
+        public void PrePaymentBalancesOfACustomer()
+        {
+            long item = Insert("insert into Wygl_Charge_ChargeItem (ChargeItemName,ChargeItemTypeID) values ('CT-水费','1')");
+            Exec("insert into Wygl_Charge_PrePayment (CustomerID,ChargeItemID,Balance) values (7901,@I,30)", "@I", item);
+            Exec("insert into Wygl_Charge_PrePayment (CustomerID,ChargeItemID,Balance) values (7901,0,12)");
+            Exec("insert into Wygl_Charge_PrePayment (CustomerID,ChargeItemID,Balance) values (7902,@I,99)", "@I", item);
+            DataTable dt = new ChargePrePaymentSingle("7901").GetCollectivityBalance();
+            Assert.Equal(new[] { 0L, item }, dt.Rows.Cast<DataRow>().Select(r => PublicFuction.CNullToInt64(r["ChargeItemID"])).ToArray());
+            Assert.Equal("CT-水费", dt.Rows[1]["ChargeItemName"]);
+            Assert.Equal(30m, PublicFuction.CNullToDec(dt.Rows[1]["Balance"]));
+        }
+
+        // CH-24: reversing a prepayment runs through its procedure; the failure is thrown with the procedure's message.
+        [Fact]
+        public void PrePaymentReversalReportsTheProceduresFailure()
+        {
+            var pre = new ChargePrePaymentSingle("7901");
+            Assert.Contains("Charge_Calc_ChargePrePaymentCancel2", Assert.ThrowsAny<Exception>(() => pre.CancelByDzBill("1", "1", "1")).Message);
+        }
+
+        // CH-35: reversal by receipt runs through Charge_Calc_CancelByBill; its failure is thrown.
+        [Fact]
+        public void ReceiptReversalReportsTheProceduresFailure()
+        {
+            Assert.Contains("Charge_Calc_CancelByBill", Assert.ThrowsAny<Exception>(() => new BillUse().DoCancel("1", "", "1")).Message);
+        }
+
+        // CH-41: the operator's prepayment balance is built on CONVERT, which the stand-in does not run: the failure is thrown.
+        [Fact]
+        public void OperatorPrePaymentBalanceReportsTheQueryFailure()
+        {
+            Assert.ThrowsAny<Exception>(() => new PrePaymentForPayment("7901", "1").GetBalance("6", "1"));
+        }
     }
 }
