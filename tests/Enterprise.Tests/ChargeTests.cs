@@ -494,5 +494,77 @@ namespace Enterprise.Tests
         {
             Assert.ThrowsAny<Exception>(() => new PrePaymentForPayment("7901", "1").GetBalance("6", "1"));
         }
+
+        // CH-3: a mobile payment without order runs Charge_API_AlipayCharge; its failing code comes back as text without the
+        // sign, with a new bank bill number; with no bill, no order and type 110 it needs param 3035151025 = 1.
+        [Fact]
+        public void AlipayChargeReturnsTheProceduresCodeAndNeedsTheDirectPayParam()
+        {
+            var dao = new ChargeDao();
+            string bank;
+            Assert.Equal("2812", dao.AlipayCharge("", 1, "C1", "", 10m, "B1", "2026-01-01", "TRADE_SUCCESS", 0m, "1", 0, "", "", "", "", "", 1, 0, 0, "", 0m, 0m, 0, "", "", "", out bank));
+            Assert.False(string.IsNullOrEmpty(bank));
+            Exec("delete from System_ParamValue where ParamTypeID='3035151025'");
+            Assert.Contains("业务未开通", Assert.ThrowsAny<Exception>(() => dao.AlipayCharge("", 1, "C1", "", 10m, "", "2026-01-01", "TRADE_SUCCESS", 0m, "110", 0, "", "", "", "", "", 1, 0, 0, "", 0m, 0m, 0, "", "", "", out bank)).Message);
+        }
+
+        // CH-4: a frozen payment runs the same procedure; a failure other than -2004/-2005 is returned at once, unsigned.
+        [Fact]
+        public void AlipayFrozenReturnsTheProceduresCode()
+        {
+            string bank;
+            Assert.Equal("2812", new ChargeDao().AlipayFrozen("", 1, "C1", "", 10m, "B1", "2026-01-01", "TRADE_SUCCESS", 0m, "1", 0, "", "", "", "", 1, 0, 0, "", 0m, 0, out bank));
+        }
+
+        // CH-14: with partitioning, a reading whose main-data code has no partition stops the check with its message.
+        [Fact]
+        public void MeterCheckStopsOnAnUnknownMainDataCode()
+        {
+            DataTable items = new DataTable();
+            items.Columns.Add("MainDataCode");
+            items.Columns.Add("MeterDegreeID");
+            items.Rows.Add("CT-NO-CODE", "1");
+            string error;
+            DataTable dt = new ChargeDao().CheckMeterCharge(items, 1, out error);
+            Assert.Equal("未找到主数据编号所在数据库！", error);
+            Assert.Empty(dt.Rows);
+        }
+
+        // CH-17: taking a deposit is one T-SQL batch (DECLARE/IF) the stand-in does not run: the failure is thrown, not swallowed.
+        [Fact]
+        public void AddDepositReportsTheBatchFailure()
+        {
+            Assert.ThrowsAny<Exception>(() => new ChargeDepositSingle("7801").AddBalance("6", "31", "1", "302001", 10m, "", "", "1", 0, "CT"));
+        }
+
+        // CH-18: changing a deposit entry is a T-SQL batch the stand-in does not run: the failure is thrown.
+        [Fact]
+        public void UpdateDepositReportsTheBatchFailure()
+        {
+            Assert.ThrowsAny<Exception>(() => new ChargeDepositSingle("7801").UpdateBalance("1", "1", "302001", 10m, "", "", "1", "2026-01-01", "CT", ""));
+        }
+
+        // CH-20: moving a deposit to prepayment is a T-SQL batch the stand-in does not run: the failure is thrown.
+        [Fact]
+        public void DepositToPrePaymentReportsTheBatchFailure()
+        {
+            Assert.ThrowsAny<Exception>(() => new ChargeDepositSingle("7801").ToPreBalance("1", "1", "302006", 10m, "1", "1"));
+        }
+
+        // CH-22: paying into prepayment is a T-SQL batch the stand-in does not run: the failure is thrown.
+        [Fact]
+        public void SavePrePaymentReportsTheBatchFailure()
+        {
+            Assert.ThrowsAny<Exception>(() => new ChargePrePaymentSingle("7901").SaveBalance("6", "1", "1", "301001", 10m, "0", "1"));
+        }
+
+        // CH-23: a transfer to the same customer, house and item is refused before any SQL; another target's batch failure is thrown.
+        [Fact]
+        public void PrePaymentTransferRefusesTheSameTargetAndReportsTheBatchFailure()
+        {
+            var pre = new ChargePrePaymentSingle("7901");
+            Assert.Equal("相同客户房产收费项目不需划转", Assert.ThrowsAny<Exception>(() => pre.SaveData("7901", "6", "1", "7901￡6￡1￡10", "1")).Message);
+            Assert.ThrowsAny<Exception>(() => pre.SaveData("7901", "6", "1", "7902￡6￡1￡10", "1"));
+        }
     }
 }
