@@ -273,7 +273,8 @@ CREATE TABLE Wygl_Charge_Orders (ID bigint IDENTITY(1,1), OrderNo varchar(200), 
   SquareTypeID varchar(20), OrderStatus int, OrderType int);
 CREATE TABLE Wygl_Charge_Alipay (ID bigint IDENTITY(1,1), OrderID bigint);
 CREATE TABLE Wygl_Charge_AlipayCheck (LastCheckFileDate datetime);
-CREATE TABLE Wygl_Charge_PrePayment (ID bigint IDENTITY(1,1), CustomerID bigint, ChargeItemID bigint, Balance decimal(18,2));
+CREATE TABLE Wygl_Charge_PrePayment (ID bigint IDENTITY(1,1), CustomerID bigint, HouseID bigint, ChargeItemID bigint, Balance decimal(18,2), IsPublic int,
+  IsDevelopers int);
 CREATE TABLE Wygl_Charge_AlipayRelation (ID bigint IDENTITY(1,1), AlipayID bigint, ChargePaymentID bigint);
 CREATE TABLE Wygl_Charge_ChargeItem (ID bigint IDENTITY(1,1), ChargeItemName nvarchar(100), ChargeItemTypeID varchar(10));
 CREATE TABLE Wygl_Charge_ChargeStandard (ID bigint IDENTITY(1,1), ChargeItemID bigint, ChargeName nvarchar(100));

@@ -488,11 +488,13 @@ namespace Enterprise.Tests
             Assert.Contains("Charge_Calc_CancelByBill", Assert.ThrowsAny<Exception>(() => new BillUse().DoCancel("1", "", "1")).Message);
         }
 
-        // CH-41: the operator's prepayment balance is built on CONVERT, which the stand-in does not run: the failure is thrown.
+        // CH-41: the operator's prepayment balance joins houses through CONVERT, which the stand-in does not run: the
+        // query's failure is thrown, not read as a zero balance.
         [Fact]
         public void OperatorPrePaymentBalanceReportsTheQueryFailure()
         {
-            Assert.ThrowsAny<Exception>(() => new PrePaymentForPayment("7901", "1").GetBalance("6", "1"));
+            Exec("insert into Wygl_Charge_PrePayment (CustomerID,HouseID,ChargeItemID,Balance) values (7941,6,1,30)");
+            Assert.Contains("varchar", Assert.ThrowsAny<Exception>(() => new PrePaymentForPayment("7941", "ct41").GetBalance("6", "1")).Message);
         }
 
         // CH-3: a mobile payment without order runs Charge_API_AlipayCharge; its failing code comes back as text without the
@@ -534,28 +536,28 @@ namespace Enterprise.Tests
         [Fact]
         public void AddDepositReportsTheBatchFailure()
         {
-            Assert.ThrowsAny<Exception>(() => new ChargeDepositSingle("7801").AddBalance("6", "31", "1", "302001", 10m, "", "", "1", 0, "CT"));
+            Assert.Contains("DECLARE", Assert.ThrowsAny<Exception>(() => new ChargeDepositSingle("7801").AddBalance("6", "31", "1", "302001", 10m, "", "", "1", 0, "CT")).Message);
         }
 
         // CH-18: changing a deposit entry is a T-SQL batch the stand-in does not run: the failure is thrown.
         [Fact]
         public void UpdateDepositReportsTheBatchFailure()
         {
-            Assert.ThrowsAny<Exception>(() => new ChargeDepositSingle("7801").UpdateBalance("1", "1", "302001", 10m, "", "", "1", "2026-01-01", "CT", ""));
+            Assert.Contains("@DailyClosingHour", Assert.ThrowsAny<Exception>(() => new ChargeDepositSingle("7801").UpdateBalance("1", "1", "302001", 10m, "", "", "1", "2026-01-01", "CT", "")).Message);
         }
 
         // CH-20: moving a deposit to prepayment is a T-SQL batch the stand-in does not run: the failure is thrown.
         [Fact]
         public void DepositToPrePaymentReportsTheBatchFailure()
         {
-            Assert.ThrowsAny<Exception>(() => new ChargeDepositSingle("7801").ToPreBalance("1", "1", "302006", 10m, "1", "1"));
+            Assert.Contains("@DailyClosingHour", Assert.ThrowsAny<Exception>(() => new ChargeDepositSingle("7801").ToPreBalance("1", "1", "302006", 10m, "1", "1")).Message);
         }
 
         // CH-22: paying into prepayment is a T-SQL batch the stand-in does not run: the failure is thrown.
         [Fact]
         public void SavePrePaymentReportsTheBatchFailure()
         {
-            Assert.ThrowsAny<Exception>(() => new ChargePrePaymentSingle("7901").SaveBalance("6", "1", "1", "301001", 10m, "0", "1"));
+            Assert.Contains("declare", Assert.ThrowsAny<Exception>(() => new ChargePrePaymentSingle("7901").SaveBalance("6", "1", "1", "301001", 10m, "0", "1")).Message);
         }
 
         // CH-23: a transfer to the same customer, house and item is refused before any SQL; another target's batch failure is thrown.
@@ -564,7 +566,7 @@ namespace Enterprise.Tests
         {
             var pre = new ChargePrePaymentSingle("7901");
             Assert.Equal("相同客户房产收费项目不需划转", Assert.ThrowsAny<Exception>(() => pre.SaveData("7901", "6", "1", "7901￡6￡1￡10", "1")).Message);
-            Assert.ThrowsAny<Exception>(() => pre.SaveData("7901", "6", "1", "7902￡6￡1￡10", "1"));
+            Assert.Contains("declare", Assert.ThrowsAny<Exception>(() => pre.SaveData("7901", "6", "1", "7902￡6￡1￡10", "1")).Message);
         }
     }
 }
