@@ -568,5 +568,14 @@ namespace Enterprise.Tests
             Assert.Equal("相同客户房产收费项目不需划转", Assert.ThrowsAny<Exception>(() => pre.SaveData("7901", "6", "1", "7901￡6￡1￡10", "1")).Message);
             Assert.Contains("declare", Assert.ThrowsAny<Exception>(() => pre.SaveData("7901", "6", "1", "7902￡6￡1￡10", "1")).Message);
         }
+
+        // CH-12: an e-invoice for an order that the order search does not find and whose contract has no payments is refused.
+        [Fact]
+        public void InvoiceForAnOrderWithoutPaymentsIsRefused()
+        {
+            int code;
+            Exception e = Assert.ThrowsAny<Exception>(() => new ChargeDao().AppPrintBillNo("CT-NO", "", "CT-NOC", "T", "", "", "", "", "", "", "", out code));
+            Assert.Equal("该订单在系统中未关联明细缴款数据", e.Message);
+        }
     }
 }
