@@ -387,5 +387,195 @@ namespace Enterprise.Tests
             Assert.Equal(500m, deposit.GetTotalDepositByID(main));
             Assert.Equal(last, deposit.GetDepositDetailID(main));
         }
+
+        // CH-2: receivables of a customer come from a procedure; its failure comes back as a negative code and no rows.
+        [Fact]
+        public void UnpaidChargesReturnTheProceduresFailingCode()
+        {
+            int code;
+            DataTable dt = new ChargeDao().QueryUnPaidChargeByCustomer(1, "5", 0, "1", out code);
+            Assert.True(code < 0);
+            Assert.Empty(dt.Rows);
+        }
+
+        // CH-5: paid-bill print data from Charge_API_ChargeResult; its failure comes back as a negative code.
+        [Fact]
+        public void ChargeResultReturnsTheProceduresFailingCode()
+        {
+            int code;
+            DataTable dt = new ChargeDao().ChargeResult("B1", 0, "", "", "2026-01-01", "2026-12-31", 0, "", "", 1, "", "", "10", "1", "", out code);
+            Assert.True(code < 0);
+            Assert.Empty(dt.Rows);
+        }
+
+        // CH-6: the check-file job resumes from the stored last check date.
+        [Fact]
+        public void LastCheckFileDateIsTheStoredOne()
+        {
+            Exec("delete from Wygl_Charge_AlipayCheck");
+            Exec("insert into Wygl_Charge_AlipayCheck (LastCheckFileDate) values ('2026-03-04')");
+            Assert.Equal(new DateTime(2026, 3, 4), new ChargeDao().GetLastCheckFileDate().Date);
+        }
+
+        // CH-7: prepayment search and save through the API procedures; failures come back with their code and the procedure's name.
+        [Fact]
+        public void ApiPrePaymentReturnsTheProceduresFailure()
+        {
+            var dao = new ChargeDao();
+            int code;
+            dao.ChargePrePaymentSearch(1, 5, 6, "", "", 0, "", out code);
+            Assert.True(code < 0);
+            ReturnCode rc = dao.ChargePrePaymentSave(6, 5, 1, 10m, "", "B1", 1, "", "", "", 0, "", "");
+            Assert.True(rc.Code < 0);
+            Assert.Contains("Charge_API_SavePrePayment", rc.Summary);
+        }
+
+        // CH-9: an order without partitioning goes straight to Charge_API_AddOrder; its failure reaches the caller.
+        [Fact]
+        public void AddOrderReturnsTheProceduresFailure()
+        {
+            ReturnCode rc = new ChargeDao().AddOrder("acc", "CT-AO1", "", "C1", "物业费", "addr", 10m, 1, 0);
+            Assert.True(rc.Code < 0);
+            Assert.Contains("Charge_API_AddOrder", rc.Summary);
+        }
+
+        // CH-11: temporary receivables search; the procedure's failure comes back as a negative code.
+        [Fact]
+        public void TempChargeSearchReturnsTheProceduresFailingCode()
+        {
+            int code;
+            new ChargeDao().ChargePaymentTempSearch(6, 5, "2026-01-01", "2026-12-31", out code);
+            Assert.True(code < 0);
+        }
+
+        // CH-19: reversing a deposit and operating its bill run through procedures; their failures are thrown with the
+        // procedure's message; a refund the procedure does not answer gives no new ID.
+        [Fact]
+        public void DepositReversalReportsTheProceduresFailure()
+        {
+            var deposit = new ChargeDepositSingle("7801");
+            Assert.Contains("Charge_Calc_ChargeDepositCancel", Assert.ThrowsAny<Exception>(() => deposit.Cancel("1", "1", "1")).Message);
+            Assert.Contains("Charge_Bill_Operate", Assert.ThrowsAny<Exception>(() => deposit.OpBill("1", "1", "Wygl_Charge_ChargeDepositDetail")).Message);
+            Assert.Equal(0, deposit.ChargeDepositReturned(1, "10", "2026-01-01", 0));
+        }
+
+        // CH-21: a customer's prepayment balances, one row per item ordered by item, with the item's name.
+        [Fact]
+        public void PrePaymentBalancesOfACustomer()
+        {
+            long item = Insert("insert into Wygl_Charge_ChargeItem (ChargeItemName,ChargeItemTypeID) values ('CT-水费','1')");
+            Exec("insert into Wygl_Charge_PrePayment (CustomerID,ChargeItemID,Balance) values (7901,@I,30)", "@I", item);
+            Exec("insert into Wygl_Charge_PrePayment (CustomerID,ChargeItemID,Balance) values (7901,0,12)");
+            Exec("insert into Wygl_Charge_PrePayment (CustomerID,ChargeItemID,Balance) values (7902,@I,99)", "@I", item);
+            DataTable dt = new ChargePrePaymentSingle("7901").GetCollectivityBalance();
+            Assert.Equal(new[] { 0L, item }, dt.Rows.Cast<DataRow>().Select(r => PublicFuction.CNullToInt64(r["ChargeItemID"])).ToArray());
+            Assert.Equal("CT-水费", dt.Rows[1]["ChargeItemName"]);
+            Assert.Equal(30m, PublicFuction.CNullToDec(dt.Rows[1]["Balance"]));
+        }
+
+        // CH-24: reversing a prepayment runs through its procedure; the failure is thrown with the procedure's message.
+        [Fact]
+        public void PrePaymentReversalReportsTheProceduresFailure()
+        {
+            var pre = new ChargePrePaymentSingle("7901");
+            Assert.Contains("Charge_Calc_ChargePrePaymentCancel2", Assert.ThrowsAny<Exception>(() => pre.CancelByDzBill("1", "1", "1")).Message);
+        }
+
+        // CH-35: reversal by receipt runs through Charge_Calc_CancelByBill; its failure is thrown.
+        [Fact]
+        public void ReceiptReversalReportsTheProceduresFailure()
+        {
+            Assert.Contains("Charge_Calc_CancelByBill", Assert.ThrowsAny<Exception>(() => new BillUse().DoCancel("1", "", "1")).Message);
+        }
+
+        // CH-41: the operator's prepayment balance joins houses through CONVERT, which the stand-in does not run: the
+        // query's failure is thrown, not read as a zero balance.
+        [Fact]
+        public void OperatorPrePaymentBalanceReportsTheQueryFailure()
+        {
+            Exec("insert into Wygl_Charge_PrePayment (CustomerID,HouseID,ChargeItemID,Balance) values (7941,6,1,30)");
+            Assert.Contains("varchar", Assert.ThrowsAny<Exception>(() => new PrePaymentForPayment("7941", "ct41").GetBalance("6", "1")).Message);
+        }
+
+        // CH-3: a mobile payment without order runs Charge_API_AlipayCharge; its failing code comes back as text without the
+        // sign, with a new bank bill number; with no bill, no order and type 110 it needs param 3035151025 = 1.
+        [Fact]
+        public void AlipayChargeReturnsTheProceduresCodeAndNeedsTheDirectPayParam()
+        {
+            var dao = new ChargeDao();
+            string bank;
+            Assert.Equal("2812", dao.AlipayCharge("", 1, "C1", "", 10m, "B1", "2026-01-01", "TRADE_SUCCESS", 0m, "1", 0, "", "", "", "", "", 1, 0, 0, "", 0m, 0m, 0, "", "", "", out bank));
+            Assert.False(string.IsNullOrEmpty(bank));
+            Exec("delete from System_ParamValue where ParamTypeID='3035151025'");
+            Assert.Contains("业务未开通", Assert.ThrowsAny<Exception>(() => dao.AlipayCharge("", 1, "C1", "", 10m, "", "2026-01-01", "TRADE_SUCCESS", 0m, "110", 0, "", "", "", "", "", 1, 0, 0, "", 0m, 0m, 0, "", "", "", out bank)).Message);
+        }
+
+        // CH-4: a frozen payment runs the same procedure; a failure other than -2004/-2005 is returned at once, unsigned.
+        [Fact]
+        public void AlipayFrozenReturnsTheProceduresCode()
+        {
+            string bank;
+            Assert.Equal("2812", new ChargeDao().AlipayFrozen("", 1, "C1", "", 10m, "B1", "2026-01-01", "TRADE_SUCCESS", 0m, "1", 0, "", "", "", "", 1, 0, 0, "", 0m, 0, out bank));
+        }
+
+        // CH-14: with partitioning, a reading whose main-data code has no partition stops the check with its message.
+        [Fact]
+        public void MeterCheckStopsOnAnUnknownMainDataCode()
+        {
+            DataTable items = new DataTable();
+            items.Columns.Add("MainDataCode");
+            items.Columns.Add("MeterDegreeID");
+            items.Rows.Add("CT-NO-CODE", "1");
+            string error;
+            DataTable dt = new ChargeDao().CheckMeterCharge(items, 1, out error);
+            Assert.Equal("未找到主数据编号所在数据库！", error);
+            Assert.Empty(dt.Rows);
+        }
+
+        // CH-17: taking a deposit is one T-SQL batch (DECLARE/IF) the stand-in does not run: the failure is thrown, not swallowed.
+        [Fact]
+        public void AddDepositReportsTheBatchFailure()
+        {
+            Assert.Contains("DECLARE", Assert.ThrowsAny<Exception>(() => new ChargeDepositSingle("7801").AddBalance("6", "31", "1", "302001", 10m, "", "", "1", 0, "CT")).Message);
+        }
+
+        // CH-18: changing a deposit entry is a T-SQL batch the stand-in does not run: the failure is thrown.
+        [Fact]
+        public void UpdateDepositReportsTheBatchFailure()
+        {
+            Assert.Contains("@DailyClosingHour", Assert.ThrowsAny<Exception>(() => new ChargeDepositSingle("7801").UpdateBalance("1", "1", "302001", 10m, "", "", "1", "2026-01-01", "CT", "")).Message);
+        }
+
+        // CH-20: moving a deposit to prepayment is a T-SQL batch the stand-in does not run: the failure is thrown.
+        [Fact]
+        public void DepositToPrePaymentReportsTheBatchFailure()
+        {
+            Assert.Contains("@DailyClosingHour", Assert.ThrowsAny<Exception>(() => new ChargeDepositSingle("7801").ToPreBalance("1", "1", "302006", 10m, "1", "1")).Message);
+        }
+
+        // CH-22: paying into prepayment is a T-SQL batch the stand-in does not run: the failure is thrown.
+        [Fact]
+        public void SavePrePaymentReportsTheBatchFailure()
+        {
+            Assert.Contains("declare", Assert.ThrowsAny<Exception>(() => new ChargePrePaymentSingle("7901").SaveBalance("6", "1", "1", "301001", 10m, "0", "1")).Message);
+        }
+
+        // CH-23: a transfer to the same customer, house and item is refused before any SQL; another target's batch failure is thrown.
+        [Fact]
+        public void PrePaymentTransferRefusesTheSameTargetAndReportsTheBatchFailure()
+        {
+            var pre = new ChargePrePaymentSingle("7901");
+            Assert.Equal("相同客户房产收费项目不需划转", Assert.ThrowsAny<Exception>(() => pre.SaveData("7901", "6", "1", "7901￡6￡1￡10", "1")).Message);
+            Assert.Contains("declare", Assert.ThrowsAny<Exception>(() => pre.SaveData("7901", "6", "1", "7902￡6￡1￡10", "1")).Message);
+        }
+
+        // CH-12: an e-invoice for an order that the order search does not find and whose contract has no payments is refused.
+        [Fact]
+        public void InvoiceForAnOrderWithoutPaymentsIsRefused()
+        {
+            int code;
+            Exception e = Assert.ThrowsAny<Exception>(() => new ChargeDao().AppPrintBillNo("CT-NO", "", "CT-NOC", "T", "", "", "", "", "", "", "", out code));
+            Assert.Equal("该订单在系统中未关联明细缴款数据", e.Message);
+        }
     }
 }
