@@ -54,6 +54,7 @@ namespace Enterprise.Tests
                 "@d", department, "@y", month.Year, "@m", month.Month, "@c", isClosing);
         }
 
+        // ST-27
         [Fact]
         public void MaterialClassTree()
         {
@@ -75,6 +76,7 @@ namespace Enterprise.Tests
             Assert.Equal("MCT1", tree.findParentById(int.Parse(child["ID"].ToString())).Code);
         }
 
+        // ST-27
         [Fact]
         public void CostCheckClassesAndItems()
         {
@@ -90,6 +92,7 @@ namespace Enterprise.Tests
             Assert.Equal("维修费", new MaterialCostCheckItem().QueryMaterialCostCheckItem(" AND a.ItemCode='CI1'").Rows[0]["ClassName"].ToString());
         }
 
+        // ST-25
         [Fact]
         public void MaterialRecords()
         {
@@ -111,6 +114,7 @@ namespace Enterprise.Tests
             Assert.Equal(-1000, new Material().update(id, "MAT-A1", "活动扳手", "1", "", "", "", "13", "", "1", "2026-11-01", "", "", "BAR-A3", "", "", "", ""));
         }
 
+        // ST-5
         [Fact]
         public void StockInRefusedByMonthClosing()
         {
@@ -128,6 +132,7 @@ namespace Enterprise.Tests
             SetParam("30502020", "4", null);
         }
 
+        // ST-7
         [Fact]
         public void StockOutRefusals()
         {
@@ -147,6 +152,7 @@ namespace Enterprise.Tests
             Assert.Equal("单据号已存在", summary);
         }
 
+        // ST-22
         [Fact]
         public void BusinessDateCutOff()
         {
@@ -160,6 +166,7 @@ namespace Enterprise.Tests
             Assert.Equal(next.ToString("yyyy-MM-dd"), bill.formartBusinessDate("2026-03-27"));
         }
 
+        // ST-5, ST-36 (WyglClass.MonthClosing)
         [Fact]
         public void MonthClosingRules()
         {
@@ -184,6 +191,7 @@ namespace Enterprise.Tests
             Assert.True(WyglClass.MonthClosing.IsThisMonthClosing("2025-04-30", other.ToString(), sh.ToString()));
         }
 
+        // ST-36
         [Fact]
         public void AutoMonthClosingClosesLastMonth()
         {
@@ -223,6 +231,7 @@ namespace Enterprise.Tests
             SetParam("30502009", "3", url + "/jc/red");
         }
 
+        // ST-31
         [Fact]
         public void CentralProcurementSync()
         {
@@ -249,6 +258,7 @@ namespace Enterprise.Tests
             SetParam("30502009", "1", null);
         }
 
+        // ST-29
         [Fact]
         public void RepushFailedInterfaceCalls()
         {
@@ -269,6 +279,7 @@ namespace Enterprise.Tests
             SetParam("30502009", "1", null);
         }
 
+        // ST-33
         [Fact]
         public void PayableBillPushToNC()
         {
@@ -298,6 +309,7 @@ namespace Enterprise.Tests
             Assert.Equal("无需要同步信息,请检查同步状态、同步信息、影像上传以及月结情况等", new StoreHouseNCSync().BillSubmit(new DataRow[0], 1, true).Message);
         }
 
+        // ST-23
         [Fact]
         public void AssetCodesUsedOnOtherBills()
         {
@@ -309,6 +321,7 @@ namespace Enterprise.Tests
             Assert.False(split.CheckIsExistAssetCode("'ZC-0002','ZC-0001'", bill));
         }
 
+        // ST-35
         [Fact]
         public void AssetCardsPushToNC()
         {
@@ -339,6 +352,7 @@ namespace Enterprise.Tests
             Assert.Equal("没有需要推送NC的资产信息", new StoreHouseNCAssetSync().OutBillSubmit(-1, true).Message);
         }
 
+        // ST-3
         [Fact]
         public void StockLookups()
         {
@@ -359,6 +373,7 @@ namespace Enterprise.Tests
             Assert.Equal(20m, Convert.ToDecimal(bill.GetMaterialByBatch(issue.ToString(), "MAT-ST-1", "B1").Rows[0]["Balance"]));
         }
 
+        // ST-26
         [Fact]
         public void MaterialQRCodePicture()
         {
@@ -369,6 +384,7 @@ namespace Enterprise.Tests
             Assert.Equal(0xD8, jpeg[1]);
         }
 
+        // ST-30
         [Fact]
         public void BillPdfFromWordTemplate()
         {
@@ -392,12 +408,137 @@ namespace Enterprise.Tests
             SetParam("90100511", "1", null);
         }
 
+        // ST-4
         [Fact]
         public void StoreHouseNamesForPickList()
         {
             NewStoreHouse("SHPICK");
             DataTable dt = new StoreHouseBill().QueryStoreHouseName();
             Assert.Contains(dt.Rows.Cast<DataRow>(), r => r["StoreHouseName"].ToString() == "SHSHPICK");
+        }
+
+        // ST-2
+        [Fact]
+        public void StockInBillHeaderWithStoreHouse()
+        {
+            long sh = NewStoreHouse("SHMAIN");
+            Exec("insert into SH_StoreHouseBill (BillNo,StoreHouseID,BusinessFlag) values ('MAIN-1',@s,'9001')", "@s", sh);
+            long id = Convert.ToInt64(Query("select ID from SH_StoreHouseBill where BillNo='MAIN-1'").Rows[0][0]);
+            DataTable dt = new StoreHouseBill().QueryInBillMain(id);
+            Assert.Equal("MAIN-1", dt.Rows[0]["BillNo"].ToString());
+            Assert.Equal("SHSHMAIN", dt.Rows[0]["StoreHouseName"].ToString());
+        }
+
+        // ST-14
+        [Fact]
+        public void StockOutApprovalFailsWithoutItsProcedure()
+        {
+            long bill = NewBill("CK-CHK-1", 0);
+            StoreHouseBill sb = new StoreHouseBill();
+            Assert.True(sb.OutBillCheck(bill.ToString(), "1", "1") < 0);
+            Assert.False(sb.IsBillCheck(bill.ToString()));
+        }
+
+        // ST-15
+        [Fact]
+        public void TransferApprovalBatchRefusedLeavesBillUnapproved()
+        {
+            long bill = NewBill("DB-CHK-1", 0);
+            Exec("update SH_StoreHouseBill set BusinessFlag='9008' where ID=@b", "@b", bill);
+            StoreHouseBill sb = new StoreHouseBill();
+            Assert.True(sb.MoveBillCheck(bill.ToString(), "1", "1") < 0);
+            Assert.False(sb.IsBillCheck(bill.ToString()));
+        }
+
+        // ST-17
+        [Fact]
+        public void BackflushFailsNamingItsProcedure()
+        {
+            StoreHouseBill sb = new StoreHouseBill();
+            ReturnCode rc = sb.Backflush("1", "1", "2026-11-01", "", "", "", "", "1", "");
+            Assert.True(rc.Code < 0);
+            Assert.Contains("Could not find stored procedure 'SH_Backflush'", rc.Summary);
+            rc = sb.UnBackflush("1", "1");
+            Assert.True(rc.Code < 0);
+            Assert.Contains("Could not find stored procedure 'SH_UnBackflush'", rc.Summary);
+        }
+
+        // ST-19
+        [Fact]
+        public void PrintQueriesGiveNoRowsWithoutTheirProcedures()
+        {
+            StoreHouseBill sb = new StoreHouseBill();
+            Assert.Equal(0, sb.ApplyStoreHouseBillPrintQuery("BillIDs=1").Rows.Count);
+            Assert.Equal(0, sb.OutStoreHouseBillPrintQuery("BillIDs=1").Rows.Count);
+        }
+
+        // ST-20
+        [Fact]
+        public void WorkflowOnlyWhenBusinessStatusIsOne()
+        {
+            Exec("insert into WF_Business (BusinessCode,Status) values ('ST20-A',1),('ST20-B',0)");
+            StoreHouseBill sb = new StoreHouseBill();
+            Assert.True(sb.IsBPM("ST20-A"));
+            Assert.False(sb.IsBPM("ST20-B"));
+            Assert.False(sb.IsBPM("ST20-C"));
+        }
+
+        // ST-21
+        [Fact]
+        public void BuyTypeCheckBoxesFromParams()
+        {
+            Exec("delete from System_ParamValue where ParamTypeID='30502001'");
+            Exec("insert into System_ParamValue (ParamTypeID,ParamValueID,ParamValue,ParamValueName,OrderID) values ('30502001','1','11','集采',1),('30502001','2','12','自采',2)");
+            System.Web.UI.WebControls.PlaceHolder ph = new System.Web.UI.WebControls.PlaceHolder();
+            new StoreHouseBill().BindBuyType(ph);
+            string html = string.Concat(ph.Controls.Cast<System.Web.UI.Control>().Select(c => ((System.Web.UI.LiteralControl)c).Text));
+            Assert.Contains("id=\"BuyType_11\"><Label for=\"BuyType_11\">集采</Label>", html);
+            Assert.Contains("id=\"BuyType_12\"><Label for=\"BuyType_12\">自采</Label>", html);
+            Exec("delete from System_ParamValue where ParamTypeID='30502001'");
+        }
+
+        // ST-24
+        [Fact]
+        public void MaterialsByIdsEmptyWithoutTheirProcedure()
+        {
+            Assert.Equal(0, new Material().QueryMaterialByIDs("1,2").Rows.Count);
+        }
+
+        // ST-28
+        [Fact]
+        public void InterfaceLogKeepsOnlyNewestCallUnrepushed()
+        {
+            CommonHandler h = new CommonHandler();
+            foreach (string msg in new[] { "first", "second" })
+                h.InsertInterfaceLog(new Model.SHInterfaceLogE { BillID = 2801, BillNo = "RK-LOG-1", BillType = 1, InterfaceType = 1, RequestMsg = msg,
+                    RequestTime = DateTime.Now, ResponseTime = DateTime.Now, IsSuccess = 0 });
+            DataTable dt = Query("select RequestMsg, IsRepushed from SH_InterfaceLog where BillID=2801 order by ID");
+            Assert.Equal(2, dt.Rows.Count);
+            Assert.Equal("1", dt.Rows[0]["IsRepushed"].ToString());
+            Assert.Equal("0", dt.Rows[1]["IsRepushed"].ToString());
+            Assert.Equal("second", dt.Rows[1]["RequestMsg"].ToString());
+        }
+
+        // ST-34
+        [Fact]
+        public void NCReturnLogNamesTheReturnNature()
+        {
+            Exec("insert into System_NcReturnLog (DocNo,BillType,ReNature,ReTime) values ('RK-RET-1','1','1','2026-11-01'),('RK-RET-1','1','2','2026-11-02')");
+            DataTable dt = new StoreHouseNCSync().getNCReturnLog("1", "RK-RET-1");
+            Assert.Equal(new[] { "非关键信息错误", "关键信息错误" }, dt.Rows.Cast<DataRow>().Select(r => r["ReNatureName"].ToString()).ToArray());
+        }
+
+        // ST-37
+        [Fact]
+        public void NCDateRollFailsOnTheStandInAndMovesNothing()
+        {
+            // The roll is one UPDATE ... FROM batch, which the SQL stand-in does not run: the job returns its failing code.
+            long roll = NewStoreHouse("SHROLL");
+            Exec("update SH_StoreHouse set IsAutoSyncNc=2 where ID=@s", "@s", roll);
+            DateTime last = DateTime.Today.AddDays(1 - DateTime.Today.Day).AddMonths(-1).AddDays(4);
+            Exec("insert into SH_StoreHouseBill (BillNo,StoreHouseID,BusinessFlag,NCSyncStatus,InOutOpdate) values ('ROLL-1',@r,'9001',0,@d)", "@r", roll, "@d", last);
+            Assert.True(new StoreHouseNCUpdateTimeSync().AutoUpdateTime("sdcf") < 0);
+            Assert.Equal(last, Convert.ToDateTime(Query("select InOutOpdate from SH_StoreHouseBill where BillNo='ROLL-1'").Rows[0][0]).Date);
         }
     }
 }
