@@ -540,5 +540,51 @@ namespace Enterprise.Tests
             Assert.True(new StoreHouseNCUpdateTimeSync().AutoUpdateTime("sdcf") < 0);
             Assert.Equal(last, Convert.ToDateTime(Query("select InOutOpdate from SH_StoreHouseBill where BillNo='ROLL-1'").Rows[0][0]).Date);
         }
+
+        // ST-9
+        [Fact]
+        public void LossApprovalBatchRefusedLeavesStockAndBill()
+        {
+            // The approval is one batch of statements joined without separators, which the SQL stand-in does not run.
+            long sh = NewStoreHouse("SHLOSS");
+            Exec("insert into SH_MaterialBalance (MaterialID,StoreHouseID,BatchNo,Amount,FreezeAmount,Balance,Price) values (9901,@s,'BL1',10,2,100,10)", "@s", sh);
+            Exec("insert into SH_StoreHouseBill (BillNo,StoreHouseID,BusinessFlag,IsCheck) values ('BS-1',@s,'9007',0)", "@s", sh);
+            long loss = Convert.ToInt64(Query("select ID from SH_StoreHouseBill where BillNo='BS-1'").Rows[0][0]);
+            Exec("insert into SH_StoreHouseBillDetail (StoreHouseBillID,MaterialID,BatchNo,Amount,Price) values (@b,9901,'BL1',2,10)", "@b", loss);
+            Assert.True(new StoreHouseBill().LossCheck(loss.ToString(), "1", "1") < 0);
+            Assert.Equal(10m, Convert.ToDecimal(Query("select Amount from SH_MaterialBalance where MaterialID=9901").Rows[0][0]));
+            Assert.False(new StoreHouseBill().IsBillCheck(loss.ToString()));
+        }
+
+        // ST-11
+        [Fact]
+        public void StockOutEditFailsWithoutItsProcedure()
+        {
+            SetParam("30502010", "1", null);
+            long bill = NewBill("CK-UPD-1", 0);
+            Assert.True(new StoreHouseBill().UpdateOutBill(bill.ToString(), "2026-11-01", "9005", "1", "1", "1", "1", "1", "", "", new[] { "1&B1&2" }, "", "") < 0);
+        }
+
+        // ST-13
+        [Fact]
+        public void StockInApprovalBatchRefusedLeavesBillUnapproved()
+        {
+            long bill = NewBill("RK-CHK-1", 0);
+            StoreHouseBill sb = new StoreHouseBill();
+            Assert.True(sb.InBillCheck(bill.ToString(), "1", "1") < 0);
+            Assert.False(sb.IsBillCheck(bill.ToString()));
+        }
+
+        // ST-18
+        [Fact]
+        public void ShopReturnLookupFailureReported()
+        {
+            Exec("insert into SH_StoreHouseBill (BillNo,BusinessFlag,DeliveryOrderCode) values ('HC-EC-1','9011','REV-1')");
+            ReturnCode rc = new StoreHouseBill().InsertEStoreHouseReturnBill(new Model.ECommerceReturnBillEntity { reverseOrderCode = "REV-1", deliveryOrderCode = "DO-1" });
+            // The three look-ups go in one multi-statement batch, which the SQL stand-in refuses: the job reports its query failure.
+            Assert.Equal(-100, rc.Code);
+            Assert.Equal("SQL查询失败", rc.Summary);
+            Assert.Equal(1, Count("select count(*) from SH_StoreHouseBill where BusinessFlag='9011' and DeliveryOrderCode='REV-1'"));
+        }
     }
 }
