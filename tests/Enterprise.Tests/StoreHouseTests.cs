@@ -586,5 +586,17 @@ namespace Enterprise.Tests
             Assert.Equal("SQL查询失败", rc.Summary);
             Assert.Equal(1, Count("select count(*) from SH_StoreHouseBill where BusinessFlag='9011' and DeliveryOrderCode='REV-1'"));
         }
+
+        // ST-16
+        [Fact]
+        public void ApprovedLossBillIsNotDeleted()
+        {
+            SetParam("30502020", "4", null);
+            long sh = NewStoreHouse("SHDEL");
+            Exec("insert into SH_StoreHouseBill (BillNo,StoreHouseID,BusinessFlag,IsCheck,InOutOpdate) values ('BS-DEL-1',@s,'9007',1,'2026-11-03')", "@s", sh);
+            long loss = Convert.ToInt64(Query("select ID from SH_StoreHouseBill where BillNo='BS-DEL-1'").Rows[0][0]);
+            Assert.Equal(-99, new StoreHouseBill().deleteLoss(loss.ToString()));
+            Assert.Equal(1, Count("select count(*) from SH_StoreHouseBill where BillNo='BS-DEL-1'"));
+        }
     }
 }
