@@ -598,5 +598,32 @@ namespace Enterprise.Tests
             Assert.Equal(-99, new StoreHouseBill().deleteLoss(loss.ToString()));
             Assert.Equal(1, Count("select count(*) from SH_StoreHouseBill where BillNo='BS-DEL-1'"));
         }
+
+        // ST-8
+        [Fact]
+        public void TransferRefusedWhenReceivingStoreMonthClosed()
+        {
+            SetParam("30502020", "4", "1");
+            long from = NewStoreHouse("SHMVOUT");
+            long to = NewStoreHouse("SHMVIN");
+            Closing("SHMVIN", new DateTime(2026, 8, 1), 1);
+            Assert.Equal(-1, new StoreHouseBill().addMoveBill("DB-MV-1", true, "2026-08-10", from.ToString(), to.ToString(), "1", "1", "1", "", new string[0], "0", "", "", ""));
+            Assert.Equal(0, Count("select count(*) from SH_StoreHouseBill where BillNo='DB-MV-1'"));
+            SetParam("30502020", "4", null);
+        }
+
+        // ST-12
+        [Fact]
+        public void LossEditRefusedInClosedMonth()
+        {
+            SetParam("30502020", "4", "1");
+            long sh = NewStoreHouse("SHLUPD");
+            Closing("SHLUPD", new DateTime(2026, 9, 1), 1);
+            Exec("insert into SH_StoreHouseBill (BillNo,StoreHouseID,BusinessFlag,IsCheck,Remark) values ('BS-UPD-1',@s,'9007',0,'old')", "@s", sh);
+            long loss = Convert.ToInt64(Query("select ID from SH_StoreHouseBill where BillNo='BS-UPD-1'").Rows[0][0]);
+            Assert.Equal(-1, new StoreHouseBill().updateLoss(loss.ToString(), "BS-UPD-1", "2026-09-10", sh.ToString(), "1", "1", "", "new", new string[0], "1"));
+            Assert.Equal("old", Query("select Remark from SH_StoreHouseBill where ID=@i", "@i", loss).Rows[0][0].ToString());
+            SetParam("30502020", "4", null);
+        }
     }
 }
