@@ -625,5 +625,20 @@ namespace Enterprise.Tests
             Assert.Equal("old", Query("select Remark from SH_StoreHouseBill where ID=@i", "@i", loss).Rows[0][0].ToString());
             SetParam("30502020", "4", null);
         }
+
+        // ST-10
+        [Fact]
+        public void StockInEditRefusedWhenLastMonthOpen()
+        {
+            SetParam("30502020", "4", "1");
+            long sh = NewStoreHouse("SHINUPD");
+            Closing("SHINUPD", new DateTime(2026, 9, 1), 0);
+            Exec("insert into SH_StoreHouseBill (BillNo,StoreHouseID,BusinessFlag,IsCheck,Remark) values ('RK-UPD-1',@s,'9001',0,'old')", "@s", sh);
+            long bill = Convert.ToInt64(Query("select ID from SH_StoreHouseBill where BillNo='RK-UPD-1'").Rows[0][0]);
+            Assert.Equal(-2, new StoreHouseBill().update(bill.ToString(), "RK-UPD-1", "2026-10-10", "", "", "1", "9001", sh.ToString(), "0", "", "0", "1", "1", "", "new",
+                new string[0], "", "", 1, "0", "", "", ""));
+            Assert.Equal("old", Query("select Remark from SH_StoreHouseBill where ID=@i", "@i", bill).Rows[0][0].ToString());
+            SetParam("30502020", "4", null);
+        }
     }
 }
