@@ -49,7 +49,7 @@ CREATE TABLE BPM_标准_物料申购审核 (TaskID INT, RecordID BIGINT, IsEditM
 -- Business tables the handlers change
 CREATE TABLE Sales_ManagerMonthOpLog (ID BIGINT IDENTITY(1,1), UserID BIGINT, TaskID INT, OpDate DATETIME);
 CREATE TABLE Wygl_Equip_MaintainPlanPrimary (ID BIGINT IDENTITY(1,1), IsAudit INT, CheckTaskID INT, AuditDate VARCHAR(50));
-CREATE TABLE SH_MaterialApplyBuyBill (ID BIGINT, TaskID INT, IsCheck INT, CheckDate DATETIME, CheckerID BIGINT, ApproveDate DATETIME, ApproveResult INT, ApproverID BIGINT, BudgetPlanID NVARCHAR(50), BudgetPlanName NVARCHAR(100), BudgetItemCode NVARCHAR(50), BudgetItemName NVARCHAR(100));
+CREATE TABLE SH_MaterialApplyBuyBill (ID BIGINT, TaskID INT, IsCheck INT, CheckDate DATETIME, CheckerID BIGINT, ApproveDate DATETIME, ApproveResult INT, ApproverID BIGINT, BudgetPlanID NVARCHAR(50), BudgetPlanName NVARCHAR(100), BudgetItemCode NVARCHAR(50), BudgetItemName NVARCHAR(100), BillNo NVARCHAR(50));
 CREATE TABLE SH_MaterialApplyBuyBillDetail (ID BIGINT, MaterialApplyBuyBillID BIGINT, Price DECIMAL(18,4), CheckPrice DECIMAL(18,4));
 CREATE TABLE Wygl_BPM_ShouldChargeDiscount (TaskID INT, DBID INT);
 CREATE TABLE Wygl_BPM_ShouldChargeDiscountBack (TaskID INT, Title NVARCHAR(200), IsSubmitCheck INT, DBID INT);
@@ -86,7 +86,8 @@ CREATE TABLE SH_StoreHouseBill (ID bigint IDENTITY(1,1), BillNo varchar(50), Buy
   RelateDepartmentID varchar(16), BuyBillNo varchar(50), Remark nvarchar(500), CreateUserID bigint, UpdateUserID bigint,
   CreateDate datetime DEFAULT CURRENT_TIMESTAMP, UpdateDate datetime, NCSyncStatus int, FSUploadStatus int, PushNCBillNo varchar(50), FromBillId bigint,
   NCBusinessClassCode varchar(50), NCBusinessDetailCode varchar(50), NCService nvarchar(200), NCCostDeparmetName nvarchar(200), CostDeparmetID varchar(16),
-  DrawUName nvarchar(100), DeliveryOrderCode varchar(100));
+  DrawUName nvarchar(100), DeliveryOrderCode varchar(100), ApplyBillID bigint, BalanceDate datetime, BillSource int, InvoiceDate datetime,
+  LossCheckUserID bigint, MaterialUsage nvarchar(200), ProcInstID varchar(50), ProcInstUrl nvarchar(500), RefID bigint, RepairOrderNo varchar(50), ShareDeptID varchar(16));
 CREATE TABLE SH_StoreHouseBillDetail (ID bigint IDENTITY(1,1), StoreHouseBillID bigint, OrderID int, MaterialID bigint, BatchNo varchar(50),
   Price decimal(18,6), Amount decimal(18,4), Balance decimal(18,4), NoTaxAmount decimal(18,4), TaxRate varchar(20), NoTaxPrice decimal(18,6),
   MaterialCategory int, FromDetialID bigint, BackflushDetailId bigint, JCOrderNo varchar(50), AssetCode varchar(50), MaterialCategoryS int, MaterialRemark nvarchar(500),
@@ -104,6 +105,10 @@ CREATE TABLE SH_NCSyncLog (ID bigint IDENTITY(1,1), BillID bigint, BillDetailIDs
 CREATE TABLE SH_GeneratePDF (ID bigint IDENTITY(1,1), NcFileID bigint, BillID bigint, BillNo varchar(50), BillType int, FileName nvarchar(200), AbsUrl nvarchar(1000));
 CREATE TABLE WF_Business (BusinessCode varchar(50), Status int);
 CREATE TABLE CRM_PurveyCompany (ID bigint IDENTITY(1,1), CompanyName nvarchar(200));
+CREATE TABLE SH_MaterialArrivalBill (ID bigint IDENTITY(1,1), BillNo varchar(50), StoreHouseID bigint, PurveyID bigint);
+CREATE TABLE Wygl_Charge_Business_RefDetail (ID bigint IDENTITY(1,1), BusinessID bigint, BusinessTableName varchar(100), ReferID bigint, ReferTableName varchar(100));
+CREATE TABLE SR_Services (ID bigint IDENTITY(1,1), ServicesID varchar(50));
+CREATE TABLE SH_MaterialBuyBill (ID bigint IDENTITY(1,1), BillNo varchar(50), States int);
 CREATE TABLE System_MobileTokenKey (UserID varchar(50), UserIDMac varchar(100), NWExID varchar(500), KeyTime datetime);
 
 
@@ -151,7 +156,7 @@ CREATE TABLE Wygl_Tenement_AutoReservation (ID bigint IDENTITY(1,1) PRIMARY KEY,
   AutoColorID varchar(20), AutoTypeID varchar(20), AutoDescription nvarchar(200), ReservationTime datetime);
 CREATE TABLE CRM_HouseInfo (ID bigint IDENTITY(1,1) PRIMARY KEY, ParentID bigint, AncestorID varchar(500), HouseName nvarchar(200), ResID varchar(50),
   ResName nvarchar(100), ResKind int, IsDelete int, OrderStr varchar(200), PrecinctID bigint, DepartmentID varchar(20), SubHouseID bigint, DBID bigint, HouseShortName nvarchar(200), OrderID int,
-  IsDataSyncToCW int, IsSquareTypeID int, IsPushBill int);
+  IsDataSyncToCW int, IsSquareTypeID int, IsPushBill int, IsArea int);
 CREATE TABLE CRM_RoomInfo (ID bigint IDENTITY(1,1) PRIMARY KEY, HouseID bigint, BelongFloor varchar(3), RoomDetailID bigint, HouseType varchar(2),
   OwnerType varchar(2), HelpInput varchar(50), RoomStatus char(10), ChargeArea decimal(18,4), FloorSpace decimal(18,4), HouseKind varchar(2),
   PrecinctID bigint, DoupBeginDate datetime, DoupEndDate datetime, ChargeAreaSecond decimal(18,4), RentStatus int, HouseStatus char(10),

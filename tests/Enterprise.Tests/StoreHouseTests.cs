@@ -640,5 +640,45 @@ namespace Enterprise.Tests
             Assert.Equal("old", Query("select Remark from SH_StoreHouseBill where ID=@i", "@i", bill).Rows[0][0].ToString());
             SetParam("30502020", "4", null);
         }
+
+        // ST-1
+        [Fact]
+        public void BillListShowsApplyBuyBillNo()
+        {
+            long sh = NewStoreHouse("SHLIST");
+            Exec("insert into SH_MaterialApplyBuyBill (ID,BillNo) values (9101,'QG-LIST-1')");
+            Exec("insert into SH_StoreHouseBill (BillNo,StoreHouseID,BuyBillID,BusinessFlag,InOutOpdate) values ('LIST-1',@s,9101,'9001','2026-11-05')", "@s", sh);
+            DataTable dt = new StoreHouseBill().QueryByPage(" AND a.BillNo='LIST-1'", 1, 1, 10);
+            Assert.Single(dt.Rows);
+            Assert.Equal("QG-LIST-1", dt.Rows[0]["BuyBillNo"].ToString());
+            Assert.Equal("SHSHLIST", dt.Rows[0]["StoreHouseName"].ToString());
+        }
+
+        // ST-6: the stock-in insert is a DECLARE batch, which the stand-in does not run: its failure comes back in the result, no bill is written
+        [Fact]
+        public void StockInFromArrivalReceiptReportsTheInsertFailure()
+        {
+            long sh = NewStoreHouse("SHRECV");
+            Exec("insert into SH_MaterialArrivalBill (BillNo,StoreHouseID,PurveyID) values ('DH-1',@s,0)", "@s", sh);
+            long arrival = Convert.ToInt64(Query("select ID from SH_MaterialArrivalBill where BillNo='DH-1'").Rows[0][0]);
+            ArrivalReceiveAddResultEntity r = new StoreHouseBill().AddByReceive(new ArrivalReceiveEntity { ArrivalBillID = arrival, ReceiveUserID = 1, Remark = "到货入库" });
+            Assert.Equal(arrival, r.ArrivalBillID);
+            Assert.True(r.Result.Code < 0, r.Result.Message);
+            Assert.Equal(0, Count("select count(*) from SH_StoreHouseBill where ArrivalBillID=" + arrival));
+        }
+
+        // ST-32
+        [Fact]
+        public void AutoSubmitOnListedDayLeavesUnpushableBillsAlone()
+        {
+            long sh = NewStoreHouse("SHAUTO");
+            Exec("update SH_StoreHouse set IsAutoSyncNc=1 where ID=@s", "@s", sh);
+            Exec("insert into SH_StoreHouseBill (BillNo,StoreHouseID,BusinessFlag,IsCheck,NCSyncStatus) values ('AUTO-1',@s,'9001',1,0)", "@s", sh);
+            SetParam("30502007", "4", "x," + DateTime.Now.Day);
+            // The run's failures (no SH_NCSyncQuery procedure, no NC address) end in its own catch: nothing thrown, nothing marked pushed.
+            new StoreHouseNCSync().AutoSubmit();
+            Assert.Equal("0", Query("select NCSyncStatus from SH_StoreHouseBill where BillNo='AUTO-1'").Rows[0][0].ToString());
+            SetParam("30502007", "4", null);
+        }
     }
 }
