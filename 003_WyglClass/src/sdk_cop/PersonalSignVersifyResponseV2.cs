@@ -2,65 +2,12 @@ using System.Runtime.Serialization;
 
 namespace sdk_cop
 {
-
+    /// <summary>
+    /// The reply to the V2 request: the same fields and success rule as V1.
+    /// </summary>
     [System.Serializable]
     [DataContract]
-    public class PersonalSignVersifyResponseV2: IcbcResponse
+    public class PersonalSignVersifyResponseV2 : PersonalSignVersifyResponseV1
     {
-        [DataMember]
-        private int return_code = -1;
-        [DataMember]
-        private string return_msg = "unexpected error.";
-        [DataMember]
-        private string msg_id;
-        [DataMember]
-        private string send_no;
-
-        public string getSendNo()
-        {
-            return this.send_no;
-        }
-
-        public void setSendNo(string value)
-        {
-            this.send_no = value;
-        }
-
-        public string getMsgId()
-        {
-            return this.msg_id;
-        }
-
-        public void setMsgId(string value)
-        {
-            this.msg_id = value;
-        }
-
-        public int getReturnCode()
-        {
-            return this.return_code;
-        }
-
-        public void setReturnCode(int value)
-        {
-            this.return_code = value;
-        }
-
-        public string getReturnMsg()
-        {
-            return this.return_msg;
-        }
-
-        public void setReturnMsg(string value)
-        {
-            this.return_msg = value;
-        }
-
-        public bool isSuccess()
-        {
-            return return_code == 0;
-        }
     }
-	
-
 }
