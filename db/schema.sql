@@ -170,6 +170,7 @@ CREATE TABLE Wygl_MqJsonSend (ID bigint IDENTITY(1,1) PRIMARY KEY, msgId nvarcha
 CREATE TABLE Wygl_MqJsonSend_Order (ID bigint IDENTITY(1,1) PRIMARY KEY, IsMQ int);
 CREATE TABLE Wygl_System_SubConnConfig (ID bigint IDENTITY(1,1) PRIMARY KEY, DBID int, ConnString varchar(500));
 CREATE TABLE Wygl_Charge_HouseMeterDegrees (ID bigint IDENTITY(1,1) PRIMARY KEY, HouseID bigint, SalesRecordID bigint, CustomerChargeDetailID bigint,
+  LastReadDegree decimal(18,2), CurrentReadDegree decimal(18,2), UseDegrees decimal(18,2),
   IsClosing int, flag int);
 CREATE TABLE IBMS_WarningLog (报警ID varchar(20), 报警时间 varchar(30), 报警主题 nvarchar(100), 报警内容 nvarchar(500), 报警处理意见 nvarchar(500),
   报警处理时间 varchar(30), 报警处理人 nvarchar(50), 报警责任人 nvarchar(50), 报警处理结果 nvarchar(200), 报警回馈时间 varchar(30), 报警状态 nvarchar(20),
@@ -207,6 +208,24 @@ CREATE TABLE Wygl_Charge_BW_BillCode (ID bigint IDENTITY(1,1) NOT NULL, UserID b
 CREATE TABLE Bill_BillTaxDetail_BillDetail (ID bigint IDENTITY(1,1) NOT NULL, BillTaxDetailID bigint);
 -- shared with Charging (BillUse, BillBuy): the columns the invoice code writes
 CREATE TABLE Bill_BillBookSerailRule (ID bigint IDENTITY(1,1) NOT NULL, BillType varchar(10), DZTaxType int);
+-- The invoice lines of the payments (@PaymentIDs) and prepayments (@PreIDs) being invoiced: one line a payment, a charge detail being one period.
+CREATE PROCEDURE Charge_Bill_DisplayForDZFP @PaymentIDs varchar(max), @SessionID varchar(1000), @PreIDs varchar(max), @UserID bigint
+AS
+SELECT a.ChargeItemID ChargeItem, i.ChargeItemName, i.GoodsTaxNo, i.GoodsTaxName, i.PriceUnit, a.ChargePaid BillFund, a.DisCount, a.TaxRate, a.TaxAmount,
+  a.NotTaxAmount, d.Amount, d.Price, 1 PeriodCnt, 0 DummyMeterID, CONVERT(varchar(10), d.CalcStartDate, 120) CalcDate, m.LastReadDegree, m.CurrentReadDegree,
+  m.UseDegrees
+FROM Wygl_Charge_ChargePayment a
+LEFT JOIN Wygl_Charge_ChargeItem i ON i.ID = a.ChargeItemID
+LEFT JOIN Wygl_Charge_CustomerChargeDetail d ON d.ID = a.ChargeDetailID
+LEFT JOIN Wygl_Charge_HouseMeterDegrees m ON m.CustomerChargeDetailID = d.ID
+WHERE a.ID IN (SELECT F1 FROM dbo.f_splitstr(@PaymentIDs, ','))
+UNION ALL
+SELECT b.ChargeItemID, i.ChargeItemName, i.GoodsTaxNo, i.GoodsTaxName, i.PriceUnit, b.OccurBalance, 0, b.TaxRate, b.TaxAmount, b.NotTaxAmount, NULL, NULL, 1, 0,
+  NULL, NULL, NULL, NULL
+FROM Wygl_Charge_PrePaymentDetail b
+LEFT JOIN Wygl_Charge_ChargeItem i ON i.ID = b.ChargeItemID
+WHERE b.ID IN (SELECT F1 FROM dbo.f_splitstr(@PreIDs, ','))
+GO
 
 
 -- == Bank collection ==
@@ -258,7 +277,7 @@ CREATE TABLE Wygl_Charge_CustomerChargeDetail (ID bigint IDENTITY(1,1), VoucherB
   NotTaxAmount decimal(18,2), CalcStartDate datetime, CalcEndDate datetime, TaxRate decimal(18,2), Remark nvarchar(500),
   HouseID bigint, CustomerID bigint, ChargeID bigint, ChargeItemID bigint, MeterID bigint, IsPaid int, IsCheck int, IsPush int, ShouldChargeDate datetime, ActualChargeSum decimal(18,2), PaidChargeSum decimal(18,2), FrozenChargeSum decimal(18,2), DelaySum decimal(18,2), DelayDiscount decimal(18,2), DelayPaidSum decimal(18,2), Discount decimal(18,2), Amount decimal(18,4), Price decimal(18,4), CheckUserID bigint, CheckDate datetime, ChargeSource varchar(50));
 CREATE TABLE Wygl_Charge_DiscountDetail (ID bigint IDENTITY(1,1), VoucherBatchID bigint, ChargeDetailID bigint, Discount decimal(18,2), Remark nvarchar(500));
-CREATE TABLE Wygl_Charge_ChargePayment (ID bigint IDENTITY(1,1), VoucherBatchGuid varchar(50), VoucherBatchID bigint, HouseID bigint, ChargeItemID bigint,
+CREATE TABLE Wygl_Charge_ChargePayment (ID bigint IDENTITY(1,1), VoucherBatchGuid varchar(50), VoucherBatchID bigint, HouseID bigint, ChargeItemID bigint, ChargeDetailID bigint,
   SquareTypeID varchar(50), CustomerID bigint, UserID bigint, SubjectCode varchar(50), PayBankNo varchar(100), ChargePaid decimal(18,2),
   DisCount decimal(18,2), TaxRate decimal(18,2), TaxAmount decimal(18,2), NotTaxAmount decimal(18,2), RealDoDate datetime, BillNo varchar(100), IsDayClosing int,
   IsClosing int, IsCanceled int, IsEnterAccount int);
@@ -283,7 +302,8 @@ CREATE TABLE Wygl_Charge_AlipayCheck (LastCheckFileDate datetime);
 CREATE TABLE Wygl_Charge_PrePayment (ID bigint IDENTITY(1,1), CustomerID bigint, HouseID bigint, ChargeItemID bigint, Balance decimal(18,2), IsPublic int,
   IsDevelopers int);
 CREATE TABLE Wygl_Charge_AlipayRelation (ID bigint IDENTITY(1,1), AlipayID bigint, ChargePaymentID bigint);
-CREATE TABLE Wygl_Charge_ChargeItem (ID bigint IDENTITY(1,1), ChargeItemName nvarchar(100), ChargeItemTypeID varchar(10));
+CREATE TABLE Wygl_Charge_ChargeItem (ID bigint IDENTITY(1,1), ChargeItemName nvarchar(100), ChargeItemTypeID varchar(10), GoodsTaxNo varchar(50),
+  GoodsTaxName nvarchar(100), PriceUnit nvarchar(20));
 CREATE TABLE Wygl_Charge_ChargeStandard (ID bigint IDENTITY(1,1), ChargeItemID bigint, ChargeName nvarchar(100));
 CREATE TABLE Wygl_Charge_HouseChargeStandard (ID bigint IDENTITY(1,1), HouseID bigint, ChargeID bigint, MeterID bigint, BeginDate datetime, EndDate datetime,
   Remark nvarchar(500));

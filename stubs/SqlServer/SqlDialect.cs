@@ -15,6 +15,7 @@ namespace Stubs.SqlServer
         static readonly Regex Top = new Regex(@"\bselect\s+(distinct\s+)?top\s*(?:\(\s*([\w@]+)\s*\)|(\d+))\s*", I);
         static readonly Regex Identity = new Regex(@"(\[[^\]]+\]|\w+)\s+(\[?\w+\]?(?:\s*\([^)]*\))?)\s+(?:not\s+null\s+)?identity\s*\(\s*\d+\s*,\s*\d+\s*\)(?:\s+not\s+null)?", I);
         static readonly Regex CreateTable = new Regex(@"^\s*create\s+table\s+(\[[^\]]+\]|\w+)", I);
+        static readonly Regex Call = new Regex(@"\b(?:(f_splitstr)|convert(?=\s*\(\s*n?varchar\b(?:\s*\(\s*(\d+)\s*\))?))\s*\(", I);
 
         static readonly KeyValuePair<Regex, string>[] Rewrites =
         {
@@ -49,6 +50,7 @@ namespace Stubs.SqlServer
                 return "\u0001" + (literals.Count - 1) + "\u0002";
             });
             foreach (var rewrite in Rewrites) masked = rewrite.Key.Replace(masked, rewrite.Value);
+            masked = Calls(masked, literals);
             var statements = new List<string>();
             foreach (string part in masked.Split(';'))
             {
@@ -96,6 +98,31 @@ namespace Stubs.SqlServer
                 statement = statement.Remove(m.Index, m.Length).Insert(m.Index, "select " + m.Groups[1].Value);
             }
             return statement;
+        }
+
+        // The database's table function dbo.f_splitstr(list, separator) gives one row a piece, in column F1: SQLite's json_each over the pieces.
+        // CONVERT(varchar(n), value[, style]) is the value as text, cut to n characters (dates are stored as text 'yyyy-MM-dd HH:mm:ss.fff',
+        // so styles 120/121 come out as SQL Server writes them).
+        static string Calls(string masked, List<string> literals)
+        {
+            Func<string, string> literal = text => { literals.Add(text); return "\u0001" + (literals.Count - 1) + "\u0002"; };
+            for (Match m = Call.Match(masked); m.Success; m = Call.Match(masked))
+            {
+                var args = new List<string>();
+                int depth = 0, start = m.Index + m.Length, end = start;
+                for (; end < masked.Length; end++)
+                {
+                    if (masked[end] == '(') depth++;
+                    else if (masked[end] == ',' && depth == 0) { args.Add(masked.Substring(start, end - start)); start = end + 1; }
+                    else if (masked[end] == ')' && depth-- == 0) break;
+                }
+                args.Add(masked.Substring(start, end - start));
+                string call = m.Groups[1].Success
+                    ? "(SELECT trim(value) AS F1 FROM json_each(" + literal("'[\"'") + " || replace(" + args[0] + ", " + args[1] + ", " + literal("'\",\"'") + ") || " + literal("'\"]'") + "))"
+                    : "substr(CAST(" + args[1] + " AS text), 1, " + (m.Groups[2].Success ? m.Groups[2].Value : "30") + ")";
+                masked = masked.Substring(0, m.Index) + call + masked.Substring(end + 1);
+            }
+            return masked;
         }
 
         /// <summary>The DONE token's current-command code for a statement that returns no rows (0: no count).</summary>

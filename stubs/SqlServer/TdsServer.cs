@@ -23,6 +23,9 @@ namespace Stubs.SqlServer
             this.schemaPath = schemaPath;
         }
 
+        /// <summary>The procedures that db/schema.sql creates, by name: their parameters and their T-SQL body.</summary>
+        internal readonly Dictionary<string, KeyValuePair<string[], string>> Procedures = new Dictionary<string, KeyValuePair<string[], string>>(StringComparer.OrdinalIgnoreCase);
+
         /// <summary>The SQLite file that all sessions share; each session opens its own connection to it.</summary>
         public string DatabaseFile { get; private set; }
 
@@ -68,10 +71,16 @@ namespace Stubs.SqlServer
             return db;
         }
 
-        // Runs db/schema.sql: T-SQL CREATE TABLE statements, with or without ';' or GO between them.
+        // Runs db/schema.sql: T-SQL CREATE TABLE statements, with or without ';' or GO between them; a CREATE PROCEDURE, ended by GO, is kept to run when called.
         void LoadSchema(SqliteConnection db)
         {
-            string text = File.ReadAllText(schemaPath);
+            string text = Regex.Replace(File.ReadAllText(schemaPath), @"(?ims)^\s*create\s+proc(?:edure)?\s+(?:\[?dbo\]?\.)?\[?(\w+)\]?(.*?)\bas\b(.*?)^\s*go\s*$", m =>
+            {
+                var parameters = new List<string>();
+                foreach (Match p in Regex.Matches(m.Groups[2].Value, @"@\w+")) parameters.Add(p.Value);
+                Procedures[m.Groups[1].Value] = new KeyValuePair<string[], string>(parameters.ToArray(), m.Groups[3].Value);
+                return "";
+            });
             text = Regex.Replace(text, @"(?im)^\s*go\s*$", ";");
             text = Regex.Replace(text, @"(?im)^(\s*create\s)", ";$1");
             foreach (string statement in SqlDialect.Statements(text))

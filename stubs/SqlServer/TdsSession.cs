@@ -130,9 +130,10 @@ namespace Stubs.SqlServer
             reply.Done(0xFD, 0, 0, 0);
         }
 
-        // sp_executesql (procedure id 10) runs its statement; any other procedure is unknown, as none is written.
+        // sp_executesql (procedure id 10) runs its statement, a procedure of db/schema.sql its body; any other procedure is unknown.
         void Rpc(TdsReader request, TdsWriter reply)
         {
+            KeyValuePair<string[], string> procedure;
             while (!request.End)
             {
                 int length = request.U16();
@@ -150,6 +151,15 @@ namespace Stubs.SqlServer
                     reply.ReturnStatus(ok ? 0 : 1);
                     for (int i = 2; i < parameters.Count; i++)
                         if (parameters[i].Output) reply.ReturnValue(i, parameters[i]);
+                    reply.Done(0xFE, ok ? 0 : 0x02, 0xE0, 0);
+                }
+                else if (name != null && server.Procedures.TryGetValue(Regex.Replace(name, @"^(\[?dbo\]?\.)|[\[\]]", ""), out procedure))
+                {
+                    var values = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+                    foreach (string declared in procedure.Key) values[declared] = DBNull.Value;
+                    foreach (RpcParameter parameter in parameters) values[parameter.Name] = parameter.Value;
+                    bool ok = Execute(procedure.Value, values, reply, 0xFF);
+                    reply.ReturnStatus(ok ? 0 : -6);
                     reply.Done(0xFE, ok ? 0 : 0x02, 0xE0, 0);
                 }
                 else

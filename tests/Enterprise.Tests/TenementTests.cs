@@ -275,7 +275,7 @@ namespace Enterprise.Tests
             Assert.Equal(before, PublicFuction.CNullToInt(Rows("select count(*) from Wygl_MqJsonSend").Rows[0][0]));
         }
 
-        // TE-12, TE-15: CONVERT and IF @@Error are not run by the stand-in
+        // TE-12, TE-15: CONVERT(decimal, ...) and IF @@Error are not run by the stand-in
         [Fact]
         public void TenementListsAndOwnerEditsRaiseTheServersError()
         {
@@ -285,8 +285,8 @@ namespace Enterprise.Tests
             long sale = Sale(8204, 8204, "1");
             OwnerInfo o = new OwnerInfo();
 
-            Assert.Contains("no such function: varchar", Assert.ThrowsAny<Exception>(() => o.FindTenement("8204", "")).Message);
-            Assert.Contains("no such function: varchar", Assert.ThrowsAny<Exception>(() => o.FindCustomerTenement("8204", "", "", "1", "8204", "")).Message);
+            Assert.Contains("no such function: decimal", Assert.ThrowsAny<Exception>(() => o.FindTenement("8204", "")).Message);
+            Assert.Contains("no such function: decimal", Assert.ThrowsAny<Exception>(() => o.FindCustomerTenement("8204", "", "", "1", "8204", "")).Message);
             Exception edit = Assert.ThrowsAny<Exception>(() => o.EditOwner(sale.ToString(), "1", "HT-NEW", "新合同", "2024-01-01", "", "", "", "", "", 1m, 1m, "", "", "", 0));
 
             Assert.Contains("near \"if\": syntax error", edit.Message);
