@@ -15,6 +15,10 @@ namespace Stubs.SqlServer
         static readonly Regex Top = new Regex(@"\bselect\s+(distinct\s+)?top\s*(?:\(\s*([\w@]+)\s*\)|(\d+))\s*", I);
         static readonly Regex Identity = new Regex(@"(\[[^\]]+\]|\w+)\s+(\[?\w+\]?(?:\s*\([^)]*\))?)\s+(?:not\s+null\s+)?identity\s*\(\s*\d+\s*,\s*\d+\s*\)(?:\s+not\s+null)?", I);
         static readonly Regex CreateTable = new Regex(@"^\s*create\s+table\s+(\[[^\]]+\]|\w+)", I);
+        static readonly Regex Assignment = new Regex(@"^\s*select\s+(?:top\s+\d+\s+)?@\w+\s*=", I);
+        static readonly Regex NextSelect = new Regex(@"\G\bselect\b", I);
+        // '+' with a text literal or a CONVERT(varchar) on either side joins text ("like +'%'" keeps its sign).
+        static readonly Regex TextPlus = new Regex(@"(?<=(?:\u0002|\)|\w)\s*)(?<!\b(?:like|and|or|not|when|then|else|select|where|on|in|is|case|return|by)\s*)\+(?=\s*(?:\u0001|substr\(CAST\())|(?<=\u0002\s*)\+", I);
         static readonly Regex Call = new Regex(@"\b(?:(f_splitstr)|convert(?=\s*\(\s*n?varchar\b(?:\s*\(\s*(\d+)\s*\))?))\s*\(", I);
 
         static readonly KeyValuePair<Regex, string>[] Rewrites =
@@ -31,6 +35,9 @@ namespace Stubs.SqlServer
             // A number written against the next keyword ("WHERE b.ID =5UNION ALL") is two tokens to SQL Server.
             Pair(@"(?<=[^\w.]\d+)(?=union\b)", " "),
             Pair(@"\bscope_identity\s*\(\s*\)|@@identity\b", "last_insert_rowid()"),
+            // DECLARE @a int, @b varchar(10) = 'x' is a statement of its own, and so is SELECT @a = ... (both are run by TdsSession).
+            Pair(@"\bdeclare\s+@\w+\s+(?!table\b)\w+(?:\s*\([\w\s,]*\))?(?:\s*=\s*(?:\u0001\d+\u0002|-?[\d.]+))?(?:\s*,\s*@\w+\s+\w+(?:\s*\([\w\s,]*\))?(?:\s*=\s*(?:\u0001\d+\u0002|-?[\d.]+))?)*", "$0;"),
+            Pair(@"(?<!\(\s*)(?=\bselect\s+(?:top\s+\d+\s+)?@\w+\s*=)", ";"),
             Pair("(?<![\\w@#$.])N(?=\u0001)", ""),
         };
 
@@ -51,10 +58,19 @@ namespace Stubs.SqlServer
             });
             foreach (var rewrite in Rewrites) masked = rewrite.Key.Replace(masked, rewrite.Value);
             masked = Calls(masked, literals);
+            masked = TextPlus.Replace(masked, "||");
             var statements = new List<string>();
-            foreach (string part in masked.Split(';'))
+            var parts = new List<string>(masked.Split(';'));
+            for (int k = 0; k < parts.Count; k++)
             {
+                string part = parts[k];
                 if (part.Trim().Length == 0) continue;
+                int next = AssignmentEnd(part);
+                if (next > 0)
+                {
+                    parts.Insert(k + 1, part.Substring(next));
+                    part = part.Substring(0, next);
+                }
                 string statement = MoveTop(part);
                 string trigger = null;
                 Match table = CreateTable.Match(statement);
@@ -71,6 +87,39 @@ namespace Stubs.SqlServer
                 if (trigger != null) statements.Add(trigger);
             }
             return statements;
+        }
+
+        // SELECT @a = x FROM ... ends where the next SELECT begins outside parentheses.
+        static int AssignmentEnd(string statement)
+        {
+            Match m = Assignment.Match(statement);
+            if (!m.Success) return -1;
+            int depth = 0;
+            for (int i = m.Length; i < statement.Length; i++)
+            {
+                if (statement[i] == '(') depth++;
+                else if (statement[i] == ')') depth--;
+                else if (depth == 0 && NextSelect.IsMatch(statement, i)) return i;
+            }
+            return -1;
+        }
+
+        /// <summary>For SELECT @a = x, @b = y FROM ...: the plain SELECT x, y FROM ... and the variables, in order; null for any other statement.</summary>
+        public static string Assigning(string statement, List<string> variables)
+        {
+            if (!Assignment.IsMatch(statement)) return null;
+            string masked = Literal.Replace(statement, m => new string('_', m.Length));
+            Match from = Regex.Match(masked, @"\bfrom\b", I);
+            int end = from.Success ? from.Index : statement.Length;
+            var select = new StringBuilder();
+            int at = 0;
+            foreach (Match v in Regex.Matches(masked.Substring(0, end), @"@\w+\s*=(?!=)"))
+            {
+                variables.Add(v.Value.TrimEnd('=', ' ', '\t', '\r', '\n'));
+                select.Append(statement, at, v.Index - at);
+                at = v.Index + v.Length;
+            }
+            return select.Append(statement.Substring(at)).ToString();
         }
 
         // IDENTITY(1,1): the column keeps its declared type and takes the row's rowid when inserted without a value.

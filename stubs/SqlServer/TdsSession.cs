@@ -12,6 +12,8 @@ namespace Stubs.SqlServer
 {
     class TdsSession : IDisposable
     {
+        static readonly Regex Exec = new Regex(@"^exec(ute)?\s+([\w.\[\]]+)", RegexOptions.IgnoreCase);
+        static readonly Regex Declaration = new Regex(@"^declare\s+@", RegexOptions.IgnoreCase);
         static long lastTransaction;
         readonly TdsServer server;
         readonly Stream stream;
@@ -170,25 +172,63 @@ namespace Stubs.SqlServer
             }
         }
 
-        /// <summary>Runs each statement of a batch on SQLite; stops at the first error, as SQL Server does for a batch that does not compile.</summary>
+        /// <summary>Runs each statement of a batch on SQLite, with the batch's parameters and DECLAREd variables; stops at the first error.
+        /// As SQL Server compiles a batch before it runs any of it, a statement that SQLite cannot compile fails the batch with nothing done
+        /// (a table that is missing then is looked for when its statement runs, as SQL Server defers the names it does not know).</summary>
         bool Execute(string sql, Dictionary<string, object> parameters, TdsWriter reply, int done)
         {
-            foreach (string statement in SqlDialect.Statements(sql))
+            var values = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
+            if (parameters != null) foreach (var p in parameters) values[p.Key] = p.Value;
+            List<string> statements = SqlDialect.Statements(sql);
+            foreach (string statement in statements)
             {
-                Match exec = Regex.Match(statement, @"^exec(ute)?\s+([\w.\[\]]+)", RegexOptions.IgnoreCase);
+                if (Exec.IsMatch(statement)) continue;
+                try
+                {
+                    if (Declaration.IsMatch(statement)) Declare(statement, values, false);
+                    else using (var cmd = new SqliteCommand("EXPLAIN " + (SqlDialect.Assigning(statement, new List<string>()) ?? statement), db))
+                        {
+                            Bind(cmd, cmd.CommandText, values);
+                            cmd.ExecuteNonQuery();
+                        }
+                }
+                catch (Exception e) when (!SqlDialect.Message(e).StartsWith("no such table"))
+                {
+                    Fail(e, reply, done);
+                    return false;
+                }
+                catch (Exception) { }
+            }
+            foreach (string statement in statements)
+            {
+                Match exec = Exec.Match(statement);
                 if (exec.Success)
                 {
                     UnknownProcedure(exec.Groups[2].Value, reply);
                     reply.Done(done, 0x02, 0, 0);
                     return false;
                 }
+                var variables = new List<string>();
+                string assigning = SqlDialect.Assigning(statement, variables);
                 try
                 {
-                    using (var cmd = new SqliteCommand(statement, db))
+                    if (Declaration.IsMatch(statement))
                     {
-                        Bind(cmd, statement, parameters);
+                        Declare(statement, values, true);
+                        continue;
+                    }
+                    using (var cmd = new SqliteCommand(assigning ?? statement, db))
+                    {
+                        Bind(cmd, cmd.CommandText, values);
                         using (SqliteDataReader r = cmd.ExecuteReader())
                         {
+                            if (assigning != null)
+                            {
+                                // SELECT @a = x: the variable takes the value of the last row, and keeps its value when there is none.
+                                while (r.Read())
+                                    for (int i = 0; i < variables.Count && i < r.FieldCount; i++) values[variables[i]] = r.GetValue(i);
+                                continue;
+                            }
                             if (r.FieldCount == 0)
                             {
                                 int command = SqlDialect.CommandCode(statement);
@@ -218,13 +258,30 @@ namespace Stubs.SqlServer
                 }
                 catch (Exception e)
                 {
-                    string message = SqlDialect.Message(e);
-                    reply.Error(SqlDialect.Number(message), 16, message, null);
-                    reply.Done(done, 0x02, 0, 0);
+                    Fail(e, reply, done);
                     return false;
                 }
             }
             return true;
+        }
+
+        static void Fail(Exception e, TdsWriter reply, int done)
+        {
+            string message = SqlDialect.Message(e);
+            reply.Error(SqlDialect.Number(message), 16, message, null);
+            reply.Done(done, 0x02, 0, 0);
+        }
+
+        // DECLARE @a int, @b varchar(10) = 'x': each variable starts as NULL or as its value.
+        void Declare(string statement, Dictionary<string, object> values, bool run)
+        {
+            foreach (Match m in Regex.Matches(statement, @"(@\w+)\s+\w+(?:\s*\([\w\s,]*\))?(?:\s*=\s*('(?:[^']|'')*'|-?[\d.]+))?"))
+            {
+                object value = DBNull.Value;
+                if (run && m.Groups[2].Success)
+                    using (var cmd = new SqliteCommand("SELECT " + m.Groups[2].Value, db)) value = cmd.ExecuteScalar();
+                values[m.Groups[1].Value] = value;
+            }
         }
 
         static void UnknownProcedure(string procedure, TdsWriter reply)

@@ -244,14 +244,14 @@ namespace Enterprise.Tests
             Assert.Contains("Charge_RemittingBankBatchAdd", rc.Summary);
         }
 
-        // BK-4: the export first loads the house's layout (QueryFileSet, T-SQL with DECLARE); where the database refuses
+        // BK-4: the export first loads the house's layout (QueryFileSet, T-SQL with IF); where the database refuses
         // it, the export stops with that failure.
         [Fact]
         public void ExportStopsOnTheLayoutQueryFailure()
         {
             WebHost.SignIn(1, "tester", "tester");
             Exception ex = Assert.ThrowsAny<Exception>(() => new ChargeRemittingBank().Export(12, 3, "2026-03-01", "2026-03-31", ""));
-            Assert.Contains("declare", ex.Message);
+            Assert.Contains("near \"if\"", ex.Message);
         }
 
         // BK-6: flags other than 5 hand the batch to Wygl_Charge_BindDataGroupByTrustPayList and report success whatever it

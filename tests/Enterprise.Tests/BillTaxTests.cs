@@ -19,6 +19,8 @@ namespace Enterprise.Tests
 
         static readonly Lazy<Stubs.Tcis.TcisService> tcis = new Lazy<Stubs.Tcis.TcisService>(Stubs.Tcis.TcisService.Start);
 
+        static readonly Lazy<Stubs.DzfpQz.DzfpQzService> qz = new Lazy<Stubs.DzfpQz.DzfpQzService>(Stubs.DzfpQz.DzfpQzService.Start);
+
         static readonly Lazy<Stubs.Invoice51.Invoice51Service> inv51 = new Lazy<Stubs.Invoice51.Invoice51Service>(Stubs.Invoice51.Invoice51Service.Start);
 
         public BillTaxTests()
@@ -99,32 +101,42 @@ namespace Enterprise.Tests
             Assert.Equal(0, PublicFuction.CNullToInt(Query("select IsBill from Bill_DzBillInfo where OrderNo=@p0", serial).Rows[0][0]));
         }
 
-        // TX-7..TX-13: the A9, CxfServerKp, TCIS, WH, SZ Aisino and "51" services get the request and their refusal reaches the
-        // cashier (here the lines, which a stored procedure reads, are missing, so TCIS gets an empty request after its
-        // token, and the seller's tax number is unknown); provider 1 stops at reading the lines.
+        // TX-7..TX-13: providers 1-7 (XML front service, A9, CxfServerKp, TCIS, WH, SZ Aisino, "51") issue the invoice of a
+        // payment's lines (procedure Charge_Bill_DisplayForDZFP) for the seller that the tax setting of its estate names
+        // (TCIS knows the seller by the application that asks).
         [Theory]
-        [InlineData(2, "获取电子发票失败：发票明细不能为空[9999]")]
-        [InlineData(3, "获取电子发票失败：航信错误：发票明细不能为空[9999]")]
-        [InlineData(5, "获取电子发票失败：发票明细不能为空")]
-        [InlineData(4, "获取电子发票失败：pkey无效[0]")]
-        [InlineData(1, "获取电子发票失败：Could not find stored procedure 'Charge_Bill_DisplayForDZFP'")]
-        [InlineData(7, "获取电子发票失败：<RESPONSE><CODE>9999</CODE><ErrData><ERRMSG>发票明细不能为空")]
-        [InlineData(6, "获取电子发票失败：企业未注册[0101]")]
-        public void WebServiceProvidersReportTheirRefusal(int provider, string expected)
+        [InlineData(1)]
+        [InlineData(2)]
+        [InlineData(3)]
+        [InlineData(4)]
+        [InlineData(5)]
+        [InlineData(6)]
+        [InlineData(7)]
+        public void WebServiceProvidersIssueThePaymentsInvoice(int provider)
         {
             SetParam("3035200605", "8", provider.ToString());
+            if (provider == 1) SetParam("3035200605", "5", qz.Value.Url);
             if (provider == 4) SetParam("3035200605", "5", tcis.Value.Url);
             if (provider == 7)
             {
                 SetParam("3035200605", "5", inv51.Value.Url);
-                SetParam("3035200605", "6", "app-0001app-0001");
-                inv51.Value.Register("", "app-0001app-0001", "abcdefghijklmnop");
+                inv51.Value.Register("91440300MA5SELLER1", "app-0001app-0001", "abcdefghijklmnop");
             }
-            string serial = Serial();
+            Exec("delete from CRM_HouseInfo where ID = 9601");
+            Exec("insert into CRM_HouseInfo (ID, HouseName, DepartmentID) values (9601, '税务小区', 'D9601')");
+            Exec("delete from System_Department where ID = 'D9601'");
+            Exec("insert into System_Department (DepartmentID, DepartmentName, ID) values ('T9601', '税务公司', 'D9601')");
+            Exec("delete from Wygl_System_TaxSetting where DepartmentID = 'T9601'");
+            Exec("insert into Wygl_System_TaxSetting (DepartmentID, CompanyName, TaxNo, AppID, AppKey) values ('T9601', '税务公司', '91440300MA5SELLER1', 'app-0001app-0001', 'abcdefghijklmnop')");
+            Exec("insert into Wygl_Charge_ChargeItem (ChargeItemName, GoodsTaxNo, GoodsTaxName, PriceUnit) values ('物业费', '3040502020200000000', '物业管理服务', '月')");
+            Exec("insert into Wygl_Charge_ChargePayment (PrecinctID, ChargeItemID, ChargePaid, TaxRate, TaxAmount, NotTaxAmount, DisCount) select 9601, max(ID), 106, 6, 6, 100, 0 from Wygl_Charge_ChargeItem");
+            string pay = Query("select max(ID) from Wygl_Charge_ChargePayment").Rows[0][0].ToString();
+            string seller = provider == 4 ? "91" + Platform.Digits("NSRSBH" + "app-0001app-0001", 16) : "91440300MA5SELLER1";
+            int before = Platform.CountIssued(seller);
 
-            var ex = Assert.Throws<Exception>(() => Buyer().PostDZFPBillInfo(serial, "张三", "", "", "", "", "", "", "", "", "", "", ""));
+            Buyer().PostDZFPBillInfo(Serial(), "张三", "", "", "", "", pay, "", "", "", "", "", "");
 
-            Assert.StartsWith(expected, ex.Message);
+            Assert.Equal(before + 1, Platform.CountIssued(seller));
         }
 
         // TX-5: a bill is red-flushed: the provider reverses the original invoice and the cashier gets "" back.

@@ -488,13 +488,17 @@ namespace Enterprise.Tests
             Assert.Contains("Charge_Calc_CancelByBill", Assert.ThrowsAny<Exception>(() => new BillUse().DoCancel("1", "", "1")).Message);
         }
 
-        // CH-41: the operator's prepayment balance joins houses through CONVERT, which the stand-in does not run: the
-        // query's failure is thrown, not read as a zero balance.
+        // CH-41: the customer's prepayment balance counts the houses the operator looks after, and neither developers' nor
+        // empty balances.
         [Fact]
-        public void OperatorPrePaymentBalanceReportsTheQueryFailure()
+        public void OperatorPrePaymentBalanceCountsTheOperatorsHouses()
         {
-            Exec("insert into Wygl_Charge_PrePayment (CustomerID,HouseID,ChargeItemID,Balance) values (7941,6,1,30)");
-            Assert.Contains("varchar", Assert.ThrowsAny<Exception>(() => new PrePaymentForPayment("7941", "ct41").GetBalance("6", "1")).Message);
+            Exec("insert into CRM_HouseInfo (ID,HouseName,AncestorID) values (79410,'B-101','|1|'), (79411,'B-102','|1|')");
+            Exec("insert into CRM_OperatorHouse (OperatorCode,HouseID,AncestorID) values ('ct41',79410,'|1|79410|')");
+            Exec("insert into Wygl_Charge_PrePayment (CustomerID,HouseID,ChargeItemID,Balance,IsDevelopers) values (7941,79410,1,30,0), (7941,79411,1,50,0), (7941,79410,1,-5,0), (7941,79410,1,70,1)");
+            var pre = new PrePaymentForPayment("7941", "ct41");
+            Assert.Equal(30m, pre.GetBalance("79410", "1"));
+            Assert.Equal(0m, pre.GetBalance("79411", "1"));
         }
 
         // CH-3: a mobile payment without order runs Charge_API_AlipayCharge; its failing code comes back as text without the
@@ -532,11 +536,11 @@ namespace Enterprise.Tests
             Assert.Empty(dt.Rows);
         }
 
-        // CH-17: taking a deposit is one T-SQL batch (DECLARE/IF) the stand-in does not run: the failure is thrown, not swallowed.
+        // CH-17: taking a deposit is one T-SQL batch (BEGIN/IF) the stand-in does not run: the failure is thrown, not swallowed.
         [Fact]
         public void AddDepositReportsTheBatchFailure()
         {
-            Assert.Contains("DECLARE", Assert.ThrowsAny<Exception>(() => new ChargeDepositSingle("7801").AddBalance("6", "31", "1", "302001", 10m, "", "", "1", 0, "CT")).Message);
+            Assert.Contains("near \"begin\"", Assert.ThrowsAny<Exception>(() => new ChargeDepositSingle("7801").AddBalance("6", "31", "1", "302001", 10m, "", "", "1", 0, "CT")).Message);
         }
 
         // CH-18: changing a deposit entry is a T-SQL batch the stand-in does not run: the failure is thrown.
@@ -557,7 +561,7 @@ namespace Enterprise.Tests
         [Fact]
         public void SavePrePaymentReportsTheBatchFailure()
         {
-            Assert.Contains("declare", Assert.ThrowsAny<Exception>(() => new ChargePrePaymentSingle("7901").SaveBalance("6", "1", "1", "301001", 10m, "0", "1")).Message);
+            Assert.Contains("@CW_CodeName", Assert.ThrowsAny<Exception>(() => new ChargePrePaymentSingle("7901").SaveBalance("6", "1", "1", "301001", 10m, "0", "1")).Message);
         }
 
         // CH-23: a transfer to the same customer, house and item is refused before any SQL; another target's batch failure is thrown.
@@ -566,7 +570,7 @@ namespace Enterprise.Tests
         {
             var pre = new ChargePrePaymentSingle("7901");
             Assert.Equal("相同客户房产收费项目不需划转", Assert.ThrowsAny<Exception>(() => pre.SaveData("7901", "6", "1", "7901￡6￡1￡10", "1")).Message);
-            Assert.Contains("declare", Assert.ThrowsAny<Exception>(() => pre.SaveData("7901", "6", "1", "7902￡6￡1￡10", "1")).Message);
+            Assert.Contains("near \"if\"", Assert.ThrowsAny<Exception>(() => pre.SaveData("7901", "6", "1", "7902￡6￡1￡10", "1")).Message);
         }
 
         // CH-12: an e-invoice for an order that the order search does not find and whose contract has no payments is refused.

@@ -174,7 +174,7 @@ namespace Enterprise.Tests
             Assert.Equal(enc, dt.Rows[0]["Name"]);
         }
 
-        // TE-1, TE-2, TE-3: the create batches use DECLARE/IF, which the stand-in does not run
+        // TE-1, TE-2, TE-3: the create batches use IF @@Error, which the stand-in does not run
         [Fact]
         public void IndividualCreationBatchesFailWithoutWritingACustomerOrQueueingAMessage()
         {
@@ -187,7 +187,7 @@ namespace Enterprise.Tests
             Exception positional = Assert.ThrowsAny<Exception>(() => ci.AddIndividual("新建丙", "新", "丙", "", "1", "", "1", "", "", "", "", "", "", "", "", "",
                 "", "", "", "13900000000", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "D1", "", "", "", "1", "1", "", "", true, "", "", ""));
 
-            Assert.Contains("declare", positional.Message, StringComparison.OrdinalIgnoreCase);
+            Assert.Contains("unrecognized token: \"@\"", positional.Message);
             Assert.Empty(Rows("select ID from Wygl_Tenement_CustomerInfo where CustomerName like '新建%'").Rows);
             Assert.Equal(mq, PublicFuction.CNullToInt(Rows("select count(*) from Wygl_MqJsonSend").Rows[0][0]));
         }
@@ -275,18 +275,22 @@ namespace Enterprise.Tests
             Assert.Equal(before, PublicFuction.CNullToInt(Rows("select count(*) from Wygl_MqJsonSend").Rows[0][0]));
         }
 
-        // TE-12, TE-15: CONVERT(decimal, ...) and IF @@Error are not run by the stand-in
+        // TE-12, TE-15: the owners of a house that the user looks after are listed; CONVERT(decimal, ...) and IF @@Error are
+        // not run by the stand-in
         [Fact]
         public void TenementListsAndOwnerEditsRaiseTheServersError()
         {
             House(8204, "1栋104", "1-1-104");
+            Exec("update CRM_HouseInfo set AncestorID='|' where ID=8204");
+            Exec("delete from CRM_OperatorHouse where HouseID=8204");
+            Exec("insert into CRM_OperatorHouse (OperatorCode,HouseID,AncestorID) values ('1',8204,'|8204|')");
             Customer(8204, "业主丁", 8204);
             Exec("delete from Wygl_Tenement_Sales where HouseID=8204");
             long sale = Sale(8204, 8204, "1");
             OwnerInfo o = new OwnerInfo();
 
             Assert.Contains("no such function: decimal", Assert.ThrowsAny<Exception>(() => o.FindTenement("8204", "")).Message);
-            Assert.Contains("no such function: decimal", Assert.ThrowsAny<Exception>(() => o.FindCustomerTenement("8204", "", "", "1", "8204", "")).Message);
+            Assert.Equal("业主丁", One(o.FindCustomerTenement("8204", "", "", "1", "8204", ""))["CustomerName"]);
             Exception edit = Assert.ThrowsAny<Exception>(() => o.EditOwner(sale.ToString(), "1", "HT-NEW", "新合同", "2024-01-01", "", "", "", "", "", 1m, 1m, "", "", "", 0));
 
             Assert.Contains("near \"if\": syntax error", edit.Message);
@@ -465,7 +469,8 @@ namespace Enterprise.Tests
             DataRow r = One(a.FindAutoRecord(8401L));
             Assert.Equal("粤B8402", r["AutoID"]);
             Assert.Equal("车主", r["OwnerCustomerName"]);
-            Assert.Contains("near \"declare\": syntax error", Assert.ThrowsAny<Exception>(() => a.AddAutoRecord(8401, 8401, "", "粤B8409", "", "", "", "", 8401, "")).Message);
+            string added = a.AddAutoRecord(8401, 8401, "", "粤B8409", "", "", "", "", 8401, "");
+            Assert.Equal("粤B8409", One(Rows("select AutoID from Wygl_Tenement_AutoRecord where ID=" + added))[0]);
             a.DeleteAutoRecord(8401);
             Assert.Empty(a.FindAutoRecord(8401L).Rows);
         }
