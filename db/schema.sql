@@ -51,7 +51,7 @@ CREATE TABLE Sales_ManagerMonthOpLog (ID BIGINT IDENTITY(1,1), UserID BIGINT, Ta
 CREATE TABLE Wygl_Equip_MaintainPlanPrimary (ID BIGINT IDENTITY(1,1), IsAudit INT, CheckTaskID INT, AuditDate VARCHAR(50));
 CREATE TABLE SH_MaterialApplyBuyBill (ID BIGINT, TaskID INT, IsCheck INT, CheckDate DATETIME, CheckerID BIGINT, ApproveDate DATETIME, ApproveResult INT, ApproverID BIGINT, BudgetPlanID NVARCHAR(50), BudgetPlanName NVARCHAR(100), BudgetItemCode NVARCHAR(50), BudgetItemName NVARCHAR(100), BillNo NVARCHAR(50));
 CREATE TABLE SH_MaterialApplyBuyBillDetail (ID BIGINT, MaterialApplyBuyBillID BIGINT, Price DECIMAL(18,4), CheckPrice DECIMAL(18,4));
-CREATE TABLE Wygl_BPM_ShouldChargeDiscount (TaskID INT, DBID INT);
+CREATE TABLE Wygl_BPM_ShouldChargeDiscount (TaskID INT, DBID INT, Number NVARCHAR(50), IsCanceled INT, IsSubmitCheck INT);
 CREATE TABLE Wygl_BPM_ShouldChargeDiscountBack (TaskID INT, Title NVARCHAR(200), IsSubmitCheck INT, DBID INT);
 CREATE TABLE Wygl_BPM_ShouldChargeDiscountBackInfo (TaskID INT, ChargeID BIGINT, Amount DECIMAL(18,2));
 -- Stand-ins' stores (stubs/BPMClient, stubs/ObtelixInterface, stubs/AgileCostControl)
@@ -232,7 +232,7 @@ GO
 CREATE TABLE Wygl_Charge_ChargeRemittingBankFileSet (ID bigint IDENTITY(1,1), PrecinctID bigint, BankID int, DetailFileName nvarchar(100), DetailFileStyle nvarchar(200),
   TotalFileName nvarchar(100), TotalFileStyle nvarchar(200), FileType nvarchar(10), FieldNameList varchar(1000), FieldValueList varchar(1000), FieldTypeList varchar(1000),
   FieldLengthList varchar(1000), FieldDecimalList varchar(1000));
-CREATE TABLE Wygl_Charge_ChargeRemittingBank (ID bigint IDENTITY(1,1), KftID bigint, KftDetailID bigint, BankType int);
+CREATE TABLE Wygl_Charge_ChargeRemittingBank (ID bigint IDENTITY(1,1), KftID bigint, KftDetailID bigint, BankType int, IsPaid int, RemittingRemark nvarchar(500));
 CREATE TABLE Wygl_Charge_ChargeRemittingBankExcelSet (ID bigint IDENTITY(1,1), WithholdingUnitID bigint);
 CREATE TABLE Wygl_Charge_KftRemittingBank (ID bigint IDENTITY(1,1), BatNo varchar(50), KStatus int, DBID varchar(20), CreateUserID bigint, totalmoney decimal(18,2), totalNum int);
 CREATE TABLE Wygl_Charge_KftRemittingBankDetail (ID bigint IDENTITY(1,1), KftID bigint, Lstno int, HouseID bigint, ContractNo varchar(100), PayMoney decimal(18,2), KStatus int,
@@ -275,16 +275,20 @@ CREATE TABLE Wygl_Charge_VoucherBatch_HX (ID bigint IDENTITY(1,1), IsCheck int, 
 CREATE TABLE Wygl_Charge_VoucherDetail_HX (ID bigint IDENTITY(1,1), VoucherID bigint);
 CREATE TABLE Wygl_Charge_CustomerChargeDetail (ID bigint IDENTITY(1,1), VoucherBatchID bigint, ChargeSum decimal(18,2), TaxAmount decimal(18,2),
   NotTaxAmount decimal(18,2), CalcStartDate datetime, CalcEndDate datetime, TaxRate decimal(18,2), Remark nvarchar(500),
-  HouseID bigint, CustomerID bigint, ChargeID bigint, ChargeItemID bigint, MeterID bigint, IsPaid int, IsCheck int, IsPush int, ShouldChargeDate datetime, ActualChargeSum decimal(18,2), PaidChargeSum decimal(18,2), FrozenChargeSum decimal(18,2), DelaySum decimal(18,2), DelayDiscount decimal(18,2), DelayPaidSum decimal(18,2), Discount decimal(18,2), Amount decimal(18,4), Price decimal(18,4), CheckUserID bigint, CheckDate datetime, ChargeSource varchar(50));
+  HouseID bigint, CustomerID bigint, ChargeID bigint, ChargeItemID bigint, MeterID bigint, IsPaid int, IsCheck int, IsPush int, ShouldChargeDate datetime, ActualChargeSum decimal(18,2), PaidChargeSum decimal(18,2), FrozenChargeSum decimal(18,2), DelaySum decimal(18,2), DelayDiscount decimal(18,2), DelayPaidSum decimal(18,2), Discount decimal(18,2), Amount decimal(18,4), Price decimal(18,4), CheckUserID bigint, CheckDate datetime, ChargeSource varchar(50),
+  DelayDays int, Rate decimal(18,4), DelayDate datetime, ShouldPaid decimal(18,2), PaidDate datetime, PaidCustomerType int, LastReadDegree decimal(18,2),
+  CurrentReadDegree decimal(18,2), UseDegrees decimal(18,2), Dynameter decimal(18,4), IsClosing int, DummyMeterID bigint, ServicesID varchar(50), IsEdit int,
+  DiscountType int, PrecinctID bigint);
 CREATE TABLE Wygl_Charge_DiscountDetail (ID bigint IDENTITY(1,1), VoucherBatchID bigint, ChargeDetailID bigint, Discount decimal(18,2), Remark nvarchar(500));
 CREATE TABLE Wygl_Charge_ChargePayment (ID bigint IDENTITY(1,1), VoucherBatchGuid varchar(50), VoucherBatchID bigint, HouseID bigint, ChargeItemID bigint, ChargeDetailID bigint,
   SquareTypeID varchar(50), CustomerID bigint, UserID bigint, SubjectCode varchar(50), PayBankNo varchar(100), ChargePaid decimal(18,2),
   DisCount decimal(18,2), TaxRate decimal(18,2), TaxAmount decimal(18,2), NotTaxAmount decimal(18,2), RealDoDate datetime, BillNo varchar(100), IsDayClosing int,
-  IsClosing int, IsCanceled int, IsEnterAccount int);
+  IsClosing int, IsCanceled int, IsEnterAccount int, PrecinctID bigint);
 CREATE TABLE Wygl_Charge_PrePaymentDetail (ID bigint IDENTITY(1,1), VoucherBatchGuid varchar(50), HouseID bigint, ChargeItemID bigint, SquareTypeID varchar(50),
   CustomerID bigint, UserID bigint, SubjectCode varchar(50), PayBankNo varchar(100), OccurBalance decimal(18,2), TaxRate decimal(18,2),
   TaxAmount decimal(18,2), NotTaxAmount decimal(18,2), OperatorDate datetime, BillNo varchar(100), IsDayClosing int, VoucherBatchID bigint,
-  IsClosing int, IsCanceled int);
+  IsClosing int, IsCanceled int, BeforeBalance decimal(18,2), AfterBalance decimal(18,2), IsEnterAccount int, PrecinctID bigint, ChargePaymentID bigint,
+  CalcStartDate datetime, CalcEndDate datetime);
 CREATE TABLE Wygl_Charge_ChargeDepositDetail (ID bigint IDENTITY(1,1), VoucherBatchGuid varchar(50), HouseID bigint, ChargeID varchar(50), SquareTypeID varchar(50),
   CustomerID bigint, UserID bigint, SubjectCode varchar(50), PayBankNo varchar(100), OccurBalance decimal(18,2), OperatorDate datetime, BillNum varchar(100),
   IsDayClosing int, VoucherBatchID bigint,
@@ -324,7 +328,8 @@ CREATE TABLE Bill_BillUsed (ID bigint IDENTITY(1,1), BillDetailID bigint, BillTy
   DealUserID bigint, OpDate datetime, IsDestroy int, DestroyDate datetime, DestroyUserID varchar(100), BatchDestoryId int, CustomerID bigint,
   HouseList nvarchar(1000), IsChange int, ChangeDate datetime, ChangeUserID bigint, IsDayClosing int,
   NewBillTitle nvarchar(1000), BillJPG varchar(1000), BillJPGUrl varchar(1000), BillPDFUrl varchar(1000), Fpqqlsh varchar(100), BillOrderNo varchar(100),
-  BillTaxNo varchar(100), BillIdentity varchar(100), ChargeBackBillNum varchar(100), ChargeBackBillCode varchar(100), ChargeBackBillType varchar(10));
+  BillTaxNo varchar(100), BillIdentity varchar(100), ChargeBackBillNum varchar(100), ChargeBackBillCode varchar(100), ChargeBackBillType varchar(10),
+  CustomerTaxCode varchar(100), CustomerAddressPhone nvarchar(1000), CustomerBankAccount nvarchar(1000));
 CREATE TABLE Bill_BillUsedDetail (ID bigint IDENTITY(1,1), BillUsedID bigint, Content nvarchar(1000), Amount varchar(100), Price varchar(100),
   BillFund decimal(18,2), HouseID bigint);
 CREATE TABLE Bill_BillDetailBusiness (ID bigint IDENTITY(1,1), BillDetailID bigint, TableName varchar(100), BusinessID bigint);
@@ -345,3 +350,16 @@ CREATE TABLE Wygl_Equip_Maintenance (ID bigint IDENTITY(1,1), PlanID bigint, Che
   MonitorDate datetime, Attachment nvarchar(500), BatchNo varchar(50), FileID bigint, ReMark nvarchar(1000), IsReCheckPass int, FileID2 bigint);
 CREATE TABLE Sales_Bill_BillUsed (ID bigint IDENTITY(1,1), BillDetailID bigint, BillCode varchar(100));
 CREATE TABLE Bill_BillTaxDetail (ID bigint IDENTITY(1,1), BillUsedID bigint, BillCode varchar(100));
+CREATE TABLE Wygl_BPM_ShouldChargeDiscountInfoDetail (TaskID INT, ChargeDetailID bigint);
+CREATE TABLE Wygl_BPM_ShouldChargeModify (TaskID INT, Number nvarchar(50), IsCanceled int, IsSubmitCheck int);
+CREATE TABLE Wygl_BPM_ShouldChargeModifyInfoDetail (TaskID INT, ChargeDetailID bigint);
+CREATE TABLE Wygl_BPM_ShouldChargeDelayDiscount (TaskID INT, Number nvarchar(50), IsCanceled int, IsSubmitCheck int);
+CREATE TABLE Wygl_BPM_ShouldChargeDelayDiscountInfoDetail (TaskID INT, ChargeDetailID bigint);
+CREATE TABLE Wygl_Charge_ChargeRemittingBankDetail (ID bigint IDENTITY(1,1), RemittingID bigint, ChargeDetailID bigint);
+CREATE TABLE Wygl_Charge_CustomerChargeDetail_Backup (ID bigint IDENTITY(1,1), OldCustomerChargeDetailID bigint, NewCustomerChargeDetailID bigint,
+  TenementSalesID bigint, CustomerID bigint, HouseID bigint, MeterID bigint, ChargeItemID bigint, ChargeID bigint, ShouldChargeDate datetime,
+  CalcStartDate datetime, CalcEndDate datetime, Price decimal(18,4), Amount decimal(18,4), ChargeSum decimal(18,2), Discount decimal(18,2),
+  DelaySum decimal(18,2), DelayDays int, DelayDiscount decimal(18,2), ActualChargeSum decimal(18,2), Rate decimal(18,4), IsCheck int, CheckUserID bigint,
+  CheckDate datetime, DelayDate datetime, ShouldPaid decimal(18,2), PaidChargeSum decimal(18,2), IsPaid int, PaidDate datetime, ChargeSource varchar(50),
+  PaidCustomerType int, LastReadDegree decimal(18,2), CurrentReadDegree decimal(18,2), UseDegrees decimal(18,2), Dynameter decimal(18,4), IsClosing int,
+  Remark nvarchar(500), DummyMeterID bigint, ServicesID varchar(50), IsEdit int, DiscountType int, PrecinctID bigint);

@@ -1,6 +1,7 @@
 // Stand-in for SQL Server: the few T-SQL idioms rewritten for SQLite, the batch split into statements, SQLite errors as SQL Server's.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using Mono.Data.Sqlite;
@@ -15,6 +16,12 @@ namespace Stubs.SqlServer
         static readonly Regex Top = new Regex(@"\bselect\s+(distinct\s+)?top\s*(?:\(\s*([\w@]+)\s*\)|(\d+))\s*", I);
         static readonly Regex Identity = new Regex(@"(\[[^\]]+\]|\w+)\s+(\[?\w+\]?(?:\s*\([^)]*\))?)\s+(?:not\s+null\s+)?identity\s*\(\s*\d+\s*,\s*\d+\s*\)(?:\s+not\s+null)?", I);
         static readonly Regex CreateTable = new Regex(@"^\s*create\s+table\s+(\[[^\]]+\]|\w+)", I);
+        static readonly Regex Token = new Regex(@"[();]|\w+");
+        static readonly HashSet<string> Joined = new HashSet<string> { "union", "all", "except", "intersect", "as" };
+        const string Declared = @"@\w+\s+(?:as\s+)?\w+(?:\s*\([\d\s,]*\))?";
+        static readonly Regex Declare = new Regex(@"^\s*declare\s+" + Declared + @"(?:\s*,\s*" + Declared + @")*\s*$", I);
+        static readonly Regex Assignment = new Regex(@"^\s*(select(?:\s+top\s*\(?\s*\d+\s*\)?)?|set)\s+(@\w+)\s*=(?!=)((?:[^,(]|\((?:[^()]|\([^()]*\))*\))*)$", I | RegexOptions.Singleline);
+        static readonly Regex ControlFlow = new Regex(@"\b(?:if|while|goto|return)\b|^\s*(?:else|end|begin(?!\s+tran))\b|\w:", I);
         static readonly Regex Call = new Regex(@"\b(?:(f_splitstr)|convert(?=\s*\(\s*n?varchar\b(?:\s*\(\s*(\d+)\s*\))?))\s*\(", I);
 
         static readonly KeyValuePair<Regex, string>[] Rewrites =
@@ -32,6 +39,8 @@ namespace Stubs.SqlServer
             Pair(@"(?<=[^\w.]\d+)(?=union\b)", " "),
             Pair(@"\bscope_identity\s*\(\s*\)|@@identity\b", "last_insert_rowid()"),
             Pair("(?<![\\w@#$.])N(?=\u0001)", ""),
+            // + between text operands (a string literal, or CONVERT/CAST to varchar, on one side) is SQLite's ||; a + after an operator stays unary.
+            Pair("(?<=\u0002\\s*)\\+|(?<=(?:[\\w\\])]|\u0002)\\s*)(?<!\\b(?:like|and|or|not|when|then|else|select|return|in|is|by|on|where|set)\\s*)\\+(?=\\s*(?:\u0001|convert\\s*\\(\\s*n?varchar\\b|cast\\s*\\([^()]*\\bas\\s+n?varchar\\b))", "||"),
         };
 
         static KeyValuePair<Regex, string> Pair(string pattern, string replacement)
@@ -52,7 +61,7 @@ namespace Stubs.SqlServer
             foreach (var rewrite in Rewrites) masked = rewrite.Key.Replace(masked, rewrite.Value);
             masked = Calls(masked, literals);
             var statements = new List<string>();
-            foreach (string part in masked.Split(';'))
+            foreach (string part in Variables(EndStatements(masked).Split(';')))
             {
                 if (part.Trim().Length == 0) continue;
                 string statement = MoveTop(part);
@@ -71,6 +80,64 @@ namespace Stubs.SqlServer
                 if (trigger != null) statements.Add(trigger);
             }
             return statements;
+        }
+
+        // T-SQL also runs a SELECT or DECLARE written after another statement without ';' (... WHERE ID = 5 SELECT SCOPE_IDENTITY()), and a SET
+        // after a DECLARE: end the statement before it, unless the SELECT is part of it (after UNION, EXCEPT, INTERSECT or AS; an INSERT's or WITH's first).
+        static string EndStatements(string masked)
+        {
+            var ends = new List<int>();
+            int depth = 0;
+            string first = null, previous = null;
+            bool open = false;
+            foreach (Match m in Token.Matches(masked))
+            {
+                string t = m.Value.ToLowerInvariant();
+                if (t == "(") depth++;
+                else if (t == ")" && depth > 0) depth--;
+                if (depth > 0 || t == "(") continue;
+                if (t == ";") first = null;
+                else if (first == null) { first = t; open = t == "insert" || t == "with"; }
+                else if (t == "values") open = false;
+                else if (t == "select" || t == "declare" || t == "set" && first == "declare")
+                {
+                    if (t != "select" || !open && !Joined.Contains(previous)) { ends.Add(m.Index); first = t; }
+                    open = false;
+                }
+                previous = t;
+            }
+            for (int k = ends.Count - 1; k >= 0; k--) masked = masked.Insert(ends[k], ";");
+            return masked;
+        }
+
+        // DECLARE: the batch's variables live in a temporary table (WITHOUT ROWID, so SCOPE_IDENTITY() stays the caller's), set by SELECT @v = ...
+        // [FROM ...] or SET @v = ... when the statement runs, read as a subquery. A batch with control flow (IF, WHILE, GOTO, RETURN, BEGIN ... END,
+        // labels) or that sets several variables in one SELECT is left as it is.
+        static IEnumerable<string> Variables(string[] parts)
+        {
+            if (!parts.Any(p => Declare.IsMatch(p))) return parts;
+            var declared = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            Func<string, string> read = text => Regex.Replace(text, @"(?<![\w@])@\w+", v => declared.Contains(v.Value) ? "(SELECT value FROM temp.tsql_variables WHERE name = '" + v.Value.Substring(1) + "')" : v.Value);
+            var result = new List<string>();
+            foreach (string part in parts)
+            {
+                Match a = Assignment.Match(part);
+                if (ControlFlow.IsMatch(part) || !a.Success && declared.Any(v => Regex.IsMatch(part, "^\\s*(select|set)\\s.*" + v + "\\s*=(?!=)", I | RegexOptions.Singleline))) return parts;
+                if (Declare.IsMatch(part))
+                {
+                    result.Add("CREATE TEMP TABLE IF NOT EXISTS tsql_variables (name text PRIMARY KEY, value) WITHOUT ROWID");
+                    foreach (Match v in Regex.Matches(part, @"@(\w+)"))
+                    {
+                        declared.Add(v.Value);
+                        result.Add("REPLACE INTO temp.tsql_variables VALUES ('" + v.Groups[1].Value + "', NULL)");
+                    }
+                }
+                else if (a.Success && declared.Contains(a.Groups[2].Value))
+                    result.Add("REPLACE INTO temp.tsql_variables " + (a.Groups[1].Value.ToLowerInvariant() == "set" ? "VALUES ('" + a.Groups[2].Value.Substring(1) + "', "
+                        + read(a.Groups[3].Value) + ")" : a.Groups[1].Value + " '" + a.Groups[2].Value.Substring(1) + "', " + read(a.Groups[3].Value)));
+                else result.Add(read(part));
+            }
+            return result;
         }
 
         // IDENTITY(1,1): the column keeps its declared type and takes the row's rowid when inserted without a value.

@@ -163,6 +163,52 @@ namespace Enterprise.Tests
             Assert.Equal(33.3m, CustomerChargeTransfer.CalcOldCustomerCharge(100m, new DateTime(2026, 6, 1), new DateTime(2026, 6, 30), new DateTime(2026, 6, 11)));
         }
 
+        // CH-26: a change of owner before a receivable's period moves the whole receivable to the new owner and backs it up, linked to the
+        // house's latest sale; a receivable in a discount flow stays with the old owner.
+        [Fact]
+        public void OwnerChangeMovesOpenChargesUnlessLocked()
+        {
+            long house = Insert("insert into CRM_HouseInfo (HouseName,OrderStr,OrderID) values ('B-201','002',1)");
+            long item = Insert("insert into Wygl_Charge_ChargeItem (ChargeItemName,ChargeItemTypeID) values ('物业费','1')");
+            long std = Insert("insert into Wygl_Charge_ChargeStandard (ChargeItemID,ChargeName) values (@I,'物业费标准')", "@I", item);
+            long sale = Insert("insert into Wygl_Tenement_Sales (CustomerID,HouseID,TenementStatus) values (8602,@H,'1')", "@H", house);
+            const string detail = "insert into Wygl_Charge_CustomerChargeDetail (HouseID,CustomerID,ChargeID,IsPaid,IsCheck,IsPush,CalcStartDate,CalcEndDate,ActualChargeSum) values (@H,8601,@S,0,1,0,'2026-07-01','2026-07-31',300)";
+            long free = Insert(detail, "@H", house, "@S", std);
+            long locked = Insert(detail, "@H", house, "@S", std);
+            Exec("insert into Wygl_BPM_ShouldChargeDiscount (TaskID,Number,IsCanceled,IsSubmitCheck) values (8261,'JM-8261',0,1)");
+            Exec("insert into Wygl_BPM_ShouldChargeDiscountInfoDetail (TaskID,ChargeDetailID) values (8261,@D)", "@D", locked);
+
+            Assert.True(new CustomerChargeTransfer().DoCustomerChargeTransfer(house.ToString(), "8601", "8602", "2026-06-11#0&0&" + free + "#0&0&" + locked, 0));
+            Assert.Equal("8602", Rows("select CustomerID from Wygl_Charge_CustomerChargeDetail where ID=" + free).Rows[0][0].ToString());
+            Assert.Equal("8601", Rows("select CustomerID from Wygl_Charge_CustomerChargeDetail where ID=" + locked).Rows[0][0].ToString());
+            DataRow backup = (DataRow)Assert.Single(Rows("select CustomerID,TenementSalesID from Wygl_Charge_CustomerChargeDetail_Backup where OldCustomerChargeDetailID in (" + free + "," + locked + ")").Rows);
+            Assert.Equal(8601L, PublicFuction.CNullToInt64(backup["CustomerID"]));
+            Assert.Equal(sale, PublicFuction.CNullToInt64(backup["TenementSalesID"]));
+        }
+
+        // CH-27: receivables in an open discount, change or delay flow (not a cancelled one) or in an unpaid bank collection are found by ID
+        // list; the transfer check reports the first entry's discount flows.
+        [Fact]
+        public void LockedChargesAreFoundThroughTheirFlows()
+        {
+            Exec("insert into Wygl_BPM_ShouldChargeDiscount (TaskID,Number,IsCanceled,IsSubmitCheck) values (8271,'JM-1',0,1),(8272,'JM-2',1,1)");
+            Exec("insert into Wygl_BPM_ShouldChargeDiscountInfoDetail (TaskID,ChargeDetailID) values (8271,9271),(8272,9272)");
+            Exec("insert into Wygl_BPM_ShouldChargeModify (TaskID,Number,IsCanceled,IsSubmitCheck) values (8273,'XG-1',0,3)");
+            Exec("insert into Wygl_BPM_ShouldChargeModifyInfoDetail (TaskID,ChargeDetailID) values (8273,9272)");
+            Exec("insert into Wygl_BPM_ShouldChargeDelayDiscount (TaskID,Number,IsCanceled,IsSubmitCheck) values (8274,'YQ-1',0,1)");
+            Exec("insert into Wygl_BPM_ShouldChargeDelayDiscountInfoDetail (TaskID,ChargeDetailID) values (8274,9273)");
+            long bank = Insert("insert into Wygl_Charge_ChargeRemittingBank (IsPaid,RemittingRemark) values (0,'')");
+            Exec("insert into Wygl_Charge_ChargeRemittingBankDetail (RemittingID,ChargeDetailID) values (@B,9274)", "@B", bank);
+            var transfer = new CustomerChargeTransfer();
+            Assert.Equal("[JM-1]", transfer.GetInDiscountBPM("9271,9272"));
+            Assert.Equal("[XG-1]", transfer.GetInModifyBPM("9271,9272"));
+            Assert.Equal("[YQ-1]", transfer.GetInDelayBPM("9273"));
+            Assert.Equal("", transfer.GetInDelayBPM("9271"));
+            Assert.Equal("1", transfer.IsChargeInRemittingBank("9273,9274"));
+            Assert.Equal("0", transfer.IsChargeInRemittingBank("9271"));
+            Assert.Equal("[JM-1]", transfer.CheckCustomerChargeTransfer("2026-06-11#0&0&9272#0&0&9271#1#0"));
+        }
+
         static string MeterXml(long house, string meterId, string orderId, string radioOrderID, long id = 0)
         {
             return "<Root><Item><ID>" + id + "</ID><MeterID>" + meterId + "</MeterID><MeterTypeID>7</MeterTypeID><HouseID>" + house + "</HouseID><ChargeID>0</ChargeID>"
@@ -262,7 +308,7 @@ namespace Enterprise.Tests
             finally { Exec("delete from System_ParamValue where ParamTypeID='303535'"); }
         }
 
-        // CH-34/37: a receipt is voided unless its business is closed.
+        // CH-34, CH-37: a receipt's amount by number, type and code; it is voided unless its business is closed.
         [Fact]
         public void ReceiptIsUsedThenVoidedUnlessClosed()
         {
@@ -488,13 +534,42 @@ namespace Enterprise.Tests
             Assert.Contains("Charge_Calc_CancelByBill", Assert.ThrowsAny<Exception>(() => new BillUse().DoCancel("1", "", "1")).Message);
         }
 
-        // CH-41: the operator's prepayment balance joins houses through CONVERT, which the stand-in does not run: the
-        // query's failure is thrown, not read as a zero balance.
+        // CH-41: a customer's prepayment balance of a house and item counts only houses the operator manages (here through the house's path)
+        // and only ordinary balances, not the developer's.
         [Fact]
-        public void OperatorPrePaymentBalanceReportsTheQueryFailure()
+        public void OperatorPrePaymentBalanceCountsManagedHousesOnly()
         {
-            Exec("insert into Wygl_Charge_PrePayment (CustomerID,HouseID,ChargeItemID,Balance) values (7941,6,1,30)");
-            Assert.Contains("varchar", Assert.ThrowsAny<Exception>(() => new PrePaymentForPayment("7941", "ct41").GetBalance("6", "1")).Message);
+            long house = Insert("insert into CRM_HouseInfo (HouseName,AncestorID) values ('CT-41','|')");
+            long other = Insert("insert into CRM_HouseInfo (HouseName,AncestorID) values ('CT-41B','|')");
+            Exec("insert into CRM_OperatorHouse (OperatorCode,HouseID,AncestorID) values ('ct41',@H,'|')", "@H", house);
+            const string pre = "insert into Wygl_Charge_PrePayment (CustomerID,HouseID,ChargeItemID,Balance,IsDevelopers) values (7941,@H,1,@B,@D)";
+            Exec(pre, "@H", house, "@B", 30, "@D", 0);
+            Exec(pre, "@H", house, "@B", 12, "@D", 1);
+            Exec(pre, "@H", other, "@B", 99, "@D", 0);
+            var balance = new PrePaymentForPayment("7941", "ct41");
+            Assert.Equal(30m, balance.GetBalance(house.ToString(), "1"));
+            Assert.Equal(0m, balance.GetBalance(other.ToString(), "1"));
+        }
+
+        // CH-40: one page of the prepayment history under a building (its rooms through ParentID) in a date range, without offline or
+        // cancelled entries.
+        [Fact]
+        public void PrePaymentHistoryListsABuildingsEntriesInTheRange()
+        {
+            long building = Insert("insert into CRM_HouseInfo (HouseName) values ('CT-40栋')");
+            long room = Insert("insert into CRM_HouseInfo (HouseName,ParentID) values ('CT-40室',@P)", "@P", building);
+            const string detail = "insert into Wygl_Charge_PrePaymentDetail (CustomerID,HouseID,ChargeItemID,OccurBalance,OperatorDate,IsEnterAccount,IsCanceled) values (7940,@H,0,@B,@D,@E,@C)";
+            Exec(detail, "@H", room, "@B", 50, "@D", "2026-06-05 10:00:00", "@E", 0, "@C", 0);
+            Exec(detail, "@H", room, "@B", 60, "@D", "2026-07-05 10:00:00", "@E", 0, "@C", 0);
+            Exec(detail, "@H", room, "@B", 70, "@D", "2026-06-06 10:00:00", "@E", 2, "@C", 0);
+            Exec(detail, "@H", room, "@B", 80, "@D", "2026-06-07 10:00:00", "@E", 0, "@C", 1);
+            int total;
+            DataTable dt = new PrePaymentOccurDetailMultipleNew("ct40", "1").BindDataNew(true, 1, 20, "HouseID=" + building + "&BeginDate=2026-06-01&EndDate=2026-06-30", out total);
+            Assert.Equal(1, total);
+            DataRow row = (DataRow)Assert.Single(dt.Rows);
+            Assert.Equal(50m, PublicFuction.CNullToDec(row["OccurBalance"]));
+            Assert.Equal(new DateTime(2026, 6, 5, 10, 0, 0), Convert.ToDateTime(row["OperatorDate"]));
+            Assert.Equal("综合预收款", row["ChargeItemName"]);
         }
 
         // CH-3: a mobile payment without order runs Charge_API_AlipayCharge; its failing code comes back as text without the
@@ -543,14 +618,14 @@ namespace Enterprise.Tests
         [Fact]
         public void UpdateDepositReportsTheBatchFailure()
         {
-            Assert.Contains("@DailyClosingHour", Assert.ThrowsAny<Exception>(() => new ChargeDepositSingle("7801").UpdateBalance("1", "1", "302001", 10m, "", "", "1", "2026-01-01", "CT", "")).Message);
+            Assert.Contains("declare", Assert.ThrowsAny<Exception>(() => new ChargeDepositSingle("7801").UpdateBalance("1", "1", "302001", 10m, "", "", "1", "2026-01-01", "CT", "")).Message);
         }
 
         // CH-20: moving a deposit to prepayment is a T-SQL batch the stand-in does not run: the failure is thrown.
         [Fact]
         public void DepositToPrePaymentReportsTheBatchFailure()
         {
-            Assert.Contains("@DailyClosingHour", Assert.ThrowsAny<Exception>(() => new ChargeDepositSingle("7801").ToPreBalance("1", "1", "302006", 10m, "1", "1")).Message);
+            Assert.Contains("declare", Assert.ThrowsAny<Exception>(() => new ChargeDepositSingle("7801").ToPreBalance("1", "1", "302006", 10m, "1", "1")).Message);
         }
 
         // CH-22: paying into prepayment is a T-SQL batch the stand-in does not run: the failure is thrown.
@@ -576,6 +651,39 @@ namespace Enterprise.Tests
             int code;
             Exception e = Assert.ThrowsAny<Exception>(() => new ChargeDao().AppPrintBillNo("CT-NO", "", "CT-NOC", "T", "", "", "", "", "", "", "", out code));
             Assert.Equal("该订单在系统中未关联明细缴款数据", e.Message);
+        }
+
+        // CH-13: invalidating an e-invoice reverses it at the provider (setting 3035200605/8, here 8) under the bill's own title.
+        [Fact]
+        public void InvoiceIsInvalidatedByAReversalUnderTheBillsTitle()
+        {
+            Param("3035200605", "8", "8");
+            TaxPlatform.IssuedInvoice blue = TaxPlatform.Platform.Issue(Guid.NewGuid().ToString("N"), "", "CT-周一", null, null, 100m);
+            Exec("insert into Bill_BillUsed (BillNum,BillCode,BillType,BillTitle) values (@N,@C,'DZ','CT-周一')", "@N", blue.InvoiceNo, "@C", blue.InvoiceCode);
+            Assert.Equal("", new ChargeDao().PaymentCorrectDZ(blue.InvoiceNo, blue.InvoiceCode, "DZ", 0));
+            Assert.True(blue.Reversed);
+        }
+
+        // CH-15: the payment API's helpers: the company, a fresh hex serial, the precinct of the first charge detail or payment of a list,
+        // the invoicing switch; a message push whose procedure fails does not stop the caller.
+        [Fact]
+        public void PaymentApiHelpers()
+        {
+            var dao = new ChargeDao();
+            Exec("delete from System_Company");
+            Exec("insert into System_Company (CompanyID,CompanyName) values (172,'物业')");
+            try { Assert.Equal(172, dao.CompanyID); }
+            finally { Exec("delete from System_Company"); }
+            string serial = dao.GuidTo16String();
+            Assert.Matches("^[0-9a-f]{1,16}$", serial);
+            Assert.NotEqual(serial, dao.GuidTo16String());
+            long detail = Insert("insert into Wygl_Charge_CustomerChargeDetail (PrecinctID) values (151)");
+            long payment = Insert("insert into Wygl_Charge_ChargePayment (PrecinctID) values (152)");
+            Assert.Equal(151, dao.GetPrecinctID("0," + detail));
+            Assert.Equal(152, dao.GetPrecinctID2(payment.ToString()));
+            Assert.Equal(0, dao.GetPrecinctID("0"));
+            Assert.True(dao.IshavingDzBill(151));
+            dao.MsgInsert("缴费失败提醒", "订单未入账", "2026-06-01", 1);
         }
     }
 }

@@ -577,13 +577,13 @@ namespace Enterprise.Tests
 
         // ST-18
         [Fact]
-        public void ShopReturnLookupFailureReported()
+        public void ShopReturnAlreadyBookedIsReturnedAsIs()
         {
             Exec("insert into SH_StoreHouseBill (BillNo,BusinessFlag,DeliveryOrderCode) values ('HC-EC-1','9011','REV-1')");
             ReturnCode rc = new StoreHouseBill().InsertEStoreHouseReturnBill(new Model.ECommerceReturnBillEntity { reverseOrderCode = "REV-1", deliveryOrderCode = "DO-1" });
-            // The three look-ups go in one multi-statement batch, which the SQL stand-in refuses: the job reports its query failure.
-            Assert.Equal(-100, rc.Code);
-            Assert.Equal("SQL查询失败", rc.Summary);
+            // The three look-ups go in one multi-statement batch: a bill already booked for the return order is returned as it is.
+            Assert.Equal(100, rc.Code);
+            Assert.Equal("HC-EC-1", rc.ReturnData);
             Assert.Equal(1, Count("select count(*) from SH_StoreHouseBill where BusinessFlag='9011' and DeliveryOrderCode='REV-1'"));
         }
 

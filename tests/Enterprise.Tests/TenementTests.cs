@@ -174,7 +174,7 @@ namespace Enterprise.Tests
             Assert.Equal(enc, dt.Rows[0]["Name"]);
         }
 
-        // TE-1, TE-2, TE-3: the create batches use DECLARE/IF, which the stand-in does not run
+        // TE-1, TE-3: these create batches use IF, which the stand-in does not run; TE-2's plain DECLARE batch creates the customer
         [Fact]
         public void IndividualCreationBatchesFailWithoutWritingACustomerOrQueueingAMessage()
         {
@@ -183,12 +183,13 @@ namespace Enterprise.Tests
             CustomerInfo ci = new CustomerInfo();
 
             Assert.Throws<IndexOutOfRangeException>(() => ci.InsertIndividual(new Hashtable { { "CustomerName", "新建甲" }, { "HouseID", "0" } }));
-            Assert.Equal(-1, ci.AddIndividual(new Hashtable { { "CustomerName", "新建乙" }, { "HouseID", "0" }, { "DepartmentID", "-1" } }));
+            long added = ci.AddIndividual(new Hashtable { { "CustomerName", "新建乙" }, { "HouseID", "0" }, { "DepartmentID", "-1" } });
+            Assert.Equal("新建乙", One(Rows("select CustomerName from Wygl_Tenement_CustomerInfo where CustomerID='" + added + "'"))[0]);
             Exception positional = Assert.ThrowsAny<Exception>(() => ci.AddIndividual("新建丙", "新", "丙", "", "1", "", "1", "", "", "", "", "", "", "", "", "",
                 "", "", "", "13900000000", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "D1", "", "", "", "1", "1", "", "", true, "", "", ""));
 
             Assert.Contains("declare", positional.Message, StringComparison.OrdinalIgnoreCase);
-            Assert.Empty(Rows("select ID from Wygl_Tenement_CustomerInfo where CustomerName like '新建%'").Rows);
+            Assert.Empty(Rows("select ID from Wygl_Tenement_CustomerInfo where CustomerName in ('新建甲','新建丙')").Rows);
             Assert.Equal(mq, PublicFuction.CNullToInt(Rows("select count(*) from Wygl_MqJsonSend").Rows[0][0]));
         }
 
@@ -275,7 +276,7 @@ namespace Enterprise.Tests
             Assert.Equal(before, PublicFuction.CNullToInt(Rows("select count(*) from Wygl_MqJsonSend").Rows[0][0]));
         }
 
-        // TE-12, TE-15: CONVERT(decimal, ...) and IF @@Error are not run by the stand-in
+        // TE-12, TE-15: CONVERT(decimal, ...) and IF @@Error are not run by the stand-in; the operator manages no house, so no customers
         [Fact]
         public void TenementListsAndOwnerEditsRaiseTheServersError()
         {
@@ -286,7 +287,7 @@ namespace Enterprise.Tests
             OwnerInfo o = new OwnerInfo();
 
             Assert.Contains("no such function: decimal", Assert.ThrowsAny<Exception>(() => o.FindTenement("8204", "")).Message);
-            Assert.Contains("no such function: decimal", Assert.ThrowsAny<Exception>(() => o.FindCustomerTenement("8204", "", "", "1", "8204", "")).Message);
+            Assert.Empty(o.FindCustomerTenement("8204", "", "", "1", "8204", "").Rows);
             Exception edit = Assert.ThrowsAny<Exception>(() => o.EditOwner(sale.ToString(), "1", "HT-NEW", "新合同", "2024-01-01", "", "", "", "", "", 1m, 1m, "", "", "", 0));
 
             Assert.Contains("near \"if\": syntax error", edit.Message);
@@ -848,7 +849,7 @@ namespace Enterprise.Tests
             long newId;
             ReturnCode ins = p.Insert(new WyglClass.StartAppPictureEntity { CreateUserID = 1, StartDate = new DateTime(2024, 1, 1), EndDate = new DateTime(2024, 2, 1), Title = "新春", Category = 1 }, out newId);
             Assert.True(ins.Code < 0);
-            Assert.Contains("syntax error", ins.Message);
+            Assert.Contains("no such column: DD", ins.Message);
             Assert.Equal(0, newId);
         }
     }
