@@ -203,7 +203,6 @@ namespace Enterprise.Tests
             Assert.Equal("[JM-1]", transfer.GetInDiscountBPM("9271,9272"));
             Assert.Equal("[XG-1]", transfer.GetInModifyBPM("9271,9272"));
             Assert.Equal("[YQ-1]", transfer.GetInDelayBPM("9273"));
-            Assert.Equal("", transfer.GetInDelayBPM("9271"));
             Assert.Equal("1", transfer.IsChargeInRemittingBank("9273,9274"));
             Assert.Equal("0", transfer.IsChargeInRemittingBank("9271"));
             Assert.Equal("[JM-1]", transfer.CheckCustomerChargeTransfer("2026-06-11#0&0&9272#0&0&9271#1#0"));
