@@ -15,10 +15,9 @@ namespace Stubs.SqlServer
         static readonly Regex Top = new Regex(@"\bselect\s+(distinct\s+)?top\s*(?:\(\s*([\w@]+)\s*\)|(\d+))\s*", I);
         static readonly Regex Identity = new Regex(@"(\[[^\]]+\]|\w+)\s+(\[?\w+\]?(?:\s*\([^)]*\))?)\s+(?:not\s+null\s+)?identity\s*\(\s*\d+\s*,\s*\d+\s*\)(?:\s+not\s+null)?", I);
         static readonly Regex CreateTable = new Regex(@"^\s*create\s+table\s+(\[[^\]]+\]|\w+)", I);
-        static readonly Regex Assignment = new Regex(@"^\s*select\s+(?:top\s+\d+\s+)?@\w+\s*=", I);
-        static readonly Regex NextSelect = new Regex(@"\G\bselect\b", I);
-        // '+' with a text literal or a CONVERT(varchar) on either side joins text ("like +'%'" keeps its sign).
-        static readonly Regex TextPlus = new Regex(@"(?<=(?:\u0002|\)|\w)\s*)(?<!\b(?:like|and|or|not|when|then|else|select|where|on|in|is|case|return|by)\s*)\+(?=\s*(?:\u0001|substr\(CAST\())|(?<=\u0002\s*)\+", I);
+        static readonly Regex Token = new Regex(@"[();]|\w+");
+        static readonly HashSet<string> Joined = new HashSet<string> { "union", "all", "except", "intersect", "as" };
+        static readonly Regex Assignment = new Regex(@"^\s*(?:select\s+(?:top\s+\d+\s+)?|(set)\s+)@\w+\s*=(?!=)", I);
         static readonly Regex Call = new Regex(@"\b(?:(f_splitstr)|convert(?=\s*\(\s*n?varchar\b(?:\s*\(\s*(\d+)\s*\))?))\s*\(", I);
 
         static readonly KeyValuePair<Regex, string>[] Rewrites =
@@ -35,10 +34,11 @@ namespace Stubs.SqlServer
             // A number written against the next keyword ("WHERE b.ID =5UNION ALL") is two tokens to SQL Server.
             Pair(@"(?<=[^\w.]\d+)(?=union\b)", " "),
             Pair(@"\bscope_identity\s*\(\s*\)|@@identity\b", "last_insert_rowid()"),
-            // DECLARE @a int, @b varchar(10) = 'x' is a statement of its own, and so is SELECT @a = ... (both are run by TdsSession).
-            Pair(@"\bdeclare\s+@\w+\s+(?!table\b)\w+(?:\s*\([\w\s,]*\))?(?:\s*=\s*(?:\u0001\d+\u0002|-?[\d.]+))?(?:\s*,\s*@\w+\s+\w+(?:\s*\([\w\s,]*\))?(?:\s*=\s*(?:\u0001\d+\u0002|-?[\d.]+))?)*", "$0;"),
-            Pair(@"(?<!\(\s*)(?=\bselect\s+(?:top\s+\d+\s+)?@\w+\s*=)", ";"),
             Pair("(?<![\\w@#$.])N(?=\u0001)", ""),
+            // DECLARE @a int, @b varchar(10) = 'x' is a statement of its own (TdsSession keeps the variables).
+            Pair(@"\bdeclare\s+@\w+\s+(?:as\s+)?(?!table\b)\w+(?:\s*\([\w\s,]*\))?(?:\s*=\s*(?:\u0001\d+\u0002|-?[\d.]+))?(?:\s*,\s*@\w+\s+\w+(?:\s*\([\w\s,]*\))?(?:\s*=\s*(?:\u0001\d+\u0002|-?[\d.]+))?)*", "$0;"),
+            // + between text operands (a string literal, or CONVERT/CAST to varchar, on one side) is SQLite's ||; a + after an operator stays unary.
+            Pair("(?<=\u0002\\s*)\\+|(?<=(?:[\\w\\])]|\u0002)\\s*)(?<!\\b(?:like|and|or|not|when|then|else|select|return|in|is|by|on|where|set)\\s*)\\+(?=\\s*(?:\u0001|convert\\s*\\(\\s*n?varchar\\b|cast\\s*\\([^()]*\\bas\\s+n?varchar\\b))", "||"),
         };
 
         static KeyValuePair<Regex, string> Pair(string pattern, string replacement)
@@ -58,19 +58,10 @@ namespace Stubs.SqlServer
             });
             foreach (var rewrite in Rewrites) masked = rewrite.Key.Replace(masked, rewrite.Value);
             masked = Calls(masked, literals);
-            masked = TextPlus.Replace(masked, "||");
             var statements = new List<string>();
-            var parts = new List<string>(masked.Split(';'));
-            for (int k = 0; k < parts.Count; k++)
+            foreach (string part in EndStatements(masked).Split(';'))
             {
-                string part = parts[k];
                 if (part.Trim().Length == 0) continue;
-                int next = AssignmentEnd(part);
-                if (next > 0)
-                {
-                    parts.Insert(k + 1, part.Substring(next));
-                    part = part.Substring(0, next);
-                }
                 string statement = MoveTop(part);
                 string trigger = null;
                 Match table = CreateTable.Match(statement);
@@ -89,30 +80,50 @@ namespace Stubs.SqlServer
             return statements;
         }
 
-        // SELECT @a = x FROM ... ends where the next SELECT begins outside parentheses.
-        static int AssignmentEnd(string statement)
+        // T-SQL also runs a SELECT or DECLARE written after another statement without ';' (... WHERE ID = 5 SELECT SCOPE_IDENTITY()), and a SET
+        // after a DECLARE: end the statement before it, unless the SELECT is part of it (after UNION, EXCEPT, INTERSECT or AS; an INSERT's or WITH's first).
+        static string EndStatements(string masked)
         {
-            Match m = Assignment.Match(statement);
-            if (!m.Success) return -1;
+            var ends = new List<int>();
             int depth = 0;
-            for (int i = m.Length; i < statement.Length; i++)
+            string first = null, previous = null;
+            bool open = false;
+            foreach (Match m in Token.Matches(masked))
             {
-                if (statement[i] == '(') depth++;
-                else if (statement[i] == ')') depth--;
-                else if (depth == 0 && NextSelect.IsMatch(statement, i)) return i;
+                string t = m.Value.ToLowerInvariant();
+                if (t == "(") depth++;
+                else if (t == ")" && depth > 0) depth--;
+                if (depth > 0 || t == "(") continue;
+                if (t == ";") first = null;
+                else if (first == null) { first = t; open = t == "insert" || t == "with"; }
+                else if (t == "values") open = false;
+                else if (t == "select" || t == "declare" || t == "set" && first == "declare")
+                {
+                    if (t != "select" || !open && !Joined.Contains(previous)) { ends.Add(m.Index); first = t; }
+                    open = false;
+                }
+                previous = t;
             }
-            return -1;
+            for (int k = ends.Count - 1; k >= 0; k--) masked = masked.Insert(ends[k], ";");
+            return masked;
         }
 
-        /// <summary>For SELECT @a = x, @b = y FROM ...: the plain SELECT x, y FROM ... and the variables, in order; null for any other statement.</summary>
+        /// <summary>For SELECT @a = x, @b = y FROM ... (or SET @a = x): the plain SELECT x, y FROM ... and the variables, in order; null for any
+        /// other statement.</summary>
         public static string Assigning(string statement, List<string> variables)
         {
-            if (!Assignment.IsMatch(statement)) return null;
+            Match set = Assignment.Match(statement);
+            if (!set.Success) return null;
             string masked = Literal.Replace(statement, m => new string('_', m.Length));
-            Match from = Regex.Match(masked, @"\bfrom\b", I);
-            int end = from.Success ? from.Index : statement.Length;
-            var select = new StringBuilder();
-            int at = 0;
+            int end = statement.Length, depth = 0;
+            for (int i = 0; i < masked.Length && end == statement.Length; i++)
+            {
+                if (masked[i] == '(') depth++;
+                else if (masked[i] == ')') depth--;
+                else if (depth == 0 && Regex.IsMatch(masked.Substring(i, Math.Min(5, masked.Length - i)), @"^from\b", I) && (i == 0 || !char.IsLetterOrDigit(masked[i - 1]))) end = i;
+            }
+            var select = new StringBuilder(set.Groups[1].Success ? "SELECT " : "");
+            int at = set.Groups[1].Success ? set.Groups[1].Index + 3 : 0;
             foreach (Match v in Regex.Matches(masked.Substring(0, end), @"@\w+\s*=(?!=)"))
             {
                 variables.Add(v.Value.TrimEnd('=', ' ', '\t', '\r', '\n'));

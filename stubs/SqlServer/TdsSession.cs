@@ -275,7 +275,7 @@ namespace Stubs.SqlServer
         // DECLARE @a int, @b varchar(10) = 'x': each variable starts as NULL or as its value.
         void Declare(string statement, Dictionary<string, object> values, bool run)
         {
-            foreach (Match m in Regex.Matches(statement, @"(@\w+)\s+\w+(?:\s*\([\w\s,]*\))?(?:\s*=\s*('(?:[^']|'')*'|-?[\d.]+))?"))
+            foreach (Match m in Regex.Matches(statement, @"(@\w+)\s+(?:as\s+)?\w+(?:\s*\([\w\s,]*\))?(?:\s*=\s*('(?:[^']|'')*'|-?[\d.]+))?"))
             {
                 object value = DBNull.Value;
                 if (run && m.Groups[2].Success)
