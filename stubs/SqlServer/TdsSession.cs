@@ -13,7 +13,7 @@ namespace Stubs.SqlServer
     class TdsSession : IDisposable
     {
         static readonly Regex Exec = new Regex(@"^exec(ute)?\s+([\w.\[\]]+)", RegexOptions.IgnoreCase);
-        static readonly Regex Declaration = new Regex(@"^declare\s+@", RegexOptions.IgnoreCase);
+        static readonly Regex Declaration = new Regex(@"^declare\s+@\w+\s+(?!table\b)", RegexOptions.IgnoreCase);
         static long lastTransaction;
         readonly TdsServer server;
         readonly Stream stream;
