@@ -17,6 +17,7 @@ namespace Stubs.SqlServer
         static readonly Regex CreateTable = new Regex(@"^\s*create\s+table\s+(\[[^\]]+\]|\w+)", I);
         static readonly Regex Token = new Regex(@"[();]|\w+");
         static readonly HashSet<string> Joined = new HashSet<string> { "union", "all", "except", "intersect", "as" };
+        static readonly Regex From = new Regex(@"\G\bfrom\b", I);
         static readonly Regex Assignment = new Regex(@"^\s*(?:select\s+(?:top\s+\d+\s+)?|(set)\s+)@\w+\s*=(?!=)", I);
         static readonly Regex Call = new Regex(@"\b(?:(f_splitstr)|convert(?=\s*\(\s*n?varchar\b(?:\s*\(\s*(\d+)\s*\))?))\s*\(", I);
 
@@ -120,7 +121,7 @@ namespace Stubs.SqlServer
             {
                 if (masked[i] == '(') depth++;
                 else if (masked[i] == ')') depth--;
-                else if (depth == 0 && Regex.IsMatch(masked.Substring(i, Math.Min(5, masked.Length - i)), @"^from\b", I) && (i == 0 || !char.IsLetterOrDigit(masked[i - 1]))) end = i;
+                else if (depth == 0 && From.IsMatch(masked, i)) end = i;
             }
             var select = new StringBuilder(set.Groups[1].Success ? "SELECT " : "");
             int at = set.Groups[1].Success ? set.Groups[1].Index + 3 : 0;
