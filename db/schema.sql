@@ -156,7 +156,7 @@ CREATE TABLE Wygl_Tenement_AutoReservation (ID bigint IDENTITY(1,1) PRIMARY KEY,
   AutoColorID varchar(20), AutoTypeID varchar(20), AutoDescription nvarchar(200), ReservationTime datetime);
 CREATE TABLE CRM_HouseInfo (ID bigint IDENTITY(1,1) PRIMARY KEY, ParentID bigint, AncestorID varchar(500), HouseName nvarchar(200), ResID varchar(50),
   ResName nvarchar(100), ResKind int, IsDelete int, OrderStr varchar(200), PrecinctID bigint, DepartmentID varchar(20), SubHouseID bigint, DBID bigint, HouseShortName nvarchar(200), OrderID int,
-  IsDataSyncToCW int, IsSquareTypeID int, IsPushBill int, IsArea int);
+  IsDataSyncToCW int, IsSquareTypeID int, IsPushBill int, IsArea int, MainDataCode varchar(100), IsInputBill int);
 CREATE TABLE CRM_RoomInfo (ID bigint IDENTITY(1,1) PRIMARY KEY, HouseID bigint, BelongFloor varchar(3), RoomDetailID bigint, HouseType varchar(2),
   OwnerType varchar(2), HelpInput varchar(50), RoomStatus char(10), ChargeArea decimal(18,4), FloorSpace decimal(18,4), HouseKind varchar(2),
   PrecinctID bigint, DoupBeginDate datetime, DoupEndDate datetime, ChargeAreaSecond decimal(18,4), RentStatus int, HouseStatus char(10),
@@ -171,7 +171,7 @@ CREATE TABLE Wygl_MqJsonSend_Order (ID bigint IDENTITY(1,1) PRIMARY KEY, IsMQ in
 CREATE TABLE Wygl_System_SubConnConfig (ID bigint IDENTITY(1,1) PRIMARY KEY, DBID int, ConnString varchar(500));
 CREATE TABLE Wygl_Charge_HouseMeterDegrees (ID bigint IDENTITY(1,1) PRIMARY KEY, HouseID bigint, SalesRecordID bigint, CustomerChargeDetailID bigint,
   LastReadDegree decimal(18,2), CurrentReadDegree decimal(18,2), UseDegrees decimal(18,2),
-  IsClosing int, flag int);
+  IsClosing int, flag int, OtherSystemDegreeID varchar(100), CurrentReadDate datetime, MeterID bigint);
 CREATE TABLE IBMS_WarningLog (报警ID varchar(20), 报警时间 varchar(30), 报警主题 nvarchar(100), 报警内容 nvarchar(500), 报警处理意见 nvarchar(500),
   报警处理时间 varchar(30), 报警处理人 nvarchar(50), 报警责任人 nvarchar(50), 报警处理结果 nvarchar(200), 报警回馈时间 varchar(30), 报警状态 nvarchar(20),
   楼 varchar(10), 单元 varchar(10), 房间 varchar(10));
@@ -284,44 +284,52 @@ CREATE TABLE Wygl_Charge_ChargePayment (ID bigint IDENTITY(1,1), VoucherBatchGui
   ChargeDetailID bigint,
   SquareTypeID varchar(50), CustomerID bigint, UserID bigint, SubjectCode varchar(50), PayBankNo varchar(100), ChargePaid decimal(18,2),
   DisCount decimal(18,2), TaxRate decimal(18,2), TaxAmount decimal(18,2), NotTaxAmount decimal(18,2), RealDoDate datetime, BillNo varchar(100), IsDayClosing int,
-  IsClosing int, IsCanceled int, IsEnterAccount int);
+  IsClosing int, IsCanceled int, IsEnterAccount int, IsBillInput int, DzID bigint, IsCheck int,
+  RefPaymentID bigint, ChargeID bigint, BankBillNo varchar(100), TransNo varchar(255), OrderNo varchar(100), PayChannel int, PayBankName nvarchar(1000), PayPosNo varchar(1000),
+  DelayPaid decimal(18,2), OperatorDate datetime, Remark nvarchar(1000));
 CREATE TABLE Wygl_Charge_PrePaymentDetail (ID bigint IDENTITY(1,1), VoucherBatchGuid varchar(50), HouseID bigint, ChargeItemID bigint, SquareTypeID varchar(50),
   CustomerID bigint, UserID bigint, SubjectCode varchar(50), PayBankNo varchar(100), OccurBalance decimal(18,2), TaxRate decimal(18,2),
   TaxAmount decimal(18,2), NotTaxAmount decimal(18,2), OperatorDate datetime, BillNo varchar(100), IsDayClosing int, VoucherBatchID bigint,
   IsClosing int, IsCanceled int, BeforeBalance decimal(18,2), AfterBalance decimal(18,2), IsEnterAccount int, PrecinctID bigint, ChargePaymentID bigint,
-  CalcStartDate datetime, CalcEndDate datetime);
+  CalcStartDate datetime, CalcEndDate datetime, BillCode varchar(100), BillNum varchar(100), BillType varchar(10), CW_Code varchar(50), CW_CompanyCode varchar(50),
+  DailyClosingDay varchar(10), DepositDetailID bigint, IsDevelopers int, PayBankName nvarchar(1000), Remark nvarchar(1000), TransID bigint, RefDetailID bigint);
 CREATE TABLE Wygl_Charge_ChargeDepositDetail (ID bigint IDENTITY(1,1), VoucherBatchGuid varchar(50), HouseID bigint, ChargeID varchar(50), SquareTypeID varchar(50),
   CustomerID bigint, UserID bigint, SubjectCode varchar(50), PayBankNo varchar(100), OccurBalance decimal(18,2), OperatorDate datetime, BillNum varchar(100),
   IsDayClosing int, VoucherBatchID bigint,
   IsClosing int, IsCanceled int,
-  MainID bigint);
+  MainID bigint, BeforeBalance decimal(18,2), AfterBalance decimal(18,2), BillType varchar(10), BillCode varchar(100), Remark nvarchar(1000),
+  Remark2 nvarchar(1000), IsCheck int, CheckDate datetime, LinkID bigint, IsBeginDeposit int, ChargeType int, DepartmentID varchar(20), IsEnterAccount int, RefDetailID bigint, CW_Code varchar(50), CW_CompanyCode varchar(50), CW_CompanyName nvarchar(200), CW_Name nvarchar(200), DailyClosingDay varchar(10),
+  euDepartmentID varchar(50), euTitle nvarchar(200), IsCharge int, PayBankName nvarchar(1000), PurveyCompanyID bigint);
 CREATE TABLE Wygl_Charge_SysSubject (SubjectCode varchar(50), SubjectName nvarchar(200));
 CREATE TABLE Wygl_Charge_UfinterfaceForPrecinct (PrecinctID bigint, AttributeKey varchar(50), AttributeValue nvarchar(200));
 
 -- == Charging ==
 
 CREATE TABLE Wygl_Charge_Orders (ID bigint IDENTITY(1,1), OrderNo varchar(200), OrderAmount decimal(18,2), PrecinctShortName nvarchar(200), UserID bigint,
-  SquareTypeID varchar(20), OrderStatus int, OrderType int);
-CREATE TABLE Wygl_Charge_Alipay (ID bigint IDENTITY(1,1), OrderID bigint);
+  SquareTypeID varchar(20), OrderStatus int, OrderType int, OrderTime datetime, ContractNos varchar(4000), SubjectName nvarchar(1000), OrderAddress nvarchar(200), PayType int,
+  PartnerAccount varchar(1000), PayDate datetime, BillNo varchar(255), BankBillNo varchar(100), CustomerID bigint, HouseID bigint);
+CREATE TABLE Wygl_Charge_Alipay (ID bigint IDENTITY(1,1), OrderID bigint, ContractNo varchar(200), CustomerID bigint, HouseID bigint, PrecinctShortName nvarchar(200), PayType int, UpdateDate datetime,
+  ShouldSum decimal(18,2), DelaySum decimal(18,2), PayStatus int, PayAmount decimal(18,2), BillNo varchar(255), BankBillNo varchar(100), PayDate datetime,
+  ChargeID bigint, Balance decimal(18,2), CalcStartDate varchar(20), CalcEndDate varchar(20), IsSplit int, Remark nvarchar(500), UserID bigint);
 CREATE TABLE Wygl_Charge_AlipayCheck (LastCheckFileDate datetime);
 CREATE TABLE Wygl_Charge_PrePayment (ID bigint IDENTITY(1,1), CustomerID bigint, HouseID bigint, ChargeItemID bigint, Balance decimal(18,2), IsPublic int,
-  IsDevelopers int);
-CREATE TABLE Wygl_Charge_AlipayRelation (ID bigint IDENTITY(1,1), AlipayID bigint, ChargePaymentID bigint);
+  IsDevelopers int, AddSum decimal(18,2), FrozenHangSum decimal(18,2), SubtractSum decimal(18,2));
+CREATE TABLE Wygl_Charge_AlipayRelation (ID bigint IDENTITY(1,1), AlipayID bigint, ChargePaymentID bigint, ChargeDetailID bigint, PrecinctID bigint, ShouldChargeDate varchar(20));
 CREATE TABLE Wygl_Charge_ChargeItem (ID bigint IDENTITY(1,1), ChargeItemName nvarchar(100), ChargeItemTypeID varchar(10), GoodsTaxNo varchar(50),
-  GoodsTaxName nvarchar(100), PriceUnit nvarchar(20));
-CREATE TABLE Wygl_Charge_ChargeStandard (ID bigint IDENTITY(1,1), ChargeItemID bigint, ChargeName nvarchar(100));
+  GoodsTaxName nvarchar(100), PriceUnit nvarchar(20), TaxRate decimal(18,4));
+CREATE TABLE Wygl_Charge_ChargeStandard (ID bigint IDENTITY(1,1), ChargeItemID bigint, ChargeName nvarchar(100), Price decimal(18,4));
 CREATE TABLE Wygl_Charge_HouseChargeStandard (ID bigint IDENTITY(1,1), HouseID bigint, ChargeID bigint, MeterID bigint, BeginDate datetime, EndDate datetime,
-  Remark nvarchar(500));
+  Remark nvarchar(500), Price decimal(18,4));
 CREATE TABLE Wygl_Charge_HouseMeter (ID bigint IDENTITY(1,1), MeterID varchar(100), MeterTypeID int, HouseID bigint, ChargeID bigint, ChargeID2 bigint,
   ChargeID3 bigint, ChargeID4 bigint, InstallDate datetime, BaseDate datetime, Specification nvarchar(100), Position nvarchar(100), Dynameter decimal(18,4),
   BaseDegree decimal(18,4), MaxDegree decimal(18,4), MeterKindID int, IsUsing int, Remark nvarchar(500), OrderID int, MeterName nvarchar(100),
-  LineName nvarchar(100), HouseholdsNumber nvarchar(100), LicenseNumber nvarchar(100), MenuType varchar(10), PrimaryMeterID bigint, RefMeterID bigint);
+  LineName nvarchar(100), HouseholdsNumber nvarchar(100), LicenseNumber nvarchar(100), MenuType varchar(10), PrimaryMeterID bigint, RefMeterID bigint, SubMeterID1 bigint, SubMeterID2 bigint);
 CREATE TABLE Wygl_Equip_HouseMeter (ID bigint IDENTITY(1,1), MeterID varchar(100), MeterTypeID int, HouseID bigint, ChargeID bigint, ChargeID2 bigint,
   ChargeID3 bigint, InstallDate datetime, BaseDate datetime, Specification nvarchar(100), Position nvarchar(100), Dynameter decimal(18,4),
   BaseDegree decimal(18,4), MaxDegree decimal(18,4), MeterKindID int, IsUsing int, Remark nvarchar(500), OrderID int, MeterName nvarchar(100),
-  LineName nvarchar(100), HouseholdsNumber nvarchar(100), LicenseNumber nvarchar(100), MenuType varchar(10), PrimaryMeterID bigint, RefMeterID bigint);
+  LineName nvarchar(100), HouseholdsNumber nvarchar(100), LicenseNumber nvarchar(100), MenuType varchar(10), PrimaryMeterID bigint, RefMeterID bigint, SubMeterID1 bigint, SubMeterID2 bigint);
 CREATE TABLE Bill_BillInfo (ID bigint IDENTITY(1,1), BatchName nvarchar(200), BuyDate datetime, FromCompany nvarchar(200), UserID bigint, IsCalcTax int,
-  BillCode varchar(100));
+  BillCode varchar(100), BranCompanyID bigint);
 CREATE TABLE Bill_BillInfoDetail (ID bigint IDENTITY(1,1), BillID bigint, BillDetailName nvarchar(200), BillType varchar(10), FromNum varchar(40),
   ToNum varchar(40), PreNum int, BillCode varchar(100), CheckedNum int, CNPrefix varchar(20), IsDraw int, UserID bigint, PageBalance int);
 CREATE TABLE Bill_BillUsed (ID bigint IDENTITY(1,1), BillDetailID bigint, BillType varchar(10), BillNum varchar(100), BillCode varchar(100),
@@ -330,13 +338,15 @@ CREATE TABLE Bill_BillUsed (ID bigint IDENTITY(1,1), BillDetailID bigint, BillTy
   HouseList nvarchar(1000), IsChange int, ChangeDate datetime, ChangeUserID bigint, IsDayClosing int,
   NewBillTitle nvarchar(1000), BillJPG varchar(1000), BillJPGUrl varchar(1000), BillPDFUrl varchar(1000), Fpqqlsh varchar(100), BillOrderNo varchar(100),
   BillTaxNo varchar(100), BillIdentity varchar(100), ChargeBackBillNum varchar(100), ChargeBackBillCode varchar(100), ChargeBackBillType varchar(10),
-  CustomerTaxCode varchar(100), CustomerAddressPhone nvarchar(1000), CustomerBankAccount nvarchar(1000));
+  CustomerTaxCode varchar(100), CustomerAddressPhone nvarchar(1000), CustomerBankAccount nvarchar(1000),
+  IsHandIn int, HandInDate datetime, HandInUserID bigint, VoucherNum varchar(200), PrecinctIDAccountBook varchar(500), SpecialRemark nvarchar(100), IsHang int);
 CREATE TABLE Bill_BillUsedDetail (ID bigint IDENTITY(1,1), BillUsedID bigint, Content nvarchar(1000), Amount varchar(100), Price varchar(100),
   BillFund decimal(18,2), HouseID bigint);
 CREATE TABLE Bill_BillDetailBusiness (ID bigint IDENTITY(1,1), BillDetailID bigint, TableName varchar(100), BusinessID bigint);
-CREATE TABLE Wygl_Charge_ChargeDeposit (ID bigint IDENTITY(1,1), CustomerID bigint, ChargeID bigint, ChargeType int, Balance decimal(18,2));
+CREATE TABLE Wygl_Charge_ChargeDeposit (ID bigint IDENTITY(1,1), CustomerID bigint, ChargeID bigint, ChargeType int, Balance decimal(18,2), AddDate datetime, AddSum decimal(18,2), ContractID bigint, DepartmentID varchar(20), FrozenHangSum decimal(18,2), HouseID bigint,
+  SubtractDate datetime, SubtractSum decimal(18,2));
 CREATE TABLE Wygl_Charge_SubOrders (OrderNo varchar(200), DBID int);
-CREATE TABLE Card_CustomerCardDetail (ID bigint IDENTITY(1,1), IsClosing int, IsDayClosing int, IsCanceled int, SubjectCode varchar(20));
+CREATE TABLE Card_CustomerCardDetail (ID bigint IDENTITY(1,1), IsClosing int, IsDayClosing int, IsCanceled int, SubjectCode varchar(20), SquareTypeID varchar(50));
 CREATE TABLE Wygl_Charge_PreShouldPayment (ID bigint IDENTITY(1,1), CustomerID bigint, HouseID bigint, ChargeItemID int, CalcStartDate varchar(20),
   CalcEndDate varchar(20), ShouldPaid decimal(18,2), PaidChargeSum decimal(18,2), IsPaid int, IsUse int, ChargeSource varchar(50), Remark nvarchar(1000),
   UserID bigint, PrecinctID bigint, UpdateTime datetime, PaidDate datetime);
@@ -348,7 +358,7 @@ CREATE TABLE Wygl_Equip_Equip (ID bigint IDENTITY(1,1), EquipName nvarchar(200),
 CREATE TABLE Wygl_Equip_Maintenance (ID bigint IDENTITY(1,1), PlanID bigint, CheckContent nvarchar(1000), CheckDate datetime, CheckUserID bigint,
   CheckUserName nvarchar(100), MaintainContent nvarchar(1000), MaintainCompanyID bigint, MaintainCompanyName nvarchar(200), MaintainUserName nvarchar(100),
   MaintainUserID bigint, MaintainBeginDate datetime, MaintainEndDate datetime, ManHour varchar(20), MonitorContent nvarchar(1000), MonitorUserID bigint,
-  MonitorDate datetime, Attachment nvarchar(500), BatchNo varchar(50), FileID bigint, ReMark nvarchar(1000), IsReCheckPass int, FileID2 bigint);
+  MonitorDate datetime, Attachment nvarchar(500), BatchNo varchar(50), FileID bigint, ReMark nvarchar(1000), IsReCheckPass int, FileID2 bigint, ReCheckStatus int);
 CREATE TABLE Sales_Bill_BillUsed (ID bigint IDENTITY(1,1), BillDetailID bigint, BillCode varchar(100));
 CREATE TABLE Bill_BillTaxDetail (ID bigint IDENTITY(1,1), BillUsedID bigint, BillCode varchar(100));
 CREATE TABLE Wygl_BPM_ShouldChargeDiscountInfoDetail (TaskID INT, ChargeDetailID bigint);
@@ -357,6 +367,20 @@ CREATE TABLE Wygl_BPM_ShouldChargeModifyInfoDetail (TaskID INT, ChargeDetailID b
 CREATE TABLE Wygl_BPM_ShouldChargeDelayDiscount (TaskID INT, Number nvarchar(50), IsCanceled int, IsSubmitCheck int);
 CREATE TABLE Wygl_BPM_ShouldChargeDelayDiscountInfoDetail (TaskID INT, ChargeDetailID bigint);
 CREATE TABLE Wygl_Charge_ChargeRemittingBankDetail (ID bigint IDENTITY(1,1), RemittingID bigint, ChargeDetailID bigint);
+CREATE TABLE System_MobileMsg (ID bigint IDENTITY(1,1), Title nvarchar(200), Content nvarchar(4000), PushDate datetime, UserID bigint, IsRead int);
+CREATE TABLE Bill_BillOperatorLog (ID bigint IDENTITY(1,1), BillNum varchar(100), BillType varchar(10), BillCode varchar(100), OpUserID bigint, OpDetail nvarchar(200),
+  OpDate datetime);
+CREATE TABLE System_RoleChargeDepositItem (RoleID bigint, ChargeItemID bigint);
+CREATE TABLE System_RoleChargeItem (RoleID bigint, ChargeItemID bigint);
+CREATE TABLE Wygl_Charge_ChargeDetailEdit (ID bigint IDENTITY(1,1), ChargeDetailID bigint, UserID bigint, OperatorDate datetime, Remark nvarchar(1000));
+CREATE TABLE Wygl_Tenement_MoveInMaster (ID bigint IDENTITY(1,1), HouseID bigint, CustomerID bigint, MoveInFlag int);
+CREATE TABLE Wygl_Charge_HouseChargeStandardCustomer (ID bigint IDENTITY(1,1), HouseChargeID bigint, CustomerID bigint, Rate decimal(18,4), PaidCustomerType int);
+CREATE TABLE Wygl_Equip_HouseChargeStandard (ID bigint IDENTITY(1,1), HouseID bigint, ChargeID bigint, MeterID bigint, BeginDate datetime, EndDate datetime, Price decimal(18,4));
+CREATE TABLE Wygl_Equip_HouseChargeStandardCustomer (ID bigint IDENTITY(1,1), HouseChargeID bigint, CustomerID bigint, Rate decimal(18,4), PaidCustomerType int);
+CREATE TABLE Wygl_Charge_PrePaymentToPreShouldPay (PreShouldPayID bigint, PrePaymentID bigint);
+CREATE TABLE Wygl_Equip_MaintainPlanItem (ID bigint IDENTITY(1,1), MaintainPlanID bigint, ClassSchduleItemID bigint, ProjectCompletor nvarchar(100), ProjectCompletTime varchar(30));
+CREATE TABLE Wygl_Equip_EquipClassSchduleItem (ID bigint IDENTITY(1,1), ItemName nvarchar(200));
+CREATE TABLE Wygl_Equip_MaintainManHour (ID bigint IDENTITY(1,1), MaintainID bigint, MaintianManID bigint, MaintianManName nvarchar(100), ManHour varchar(20), ReMark nvarchar(500), [Type] varchar(10));
 CREATE TABLE Wygl_Charge_CustomerChargeDetail_Backup (ID bigint IDENTITY(1,1), OldCustomerChargeDetailID bigint, NewCustomerChargeDetailID bigint,
   TenementSalesID bigint, CustomerID bigint, HouseID bigint, MeterID bigint, ChargeItemID bigint, ChargeID bigint, ShouldChargeDate datetime,
   CalcStartDate datetime, CalcEndDate datetime, Price decimal(18,4), Amount decimal(18,4), ChargeSum decimal(18,2), Discount decimal(18,2),

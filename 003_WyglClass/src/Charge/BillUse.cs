@@ -596,7 +596,7 @@ namespace WyglClass.Charge
         public void CheckBill(string RowIDArray, string PrecinctIDAccountBook, string UserID, string VoucherNum, string CheckDate)
         {
             ParameterList paraList = new ParameterList();
-            paraList.addParameter("@RowID", System.Data.SqlDbType.BigInt, 0, RowIDArray);
+            paraList.addParameter("@RowID", System.Data.SqlDbType.VarChar, 8000, RowIDArray);
             paraList.addParameter("@PrecinctIDAccountBook", System.Data.SqlDbType.VarChar, 500, PrecinctIDAccountBook);
             paraList.addParameter("@UserID", System.Data.SqlDbType.Int, 0, UserID);
             paraList.addParameter("@VoucherNum", System.Data.SqlDbType.VarChar, 200, VoucherNum);
@@ -612,7 +612,7 @@ namespace WyglClass.Charge
         public void CheckBill(string RowIDArray, string PrecinctIDAccountBook, string UserID, string VoucherNum, string CheckDate, string SpecialRemark)
         {
             ParameterList paraList = new ParameterList();
-            paraList.addParameter("@RowID", System.Data.SqlDbType.BigInt, 0, RowIDArray);
+            paraList.addParameter("@RowID", System.Data.SqlDbType.VarChar, 8000, RowIDArray);
             paraList.addParameter("@PrecinctIDAccountBook", System.Data.SqlDbType.VarChar, 500, PrecinctIDAccountBook);
             paraList.addParameter("@UserID", System.Data.SqlDbType.Int, 0, UserID);
             paraList.addParameter("@VoucherNum", System.Data.SqlDbType.VarChar, 200, VoucherNum);
@@ -632,7 +632,7 @@ namespace WyglClass.Charge
                 throw new Exception("业务已结账！禁止票据操作！");
             }
             ParameterList paraList = new ParameterList();
-            paraList.addParameter("@RowID", System.Data.SqlDbType.BigInt, 0, RowIDArray);
+            paraList.addParameter("@RowID", System.Data.SqlDbType.VarChar, 8000, RowIDArray);
             paraList.addParameter("@UserID", System.Data.SqlDbType.Int, 0, UserID);
             ReturnCode result = DataSource.RunProc("Charge_Calc_BillUnCheck", paraList);
             if (result.Code == -2)
@@ -656,7 +656,7 @@ namespace WyglClass.Charge
                 throw new Exception("业务已结账！禁止票据操作！");
             }
             ParameterList paraList = new ParameterList();
-            paraList.addParameter("@RowID", System.Data.SqlDbType.BigInt, 0, RowIDArray);
+            paraList.addParameter("@RowID", System.Data.SqlDbType.VarChar, 8000, RowIDArray);
             paraList.addParameter("@UserID", System.Data.SqlDbType.Int, 0, UserID);
             ReturnCode result = DataSource.RunProc("Charge_Calc_BillHang", paraList);
             if (result.Code < 0)

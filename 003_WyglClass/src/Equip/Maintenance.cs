@@ -381,7 +381,7 @@ namespace WyglClass.Equip
             str.Append(@" insert into Wygl_Charge_Business_RefDetail(BusinessTableName,BusinessID,ReferTableName,ReferID)
  select 'Wygl_Equip_Maintenance',a.id,'SH_StoreHouseBill',b.ReferID from 
  Wygl_Equip_Maintenance a with(nolock),Wygl_Charge_Business_RefDetail b with(nolock) 
-" + " where b.BusinessTableName='Wygl_Equip_Maintenance' and b.BusinessID="+ maintenanceID +"and a.BatchNo = '"+ EscapeSql(BatchNo) +@"'
+" + " where b.BusinessTableName='Wygl_Equip_Maintenance' and b.BusinessID="+ maintenanceID +" and a.BatchNo = '"+ EscapeSql(BatchNo) +@"'
 ");
             //复制工时
             str.Append(@" insert into Wygl_Equip_MaintainManHour(MaintainID,MaintianManID,MaintianManName,ManHour,ReMark,[Type])
