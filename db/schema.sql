@@ -13,6 +13,7 @@ CREATE TABLE System_UserPermission (UserID bigint, ManageDepartmentsID nvarchar(
 CREATE TABLE System_UserAccount (UserID bigint, LoginError int);
 CREATE TABLE System_UserLoginSyslog (ID bigint IDENTITY(1,1), UserID bigint, LoginTime datetime);
 CREATE TABLE System_Department (DepartmentID varchar(16), DepartmentName nvarchar(200), AncestorName nvarchar(2000), ID varchar(16));
+CREATE TABLE System_UserDepartmentRight (ID bigint IDENTITY(1,1), UserID bigint, DepartmentID varchar(16), CreateUserID bigint, CreateTime datetime);
 CREATE TABLE System_ParamValue (ParamTypeID varchar(50), ParamValueID varchar(50), ParamValue nvarchar(4000), ParamValueName nvarchar(200), ParamText nvarchar(4000), OrderID int,
   BankCode varchar(50), ParamBankGY varchar(50));
 CREATE TABLE System_OperationLog (ID bigint IDENTITY(1,1), UserID bigint, Summary ntext, IP varchar(50), OperationType varchar(50), ModuleCode varchar(50),
@@ -144,9 +145,11 @@ CREATE TABLE Wygl_Tenement_Sales (ID bigint IDENTITY(1,1) PRIMARY KEY, CustomerI
   BelongHouseID bigint, LicenseID varchar(20), ReceiveDate datetime, MoveInDate datetime, MortgageFundDate datetime, FileID bigint, NewAddress nvarchar(100),
   NewContactInfo nvarchar(100), MoveHouseCard varchar(50), MoveHouseDate datetime, TransferDate datetime, UpdateDate datetime, OpUserID bigint);
 CREATE TABLE Wygl_Tenement_RentMaster (ID bigint IDENTITY(1,1) PRIMARY KEY, RentCustomerID bigint, HouseID bigint, IsMainHouse varchar(2), IsCeased varchar(2));
+GO
 CREATE VIEW Wygl_Tenement_CustomerHouse_View AS
   SELECT CustomerID AS ID, HouseID, TenementStatus, NULL AS IsCeased FROM Wygl_Tenement_Sales
   UNION ALL SELECT RentCustomerID AS ID, HouseID, NULL AS TenementStatus, IsCeased FROM Wygl_Tenement_RentMaster;
+GO
 CREATE TABLE Wygl_Tenement_AutoRecord (ID bigint IDENTITY(1,1) PRIMARY KEY, CustomerID bigint, OwnerCustomerID bigint, HouseID bigint, SiteID varchar(50),
   AutoID varchar(50), AutoBodyID varchar(50), AutoMotorID varchar(50), AutoColorID varchar(20), AutoTypeID varchar(20), Remark nvarchar(250),
   ParkingSpaceID bigint, IsUsing int, CarOwnerCustomerName nvarchar(50), OperatorID bigint, CreateDate datetime, IcCard varchar(50), RegisterDate datetime,
@@ -209,23 +212,6 @@ CREATE TABLE Bill_BillTaxDetail_BillDetail (ID bigint IDENTITY(1,1) NOT NULL, Bi
 -- shared with Charging (BillUse, BillBuy): the columns the invoice code writes
 CREATE TABLE Bill_BillBookSerailRule (ID bigint IDENTITY(1,1) NOT NULL, BillType varchar(10), DZTaxType int);
 -- The invoice lines of the payments (@PaymentIDs) and prepayments (@PreIDs) being invoiced: one line a payment, a charge detail being one period.
-CREATE PROCEDURE Charge_Bill_DisplayForDZFP @PaymentIDs varchar(max), @SessionID varchar(1000), @PreIDs varchar(max), @UserID bigint
-AS
-SELECT a.ChargeItemID ChargeItem, i.ChargeItemName, i.GoodsTaxNo, i.GoodsTaxName, i.PriceUnit, a.ChargePaid BillFund, a.DisCount, a.TaxRate, a.TaxAmount,
-  a.NotTaxAmount, d.Amount, d.Price, 1 PeriodCnt, 0 DummyMeterID, CONVERT(varchar(10), d.CalcStartDate, 120) CalcDate, m.LastReadDegree, m.CurrentReadDegree,
-  m.UseDegrees
-FROM Wygl_Charge_ChargePayment a
-LEFT JOIN Wygl_Charge_ChargeItem i ON i.ID = a.ChargeItemID
-LEFT JOIN Wygl_Charge_CustomerChargeDetail d ON d.ID = a.ChargeDetailID
-LEFT JOIN Wygl_Charge_HouseMeterDegrees m ON m.CustomerChargeDetailID = d.ID
-WHERE a.ID IN (SELECT F1 FROM dbo.f_splitstr(@PaymentIDs, ','))
-UNION ALL
-SELECT b.ChargeItemID, i.ChargeItemName, i.GoodsTaxNo, i.GoodsTaxName, i.PriceUnit, b.OccurBalance, 0, b.TaxRate, b.TaxAmount, b.NotTaxAmount, NULL, NULL, 1, 0,
-  NULL, NULL, NULL, NULL
-FROM Wygl_Charge_PrePaymentDetail b
-LEFT JOIN Wygl_Charge_ChargeItem i ON i.ID = b.ChargeItemID
-WHERE b.ID IN (SELECT F1 FROM dbo.f_splitstr(@PreIDs, ','))
-GO
 
 
 -- == Bank collection ==
@@ -308,7 +294,7 @@ CREATE TABLE Wygl_Charge_PrePayment (ID bigint IDENTITY(1,1), CustomerID bigint,
   IsDevelopers int);
 CREATE TABLE Wygl_Charge_AlipayRelation (ID bigint IDENTITY(1,1), AlipayID bigint, ChargePaymentID bigint);
 CREATE TABLE Wygl_Charge_ChargeItem (ID bigint IDENTITY(1,1), ChargeItemName nvarchar(100), ChargeItemTypeID varchar(10), GoodsTaxNo varchar(50),
-  GoodsTaxName nvarchar(100), PriceUnit nvarchar(20));
+  GoodsTaxName nvarchar(100), PriceUnit nvarchar(20), TaxRate decimal(18,4));
 CREATE TABLE Wygl_Charge_ChargeStandard (ID bigint IDENTITY(1,1), ChargeItemID bigint, ChargeName nvarchar(100));
 CREATE TABLE Wygl_Charge_HouseChargeStandard (ID bigint IDENTITY(1,1), HouseID bigint, ChargeID bigint, MeterID bigint, BeginDate datetime, EndDate datetime,
   Remark nvarchar(500));

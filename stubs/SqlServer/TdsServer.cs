@@ -4,7 +4,9 @@ using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
-using System.Text.RegularExpressions;
+using System.Collections.Concurrent;
+using System.Linq;
+using Microsoft.SqlServer.TransactSql.ScriptDom;
 using System.Threading;
 using Mono.Data.Sqlite;
 
@@ -23,8 +25,11 @@ namespace Stubs.SqlServer
             this.schemaPath = schemaPath;
         }
 
-        /// <summary>The procedures that db/schema.sql creates, by name: their parameters and their T-SQL body.</summary>
-        internal readonly Dictionary<string, KeyValuePair<string[], string>> Procedures = new Dictionary<string, KeyValuePair<string[], string>>(StringComparer.OrdinalIgnoreCase);
+        /// <summary>The procedures and functions of db/ by name, the identity column (and seed) of each table, and batches already parsed.</summary>
+        internal readonly ConcurrentDictionary<string, ProcedureStatementBody> Procedures = new ConcurrentDictionary<string, ProcedureStatementBody>(StringComparer.OrdinalIgnoreCase);
+        internal readonly ConcurrentDictionary<string, FunctionStatementBody> Functions = new ConcurrentDictionary<string, FunctionStatementBody>(StringComparer.OrdinalIgnoreCase);
+        internal readonly ConcurrentDictionary<string, KeyValuePair<string, long>> Identities = new ConcurrentDictionary<string, KeyValuePair<string, long>>(StringComparer.OrdinalIgnoreCase);
+        internal readonly ConcurrentDictionary<string, TSqlScript> Parsed = new ConcurrentDictionary<string, TSqlScript>();
 
         /// <summary>The SQLite file that all sessions share; each session opens its own connection to it.</summary>
         public string DatabaseFile { get; private set; }
@@ -71,28 +76,18 @@ namespace Stubs.SqlServer
             return db;
         }
 
-        // Runs db/schema.sql: T-SQL CREATE TABLE statements, with or without ';' or GO between them; a CREATE PROCEDURE, ended by GO, is kept to run when called.
+        // Runs db/schema.sql, then each db/procedures/*.sql beside it: tables, views and indexes are made, procedures and functions kept.
         void LoadSchema(SqliteConnection db)
         {
-            string text = Regex.Replace(File.ReadAllText(schemaPath), @"(?ims)^\s*create\s+proc(?:edure)?\s+(?:\[?dbo\]?\.)?\[?(\w+)\]?(.*?)\bas\b(.*?)^\s*go\s*$", m =>
+            var files = new List<string> { schemaPath };
+            string procedures = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(schemaPath)), "procedures");
+            if (Directory.Exists(procedures)) files.AddRange(Directory.GetFiles(procedures, "*.sql").OrderBy(f => f, StringComparer.Ordinal));
+            var engine = new TSqlEngine(this, db);
+            foreach (string file in files)
             {
-                var parameters = new List<string>();
-                foreach (Match p in Regex.Matches(m.Groups[2].Value, @"@\w+")) parameters.Add(p.Value);
-                Procedures[m.Groups[1].Value] = new KeyValuePair<string[], string>(parameters.ToArray(), m.Groups[3].Value);
-                return "";
-            });
-            text = Regex.Replace(text, @"(?im)^\s*go\s*$", ";");
-            text = Regex.Replace(text, @"(?im)^(\s*create\s)", ";$1");
-            foreach (string statement in SqlDialect.Statements(text))
-            {
-                try
-                {
-                    using (var cmd = new SqliteCommand(statement, db)) cmd.ExecuteNonQuery();
-                }
-                catch (SqliteException e)
-                {
-                    throw new InvalidDataException(schemaPath + ": " + SqlDialect.Message(e) + " in: " + statement, e);
-                }
+                var reply = new TdsWriter();
+                if (!engine.Batch(File.ReadAllText(file), null, null, reply, 0xFD))
+                    throw new InvalidDataException(file + ": " + TdsWriter.FirstError(reply.ToArray()));
             }
         }
 

@@ -58,6 +58,15 @@ namespace Stubs.SqlServer
             Token(0xAA, b => { b.I32(number); b.U8(1); b.U8(severity); b.UsVarChar(message); b.BVarChar("127.0.0.1"); b.BVarChar(procedure ?? ""); b.I32(1); });
         }
 
+        /// <summary>The message of the first ERROR token of a reply.</summary>
+        public static string FirstError(byte[] reply)
+        {
+            int at = Array.IndexOf(reply, (byte)0xAA);
+            if (at < 0) return "error";
+            int length = BitConverter.ToUInt16(reply, at + 9);
+            return Encoding.Unicode.GetString(reply, at + 11, 2 * length);
+        }
+
         /// <summary>DONE (0xFD), DONEPROC (0xFE) or DONEINPROC (0xFF), marked MORE until Finish clears it on the last one.</summary>
         public void Done(int token, int status, int command, long count)
         {
@@ -78,9 +87,35 @@ namespace Stubs.SqlServer
 
         public void ReturnStatus(int status) { U8(0x79); I32(status); }
 
-        public void ReturnValue(int ordinal, RpcParameter p)
+        /// <summary>RETURNVALUE: an output parameter's new value, in the type the client sent it in.</summary>
+        public void ReturnValue(int ordinal, RpcParameter p, object v)
         {
-            U8(0xAC); U16(ordinal); BVarChar(p.Name); U8(1); I32(0); U16(1); Bytes(p.TypeInfo); Bytes(p.RawValue);
+            U8(0xAC); U16(ordinal); BVarChar(p.Name); U8(1); I32(0); U16(1); Bytes(p.TypeInfo);
+            bool isNull = v == null || v is DBNull;
+            byte[] t = p.TypeInfo;
+            switch (t[0])
+            {
+                case 0x26: case 0x68: Write(new Column { Type = t[0], Size = t[1] }, v); break;
+                case 0x6D: if (isNull) U8(0); else if (t[1] == 4) { U8(4); Bytes(BitConverter.GetBytes(Convert.ToSingle(v, Invariant))); } else Write(new Column { Type = 0x6D }, v); break;
+                case 0x6F: Write(new Column { Type = 0x6F }, isNull ? v : DateTime.Parse(Convert.ToString(v, Invariant), Invariant)); break;
+                case 0x6A: case 0x6C:
+                    if (isNull) { U8(0); break; }
+                    decimal scaled = decimal.Round(Convert.ToDecimal(v, Invariant) * Pow10(t[3]), 0, MidpointRounding.AwayFromZero);
+                    int[] bits = decimal.GetBits(scaled);
+                    U8(17); U8(scaled < 0 ? 0 : 1); I32(bits[0]); I32(bits[1]); I32(bits[2]); I32(0);
+                    break;
+                case 0xE7: case 0xEF: case 0xA7: case 0xAF:
+                    Encoding encoding = t[0] == 0xE7 || t[0] == 0xEF ? Encoding.Unicode : TdsReader.Collation(new[] { t[3], t[4], t[5], t[6], t[7] });
+                    byte[] text = isNull ? null : encoding.GetBytes(Text(v));
+                    if ((t[1] | t[2] << 8) == 0xFFFF) Plp(text);
+                    else if (text == null) U16(0xFFFF);
+                    else { U16(text.Length); Bytes(text); }
+                    break;
+                case 0x24:
+                    if (isNull) U8(0); else { U8(16); Bytes(Guid.Parse(Convert.ToString(v, Invariant)).ToByteArray()); }
+                    break;
+                default: Bytes(p.RawValue); break;
+            }
         }
 
         class Column

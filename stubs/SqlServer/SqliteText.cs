@@ -1,0 +1,473 @@
+// Stand-in for SQL Server: writes one T-SQL statement or expression, parsed by ScriptDom, as SQLite SQL. The text is the statement's own
+// tokens, except for the parts below, which are written anew: names (quoted, without server, database, schema and table hints), variables
+// (SQLite parameters), functions (SQLite's or the stand-in's tsql_* functions), TOP (LIMIT), FOR XML PATH('') (group_concat), + and -
+// (tsql_add/tsql_sub, which join text or count dates as SQL Server does), comparisons of two expressions (tsql_cmp, by SQL Server's type
+// precedence), INSERT without INTO, and UPDATE/DELETE with a FROM clause (by rowid).
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
+using System.Text;
+using Microsoft.SqlServer.TransactSql.ScriptDom;
+
+namespace Stubs.SqlServer
+{
+    class SqliteText
+    {
+        static readonly HashSet<string> DateParts = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "DATEADD", "DATEDIFF", "DATEPART", "DATENAME" };
+        static readonly Dictionary<string, string> Renamed = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
+        {
+            { "ISNULL", "ifnull" }, { "LEN", "tsql_len" }, { "DATALENGTH", "tsql_len" }, { "SUBSTRING", "substr" }, { "CHARINDEX", "tsql_charindex" },
+            { "PATINDEX", "tsql_patindex" }, { "STUFF", "tsql_stuff" }, { "REVERSE", "tsql_reverse" }, { "REPLICATE", "tsql_replicate" },
+            { "SPACE", "tsql_space" }, { "ISNUMERIC", "tsql_isnumeric" }, { "ROUND", "tsql_round" }, { "FLOOR", "tsql_floor" },
+            { "CEILING", "tsql_ceiling" }, { "POWER", "tsql_power" }, { "NEWID", "tsql_newid" }, { "GETDATE", "tsql_getdate" },
+            { "SYSDATETIME", "tsql_getdate" }, { "CONCAT", "tsql_concat" }, { "ASCII", "unicode" }, { "UNICODE", "unicode" }, { "NCHAR", "char" },
+            { "OBJECT_ID", "tsql_object_id" },
+        };
+
+        readonly TSqlEngine engine;
+        readonly Frame frame;
+        readonly List<TSqlFragment> stack = new List<TSqlFragment>();
+        Dictionary<int, List<TSqlFragment>> starts;
+        IList<TSqlParserToken> tokens;
+
+        /// <summary>The variables the text names, as SQLite parameters.</summary>
+        public readonly HashSet<string> Variables = new HashSet<string>();
+        /// <summary>Temporary tables that hold the rows of table functions for this statement; dropped after it.</summary>
+        public readonly List<string> Scratch = new List<string>();
+
+        public SqliteText(TSqlEngine engine, Frame frame)
+        {
+            this.engine = engine;
+            this.frame = frame;
+        }
+
+        public static string Quote(string name) { return "\"" + name.Replace("\"", "\"\"") + "\""; }
+
+        public string Write(TSqlFragment fragment)
+        {
+            if (fragment == null) return "";
+            if (tokens != fragment.ScriptTokenStream)
+            {
+                tokens = fragment.ScriptTokenStream;
+                starts = new Dictionary<int, List<TSqlFragment>>();
+                var collector = new Collector(starts);
+                TSqlFragment root = fragment;
+                root.Accept(collector);
+            }
+            var sb = new StringBuilder();
+            Write(fragment, sb);
+            return sb.ToString();
+        }
+
+        class Collector : TSqlFragmentVisitor
+        {
+            readonly Dictionary<int, List<TSqlFragment>> starts;
+            public Collector(Dictionary<int, List<TSqlFragment>> starts) { this.starts = starts; }
+            public override void Visit(TSqlFragment node)
+            {
+                if (!Special(node) || node.FirstTokenIndex < 0) return;
+                List<TSqlFragment> list;
+                if (!starts.TryGetValue(node.FirstTokenIndex, out list)) starts[node.FirstTokenIndex] = list = new List<TSqlFragment>();
+                list.Add(node);
+            }
+        }
+
+        static bool Special(TSqlFragment f)
+        {
+            return f is ColumnReferenceExpression || f is NamedTableReference || f is VariableTableReference || f is SchemaObjectFunctionTableReference
+                || f is VariableReference || f is GlobalVariableExpression || f is FunctionCall || f is ConvertCall || f is CastCall || f is TryConvertCall
+                || f is TryCastCall || f is ParameterlessCall || f is IIfCall || f is LeftFunctionCall || f is RightFunctionCall || f is QuerySpecification
+                || f is SelectScalarExpression || f is QueryParenthesisExpression || f is ScalarSubquery || f is StringLiteral
+                || f is BinaryExpression && (((BinaryExpression)f).BinaryExpressionType == BinaryExpressionType.Add || ((BinaryExpression)f).BinaryExpressionType == BinaryExpressionType.Subtract)
+                || f is BooleanComparisonExpression || f is InsertSpecification || f is UpdateSpecification || f is DeleteSpecification
+                || f is QueryDerivedTable || f is BinaryLiteral;
+        }
+
+        void Write(TSqlFragment f, StringBuilder sb)
+        {
+            if (Special(f) && !stack.Contains(f))
+            {
+                stack.Add(f);
+                try { sb.Append(Custom(f)); }
+                finally { stack.Remove(f); }
+                return;
+            }
+            Raw(f, sb);
+        }
+
+        // The fragment's own tokens, with each special fragment inside it written anew.
+        void Raw(TSqlFragment f, StringBuilder sb)
+        {
+            stack.Add(f);
+            try
+            {
+                for (int i = f.FirstTokenIndex; i <= f.LastTokenIndex; i++)
+                {
+                    List<TSqlFragment> candidates;
+                    TSqlFragment inner = null;
+                    if (starts.TryGetValue(i, out candidates))
+                        foreach (TSqlFragment c in candidates)
+                            if (c.LastTokenIndex <= f.LastTokenIndex && !stack.Contains(c) && (inner == null || c.LastTokenIndex > inner.LastTokenIndex)) inner = c;
+                    if (inner != null)
+                    {
+                        sb.Append(' ');
+                        Write(inner, sb);
+                        sb.Append(' ');
+                        i = inner.LastTokenIndex;
+                        continue;
+                    }
+                    TSqlParserToken t = tokens[i];
+                    switch (t.TokenType)
+                    {
+                        case TSqlTokenType.SingleLineComment: case TSqlTokenType.MultilineComment: sb.Append(' '); break;
+                        case TSqlTokenType.QuotedIdentifier: sb.Append(Quote(Unquote(t.Text))); break;
+                        case TSqlTokenType.UnicodeStringLiteral: sb.Append(t.Text.Substring(1)); break;
+                        case TSqlTokenType.Variable: sb.Append(Variable(t.Text)); break;
+                        default: sb.Append(t.Text); break;
+                    }
+                }
+            }
+            finally { stack.Remove(f); }
+        }
+
+        static string Unquote(string s)
+        {
+            if (s.StartsWith("[")) return s.Substring(1, s.Length - 2).Replace("]]", "]");
+            if (s.StartsWith("\"")) return s.Substring(1, s.Length - 2).Replace("\"\"", "\"");
+            return s;
+        }
+
+        string Variable(string name)
+        {
+            string key = name.ToLowerInvariant();
+            if (!frame.Has(key)) throw new SqlError(137, "Must declare the scalar variable \"" + name + "\".", true);
+            Variables.Add(key);
+            return key;
+        }
+
+        string Custom(TSqlFragment f)
+        {
+            var column = f as ColumnReferenceExpression;
+            if (column != null) return Column(column);
+            var named = f as NamedTableReference;
+            if (named != null) return Table(named.SchemaObject) + Alias(named.Alias);
+            var tableVariable = f as VariableTableReference;
+            if (tableVariable != null) return Quote(frame.TableName(tableVariable.Variable.Name)) + Alias(tableVariable.Alias);
+            var function = f as SchemaObjectFunctionTableReference;
+            if (function != null)
+            {
+                string scratch = engine.TableFunction(function.SchemaObject.BaseIdentifier.Value, function.Parameters.Select(p => engine.Evaluate(p, frame)).ToList());
+                Scratch.Add(scratch);
+                return Quote(scratch) + Alias(function.Alias ?? function.SchemaObject.BaseIdentifier);
+            }
+            var variable = f as VariableReference;
+            if (variable != null) return Variable(variable.Name);
+            var global = f as GlobalVariableExpression;
+            if (global != null) return TSqlEngine.Literal(engine.Global(global.Name));
+            var literal = f as StringLiteral;
+            if (literal != null) return "'" + literal.Value.Replace("'", "''") + "'";
+            if (f is BinaryLiteral) return "X'" + ((BinaryLiteral)f).Value.Substring(2) + "'";
+            var convert = f as ConvertCall;
+            if (convert != null) return "tsql_convert('" + TypeName(convert.DataType) + "', " + Write(convert.Parameter) + (convert.Style != null ? ", " + Write(convert.Style) : "") + ")";
+            var tryConvert = f as TryConvertCall;
+            if (tryConvert != null) return "tsql_convert('" + TypeName(tryConvert.DataType) + "', " + Write(tryConvert.Parameter) + (tryConvert.Style != null ? ", " + Write(tryConvert.Style) : "") + ")";
+            var cast = f as CastCall;
+            if (cast != null) return "tsql_convert('" + TypeName(cast.DataType) + "', " + Write(cast.Parameter) + ")";
+            var tryCast = f as TryCastCall;
+            if (tryCast != null) return "tsql_convert('" + TypeName(tryCast.DataType) + "', " + Write(tryCast.Parameter) + ")";
+            var parameterless = f as ParameterlessCall;
+            if (parameterless != null) return parameterless.ParameterlessCallType == ParameterlessCallType.CurrentTimestamp ? "tsql_getdate()" : "'dbo'";
+            var iif = f as IIfCall;
+            if (iif != null) return "(CASE WHEN " + Write(iif.Predicate) + " THEN " + Write(iif.ThenExpression) + " ELSE " + Write(iif.ElseExpression) + " END)";
+            var left = f as LeftFunctionCall;
+            if (left != null) return "substr(" + Write(left.Parameters[0]) + ", 1, " + Write(left.Parameters[1]) + ")";
+            var right = f as RightFunctionCall;
+            if (right != null) return "tsql_right(" + Write(right.Parameters[0]) + ", " + Write(right.Parameters[1]) + ")";
+            var call = f as FunctionCall;
+            if (call != null) return Function(call);
+            var binary = f as BinaryExpression;
+            if (binary != null)
+                return (binary.BinaryExpressionType == BinaryExpressionType.Add ? "tsql_add(" : "tsql_sub(") + Write(binary.FirstExpression) + ", " + Write(binary.SecondExpression) + ")";
+            var comparison = f as BooleanComparisonExpression;
+            if (comparison != null) return Comparison(comparison);
+            var spec = f as QuerySpecification;
+            if (spec != null) return Query(spec);
+            var element = f as SelectScalarExpression;
+            if (element != null)
+                return Write(element.Expression) + (element.ColumnName == null ? "" : " AS " + Quote(element.ColumnName.Value ?? element.ColumnName.Identifier.Value));
+            var parenthesis = f as QueryParenthesisExpression;
+            if (parenthesis != null) return "SELECT * FROM (" + Write(parenthesis.QueryExpression) + ")";
+            var subquery = f as ScalarSubquery;
+            if (subquery != null) return Subquery(subquery);
+            var derived = f as QueryDerivedTable;
+            if (derived != null)
+            {
+                string columns = derived.Columns.Count == 0 ? "" : "(" + string.Join(", ", derived.Columns.Select(c => Quote(c.Value))) + ")";
+                if (columns.Length > 0) return "(WITH " + Quote("~d") + columns + " AS (" + Write(derived.QueryExpression) + ") SELECT * FROM " + Quote("~d") + ")" + Alias(derived.Alias);
+                return "(" + Write(derived.QueryExpression) + ")" + Alias(derived.Alias);
+            }
+            var insert = f as InsertSpecification;
+            if (insert != null) return Insert(insert);
+            var update = f as UpdateSpecification;
+            if (update != null) return Update(update);
+            var delete = f as DeleteSpecification;
+            if (delete != null) return Delete(delete);
+            throw new InvalidOperationException(f.GetType().Name);
+        }
+
+        static string Alias(Identifier alias) { return alias == null ? "" : " AS " + Quote(alias.Value); }
+
+        string Column(ColumnReferenceExpression c)
+        {
+            if (c.ColumnType == ColumnType.Wildcard)
+                return c.MultiPartIdentifier == null ? "*" : string.Join(".", c.MultiPartIdentifier.Identifiers.Select(i => Quote(i.Value))) + ".*";
+            if (c.MultiPartIdentifier == null) return c.ColumnType == ColumnType.IdentityCol ? "rowid" : "NULL";
+            IList<Identifier> parts = c.MultiPartIdentifier.Identifiers;
+            var names = parts.Skip(Math.Max(0, parts.Count - 2)).Select(i => Quote(i.Value));
+            return string.Join(".", names);
+        }
+
+        /// <summary>A table's name in SQLite: its base name (#temp tables keep their '#'); the catalog views answer from SQLite's own.</summary>
+        public string Table(SchemaObjectName name)
+        {
+            string baseName = name.BaseIdentifier.Value;
+            if (string.Equals(baseName, "syscolumns", StringComparison.OrdinalIgnoreCase) || string.Equals(baseName, "columns", StringComparison.OrdinalIgnoreCase) && name.SchemaIdentifier != null && name.SchemaIdentifier.Value.Equals("sys", StringComparison.OrdinalIgnoreCase))
+                return "(SELECT m.name AS id, m.name AS object_id, p.name AS name, p.cid + 1 AS colid, p.cid + 1 AS column_id, p.type AS xtype FROM sqlite_master m JOIN pragma_table_info(m.name) p WHERE m.type IN ('table', 'view'))";
+            if (string.Equals(baseName, "sysobjects", StringComparison.OrdinalIgnoreCase) || string.Equals(baseName, "objects", StringComparison.OrdinalIgnoreCase) && name.SchemaIdentifier != null && name.SchemaIdentifier.Value.Equals("sys", StringComparison.OrdinalIgnoreCase))
+                return "(SELECT name AS id, name AS object_id, name, CASE type WHEN 'table' THEN 'U' ELSE 'V' END AS xtype, CASE type WHEN 'table' THEN 'U' ELSE 'V' END AS type FROM sqlite_master WHERE type IN ('table', 'view'))";
+            return Quote(baseName);
+        }
+
+        public static string TypeName(DataTypeReference type)
+        {
+            var sql = type as SqlDataTypeReference;
+            string name = sql != null ? sql.SqlDataTypeOption.ToString() : ((UserDataTypeReference)type).Name.BaseIdentifier.Value;
+            var parameters = sql != null ? sql.Parameters : ((ParameterizedDataTypeReference)type).Parameters;
+            if (parameters.Count == 0) return name.ToLowerInvariant();
+            if (parameters[0] is MaxLiteral) return name.ToLowerInvariant();
+            return name.ToLowerInvariant() + "(" + string.Join(",", parameters.Select(p => p.Value)) + ")";
+        }
+
+        string Function(FunctionCall call)
+        {
+            string name = call.FunctionName.Value;
+            IList<ScalarExpression> args = call.Parameters;
+            if (call.CallTarget != null || engine.IsFunction(name))
+            {
+                if (!engine.IsFunction(name)) throw new SqlError(4121, "Cannot find either column \"dbo\" or the user-defined function or aggregate \"dbo." + name + "\", or the name is ambiguous.", true);
+                return "tsql_udf('" + name + "'" + string.Concat(args.Select(a => ", " + Write(a))) + ")";
+            }
+            string upper = name.ToUpperInvariant();
+            if (DateParts.Contains(upper))
+                return "tsql_" + upper.ToLowerInvariant() + "('" + Part(args[0]) + "'" + string.Concat(args.Skip(1).Select(a => ", " + Write(a))) + ")";
+            if (upper == "YEAR" || upper == "MONTH" || upper == "DAY") return "tsql_datepart('" + upper.ToLowerInvariant() + "', " + Write(args[0]) + ")";
+            if (upper == "SCOPE_IDENTITY" || upper == "IDENT_CURRENT") return TSqlEngine.Literal(engine.Global("@@IDENTITY"));
+            if (upper == "DB_NAME") return "'Enterprise'";
+            if (upper == "STR") return "tsql_convert('varchar(" + (args.Count > 1 ? Write(args[1]).Trim() : "10") + ")', " + Write(args[0]) + ")";
+            string mapped;
+            string sqliteName = Renamed.TryGetValue(upper, out mapped) ? mapped : name;
+            string distinct = call.UniqueRowFilter == UniqueRowFilter.Distinct ? "DISTINCT " : "";
+            string text = sqliteName + "(" + distinct + string.Join(", ", args.Select(a => Write(a))) + ")";
+            if (call.OverClause != null) text += " " + Write(call.OverClause);
+            return text;
+        }
+
+        static string Part(ScalarExpression e)
+        {
+            var c = e as ColumnReferenceExpression;
+            if (c != null) return c.MultiPartIdentifier.Identifiers.Last().Value.ToLowerInvariant();
+            var s = e as StringLiteral;
+            return s != null ? s.Value.ToLowerInvariant() : "day";
+        }
+
+        string Comparison(BooleanComparisonExpression c)
+        {
+            string op;
+            switch (c.ComparisonType)
+            {
+                case BooleanComparisonType.Equals: op = "="; break;
+                case BooleanComparisonType.GreaterThan: op = ">"; break;
+                case BooleanComparisonType.LessThan: op = "<"; break;
+                case BooleanComparisonType.GreaterThanOrEqualTo: case BooleanComparisonType.NotLessThan: op = ">="; break;
+                case BooleanComparisonType.LessThanOrEqualTo: case BooleanComparisonType.NotGreaterThan: op = "<="; break;
+                default: op = "<>"; break;
+            }
+            // A column keeps SQLite's own comparison (its affinity converts the other side, and an index can serve it).
+            if (Plain(c.FirstExpression) || Plain(c.SecondExpression))
+                return Write(c.FirstExpression) + " " + op + " " + Write(c.SecondExpression);
+            return "tsql_cmp(" + Write(c.FirstExpression) + ", " + Write(c.SecondExpression) + ") " + op + " 0";
+        }
+
+        static bool Plain(ScalarExpression e)
+        {
+            while (e is ParenthesisExpression) e = ((ParenthesisExpression)e).Expression;
+            return e is ColumnReferenceExpression || e is ScalarSubquery;
+        }
+
+        string Query(QuerySpecification q)
+        {
+            var sb = new StringBuilder("SELECT ");
+            if (q.UniqueRowFilter == UniqueRowFilter.Distinct) sb.Append("DISTINCT ");
+            sb.Append(string.Join(", ", q.SelectElements.Select(e => e is SelectSetVariable ? Write(((SelectSetVariable)e).Expression) : Write(e))));
+            if (q.FromClause != null) sb.Append(" ").Append(Write(q.FromClause));
+            if (q.WhereClause != null) sb.Append(" ").Append(Write(q.WhereClause));
+            if (q.GroupByClause != null) sb.Append(" ").Append(Write(q.GroupByClause));
+            if (q.HavingClause != null) sb.Append(" ").Append(Write(q.HavingClause));
+            if (q.OrderByClause != null) sb.Append(" ").Append(Write(q.OrderByClause));
+            if (q.TopRowFilter != null)
+            {
+                if (q.TopRowFilter.Percent) sb.Append(" LIMIT (SELECT count(*) FROM (SELECT 1 ").Append(q.FromClause == null ? "" : Write(q.FromClause)).Append(" ").Append(q.WhereClause == null ? "" : Write(q.WhereClause)).Append(")) * ").Append(Write(q.TopRowFilter.Expression)).Append(" / 100");
+                else sb.Append(" LIMIT ").Append(Write(q.TopRowFilter.Expression));
+            }
+            else if (q.OffsetClause != null) sb.Append(" LIMIT ").Append(Write(q.OffsetClause.FetchExpression)).Append(" OFFSET ").Append(Write(q.OffsetClause.OffsetExpression));
+            return sb.ToString();
+        }
+
+        // (SELECT ',' + x FROM ... FOR XML PATH('')) is the rows' text joined; any other subquery stays as it is.
+        string Subquery(ScalarSubquery s)
+        {
+            var spec = s.QueryExpression as QuerySpecification;
+            if (spec == null || !(spec.ForClause is XmlForClause)) return "(" + Write(s.QueryExpression) + ")";
+            var element = spec.SelectElements[0] as SelectScalarExpression;
+            string tag = element != null && element.ColumnName != null ? element.ColumnName.Value ?? element.ColumnName.Identifier.Value : null;
+            string value = "(" + Write(element != null ? element.Expression : (TSqlFragment)spec.SelectElements[0]) + ")";
+            if (tag != null && tag != "text()" && tag.Length > 0) value = "'<" + tag + ">' || " + value + " || '</" + tag + ">'";
+            var sb = new StringBuilder("(SELECT group_concat(\"~v\", '') FROM (SELECT ").Append(value).Append(" AS \"~v\"");
+            if (spec.FromClause != null) sb.Append(" ").Append(Write(spec.FromClause));
+            if (spec.WhereClause != null) sb.Append(" ").Append(Write(spec.WhereClause));
+            if (spec.GroupByClause != null) sb.Append(" ").Append(Write(spec.GroupByClause));
+            if (spec.OrderByClause != null) sb.Append(" ").Append(Write(spec.OrderByClause));
+            return sb.Append("))").ToString();
+        }
+
+        string Insert(InsertSpecification i)
+        {
+            var sb = new StringBuilder("INSERT INTO ").Append(Target(i.Target));
+            if (i.Columns.Count > 0) sb.Append(" (").Append(string.Join(", ", i.Columns.Select(c => Quote(c.MultiPartIdentifier.Identifiers.Last().Value)))).Append(")");
+            var values = i.InsertSource as ValuesInsertSource;
+            if (values != null && values.IsDefaultValues) return sb.Append(" DEFAULT VALUES").ToString();
+            if (values != null) return sb.Append(" VALUES ").Append(string.Join(", ", values.RowValues.Select(r => "(" + string.Join(", ", r.ColumnValues.Select(v => Write(v))) + ")"))).ToString();
+            return sb.Append(" ").Append(Write(((SelectInsertSource)i.InsertSource).Select)).ToString();
+        }
+
+        /// <summary>The table that an INSERT, UPDATE or DELETE writes, without alias.</summary>
+        public string Target(TableReference target)
+        {
+            var named = target as NamedTableReference;
+            if (named != null) return Quote(named.SchemaObject.BaseIdentifier.Value);
+            return Quote(frame.TableName(((VariableTableReference)target).Variable.Name));
+        }
+
+        // UPDATE a SET ... FROM t a JOIN u ...: each row of the FROM gives the new values of the row of a that it names.
+        string Update(UpdateSpecification u)
+        {
+            string table = Target(u.Target);
+            TableReference source = u.FromClause == null ? null : Find(u.FromClause.TableReferences, u.Target);
+            if (u.FromClause == null)
+                return "UPDATE " + table + " SET " + string.Join(", ", u.SetClauses.Cast<AssignmentSetClause>().Where(s => s.Column != null).Select(s => Set(s, null))) + (u.WhereClause == null ? "" : " " + Write(u.WhereClause));
+            if (source == null)
+                return "UPDATE " + table + " SET " + string.Join(", ", u.SetClauses.Cast<AssignmentSetClause>().Where(s => s.Column != null).Select(s => Set(s, null))) + " " + Write(u.FromClause) + (u.WhereClause == null ? "" : " " + Write(u.WhereClause));
+            var sets = u.SetClauses.Cast<AssignmentSetClause>().Where(s => s.Column != null).ToList();
+            string rowid = Quote(Name(source)) + ".rowid";
+            var sb = new StringBuilder("UPDATE ").Append(table).Append(" SET ");
+            sb.Append(string.Join(", ", sets.Select((s, k) => Quote(s.Column.MultiPartIdentifier.Identifiers.Last().Value) + " = \"~s\".\"~" + k + "\"")));
+            sb.Append(" FROM (SELECT ").Append(rowid).Append(" AS \"~rowid\"");
+            for (int k = 0; k < sets.Count; k++) sb.Append(", ").Append(Value(sets[k])).Append(" AS \"~" + k + "\"");
+            sb.Append(" ").Append(Write(u.FromClause)).Append(u.WhereClause == null ? "" : " " + Write(u.WhereClause));
+            return sb.Append(") AS \"~s\" WHERE ").Append(table).Append(".rowid = \"~s\".\"~rowid\"").ToString();
+        }
+
+        /// <summary>The SELECT of an UPDATE's variable assignments (SET @v = expr, @v = col = expr), over the rows it updates; null when it has none.</summary>
+        public string UpdateAssignments(UpdateSpecification u, List<string> variables)
+        {
+            var assigned = u.SetClauses.OfType<AssignmentSetClause>().Where(s => s.Variable != null).ToList();
+            if (assigned.Count == 0) return null;
+            foreach (AssignmentSetClause s in assigned) variables.Add(s.Variable.Name.ToLowerInvariant());
+            string from = u.FromClause != null ? Write(u.FromClause) : "FROM " + Write(u.Target);
+            return "SELECT " + string.Join(", ", assigned.Select(s => Value(s))) + " " + from + (u.WhereClause == null ? "" : " " + Write(u.WhereClause));
+        }
+
+        string Set(AssignmentSetClause s, string unused)
+        {
+            return Quote(s.Column.MultiPartIdentifier.Identifiers.Last().Value) + " = " + Value(s);
+        }
+
+        string Value(AssignmentSetClause s)
+        {
+            string value = Write(s.NewValue);
+            string column = s.Column != null ? Write(s.Column) : s.Variable.Name.ToLowerInvariant();
+            switch (s.AssignmentKind)
+            {
+                case AssignmentKind.AddEquals: return "tsql_add(" + column + ", " + value + ")";
+                case AssignmentKind.SubtractEquals: return "tsql_sub(" + column + ", " + value + ")";
+                case AssignmentKind.MultiplyEquals: return "(" + column + " * " + value + ")";
+                case AssignmentKind.DivideEquals: return "(" + column + " / " + value + ")";
+                default: return value;
+            }
+        }
+
+        string Delete(DeleteSpecification d)
+        {
+            string table = Target(d.Target);
+            TableReference source = d.FromClause == null ? null : Find(d.FromClause.TableReferences, d.Target);
+            if (d.FromClause == null) return "DELETE FROM " + table + (d.WhereClause == null ? "" : " " + Write(d.WhereClause));
+            string rowid = source != null ? Quote(Name(source)) + ".rowid" : table + ".rowid";
+            string from = Write(d.FromClause);
+            if (source == null) from += ", " + table;
+            return "DELETE FROM " + table + " WHERE rowid IN (SELECT " + rowid + " " + from + (d.WhereClause == null ? "" : " " + Write(d.WhereClause)) + ")";
+        }
+
+        // The table reference in a FROM clause that an UPDATE or DELETE target names, by alias or by table name.
+        static TableReference Find(IList<TableReference> references, TableReference target)
+        {
+            string wanted = target is NamedTableReference ? ((NamedTableReference)target).SchemaObject.BaseIdentifier.Value : ((VariableTableReference)target).Variable.Name;
+            bool byAlias = target is NamedTableReference && ((NamedTableReference)target).SchemaObject.SchemaIdentifier == null;
+            TableReference byName = null;
+            foreach (TableReference r in Flatten(references))
+            {
+                var alias = r is TableReferenceWithAlias ? ((TableReferenceWithAlias)r).Alias : null;
+                if (byAlias && alias != null && string.Equals(alias.Value, wanted, StringComparison.OrdinalIgnoreCase)) return r;
+                string name = r is NamedTableReference ? ((NamedTableReference)r).SchemaObject.BaseIdentifier.Value : r is VariableTableReference ? ((VariableTableReference)r).Variable.Name : null;
+                if (byName == null && name != null && string.Equals(name, wanted, StringComparison.OrdinalIgnoreCase)) byName = r;
+            }
+            return byName;
+        }
+
+        static IEnumerable<TableReference> Flatten(IEnumerable<TableReference> references)
+        {
+            foreach (TableReference r in references)
+            {
+                var join = r as JoinTableReference;
+                if (join == null) { yield return r; continue; }
+                foreach (TableReference inner in Flatten(new[] { join.FirstTableReference, join.SecondTableReference })) yield return inner;
+            }
+        }
+
+        string Name(TableReference r)
+        {
+            var alias = ((TableReferenceWithAlias)r).Alias;
+            if (alias != null) return alias.Value;
+            return r is NamedTableReference ? ((NamedTableReference)r).SchemaObject.BaseIdentifier.Value : frame.TableName(((VariableTableReference)r).Variable.Name);
+        }
+
+        /// <summary>The SQL type name of a result column that a select element fixes (CONVERT/CAST, text), or null to go by its values.</summary>
+        public static string ResultType(SelectElement e)
+        {
+            var s = e as SelectScalarExpression;
+            if (s == null) return null;
+            ScalarExpression x = s.Expression;
+            while (x is ParenthesisExpression) x = ((ParenthesisExpression)x).Expression;
+            if (x is ConvertCall) return TypeName(((ConvertCall)x).DataType);
+            if (x is CastCall) return TypeName(((CastCall)x).DataType);
+            if (x is StringLiteral) return "nvarchar";
+            if (x is BinaryExpression && ((BinaryExpression)x).BinaryExpressionType == BinaryExpressionType.Add
+                && (ResultType(new SelectScalarExpression { Expression = ((BinaryExpression)x).FirstExpression }) ?? "").Contains("char")) return "nvarchar";
+            var f = x as FunctionCall;
+            if (f != null && (f.FunctionName.Value.Equals("SUBSTRING", StringComparison.OrdinalIgnoreCase) || f.FunctionName.Value.Equals("REPLACE", StringComparison.OrdinalIgnoreCase)
+                || f.FunctionName.Value.Equals("STUFF", StringComparison.OrdinalIgnoreCase))) return "nvarchar";
+            if (x is LeftFunctionCall || x is RightFunctionCall) return "nvarchar";
+            return null;
+        }
+    }
+}
