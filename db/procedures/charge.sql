@@ -12,39 +12,13 @@
 --                                     CompanyID-ChargeDetailID-n.
 -- Amounts owed on a receivable: ISNULL(ActualChargeSum, ChargeSum - Discount) - PaidChargeSum.
 
--- The text of a list (separator @Split) at position @Index (0-based); '' past its end.
-CREATE FUNCTION dbo.Get_StrArrayStrOfIndex (@Str varchar(8000), @Split varchar(10), @Index int)
-RETURNS varchar(8000)
-AS
-BEGIN
-  DECLARE @i int
-  DECLARE @p int
-  SET @i = 0
-  SET @Str = ISNULL(@Str, '')
-  WHILE @i < @Index
-  BEGIN
-    SET @p = CHARINDEX(@Split, @Str)
-    IF @p = 0 RETURN ''
-    SET @Str = SUBSTRING(@Str, @p + LEN(@Split), 8000)
-    SET @i = @i + 1
-  END
-  SET @p = CHARINDEX(@Split, @Str)
-  IF @p = 0 RETURN @Str
-  RETURN LEFT(@Str, @p - 1)
-END
-GO
-
--- Tax of an amount of a charge item: the item's rate (Wygl_Charge_ChargeItem.TaxRate, a fraction), the tax in the amount and the rest.
-CREATE FUNCTION dbo.F_GetTaxAmount (@ChargeItemID bigint, @Amount decimal(18,2), @BillType varchar(10), @BillCode varchar(100), @BillNum varchar(100),
-  @HouseID varchar(20))
+-- The tax in an amount of a charge item at the item's rate (a fraction, e.g. 0.06), and the amount without it.
+CREATE FUNCTION dbo.F_GetTaxAmount (@ChargeItemID bigint, @Amount decimal(18,2), @BillType varchar(50), @BillCode varchar(50), @BillNum varchar(50), @HouseID varchar(50))
 RETURNS TABLE
 AS
-RETURN (
-  SELECT ISNULL(MAX(i.TaxRate), 0) TaxRate,
-    ROUND(@Amount * ISNULL(MAX(i.TaxRate), 0) / (1 + ISNULL(MAX(i.TaxRate), 0)), 2) TaxAmount,
-    @Amount - ROUND(@Amount * ISNULL(MAX(i.TaxRate), 0) / (1 + ISNULL(MAX(i.TaxRate), 0)), 2) NotTaxAmount
-  FROM Wygl_Charge_ChargeItem i WHERE i.ID = @ChargeItemID
-)
+RETURN (SELECT ISNULL(TaxRate, 0) AS TaxRate, ROUND(@Amount * ISNULL(TaxRate, 0) / (1 + ISNULL(TaxRate, 0)), 2) AS TaxAmount,
+          @Amount - ROUND(@Amount * ISNULL(TaxRate, 0) / (1 + ISNULL(TaxRate, 0)), 2) AS NotTaxAmount
+        FROM Wygl_Charge_ChargeItem WHERE ID = @ChargeItemID)
 GO
 
 -- Receivables not yet paid, filtered as the caller asks; each with its contract number and what is owed.
