@@ -61,16 +61,6 @@ namespace Enterprise.Tests
             }
         }
 
-        // CH-38: the order procedure is not in the stand-in, so no rows: the empty request still goes out and the gateway's refusal is "-1".
-        [Fact]
-        public void PayByPosWithoutOrderRowsIsRefusedByTheGateway()
-        {
-            var gw = Pos();
-            int before = gw.Calls.Count;
-            Assert.Equal("-1", new ChargePaymentByPosELRALOR().PayByPos("1,2", "1"));
-            Assert.Equal(before + 1, gw.Calls.Count);
-        }
-
         // CH-39: refund = 5109ABC then 5109 for each order, amounts from Wygl_Charge_Orders.
         [Fact]
         public void ChargeRefundAppliesThenRefundsEachOrder()
@@ -328,14 +318,6 @@ namespace Enterprise.Tests
             Assert.Equal("业务已结账！禁止票据操作！", ex.Message);
         }
 
-        // CH-36: handing receipts in runs through a procedure; its failure reaches the caller.
-        [Fact]
-        public void ReceiptCheckReportsTheProcedureFailure()
-        {
-            var ex = Assert.Throws<Exception>(() => new BillUse().CheckBill("1", "", "1", "", "2026-06-01"));
-            Assert.Contains("Charge_Calc_BillCheck", ex.Message);
-        }
-
         // CH-42: pre-receivables: edit logs and recalculates the paid state; existence check; delete retires the row.
         [Fact]
         public void PreShouldPaymentEditCheckAndDelete()
@@ -404,15 +386,6 @@ namespace Enterprise.Tests
             Assert.False(dao.CheckChargeItem(item + 1000));
         }
 
-        // CH-8: a cancel runs through its procedure; when the procedure fails, the failing code comes back.
-        [Fact]
-        public void PayCancelReturnsTheProceduresFailure()
-        {
-            ReturnCode rc = new ChargeDao().ChargePayCancel("CT-C1", 1);
-            Assert.True(rc.Code < 0);
-            Assert.Contains("Charge_API_ChargeCancel", rc.Summary);
-        }
-
         // CH-16: a customer's deposit balances (ordinary ones only, not another customer's), their total, one deposit's
         // balance, and the latest transfer-to-prepayment (302006) row of that deposit.
         [Fact]
@@ -433,24 +406,523 @@ namespace Enterprise.Tests
             Assert.Equal(last, deposit.GetDepositDetailID(main));
         }
 
-        // CH-2: receivables of a customer come from a procedure; its failure comes back as a negative code and no rows.
-        [Fact]
-        public void UnpaidChargesReturnTheProceduresFailingCode()
+        /// <summary>A house (its own precinct), a customer, a charge item (6% tax) and a standard of it; receivables are added by Charge.</summary>
+        class Seeded { public long House, Customer, Item, Standard; }
+
+        static Seeded Seed(string name)
         {
-            int code;
-            DataTable dt = new ChargeDao().QueryUnPaidChargeByCustomer(1, "5", 0, "1", out code);
-            Assert.True(code < 0);
-            Assert.Empty(dt.Rows);
+            var s = new Seeded();
+            s.House = Insert("insert into CRM_HouseInfo (HouseName,HouseShortName,IsDelete) values (@N,@N,0)", "@N", name);
+            Exec("update CRM_HouseInfo set PrecinctID=ID where ID=@H", "@H", s.House);
+            s.Customer = Insert("insert into Wygl_Tenement_CustomerInfo (CustomerName,HouseID) values (@N,@H)", "@N", name + "客户", "@H", s.House);
+            s.Item = Insert("insert into Wygl_Charge_ChargeItem (ChargeItemName,ChargeItemTypeID,TaxRate) values (@N,'1',0.06)", "@N", name + "物业费");
+            s.Standard = Insert("insert into Wygl_Charge_ChargeStandard (ChargeItemID,ChargeName,Price) values (@I,@N,2.5)", "@I", s.Item, "@N", name + "标准");
+            return s;
         }
 
-        // CH-5: paid-bill print data from Charge_API_ChargeResult; its failure comes back as a negative code.
-        [Fact]
-        public void ChargeResultReturnsTheProceduresFailingCode()
+        static long Charge(Seeded s, decimal sum, string start)
         {
+            DateTime begin = DateTime.Parse(start);
+            return Insert("insert into Wygl_Charge_CustomerChargeDetail (HouseID,CustomerID,ChargeID,ChargeItemID,PrecinctID,IsPaid,IsCheck,IsPush,CalcStartDate,CalcEndDate,ShouldChargeDate,"
+                + "ChargeSum,Discount,ActualChargeSum,PaidChargeSum,FrozenChargeSum,TaxRate,TaxAmount,NotTaxAmount,ChargeSource,Price,Amount) values (@H,@C,@S,@I,@H,0,1,0,@B,@E,@B,@M,0,@M,0,0,0.06,@T,@N,'1',2.5,@A)",
+                "@H", s.House, "@C", s.Customer, "@S", s.Standard, "@I", s.Item, "@B", begin, "@E", begin.AddMonths(1).AddDays(-1), "@M", sum,
+                "@T", Math.Round(sum * 0.06m / 1.06m, 2), "@N", sum - Math.Round(sum * 0.06m / 1.06m, 2), "@A", sum / 2.5m);
+        }
+
+        static string Pay(ChargeDao dao, string orderNo, string contract, string ids, decimal amount, string trade, out string bank)
+        {
+            return dao.AlipayCharge(orderNo, 0, contract, "", amount, trade, "2026-06-15 10:00:00", "TRADE_SUCCESS", 0m, "8", 0, "", ids, "", "", "", 1, 0, 0, "", 0m, 0m, 0, "", "", "", out bank);
+        }
+
+        static DataRow Detail(long id)
+        {
+            return Rows("select IsPaid,PaidChargeSum,FrozenChargeSum,CustomerID,ChargeSum,ActualChargeSum,CalcStartDate,CalcEndDate from Wygl_Charge_CustomerChargeDetail where ID=" + id).Rows[0];
+        }
+
+        // CH-2: a customer's open receivables, each with its contract number and what it still owes; paid ones are left out.
+        [Fact]
+        public void UnpaidChargesOfACustomerAreListedWithWhatTheyOwe()
+        {
+            var s = Seed("CT-2");
+            long open = Charge(s, 300m, "2026-05-01");
+            long paid = Charge(s, 100m, "2026-06-01");
+            Exec("update Wygl_Charge_CustomerChargeDetail set PaidChargeSum=120 where ID=" + open);
+            Exec("update Wygl_Charge_CustomerChargeDetail set PaidChargeSum=100,IsPaid=1 where ID=" + paid);
             int code;
-            DataTable dt = new ChargeDao().ChargeResult("B1", 0, "", "", "2026-01-01", "2026-12-31", 0, "", "", 1, "", "", "10", "1", "", out code);
-            Assert.True(code < 0);
-            Assert.Empty(dt.Rows);
+            DataTable dt = new ChargeDao().QueryUnPaidChargeByCustomer(0, s.Customer.ToString(), 0, "1", out code);
+            Assert.True(code > 0);
+            DataRow row = (DataRow)Assert.Single(dt.Rows);
+            Assert.Equal(open, PublicFuction.CNullToInt64(row["ID"]));
+            Assert.Equal(180m, PublicFuction.CNullToDec(row["ShouldPay"]));
+            Assert.EndsWith("-" + open + "-0", row["ContractNo"].ToString());
+        }
+
+        // CH-3: a payment without order settles the listed receivables: one payment row each (subject 300100, the trade number, the new
+        // serial as BankBillNo), the receivables paid; a repeated notice of the same trade settles nothing more.
+        [Fact]
+        public void MobilePaymentSettlesTheListedCharges()
+        {
+            var s = Seed("CT-3");
+            long a = Charge(s, 120m, "2026-05-01");
+            long b = Charge(s, 80m, "2026-06-01");
+            var dao = new ChargeDao();
+            string bank;
+            Assert.Contains(Pay(dao, "", "", a + "," + b, 200m, "CT-T3", out bank), new[] { "100", "1000" });
+            DataTable pays = Rows("select ChargeDetailID,ChargePaid,SubjectCode,TransNo,CustomerID,IsCanceled,IsEnterAccount from Wygl_Charge_ChargePayment where BankBillNo='" + bank + "' order by ChargeDetailID");
+            Assert.Equal(new[] { a, b }, pays.Rows.Cast<DataRow>().Select(r => PublicFuction.CNullToInt64(r["ChargeDetailID"])).ToArray());
+            Assert.Equal(new[] { 120m, 80m }, pays.Rows.Cast<DataRow>().Select(r => PublicFuction.CNullToDec(r["ChargePaid"])).ToArray());
+            Assert.All(pays.Rows.Cast<DataRow>(), r => { Assert.Equal("300100", r["SubjectCode"]); Assert.Equal("CT-T3", r["TransNo"]); Assert.Equal(s.Customer, PublicFuction.CNullToInt64(r["CustomerID"])); Assert.Equal("1", r["IsEnterAccount"].ToString()); });
+            Assert.Equal("1", Detail(a)["IsPaid"].ToString());
+            Assert.Equal(80m, PublicFuction.CNullToDec(Detail(b)["PaidChargeSum"]));
+
+            string again;
+            Assert.Contains(Pay(dao, "", "", a + "," + b, 200m, "CT-T3", out again), new[] { "100", "2001" });
+            Assert.Equal(2, Rows("select ID from Wygl_Charge_ChargePayment where TransNo='CT-T3'").Rows.Count);
+        }
+
+        // CH-3: too little paid is refused with the procedure's code, and nothing is written.
+        [Fact]
+        public void MobilePaymentShortOfTheChargeIsRefused()
+        {
+            var s = Seed("CT-3B");
+            long a = Charge(s, 50m, "2026-05-01");
+            string bank;
+            Assert.Equal("2003", Pay(new ChargeDao(), "", "", a.ToString(), 40m, "CT-T3B", out bank));
+            Assert.Empty(Rows("select ID from Wygl_Charge_ChargePayment where ChargeDetailID=" + a).Rows);
+            Assert.Equal("0", Detail(a)["IsPaid"].ToString());
+        }
+
+        // CH-4: a pre-booked payment freezes what it pays: its rows stay off the accounts (IsEnterAccount 0) and the receivable stays open
+        // with the amount frozen.
+        [Fact]
+        public void FrozenPaymentHoldsTheAmountOnTheCharge()
+        {
+            var s = Seed("CT-4");
+            long a = Charge(s, 90m, "2026-05-01");
+            string bank;
+            string r = new ChargeDao().AlipayFrozen("", 0, "", "", 90m, "CT-T4", "2026-06-15", "TRADE_SUCCESS", 0m, "8", 0, "", a.ToString(), "", "", 1, 0, 0, "", 0m, 0, out bank);
+            Assert.Contains(r, new[] { "100", "1000" });
+            DataRow pay = (DataRow)Assert.Single(Rows("select ChargePaid,IsEnterAccount from Wygl_Charge_ChargePayment where BankBillNo='" + bank + "'").Rows);
+            Assert.Equal("0", pay["IsEnterAccount"].ToString());
+            Assert.Equal("0", Detail(a)["IsPaid"].ToString());
+            Assert.Equal(90m, PublicFuction.CNullToDec(Detail(a)["FrozenChargeSum"]));
+        }
+
+        // CH-9, CH-3, CH-8: an order over a receivable's contract is listed for the house; its payment settles the receivable and marks the
+        // order, contract and relation paid; the order's payments are found; a paid order cannot be cancelled as open, but its payment is
+        // reversed: a 300125 row, the payment cancelled, the receivable open again.
+        [Fact]
+        public void OrderIsPaidThenItsPaymentCancelled()
+        {
+            var s = Seed("CT-9");
+            long a = Charge(s, 150m, "2026-05-01");
+            var dao = new ChargeDao();
+            int code;
+            string contract = dao.QueryUnPaidChargeByCustomer(0, s.Customer.ToString(), 0, "1", out code).Rows[0]["ContractNo"].ToString();
+            string order = "CT-O9-" + a;
+            Assert.True(dao.AddOrder("acc", order, "", contract, "物业费", "CT-9", 150m, 1, 0).Code > 0);
+            Assert.True(dao.AddOrder("acc", order, "", contract, "物业费", "CT-9", 150m, 1, 0).Code < 0);
+            DataRow listed = (DataRow)Assert.Single(dao.ChargeOrderList(0, s.House, "", "", "", -1, 0, "", "", "", 0, 1, 10).Rows);
+            Assert.Equal(order, listed["OrderNo"]);
+            Assert.Equal("0", listed["OrderStatus"].ToString());
+
+            string bank;
+            Assert.Contains(Pay(dao, order, "", "", 150m, "CT-T9", out bank), new[] { "100", "1000" });
+            Assert.Equal("1", Rows("select OrderStatus from Wygl_Charge_Orders where OrderNo='" + order + "'").Rows[0][0].ToString());
+            long payment = PublicFuction.CNullToInt64(Rows("select ID from Wygl_Charge_ChargePayment where OrderNo='" + order + "'").Rows[0][0]);
+            Assert.Equal(payment.ToString(), Rows("select r.ChargePaymentID from Wygl_Charge_AlipayRelation r inner join Wygl_Charge_Alipay a on a.ID=r.AlipayID where a.ContractNo='" + contract + "'").Rows[0][0].ToString());
+            DataRow found = (DataRow)Assert.Single(dao.ChargeOrderDetailSearch(1, 0, order, "", 0, out code).Rows);
+            Assert.Equal(payment, PublicFuction.CNullToInt64(found["ChargePaymentID"]));
+            Assert.Equal("1", found["IsCanBill"].ToString());
+            Assert.Single(dao.ChargeOrderBill(order, 0).Rows);
+
+            Assert.True(dao.ChargeOrderCancel(order, "", 0).Code < 0);
+            Assert.True(dao.ChargePayCancel(order).Code > 0);
+            Assert.Equal("1", Rows("select IsCanceled from Wygl_Charge_ChargePayment where ID=" + payment).Rows[0][0].ToString());
+            DataRow back = (DataRow)Assert.Single(Rows("select ChargePaid,SubjectCode from Wygl_Charge_ChargePayment where RefPaymentID=" + payment).Rows);
+            Assert.Equal(-150m, PublicFuction.CNullToDec(back["ChargePaid"]));
+            Assert.Equal("300125", back["SubjectCode"]);
+            Assert.Equal("0", Detail(a)["IsPaid"].ToString());
+            Assert.Equal(0m, PublicFuction.CNullToDec(Detail(a)["PaidChargeSum"]));
+        }
+
+        // CH-8: an open order is cancelled; a payment with a receipt number (invoiced) is not reversed.
+        [Fact]
+        public void OpenOrderIsCancelledAndAnInvoicedPaymentKept()
+        {
+            var s = Seed("CT-8");
+            long a = Charge(s, 60m, "2026-05-01");
+            var dao = new ChargeDao();
+            string order = "CT-O8-" + a;
+            Assert.True(dao.AddOrder("acc", order, "", "0-" + a + "-0", "物业费", "CT-8", 60m, 1, 0).Code > 0);
+            Assert.True(dao.ChargeOrderCancel(order, "", 0).Code > 0);
+            Assert.Equal("2", Rows("select OrderStatus from Wygl_Charge_Orders where OrderNo='" + order + "'").Rows[0][0].ToString());
+
+            string bank;
+            Pay(dao, "", "", a.ToString(), 60m, "CT-T8", out bank);
+            Exec("update Wygl_Charge_ChargePayment set BillNo='CT-R8' where BankBillNo='" + bank + "'");
+            Exec("update Wygl_Charge_ChargePayment set OrderNo='CT-O8B-" + a + "' where BankBillNo='" + bank + "'");
+            ReturnCode rc = dao.ChargePayCancel("CT-O8B-" + a);
+            Assert.True(rc.Code < 0);
+            Assert.Contains("开票", rc.Summary);
+            Assert.Equal("1", Detail(a)["IsPaid"].ToString());
+        }
+
+        // CH-5: paid-bill print data: the payments of a trade number with their house, customer and item.
+        [Fact]
+        public void PaidBillPrintDataListsTheTradesPayments()
+        {
+            var s = Seed("CT-5");
+            long a = Charge(s, 70m, "2026-05-01");
+            var dao = new ChargeDao();
+            string bank;
+            Pay(dao, "", "", a.ToString(), 70m, "CT-T5", out bank);
+            int code;
+            DataTable dt = dao.ChargeResult("CT-T5", 0, "", "", "", "", 0, "", "", 1, "", "", "10", "0", "", out code);
+            DataRow row = (DataRow)Assert.Single(dt.Rows);
+            Assert.Equal("CT-5", row["HouseName"]);
+            Assert.Equal("CT-5物业费", row["ChargeItemName"]);
+            Assert.Equal(70m, PublicFuction.CNullToDec(row["ChargePaid"]));
+        }
+
+        // CH-6: a check-file line whose trade is not settled here settles its contract; the last check date moves on.
+        [Fact]
+        public void CheckFileSettlesAMissedTrade()
+        {
+            var s = Seed("CT-6");
+            long a = Charge(s, 40m, "2026-05-01");
+            Exec("delete from Wygl_Charge_AlipayCheck");
+            Exec("insert into Wygl_Charge_AlipayCheck (LastCheckFileDate) values ('2026-03-04')");
+            var dao = new ChargeDao();
+            dao.CheckAlipayFileResult(new WyglClass.Charge.Entity.PayDetailEntity { ContractNo = "0-" + a + "-0", PayAmount = 40m, BillNo = "CT-T6", BillDate = "2026-03-05", BankBillNo = "CT-B6" + a });
+            Assert.Equal("1", Detail(a)["IsPaid"].ToString());
+            Assert.Equal(new DateTime(2026, 3, 5), dao.GetLastCheckFileDate().Date);
+        }
+
+        // CH-7: money paid into prepayment through the API is found as the house's balance of the item.
+        [Fact]
+        public void ApiPrePaymentIsSavedAndFound()
+        {
+            var s = Seed("CT-7");
+            var dao = new ChargeDao();
+            Assert.True(dao.ChargePrePaymentSave(s.House, s.Customer, s.Item, 100m, "预存", "CT-T7", 8, "", "", "", 0, "", "").Code > 0);
+            Assert.True(dao.ChargePrePaymentSave(s.House, s.Customer, s.Item, 25m, "预存", "CT-T7B", 8, "", "", "", 0, "", "").Code > 0);
+            int code;
+            DataRow row = (DataRow)Assert.Single(dao.ChargePrePaymentSearch(0, s.Customer, s.House, "", "", 0, "", out code).Rows);
+            Assert.Equal(125m, PublicFuction.CNullToDec(row["Balance"]));
+            Assert.Equal(2, Rows("select ID from Wygl_Charge_PrePaymentDetail where HouseID=" + s.House + " and SubjectCode='301001'").Rows.Count);
+        }
+
+        // CH-10: a house's charge standards with item and price; the rules of an item are its standards.
+        [Fact]
+        public void HouseChargeItemsAndRulesAreListed()
+        {
+            var s = Seed("CT-10");
+            Exec("insert into Wygl_Charge_HouseChargeStandard (HouseID,ChargeID,BeginDate) values (@H,@S,'2026-01-01')", "@H", s.House, "@S", s.Standard);
+            var dao = new ChargeDao();
+            int code;
+            DataRow row = (DataRow)Assert.Single(dao.QueryChargeItem(s.House, "", "", 0, 1, 0, "", out code).Rows);
+            Assert.Equal(s.Standard, PublicFuction.CNullToInt64(row["ChargeID"]));
+            Assert.Equal("CT-10物业费", row["ChargeItemName"]);
+            Assert.Equal(2.5m, PublicFuction.CNullToDec(row["Price"]));
+            Assert.Equal(s.Standard, PublicFuction.CNullToInt64(((DataRow)Assert.Single(dao.GetRuleByHouse(0, 1, s.Item, "", 0).Rows))["ChargeID"]));
+        }
+
+        // CH-11: a temporary charge is written and paid at once, and found by the search; for an order it is written open and returned.
+        [Fact]
+        public void TemporaryChargeIsPaidOrLeftForAnOrder()
+        {
+            var s = Seed("CT-11");
+            var dao = new ChargeDao();
+            Assert.True(dao.ChargePaymentTempAdd(s.House, s.Customer, s.Standard, "2026-06-01", "2026-06-30", 35m, "CT-T11", "临时", 8, 1, 0, "", 0, "", "", "", 0, "", "2026-06-02", "").Code > 0);
+            int code;
+            DataRow temp = (DataRow)Assert.Single(dao.ChargePaymentTempSearch(s.House, s.Customer, "2026-06-01", "2026-06-30", out code).Rows);
+            Assert.Equal("1", temp["IsPaid"].ToString());
+            Assert.Single(Rows("select ID from Wygl_Charge_ChargePayment where ChargeDetailID=" + temp["ID"] + " and ChargePaid=35").Rows);
+
+            DataRow open = (DataRow)Assert.Single(dao.ChargePaymentTempAdd(s.House, s.Customer, s.Standard, "2026-07-01", "2026-07-31", 20m, "", "", 8, 1, 1, 0, "", 0, "", 0, "").Rows);
+            Assert.Equal(20m, PublicFuction.CNullToDec(open["ShouldPay"]));
+            Assert.Equal("0", Detail(PublicFuction.CNullToInt64(open["ChargeDetailIDList"]))["IsPaid"].ToString());
+            Assert.True(dao.ChargePaymentTempAdd(s.House, s.Customer, s.Standard + 100000, "", "", 1m, "", "", 8, 1, 0, "", 0, "", "", "", 0, "", "", "").Code < 0);
+        }
+
+        /// <summary>A receipt with one line for a payment of the receivable (the payment made through the API).</summary>
+        static long Receipt(Seeded s, long detail, string number, out long payment)
+        {
+            string bank;
+            Pay(new ChargeDao(), "", "", detail.ToString(), PublicFuction.CNullToDec(Detail(detail)["ActualChargeSum"]), "CT-" + number, out bank);
+            payment = PublicFuction.CNullToInt64(Rows("select ID from Wygl_Charge_ChargePayment where BankBillNo='" + bank + "'").Rows[0][0]);
+            long used = Insert("insert into Bill_BillUsed (BillNum,BillType,BillCode,BillFund,IsUsed,IsDestroy,CustomerID) values (@N,'1','',100,1,0,@C)", "@N", number, "@C", s.Customer);
+            long line = Insert("insert into Bill_BillUsedDetail (BillUsedID,Content,BillFund,HouseID) values (@U,'物业费',100,@H)", "@U", used, "@H", s.House);
+            Exec("insert into Bill_BillDetailBusiness (BillDetailID,TableName,BusinessID) values (@D,'Wygl_Charge_ChargePayment',@P)", "@D", line, "@P", payment);
+            Exec("update Wygl_Charge_ChargePayment set BillNo=@N where ID=@P", "@N", number, "@P", payment);
+            return used;
+        }
+
+        // CH-34, CH-36: a receipt's number is changed (its payment follows); handed in with a voucher, its payment is checked and its
+        // account book found; handed back; hung, its payment is held off the accounts.
+        [Fact]
+        public void ReceiptIsRenumberedHandedInAndHung()
+        {
+            var s = Seed("CT-34");
+            long payment;
+            long used = Receipt(s, Charge(s, 100m, "2026-05-01"), "CT-R34-" + s.House, out payment);
+            var bu = new BillUse();
+            bu.DoChange(used.ToString(), "CT-N34-" + s.House, "1");
+            Assert.Equal("CT-N34-" + s.House, Rows("select BillNo from Wygl_Charge_ChargePayment where ID=" + payment).Rows[0][0]);
+            Assert.Equal("CT-N34-" + s.House, Rows("select BillNum from Bill_BillUsed where ID=" + used).Rows[0][0]);
+
+            bu.CheckBill(used.ToString(), "", "1", "V-34", "2026-06-20");
+            DataRow r = Rows("select IsHandIn,VoucherNum,HandInDate from Bill_BillUsed where ID=" + used).Rows[0];
+            Assert.Equal("1", r["IsHandIn"].ToString());
+            Assert.Equal("V-34", r["VoucherNum"]);
+            Assert.Equal("1", Rows("select IsCheck from Wygl_Charge_ChargePayment where ID=" + payment).Rows[0][0].ToString());
+            DataRow book = (DataRow)Assert.Single(bu.GetBillAccountBook(used.ToString(), "1").Rows);
+            Assert.Equal(s.House, PublicFuction.CNullToInt64(book["PrecinctID"]));
+            Assert.Equal(100m, PublicFuction.CNullToDec(book["BillFund"]));
+            Assert.Contains("已缴款", Assert.ThrowsAny<Exception>(() => bu.CheckBill(used.ToString(), "", "1", "V-34", "2026-06-20")).Message);
+            bu.UnCheckBill(used.ToString(), "1");
+            Assert.Equal("0", Rows("select IsCheck from Wygl_Charge_ChargePayment where ID=" + payment).Rows[0][0].ToString());
+
+            Assert.False(bu.IsBillHang(used.ToString()));
+            bu.HangBill(used.ToString(), "1");
+            Assert.True(bu.IsBillHang(used.ToString()));
+        }
+
+        // CH-35: reversing a receipt reverses its payment (300125 row, the receivable open again) and voids it; a handed-in one is refused.
+        [Fact]
+        public void ReceiptReversalReversesItsPayments()
+        {
+            var s = Seed("CT-35");
+            long detail = Charge(s, 100m, "2026-05-01");
+            long payment;
+            long used = Receipt(s, detail, "CT-R35-" + s.House, out payment);
+            var bu = new BillUse();
+            bu.CheckBill(used.ToString(), "", "1", "V-35", "2026-06-20");
+            Assert.Equal("已核销不允许冲销！", Assert.ThrowsAny<Exception>(() => bu.DoCancel(used.ToString(), "", "1")).Message);
+            bu.UnCheckBill(used.ToString(), "1");
+
+            bu.DoCancel(used.ToString(), "", "1");
+            Assert.Equal("1", Rows("select IsDestroy from Bill_BillUsed where ID=" + used).Rows[0][0].ToString());
+            Assert.Equal("1", Rows("select IsCanceled from Wygl_Charge_ChargePayment where ID=" + payment).Rows[0][0].ToString());
+            Assert.Equal(-100m, PublicFuction.CNullToDec(Rows("select ChargePaid from Wygl_Charge_ChargePayment where RefPaymentID=" + payment).Rows[0][0]));
+            Assert.Equal("0", Detail(detail)["IsPaid"].ToString());
+        }
+
+        // CH-19, CH-40: a deposit's entry is reversed (its balance counted again), its receipt operated on, part of it paid back; the
+        // deposit lists show the entries in a range and the balances.
+        [Fact]
+        public void DepositIsReversedPaidBackAndListed()
+        {
+            var s = Seed("CT-19");
+            long main = Insert("insert into Wygl_Charge_ChargeDeposit (CustomerID,ChargeID,ChargeType,Balance,HouseID) values (@C,@I,0,500,@H)", "@C", s.Customer, "@I", s.Item, "@H", s.House);
+            const string entry = "insert into Wygl_Charge_ChargeDepositDetail (MainID,CustomerID,HouseID,ChargeID,SubjectCode,OccurBalance,OperatorDate,IsEnterAccount,IsCanceled) values (@M,@C,@H,@I,'302001',@B,@D,1,0)";
+            long first = Insert(entry, "@M", main, "@C", s.Customer, "@H", s.House, "@I", s.Item, "@B", 300, "@D", "2026-05-03");
+            long second = Insert(entry, "@M", main, "@C", s.Customer, "@H", s.House, "@I", s.Item, "@B", 200, "@D", "2026-06-03");
+            long used = Insert("insert into Bill_BillUsed (BillNum,BillType,IsUsed,IsDestroy,IsCheck) values ('CT-D19','1',1,0,0)");
+            long line = Insert("insert into Bill_BillUsedDetail (BillUsedID,Content,BillFund) values (@U,'押金',200)", "@U", used);
+            Exec("insert into Bill_BillDetailBusiness (BillDetailID,TableName,BusinessID) values (@D,'Wygl_Charge_ChargeDepositDetail',@B)", "@D", line, "@B", second);
+            var deposit = new ChargeDepositSingle(s.Customer.ToString());
+
+            deposit.OpBill("0", second.ToString(), "Wygl_Charge_ChargeDepositDetail");
+            Assert.Equal("1", Rows("select IsCheck from Bill_BillUsed where ID=" + used).Rows[0][0].ToString());
+            deposit.Cancel(second.ToString(), "1", "1");
+            Assert.Equal(300m, deposit.GetTotalDepositByID(main));
+            Assert.Equal("1", Rows("select IsDestroy from Bill_BillUsed where ID=" + used).Rows[0][0].ToString());
+            Assert.Equal("已核销无法冲销！", Assert.ThrowsAny<Exception>(() => { Exec("update Wygl_Charge_ChargeDepositDetail set IsCheck=1 where ID=" + first); deposit.Cancel(first.ToString(), "1", "1"); }).Message);
+
+            long back = deposit.ChargeDepositReturned(main, "120", "2026-06-10", 0);
+            Assert.True(back > 0);
+            Assert.Equal(-120m, PublicFuction.CNullToDec(Rows("select OccurBalance from Wygl_Charge_ChargeDepositDetail where ID=" + back).Rows[0][0]));
+            Assert.Equal(180m, deposit.GetTotalDepositByID(main));
+            Assert.Equal(0, deposit.ChargeDepositReturned(main, "1000", "2026-06-10", 0));
+
+            var list = new DepositOccurDetailMultipleNew("ct19", "1");
+            DataTable june = list.GetDepositOccurDetail(s.House.ToString(), "2026-06-01", "2026-06-30", 0, "", 0);
+            Assert.Equal(new[] { -120m }, june.Rows.Cast<DataRow>().Select(r => PublicFuction.CNullToDec(r["OccurBalance"])).ToArray());
+            DataRow bal = (DataRow)Assert.Single(list.GetDepositBalanceDetail(s.House.ToString(), "2026-06-30", 0, "", "", "", "", "", "").Rows);
+            Assert.Equal(180m, PublicFuction.CNullToDec(bal["Balance"]));
+        }
+
+        // CH-24: reversing one side of a prepayment transfer reverses both and counts both balances again; a reversal that would leave a
+        // balance negative is refused.
+        [Fact]
+        public void PrePaymentTransferIsReversedOnBothSides()
+        {
+            var s = Seed("CT-24");
+            const string pre = "insert into Wygl_Charge_PrePayment (CustomerID,HouseID,ChargeItemID,Balance) values (@C,@H,@I,@B)";
+            Exec(pre, "@C", s.Customer, "@H", s.House, "@I", s.Item, "@B", 70);
+            Exec(pre, "@C", s.Customer + 1, "@H", s.House, "@I", s.Item, "@B", 30);
+            const string entry = "insert into Wygl_Charge_PrePaymentDetail (CustomerID,HouseID,ChargeItemID,SubjectCode,OccurBalance,IsEnterAccount,IsCanceled,TransID) values (@C,@H,@I,@S,@B,1,0,@T)";
+            Insert(entry, "@C", s.Customer, "@H", s.House, "@I", s.Item, "@S", "301001", "@B", 100, "@T", 0);
+            long outRow = Insert(entry, "@C", s.Customer, "@H", s.House, "@I", s.Item, "@S", "301007", "@B", -30, "@T", 9000 + s.House);
+            long inRow = Insert(entry, "@C", s.Customer + 1, "@H", s.House, "@I", s.Item, "@S", "301006", "@B", 30, "@T", 9000 + s.House);
+            Exec("insert into Wygl_Charge_PrePaymentDetail (CustomerID,HouseID,ChargeItemID,SubjectCode,OccurBalance,IsEnterAccount,IsCanceled) values (@C,@H,@I,'301002',-30,1,0)", "@C", s.Customer + 1, "@H", s.House, "@I", s.Item);
+            Exec("update Wygl_Charge_PrePayment set Balance=0 where CustomerID=@C and HouseID=@H", "@C", s.Customer + 1, "@H", s.House);
+            var single = new ChargePrePaymentSingle(s.Customer.ToString());
+            Assert.Equal("冲销此笔流水将导致预收款余额为负！", Assert.ThrowsAny<Exception>(() => single.Cancel(outRow.ToString(), "1", "1")).Message);
+
+            Exec("update Wygl_Charge_PrePaymentDetail set IsCanceled=1 where CustomerID=@C and HouseID=@H and SubjectCode='301002'", "@C", s.Customer + 1, "@H", s.House);
+            Exec("update Wygl_Charge_PrePayment set Balance=30 where CustomerID=@C and HouseID=@H", "@C", s.Customer + 1, "@H", s.House);
+            single.Cancel(outRow.ToString(), "1", "1");
+            Assert.Equal(2, Rows("select ID from Wygl_Charge_PrePaymentDetail where IsCanceled=1 and ID in (" + outRow + "," + inRow + ")").Rows.Count);
+            Assert.Equal(100m, PublicFuction.CNullToDec(Rows("select Balance from Wygl_Charge_PrePayment where CustomerID=" + s.Customer + " and HouseID=" + s.House).Rows[0][0]));
+            Assert.Equal(0m, PublicFuction.CNullToDec(Rows("select Balance from Wygl_Charge_PrePayment where CustomerID=" + (s.Customer + 1) + " and HouseID=" + s.House).Rows[0][0]));
+        }
+
+        // CH-26: a change of owner inside a receivable's period splits it: the old owner keeps the days before the transfer, the new owner
+        // gets the rest from the transfer date as a new receivable, logged as an edit.
+        [Fact]
+        public void OwnerChangeInsideAPeriodSplitsTheCharge()
+        {
+            var s = Seed("CT-26");
+            long detail = Charge(s, 300m, "2026-06-01");
+            long newOwner = s.Customer + 100000;
+            Assert.True(new CustomerChargeTransfer().DoCustomerChargeTransfer(s.House.ToString(), s.Customer.ToString(), newOwner.ToString(), "2026-06-11#0&0&" + detail, 0));
+            DataRow old = Detail(detail);
+            Assert.Equal(100m, PublicFuction.CNullToDec(old["ChargeSum"]));
+            Assert.Equal(new DateTime(2026, 6, 10), Convert.ToDateTime(old["CalcEndDate"]));
+            DataRow moved = Rows("select ChargeSum,CalcStartDate,CalcEndDate,ChargeItemID,IsPaid from Wygl_Charge_CustomerChargeDetail where CustomerID=" + newOwner).Rows[0];
+            Assert.Equal(200m, PublicFuction.CNullToDec(moved["ChargeSum"]));
+            Assert.Equal(new DateTime(2026, 6, 11), Convert.ToDateTime(moved["CalcStartDate"]));
+            Assert.Equal(new DateTime(2026, 6, 30), Convert.ToDateTime(moved["CalcEndDate"]));
+            Assert.Equal(s.Item, PublicFuction.CNullToInt64(moved["ChargeItemID"]));
+            Assert.Single(Rows("select ID from Wygl_Charge_CustomerChargeDetail_Backup where OldCustomerChargeDetailID=" + detail).Rows);
+        }
+
+        // CH-28: the old occupant's charge of a period from the house's standard (monthly price by months begun); a rent receivable split at
+        // a transfer between the old and the new customer.
+        [Fact]
+        public void OldOccupantsChargeAndRentTransfer()
+        {
+            var s = Seed("CT-28");
+            var transfer = new CustomerChargeTransfer();
+            Assert.Equal(7.5m, transfer.CalcOldCustomerCharge(s.House.ToString(), s.Customer.ToString(), new DateTime(2026, 6, 1), new DateTime(2026, 8, 31), s.Standard.ToString()));
+            long detail = Charge(s, 90m, "2026-06-01");
+            Assert.True(transfer.RentChargeTransfer(detail.ToString(), "1", "30", "30", (s.Customer + 7).ToString(), "2026-06-11", "2026-06-30", "60", "1").Code > 0);
+            Assert.Equal(30m, PublicFuction.CNullToDec(Detail(detail)["ChargeSum"]));
+            Assert.Equal(60m, PublicFuction.CNullToDec(Rows("select ChargeSum from Wygl_Charge_CustomerChargeDetail where CustomerID=" + (s.Customer + 7)).Rows[0][0]));
+        }
+
+        static string StandardMeterXml(long house, string meterId, long charge, long charge2, long id = 0)
+        {
+            return MeterXml(house, meterId, "1", "", id).Replace("<ChargeID>0</ChargeID>", "<ChargeID>" + charge + "</ChargeID><ChargeID2>" + charge2 + "</ChargeID2>");
+        }
+
+        // CH-30, CH-31: a meter added with a standard gets the house's charge standard, and a second standard a sub-meter (_2) with its own;
+        // a change of standard follows; several meters get a standard at once; deleting removes the meter, its sub-meter and standards.
+        [Fact]
+        public void ChargeMeterKeepsItsHouseStandards()
+        {
+            var s = Seed("CT-30");
+            long std2 = Insert("insert into Wygl_Charge_ChargeStandard (ChargeItemID,ChargeName,Price) values (@I,'CT-30公摊',1)", "@I", s.Item);
+            var meter = new WyglClass.Charge.HouseMeter();
+            string number = "CT-M30-" + s.House;
+            Assert.Equal(100, meter.add(StandardMeterXml(s.House, number, s.Standard, std2)));
+            long id = PublicFuction.CNullToInt64(Rows("select ID from Wygl_Charge_HouseMeter where MeterID='" + number + "'").Rows[0][0]);
+            long sub = PublicFuction.CNullToInt64(Rows("select ID from Wygl_Charge_HouseMeter where MeterID='" + number + "_2' and RefMeterID=" + id).Rows[0][0]);
+            Assert.Equal(s.Standard, PublicFuction.CNullToInt64(Rows("select ChargeID from Wygl_Charge_HouseChargeStandard where MeterID=" + id + " and HouseID=" + s.House).Rows[0][0]));
+            Assert.Equal(std2, PublicFuction.CNullToInt64(Rows("select ChargeID from Wygl_Charge_HouseChargeStandard where MeterID=" + sub).Rows[0][0]));
+
+            Assert.Equal(100, meter.update(StandardMeterXml(s.House, number, std2, 0, id)));
+            Assert.Equal(std2, PublicFuction.CNullToInt64(Rows("select ChargeID from Wygl_Charge_HouseChargeStandard where MeterID=" + id).Rows[0][0]));
+            Assert.Equal(100, meter.editMeterMore(id.ToString(), s.House, s.Standard));
+            Assert.Equal(s.Standard, PublicFuction.CNullToInt64(Rows("select ChargeID from Wygl_Charge_HouseChargeStandard where MeterID=" + id).Rows[0][0]));
+
+            Assert.Equal("1|0", meter.delAll(id.ToString()));
+            Assert.Empty(Rows("select ID from Wygl_Charge_HouseMeter where ID in (" + id + "," + sub + ")").Rows);
+            Assert.Empty(Rows("select ID from Wygl_Charge_HouseChargeStandard where MeterID in (" + id + "," + sub + ")").Rows);
+        }
+
+        // CH-30, CH-31 for the equipment module's meters.
+        [Fact]
+        public void EquipMeterKeepsItsHouseStandards()
+        {
+            var s = Seed("CT-30E");
+            var meter = new WyglClass.Equip.HouseMeter();
+            string number = "CT-E30-" + s.House;
+            Assert.Equal(100, meter.add(StandardMeterXml(s.House, number, s.Standard, 0)));
+            long id = PublicFuction.CNullToInt64(Rows("select ID from Wygl_Equip_HouseMeter where MeterID='" + number + "'").Rows[0][0]);
+            Assert.Equal(s.Standard, PublicFuction.CNullToInt64(Rows("select ChargeID from Wygl_Equip_HouseChargeStandard where MeterID=" + id).Rows[0][0]));
+            Assert.Equal("1|0", meter.delAll(id.ToString()));
+            Assert.Empty(Rows("select ID from Wygl_Equip_HouseChargeStandard where MeterID=" + id).Rows);
+        }
+
+        // CH-38: paying receivables by POS places an order per receivable at the gateway for what each owes; the order numbers come back.
+        [Fact]
+        public void PosPaymentPlacesAnOrderPerCharge()
+        {
+            var gw = Pos();
+            var s = Seed("CT-38");
+            long a = Charge(s, 120.5m, "2026-05-01");
+            long b = Charge(s, 79.5m, "2026-06-01");
+            string orders = new ChargePaymentByPosELRALOR().PayByPos(a + "," + b, "1");
+            string[] numbers = orders.Split('|');
+            Assert.Equal(2, numbers.Length);
+            Assert.Equal(120.5m, gw.Find(numbers[0]).Amount);
+            Assert.Equal(79.5m, gw.Find(numbers[1]).Amount);
+            Assert.Equal(s.Customer.ToString(), gw.Find(numbers[0]).CustomerID);
+        }
+
+        // CH-39: the orders behind receipt or trade numbers.
+        [Fact]
+        public void RefundOrdersAreFoundByTradeNumber()
+        {
+            Exec("insert into Wygl_Charge_Orders (OrderNo,OrderAmount,OrderStatus,OrderType,BillNo) values ('CT-O39',10,1,8,'CT-S39')");
+            Assert.Equal("CT-O39", new ChargePaymentByPosELRALOR().QueryRefundOrderBill("CT-S39"));
+        }
+
+        // CH-17, CH-18, CH-20: a deposit taken with a receipt (the deposit, its entry and the receipt's line for it); part deducted; part
+        // moved to the house's prepayment of an item (302005 out of the deposit, 301020 into the prepayment, linked to the entry).
+        [Fact]
+        public void DepositIsTakenDeductedAndMovedToPrePayment()
+        {
+            var s = Seed("CT-17");
+            var deposit = new ChargeDepositSingle(s.Customer.ToString());
+            string receipt = "CT-D17-" + s.House;
+            deposit.AddBalance(s.House.ToString(), s.Item.ToString(), "1", "302001", 100m, "1", receipt, "1", 0, "押金");
+            long main = PublicFuction.CNullToInt64(Rows("select ID from Wygl_Charge_ChargeDeposit where CustomerID=" + s.Customer).Rows[0][0]);
+            Assert.Equal(100m, deposit.GetTotalDepositByID(main));
+            DataRow line = Rows("select u.BillFund,b.TableName,b.BusinessID from Bill_BillUsed u inner join Bill_BillUsedDetail d on d.BillUsedID=u.ID inner join Bill_BillDetailBusiness b on b.BillDetailID=d.ID where u.BillNum='" + receipt + "'").Rows[0];
+            Assert.Equal(100m, PublicFuction.CNullToDec(line["BillFund"]));
+            Assert.Equal("Wygl_Charge_ChargeDepositDetail", line["TableName"]);
+            Assert.Equal("302001", Rows("select SubjectCode from Wygl_Charge_ChargeDepositDetail where ID=" + line["BusinessID"]).Rows[0][0]);
+
+            deposit.UpdateBalance(main.ToString(), "1", "302002", 30m, "", "", "1", "2026-06-01", "扣除", "");
+            Assert.Equal(70m, deposit.GetTotalDepositByID(main));
+            deposit.ToPreBalance(main.ToString(), "1", "302005", 20m, s.Item.ToString(), "1");
+            Assert.Equal(50m, deposit.GetTotalDepositByID(main));
+            long moved = PublicFuction.CNullToInt64(Rows("select ID from Wygl_Charge_ChargeDepositDetail where MainID=" + main + " and SubjectCode='302005' and OccurBalance=-20").Rows[0][0]);
+            DataRow pre = Rows("select OccurBalance,SubjectCode,DepositDetailID from Wygl_Charge_PrePaymentDetail where CustomerID=" + s.Customer + " and HouseID=" + s.House).Rows[0];
+            Assert.Equal(20m, PublicFuction.CNullToDec(pre["OccurBalance"]));
+            Assert.Equal("301020", pre["SubjectCode"]);
+            Assert.Equal(moved, PublicFuction.CNullToInt64(pre["DepositDetailID"]));
+            Assert.Equal(20m, PublicFuction.CNullToDec(Rows("select Balance from Wygl_Charge_PrePayment where CustomerID=" + s.Customer + " and HouseID=" + s.House).Rows[0][0]));
+        }
+
+        // CH-22, CH-23: money paid into prepayment with a receipt (entry 301001, balance, the receipt's line); part transferred to another
+        // customer (301007 out, 301006 in, each naming the other by TransID); a transfer to the same customer, house and item is refused.
+        [Fact]
+        public void PrePaymentIsPaidInAndTransferred()
+        {
+            var s = Seed("CT-22");
+            var pre = new ChargePrePaymentSingle(s.Customer.ToString());
+            string used;
+            string receipt = "CT-P22-" + s.House;
+            pre.SaveBalanceMore(s.House.ToString(), s.Item.ToString(), "1", "301001", 50m, "0", "1", receipt, "1", "预存", "2026-06-01 10:00:00", "", "", "2026-06-01", "2026-06-30", "", 0, 0, "", "", "", "", "", 0, out used);
+            const string balance = "select Balance from Wygl_Charge_PrePayment where CustomerID={0} and HouseID={1} and ChargeItemID={2}";
+            Assert.Equal(50m, PublicFuction.CNullToDec(Rows(string.Format(balance, s.Customer, s.House, s.Item)).Rows[0][0]));
+            Assert.Equal("Wygl_Charge_PrePaymentDetail", Rows("select b.TableName from Bill_BillUsed u inner join Bill_BillUsedDetail d on d.BillUsedID=u.ID inner join Bill_BillDetailBusiness b on b.BillDetailID=d.ID where u.BillNum='" + receipt + "'").Rows[0][0]);
+
+            long other = s.Customer + 100000;
+            Assert.Equal("相同客户房产收费项目不需划转", Assert.ThrowsAny<Exception>(() => pre.SaveData(s.Customer.ToString(), s.House.ToString(), s.Item.ToString(), s.Customer + "￡" + s.House + "￡" + s.Item + "￡10", "1")).Message);
+            pre.SaveData(s.Customer.ToString(), s.House.ToString(), s.Item.ToString(), other + "￡" + s.House + "￡" + s.Item + "￡10", "1");
+            Assert.Equal(40m, PublicFuction.CNullToDec(Rows(string.Format(balance, s.Customer, s.House, s.Item)).Rows[0][0]));
+            Assert.Equal(10m, PublicFuction.CNullToDec(Rows(string.Format(balance, other, s.House, s.Item)).Rows[0][0]));
+            DataRow outRow = Rows("select ID,TransID from Wygl_Charge_PrePaymentDetail where CustomerID=" + s.Customer + " and SubjectCode='301007'").Rows[0];
+            DataRow inRow = Rows("select ID,TransID from Wygl_Charge_PrePaymentDetail where CustomerID=" + other + " and SubjectCode='301006'").Rows[0];
+            Assert.Equal(inRow["ID"].ToString(), outRow["TransID"].ToString());
+            Assert.Equal(outRow["ID"].ToString(), inRow["TransID"].ToString());
         }
 
         // CH-6: the check-file job resumes from the stored last check date.
@@ -460,48 +932,6 @@ namespace Enterprise.Tests
             Exec("delete from Wygl_Charge_AlipayCheck");
             Exec("insert into Wygl_Charge_AlipayCheck (LastCheckFileDate) values ('2026-03-04')");
             Assert.Equal(new DateTime(2026, 3, 4), new ChargeDao().GetLastCheckFileDate().Date);
-        }
-
-        // CH-7: prepayment search and save through the API procedures; failures come back with their code and the procedure's name.
-        [Fact]
-        public void ApiPrePaymentReturnsTheProceduresFailure()
-        {
-            var dao = new ChargeDao();
-            int code;
-            dao.ChargePrePaymentSearch(1, 5, 6, "", "", 0, "", out code);
-            Assert.True(code < 0);
-            ReturnCode rc = dao.ChargePrePaymentSave(6, 5, 1, 10m, "", "B1", 1, "", "", "", 0, "", "");
-            Assert.True(rc.Code < 0);
-            Assert.Contains("Charge_API_SavePrePayment", rc.Summary);
-        }
-
-        // CH-9: an order without partitioning goes straight to Charge_API_AddOrder; its failure reaches the caller.
-        [Fact]
-        public void AddOrderReturnsTheProceduresFailure()
-        {
-            ReturnCode rc = new ChargeDao().AddOrder("acc", "CT-AO1", "", "C1", "物业费", "addr", 10m, 1, 0);
-            Assert.True(rc.Code < 0);
-            Assert.Contains("Charge_API_AddOrder", rc.Summary);
-        }
-
-        // CH-11: temporary receivables search; the procedure's failure comes back as a negative code.
-        [Fact]
-        public void TempChargeSearchReturnsTheProceduresFailingCode()
-        {
-            int code;
-            new ChargeDao().ChargePaymentTempSearch(6, 5, "2026-01-01", "2026-12-31", out code);
-            Assert.True(code < 0);
-        }
-
-        // CH-19: reversing a deposit and operating its bill run through procedures; their failures are thrown with the
-        // procedure's message; a refund the procedure does not answer gives no new ID.
-        [Fact]
-        public void DepositReversalReportsTheProceduresFailure()
-        {
-            var deposit = new ChargeDepositSingle("7801");
-            Assert.Contains("Charge_Calc_ChargeDepositCancel", Assert.ThrowsAny<Exception>(() => deposit.Cancel("1", "1", "1")).Message);
-            Assert.Contains("Charge_Bill_Operate", Assert.ThrowsAny<Exception>(() => deposit.OpBill("1", "1", "Wygl_Charge_ChargeDepositDetail")).Message);
-            Assert.Equal(0, deposit.ChargeDepositReturned(1, "10", "2026-01-01", 0));
         }
 
         // CH-21: a customer's prepayment balances, one row per item ordered by item, with the item's name.
@@ -516,21 +946,6 @@ namespace Enterprise.Tests
             Assert.Equal(new[] { 0L, item }, dt.Rows.Cast<DataRow>().Select(r => PublicFuction.CNullToInt64(r["ChargeItemID"])).ToArray());
             Assert.Equal("CT-水费", dt.Rows[1]["ChargeItemName"]);
             Assert.Equal(30m, PublicFuction.CNullToDec(dt.Rows[1]["Balance"]));
-        }
-
-        // CH-24: reversing a prepayment runs through its procedure; the failure is thrown with the procedure's message.
-        [Fact]
-        public void PrePaymentReversalReportsTheProceduresFailure()
-        {
-            var pre = new ChargePrePaymentSingle("7901");
-            Assert.Contains("Charge_Calc_ChargePrePaymentCancel2", Assert.ThrowsAny<Exception>(() => pre.CancelByDzBill("1", "1", "1")).Message);
-        }
-
-        // CH-35: reversal by receipt runs through Charge_Calc_CancelByBill; its failure is thrown.
-        [Fact]
-        public void ReceiptReversalReportsTheProceduresFailure()
-        {
-            Assert.Contains("Charge_Calc_CancelByBill", Assert.ThrowsAny<Exception>(() => new BillUse().DoCancel("1", "", "1")).Message);
         }
 
         // CH-41: a customer's prepayment balance of a house and item counts only houses the operator manages (here through the house's path)
@@ -571,27 +986,6 @@ namespace Enterprise.Tests
             Assert.Equal("综合预收款", row["ChargeItemName"]);
         }
 
-        // CH-3: a mobile payment without order runs Charge_API_AlipayCharge; its failing code comes back as text without the
-        // sign, with a new bank bill number; with no bill, no order and type 110 it needs param 3035151025 = 1.
-        [Fact]
-        public void AlipayChargeReturnsTheProceduresCodeAndNeedsTheDirectPayParam()
-        {
-            var dao = new ChargeDao();
-            string bank;
-            Assert.Equal("2812", dao.AlipayCharge("", 1, "C1", "", 10m, "B1", "2026-01-01", "TRADE_SUCCESS", 0m, "1", 0, "", "", "", "", "", 1, 0, 0, "", 0m, 0m, 0, "", "", "", out bank));
-            Assert.False(string.IsNullOrEmpty(bank));
-            Exec("delete from System_ParamValue where ParamTypeID='3035151025'");
-            Assert.Contains("业务未开通", Assert.ThrowsAny<Exception>(() => dao.AlipayCharge("", 1, "C1", "", 10m, "", "2026-01-01", "TRADE_SUCCESS", 0m, "110", 0, "", "", "", "", "", 1, 0, 0, "", 0m, 0m, 0, "", "", "", out bank)).Message);
-        }
-
-        // CH-4: a frozen payment runs the same procedure; a failure other than -2004/-2005 is returned at once, unsigned.
-        [Fact]
-        public void AlipayFrozenReturnsTheProceduresCode()
-        {
-            string bank;
-            Assert.Equal("2812", new ChargeDao().AlipayFrozen("", 1, "C1", "", 10m, "B1", "2026-01-01", "TRADE_SUCCESS", 0m, "1", 0, "", "", "", "", 1, 0, 0, "", 0m, 0, out bank));
-        }
-
         // CH-14: with partitioning, a reading whose main-data code has no partition stops the check with its message.
         [Fact]
         public void MeterCheckStopsOnAnUnknownMainDataCode()
@@ -604,43 +998,6 @@ namespace Enterprise.Tests
             DataTable dt = new ChargeDao().CheckMeterCharge(items, 1, out error);
             Assert.Equal("未找到主数据编号所在数据库！", error);
             Assert.Empty(dt.Rows);
-        }
-
-        // CH-17: taking a deposit is one T-SQL batch (BEGIN/IF) the stand-in does not run: the failure is thrown, not swallowed.
-        [Fact]
-        public void AddDepositReportsTheBatchFailure()
-        {
-            Assert.Contains("near \"begin\"", Assert.ThrowsAny<Exception>(() => new ChargeDepositSingle("7801").AddBalance("6", "31", "1", "302001", 10m, "", "", "1", 0, "CT")).Message);
-        }
-
-        // CH-18: changing a deposit entry is a T-SQL batch the stand-in does not run: the failure is thrown.
-        [Fact]
-        public void UpdateDepositReportsTheBatchFailure()
-        {
-            Assert.Contains("near \"if\"", Assert.ThrowsAny<Exception>(() => new ChargeDepositSingle("7801").UpdateBalance("1", "1", "302001", 10m, "", "", "1", "2026-01-01", "CT", "")).Message);
-        }
-
-        // CH-20: moving a deposit to prepayment is a T-SQL batch the stand-in does not run: the failure is thrown.
-        [Fact]
-        public void DepositToPrePaymentReportsTheBatchFailure()
-        {
-            Assert.Contains("near \"if\"", Assert.ThrowsAny<Exception>(() => new ChargeDepositSingle("7801").ToPreBalance("1", "1", "302006", 10m, "1", "1")).Message);
-        }
-
-        // CH-22: paying into prepayment is a T-SQL batch (IF) the stand-in does not run: the failure is thrown.
-        [Fact]
-        public void SavePrePaymentReportsTheBatchFailure()
-        {
-            Assert.Contains("near \"(\"", Assert.ThrowsAny<Exception>(() => new ChargePrePaymentSingle("7901").SaveBalance("6", "1", "1", "301001", 10m, "0", "1")).Message);
-        }
-
-        // CH-23: a transfer to the same customer, house and item is refused before any SQL; another target's batch failure is thrown.
-        [Fact]
-        public void PrePaymentTransferRefusesTheSameTargetAndReportsTheBatchFailure()
-        {
-            var pre = new ChargePrePaymentSingle("7901");
-            Assert.Equal("相同客户房产收费项目不需划转", Assert.ThrowsAny<Exception>(() => pre.SaveData("7901", "6", "1", "7901￡6￡1￡10", "1")).Message);
-            Assert.Contains("near \"if\"", Assert.ThrowsAny<Exception>(() => pre.SaveData("7901", "6", "1", "7902￡6￡1￡10", "1")).Message);
         }
 
         // CH-12: an e-invoice for an order that the order search does not find and whose contract has no payments is refused.
@@ -682,7 +1039,8 @@ namespace Enterprise.Tests
             Assert.Equal(152, dao.GetPrecinctID2(payment.ToString()));
             Assert.Equal(0, dao.GetPrecinctID("0"));
             Assert.True(dao.IshavingDzBill(151));
-            dao.MsgInsert("缴费失败提醒", "订单未入账", "2026-06-01", 1);
+            dao.MsgInsert("缴费失败提醒", "CT-订单未入账", "2026-06-01", 1);
+            Assert.Single(Rows("select ID from System_MobileMsg where UserID=1 and Content='CT-订单未入账'").Rows);
         }
     }
 }

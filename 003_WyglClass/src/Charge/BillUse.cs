@@ -396,7 +396,7 @@ namespace WyglClass.Charge
                 }
                 else if (result.Code == -11)
                 {
-                    alertMsg = "code.Summary";
+                    alertMsg = result.Summary;
                 }
                 else if (result.Code == -12)
                 {
