@@ -15,7 +15,7 @@ CREATE TABLE System_UserLoginSyslog (ID bigint IDENTITY(1,1), UserID bigint, Log
 CREATE TABLE System_Department (DepartmentID varchar(16), DepartmentName nvarchar(200), AncestorName nvarchar(2000), ID varchar(16));
 CREATE TABLE System_UserDepartmentRight (ID bigint IDENTITY(1,1), UserID bigint, DepartmentID varchar(16), CreateUserID bigint, CreateTime datetime);
 CREATE TABLE System_ParamValue (ParamTypeID varchar(50), ParamValueID varchar(50), ParamValue nvarchar(4000), ParamValueName nvarchar(200), ParamText nvarchar(4000), OrderID int,
-  BankCode varchar(50), ParamBankGY varchar(50));
+  BankCode varchar(50), ParamBankGY varchar(50), Status int);
 CREATE TABLE System_OperationLog (ID bigint IDENTITY(1,1), UserID bigint, Summary ntext, IP varchar(50), OperationType varchar(50), ModuleCode varchar(50),
   Title nvarchar(200), LogType int, OpTime datetime, OperatorDate datetime, TypeID varchar(50));
 CREATE TABLE System_File (ID bigint IDENTITY(1,1), FileID bigint, FileName nvarchar(500), URL nvarchar(1000), SavePath nvarchar(1000), FileSize bigint,
@@ -210,7 +210,8 @@ CREATE TABLE Wygl_Charge_PaymentHelp (ID bigint IDENTITY(1,1) NOT NULL, SessionI
 CREATE TABLE Wygl_Charge_BW_BillCode (ID bigint IDENTITY(1,1) NOT NULL, UserID bigint, BillCode varchar(100));
 CREATE TABLE Bill_BillTaxDetail_BillDetail (ID bigint IDENTITY(1,1) NOT NULL, BillTaxDetailID bigint);
 -- shared with Charging (BillUse, BillBuy): the columns the invoice code writes
-CREATE TABLE Bill_BillBookSerailRule (ID bigint IDENTITY(1,1) NOT NULL, BillType varchar(10), DZTaxType int);
+CREATE TABLE Bill_BillBookSerailRule (ID bigint IDENTITY(1,1) NOT NULL, BillType varchar(10), DZTaxType int, SerialRule varchar(100), PageAmount int, SimpleName nvarchar(50), Quantum int, Limit int, RollType int, TaxType int,
+  DZReceiptType int);
 -- The invoice lines of the payments (@PaymentIDs) and prepayments (@PreIDs) being invoiced: one line a payment, a charge detail being one period.
 
 
@@ -300,7 +301,7 @@ CREATE TABLE Wygl_Charge_Alipay (ID bigint IDENTITY(1,1), OrderID bigint, Contra
 CREATE TABLE Wygl_Charge_AlipayCheck (LastCheckFileDate datetime);
 CREATE TABLE Wygl_Charge_PrePayment (ID bigint IDENTITY(1,1), CustomerID bigint, HouseID bigint, ChargeItemID bigint, Balance decimal(18,2), IsPublic int,
   IsDevelopers int, AddSum decimal(18,2), FrozenHangSum decimal(18,2), SubtractSum decimal(18,2));
-CREATE TABLE Wygl_Charge_AlipayRelation (ID bigint IDENTITY(1,1), AlipayID bigint, ChargePaymentID bigint, ChargeDetailID bigint, PrecinctID bigint, ShouldChargeDate varchar(20));
+CREATE TABLE Wygl_Charge_AlipayRelation (ID bigint IDENTITY(1,1), AlipayID bigint, ChargePaymentID bigint, ChargeDetailID bigint, PrecinctID bigint, ShouldChargeDate varchar(20), ChargeID bigint);
 CREATE TABLE Wygl_Charge_ChargeItem (ID bigint IDENTITY(1,1), ChargeItemName nvarchar(100), ChargeItemTypeID varchar(10), GoodsTaxNo varchar(50),
   GoodsTaxName nvarchar(100), PriceUnit nvarchar(20), TaxRate decimal(18,4));
 CREATE TABLE Wygl_Charge_ChargeStandard (ID bigint IDENTITY(1,1), ChargeItemID bigint, ChargeName nvarchar(100), Price decimal(18,4));
@@ -325,7 +326,7 @@ CREATE TABLE Bill_BillUsed (ID bigint IDENTITY(1,1), BillDetailID bigint, BillTy
   NewBillTitle nvarchar(1000), BillJPG varchar(1000), BillJPGUrl varchar(1000), BillPDFUrl varchar(1000), Fpqqlsh varchar(100), BillOrderNo varchar(100),
   BillTaxNo varchar(100), BillIdentity varchar(100), ChargeBackBillNum varchar(100), ChargeBackBillCode varchar(100), ChargeBackBillType varchar(10),
   CustomerTaxCode varchar(100), CustomerAddressPhone nvarchar(1000), CustomerBankAccount nvarchar(1000),
-  IsHandIn int, HandInDate datetime, HandInUserID bigint, VoucherNum varchar(200), PrecinctIDAccountBook varchar(500), SpecialRemark nvarchar(100), IsHang int);
+  IsHandIn int, HandInDate datetime, HandInUserID bigint, VoucherNum varchar(200), PrecinctIDAccountBook varchar(500), SpecialRemark nvarchar(100), IsHang int, DrawID bigint);
 CREATE TABLE Bill_BillUsedDetail (ID bigint IDENTITY(1,1), BillUsedID bigint, Content nvarchar(1000), Amount varchar(100), Price varchar(100),
   BillFund decimal(18,2), HouseID bigint);
 CREATE TABLE Bill_BillDetailBusiness (ID bigint IDENTITY(1,1), BillDetailID bigint, TableName varchar(100), BusinessID bigint);
@@ -334,7 +335,7 @@ CREATE TABLE Wygl_Charge_ChargeDeposit (ID bigint IDENTITY(1,1), CustomerID bigi
 CREATE TABLE Wygl_Charge_SubOrders (OrderNo varchar(200), DBID int);
 CREATE TABLE Card_CustomerCardDetail (ID bigint IDENTITY(1,1), IsClosing int, IsDayClosing int, IsCanceled int, SubjectCode varchar(20), SquareTypeID varchar(50));
 CREATE TABLE Wygl_Charge_PreShouldPayment (ID bigint IDENTITY(1,1), CustomerID bigint, HouseID bigint, ChargeItemID int, CalcStartDate varchar(20),
-  CalcEndDate varchar(20), ShouldPaid decimal(18,2), PaidChargeSum decimal(18,2), IsPaid int, IsUse int, ChargeSource varchar(50), Remark nvarchar(1000),
+  CalcEndDate varchar(20), ShouldPaid decimal(18,2), PaidChargeSum decimal(18,2), IsPaid int, IsUse int DEFAULT 1, ChargeSource varchar(50), Remark nvarchar(1000),
   UserID bigint, PrecinctID bigint, UpdateTime datetime, PaidDate datetime);
 CREATE TABLE Wygl_Charge_PreShouldPayOpLog (ID bigint IDENTITY(1,1), HouseID bigint, Summary nvarchar(1000), UserID bigint, CreateTime datetime,
   PreShouldPayID bigint);
@@ -353,6 +354,7 @@ CREATE TABLE Wygl_BPM_ShouldChargeModifyInfoDetail (TaskID INT, ChargeDetailID b
 CREATE TABLE Wygl_BPM_ShouldChargeDelayDiscount (TaskID INT, Number nvarchar(50), IsCanceled int, IsSubmitCheck int);
 CREATE TABLE Wygl_BPM_ShouldChargeDelayDiscountInfoDetail (TaskID INT, ChargeDetailID bigint);
 CREATE TABLE Wygl_Charge_ChargeRemittingBankDetail (ID bigint IDENTITY(1,1), RemittingID bigint, ChargeDetailID bigint);
+CREATE TABLE Bill_BillDraw (ID bigint IDENTITY(1,1), PrecinctID bigint);
 CREATE TABLE System_MobileMsg (ID bigint IDENTITY(1,1), Title nvarchar(200), Content nvarchar(4000), PushDate datetime, UserID bigint, IsRead int);
 CREATE TABLE Bill_BillOperatorLog (ID bigint IDENTITY(1,1), BillNum varchar(100), BillType varchar(10), BillCode varchar(100), OpUserID bigint, OpDetail nvarchar(200),
   OpDate datetime);

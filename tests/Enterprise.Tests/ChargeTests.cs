@@ -420,6 +420,11 @@ namespace Enterprise.Tests
             return s;
         }
 
+        static long NewCustomer(string name)
+        {
+            return Insert("insert into Wygl_Tenement_CustomerInfo (CustomerName) values (@N)", "@N", name);
+        }
+
         static long Charge(Seeded s, decimal sum, string start)
         {
             DateTime begin = DateTime.Parse(start);
@@ -518,7 +523,7 @@ namespace Enterprise.Tests
             long a = Charge(s, 150m, "2026-05-01");
             var dao = new ChargeDao();
             int code;
-            string contract = dao.QueryUnPaidChargeByCustomer(0, s.Customer.ToString(), 0, "1", out code).Rows[0]["ContractNo"].ToString();
+            string contract = dao.QueryUnPaidChargeByCustomer(0, s.Customer.ToString(), 0, "1", out code).Rows.Cast<DataRow>().Single(r => PublicFuction.CNullToInt64(r["ID"]) == a)["ContractNo"].ToString();
             string order = "CT-O9-" + a;
             Assert.True(dao.AddOrder("acc", order, "", contract, "物业费", "CT-9", 150m, 1, 0).Code > 0);
             Assert.True(dao.AddOrder("acc", order, "", contract, "物业费", "CT-9", 150m, 1, 0).Code < 0);
@@ -750,24 +755,25 @@ namespace Enterprise.Tests
         public void PrePaymentTransferIsReversedOnBothSides()
         {
             var s = Seed("CT-24");
+            long other = NewCustomer("CT-24B");
             const string pre = "insert into Wygl_Charge_PrePayment (CustomerID,HouseID,ChargeItemID,Balance) values (@C,@H,@I,@B)";
             Exec(pre, "@C", s.Customer, "@H", s.House, "@I", s.Item, "@B", 70);
-            Exec(pre, "@C", s.Customer + 1, "@H", s.House, "@I", s.Item, "@B", 30);
+            Exec(pre, "@C", other, "@H", s.House, "@I", s.Item, "@B", 30);
             const string entry = "insert into Wygl_Charge_PrePaymentDetail (CustomerID,HouseID,ChargeItemID,SubjectCode,OccurBalance,IsEnterAccount,IsCanceled,TransID) values (@C,@H,@I,@S,@B,1,0,@T)";
             Insert(entry, "@C", s.Customer, "@H", s.House, "@I", s.Item, "@S", "301001", "@B", 100, "@T", 0);
             long outRow = Insert(entry, "@C", s.Customer, "@H", s.House, "@I", s.Item, "@S", "301007", "@B", -30, "@T", 9000 + s.House);
-            long inRow = Insert(entry, "@C", s.Customer + 1, "@H", s.House, "@I", s.Item, "@S", "301006", "@B", 30, "@T", 9000 + s.House);
-            Exec("insert into Wygl_Charge_PrePaymentDetail (CustomerID,HouseID,ChargeItemID,SubjectCode,OccurBalance,IsEnterAccount,IsCanceled) values (@C,@H,@I,'301002',-30,1,0)", "@C", s.Customer + 1, "@H", s.House, "@I", s.Item);
-            Exec("update Wygl_Charge_PrePayment set Balance=0 where CustomerID=@C and HouseID=@H", "@C", s.Customer + 1, "@H", s.House);
+            long inRow = Insert(entry, "@C", other, "@H", s.House, "@I", s.Item, "@S", "301006", "@B", 30, "@T", 9000 + s.House);
+            Exec("insert into Wygl_Charge_PrePaymentDetail (CustomerID,HouseID,ChargeItemID,SubjectCode,OccurBalance,IsEnterAccount,IsCanceled) values (@C,@H,@I,'301002',-30,1,0)", "@C", other, "@H", s.House, "@I", s.Item);
+            Exec("update Wygl_Charge_PrePayment set Balance=0 where CustomerID=@C and HouseID=@H", "@C", other, "@H", s.House);
             var single = new ChargePrePaymentSingle(s.Customer.ToString());
             Assert.Equal("冲销此笔流水将导致预收款余额为负！", Assert.ThrowsAny<Exception>(() => single.Cancel(outRow.ToString(), "1", "1")).Message);
 
-            Exec("update Wygl_Charge_PrePaymentDetail set IsCanceled=1 where CustomerID=@C and HouseID=@H and SubjectCode='301002'", "@C", s.Customer + 1, "@H", s.House);
-            Exec("update Wygl_Charge_PrePayment set Balance=30 where CustomerID=@C and HouseID=@H", "@C", s.Customer + 1, "@H", s.House);
+            Exec("update Wygl_Charge_PrePaymentDetail set IsCanceled=1 where CustomerID=@C and HouseID=@H and SubjectCode='301002'", "@C", other, "@H", s.House);
+            Exec("update Wygl_Charge_PrePayment set Balance=30 where CustomerID=@C and HouseID=@H", "@C", other, "@H", s.House);
             single.Cancel(outRow.ToString(), "1", "1");
             Assert.Equal(2, Rows("select ID from Wygl_Charge_PrePaymentDetail where IsCanceled=1 and ID in (" + outRow + "," + inRow + ")").Rows.Count);
             Assert.Equal(100m, PublicFuction.CNullToDec(Rows("select Balance from Wygl_Charge_PrePayment where CustomerID=" + s.Customer + " and HouseID=" + s.House).Rows[0][0]));
-            Assert.Equal(0m, PublicFuction.CNullToDec(Rows("select Balance from Wygl_Charge_PrePayment where CustomerID=" + (s.Customer + 1) + " and HouseID=" + s.House).Rows[0][0]));
+            Assert.Equal(0m, PublicFuction.CNullToDec(Rows("select Balance from Wygl_Charge_PrePayment where CustomerID=" + other + " and HouseID=" + s.House).Rows[0][0]));
         }
 
         // CH-26: a change of owner inside a receivable's period splits it: the old owner keeps the days before the transfer, the new owner
@@ -777,7 +783,7 @@ namespace Enterprise.Tests
         {
             var s = Seed("CT-26");
             long detail = Charge(s, 300m, "2026-06-01");
-            long newOwner = s.Customer + 100000;
+            long newOwner = NewCustomer("CT-26B");
             Assert.True(new CustomerChargeTransfer().DoCustomerChargeTransfer(s.House.ToString(), s.Customer.ToString(), newOwner.ToString(), "2026-06-11#0&0&" + detail, 0));
             DataRow old = Detail(detail);
             Assert.Equal(100m, PublicFuction.CNullToDec(old["ChargeSum"]));
@@ -799,9 +805,10 @@ namespace Enterprise.Tests
             var transfer = new CustomerChargeTransfer();
             Assert.Equal(7.5m, transfer.CalcOldCustomerCharge(s.House.ToString(), s.Customer.ToString(), new DateTime(2026, 6, 1), new DateTime(2026, 8, 31), s.Standard.ToString()));
             long detail = Charge(s, 90m, "2026-06-01");
-            Assert.True(transfer.RentChargeTransfer(detail.ToString(), "1", "30", "30", (s.Customer + 7).ToString(), "2026-06-11", "2026-06-30", "60", "1").Code > 0);
+            long tenant = NewCustomer("CT-28B");
+            Assert.True(transfer.RentChargeTransfer(detail.ToString(), "1", "30", "30", tenant.ToString(), "2026-06-11", "2026-06-30", "60", "1").Code > 0);
             Assert.Equal(30m, PublicFuction.CNullToDec(Detail(detail)["ChargeSum"]));
-            Assert.Equal(60m, PublicFuction.CNullToDec(Rows("select ChargeSum from Wygl_Charge_CustomerChargeDetail where CustomerID=" + (s.Customer + 7)).Rows[0][0]));
+            Assert.Equal(60m, PublicFuction.CNullToDec(Rows("select ChargeSum from Wygl_Charge_CustomerChargeDetail where CustomerID=" + tenant).Rows[0][0]));
         }
 
         static string StandardMeterXml(long house, string meterId, long charge, long charge2, long id = 0)
@@ -914,7 +921,7 @@ namespace Enterprise.Tests
             Assert.Equal(50m, PublicFuction.CNullToDec(Rows(string.Format(balance, s.Customer, s.House, s.Item)).Rows[0][0]));
             Assert.Equal("Wygl_Charge_PrePaymentDetail", Rows("select b.TableName from Bill_BillUsed u inner join Bill_BillUsedDetail d on d.BillUsedID=u.ID inner join Bill_BillDetailBusiness b on b.BillDetailID=d.ID where u.BillNum='" + receipt + "'").Rows[0][0]);
 
-            long other = s.Customer + 100000;
+            long other = NewCustomer("CT-22B");
             Assert.Equal("相同客户房产收费项目不需划转", Assert.ThrowsAny<Exception>(() => pre.SaveData(s.Customer.ToString(), s.House.ToString(), s.Item.ToString(), s.Customer + "￡" + s.House + "￡" + s.Item + "￡10", "1")).Message);
             pre.SaveData(s.Customer.ToString(), s.House.ToString(), s.Item.ToString(), other + "￡" + s.House + "￡" + s.Item + "￡10", "1");
             Assert.Equal(40m, PublicFuction.CNullToDec(Rows(string.Format(balance, s.Customer, s.House, s.Item)).Rows[0][0]));
@@ -923,6 +930,109 @@ namespace Enterprise.Tests
             DataRow inRow = Rows("select ID,TransID from Wygl_Charge_PrePaymentDetail where CustomerID=" + other + " and SubjectCode='301006'").Rows[0];
             Assert.Equal(inRow["ID"].ToString(), outRow["TransID"].ToString());
             Assert.Equal(outRow["ID"].ToString(), inRow["TransID"].ToString());
+        }
+
+        // CH-14: a meter reading counts as billed when a receivable of its meter ends on its reading date.
+        [Fact]
+        public void MeterReadingIsCheckedForItsBill()
+        {
+            var s = Seed("CT-14");
+            long billed = Charge(s, 30m, "2026-05-01");
+            Exec("update Wygl_Charge_CustomerChargeDetail set MeterID=@M where ID=@D", "@M", 140000 + s.House, "@D", billed);
+            const string reading = "insert into Wygl_Charge_HouseMeterDegrees (HouseID,MeterID,OtherSystemDegreeID,CurrentReadDate) values (@H,@M,@O,@D)";
+            Exec(reading, "@H", s.House, "@M", 140000 + s.House, "@O", "CT-OD1-" + s.House, "@D", new DateTime(2026, 5, 31));
+            Exec(reading, "@H", s.House, "@M", 140000 + s.House, "@O", "CT-OD2-" + s.House, "@D", new DateTime(2026, 6, 30));
+            DataTable items = new DataTable();
+            items.Columns.Add("MainDataCode");
+            items.Columns.Add("MeterDegreeID");
+            items.Rows.Add("", "CT-OD1-" + s.House);
+            items.Rows.Add("", "CT-OD2-" + s.House);
+            string error;
+            DataTable dt = new ChargeDao().CheckMeterCharge(items, 0, out error);
+            Assert.Equal(new[] { 1, 0 }, dt.Rows.Cast<DataRow>().Select(r => PublicFuction.CNullToInt(r["IsCreateBill"])).ToArray());
+        }
+
+        // CH-21: the customers of a house (owners and tenants, current or past) and the one to charge by default (the current tenant).
+        [Fact]
+        public void CustomersOfAHouseAndTheDefaultOne()
+        {
+            var s = Seed("CT-21");
+            long tenant = Insert("insert into Wygl_Tenement_CustomerInfo (CustomerName) values ('CT-21租户')");
+            Exec("insert into Wygl_Tenement_Sales (CustomerID,HouseID,TenementStatus) values (@C,@H,'1')", "@C", s.Customer, "@H", s.House);
+            Exec("insert into Wygl_Tenement_RentMaster (RentCustomerID,HouseID,IsCeased) values (@C,@H,'1')", "@C", tenant, "@H", s.House);
+            var pre = new ChargePrePaymentSingle();
+            DataTable all = pre.GetCustomerByHouse(s.House.ToString());
+            Assert.Equal(new[] { "CT-21客户", "CT-21租户" }, all.Rows.Cast<DataRow>().Select(r => r["CustomerName"].ToString()).OrderBy(n => n).ToArray());
+            DataRow first = (DataRow)Assert.Single(pre.GetDefaultCustomerByHouse(s.House.ToString()).Rows);
+            Assert.Equal(tenant, PublicFuction.CNullToInt64(first["CustomerID"]));
+            Assert.Equal("租户", first["CustomerType"]);
+        }
+
+        // CH-29..31: meters generated for houses from a template (house-resource-W), each with its house standard and, for a second
+        // standard, a sub-meter with its own; a meter moved to another house takes its sub-meter and standards along.
+        [Fact]
+        public void MetersAreGeneratedForHousesWithTheirStandards()
+        {
+            var s = Seed("CT-29");
+            long std2 = Insert("insert into Wygl_Charge_ChargeStandard (ChargeItemID,ChargeName,Price) values (@I,'CT-29公摊',1)", "@I", s.Item);
+            long second = Insert("insert into CRM_HouseInfo (HouseName,ResID,IsDelete) values ('CT-29B','B29',0)");
+            Exec("update CRM_HouseInfo set ResID='A29' where ID=" + s.House);
+            string xml = "<Root><Item><MeterID>{房间编号}-W</MeterID><MeterTypeID CID=\"7\">7</MeterTypeID><ChargeID CID=\"" + s.Standard + "\">" + s.Standard + "</ChargeID>"
+                + "<ChargeID2>" + std2 + "</ChargeID2><ChargeID3>0</ChargeID3><InstallDate>2026-01-01</InstallDate><Specification>DN20</Specification><Position>厨房</Position>"
+                + "<Dynameter>1</Dynameter><BaseDegree>0</BaseDegree><MaxDegree>99999</MaxDegree><MeterKindID>1</MeterKindID><IsUsing>1</IsUsing><Remark></Remark></Item></Root>";
+            var meter = new WyglClass.Charge.HouseMeter();
+            Assert.Equal(2, meter.add(s.House + "," + second, xml, 0));
+            DataRow main = Rows("select ID,ChargeID,ChargeID2,SubMeterID1 from Wygl_Charge_HouseMeter where MeterID='" + s.House + "-A29-W'").Rows[0];
+            long id = PublicFuction.CNullToInt64(main["ID"]);
+            Assert.Equal(std2, PublicFuction.CNullToInt64(main["ChargeID2"]));
+            Assert.Equal(s.Standard, PublicFuction.CNullToInt64(Rows("select ChargeID from Wygl_Charge_HouseChargeStandard where MeterID=" + id).Rows[0][0]));
+            Assert.Equal(std2, PublicFuction.CNullToInt64(Rows("select ChargeID from Wygl_Charge_HouseChargeStandard where MeterID=" + main["SubMeterID1"]).Rows[0][0]));
+            Assert.Single(Rows("select ID from Wygl_Charge_HouseMeter where MeterID='" + second + "-B29-W'").Rows);
+
+            long third = Insert("insert into CRM_HouseInfo (HouseName,ResID,IsDelete) values ('CT-29C','C29',0)");
+            Assert.Equal(100, meter.UpdatePaidCustomerAndHouseIDOfMeter(id.ToString(), third.ToString()));
+            Assert.Equal(third, PublicFuction.CNullToInt64(Rows("select HouseID from Wygl_Charge_HouseMeter where ID=" + main["SubMeterID1"]).Rows[0][0]));
+            Assert.Equal(2, Rows("select ID from Wygl_Charge_HouseChargeStandard where HouseID=" + third).Rows.Count);
+        }
+
+        // CH-42: a pre-receivable added for a house's item, paid in part by the latest prepayment entry (linked), the payment taken back;
+        // each change is logged.
+        [Fact]
+        public void PreReceivableIsAddedPaidAndTakenBack()
+        {
+            var s = Seed("CT-42");
+            var ps = new PreShouldPayment();
+            Assert.True(ps.AddOrEdit(0, s.Customer, s.House, (int)s.Item, "2026-07-01", "2026-07-31", 100m, "新增") > 0);
+            long id = PublicFuction.CNullToInt64(Rows("select ID from Wygl_Charge_PreShouldPayment where HouseID=" + s.House).Rows[0][0]);
+            long entry = Insert("insert into Wygl_Charge_PrePaymentDetail (CustomerID,HouseID,ChargeItemID,SubjectCode,OccurBalance,OperatorDate,IsEnterAccount,IsCanceled) values (@C,@H,@I,'301001',40,'2026-07-02',1,0)", "@C", s.Customer, "@H", s.House, "@I", s.Item);
+            Assert.True(ps.UpdateActualPaid(id, s.Customer, 40m) > 0);
+            DataRow row = Rows("select PaidChargeSum,IsPaid from Wygl_Charge_PreShouldPayment where ID=" + id).Rows[0];
+            Assert.Equal(40m, PublicFuction.CNullToDec(row["PaidChargeSum"]));
+            Assert.Equal("1", row["IsPaid"].ToString());
+            Assert.Equal(id.ToString(), Rows("select PreShouldPayID from Wygl_Charge_PrePaymentToPreShouldPay where PrePaymentID=" + entry).Rows[0][0].ToString());
+            Assert.True(ps.UpdateActualPaidBack(entry) > 0);
+            Assert.Equal(0m, PublicFuction.CNullToDec(Rows("select PaidChargeSum from Wygl_Charge_PreShouldPayment where ID=" + id).Rows[0][0]));
+            Assert.Empty(Rows("select PreShouldPayID from Wygl_Charge_PrePaymentToPreShouldPay where PrePaymentID=" + entry).Rows);
+            Assert.Equal(2, Rows("select ID from Wygl_Charge_PreShouldPayOpLog where PreShouldPayID=" + id).Rows.Count);
+        }
+
+        // CH-43: a maintenance record of a plan links today's uploads of the user to its file and returns its ID; the review marks it
+        // rechecked; a plan item's completion is kept.
+        [Fact]
+        public void MaintenanceRecordUpdatesItsPlan()
+        {
+            long plan = Insert("insert into Wygl_Equip_MaintainPlan (EquipID,EquipStatus,FinishStatus,Status) values (1,0,0,0)");
+            long upload = Insert("insert into System_File (FileID,FileName,CreateUserID,DateTime) values (0,'CT-43.jpg',1,@D)", "@D", DateTime.Now);
+            var m = new WyglClass.Equip.Maintenance();
+            string id = m.add(plan.ToString(), "检查正常", "2026-06-01", "1", "tester", "更换轴承", "", "", "", "", "", "", "2", "", "", "", "", "4300", "B43-" + plan, "2", "备注", "1", "");
+            Assert.Equal(PublicFuction.CNullToInt64(Rows("select max(ID) from Wygl_Equip_Maintenance where PlanID=" + plan).Rows[0][0]).ToString(), id);
+            Assert.Equal("4300", Rows("select FileID from System_File where ID=" + upload).Rows[0][0].ToString());
+
+            Assert.Equal(100, m.update(id, plan.ToString(), "复核通过", "1", "2026-06-02", "0", "1"));
+            Assert.Equal("1", Rows("select ReCheckStatus from Wygl_Equip_Maintenance where ID=" + id).Rows[0][0].ToString());
+            long item = Insert("insert into Wygl_Equip_MaintainPlanItem (MaintainPlanID,ClassSchduleItemID) values (@P,0)", "@P", plan);
+            Assert.Equal(100, m.SaveItem(item.ToString(), "tester", "2026-06-01 10:00"));
+            Assert.Equal("tester", Rows("select ProjectCompletor from Wygl_Equip_MaintainPlanItem where ID=" + item).Rows[0][0]);
         }
 
         // CH-6: the check-file job resumes from the stored last check date.
