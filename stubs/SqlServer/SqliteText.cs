@@ -42,7 +42,8 @@ namespace Stubs.SqlServer
             this.frame = frame;
         }
 
-        public static string Quote(string name) { return "\"" + name.Replace("\"", "\"\"") + "\""; }
+        // [name], not "name": SQLite would take a "name" that names no column for a string.
+        public static string Quote(string name) { return "[" + name.Replace("]", "]]") + "]"; }
 
         public string Write(TSqlFragment fragment)
         {
@@ -51,10 +52,8 @@ namespace Stubs.SqlServer
             {
                 tokens = fragment.ScriptTokenStream;
                 starts = new Dictionary<int, List<TSqlFragment>>();
-                var collector = new Collector(starts);
-                TSqlFragment root = fragment;
-                root.Accept(collector);
             }
+            if (stack.Count == 0) fragment.Accept(new Collector(starts));
             var sb = new StringBuilder();
             Write(fragment, sb);
             return sb.ToString();
@@ -69,7 +68,7 @@ namespace Stubs.SqlServer
                 if (!Special(node) || node.FirstTokenIndex < 0) return;
                 List<TSqlFragment> list;
                 if (!starts.TryGetValue(node.FirstTokenIndex, out list)) starts[node.FirstTokenIndex] = list = new List<TSqlFragment>();
-                list.Add(node);
+                if (!list.Contains(node)) list.Add(node);
             }
         }
 
@@ -333,7 +332,7 @@ namespace Stubs.SqlServer
             string tag = element != null && element.ColumnName != null ? element.ColumnName.Value ?? element.ColumnName.Identifier.Value : null;
             string value = "(" + Write(element != null ? element.Expression : (TSqlFragment)spec.SelectElements[0]) + ")";
             if (tag != null && tag != "text()" && tag.Length > 0) value = "'<" + tag + ">' || " + value + " || '</" + tag + ">'";
-            var sb = new StringBuilder("(SELECT group_concat(\"~v\", '') FROM (SELECT ").Append(value).Append(" AS \"~v\"");
+            var sb = new StringBuilder("(SELECT group_concat([~v], '') FROM (SELECT ").Append(value).Append(" AS [~v]");
             if (spec.FromClause != null) sb.Append(" ").Append(Write(spec.FromClause));
             if (spec.WhereClause != null) sb.Append(" ").Append(Write(spec.WhereClause));
             if (spec.GroupByClause != null) sb.Append(" ").Append(Write(spec.GroupByClause));
@@ -371,11 +370,11 @@ namespace Stubs.SqlServer
             var sets = u.SetClauses.Cast<AssignmentSetClause>().Where(s => s.Column != null).ToList();
             string rowid = Quote(Name(source)) + ".rowid";
             var sb = new StringBuilder("UPDATE ").Append(table).Append(" SET ");
-            sb.Append(string.Join(", ", sets.Select((s, k) => Quote(s.Column.MultiPartIdentifier.Identifiers.Last().Value) + " = \"~s\".\"~" + k + "\"")));
-            sb.Append(" FROM (SELECT ").Append(rowid).Append(" AS \"~rowid\"");
-            for (int k = 0; k < sets.Count; k++) sb.Append(", ").Append(Value(sets[k])).Append(" AS \"~" + k + "\"");
+            sb.Append(string.Join(", ", sets.Select((s, k) => Quote(s.Column.MultiPartIdentifier.Identifiers.Last().Value) + " = [~s].[~" + k + "]")));
+            sb.Append(" FROM (SELECT ").Append(rowid).Append(" AS [~rowid]");
+            for (int k = 0; k < sets.Count; k++) sb.Append(", ").Append(Value(sets[k])).Append(" AS [~" + k + "]");
             sb.Append(" ").Append(Write(u.FromClause)).Append(u.WhereClause == null ? "" : " " + Write(u.WhereClause));
-            return sb.Append(") AS \"~s\" WHERE ").Append(table).Append(".rowid = \"~s\".\"~rowid\"").ToString();
+            return sb.Append(") AS [~s] WHERE ").Append(table).Append(".rowid = [~s].[~rowid]").ToString();
         }
 
         /// <summary>The SELECT of an UPDATE's variable assignments (SET @v = expr, @v = col = expr), over the rows it updates; null when it has none.</summary>

@@ -363,8 +363,11 @@ namespace Stubs.SqlServer
             finally { DropScratch(text); }
         }
 
+        static readonly bool Trace = Environment.GetEnvironmentVariable("SQLSERVER_STANDIN_TRACE") == "1";
+
         SqliteCommand Command(string sql, SqliteText text, Frame frame)
         {
+            if (Trace) Console.Error.WriteLine("SQLite: " + sql);
             var cmd = new SqliteCommand(sql, db);
             foreach (string name in text.Variables)
             {
@@ -689,7 +692,7 @@ namespace Stubs.SqlServer
         void Identity(string quotedTable, int count)
         {
             if (count <= 0) return;
-            string table = quotedTable.Substring(1, quotedTable.Length - 2).Replace("\"\"", "\"");
+            string table = quotedTable.Substring(1, quotedTable.Length - 2).Replace("]]", "]");
             KeyValuePair<string, long> column;
             if (!tempIdentities.TryGetValue(table, out column) && !server.Identities.TryGetValue(table, out column)) return;
             using (var cmd = new SqliteCommand("SELECT " + SqliteText.Quote(column.Key) + " FROM " + quotedTable + " WHERE rowid = last_insert_rowid()", db))
