@@ -276,7 +276,7 @@ namespace Stubs.SqlServer
         {
             var c = e as ColumnReferenceExpression;
             if (c != null) return c.MultiPartIdentifier.Identifiers.Last().Value.ToLowerInvariant();
-            var s = e as StringLiteral;
+            var s = e as Literal;
             return s != null ? s.Value.ToLowerInvariant() : "day";
         }
 
@@ -361,8 +361,8 @@ namespace Stubs.SqlServer
         // UPDATE a SET ... FROM t a JOIN u ...: each row of the FROM gives the new values of the row of a that it names.
         string Update(UpdateSpecification u)
         {
-            string table = Target(u.Target);
             TableReference source = u.FromClause == null ? null : Find(u.FromClause.TableReferences, u.Target);
+            string table = Target(source ?? u.Target);
             if (u.FromClause == null)
                 return "UPDATE " + table + " SET " + string.Join(", ", u.SetClauses.Cast<AssignmentSetClause>().Where(s => s.Column != null).Select(s => Set(s, null))) + (u.WhereClause == null ? "" : " " + Write(u.WhereClause));
             if (source == null)
@@ -408,8 +408,8 @@ namespace Stubs.SqlServer
 
         string Delete(DeleteSpecification d)
         {
-            string table = Target(d.Target);
             TableReference source = d.FromClause == null ? null : Find(d.FromClause.TableReferences, d.Target);
+            string table = Target(source ?? d.Target);
             if (d.FromClause == null) return "DELETE FROM " + table + (d.WhereClause == null ? "" : " " + Write(d.WhereClause));
             string rowid = source != null ? Quote(Name(source)) + ".rowid" : table + ".rowid";
             string from = Write(d.FromClause);

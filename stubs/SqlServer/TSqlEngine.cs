@@ -39,6 +39,8 @@ namespace Stubs.SqlServer
         public readonly int Id = Interlocked.Increment(ref last);
         public readonly Dictionary<string, Variable> Variables = new Dictionary<string, Variable>();
         public readonly Dictionary<string, string> Tables = new Dictionary<string, string>();
+        /// <summary>The #temp tables that a procedure made: they go when it returns.</summary>
+        public readonly List<string> Temps = new List<string>();
 
         public bool Has(string key) { return Variables.ContainsKey(key) || Tables.ContainsKey(key); }
 
@@ -107,6 +109,8 @@ namespace Stubs.SqlServer
                     frame.Declare(p.Key, types.TryGetValue(p.Key.ToLowerInvariant(), out type) ? type : null, p.Value);
                 }
             bool ok = Run(() => Block(Parse(sql).Batches.SelectMany(b => b.Statements).ToList(), frame), reply, done);
+            frame.Temps.Clear();
+            Release(frame);
             if (parameters != null)
                 foreach (string key in parameters.Keys.ToList()) parameters[key] = frame.Variables[key.ToLowerInvariant()].Value;
             return ok;
@@ -564,6 +568,7 @@ namespace Stubs.SqlServer
                 {
                     string table = s.Into.BaseIdentifier.Value;
                     using (SqliteCommand cmd = Command("CREATE " + (table.StartsWith("#") ? "TEMP " : "") + "TABLE " + SqliteText.Quote(table) + " AS " + sql, text, frame)) cmd.ExecuteNonQuery();
+                    if (table.StartsWith("#")) frame.Temps.Add(table);
                     using (var cmd = new SqliteCommand("SELECT count(*) FROM " + SqliteText.Quote(table), db)) rowCount = Convert.ToInt32(cmd.ExecuteScalar());
                     Done(0xC1, rowCount);
                     return;
@@ -703,6 +708,7 @@ namespace Stubs.SqlServer
         {
             string table = s.SchemaObjectName.BaseIdentifier.Value;
             CreateTable(table, s.Definition, table.StartsWith("#"), frame);
+            if (table.StartsWith("#")) frame.Temps.Add(table);
         }
 
         void DeclareTable(DeclareTableVariableBody body, Frame frame)
@@ -881,7 +887,7 @@ namespace Stubs.SqlServer
 
         void Release(Frame frame)
         {
-            foreach (string table in frame.Tables.Values)
+            foreach (string table in frame.Tables.Values.Concat(frame.Temps))
             {
                 tempIdentities.Remove(table);
                 Exec("DROP TABLE IF EXISTS " + SqliteText.Quote(table));
