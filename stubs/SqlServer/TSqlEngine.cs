@@ -84,7 +84,8 @@ namespace Stubs.SqlServer
         TdsWriter reply;
         int done, error, rowCount;
         object identity = DBNull.Value;
-        bool noCount;
+        bool noCount, fmtOnly;
+        string bulkTable;
         List<List<object[]>> capture;
         SqlError pending;
 
@@ -263,10 +264,11 @@ namespace Stubs.SqlServer
             }
             if (s is LabelStatement || s is PrintStatement || s is UseStatement) return null;
             if (s is SetVariableStatement) { SetVariable((SetVariableStatement)s, frame); return null; }
-            if (s.GetType().Name.StartsWith("Set"))
+            if (s is SetOnOffStatement || s.GetType().Name.StartsWith("Set"))
             {
                 var set = s as PredicateSetStatement;
                 if (set != null && (set.Options & SetOptions.NoCount) != 0) noCount = set.IsOn;
+                if (set != null && (set.Options & SetOptions.FmtOnly) != 0) fmtOnly = set.IsOn;
                 return null;
             }
             var declare = s as DeclareVariableStatement;
@@ -286,6 +288,8 @@ namespace Stubs.SqlServer
             if (raise != null) { RaiseError(raise, frame); return null; }
             var thrown = s as ThrowStatement;
             if (thrown != null) throw new SqlError(thrown.ErrorNumber == null ? 50000 : Convert.ToInt32(Evaluate(thrown.ErrorNumber, frame)), thrown.Message == null ? "" : Convert.ToString(Evaluate(thrown.Message, frame), Invariant), true);
+            var bulk = s as InsertBulkStatement;
+            if (bulk != null) { bulkTable = bulk.To.BaseIdentifier.Value; return null; }
             var exec = s as ExecuteStatement;
             if (exec != null) { Execute(exec.ExecuteSpecification, frame); return null; }
             var select = s as SelectStatement;
@@ -606,7 +610,7 @@ namespace Stubs.SqlServer
                         if (declared[i] == null) declared[i] = r.GetDataTypeName(i);
                     }
                     var rows = new List<object[]>();
-                    while (r.Read())
+                    while (!fmtOnly && r.Read())
                     {
                         var row = new object[names.Length];
                         for (int i = 0; i < row.Length; i++) row[i] = Value(r, i);
@@ -841,9 +845,52 @@ namespace Stubs.SqlServer
             if (spec.Variable != null) Assign(frame, spec.Variable.Name.ToLowerInvariant(), status);
         }
 
-        /// <summary>Runs a procedure of db/: its return status; output arguments get their new values.</summary>
+        /// <summary>The rows of a BULK LOAD request (SqlBulkCopy), into the table of the INSERT BULK before it.</summary>
+        public void Bulk(TdsReader request, TdsWriter reply)
+        {
+            var names = new List<string>();
+            List<object[]> rows = request.BulkRows(names);
+            string sql = "INSERT INTO " + SqliteText.Quote(bulkTable) + " (" + string.Join(", ", names.Select(SqliteText.Quote)) + ") VALUES (" + string.Join(", ", names.Select((n, k) => "@p" + k)) + ")";
+            try
+            {
+                foreach (object[] row in rows)
+                    using (var cmd = new SqliteCommand(sql, db))
+                    {
+                        for (int k = 0; k < row.Length; k++) cmd.Parameters.Add(new SqliteParameter("@p" + k, ToSqlite(row[k])));
+                        cmd.ExecuteNonQuery();
+                    }
+                reply.Done(0xFD, 0x10, 0, rows.Count);
+            }
+            catch (SqliteException e)
+            {
+                reply.Error(SqlDialect.Number(SqlDialect.Message(e)), 16, SqlDialect.Message(e), null);
+                reply.Done(0xFD, 0x02, 0, 0);
+            }
+        }
+
+        /// <summary>Runs a procedure of db/: its return status; output arguments get their new values. sp_tablecollations_100 (which
+        /// SqlBulkCopy asks) gives the collation of each text column of a table.</summary>
         object Call(string name, List<Argument> arguments)
         {
+            if (name.EndsWith("sp_tablecollations_100", StringComparison.OrdinalIgnoreCase))
+            {
+                var rows = new List<object[]>();
+                using (var cmd = new SqliteCommand("SELECT cid + 1, name, type FROM pragma_table_info(@t)", db))
+                {
+                    cmd.Parameters.Add(new SqliteParameter("@t", Regex.Replace(Convert.ToString(arguments[0].Value, Invariant), @"^.*\.|[\[\]]", "")));
+                    using (SqliteDataReader r = cmd.ExecuteReader())
+                        while (r.Read())
+                        {
+                            bool text = Regex.IsMatch(r.GetString(2), "char|text", RegexOptions.IgnoreCase);
+                            rows.Add(new object[] { r.GetInt64(0), r.GetString(1), text ? TdsWriter.Collation : null, text ? "Chinese_PRC_CI_AS" : null });
+                        }
+                }
+                var results = new TdsWriter();
+                results.Results(new[] { "colid", "name", "tds_collation_100", "collation_name" }, new[] { "int", "nvarchar", "varbinary", "nvarchar" }, rows);
+                reply.Bytes(results.ToArray());
+                reply.Done(done, 0x10, 0xC1, rows.Count);
+                return 0L;
+            }
             ProcedureStatementBody procedure;
             if (!server.Procedures.TryGetValue(Regex.Replace(name, @"^.*\.|[\[\]]", ""), out procedure)) throw new SqlError(2812, "Could not find stored procedure '" + name + "'.", false);
             var frame = new Frame();

@@ -47,28 +47,60 @@ namespace Stubs.SqlServer
         {
             var p = new RpcParameter { Name = BVarChar(), Output = (U8() & 1) != 0 };
             int start = pos;
-            byte type = U8();
-            int size = 0, scale = 0;
-            Encoding encoding = Encoding.Unicode;
-            switch (type)
-            {
-                case 0x26: case 0x68: case 0x6D: case 0x6E: case 0x6F: case 0x24: size = U8(); break;
-                case 0x6A: case 0x6C: U8(); U8(); scale = U8(); break;
-                case 0x28: break;
-                case 0x29: case 0x2A: scale = U8(); break;
-                case 0xE7: case 0xEF: size = U16(); Bytes(5); break;
-                case 0xA7: case 0xAF: size = U16(); encoding = Collation(Bytes(5)); break;
-                case 0xA5: case 0xAD: size = U16(); encoding = null; break;
-                case 0x23: I32(); encoding = Collation(Bytes(5)); break;
-                case 0x63: I32(); Bytes(5); break;
-                case 0x22: I32(); encoding = null; break;
-                default: throw new NotSupportedException("The SQL Server stand-in does not read parameter type 0x" + type.ToString("X2") + ".");
-            }
+            TypeInfo t = Type();
             p.TypeInfo = Slice(start, pos);
             start = pos;
-            p.Value = Value(type, size, scale, encoding);
+            p.Value = Value(t.Type, t.Size, t.Scale, t.Encoding);
             p.RawValue = Slice(start, pos);
             return p;
+        }
+
+        class TypeInfo
+        {
+            public byte Type;
+            public int Size, Scale;
+            public Encoding Encoding = Encoding.Unicode;
+        }
+
+        TypeInfo Type()
+        {
+            var t = new TypeInfo { Type = U8() };
+            switch (t.Type)
+            {
+                case 0x26: case 0x68: case 0x6D: case 0x6E: case 0x6F: case 0x24: t.Size = U8(); break;
+                case 0x6A: case 0x6C: U8(); U8(); t.Scale = U8(); break;
+                case 0x28: break;
+                case 0x29: case 0x2A: t.Scale = U8(); break;
+                case 0xE7: case 0xEF: t.Size = U16(); Bytes(5); break;
+                case 0xA7: case 0xAF: t.Size = U16(); t.Encoding = Collation(Bytes(5)); break;
+                case 0xA5: case 0xAD: t.Size = U16(); t.Encoding = null; break;
+                case 0x23: I32(); t.Encoding = Collation(Bytes(5)); break;
+                case 0x63: I32(); Bytes(5); break;
+                case 0x22: I32(); t.Encoding = null; break;
+                default: throw new NotSupportedException("The SQL Server stand-in does not read parameter type 0x" + t.Type.ToString("X2") + ".");
+            }
+            return t;
+        }
+
+        /// <summary>A BULK LOAD request (SqlBulkCopy): its COLMETADATA gives the names, each ROW token a row.</summary>
+        public List<object[]> BulkRows(List<string> names)
+        {
+            U8();
+            var types = new List<TypeInfo>();
+            for (int i = U16(); i > 0; i--)
+            {
+                I32();
+                U16();
+                types.Add(Type());
+                names.Add(BVarChar());
+            }
+            var rows = new List<object[]>();
+            while (!End && Peek() == 0xD1)
+            {
+                U8();
+                rows.Add(types.ConvertAll(t => Value(t.Type, t.Size, t.Scale, t.Encoding)).ToArray());
+            }
+            return rows;
         }
 
         object Value(byte type, int size, int scale, Encoding encoding)

@@ -49,6 +49,7 @@ namespace Stubs.SqlServer
                         case 0x01: engine.Batch(TdsReader.AfterHeaders(message).Rest(), null, null, reply, 0xFD); break;
                         case 0x03: Rpc(TdsReader.AfterHeaders(message), reply); break;
                         case 0x0E: Transaction(TdsReader.AfterHeaders(message), reply); break;
+                        case 0x07: engine.Bulk(message[0] == 0x81 ? new TdsReader(message, 0) : TdsReader.AfterHeaders(message), reply); break;
                         case 0x06: reply.Done(0xFD, 0x20, 0, 0); break;
                         default: throw new NotSupportedException("The SQL Server stand-in does not serve TDS packet type " + type + ".");
                     }
