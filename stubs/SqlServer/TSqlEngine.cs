@@ -497,6 +497,7 @@ namespace Stubs.SqlServer
             if (v is DateTime) return (DateTime)v;
             if (v is long || v is double) return new DateTime(1900, 1, 1).AddDays(Convert.ToDouble(v));
             string s = Convert.ToString(v, Invariant).Trim();
+            if (s.Length == 0) return new DateTime(1900, 1, 1);
             DateTime d;
             if (DateTime.TryParseExact(s, DateFormats, Invariant, DateTimeStyles.AllowWhiteSpaces, out d)) return d;
             if (DateTime.TryParse(s, Invariant, DateTimeStyles.AllowWhiteSpaces, out d)) return d;
@@ -603,10 +604,13 @@ namespace Stubs.SqlServer
                 {
                     var names = new string[r.FieldCount];
                     var declared = new string[r.FieldCount];
+                    QuerySpecification first = First(s.QueryExpression);
                     for (int i = 0; i < names.Length; i++)
                     {
-                        names[i] = r.GetName(i);
-                        declared[i] = spec != null && spec.SelectElements.Count == names.Length ? SqliteText.ResultType(spec.SelectElements[i]) : null;
+                        var element = first != null && first.SelectElements.Count == names.Length ? first.SelectElements[i] as SelectScalarExpression : null;
+                        // An expression without a name has none, as SQL Server gives it.
+                        names[i] = element != null && element.ColumnName == null && !(element.Expression is ColumnReferenceExpression) ? "" : r.GetName(i);
+                        declared[i] = element != null ? SqliteText.ResultType(element) : null;
                         if (declared[i] == null) declared[i] = r.GetDataTypeName(i);
                     }
                     var rows = new List<object[]>();
@@ -625,6 +629,17 @@ namespace Stubs.SqlServer
                 }
             }
             finally { DropScratch(text); }
+        }
+
+        static QuerySpecification First(QueryExpression q)
+        {
+            while (!(q is QuerySpecification))
+            {
+                if (q is BinaryQueryExpression) q = ((BinaryQueryExpression)q).FirstQueryExpression;
+                else if (q is QueryParenthesisExpression) q = ((QueryParenthesisExpression)q).QueryExpression;
+                else return null;
+            }
+            return (QuerySpecification)q;
         }
 
         static object Value(SqliteDataReader r, int i)
@@ -750,6 +765,12 @@ namespace Stubs.SqlServer
             }
             string quoted = SqliteText.Quote(table);
             Exec("CREATE " + (temp ? "TEMP " : "") + "TABLE " + quoted + " (" + string.Join(", ", columns) + ")");
+            // A date written as other text ('2026-12-01', '2026/12/1 8:00') is kept as SQL Server keeps it: a date and time.
+            var dates = definition.ColumnDefinitions.Where(c => c.ComputedColumnExpression == null && Regex.IsMatch(SqliteText.TypeName(c.DataType), "^(small)?date(time2?)?$"))
+                .Select(c => SqliteText.Quote(c.ColumnIdentifier.Value) + " = tsql_convert('datetime', " + SqliteText.Quote(c.ColumnIdentifier.Value) + ")").ToList();
+            foreach (string when in dates.Count == 0 ? new string[0] : new[] { "INSERT", "UPDATE" })
+                Exec("CREATE " + (temp ? "TEMP " : "") + "TRIGGER " + SqliteText.Quote(table + "~" + when) + " AFTER " + when + " ON " + quoted + " FOR EACH ROW BEGIN UPDATE "
+                    + quoted + " SET " + string.Join(", ", dates) + " WHERE rowid = NEW.rowid; END");
             if (identityColumn == null) return;
             string id = SqliteText.Quote(identityColumn);
             Exec("CREATE " + (temp ? "TEMP " : "") + "TRIGGER " + SqliteText.Quote(table + "~identity") + " AFTER INSERT ON " + quoted + " FOR EACH ROW WHEN NEW." + id + " IS NULL BEGIN UPDATE "
