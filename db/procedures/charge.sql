@@ -752,8 +752,7 @@ CREATE PROCEDURE Charge_Calc_Administrator @HouseID bigint, @CustomerID varchar(
   @ShouldChargeDate varchar(10) = '', @CalcType tinyint = 1, @ChargeSource tinyint = 1, @IsCalc tinyint = 0, @ChargeID bigint, @UserID bigint = 0
 AS
 SELECT @HouseID HouseID, @ChargeID ChargeID, CONVERT(decimal(18,2), ISNULL(MAX(ISNULL(hs.Price, s.Price)), 0)
-  * ((YEAR(CONVERT(datetime, @CalcEndDate)) - YEAR(CONVERT(datetime, @CalcStartDate))) * 12 + MONTH(CONVERT(datetime, @CalcEndDate))
-    - MONTH(CONVERT(datetime, @CalcStartDate)) + 1)) ChargeSum
+  * (DATEDIFF(m, CONVERT(datetime, @CalcStartDate), CONVERT(datetime, @CalcEndDate)) + 1)) ChargeSum
 FROM Wygl_Charge_ChargeStandard s
 LEFT JOIN Wygl_Charge_HouseChargeStandard hs ON hs.ChargeID = s.ID AND hs.HouseID = @HouseID
 WHERE s.ID = @ChargeID

@@ -1016,8 +1016,8 @@ namespace Enterprise.Tests
             Assert.Equal(2, Rows("select ID from Wygl_Charge_PreShouldPayOpLog where PreShouldPayID=" + id).Rows.Count);
         }
 
-        // CH-43: a maintenance record of a plan links today's uploads of the user to its file and returns its ID; the review marks it
-        // rechecked; a plan item's completion is kept.
+        // CH-43: a maintenance record of a plan sets the plan's state (the equipment's condition, finished), links today's uploads of the
+        // user to its file and returns its ID; the review marks it rechecked; a plan item's completion is kept.
         [Fact]
         public void MaintenanceRecordUpdatesItsPlan()
         {
@@ -1026,6 +1026,8 @@ namespace Enterprise.Tests
             var m = new WyglClass.Equip.Maintenance();
             string id = m.add(plan.ToString(), "检查正常", "2026-06-01", "1", "tester", "更换轴承", "", "", "", "", "", "", "2", "", "", "", "", "4300", "B43-" + plan, "2", "备注", "1", "");
             Assert.Equal(PublicFuction.CNullToInt64(Rows("select max(ID) from Wygl_Equip_Maintenance where PlanID=" + plan).Rows[0][0]).ToString(), id);
+            DataRow p = Rows("select EquipStatus,FinishStatus,Status from Wygl_Equip_MaintainPlan where ID=" + plan).Rows[0];
+            Assert.Equal(new[] { "2", "1", "1" }, new[] { p["EquipStatus"].ToString(), p["FinishStatus"].ToString(), p["Status"].ToString() });
             Assert.Equal("4300", Rows("select FileID from System_File where ID=" + upload).Rows[0][0].ToString());
 
             Assert.Equal(100, m.update(id, plan.ToString(), "复核通过", "1", "2026-06-02", "0", "1"));
