@@ -164,7 +164,7 @@ CREATE TABLE CRM_RoomInfo (ID bigint IDENTITY(1,1) PRIMARY KEY, HouseID bigint, 
   OwnerType varchar(2), HelpInput varchar(50), RoomStatus char(10), ChargeArea decimal(18,4), FloorSpace decimal(18,4), HouseKind varchar(2),
   PrecinctID bigint, DoupBeginDate datetime, DoupEndDate datetime, ChargeAreaSecond decimal(18,4), RentStatus int, HouseStatus char(10),
   BuildingArea decimal(18,4), HousePrice decimal(18,4), GardenArea decimal(18,4), GardenPrice decimal(18,4), TotalSum decimal(18,4),
-  ApportionArea decimal(18,4), SalesArea decimal(18,4), PriceSchemeID bigint, BasementArea decimal(18,4), GiftArea decimal(18,4), StatsArea decimal(18,4));
+  ApportionArea decimal(18,4), SalesArea decimal(18,4), PriceSchemeID bigint, BasementArea decimal(18,4), GiftArea decimal(18,4), StatsArea decimal(18,4), IsDelete int);
 CREATE TABLE CRM_HouseInfo_Relation (ID bigint IDENTITY(1,1) PRIMARY KEY, MainHouseID bigint, SubHouseID bigint);
 CREATE TABLE CRM_OperatorHouse (ID bigint IDENTITY(1,1) PRIMARY KEY, OperatorCode varchar(20), HouseID bigint, AncestorID varchar(500));
 CREATE TABLE CRM_CustomerRelationSet (ID bigint IDENTITY(1,1) PRIMARY KEY, RelationName nvarchar(50));
@@ -273,20 +273,20 @@ CREATE TABLE Wygl_Charge_ChargePayment (ID bigint IDENTITY(1,1), VoucherBatchGui
   DisCount decimal(18,2), TaxRate decimal(18,2), TaxAmount decimal(18,2), NotTaxAmount decimal(18,2), RealDoDate datetime, BillNo varchar(100), IsDayClosing int,
   IsClosing int, IsCanceled int, IsEnterAccount int, IsBillInput int, DzID bigint, IsCheck int,
   RefPaymentID bigint, ChargeID bigint, BankBillNo varchar(100), TransNo varchar(255), OrderNo varchar(100), PayChannel int, PayBankName nvarchar(1000), PayPosNo varchar(1000),
-  DelayPaid decimal(18,2), OperatorDate datetime, Remark nvarchar(1000));
+  DelayPaid decimal(18,2), OperatorDate datetime, Remark nvarchar(1000), CheckDate datetime, CheckUserID bigint);
 CREATE TABLE Wygl_Charge_PrePaymentDetail (ID bigint IDENTITY(1,1), VoucherBatchGuid varchar(50), HouseID bigint, ChargeItemID bigint, SquareTypeID varchar(50),
   CustomerID bigint, UserID bigint, SubjectCode varchar(50), PayBankNo varchar(100), OccurBalance decimal(18,2), TaxRate decimal(18,2),
   TaxAmount decimal(18,2), NotTaxAmount decimal(18,2), OperatorDate datetime, BillNo varchar(100), IsDayClosing int, VoucherBatchID bigint,
   IsClosing int, IsCanceled int, BeforeBalance decimal(18,2), AfterBalance decimal(18,2), IsEnterAccount int, PrecinctID bigint, ChargePaymentID bigint,
   CalcStartDate datetime, CalcEndDate datetime, BillCode varchar(100), BillNum varchar(100), BillType varchar(10), CW_Code varchar(50), CW_CompanyCode varchar(50),
-  DailyClosingDay varchar(10), DepositDetailID bigint, IsDevelopers int, PayBankName nvarchar(1000), Remark nvarchar(1000), TransID bigint, RefDetailID bigint);
+  DailyClosingDay varchar(10), DepositDetailID bigint, IsDevelopers int, PayBankName nvarchar(1000), Remark nvarchar(1000), TransID bigint, RefDetailID bigint, IsCheck int, CheckDate datetime, CheckUserID bigint);
 CREATE TABLE Wygl_Charge_ChargeDepositDetail (ID bigint IDENTITY(1,1), VoucherBatchGuid varchar(50), HouseID bigint, ChargeID varchar(50), SquareTypeID varchar(50),
   CustomerID bigint, UserID bigint, SubjectCode varchar(50), PayBankNo varchar(100), OccurBalance decimal(18,2), OperatorDate datetime, BillNum varchar(100),
   IsDayClosing int, VoucherBatchID bigint,
   IsClosing int, IsCanceled int,
   MainID bigint, BeforeBalance decimal(18,2), AfterBalance decimal(18,2), BillType varchar(10), BillCode varchar(100), Remark nvarchar(1000),
   Remark2 nvarchar(1000), IsCheck int, CheckDate datetime, LinkID bigint, IsBeginDeposit int, ChargeType int, DepartmentID varchar(20), IsEnterAccount int, RefDetailID bigint, CW_Code varchar(50), CW_CompanyCode varchar(50), CW_CompanyName nvarchar(200), CW_Name nvarchar(200), DailyClosingDay varchar(10),
-  euDepartmentID varchar(50), euTitle nvarchar(200), IsCharge int, PayBankName nvarchar(1000), PurveyCompanyID bigint);
+  euDepartmentID varchar(50), euTitle nvarchar(200), IsCharge int, PayBankName nvarchar(1000), PurveyCompanyID bigint, CheckUserID bigint, PrecinctID bigint);
 CREATE TABLE Wygl_Charge_SysSubject (SubjectCode varchar(50), SubjectName nvarchar(200));
 CREATE TABLE Wygl_Charge_UfinterfaceForPrecinct (PrecinctID bigint, AttributeKey varchar(50), AttributeValue nvarchar(200));
 
@@ -303,7 +303,7 @@ CREATE TABLE Wygl_Charge_PrePayment (ID bigint IDENTITY(1,1), CustomerID bigint,
   IsDevelopers int, AddSum decimal(18,2), FrozenHangSum decimal(18,2), SubtractSum decimal(18,2));
 CREATE TABLE Wygl_Charge_AlipayRelation (ID bigint IDENTITY(1,1), AlipayID bigint, ChargePaymentID bigint, ChargeDetailID bigint, PrecinctID bigint, ShouldChargeDate varchar(20), ChargeID bigint);
 CREATE TABLE Wygl_Charge_ChargeItem (ID bigint IDENTITY(1,1), ChargeItemName nvarchar(100), ChargeItemTypeID varchar(10), GoodsTaxNo varchar(50),
-  GoodsTaxName nvarchar(100), PriceUnit nvarchar(20), TaxRate decimal(18,4));
+  GoodsTaxName nvarchar(100), PriceUnit nvarchar(20), TaxRate decimal(18,4), IsBigOwner int);
 CREATE TABLE Wygl_Charge_ChargeStandard (ID bigint IDENTITY(1,1), ChargeItemID bigint, ChargeName nvarchar(100), Price decimal(18,4));
 CREATE TABLE Wygl_Charge_HouseChargeStandard (ID bigint IDENTITY(1,1), HouseID bigint, ChargeID bigint, MeterID bigint, BeginDate datetime, EndDate datetime,
   Remark nvarchar(500), Price decimal(18,4));
@@ -333,7 +333,7 @@ CREATE TABLE Bill_BillDetailBusiness (ID bigint IDENTITY(1,1), BillDetailID bigi
 CREATE TABLE Wygl_Charge_ChargeDeposit (ID bigint IDENTITY(1,1), CustomerID bigint, ChargeID bigint, ChargeType int, Balance decimal(18,2), AddDate datetime, AddSum decimal(18,2), ContractID bigint, DepartmentID varchar(20), FrozenHangSum decimal(18,2), HouseID bigint,
   SubtractDate datetime, SubtractSum decimal(18,2));
 CREATE TABLE Wygl_Charge_SubOrders (OrderNo varchar(200), DBID int);
-CREATE TABLE Card_CustomerCardDetail (ID bigint IDENTITY(1,1), IsClosing int, IsDayClosing int, IsCanceled int, SubjectCode varchar(20), SquareTypeID varchar(50));
+CREATE TABLE Card_CustomerCardDetail (ID bigint IDENTITY(1,1), IsClosing int, IsDayClosing int, IsCanceled int, SubjectCode varchar(20), SquareTypeID varchar(50), IsCheck int, CheckDate datetime, CheckUserID bigint);
 CREATE TABLE Wygl_Charge_PreShouldPayment (ID bigint IDENTITY(1,1), CustomerID bigint, HouseID bigint, ChargeItemID int, CalcStartDate varchar(20),
   CalcEndDate varchar(20), ShouldPaid decimal(18,2), PaidChargeSum decimal(18,2), IsPaid int, IsUse int DEFAULT 1, ChargeSource varchar(50), Remark nvarchar(1000),
   UserID bigint, PrecinctID bigint, UpdateTime datetime, PaidDate datetime);

@@ -1037,6 +1037,62 @@ namespace Enterprise.Tests
             Assert.Equal("tester", Rows("select ProjectCompletor from Wygl_Equip_MaintainPlanItem where ID=" + item).Rows[0][0]);
         }
 
+        // CH-32: a standard set for a building's rooms gives each room its house standard with the price; set again with another standard
+        // of the same item it replaces it; the standards are deleted by ID and by building.
+        [Fact]
+        public void HouseStandardsAreSetForABuildingsRooms()
+        {
+            var s = Seed("CT-32");
+            Exec("update Wygl_Charge_ChargeItem set IsBigOwner=0 where ID=" + s.Item);
+            long room = Insert("insert into CRM_HouseInfo (HouseName,ParentID,AncestorID,IsDelete) values ('CT-32室',@P,@A,0)", "@P", s.House, "@A", "|" + s.House + "|");
+            Exec("insert into CRM_RoomInfo (HouseID,RoomStatus,IsDelete) values (@H,'000000',0)", "@H", room);
+            long std2 = Insert("insert into Wygl_Charge_ChargeStandard (ChargeItemID,ChargeName,Price) values (@I,'CT-32B',3)", "@I", s.Item);
+            var ch = new ChargeHouse();
+            Assert.Equal("0|1", ch.add(s.Item + "︱" + s.Standard + "︱2026-01-01︱0︱︱︱2.5", (int)s.House));
+            DataRow set = Rows("select ID,ChargeID,Price from Wygl_Charge_HouseChargeStandard where HouseID=" + room).Rows[0];
+            Assert.Equal(s.Standard, PublicFuction.CNullToInt64(set["ChargeID"]));
+            Assert.Equal(2.5m, PublicFuction.CNullToDec(set["Price"]));
+            Assert.Equal("1|0", ch.add(s.Item + "︱" + std2 + "︱2026-02-01︱0︱︱︱3", (int)s.House));
+            Assert.Equal(std2, PublicFuction.CNullToInt64(Rows("select ChargeID from Wygl_Charge_HouseChargeStandard where ID=" + set["ID"]).Rows[0][0]));
+
+            Assert.Equal(1, ch.delAll(set["ID"].ToString()));
+            Assert.Empty(Rows("select ID from Wygl_Charge_HouseChargeStandard where HouseID=" + room).Rows);
+            ch.add(s.Item + "︱" + s.Standard + "︱2026-01-01︱0︱︱︱2.5", (int)s.House);
+            Assert.Equal(1, ch.delAll("", (int)s.House));
+            Assert.Empty(Rows("select ID from Wygl_Charge_HouseChargeStandard where HouseID=" + room).Rows);
+        }
+
+        // CH-33: a bought batch of receipts is split into books of the given size, numbered on from the first; an overlapping range is
+        // then found.
+        [Fact]
+        public void ReceiptBatchIsSplitIntoBooks()
+        {
+            var bb = new BillBuy();
+            string code = "CT-33-" + Guid.NewGuid().ToString("N").Substring(0, 6);
+            bb.InsertNewData("CT-33批次" + code + "§2026-01-05§§税务局§1§本" + DateTime.Today.Year + "001§2§25§50§" + code + "§0001§0050§0", "1", "3");
+            DataTable books = Rows("select FromNum,ToNum from Bill_BillInfoDetail where BillCode='" + code + "' order by FromNum");
+            Assert.Equal(new[] { "0001-0025", "0026-0050" }, books.Rows.Cast<DataRow>().Select(r => r["FromNum"] + "-" + r["ToNum"]).ToArray());
+            Assert.Equal("3", Rows("select BranCompanyID from Bill_BillInfo where BillCode='" + code + "'").Rows[0][0].ToString());
+            Assert.Equal("1", bb.ExistsRepeatBillNew("1", "0040", "0060", code));
+            Assert.Equal("0", bb.ExistsRepeatBillNew("1", "0051", "0060", code));
+        }
+
+        // CH-34: confirming receipts marks them and the business rows they were given for as checked; undoing clears both.
+        [Fact]
+        public void ReceiptConfirmationReachesItsPayments()
+        {
+            var s = Seed("CT-34B");
+            long payment;
+            long used = Receipt(s, Charge(s, 100m, "2026-05-01"), "CT-R34B-" + s.House, out payment);
+            var bu = new BillUse();
+            bu.BatchCheck("1", used.ToString());
+            Assert.Equal("1", Rows("select IsCheck from Bill_BillUsed where ID=" + used).Rows[0][0].ToString());
+            Assert.Equal("1", Rows("select IsCheck from Wygl_Charge_ChargePayment where ID=" + payment).Rows[0][0].ToString());
+            bu.BatchUnCheck("1", used.ToString());
+            Assert.Equal("0", Rows("select IsCheck from Bill_BillUsed where ID=" + used).Rows[0][0].ToString());
+            Assert.Equal("0", Rows("select IsCheck from Wygl_Charge_ChargePayment where ID=" + payment).Rows[0][0].ToString());
+        }
+
         // CH-6: the check-file job resumes from the stored last check date.
         [Fact]
         public void LastCheckFileDateIsTheStoredOne()
