@@ -1093,6 +1093,54 @@ namespace Enterprise.Tests
             Assert.Equal("0", Rows("select IsCheck from Wygl_Charge_ChargePayment where ID=" + payment).Rows[0][0].ToString());
         }
 
+        // CH-37: a receipt issued today for an earlier payment is listed in the day's receipts with its pay type and amount, marked late;
+        // it is found among an owner's receipts, and its amounts by pay type are summed.
+        [Fact]
+        public void ReceiptIsListedForTheDayAndByPayType()
+        {
+            var s = Seed("CT-37");
+            Exec("delete from System_ParamValue where ParamTypeID='30350002' and ParamValue='97'");
+            Exec("insert into System_ParamValue (ParamTypeID,ParamValueID,ParamValue,ParamValueName,OrderID) values ('30350002','97','97','CT-37卡',1)");
+            Exec("insert into Wygl_Tenement_Sales (CustomerID,HouseID,TenementStatus) values (@C,@H,'1')", "@C", s.Customer, "@H", s.House);
+            long book = Insert("insert into Bill_BillInfoDetail (BillType,FromNum,ToNum,BillCode) values ('1','0001','0050','')");
+            long payment;
+            string number = "CT-R37-" + s.House;
+            long used = Receipt(s, Charge(s, 100m, "2026-05-01"), number, out payment);
+            Exec("update Wygl_Charge_ChargePayment set SquareTypeID='97' where ID=" + payment);
+            Exec("update Bill_BillUsed set UsedDate=GETDATE(),BillDetailID=@B where ID=@U", "@B", book, "@U", used);
+            var bu = new BillUse();
+            var day = bu.GetBillUsedRecord("", s.House.ToString()).Single(r => r.BillNum == number);
+            Assert.Equal("CT-37卡", day.SquareTypeName);
+            Assert.Equal(100m, day.BillFund);
+            Assert.Equal(1, day.IsLate);
+            Assert.Equal("CT-37卡:100", bu.GetSquareTypeList(used, 0).Replace(".00", ""));
+            DataRow owner = (DataRow)Assert.Single(bu.BillUsedQuery(" and a.BillNum='" + number + "'", 0).Rows);
+            Assert.Equal("CT-37客户", owner["CustomerName"]);
+            Assert.Equal("CT-37", owner["HouseName"]);
+        }
+
+        // CH-40, CH-21: a house's deposit entries are listed (one page), all its prepayment entries too; a customer's houses through the
+        // operator's managed houses.
+        [Fact]
+        public void DepositAndPrePaymentHistoriesOfAHouse()
+        {
+            var s = Seed("CT-40");
+            Exec("update CRM_HouseInfo set AncestorID='|' where ID=" + s.House);
+            Exec("insert into CRM_OperatorHouse (OperatorCode,HouseID,AncestorID) values ('1',@H,'|')", "@H", s.House);
+            Exec("insert into Wygl_Tenement_Sales (CustomerID,HouseID,TenementStatus) values (@C,@H,'1')", "@C", s.Customer, "@H", s.House);
+            long main = Insert("insert into Wygl_Charge_ChargeDeposit (CustomerID,ChargeID,ChargeType,Balance,HouseID) values (@C,1,0,100,@H)", "@C", s.Customer, "@H", s.House);
+            Exec("insert into Wygl_Charge_ChargeDepositDetail (MainID,CustomerID,HouseID,ChargeID,SubjectCode,OccurBalance,OperatorDate,IsEnterAccount,IsCanceled,ChargeType) values (@M,@C,@H,'1','302001',100,'2026-06-05',1,0,0)", "@M", main, "@C", s.Customer, "@H", s.House);
+            Exec("insert into Wygl_Charge_PrePaymentDetail (CustomerID,HouseID,ChargeItemID,OccurBalance,OperatorDate,IsEnterAccount,IsCanceled) values (@C,@H,0,10,'2026-06-05',1,0)", "@C", s.Customer, "@H", s.House);
+            int total;
+            DataRow deposit = (DataRow)Assert.Single(new DepositOccurDetailMultipleNew("ct40d", "1").BindDataNew(true, 1, 20, "HouseID=" + s.House, out total).Rows);
+            Assert.Equal(100m, PublicFuction.CNullToDec(deposit["OccurBalance"]));
+            DataRow pre = (DataRow)Assert.Single(new PrePaymentOccurDetailMultipleNew("ct40p", "1").BindAllDataNew("HouseID=" + s.House).Rows);
+            Assert.Equal(10m, PublicFuction.CNullToDec(pre["OccurBalance"]));
+            DataRow house = (DataRow)Assert.Single(new ChargePrePaymentSingle().GetHouseByCustomer(s.Customer.ToString(), "1").Rows);
+            Assert.Equal("CT-40", house["HouseName"]);
+            Assert.Equal("当前业主", house["IsHistoryName"]);
+        }
+
         // CH-6: the check-file job resumes from the stored last check date.
         [Fact]
         public void LastCheckFileDateIsTheStoredOne()
