@@ -352,7 +352,8 @@ namespace Enterprise.Tests
         }
 
         // CH-1: a precinct's short name and an order number lead to their partition (DBID, and its connection string as
-        // stored); a short name with no mapping gives DBID 0 and no connection. A customer leads to its partition's row.
+        // stored); a short name with no mapping gives DBID 0 and no connection. A database holds a main-data code when a live house has it.
+        // A customer leads to its partition's row.
         [Fact]
         public void PartitionIsRoutedByShortNameOrderAndCustomer()
         {
@@ -366,6 +367,9 @@ namespace Enterprise.Tests
             Assert.Equal("", dao.SubConnStringRoute("CT-NONE"));
             Assert.Equal(0, dao.SubDBIDRoute("CT-NONE"));
             Assert.Equal(7, dao.SubDBIDRouteByOrderNo("CT-O7"));
+            Exec("insert into CRM_HouseInfo (HouseName,MainDataCode,IsDelete) values ('CT-MD1','CT-MD-1',0)");
+            Assert.Equal(1, dao.GetDBIDByMainDataCode("CT-MD-1", new System.Data.SqlClient.SqlConnection(SysConfig.ConnectionString)));
+            Assert.Equal(0, dao.GetDBIDByMainDataCode("CT-MD-NONE", new System.Data.SqlClient.SqlConnection(SysConfig.ConnectionString)));
             DataRow sub = dao.GetSubCustomerID(customer).Rows[0];
             Assert.Equal(70L, PublicFuction.CNullToInt64(sub["SubCustomerInfoID"]));
             Assert.Equal(7L, PublicFuction.CNullToInt64(sub["DBID"]));
@@ -551,7 +555,8 @@ namespace Enterprise.Tests
             Assert.Equal(0m, PublicFuction.CNullToDec(Detail(a)["PaidChargeSum"]));
         }
 
-        // CH-8: an open order is cancelled; a payment with a receipt number (invoiced) is not reversed.
+        // CH-8, CH-9: a receivable on an open order is found within the order interval; an open order is cancelled; a payment with a
+        // receipt number (invoiced) is not reversed.
         [Fact]
         public void OpenOrderIsCancelledAndAnInvoicedPaymentKept()
         {
@@ -560,6 +565,11 @@ namespace Enterprise.Tests
             var dao = new ChargeDao();
             string order = "CT-O8-" + a;
             Assert.True(dao.AddOrder("acc", order, "", "0-" + a + "-0", "物业费", "CT-8", 60m, 1, 0).Code > 0);
+            // With an order interval (param 3035151015) the receivable counts as on an open order.
+            Param("3035151015", "1", "10");
+            try { Assert.False(dao.IsOrderRelation(a.ToString())); }
+            finally { Exec("delete from System_ParamValue where ParamTypeID='3035151015'"); }
+            Assert.True(dao.IsOrderRelation(a.ToString()));
             Assert.True(dao.ChargeOrderCancel(order, "", 0).Code > 0);
             Assert.Equal("2", Rows("select OrderStatus from Wygl_Charge_Orders where OrderNo='" + order + "'").Rows[0][0].ToString());
 
