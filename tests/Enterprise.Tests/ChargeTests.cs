@@ -1151,6 +1151,25 @@ namespace Enterprise.Tests
             Assert.Equal("当前业主", house["IsHistoryName"]);
         }
 
+        // CH-26: at a move-in inside a receivable's period, the mover keeps the days from the move-in date and the previous occupant
+        // gets the days before as a new receivable; the backup names the move-in.
+        [Fact]
+        public void MoveInInsideAPeriodSplitsTheCharge()
+        {
+            var s = Seed("CT-26M");
+            long previous = NewCustomer("CT-26M前");
+            long detail = Charge(s, 300m, "2026-06-01");
+            long moveIn = Insert("insert into Wygl_Tenement_MoveInMaster (HouseID,CustomerID,MoveInFlag) values (@H,@C,0)", "@H", s.House, "@C", s.Customer);
+            Assert.True(new CustomerChargeTransfer().DoCustomerChargeTransferForMoveIn(s.House.ToString(), previous.ToString(), s.Customer.ToString(), "2026-06-11#0&0", 0));
+            DataRow kept = Detail(detail);
+            Assert.Equal(200m, PublicFuction.CNullToDec(kept["ChargeSum"]));
+            Assert.Equal(new DateTime(2026, 6, 11), Convert.ToDateTime(kept["CalcStartDate"]));
+            DataRow before = Rows("select ChargeSum,CalcStartDate,CalcEndDate from Wygl_Charge_CustomerChargeDetail where CustomerID=" + previous).Rows[0];
+            Assert.Equal(100m, PublicFuction.CNullToDec(before["ChargeSum"]));
+            Assert.Equal(new DateTime(2026, 6, 10), Convert.ToDateTime(before["CalcEndDate"]));
+            Assert.Equal(moveIn.ToString(), Rows("select TenementSalesID from Wygl_Charge_CustomerChargeDetail_Backup where OldCustomerChargeDetailID=" + detail).Rows[0][0].ToString());
+        }
+
         // CH-6: the check-file job resumes from the stored last check date.
         [Fact]
         public void LastCheckFileDateIsTheStoredOne()
