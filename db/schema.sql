@@ -7,7 +7,7 @@ CREATE TABLE System_Company (CompanyID int, CompanyName nvarchar(200), SysTitle 
 CREATE TABLE System_Users (UserID bigint PRIMARY KEY, AgentID varchar(2000), CompanyID int, Account varchar(200), UserName nvarchar(100),
   Password varchar(100), ValidityDate datetime, DepartmentID varchar(16), CertificateName nvarchar(100), UserStatus int, ChargePwdDate datetime,
   UnderLings nvarchar(4000), SpecialFunction varchar(2000), MobilePhone varchar(200), Email varchar(200), AccountForThirdSystem varchar(200),
-  PwdStatus int, UpdateUserID bigint);
+  PwdStatus int, UpdateUserID bigint, RecordCode varchar(50));
 CREATE TABLE System_UserPermission (UserID bigint, ManageDepartmentsID nvarchar(4000), Skin varchar(50), LastSkin varchar(50), DBAccessID bigint,
   LoginError int, CheckCode varchar(20), CheckCodeTime datetime, CheckCodeRun int);
 CREATE TABLE System_UserAccount (UserID bigint, LoginError int);
@@ -156,7 +156,7 @@ CREATE TABLE Wygl_Tenement_AutoReservation (ID bigint IDENTITY(1,1) PRIMARY KEY,
   AutoColorID varchar(20), AutoTypeID varchar(20), AutoDescription nvarchar(200), ReservationTime datetime);
 CREATE TABLE CRM_HouseInfo (ID bigint IDENTITY(1,1) PRIMARY KEY, ParentID bigint, AncestorID varchar(500), HouseName nvarchar(200), ResID varchar(50),
   ResName nvarchar(100), ResKind int, IsDelete int, OrderStr varchar(200), PrecinctID bigint, DepartmentID varchar(20), SubHouseID bigint, DBID bigint, HouseShortName nvarchar(200), OrderID int,
-  IsDataSyncToCW int, IsSquareTypeID int, IsPushBill int, IsArea int);
+  IsDataSyncToCW int, IsSquareTypeID int, IsPushBill int, IsArea int, IsShare int);
 CREATE TABLE CRM_RoomInfo (ID bigint IDENTITY(1,1) PRIMARY KEY, HouseID bigint, BelongFloor varchar(3), RoomDetailID bigint, HouseType varchar(2),
   OwnerType varchar(2), HelpInput varchar(50), RoomStatus char(10), ChargeArea decimal(18,4), FloorSpace decimal(18,4), HouseKind varchar(2),
   PrecinctID bigint, DoupBeginDate datetime, DoupEndDate datetime, ChargeAreaSecond decimal(18,4), RentStatus int, HouseStatus char(10),
@@ -260,14 +260,17 @@ CREATE TABLE System_NcReturnLog (ID bigint IDENTITY(1,1), DocNo varchar(100), Bi
 CREATE TABLE Wygl_Charge_CW_Interface_Main (ID bigint IDENTITY(1,1), VoucherBatchGuid varchar(50), VoucherNo varchar(50), VoucherDate datetime,
   SquareTypeName nvarchar(100), ReceiveID varchar(100), NcState int, VoucherType int, VoucherAmount decimal(18,2), VoucherBatchAmount decimal(18,2),
   BillCount int, Org_Code varchar(50), Org_Name nvarchar(200), Dep_Code varchar(50), Dept_Name nvarchar(200), ServiceType int, VoucherUserID bigint,
-  VoucherUserAccount varchar(100), VoucherUserName nvarchar(100), ChargeItemBusiness nvarchar(100), IsDz int, IsCharge bigint);
+  VoucherUserAccount varchar(100), VoucherUserName nvarchar(100), ChargeItemBusiness nvarchar(100), IsDz int, IsCharge bigint,
+  PrecinctID bigint, IsPush int);
 CREATE TABLE Wygl_Charge_CW_Interface_Detail (ID bigint IDENTITY(1,1), VoucherBatchGuid varchar(50), CustomerName nvarchar(200), CustomerType int,
   ChargeItemName nvarchar(200), TotalAmount decimal(18,2), TaxAmount decimal(18,2), NotTaxAmount decimal(18,2), ReceiveID varchar(100),
   ChargeItemCode varchar(50), BankAccount varchar(100), SquareTypeCode varchar(50), CustomerCode varchar(50), BillNum varchar(100), VoucherType int,
   FirstQuarter decimal(18,2), SecondQuarter decimal(18,2), ThirdQuarter decimal(18,2), FourthQuarter decimal(18,2), TaxRate decimal(18,2),
   BeforeYearAmount decimal(18,2), AfterAmount decimal(18,2), Remark nvarchar(500), PayBillNo varchar(100), PaymentDate datetime, DepositType nvarchar(50),
   BillPDFUrl nvarchar(500), BillTypeName nvarchar(100), Fpqqlsh varchar(100), BillTaxNo varchar(100), BillIdentity varchar(100), RefBillNum varchar(100),
-  RefCustomerCode varchar(50));
+  RefCustomerCode varchar(50), PrecinctID bigint, ChargeItemID bigint);
+CREATE TABLE Wygl_Charge_CW_Interface_Log (ID bigint IDENTITY(1,1), VoucherBatchGuid varchar(50), Type int, Reason nvarchar(4000), UserID bigint,
+  CreateTime datetime);
 CREATE TABLE System_Configs (DBPartitionID int);
 CREATE TABLE Wygl_Charge_VoucherBatch (ID bigint IDENTITY(1,1), UUID varchar(50), PrecinctID bigint);
 CREATE TABLE Wygl_Charge_VoucherBatch_HX (ID bigint IDENTITY(1,1), IsCheck int, CheckUserID bigint, CheckUserCode varchar(200), CheckUserName nvarchar(100),
@@ -296,7 +299,9 @@ CREATE TABLE Wygl_Charge_ChargeDepositDetail (ID bigint IDENTITY(1,1), VoucherBa
   IsClosing int, IsCanceled int,
   MainID bigint);
 CREATE TABLE Wygl_Charge_SysSubject (SubjectCode varchar(50), SubjectName nvarchar(200));
-CREATE TABLE Wygl_Charge_UfinterfaceForPrecinct (PrecinctID bigint, AttributeKey varchar(50), AttributeValue nvarchar(200));
+CREATE TABLE Wygl_Charge_UfinterfaceForPrecinct (PrecinctID bigint, DepartmentID varchar(20), AttributeKey varchar(50), AttributeValue nvarchar(200));
+CREATE TABLE Wygl_Charge_K3Interface (AttributeScope varchar(50), AttributeKey varchar(50), AttributeValue nvarchar(200));
+CREATE TABLE Wygl_Charge_NcDisCount (ID bigint IDENTITY(1,1), HouseID bigint, DisCountType int);
 
 -- == Charging ==
 

@@ -28,12 +28,16 @@ namespace Enterprise.Tests
             StubNcErp.NcCwInterface.Register("/nc");
             StubSettlement.SettlementSystem.Register("/settle/token", "/settle/saleOrder", "/settle/receipt");
             StubElralor.ElralorApi.Register("/elralor/token");
+            StubNcErp.NcReturnService.Register("/nc/return");
+            StubEas.EasVoucherImport.Register("/eas/voucher");
             StubImageCenter.ImageCenter.TicketKey = "img-key";
             Param("3035151040", "3", Url + "/image/upload");
             Param("3035151040", "4", "WYGL");
             Param("3035151040", "5", "XSC");
             Param("3035151040", "6", "img-key");
             Param("30320002", "1", Url + "/nc");
+            Param("30502007", "7", Url + "/nc/return");
+            Param("30320004", "1", Url + "/eas/voucher");
             Param("3035151070", "1", Url + "/settle/token");
             Param("3035151070", "2", Url + "/settle/saleOrder");
             Param("3035151070", "3", Url + "/settle/receipt");
@@ -542,17 +546,57 @@ namespace Enterprise.Tests
             Assert.Equal("同步中", Query("SELECT ReceiveID FROM Wygl_Charge_CW_Interface_Main WHERE ID=@p0", long.Parse(id)).Rows[0][0]);
         }
 
-        // PU-8: a rollback waiting in System_NcReturnLog is never posted (the reply read is always ""): -100, the row stays unsent
+        // PU-8: the newest rollback waiting in System_NcReturnLog is posted to NC's return service (30502007/7), which keeps it;
+        // the row is marked sent, and a second call finds nothing left to send
         [Fact]
-        public void SubmitReturnToNCCW_FailsForAWaitingRollback_AndLeavesItUnsent()
+        public void SubmitReturnToNCCW_PostsTheWaitingRollback_AndMarksItSent()
         {
             string batch = Batch();
             var push = new PushBill();
-            Assert.Equal(100, push.SubmitReturnToNCCW(batch, "1").Code);
             Exec("INSERT INTO System_NcReturnLog (DocNo,BillType,ReDetails,RePerson,ReNature,ReTime,StepReason,IsPushed) VALUES (@p0,'1','退回','王五','驳回',@p1,'金额不符',0)", batch, DateTime.Now);
 
-            Assert.Equal(-100, push.SubmitReturnToNCCW(batch, "1").Code);
+            Assert.Equal(100, push.SubmitReturnToNCCW(batch, "1").Code);
+
+            var notice = StubNcErp.NcReturnService.Received.Single(n => n.DocNo == batch);
+            Assert.Equal(new[] { "3", "王五", "驳回", "金额不符" }, new[] { notice.BillType, notice.Person, notice.Nature, notice.Reason });
+            Assert.Equal(1L, Convert.ToInt64(Query("SELECT IsPushed FROM System_NcReturnLog WHERE DocNo=@p0", batch).Rows[0][0]));
+            Assert.Equal(100, push.SubmitReturnToNCCW(batch, "1").Code);
+            Assert.Single(StubNcErp.NcReturnService.Received, n => n.DocNo == batch);
+        }
+
+        [Fact]
+        public void SubmitReturnToNCCW_WithoutTheReturnService_LeavesTheRollbackUnsent()
+        {
+            string batch = Batch();
+            Exec("INSERT INTO System_NcReturnLog (DocNo,BillType,ReTime,IsPushed) VALUES (@p0,'1',@p1,0)", batch, DateTime.Now);
+            Param("30502007", "7", Url + "/no-such-service");
+            try { Assert.Equal(-100, new PushBill().SubmitReturnToNCCW(batch, "1").Code); }
+            finally { Param("30502007", "7", Url + "/nc/return"); }
             Assert.Equal(0L, Convert.ToInt64(Query("SELECT IsPushed FROM System_NcReturnLog WHERE DocNo=@p0", batch).Rows[0][0]));
+        }
+
+        // PU-15: the day's voucher rows go to EAS as one importVoucher request (after an EAS login); a copy of the request is
+        // kept under the site's InterfaceFile/Send/, and EAS books the voucher ("" = imported)
+        [Fact]
+        public void WSWSVoucher_ImportsTheVoucherIntoEas_AndKeepsACopyOfTheRequest()
+        {
+            Param("30320004", "11", "记");
+            Exec("DELETE FROM Wygl_Charge_UfinterfaceForPrecinct WHERE PrecinctID=88");
+            Exec("INSERT INTO Wygl_Charge_UfinterfaceForPrecinct (PrecinctID,AttributeKey,AttributeValue) VALUES (88,'company','C88'),(88,'voucher_type','记')");
+            var dt = new DataTable();
+            foreach (var c in new[] { "VoucherDate", "VoucherNo", "Remark", "DebitCode", "CreditCode", "Balance", "NC_UserName", "PrecinctID", "AuxiliaryItem" })
+                dt.Columns.Add(c);
+            string no = "V" + Batch();
+            dt.Rows.Add("2026-12-01", no, "物业费收入", "1002", "", "106", "张三", "88", "");
+            dt.Rows.Add("2026-12-01", no, "物业费收入", "", "6001", "106", "张三", "88", "");
+            string sendDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "InterfaceFile", "Send");
+            int before = Directory.Exists(sendDir) ? Directory.GetFiles(sendDir).Length : 0;
+            WebHost.SignIn(1, "张三", "zs");
+
+            Assert.Equal("", new ExportUFIDAForWygl().WSWSVoucher(dt, 1));
+
+            Assert.Contains(no, StubEas.EasSystem.SourceBills);
+            Assert.True(Directory.GetFiles(sendDir).Length > before);
         }
 
         // PU-9: the bill-service log lives in procedure Charge_API_GetBillServiceLog (missing); GetParamValue reads the main database

@@ -35,9 +35,18 @@ namespace Enterprise.Tests
             System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(WebHost).TypeHandle);
         }
 
+        // A request for a page one folder below the application's root (the test run's folder), so Server.MapPath answers
         static HttpContext NewContext()
         {
-            return new HttpContext(new HttpRequest("", "http://localhost/CallData.aspx", ""), new HttpResponse(new StringWriter()));
+            System.AppDomain.CurrentDomain.SetData(".appPath", System.AppDomain.CurrentDomain.BaseDirectory);
+            System.AppDomain.CurrentDomain.SetData(".appVPath", "/");
+            return new HttpContext(new Page());
+        }
+
+        class Page : System.Web.Hosting.SimpleWorkerRequest
+        {
+            public Page() : base("Charge/CallData.aspx", "", new StringWriter()) { }
+            public override string GetFilePath() { return "/Charge/CallData.aspx"; }
         }
 
         public static void SignIn(long userId, string userName, string account)

@@ -370,7 +370,7 @@ namespace WyglClass.Charge
                     sb.Append("</ret:saveRetutrnMsg>");
                     sb.Append("</soapenv:Body>");
                     sb.Append("</soapenv:Envelope>");
-                    string xmlReult = "";
+                    string xmlReult = Newsee.Interface.WebServiceSoap.XMLSoapWebService(isPush, sb.ToString());
                         
                     new SystemOperationLog().add( xmlReult);
                     var xmlDoc = new XmlDocument();

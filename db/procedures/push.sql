@@ -1,0 +1,323 @@
+-- Finance push (003_WyglClass/src/Charge: PushBill*, PushBillELROTIX, ExportUFIDAForWygl*).
+-- A finance bill is one Wygl_Charge_CW_Interface_Main row (VoucherType 1 receivable, 2 collection, 3 payment, 4 discount;
+-- the settlement system's bills 1..9) with its lines in Wygl_Charge_CW_Interface_Detail (same VoucherBatchGuid).
+-- Its sources: the paid rows that charging writes (Wygl_Charge_ChargePayment, Wygl_Charge_PrePaymentDetail,
+-- Wygl_Charge_ChargeDepositDetail: VoucherBatchGuid = the bill's), the charges due (Wygl_Charge_CustomerChargeDetail) and
+-- their discounts (Wygl_Charge_DiscountDetail: VoucherBatchID = the bill line's ID). A source row is billed once.
+
+-- Builds one bill of @VoucherType for a project from its rows not yet billed (on day @Opdate, of settlement type
+-- @SquareTypeID when given) and returns it as Charge_API_GetBillService does; nothing billed: no result set.
+-- 2 collection: money received (payments, prepayments, deposits > 0); 3 payment: money paid back (< 0, prepayments not
+-- spent on a charge); 1 receivable: the charges due; 4 discount: the discounts given on them (negative lines).
+CREATE PROCEDURE Charge_API_PushBill_Build
+  @VoucherType int, @UserID bigint, @VoucherBatchGuid varchar(50), @PrecinctID bigint, @VoucherNo varchar(50),
+  @SquareTypeID bigint = NULL, @Opdate varchar(10) = NULL
+AS
+BEGIN
+  CREATE TABLE #src (Src varchar(10), SrcID bigint, HouseID bigint, ChargeItemID bigint, SquareTypeID varchar(50), CustomerID bigint,
+    PayBankNo varchar(100), Amount decimal(18,2), TaxRate decimal(18,2), TaxAmount decimal(18,2), NotTaxAmount decimal(18,2), Remark nvarchar(500))
+  DECLARE @Sign int
+  SET @Sign = CASE WHEN @VoucherType = 3 THEN -1 ELSE 1 END
+  IF @VoucherType IN (2, 3)
+  BEGIN
+    INSERT INTO #src
+    SELECT 'pay', ID, HouseID, ChargeItemID, SquareTypeID, CustomerID, PayBankNo, ChargePaid * @Sign, TaxRate, TaxAmount * @Sign, NotTaxAmount * @Sign, N'收费'
+    FROM Wygl_Charge_ChargePayment
+    WHERE PrecinctID = @PrecinctID AND VoucherBatchGuid IS NULL AND ISNULL(IsCanceled, 0) = 0 AND ChargePaid * @Sign > 0
+      AND (@SquareTypeID IS NULL OR SquareTypeID = CAST(@SquareTypeID AS varchar(50)))
+      AND (@Opdate IS NULL OR CONVERT(varchar(10), RealDoDate, 120) = @Opdate)
+    INSERT INTO #src
+    SELECT 'pre', ID, HouseID, ISNULL(ChargeItemID, 0), SquareTypeID, CustomerID, PayBankNo, OccurBalance * @Sign, TaxRate, TaxAmount * @Sign, NotTaxAmount * @Sign, N'预收款'
+    FROM Wygl_Charge_PrePaymentDetail
+    WHERE PrecinctID = @PrecinctID AND VoucherBatchGuid IS NULL AND ISNULL(IsCanceled, 0) = 0 AND ChargePaymentID IS NULL AND OccurBalance * @Sign > 0
+      AND (@SquareTypeID IS NULL OR SquareTypeID = CAST(@SquareTypeID AS varchar(50)))
+      AND (@Opdate IS NULL OR CONVERT(varchar(10), OperatorDate, 120) = @Opdate)
+    INSERT INTO #src
+    SELECT 'dep', d.ID, d.HouseID, 0, d.SquareTypeID, d.CustomerID, d.PayBankNo, d.OccurBalance * @Sign, 0, 0, d.OccurBalance * @Sign, N'押金'
+    FROM Wygl_Charge_ChargeDepositDetail d INNER JOIN CRM_HouseInfo h ON h.ID = d.HouseID
+    WHERE h.PrecinctID = @PrecinctID AND d.VoucherBatchGuid IS NULL AND ISNULL(d.IsCanceled, 0) = 0 AND d.OccurBalance * @Sign > 0
+      AND (@SquareTypeID IS NULL OR d.SquareTypeID = CAST(@SquareTypeID AS varchar(50)))
+      AND (@Opdate IS NULL OR CONVERT(varchar(10), d.OperatorDate, 120) = @Opdate)
+  END
+  IF @VoucherType = 1
+    INSERT INTO #src
+    SELECT 'chg', ID, HouseID, ChargeItemID, NULL, CustomerID, NULL, ChargeSum, TaxRate, TaxAmount, NotTaxAmount, N'应收'
+    FROM Wygl_Charge_CustomerChargeDetail
+    WHERE PrecinctID = @PrecinctID AND VoucherBatchID IS NULL AND ISNULL(IsPush, 0) = 0 AND ChargeSum <> 0
+      AND (@Opdate IS NULL OR CONVERT(varchar(10), ShouldChargeDate, 120) = @Opdate)
+  IF @VoucherType = 4
+    INSERT INTO #src
+    SELECT 'dis', dd.ID, c.HouseID, c.ChargeItemID, NULL, c.CustomerID, NULL, -dd.Discount, c.TaxRate,
+      -dd.Discount - ROUND(-dd.Discount / (1 + c.TaxRate), 2), ROUND(-dd.Discount / (1 + c.TaxRate), 2), N'减免'
+    FROM Wygl_Charge_DiscountDetail dd INNER JOIN Wygl_Charge_CustomerChargeDetail c ON c.ID = dd.ChargeDetailID
+    WHERE c.PrecinctID = @PrecinctID AND dd.VoucherBatchID IS NULL AND dd.Discount <> 0
+      AND (@Opdate IS NULL OR CONVERT(varchar(10), c.ShouldChargeDate, 120) = @Opdate)
+  IF NOT EXISTS (SELECT 1 FROM #src)
+    RETURN 0
+
+  INSERT INTO Wygl_Charge_CW_Interface_Main (VoucherBatchGuid, VoucherNo, VoucherDate, VoucherType, VoucherAmount, VoucherBatchAmount, BillCount,
+    PrecinctID, Dep_Code, Dept_Name, SquareTypeName, VoucherUserID, VoucherUserName, IsPush, NcState)
+  SELECT @VoucherBatchGuid, @VoucherNo, ISNULL(CONVERT(datetime, @Opdate), CONVERT(varchar(10), GETDATE(), 120)), @VoucherType,
+    (SELECT SUM(Amount) FROM #src), (SELECT SUM(Amount) FROM #src), (SELECT COUNT(*) FROM #src),
+    h.ID, h.DepartmentID, dp.DepartmentName,
+    (SELECT ParamValueName FROM System_ParamValue WHERE ParamTypeID = '30350002' AND ParamValue = CAST(@SquareTypeID AS varchar(50))),
+    @UserID, (SELECT UserName FROM System_Users WHERE UserID = @UserID), 0, 0
+  FROM CRM_HouseInfo h LEFT JOIN System_Department dp ON dp.DepartmentID = h.DepartmentID
+  WHERE h.ID = @PrecinctID
+  DECLARE @ID bigint
+  SET @ID = SCOPE_IDENTITY()
+
+  INSERT INTO Wygl_Charge_CW_Interface_Detail (VoucherBatchGuid, VoucherType, PrecinctID, ChargeItemID, ChargeItemCode, ChargeItemName, SquareTypeCode,
+    BankAccount, CustomerType, CustomerCode, CustomerName, TaxRate, TotalAmount, TaxAmount, NotTaxAmount, Remark, BillNum)
+  SELECT @VoucherBatchGuid, @VoucherType, @PrecinctID, s.ChargeItemID, CAST(s.ChargeItemID AS varchar(50)), ISNULL(i.ChargeItemName, s.Remark),
+    s.SquareTypeID, s.PayBankNo, ISNULL(c.CustomerKind, '1'), CAST(s.CustomerID AS varchar(50)), c.CustomerName, s.TaxRate,
+    SUM(s.Amount), SUM(s.TaxAmount), SUM(s.NotTaxAmount), s.Remark, COUNT(*)
+  FROM #src s LEFT JOIN Wygl_Charge_ChargeItem i ON i.ID = s.ChargeItemID
+    LEFT JOIN Wygl_Tenement_CustomerInfo c ON c.ID = s.CustomerID
+  GROUP BY s.ChargeItemID, i.ChargeItemName, s.SquareTypeID, s.PayBankNo, c.CustomerKind, s.CustomerID, c.CustomerName, s.TaxRate, s.Remark
+
+  UPDATE Wygl_Charge_ChargePayment SET VoucherBatchGuid = @VoucherBatchGuid WHERE ID IN (SELECT SrcID FROM #src WHERE Src = 'pay')
+  UPDATE Wygl_Charge_PrePaymentDetail SET VoucherBatchGuid = @VoucherBatchGuid WHERE ID IN (SELECT SrcID FROM #src WHERE Src = 'pre')
+  UPDATE Wygl_Charge_ChargeDepositDetail SET VoucherBatchGuid = @VoucherBatchGuid WHERE ID IN (SELECT SrcID FROM #src WHERE Src = 'dep')
+  UPDATE Wygl_Charge_CustomerChargeDetail SET VoucherBatchID = (SELECT MIN(d.ID) FROM Wygl_Charge_CW_Interface_Detail d
+      WHERE d.VoucherBatchGuid = @VoucherBatchGuid AND d.ChargeItemID = Wygl_Charge_CustomerChargeDetail.ChargeItemID
+        AND d.CustomerCode = CAST(Wygl_Charge_CustomerChargeDetail.CustomerID AS varchar(50)) AND d.TaxRate = Wygl_Charge_CustomerChargeDetail.TaxRate)
+  WHERE ID IN (SELECT SrcID FROM #src WHERE Src = 'chg')
+  UPDATE Wygl_Charge_DiscountDetail SET VoucherBatchID = (SELECT MIN(d.ID) FROM Wygl_Charge_CW_Interface_Detail d, Wygl_Charge_CustomerChargeDetail c
+      WHERE c.ID = Wygl_Charge_DiscountDetail.ChargeDetailID AND d.VoucherBatchGuid = @VoucherBatchGuid AND d.ChargeItemID = c.ChargeItemID
+        AND d.CustomerCode = CAST(c.CustomerID AS varchar(50)) AND d.TaxRate = c.TaxRate)
+  WHERE ID IN (SELECT SrcID FROM #src WHERE Src = 'dis')
+
+  EXEC Charge_API_GetBillService @ID = @ID
+  RETURN 0
+END
+GO
+
+-- The result of a push: the bill (by @ID, else by @VoucherBatchGuid) keeps NC's bill number (or the reason it was
+-- refused) in ReceiveID and IsPush 1/0.
+CREATE PROCEDURE Charge_API_PushBill_Result
+  @ID bigint = NULL, @VoucherBatchGuid varchar(50) = NULL, @NcBillNo varchar(4000), @IsPush int
+AS
+BEGIN
+  UPDATE Wygl_Charge_CW_Interface_Main SET ReceiveID = @NcBillNo, IsPush = @IsPush
+  WHERE (@ID IS NOT NULL AND ID = @ID) OR (@ID IS NULL AND VoucherBatchGuid = @VoucherBatchGuid)
+  RETURN 0
+END
+GO
+
+-- Collection bill (收款单) of a project: built (header, lines) when called without @NcBillNo, else the push's result
+-- written back. @VoucherBatchGuid2 (the data-preparing callers' second batch) is not used.
+CREATE PROCEDURE Charge_API_PushCollectionBillService
+  @UserID bigint = 1, @VoucherBatchGuid varchar(50) = NULL, @VoucherBatchGuid2 varchar(50) = NULL, @PrecinctID bigint = NULL,
+  @SquareTypeID bigint = NULL, @VoucherNo varchar(50) = NULL, @Opdate varchar(10) = NULL, @ID bigint = NULL,
+  @NcBillNo varchar(4000) = NULL, @IsPush int = NULL
+AS
+BEGIN
+  IF @IsPush IS NOT NULL
+  BEGIN
+    EXEC Charge_API_PushBill_Result @ID = @ID, @VoucherBatchGuid = @VoucherBatchGuid, @NcBillNo = @NcBillNo, @IsPush = @IsPush
+    RETURN 0
+  END
+  EXEC Charge_API_PushBill_Build 2, @UserID, @VoucherBatchGuid, @PrecinctID, @VoucherNo, @SquareTypeID, @Opdate
+  RETURN 0
+END
+GO
+
+-- Payment bill (付款结算单): money paid back to customers; as Charge_API_PushCollectionBillService.
+CREATE PROCEDURE Charge_API_PushPaymentBillService
+  @UserID bigint = 1, @VoucherBatchGuid varchar(50) = NULL, @VoucherBatchGuid2 varchar(50) = NULL, @PrecinctID bigint = NULL,
+  @SquareTypeID bigint = NULL, @VoucherNo varchar(50) = NULL, @Opdate varchar(10) = NULL, @ID bigint = NULL,
+  @NcBillNo varchar(4000) = NULL, @IsPush int = NULL
+AS
+BEGIN
+  IF @IsPush IS NOT NULL
+  BEGIN
+    EXEC Charge_API_PushBill_Result @ID = @ID, @VoucherBatchGuid = @VoucherBatchGuid, @NcBillNo = @NcBillNo, @IsPush = @IsPush
+    RETURN 0
+  END
+  EXEC Charge_API_PushBill_Build 3, @UserID, @VoucherBatchGuid, @PrecinctID, @VoucherNo, @SquareTypeID, @Opdate
+  RETURN 0
+END
+GO
+
+-- Receivable bill (应收单): the project's charges due; as Charge_API_PushCollectionBillService.
+CREATE PROCEDURE Charge_API_PushReceivableBillService
+  @UserID bigint = 1, @VoucherBatchGuid varchar(50) = NULL, @VoucherBatchGuid2 varchar(50) = NULL, @PrecinctID bigint = NULL,
+  @VoucherNo varchar(50) = NULL, @Opdate varchar(10) = NULL, @IsMQ bigint = NULL, @ID bigint = NULL,
+  @NcBillNo varchar(4000) = NULL, @IsPush int = NULL
+AS
+BEGIN
+  IF @IsPush IS NOT NULL
+  BEGIN
+    EXEC Charge_API_PushBill_Result @ID = @ID, @VoucherBatchGuid = @VoucherBatchGuid, @NcBillNo = @NcBillNo, @IsPush = @IsPush
+    RETURN 0
+  END
+  EXEC Charge_API_PushBill_Build 1, @UserID, @VoucherBatchGuid, @PrecinctID, @VoucherNo, NULL, @Opdate
+  RETURN 0
+END
+GO
+
+-- The same bill prepared for the message-queue sender (IsPushBill = 2).
+CREATE PROCEDURE Charge_API_PushReceivableBillService_MQ
+  @UserID bigint = 1, @VoucherBatchGuid varchar(50) = NULL, @VoucherBatchGuid2 varchar(50) = NULL, @PrecinctID bigint = NULL,
+  @VoucherNo varchar(50) = NULL, @Opdate varchar(10) = NULL, @IsMQ bigint = NULL
+AS
+  EXEC Charge_API_PushBill_Build 1, @UserID, @VoucherBatchGuid, @PrecinctID, @VoucherNo, NULL, @Opdate
+GO
+
+-- Discount bill (负数应收单): the discounts on the project's charges; as Charge_API_PushCollectionBillService.
+CREATE PROCEDURE Charge_API_PushDisCountBillService
+  @UserID bigint = 1, @VoucherBatchGuid varchar(50) = NULL, @VoucherBatchGuid2 varchar(50) = NULL, @PrecinctID bigint = NULL,
+  @VoucherNo varchar(50) = NULL, @Opdate varchar(10) = NULL, @IsMQ bigint = NULL, @ID bigint = NULL,
+  @NcBillNo varchar(4000) = NULL, @IsPush int = NULL
+AS
+BEGIN
+  IF @IsPush IS NOT NULL
+  BEGIN
+    EXEC Charge_API_PushBill_Result @ID = @ID, @VoucherBatchGuid = @VoucherBatchGuid, @NcBillNo = @NcBillNo, @IsPush = @IsPush
+    RETURN 0
+  END
+  EXEC Charge_API_PushBill_Build 4, @UserID, @VoucherBatchGuid, @PrecinctID, @VoucherNo, NULL, @Opdate
+  RETURN 0
+END
+GO
+
+CREATE PROCEDURE Charge_API_PushDisCountBillService_MQ
+  @UserID bigint = 1, @VoucherBatchGuid varchar(50) = NULL, @VoucherBatchGuid2 varchar(50) = NULL, @PrecinctID bigint = NULL,
+  @VoucherNo varchar(50) = NULL, @Opdate varchar(10) = NULL, @IsMQ bigint = NULL
+AS
+  EXEC Charge_API_PushBill_Build 4, @UserID, @VoucherBatchGuid, @PrecinctID, @VoucherNo, NULL, @Opdate
+GO
+
+-- A bill as the pushes read it: its header (table 0) and its lines (table 1).
+CREATE PROCEDURE Charge_API_GetBillService
+  @ID bigint, @VoucherType int = NULL
+AS
+BEGIN
+  SELECT m.ID, m.VoucherBatchGuid, m.VoucherNo, m.VoucherDate, m.VoucherType, m.VoucherAmount, m.BillCount, m.Org_Code, m.Dep_Code,
+    m.Dept_Name, m.SquareTypeName, m.ReceiveID, m.IsPush, h.HouseName, h.IsShare
+  FROM Wygl_Charge_CW_Interface_Main m LEFT JOIN CRM_HouseInfo h ON h.ID = m.PrecinctID
+  WHERE m.ID = @ID
+  SELECT d.ID, d.VoucherBatchGuid, d.ChargeItemID, d.ChargeItemCode, d.ChargeItemName, d.SquareTypeCode, sq.ParamValueName AS SquareTypeName,
+    d.BankAccount, d.CustomerType, d.CustomerCode, d.CustomerName, d.TotalAmount, d.TaxAmount, d.NotTaxAmount, d.TaxRate, d.Remark,
+    d.PayBillNo, h.HouseName, dp.DepartmentName, h.IsShare
+  FROM Wygl_Charge_CW_Interface_Detail d INNER JOIN Wygl_Charge_CW_Interface_Main m ON m.VoucherBatchGuid = d.VoucherBatchGuid
+    LEFT JOIN CRM_HouseInfo h ON h.ID = m.PrecinctID LEFT JOIN System_Department dp ON dp.DepartmentID = h.DepartmentID
+    LEFT JOIN System_ParamValue sq ON sq.ParamTypeID = '30350002' AND sq.ParamValue = d.SquareTypeCode
+  WHERE m.ID = @ID
+  ORDER BY d.ID
+END
+GO
+
+-- The bill log: with @VoucherBatchGuid a line is added (a bill sent back, its reason); otherwise one page of the project's
+-- lines of @Type between the dates (table 0) and their count (table 1).
+CREATE PROCEDURE Charge_API_GetBillServiceLog
+  @VoucherBatchGuid varchar(50) = NULL, @Reason varchar(5000) = NULL, @UserID bigint = NULL, @Type int = NULL,
+  @PrecinctID bigint = NULL, @BeginDate varchar(10) = NULL, @EndDate varchar(10) = NULL, @PageSize int = 20, @CurPage int = 1
+AS
+BEGIN
+  IF @VoucherBatchGuid IS NOT NULL
+  BEGIN
+    INSERT INTO Wygl_Charge_CW_Interface_Log (VoucherBatchGuid, Type, Reason, UserID, CreateTime)
+    VALUES (@VoucherBatchGuid, @Type, @Reason, @UserID, GETDATE())
+    RETURN 0
+  END
+  SELECT l.ID, l.VoucherBatchGuid, l.Type, l.Reason, l.UserID, u.UserName, l.CreateTime, m.VoucherNo, m.VoucherAmount, m.ReceiveID
+  FROM Wygl_Charge_CW_Interface_Log l INNER JOIN Wygl_Charge_CW_Interface_Main m ON m.VoucherBatchGuid = l.VoucherBatchGuid
+    LEFT JOIN System_Users u ON u.UserID = l.UserID
+  WHERE m.PrecinctID = @PrecinctID AND l.Type = @Type
+    AND l.CreateTime >= CONVERT(datetime, @BeginDate) AND l.CreateTime < DATEADD(DAY, 1, CONVERT(datetime, @EndDate))
+  ORDER BY l.ID DESC
+  OFFSET (@CurPage - 1) * @PageSize ROWS FETCH NEXT @PageSize ROWS ONLY
+  SELECT COUNT(*) AS Total
+  FROM Wygl_Charge_CW_Interface_Log l INNER JOIN Wygl_Charge_CW_Interface_Main m ON m.VoucherBatchGuid = l.VoucherBatchGuid
+  WHERE m.PrecinctID = @PrecinctID AND l.Type = @Type
+    AND l.CreateTime >= CONVERT(datetime, @BeginDate) AND l.CreateTime < DATEADD(DAY, 1, CONVERT(datetime, @EndDate))
+END
+GO
+
+-- Settlement system (PushBillELROTIX): a bill of @BillType (1..9, default 1) for a project from its payments not yet billed;
+-- after a push (@AfterPush = 1) the bill @InterfaceID keeps the system's number in ReceiveID and @State in IsPush.
+CREATE PROCEDURE Charge_API_PushSaleBillServiceELROTIX
+  @QueryUserID bigint = NULL, @HouseInfo bigint = NULL, @BillType varchar(10) = '1',
+  @AfterPush bigint = 0, @InterfaceID bigint = NULL, @ReceiveID varchar(1000) = NULL, @State bigint = NULL, @IDS varchar(8000) = NULL,
+  @VoucherType int = NULL
+AS
+BEGIN
+  IF @AfterPush = 1
+  BEGIN
+    UPDATE Wygl_Charge_CW_Interface_Main SET ReceiveID = @ReceiveID, IsPush = @State WHERE ID = @InterfaceID
+    RETURN 0
+  END
+  DECLARE @Guid varchar(50)
+  SET @Guid = REPLACE(CAST(NEWID() AS varchar(50)), '-', '')
+  UPDATE Wygl_Charge_ChargePayment SET VoucherBatchGuid = @Guid
+  WHERE PrecinctID = @HouseInfo AND VoucherBatchGuid IS NULL AND ISNULL(IsCanceled, 0) = 0
+  IF @@ROWCOUNT = 0
+    RETURN -1
+  INSERT INTO Wygl_Charge_CW_Interface_Main (VoucherBatchGuid, VoucherDate, VoucherType, VoucherAmount, VoucherBatchAmount, BillCount, PrecinctID,
+    VoucherUserID, VoucherUserName, IsPush)
+  SELECT @Guid, CONVERT(varchar(10), GETDATE(), 120), CAST(ISNULL(@BillType, '1') AS int), SUM(ChargePaid), SUM(ChargePaid), COUNT(*), @HouseInfo,
+    @QueryUserID, (SELECT UserName FROM System_Users WHERE UserID = @QueryUserID), 0
+  FROM Wygl_Charge_ChargePayment WHERE VoucherBatchGuid = @Guid
+  RETURN 0
+END
+GO
+
+-- A settlement-system bill as PushBillELROTIX sends it: one row a payment.
+CREATE PROCEDURE Charge_API_GetBillServiceListELROTIX
+  @ID bigint
+AS
+  SELECT m.VoucherType, m.ID AS IDPost, m.VoucherUserID, m.VoucherUserName, m.VoucherBatchAmount, c.RealDoDate AS PaidDate,
+    sq.ParamValueName AS SquareTypeName, i.ChargeItemName, c.PayBankNo, c.ID AS ChargePayID, NULL AS MeterTypeID
+  FROM Wygl_Charge_CW_Interface_Main m INNER JOIN Wygl_Charge_ChargePayment c ON c.VoucherBatchGuid = m.VoucherBatchGuid
+    LEFT JOIN Wygl_Charge_ChargeItem i ON i.ID = c.ChargeItemID
+    LEFT JOIN System_ParamValue sq ON sq.ParamTypeID = '30350002' AND sq.ParamValue = c.SquareTypeID
+  WHERE m.ID = @ID
+  ORDER BY c.ID
+GO
+
+-- One page of a project's bills of @VoucherType made between the dates (table 0) and their count (table 1).
+CREATE PROCEDURE Charge_API_GetBillServiceList
+  @HouseID bigint, @BeginDate varchar(10), @EndDate varchar(10), @PageSize int = 20, @CurPage int = 1, @VoucherType int = NULL
+AS
+BEGIN
+  SELECT m.ID, m.VoucherBatchGuid, m.VoucherNo, m.VoucherDate, m.VoucherType, m.VoucherAmount, m.BillCount, m.ReceiveID, m.IsPush,
+    m.VoucherUserName, h.HouseName
+  FROM Wygl_Charge_CW_Interface_Main m LEFT JOIN CRM_HouseInfo h ON h.ID = m.PrecinctID
+  WHERE m.PrecinctID = @HouseID AND (@VoucherType IS NULL OR m.VoucherType = @VoucherType)
+    AND m.VoucherDate >= CONVERT(datetime, @BeginDate) AND m.VoucherDate < DATEADD(DAY, 1, CONVERT(datetime, @EndDate))
+  ORDER BY m.ID DESC
+  OFFSET (@CurPage - 1) * @PageSize ROWS FETCH NEXT @PageSize ROWS ONLY
+  SELECT COUNT(*) AS Total FROM Wygl_Charge_CW_Interface_Main m
+  WHERE m.PrecinctID = @HouseID AND (@VoucherType IS NULL OR m.VoucherType = @VoucherType)
+    AND m.VoucherDate >= CONVERT(datetime, @BeginDate) AND m.VoucherDate < DATEADD(DAY, 1, CONVERT(datetime, @EndDate))
+END
+GO
+
+-- The NC company (organisation) code and name of a project (@HouseID, falling back to its department @DepartmentID) or of a
+-- department (@ID): the UF interface setting 'company' of the project or department (Wygl_Charge_UfinterfaceForPrecinct),
+-- named by the department it is set for.
+CREATE PROCEDURE Wygl_Charge_GetCompanyCode
+  @HouseID bigint = NULL, @DepartmentID bigint = NULL, @ID bigint = NULL
+AS
+  SELECT TOP 1 u.AttributeValue AS CompanyCode, ISNULL(d.DepartmentName, h.HouseName) AS CompanyName
+  FROM Wygl_Charge_UfinterfaceForPrecinct u
+    LEFT JOIN System_Department d ON d.DepartmentID = u.DepartmentID
+    LEFT JOIN CRM_HouseInfo h ON h.ID = u.PrecinctID
+  WHERE u.AttributeKey = 'company' AND ISNULL(u.AttributeValue, '') <> ''
+    AND ((@HouseID IS NOT NULL AND u.PrecinctID = @HouseID)
+      OR u.DepartmentID = CAST(ISNULL(@ID, @DepartmentID) AS varchar(20)))
+  ORDER BY CASE WHEN u.PrecinctID = @HouseID THEN 0 ELSE 1 END
+GO
+
+-- Day-closing check before a finance bill is sent: the first payment of the bill @InterfaceMainID not yet closed for its
+-- day, as a message; nothing when all are closed.
+CREATE PROCEDURE Charge_DayClosing_CheckBill
+  @SessionID varchar(1000) = NULL, @InterfaceMainID bigint
+AS
+  SELECT TOP 1 N'单据' + ISNULL(c.BillNo, CAST(c.ID AS varchar(20))) + N'(' + CONVERT(varchar(10), c.RealDoDate, 120) + N')未日结，不能推送'
+  FROM Wygl_Charge_CW_Interface_Main m INNER JOIN Wygl_Charge_ChargePayment c ON c.VoucherBatchGuid = m.VoucherBatchGuid
+  WHERE m.ID = @InterfaceMainID AND ISNULL(c.IsDayClosing, 0) = 0
+  ORDER BY c.RealDoDate, c.ID
+GO
