@@ -274,8 +274,17 @@ CREATE TABLE Wygl_Charge_CW_Interface_Log (ID bigint IDENTITY(1,1), VoucherBatch
 CREATE TABLE System_Configs (DBPartitionID int);
 CREATE TABLE Wygl_Charge_VoucherBatch (ID bigint IDENTITY(1,1), UUID varchar(50), PrecinctID bigint);
 CREATE TABLE Wygl_Charge_VoucherBatch_HX (ID bigint IDENTITY(1,1), IsCheck int, CheckUserID bigint, CheckUserCode varchar(200), CheckUserName nvarchar(100),
+  CheckDate datetime, VoucherUserID bigint, VoucherUserCode varchar(200), VoucherUserName nvarchar(100), VoucherDate datetime, IsExport int, IsEasVoucher int,
+  UUID varchar(50), PrecinctID bigint, VoucherNo varchar(50), VoucherType int, VoucherAmount decimal(18,2), PaidBeginDate datetime, PaidEndDate datetime,
+  CreateUserID bigint, CreateDate datetime);
+CREATE TABLE Wygl_Charge_VoucherDetail_HX (ID bigint IDENTITY(1,1), VoucherID bigint, DebitCode varchar(50), CreditCode varchar(50), SubjectCode varchar(50),
+  CostCode varchar(50), Balance decimal(18,2), Remark nvarchar(500), SquareTypeID varchar(50), PayBankNo varchar(100), ChargeItemID bigint, RecognizedID bigint);
+CREATE TABLE Wygl_Charge_VoucherDetail (ID bigint IDENTITY(1,1), VoucherID bigint);
+CREATE TABLE Wygl_Charge_VoucherRecognized_HX (ID bigint IDENTITY(1,1), IsCheck int, CheckUserID bigint, CheckUserCode varchar(200), CheckUserName nvarchar(100),
   CheckDate datetime, VoucherUserID bigint, VoucherUserCode varchar(200), VoucherUserName nvarchar(100), VoucherDate datetime, IsExport int, IsEasVoucher int);
-CREATE TABLE Wygl_Charge_VoucherDetail_HX (ID bigint IDENTITY(1,1), VoucherID bigint);
+CREATE TABLE Wygl_Charge_VoucherRecognizedDetail_HX (ID bigint IDENTITY(1,1), VoucherID bigint);
+CREATE TABLE Wygl_Charge_VoucherBudget (ID bigint IDENTITY(1,1), DepartmentID bigint, VoucherNo varchar(50), CheckDate datetime, IsExport int, Type int);
+CREATE TABLE Wygl_Charge_VoucherBudgetDetail (ID bigint IDENTITY(1,1), VoucherID bigint);
 CREATE TABLE Wygl_Charge_CustomerChargeDetail (ID bigint IDENTITY(1,1), VoucherBatchID bigint, ChargeSum decimal(18,2), TaxAmount decimal(18,2),
   NotTaxAmount decimal(18,2), CalcStartDate datetime, CalcEndDate datetime, TaxRate decimal(18,2), Remark nvarchar(500),
   HouseID bigint, CustomerID bigint, ChargeID bigint, ChargeItemID bigint, MeterID bigint, IsPaid int, IsCheck int, IsPush int, ShouldChargeDate datetime, ActualChargeSum decimal(18,2), PaidChargeSum decimal(18,2), FrozenChargeSum decimal(18,2), DelaySum decimal(18,2), DelayDiscount decimal(18,2), DelayPaidSum decimal(18,2), Discount decimal(18,2), Amount decimal(18,4), Price decimal(18,4), CheckUserID bigint, CheckDate datetime, ChargeSource varchar(50),

@@ -269,7 +269,7 @@ CREATE PROCEDURE Charge_API_GetBillServiceListELROTIX
   @ID bigint
 AS
   SELECT m.VoucherType, m.ID AS IDPost, m.VoucherUserID, m.VoucherUserName, m.VoucherBatchAmount, c.RealDoDate AS PaidDate,
-    sq.ParamValueName AS SquareTypeName, i.ChargeItemName, c.PayBankNo, c.ID AS ChargePayID, NULL AS MeterTypeID
+    sq.ParamValueName AS SquareTypeName, i.ChargeItemName, c.PayBankNo, CAST(c.ID AS bigint) AS ChargePayID, NULL AS MeterTypeID
   FROM Wygl_Charge_CW_Interface_Main m INNER JOIN Wygl_Charge_ChargePayment c ON c.VoucherBatchGuid = m.VoucherBatchGuid
     LEFT JOIN Wygl_Charge_ChargeItem i ON i.ID = c.ChargeItemID
     LEFT JOIN System_ParamValue sq ON sq.ParamTypeID = '30350002' AND sq.ParamValue = c.SquareTypeID
@@ -320,4 +320,215 @@ AS
   FROM Wygl_Charge_CW_Interface_Main m INNER JOIN Wygl_Charge_ChargePayment c ON c.VoucherBatchGuid = m.VoucherBatchGuid
   WHERE m.ID = @InterfaceMainID AND ISNULL(c.IsDayClosing, 0) = 0
   ORDER BY c.RealDoDate, c.ID
+GO
+
+-- UF/EAS vouchers (ExportUFIDAForWygl): a voucher is one Wygl_Charge_VoucherBatch_HX row with its entries in
+-- Wygl_Charge_VoucherDetail_HX (VoucherID): a debit entry a settlement type and bank account (its subject: ParamText of the
+-- settlement type, System_ParamValue 30350002) and a credit entry a charge item and income subject (the payment's SubjectCode).
+-- Its payments keep its ID in VoucherBatchID (0 or NULL: in no voucher).
+
+-- The project's payments a voucher takes: paid between the dates, of the settlement types, bank account and charge items
+-- chosen (comma lists; '' = all), or the payments @ParamString lists; in no voucher yet.
+CREATE PROCEDURE Charge_UFIDA_VoucherPayments
+  @PrecinctID bigint, @PaidBeginDate varchar(10) = '', @PaidEndDate varchar(10) = '', @SquareType varchar(4000) = '',
+  @PayBankNo varchar(4000) = '', @ChargeItemID varchar(4000) = '', @ParamString varchar(8000) = ''
+AS
+  SELECT ID FROM Wygl_Charge_ChargePayment
+  WHERE PrecinctID = @PrecinctID AND ISNULL(VoucherBatchID, 0) = 0 AND ISNULL(IsCanceled, 0) = 0
+    AND (ISNULL(@ParamString, '') = '' OR CHARINDEX(',' + CAST(ID AS varchar(20)) + ',', ',' + @ParamString + ',') > 0)
+    AND (ISNULL(@PaidBeginDate, '') = '' OR RealDoDate >= CONVERT(datetime, @PaidBeginDate))
+    AND (ISNULL(@PaidEndDate, '') = '' OR RealDoDate < DATEADD(DAY, 1, CONVERT(datetime, @PaidEndDate)))
+    AND (ISNULL(@SquareType, '') = '' OR CHARINDEX(',' + SquareTypeID + ',', ',' + @SquareType + ',') > 0)
+    AND (ISNULL(@PayBankNo, '') = '' OR PayBankNo = @PayBankNo)
+    AND (ISNULL(@ChargeItemID, '') = '' OR CHARINDEX(',' + CAST(ChargeItemID AS varchar(20)) + ',', ',' + @ChargeItemID + ',') > 0)
+GO
+
+-- Makes the voucher of the project's payments (Charge_UFIDA_VoucherPayments); -1 when there is none to take.
+CREATE PROCEDURE Charge_UFIDA_ChargePaid_HX
+  @PrecinctID bigint, @PaidBeginDate varchar(10) = '', @PaidEndDate varchar(10) = '', @ChargeType int = 0, @ItemClassID int = 0,
+  @SquareType varchar(4000) = '', @PayBankNo varchar(4000) = '', @ChargeItemID varchar(4000) = '', @CalcStartDate varchar(10) = '',
+  @CalcEndDate varchar(10) = '', @BeginClosingDay varchar(10) = '', @EndClosingDay varchar(10) = '', @ParamString varchar(8000) = '',
+  @UserID bigint = 0
+AS
+BEGIN
+  CREATE TABLE #p (ID bigint)
+  INSERT INTO #p EXEC Charge_UFIDA_VoucherPayments @PrecinctID, @PaidBeginDate, @PaidEndDate, @SquareType, @PayBankNo, @ChargeItemID, @ParamString
+  IF NOT EXISTS (SELECT 1 FROM #p)
+    RETURN -1
+  INSERT INTO Wygl_Charge_VoucherBatch_HX (UUID, PrecinctID, VoucherType, VoucherAmount, PaidBeginDate, PaidEndDate, CreateUserID, CreateDate, IsCheck, IsExport)
+  SELECT CAST(NEWID() AS varchar(50)), @PrecinctID, @ChargeType, SUM(ChargePaid), MIN(RealDoDate), MAX(RealDoDate), @UserID, GETDATE(), 0, 0
+  FROM Wygl_Charge_ChargePayment WHERE ID IN (SELECT ID FROM #p)
+  DECLARE @ID bigint
+  SET @ID = SCOPE_IDENTITY()
+  UPDATE Wygl_Charge_VoucherBatch_HX SET VoucherNo = 'HX' + CAST(@ID AS varchar(20)) WHERE ID = @ID
+  INSERT INTO Wygl_Charge_VoucherDetail_HX (VoucherID, DebitCode, SubjectCode, Balance, Remark, SquareTypeID, PayBankNo)
+  SELECT @ID, sq.ParamText, sq.ParamText, SUM(c.ChargePaid), ISNULL(sq.ParamValueName, '') + N'收款', c.SquareTypeID, c.PayBankNo
+  FROM Wygl_Charge_ChargePayment c
+    LEFT JOIN System_ParamValue sq ON sq.ParamTypeID = '30350002' AND sq.ParamValue = c.SquareTypeID
+  WHERE c.ID IN (SELECT ID FROM #p)
+  GROUP BY c.SquareTypeID, c.PayBankNo, sq.ParamText, sq.ParamValueName
+  INSERT INTO Wygl_Charge_VoucherDetail_HX (VoucherID, CreditCode, SubjectCode, Balance, Remark, ChargeItemID)
+  SELECT @ID, c.SubjectCode, c.SubjectCode, SUM(c.ChargePaid), ISNULL(i.ChargeItemName, '') + N'收入', c.ChargeItemID
+  FROM Wygl_Charge_ChargePayment c LEFT JOIN Wygl_Charge_ChargeItem i ON i.ID = c.ChargeItemID
+  WHERE c.ID IN (SELECT ID FROM #p)
+  GROUP BY c.ChargeItemID, c.SubjectCode, i.ChargeItemName
+  UPDATE Wygl_Charge_ChargePayment SET VoucherBatchID = @ID WHERE ID IN (SELECT ID FROM #p)
+  RETURN 0
+END
+GO
+
+-- The same voucher in the layouts of other ledgers (JW: param 30320004/6 = 1; MD; WH's cash-flow voucher).
+CREATE PROCEDURE Charge_UFIDA_ChargePaid_JW
+  @PrecinctID bigint, @PaidBeginDate varchar(10) = '', @PaidEndDate varchar(10) = '', @ChargeType int = 0, @ItemClassID int = 0,
+  @SquareType varchar(4000) = '', @PayBankNo varchar(4000) = '', @ChargeItemID varchar(4000) = '', @CalcStartDate varchar(10) = '',
+  @CalcEndDate varchar(10) = '', @BeginClosingDay varchar(10) = '', @EndClosingDay varchar(10) = '', @ParamString varchar(8000) = '',
+  @UserID bigint = 0
+AS
+BEGIN
+  DECLARE @rc int
+  EXEC @rc = Charge_UFIDA_ChargePaid_HX @PrecinctID = @PrecinctID, @PaidBeginDate = @PaidBeginDate, @PaidEndDate = @PaidEndDate,
+    @ChargeType = @ChargeType, @SquareType = @SquareType, @PayBankNo = @PayBankNo, @ChargeItemID = @ChargeItemID,
+    @ParamString = @ParamString, @UserID = @UserID
+  RETURN @rc
+END
+GO
+
+CREATE PROCEDURE Charge_UFIDA_ChargePaid_MD
+  @PrecinctID bigint, @PaidBeginDate varchar(10) = '', @PaidEndDate varchar(10) = '', @ChargeType int = 0, @ItemClassID int = 0,
+  @SquareType varchar(4000) = '', @PayBankNo varchar(4000) = '', @ChargeItemID varchar(4000) = '', @CalcStartDate varchar(10) = '',
+  @CalcEndDate varchar(10) = '', @BeginClosingDay varchar(10) = '', @EndClosingDay varchar(10) = '', @ParamString varchar(8000) = '',
+  @UserID bigint = 0
+AS
+BEGIN
+  DECLARE @rc int
+  EXEC @rc = Charge_UFIDA_ChargePaid_HX @PrecinctID = @PrecinctID, @PaidBeginDate = @PaidBeginDate, @PaidEndDate = @PaidEndDate,
+    @ChargeType = @ChargeType, @SquareType = @SquareType, @PayBankNo = @PayBankNo, @ChargeItemID = @ChargeItemID,
+    @ParamString = @ParamString, @UserID = @UserID
+  RETURN @rc
+END
+GO
+
+CREATE PROCEDURE Charge_UFIDA_ChargePaid_WH
+  @PrecinctID bigint, @PaidBeginDate varchar(10) = '', @PaidEndDate varchar(10) = '', @ChargeType int = 0, @ItemClassID int = 0,
+  @SquareType varchar(4000) = '', @PayBankNo varchar(4000) = '', @ChargeItemID varchar(4000) = '', @CalcStartDate varchar(10) = '',
+  @CalcEndDate varchar(10) = '', @BeginClosingDay varchar(10) = '', @EndClosingDay varchar(10) = '', @ParamString varchar(8000) = '',
+  @UserID bigint = 0
+AS
+BEGIN
+  DECLARE @rc int
+  IF ISNULL(@PaidBeginDate, '') = '' SET @PaidBeginDate = @BeginClosingDay
+  IF ISNULL(@PaidEndDate, '') = '' SET @PaidEndDate = @EndClosingDay
+  EXEC @rc = Charge_UFIDA_ChargePaid_HX @PrecinctID = @PrecinctID, @PaidBeginDate = @PaidBeginDate, @PaidEndDate = @PaidEndDate,
+    @ChargeType = @ChargeType, @SquareType = @SquareType, @PayBankNo = @PayBankNo, @ChargeItemID = @ChargeItemID,
+    @ParamString = @ParamString, @UserID = @UserID
+  RETURN @rc
+END
+GO
+
+-- EAS vouchers (FS) of the payments between the dates.
+CREATE PROCEDURE Charge_EAS_VoucherData_FS
+  @PrecinctID bigint, @BeginCheckDate varchar(10) = '', @EndCheckDate varchar(10) = '', @VouTypeCode varchar(50) = '', @UserID bigint = 0
+AS
+BEGIN
+  DECLARE @rc int
+  EXEC @rc = Charge_UFIDA_ChargePaid_HX @PrecinctID = @PrecinctID, @PaidBeginDate = @BeginCheckDate, @PaidEndDate = @EndCheckDate, @UserID = @UserID
+  RETURN @rc
+END
+GO
+
+-- One page of the project's vouchers (table 0) and their count (table 1); @SendStatus 1: exported, 2: not exported.
+CREATE PROCEDURE Charge_UFIDA_VoucherList_HX
+  @PrecinctID bigint, @PaidBeginDate varchar(10) = '', @PaidEndDate varchar(10) = '', @SendStatus int = 0, @ItemClassID int = 0,
+  @SquareTypeID varchar(4000) = '', @ChargeItemID varchar(4000) = '', @CalcStartDate varchar(10) = '', @CalcEndDate varchar(10) = '',
+  @BeginClosingDay varchar(10) = '', @EndClosingDay varchar(10) = '', @VoucherNo varchar(100) = '', @VoucherType int = 0,
+  @PageSize int = 20, @CurrentPage int = 1, @UserID bigint = 0
+AS
+BEGIN
+  SELECT v.ID, v.UUID, v.VoucherNo, v.VoucherType, v.VoucherAmount, v.PaidBeginDate, v.PaidEndDate, v.CreateDate, v.IsCheck, v.CheckUserName,
+    v.CheckDate, v.IsExport, v.VoucherUserName, v.VoucherDate, h.HouseName
+  INTO #v
+  FROM Wygl_Charge_VoucherBatch_HX v LEFT JOIN CRM_HouseInfo h ON h.ID = v.PrecinctID
+  WHERE v.PrecinctID = @PrecinctID
+    AND (ISNULL(@PaidBeginDate, '') = '' OR v.PaidEndDate >= CONVERT(datetime, @PaidBeginDate))
+    AND (ISNULL(@PaidEndDate, '') = '' OR v.PaidBeginDate < DATEADD(DAY, 1, CONVERT(datetime, @PaidEndDate)))
+    AND (@SendStatus NOT IN (1, 2) OR ISNULL(v.IsExport, 0) = CASE WHEN @SendStatus = 1 THEN 1 ELSE 0 END)
+    AND (ISNULL(@VoucherNo, '') = '' OR v.VoucherNo LIKE '%' + @VoucherNo + '%')
+    AND (ISNULL(@VoucherType, 0) = 0 OR v.VoucherType = @VoucherType)
+  SELECT * FROM #v ORDER BY ID DESC OFFSET (@CurrentPage - 1) * @PageSize ROWS FETCH NEXT @PageSize ROWS ONLY
+  SELECT COUNT(*) AS Total FROM #v
+END
+GO
+
+-- The payments of voucher @VoucherID, or (no voucher) those a voucher would take: one page (table 0) and the count (table 1).
+CREATE PROCEDURE Charge_UFIDA_ChargePaidDetail_HX
+  @VoucherID bigint = 0, @PrecinctID bigint = 0, @PaidBeginDate varchar(10) = '', @PaidEndDate varchar(10) = '', @ChargeType int = 0,
+  @ItemClassID int = 0, @SquareType varchar(4000) = '', @PayBankNo varchar(4000) = '', @ChargeItemID varchar(4000) = '',
+  @CalcStartDate varchar(10) = '', @CalcEndDate varchar(10) = '', @BeginClosingDay varchar(10) = '', @EndClosingDay varchar(10) = '',
+  @PageSize int = 20, @CurrentPage int = 1, @UserID bigint = 0
+AS
+BEGIN
+  CREATE TABLE #p (ID bigint)
+  IF ISNULL(@VoucherID, 0) > 0
+    INSERT INTO #p SELECT ID FROM Wygl_Charge_ChargePayment WHERE VoucherBatchID = @VoucherID
+  ELSE
+    INSERT INTO #p EXEC Charge_UFIDA_VoucherPayments @PrecinctID, @PaidBeginDate, @PaidEndDate, @SquareType, @PayBankNo, @ChargeItemID, ''
+  SELECT c.ID, c.BillNo, h.HouseName, i.ChargeItemName, sq.ParamValueName AS SquareTypeName, c.PayBankNo, c.ChargePaid, c.TaxAmount,
+    c.NotTaxAmount, c.RealDoDate, c.SubjectCode, c.VoucherBatchID
+  FROM Wygl_Charge_ChargePayment c LEFT JOIN CRM_HouseInfo h ON h.ID = c.HouseID
+    LEFT JOIN Wygl_Charge_ChargeItem i ON i.ID = c.ChargeItemID
+    LEFT JOIN System_ParamValue sq ON sq.ParamTypeID = '30350002' AND sq.ParamValue = c.SquareTypeID
+  WHERE c.ID IN (SELECT ID FROM #p)
+  ORDER BY c.ID OFFSET (@CurrentPage - 1) * @PageSize ROWS FETCH NEXT @PageSize ROWS ONLY
+  SELECT COUNT(*) AS Total FROM #p
+END
+GO
+
+CREATE PROCEDURE Charge_UFIDA_ChargePaidDetail_MD
+  @VoucherID bigint = 0, @PrecinctID bigint = 0, @PaidBeginDate varchar(10) = '', @PaidEndDate varchar(10) = '', @ChargeType int = 0,
+  @ItemClassID int = 0, @SquareType varchar(4000) = '', @PayBankNo varchar(4000) = '', @ChargeItemID varchar(4000) = '',
+  @CalcStartDate varchar(10) = '', @CalcEndDate varchar(10) = '', @BeginClosingDay varchar(10) = '', @EndClosingDay varchar(10) = '',
+  @PageSize int = 20, @CurrentPage int = 1, @UserID bigint = 0
+AS
+  EXEC Charge_UFIDA_ChargePaidDetail_HX @VoucherID = @VoucherID, @PrecinctID = @PrecinctID, @PaidBeginDate = @PaidBeginDate,
+    @PaidEndDate = @PaidEndDate, @SquareType = @SquareType, @PayBankNo = @PayBankNo, @ChargeItemID = @ChargeItemID,
+    @PageSize = @PageSize, @CurrentPage = @CurrentPage
+GO
+
+CREATE PROCEDURE Charge_UFIDA_ChargePaidDetail_WH
+  @VoucherID bigint = 0, @PrecinctID bigint = 0, @PaidBeginDate varchar(10) = '', @PaidEndDate varchar(10) = '', @ChargeType int = 0,
+  @ItemClassID int = 0, @SquareType varchar(4000) = '', @PayBankNo varchar(4000) = '', @ChargeItemID varchar(4000) = '',
+  @CalcStartDate varchar(10) = '', @CalcEndDate varchar(10) = '', @BeginClosingDay varchar(10) = '', @EndClosingDay varchar(10) = '',
+  @PageSize int = 20, @CurrentPage int = 1, @UserID bigint = 0
+AS
+  EXEC Charge_UFIDA_ChargePaidDetail_HX @VoucherID = @VoucherID, @PrecinctID = @PrecinctID, @PaidBeginDate = @PaidBeginDate,
+    @PaidEndDate = @PaidEndDate, @SquareType = @SquareType, @PayBankNo = @PayBankNo, @ChargeItemID = @ChargeItemID,
+    @PageSize = @PageSize, @CurrentPage = @CurrentPage
+GO
+
+-- A voucher's entries as EAS's importVoucher takes them (ExportUFIDAForWygl.WSWSVoucher): debit entries first.
+CREATE PROCEDURE Charge_UFIDA_ExportWHDataForWyglToXML
+  @VoucherBatchID bigint, @UserID bigint = 0
+AS
+  SELECT v.CreateDate AS VoucherDate, v.VoucherNo, d.Remark, ISNULL(d.DebitCode, '') AS DebitCode, ISNULL(d.CreditCode, '') AS CreditCode,
+    d.Balance, (SELECT UserName FROM System_Users WHERE UserID = @UserID) AS NC_UserName, v.PrecinctID, '' AS AuxiliaryItem
+  FROM Wygl_Charge_VoucherBatch_HX v INNER JOIN Wygl_Charge_VoucherDetail_HX d ON d.VoucherID = v.ID
+  WHERE v.ID = @VoucherBatchID
+  ORDER BY CASE WHEN d.DebitCode IS NULL THEN 1 ELSE 0 END, d.ID
+GO
+
+-- One page of a department's budget vouchers checked between the dates (table 0; @Type 1: expense claims) and the count (table 1).
+CREATE PROCEDURE Charge_UFIDA_VoucherList_JK
+  @DepartmentID bigint, @CheckBeginDate varchar(10) = '', @CheckEndDate varchar(10) = '', @SendStatus int = 0, @VoucherNo varchar(100) = '',
+  @PageSize int = 20, @CurrentPage int = 1, @UserID bigint = 0, @Type int = 0
+AS
+BEGIN
+  SELECT b.* INTO #b FROM Wygl_Charge_VoucherBudget b
+  WHERE b.DepartmentID = @DepartmentID AND ISNULL(b.Type, 0) = @Type
+    AND (ISNULL(@CheckBeginDate, '') = '' OR b.CheckDate >= CONVERT(datetime, @CheckBeginDate))
+    AND (ISNULL(@CheckEndDate, '') = '' OR b.CheckDate < DATEADD(DAY, 1, CONVERT(datetime, @CheckEndDate)))
+    AND (@SendStatus NOT IN (1, 2) OR ISNULL(b.IsExport, 0) = CASE WHEN @SendStatus = 1 THEN 1 ELSE 0 END)
+    AND (ISNULL(@VoucherNo, '') = '' OR b.VoucherNo LIKE '%' + @VoucherNo + '%')
+  SELECT * FROM #b ORDER BY ID DESC OFFSET (@CurrentPage - 1) * @PageSize ROWS FETCH NEXT @PageSize ROWS ONLY
+  SELECT COUNT(*) AS Total FROM #b
+END
 GO

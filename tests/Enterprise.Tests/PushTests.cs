@@ -28,6 +28,8 @@ namespace Enterprise.Tests
             StubNcErp.NcCwInterface.Register("/nc");
             StubSettlement.SettlementSystem.Register("/settle/token", "/settle/saleOrder", "/settle/receipt");
             StubElralor.ElralorApi.Register("/elralor/token");
+            StubElralor.ElralorApi.RegisterBills("/elralor/receivable");
+            StubElralor.ElralorApi.RegisterBills("/elralor/receipt");
             StubNcErp.NcReturnService.Register("/nc/return");
             StubEas.EasVoucherImport.Register("/eas/voucher");
             StubImageCenter.ImageCenter.TicketKey = "img-key";
@@ -37,6 +39,8 @@ namespace Enterprise.Tests
             Param("3035151040", "6", "img-key");
             Param("30320002", "1", Url + "/nc");
             Param("30502007", "7", Url + "/nc/return");
+            Param("303534100", "1", Url + "/elralor/receivable");
+            Param("303534100", "3", Url + "/elralor/receipt");
             Param("30320004", "1", Url + "/eas/voucher");
             Param("3035151070", "1", Url + "/settle/token");
             Param("3035151070", "2", Url + "/settle/saleOrder");
@@ -210,17 +214,6 @@ namespace Enterprise.Tests
             Assert.Single(StubImageCenter.ImageCenter.Files, f => f.Barcode == guid);
         }
 
-        // PU-6
-        [Fact]
-        public void PushReceivableForElralor_StopsBeforeAnyBillWithoutAToken()
-        {
-            Param("303534100", "2", Url + "/elralor/token");
-            Assert.Equal("0", new PushBill().PushReceivableForElralor("1,2"));
-            // with a token it goes on to each id (whose bill data comes from procedure Charge_API_GetBillService)
-            Param("303534100", "2", Url + "/elralor/token?appid=wygl");
-            Assert.Equal("1", new PushBill().PushReceivableForElralor("1,2"));
-        }
-
         static DataTable SettlementRow(long idPost, string payType)
         {
             var dt = new DataTable();
@@ -231,22 +224,30 @@ namespace Enterprise.Tests
             return dt;
         }
 
-        // PU-10
+        // PU-10, PU-11: a settlement bill made from a project's payments is listed, then pushed as a sale order and its receipt
+        // (bearer token); the settlement number is written back
         [Fact]
         public void PushBillELROTIX_PushesTheSaleOrderThenTheReceipt_WithTheBearerToken()
         {
             foreach (var p in new[] { "4|client", "5|secret", "6|password", "7|wygl", "8|pwd", "9|SALE01", "10|RCPT01", "13|CO", "14|WY#" })
                 Param("3035151070", p.Split('|')[0], p.Split('|')[1]);
+            SquareTypes();
+            long house = NewProject();
+            DataSource.Execute("UPDATE CRM_HouseInfo SET IsDataSyncToCW=0 WHERE ID=" + house);
             var push = new PushBillELROTIX();
-            push.PushBill("");   // fills the pay types and the settlement header (company, source system) before any dispatch
-            long idPost = DateTime.Now.Ticks % 1000000;
+            Assert.Equal(-1, push.CreateBill("7", "1", house.ToString()));
+            Paid(house, 300, DateTime.Today.ToString("yyyy-MM-dd"));
+            Paid(house, 20.5m, DateTime.Today.ToString("yyyy-MM-dd"));
 
-            string state = push.PushBillBoth(SettlementRow(idPost, "现金"), "SALE01", "RCPT01");
+            Assert.Equal(100, push.CreateBill("7", "1", house.ToString()));
+            DataTable list = push.GetBillServiceList(house + "#2026-01-01#2099-12-31", "10", "1", "1").Tables[0];
+            long idPost = Convert.ToInt64(list.Rows.Cast<DataRow>().Single()["ID"]);
+            Assert.Equal("1", push.PushBill(idPost.ToString()));
 
-            Assert.Equal("1", state);
             var booked = StubSettlement.SettlementSystem.Booked.Where(b => b.SourceSystemNum.EndsWith("#" + idPost)).ToList();
             Assert.Equal(new[] { "sale", "receipt" }, booked.Select(b => b.Kind));
             Assert.All(booked, b => Assert.Equal(320.50m, b.Amount));
+            Assert.Equal("COWY#" + idPost, Query("SELECT ReceiveID FROM Wygl_Charge_CW_Interface_Main WHERE ID=@p0", idPost).Rows[0][0]);
         }
 
         [Fact]
@@ -451,12 +452,15 @@ namespace Enterprise.Tests
         public void GetQueryBrasaVioVoucher_AsksTheUfServicesLoadedByClassName()
         {
             string uuid = Guid.NewGuid().ToString();
-            Exec("INSERT INTO CRM_HouseInfo (ID,DepartmentID) VALUES (991,5)");
+            Exec("DELETE FROM Wygl_Charge_UfinterfaceForPrecinct WHERE PrecinctID=991 OR DepartmentID='5'");
+            Exec("INSERT INTO Wygl_Charge_UfinterfaceForPrecinct (PrecinctID,DepartmentID,AttributeKey,AttributeValue) VALUES (991,NULL,'company','ORG991'),(NULL,'5','company','ORG5')");
+            Exec("INSERT INTO CRM_HouseInfo (ID,PrecinctID,DepartmentID) VALUES (991,991,5)");
             Exec("INSERT INTO Wygl_Charge_VoucherBatch (UUID,PrecinctID) VALUES (@p0,991)", uuid);
             int batch = Convert.ToInt32(Query("SELECT ID FROM Wygl_Charge_VoucherBatch WHERE UUID=@p0", uuid).Rows[0][0]);
-            // the company code comes from procedure Wygl_Charge_GetCompanyCode, which the SQL stand-in has not: ""
-            StubUfMasterData.UfMasterData.Records.Add(new StubUfMasterData.UfRecord { Kind = "voucher", Org = "", Uuid = uuid, pk = "PKV1", code = "记-12" });
-            StubUfMasterData.UfMasterData.Records.Add(new StubUfMasterData.UfRecord { Kind = "dept", Org = "", pk = "PKD1", code = "D1", name = "客服部" });
+            // each query names the company of the project (or department) it asks for
+            StubUfMasterData.UfMasterData.Records.Add(new StubUfMasterData.UfRecord { Kind = "voucher", Org = "ORG991", Uuid = uuid, pk = "PKV1", code = "记-12" });
+            StubUfMasterData.UfMasterData.Records.Add(new StubUfMasterData.UfRecord { Kind = "dept", Org = "ORG5", pk = "PKD1", code = "D1", name = "客服部" });
+            StubUfMasterData.UfMasterData.Records.Add(new StubUfMasterData.UfRecord { Kind = "dept", Org = "ORG6", pk = "PKD6", code = "D6", name = "客服部" });
             var export = new ExportUFIDAForWygl();
 
             Assert.Equal("记-12", export.GetQueryBrasaVioVoucher(batch).code);
@@ -477,73 +481,169 @@ namespace Enterprise.Tests
             Assert.Empty(ExportUFIDAForWygl.GetNCData(2, "ORG9", "财务"));
         }
 
-        static long NewProject()
+        // PU-17: a project's NC company is its own UF interface setting, else its department's
+        [Fact]
+        public void GetCompanyCode_TakesTheProjectsSettingBeforeItsDepartments()
         {
-            Exec("INSERT INTO CRM_HouseInfo (HouseName,ResKind,IsDataSyncToCW,IsSquareTypeID,IsPushBill) VALUES ('推送项目',1,1,0,1)");
-            return Convert.ToInt64(Query("SELECT MAX(ID) FROM CRM_HouseInfo WHERE HouseName='推送项目'").Rows[0][0]);
+            Exec("DELETE FROM Wygl_Charge_UfinterfaceForPrecinct WHERE PrecinctID IN (9901,9902) OR DepartmentID='9900'");
+            Exec("DELETE FROM System_Department WHERE DepartmentID='9900'");
+            Exec("INSERT INTO System_Department (DepartmentID,DepartmentName) VALUES ('9900','北区公司')");
+            Exec("INSERT INTO Wygl_Charge_UfinterfaceForPrecinct (PrecinctID,DepartmentID,AttributeKey,AttributeValue) VALUES (NULL,'9900','company','ORG-N'),(9901,'9900','company','ORG-P1')");
+
+            Assert.Equal("ORG-P1", ExportUFIDAForWygl.GetCompanyCode(9901, 9900));
+            Assert.Equal("ORG-N", ExportUFIDAForWygl.GetCompanyCode(9902, 9900));
+            Assert.Equal("北区公司", ExportUFIDAForWygl.GetCompanyName(9902, 9900));
+            Assert.Equal("ORG-N", ExportUFIDAForWygl.GetCompanyCode(9900));
         }
 
-        // PU-1, PU-2: the scheduler's run over every database of the partition list (90100585); each database's bills come
-        // from procedures Charge_API_Push{Collection,Payment,Receivable}BillService, which the stand-in has not: nothing is sent, 0
+        /// <summary>A project flagged for finance sync (IsPushBill 1: SOAP), in a department of its own.</summary>
+        static long NewProject(int isSquareTypeID = 0)
+        {
+            string dept = "D" + Batch().Substring(0, 8);
+            Exec("INSERT INTO System_Department (DepartmentID,DepartmentName) VALUES (@p0,'推送片区')", dept);
+            Exec("INSERT INTO CRM_HouseInfo (HouseName,ResKind,IsDataSyncToCW,IsSquareTypeID,IsPushBill,DepartmentID) VALUES ('推送项目',1,1,@p0,1,@p1)", isSquareTypeID, dept);
+            long id = Convert.ToInt64(Query("SELECT MAX(ID) FROM CRM_HouseInfo WHERE DepartmentID=@p0", dept).Rows[0][0]);
+            Exec("UPDATE CRM_HouseInfo SET PrecinctID=@p0 WHERE ID=@p0", id);
+            return id;
+        }
+
+        static void SquareTypes()
+        {
+            DataSource.Execute("DELETE FROM System_ParamValue WHERE ParamTypeID='30350002'");
+            Exec("INSERT INTO System_ParamValue (ParamTypeID,ParamValueID,ParamValue,ParamValueName,OrderID) VALUES ('30350002','1','1','现金',1),('30350002','2','2','转账',2)");
+        }
+
+        static void Paid(long project, decimal amount, string day, string squareType = "1")
+        {
+            Exec("INSERT INTO Wygl_Charge_ChargePayment (PrecinctID,HouseID,ChargeItemID,SquareTypeID,ChargePaid,TaxRate,TaxAmount,NotTaxAmount,RealDoDate,BillNo) VALUES (@p0,@p0,1,@p1,@p2,6,0,@p2,@p3,'B1')",
+                project, squareType, amount, day);
+        }
+
+        static void Due(long project, decimal amount, string day)
+        {
+            Exec("INSERT INTO Wygl_Charge_CustomerChargeDetail (PrecinctID,HouseID,ChargeItemID,CustomerID,ChargeSum,TaxRate,TaxAmount,NotTaxAmount,ShouldChargeDate) VALUES (@p0,@p0,1,1,@p1,6,0,@p1,@p2)",
+                project, amount, day);
+        }
+
+        static DataTable Bills(long project)
+        {
+            return Query("SELECT ID,VoucherBatchGuid,VoucherType,VoucherAmount,ReceiveID,IsPush FROM Wygl_Charge_CW_Interface_Main WHERE PrecinctID=@p0 ORDER BY ID", project);
+        }
+
+        static StubNcErp.NcBooking Booked(DataRow bill)
+        {
+            return StubNcErp.NcLedger.Booked.Single(b => b.DocNo == (string)bill["ReceiveID"]);
+        }
+
+        // PU-1, PU-2: the scheduler's run over every database of the partition list (90100585): each project's money received,
+        // paid back and due becomes a collection, payment and receivable bill, booked in NC; NC's number is written back
         [Fact]
-        public void ScheduledPushes_ReportFailure_WhenNoDatabaseCanBuildItsBills()
+        public void ScheduledPushes_BookEachProjectsBillsInNc_AndWriteTheNumberBack()
         {
             long house = NewProject();
+            Paid(house, 106, "2026-12-01");
+            Paid(house, 50, "2026-12-02");
+            Paid(house, -30, "2026-12-02");
+            Due(house, 200, "2026-12-01");
             DataSource.Execute("DELETE FROM System_ParamValue WHERE ParamTypeID='90100585' AND ParamValueID <> 1");
             Param("90100585", "3", ConfigurationManager.AppSettings["ConnectionString"]);
             try
             {
                 var push = new PushBill();
+                Assert.Equal(1, push.PushCollectionlist());
+                Assert.Equal(1, push.PushPaymentlist());
+                Assert.Equal(1, push.PushReceivablelist());
+                // nothing is billed twice
                 Assert.Equal(0, push.PushCollectionlist());
-                Assert.Equal(0, push.PushPaymentlist());
-                Assert.Equal(0, push.PushReceivablelist());
             }
             finally
             {
                 DataSource.Execute("DELETE FROM System_ParamValue WHERE ParamTypeID='90100585' AND ParamValueID='3'");
-                DataSource.Execute("DELETE FROM CRM_HouseInfo WHERE ID=" + house);
+                DataSource.Execute("UPDATE CRM_HouseInfo SET IsDataSyncToCW=0 WHERE ID=" + house);
             }
+
+            DataRow[] bills = Bills(house).Rows.Cast<DataRow>().ToArray();
+            Assert.Equal(new[] { 2L, 3L, 1L }, bills.Select(b => Convert.ToInt64(b["VoucherType"])));
+            Assert.All(bills, b => Assert.Equal(1L, Convert.ToInt64(b["IsPush"])));
+            Assert.Equal(new[] { 156m, 30m, 200m }, bills.Select(b => Booked(b).Total));
+            Assert.Equal(new[] { "SK", "FK" }, bills.Take(2).Select(b => Booked(b).BillType));
+            Assert.All(bills, b => Assert.StartsWith("D", Booked(b).Corp));
+            Assert.Equal(3, Query("SELECT ID FROM Wygl_Charge_ChargePayment WHERE PrecinctID=@p0 AND VoucherBatchGuid IS NOT NULL", house).Rows.Count);
         }
 
-        // PU-3: one precinct, one day or a day range; the bill procedures are missing on the stand-in: "0" (nothing pushed)
+        // PU-3: one project and day, one bill per settlement type (IsSquareTypeID 1): only that day's payments of each type
         [Fact]
-        public void PushPerPrecinctAndDay_SendsNothingWithoutTheBillProcedures()
+        public void PushPerPrecinctAndDay_BillsThatDaysPaymentsPerSettlementType()
+        {
+            long house = NewProject(1);
+            SquareTypes();
+            Paid(house, 100, "2026-12-01", "1");
+            Paid(house, 20, "2026-12-01", "2");
+            Paid(house, 7, "2026-12-02", "1");
+
+            Assert.Equal("1", new PushBill().PushCollection(house, "2026-12-01"));
+
+            DataRow[] bills = Bills(house).Rows.Cast<DataRow>().ToArray();
+            Assert.Equal(new[] { 100m, 20m }, bills.Select(b => Booked(b).Total));
+            Assert.Equal(new[] { "现金", "转账" }, Query("SELECT SquareTypeName FROM Wygl_Charge_CW_Interface_Main WHERE PrecinctID=@p0 ORDER BY ID", house).Rows.Cast<DataRow>().Select(r => (string)r[0]));
+            Assert.Equal(1, Query("SELECT ID FROM Wygl_Charge_ChargePayment WHERE PrecinctID=@p0 AND VoucherBatchGuid IS NULL", house).Rows.Count);
+            DataSource.Execute("UPDATE CRM_HouseInfo SET IsDataSyncToCW=0 WHERE ID=" + house);
+        }
+
+        // PU-4, PU-5: the day's bills are prepared (not sent), then the chosen ones pushed by id; a receivable and its
+        // discount bill each go to NC
+        [Fact]
+        public void PreparedBills_ArePushedByTheirIds()
         {
             long house = NewProject();
+            Paid(house, 88, "2026-12-03");
+            Due(house, 300, "2026-12-03");
+            long charge = Convert.ToInt64(Query("SELECT MAX(ID) FROM Wygl_Charge_CustomerChargeDetail WHERE PrecinctID=@p0", house).Rows[0][0]);
+            Exec("INSERT INTO Wygl_Charge_DiscountDetail (ChargeDetailID,Discount) VALUES (@p0,30)", charge);
             var push = new PushBill();
-            Assert.Equal("0", push.PushCollection(house, "2026-12-01"));
-            Assert.Equal("0", push.PushPayment(house, "2026-12-01", "2026-12-03"));
-            Assert.Equal("0", push.PushReceivable(house, "2026-12-01", "2026-12-02"));
-            DataSource.Execute("DELETE FROM CRM_HouseInfo WHERE ID=" + house);
+
+            Assert.Equal("1", push.PreCollection(house, "2026-12-03"));
+            Assert.Equal("0", push.PrePayment(house, "2026-12-03"));
+            Assert.Equal("1", push.PreReceivable(house, "2026-12-03"));
+            Assert.Equal("1", push.PreDiscount(house, "2026-12-03"));
+            DataRow[] bills = Bills(house).Rows.Cast<DataRow>().ToArray();
+            Assert.Equal(new[] { 88m, 300m, -30m }, bills.Select(b => Convert.ToDecimal(b["VoucherAmount"])));
+            Assert.All(bills, b => Assert.Equal(0L, Convert.ToInt64(b["IsPush"])));
+            Assert.DoesNotContain(StubNcErp.NcLedger.Booked, b => bills.Any(x => b.DocNo == x["ReceiveID"] as string));
+
+            Assert.Equal("1", push.PushCollection2(bills[0]["ID"].ToString()));
+            Assert.Equal("1", push.PushReceivable2(bills[1]["ID"] + "," + bills[2]["ID"]));
+
+            bills = Bills(house).Rows.Cast<DataRow>().ToArray();
+            Assert.Equal(88m, Booked(bills[0]).Total);
+            Assert.Equal(300m, Booked(bills[1]).Total);
+            Assert.Equal(-30m, Booked(bills[2]).Total);
+            Assert.All(bills, b => Assert.Equal(1L, Convert.ToInt64(b["IsPush"])));
         }
 
-        // PU-4: data preparation only, through the same procedures: none answers a table, so "0" (nothing prepared)
+        // PU-6: a prepared receivable bill goes to the Elralor interface with its token; the bill number comes back
         [Fact]
-        public void PreparePushData_ReportsNothingPrepared_WithoutTheProcedures()
+        public void PushReceivableForElralor_BooksTheBill_AndStoresItsNumber()
         {
             long house = NewProject();
-            var push = new PushBill();
-            Assert.Equal("0", push.PreCollection(house, "2026-12-01"));
-            Assert.Equal("0", push.PrePayment(house, "2026-12-01"));
-            Assert.Equal("0", push.PreReceivable(house, "2026-12-01", "2026-12-02"));
-            Assert.Equal("0", push.PreDiscount(house, "2026-12-01"));
-            DataSource.Execute("DELETE FROM CRM_HouseInfo WHERE ID=" + house);
+            Due(house, 120, "2026-12-04");
+            Assert.Equal("1", new PushBill().PreReceivable(house, "2026-12-04"));
+            string id = Bills(house).Rows[0]["ID"].ToString();
+            Param("303534100", "2", Url + "/elralor/token?appid=wygl");
+
+            Assert.Equal("1", new PushBill().PushReceivableForElralor(id));
+
+            DataRow bill = Bills(house).Rows[0];
+            var booked = StubElralor.ElralorApi.Bills.Single(b => b.ImageCode == (string)bill["VoucherBatchGuid"]);
+            Assert.Equal(120m, booked.Total);
+            Assert.Equal(booked.BillNo, bill["ReceiveID"]);
         }
 
-        // PU-5: bills chosen by id: each is marked syncing, then procedure Charge_API_GetBillService (missing) gives no data;
-        // all three report "1" once the id loop has run, whatever each bill gave
         [Fact]
-        public void PushByIdList_MarksTheBillSyncing_AndReportsTheRunDone()
+        public void PushReceivableForElralor_StopsBeforeAnyBillWithoutAToken()
         {
-            string guid = Batch();
-            Exec("INSERT INTO Wygl_Charge_CW_Interface_Main (VoucherBatchGuid) VALUES (@p0)", guid);
-            string id = Query("SELECT ID FROM Wygl_Charge_CW_Interface_Main WHERE VoucherBatchGuid=@p0", guid).Rows[0][0].ToString();
-            var push = new PushBill();
-
-            Assert.Equal("1", push.PushCollection2(id));
-            Assert.Equal("1", push.PushPayment2(id));
-            Assert.Equal("1", push.PushReceivable2(id));
-            Assert.Equal("同步中", Query("SELECT ReceiveID FROM Wygl_Charge_CW_Interface_Main WHERE ID=@p0", long.Parse(id)).Rows[0][0]);
+            Param("303534100", "2", Url + "/elralor/token");
+            Assert.Equal("0", new PushBill().PushReceivableForElralor("1,2"));
         }
 
         // PU-8: the newest rollback waiting in System_NcReturnLog is posted to NC's return service (30502007/7), which keeps it;
@@ -599,13 +699,23 @@ namespace Enterprise.Tests
             Assert.True(Directory.GetFiles(sendDir).Length > before);
         }
 
-        // PU-9: the bill-service log lives in procedure Charge_API_GetBillServiceLog (missing); GetParamValue reads the main database
+        // PU-9: a bill sent back is logged with its reason and found in the project's log; GetParamValue reads the main database
         [Fact]
-        public void BillServiceLog_ReportsTheMissingProcedure_AndGetParamValueReadsTheMainDatabase()
+        public void BillServiceLog_KeepsTheReasonABillWasSentBack_AndGetParamValueReadsTheMainDatabase()
         {
+            long house = NewProject();
+            DataSource.Execute("UPDATE CRM_HouseInfo SET IsDataSyncToCW=0 WHERE ID=" + house);
+            string guid = Batch();
+            Exec("INSERT INTO Wygl_Charge_CW_Interface_Main (VoucherBatchGuid,PrecinctID,VoucherNo) VALUES (@p0,@p1,'V9')", guid, house);
             var push = new PushBill();
-            Assert.True(push.AddLog(Batch(), 1, 7, "退回") < 0);
-            Assert.Empty(push.GetLog(1, "2026-12-01", "2026-12-31", 10, 1, 1).Tables);
+
+            Assert.Equal(100, push.AddLog(guid, 1, 7, "金额不符退回"));
+
+            string today = DateTime.Today.ToString("yyyy-MM-dd");
+            DataSet log = push.GetLog(house, today, today, 10, 1, 1);
+            Assert.Equal(new[] { "金额不符退回" }, log.Tables[0].Rows.Cast<DataRow>().Select(r => (string)r["Reason"]));
+            Assert.Equal(1L, Convert.ToInt64(log.Tables[1].Rows[0][0]));
+            Assert.Empty(push.GetLog(house, today, today, 10, 1, 2).Tables[0].Rows);
             Param("303534199", "1", " NC01 ");
             Assert.Equal("NC01", push.GetParamValue(303534199, 1));
             Assert.Equal("", push.GetParamValue(303534199, 2));
@@ -629,8 +739,7 @@ namespace Enterprise.Tests
             finally { DataSource.Execute("DELETE FROM System_ParamValue WHERE ParamTypeID='30320004' AND ParamValueID='6'"); }
         }
 
-        // PU-19: the discount kinds offered are params 30350016 with value 1 or 2, in OrderId order; the day-closing check
-        // (procedure Charge_DayClosing_CheckBill, missing) gives no message
+        // PU-19: the discount kinds offered are params 30350016 with value 1 or 2, in OrderId order
         [Fact]
         public void GetDisCountSelect_OffersOnlyTheTwoDiscountKinds()
         {
@@ -641,7 +750,21 @@ namespace Enterprise.Tests
             DataTable kinds = export.GetDisCountSelect();
 
             Assert.Equal(new[] { "按金额", "按比例" }, kinds.Rows.Cast<DataRow>().Select(r => (string)r["ParamValueName"]));
-            Assert.Equal("", export.DayClosingCheckBill("s1", 1));
+        }
+
+        // PU-19: a bill holding a payment whose day is not closed is held back with a message naming it
+        [Fact]
+        public void DayClosingCheckBill_NamesThePaymentWhoseDayIsOpen()
+        {
+            string guid = Batch();
+            Exec("INSERT INTO Wygl_Charge_CW_Interface_Main (VoucherBatchGuid) VALUES (@p0)", guid);
+            long id = Convert.ToInt64(Query("SELECT ID FROM Wygl_Charge_CW_Interface_Main WHERE VoucherBatchGuid=@p0", guid).Rows[0][0]);
+            Exec("INSERT INTO Wygl_Charge_ChargePayment (VoucherBatchGuid,ChargePaid,RealDoDate,BillNo,IsDayClosing) VALUES (@p0,10,'2026-12-05','R-1',1),(@p0,20,'2026-12-06','R-2',0)", guid);
+            var export = new ExportUFIDAForWygl();
+
+            Assert.Contains("R-2", export.DayClosingCheckBill("s1", id));
+            Exec("UPDATE Wygl_Charge_ChargePayment SET IsDayClosing=1 WHERE VoucherBatchGuid=@p0", guid);
+            Assert.Equal("", export.DayClosingCheckBill("s1", id));
         }
     }
 }
