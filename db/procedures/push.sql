@@ -53,7 +53,10 @@ BEGIN
     WHERE c.PrecinctID = @PrecinctID AND dd.VoucherBatchID IS NULL AND dd.Discount <> 0
       AND (@Opdate IS NULL OR CONVERT(varchar(10), c.ShouldChargeDate, 120) = @Opdate)
   IF NOT EXISTS (SELECT 1 FROM #src)
+  BEGIN
+    DROP TABLE #src
     RETURN 0
+  END
 
   INSERT INTO Wygl_Charge_CW_Interface_Main (VoucherBatchGuid, VoucherNo, VoucherDate, VoucherType, VoucherAmount, VoucherBatchAmount, BillCount,
     PrecinctID, Dep_Code, Dept_Name, SquareTypeName, VoucherUserID, VoucherUserName, IsPush, NcState)
@@ -87,6 +90,7 @@ BEGIN
       WHERE c.ID = Wygl_Charge_DiscountDetail.ChargeDetailID AND d.VoucherBatchGuid = @VoucherBatchGuid AND d.ChargeItemID = c.ChargeItemID
         AND d.CustomerCode = CAST(c.CustomerID AS varchar(50)) AND d.TaxRate = c.TaxRate)
   WHERE ID IN (SELECT SrcID FROM #src WHERE Src = 'dis')
+  DROP TABLE #src
 
   EXEC Charge_API_GetBillService @ID = @ID
   RETURN 0
@@ -226,13 +230,13 @@ BEGIN
   FROM Wygl_Charge_CW_Interface_Log l INNER JOIN Wygl_Charge_CW_Interface_Main m ON m.VoucherBatchGuid = l.VoucherBatchGuid
     LEFT JOIN System_Users u ON u.UserID = l.UserID
   WHERE m.PrecinctID = @PrecinctID AND l.Type = @Type
-    AND l.CreateTime >= CONVERT(datetime, @BeginDate) AND l.CreateTime < DATEADD(DAY, 1, CONVERT(datetime, @EndDate))
+    AND CONVERT(varchar(10), l.CreateTime, 120) BETWEEN @BeginDate AND @EndDate
   ORDER BY l.ID DESC
   OFFSET (@CurPage - 1) * @PageSize ROWS FETCH NEXT @PageSize ROWS ONLY
   SELECT COUNT(*) AS Total
   FROM Wygl_Charge_CW_Interface_Log l INNER JOIN Wygl_Charge_CW_Interface_Main m ON m.VoucherBatchGuid = l.VoucherBatchGuid
   WHERE m.PrecinctID = @PrecinctID AND l.Type = @Type
-    AND l.CreateTime >= CONVERT(datetime, @BeginDate) AND l.CreateTime < DATEADD(DAY, 1, CONVERT(datetime, @EndDate))
+    AND CONVERT(varchar(10), l.CreateTime, 120) BETWEEN @BeginDate AND @EndDate
 END
 GO
 
@@ -286,12 +290,12 @@ BEGIN
     m.VoucherUserName, h.HouseName
   FROM Wygl_Charge_CW_Interface_Main m LEFT JOIN CRM_HouseInfo h ON h.ID = m.PrecinctID
   WHERE m.PrecinctID = @HouseID AND (@VoucherType IS NULL OR m.VoucherType = @VoucherType)
-    AND m.VoucherDate >= CONVERT(datetime, @BeginDate) AND m.VoucherDate < DATEADD(DAY, 1, CONVERT(datetime, @EndDate))
+    AND CONVERT(varchar(10), m.VoucherDate, 120) BETWEEN @BeginDate AND @EndDate
   ORDER BY m.ID DESC
   OFFSET (@CurPage - 1) * @PageSize ROWS FETCH NEXT @PageSize ROWS ONLY
   SELECT COUNT(*) AS Total FROM Wygl_Charge_CW_Interface_Main m
   WHERE m.PrecinctID = @HouseID AND (@VoucherType IS NULL OR m.VoucherType = @VoucherType)
-    AND m.VoucherDate >= CONVERT(datetime, @BeginDate) AND m.VoucherDate < DATEADD(DAY, 1, CONVERT(datetime, @EndDate))
+    AND CONVERT(varchar(10), m.VoucherDate, 120) BETWEEN @BeginDate AND @EndDate
 END
 GO
 
@@ -336,8 +340,8 @@ AS
   SELECT ID FROM Wygl_Charge_ChargePayment
   WHERE PrecinctID = @PrecinctID AND ISNULL(VoucherBatchID, 0) = 0 AND ISNULL(IsCanceled, 0) = 0
     AND (ISNULL(@ParamString, '') = '' OR CHARINDEX(',' + CAST(ID AS varchar(20)) + ',', ',' + @ParamString + ',') > 0)
-    AND (ISNULL(@PaidBeginDate, '') = '' OR RealDoDate >= CONVERT(datetime, @PaidBeginDate))
-    AND (ISNULL(@PaidEndDate, '') = '' OR RealDoDate < DATEADD(DAY, 1, CONVERT(datetime, @PaidEndDate)))
+    AND (ISNULL(@PaidBeginDate, '') = '' OR CONVERT(varchar(10), RealDoDate, 120) >= @PaidBeginDate)
+    AND (ISNULL(@PaidEndDate, '') = '' OR CONVERT(varchar(10), RealDoDate, 120) <= @PaidEndDate)
     AND (ISNULL(@SquareType, '') = '' OR CHARINDEX(',' + SquareTypeID + ',', ',' + @SquareType + ',') > 0)
     AND (ISNULL(@PayBankNo, '') = '' OR PayBankNo = @PayBankNo)
     AND (ISNULL(@ChargeItemID, '') = '' OR CHARINDEX(',' + CAST(ChargeItemID AS varchar(20)) + ',', ',' + @ChargeItemID + ',') > 0)
@@ -354,7 +358,10 @@ BEGIN
   CREATE TABLE #p (ID bigint)
   INSERT INTO #p EXEC Charge_UFIDA_VoucherPayments @PrecinctID, @PaidBeginDate, @PaidEndDate, @SquareType, @PayBankNo, @ChargeItemID, @ParamString
   IF NOT EXISTS (SELECT 1 FROM #p)
+  BEGIN
+    DROP TABLE #p
     RETURN -1
+  END
   INSERT INTO Wygl_Charge_VoucherBatch_HX (UUID, PrecinctID, VoucherType, VoucherAmount, PaidBeginDate, PaidEndDate, CreateUserID, CreateDate, IsCheck, IsExport)
   SELECT CAST(NEWID() AS varchar(50)), @PrecinctID, @ChargeType, SUM(ChargePaid), MIN(RealDoDate), MAX(RealDoDate), @UserID, GETDATE(), 0, 0
   FROM Wygl_Charge_ChargePayment WHERE ID IN (SELECT ID FROM #p)
@@ -373,6 +380,7 @@ BEGIN
   WHERE c.ID IN (SELECT ID FROM #p)
   GROUP BY c.ChargeItemID, c.SubjectCode, i.ChargeItemName
   UPDATE Wygl_Charge_ChargePayment SET VoucherBatchID = @ID WHERE ID IN (SELECT ID FROM #p)
+  DROP TABLE #p
   RETURN 0
 END
 GO
@@ -449,13 +457,14 @@ BEGIN
   INTO #v
   FROM Wygl_Charge_VoucherBatch_HX v LEFT JOIN CRM_HouseInfo h ON h.ID = v.PrecinctID
   WHERE v.PrecinctID = @PrecinctID
-    AND (ISNULL(@PaidBeginDate, '') = '' OR v.PaidEndDate >= CONVERT(datetime, @PaidBeginDate))
-    AND (ISNULL(@PaidEndDate, '') = '' OR v.PaidBeginDate < DATEADD(DAY, 1, CONVERT(datetime, @PaidEndDate)))
+    AND (ISNULL(@PaidBeginDate, '') = '' OR CONVERT(varchar(10), v.PaidEndDate, 120) >= @PaidBeginDate)
+    AND (ISNULL(@PaidEndDate, '') = '' OR CONVERT(varchar(10), v.PaidBeginDate, 120) <= @PaidEndDate)
     AND (@SendStatus NOT IN (1, 2) OR ISNULL(v.IsExport, 0) = CASE WHEN @SendStatus = 1 THEN 1 ELSE 0 END)
     AND (ISNULL(@VoucherNo, '') = '' OR v.VoucherNo LIKE '%' + @VoucherNo + '%')
     AND (ISNULL(@VoucherType, 0) = 0 OR v.VoucherType = @VoucherType)
   SELECT * FROM #v ORDER BY ID DESC OFFSET (@CurrentPage - 1) * @PageSize ROWS FETCH NEXT @PageSize ROWS ONLY
   SELECT COUNT(*) AS Total FROM #v
+  DROP TABLE #v
 END
 GO
 
@@ -480,6 +489,7 @@ BEGIN
   WHERE c.ID IN (SELECT ID FROM #p)
   ORDER BY c.ID OFFSET (@CurrentPage - 1) * @PageSize ROWS FETCH NEXT @PageSize ROWS ONLY
   SELECT COUNT(*) AS Total FROM #p
+  DROP TABLE #p
 END
 GO
 
@@ -524,11 +534,12 @@ AS
 BEGIN
   SELECT b.* INTO #b FROM Wygl_Charge_VoucherBudget b
   WHERE b.DepartmentID = @DepartmentID AND ISNULL(b.Type, 0) = @Type
-    AND (ISNULL(@CheckBeginDate, '') = '' OR b.CheckDate >= CONVERT(datetime, @CheckBeginDate))
-    AND (ISNULL(@CheckEndDate, '') = '' OR b.CheckDate < DATEADD(DAY, 1, CONVERT(datetime, @CheckEndDate)))
+    AND (ISNULL(@CheckBeginDate, '') = '' OR CONVERT(varchar(10), b.CheckDate, 120) >= @CheckBeginDate)
+    AND (ISNULL(@CheckEndDate, '') = '' OR CONVERT(varchar(10), b.CheckDate, 120) <= @CheckEndDate)
     AND (@SendStatus NOT IN (1, 2) OR ISNULL(b.IsExport, 0) = CASE WHEN @SendStatus = 1 THEN 1 ELSE 0 END)
     AND (ISNULL(@VoucherNo, '') = '' OR b.VoucherNo LIKE '%' + @VoucherNo + '%')
   SELECT * FROM #b ORDER BY ID DESC OFFSET (@CurrentPage - 1) * @PageSize ROWS FETCH NEXT @PageSize ROWS ONLY
   SELECT COUNT(*) AS Total FROM #b
+  DROP TABLE #b
 END
 GO

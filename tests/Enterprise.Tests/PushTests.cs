@@ -721,22 +721,70 @@ namespace Enterprise.Tests
             Assert.Equal("", push.GetParamValue(303534199, 2));
         }
 
-        // PU-13: voucher generation calls Charge_UFIDA_ChargePaid_HX, or _JW when param 30320004/6 is 1; the stand-in has neither
-        [Fact]
-        public void DoVoucher_HX_ReturnsTheFailureOfTheHxOrJwProcedure()
+        /// <summary>A project with two payments in December (cash to subject 1001, transfer to 1002; income subject 6001).</summary>
+        static long VoucherProject()
         {
-            var ht = new System.Collections.Hashtable { { "PrecinctID", 1 }, { "ChargeType", 1 }, { "PaidBeginDate", "2026-12-01" }, { "PaidEndDate", "2026-12-31" } };
+            DataSource.Execute("DELETE FROM System_ParamValue WHERE ParamTypeID='30350002'");
+            Exec("INSERT INTO System_ParamValue (ParamTypeID,ParamValueID,ParamValue,ParamValueName,ParamText,OrderID) VALUES ('30350002','1','1','现金','1001',1),('30350002','2','2','转账','1002',2)");
+            long house = NewProject();
+            DataSource.Execute("UPDATE CRM_HouseInfo SET IsDataSyncToCW=0 WHERE ID=" + house);
+            Exec("INSERT INTO Wygl_Charge_ChargePayment (PrecinctID,HouseID,ChargeItemID,SquareTypeID,SubjectCode,ChargePaid,RealDoDate,BillNo) VALUES (@p0,@p0,1,'1','6001',106,'2026-12-01','H1'),(@p0,@p0,1,'2','6001',50,'2026-12-02','H2'),(@p0,@p0,1,'1','6001',9,'2027-01-02','H3')", house);
+            return house;
+        }
+
+        // PU-13: the month's payments of a project become one voucher (a debit entry a settlement type, a credit entry an income
+        // subject), listed with its payments; the JW procedure (param 30320004/6 = 1) makes the same voucher
+        [Fact]
+        public void DoVoucher_HX_MakesTheVoucherOfThePaidCharges_AndListsIt()
+        {
+            long house = VoucherProject();
+            var ht = new System.Collections.Hashtable { { "PrecinctID", house }, { "ChargeType", 1 }, { "PaidBeginDate", "2026-12-01" }, { "PaidEndDate", "2026-12-31" } };
             var export = new ExportUFIDAForWygl();
-            try
-            {
-                Param("30320004", "6", "0");
-                ReturnCode rc = export.DoVoucher_HX(ht);
-                Assert.True(rc.Code < 0);
-                Assert.Contains("Could not find stored procedure 'Charge_UFIDA_ChargePaid_HX'", rc.Summary);
-                Param("30320004", "6", "1");
-                Assert.Contains("Could not find stored procedure 'Charge_UFIDA_ChargePaid_JW'", export.DoVoucher_HX(ht).Summary);
-            }
+            Param("30320004", "6", "1");
+            try { Assert.Equal(100, export.DoVoucher_HX(ht).Code); }
             finally { DataSource.Execute("DELETE FROM System_ParamValue WHERE ParamTypeID='30320004' AND ParamValueID='6'"); }
+
+            int total;
+            DataTable list = export.GetVoucherList_ForHX(10, 1, new System.Collections.Hashtable { { "PrecinctID", house } }, out total);
+            Assert.Equal(1, total);
+            Assert.Equal(156m, Convert.ToDecimal(list.Rows[0]["VoucherAmount"]));
+            long id = Convert.ToInt64(list.Rows[0]["ID"]);
+            var entries = Query("SELECT DebitCode,CreditCode,Balance FROM Wygl_Charge_VoucherDetail_HX WHERE VoucherID=@p0 ORDER BY ID", id).Rows.Cast<DataRow>()
+                .Select(r => r["DebitCode"] + "/" + r["CreditCode"] + "/" + Convert.ToDecimal(r["Balance"]).ToString("0")).ToArray();
+            Assert.Equal(new[] { "1001//106", "1002//50", "/6001/156" }, entries);
+            DataTable paid = export.GetVoucherDetail_ForHX(10, 1, new System.Collections.Hashtable { { "VoucherID", id }, { "ChargeType", 1 } }, out total);
+            Assert.Equal(new[] { "H1", "H2" }, paid.Rows.Cast<DataRow>().Select(r => (string)r["BillNo"]));
+            // nothing left in December
+            Assert.True(export.DoVoucher_HX(ht).Code < 0);
+        }
+
+        // PU-14, PU-15: a voucher is approved (the checker's record code kept), sent to EAS and marked exported; deleting it
+        // releases its payments for the next voucher
+        [Fact]
+        public void CheckVoucher_WH_ApprovesAndSendsTheVoucherToEas_AndDeleteReleasesItsPayments()
+        {
+            long house = VoucherProject();
+            long user = 7000 + DateTime.Now.Ticks % 1000;
+            Exec("DELETE FROM System_Users WHERE UserID=@p0", user);
+            Exec("INSERT INTO System_Users (UserID,Account,UserName,RecordCode) VALUES (@p0,'wh','王会计','K007')", user);
+            WebHost.SignIn(user, "王会计", "wh");
+            Param("30320004", "11", "记");
+            Exec("DELETE FROM Wygl_Charge_UfinterfaceForPrecinct WHERE PrecinctID=@p0", house);
+            Exec("INSERT INTO Wygl_Charge_UfinterfaceForPrecinct (PrecinctID,AttributeKey,AttributeValue) VALUES (@p0,'company','C1'),(@p0,'voucher_type','记')", house);
+            var export = new ExportUFIDAForWygl();
+            Assert.Equal(100, export.DoVoucher_HX(new System.Collections.Hashtable { { "PrecinctID", house }, { "ChargeType", 1 }, { "PaidBeginDate", "2026-12-01" }, { "PaidEndDate", "2026-12-31" } }).Code);
+            long id = Convert.ToInt64(Query("SELECT ID FROM Wygl_Charge_VoucherBatch_HX WHERE PrecinctID=@p0", house).Rows[0][0]);
+
+            Assert.True(export.CheckVoucher_WH(id, 1, 1).Code > 0);
+            Assert.True(export.CheckVoucher_WH(id, 3, 1).Code > 0);
+
+            DataRow v = Query("SELECT VoucherNo,IsCheck,CheckUserCode,IsExport,VoucherUserCode FROM Wygl_Charge_VoucherBatch_HX WHERE ID=@p0", id).Rows[0];
+            Assert.Equal(new object[] { 1L, "K007", 1L, "K007" }, new object[] { Convert.ToInt64(v["IsCheck"]), v["CheckUserCode"], Convert.ToInt64(v["IsExport"]), v["VoucherUserCode"] });
+            Assert.Contains((string)v["VoucherNo"], StubEas.EasSystem.SourceBills);
+
+            Assert.True(export.CheckVoucher_WH(id, 0, 1).Code > 0);
+            Assert.Empty(Query("SELECT ID FROM Wygl_Charge_VoucherBatch_HX WHERE ID=@p0", id).Rows);
+            Assert.Equal(2, Query("SELECT ID FROM Wygl_Charge_ChargePayment WHERE PrecinctID=@p0 AND VoucherBatchID=0", house).Rows.Count);
         }
 
         // PU-19: the discount kinds offered are params 30350016 with value 1 or 2, in OrderId order
