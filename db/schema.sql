@@ -206,7 +206,7 @@ CREATE TABLE Bill_DzBillInfoDetail (ID bigint IDENTITY(1,1) NOT NULL, DzID bigin
 CREATE TABLE Wygl_System_TaxSetting (ID bigint IDENTITY(1,1) NOT NULL, DepartmentID bigint, CompanyName nvarchar(200), TaxNo varchar(100), Address nvarchar(200),
   LinkPhone varchar(100), BankName nvarchar(200), BankNo varchar(100), AppIPAddress varchar(500), AppID varchar(200), AppKey varchar(200), AppDepartment varchar(200),
   Quota decimal(18,2), InvoiceTerminalCode varchar(100), DzfpType varchar(10));
-CREATE TABLE Wygl_Charge_PaymentHelp (ID bigint IDENTITY(1,1) NOT NULL, SessionID varchar(1000));
+CREATE TABLE Wygl_Charge_PaymentHelp (ID bigint IDENTITY(1,1) NOT NULL, SessionID varchar(1000), PaymentID bigint);
 CREATE TABLE Wygl_Charge_BW_BillCode (ID bigint IDENTITY(1,1) NOT NULL, UserID bigint, BillCode varchar(100));
 CREATE TABLE Bill_BillTaxDetail_BillDetail (ID bigint IDENTITY(1,1) NOT NULL, BillTaxDetailID bigint);
 -- shared with Charging (BillUse, BillBuy): the columns the invoice code writes
@@ -282,17 +282,17 @@ CREATE TABLE Wygl_Charge_ChargePayment (ID bigint IDENTITY(1,1), VoucherBatchGui
   ChargeDetailID bigint,
   SquareTypeID varchar(50), CustomerID bigint, UserID bigint, SubjectCode varchar(50), PayBankNo varchar(100), ChargePaid decimal(18,2),
   DisCount decimal(18,2), TaxRate decimal(18,2), TaxAmount decimal(18,2), NotTaxAmount decimal(18,2), RealDoDate datetime, BillNo varchar(100), IsDayClosing int,
-  IsClosing int, IsCanceled int, IsEnterAccount int);
+  IsClosing int, IsCanceled int, IsEnterAccount int, DelaySum decimal(18,2), Remark nvarchar(500));
 CREATE TABLE Wygl_Charge_PrePaymentDetail (ID bigint IDENTITY(1,1), VoucherBatchGuid varchar(50), HouseID bigint, ChargeItemID bigint, SquareTypeID varchar(50),
   CustomerID bigint, UserID bigint, SubjectCode varchar(50), PayBankNo varchar(100), OccurBalance decimal(18,2), TaxRate decimal(18,2),
   TaxAmount decimal(18,2), NotTaxAmount decimal(18,2), OperatorDate datetime, BillNo varchar(100), IsDayClosing int, VoucherBatchID bigint,
   IsClosing int, IsCanceled int, BeforeBalance decimal(18,2), AfterBalance decimal(18,2), IsEnterAccount int, PrecinctID bigint, ChargePaymentID bigint,
-  CalcStartDate datetime, CalcEndDate datetime);
+  CalcStartDate datetime, CalcEndDate datetime, Remark nvarchar(500));
 CREATE TABLE Wygl_Charge_ChargeDepositDetail (ID bigint IDENTITY(1,1), VoucherBatchGuid varchar(50), HouseID bigint, ChargeID varchar(50), SquareTypeID varchar(50),
   CustomerID bigint, UserID bigint, SubjectCode varchar(50), PayBankNo varchar(100), OccurBalance decimal(18,2), OperatorDate datetime, BillNum varchar(100),
   IsDayClosing int, VoucherBatchID bigint,
   IsClosing int, IsCanceled int,
-  MainID bigint);
+  MainID bigint, PrecinctID bigint, Remark nvarchar(500));
 CREATE TABLE Wygl_Charge_SysSubject (SubjectCode varchar(50), SubjectName nvarchar(200));
 CREATE TABLE Wygl_Charge_UfinterfaceForPrecinct (PrecinctID bigint, DepartmentID varchar(20), AttributeKey varchar(50), AttributeValue nvarchar(200));
 CREATE TABLE Wygl_Charge_K3Interface (AttributeScope varchar(50), AttributeKey varchar(50), AttributeValue nvarchar(200));

@@ -34,8 +34,8 @@ BEGIN
       AND (@Opdate IS NULL OR CONVERT(varchar(10), OperatorDate, 120) = @Opdate)
     INSERT INTO #src
     SELECT 'dep', d.ID, d.HouseID, 0, d.SquareTypeID, d.CustomerID, d.PayBankNo, d.OccurBalance * @Sign, 0, 0, d.OccurBalance * @Sign, N'押金'
-    FROM Wygl_Charge_ChargeDepositDetail d INNER JOIN CRM_HouseInfo h ON h.ID = d.HouseID
-    WHERE h.PrecinctID = @PrecinctID AND d.VoucherBatchGuid IS NULL AND ISNULL(d.IsCanceled, 0) = 0 AND d.OccurBalance * @Sign > 0
+    FROM Wygl_Charge_ChargeDepositDetail d
+    WHERE d.PrecinctID = @PrecinctID AND d.VoucherBatchGuid IS NULL AND ISNULL(d.IsCanceled, 0) = 0 AND d.OccurBalance * @Sign > 0
       AND (@SquareTypeID IS NULL OR d.SquareTypeID = CAST(@SquareTypeID AS varchar(50)))
       AND (@Opdate IS NULL OR CONVERT(varchar(10), d.OperatorDate, 120) = @Opdate)
   END
@@ -542,4 +542,64 @@ BEGIN
   SELECT COUNT(*) AS Total FROM #b
   DROP TABLE #b
 END
+GO
+
+-- NC finance ("CW") interface bills of a cash-desk session: the payments the session holds (Wygl_Charge_PaymentHelp) not yet
+-- in a bill become the bill @VoucherBatchGuid of type @BatchType (1-2 collection, 3-9 receivable, 10 on: invoice batches)
+-- under voucher number @VoucherNo, organisation @CW_Code; returned as the bill (table 0) and its lines (table 1), or with
+-- @Flag = 1 as the bill and the number of bills made.
+CREATE PROCEDURE Charge_API_CWInterface_Save
+  @UserID bigint, @VoucherBatchGuid varchar(50), @SessionID varchar(50), @PrecinctID bigint, @BatchType int, @VoucherNo varchar(50),
+  @VoucherAmount decimal(18,2) = 0, @CW_Code varchar(100) = '', @ChargeItemBusiness varchar(100) = '', @Flag int = 0
+AS
+BEGIN
+  CREATE TABLE #p (ID bigint)
+  INSERT INTO #p
+  SELECT c.ID FROM Wygl_Charge_ChargePayment c INNER JOIN Wygl_Charge_PaymentHelp s ON s.PaymentID = c.ID
+  WHERE s.SessionID = @SessionID AND c.VoucherBatchGuid IS NULL AND ISNULL(c.IsCanceled, 0) = 0
+  IF EXISTS (SELECT 1 FROM #p)
+  BEGIN
+    INSERT INTO Wygl_Charge_CW_Interface_Main (VoucherBatchGuid, VoucherNo, VoucherDate, VoucherType, VoucherAmount, VoucherBatchAmount, BillCount,
+      Org_Code, Dep_Code, ServiceType, VoucherUserID, VoucherUserAccount, VoucherUserName, ChargeItemBusiness, IsDz, PrecinctID, IsPush)
+    SELECT @VoucherBatchGuid, @VoucherNo, CONVERT(varchar(10), GETDATE(), 120), @BatchType, SUM(c.ChargePaid), SUM(c.ChargePaid), COUNT(*),
+      @CW_Code, (SELECT DepartmentID FROM CRM_HouseInfo WHERE ID = @PrecinctID), 1, @UserID,
+      (SELECT Account FROM System_Users WHERE UserID = @UserID), (SELECT UserName FROM System_Users WHERE UserID = @UserID),
+      @ChargeItemBusiness, 0, @PrecinctID, 0
+    FROM Wygl_Charge_ChargePayment c WHERE c.ID IN (SELECT ID FROM #p)
+    INSERT INTO Wygl_Charge_CW_Interface_Detail (VoucherBatchGuid, VoucherType, PrecinctID, ChargeItemID, ChargeItemCode, ChargeItemName, SquareTypeCode,
+      BankAccount, CustomerType, CustomerCode, CustomerName, BillNum, PayBillNo, PaymentDate, TaxRate, TotalAmount, TaxAmount, NotTaxAmount)
+    SELECT @VoucherBatchGuid, @BatchType, @PrecinctID, c.ChargeItemID, CAST(c.ChargeItemID AS varchar(50)), i.ChargeItemName, c.SquareTypeID,
+      c.PayBankNo, ISNULL(u.CustomerKind, '2'), CAST(c.CustomerID AS varchar(50)), u.CustomerName, c.BillNo, c.BillNo, c.RealDoDate, c.TaxRate,
+      c.ChargePaid, c.TaxAmount, c.NotTaxAmount
+    FROM Wygl_Charge_ChargePayment c LEFT JOIN Wygl_Charge_ChargeItem i ON i.ID = c.ChargeItemID
+      LEFT JOIN Wygl_Tenement_CustomerInfo u ON u.ID = c.CustomerID
+    WHERE c.ID IN (SELECT ID FROM #p)
+    ORDER BY c.ID
+    UPDATE Wygl_Charge_ChargePayment SET VoucherBatchGuid = @VoucherBatchGuid WHERE ID IN (SELECT ID FROM #p)
+  END
+  DROP TABLE #p
+  SELECT m.*, m.VoucherUserAccount AS Account, (SELECT TOP 1 DBPartitionID FROM System_Configs) AS DBID
+  FROM Wygl_Charge_CW_Interface_Main m WHERE m.VoucherBatchGuid = @VoucherBatchGuid
+  IF @Flag = 1
+    SELECT COUNT(*) AS Bills FROM Wygl_Charge_CW_Interface_Main WHERE VoucherBatchGuid = @VoucherBatchGuid
+  ELSE
+    SELECT d.* FROM Wygl_Charge_CW_Interface_Detail d WHERE d.VoucherBatchGuid = @VoucherBatchGuid ORDER BY d.ID
+END
+GO
+
+-- The amount of the session's payments not yet in a bill.
+CREATE PROCEDURE Charge_API_CWInterface_VoucherAmount
+  @UserID bigint = 0, @SessionID varchar(50)
+AS
+  SELECT ISNULL(SUM(c.ChargePaid), 0) AS VoucherAmount
+  FROM Wygl_Charge_ChargePayment c INNER JOIN Wygl_Charge_PaymentHelp s ON s.PaymentID = c.ID
+  WHERE s.SessionID = @SessionID AND c.VoucherBatchGuid IS NULL AND ISNULL(c.IsCanceled, 0) = 0
+GO
+
+-- The tax tail of the bills of voucher @VoucherNo: each line's untaxed amount is its amount less its tax.
+CREATE PROCEDURE Charge_API_CWInterface_UpdateTax
+  @VoucherNo varchar(100), @UserID bigint = 0
+AS
+  UPDATE Wygl_Charge_CW_Interface_Detail SET NotTaxAmount = TotalAmount - ISNULL(TaxAmount, 0)
+  WHERE VoucherBatchGuid IN (SELECT VoucherBatchGuid FROM Wygl_Charge_CW_Interface_Main WHERE VoucherNo = @VoucherNo)
 GO

@@ -325,6 +325,32 @@ namespace Enterprise.Tests
             Assert.DoesNotContain(StubNcErp.NcCwInterface.Bills, b => b.Pk == bill.Pk);
         }
 
+        // PU-16: the payments of a cash-desk session become a receivable bill in the NC finance interface (E.4), booked under
+        // NC's key; the session then has nothing left to bill, and the tax tail is taken off the untaxed amounts
+        [Fact]
+        public void PostCWToInterface_OfASession_BooksItsPaymentsInNc()
+        {
+            long house = NewProject();
+            DataSource.Execute("UPDATE CRM_HouseInfo SET IsDataSyncToCW=0 WHERE ID=" + house);
+            string session = Batch(), guid = Batch(), voucherNo = "V" + Batch();
+            Paid(house, 212, "2026-12-09");
+            long payment = Convert.ToInt64(Query("SELECT MAX(ID) FROM Wygl_Charge_ChargePayment WHERE PrecinctID=@p0", house).Rows[0][0]);
+            Exec("UPDATE Wygl_Charge_ChargePayment SET TaxAmount=12 WHERE ID=@p0", payment);
+            Exec("INSERT INTO Wygl_Charge_PaymentHelp (SessionID,PaymentID) VALUES (@p0,@p1)", session, payment);
+            var export = new ExportUFIDAForWygl();
+            Assert.Equal(212m, export.GetVoucherAmount(session));
+
+            ResultData r = export.PostCWToInterface(4, session, house, voucherNo, 212m, guid, "ORG1", "WY", "2026-12-09");
+
+            Assert.Equal("0", r.result);
+            var bill = StubNcErp.NcCwInterface.Bills.Single(b => b.BatchNo == guid);
+            Assert.Equal("addRecBillInfo", bill.Kind);
+            Assert.Equal(bill.Pk, Query("SELECT ReceiveID FROM Wygl_Charge_CW_Interface_Main WHERE VoucherBatchGuid=@p0", guid).Rows[0][0]);
+            Assert.Equal(0m, export.GetVoucherAmount(session));
+            export.UpdateCWTax(voucherNo);
+            Assert.Equal(200m, Convert.ToDecimal(Query("SELECT NotTaxAmount FROM Wygl_Charge_CW_Interface_Detail WHERE VoucherBatchGuid=@p0", guid).Rows[0][0]));
+        }
+
         [Fact]
         public void DeleteVoucherBatchGuid_AndDeleteVoucherNo_ReleaseTheBatchsPayments()
         {
@@ -619,6 +645,34 @@ namespace Enterprise.Tests
             Assert.Equal(300m, Booked(bills[1]).Total);
             Assert.Equal(-30m, Booked(bills[2]).Total);
             Assert.All(bills, b => Assert.Equal(1L, Convert.ToInt64(b["IsPush"])));
+        }
+
+        // PU-7: a collection bill of a shared project (IsShare 1) is pushed, then written as the collection workbook (payments,
+        // deposits and prepayments received, with subtotals), uploaded to the image centre, and the bill marked
+        [Fact]
+        public void PushCollection2_OfASharedProject_WritesAndUploadsTheCollectionWorkbook()
+        {
+            long house = NewProject();
+            DataSource.Execute("UPDATE CRM_HouseInfo SET IsShare=1, IsDataSyncToCW=0 WHERE ID=" + house);
+            Paid(house, 106, "2026-12-07");
+            Exec("INSERT INTO Wygl_Charge_ChargeDepositDetail (PrecinctID,HouseID,ChargeID,SquareTypeID,OccurBalance,OperatorDate) VALUES (@p0,@p0,'1','1',500,'2026-12-07')", house);
+            Exec("INSERT INTO Wygl_Charge_PrePaymentDetail (PrecinctID,HouseID,SquareTypeID,OccurBalance,TaxRate,TaxAmount,NotTaxAmount,OperatorDate) VALUES (@p0,@p0,'1',60,0,0,60,'2026-12-07')", house);
+            var push = new PushBill();
+            Assert.Equal("1", push.PreCollection(house, "2026-12-07"));
+            DataRow bill = Bills(house).Rows[0];
+            Assert.Equal(666m, Convert.ToDecimal(bill["VoucherAmount"]));
+
+            Assert.Equal("1", push.PushCollection2(bill["ID"].ToString()));
+
+            string file = Path.Combine(Path.GetTempPath(), "push-upload", "NcFile", "收款单单据(" + bill["ID"] + ").xlsx");
+            using (var book = new ClosedXML.Excel.XLWorkbook(file))
+            {
+                var amounts = book.Worksheet("收款单单据").Column(8).CellsUsed().Skip(1).Select(c => decimal.Parse(c.GetString())).ToList();
+                Assert.Equal(new[] { 60m, 106m, 500m }, amounts.Take(3).OrderBy(a => a));
+            }
+            Assert.Single(StubImageCenter.ImageCenter.Files, f => f.Barcode == (string)bill["VoucherBatchGuid"]);
+            Assert.Equal(1L, Convert.ToInt64(Query("SELECT NcState FROM Wygl_Charge_CW_Interface_Main WHERE ID=@p0", bill["ID"]).Rows[0][0]));
+            Assert.Equal(666m, Booked(Bills(house).Rows[0]).Total);
         }
 
         // PU-6: a prepared receivable bill goes to the Elralor interface with its token; the bill number comes back
