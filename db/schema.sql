@@ -12,7 +12,8 @@ CREATE TABLE System_UserPermission (UserID bigint, ManageDepartmentsID nvarchar(
   LoginError int, CheckCode varchar(20), CheckCodeTime datetime, CheckCodeRun int);
 CREATE TABLE System_UserAccount (UserID bigint, LoginError int);
 CREATE TABLE System_UserLoginSyslog (ID bigint IDENTITY(1,1), UserID bigint, LoginTime datetime);
-CREATE TABLE System_Department (DepartmentID varchar(16), DepartmentName nvarchar(200), AncestorName nvarchar(2000), ID varchar(16));
+CREATE TABLE System_Department (DepartmentID varchar(16), DepartmentName nvarchar(200), AncestorName nvarchar(2000), ID varchar(16),
+  FatherDepartmentID varchar(16));
 CREATE TABLE System_UserDepartmentRight (ID bigint IDENTITY(1,1), UserID bigint, DepartmentID varchar(16), CreateUserID bigint, CreateTime datetime);
 CREATE TABLE System_ParamValue (ParamTypeID varchar(50), ParamValueID varchar(50), ParamValue nvarchar(4000), ParamValueName nvarchar(200), ParamText nvarchar(4000), OrderID int,
   BankCode varchar(50), ParamBankGY varchar(50));

@@ -299,20 +299,33 @@ BEGIN
 END
 GO
 
--- The NC company (organisation) code and name of a project (@HouseID, falling back to its department @DepartmentID) or of a
--- department (@ID): the UF interface setting 'company' of the project or department (Wygl_Charge_UfinterfaceForPrecinct),
--- named by the department it is set for.
+-- The NC company (organisation) code and name of a project @HouseID in department @DepartmentID, or of a department @ID,
+-- found as ExportUFIDAForWygl.GetNcCode finds it: the UF interface setting 'company' of the department (PrecinctID 0) or of
+-- its nearest parent department, else the project's own setting, else the default one (neither project nor department).
 CREATE PROCEDURE Wygl_Charge_GetCompanyCode
   @HouseID bigint = NULL, @DepartmentID bigint = NULL, @ID bigint = NULL
 AS
-  SELECT TOP 1 u.AttributeValue AS CompanyCode, ISNULL(d.DepartmentName, h.HouseName) AS CompanyName
-  FROM Wygl_Charge_UfinterfaceForPrecinct u
-    LEFT JOIN System_Department d ON d.DepartmentID = u.DepartmentID
-    LEFT JOIN CRM_HouseInfo h ON h.ID = u.PrecinctID
-  WHERE u.AttributeKey = 'company' AND ISNULL(u.AttributeValue, '') <> ''
-    AND ((@HouseID IS NOT NULL AND u.PrecinctID = @HouseID)
-      OR u.DepartmentID = CAST(ISNULL(@ID, @DepartmentID) AS varchar(20)))
-  ORDER BY CASE WHEN u.PrecinctID = @HouseID THEN 0 ELSE 1 END
+BEGIN
+  DECLARE @Dep varchar(100), @Code nvarchar(200), @Name nvarchar(200)
+  SET @Dep = CAST(ISNULL(@ID, @DepartmentID) AS varchar(100))
+  SET @Dep = ISNULL((SELECT TOP 1 DepartmentID FROM System_Department WHERE ID = @Dep), @Dep)
+  SET @Code = ''
+  WHILE @Code = '' AND ISNULL(@Dep, '') <> ''
+  BEGIN
+    SELECT @Code = u.AttributeValue, @Name = d.DepartmentName
+    FROM Wygl_Charge_UfinterfaceForPrecinct u LEFT JOIN System_Department d ON d.DepartmentID = u.DepartmentID
+    WHERE u.AttributeKey = 'company' AND u.DepartmentID = @Dep AND u.PrecinctID = 0
+    SET @Dep = (SELECT TOP 1 FatherDepartmentID FROM System_Department WHERE DepartmentID = @Dep)
+  END
+  IF @Code = ''
+    SELECT @Code = u.AttributeValue, @Name = h.HouseName
+    FROM Wygl_Charge_UfinterfaceForPrecinct u LEFT JOIN CRM_HouseInfo h ON h.ID = u.PrecinctID
+    WHERE u.AttributeKey = 'company' AND u.PrecinctID = @HouseID
+  IF @Code = ''
+    SELECT @Code = AttributeValue FROM Wygl_Charge_UfinterfaceForPrecinct
+    WHERE AttributeKey = 'company' AND PrecinctID = 0 AND ISNULL(DepartmentID, '') = ''
+  SELECT @Code AS CompanyCode, @Name AS CompanyName
+END
 GO
 
 -- Day-closing check before a finance bill is sent: the first payment of the bill @InterfaceMainID not yet closed for its

@@ -479,12 +479,12 @@ namespace Enterprise.Tests
         {
             string uuid = Guid.NewGuid().ToString();
             Exec("DELETE FROM Wygl_Charge_UfinterfaceForPrecinct WHERE PrecinctID=991 OR DepartmentID='5'");
-            Exec("INSERT INTO Wygl_Charge_UfinterfaceForPrecinct (PrecinctID,DepartmentID,AttributeKey,AttributeValue) VALUES (991,NULL,'company','ORG991'),(NULL,'5','company','ORG5')");
+            Exec("INSERT INTO Wygl_Charge_UfinterfaceForPrecinct (PrecinctID,DepartmentID,AttributeKey,AttributeValue) VALUES (991,NULL,'company','ORG991'),(0,'5','company','ORG5')");
             Exec("INSERT INTO CRM_HouseInfo (ID,PrecinctID,DepartmentID) VALUES (991,991,5)");
             Exec("INSERT INTO Wygl_Charge_VoucherBatch (UUID,PrecinctID) VALUES (@p0,991)", uuid);
             int batch = Convert.ToInt32(Query("SELECT ID FROM Wygl_Charge_VoucherBatch WHERE UUID=@p0", uuid).Rows[0][0]);
             // each query names the company of the project (or department) it asks for
-            StubUfMasterData.UfMasterData.Records.Add(new StubUfMasterData.UfRecord { Kind = "voucher", Org = "ORG991", Uuid = uuid, pk = "PKV1", code = "记-12" });
+            StubUfMasterData.UfMasterData.Records.Add(new StubUfMasterData.UfRecord { Kind = "voucher", Org = "ORG5", Uuid = uuid, pk = "PKV1", code = "记-12" });
             StubUfMasterData.UfMasterData.Records.Add(new StubUfMasterData.UfRecord { Kind = "dept", Org = "ORG5", pk = "PKD1", code = "D1", name = "客服部" });
             StubUfMasterData.UfMasterData.Records.Add(new StubUfMasterData.UfRecord { Kind = "dept", Org = "ORG6", pk = "PKD6", code = "D6", name = "客服部" });
             var export = new ExportUFIDAForWygl();
@@ -492,6 +492,11 @@ namespace Enterprise.Tests
             Assert.Equal("记-12", export.GetQueryBrasaVioVoucher(batch).code);
             Assert.Equal(new[] { "PKD1" }, export.GetQueryBrasaVioVoucher(2, "", "5", "").Select(d => d.pk));
             Assert.Null(export.GetQueryBrasaVioVoucher(7, "991", "", ""));
+            // a user's records are asked for under the company of the user's department
+            Exec("DELETE FROM System_Users WHERE UserID=991");
+            Exec("INSERT INTO System_Users (UserID,Account,UserName,DepartmentID) VALUES (991,'u991','赵六','5')");
+            StubUfMasterData.UfMasterData.Records.Add(new StubUfMasterData.UfRecord { Kind = "user", Org = "ORG5", pk = "PKU1", code = "u991", name = "赵六" });
+            Assert.Equal(new[] { "PKU1" }, export.GetQueryBrasaVioVoucher(8, "", "", "991").Select(d => d.pk));
         }
 
         // PU-17
@@ -507,19 +512,21 @@ namespace Enterprise.Tests
             Assert.Empty(ExportUFIDAForWygl.GetNCData(2, "ORG9", "财务"));
         }
 
-        // PU-17: a project's NC company is its own UF interface setting, else its department's
+        // PU-17: a project's NC company is its department's UF setting, else the nearest parent department's, else the
+        // project's own; a department's is found the same way
         [Fact]
-        public void GetCompanyCode_TakesTheProjectsSettingBeforeItsDepartments()
+        public void GetCompanyCode_WalksUpTheDepartmentsBeforeTheProjectsSetting()
         {
-            Exec("DELETE FROM Wygl_Charge_UfinterfaceForPrecinct WHERE PrecinctID IN (9901,9902) OR DepartmentID='9900'");
-            Exec("DELETE FROM System_Department WHERE DepartmentID='9900'");
-            Exec("INSERT INTO System_Department (DepartmentID,DepartmentName) VALUES ('9900','北区公司')");
-            Exec("INSERT INTO Wygl_Charge_UfinterfaceForPrecinct (PrecinctID,DepartmentID,AttributeKey,AttributeValue) VALUES (NULL,'9900','company','ORG-N'),(9901,'9900','company','ORG-P1')");
+            Exec("DELETE FROM Wygl_Charge_UfinterfaceForPrecinct WHERE PrecinctID IN (9901,9902) OR DepartmentID IN ('9900','9910','9920')");
+            Exec("DELETE FROM System_Department WHERE DepartmentID IN ('9900','9910','9920')");
+            Exec("INSERT INTO System_Department (ID,DepartmentID,DepartmentName,FatherDepartmentID) VALUES ('9900','9900','北区公司',''),('9910','9910','一片区','9900'),('9920','9920','二片区','')");
+            Exec("INSERT INTO Wygl_Charge_UfinterfaceForPrecinct (PrecinctID,DepartmentID,AttributeKey,AttributeValue) VALUES (0,'9900','company','ORG-N'),(9901,'9910','company','ORG-P1'),(9902,'9920','company','ORG-P2')");
 
-            Assert.Equal("ORG-P1", ExportUFIDAForWygl.GetCompanyCode(9901, 9900));
-            Assert.Equal("ORG-N", ExportUFIDAForWygl.GetCompanyCode(9902, 9900));
-            Assert.Equal("北区公司", ExportUFIDAForWygl.GetCompanyName(9902, 9900));
-            Assert.Equal("ORG-N", ExportUFIDAForWygl.GetCompanyCode(9900));
+            Assert.Equal("ORG-N", ExportUFIDAForWygl.GetCompanyCode(9901, 9910));
+            Assert.Equal("北区公司", ExportUFIDAForWygl.GetCompanyName(9901, 9910));
+            Assert.Equal("ORG-P2", ExportUFIDAForWygl.GetCompanyCode(9902, 9920));
+            Assert.Equal("ORG-N", ExportUFIDAForWygl.GetCompanyCode(9910));
+            Assert.Equal("", ExportUFIDAForWygl.GetCompanyCode(9920));
         }
 
         /// <summary>A project flagged for finance sync (IsPushBill 1: SOAP), in a department of its own.</summary>

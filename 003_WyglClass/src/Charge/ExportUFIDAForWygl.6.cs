@@ -652,7 +652,7 @@ namespace WyglClass.Charge
                     Mothed = "getData";
                     Clsnaame = "WyglClass.IyfwyDataUser.IyfwyDataUserPortTypeClient";
 
-                    sql = @" SELECT DepartmentID FROM dbo.System_Users WITH(nolock) WHERE ID = @UserID ";
+                    sql = @" SELECT DepartmentID FROM dbo.System_Users WITH(nolock) WHERE UserID = @UserID ";
                     ParameterList userParams = new ParameterList();
                     userParams.addParameter("@UserID", SqlDbType.VarChar, 50, PublicFuction.CNullToStr(UseID));
 
