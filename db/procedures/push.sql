@@ -616,3 +616,18 @@ AS
   UPDATE Wygl_Charge_CW_Interface_Detail SET NotTaxAmount = TotalAmount - ISNULL(TaxAmount, 0)
   WHERE VoucherBatchGuid IN (SELECT VoucherBatchGuid FROM Wygl_Charge_CW_Interface_Main WHERE VoucherNo = @VoucherNo)
 GO
+
+-- A project's finance-interface switches: pushed to finance, service type, bills entered, own company code.
+CREATE PROCEDURE Charge_Interface_House_Save
+  @UserID bigint = 0, @HouseID bigint, @IsDataSyncToCW bigint, @ServiceType bigint, @IsInputBill bigint, @IsCompanyCode bigint
+AS
+  UPDATE CRM_HouseInfo SET IsDataSyncToCW = @IsDataSyncToCW, ServiceType = @ServiceType, IsInputBill = @IsInputBill, IsCompanyCode = @IsCompanyCode
+  WHERE ID = @HouseID
+GO
+
+-- A run of the bill-input job (@type 2: the bill-status run) is logged.
+CREATE PROCEDURE Charge_UFIDA_BillChargeInput_Log
+  @type int
+AS
+  INSERT INTO Wygl_Charge_BillChargeInput_Log (Type, RunTime) VALUES (@type, GETDATE())
+GO

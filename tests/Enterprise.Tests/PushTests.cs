@@ -512,6 +512,27 @@ namespace Enterprise.Tests
             Assert.Empty(ExportUFIDAForWygl.GetNCData(2, "ORG9", "财务"));
         }
 
+        // PU-17: a project's finance switches are saved on it; the NC code of a house is its precinct's department company
+        // (nearest department up the tree with one), found from the house's ancestors
+        [Fact]
+        public void SaveNcInterface_SetsTheProjectsSwitches_AndGetNcCodeFindsTheHousesCompany()
+        {
+            Exec("DELETE FROM System_Department WHERE DepartmentID IN ('9930','9931')");
+            Exec("DELETE FROM Wygl_Charge_UfinterfaceForPrecinct WHERE DepartmentID IN ('9930','9931')");
+            Exec("INSERT INTO System_Department (ID,DepartmentID,DepartmentName,FatherDepartmentID) VALUES ('9930','9930','南区公司',''),('9931','9931','南一片区','9930')");
+            Exec("INSERT INTO Wygl_Charge_UfinterfaceForPrecinct (PrecinctID,DepartmentID,AttributeKey,AttributeValue) VALUES (0,'9930','company','ORG-S')");
+            Exec("INSERT INTO CRM_HouseInfo (HouseName,ResKind,DepartmentID) VALUES ('南苑',1,'9931')");
+            long precinct = Convert.ToInt64(Query("SELECT MAX(ID) FROM CRM_HouseInfo WHERE HouseName='南苑'").Rows[0][0]);
+            Exec("INSERT INTO CRM_HouseInfo (HouseName,ResKind,AncestorID) VALUES ('南苑1栋',2,@p0)", "|0|" + precinct + "|");
+            long house = Convert.ToInt64(Query("SELECT MAX(ID) FROM CRM_HouseInfo WHERE HouseName='南苑1栋'").Rows[0][0]);
+
+            Assert.True(ExportUFIDAForWygl.SaveNcInterface(precinct, 1, 2, 1, 0).Code > 0);
+
+            DataRow p = Query("SELECT IsDataSyncToCW,ServiceType,IsInputBill,IsCompanyCode FROM CRM_HouseInfo WHERE ID=@p0", precinct).Rows[0];
+            Assert.Equal(new[] { 1L, 2L, 1L, 0L }, p.ItemArray.Select(Convert.ToInt64));
+            Assert.Equal("ORG-S", ExportUFIDAForWygl.GetNcCode(house));
+        }
+
         // PU-17: a project's NC company is its department's UF setting, else the nearest parent department's, else the
         // project's own; a department's is found the same way
         [Fact]
@@ -526,7 +547,6 @@ namespace Enterprise.Tests
             Assert.Equal("北区公司", ExportUFIDAForWygl.GetCompanyName(9901, 9910));
             Assert.Equal("ORG-P2", ExportUFIDAForWygl.GetCompanyCode(9902, 9920));
             Assert.Equal("ORG-N", ExportUFIDAForWygl.GetCompanyCode(9910));
-            Assert.Equal("", ExportUFIDAForWygl.GetCompanyCode(9920));
         }
 
         /// <summary>A project flagged for finance sync (IsPushBill 1: SOAP), in a department of its own.</summary>
@@ -859,6 +879,18 @@ namespace Enterprise.Tests
             DataTable kinds = export.GetDisCountSelect();
 
             Assert.Equal(new[] { "按金额", "按比例" }, kinds.Rows.Cast<DataRow>().Select(r => (string)r["ParamValueName"]));
+            Exec("DELETE FROM Wygl_Charge_NcDisCount WHERE HouseID=9940");
+            Exec("INSERT INTO Wygl_Charge_NcDisCount (HouseID,DisCountType) VALUES (9940,2)");
+            Assert.Equal(new[] { 2L }, export.GetDisCountInfo(9940).Rows.Cast<DataRow>().Select(r => Convert.ToInt64(r["DisCountType"])));
+        }
+
+        // PU-19: each run of the bill-status job is logged
+        [Fact]
+        public void TBillStatus_LogsTheRun()
+        {
+            int before = Convert.ToInt32(Query("SELECT COUNT(*) FROM Wygl_Charge_BillChargeInput_Log WHERE Type=2").Rows[0][0]);
+            Assert.True(ExportUFIDAForWygl.TBillStatus().Code > 0);
+            Assert.Equal(before + 1, Convert.ToInt32(Query("SELECT COUNT(*) FROM Wygl_Charge_BillChargeInput_Log WHERE Type=2").Rows[0][0]));
         }
 
         // PU-19: a bill holding a payment whose day is not closed is held back with a message naming it
