@@ -268,8 +268,10 @@ CREATE TABLE Wygl_Charge_VoucherDetail_HX (ID bigint IDENTITY(1,1), VoucherID bi
   CostCode varchar(50), Balance decimal(18,2), Remark nvarchar(500), SquareTypeID varchar(50), PayBankNo varchar(100), ChargeItemID bigint, RecognizedID bigint);
 CREATE TABLE Wygl_Charge_VoucherDetail (ID bigint IDENTITY(1,1), VoucherID bigint);
 CREATE TABLE Wygl_Charge_VoucherRecognized_HX (ID bigint IDENTITY(1,1), IsCheck int, CheckUserID bigint, CheckUserCode varchar(200), CheckUserName nvarchar(100),
-  CheckDate datetime, VoucherUserID bigint, VoucherUserCode varchar(200), VoucherUserName nvarchar(100), VoucherDate datetime, IsExport int, IsEasVoucher int);
-CREATE TABLE Wygl_Charge_VoucherRecognizedDetail_HX (ID bigint IDENTITY(1,1), VoucherID bigint);
+  CheckDate datetime, VoucherUserID bigint, VoucherUserCode varchar(200), VoucherUserName nvarchar(100), VoucherDate datetime, IsExport int, IsEasVoucher int,
+  PrecinctID bigint, CaleMonth varchar(7), VoucherNo varchar(50), VoucherAmount decimal(18,2), CreateUserID bigint, CreateDate datetime);
+CREATE TABLE Wygl_Charge_VoucherRecognizedDetail_HX (ID bigint IDENTITY(1,1), VoucherID bigint, DetailID bigint, SubjectCode varchar(50), Balance decimal(18,2),
+  Remark nvarchar(500));
 CREATE TABLE Wygl_Charge_VoucherBudget (ID bigint IDENTITY(1,1), DepartmentID bigint, VoucherNo varchar(50), CheckDate datetime, IsExport int, Type int);
 CREATE TABLE Wygl_Charge_VoucherBudgetDetail (ID bigint IDENTITY(1,1), VoucherID bigint);
 CREATE TABLE Wygl_Charge_CustomerChargeDetail (ID bigint IDENTITY(1,1), VoucherBatchID bigint, ChargeSum decimal(18,2), TaxAmount decimal(18,2),

@@ -631,3 +631,74 @@ CREATE PROCEDURE Charge_UFIDA_BillChargeInput_Log
 AS
   INSERT INTO Wygl_Charge_BillChargeInput_Log (Type, RunTime) VALUES (@type, GETDATE())
 GO
+
+-- Revenue recognition (确认收入): the income entries (credit entries of Wygl_Charge_VoucherDetail_HX) of the project's vouchers
+-- of payments made up to month @CaleMonth ('yyyy-MM'), of the charge items chosen ('' = all) or the entries @ParamString lists,
+-- not yet recognized, become one recognition voucher (Wygl_Charge_VoucherRecognized_HX, its lines in ..RecognizedDetail_HX);
+-- each entry keeps its ID in RecognizedID. -1 when there is none.
+CREATE PROCEDURE Charge_UFIDA_ChargePaidRecognized_HX
+  @PrecinctID bigint, @ItemClassID int = 0, @SquareType varchar(4000) = '', @PayBankNo varchar(4000) = '', @ChargeItemID varchar(4000) = '',
+  @CaleMonth varchar(10) = '', @UserID bigint = 0, @ParamString varchar(8000) = ''
+AS
+BEGIN
+  CREATE TABLE #e (ID bigint)
+  INSERT INTO #e
+  SELECT d.ID FROM Wygl_Charge_VoucherDetail_HX d INNER JOIN Wygl_Charge_VoucherBatch_HX v ON v.ID = d.VoucherID
+  WHERE v.PrecinctID = @PrecinctID AND d.CreditCode IS NOT NULL AND ISNULL(d.RecognizedID, 0) = 0
+    AND (ISNULL(@CaleMonth, '') = '' OR CONVERT(varchar(7), v.PaidBeginDate, 120) <= @CaleMonth)
+    AND (ISNULL(@ChargeItemID, '') = '' OR CHARINDEX(',' + CAST(d.ChargeItemID AS varchar(20)) + ',', ',' + @ChargeItemID + ',') > 0)
+    AND (ISNULL(@ParamString, '') = '' OR CHARINDEX(',' + CAST(d.ID AS varchar(20)) + ',', ',' + @ParamString + ',') > 0)
+  IF NOT EXISTS (SELECT 1 FROM #e)
+  BEGIN
+    DROP TABLE #e
+    RETURN -1
+  END
+  INSERT INTO Wygl_Charge_VoucherRecognized_HX (PrecinctID, CaleMonth, VoucherAmount, CreateUserID, CreateDate, IsCheck, IsExport)
+  SELECT @PrecinctID, @CaleMonth, SUM(Balance), @UserID, GETDATE(), 0, 0 FROM Wygl_Charge_VoucherDetail_HX WHERE ID IN (SELECT ID FROM #e)
+  DECLARE @ID bigint
+  SET @ID = SCOPE_IDENTITY()
+  UPDATE Wygl_Charge_VoucherRecognized_HX SET VoucherNo = 'QR' + CAST(@ID AS varchar(20)) WHERE ID = @ID
+  INSERT INTO Wygl_Charge_VoucherRecognizedDetail_HX (VoucherID, DetailID, SubjectCode, Balance, Remark)
+  SELECT @ID, ID, SubjectCode, Balance, Remark FROM Wygl_Charge_VoucherDetail_HX WHERE ID IN (SELECT ID FROM #e) ORDER BY ID
+  UPDATE Wygl_Charge_VoucherDetail_HX SET RecognizedID = @ID WHERE ID IN (SELECT ID FROM #e)
+  DROP TABLE #e
+  RETURN 0
+END
+GO
+
+-- One page of the project's recognition vouchers (table 0) and their count (table 1); @SendStatus 1: exported, 2: not.
+CREATE PROCEDURE Charge_UFIDA_VoucherRecognizedList_HX
+  @PrecinctID bigint, @PaidBeginDate varchar(10) = '', @PaidEndDate varchar(10) = '', @SendStatus int = 0, @ItemClassID int = 0,
+  @SquareTypeID varchar(4000) = '', @ChargeItemID varchar(4000) = '', @CalcStartDate varchar(10) = '', @CalcEndDate varchar(10) = '',
+  @VoucherNo varchar(100) = '', @PageSize int = 20, @CurrentPage int = 1, @UserID bigint = 0
+AS
+BEGIN
+  SELECT r.*, h.HouseName INTO #r
+  FROM Wygl_Charge_VoucherRecognized_HX r LEFT JOIN CRM_HouseInfo h ON h.ID = r.PrecinctID
+  WHERE r.PrecinctID = @PrecinctID
+    AND (@SendStatus NOT IN (1, 2) OR ISNULL(r.IsExport, 0) = CASE WHEN @SendStatus = 1 THEN 1 ELSE 0 END)
+    AND (ISNULL(@VoucherNo, '') = '' OR r.VoucherNo LIKE '%' + @VoucherNo + '%')
+  SELECT * FROM #r ORDER BY ID DESC OFFSET (@CurrentPage - 1) * @PageSize ROWS FETCH NEXT @PageSize ROWS ONLY
+  SELECT COUNT(*) AS Total FROM #r
+  DROP TABLE #r
+END
+GO
+
+-- The income entries of recognition voucher @VoucherID, or (no voucher) those a recognition of @CaleMonth would take: one page
+-- (table 0) and the count (table 1).
+CREATE PROCEDURE Charge_UFIDA_ChargePaidRecognizedDetail_HX
+  @VoucherID bigint = 0, @PrecinctID bigint = 0, @ItemClassID int = 0, @SquareType varchar(4000) = '', @PayBankNo varchar(4000) = '',
+  @ChargeItemID varchar(4000) = '', @CaleMonth varchar(10) = '', @PageSize int = 20, @CurrentPage int = 1, @UserID bigint = 0
+AS
+BEGIN
+  SELECT d.ID, v.VoucherNo, d.CreditCode, d.SubjectCode, d.Balance, d.Remark, d.ChargeItemID, d.RecognizedID INTO #d
+  FROM Wygl_Charge_VoucherDetail_HX d INNER JOIN Wygl_Charge_VoucherBatch_HX v ON v.ID = d.VoucherID
+  WHERE (ISNULL(@VoucherID, 0) > 0 AND d.RecognizedID = @VoucherID)
+     OR (ISNULL(@VoucherID, 0) = 0 AND v.PrecinctID = @PrecinctID AND d.CreditCode IS NOT NULL AND ISNULL(d.RecognizedID, 0) = 0
+       AND (ISNULL(@CaleMonth, '') = '' OR CONVERT(varchar(7), v.PaidBeginDate, 120) <= @CaleMonth)
+       AND (ISNULL(@ChargeItemID, '') = '' OR CHARINDEX(',' + CAST(d.ChargeItemID AS varchar(20)) + ',', ',' + @ChargeItemID + ',') > 0))
+  SELECT * FROM #d ORDER BY ID OFFSET (@CurrentPage - 1) * @PageSize ROWS FETCH NEXT @PageSize ROWS ONLY
+  SELECT COUNT(*) AS Total FROM #d
+  DROP TABLE #d
+END
+GO

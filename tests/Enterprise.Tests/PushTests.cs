@@ -839,6 +839,33 @@ namespace Enterprise.Tests
             Assert.True(export.DoVoucher_HX(ht).Code < 0);
         }
 
+        // PU-13, PU-14: the income entries of the project's vouchers are recognized for a month in one recognition voucher,
+        // which is listed and approved; deleting it frees the entries again
+        [Fact]
+        public void DoVoucherRecognized_HX_RecognizesTheIncomeEntries_AndDeleteFreesThem()
+        {
+            long house = VoucherProject();
+            var export = new ExportUFIDAForWygl();
+            Assert.Equal(100, export.DoVoucher_HX(new System.Collections.Hashtable { { "PrecinctID", house }, { "ChargeType", 1 }, { "PaidBeginDate", "2026-12-01" }, { "PaidEndDate", "2026-12-31" } }).Code);
+            var month = new System.Collections.Hashtable { { "PrecinctID", house }, { "CaleMonth", "2026-12" } };
+
+            Assert.Equal(100, export.DoVoucherRecognized_HX(month).Code);
+
+            int total;
+            DataTable list = export.GetVoucherRecognizedList_ForHX(10, 1, new System.Collections.Hashtable { { "PrecinctID", house } }, out total);
+            Assert.Equal(1, total);
+            Assert.Equal(156m, Convert.ToDecimal(list.Rows[0]["VoucherAmount"]));
+            long id = Convert.ToInt64(list.Rows[0]["ID"]);
+            Assert.Equal(new[] { "6001" }, Query("SELECT SubjectCode FROM Wygl_Charge_VoucherRecognizedDetail_HX WHERE VoucherID=@p0", id).Rows.Cast<DataRow>().Select(r => (string)r[0]));
+            Assert.True(export.DoVoucherRecognized_HX(month).Code < 0);
+
+            Assert.True(export.CheckVoucherRecognized_HX(id, 1).Code > 0);
+            Assert.Equal(1L, Convert.ToInt64(Query("SELECT IsCheck FROM Wygl_Charge_VoucherRecognized_HX WHERE ID=@p0", id).Rows[0][0]));
+            Assert.True(export.CheckVoucherRecognized_HX(id, 0).Code > 0);
+            Assert.Empty(Query("SELECT ID FROM Wygl_Charge_VoucherRecognized_HX WHERE ID=@p0", id).Rows);
+            Assert.Equal(100, export.DoVoucherRecognized_HX(month).Code);
+        }
+
         // PU-14, PU-15: a voucher is approved (the checker's record code kept), sent to EAS and marked exported; deleting it
         // releases its payments for the next voucher
         [Fact]
