@@ -380,7 +380,7 @@ BEGIN
   FROM Wygl_Charge_ChargePayment WHERE ID IN (SELECT ID FROM #p)
   DECLARE @ID bigint
   SET @ID = SCOPE_IDENTITY()
-  UPDATE Wygl_Charge_VoucherBatch_HX SET VoucherNo = 'HX' + CAST(@ID AS varchar(20)) WHERE ID = @ID
+  UPDATE Wygl_Charge_VoucherBatch_HX SET VoucherNo = CAST(@ID AS varchar(20)) WHERE ID = @ID
   INSERT INTO Wygl_Charge_VoucherDetail_HX (VoucherID, DebitCode, SubjectCode, Balance, Remark, SquareTypeID, PayBankNo)
   SELECT @ID, sq.ParamText, sq.ParamText, SUM(c.ChargePaid), ISNULL(sq.ParamValueName, '') + N'收款', c.SquareTypeID, c.PayBankNo
   FROM Wygl_Charge_ChargePayment c
@@ -657,7 +657,7 @@ BEGIN
   SELECT @PrecinctID, @CaleMonth, SUM(Balance), @UserID, GETDATE(), 0, 0 FROM Wygl_Charge_VoucherDetail_HX WHERE ID IN (SELECT ID FROM #e)
   DECLARE @ID bigint
   SET @ID = SCOPE_IDENTITY()
-  UPDATE Wygl_Charge_VoucherRecognized_HX SET VoucherNo = 'QR' + CAST(@ID AS varchar(20)) WHERE ID = @ID
+  UPDATE Wygl_Charge_VoucherRecognized_HX SET VoucherNo = CAST(@ID AS varchar(20)) WHERE ID = @ID
   INSERT INTO Wygl_Charge_VoucherRecognizedDetail_HX (VoucherID, DetailID, SubjectCode, Balance, Remark)
   SELECT @ID, ID, SubjectCode, Balance, Remark FROM Wygl_Charge_VoucherDetail_HX WHERE ID IN (SELECT ID FROM #e) ORDER BY ID
   UPDATE Wygl_Charge_VoucherDetail_HX SET RecognizedID = @ID WHERE ID IN (SELECT ID FROM #e)

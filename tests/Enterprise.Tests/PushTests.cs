@@ -473,6 +473,30 @@ namespace Enterprise.Tests
             Assert.Null(System.Web.HttpContext.Current.Session["FileHandler"]);
         }
 
+        // PU-12: the same voucher rows in the other ledger's layout (ExportBoKe): one Voucher a voucher number, its company from
+        // the K3 interface settings of the project
+        [Fact]
+        public void ExportBoKe_WritesEachVoucherUnderTheProjectsCompany()
+        {
+            WebHost.SignIn(1, "张三", "zs");
+            Exec("DELETE FROM Wygl_Charge_K3Interface WHERE AttributeScope='100' AND AttributeKey='78'");
+            Exec("INSERT INTO Wygl_Charge_K3Interface (AttributeScope,AttributeKey,AttributeValue) VALUES ('100','78','CORP78')");
+            var dt = new DataTable();
+            foreach (var c in new[] { "VoucherNumber", "VoucherDate", "Remark", "PrecinctID", "DebitCode", "CreditCode", "Balance", "TotalBalance", "CreditTotalBalance", "NC_DepartmentCode", "NC_UserCode" })
+                dt.Columns.Add(c);
+            dt.Rows.Add("1", "2026-11-30", "物业费", "78", "1001", "", "106", "106", "106", "", "");
+            dt.Rows.Add("1", "2026-11-30", "物业费", "78", "", "6001", "106", "106", "106", "", "");
+            dt.Rows.Add("2", "2026-11-30", "停车费", "78", "1002", "", "50", "50", "50", "", "");
+            string file = Path.Combine(Path.GetTempPath(), Batch() + ".xml");
+
+            new ExportUFIDAForWygl(System.Web.HttpContext.Current.Session, "78", "0").ExportBoKe(dt, file);
+
+            var vouchers = System.Xml.Linq.XDocument.Load(file).Root.Elements("Voucher").ToList();
+            Assert.Equal(2, vouchers.Count);
+            Assert.All(vouchers, v => Assert.Equal("CORP78", (string)v.Element("VoucherHead").Attribute("corpid")));
+            Assert.Equal(new[] { "1001", "6001" }, vouchers[0].Descendants("VoucherDtl").Select(d => (string)d.Attribute("accountid")));
+        }
+
         // PU-18
         [Fact]
         public void GetQueryBrasaVioVoucher_AsksTheUfServicesLoadedByClassName()
@@ -650,28 +674,31 @@ namespace Enterprise.Tests
         {
             long house = NewProject();
             Paid(house, 88, "2026-12-03");
+            Paid(house, -40, "2026-12-03");
             Due(house, 300, "2026-12-03");
             long charge = Convert.ToInt64(Query("SELECT MAX(ID) FROM Wygl_Charge_CustomerChargeDetail WHERE PrecinctID=@p0", house).Rows[0][0]);
             Exec("INSERT INTO Wygl_Charge_DiscountDetail (ChargeDetailID,Discount) VALUES (@p0,30)", charge);
             var push = new PushBill();
 
             Assert.Equal("1", push.PreCollection(house, "2026-12-03"));
-            Assert.Equal("0", push.PrePayment(house, "2026-12-03"));
+            Assert.Equal("1", push.PrePayment(house, "2026-12-03"));
             Assert.Equal("1", push.PreReceivable(house, "2026-12-03"));
             Assert.Equal("1", push.PreDiscount(house, "2026-12-03"));
+            Assert.Equal("0", push.PreCollection(house, "2026-12-03"));
             DataRow[] bills = Bills(house).Rows.Cast<DataRow>().ToArray();
-            Assert.Equal(new[] { 88m, 300m, -30m }, bills.Select(b => Convert.ToDecimal(b["VoucherAmount"])));
+            Assert.Equal(new[] { 88m, 40m, 300m, -30m }, bills.Select(b => Convert.ToDecimal(b["VoucherAmount"])));
             Assert.All(bills, b => Assert.Equal(0L, Convert.ToInt64(b["IsPush"])));
             Assert.DoesNotContain(StubNcErp.NcLedger.Booked, b => bills.Any(x => b.DocNo == x["ReceiveID"] as string));
 
             Assert.Equal("1", push.PushCollection2(bills[0]["ID"].ToString()));
-            Assert.Equal("1", push.PushReceivable2(bills[1]["ID"] + "," + bills[2]["ID"]));
+            Assert.Equal("1", push.PushPayment2(bills[1]["ID"].ToString()));
+            Assert.Equal("1", push.PushReceivable2(bills[2]["ID"] + "," + bills[3]["ID"]));
 
             bills = Bills(house).Rows.Cast<DataRow>().ToArray();
-            Assert.Equal(88m, Booked(bills[0]).Total);
-            Assert.Equal(300m, Booked(bills[1]).Total);
-            Assert.Equal(-30m, Booked(bills[2]).Total);
+            Assert.Equal(new[] { "SK", "FK" }, bills.Take(2).Select(b => Booked(b).BillType));
+            Assert.Equal(new[] { 88m, 40m, 300m, -30m }, bills.Select(b => Booked(b).Total));
             Assert.All(bills, b => Assert.Equal(1L, Convert.ToInt64(b["IsPush"])));
+            DataSource.Execute("UPDATE CRM_HouseInfo SET IsDataSyncToCW=0 WHERE ID=" + house);
         }
 
         // PU-7: a collection bill of a shared project (IsShare 1) is pushed, then written as the collection workbook (payments,
@@ -718,6 +745,16 @@ namespace Enterprise.Tests
             var booked = StubElralor.ElralorApi.Bills.Single(b => b.ImageCode == (string)bill["VoucherBatchGuid"]);
             Assert.Equal(120m, booked.Total);
             Assert.Equal(booked.BillNo, bill["ReceiveID"]);
+
+            // the money received, as a receipt
+            Paid(house, 80, "2026-12-04");
+            Assert.Equal("1", new PushBill().PreCollection(house, "2026-12-04"));
+            DataRow receipt = Bills(house).Rows[1];
+            Assert.Equal("1", new PushBill().PushReceiptForElralor(receipt["ID"].ToString()));
+            booked = StubElralor.ElralorApi.Bills.Single(b => b.ImageCode == (string)receipt["VoucherBatchGuid"]);
+            Assert.Equal(new object[] { "receipt", 80m }, new object[] { booked.BillType, booked.Total });
+            Assert.Equal(booked.BillNo, Bills(house).Rows[1]["ReceiveID"]);
+            DataSource.Execute("UPDATE CRM_HouseInfo SET IsDataSyncToCW=0 WHERE ID=" + house);
         }
 
         [Fact]
@@ -866,8 +903,29 @@ namespace Enterprise.Tests
             Assert.Equal(100, export.DoVoucherRecognized_HX(month).Code);
         }
 
-        // PU-14, PU-15: a voucher is approved (the checker's record code kept), sent to EAS and marked exported; deleting it
-        // releases its payments for the next voucher
+        // PU-13, PU-14: a department's budget vouchers (JK) and expense-claim vouchers (BX) are listed by check date; a budget
+        // voucher is deleted with its lines
+        [Fact]
+        public void BudgetVouchers_AreListedByKind_AndDeletedWithTheirLines()
+        {
+            Exec("DELETE FROM Wygl_Charge_VoucherBudget WHERE DepartmentID=9950");
+            Exec("INSERT INTO Wygl_Charge_VoucherBudget (DepartmentID,VoucherNo,CheckDate,IsExport,Type) VALUES (9950,'JK1','2026-12-02',0,0),(9950,'JK2','2026-11-02',0,0),(9950,'BX1','2026-12-03',1,1)");
+            long jk1 = Convert.ToInt64(Query("SELECT ID FROM Wygl_Charge_VoucherBudget WHERE VoucherNo='JK1' AND DepartmentID=9950").Rows[0][0]);
+            Exec("INSERT INTO Wygl_Charge_VoucherBudgetDetail (VoucherID) VALUES (@p0),(@p0)", jk1);
+            var export = new ExportUFIDAForWygl();
+            var december = new System.Collections.Hashtable { { "hidDepartmentID", 9950 }, { "CheckBeginDate", "2026-12-01" }, { "CheckEndDate", "2026-12-31" } };
+            int total;
+
+            Assert.Equal(new[] { "JK1" }, export.GetVoucherList_ForJK(10, 1, december, out total).Rows.Cast<DataRow>().Select(r => (string)r["VoucherNo"]));
+            Assert.Equal(new[] { "BX1" }, export.GetVoucherList_ForBX(10, 1, december, out total).Rows.Cast<DataRow>().Select(r => (string)r["VoucherNo"]));
+
+            Assert.True(export.DelVoucher_JK(jk1).Code > 0);
+            Assert.Empty(Query("SELECT ID FROM Wygl_Charge_VoucherBudgetDetail WHERE VoucherID=@p0", jk1).Rows);
+            Assert.Equal(0, export.GetVoucherList_ForJK(10, 1, december, out total).Rows.Count);
+        }
+
+        // PU-14, PU-15: a voucher is approved (the checker's record code kept), sent to EAS and marked exported, taken back out
+        // of EAS; deleting it releases its payments for the next voucher
         [Fact]
         public void CheckVoucher_WH_ApprovesAndSendsTheVoucherToEas_AndDeleteReleasesItsPayments()
         {
@@ -889,6 +947,11 @@ namespace Enterprise.Tests
             DataRow v = Query("SELECT VoucherNo,IsCheck,CheckUserCode,IsExport,VoucherUserCode FROM Wygl_Charge_VoucherBatch_HX WHERE ID=@p0", id).Rows[0];
             Assert.Equal(new object[] { 1L, "K007", 1L, "K007" }, new object[] { Convert.ToInt64(v["IsCheck"]), v["CheckUserCode"], Convert.ToInt64(v["IsExport"]), v["VoucherUserCode"] });
             Assert.Contains((string)v["VoucherNo"], StubEas.EasSystem.SourceBills);
+
+            // taken back out of EAS (source function 2081: a voucher), it is no longer exported here either
+            Assert.Equal("删除成功", export.CancelVoucher_HX(id.ToString(), "2081"));
+            Assert.DoesNotContain(id.ToString(), StubEas.EasSystem.SourceBills);
+            Assert.Equal(0L, Convert.ToInt64(Query("SELECT IsExport FROM Wygl_Charge_VoucherBatch_HX WHERE ID=@p0", id).Rows[0][0]));
 
             Assert.True(export.CheckVoucher_WH(id, 0, 1).Code > 0);
             Assert.Empty(Query("SELECT ID FROM Wygl_Charge_VoucherBatch_HX WHERE ID=@p0", id).Rows);
