@@ -349,6 +349,13 @@ namespace Enterprise.Tests
             Assert.Equal(0m, export.GetVoucherAmount(session));
             export.UpdateCWTax(voucherNo);
             Assert.Equal(200m, Convert.ToDecimal(Query("SELECT NotTaxAmount FROM Wygl_Charge_CW_Interface_Detail WHERE VoucherBatchGuid=@p0", guid).Rows[0][0]));
+
+            // a session's bill made only (not sent): one bill
+            string session2 = Batch(), guid2 = Batch();
+            Paid(house, 30, "2026-12-09");
+            Exec("INSERT INTO Wygl_Charge_PaymentHelp (SessionID,PaymentID) SELECT @p0, MAX(ID) FROM Wygl_Charge_ChargePayment WHERE PrecinctID=@p1", session2, house);
+            Assert.Equal(1, export.CreateCWToInterface(1, session2, house, voucherNo, 30m, guid2, "ORG1", "WY"));
+            Assert.Equal(30m, Convert.ToDecimal(Query("SELECT VoucherAmount FROM Wygl_Charge_CW_Interface_Main WHERE VoucherBatchGuid=@p0", guid2).Rows[0][0]));
         }
 
         [Fact]
@@ -648,6 +655,25 @@ namespace Enterprise.Tests
             Assert.Equal(3, Query("SELECT ID FROM Wygl_Charge_ChargePayment WHERE PrecinctID=@p0 AND VoucherBatchGuid IS NOT NULL", house).Rows.Count);
         }
 
+        // PU-2: a project pushing by JSON (IsPushBill 2) sends its receivable bill to the Elralor interface with a token; the
+        // bill number comes back onto the bill
+        [Fact]
+        public void PushReceivable_OfAJsonProject_BooksTheBillThroughElralor()
+        {
+            long house = NewProject();
+            DataSource.Execute("UPDATE CRM_HouseInfo SET IsPushBill=2 WHERE ID=" + house);
+            Due(house, 75, "2026-12-08");
+            Param("303534100", "2", Url + "/elralor/token?appid=wygl");
+            try { new PushBill().PushReceivable(PublicFuction.Decrypt(ConfigurationManager.AppSettings["ConnectionString"])); }
+            finally { DataSource.Execute("UPDATE CRM_HouseInfo SET IsDataSyncToCW=0 WHERE ID=" + house); }
+
+            DataRow bill = Bills(house).Rows[0];
+            var booked = StubElralor.ElralorApi.Bills.Single(b => b.ImageCode == (string)bill["VoucherBatchGuid"]);
+            Assert.Equal(new object[] { "receivable", 75m }, new object[] { booked.BillType, booked.Total });
+            Assert.Equal(booked.BillNo, bill["ReceiveID"]);
+            Assert.Equal(1L, Convert.ToInt64(bill["IsPush"]));
+        }
+
         // PU-3: one project and day, one bill per settlement type (IsSquareTypeID 1): only that day's payments of each type
         [Fact]
         public void PushPerPrecinctAndDay_BillsThatDaysPaymentsPerSettlementType()
@@ -727,6 +753,12 @@ namespace Enterprise.Tests
             Assert.Single(StubImageCenter.ImageCenter.Files, f => f.Barcode == (string)bill["VoucherBatchGuid"]);
             Assert.Equal(1L, Convert.ToInt64(Query("SELECT NcState FROM Wygl_Charge_CW_Interface_Main WHERE ID=@p0", bill["ID"]).Rows[0][0]));
             Assert.Equal(666m, Booked(Bills(house).Rows[0]).Total);
+
+            // pushed again: the image centre already holds the checked workbook, so none is made or sent again
+            Exec("UPDATE Wygl_Charge_CW_Interface_Main SET NcState=0 WHERE ID=@p0", bill["ID"]);
+            Assert.Equal("1", push.PushCollection2(bill["ID"].ToString()));
+            Assert.Single(StubImageCenter.ImageCenter.Files, f => f.Barcode == (string)bill["VoucherBatchGuid"]);
+            Assert.Equal(1L, Convert.ToInt64(Query("SELECT NcState FROM Wygl_Charge_CW_Interface_Main WHERE ID=@p0", bill["ID"]).Rows[0][0]));
         }
 
         // PU-6: a prepared receivable bill goes to the Elralor interface with its token; the bill number comes back
