@@ -53,10 +53,7 @@ BEGIN
     WHERE c.PrecinctID = @PrecinctID AND dd.VoucherBatchID IS NULL AND dd.Discount <> 0
       AND (@Opdate IS NULL OR CONVERT(varchar(10), c.ShouldChargeDate, 120) = @Opdate)
   IF NOT EXISTS (SELECT 1 FROM #src)
-  BEGIN
-    DROP TABLE #src
     RETURN 0
-  END
 
   INSERT INTO Wygl_Charge_CW_Interface_Main (VoucherBatchGuid, VoucherNo, VoucherDate, VoucherType, VoucherAmount, VoucherBatchAmount, BillCount,
     PrecinctID, Dep_Code, Dept_Name, SquareTypeName, VoucherUserID, VoucherUserName, IsPush, NcState)
@@ -90,7 +87,6 @@ BEGIN
       WHERE c.ID = Wygl_Charge_DiscountDetail.ChargeDetailID AND d.VoucherBatchGuid = @VoucherBatchGuid AND d.ChargeItemID = c.ChargeItemID
         AND d.CustomerCode = CAST(c.CustomerID AS varchar(50)) AND d.TaxRate = c.TaxRate)
   WHERE ID IN (SELECT SrcID FROM #src WHERE Src = 'dis')
-  DROP TABLE #src
 
   EXEC Charge_API_GetBillService @ID = @ID
   RETURN 0
@@ -371,10 +367,7 @@ BEGIN
   CREATE TABLE #p (ID bigint)
   INSERT INTO #p EXEC Charge_UFIDA_VoucherPayments @PrecinctID, @PaidBeginDate, @PaidEndDate, @SquareType, @PayBankNo, @ChargeItemID, @ParamString
   IF NOT EXISTS (SELECT 1 FROM #p)
-  BEGIN
-    DROP TABLE #p
     RETURN -1
-  END
   INSERT INTO Wygl_Charge_VoucherBatch_HX (UUID, PrecinctID, VoucherType, VoucherAmount, PaidBeginDate, PaidEndDate, CreateUserID, CreateDate, IsCheck, IsExport)
   SELECT CAST(NEWID() AS varchar(50)), @PrecinctID, @ChargeType, SUM(ChargePaid), MIN(RealDoDate), MAX(RealDoDate), @UserID, GETDATE(), 0, 0
   FROM Wygl_Charge_ChargePayment WHERE ID IN (SELECT ID FROM #p)
@@ -393,7 +386,6 @@ BEGIN
   WHERE c.ID IN (SELECT ID FROM #p)
   GROUP BY c.ChargeItemID, c.SubjectCode, i.ChargeItemName
   UPDATE Wygl_Charge_ChargePayment SET VoucherBatchID = @ID WHERE ID IN (SELECT ID FROM #p)
-  DROP TABLE #p
   RETURN 0
 END
 GO
@@ -477,7 +469,6 @@ BEGIN
     AND (ISNULL(@VoucherType, 0) = 0 OR v.VoucherType = @VoucherType)
   SELECT * FROM #v ORDER BY ID DESC OFFSET (@CurrentPage - 1) * @PageSize ROWS FETCH NEXT @PageSize ROWS ONLY
   SELECT COUNT(*) AS Total FROM #v
-  DROP TABLE #v
 END
 GO
 
@@ -502,7 +493,6 @@ BEGIN
   WHERE c.ID IN (SELECT ID FROM #p)
   ORDER BY c.ID OFFSET (@CurrentPage - 1) * @PageSize ROWS FETCH NEXT @PageSize ROWS ONLY
   SELECT COUNT(*) AS Total FROM #p
-  DROP TABLE #p
 END
 GO
 
@@ -553,7 +543,6 @@ BEGIN
     AND (ISNULL(@VoucherNo, '') = '' OR b.VoucherNo LIKE '%' + @VoucherNo + '%')
   SELECT * FROM #b ORDER BY ID DESC OFFSET (@CurrentPage - 1) * @PageSize ROWS FETCH NEXT @PageSize ROWS ONLY
   SELECT COUNT(*) AS Total FROM #b
-  DROP TABLE #b
 END
 GO
 
@@ -590,7 +579,6 @@ BEGIN
     ORDER BY c.ID
     UPDATE Wygl_Charge_ChargePayment SET VoucherBatchGuid = @VoucherBatchGuid WHERE ID IN (SELECT ID FROM #p)
   END
-  DROP TABLE #p
   SELECT m.*, m.VoucherUserAccount AS Account, (SELECT TOP 1 DBPartitionID FROM System_Configs) AS DBID
   FROM Wygl_Charge_CW_Interface_Main m WHERE m.VoucherBatchGuid = @VoucherBatchGuid
   IF @Flag = 1
@@ -649,10 +637,7 @@ BEGIN
     AND (ISNULL(@ChargeItemID, '') = '' OR CHARINDEX(',' + CAST(d.ChargeItemID AS varchar(20)) + ',', ',' + @ChargeItemID + ',') > 0)
     AND (ISNULL(@ParamString, '') = '' OR CHARINDEX(',' + CAST(d.ID AS varchar(20)) + ',', ',' + @ParamString + ',') > 0)
   IF NOT EXISTS (SELECT 1 FROM #e)
-  BEGIN
-    DROP TABLE #e
     RETURN -1
-  END
   INSERT INTO Wygl_Charge_VoucherRecognized_HX (PrecinctID, CaleMonth, VoucherAmount, CreateUserID, CreateDate, IsCheck, IsExport)
   SELECT @PrecinctID, @CaleMonth, SUM(Balance), @UserID, GETDATE(), 0, 0 FROM Wygl_Charge_VoucherDetail_HX WHERE ID IN (SELECT ID FROM #e)
   DECLARE @ID bigint
@@ -661,7 +646,6 @@ BEGIN
   INSERT INTO Wygl_Charge_VoucherRecognizedDetail_HX (VoucherID, DetailID, SubjectCode, Balance, Remark)
   SELECT @ID, ID, SubjectCode, Balance, Remark FROM Wygl_Charge_VoucherDetail_HX WHERE ID IN (SELECT ID FROM #e) ORDER BY ID
   UPDATE Wygl_Charge_VoucherDetail_HX SET RecognizedID = @ID WHERE ID IN (SELECT ID FROM #e)
-  DROP TABLE #e
   RETURN 0
 END
 GO
@@ -680,7 +664,6 @@ BEGIN
     AND (ISNULL(@VoucherNo, '') = '' OR r.VoucherNo LIKE '%' + @VoucherNo + '%')
   SELECT * FROM #r ORDER BY ID DESC OFFSET (@CurrentPage - 1) * @PageSize ROWS FETCH NEXT @PageSize ROWS ONLY
   SELECT COUNT(*) AS Total FROM #r
-  DROP TABLE #r
 END
 GO
 
@@ -699,6 +682,5 @@ BEGIN
        AND (ISNULL(@ChargeItemID, '') = '' OR CHARINDEX(',' + CAST(d.ChargeItemID AS varchar(20)) + ',', ',' + @ChargeItemID + ',') > 0))
   SELECT * FROM #d ORDER BY ID OFFSET (@CurrentPage - 1) * @PageSize ROWS FETCH NEXT @PageSize ROWS ONLY
   SELECT COUNT(*) AS Total FROM #d
-  DROP TABLE #d
 END
 GO
