@@ -199,33 +199,27 @@ CREATE TABLE Bill_DzBillInfo (ID bigint IDENTITY(1,1) NOT NULL, PrecinctID bigin
   SessionID varchar(1000), CustomerName nvarchar(1000), CustomerTaxCode varchar(100), CustomerAddressPhone nvarchar(1000), CustomerBankAccount nvarchar(1000),
   BillNo varchar(100), BillNum varchar(100), BillCode varchar(100), Fpqqlsh varchar(100), OrderNo varchar(100), TaxNo varchar(100), BillIdentity varchar(100),
   Remark nvarchar(1000), IsBill int, InvType int, RefOrderNo varchar(100), Xml1 ntext, Xml2 ntext, Xml3 ntext, CreateUserID bigint, CreateDate datetime);
-CREATE TABLE Bill_DzBillInfoDetail (ID bigint IDENTITY(1,1) NOT NULL, DzID bigint);
+CREATE TABLE Bill_DzBillInfoDetail (ID bigint IDENTITY(1,1) NOT NULL, DzID bigint, GoodsTaxNo varchar(50), SPMC nvarchar(500), XMDJ decimal(18,6),
+  XMSL decimal(18,6), TaxRate decimal(18,2), NotTaxAmount decimal(18,2), TaxAmount decimal(18,2), CreateUserID bigint, CreateDate datetime);
 CREATE TABLE Wygl_System_TaxSetting (ID bigint IDENTITY(1,1) NOT NULL, DepartmentID bigint, CompanyName nvarchar(200), TaxNo varchar(100), Address nvarchar(200),
   LinkPhone varchar(100), BankName nvarchar(200), BankNo varchar(100), AppIPAddress varchar(500), AppID varchar(200), AppKey varchar(200), AppDepartment varchar(200),
   Quota decimal(18,2), InvoiceTerminalCode varchar(100), DzfpType varchar(10));
 CREATE TABLE Wygl_Charge_PaymentHelp (ID bigint IDENTITY(1,1) NOT NULL, SessionID varchar(1000));
 CREATE TABLE Wygl_Charge_BW_BillCode (ID bigint IDENTITY(1,1) NOT NULL, UserID bigint, BillCode varchar(100));
 CREATE TABLE Bill_BillTaxDetail_BillDetail (ID bigint IDENTITY(1,1) NOT NULL, BillTaxDetailID bigint);
+-- a book of paper tax invoices (numbers BeginBillNum..EndBillNum of code BillCode); its invoices are Bill_BillTaxDetail rows
+CREATE TABLE Bill_BillTax (ID bigint IDENTITY(1,1) NOT NULL, Title nvarchar(500), BillCode varchar(100), BeginBillNum varchar(100), EndBillNum varchar(100),
+  OpUserID bigint, OpDate datetime, IsCanceled int, IsSubmitCheck int, SubmitCheckUserID bigint, SubmitCheckDate datetime);
+-- a bill exchanged for another (Charge_Bill_ChargeBillDetail): source bill, the bill that replaces it, the reversing bill of the source
+CREATE TABLE Bill_BillProcess (ID bigint IDENTITY(1,1) NOT NULL, SourBillType varchar(20), SourBillNum varchar(100), SourBillCode varchar(100),
+  DestBillType varchar(20), DestBillNum varchar(100), DestBillCode varchar(100), OpposeBillType varchar(20), OpposeBillNum varchar(100),
+  OpposeBillCode varchar(100), BillProcessState int, Fpqqlsh varchar(100), UserID bigint, OpDate datetime);
+-- a charge item's own seller (read when param 303534094/1 = 1): overrides the estate's Wygl_System_TaxSetting
+CREATE TABLE Wygl_System_ChargeItemTaxSetting (ID bigint IDENTITY(1,1) NOT NULL, ChargeItemID bigint, CompanyName nvarchar(200), TaxNo varchar(100),
+  Address nvarchar(200), LinkPhone varchar(100), BankName nvarchar(200), BankNo varchar(100), AppID varchar(200), AppKey varchar(200));
 -- shared with Charging (BillUse, BillBuy): the columns the invoice code writes
 CREATE TABLE Bill_BillBookSerailRule (ID bigint IDENTITY(1,1) NOT NULL, BillType varchar(10), DZTaxType int);
 -- The invoice lines of the payments (@PaymentIDs) and prepayments (@PreIDs) being invoiced: one line a payment, a charge detail being one period.
-CREATE PROCEDURE Charge_Bill_DisplayForDZFP @PaymentIDs varchar(max), @SessionID varchar(1000), @PreIDs varchar(max), @UserID bigint
-AS
-SELECT a.ChargeItemID ChargeItem, i.ChargeItemName, i.GoodsTaxNo, i.GoodsTaxName, i.PriceUnit, a.ChargePaid BillFund, a.DisCount, a.TaxRate, a.TaxAmount,
-  a.NotTaxAmount, d.Amount, d.Price, 1 PeriodCnt, 0 DummyMeterID, CONVERT(varchar(10), d.CalcStartDate, 120) CalcDate, m.LastReadDegree, m.CurrentReadDegree,
-  m.UseDegrees
-FROM Wygl_Charge_ChargePayment a
-LEFT JOIN Wygl_Charge_ChargeItem i ON i.ID = a.ChargeItemID
-LEFT JOIN Wygl_Charge_CustomerChargeDetail d ON d.ID = a.ChargeDetailID
-LEFT JOIN Wygl_Charge_HouseMeterDegrees m ON m.CustomerChargeDetailID = d.ID
-WHERE a.ID IN (SELECT F1 FROM dbo.f_splitstr(@PaymentIDs, ','))
-UNION ALL
-SELECT b.ChargeItemID, i.ChargeItemName, i.GoodsTaxNo, i.GoodsTaxName, i.PriceUnit, b.OccurBalance, 0, b.TaxRate, b.TaxAmount, b.NotTaxAmount, NULL, NULL, 1, 0,
-  NULL, NULL, NULL, NULL
-FROM Wygl_Charge_PrePaymentDetail b
-LEFT JOIN Wygl_Charge_ChargeItem i ON i.ID = b.ChargeItemID
-WHERE b.ID IN (SELECT F1 FROM dbo.f_splitstr(@PreIDs, ','))
-GO
 
 
 -- == Bank collection ==
@@ -284,12 +278,14 @@ CREATE TABLE Wygl_Charge_ChargePayment (ID bigint IDENTITY(1,1), VoucherBatchGui
   ChargeDetailID bigint,
   SquareTypeID varchar(50), CustomerID bigint, UserID bigint, SubjectCode varchar(50), PayBankNo varchar(100), ChargePaid decimal(18,2),
   DisCount decimal(18,2), TaxRate decimal(18,2), TaxAmount decimal(18,2), NotTaxAmount decimal(18,2), RealDoDate datetime, BillNo varchar(100), IsDayClosing int,
-  IsClosing int, IsCanceled int, IsEnterAccount int);
+  IsClosing int, IsCanceled int, IsEnterAccount int,
+  BillType varchar(10), BillCode varchar(100), DzID bigint, RefPaymentID bigint, Remark nvarchar(500));
 CREATE TABLE Wygl_Charge_PrePaymentDetail (ID bigint IDENTITY(1,1), VoucherBatchGuid varchar(50), HouseID bigint, ChargeItemID bigint, SquareTypeID varchar(50),
   CustomerID bigint, UserID bigint, SubjectCode varchar(50), PayBankNo varchar(100), OccurBalance decimal(18,2), TaxRate decimal(18,2),
   TaxAmount decimal(18,2), NotTaxAmount decimal(18,2), OperatorDate datetime, BillNo varchar(100), IsDayClosing int, VoucherBatchID bigint,
   IsClosing int, IsCanceled int, BeforeBalance decimal(18,2), AfterBalance decimal(18,2), IsEnterAccount int, PrecinctID bigint, ChargePaymentID bigint,
-  CalcStartDate datetime, CalcEndDate datetime);
+  CalcStartDate datetime, CalcEndDate datetime,
+  BillType varchar(10), BillNum varchar(100), BillCode varchar(100), DzID bigint, RefPrePaymentID bigint, Remark nvarchar(500));
 CREATE TABLE Wygl_Charge_ChargeDepositDetail (ID bigint IDENTITY(1,1), VoucherBatchGuid varchar(50), HouseID bigint, ChargeID varchar(50), SquareTypeID varchar(50),
   CustomerID bigint, UserID bigint, SubjectCode varchar(50), PayBankNo varchar(100), OccurBalance decimal(18,2), OperatorDate datetime, BillNum varchar(100),
   IsDayClosing int, VoucherBatchID bigint,
@@ -350,7 +346,8 @@ CREATE TABLE Wygl_Equip_Maintenance (ID bigint IDENTITY(1,1), PlanID bigint, Che
   MaintainUserID bigint, MaintainBeginDate datetime, MaintainEndDate datetime, ManHour varchar(20), MonitorContent nvarchar(1000), MonitorUserID bigint,
   MonitorDate datetime, Attachment nvarchar(500), BatchNo varchar(50), FileID bigint, ReMark nvarchar(1000), IsReCheckPass int, FileID2 bigint);
 CREATE TABLE Sales_Bill_BillUsed (ID bigint IDENTITY(1,1), BillDetailID bigint, BillCode varchar(100));
-CREATE TABLE Bill_BillTaxDetail (ID bigint IDENTITY(1,1), BillUsedID bigint, BillCode varchar(100));
+CREATE TABLE Bill_BillTaxDetail (ID bigint IDENTITY(1,1), BillUsedID bigint, BillCode varchar(100),
+  BillTaxID bigint, BillNum varchar(100), BillClass varchar(100), DealUserID bigint, UsedDate datetime, IsCanceled int);
 CREATE TABLE Wygl_BPM_ShouldChargeDiscountInfoDetail (TaskID INT, ChargeDetailID bigint);
 CREATE TABLE Wygl_BPM_ShouldChargeModify (TaskID INT, Number nvarchar(50), IsCanceled int, IsSubmitCheck int);
 CREATE TABLE Wygl_BPM_ShouldChargeModifyInfoDetail (TaskID INT, ChargeDetailID bigint);

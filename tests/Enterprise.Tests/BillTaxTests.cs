@@ -59,10 +59,26 @@ namespace Enterprise.Tests
 
         static string Serial() { return Guid.NewGuid().ToString("N").Substring(0, 20); }
 
+        // A payment of 106 (100 + 6 tax) of a paid charge of estate 9601, whose tax setting names seller 91440300MA5SELLER1.
+        static string SellerPayment()
+        {
+            Exec("delete from CRM_HouseInfo where ID = 9601");
+            Exec("insert into CRM_HouseInfo (ID, HouseName, DepartmentID) values (9601, '税务小区', 'D9601')");
+            Exec("delete from System_Department where ID = 'D9601'");
+            Exec("insert into System_Department (DepartmentID, DepartmentName, ID) values ('T9601', '税务公司', 'D9601')");
+            Exec("delete from Wygl_System_TaxSetting where DepartmentID = 'T9601'");
+            Exec("insert into Wygl_System_TaxSetting (DepartmentID, CompanyName, TaxNo, AppID, AppKey) values ('T9601', '税务公司', '91440300MA5SELLER1', 'app-0001app-0001', 'abcdefghijklmnop')");
+            Exec("insert into Wygl_Charge_ChargeItem (ChargeItemName, GoodsTaxNo, GoodsTaxName, PriceUnit) values ('物业费', '3040502020200000000', '物业管理服务', '月')");
+            Exec("insert into Wygl_Charge_CustomerChargeDetail (ChargeSum, PaidChargeSum, IsPaid, CustomerID, PrecinctID) values (106, 106, 1, 96010, 9601)");
+            Exec("insert into Wygl_Charge_ChargePayment (PrecinctID, ChargeItemID, ChargeDetailID, CustomerID, ChargePaid, TaxRate, TaxAmount, NotTaxAmount, DisCount, IsCanceled)"
+                + " select 9601, (select max(ID) from Wygl_Charge_ChargeItem), max(ID), 96010, 106, 6, 6, 100, 0, 0 from Wygl_Charge_CustomerChargeDetail");
+            return Query("select max(ID) from Wygl_Charge_ChargePayment").Rows[0][0].ToString();
+        }
+
         static BillTax Buyer() { return new BillTax("91350100MA0000001X", "福州市鼓楼区 0591-1234567", "建设银行 3500123", "", "", "", "", "13800000000"); }
 
-        // TX-3: the cash desk issues through the provider library that the setting names; when saving the bill fails
-        // the request is marked failed, and a refused request ends in "获取电子发票失败".
+        // TX-3: the cash desk issues a payment's invoice through the provider library that the setting names and books it:
+        // the bill with title and amount, the payment carrying its number, the request marked issued.
         [Theory]
         [InlineData(8)]
         [InlineData(9)]
@@ -74,17 +90,23 @@ namespace Enterprise.Tests
         {
             SetParam("3035200605", "8", provider.ToString());
             string serial = Serial();
-            Exec("insert into Bill_DzBillInfo (OrderNo, Fpqqlsh, IsBill, Remark) values (@p0, @p0, 1, '')", serial);
+            Exec("insert into Bill_DzBillInfo (OrderNo, Fpqqlsh, IsBill, Remark) values (@p0, @p0, 0, '')", serial);
+            string pay = SellerPayment();
 
-            Buyer().PostDZFPBillInfo(serial, "张三", "", "", "", "", "", "", "", "", "", "", "S" + serial);
+            Buyer().PostDZFPBillInfo(serial, "张三", "", "", "", "", pay, "", "", "", "", "", "S" + serial);
 
             IssuedInvoice inv = Platform.FindBySerial(serial);
-            Assert.NotNull(inv);
             Assert.Equal("张三", inv.BuyerName);
-            Assert.Equal(0, PublicFuction.CNullToInt(Query("select IsBill from Bill_DzBillInfo where OrderNo=@p0", serial).Rows[0][0]));
+            DataRow bill = Query("select BillTitle, BillFund, BillOrderNo from Bill_BillUsed where BillNum=@p0 and BillCode=@p1", inv.InvoiceNo, inv.InvoiceCode).Rows[0];
+            Assert.Equal("张三", bill["BillTitle"]);
+            Assert.Equal(106m, PublicFuction.CNullToDec(bill["BillFund"]));
+            Assert.Equal(serial, bill["BillOrderNo"]);
+            Assert.Equal(inv.InvoiceNo, Query("select BillNo from Wygl_Charge_ChargePayment where ID=@p0", pay).Rows[0][0]);
+            Assert.Equal(1, PublicFuction.CNullToInt(Query("select IsBill from Bill_DzBillInfo where OrderNo=@p0", serial).Rows[0][0]));
         }
-        // TX-3 error path: a refused request cancels, clears the session's helper rows, marks the request failed
-        // and reports the provider's message behind "获取电子发票失败：".
+        // TX-3 error path: a refused request reverses the payment (a negative copy, both out of the live rows, the charge
+        // open again), clears the session's helper rows, marks the request failed and reports the provider's message
+        // behind "获取电子发票失败：".
         [Fact]
         public void RefusedRequestIsReportedAndTheSessionCleared()
         {
@@ -92,10 +114,16 @@ namespace Enterprise.Tests
             string serial = Serial();
             Exec("insert into Bill_DzBillInfo (OrderNo, Fpqqlsh, IsBill, Remark) values (@p0, @p0, 1, '')", serial);
             Exec("insert into Wygl_Charge_PaymentHelp (SessionID) values (@p0)", "S" + serial);
+            string pay = SellerPayment();
 
-            var ex = Assert.Throws<Exception>(() => Buyer().PostDZFPBillInfo(serial, "", "", "", "", "", "1", "", "", "", "", "", "S" + serial));
+            var ex = Assert.Throws<Exception>(() => Buyer().PostDZFPBillInfo(serial, "", "", "", "", "", pay, "", "", "", "", "", "S" + serial));
 
             Assert.StartsWith("获取电子发票失败：购方名称不能为空[-1]", ex.Message);
+            Assert.Equal(1, PublicFuction.CNullToInt(Query("select IsCanceled from Wygl_Charge_ChargePayment where ID=@p0", pay).Rows[0][0]));
+            Assert.Equal(-106m, PublicFuction.CNullToDec(Query("select ChargePaid from Wygl_Charge_ChargePayment where RefPaymentID=@p0", pay).Rows[0][0]));
+            DataRow charge = Query("select d.PaidChargeSum, d.IsPaid from Wygl_Charge_CustomerChargeDetail d join Wygl_Charge_ChargePayment p on p.ChargeDetailID=d.ID where p.ID=@p0", pay).Rows[0];
+            Assert.Equal(0m, PublicFuction.CNullToDec(charge["PaidChargeSum"]));
+            Assert.Equal(0, PublicFuction.CNullToInt(charge["IsPaid"]));
             Assert.Null(Platform.FindBySerial(serial));
             Assert.Equal(0, Query("select ID from Wygl_Charge_PaymentHelp where SessionID=@p0", "S" + serial).Rows.Count);
             Assert.Equal(0, PublicFuction.CNullToInt(Query("select IsBill from Bill_DzBillInfo where OrderNo=@p0", serial).Rows[0][0]));
@@ -103,7 +131,8 @@ namespace Enterprise.Tests
 
         // TX-7..TX-13: providers 1-7 (XML front service, A9, CxfServerKp, TCIS, WH, SZ Aisino, "51") issue the invoice of a
         // payment's lines (procedure Charge_Bill_DisplayForDZFP) for the seller that the tax setting of its estate names
-        // (TCIS knows the seller by the application that asks).
+        // (TCIS knows the seller by the application that asks); the bill is booked on the payment, and providers 2-7
+        // record the request as issued (Bill_DzBillInfo), all but TCIS with its lines (Bill_DzBillInfoDetail).
         [Theory]
         [InlineData(1)]
         [InlineData(2)]
@@ -122,53 +151,70 @@ namespace Enterprise.Tests
                 SetParam("3035200605", "5", inv51.Value.Url);
                 inv51.Value.Register("91440300MA5SELLER1", "app-0001app-0001", "abcdefghijklmnop");
             }
-            Exec("delete from CRM_HouseInfo where ID = 9601");
-            Exec("insert into CRM_HouseInfo (ID, HouseName, DepartmentID) values (9601, '税务小区', 'D9601')");
-            Exec("delete from System_Department where ID = 'D9601'");
-            Exec("insert into System_Department (DepartmentID, DepartmentName, ID) values ('T9601', '税务公司', 'D9601')");
-            Exec("delete from Wygl_System_TaxSetting where DepartmentID = 'T9601'");
-            Exec("insert into Wygl_System_TaxSetting (DepartmentID, CompanyName, TaxNo, AppID, AppKey) values ('T9601', '税务公司', '91440300MA5SELLER1', 'app-0001app-0001', 'abcdefghijklmnop')");
-            Exec("insert into Wygl_Charge_ChargeItem (ChargeItemName, GoodsTaxNo, GoodsTaxName, PriceUnit) values ('物业费', '3040502020200000000', '物业管理服务', '月')");
-            Exec("insert into Wygl_Charge_ChargePayment (PrecinctID, ChargeItemID, ChargePaid, TaxRate, TaxAmount, NotTaxAmount, DisCount) select 9601, max(ID), 106, 6, 6, 100, 0 from Wygl_Charge_ChargeItem");
-            string pay = Query("select max(ID) from Wygl_Charge_ChargePayment").Rows[0][0].ToString();
+            string pay = SellerPayment();
             string seller = provider == 4 ? "91" + Platform.Digits("NSRSBH" + "app-0001app-0001", 16) : "91440300MA5SELLER1";
             int before = Platform.CountIssued(seller);
 
             Buyer().PostDZFPBillInfo(Serial(), "张三", "", "", "", "", pay, "", "", "", "", "", "");
 
             Assert.Equal(before + 1, Platform.CountIssued(seller));
+            DataRow paid = Query("select BillNo, BillCode, DzID from Wygl_Charge_ChargePayment where ID=@p0", pay).Rows[0];
+            Assert.Equal("张三", Platform.FindByNumber((string)paid["BillCode"], (string)paid["BillNo"]).BuyerName);
+            Assert.Equal(106m, PublicFuction.CNullToDec(Query("select BillFund from Bill_BillUsed where BillNum=@p0 and BillCode=@p1", paid["BillNo"], paid["BillCode"]).Rows[0][0]));
+            if (provider == 1) return;
+            long dz = PublicFuction.CNullToInt64(paid["DzID"]);
+            Assert.Equal(1, PublicFuction.CNullToInt(Query("select IsBill from Bill_DzBillInfo where ID=@p0", dz).Rows[0][0]));
+            if (provider != 4) // TCIS keeps no lines
+                Assert.Equal(100m, PublicFuction.CNullToDec(Query("select sum(NotTaxAmount) from Bill_DzBillInfoDetail where DzID=@p0", dz).Rows[0][0]));
         }
 
-        // TX-5: a bill is red-flushed: the provider reverses the original invoice and the cashier gets "" back.
+        // TX-5: an invoiced payment is red-flushed: the provider reverses the original invoice, the payment is reversed by a
+        // negative copy carrying the red invoice, and the cashier gets "" back.
         [Fact]
         public void InvoicedBillIsRedFlushed()
         {
             SetParam("3035200605", "8", "8");
-            string serial = Serial();
-            Buyer().PostDZFPBillInfo(serial, "郑一", "", "", "", "", "", "", "", "", "", "", "");
+            string serial = Serial(), pay = SellerPayment();
+            Buyer().PostDZFPBillInfo(serial, "郑一", "", "", "", "", pay, "", "", "", "", "", "");
             IssuedInvoice blue = Platform.FindBySerial(serial);
 
-            string error = Buyer().PostDZFPBillInfo(blue.InvoiceNo, blue.InvoiceCode, "郑一", "冲红", "", "", "郑一", "", "", "");
+            string error = Buyer().PostDZFPBillInfo(blue.InvoiceNo, blue.InvoiceCode, "郑一", "冲红", pay, "", "郑一", "", "", "");
 
             Assert.Equal("", error);
             Assert.True(blue.Reversed);
+            Assert.Equal(1, PublicFuction.CNullToInt(Query("select IsCanceled from Wygl_Charge_ChargePayment where ID=@p0", pay).Rows[0][0]));
+            DataRow back = Query("select BillNo, BillCode, ChargePaid, Remark from Wygl_Charge_ChargePayment where RefPaymentID=@p0", pay).Rows[0];
+            Assert.True(Platform.FindByNumber((string)back["BillCode"], (string)back["BillNo"]).Red);
+            Assert.Equal(-106m, PublicFuction.CNullToDec(back["ChargePaid"]));
+            Assert.Equal("冲红", back["Remark"]);
         }
 
-        // TX-6: invoicing with reversal of the source bill issues the reversing and the new invoice under two serials
-        // before the bills are written (here the writing procedure is missing and its error comes back).
+        // TX-6: a source bill is exchanged for an invoice with reversal: the reversing and the new invoice are issued under two
+        // serials, the new bill is booked with the source's amount, the source is marked changed and charged back by the
+        // reversing invoice, its payment moves to the new bill, and the exchange is kept.
         [Fact]
         public void BillWithReversalIssuesTwoInvoices()
         {
             SetParam("3035200605", "8", "13");
-            string serial = Serial();
+            string serial = Serial(), source = serial.Substring(0, 8), pay = SellerPayment();
+            Exec("insert into Bill_BillUsed (BillType, BillNum, BillCode, BillTitle, BillFund) values ('DZ', @p0, '2', '冯二', 106)", source);
+            Exec("update Wygl_Charge_ChargePayment set BillType='DZ', BillNo=@p0, BillCode='2' where ID=@p1", source, pay);
             int before = Platform.CountIssued("");
 
-            var ex = Assert.ThrowsAny<Exception>(() => Buyer().ChargeDzBill(serial, "冯二", "", "", "", "", "", "", "", "", "", "DZ", "1", "2", "", "DZ", "",
-                "1", "DZ", "", "", "1", "0", 0, 1, "", 1, ""));
+            Buyer().ChargeDzBill(serial, "冯二", "", "", "", "", pay, "", "", "", "", "DZ", source, "2", "", "DZ", "",
+                "1", "DZ", "", "", "1", "0", 0, 1, "", 1, "");
 
-            Assert.Contains("Charge_Bill_ChargeBillDetail", ex.Message);
-            Assert.Equal("冯二", Platform.FindBySerial(serial).BuyerName);
             Assert.Equal(before + 2, Platform.CountIssued(""));
+            IssuedInvoice dest = Platform.FindBySerial(serial);
+            DataRow bill = Query("select BillTitle, BillFund, BillPDFUrl from Bill_BillUsed where BillType='DZ' and BillNum=@p0 and BillCode=@p1", dest.InvoiceNo, dest.InvoiceCode).Rows[0];
+            Assert.Equal("冯二", bill["BillTitle"]);
+            Assert.Equal(106m, PublicFuction.CNullToDec(bill["BillFund"]));
+            Assert.Equal(dest.PdfUrl, bill["BillPDFUrl"]);
+            DataRow sour = Query("select IsChange, ChargeBackBillNum, ChargeBackBillCode from Bill_BillUsed where BillNum=@p0 and BillCode='2'", source).Rows[0];
+            Assert.Equal(1, PublicFuction.CNullToInt(sour["IsChange"]));
+            Assert.NotNull(Platform.FindByNumber((string)sour["ChargeBackBillCode"], (string)sour["ChargeBackBillNum"]));
+            Assert.Equal(dest.InvoiceNo, Query("select BillNo from Wygl_Charge_ChargePayment where ID=@p0", pay).Rows[0][0]);
+            Assert.Equal(1, Query("select ID from Bill_BillProcess where Fpqqlsh=@p0 and DestBillNum=@p1", serial, dest.InvoiceNo).Rows.Count);
         }
 
         // TX-10: a TCIS reversal takes a token, files the red invoice, finds it in the red list and fetches its link.
@@ -252,13 +298,36 @@ namespace Enterprise.Tests
             Assert.Equal(order, bill["BillOrderNo"]);
         }
 
-        // TX-19: a payment's red-flush against a new invoice reports the procedure's refusal as "电子发票红冲失败".
+        // TX-19: a payment and a prepayment are red-flushed against the reversing invoice: negative copies carry its number,
+        // the rows leave the live ones and the prepayment balance goes down; a payment already flushed, and a prepayment
+        // whose flush would leave the balance below zero, are refused as "电子发票红冲失败"/"电子发票无法红冲".
         [Fact]
-        public void PaymentCorrectionReportsTheRefusal()
+        public void PaymentAndPrepaymentAreRedFlushed()
         {
-            var ex = Assert.Throws<Exception>(() => new BillTax().PaymentCorrect(7, "101", "冲红", "00000001", "144031900111", "DZ"));
+            string pay = SellerPayment();
+            Exec("delete from Wygl_Charge_PrePayment where CustomerID=96019");
+            Exec("insert into Wygl_Charge_PrePayment (CustomerID, HouseID, ChargeItemID, Balance) values (96019, 9601, 1, 50)");
+            Exec("insert into Wygl_Charge_PrePaymentDetail (CustomerID, HouseID, ChargeItemID, OccurBalance, IsCanceled) values (96019, 9601, 1, 50, 0)");
+            Exec("insert into Wygl_Charge_PrePaymentDetail (CustomerID, HouseID, ChargeItemID, OccurBalance, IsCanceled) values (96019, 9601, 1, 30, 0)");
+            DataTable pres = Query("select ID from Wygl_Charge_PrePaymentDetail where CustomerID=96019 order by ID desc");
+            string later = pres.Rows[0][0].ToString(), first = pres.Rows[1][0].ToString();
+            var bt = new BillTax();
 
-            Assert.StartsWith("电子发票红冲失败：Could not find stored procedure 'Charge_Calc_PaymentCorrect'", ex.Message);
+            bt.PaymentCorrect(7, pay, "冲红", "00000001", "144031900111", "DZ");
+            bt.PrePaymentCorrect(7, first, "冲红", "DZ", "00000001", "144031900111");
+
+            DataRow back = Query("select BillNo, BillCode, ChargePaid, IsCanceled from Wygl_Charge_ChargePayment where RefPaymentID=@p0", pay).Rows[0];
+            Assert.Equal("00000001", back["BillNo"]);
+            Assert.Equal(-106m, PublicFuction.CNullToDec(back["ChargePaid"]));
+            Assert.Equal(1, PublicFuction.CNullToInt(Query("select IsCanceled from Wygl_Charge_ChargePayment where ID=@p0", pay).Rows[0][0]));
+            DataRow preBack = Query("select BillNum, OccurBalance from Wygl_Charge_PrePaymentDetail where RefPrePaymentID=@p0", first).Rows[0];
+            Assert.Equal("00000001", preBack["BillNum"]);
+            Assert.Equal(-50m, PublicFuction.CNullToDec(preBack["OccurBalance"]));
+            Assert.Equal(0m, PublicFuction.CNullToDec(Query("select Balance from Wygl_Charge_PrePayment where CustomerID=96019").Rows[0][0]));
+            var again = Assert.Throws<Exception>(() => bt.PaymentCorrect(7, pay, "冲红", "00000001", "144031900111", "DZ"));
+            Assert.Equal("电子发票红冲失败：款项不存在或已冲销，不能红冲", again.Message);
+            var negative = Assert.Throws<Exception>(() => bt.CheckPreCorrect(later, 0));
+            Assert.Equal("电子发票红冲失败：冲销此笔流水将导致预收款余额为负！", negative.Message);
         }
 
         // TX-18: the CxfServerKp service is asked for an invoice by request serial, or by order number when no serial is known.
@@ -280,33 +349,45 @@ namespace Enterprise.Tests
         }
 
         // PostBillInfo (deposits and prepayments with a typed invoice): the invoice of the kind asked for is issued through
-        // BaiWang or GuoXin and then saved (here the saving procedure is missing and its error comes back).
+        // BaiWang or GuoXin and booked on the prepayment; the bill's ID comes back.
         [Theory]
         [InlineData(10)]
         [InlineData(12)]
-        public void TypedInvoiceIsIssuedBeforeSaving(int provider)
+        public void TypedInvoiceIsIssuedAndBooked(int provider)
         {
             SetParam("3035200605", "8", provider.ToString());
             string serial = Serial();
+            Exec("insert into Wygl_Charge_PrePaymentDetail (CustomerID, HouseID, ChargeItemID, OccurBalance, IsCanceled) values (96012, 9601, 1, 80, 0)");
+            string pre = Query("select max(ID) from Wygl_Charge_PrePaymentDetail").Rows[0][0].ToString();
 
-            var ex = Assert.ThrowsAny<Exception>(() => Buyer().PostBillInfo(serial, "陈六", "", "", "", "", "", "9", "", "", "", "", "", 0, 2));
+            string billUsedID = Buyer().PostBillInfo(serial, "陈六", "", "", "", "", "", pre, "", "", "", "", "", 0, 2);
 
-            Assert.Contains("Wygl_APP_Bill_InputSave", ex.Message);
-            Assert.Equal("陈六", Platform.FindBySerial(serial).BuyerName);
+            IssuedInvoice inv = Platform.FindBySerial(serial);
+            Assert.Equal("陈六", inv.BuyerName);
+            DataRow bill = Query("select BillNum, BillFund from Bill_BillUsed where ID=@p0", billUsedID).Rows[0];
+            Assert.Equal(inv.InvoiceNo, bill["BillNum"]);
+            Assert.Equal(80m, PublicFuction.CNullToDec(bill["BillFund"]));
+            Assert.Equal(inv.InvoiceNo, Query("select BillNum from Wygl_Charge_PrePaymentDetail where ID=@p0", pre).Rows[0][0]);
         }
 
-        // TX-4: the variant used by ChargeDao issues with the drawer names it is given.
+        // TX-4: the variant used by ChargeDao issues with the drawer names it is given and returns the booked bill.
         [Fact]
         public void InputSaveIssuesWithTheGivenDrawer()
         {
             SetParam("3035200605", "8", "13");
             string serial = Serial(), message;
 
-            new BillTax().DZFPBillInputSave(serial, "赵六", "", "", "", "", "", "", "钱七", "孙八", "周九", "", "", 0, 0, out message);
+            string pay = SellerPayment();
+
+            DataTable saved = new BillTax().DZFPBillInputSave(serial, "赵六", "", "", "", "", pay, "", "钱七", "孙八", "周九", "", "", 0, 0, out message);
 
             IssuedInvoice inv = Platform.FindBySerial(serial);
             Assert.Equal("赵六", inv.BuyerName);
             Assert.Equal("钱七", inv.Drawer);
+            Assert.Equal("", message);
+            Assert.Equal(inv.InvoiceNo, saved.Rows[0]["BillNum"]);
+            Assert.Equal("赵六", Query("select BillTitle from Bill_BillUsed where ID=@p0", saved.Rows[0]["BillUsedID"]).Rows[0][0]);
+            Assert.Equal(inv.InvoiceNo, Query("select BillNo from Wygl_Charge_ChargePayment where ID=@p0", pay).Rows[0][0]);
         }
 
         // TX-4 error path: the reason comes back in Message instead of an exception.
@@ -365,12 +446,23 @@ namespace Enterprise.Tests
             Assert.Equal("王五", bill["BillTitle"]);
         }
 
-        // TX-1: the lines of a tax-bill detail are searched by the condition string "key￡value§key￡value" (values
-        // URL-encoded) of a signed-in user.
+        // TX-1: tax-invoice books, their invoices and an invoice's lines are searched by the condition string
+        // "key￡value§key￡value" (values URL-encoded) of a signed-in user.
         [Fact]
         public void TaxBillLinesAreSearchedByCondition()
         {
             WebHost.SignIn(7, "收银员", "c7");
+            string title = "税票" + Serial();
+            Exec("insert into Bill_BillTax (Title, BillCode, BeginBillNum, EndBillNum, IsCanceled) values (@p0, '144031900333', '00000001', '00000050', 0)", title);
+            string book = Query("select ID from Bill_BillTax where Title=@p0", title).Rows[0][0].ToString();
+            Exec("insert into Bill_BillTaxDetail (BillTaxID, BillNum, BillCode, IsCanceled) values (@p0, '00000003', '144031900333', 0)", book);
+            Exec("insert into Bill_BillTaxDetail (BillTaxID, BillNum, BillCode, IsCanceled) values (@p0, '00000004', '144031900333', 1)", book);
+
+            DataTable books = new BillTax().BillTaxSearch("Title￡" + System.Web.HttpUtility.UrlEncode(title) + "§IsCanceled￡0");
+            DataTable invoices = new BillTax().BillTaxDetailSearch("BillTaxID￡" + book + "§IsCanceled￡0");
+
+            Assert.Equal(book, ((DataRow)Assert.Single(books.Rows))["ID"].ToString());
+            Assert.Equal("00000003", ((DataRow)Assert.Single(invoices.Rows))["BillNum"]);
             Exec("insert into Bill_BillTaxDetail_BillDetail (BillTaxDetailID) values (70001)");
             Exec("insert into Bill_BillTaxDetail_BillDetail (BillTaxDetailID) values (70001)");
             Exec("insert into Bill_BillTaxDetail_BillDetail (BillTaxDetailID) values (70002)");
@@ -380,16 +472,34 @@ namespace Enterprise.Tests
             Assert.Equal(2, lines.Rows.Count);
         }
 
-        // TX-2: deleting a paper tax record reports the procedure's failure in the ReturnCode, without throwing.
+        // TX-2: a tax-invoice book submitted for checking cannot be deleted ("code|message" in the ReturnCode); taken back,
+        // an invoice of it and then the book with the rest are deleted.
         [Fact]
-        public void TaxDeleteReportsFailureInTheReturnCode()
+        public void TaxBookIsSubmittedThenDeletedWithItsInvoices()
         {
             WebHost.SignIn(7, "收银员", "c7");
+            string title = "税票" + Serial();
+            Exec("insert into Bill_BillTax (Title, IsCanceled) values (@p0, 0)", title);
+            string book = Query("select ID from Bill_BillTax where Title=@p0", title).Rows[0][0].ToString();
+            Exec("insert into Bill_BillTaxDetail (BillTaxID, BillNum) values (@p0, '00000001')", book);
+            Exec("insert into Bill_BillTaxDetail (BillTaxID, BillNum) values (@p0, '00000002')", book);
+            DataTable details = Query("select ID from Bill_BillTaxDetail where BillTaxID=@p0 order by ID", book);
+            string one = details.Rows[0][0].ToString(), two = details.Rows[1][0].ToString();
+            Exec("insert into Bill_BillTaxDetail_BillDetail (BillTaxDetailID) values (@p0)", two);
+            var bt = new BillTax();
 
-            ReturnCode rc = new BillTax().TaxDelete("5");
+            Assert.Equal(100, bt.TaxSubmitCheck(book, "1").Code);
+            ReturnCode refused = bt.TaxDelete(book);
+            Assert.Equal(100, bt.TaxSubmitCheck(book, "0").Code);
+            Assert.Equal(100, bt.TaxDetailDelete(one).Code);
+            Assert.Equal(1, Query("select ID from Bill_BillTaxDetail where BillTaxID=@p0", book).Rows.Count);
+            Assert.Equal(100, bt.TaxDelete(book).Code);
 
-            Assert.True(rc.Code < 0);
-            Assert.Contains("Charge_Bill_TaxDelete", rc.Summary);
+            Assert.Equal(-1, refused.Code);
+            Assert.Equal("已提交审核，不能删除", refused.Summary);
+            Assert.Equal(0, Query("select ID from Bill_BillTax where ID=@p0", book).Rows.Count);
+            Assert.Equal(0, Query("select ID from Bill_BillTaxDetail where BillTaxID=@p0", book).Rows.Count);
+            Assert.Equal(0, Query("select ID from Bill_BillTaxDetail_BillDetail where BillTaxDetailID=@p0", two).Rows.Count);
         }
 
         // TX-20: number, links and titles are written to the bill of that type, number and code only; a partition
@@ -413,18 +523,73 @@ namespace Enterprise.Tests
             Assert.Equal("参数[分区数据库编号]未找到对应的分区数据库链接", ex.Message);
         }
 
-        // TX-14: the FJ XML path (no caller) still posts when the lines procedure is missing; the service at setting
-        // 3035200605/5 (here CxfServerKp) cannot read the envelope, and its reply comes back raw as -200, nothing saved.
-        [Fact]
-        public void FjPathReportsAnUnreadableReply()
+        static void FjService()
         {
+            string url = StubListener.StubHttpHost.Start(int.Parse(ConfigurationManager.AppSettings["PushStubPort"]));
+            Stubs.FjInvoice.FjInvoiceService.Register("/fj/dzfp");
+            SetParam("3035200605", "5", url + "/fj/dzfp");
+            SetParam("3035200605", "9", "http://127.0.0.1/invoice/");
+            SetParam("3035200625", "1", "1");
+        }
+
+        // TX-14: the FJ XML path issues a payment's invoice (DZFPKJ), downloads it (DZFPXZ: link under the root of setting
+        // 3035200605/9) and records the request with its line as issued.
+        [Fact]
+        public void FjServiceIssuesAndRecordsTheInvoice()
+        {
+            FjService();
+            string serial = Serial(), pay = SellerPayment();
+
+            DZFPResponse r = Buyer().PostDZFPBillInfoFJ(serial, "黄一", pay, "", "S" + serial, 0);
+
+            IssuedInvoice inv = Platform.FindBySerial(serial);
+            Assert.Equal(0, r.ReturnCode);
+            Assert.Equal("黄一", inv.BuyerName);
+            Assert.Equal("91440300MA5SELLER1", inv.SellerTaxNo);
+            Assert.Equal(inv.InvoiceNo, r.BillNum);
+            Assert.Equal(inv.PdfUrl, r.BillPDFUrl);
+            DataRow dz = Query("select ID, IsBill from Bill_DzBillInfo where OrderNo=@p0", serial).Rows[0];
+            Assert.Equal(1, PublicFuction.CNullToInt(dz["IsBill"]));
+            Assert.Equal(106m, PublicFuction.CNullToDec(Query("select sum(NotTaxAmount + TaxAmount) from Bill_DzBillInfoDetail where DzID=@p0", dz["ID"]).Rows[0][0]));
+        }
+
+        // TX-14 error path: the service refuses a request without lines; its reply comes back raw as -200, nothing saved.
+        [Fact]
+        public void FjPathReportsTheRefusal()
+        {
+            FjService();
             string serial = Serial();
 
             DZFPResponse r = Buyer().PostDZFPBillInfoFJ(serial, "黄一", "", "", "S" + serial, 0);
 
             Assert.Equal(-200, r.ReturnCode);
-            Assert.Contains("报文解析失败", r.ReturnMsg);
+            Assert.Contains("发票明细不能为空", r.ReturnMsg);
             Assert.Equal(0, Query("select ID from Bill_DzBillInfo where OrderNo=@p0", serial).Rows.Count);
+        }
+
+        // TX-21: an invoice request is recorded once per order number, first as sent, then with the provider's answer, and
+        // the payment points at it; its lines are written anew each time.
+        [Fact]
+        public void RequestIsRecordedOncePerOrderNumber()
+        {
+            string serial = Serial(), pay = SellerPayment();
+            var bt = new BillTax();
+            var lines = new System.Collections.Generic.List<BillDetail> { new BillDetail { GoodsTaxNo = "3040502020200000000", SPMC = "物业费", XMDJ = "100.00", XMSL = "1", TaxRate = 6, NotTaxAmount = 100, TaxAmount = 6 } };
+
+            long sent = bt.SaveDzBillInfo(9601, pay, "", "S" + serial, "黄二", "", "", "", "", serial, "91440300MA5SELLER1", "", "", 0, 0);
+            bt.SaveBillDetail(lines, sent, 0);
+            long answered = bt.SaveDzBillInfo(9601, pay, "", "S" + serial, "黄二", "", "", "", "F" + serial, serial, "91440300MA5SELLER1", "", "", 1, 0);
+            bt.SaveBillDetail(lines, answered, 0);
+
+            Assert.True(sent > 0);
+            Assert.Equal(sent, answered);
+            DataRow dz = (DataRow)Assert.Single(Query("select ID, IsBill, Fpqqlsh, CustomerName from Bill_DzBillInfo where OrderNo=@p0", serial).Rows);
+            Assert.Equal(1, PublicFuction.CNullToInt(dz["IsBill"]));
+            Assert.Equal("F" + serial, dz["Fpqqlsh"]);
+            Assert.Equal(sent, PublicFuction.CNullToInt64(Query("select DzID from Wygl_Charge_ChargePayment where ID=@p0", pay).Rows[0][0]));
+            DataRow line = (DataRow)Assert.Single(Query("select SPMC, NotTaxAmount, TaxAmount from Bill_DzBillInfoDetail where DzID=@p0", sent).Rows);
+            Assert.Equal("物业费", line["SPMC"]);
+            Assert.Equal(6m, PublicFuction.CNullToDec(line["TaxAmount"]));
         }
 
         // TX-21: a reversal's reference to its source order is saved and found again by order number.

@@ -294,7 +294,7 @@ namespace WyglClass.Charge
            
             // size must equal the number of COMMON_FPKJ_XMXX nodes appended in the loop, one per
             // row.
-            xml += "<COMMON_FPKJ_XMXXS class=\"COMMON_FPKJ_XMXX\" size=" + dt.Rows.Count + ">";//多条记录合成一条
+            xml += "<COMMON_FPKJ_XMXXS class=\"COMMON_FPKJ_XMXX\" size=\"" + dt.Rows.Count + "\">";//多条记录合成一条
             xml += xmxxs2;
 
             xml += "</COMMON_FPKJ_XMXXS>";
