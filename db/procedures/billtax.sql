@@ -176,16 +176,18 @@ WHERE ID IN (SELECT F1 FROM dbo.f_splitstr(@ChargePreIDs, ','))
 SELECT @BillUsedID AS BillUsedID, @BillType AS BillType, @BillNum AS BillNum, @BillCode AS BillCode, @Fund + @PreFund AS BillFund
 GO
 
--- TX-16, TX-17: a reversing invoice issued for another order (@IsRef = 1, @OrderNo that order) is booked: its bill
--- carries the title and the negative amount of that order's invoice, which is marked charged back by it; the
--- retried request @DzID is marked issued. Answers the bill's ID.
+-- TX-16, TX-17: the reversing invoice of an exchange's source bill (Charge_Bill_ChargeBillDetail), issued under a request of
+-- its own that refers (@IsRef = 1) to the exchange's order @OrderNo, is booked: its bill carries the source's title and
+-- negative amount, the exchange and the source bill are charged back by it, and the retried request @DzID is marked
+-- issued. Answers the bill's ID.
 CREATE PROCEDURE Wygl_APP_Bill_BuyAuto @BillNum varchar(100), @BillCode varchar(100), @BillJPGUrl varchar(1000) = '', @BillPDFUrl varchar(1000) = '',
   @BillType varchar(10), @PrecinctID bigint = 0, @UserID bigint = 0, @IsRef int = 0, @OrderNo varchar(100), @DzID bigint = 0
 AS
-DECLARE @Title nvarchar(1000), @SourNum varchar(100), @SourCode varchar(100), @SourID bigint, @Fund decimal(18,2), @CustomerID bigint, @BillUsedID bigint
-SELECT TOP 1 @Title = CustomerName, @SourNum = BillNum, @SourCode = BillCode FROM Bill_DzBillInfo WHERE OrderNo = @OrderNo ORDER BY ID DESC
-SELECT @SourID = MAX(ID) FROM Bill_BillUsed WHERE BillType = @BillType AND BillNum = @SourNum AND BillCode = @SourCode
-SELECT @Fund = -BillFund, @CustomerID = CustomerID FROM Bill_BillUsed WHERE ID = @SourID
+DECLARE @SourType varchar(20), @SourNum varchar(100), @SourCode varchar(100), @SourID bigint, @Title nvarchar(1000), @Fund decimal(18,2),
+  @CustomerID bigint, @BillUsedID bigint
+SELECT TOP 1 @SourType = SourBillType, @SourNum = SourBillNum, @SourCode = SourBillCode FROM Bill_BillProcess WHERE Fpqqlsh = @OrderNo ORDER BY ID DESC
+SELECT @SourID = MAX(ID) FROM Bill_BillUsed WHERE BillType = @SourType AND BillNum = @SourNum AND BillCode = @SourCode
+SELECT @Title = BillTitle, @Fund = -BillFund, @CustomerID = CustomerID FROM Bill_BillUsed WHERE ID = @SourID
 SELECT @BillUsedID = MAX(ID) FROM Bill_BillUsed WHERE BillType = @BillType AND BillNum = @BillNum AND BillCode = @BillCode
 IF @BillUsedID IS NULL
 BEGIN
@@ -193,10 +195,13 @@ BEGIN
   SET @BillUsedID = SCOPE_IDENTITY()
 END
 UPDATE Bill_BillUsed SET BillTitle = @Title, BillFund = @Fund, CustomerID = @CustomerID, IsUsed = 1, BillJPGUrl = @BillJPGUrl, BillPDFUrl = @BillPDFUrl,
-  BillOrderNo = @OrderNo
+  BillOrderNo = (SELECT OrderNo FROM Bill_DzBillInfo WHERE ID = @DzID)
 WHERE ID = @BillUsedID
 IF @IsRef = 1
-  UPDATE Bill_BillUsed SET ChargeBackBillType = @BillType, ChargeBackBillNum = @BillNum, ChargeBackBillCode = @BillCode WHERE ID = @SourID
+BEGIN
+  UPDATE Bill_BillProcess SET OpposeBillType = @BillType, OpposeBillNum = @BillNum, OpposeBillCode = @BillCode WHERE Fpqqlsh = @OrderNo
+  UPDATE Bill_BillUsed SET IsChange = 1, ChargeBackBillType = @BillType, ChargeBackBillNum = @BillNum, ChargeBackBillCode = @BillCode WHERE ID = @SourID
+END
 IF ISNULL(@DzID, 0) > 0
   UPDATE Bill_DzBillInfo SET IsBill = 1, BillNum = @BillNum, BillCode = @BillCode WHERE ID = @DzID
 SELECT @BillUsedID AS BillUsedID

@@ -270,8 +270,9 @@ namespace Enterprise.Tests
         const string WhCer = "-----BEGIN CERTIFICATE-----\nMIICLjCCAZegAwIBAgIUHOY5b+6Tv1HQNPvYoXoWIvatIuwwDQYJKoZIhvcNAQELBQAwKTEnMCUGA1UEAwweV0ggdGF4cGF5ZXIgOTE0MjAxMDAwMDAwV0gwMDAxMB4XDTI2MTIxNDAwMDgyOFoXDTM2MTIxMTAwMDgyOFowKTEnMCUGA1UEAwweV0ggdGF4cGF5ZXIgOTE0MjAxMDAwMDAwV0gwMDAxMIGfMA0GCSqGSIb3DQEBAQUAA4GNADCBiQKBgQDPImH0DxuAdxqDr7VT31mfcONXlzdN+HuanVvIQnM/kENnh+oHz8PuIhTH+BJCLObuVTaZkuxARBNnSS2DVcQYALwilT8iji3XKEdsbKLYbKtjZqGzIjbwjyzeucIQjY9Sw14iLSDF5otIsxOMvj033E118QDKf25dTJFFKRFMhwIDAQABo1MwUTAdBgNVHQ4EFgQUyoFZOeQVS+veZDkGXl1jGzB/z1wwHwYDVR0jBBgwFoAUyoFZOeQVS+veZDkGXl1jGzB/z1wwDwYDVR0TAQH/BAUwAwEB/zANBgkqhkiG9w0BAQsFAAOBgQAnBkqW2spaZH05IbZyT2yTN10AOqBKeju/EV2F0LV8o0Q0RTNBOMQYnOHbWVqvkHjAH+cePHHD6Zlif7LgRdtgRpJoyy2Atiq3amObNM/M+zvmlFXzFGfMuh5IkWjKOhxctXfuNa+qlHWKiSy5FWk6nMJ7YSVRyB1+7tHhm3P0UQ==\n-----END CERTIFICATE-----\n";
         const string WhPfx = "MIIGKQIBAzCCBe8GCSqGSIb3DQEHAaCCBeAEggXcMIIF2DCCAtcGCSqGSIb3DQEHBqCCAsgwggLEAgEAMIICvQYJKoZIhvcNAQcBMBwGCiqGSIb3DQEMAQMwDgQI8bwSu2zjXTECAggAgIICkOJJcpIwlK+e+oRkrGnGamNF/eZ6qYTCQvtst9aPa3Q1Au8afDzaFC32h8sAJeDCmJIjrnhoikLyhq7hVIV9jFk+vm0SqXgESBPJHyK2k4tu9S0QDF7uWF9VbzdTTtCa/h7mztrD89zT8W3CC7bQqakZNBBz5cFnxeN+CEqqiyVvIrRUFiCGLcm+FqEWeOj2rGq3yAOqMetiWb4taCXzFMpo/vx8oi+fSbhW3XWkJ/9Ogw8Gk9e800LNQe2sb2UZqxw+pyE4QaGOurlvD/tyKV6VIPj6S5aj4Q77Ce+AiwQOxP9KZBQorK40F/mvJeZMOSmrGfpQAERtz7mowIn6d6wJsEECDPLvctN7N4EsYY9xLPsVvDT7+3QTUr7yt5hIhdzH8868nUl5xe0tzXeE1VI4Ozt/OO3ijMKNPZmCUGmXxsYCsSAigWYA1TcBeeBiZxRWvoQUFQzqZiQjLspyCJ0vnUXMlNBPpN5yQ8PPM4j68ilA+g6n68POBcEt6zf9WX4oF1jKhBkuALQkdQtTIpze5+vWu62YElTQfWIBLPdlwO5PqN0tNOqiRFPHMBU671xvPC1rNlJCLgNjk1XCVOACElkcS58VHHBqCb+xPgEAeuaeABKIU5JhwKLcqzn+U+BPHTTcgz4fYPc3dbGLX5PJExsKGaIa5g4DRZwLm0tTLt/j6Be0dUqgiKpZ3LK6xmj0IeZc4xL3ZVDrRmRq7DlGHr3btZAY/VyhsehT3hOeXru1NlJjWmB+degQm0v1a+9COR5F05I6z6N2hTG893qsWUtiAVmbHNwe8+AvqJOreLRuPnBA6811T7edtut7zPXextDkTw2/+433eOZZZpOHj6Ikn8Y/zaRynzs6ldhLMIIC+QYJKoZIhvcNAQcBoIIC6gSCAuYwggLiMIIC3gYLKoZIhvcNAQwKAQKgggKmMIICojAcBgoqhkiG9w0BDAEDMA4ECONQN4szXvYTAgIIAASCAoAesskVfpBlLby5B9c6T0YrE7ms78MLSJUc9wCAFt3qCXDOH/gv15mmzy177XHiXONcXQJgp0tlFInD+ZmVwiRdEBeqFsqH2KO+MztI/Wb5+sCmpmmptforeJoUUlnlnyxkxDGStmLNlRXAQLw3NtpsUEaPCDl5IAQNucWiJQHE/0D1T5hW/MbHAIZTvJxAXbJkybFbHjJCNNmikrmFlZgmLOouBdPyCxqajPYnvm9YAJ2xulKP9N/pdhG4aNxLb+DMtc+THb3KSTmEbKVbRCmvMyXYnggQhI/Cv/zqpitBZGzkrAwaRX9gN4lgzUBGc36IWYXZ9Cy317q3nXAwOYvz47xkbvVaH8IsAYe0Wuozbcr0wMUCoibqQhyuq+Sy3geO/SvP9hZGMXCMowaahwguauBb3UwjADMbTxLZfIzKQOiJ466eNzpVVjYuGIng+pv3CsharYNwonwtU8oLTIMTPcwsz1nrwq8PXeiCrgeGKEZi0usq2EFMDHT4tOoOv07vAtqGrz1V1fNsUWfSbXYm/RjQgAFLnrT4aA5n9oTOUlfm0h2zyByNKJpSte/Z41ULOpif+VQ2z3uAcrpOEhFMnme2EScDgVZTdSPAQfOhX3OkcHZxJGN/8kk01v1A6+06Bnl1chmZgLOKovQ0alz7IIjBNTfahT8u5we3SZtKD4qQKYFqT8MQ32Boq+py85Tg6Not+4v3ZpmdfvmJz7eu0cGfTXCI2BCDE4bPrpsFe/UOnEbxKapHxyKMK39QJAnQXHTKh0JrmmQfrc0DIuutIPtMrFJm4zhD8EIeLa+USubo8CdYCF9y520JuCLt7UtPxtL6/5eke/ICaYXZQQ0+MSUwIwYJKoZIhvcNAQkVMRYEFDETGAQEpIjddclWSIgUi1uzbZ89MDEwITAJBgUrDgMCGgUABBTJEU/1rtkiO4gm37oJ2wKfHrfFBgQIRZUdJziz4BkCAggA";
 
-        // TX-16: the scheduled retry (company 45: its own database) asks TCIS for a failed reversal, finds the red
-        // invoice and books it: links and title on the bill, the request marked issued.
+        // TX-16: the scheduled retry (company 45: its own database) asks TCIS for its failed requests: a reversal whose red
+        // invoice it finds is booked on the bill (links, title, request marked issued); a blue invoice it finds is booked
+        // on the payment of the request.
         [Fact]
         public void RetryJobBooksAReversalTheProviderIssued()
         {
@@ -287,9 +288,20 @@ namespace Enterprise.Tests
             string order = Serial();
             Exec("insert into Bill_DzBillInfo (OrderNo, Fpqqlsh, BillIdentity, TaxNo, IsBill, Remark, CustomerName, ChargePaymentID, ChargePreID) values (@p0, @p1, @p2, '', 0, '对应正数发票代码', '蒋四', '', '')",
                 order, blue.InvoiceNo, blue.InvoiceCode);
+            string pay = SellerPayment(), blueOrder = Serial();
+            IssuedInvoice later = Platform.Issue(blueOrder, "", "蒋五", null, null, 106m);
+            Exec("insert into Bill_DzBillInfo (OrderNo, Fpqqlsh, TaxNo, IsBill, Remark, CustomerName, ChargePaymentID, ChargePreID) values (@p0, '', '', 0, '', '蒋五', @p1, '')",
+                blueOrder, pay);
 
             try { new BillTax().FailBillInput(); }
             finally { Exec("delete from System_Company"); }
+
+            Assert.Equal(1, PublicFuction.CNullToInt(Query("select IsBill from Bill_DzBillInfo where OrderNo=@p0", blueOrder).Rows[0][0]));
+            Assert.Equal(later.InvoiceNo, Query("select BillNo from Wygl_Charge_ChargePayment where ID=@p0", pay).Rows[0][0]);
+            DataRow booked = Query("select BillTitle, BillPDFUrl, BillFund from Bill_BillUsed where BillNum=@p0 and BillCode=@p1", later.InvoiceNo, later.InvoiceCode).Rows[0];
+            Assert.Equal("蒋五", booked["BillTitle"]);
+            Assert.Equal(later.PdfUrl, booked["BillPDFUrl"]);
+            Assert.Equal(106m, PublicFuction.CNullToDec(booked["BillFund"]));
 
             Assert.Equal(1, PublicFuction.CNullToInt(Query("select IsBill from Bill_DzBillInfo where OrderNo=@p0", order).Rows[0][0]));
             DataRow bill = Query("select BillPDFUrl, BillTitle, BillOrderNo from Bill_BillUsed where BillNum=@p0 and BillCode=@p1", red.InvoiceNo, red.InvoiceCode).Rows[0];
@@ -444,6 +456,64 @@ namespace Enterprise.Tests
             Assert.Equal(inv.PdfUrl, bill["BillPDFUrl"]);
             Assert.Equal(serial, bill["Fpqqlsh"]);
             Assert.Equal("王五", bill["BillTitle"]);
+        }
+
+        // TX-17: re-issuing a failed blue invoice finds the invoice the provider did issue under its order and books it on
+        // the request's payment: bill with title, amount and link, payment carrying the number, request marked issued.
+        [Fact]
+        public void ReissueBooksAFailedInvoiceOnItsPayment()
+        {
+            SetParam("3035200605", "8", "11");
+            Exec("delete from Bill_BillBookSerailRule where DZTaxType=1");
+            Exec("insert into Bill_BillBookSerailRule (BillType, DZTaxType) values ('DZ', 1)");
+            string serial = Serial(), pay = SellerPayment();
+            IssuedInvoice inv = Platform.Issue(serial, "", "王七", null, null, 106m);
+            Exec("insert into Bill_DzBillInfo (OrderNo, Fpqqlsh, IsBill, InvType, Remark, CustomerName, ChargePaymentID, ChargePreID) values (@p0, @p0, 0, 1, '', '王七', @p1, '')", serial, pay);
+            long dzID = PublicFuction.CNullToInt64(Query("select ID from Bill_DzBillInfo where OrderNo=@p0", serial).Rows[0][0]);
+
+            ReturnCode rc = new BillTax().BillInputAgain(dzID);
+
+            Assert.Equal(100, rc.Code);
+            Assert.Equal(1, PublicFuction.CNullToInt(Query("select IsBill from Bill_DzBillInfo where ID=@p0", dzID).Rows[0][0]));
+            DataRow paid = Query("select BillType, BillNo, DzID from Wygl_Charge_ChargePayment where ID=@p0", pay).Rows[0];
+            Assert.Equal("DZ", paid["BillType"]);
+            Assert.Equal(inv.InvoiceNo, paid["BillNo"]);
+            Assert.Equal(dzID, PublicFuction.CNullToInt64(paid["DzID"]));
+            DataRow bill = Query("select BillTitle, BillFund, BillPDFUrl, BillOrderNo from Bill_BillUsed where BillNum=@p0 and BillCode=@p1", inv.InvoiceNo, inv.InvoiceCode).Rows[0];
+            Assert.Equal("王七", bill["BillTitle"]);
+            Assert.Equal(106m, PublicFuction.CNullToDec(bill["BillFund"]));
+            Assert.Equal(inv.PdfUrl, bill["BillPDFUrl"]);
+            Assert.Equal(serial, bill["BillOrderNo"]);
+        }
+
+        // TX-17: re-issuing the failed reversal of an exchange's source bill (its request refers to the exchange's order)
+        // books the red invoice the provider issued: its bill with the source's title and negative amount, the exchange and
+        // the source bill charged back by it, the request marked issued.
+        [Fact]
+        public void ReissueBooksTheReversalOfAnExchange()
+        {
+            SetParam("3035200605", "8", "11");
+            Exec("delete from Bill_BillBookSerailRule where DZTaxType=1");
+            Exec("insert into Bill_BillBookSerailRule (BillType, DZTaxType) values ('DZ', 1)");
+            IssuedInvoice source = Platform.Issue(Serial(), "", "王八", null, null, 106m);
+            string redOrder = Serial(), exchange = Serial();
+            IssuedInvoice red = Platform.Issue(redOrder, "", "王八", source.InvoiceNo, source.InvoiceCode, 106m);
+            Exec("insert into Bill_BillUsed (BillType, BillNum, BillCode, BillTitle, BillFund) values ('DZ', @p0, @p1, '王八', 106)", source.InvoiceNo, source.InvoiceCode);
+            Exec("insert into Bill_BillProcess (SourBillType, SourBillNum, SourBillCode, DestBillType, BillProcessState, Fpqqlsh) values ('DZ', @p0, @p1, 'DZ', 3, @p2)",
+                source.InvoiceNo, source.InvoiceCode, exchange);
+            Exec("insert into Bill_DzBillInfo (OrderNo, Fpqqlsh, IsBill, InvType, Remark, RefOrderNo, CustomerName, ChargePaymentID, ChargePreID) values (@p0, @p0, 0, 1, @p1, @p2, '王八', '', '')",
+                redOrder, "对应正数发票代码:" + source.InvoiceCode + "号码:" + source.InvoiceNo, exchange);
+            long dzID = PublicFuction.CNullToInt64(Query("select ID from Bill_DzBillInfo where OrderNo=@p0", redOrder).Rows[0][0]);
+
+            new BillTax().BillInputAgain(dzID);
+
+            Assert.Equal(1, PublicFuction.CNullToInt(Query("select IsBill from Bill_DzBillInfo where ID=@p0", dzID).Rows[0][0]));
+            DataRow bill = Query("select BillTitle, BillFund, BillPDFUrl from Bill_BillUsed where BillNum=@p0 and BillCode=@p1", red.InvoiceNo, red.InvoiceCode).Rows[0];
+            Assert.Equal("王八", bill["BillTitle"]);
+            Assert.Equal(-106m, PublicFuction.CNullToDec(bill["BillFund"]));
+            Assert.Equal(red.PdfUrl, bill["BillPDFUrl"]);
+            Assert.Equal(red.InvoiceNo, Query("select ChargeBackBillNum from Bill_BillUsed where BillNum=@p0 and BillCode=@p1", source.InvoiceNo, source.InvoiceCode).Rows[0][0]);
+            Assert.Equal(red.InvoiceNo, Query("select OpposeBillNum from Bill_BillProcess where Fpqqlsh=@p0", exchange).Rows[0][0]);
         }
 
         // TX-1: tax-invoice books, their invoices and an invoice's lines are searched by the condition string
