@@ -310,6 +310,30 @@ namespace Enterprise.Tests
             Assert.Equal(order, bill["BillOrderNo"]);
         }
 
+        // TX-16: the retry on one partition's database (company 172 runs it for each) takes the failed requests of the last
+        // ten days that are at least a minute old, and books the invoice the provider issued under each order on its payment.
+        [Fact]
+        public void PartitionRetryBooksTheInvoicesOfRecentFailedRequests()
+        {
+            SetParam("3035200605", "8", "11");
+            Exec("delete from Bill_BillBookSerailRule where DZTaxType=1");
+            Exec("insert into Bill_BillBookSerailRule (BillType, DZTaxType) values ('DZ', 1)");
+            string recent = Serial(), old = Serial(), pay = SellerPayment(), oldPay = SellerPayment();
+            IssuedInvoice inv = Platform.Issue(recent, "", "蒋六", null, null, 106m);
+            Platform.Issue(old, "", "蒋六", null, null, 106m);
+            Exec("insert into Bill_DzBillInfo (OrderNo, Fpqqlsh, IsBill, InvType, Remark, CustomerName, ChargePaymentID, ChargePreID, CreateDate) values (@p0, @p0, 0, 1, '', '蒋六', @p1, '', DATEADD(minute, -5, GETDATE()))", recent, pay);
+            Exec("insert into Bill_DzBillInfo (OrderNo, Fpqqlsh, IsBill, InvType, Remark, CustomerName, ChargePaymentID, ChargePreID, CreateDate) values (@p0, @p0, 0, 1, '', '蒋六', @p1, '', DATEADD(day, -11, GETDATE()))", old, oldPay);
+
+            using (var cnn = new SqlConnection(PublicFuction.Decrypt(ConfigurationManager.AppSettings["ConnectionString"])))
+                new BillTax().FailBillInput(cnn, 0);
+
+            Assert.Equal(1, PublicFuction.CNullToInt(Query("select IsBill from Bill_DzBillInfo where OrderNo=@p0", recent).Rows[0][0]));
+            Assert.Equal(inv.InvoiceNo, Query("select BillNo from Wygl_Charge_ChargePayment where ID=@p0", pay).Rows[0][0]);
+            Assert.Equal("蒋六", Query("select BillTitle from Bill_BillUsed where BillNum=@p0 and BillCode=@p1", inv.InvoiceNo, inv.InvoiceCode).Rows[0][0]);
+            Assert.Equal(0, PublicFuction.CNullToInt(Query("select IsBill from Bill_DzBillInfo where OrderNo=@p0", old).Rows[0][0]));
+            Assert.Equal("", PublicFuction.CNullToStr(Query("select BillNo from Wygl_Charge_ChargePayment where ID=@p0", oldPay).Rows[0][0]));
+        }
+
         // TX-19: a payment and a prepayment are red-flushed against the reversing invoice: negative copies carry its number,
         // the rows leave the live ones and the prepayment balance goes down; a payment already flushed, and a prepayment
         // whose flush would leave the balance below zero, are refused as "电子发票红冲失败"/"电子发票无法红冲".
@@ -415,23 +439,27 @@ namespace Enterprise.Tests
             Assert.StartsWith("购方名称不能为空[failure]", message);
         }
 
-        // TX-15: the link of an issued invoice is fetched from the provider and written to the bill.
-        [Fact]
-        public void PdfLinkIsFetchedAndStoredOnTheBill()
+        // TX-15: the link of an invoice issued and booked on a payment is fetched again from its provider (a provider library;
+        // SZ Aisino's signing service, with the seller found through the bill's payment; the CxfServerKp query by order) and
+        // written to the bill.
+        [Theory]
+        [InlineData(11)]
+        [InlineData(6)]
+        [InlineData(3)]
+        public void PdfLinkIsFetchedAndStoredOnTheBill(int provider)
         {
-            SetParam("3035200605", "8", "11");
-            string serial = Serial();
-            Buyer().PostDZFPBillInfo(serial, "李四", "", "", "", "", "", "", "", "", "", "", "");
-            IssuedInvoice inv = Platform.FindBySerial(serial);
-            Exec("insert into Bill_BillUsed (BillType, BillNum, BillCode) values ('DZ', @p0, @p1)", inv.InvoiceNo, inv.InvoiceCode);
-            long id = PublicFuction.CNullToInt64(Query("select max(ID) from Bill_BillUsed").Rows[0][0]);
+            SetParam("3035200605", "8", provider.ToString());
+            string serial = Serial(), pay = SellerPayment();
+            Buyer().PostDZFPBillInfo(serial, "李四", "", "", "", "", pay, "", "", "", "", "", "");
+            DataRow paid = Query("select BillNo, BillCode from Wygl_Charge_ChargePayment where ID=@p0", pay).Rows[0];
+            IssuedInvoice inv = Platform.FindByNumber((string)paid["BillCode"], (string)paid["BillNo"]);
+            long id = PublicFuction.CNullToInt64(Query("select ID from Bill_BillUsed where BillNum=@p0 and BillCode=@p1", inv.InvoiceNo, inv.InvoiceCode).Rows[0][0]);
+            Exec("update Bill_BillUsed set BillJPGUrl='', BillPDFUrl='' where ID=@p0", id);
 
             string url = new BillTax().GetPDF(serial, id);
 
             Assert.Equal(inv.PdfUrl, url);
-            DataRow row = Query("select BillJPGUrl, BillPDFUrl from Bill_BillUsed where ID=@p0", id).Rows[0];
-            Assert.Equal(url, row["BillPDFUrl"]);
-            Assert.Equal(url, row["BillJPGUrl"]);
+            Assert.Equal(url, Query("select BillPDFUrl from Bill_BillUsed where ID=@p0", id).Rows[0][0]);
         }
 
         // TX-17: re-issuing a failed reversal finds the invoice the provider did issue and books it: links and
@@ -676,13 +704,49 @@ namespace Enterprise.Tests
             Assert.Equal("R" + serial, bt.IsRefOrderNo(serial));
         }
 
-        // TX-22: the cashier's BaiWang bill code; none gives "".
+        // TX-22: the cashier's BaiWang bill code (none gives ""); the invoices of payments and prepayments, and which of
+        // them are live (reversed ones left out).
         [Fact]
-        public void CashierBillCodeIsLookedUp()
+        public void CashierBillCodeAndInvoicesOfPaymentsAreLookedUp()
         {
             Exec("insert into Wygl_Charge_BW_BillCode (UserID, BillCode) values (90001, '144031900111')");
-            Assert.Equal("144031900111", new BillTax().GetBW_BillCode(90001));
-            Assert.Equal("", new BillTax().GetBW_BillCode(90002));
+            string pay = SellerPayment(), gone = SellerPayment();
+            Exec("update Wygl_Charge_ChargePayment set BillNo='00000011', BillCode='144031900111' where ID=@p0", pay);
+            Exec("update Wygl_Charge_ChargePayment set IsCanceled=1 where ID=@p0", gone);
+            Exec("insert into Wygl_Charge_PrePaymentDetail (CustomerID, OccurBalance, BillNum, BillCode) values (96013, 10, '00000012', '144031900111')");
+            Exec("insert into Wygl_Charge_PrePaymentDetail (CustomerID, OccurBalance, IsCanceled) values (96013, 10, 1)");
+            DataTable pres = Query("select ID from Wygl_Charge_PrePaymentDetail where CustomerID=96013 order by ID");
+            string pre = pres.Rows[0][0].ToString(), preGone = pres.Rows[1][0].ToString();
+            var bt = new BillTax();
+
+            Assert.Equal("144031900111", bt.GetBW_BillCode(90001));
+            Assert.Equal("", bt.GetBW_BillCode(90002));
+            DataRow payBill = (DataRow)Assert.Single(bt.GetYBillInfoBYChargePaymentID(pay + "," + gone).Rows);
+            Assert.Equal("00000011", payBill["BillNo"]);
+            Assert.Equal("00000012", bt.GetYBillInfoBYChargePreID(pre + "," + preGone).Rows[0]["BillNum"]);
+            Assert.Equal(pay, bt.GetChargePaymentID(pay + "," + gone));
+            Assert.Equal(pre, bt.GetChargePreID(pre + "," + preGone));
+        }
+
+        // TX-21: a request never sent (no provider serial) is voided and its payments are free to be invoiced again; a
+        // request the provider has a serial for keeps them.
+        [Fact]
+        public void UnsentRequestIsVoidedAndFreesItsPayment()
+        {
+            string pay = SellerPayment(), sentPay = SellerPayment();
+            var bt = new BillTax();
+            long unsent = bt.SaveDzBillInfo(9601, pay, "", "", "黄三", "", "", "", "", Serial(), "", "", "", 0, 0);
+            long sent = bt.SaveDzBillInfo(9601, sentPay, "", "", "黄三", "", "", "", "F1", Serial(), "", "", "", 0, 0);
+
+            bt.DoFailDzBill(unsent, 0, "作废");
+            bt.DoFailDzBill(sent, 0, "作废");
+
+            DataRow voided = Query("select IsBill, Remark from Bill_DzBillInfo where ID=@p0", unsent).Rows[0];
+            Assert.Equal(2, PublicFuction.CNullToInt(voided["IsBill"]));
+            Assert.Equal("作废", voided["Remark"]);
+            Assert.Equal(0L, PublicFuction.CNullToInt64(Query("select DzID from Wygl_Charge_ChargePayment where ID=@p0", pay).Rows[0][0]));
+            Assert.Equal(0, PublicFuction.CNullToInt(Query("select IsBill from Bill_DzBillInfo where ID=@p0", sent).Rows[0][0]));
+            Assert.Equal(sent, PublicFuction.CNullToInt64(Query("select DzID from Wygl_Charge_ChargePayment where ID=@p0", sentPay).Rows[0][0]));
         }
 
         // TX-23: the providers' AES-ECB (lower-case hex) and HMAC-SHA1 encodings.
