@@ -168,6 +168,26 @@ namespace Enterprise.Tests
                 Assert.Equal(100m, PublicFuction.CNullToDec(Query("select sum(NotTaxAmount) from Bill_DzBillInfoDetail where DzID=@p0", dz).Rows[0][0]));
         }
 
+        // TX-3, TX-9 (setting 303534094/1 = 1): a charge item with a seller of its own (Wygl_System_ChargeItemTaxSetting) is
+        // invoiced for that seller instead of its estate's.
+        [Fact]
+        public void ChargeItemsOwnSellerIssuesItsInvoice()
+        {
+            SetParam("3035200605", "8", "3");
+            SetParam("303534094", "1", "1");
+            try
+            {
+                string pay = SellerPayment();
+                Exec("insert into Wygl_System_ChargeItemTaxSetting (ChargeItemID, CompanyName, TaxNo) select ChargeItemID, '停车公司', '91440300MA5ITEM001' from Wygl_Charge_ChargePayment where ID=@p0", pay);
+                int before = Platform.CountIssued("91440300MA5ITEM001");
+
+                Buyer().PostDZFPBillInfo(Serial(), "张四", "", "", "", "", pay, "", "", "", "", "", "");
+
+                Assert.Equal(before + 1, Platform.CountIssued("91440300MA5ITEM001"));
+            }
+            finally { SetParam("303534094", "1", "0"); }
+        }
+
         // TX-5: an invoiced payment is red-flushed: the provider reverses the original invoice, the payment is reversed by a
         // negative copy carrying the red invoice, and the cashier gets "" back.
         [Fact]
