@@ -218,26 +218,33 @@ WHERE s.ChargeItemID IN (SELECT ChargeItemID FROM Wygl_Charge_ChargePayment WHER
 ORDER BY s.ID
 GO
 
--- TX-3 (refusal): a payment is reversed: a negative copy refers to it, both leave the live rows (IsCanceled 1), and its
--- charge is open again. A missing or reversed payment answers -1.
+-- TX-3 (refusal): a payment is reversed as charging reverses one: the row leaves the live ones (IsCanceled 1), a row of
+-- SubjectCode '300125' with the negative amounts refers to it (RefPaymentID), and its receivable owes the amount again
+-- (paid, or frozen while not entered, and the discount given with it). A missing or reversed payment answers -1.
 CREATE PROCEDURE Charge_Calc_PaymentCancel @RowID bigint, @BillFlag varchar(2) = '', @ByBill int = 0, @UserID int = 0
 AS
-DECLARE @Paid decimal(18,2), @DetailID bigint
-SELECT @Paid = ChargePaid, @DetailID = ChargeDetailID FROM Wygl_Charge_ChargePayment WHERE ID = @RowID AND ISNULL(IsCanceled, 0) = 0
+DECLARE @Paid decimal(18,2), @Discount decimal(18,2), @Entered int, @DetailID bigint
+SELECT @Paid = ChargePaid, @Discount = ISNULL(DisCount, 0), @Entered = ISNULL(IsEnterAccount, 1), @DetailID = ChargeDetailID
+FROM Wygl_Charge_ChargePayment WHERE ID = @RowID AND ISNULL(IsCanceled, 0) = 0
 IF @Paid IS NULL
   RETURN -1
 INSERT INTO Wygl_Charge_ChargePayment (VoucherBatchGuid, VoucherBatchID, HouseID, PrecinctID, ChargeItemID, ChargeDetailID, SquareTypeID, CustomerID,
   UserID, SubjectCode, PayBankNo, ChargePaid, DisCount, TaxRate, TaxAmount, NotTaxAmount, RealDoDate, IsDayClosing, IsClosing, IsCanceled,
   IsEnterAccount, RefPaymentID)
-SELECT VoucherBatchGuid, VoucherBatchID, HouseID, PrecinctID, ChargeItemID, ChargeDetailID, SquareTypeID, CustomerID, @UserID, SubjectCode, PayBankNo,
-  -ChargePaid, -DisCount, TaxRate, -TaxAmount, -NotTaxAmount, GETDATE(), 0, 0, 1, 0, ID
+SELECT VoucherBatchGuid, VoucherBatchID, HouseID, PrecinctID, ChargeItemID, ChargeDetailID, SquareTypeID, CustomerID, @UserID, '300125', PayBankNo,
+  -ChargePaid, -DisCount, TaxRate, -TaxAmount, -NotTaxAmount, GETDATE(), 0, 0, 0, IsEnterAccount, ID
 FROM Wygl_Charge_ChargePayment WHERE ID = @RowID
 UPDATE Wygl_Charge_ChargePayment SET IsCanceled = 1 WHERE ID = @RowID
-UPDATE Wygl_Charge_CustomerChargeDetail SET PaidChargeSum = ISNULL(PaidChargeSum, 0) - @Paid, IsPaid = 0 WHERE ID = @DetailID
+UPDATE Wygl_Charge_CustomerChargeDetail
+SET PaidChargeSum = ISNULL(PaidChargeSum, 0) - CASE WHEN @Entered = 1 THEN @Paid ELSE 0 END,
+  FrozenChargeSum = ISNULL(FrozenChargeSum, 0) - CASE WHEN @Entered = 1 THEN 0 ELSE @Paid END,
+  ActualChargeSum = ISNULL(ActualChargeSum, ISNULL(ChargeSum, 0) - ISNULL(Discount, 0)) + @Discount,
+  Discount = ISNULL(Discount, 0) - @Discount, IsPaid = 0, PaidDate = NULL
+WHERE ID = @DetailID
 GO
 
 -- TX-5, TX-16, TX-17, TX-19: a payment is red-flushed against the reversing invoice @BillType/@BillNum/@BillCode: reversed as
--- Charge_Calc_PaymentCancel does, the negative copy carrying that invoice and the remark. @IsCheck = 1 only asks whether
+-- Charge_Calc_PaymentCancel does, the reversing row carrying that invoice and the remark. @IsCheck = 1 only asks whether
 -- it may be. A refusal comes back as text in the first cell.
 CREATE PROCEDURE Charge_Calc_PaymentCorrect @RowID bigint, @Remark varchar(80) = '', @ChargePaid decimal(18,2) = 0, @BillType varchar(20) = '',
   @BillNum varchar(20) = '', @BillCode varchar(50) = '', @UserID int = 0, @IsRefunds int = 0, @SquareTypeID varchar(50) = '',
@@ -258,8 +265,8 @@ UPDATE Wygl_Charge_ChargePayment SET BillType = @BillType, BillNo = @BillNum, Bi
 SELECT '' AS Msg
 GO
 
--- TX-5, TX-16, TX-17, TX-19: a prepayment is red-flushed against the reversing invoice: a negative copy carrying that invoice
--- refers to it, both leave the live rows, and the balance goes back down. @IsCheck = 1 only asks whether it may be.
+-- TX-5, TX-16, TX-17, TX-19: a prepayment is red-flushed against the reversing invoice: a negative copy (SubjectCode '300125')
+-- carrying that invoice refers to it, both leave the live rows, and the balance (the sum of the live rows) goes down by it. @IsCheck = 1 only asks whether it may be.
 -- A refusal (missing or reversed row, a balance that would go below zero) answers its text and -1.
 CREATE PROCEDURE Charge_Calc_PrePaymentCorrect @RowID bigint, @Remark varchar(80) = '', @ChargePaid decimal(18,2) = 0, @BillType varchar(20) = '',
   @BillNum varchar(20) = '', @BillCode varchar(50) = '', @IsRefunds int = 0, @UserID bigint = 0, @BankCardNumber varchar(1000) = '',
@@ -285,7 +292,7 @@ IF @IsCheck = 1
 INSERT INTO Wygl_Charge_PrePaymentDetail (VoucherBatchGuid, HouseID, ChargeItemID, SquareTypeID, CustomerID, UserID, SubjectCode, PayBankNo,
   OccurBalance, TaxRate, TaxAmount, NotTaxAmount, OperatorDate, IsDayClosing, IsClosing, IsCanceled, BeforeBalance, AfterBalance, IsEnterAccount,
   PrecinctID, BillType, BillNum, BillCode, RefPrePaymentID, Remark)
-SELECT VoucherBatchGuid, HouseID, ChargeItemID, SquareTypeID, CustomerID, @UserID, SubjectCode, PayBankNo, -OccurBalance, TaxRate, -TaxAmount,
+SELECT VoucherBatchGuid, HouseID, ChargeItemID, SquareTypeID, CustomerID, @UserID, '300125', PayBankNo, -OccurBalance, TaxRate, -TaxAmount,
   -NotTaxAmount, GETDATE(), 0, 0, 1, @Balance, @Balance - @Occur, 0, PrecinctID, @BillType, @BillNum, @BillCode, ID, @Remark
 FROM Wygl_Charge_PrePaymentDetail WHERE ID = @RowID
 UPDATE Wygl_Charge_PrePaymentDetail SET IsCanceled = 1 WHERE ID = @RowID

@@ -104,9 +104,9 @@ namespace Enterprise.Tests
             Assert.Equal(inv.InvoiceNo, Query("select BillNo from Wygl_Charge_ChargePayment where ID=@p0", pay).Rows[0][0]);
             Assert.Equal(1, PublicFuction.CNullToInt(Query("select IsBill from Bill_DzBillInfo where OrderNo=@p0", serial).Rows[0][0]));
         }
-        // TX-3 error path: a refused request reverses the payment (a negative copy, both out of the live rows, the charge
-        // open again), clears the session's helper rows, marks the request failed and reports the provider's message
-        // behind "获取电子发票失败：".
+        // TX-3 error path: a refused request reverses the payment (out of the live rows, a live reversing row of subject
+        // 300125 with the negative amount, the charge open again), clears the session's helper rows, marks the request
+        // failed and reports the provider's message behind "获取电子发票失败：".
         [Fact]
         public void RefusedRequestIsReportedAndTheSessionCleared()
         {
@@ -120,7 +120,10 @@ namespace Enterprise.Tests
 
             Assert.StartsWith("获取电子发票失败：购方名称不能为空[-1]", ex.Message);
             Assert.Equal(1, PublicFuction.CNullToInt(Query("select IsCanceled from Wygl_Charge_ChargePayment where ID=@p0", pay).Rows[0][0]));
-            Assert.Equal(-106m, PublicFuction.CNullToDec(Query("select ChargePaid from Wygl_Charge_ChargePayment where RefPaymentID=@p0", pay).Rows[0][0]));
+            DataRow reversal = Query("select ChargePaid, SubjectCode, IsCanceled from Wygl_Charge_ChargePayment where RefPaymentID=@p0", pay).Rows[0];
+            Assert.Equal(-106m, PublicFuction.CNullToDec(reversal["ChargePaid"]));
+            Assert.Equal("300125", reversal["SubjectCode"]);
+            Assert.Equal(0, PublicFuction.CNullToInt(reversal["IsCanceled"]));
             DataRow charge = Query("select d.PaidChargeSum, d.IsPaid from Wygl_Charge_CustomerChargeDetail d join Wygl_Charge_ChargePayment p on p.ChargeDetailID=d.ID where p.ID=@p0", pay).Rows[0];
             Assert.Equal(0m, PublicFuction.CNullToDec(charge["PaidChargeSum"]));
             Assert.Equal(0, PublicFuction.CNullToInt(charge["IsPaid"]));
@@ -372,7 +375,7 @@ namespace Enterprise.Tests
             bt.PaymentCorrect(7, pay, "冲红", "00000001", "144031900111", "DZ");
             bt.PrePaymentCorrect(7, first, "冲红", "DZ", "00000001", "144031900111");
 
-            DataRow back = Query("select BillNo, BillCode, ChargePaid, IsCanceled from Wygl_Charge_ChargePayment where RefPaymentID=@p0", pay).Rows[0];
+            DataRow back = Query("select BillNo, BillCode, ChargePaid from Wygl_Charge_ChargePayment where RefPaymentID=@p0", pay).Rows[0];
             Assert.Equal("00000001", back["BillNo"]);
             Assert.Equal(-106m, PublicFuction.CNullToDec(back["ChargePaid"]));
             Assert.Equal(1, PublicFuction.CNullToInt(Query("select IsCanceled from Wygl_Charge_ChargePayment where ID=@p0", pay).Rows[0][0]));
