@@ -240,6 +240,27 @@ namespace Enterprise.Tests
             Assert.Equal(1, Query("select ID from Bill_BillProcess where Fpqqlsh=@p0 and DestBillNum=@p1", serial, dest.InvoiceNo).Rows.Count);
         }
 
+        // TX-6: with a provider that only accepts the requests (LeShui, invoice kind 1), the source is reversed and the new
+        // invoice requested, and the exchange is kept under the new request's serial (state 3) for the retry to finish.
+        [Fact]
+        public void AcceptedExchangeIsKeptForTheRetry()
+        {
+            SetParam("3035200605", "8", "11");
+            string serial = Serial();
+            IssuedInvoice source = Platform.Issue(Serial(), "", "冯三", null, null, 106m);
+
+            Buyer().ChargeDzBill(serial, "冯三", "", "", "", "", "", "", "", "", "", "DZ", source.InvoiceNo, source.InvoiceCode, "", "DZ", "",
+                "1", "DZ", "", "", "1", "0", 0, 1, "", 1, "");
+
+            Assert.True(source.Reversed);
+            Assert.Equal("冯三", Platform.FindBySerial(serial).BuyerName);
+            DataRow kept = Query("select SourBillNum, SourBillCode, BillProcessState, DestBillNum from Bill_BillProcess where Fpqqlsh=@p0", serial).Rows[0];
+            Assert.Equal(source.InvoiceNo, kept["SourBillNum"]);
+            Assert.Equal(source.InvoiceCode, kept["SourBillCode"]);
+            Assert.Equal(3, PublicFuction.CNullToInt(kept["BillProcessState"]));
+            Assert.Equal(DBNull.Value, kept["DestBillNum"]);
+        }
+
         // TX-10: a TCIS reversal takes a token, files the red invoice, finds it in the red list and fetches its link.
         [Fact]
         public void TcisReversesAnInvoice()
