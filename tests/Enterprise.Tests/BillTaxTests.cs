@@ -428,6 +428,24 @@ namespace Enterprise.Tests
             Assert.Equal("failure", new BillTax().QueryElectricKp("abcdefghijklmnop", "", "X" + serial, 0).result);
         }
 
+        // TX-18: the "51" service is asked for an invoice by the estate's tax number and the request serial.
+        [Fact]
+        public void Invoice51StatusQueryFindsTheIssuedInvoice()
+        {
+            SetParam("3035200605", "8", "7");
+            SetParam("3035200605", "5", inv51.Value.Url);
+            inv51.Value.Register("91440300MA5SELLER1", "app-0001app-0001", "abcdefghijklmnop");
+            string serial = Serial(), pay = SellerPayment();
+            Buyer().PostDZFPBillInfo(serial, "吴十一", "", "", "", "", pay, "", "", "", "", "", "");
+            IssuedInvoice inv = Platform.FindBySerial("91440300MA5SELLER1" + serial);
+
+            DZFPResponse found = new BillTax().QueryElectricKp51(9601, "91440300MA5SELLER1", "", serial, 0);
+
+            Assert.Equal(0, found.ReturnCode);
+            Assert.Equal(inv.InvoiceNo, found.BillNum);
+            Assert.Equal(inv.InvoiceCode, found.BillCode);
+        }
+
         // PostBillInfo (deposits and prepayments with a typed invoice): the invoice of the kind asked for is issued through
         // BaiWang or GuoXin and booked on the prepayment; the bill's ID comes back.
         [Theory]
