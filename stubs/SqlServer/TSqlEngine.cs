@@ -84,7 +84,8 @@ namespace Stubs.SqlServer
         TdsWriter reply;
         int done, error, rowCount;
         object identity = DBNull.Value;
-        bool noCount;
+        bool noCount, fmtOnly;
+        string bulkTable;
         List<List<object[]>> capture;
         SqlError pending;
 
@@ -263,10 +264,11 @@ namespace Stubs.SqlServer
             }
             if (s is LabelStatement || s is PrintStatement || s is UseStatement) return null;
             if (s is SetVariableStatement) { SetVariable((SetVariableStatement)s, frame); return null; }
-            if (s.GetType().Name.StartsWith("Set"))
+            if (s is SetOnOffStatement || s.GetType().Name.StartsWith("Set"))
             {
                 var set = s as PredicateSetStatement;
                 if (set != null && (set.Options & SetOptions.NoCount) != 0) noCount = set.IsOn;
+                if (set != null && (set.Options & SetOptions.FmtOnly) != 0) fmtOnly = set.IsOn;
                 return null;
             }
             var declare = s as DeclareVariableStatement;
@@ -286,6 +288,8 @@ namespace Stubs.SqlServer
             if (raise != null) { RaiseError(raise, frame); return null; }
             var thrown = s as ThrowStatement;
             if (thrown != null) throw new SqlError(thrown.ErrorNumber == null ? 50000 : Convert.ToInt32(Evaluate(thrown.ErrorNumber, frame)), thrown.Message == null ? "" : Convert.ToString(Evaluate(thrown.Message, frame), Invariant), true);
+            var bulk = s as InsertBulkStatement;
+            if (bulk != null) { bulkTable = bulk.To.BaseIdentifier.Value; return null; }
             var exec = s as ExecuteStatement;
             if (exec != null) { Execute(exec.ExecuteSpecification, frame); return null; }
             var select = s as SelectStatement;
@@ -493,6 +497,7 @@ namespace Stubs.SqlServer
             if (v is DateTime) return (DateTime)v;
             if (v is long || v is double) return new DateTime(1900, 1, 1).AddDays(Convert.ToDouble(v));
             string s = Convert.ToString(v, Invariant).Trim();
+            if (s.Length == 0) return new DateTime(1900, 1, 1);
             DateTime d;
             if (DateTime.TryParseExact(s, DateFormats, Invariant, DateTimeStyles.AllowWhiteSpaces, out d)) return d;
             if (DateTime.TryParse(s, Invariant, DateTimeStyles.AllowWhiteSpaces, out d)) return d;
@@ -599,14 +604,17 @@ namespace Stubs.SqlServer
                 {
                     var names = new string[r.FieldCount];
                     var declared = new string[r.FieldCount];
+                    QuerySpecification first = First(s.QueryExpression);
                     for (int i = 0; i < names.Length; i++)
                     {
-                        names[i] = r.GetName(i);
-                        declared[i] = spec != null && spec.SelectElements.Count == names.Length ? SqliteText.ResultType(spec.SelectElements[i]) : null;
+                        var element = first != null && first.SelectElements.Count == names.Length ? first.SelectElements[i] as SelectScalarExpression : null;
+                        // An expression without a name has none, as SQL Server gives it.
+                        names[i] = element != null && element.ColumnName == null && !(element.Expression is ColumnReferenceExpression) ? "" : r.GetName(i);
+                        declared[i] = element != null ? SqliteText.ResultType(element) : null;
                         if (declared[i] == null) declared[i] = r.GetDataTypeName(i);
                     }
                     var rows = new List<object[]>();
-                    while (r.Read())
+                    while (!fmtOnly && r.Read())
                     {
                         var row = new object[names.Length];
                         for (int i = 0; i < row.Length; i++) row[i] = Value(r, i);
@@ -621,6 +629,17 @@ namespace Stubs.SqlServer
                 }
             }
             finally { DropScratch(text); }
+        }
+
+        static QuerySpecification First(QueryExpression q)
+        {
+            while (!(q is QuerySpecification))
+            {
+                if (q is BinaryQueryExpression) q = ((BinaryQueryExpression)q).FirstQueryExpression;
+                else if (q is QueryParenthesisExpression) q = ((QueryParenthesisExpression)q).QueryExpression;
+                else return null;
+            }
+            return (QuerySpecification)q;
         }
 
         static object Value(SqliteDataReader r, int i)
@@ -746,6 +765,12 @@ namespace Stubs.SqlServer
             }
             string quoted = SqliteText.Quote(table);
             Exec("CREATE " + (temp ? "TEMP " : "") + "TABLE " + quoted + " (" + string.Join(", ", columns) + ")");
+            // A date written as other text ('2026-12-01', '2026/12/1 8:00') is kept as SQL Server keeps it: a date and time.
+            var dates = definition.ColumnDefinitions.Where(c => c.ComputedColumnExpression == null && Regex.IsMatch(SqliteText.TypeName(c.DataType), "^(small)?date(time2?)?$"))
+                .Select(c => SqliteText.Quote(c.ColumnIdentifier.Value) + " = tsql_convert('datetime', " + SqliteText.Quote(c.ColumnIdentifier.Value) + ")").ToList();
+            foreach (string when in dates.Count == 0 ? new string[0] : new[] { "INSERT", "UPDATE" })
+                Exec("CREATE " + (temp ? "TEMP " : "") + "TRIGGER " + SqliteText.Quote(table + "~" + when) + " AFTER " + when + " ON " + quoted + " FOR EACH ROW BEGIN UPDATE "
+                    + quoted + " SET " + string.Join(", ", dates) + " WHERE rowid = NEW.rowid; END");
             if (identityColumn == null) return;
             string id = SqliteText.Quote(identityColumn);
             Exec("CREATE " + (temp ? "TEMP " : "") + "TRIGGER " + SqliteText.Quote(table + "~identity") + " AFTER INSERT ON " + quoted + " FOR EACH ROW WHEN NEW." + id + " IS NULL BEGIN UPDATE "
@@ -841,9 +866,52 @@ namespace Stubs.SqlServer
             if (spec.Variable != null) Assign(frame, spec.Variable.Name.ToLowerInvariant(), status);
         }
 
-        /// <summary>Runs a procedure of db/: its return status; output arguments get their new values.</summary>
+        /// <summary>The rows of a BULK LOAD request (SqlBulkCopy), into the table of the INSERT BULK before it.</summary>
+        public void Bulk(TdsReader request, TdsWriter reply)
+        {
+            var names = new List<string>();
+            List<object[]> rows = request.BulkRows(names);
+            string sql = "INSERT INTO " + SqliteText.Quote(bulkTable) + " (" + string.Join(", ", names.Select(SqliteText.Quote)) + ") VALUES (" + string.Join(", ", names.Select((n, k) => "@p" + k)) + ")";
+            try
+            {
+                foreach (object[] row in rows)
+                    using (var cmd = new SqliteCommand(sql, db))
+                    {
+                        for (int k = 0; k < row.Length; k++) cmd.Parameters.Add(new SqliteParameter("@p" + k, ToSqlite(row[k])));
+                        cmd.ExecuteNonQuery();
+                    }
+                reply.Done(0xFD, 0x10, 0, rows.Count);
+            }
+            catch (SqliteException e)
+            {
+                reply.Error(SqlDialect.Number(SqlDialect.Message(e)), 16, SqlDialect.Message(e), null);
+                reply.Done(0xFD, 0x02, 0, 0);
+            }
+        }
+
+        /// <summary>Runs a procedure of db/: its return status; output arguments get their new values. sp_tablecollations_100 (which
+        /// SqlBulkCopy asks) gives the collation of each text column of a table.</summary>
         object Call(string name, List<Argument> arguments)
         {
+            if (name.EndsWith("sp_tablecollations_100", StringComparison.OrdinalIgnoreCase))
+            {
+                var rows = new List<object[]>();
+                using (var cmd = new SqliteCommand("SELECT cid + 1, name, type FROM pragma_table_info(@t)", db))
+                {
+                    cmd.Parameters.Add(new SqliteParameter("@t", Regex.Replace(Convert.ToString(arguments[0].Value, Invariant), @"^.*\.|[\[\]]", "")));
+                    using (SqliteDataReader r = cmd.ExecuteReader())
+                        while (r.Read())
+                        {
+                            bool text = Regex.IsMatch(r.GetString(2), "char|text", RegexOptions.IgnoreCase);
+                            rows.Add(new object[] { r.GetInt64(0), r.GetString(1), text ? TdsWriter.Collation : null, text ? "Chinese_PRC_CI_AS" : null });
+                        }
+                }
+                var results = new TdsWriter();
+                results.Results(new[] { "colid", "name", "tds_collation_100", "collation_name" }, new[] { "int", "nvarchar", "varbinary", "nvarchar" }, rows);
+                reply.Bytes(results.ToArray());
+                reply.Done(done, 0x10, 0xC1, rows.Count);
+                return 0L;
+            }
             ProcedureStatementBody procedure;
             if (!server.Procedures.TryGetValue(Regex.Replace(name, @"^.*\.|[\[\]]", ""), out procedure)) throw new SqlError(2812, "Could not find stored procedure '" + name + "'.", false);
             var frame = new Frame();
