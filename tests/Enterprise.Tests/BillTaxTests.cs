@@ -310,6 +310,22 @@ namespace Enterprise.Tests
             Assert.Equal(url, Query("select BillPDFUrl from Bill_BillUsed where ID=@p0", id).Rows[0][0]);
         }
 
+        // TX-11: the WH service tells how many blank invoices the taxpayer of setting 3035200605/6 has left; one issued
+        // leaves one fewer.
+        [Fact]
+        public void WhRemainingInvoicesAreCounted()
+        {
+            const string tax = "914201000000WH0002";
+            SetParam("3035200605", "6", tax);
+            int before = new BillTax().WHHZMDDRemainder();
+            Platform.Issue(Serial(), tax, "褚六", null, null, 10m);
+
+            int after = new BillTax().WHHZMDDRemainder();
+
+            Assert.True(before > 0);
+            Assert.Equal(before - 1, after);
+        }
+
         // a throwaway self-signed taxpayer certificate for the WH tests; the pfx password is the tax number's last 10 characters
         const string WhCer = "-----BEGIN CERTIFICATE-----\nMIICLjCCAZegAwIBAgIUHOY5b+6Tv1HQNPvYoXoWIvatIuwwDQYJKoZIhvcNAQELBQAwKTEnMCUGA1UEAwweV0ggdGF4cGF5ZXIgOTE0MjAxMDAwMDAwV0gwMDAxMB4XDTI2MTIxNDAwMDgyOFoXDTM2MTIxMTAwMDgyOFowKTEnMCUGA1UEAwweV0ggdGF4cGF5ZXIgOTE0MjAxMDAwMDAwV0gwMDAxMIGfMA0GCSqGSIb3DQEBAQUAA4GNADCBiQKBgQDPImH0DxuAdxqDr7VT31mfcONXlzdN+HuanVvIQnM/kENnh+oHz8PuIhTH+BJCLObuVTaZkuxARBNnSS2DVcQYALwilT8iji3XKEdsbKLYbKtjZqGzIjbwjyzeucIQjY9Sw14iLSDF5otIsxOMvj033E118QDKf25dTJFFKRFMhwIDAQABo1MwUTAdBgNVHQ4EFgQUyoFZOeQVS+veZDkGXl1jGzB/z1wwHwYDVR0jBBgwFoAUyoFZOeQVS+veZDkGXl1jGzB/z1wwDwYDVR0TAQH/BAUwAwEB/zANBgkqhkiG9w0BAQsFAAOBgQAnBkqW2spaZH05IbZyT2yTN10AOqBKeju/EV2F0LV8o0Q0RTNBOMQYnOHbWVqvkHjAH+cePHHD6Zlif7LgRdtgRpJoyy2Atiq3amObNM/M+zvmlFXzFGfMuh5IkWjKOhxctXfuNa+qlHWKiSy5FWk6nMJ7YSVRyB1+7tHhm3P0UQ==\n-----END CERTIFICATE-----\n";
         const string WhPfx = "MIIGKQIBAzCCBe8GCSqGSIb3DQEHAaCCBeAEggXcMIIF2DCCAtcGCSqGSIb3DQEHBqCCAsgwggLEAgEAMIICvQYJKoZIhvcNAQcBMBwGCiqGSIb3DQEMAQMwDgQI8bwSu2zjXTECAggAgIICkOJJcpIwlK+e+oRkrGnGamNF/eZ6qYTCQvtst9aPa3Q1Au8afDzaFC32h8sAJeDCmJIjrnhoikLyhq7hVIV9jFk+vm0SqXgESBPJHyK2k4tu9S0QDF7uWF9VbzdTTtCa/h7mztrD89zT8W3CC7bQqakZNBBz5cFnxeN+CEqqiyVvIrRUFiCGLcm+FqEWeOj2rGq3yAOqMetiWb4taCXzFMpo/vx8oi+fSbhW3XWkJ/9Ogw8Gk9e800LNQe2sb2UZqxw+pyE4QaGOurlvD/tyKV6VIPj6S5aj4Q77Ce+AiwQOxP9KZBQorK40F/mvJeZMOSmrGfpQAERtz7mowIn6d6wJsEECDPLvctN7N4EsYY9xLPsVvDT7+3QTUr7yt5hIhdzH8868nUl5xe0tzXeE1VI4Ozt/OO3ijMKNPZmCUGmXxsYCsSAigWYA1TcBeeBiZxRWvoQUFQzqZiQjLspyCJ0vnUXMlNBPpN5yQ8PPM4j68ilA+g6n68POBcEt6zf9WX4oF1jKhBkuALQkdQtTIpze5+vWu62YElTQfWIBLPdlwO5PqN0tNOqiRFPHMBU671xvPC1rNlJCLgNjk1XCVOACElkcS58VHHBqCb+xPgEAeuaeABKIU5JhwKLcqzn+U+BPHTTcgz4fYPc3dbGLX5PJExsKGaIa5g4DRZwLm0tTLt/j6Be0dUqgiKpZ3LK6xmj0IeZc4xL3ZVDrRmRq7DlGHr3btZAY/VyhsehT3hOeXru1NlJjWmB+degQm0v1a+9COR5F05I6z6N2hTG893qsWUtiAVmbHNwe8+AvqJOreLRuPnBA6811T7edtut7zPXextDkTw2/+433eOZZZpOHj6Ikn8Y/zaRynzs6ldhLMIIC+QYJKoZIhvcNAQcBoIIC6gSCAuYwggLiMIIC3gYLKoZIhvcNAQwKAQKgggKmMIICojAcBgoqhkiG9w0BDAEDMA4ECONQN4szXvYTAgIIAASCAoAesskVfpBlLby5B9c6T0YrE7ms78MLSJUc9wCAFt3qCXDOH/gv15mmzy177XHiXONcXQJgp0tlFInD+ZmVwiRdEBeqFsqH2KO+MztI/Wb5+sCmpmmptforeJoUUlnlnyxkxDGStmLNlRXAQLw3NtpsUEaPCDl5IAQNucWiJQHE/0D1T5hW/MbHAIZTvJxAXbJkybFbHjJCNNmikrmFlZgmLOouBdPyCxqajPYnvm9YAJ2xulKP9N/pdhG4aNxLb+DMtc+THb3KSTmEbKVbRCmvMyXYnggQhI/Cv/zqpitBZGzkrAwaRX9gN4lgzUBGc36IWYXZ9Cy317q3nXAwOYvz47xkbvVaH8IsAYe0Wuozbcr0wMUCoibqQhyuq+Sy3geO/SvP9hZGMXCMowaahwguauBb3UwjADMbTxLZfIzKQOiJ466eNzpVVjYuGIng+pv3CsharYNwonwtU8oLTIMTPcwsz1nrwq8PXeiCrgeGKEZi0usq2EFMDHT4tOoOv07vAtqGrz1V1fNsUWfSbXYm/RjQgAFLnrT4aA5n9oTOUlfm0h2zyByNKJpSte/Z41ULOpif+VQ2z3uAcrpOEhFMnme2EScDgVZTdSPAQfOhX3OkcHZxJGN/8kk01v1A6+06Bnl1chmZgLOKovQ0alz7IIjBNTfahT8u5we3SZtKD4qQKYFqT8MQ32Boq+py85Tg6Not+4v3ZpmdfvmJz7eu0cGfTXCI2BCDE4bPrpsFe/UOnEbxKapHxyKMK39QJAnQXHTKh0JrmmQfrc0DIuutIPtMrFJm4zhD8EIeLa+USubo8CdYCF9y520JuCLt7UtPxtL6/5eke/ICaYXZQQ0+MSUwIwYJKoZIhvcNAQkVMRYEFDETGAQEpIjddclWSIgUi1uzbZ89MDEwITAJBgUrDgMCGgUABBTJEU/1rtkiO4gm37oJ2wKfHrfFBgQIRZUdJziz4BkCAggA";
