@@ -1,54 +1,40 @@
 // Stand-in for the face-recognition HTTP API that RecordCheck calls (client-credentials token at
-// /oauth/2.0/token, liveness check at /rest/2.0/face/v3/faceverify). A small listener on 127.0.0.1: it issues
-// tokens to any client id/secret pair, and scores each posted photo itself. The real liveness model is not
-// rebuilt; the score (0..1) is the spread of the photo's brightness, so a flat, washed-out picture (a photo
-// of a photo or a screen) scores low.
+// /oauth/2.0/token, liveness check at /rest/2.0/face/v3/faceverify), on a port of its own of the stub host
+// (stubs/Listener): it issues tokens to any client id/secret pair, and scores each posted photo itself. The real
+// liveness model is not rebuilt; the score (0..1) is the spread of the photo's brightness, so a flat, washed-out
+// picture (a photo of a photo or a screen) scores low.
 using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
-using System.Net;
-using System.Text;
-using System.Threading;
 using Newtonsoft.Json.Linq;
+using StubListener;
 
 namespace BaiduFace
 {
     public class FaceApiServer
     {
-        private readonly HttpListener listener = new HttpListener();
+        private readonly int port;
         private readonly HashSet<string> tokens = new HashSet<string>();
         public string BaseUrl { get; private set; }
 
         public FaceApiServer(int port)
         {
+            this.port = port;
             BaseUrl = "http://127.0.0.1:" + port;
-            listener.Prefixes.Add(BaseUrl + "/");
         }
 
         public FaceApiServer Start()
         {
-            listener.Start();
-            new Thread(Serve) { IsBackground = true }.Start();
+            StubHttpHost.Serve(port, Serve);
             return this;
         }
 
-        private void Serve()
+        private string Serve(StubRequest request)
         {
-            while (listener.IsListening)
-            {
-                HttpListenerContext ctx;
-                try { ctx = listener.GetContext(); } catch (Exception) { return; }
-                string body;
-                using (var r = new StreamReader(ctx.Request.InputStream, Encoding.UTF8)) body = r.ReadToEnd();
-                JObject reply = ctx.Request.Url.AbsolutePath == "/oauth/2.0/token" ? Token(ctx.Request.QueryString)
-                    : ctx.Request.Url.AbsolutePath == "/rest/2.0/face/v3/faceverify" ? Verify(ctx.Request.QueryString["access_token"], body)
-                    : new JObject { ["error_code"] = 3, ["error_msg"] = "Unsupported openapi method" };
-                byte[] bytes = Encoding.UTF8.GetBytes(reply.ToString());
-                ctx.Response.ContentType = "application/json;charset=utf-8";
-                ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
-                ctx.Response.Close();
-            }
+            return (request.Path == "/oauth/2.0/token" ? Token(request.Query)
+                : request.Path == "/rest/2.0/face/v3/faceverify" ? Verify(request.Query["access_token"], request.Text)
+                : new JObject { ["error_code"] = 3, ["error_msg"] = "Unsupported openapi method" }).ToString();
         }
 
         private JObject Token(System.Collections.Specialized.NameValueCollection q)
@@ -102,7 +88,7 @@ namespace BaiduFace
 
         public void Stop()
         {
-            listener.Stop();
+            StubHttpHost.Close(port);
         }
     }
 }

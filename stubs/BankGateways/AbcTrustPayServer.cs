@@ -5,9 +5,9 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using System.Net;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using StubListener;
 
 namespace BankGateways
 {
@@ -25,7 +25,7 @@ namespace BankGateways
         {
         }
 
-        protected override string Handle(HttpListenerRequest request, string body)
+        protected override string Handle(StubRequest request, string body)
         {
             JObject o = JObject.Parse(body);
             string trx = (string)o["TrxType"];

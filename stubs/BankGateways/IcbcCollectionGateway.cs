@@ -4,11 +4,11 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using StubListener;
 
 namespace BankGateways
 {
@@ -18,11 +18,11 @@ namespace BankGateways
         public readonly Dictionary<string, string> SystemKeys = new Dictionary<string, string>();
         private readonly HashSet<string> sessions = new HashSet<string>();
 
-        protected override string Handle(HttpListenerRequest request, string body)
+        protected override string Handle(StubRequest request, string body)
         {
             JObject o = JObject.Parse(body);
             string error;
-            if (request.Url.AbsolutePath.EndsWith("/login"))
+            if (request.Path.EndsWith("/login"))
             {
                 string key;
                 string sysid = (string)o["sysid"];

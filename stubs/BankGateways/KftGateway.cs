@@ -3,9 +3,9 @@
 // and one detail per line (procode "0000" when debited, else the refusal), or "01" for an unknown batch.
 using System.Collections.Generic;
 using System.Linq;
-using System.Net;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using StubListener;
 
 namespace BankGateways
 {
@@ -14,7 +14,7 @@ namespace BankGateways
         public readonly Ledger Ledger = new Ledger();
         private readonly Dictionary<string, JObject> batches = new Dictionary<string, JObject>();
 
-        protected override string Handle(HttpListenerRequest request, string body)
+        protected override string Handle(StubRequest request, string body)
         {
             JObject o = JObject.Parse(body);
             JObject b = (JObject)o["body"];

@@ -3,9 +3,9 @@
 // keep a points balance per member: score/query, score/add and score/use ({"member", "points"}).
 using System;
 using System.Collections.Generic;
-using System.Net;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using StubListener;
 
 namespace BankGateways
 {
@@ -15,20 +15,20 @@ namespace BankGateways
         private readonly HashSet<string> tokens = new HashSet<string>();
         private readonly Dictionary<string, int> points = new Dictionary<string, int>();
 
-        protected override string Handle(HttpListenerRequest request, string body)
+        protected override string Handle(StubRequest request, string body)
         {
-            string path = request.Url.AbsolutePath.Trim('/');
+            string path = request.Path.Trim('/');
             if (path == "auth")
             {
                 string secret;
-                string appid = request.QueryString["appid"];
-                if (!Apps.TryGetValue(appid ?? "", out secret) || secret != request.QueryString["secret"])
+                string appid = request.Query["appid"];
+                if (!Apps.TryGetValue(appid ?? "", out secret) || secret != request.Query["secret"])
                     return JsonConvert.SerializeObject(new { code = "401", msg = "appid或secret错误" });
                 string token = Guid.NewGuid().ToString("N");
                 tokens.Add(token);
                 return JsonConvert.SerializeObject(new { code = "200", msg = "成功", data = new { appId = appid, expire = 2, token } });
             }
-            if (!tokens.Contains(request.Headers["Authorization"] ?? ""))
+            if (!tokens.Contains(request.Authorization ?? ""))
                 return JsonConvert.SerializeObject(new { code = "401", msg = "token无效" });
             JObject o = JObject.Parse(body);
             string member = (string)o["member"] ?? "";

@@ -1,5 +1,5 @@
-// Stand-in for the Aisino CxfServerKp e-invoice web service (provider 3), an outside HTTP service: a small
-// listener on 127.0.0.1 (stubs/HttpStandIn). Requests are form posts "order=<com.aisino.DESDZFP-encrypted JSON>":
+// Stand-in for the Aisino CxfServerKp e-invoice web service (provider 3), an outside HTTP service on a port of its
+// own of the stub host (stubs/Listener). Requests are form posts "order=<com.aisino.DESDZFP-encrypted JSON>":
 //   .../cxfKp/cxfServerKpOrderSync.action  an order {identity, order{orderno, buyername, fpdm, fphm, clerk, detail[]}}:
 //       issues the invoice through the TaxPlatform stand-in, answers {status, message, fpqqlsh};
 //   .../ecOd/queryElectricKp.action        {identity, fpqqlsh[] | orderno[]}: answers the invoices found
@@ -8,20 +8,24 @@ using System;
 using com.aisino;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using StubListener;
 using TaxPlatform;
 
 namespace Stubs.CxfServerKp
 {
-    public class CxfServerKpService : Stubs.HttpStandIn.HttpStandIn
+    public class CxfServerKpService
     {
+        /// <summary>The base URL of the service (for the setting that names it).</summary>
+        public string Url { get; private set; }
+
         public static CxfServerKpService Start()
         {
             var s = new CxfServerKpService();
-            s.Listen();
+            s.Url = StubHttpHost.Serve(0, r => s.Handle(r.Path, r.Text));
             return s;
         }
 
-        protected override string Handle(string path, string body)
+        string Handle(string path, string body)
         {
             try
             {

@@ -1,5 +1,5 @@
-// Stand-in for the e-invoice front service of provider 1 (setting 3035200605/5), an outside HTTP service: a small
-// listener on 127.0.0.1 (stubs/HttpStandIn). A request is the XML envelope <interface><globalInfo>(appId DZFPQZ,
+// Stand-in for the e-invoice front service of provider 1 (setting 3035200605/5), an outside HTTP service on a port of
+// its own of the stub host (stubs/Listener). A request is the XML envelope <interface><globalInfo>(appId DZFPQZ,
 // interfaceCode FPKJ, requestCode, ...)</globalInfo><Data><content>Base64 of REQUEST_COMMON_FPKJ</content></Data>;
 // it issues the invoice through the TaxPlatform stand-in and answers <returnStateInfo> with, on success, the Base64
 // of the invoice (FP_DM, FP_HM, KPRQ, PDF_URL, JPG_URL) in <Data><content>.
@@ -8,20 +8,24 @@ using System.Globalization;
 using System.Security;
 using System.Text;
 using System.Xml;
+using StubListener;
 using TaxPlatform;
 
 namespace Stubs.DzfpQz
 {
-    public class DzfpQzService : Stubs.HttpStandIn.HttpStandIn
+    public class DzfpQzService
     {
+        /// <summary>The base URL of the service (for the setting that names it).</summary>
+        public string Url { get; private set; }
+
         public static DzfpQzService Start()
         {
             var s = new DzfpQzService();
-            s.Listen();
+            s.Url = StubHttpHost.Serve(0, r => s.Handle(r.Path, r.Text));
             return s;
         }
 
-        protected override string Handle(string path, string body)
+        string Handle(string path, string body)
         {
             try
             {

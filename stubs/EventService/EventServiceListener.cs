@@ -1,31 +1,29 @@
 // Stand-in for the two event services that BelleRia.GenNum posts workflow events to (Server.config appSettings
-// JavaServiceBase and NewseeServerSite): a small HTTP listener on 127.0.0.1. The Java service's own business is not
-// here: it checks the event request and acknowledges it in its reply format. The .NET event site does its part: it
-// loads the named assembly, makes the named class with the task id, runs the named method and answers its result,
-// encrypted with the key the two sides share.
+// JavaServiceBase and NewseeServerSite), on a port of their own of the stub host (stubs/Listener). The Java
+// service's own business is not here: it checks the event request and acknowledges it in its reply format. The .NET
+// event site does its part: it loads the named assembly, makes the named class with the task id, runs the named
+// method and answers its result, encrypted with the key the two sides share.
 using System;
 using System.Collections.Generic;
-using System.IO;
-using System.Net;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
-using System.Threading;
 using Newtonsoft.Json.Linq;
+using StubListener;
 
 namespace Stubs.EventService
 {
     public class EventServiceListener
     {
-        private readonly HttpListener listener = new HttpListener();
+        private readonly int port;
         private readonly string replyKey;
 
         /// <param name="port">port on 127.0.0.1</param>
         /// <param name="replyKey">AES key of the .NET event site's replies</param>
         public EventServiceListener(int port, string replyKey)
         {
+            this.port = port;
             this.replyKey = replyKey;
-            listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
         }
 
         /// <summary>The Java events acknowledged so far: "service|NWCode|eventname|taskid|stepid".</summary>
@@ -33,41 +31,24 @@ namespace Stubs.EventService
 
         public void Start()
         {
-            listener.Start();
-            new Thread(() =>
-            {
-                while (listener.IsListening)
-                {
-                    HttpListenerContext ctx;
-                    try { ctx = listener.GetContext(); } catch (HttpListenerException) { return; } catch (ObjectDisposedException) { return; }
-                    Answer(ctx);
-                }
-            }) { IsBackground = true, Name = "Event service stand-in" }.Start();
+            StubHttpHost.Serve(port, Answer);
         }
 
         public void Stop()
         {
-            listener.Close();
+            StubHttpHost.Close(port);
         }
 
-        private void Answer(HttpListenerContext ctx)
+        private string Answer(StubRequest request)
         {
-            string body = new StreamReader(ctx.Request.InputStream, Encoding.UTF8).ReadToEnd();
-            string path = ctx.Request.Url.AbsolutePath.Trim('/');
-            string reply;
+            string path = request.Path.Trim('/');
+            request.ReplyType = "text/plain;charset=utf-8";
             if (path.StartsWith("java/", StringComparison.OrdinalIgnoreCase))
-                reply = "[" + Response(JavaEvent(path.Substring(5), body)) + "]";
-            else if (path.Equals("net", StringComparison.OrdinalIgnoreCase))
-                reply = Encrypt(Response(NetEvent(body)));
-            else
-            {
-                ctx.Response.StatusCode = 404;
-                reply = "";
-            }
-            byte[] data = Encoding.UTF8.GetBytes(reply);
-            ctx.Response.ContentType = "text/plain;charset=utf-8";
-            ctx.Response.OutputStream.Write(data, 0, data.Length);
-            ctx.Response.Close();
+                return "[" + Response(JavaEvent(path.Substring(5), request.Text)) + "]";
+            if (path.Equals("net", StringComparison.OrdinalIgnoreCase))
+                return Encrypt(Response(NetEvent(request.Text)));
+            request.Status = 404;
+            return "";
         }
 
         private static string Response(string[] codeAndMessage)

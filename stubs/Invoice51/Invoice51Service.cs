@@ -1,4 +1,4 @@
-// Stand-in for the "51" e-invoice web service (provider 7), an outside HTTP service (stubs/HttpStandIn).
+// Stand-in for the "51" e-invoice web service (provider 7), an outside HTTP service (a port of stubs/Listener).
 // A request is a form post RequestParam (Base64 of the interface XML, url-encoded) and Signature (HMAC-SHA1,
 // hex, of that Base64 with the enterprise's AppKey); Data/content is the inner XML encrypted AES-ECB/PKCS7
 // (Base64) with its AppID. The enterprise is known by the token of globalInfo, registered with Register.
@@ -9,18 +9,23 @@ using System.Collections.Generic;
 using System.Security.Cryptography;
 using System.Text;
 using System.Xml;
+using StubListener;
 using TaxPlatform;
+using static StubListener.StubHttpHost;
 
 namespace Stubs.Invoice51
 {
-    public class Invoice51Service : Stubs.HttpStandIn.HttpStandIn
+    public class Invoice51Service
     {
+        /// <summary>The base URL of the service (for the setting that names it).</summary>
+        public string Url { get; private set; }
+
         readonly Dictionary<string, string[]> apps = new Dictionary<string, string[]>();
 
         public static Invoice51Service Start()
         {
             var s = new Invoice51Service();
-            s.Listen();
+            s.Url = StubHttpHost.Serve(0, r => s.Handle(r.Path, r.Text));
             return s;
         }
 
@@ -30,7 +35,7 @@ namespace Stubs.Invoice51
             lock (apps) apps[token ?? ""] = new[] { appId, appKey };
         }
 
-        protected override string Handle(string path, string body)
+        string Handle(string path, string body)
         {
             try
             {

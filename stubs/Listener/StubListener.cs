@@ -1,11 +1,13 @@
-// A small HTTP host on 127.0.0.1 for the outside HTTP services that own code calls by URL from a
-// setting (NC finance JSON interface, settlement system, image service, EAS voucher import, central-procurement
-// platform, NC payable and asset services).
-// Each stand-in registers its paths; the test starts the host and points the settings here.
+// The one HTTP host on 127.0.0.1 of the stand-ins for the outside HTTP services that own code calls by URL from a
+// setting. Start(port) serves the paths that stand-ins Map (NC finance JSON interface, settlement system, image
+// service, EAS voucher import, central-procurement platform, NC payable and asset services); Serve(port, handler)
+// gives a service every path of a port of its own (e-invoice providers, banks, event services, POS gateway, face
+// API, chat robot). The test starts the host and points the settings here.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 
@@ -17,12 +19,16 @@ namespace StubListener
         public byte[] Body;
         public System.Collections.Specialized.NameValueCollection Query, Headers;
         public string Text { get { return Encoding.UTF8.GetString(Body); } }
+        /// <summary>The answer's status and content type, which the handler may change.</summary>
+        public int Status = 200;
+        public string ReplyType = "application/json; charset=utf-8";
     }
 
     public static class StubHttpHost
     {
-        static HttpListener listener;
+        static readonly HttpListener listener = new HttpListener();
         static readonly Dictionary<string, Func<StubRequest, string>> routes = new Dictionary<string, Func<StubRequest, string>>(StringComparer.OrdinalIgnoreCase);
+        static readonly Dictionary<int, Func<StubRequest, string>> ports = new Dictionary<int, Func<StubRequest, string>>();
         public static string BaseUrl { get; private set; }
 
         /// <summary>Registers the answer for a path (e.g. "/nc/addRecBillInfo").</summary>
@@ -34,13 +40,43 @@ namespace StubListener
         /// <summary>Starts the host once on the given port; returns the base URL.</summary>
         public static string Start(int port)
         {
-            if (listener != null) return BaseUrl;
-            BaseUrl = "http://127.0.0.1:" + port;
-            listener = new HttpListener();
-            listener.Prefixes.Add(BaseUrl + "/");
-            listener.Start();
-            new Thread(Loop) { IsBackground = true }.Start();
-            return BaseUrl;
+            lock (routes) return BaseUrl ?? (BaseUrl = Listen(port));
+        }
+
+        /// <summary>Answers every path of the port (a free one when 0) with the handler; returns its base URL.</summary>
+        public static string Serve(int port, Func<StubRequest, string> handler)
+        {
+            if (port == 0)
+            {
+                var probe = new TcpListener(IPAddress.Loopback, 0);
+                probe.Start();
+                port = ((IPEndPoint)probe.LocalEndpoint).Port;
+                probe.Stop();
+            }
+            lock (routes)
+            {
+                ports[port] = handler;
+                return Listen(port);
+            }
+        }
+
+        /// <summary>Answers 404 on a port that Serve opened (it stays bound, so that a later Serve on it finds the
+        /// connections that its clients keep alive).</summary>
+        public static void Close(int port)
+        {
+            lock (routes) ports[port] = null;
+        }
+
+        static string Listen(int port)
+        {
+            string url = "http://127.0.0.1:" + port;
+            listener.Prefixes.Add(url + "/");
+            if (!listener.IsListening)
+            {
+                listener.Start();
+                new Thread(Loop) { IsBackground = true }.Start();
+            }
+            return url;
         }
 
         static void Loop()
@@ -49,30 +85,44 @@ namespace StubListener
             {
                 HttpListenerContext ctx;
                 try { ctx = listener.GetContext(); } catch { return; }
-                ThreadPool.QueueUserWorkItem(_ => Serve(ctx));
+                ThreadPool.QueueUserWorkItem(_ => Answer(ctx));
             }
         }
 
-        static void Serve(HttpListenerContext ctx)
+        static void Answer(HttpListenerContext ctx)
         {
-            int status = 200; string answer;
+            var req = new StubRequest { Method = ctx.Request.HttpMethod, Path = ctx.Request.Url.AbsolutePath, ContentType = ctx.Request.ContentType, Authorization = ctx.Request.Headers["Authorization"], Query = ctx.Request.QueryString, Headers = ctx.Request.Headers };
+            string answer;
             try
             {
                 var ms = new MemoryStream();
                 ctx.Request.InputStream.CopyTo(ms);
-                var req = new StubRequest { Method = ctx.Request.HttpMethod, Path = ctx.Request.Url.AbsolutePath, ContentType = ctx.Request.ContentType, Authorization = ctx.Request.Headers["Authorization"], Body = ms.ToArray(), Query = ctx.Request.QueryString, Headers = ctx.Request.Headers };
+                req.Body = ms.ToArray();
                 Func<StubRequest, string> h;
-                lock (routes) routes.TryGetValue(req.Path, out h);
-                if (h == null) { status = 404; answer = "no such path: " + req.Path; }
+                lock (routes)
+                    if (!ports.TryGetValue(ctx.Request.LocalEndPoint.Port, out h)) routes.TryGetValue(req.Path, out h);
+                if (h == null) { req.Status = 404; answer = "no such path: " + req.Path; }
                 else answer = h(req);
             }
-            catch (Exception ex) { status = 500; answer = ex.Message; }
+            catch (Exception ex) { req.Status = 500; answer = ex.Message; }
             var bytes = Encoding.UTF8.GetBytes(answer ?? "");
-            ctx.Response.StatusCode = status;
-            ctx.Response.ContentType = "application/json; charset=utf-8";
+            ctx.Response.StatusCode = req.Status;
+            ctx.Response.ContentType = req.ReplyType;
             ctx.Response.ContentLength64 = bytes.Length;
             ctx.Response.OutputStream.Write(bytes, 0, bytes.Length);
             ctx.Response.Close();
+        }
+
+        /// <summary>A field of an url-encoded form body ("" when missing).</summary>
+        public static string Field(string body, string name)
+        {
+            foreach (string pair in body.Split('&'))
+            {
+                int eq = pair.IndexOf('=');
+                if (eq > 0 && Uri.UnescapeDataString(pair.Substring(0, eq)) == name)
+                    return Uri.UnescapeDataString(pair.Substring(eq + 1).Replace('+', ' '));
+            }
+            return "";
         }
 
         /// <summary>Text fields and the file part of a multipart/form-data body.</summary>

@@ -1,16 +1,16 @@
 // Stand-in for the POS payment gateway that WyglClass.Charge.ChargePaymentByPosELRALOR posts to (System_ParamValue
-// 3035151041/1 points at it, 3035151041/2 is the shared AES key). It listens on 127.0.0.1 and does the gateway's part:
-// 5101 places one order per split item, 5106 looks an order up (plain JSON), 5109ABC applies for a refund and 5109
-// refunds an order whose amount matches. Requests and replies of 5101/5109ABC/5109 are AES (ECB, PKCS7) and Base64.
+// 3035151041/1 points at it, 3035151041/2 is the shared AES key). On a port of its own of the stub host (stubs/Listener)
+// it does the gateway's part: 5101 places one order per split item, 5106 looks an order up (plain JSON), 5109ABC
+// applies for a refund and 5109 refunds an order whose amount matches. Requests and replies of 5101/5109ABC/5109 are
+// AES (ECB, PKCS7) and Base64.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.IO;
-using System.Net;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using Newtonsoft.Json.Linq;
+using StubListener;
 
 namespace Stubs.PosGateway
 {
@@ -23,7 +23,7 @@ namespace Stubs.PosGateway
             public string Status = "0"; // 0 unpaid, 1 paid, 2 refund applied, 3 refunded
         }
 
-        readonly HttpListener listener = new HttpListener();
+        readonly int port;
         readonly string key;
         readonly Dictionary<string, Order> orders = new Dictionary<string, Order>();
         int next;
@@ -33,19 +33,18 @@ namespace Stubs.PosGateway
 
         public PosGateway(int port, string key)
         {
+            this.port = port;
             this.key = key;
-            listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
         }
 
         public void Start()
         {
-            listener.Start();
-            new Thread(Serve) { IsBackground = true }.Start();
+            StubHttpHost.Serve(port, Serve);
         }
 
         public void Stop()
         {
-            listener.Close();
+            StubHttpHost.Close(port);
         }
 
         /// <summary>An order known to the gateway (placed and paid at the terminal).</summary>
@@ -60,21 +59,9 @@ namespace Stubs.PosGateway
             lock (orders) return orders.TryGetValue(orderNo ?? "", out o) ? o : null;
         }
 
-        void Serve()
+        string Serve(StubRequest request)
         {
-            while (listener.IsListening)
-            {
-                HttpListenerContext ctx;
-                try { ctx = listener.GetContext(); } catch { return; }
-                string body;
-                using (var r = new StreamReader(ctx.Request.InputStream, Encoding.UTF8)) body = r.ReadToEnd();
-                string reply;
-                try { reply = Answer(body); } catch (Exception ex) { reply = Reply(null, false, "9999", ex.Message, null); }
-                byte[] b = Encoding.UTF8.GetBytes(reply);
-                ctx.Response.ContentType = "application/json";
-                ctx.Response.OutputStream.Write(b, 0, b.Length);
-                ctx.Response.Close();
-            }
+            try { return Answer(request.Text); } catch (Exception ex) { return Reply(null, false, "9999", ex.Message, null); }
         }
 
         string Answer(string body)

@@ -1,4 +1,4 @@
-// Stand-in for the TCIS (天财) e-invoice web service (provider 4), an outside HTTP service (stubs/HttpStandIn).
+// Stand-in for the TCIS (天财) e-invoice web service (provider 4), an outside HTTP service (a port of stubs/Listener).
 // Form posts under /advSer: getToken (appId, appSecret) hands out a request key and the taxpayer number of
 // the application; inv/openfp issues the invoice of the request (lines in spobj) through the TaxPlatform
 // stand-in; inv/queryKpResult answers its number and code (code 3 = issued); inv/getFp its link;
@@ -7,22 +7,27 @@ using System;
 using System.Collections.Generic;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using StubListener;
 using TaxPlatform;
+using static StubListener.StubHttpHost;
 
 namespace Stubs.Tcis
 {
-    public class TcisService : Stubs.HttpStandIn.HttpStandIn
+    public class TcisService
     {
+        /// <summary>The base URL of the service (for the setting that names it).</summary>
+        public string Url { get; private set; }
+
         readonly Dictionary<string, string> keys = new Dictionary<string, string>();
 
         public static TcisService Start()
         {
             var s = new TcisService();
-            s.Listen();
+            s.Url = StubHttpHost.Serve(0, r => s.Handle(r.Path, r.Text));
             return s;
         }
 
-        protected override string Handle(string path, string body)
+        string Handle(string path, string body)
         {
             if (path.EndsWith("/advSer/getToken"))
             {
