@@ -22,6 +22,8 @@ namespace StubListener
         /// <summary>The answer's status and content type, which the handler may change.</summary>
         public int Status = 200;
         public string ReplyType = "application/json; charset=utf-8";
+        /// <summary>A binary answer (a file), sent instead of the handler's text when set.</summary>
+        public byte[] ReplyBytes;
     }
 
     public static class StubHttpHost
@@ -105,7 +107,7 @@ namespace StubListener
                 else answer = h(req);
             }
             catch (Exception ex) { req.Status = 500; answer = ex.Message; }
-            var bytes = Encoding.UTF8.GetBytes(answer ?? "");
+            var bytes = req.ReplyBytes ?? Encoding.UTF8.GetBytes(answer ?? "");
             ctx.Response.StatusCode = req.Status;
             ctx.Response.ContentType = req.ReplyType;
             ctx.Response.ContentLength64 = bytes.Length;
