@@ -222,7 +222,6 @@ CREATE TABLE Wygl_System_ChargeItemTaxSetting (ID bigint IDENTITY(1,1) NOT NULL,
   Address nvarchar(200), LinkPhone varchar(100), BankName nvarchar(200), BankNo varchar(100), AppID varchar(200), AppKey varchar(200));
 -- shared with Charging (BillUse, BillBuy): the columns the invoice code writes
 CREATE TABLE Bill_BillBookSerailRule (ID bigint IDENTITY(1,1) NOT NULL, BillType varchar(10), DZTaxType int);
--- The invoice lines of the payments (@PaymentIDs) and prepayments (@PreIDs) being invoiced: one line a payment, a charge detail being one period.
 
 
 -- == Bank collection ==
