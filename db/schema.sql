@@ -160,7 +160,7 @@ CREATE TABLE Wygl_Tenement_AutoReservation (ID bigint IDENTITY(1,1) PRIMARY KEY,
   AutoColorID varchar(20), AutoTypeID varchar(20), AutoDescription nvarchar(200), ReservationTime datetime);
 CREATE TABLE CRM_HouseInfo (ID bigint IDENTITY(1,1) PRIMARY KEY, ParentID bigint, AncestorID varchar(500), HouseName nvarchar(200), ResID varchar(50),
   ResName nvarchar(100), ResKind int, IsDelete int, OrderStr varchar(200), PrecinctID bigint, DepartmentID varchar(20), SubHouseID bigint, DBID bigint, HouseShortName nvarchar(200), OrderID int,
-  IsDataSyncToCW int, IsSquareTypeID int, IsPushBill int, IsArea int, IsShare int, ServiceType int, IsInputBill int, IsCompanyCode int);
+  IsDataSyncToCW int, IsSquareTypeID int, IsPushBill int, IsArea int, IsShare int, ServiceType int, IsInputBill int, IsCompanyCode int, NCID bigint);
 CREATE TABLE CRM_RoomInfo (ID bigint IDENTITY(1,1) PRIMARY KEY, HouseID bigint, BelongFloor varchar(3), RoomDetailID bigint, HouseType varchar(2),
   OwnerType varchar(2), HelpInput varchar(50), RoomStatus char(10), ChargeArea decimal(18,4), FloorSpace decimal(18,4), HouseKind varchar(2),
   PrecinctID bigint, DoupBeginDate datetime, DoupEndDate datetime, ChargeAreaSecond decimal(18,4), RentStatus int, HouseStatus char(10),
@@ -311,6 +311,10 @@ CREATE TABLE Wygl_Charge_ChargeDepositDetail (ID bigint IDENTITY(1,1), VoucherBa
 CREATE TABLE Wygl_Charge_SysSubject (SubjectCode varchar(50), SubjectName nvarchar(200));
 CREATE TABLE Wygl_Charge_UfinterfaceForPrecinct (PrecinctID bigint, DepartmentID varchar(20), AttributeKey varchar(50), AttributeValue nvarchar(200));
 CREATE TABLE Wygl_Charge_K3Interface (AttributeScope varchar(50), AttributeKey varchar(50), AttributeValue nvarchar(200));
+-- the NC interface settings of a project (also read by bank collection: HouseID, OrgBankNumber, OrgNumber, IsLogin)
+CREATE TABLE Wygl_Charge_NCInterface (ID bigint IDENTITY(1,1), HouseID bigint, OrgBankNumber varchar(50), OrgNumber varchar(50), IsLogin int,
+  DepositSubMerName nvarchar(200), DepositSubMerId varchar(100), DepositOrderOrg varchar(100), PrepaymentSubMerName nvarchar(200),
+  PrepaymentSubMerId varchar(100), PrepaymentOrderOrg varchar(100), IsPayByPos int);
 CREATE TABLE Wygl_Charge_NcDisCount (ID bigint IDENTITY(1,1), HouseID bigint, DisCountType int);
 CREATE TABLE Wygl_Charge_BillChargeInput_Log (ID bigint IDENTITY(1,1), Type int, RunTime datetime);
 

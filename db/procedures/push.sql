@@ -684,3 +684,25 @@ BEGIN
   SELECT COUNT(*) AS Total FROM #d
 END
 GO
+
+-- A project's NC interface settings (the settings form's fields), kept in its one Wygl_Charge_NCInterface row (CRM_HouseInfo.NCID),
+-- and the discount kinds it offers (@DisCountList, comma list of 30350016 values) in Wygl_Charge_NcDisCount.
+CREATE PROCEDURE Charge_Interface_NC_Save
+  @HouseID bigint, @UserID bigint = 0, @OrgNumber varchar(50) = NULL, @OrgBankNumber varchar(50) = NULL, @IsPayByPos int = 0,
+  @DepositSubMerName nvarchar(200) = NULL, @DepositSubMerId varchar(100) = NULL, @DepositOrderOrg varchar(100) = NULL,
+  @PrepaymentSubMerName nvarchar(200) = NULL, @PrepaymentSubMerId varchar(100) = NULL, @PrepaymentOrderOrg varchar(100) = NULL,
+  @BankList varchar(8000) = '', @PosList varchar(8000) = '', @DisCountList varchar(8000) = ''
+AS
+BEGIN
+  IF NOT EXISTS (SELECT 1 FROM Wygl_Charge_NCInterface WHERE HouseID = @HouseID)
+    INSERT INTO Wygl_Charge_NCInterface (HouseID, IsLogin) VALUES (@HouseID, 0)
+  UPDATE Wygl_Charge_NCInterface SET OrgNumber = @OrgNumber, OrgBankNumber = @OrgBankNumber, IsPayByPos = @IsPayByPos,
+    DepositSubMerName = @DepositSubMerName, DepositSubMerId = @DepositSubMerId, DepositOrderOrg = @DepositOrderOrg,
+    PrepaymentSubMerName = @PrepaymentSubMerName, PrepaymentSubMerId = @PrepaymentSubMerId, PrepaymentOrderOrg = @PrepaymentOrderOrg
+  WHERE HouseID = @HouseID
+  UPDATE CRM_HouseInfo SET NCID = (SELECT ID FROM Wygl_Charge_NCInterface WHERE HouseID = @HouseID) WHERE ID = @HouseID
+  DELETE FROM Wygl_Charge_NcDisCount WHERE HouseID = @HouseID
+  INSERT INTO Wygl_Charge_NcDisCount (HouseID, DisCountType)
+  SELECT @HouseID, CAST(F1 AS int) FROM dbo.f_splitstr(@DisCountList, ',') WHERE F1 <> ''
+END
+GO

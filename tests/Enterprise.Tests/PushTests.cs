@@ -543,8 +543,8 @@ namespace Enterprise.Tests
             Assert.Empty(ExportUFIDAForWygl.GetNCData(2, "ORG9", "财务"));
         }
 
-        // PU-17: a project's finance switches are saved on it; the NC code of a house is its precinct's department company
-        // (nearest department up the tree with one), found from the house's ancestors
+        // PU-17: a project's finance switches and NC interface settings are saved on it; the NC code of a house is its
+        // precinct's department company (nearest department up the tree with one), found from the house's ancestors
         [Fact]
         public void SaveNcInterface_SetsTheProjectsSwitches_AndGetNcCodeFindsTheHousesCompany()
         {
@@ -562,6 +562,16 @@ namespace Enterprise.Tests
             DataRow p = Query("SELECT IsDataSyncToCW,ServiceType,IsInputBill,IsCompanyCode FROM CRM_HouseInfo WHERE ID=@p0", precinct).Rows[0];
             Assert.Equal(new[] { 1L, 2L, 1L, 0L }, p.ItemArray.Select(Convert.ToInt64));
             Assert.Equal("ORG-S", ExportUFIDAForWygl.GetNcCode(house));
+
+            // the NC interface settings form: kept once for the project, read back with it; the discount kinds it offers
+            var form = new System.Collections.Hashtable { { "HouseID", precinct }, { "OrgNumber", "ORG-S" }, { "OrgBankNumber", "6222001" }, { "IsPayByPos", 1 }, { "DepositSubMerId", "M01" } };
+            Assert.True(ExportUFIDAForWygl.SaveNcInterface(form, "", "", "1,2").Code > 0);
+            form["OrgBankNumber"] = "6222002";
+            Assert.True(ExportUFIDAForWygl.SaveNcInterface(form, "", "", "2").Code > 0);
+            DataRow nc = ExportUFIDAForWygl.GetNcInterface(precinct).Rows.Cast<DataRow>().Single();
+            Assert.Equal(new object[] { "ORG-S", "6222002", "M01" }, new[] { nc["OrgNumber"], nc["OrgBankNumber"], nc["DepositSubMerId"] });
+            Assert.Equal(1L, Convert.ToInt64(ExportUFIDAForWygl.GetNcInterface2(precinct).Rows[0]["IsPayByPos"]));
+            Assert.Equal(new[] { 2L }, new ExportUFIDAForWygl().GetDisCountInfo(precinct).Rows.Cast<DataRow>().Select(r => Convert.ToInt64(r["DisCountType"])));
         }
 
         // PU-17: a project's NC company is its department's UF setting, else the nearest parent department's, else the
