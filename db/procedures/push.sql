@@ -105,7 +105,7 @@ BEGIN
 END
 GO
 
--- Collection bill (收款单) of a project: built (header, lines) when called without @NcBillNo, else the push's result
+-- Collection bill (收款单) of a project: built (header, lines) when called without @IsPush, else the push's result
 -- written back. @VoucherBatchGuid2 (the data-preparing callers' second batch) is not used.
 CREATE PROCEDURE Charge_API_PushCollectionBillService
   @UserID bigint = 1, @VoucherBatchGuid varchar(50) = NULL, @VoucherBatchGuid2 varchar(50) = NULL, @PrecinctID bigint = NULL,
