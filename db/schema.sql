@@ -7,12 +7,13 @@ CREATE TABLE System_Company (CompanyID int, CompanyName nvarchar(200), SysTitle 
 CREATE TABLE System_Users (UserID bigint PRIMARY KEY, AgentID varchar(2000), CompanyID int, Account varchar(200), UserName nvarchar(100),
   Password varchar(100), ValidityDate datetime, DepartmentID varchar(16), CertificateName nvarchar(100), UserStatus int, ChargePwdDate datetime,
   UnderLings nvarchar(4000), SpecialFunction varchar(2000), MobilePhone varchar(200), Email varchar(200), AccountForThirdSystem varchar(200),
-  PwdStatus int, UpdateUserID bigint);
+  PwdStatus int, UpdateUserID bigint, RecordCode varchar(50));
 CREATE TABLE System_UserPermission (UserID bigint, ManageDepartmentsID nvarchar(4000), Skin varchar(50), LastSkin varchar(50), DBAccessID bigint,
   LoginError int, CheckCode varchar(20), CheckCodeTime datetime, CheckCodeRun int);
 CREATE TABLE System_UserAccount (UserID bigint, LoginError int);
 CREATE TABLE System_UserLoginSyslog (ID bigint IDENTITY(1,1), UserID bigint, LoginTime datetime);
-CREATE TABLE System_Department (DepartmentID varchar(16), DepartmentName nvarchar(200), AncestorName nvarchar(2000), ID varchar(16));
+CREATE TABLE System_Department (DepartmentID varchar(16), DepartmentName nvarchar(200), AncestorName nvarchar(2000), ID varchar(16),
+  FatherDepartmentID varchar(16));
 CREATE TABLE System_UserDepartmentRight (ID bigint IDENTITY(1,1), UserID bigint, DepartmentID varchar(16), CreateUserID bigint, CreateTime datetime);
 CREATE TABLE System_ParamValue (ParamTypeID varchar(50), ParamValueID varchar(50), ParamValue nvarchar(4000), ParamValueName nvarchar(200), ParamText nvarchar(4000), OrderID int,
   BankCode varchar(50), ParamBankGY varchar(50), Status int);
@@ -159,7 +160,8 @@ CREATE TABLE Wygl_Tenement_AutoReservation (ID bigint IDENTITY(1,1) PRIMARY KEY,
   AutoColorID varchar(20), AutoTypeID varchar(20), AutoDescription nvarchar(200), ReservationTime datetime);
 CREATE TABLE CRM_HouseInfo (ID bigint IDENTITY(1,1) PRIMARY KEY, ParentID bigint, AncestorID varchar(500), HouseName nvarchar(200), ResID varchar(50),
   ResName nvarchar(100), ResKind int, IsDelete int, OrderStr varchar(200), PrecinctID bigint, DepartmentID varchar(20), SubHouseID bigint, DBID bigint, HouseShortName nvarchar(200), OrderID int,
-  IsDataSyncToCW int, IsSquareTypeID int, IsPushBill int, IsArea int, MainDataCode varchar(100), IsInputBill int, CW_Code varchar(50), CW_Name nvarchar(200), CW_Code2 varchar(50), CompanyCode2 varchar(50));
+  IsDataSyncToCW int, IsSquareTypeID int, IsPushBill int, IsArea int, MainDataCode varchar(100), IsInputBill int, CW_Code varchar(50),
+  CW_Name nvarchar(200), CW_Code2 varchar(50), CompanyCode2 varchar(50), IsShare int, ServiceType int, IsCompanyCode int, NCID bigint);
 CREATE TABLE CRM_RoomInfo (ID bigint IDENTITY(1,1) PRIMARY KEY, HouseID bigint, BelongFloor varchar(3), RoomDetailID bigint, HouseType varchar(2),
   OwnerType varchar(2), HelpInput varchar(50), RoomStatus char(10), ChargeArea decimal(18,4), FloorSpace decimal(18,4), HouseKind varchar(2),
   PrecinctID bigint, DoupBeginDate datetime, DoupEndDate datetime, ChargeAreaSecond decimal(18,4), RentStatus int, HouseStatus char(10),
@@ -202,17 +204,27 @@ CREATE TABLE Bill_DzBillInfo (ID bigint IDENTITY(1,1) NOT NULL, PrecinctID bigin
   SessionID varchar(1000), CustomerName nvarchar(1000), CustomerTaxCode varchar(100), CustomerAddressPhone nvarchar(1000), CustomerBankAccount nvarchar(1000),
   BillNo varchar(100), BillNum varchar(100), BillCode varchar(100), Fpqqlsh varchar(100), OrderNo varchar(100), TaxNo varchar(100), BillIdentity varchar(100),
   Remark nvarchar(1000), IsBill int, InvType int, RefOrderNo varchar(100), Xml1 ntext, Xml2 ntext, Xml3 ntext, CreateUserID bigint, CreateDate datetime);
-CREATE TABLE Bill_DzBillInfoDetail (ID bigint IDENTITY(1,1) NOT NULL, DzID bigint);
+CREATE TABLE Bill_DzBillInfoDetail (ID bigint IDENTITY(1,1) NOT NULL, DzID bigint, GoodsTaxNo varchar(50), SPMC nvarchar(500), XMDJ decimal(18,6),
+  XMSL decimal(18,6), TaxRate decimal(18,2), NotTaxAmount decimal(18,2), TaxAmount decimal(18,2), CreateUserID bigint, CreateDate datetime);
 CREATE TABLE Wygl_System_TaxSetting (ID bigint IDENTITY(1,1) NOT NULL, DepartmentID bigint, CompanyName nvarchar(200), TaxNo varchar(100), Address nvarchar(200),
   LinkPhone varchar(100), BankName nvarchar(200), BankNo varchar(100), AppIPAddress varchar(500), AppID varchar(200), AppKey varchar(200), AppDepartment varchar(200),
   Quota decimal(18,2), InvoiceTerminalCode varchar(100), DzfpType varchar(10));
-CREATE TABLE Wygl_Charge_PaymentHelp (ID bigint IDENTITY(1,1) NOT NULL, SessionID varchar(1000));
+CREATE TABLE Wygl_Charge_PaymentHelp (ID bigint IDENTITY(1,1) NOT NULL, SessionID varchar(1000), PaymentID bigint);
 CREATE TABLE Wygl_Charge_BW_BillCode (ID bigint IDENTITY(1,1) NOT NULL, UserID bigint, BillCode varchar(100));
 CREATE TABLE Bill_BillTaxDetail_BillDetail (ID bigint IDENTITY(1,1) NOT NULL, BillTaxDetailID bigint);
+-- a book of paper tax invoices (numbers BeginBillNum..EndBillNum of code BillCode); its invoices are Bill_BillTaxDetail rows
+CREATE TABLE Bill_BillTax (ID bigint IDENTITY(1,1) NOT NULL, Title nvarchar(500), BillCode varchar(100), BeginBillNum varchar(100), EndBillNum varchar(100),
+  OpUserID bigint, OpDate datetime, IsCanceled int, IsSubmitCheck int, SubmitCheckUserID bigint, SubmitCheckDate datetime);
+-- a bill exchanged for another (Charge_Bill_ChargeBillDetail): source bill, the bill that replaces it, the reversing bill of the source
+CREATE TABLE Bill_BillProcess (ID bigint IDENTITY(1,1) NOT NULL, SourBillType varchar(20), SourBillNum varchar(100), SourBillCode varchar(100),
+  DestBillType varchar(20), DestBillNum varchar(100), DestBillCode varchar(100), OpposeBillType varchar(20), OpposeBillNum varchar(100),
+  OpposeBillCode varchar(100), BillProcessState int, Fpqqlsh varchar(100), UserID bigint, OpDate datetime);
+-- a charge item's own seller (read when param 303534094/1 = 1): overrides the estate's Wygl_System_TaxSetting
+CREATE TABLE Wygl_System_ChargeItemTaxSetting (ID bigint IDENTITY(1,1) NOT NULL, ChargeItemID bigint, CompanyName nvarchar(200), TaxNo varchar(100),
+  Address nvarchar(200), LinkPhone varchar(100), BankName nvarchar(200), BankNo varchar(100), AppID varchar(200), AppKey varchar(200));
 -- shared with Charging (BillUse, BillBuy): the columns the invoice code writes
-CREATE TABLE Bill_BillBookSerailRule (ID bigint IDENTITY(1,1) NOT NULL, BillType varchar(10), DZTaxType int, SerialRule varchar(100), PageAmount int, SimpleName nvarchar(50), Quantum int, Limit int, RollType int, TaxType int,
-  DZReceiptType int);
--- The invoice lines of the payments (@PaymentIDs) and prepayments (@PreIDs) being invoiced: one line a payment, a charge detail being one period.
+CREATE TABLE Bill_BillBookSerailRule (ID bigint IDENTITY(1,1) NOT NULL, BillType varchar(10), DZTaxType int, SerialRule varchar(100), PageAmount int,
+  SimpleName nvarchar(50), Quantum int, Limit int, RollType int, TaxType int, DZReceiptType int);
 
 
 -- == Bank collection ==
@@ -247,19 +259,33 @@ CREATE TABLE System_NcReturnLog (ID bigint IDENTITY(1,1), DocNo varchar(100), Bi
 CREATE TABLE Wygl_Charge_CW_Interface_Main (ID bigint IDENTITY(1,1), VoucherBatchGuid varchar(50), VoucherNo varchar(50), VoucherDate datetime,
   SquareTypeName nvarchar(100), ReceiveID varchar(100), NcState int, VoucherType int, VoucherAmount decimal(18,2), VoucherBatchAmount decimal(18,2),
   BillCount int, Org_Code varchar(50), Org_Name nvarchar(200), Dep_Code varchar(50), Dept_Name nvarchar(200), ServiceType int, VoucherUserID bigint,
-  VoucherUserAccount varchar(100), VoucherUserName nvarchar(100), ChargeItemBusiness nvarchar(100), IsDz int, IsCharge bigint);
+  VoucherUserAccount varchar(100), VoucherUserName nvarchar(100), ChargeItemBusiness nvarchar(100), IsDz int, IsCharge bigint,
+  PrecinctID bigint, IsPush int);
 CREATE TABLE Wygl_Charge_CW_Interface_Detail (ID bigint IDENTITY(1,1), VoucherBatchGuid varchar(50), CustomerName nvarchar(200), CustomerType int,
   ChargeItemName nvarchar(200), TotalAmount decimal(18,2), TaxAmount decimal(18,2), NotTaxAmount decimal(18,2), ReceiveID varchar(100),
   ChargeItemCode varchar(50), BankAccount varchar(100), SquareTypeCode varchar(50), CustomerCode varchar(50), BillNum varchar(100), VoucherType int,
   FirstQuarter decimal(18,2), SecondQuarter decimal(18,2), ThirdQuarter decimal(18,2), FourthQuarter decimal(18,2), TaxRate decimal(18,2),
   BeforeYearAmount decimal(18,2), AfterAmount decimal(18,2), Remark nvarchar(500), PayBillNo varchar(100), PaymentDate datetime, DepositType nvarchar(50),
   BillPDFUrl nvarchar(500), BillTypeName nvarchar(100), Fpqqlsh varchar(100), BillTaxNo varchar(100), BillIdentity varchar(100), RefBillNum varchar(100),
-  RefCustomerCode varchar(50));
+  RefCustomerCode varchar(50), PrecinctID bigint, ChargeItemID bigint);
+CREATE TABLE Wygl_Charge_CW_Interface_Log (ID bigint IDENTITY(1,1), VoucherBatchGuid varchar(50), Type int, Reason nvarchar(4000), UserID bigint,
+  CreateTime datetime);
 CREATE TABLE System_Configs (DBPartitionID int);
 CREATE TABLE Wygl_Charge_VoucherBatch (ID bigint IDENTITY(1,1), UUID varchar(50), PrecinctID bigint);
 CREATE TABLE Wygl_Charge_VoucherBatch_HX (ID bigint IDENTITY(1,1), IsCheck int, CheckUserID bigint, CheckUserCode varchar(200), CheckUserName nvarchar(100),
-  CheckDate datetime, VoucherUserID bigint, VoucherUserCode varchar(200), VoucherUserName nvarchar(100), VoucherDate datetime, IsExport int, IsEasVoucher int);
-CREATE TABLE Wygl_Charge_VoucherDetail_HX (ID bigint IDENTITY(1,1), VoucherID bigint);
+  CheckDate datetime, VoucherUserID bigint, VoucherUserCode varchar(200), VoucherUserName nvarchar(100), VoucherDate datetime, IsExport int, IsEasVoucher int,
+  UUID varchar(50), PrecinctID bigint, VoucherNo varchar(50), VoucherType int, VoucherAmount decimal(18,2), PaidBeginDate datetime, PaidEndDate datetime,
+  CreateUserID bigint, CreateDate datetime);
+CREATE TABLE Wygl_Charge_VoucherDetail_HX (ID bigint IDENTITY(1,1), VoucherID bigint, DebitCode varchar(50), CreditCode varchar(50), SubjectCode varchar(50),
+  CostCode varchar(50), Balance decimal(18,2), Remark nvarchar(500), SquareTypeID varchar(50), PayBankNo varchar(100), ChargeItemID bigint, RecognizedID bigint);
+CREATE TABLE Wygl_Charge_VoucherDetail (ID bigint IDENTITY(1,1), VoucherID bigint);
+CREATE TABLE Wygl_Charge_VoucherRecognized_HX (ID bigint IDENTITY(1,1), IsCheck int, CheckUserID bigint, CheckUserCode varchar(200), CheckUserName nvarchar(100),
+  CheckDate datetime, VoucherUserID bigint, VoucherUserCode varchar(200), VoucherUserName nvarchar(100), VoucherDate datetime, IsExport int, IsEasVoucher int,
+  PrecinctID bigint, CaleMonth varchar(7), VoucherNo varchar(50), VoucherAmount decimal(18,2), CreateUserID bigint, CreateDate datetime);
+CREATE TABLE Wygl_Charge_VoucherRecognizedDetail_HX (ID bigint IDENTITY(1,1), VoucherID bigint, DetailID bigint, SubjectCode varchar(50), Balance decimal(18,2),
+  Remark nvarchar(500));
+CREATE TABLE Wygl_Charge_VoucherBudget (ID bigint IDENTITY(1,1), DepartmentID bigint, VoucherNo varchar(50), CheckDate datetime, IsExport int, Type int);
+CREATE TABLE Wygl_Charge_VoucherBudgetDetail (ID bigint IDENTITY(1,1), VoucherID bigint);
 CREATE TABLE Wygl_Charge_CustomerChargeDetail (ID bigint IDENTITY(1,1), VoucherBatchID bigint, ChargeSum decimal(18,2), TaxAmount decimal(18,2),
   NotTaxAmount decimal(18,2), CalcStartDate datetime, CalcEndDate datetime, TaxRate decimal(18,2), Remark nvarchar(500),
   HouseID bigint, CustomerID bigint, ChargeID bigint, ChargeItemID bigint, MeterID bigint, IsPaid int, IsCheck int, IsPush int, ShouldChargeDate datetime, ActualChargeSum decimal(18,2), PaidChargeSum decimal(18,2), FrozenChargeSum decimal(18,2), DelaySum decimal(18,2), DelayDiscount decimal(18,2), DelayPaidSum decimal(18,2), Discount decimal(18,2), Amount decimal(18,4), Price decimal(18,4), CheckUserID bigint, CheckDate datetime, ChargeSource varchar(50),
@@ -271,24 +297,36 @@ CREATE TABLE Wygl_Charge_ChargePayment (ID bigint IDENTITY(1,1), VoucherBatchGui
   ChargeDetailID bigint,
   SquareTypeID varchar(50), CustomerID bigint, UserID bigint, SubjectCode varchar(50), PayBankNo varchar(100), ChargePaid decimal(18,2),
   DisCount decimal(18,2), TaxRate decimal(18,2), TaxAmount decimal(18,2), NotTaxAmount decimal(18,2), RealDoDate datetime, BillNo varchar(100), IsDayClosing int,
-  IsClosing int, IsCanceled int, IsEnterAccount int, IsBillInput int, DzID bigint, IsCheck int,
-  RefPaymentID bigint, ChargeID bigint, BankBillNo varchar(100), TransNo varchar(255), OrderNo varchar(100), PayChannel int, PayBankName nvarchar(1000), PayPosNo varchar(1000),
-  DelayPaid decimal(18,2), OperatorDate datetime, Remark nvarchar(1000), CheckDate datetime, CheckUserID bigint);
+  IsClosing int, IsCanceled int, IsEnterAccount int, IsBillInput int, DzID bigint, IsCheck int, RefPaymentID bigint, ChargeID bigint,
+  BankBillNo varchar(100), TransNo varchar(255), OrderNo varchar(100), PayChannel int, PayBankName nvarchar(1000), PayPosNo varchar(1000),
+  DelayPaid decimal(18,2), OperatorDate datetime, Remark nvarchar(1000), CheckDate datetime, CheckUserID bigint, BillType varchar(10),
+  BillCode varchar(100), DelaySum decimal(18,2));
 CREATE TABLE Wygl_Charge_PrePaymentDetail (ID bigint IDENTITY(1,1), VoucherBatchGuid varchar(50), HouseID bigint, ChargeItemID bigint, SquareTypeID varchar(50),
   CustomerID bigint, UserID bigint, SubjectCode varchar(50), PayBankNo varchar(100), OccurBalance decimal(18,2), TaxRate decimal(18,2),
   TaxAmount decimal(18,2), NotTaxAmount decimal(18,2), OperatorDate datetime, BillNo varchar(100), IsDayClosing int, VoucherBatchID bigint,
   IsClosing int, IsCanceled int, BeforeBalance decimal(18,2), AfterBalance decimal(18,2), IsEnterAccount int, PrecinctID bigint, ChargePaymentID bigint,
-  CalcStartDate datetime, CalcEndDate datetime, BillCode varchar(100), BillNum varchar(100), BillType varchar(10), CW_Code varchar(50), CW_CompanyCode varchar(50),
-  DailyClosingDay varchar(10), DepositDetailID bigint, IsDevelopers int, PayBankName nvarchar(1000), Remark nvarchar(1000), TransID bigint, RefDetailID bigint, IsCheck int, CheckDate datetime, CheckUserID bigint);
+  CalcStartDate datetime, CalcEndDate datetime, BillCode varchar(100), BillNum varchar(100), BillType varchar(10), CW_Code varchar(50),
+  CW_CompanyCode varchar(50), DailyClosingDay varchar(10), DepositDetailID bigint, IsDevelopers int, PayBankName nvarchar(1000),
+  Remark nvarchar(1000), TransID bigint, RefDetailID bigint, IsCheck int, CheckDate datetime, CheckUserID bigint, DzID bigint,
+  RefPrePaymentID bigint);
 CREATE TABLE Wygl_Charge_ChargeDepositDetail (ID bigint IDENTITY(1,1), VoucherBatchGuid varchar(50), HouseID bigint, ChargeID varchar(50), SquareTypeID varchar(50),
   CustomerID bigint, UserID bigint, SubjectCode varchar(50), PayBankNo varchar(100), OccurBalance decimal(18,2), OperatorDate datetime, BillNum varchar(100),
   IsDayClosing int, VoucherBatchID bigint,
   IsClosing int, IsCanceled int,
   MainID bigint, BeforeBalance decimal(18,2), AfterBalance decimal(18,2), BillType varchar(10), BillCode varchar(100), Remark nvarchar(1000),
-  Remark2 nvarchar(1000), IsCheck int, CheckDate datetime, LinkID bigint, IsBeginDeposit int, ChargeType int, DepartmentID varchar(20), IsEnterAccount int, RefDetailID bigint, CW_Code varchar(50), CW_CompanyCode varchar(50), CW_CompanyName nvarchar(200), CW_Name nvarchar(200), DailyClosingDay varchar(10),
-  euDepartmentID varchar(50), euTitle nvarchar(200), IsCharge int, PayBankName nvarchar(1000), PurveyCompanyID bigint, CheckUserID bigint, PrecinctID bigint);
+  Remark2 nvarchar(1000), IsCheck int, CheckDate datetime, LinkID bigint, IsBeginDeposit int, ChargeType int, DepartmentID varchar(20),
+  IsEnterAccount int, RefDetailID bigint, CW_Code varchar(50), CW_CompanyCode varchar(50), CW_CompanyName nvarchar(200), CW_Name nvarchar(200),
+  DailyClosingDay varchar(10), euDepartmentID varchar(50), euTitle nvarchar(200), IsCharge int, PayBankName nvarchar(1000), PurveyCompanyID bigint,
+  CheckUserID bigint, PrecinctID bigint);
 CREATE TABLE Wygl_Charge_SysSubject (SubjectCode varchar(50), SubjectName nvarchar(200));
-CREATE TABLE Wygl_Charge_UfinterfaceForPrecinct (PrecinctID bigint, AttributeKey varchar(50), AttributeValue nvarchar(200));
+CREATE TABLE Wygl_Charge_UfinterfaceForPrecinct (PrecinctID bigint, DepartmentID varchar(20), AttributeKey varchar(50), AttributeValue nvarchar(200));
+CREATE TABLE Wygl_Charge_K3Interface (AttributeScope varchar(50), AttributeKey varchar(50), AttributeValue nvarchar(200));
+-- the NC interface settings of a project (also read by bank collection: HouseID, OrgBankNumber, OrgNumber, IsLogin)
+CREATE TABLE Wygl_Charge_NCInterface (ID bigint IDENTITY(1,1), HouseID bigint, OrgBankNumber varchar(50), OrgNumber varchar(50), IsLogin int,
+  DepositSubMerName nvarchar(200), DepositSubMerId varchar(100), DepositOrderOrg varchar(100), PrepaymentSubMerName nvarchar(200),
+  PrepaymentSubMerId varchar(100), PrepaymentOrderOrg varchar(100), IsPayByPos int);
+CREATE TABLE Wygl_Charge_NcDisCount (ID bigint IDENTITY(1,1), HouseID bigint, DisCountType int);
+CREATE TABLE Wygl_Charge_BillChargeInput_Log (ID bigint IDENTITY(1,1), Type int, RunTime datetime);
 
 -- == Charging ==
 
@@ -347,7 +385,8 @@ CREATE TABLE Wygl_Equip_Maintenance (ID bigint IDENTITY(1,1), PlanID bigint, Che
   MaintainUserID bigint, MaintainBeginDate datetime, MaintainEndDate datetime, ManHour varchar(20), MonitorContent nvarchar(1000), MonitorUserID bigint,
   MonitorDate datetime, Attachment nvarchar(500), BatchNo varchar(50), FileID bigint, ReMark nvarchar(1000), IsReCheckPass int, FileID2 bigint, ReCheckStatus int);
 CREATE TABLE Sales_Bill_BillUsed (ID bigint IDENTITY(1,1), BillDetailID bigint, BillCode varchar(100));
-CREATE TABLE Bill_BillTaxDetail (ID bigint IDENTITY(1,1), BillUsedID bigint, BillCode varchar(100));
+CREATE TABLE Bill_BillTaxDetail (ID bigint IDENTITY(1,1), BillUsedID bigint, BillCode varchar(100),
+  BillTaxID bigint, BillNum varchar(100), BillClass varchar(100), DealUserID bigint, UsedDate datetime, IsCanceled int);
 CREATE TABLE Wygl_BPM_ShouldChargeDiscountInfoDetail (TaskID INT, ChargeDetailID bigint);
 CREATE TABLE Wygl_BPM_ShouldChargeModify (TaskID INT, Number nvarchar(50), IsCanceled int, IsSubmitCheck int);
 CREATE TABLE Wygl_BPM_ShouldChargeModifyInfoDetail (TaskID INT, ChargeDetailID bigint);
