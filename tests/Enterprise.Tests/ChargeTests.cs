@@ -489,14 +489,19 @@ namespace Enterprise.Tests
             Assert.Equal(2, Rows("select ID from Wygl_Charge_ChargePayment where TransNo='CT-T3'").Rows.Count);
         }
 
-        // CH-3: too little paid is refused with the procedure's code, and nothing is written.
+        // CH-3, CH-15: too little paid is refused with the procedure's code and nothing is written; the failure alert goes to the "xsc"
+        // account's mobile inbox.
         [Fact]
         public void MobilePaymentShortOfTheChargeIsRefused()
         {
             var s = Seed("CT-3B");
             long a = Charge(s, 50m, "2026-05-01");
             string bank;
+            if (Rows("select UserID from System_Users where Account='xsc'").Rows.Count == 0)
+                Exec("insert into System_Users (UserID,Account,UserName) values (99031,'xsc','销账预警')");
+            long xsc = PublicFuction.CNullToInt64(Rows("select UserID from System_Users where Account='xsc'").Rows[0][0]);
             Assert.Equal("2003", Pay(new ChargeDao(), "", "", a.ToString(), 40m, "CT-T3B", out bank));
+            Assert.Single(Rows("select ID from System_MobileMsg where UserID=" + xsc + " and Title='移动支付销账失败预警' and Content like '%CT-T3B%错误码=-2003%'").Rows);
             Assert.Empty(Rows("select ID from Wygl_Charge_ChargePayment where ChargeDetailID=" + a).Rows);
             Assert.Equal("0", Detail(a)["IsPaid"].ToString());
         }
