@@ -1175,6 +1175,43 @@ namespace Enterprise.Tests
             Assert.Equal(moveIn.ToString(), Rows("select TenementSalesID from Wygl_Charge_CustomerChargeDetail_Backup where OldCustomerChargeDetailID=" + detail).Rows[0][0].ToString());
         }
 
+        // CH-12: an e-invoice for a paid order is issued for its payments under the order's number (provider of setting 3035200605/8, here
+        // 13, the estate's seller): the payment carries the invoice number; asking again is refused. CH-13: invalidating it red-flushes
+        // the payment.
+        [Fact]
+        public void PaidOrderIsInvoiced()
+        {
+            var s = Seed("CT-12");
+            Exec("update CRM_HouseInfo set DepartmentID=@D where ID=@H", "@D", "D" + s.House, "@H", s.House);
+            Exec("insert into System_Department (DepartmentID,DepartmentName,ID) values (@T,'CT-12公司',@D)", "@T", "T" + s.House, "@D", "D" + s.House);
+            Exec("insert into Wygl_System_TaxSetting (DepartmentID,CompanyName,TaxNo,AppID,AppKey) values (@T,'CT-12公司','91440300MA5SELLER1','app-0001app-0001','abcdefghijklmnop')", "@T", "T" + s.House);
+            Exec("update Wygl_Charge_ChargeItem set GoodsTaxNo='3040502020200000000',GoodsTaxName='物业管理服务',PriceUnit='月' where ID=" + s.Item);
+            Param("3035200605", "8", "13");
+            long a = Charge(s, 106m, "2026-05-01");
+            var dao = new ChargeDao();
+            string order = "CT-O12-" + a;
+            dao.AddOrder("acc", order, "", "0-" + a + "-0", "物业费", "CT-12", 106m, 1, 0);
+            string bank;
+            Pay(dao, order, "", "", 106m, "CT-T12", out bank);
+            int code;
+            dao.AppPrintBillNo(order, "", "", "CT-12客户", "", "", "", "开票人", "复核人", "", "", out code);
+            string number = Rows("select BillNo from Wygl_Charge_ChargePayment where OrderNo='" + order + "'").Rows[0][0].ToString();
+            TaxPlatform.IssuedInvoice inv = TaxPlatform.Platform.FindBySerial(order);
+            Assert.Equal(inv.InvoiceNo, number);
+            Assert.Equal("CT-12客户", inv.BuyerName);
+            Assert.Equal("该订单已开票，请勿重复开票", Assert.ThrowsAny<Exception>(() => dao.AppPrintBillNo(order, "", "", "CT-12客户", "", "", "", "", "", "", "", out code)).Message);
+
+            // CH-13: invalidating the invoice (provider 8) reverses it at the platform and red-flushes its payment (a 300125 row, the
+            // payment cancelled).
+            string type = Rows("select BillType from Bill_BillUsed where BillNum='" + inv.InvoiceNo + "' and BillCode='" + inv.InvoiceCode + "'").Rows[0][0].ToString();
+            Param("3035200605", "8", "8");
+            Assert.Equal("", dao.PaymentCorrectDZ(inv.InvoiceNo, inv.InvoiceCode, type, 0));
+            long payment = PublicFuction.CNullToInt64(Rows("select ID from Wygl_Charge_ChargePayment where OrderNo='" + order + "' and SubjectCode='300100'").Rows[0][0]);
+            Assert.Equal("1", Rows("select IsCanceled from Wygl_Charge_ChargePayment where ID=" + payment).Rows[0][0].ToString());
+            Assert.Equal(-106m, PublicFuction.CNullToDec(Rows("select ChargePaid from Wygl_Charge_ChargePayment where RefPaymentID=" + payment).Rows[0][0]));
+            Assert.True(TaxPlatform.Platform.FindBySerial(order).Reversed);
+        }
+
         // CH-6: the check-file job resumes from the stored last check date.
         [Fact]
         public void LastCheckFileDateIsTheStoredOne()
