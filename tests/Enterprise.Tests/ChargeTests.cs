@@ -633,7 +633,8 @@ namespace Enterprise.Tests
             Assert.Equal(2, Rows("select ID from Wygl_Charge_PrePaymentDetail where HouseID=" + s.House + " and SubjectCode='301001'").Rows.Count);
         }
 
-        // CH-10: a house's charge standards with item and price; the rules of an item are its standards.
+        // CH-10: a house's charge standards with item and price, on the web and from every database of the mobile bundles; the rules of an
+        // item are its standards.
         [Fact]
         public void HouseChargeItemsAndRulesAreListed()
         {
@@ -646,6 +647,17 @@ namespace Enterprise.Tests
             Assert.Equal("CT-10物业费", row["ChargeItemName"]);
             Assert.Equal(2.5m, PublicFuction.CNullToDec(row["Price"]));
             Assert.Equal(s.Standard, PublicFuction.CNullToInt64(((DataRow)Assert.Single(dao.GetRuleByHouse(0, 1, s.Item, "", 0).Rows))["ChargeID"]));
+
+            // The mobile query runs on every database of param type 90100585 (here this one, as bundle 2) and marks each row with it.
+            Exec("delete from System_ParamValue where ParamTypeID='90100585'");
+            Exec("insert into System_ParamValue (ParamTypeID,ParamValueID,ParamValue,OrderID) values ('90100585','2',@V,1)", "@V", PublicFuction.Encrypt(PublicFuction.Encrypt(SysConfig.ConnectionString)));
+            try
+            {
+                DataRow mobile = (DataRow)Assert.Single(dao.QueryChargeItem(s.House, "", 0, 1, "0", "", "", 1, out code).Rows);
+                Assert.Equal(s.Standard, PublicFuction.CNullToInt64(mobile["ChargeID"]));
+                Assert.Equal(2L, PublicFuction.CNullToInt64(mobile["SubDBConfigID"]));
+            }
+            finally { Exec("delete from System_ParamValue where ParamTypeID='90100585'"); }
         }
 
         // CH-11: a temporary charge is written and paid at once, and found by the search; for an order it is written open and returned.
