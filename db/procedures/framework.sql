@@ -1,21 +1,11 @@
 -- Functions and procedures of the framework area (see shared/PLAN.md, "The database's own objects").
 
--- The pieces of a list, one row a piece (column F1), trimmed.
+-- The pieces of a list, one row a piece (column F1), trimmed: the list as a JSON array, so that a call may take a column of the
+-- query around it.
 CREATE FUNCTION dbo.f_splitstr (@SourceSql varchar(max), @StrSeprate varchar(10))
-RETURNS @temp TABLE (F1 varchar(1000))
+RETURNS TABLE
 AS
-BEGIN
-  DECLARE @i int
-  SET @i = CHARINDEX(@StrSeprate, @SourceSql)
-  WHILE @i >= 1
-  BEGIN
-    INSERT @temp VALUES (LTRIM(RTRIM(LEFT(@SourceSql, @i - 1))))
-    SET @SourceSql = SUBSTRING(@SourceSql, @i + LEN(@StrSeprate), 8000)
-    SET @i = CHARINDEX(@StrSeprate, @SourceSql)
-  END
-  IF @SourceSql IS NOT NULL INSERT @temp VALUES (LTRIM(RTRIM(@SourceSql)))
-  RETURN
-END
+RETURN (SELECT LTRIM(RTRIM(value)) AS F1 FROM OPENJSON('["' + REPLACE(STRING_ESCAPE(@SourceSql, 'json'), @StrSeprate, '","') + '"]'))
 GO
 
 -- The @index-th piece (from 1) of a list split at @split; past the last piece, the last one.

@@ -8,6 +8,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using Microsoft.SqlServer.TransactSql.ScriptDom;
 
 namespace Stubs.SqlServer
@@ -22,7 +23,7 @@ namespace Stubs.SqlServer
             { "SPACE", "tsql_space" }, { "ISNUMERIC", "tsql_isnumeric" }, { "ROUND", "tsql_round" }, { "FLOOR", "tsql_floor" },
             { "CEILING", "tsql_ceiling" }, { "POWER", "tsql_power" }, { "NEWID", "tsql_newid" }, { "GETDATE", "tsql_getdate" },
             { "SYSDATETIME", "tsql_getdate" }, { "CONCAT", "tsql_concat" }, { "ASCII", "unicode" }, { "UNICODE", "unicode" }, { "NCHAR", "char" },
-            { "OBJECT_ID", "tsql_object_id" },
+            { "OBJECT_ID", "tsql_object_id" }, { "STRING_ESCAPE", "tsql_string_escape" },
         };
 
         readonly TSqlEngine engine;
@@ -80,7 +81,7 @@ namespace Stubs.SqlServer
                 || f is SelectScalarExpression || f is QueryParenthesisExpression || f is ScalarSubquery || f is StringLiteral
                 || f is BinaryExpression && (((BinaryExpression)f).BinaryExpressionType == BinaryExpressionType.Add || ((BinaryExpression)f).BinaryExpressionType == BinaryExpressionType.Subtract)
                 || f is BooleanComparisonExpression || f is InsertSpecification || f is UpdateSpecification || f is DeleteSpecification
-                || f is QueryDerivedTable || f is BinaryLiteral;
+                || f is QueryDerivedTable || f is BinaryLiteral || f is OpenJsonTableReference || f is BinaryQueryExpression;
         }
 
         void Write(TSqlFragment f, StringBuilder sb)
@@ -137,9 +138,14 @@ namespace Stubs.SqlServer
             return s;
         }
 
+        /// <summary>An inline table function's parameters, as the text of the arguments of its call.</summary>
+        public Dictionary<string, string> Substitutes;
+
         string Variable(string name)
         {
             string key = name.ToLowerInvariant();
+            string substitute;
+            if (Substitutes != null && Substitutes.TryGetValue(key, out substitute)) return substitute;
             if (!frame.Has(key)) throw new SqlError(137, "Must declare the scalar variable \"" + name + "\".", true);
             Variables.Add(key);
             return key;
@@ -154,6 +160,22 @@ namespace Stubs.SqlServer
             var tableVariable = f as VariableTableReference;
             if (tableVariable != null) return Quote(frame.TableName(tableVariable.Variable.Name)) + Alias(tableVariable.Alias);
             var function = f as SchemaObjectFunctionTableReference;
+            FunctionStatementBody inline = function == null ? null : engine.Function(function.SchemaObject.BaseIdentifier.Value);
+            if (inline != null && inline.ReturnType is SelectFunctionReturnType)
+            {
+                // An inline table function is its SELECT, with the arguments in place of its parameters (they may name the outer query's columns).
+                var body = new SqliteText(engine, frame) { Substitutes = new Dictionary<string, string>() };
+                for (int k = 0; k < inline.Parameters.Count; k++)
+                    body.Substitutes[inline.Parameters[k].VariableName.Value.ToLowerInvariant()] = k < function.Parameters.Count ? "(" + Write(function.Parameters[k]) + ")" : "NULL";
+                SelectStatement select = ((SelectFunctionReturnType)inline.ReturnType).SelectStatement;
+                string text = "(" + body.With(select.WithCtesAndXmlNamespaces) + body.Write(select.QueryExpression) + ")";
+                Scratch.AddRange(body.Scratch);
+                return text + Alias(function.Alias ?? function.SchemaObject.BaseIdentifier);
+            }
+            var json = f as OpenJsonTableReference;
+            if (json != null) return "json_each(" + Write(json.Variable) + ")" + Alias(json.Alias);
+            var union = f as BinaryQueryExpression;
+            if (union != null) return Compound(union);
             if (function != null)
             {
                 string scratch = engine.TableFunction(function.SchemaObject.BaseIdentifier.Value, function.Parameters.Select(p => engine.Evaluate(p, frame)).ToList());
@@ -215,13 +237,33 @@ namespace Stubs.SqlServer
             throw new InvalidOperationException(f.GetType().Name);
         }
 
+        // SQLite takes no TOP (LIMIT) or ORDER BY in a member of a UNION, and orders a UNION by its result's names.
+        string Compound(BinaryQueryExpression q)
+        {
+            string op = q.BinaryQueryExpressionType == BinaryQueryExpressionType.Union ? "UNION" : q.BinaryQueryExpressionType == BinaryQueryExpressionType.Except ? "EXCEPT" : "INTERSECT";
+            Func<QueryExpression, string> member = m => m is QuerySpecification && (((QuerySpecification)m).TopRowFilter != null || m.OrderByClause != null) ? "SELECT * FROM (" + Write(m) + ")" : Write(m);
+            string text = member(q.FirstQueryExpression) + " " + op + (q.All ? " ALL " : " ") + member(q.SecondQueryExpression);
+            if (q.OrderByClause != null)
+                text += " ORDER BY " + string.Join(", ", q.OrderByClause.OrderByElements.Select(o => (o.Expression is ColumnReferenceExpression && ((ColumnReferenceExpression)o.Expression).MultiPartIdentifier != null
+                    ? Quote(((ColumnReferenceExpression)o.Expression).MultiPartIdentifier.Identifiers.Last().Value) : Write(o.Expression)) + (o.SortOrder == SortOrder.Descending ? " DESC" : "")));
+            return text;
+        }
+
+        /// <summary>A statement's WITH clause (common table expressions), or "".</summary>
+        public string With(WithCtesAndXmlNamespaces with)
+        {
+            if (with == null || with.CommonTableExpressions.Count == 0) return "";
+            return "WITH " + string.Join(", ", with.CommonTableExpressions.Select(c => Quote(c.ExpressionName.Value)
+                + (c.Columns.Count == 0 ? "" : "(" + string.Join(", ", c.Columns.Select(i => Quote(i.Value))) + ")") + " AS (" + Write(c.QueryExpression) + ")")) + " ";
+        }
+
         static string Alias(Identifier alias) { return alias == null ? "" : " AS " + Quote(alias.Value); }
 
         string Column(ColumnReferenceExpression c)
         {
-            if (c.ColumnType == ColumnType.Wildcard)
+            if (c.ColumnType == Microsoft.SqlServer.TransactSql.ScriptDom.ColumnType.Wildcard)
                 return c.MultiPartIdentifier == null ? "*" : string.Join(".", c.MultiPartIdentifier.Identifiers.Select(i => Quote(i.Value))) + ".*";
-            if (c.MultiPartIdentifier == null) return c.ColumnType == ColumnType.IdentityCol ? "rowid" : "NULL";
+            if (c.MultiPartIdentifier == null) return c.ColumnType == Microsoft.SqlServer.TransactSql.ScriptDom.ColumnType.IdentityCol ? "rowid" : "NULL";
             IList<Identifier> parts = c.MultiPartIdentifier.Identifiers;
             var names = parts.Skip(Math.Max(0, parts.Count - 2)).Select(i => Quote(i.Value));
             return string.Join(".", names);
@@ -450,22 +492,88 @@ namespace Stubs.SqlServer
             return r is NamedTableReference ? ((NamedTableReference)r).SchemaObject.BaseIdentifier.Value : frame.TableName(((VariableTableReference)r).Variable.Name);
         }
 
-        /// <summary>The SQL type name of a result column that a select element fixes (CONVERT/CAST, text), or null to go by its values.</summary>
-        public static string ResultType(SelectElement e)
+        /// <summary>The SQL type of a select element's column where the expression fixes it (a column's declared type, CONVERT/CAST, text,
+        /// decimal arithmetic, ...), or null to go by its values.</summary>
+        public string ResultType(SelectScalarExpression e, QuerySpecification q)
         {
-            var s = e as SelectScalarExpression;
-            if (s == null) return null;
-            ScalarExpression x = s.Expression;
+            return Type(e.Expression, q);
+        }
+
+        string Type(ScalarExpression x, QuerySpecification q)
+        {
             while (x is ParenthesisExpression) x = ((ParenthesisExpression)x).Expression;
+            if (x is UnaryExpression) return Type(((UnaryExpression)x).Expression, q);
+            if (x is ColumnReferenceExpression) return ColumnType((ColumnReferenceExpression)x, q);
             if (x is ConvertCall) return TypeName(((ConvertCall)x).DataType);
             if (x is CastCall) return TypeName(((CastCall)x).DataType);
-            if (x is StringLiteral) return "nvarchar";
-            if (x is BinaryExpression && ((BinaryExpression)x).BinaryExpressionType == BinaryExpressionType.Add
-                && (ResultType(new SelectScalarExpression { Expression = ((BinaryExpression)x).FirstExpression }) ?? "").Contains("char")) return "nvarchar";
-            var f = x as FunctionCall;
-            if (f != null && (f.FunctionName.Value.Equals("SUBSTRING", StringComparison.OrdinalIgnoreCase) || f.FunctionName.Value.Equals("REPLACE", StringComparison.OrdinalIgnoreCase)
-                || f.FunctionName.Value.Equals("STUFF", StringComparison.OrdinalIgnoreCase))) return "nvarchar";
-            if (x is LeftFunctionCall || x is RightFunctionCall) return "nvarchar";
+            if (x is StringLiteral || x is LeftFunctionCall || x is RightFunctionCall) return "nvarchar";
+            if (x is NumericLiteral) return "decimal(38," + (((NumericLiteral)x).Value.Split('.').Skip(1).FirstOrDefault() ?? "").Length + ")";
+            if (x is IIfCall) return Type(((IIfCall)x).ThenExpression, q);
+            if (x is CoalesceExpression) return ((CoalesceExpression)x).Expressions.Select(a => Type(a, q)).FirstOrDefault(t => t != null);
+            if (x is NullIfExpression) return Type(((NullIfExpression)x).FirstExpression, q);
+            var searched = x as SearchedCaseExpression;
+            if (searched != null) return searched.WhenClauses.Select(w => w.ThenExpression).Concat(new[] { searched.ElseExpression }).Where(w => w != null).Select(w => Type(w, q)).FirstOrDefault(t => t != null);
+            var simple = x as SimpleCaseExpression;
+            if (simple != null) return simple.WhenClauses.Select(w => w.ThenExpression).Concat(new[] { simple.ElseExpression }).Where(w => w != null).Select(w => Type(w, q)).FirstOrDefault(t => t != null);
+            var subquery = x as ScalarSubquery;
+            if (subquery != null)
+            {
+                var spec = subquery.QueryExpression as QuerySpecification;
+                var first = spec == null ? null : spec.SelectElements[0] as SelectScalarExpression;
+                return first == null || spec.ForClause != null ? (spec != null && spec.ForClause != null ? "nvarchar" : null) : Type(first.Expression, spec);
+            }
+            var binary = x as BinaryExpression;
+            if (binary != null)
+            {
+                string a = Type(binary.FirstExpression, q), b = Type(binary.SecondExpression, q);
+                if (binary.BinaryExpressionType == BinaryExpressionType.Add && (IsText(a) || IsText(b))) return "nvarchar";
+                if (IsDate(a) && (binary.BinaryExpressionType == BinaryExpressionType.Add || binary.BinaryExpressionType == BinaryExpressionType.Subtract) && !IsDate(b)) return "datetime";
+                if (Scale(a) >= 0 || Scale(b) >= 0) return "decimal(38," + Math.Max(Scale(a), Scale(b)) + ")";
+                if (a == "float" || b == "float" || a == "real" || b == "real") return "float";
+                return null;
+            }
+            var call = x as FunctionCall;
+            if (call == null) return null;
+            switch (call.FunctionName.Value.ToUpperInvariant())
+            {
+                case "ISNULL": case "SUM": case "MAX": case "MIN": case "ABS": case "ROUND": case "AVG": case "FLOOR": case "CEILING":
+                    return call.Parameters.Count > 0 ? Type(call.Parameters[0], q) : null;
+                case "SUBSTRING": case "REPLACE": case "STUFF": case "LTRIM": case "RTRIM": case "UPPER": case "LOWER": case "REVERSE": case "REPLICATE": case "CONCAT": case "STR":
+                    return "nvarchar";
+                case "GETDATE": case "DATEADD": return "datetime";
+                default: return null;
+            }
+        }
+
+        static bool IsText(string type) { return type != null && Regex.IsMatch(type, "char|text"); }
+        static bool IsDate(string type) { return type != null && type.StartsWith("date") || type == "smalldatetime"; }
+
+        // The scale of a decimal type (money: 4); -1 for any other type.
+        static int Scale(string type)
+        {
+            if (type == null) return -1;
+            if (type.Contains("money")) return 4;
+            Match m = Regex.Match(type, @"^(?:decimal|numeric)(?:\(\d+,(\d+)\))?");
+            return !m.Success ? -1 : m.Groups[1].Success ? int.Parse(m.Groups[1].Value) : 0;
+        }
+
+        // A column's declared type, found in the tables of the query's FROM clause (by alias or table name when the column names one).
+        string ColumnType(ColumnReferenceExpression c, QuerySpecification q)
+        {
+            if (q == null || q.FromClause == null || c.MultiPartIdentifier == null) return null;
+            IList<Identifier> parts = c.MultiPartIdentifier.Identifiers;
+            string column = parts.Last().Value, owner = parts.Count > 1 ? parts[parts.Count - 2].Value : null;
+            foreach (TableReference r in Flatten(q.FromClause.TableReferences))
+            {
+                string table = r is NamedTableReference ? ((NamedTableReference)r).SchemaObject.BaseIdentifier.Value
+                    : r is VariableTableReference ? frame.TableName(((VariableTableReference)r).Variable.Name) : null;
+                if (table == null) continue;
+                var alias = ((TableReferenceWithAlias)r).Alias;
+                if (owner != null && !string.Equals(owner, alias != null ? alias.Value : table, StringComparison.OrdinalIgnoreCase)
+                    && !string.Equals(owner, table, StringComparison.OrdinalIgnoreCase)) continue;
+                string type = engine.ColumnType(table, column);
+                if (type != null) return type.ToLowerInvariant();
+            }
             return null;
         }
     }

@@ -555,11 +555,23 @@ namespace Stubs.SqlServer
 
         // ---- statements that SQLite runs ----
 
-        string With(WithCtesAndXmlNamespaces with, SqliteText text)
+        static string With(WithCtesAndXmlNamespaces with, SqliteText text) { return text.With(with); }
+
+        public FunctionStatementBody Function(string name)
         {
-            if (with == null || with.CommonTableExpressions.Count == 0) return "";
-            return "WITH " + string.Join(", ", with.CommonTableExpressions.Select(c => SqliteText.Quote(c.ExpressionName.Value)
-                + (c.Columns.Count == 0 ? "" : "(" + string.Join(", ", c.Columns.Select(i => SqliteText.Quote(i.Value))) + ")") + " AS (" + text.Write(c.QueryExpression) + ")")) + " ";
+            FunctionStatementBody function;
+            return server.Functions.TryGetValue(name, out function) ? function : null;
+        }
+
+        /// <summary>The declared type of a table's column, or null.</summary>
+        public string ColumnType(string table, string column)
+        {
+            using (var cmd = new SqliteCommand("SELECT type FROM pragma_table_info(@t) WHERE name = @c COLLATE NOCASE", db))
+            {
+                cmd.Parameters.Add(new SqliteParameter("@t", table));
+                cmd.Parameters.Add(new SqliteParameter("@c", column));
+                return cmd.ExecuteScalar() as string;
+            }
         }
 
         void Select(SelectStatement s, Frame frame)
@@ -610,7 +622,7 @@ namespace Stubs.SqlServer
                         var element = first != null && first.SelectElements.Count == names.Length ? first.SelectElements[i] as SelectScalarExpression : null;
                         // An expression without a name has none, as SQL Server gives it.
                         names[i] = element != null && element.ColumnName == null && !(element.Expression is ColumnReferenceExpression) ? "" : r.GetName(i);
-                        declared[i] = element != null ? SqliteText.ResultType(element) : null;
+                        declared[i] = element != null ? text.ResultType(element, first) : null;
                         if (declared[i] == null) declared[i] = r.GetDataTypeName(i);
                     }
                     var rows = new List<object[]>();
@@ -772,9 +784,13 @@ namespace Stubs.SqlServer
                 Exec("CREATE " + (temp ? "TEMP " : "") + "TRIGGER " + SqliteText.Quote(table + "~" + when) + " AFTER " + when + " ON " + quoted + " FOR EACH ROW BEGIN UPDATE "
                     + quoted + " SET " + string.Join(", ", dates) + " WHERE rowid = NEW.rowid; END");
             if (identityColumn == null) return;
-            string id = SqliteText.Quote(identityColumn);
-            Exec("CREATE " + (temp ? "TEMP " : "") + "TRIGGER " + SqliteText.Quote(table + "~identity") + " AFTER INSERT ON " + quoted + " FOR EACH ROW WHEN NEW." + id + " IS NULL BEGIN UPDATE "
-                + quoted + " SET " + id + " = (SELECT ifnull(max(" + id + "), " + (seed - increment) + ") + " + increment + " FROM " + quoted + ") WHERE rowid = NEW.rowid; END");
+            // The last value given is kept (in [~identity] of the table's database), so a value is never given twice.
+            string id = SqliteText.Quote(identityColumn), counter = temp ? "[~tempidentity]" : "[~identity]", key = Literal(table);
+            Exec("CREATE " + (temp ? "TEMP " : "") + "TABLE IF NOT EXISTS " + counter + " (name TEXT PRIMARY KEY, value INTEGER)");
+            Exec("INSERT OR REPLACE INTO " + counter + " VALUES (" + key + ", " + (seed - increment) + ")");
+            Exec("CREATE " + (temp ? "TEMP " : "") + "TRIGGER " + SqliteText.Quote(table + "~identity") + " AFTER INSERT ON " + quoted + " FOR EACH ROW BEGIN UPDATE " + counter
+                + " SET value = CASE WHEN NEW." + id + " IS NULL THEN value + " + increment + " ELSE max(value, NEW." + id + ") END WHERE name = " + key + "; UPDATE " + quoted + " SET " + id + " = (SELECT value FROM "
+                + counter + " WHERE name = " + key + ") WHERE rowid = NEW.rowid AND NEW." + id + " IS NULL; END");
             var entry = new KeyValuePair<string, long>(identityColumn, seed);
             if (temp) tempIdentities[table] = entry;
             else server.Identities[table] = entry;

@@ -233,6 +233,17 @@ namespace Stubs.SqlServer
         protected internal override object Run(object[] args) { return Out(DateTime.Now); }
     }
 
+    /// <summary>STRING_ESCAPE(text, 'json'): the text as it stands inside a JSON string.</summary>
+    [SqliteFunction(Name = "tsql_string_escape", Arguments = 2, FuncType = FunctionType.Scalar)]
+    class StringEscapeFunction : TSqlFunction
+    {
+        protected internal override object Run(object[] args)
+        {
+            if (args[0] is DBNull) return DBNull.Value;
+            return Regex.Replace(S(args[0]).Replace("\\", "\\\\").Replace("\"", "\\\""), "[\\x00-\\x1f]", m => "\\u" + ((int)m.Value[0]).ToString("x4"));
+        }
+    }
+
     [SqliteFunction(Name = "tsql_concat", Arguments = -1, FuncType = FunctionType.Scalar)]
     class ConcatFunction : TSqlFunction
     {
