@@ -70,7 +70,7 @@ GO
 
 -- A payment settles receivables: those listed (@ChargeDetailIDList), else those of the contracts (@ContractNo, comma-separated).
 -- Each gets one payment row for what it owes (the discount goes on the first); @IsEnterAccount 0 (pre-booked) freezes the amount
--- instead of paying it. Returns 1000 with the payment IDs, 2001 with them when the trade number was settled already, and a negative
+-- instead of paying it. @PreAmount, paid on top, goes into the general prepayment (item 0) of the first receivable's house and customer. Returns 1000 with the payment IDs, 2001 with them when the trade number was settled already, and a negative
 -- code with a row giving the reason: -2002 no receivable, -2003 too little paid, -2006 nothing owed.
 CREATE PROCEDURE Charge_API_AlipayCharge @OutTradeNo varchar(100) = '', @PrecinctId bigint = 0, @ContractNo varchar(8000) = '',
   @dContractNo varchar(8000) = '', @PayAmount varchar(20) = '0', @BillNo varchar(255) = '', @PayDate varchar(20) = '', @BankBillNo varchar(16) = '',
@@ -84,6 +84,8 @@ DECLARE @Owed decimal(18,2)
 DECLARE @Paid decimal(18,2)
 DECLARE @First bigint
 DECLARE @Date datetime
+DECLARE @House bigint
+DECLARE @Customer bigint
 SET @ChargeDiscount = ISNULL(@ChargeDiscount, 0)
 SET @IsEnterAccount = ISNULL(@IsEnterAccount, 1)
 SET @Date = CASE WHEN ISNULL(@PayDate, '') = '' THEN GETDATE() ELSE CONVERT(datetime, @PayDate) END
@@ -151,6 +153,20 @@ SET Discount = ISNULL(Discount, 0) + CASE WHEN ID = @First THEN @ChargeDiscount 
   PaidDate = CASE WHEN @IsEnterAccount = 1 THEN @Date ELSE PaidDate END
 WHERE ID IN (SELECT ChargeDetailID FROM Wygl_Charge_ChargePayment WHERE BankBillNo = @BankBillNo)
 IF @@ERROR <> 0 GOTO ERROR_HANDLER
+IF ISNULL(@PreAmount, 0) > 0
+BEGIN
+  SELECT @House = HouseID, @Customer = CustomerID FROM Wygl_Charge_CustomerChargeDetail WHERE ID = @First
+  IF NOT EXISTS (SELECT 1 FROM Wygl_Charge_PrePayment WHERE CustomerID = @Customer AND HouseID = @House AND ChargeItemID = 0)
+    INSERT INTO Wygl_Charge_PrePayment (CustomerID, HouseID, ChargeItemID, Balance, AddSum, SubtractSum, FrozenHangSum, IsPublic, IsDevelopers)
+    VALUES (@Customer, @House, 0, 0, 0, 0, 0, 0, 0)
+  INSERT INTO Wygl_Charge_PrePaymentDetail (CustomerID, HouseID, ChargeItemID, SubjectCode, SquareTypeID, OperatorDate, BeforeBalance, OccurBalance,
+    AfterBalance, UserID, BillNo, PayBankNo, PayBankName, Remark, IsEnterAccount, IsCanceled, IsDayClosing, IsClosing, PrecinctID)
+  SELECT @Customer, @House, 0, '301001', @SquareTypeID, @Date, ISNULL(Balance, 0), @PreAmount, ISNULL(Balance, 0) + @PreAmount, @UserID, @BankBillNo,
+    @PayBankNo, @PayBankName, @Remark, 1, 0, 0, 0, (SELECT PrecinctID FROM Wygl_Charge_CustomerChargeDetail WHERE ID = @First)
+  FROM Wygl_Charge_PrePayment WHERE CustomerID = @Customer AND HouseID = @House AND ChargeItemID = 0
+  UPDATE Wygl_Charge_PrePayment SET Balance = ISNULL(Balance, 0) + @PreAmount, AddSum = ISNULL(AddSum, 0) + @PreAmount
+  WHERE CustomerID = @Customer AND HouseID = @House AND ChargeItemID = 0
+END
 COMMIT TRANSACTION
 SELECT ID ChargePaymentID FROM Wygl_Charge_ChargePayment WHERE BankBillNo = @BankBillNo ORDER BY ID
 RETURN 1000

@@ -467,7 +467,8 @@ namespace Enterprise.Tests
         }
 
         // CH-3: a payment without order settles the listed receivables: one payment row each (subject 300100, the trade number, the new
-        // serial as BankBillNo), the receivables paid; a repeated notice of the same trade settles nothing more.
+        // serial as BankBillNo), the receivables paid; a repeated notice of the same trade settles nothing more; an amount paid on top goes
+        // into prepayment.
         [Fact]
         public void MobilePaymentSettlesTheListedCharges()
         {
@@ -487,6 +488,12 @@ namespace Enterprise.Tests
             string again;
             Assert.Contains(Pay(dao, "", "", a + "," + b, 200m, "CT-T3", out again), new[] { "100", "2001" });
             Assert.Equal(2, Rows("select ID from Wygl_Charge_ChargePayment where TransNo='CT-T3'").Rows.Count);
+
+            // Paid on top (PreAmount) goes into the house's general prepayment.
+            long c = Charge(s, 50m, "2026-07-01");
+            dao.AlipayCharge("", 0, "", "", 80m, "CT-T3C", "2026-07-15", "TRADE_SUCCESS", 30m, "8", 0, "", c.ToString(), "", "", "", 1, 0, 0, "", 0m, 0m, 0, "", "", "", out bank);
+            Assert.Equal("1", Detail(c)["IsPaid"].ToString());
+            Assert.Equal(30m, PublicFuction.CNullToDec(Rows("select Balance from Wygl_Charge_PrePayment where CustomerID=" + s.Customer + " and HouseID=" + s.House + " and ChargeItemID=0").Rows[0][0]));
         }
 
         // CH-3, CH-15: too little paid is refused with the procedure's code and nothing is written; the failure alert goes to the "xsc"
