@@ -520,43 +520,76 @@ WHERE s.ChargeItemID = @ChargeItemID
 ORDER BY s.ID
 GO
 
--- A temporary receivable (ChargeSource 'Temp') of a house's standard: -1001 unknown standard, -1002 unknown house. With @IsOrder = 1 it
--- is left open for an order and returned (ChargeDetailIDList, ShouldPay, DelayShouldPay, ShouldChargeDate); otherwise it is paid at once.
+-- A temporary receivable (ChargeSource 'Temp') of a house's standard: -1001 unknown standard, -1002 unknown house. With @IsSplit = 1 a
+-- period over several months becomes one receivable a month (the sum shared by days, the last taking what is left). With @IsOrder = 1
+-- they are left open for an order and returned (ChargeDetailIDList, ShouldPay, DelayShouldPay, ShouldChargeDate); otherwise paid at once.
 CREATE PROCEDURE Charge_API_ChargePaymentTempAdd @HouseID bigint, @CustomerID bigint = 0, @ChargeID bigint, @ShouldChargeDate varchar(10) = '',
   @CalcStartDate varchar(10) = '', @CalcEndDate varchar(10) = '', @OperatorDate varchar(10) = '', @ChargeSum money = 0, @UserID bigint = 0,
   @BillNumber varchar(360) = '', @SquareTypeID int = 1, @Remark varchar(360) = '', @IsOrder int = 0, @IsSplit int = 0, @CustomerName varchar(1000) = '',
   @HouseShortName varchar(1000) = '', @PayBankName varchar(1000) = '', @PayBankNo varchar(1000) = '', @ServicesID bigint = 0, @PayPosNo varchar(1000) = ''
 AS
-DECLARE @ID bigint
+DECLARE @Parts TABLE (N int, StartDate datetime, EndDate datetime, Amount decimal(18,2), ID bigint)
+DECLARE @Start datetime
+DECLARE @End datetime
+DECLARE @From datetime
+DECLARE @To datetime
+DECLARE @Days int
+DECLARE @n int
+DECLARE @Left decimal(18,2)
+DECLARE @Part decimal(18,2)
+DECLARE @List varchar(8000)
 DECLARE @Serial varchar(16)
 DECLARE @Amount varchar(20)
 DECLARE @Square varchar(20)
 DECLARE @rc int
 IF NOT EXISTS (SELECT 1 FROM Wygl_Charge_ChargeStandard WHERE ID = @ChargeID) RETURN -1001
 IF NOT EXISTS (SELECT 1 FROM CRM_HouseInfo WHERE ID = @HouseID) RETURN -1002
-INSERT INTO Wygl_Charge_CustomerChargeDetail (HouseID, CustomerID, ChargeID, ChargeItemID, PrecinctID, ShouldChargeDate, CalcStartDate, CalcEndDate,
-  ChargeSum, Discount, ActualChargeSum, PaidChargeSum, FrozenChargeSum, DelaySum, IsPaid, IsCheck, ChargeSource, Remark, ServicesID, TaxRate, TaxAmount,
-  NotTaxAmount)
-SELECT @HouseID, @CustomerID, @ChargeID, s.ChargeItemID, h.PrecinctID, CONVERT(datetime, @ShouldChargeDate), CONVERT(datetime, @CalcStartDate),
-  CONVERT(datetime, @CalcEndDate), @ChargeSum, 0, @ChargeSum, 0, 0, 0, 0, 1, 'Temp', @Remark, CONVERT(varchar(50), @ServicesID), x.TaxRate, x.TaxAmount,
-  x.NotTaxAmount
-FROM Wygl_Charge_ChargeStandard s
-INNER JOIN CRM_HouseInfo h ON h.ID = @HouseID
-LEFT JOIN (SELECT ID, ISNULL(TaxRate, 0) TaxRate, ROUND(@ChargeSum * ISNULL(TaxRate, 0) / (1 + ISNULL(TaxRate, 0)), 2) TaxAmount,
-    @ChargeSum - ROUND(@ChargeSum * ISNULL(TaxRate, 0) / (1 + ISNULL(TaxRate, 0)), 2) NotTaxAmount FROM Wygl_Charge_ChargeItem) x ON x.ID = s.ChargeItemID
-WHERE s.ID = @ChargeID
-SET @ID = SCOPE_IDENTITY()
+SET @Start = CONVERT(datetime, @CalcStartDate)
+SET @End = CONVERT(datetime, @CalcEndDate)
+SET @Days = DATEDIFF(d, @Start, @End) + 1
+SET @Left = @ChargeSum
+SET @From = @Start
+SET @n = 0
+WHILE ISNULL(@IsSplit, 0) = 1 AND DATEDIFF(m, @From, @End) > 0
+BEGIN
+  SET @To = DATEADD(d, -DAY(@From), DATEADD(m, 1, @From))
+  SET @Part = ROUND(@ChargeSum * (DATEDIFF(d, @From, @To) + 1) / @Days, 2)
+  INSERT INTO @Parts (N, StartDate, EndDate, Amount) VALUES (@n, @From, @To, @Part)
+  SET @Left = @Left - @Part
+  SET @From = DATEADD(d, 1, @To)
+  SET @n = @n + 1
+END
+INSERT INTO @Parts (N, StartDate, EndDate, Amount) VALUES (@n, @From, @End, @Left)
+SET @n = 0
+WHILE EXISTS (SELECT 1 FROM @Parts WHERE N = @n)
+BEGIN
+  INSERT INTO Wygl_Charge_CustomerChargeDetail (HouseID, CustomerID, ChargeID, ChargeItemID, PrecinctID, ShouldChargeDate, CalcStartDate, CalcEndDate,
+    ChargeSum, Discount, ActualChargeSum, PaidChargeSum, FrozenChargeSum, DelaySum, IsPaid, IsCheck, ChargeSource, Remark, ServicesID, TaxRate, TaxAmount,
+    NotTaxAmount)
+  SELECT @HouseID, @CustomerID, @ChargeID, s.ChargeItemID, h.PrecinctID, CONVERT(datetime, @ShouldChargeDate), p.StartDate, p.EndDate, p.Amount, 0, p.Amount,
+    0, 0, 0, 0, 1, 'Temp', @Remark, CONVERT(varchar(50), @ServicesID), ISNULL(i.TaxRate, 0),
+    ROUND(p.Amount * ISNULL(i.TaxRate, 0) / (1 + ISNULL(i.TaxRate, 0)), 2), p.Amount - ROUND(p.Amount * ISNULL(i.TaxRate, 0) / (1 + ISNULL(i.TaxRate, 0)), 2)
+  FROM Wygl_Charge_ChargeStandard s
+  INNER JOIN CRM_HouseInfo h ON h.ID = @HouseID
+  INNER JOIN @Parts p ON p.N = @n
+  LEFT JOIN Wygl_Charge_ChargeItem i ON i.ID = s.ChargeItemID
+  WHERE s.ID = @ChargeID
+  UPDATE @Parts SET ID = SCOPE_IDENTITY() WHERE N = @n
+  SET @n = @n + 1
+END
 IF ISNULL(@IsOrder, 0) = 1
 BEGIN
-  SELECT CONVERT(varchar(20), @ID) ChargeDetailIDList, CONVERT(decimal(18,2), @ChargeSum) ShouldPay, CONVERT(decimal(18,2), 0) DelayShouldPay,
-    @ShouldChargeDate ShouldChargeDate
+  SELECT CONVERT(varchar(20), ID) ChargeDetailIDList, Amount ShouldPay, CONVERT(decimal(18,2), 0) DelayShouldPay, @ShouldChargeDate ShouldChargeDate
+  FROM @Parts ORDER BY N
   RETURN 1
 END
-SET @Serial = 'T' + CONVERT(varchar(15), @ID)
+SET @List = ''
+SELECT @List = @List + CONVERT(varchar(20), ID) + ',' FROM @Parts
+SELECT @Serial = 'T' + CONVERT(varchar(15), MIN(ID)) FROM @Parts
 SET @Amount = CONVERT(varchar(20), CONVERT(decimal(18,2), @ChargeSum))
 SET @Square = CONVERT(varchar(20), @SquareTypeID)
 EXEC @rc = Charge_API_AlipayCharge @PayAmount = @Amount, @BillNo = @BillNumber, @PayDate = @OperatorDate, @BankBillNo = @Serial,
-  @SquareTypeID = @Square, @ChargeDetailIDList = @ID, @UserID = @UserID, @PayBankName = @PayBankName, @PayBankNo = @PayBankNo, @PayPosNo = @PayPosNo,
+  @SquareTypeID = @Square, @ChargeDetailIDList = @List, @UserID = @UserID, @PayBankName = @PayBankName, @PayBankNo = @PayBankNo, @PayPosNo = @PayPosNo,
   @Remark = @Remark
 RETURN @rc
 GO

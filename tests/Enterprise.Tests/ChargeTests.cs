@@ -667,7 +667,8 @@ namespace Enterprise.Tests
             finally { Exec("delete from System_ParamValue where ParamTypeID='90100585'"); }
         }
 
-        // CH-11: a temporary charge is written and paid at once, and found by the search; for an order it is written open and returned.
+        // CH-11: a temporary charge is written and paid at once, and found by the search; for an order it is written open and returned,
+        // one a month when split.
         [Fact]
         public void TemporaryChargeIsPaidOrLeftForAnOrder()
         {
@@ -682,6 +683,10 @@ namespace Enterprise.Tests
             DataRow open = (DataRow)Assert.Single(dao.ChargePaymentTempAdd(s.House, s.Customer, s.Standard, "2026-07-01", "2026-07-31", 20m, "", "", 8, 1, 1, 0, "", 0, "", 0, "").Rows);
             Assert.Equal(20m, PublicFuction.CNullToDec(open["ShouldPay"]));
             Assert.Equal("0", Detail(PublicFuction.CNullToInt64(open["ChargeDetailIDList"]))["IsPaid"].ToString());
+            // Split by month: one open receivable a month, the sum shared by days.
+            DataTable split = dao.ChargePaymentTempAdd(s.House, s.Customer, s.Standard, "2026-08-16", "2026-09-30", 46m, "", "", 8, 1, 1, 1, "", 0, "", 0, "");
+            Assert.Equal(new[] { 16m, 30m }, split.Rows.Cast<DataRow>().Select(r => PublicFuction.CNullToDec(r["ShouldPay"])).ToArray());
+            Assert.Equal(new DateTime(2026, 8, 31), Convert.ToDateTime(Detail(PublicFuction.CNullToInt64(split.Rows[0]["ChargeDetailIDList"]))["CalcEndDate"]));
             Assert.True(dao.ChargePaymentTempAdd(s.House, s.Customer, s.Standard + 100000, "", "", 1m, "", "", 8, 1, 0, "", 0, "", "", "", 0, "", "", "").Code < 0);
         }
 
