@@ -1236,6 +1236,25 @@ namespace Enterprise.Tests
             Assert.True(TaxPlatform.Platform.FindBySerial(order).Reversed);
         }
 
+        // CH-3: an order that carries a temporary charge (a contract with a standard and no receivable yet) gets the receivable written and
+        // linked when its payment arrives, and the payment settles it.
+        [Fact]
+        public void OrderWithATemporaryChargeIsSettled()
+        {
+            var s = Seed("CT-3T");
+            string order = "CT-O3T-" + s.House;
+            long orderId = Insert("insert into Wygl_Charge_Orders (OrderNo,OrderAmount,OrderStatus,OrderType,OrderTime) values (@O,40,0,1,GETDATE())", "@O", order);
+            long alipay = Insert("insert into Wygl_Charge_Alipay (OrderID,PayType,HouseID,CustomerID,ChargeID,Balance,CalcStartDate,CalcEndDate,IsSplit,Remark,UserID,PayStatus) values (@O,1,@H,@C,@S,40,'2026-06-01','2026-06-30',0,'临时',1,0)",
+                "@O", orderId, "@H", s.House, "@C", s.Customer, "@S", s.Standard);
+            Exec("insert into Wygl_Charge_AlipayRelation (AlipayID,PrecinctID,ChargeDetailID) values (@A,@H,0)", "@A", alipay, "@H", s.House);
+            string bank;
+            Assert.Contains(Pay(new ChargeDao(), order, "", "", 40m, "CT-T3T", out bank), new[] { "100", "1000" });
+            long detail = PublicFuction.CNullToInt64(Rows("select ChargeDetailID from Wygl_Charge_AlipayRelation where AlipayID=" + alipay).Rows[0][0]);
+            Assert.Equal(s.Standard, PublicFuction.CNullToInt64(Rows("select ChargeID from Wygl_Charge_CustomerChargeDetail where ID=" + detail).Rows[0][0]));
+            Assert.Equal("1", Detail(detail)["IsPaid"].ToString());
+            Assert.Equal("1", Rows("select OrderStatus from Wygl_Charge_Orders where ID=" + orderId).Rows[0][0].ToString());
+        }
+
         // CH-6: the check-file job resumes from the stored last check date.
         [Fact]
         public void LastCheckFileDateIsTheStoredOne()
