@@ -5,7 +5,7 @@
 CREATE FUNCTION dbo.f_splitstr (@SourceSql varchar(max), @StrSeprate varchar(10))
 RETURNS TABLE
 AS
-RETURN (SELECT LTRIM(RTRIM(value)) AS F1 FROM OPENJSON('["' + REPLACE(STRING_ESCAPE(@SourceSql, 'json'), @StrSeprate, '","') + '"]'))
+RETURN (SELECT CONVERT(varchar(1000), LTRIM(RTRIM(value))) AS F1 FROM OPENJSON('["' + REPLACE(STRING_ESCAPE(@SourceSql, 'json'), @StrSeprate, '","') + '"]'))
 GO
 
 -- The @index-th piece (from 1) of a list split at @split; past the last piece, the last one.

@@ -190,13 +190,13 @@ namespace Stubs.SqlServer
             if (literal != null) return "'" + literal.Value.Replace("'", "''") + "'";
             if (f is BinaryLiteral) return "X'" + ((BinaryLiteral)f).Value.Substring(2) + "'";
             var convert = f as ConvertCall;
-            if (convert != null) return "tsql_convert('" + TypeName(convert.DataType) + "', " + Write(convert.Parameter) + (convert.Style != null ? ", " + Write(convert.Style) : "") + ")";
+            if (convert != null) return Convert(convert.DataType, convert.Parameter, convert.Style);
             var tryConvert = f as TryConvertCall;
-            if (tryConvert != null) return "tsql_convert('" + TypeName(tryConvert.DataType) + "', " + Write(tryConvert.Parameter) + (tryConvert.Style != null ? ", " + Write(tryConvert.Style) : "") + ")";
+            if (tryConvert != null) return Convert(tryConvert.DataType, tryConvert.Parameter, tryConvert.Style);
             var cast = f as CastCall;
-            if (cast != null) return "tsql_convert('" + TypeName(cast.DataType) + "', " + Write(cast.Parameter) + ")";
+            if (cast != null) return Convert(cast.DataType, cast.Parameter, null);
             var tryCast = f as TryCastCall;
-            if (tryCast != null) return "tsql_convert('" + TypeName(tryCast.DataType) + "', " + Write(tryCast.Parameter) + ")";
+            if (tryCast != null) return Convert(tryCast.DataType, tryCast.Parameter, null);
             var parameterless = f as ParameterlessCall;
             if (parameterless != null) return parameterless.ParameterlessCallType == ParameterlessCallType.CurrentTimestamp ? "tsql_getdate()" : "'dbo'";
             var iif = f as IIfCall;
@@ -255,6 +255,16 @@ namespace Stubs.SqlServer
             if (with == null || with.CommonTableExpressions.Count == 0) return "";
             return "WITH " + string.Join(", ", with.CommonTableExpressions.Select(c => Quote(c.ExpressionName.Value)
                 + (c.Columns.Count == 0 ? "" : "(" + string.Join(", ", c.Columns.Select(i => Quote(i.Value))) + ")") + " AS (" + Write(c.QueryExpression) + ")")) + " ";
+        }
+
+        // The converted value keeps its type's affinity in SQLite, so that it compares as a value of that type.
+        string Convert(DataTypeReference type, ScalarExpression value, ScalarExpression style)
+        {
+            string name = TypeName(type);
+            string affinity = Regex.IsMatch(name, "char|text|date|time|uniqueidentifier") ? "TEXT" : Regex.IsMatch(name, "int|bit") ? "INTEGER"
+                : Regex.IsMatch(name, "decimal|numeric|money") ? "NUMERIC" : Regex.IsMatch(name, "float|real") ? "REAL" : null;
+            string call = "tsql_convert('" + name + "', " + Write(value) + (style != null ? ", " + Write(style) : "") + ")";
+            return affinity == null ? call : "CAST(" + call + " AS " + affinity + ")";
         }
 
         static string Alias(Identifier alias) { return alias == null ? "" : " AS " + Quote(alias.Value); }
