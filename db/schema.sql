@@ -7,12 +7,15 @@ CREATE TABLE System_Company (CompanyID int, CompanyName nvarchar(200), SysTitle 
 CREATE TABLE System_Users (UserID bigint PRIMARY KEY, AgentID varchar(2000), CompanyID int, Account varchar(200), UserName nvarchar(100),
   Password varchar(100), ValidityDate datetime, DepartmentID varchar(16), CertificateName nvarchar(100), UserStatus int, ChargePwdDate datetime,
   UnderLings nvarchar(4000), SpecialFunction varchar(2000), MobilePhone varchar(200), Email varchar(200), AccountForThirdSystem varchar(200),
-  PwdStatus int, UpdateUserID bigint);
+  PwdStatus int, UpdateUserID bigint, DirectSupervisorUserID bigint);
 CREATE TABLE System_UserPermission (UserID bigint, ManageDepartmentsID nvarchar(4000), Skin varchar(50), LastSkin varchar(50), DBAccessID bigint,
-  LoginError int, CheckCode varchar(20), CheckCodeTime datetime, CheckCodeRun int);
+  LoginError int, CheckCode varchar(20), CheckCodeTime datetime, CheckCodeRun int, DepartmentsID nvarchar(4000),
+  DocDepartmentsID nvarchar(4000), TrainingClassIDs nvarchar(4000));
 CREATE TABLE System_UserAccount (UserID bigint, LoginError int);
 CREATE TABLE System_UserLoginSyslog (ID bigint IDENTITY(1,1), UserID bigint, LoginTime datetime);
-CREATE TABLE System_Department (DepartmentID varchar(16), DepartmentName nvarchar(200), AncestorName nvarchar(2000), ID varchar(16));
+CREATE TABLE System_Department (DepartmentID varchar(16), DepartmentName nvarchar(200), AncestorName nvarchar(2000), ID varchar(16),
+  deptAbbreviation varchar(50));
+CREATE TABLE System_UserDepartmentRight (ID bigint IDENTITY(1,1), UserID bigint, DepartmentID varchar(16), CreateUserID bigint, CreateTime datetime);
 CREATE TABLE System_ParamValue (ParamTypeID varchar(50), ParamValueID varchar(50), ParamValue nvarchar(4000), ParamValueName nvarchar(200), ParamText nvarchar(4000), OrderID int,
   BankCode varchar(50), ParamBankGY varchar(50));
 CREATE TABLE System_OperationLog (ID bigint IDENTITY(1,1), UserID bigint, Summary ntext, IP varchar(50), OperationType varchar(50), ModuleCode varchar(50),
@@ -33,12 +36,18 @@ CREATE TABLE BPM_Consult (ServicesID varchar(20));
 CREATE TABLE BPM_AdviceForm (ServicesID varchar(20));
 CREATE TABLE BPM_OtherHandle (ServicesID varchar(20));
 CREATE TABLE BPM_ComplaintReport (Number varchar(20));
+-- Field history of a user (System_Users_HistoryInsert)
+CREATE TABLE System_UsersHistory (ID bigint IDENTITY(1,1), UserID bigint, FieldName varchar(100), FieldValue varchar(2000), ChangeType int,
+  ChangeTag varchar(100), ChangeRemark varchar(2000), OpUserID bigint, CreateDate datetime);
+-- Workflow events fired through GenNum.EventPublicService / EventPublicServiceNet
+CREATE TABLE BPM_EventBusinessOpLog (ID bigint IDENTITY(1,1), TaskID int, StepID int, EventName varchar(100), ServiceName varchar(100), NWCode varchar(500),
+  RequestData nvarchar(4000), HandleStatus tinyint, FailReason nvarchar(4000), CreateDate datetime, CreateUserID bigint);
 
 
 -- == PrideNex (002_PrideNex) ==
 -- Workflow engine's tables (read by NSTask and the handlers through BPMDBSetting's prefix)
-CREATE TABLE BPMInstTasks (TaskID INT, ProcessName NVARCHAR(100), OwnerAccount NVARCHAR(50), AgentAccount NVARCHAR(50), CreateAt DATETIME, Description NVARCHAR(500), SerialNum NVARCHAR(100), UrgentLevel INT, State NVARCHAR(20), ExtRecipient NVARCHAR(50), Context NVARCHAR(500));
-CREATE TABLE BPMInstProcSteps (StepID INT, TaskID INT, NodeName NVARCHAR(100), ReceiveAt DATETIME, FinishAt DATETIME, Share INT, TimeoutFirstNotifyDate DATETIME, TimeoutDeadline DATETIME, TimeoutNotifyCount INT, NodePath NVARCHAR(200), OwnerPositionID NVARCHAR(100), OwnerAccount NVARCHAR(50), AgentAccount NVARCHAR(50), HumanStep INT, ExtYear INT, Context NVARCHAR(500), SelAction NVARCHAR(50));
+CREATE TABLE BPMInstTasks (TaskID INT, ProcessName NVARCHAR(100), OwnerAccount NVARCHAR(50), AgentAccount NVARCHAR(50), CreateAt DATETIME, FinishAt DATETIME, Description NVARCHAR(500), SerialNum NVARCHAR(100), UrgentLevel INT, State NVARCHAR(20), ExtRecipient NVARCHAR(50), Context NVARCHAR(500));
+CREATE TABLE BPMInstProcSteps (StepID INT, TaskID INT, NodeName NVARCHAR(100), ReceiveAt DATETIME, FinishAt DATETIME, Share INT, TimeoutFirstNotifyDate DATETIME, TimeoutDeadline DATETIME, TimeoutNotifyCount INT, NodePath NVARCHAR(200), OwnerPositionID NVARCHAR(100), OwnerAccount NVARCHAR(50), AgentAccount NVARCHAR(50), HumanStep INT, ExtYear INT, Context NVARCHAR(500), SelAction NVARCHAR(50), Comments NVARCHAR(2000));
 CREATE TABLE BPMSysMemberIDMap (ID NVARCHAR(100), MemberFullName NVARCHAR(200));
 CREATE TABLE YZV_ShareTask (TaskID INT, UserAccount NVARCHAR(100), OwnerAccount NVARCHAR(50), ProcessName NVARCHAR(100), SerialNum NVARCHAR(100), StepID INT, StepName NVARCHAR(100));
 CREATE TABLE BPM_ProcessMobileMap (ProcessName NVARCHAR(100), IsNewMobile VARCHAR(1));
@@ -46,13 +55,20 @@ CREATE TABLE BPM_ThirdSystemTask (SystemType INT, Account NVARCHAR(50), TaskID I
 -- Workflow forms
 CREATE TABLE BPM_物品领用单的流程 (TaskID INT, StoreHouseBillID BIGINT, DraftAccount NVARCHAR(50), DepartmentFullName NVARCHAR(200), CostDepartmentID NVARCHAR(200), CreateDate DATETIME);
 CREATE TABLE BPM_标准_物料申购审核 (TaskID INT, RecordID BIGINT, IsEditMaterial VARCHAR(1), Number NVARCHAR(50), 备注 NVARCHAR(500), 合计金额 DECIMAL(18,2));
+CREATE TABLE BPM_管理者月报流程 (TaskID INT, ManagerMonthID BIGINT, WorkSumID BIGINT);
+CREATE TABLE BPM_changePhone (TaskID INT, CustomerID BIGINT, NewMobilePhone VARCHAR(100));
 -- Business tables the handlers change
 CREATE TABLE Sales_ManagerMonthOpLog (ID BIGINT IDENTITY(1,1), UserID BIGINT, TaskID INT, OpDate DATETIME);
+CREATE TABLE Sales_ManagerMonth (ID BIGINT IDENTITY(1,1), UserID BIGINT, ReportMonth VARCHAR(7), TaskID INT);
+CREATE TABLE Sales_WorkSum (ID BIGINT IDENTITY(1,1), UserID BIGINT, Title NVARCHAR(200), TaskID INT);
+-- A customer's change of tomb (Status 0 draft, 1 in approval, 2 done, 3 rejected)
+CREATE TABLE Sales_ChangeTomb (ID BIGINT IDENTITY(1,1), TaskID INT, CustomerID BIGINT, OldHouseID BIGINT, NewHouseID BIGINT, Status INT,
+  UpdateUserID BIGINT, UpdateDate DATETIME);
 CREATE TABLE Wygl_Equip_MaintainPlanPrimary (ID BIGINT IDENTITY(1,1), IsAudit INT, CheckTaskID INT, AuditDate VARCHAR(50));
 CREATE TABLE SH_MaterialApplyBuyBill (ID BIGINT, TaskID INT, IsCheck INT, CheckDate DATETIME, CheckerID BIGINT, ApproveDate DATETIME, ApproveResult INT, ApproverID BIGINT, BudgetPlanID NVARCHAR(50), BudgetPlanName NVARCHAR(100), BudgetItemCode NVARCHAR(50), BudgetItemName NVARCHAR(100), BillNo NVARCHAR(50));
 CREATE TABLE SH_MaterialApplyBuyBillDetail (ID BIGINT, MaterialApplyBuyBillID BIGINT, Price DECIMAL(18,4), CheckPrice DECIMAL(18,4));
 CREATE TABLE Wygl_BPM_ShouldChargeDiscount (TaskID INT, DBID INT, Number NVARCHAR(50), IsCanceled INT, IsSubmitCheck INT);
-CREATE TABLE Wygl_BPM_ShouldChargeDiscountBack (TaskID INT, Title NVARCHAR(200), IsSubmitCheck INT, DBID INT);
+CREATE TABLE Wygl_BPM_ShouldChargeDiscountBack (TaskID INT, Title NVARCHAR(200), IsSubmitCheck INT, DBID INT, OpDate DATETIME, OpUserId BIGINT);
 CREATE TABLE Wygl_BPM_ShouldChargeDiscountBackInfo (TaskID INT, ChargeID BIGINT, Amount DECIMAL(18,2));
 -- Stand-ins' stores (stubs/BPMClient, stubs/ObtelixInterface, stubs/AgileCostControl)
 CREATE TABLE BPMStoreProcess (FolderPath NVARCHAR(200), ProcessName NVARCHAR(100));
@@ -107,7 +123,8 @@ CREATE TABLE WF_Business (BusinessCode varchar(50), Status int);
 CREATE TABLE CRM_PurveyCompany (ID bigint IDENTITY(1,1), CompanyName nvarchar(200));
 CREATE TABLE SH_MaterialArrivalBill (ID bigint IDENTITY(1,1), BillNo varchar(50), StoreHouseID bigint, PurveyID bigint);
 CREATE TABLE Wygl_Charge_Business_RefDetail (ID bigint IDENTITY(1,1), BusinessID bigint, BusinessTableName varchar(100), ReferID bigint, ReferTableName varchar(100));
-CREATE TABLE SR_Services (ID bigint IDENTITY(1,1), ServicesID varchar(50));
+CREATE TABLE SR_Services (ID bigint IDENTITY(1,1), ServicesID varchar(50), Title nvarchar(100), Content nvarchar(1000), Address nvarchar(100),
+  ServicesSource nvarchar(50), CreateDate datetime);
 CREATE TABLE SH_MaterialBuyBill (ID bigint IDENTITY(1,1), BillNo varchar(50), States int);
 CREATE TABLE System_MobileTokenKey (UserID varchar(50), UserIDMac varchar(100), NWExID varchar(500), KeyTime datetime);
 
@@ -142,7 +159,8 @@ CREATE TABLE Wygl_Tenement_Sales (ID bigint IDENTITY(1,1) PRIMARY KEY, CustomerI
   ContractID varchar(20), ContractName nvarchar(60), ContractDate datetime, NewContractDate datetime, FromDate datetime, ToDate datetime, BookDate datetime,
   UnitPrice decimal(18,2), Amount decimal(18,2), CurrencyID varchar(10), PayKind int, SalesTeam nvarchar(100), Remark nvarchar(250), ContractText text,
   BelongHouseID bigint, LicenseID varchar(20), ReceiveDate datetime, MoveInDate datetime, MortgageFundDate datetime, FileID bigint, NewAddress nvarchar(100),
-  NewContactInfo nvarchar(100), MoveHouseCard varchar(50), MoveHouseDate datetime, TransferDate datetime, UpdateDate datetime, OpUserID bigint);
+  NewContactInfo nvarchar(100), MoveHouseCard varchar(50), MoveHouseDate datetime, TransferDate datetime, UpdateDate datetime, OpUserID bigint,
+  IsTransfer int, OldContractDate datetime);
 CREATE TABLE Wygl_Tenement_RentMaster (ID bigint IDENTITY(1,1) PRIMARY KEY, RentCustomerID bigint, HouseID bigint, IsMainHouse varchar(2), IsCeased varchar(2));
 CREATE VIEW Wygl_Tenement_CustomerHouse_View AS
   SELECT CustomerID AS ID, HouseID, TenementStatus, NULL AS IsCeased FROM Wygl_Tenement_Sales
@@ -161,26 +179,35 @@ CREATE TABLE CRM_RoomInfo (ID bigint IDENTITY(1,1) PRIMARY KEY, HouseID bigint, 
   OwnerType varchar(2), HelpInput varchar(50), RoomStatus char(10), ChargeArea decimal(18,4), FloorSpace decimal(18,4), HouseKind varchar(2),
   PrecinctID bigint, DoupBeginDate datetime, DoupEndDate datetime, ChargeAreaSecond decimal(18,4), RentStatus int, HouseStatus char(10),
   BuildingArea decimal(18,4), HousePrice decimal(18,4), GardenArea decimal(18,4), GardenPrice decimal(18,4), TotalSum decimal(18,4),
-  ApportionArea decimal(18,4), SalesArea decimal(18,4), PriceSchemeID bigint, BasementArea decimal(18,4), GiftArea decimal(18,4), StatsArea decimal(18,4));
+  ApportionArea decimal(18,4), SalesArea decimal(18,4), PriceSchemeID bigint, BasementArea decimal(18,4), GiftArea decimal(18,4), StatsArea decimal(18,4),
+  PreSalePrice decimal(18,4), PreSaleTotalPrice decimal(18,4), UpdateUserID bigint);
 CREATE TABLE CRM_HouseInfo_Relation (ID bigint IDENTITY(1,1) PRIMARY KEY, MainHouseID bigint, SubHouseID bigint);
+-- Houses sold as one bundle: each bound house points at the bundle's main house (CRM_RoomInfo_SalesRelationHouse*)
+CREATE TABLE CRM_SalesRelationHouse (ID bigint IDENTITY(1,1) PRIMARY KEY, MainHouseID bigint, HouseID bigint);
 CREATE TABLE CRM_OperatorHouse (ID bigint IDENTITY(1,1) PRIMARY KEY, OperatorCode varchar(20), HouseID bigint, AncestorID varchar(500));
 CREATE TABLE CRM_CustomerRelationSet (ID bigint IDENTITY(1,1) PRIMARY KEY, RelationName nvarchar(50));
 CREATE TABLE Wygl_MqJsonSend (ID bigint IDENTITY(1,1) PRIMARY KEY, msgId nvarchar(50), UserID bigint, HouseID bigint, IsSend int, Json ntext,
   DBID bigint, CustomerID varchar(36), CreateTime datetime DEFAULT (getdate()));
-CREATE TABLE Wygl_MqJsonSend_Order (ID bigint IDENTITY(1,1) PRIMARY KEY, IsMQ int);
+CREATE TABLE Wygl_MqJsonSend_Order (ID bigint IDENTITY(1,1) PRIMARY KEY, IsMQ int, ChargePaymentID bigint, PrecinctID bigint, CreateTime datetime);
 CREATE TABLE Wygl_System_SubConnConfig (ID bigint IDENTITY(1,1) PRIMARY KEY, DBID int, ConnString varchar(500));
 CREATE TABLE Wygl_Charge_HouseMeterDegrees (ID bigint IDENTITY(1,1) PRIMARY KEY, HouseID bigint, SalesRecordID bigint, CustomerChargeDetailID bigint,
   LastReadDegree decimal(18,2), CurrentReadDegree decimal(18,2), UseDegrees decimal(18,2),
   IsClosing int, flag int);
 CREATE TABLE IBMS_WarningLog (报警ID varchar(20), 报警时间 varchar(30), 报警主题 nvarchar(100), 报警内容 nvarchar(500), 报警处理意见 nvarchar(500),
   报警处理时间 varchar(30), 报警处理人 nvarchar(50), 报警责任人 nvarchar(50), 报警处理结果 nvarchar(200), 报警回馈时间 varchar(30), 报警状态 nvarchar(20),
-  楼 varchar(10), 单元 varchar(10), 房间 varchar(10));
+  楼 varchar(10), 单元 varchar(10), 房间 varchar(10), ServicesID varchar(50));
 CREATE TABLE IBMS_BAControlStatus (设备描述 nvarchar(100), 设备型号 varchar(50), IP地址 varchar(50), 楼名称 nvarchar(50), 单元名称 nvarchar(50),
   端口号 varchar(20), 端口描述 nvarchar(100), 状态 nvarchar(20), 时间 varchar(30));
 CREATE TABLE System_TimeMessage (ID bigint IDENTITY(1,1) PRIMARY KEY, touserid bigint, senduserid bigint, content nvarchar(500), location nvarchar(500));
 CREATE TABLE HR_WorkCheckRecord (ID bigint IDENTITY(1,1) PRIMARY KEY, UserID bigint, PhoneType int, CheckTime datetime, AttendanceFileID varchar(20),
   CheckResult varchar(2));
 CREATE TABLE HR_PhoneDevice_CollectLog (ID bigint IDENTITY(1,1) PRIMARY KEY, UserID bigint, Summary ntext, CreateUserID bigint, CreateTime datetime);
+-- Salary vouchers by month and department (IsAnnualBonus 1: the year's bonus), their pooled costs, and the pooled cost items
+CREATE TABLE HR_SalaryVoucher (ID bigint IDENTITY(1,1) PRIMARY KEY, SalaryMonth varchar(20), DepartmentID varchar(16), IsAnnualBonus varchar(1),
+  AccountName nvarchar(100), SalaryID varchar(50), SalaryName nvarchar(100), Amount decimal(18,2));
+CREATE TABLE HR_OverallCost (ID bigint IDENTITY(1,1) PRIMARY KEY, OverallCostID varchar(50), OverallCostName nvarchar(100));
+CREATE TABLE HR_SalaryVoucherCost (ID bigint IDENTITY(1,1) PRIMARY KEY, SalaryMonth varchar(20), DepartmentID varchar(16), OverallCostID varchar(50),
+  Amount decimal(18,2));
 CREATE TABLE BCRM_Salary_Voucher_SyncLog (ID bigint IDENTITY(1,1) PRIMARY KEY, SalaryMonth varchar(20), DepartmentID varchar(50), Summary text,
   CreateUserID bigint, CreateTime datetime);
 CREATE TABLE Quality_QualityRecordAdvice (ID bigint IDENTITY(1,1) PRIMARY KEY, QualityRecordDetailID bigint, UserID bigint, Advice nvarchar(1000),
@@ -284,7 +311,7 @@ CREATE TABLE Wygl_Charge_ChargePayment (ID bigint IDENTITY(1,1), VoucherBatchGui
   ChargeDetailID bigint,
   SquareTypeID varchar(50), CustomerID bigint, UserID bigint, SubjectCode varchar(50), PayBankNo varchar(100), ChargePaid decimal(18,2),
   DisCount decimal(18,2), TaxRate decimal(18,2), TaxAmount decimal(18,2), NotTaxAmount decimal(18,2), RealDoDate datetime, BillNo varchar(100), IsDayClosing int,
-  IsClosing int, IsCanceled int, IsEnterAccount int);
+  IsClosing int, IsCanceled int, IsEnterAccount int, IsMQ int);
 CREATE TABLE Wygl_Charge_PrePaymentDetail (ID bigint IDENTITY(1,1), VoucherBatchGuid varchar(50), HouseID bigint, ChargeItemID bigint, SquareTypeID varchar(50),
   CustomerID bigint, UserID bigint, SubjectCode varchar(50), PayBankNo varchar(100), OccurBalance decimal(18,2), TaxRate decimal(18,2),
   TaxAmount decimal(18,2), NotTaxAmount decimal(18,2), OperatorDate datetime, BillNo varchar(100), IsDayClosing int, VoucherBatchID bigint,

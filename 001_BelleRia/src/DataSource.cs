@@ -97,11 +97,16 @@ namespace BelleRia
                         }
                         rc.Code = 100;
                         rc.Summary = rc.Message = "成功";
-                        // A procedure that returns a negative value reports that value as its failure code.
+                        // A procedure that returns a negative value reports that value as its failure code,
+                        // a positive one (a count, as Wygl_Tenement_GetCustomerByAdvanced returns) as its code.
                         if (ret != null && ret.Value is int && (int)ret.Value < 0)
                         {
                             rc.Code = (int)ret.Value;
                             rc.Summary = rc.Message = "失败";
+                        }
+                        else if (ret != null && ret.Value is int && (int)ret.Value > 0)
+                        {
+                            rc.Code = (int)ret.Value;
                         }
                     }
                 }

@@ -1,5 +1,9 @@
+using System;
+using System.Collections;
 using System.Collections.Generic;
+using System.Configuration;
 using System.Data;
+using System.Linq;
 using BelleRia;
 using BelleRia.Ado;
 using BelleRia.Base;
@@ -112,6 +116,104 @@ namespace Enterprise.Tests
             Assert.Equal("手机号码没有对应的员工", u.SendResetPassWord("13900000000", code).Summary);
             Assert.Equal(100, u.SendResetPassWord("13900008801", code, "Hx7mP2kd").Code);
             Assert.Equal(Util.Encode("Hx7mP2kd"), new SystemUsers().findUser("8801").Rows[0]["Password"]);
+        }
+
+        static DataTable Rows(string sql, params object[] nameValues)
+        {
+            ParameterList pl = new ParameterList();
+            for (int i = 0; i < nameValues.Length; i += 2) pl.addParameter((string)nameValues[i], nameValues[i + 1]);
+            DataTable dt = new DataTable();
+            ReturnCode rc = DataSource.Query(sql, pl, dt);
+            Assert.True(rc.Code > 0, rc.Summary);
+            return dt;
+        }
+
+        // FW-15
+        [Fact]
+        public void FullUserUpdateChangesTheUserItsRolesAndRightsAndLogsIt()
+        {
+            foreach (string t in new[] { "System_Users", "System_UserPermission", "System_RoleUser", "System_UserDepartmentRight" })
+                Exec("delete from " + t + " where UserID=8815");
+            Exec("insert into System_Users (UserID,Account,UserName,UserStatus,Password) values (8815,'fw.upd','Old',1,'x')");
+            Exec("insert into System_UserPermission (UserID,ManageDepartmentsID) values (8815,'01')");
+            Exec("insert into System_RoleUser (RoleID,UserID) values (9,8815)");
+
+            ReturnCode rc = new SystemUsers().Update(8815, "New", "fw.upd", "A15", Util.Encode("Hx7mP2kd"), "0102", "3;5", "1",
+                new DateTime(2027, 1, 1), 1, "", "01", "0101,0102", "", "", "", "10.0.0.15", 1, new Hashtable());
+
+            Assert.Equal(100, rc.Code);
+            DataRow u = Rows("select UserName,DepartmentID,Password,ValidityDate from System_Users where UserID=8815").Rows[0];
+            Assert.Equal("New", u["UserName"]);
+            Assert.Equal("0102", u["DepartmentID"]);
+            Assert.Equal(Util.Encode("Hx7mP2kd"), u["Password"]);
+            Assert.Equal(new DateTime(2027, 1, 1), Convert.ToDateTime(u["ValidityDate"]));
+            Assert.Equal("0101,0102", Rows("select ManageDepartmentsID from System_UserPermission where UserID=8815").Rows[0][0]);
+            Assert.Equal("3,5", string.Join(",", Rows("select RoleID from System_RoleUser where UserID=8815 order by RoleID").Rows.Cast<DataRow>()
+                .Select(r => r[0].ToString())));
+            Assert.Equal("10.0.0.15", Rows("select IP from System_OperationLog where UserID=1 and Summary like '%fw.upd(8815)%'").Rows[0][0]);
+            // The department rights are rebuilt in the background from the managed departments.
+            string rights = "";
+            for (int i = 0; i < 50 && rights != "0101,0102"; i++)
+            {
+                System.Threading.Thread.Sleep(100);
+                rights = string.Join(",", Rows("select DepartmentID from System_UserDepartmentRight where UserID=8815 order by DepartmentID").Rows.Cast<DataRow>()
+                    .Select(r => r[0].ToString()));
+            }
+            Assert.Equal("0101,0102", rights);
+        }
+
+        // FW-18
+        [Fact]
+        public void FieldHistoryKeepsEachChangeOnce()
+        {
+            Exec("delete from System_UsersHistory where UserID=8818");
+            SystemUsers u = new SystemUsers();
+            Assert.True(u.HistoryInsert(8818, "MobilePhone", "13900008818", EUserHistoryChangeType.Modify, "app", "换号").Code > 0);
+            // The same value again is not recorded.
+            ReturnCode same = u.HistoryInsert(8818, "MobilePhone", "13900008818", EUserHistoryChangeType.Modify, "app", "换号");
+            Assert.Equal(-2, same.Code);
+            Assert.Equal("属性值未更改，无需记录变更历史", same.Summary);
+            u.HistoryInsert(8818, new Hashtable { { "MobilePhone", "13700008818" }, { "Email", "fw@example.com" } }, "app", "批量");
+            DataTable dt = Rows("select FieldName,FieldValue,ChangeType,OpUserID from System_UsersHistory where UserID=8818 order by ID");
+            Assert.Equal(3, dt.Rows.Count);
+            Assert.Equal("13900008818", dt.Rows[0]["FieldValue"]);
+            Assert.Equal((long)(int)EUserHistoryChangeType.Modify, Convert.ToInt64(dt.Rows[0]["ChangeType"]));
+            Assert.Equal(new[] { "13700008818", "fw@example.com" }, new[] { "MobilePhone", "Email" }
+                .Select(f => dt.Select("FieldName='" + f + "'").Last()["FieldValue"].ToString()).ToArray());
+        }
+
+        // FW-7
+        [Fact]
+        public void AutoApprovalNeedsTheAgreedOpinionAtEveryListedNode()
+        {
+            Exec("insert into BPMInstProcSteps (StepID,TaskID,NodeName,OwnerAccount,HumanStep,Comments) values (880701,8807,'主管','fw.a',1,'退回')");
+            Exec("insert into BPMInstProcSteps (StepID,TaskID,NodeName,OwnerAccount,HumanStep,Comments) values (880702,8807,'主管','fw.a',1,'同意原文意见')");
+            Exec("insert into BPMInstProcSteps (StepID,TaskID,NodeName,OwnerAccount,HumanStep,Comments) values (880703,8807,'经理','fw.b',1,'同意原文意见')");
+            Exec("insert into BPMInstProcSteps (StepID,TaskID,NodeName,OwnerAccount,HumanStep,Comments) values (880801,8808,'主管','fw.a',1,'同意原文意见')");
+            Exec("insert into BPMInstProcSteps (StepID,TaskID,NodeName,OwnerAccount,HumanStep,Comments) values (880802,8808,'经理','fw.b',1,'请补充')");
+
+            // Only each owner's latest opinion at a node counts; the node being submitted takes the opinion given now.
+            Assert.True(GenNum.JudgeAutoAudit(8807, "主管,经理,总监", "总监", "同意原文意见"));
+            Assert.False(GenNum.JudgeAutoAudit(8807, "主管,经理,总监", "总监", "同意"));
+            Assert.False(GenNum.JudgeAutoAudit(8808, "主管,经理,总监", "总监", "同意原文意见"));
+        }
+
+        // FW-31
+        [Fact]
+        public void MailGoesToTheMailServerAndObjectsComeFromTheObjectStorage()
+        {
+            Smtp.SmtpServer smtp = new Smtp.SmtpServer(int.Parse(ConfigurationManager.AppSettings["SmtpPort"])).Start();
+            ReturnCode rc = new BelleRia.Tools.Mail().SendMail("owner@example.com", "Reset link", "<a href='PassWordReset.aspx'>reset</a>");
+            Assert.Equal(100, rc.Code);
+            Smtp.SmtpMessage m = Assert.Single(smtp.Received);
+            Assert.Equal(ConfigurationManager.AppSettings["MailFrom"], m.From);
+            Assert.Equal("owner@example.com", Assert.Single(m.To));
+            Assert.Contains("Subject: Reset link", m.Data);
+
+            StubListener.StubHttpHost.Start(int.Parse(ConfigurationManager.AppSettings["PushStubPort"]));
+            ObjectStorage.ObjectStore.Put("fw-bucket", "docs/8831.txt", System.Text.Encoding.UTF8.GetBytes("对象内容 8831"));
+            using (System.IO.MemoryStream ms = BelleRia.Tools.OSS.OssHelper.DownloadFS("fw-bucket", "docs/8831.txt"))
+                Assert.Equal("对象内容 8831", System.Text.Encoding.UTF8.GetString(ms.ToArray()));
         }
     }
 }

@@ -128,10 +128,26 @@ namespace Enterprise.Tests
 
         // PN-4
         [Fact]
-        public void HistoryNeedsTheQueryProcedure()
+        public void HistoryPagesTheMatchingTasksAndWarnsOfOverdueSteps()
         {
-            // BPM_TaskQuery is the workflow database's procedure; without its two result tables the query gives null.
-            Assert.Null(new NSTask().QueryHistory("", "", "", "", "", "", "", "", "", "", "", "", 0L, false, 0, 1, 20));
+            Task(66211, "PN历史", "Approved", "pn.h1", DateTime.Now.AddDays(-2));
+            Task(66212, "PN历史", "Running", "pn.h1", DateTime.Now.AddDays(-1));
+            Task(66213, "PN历史", "Running", "pn.h2", DateTime.Now);
+            Step(662111, 66211, "审核");
+            Exec("update BPMInstProcSteps set OwnerAccount='pn.op',FinishAt=@0 where StepID=662111", DateTime.Now);
+            Step(662121, 66212, "审核");
+            Exec("update BPMInstProcSteps set OwnerAccount='pn.op',TimeoutDeadline=@0 where StepID=662121", DateTime.Now.AddHours(-1));
+            NSTask nst = new NSTask();
+
+            // Newest first, page 1 of size 2; the count is of all pages.
+            NSList<NSTaskEntity> page = nst.QueryHistory("PN历史", "", "", "", "", "", "", "", "", "", "", "pn.op", 0L, false, 0, 1, 2);
+            Assert.Equal(3, page.RecodeCount);
+            Assert.Equal(new[] { 66213, 66212 }, page.ConvertAll(t => t.TaskID).ToArray());
+            // Only the tasks with a step that the account finished.
+            Assert.Equal(66211, Assert.Single(nst.QueryHistory("PN历史", "", "", "", "", "", "", "", "", "", "", "pn.op", 0L, true, 0, 1, 20)).TaskID);
+            // Warnings: tasks with an open step past its deadline.
+            NSList<NSTaskEntity> late = nst.WaringQueryHistory("PN历史", "", "", "", "", "", "", "", "", "", "", "", 1, 0, 1, 20);
+            Assert.Equal(66212, Assert.Single(late).TaskID);
         }
 
         // PN-5
@@ -158,7 +174,7 @@ namespace Enterprise.Tests
 
         // PN-7
         [Fact]
-        public void TimelinessReadsAFailedGapQueryAsInTime()
+        public void TimelinessIsLateAfterSeventyTwoHours()
         {
             DateTime t0 = DateTime.Now.AddDays(-10);
             Step(674011, 67401, "呼叫中心主管审核"); Step(674012, 67401, "区域负责人处理");
@@ -167,10 +183,9 @@ namespace Enterprise.Tests
             Step(674021, 67402, "送审"); Step(674022, 67402, "分子公司负责人处理");
             Exec("update BPMInstProcSteps set FinishAt=@0 where StepID=674021", t0);
             Exec("update BPMInstProcSteps set FinishAt=@0 where StepID=674022", t0.AddHours(5));
-            // Both gap queries use DATEDIFF(HH, ...), which the SQL stand-in does not run: the failed query leaves no
-            // row, the gap counts as 0 hours, and even the 100-hour gap comes back "1" (a real server gives "2").
+            // Over 72 hours between the two nodes is late ("2"), within is in time ("1").
             NSTask nst = new NSTask();
-            Assert.Equal("1", nst.IsTimeliness("67401"));
+            Assert.Equal("2", nst.IsTimeliness("67401"));
             Assert.Equal("1", nst.IsTimelinessYY("67402"));
         }
 
@@ -206,7 +221,7 @@ namespace Enterprise.Tests
 
         // ---- Handlers ----
 
-        // PN-12, PN-14 (through GenNum.EventPublicServiceNet)
+        // PN-12, PN-14, FW-9 (through GenNum.EventPublicServiceNet)
         [Fact]
         public void EventSiteRunsTheNamedHandler()
         {
@@ -223,6 +238,8 @@ namespace Enterprise.Tests
             GenNum.EventPublicServiceNet("PrideNex.Process.MaintainPlanPrimaryCheck", "Approved", 67201, 3, "6601", ref code, ref msg);
             Assert.True(code == "0000", code + " " + msg);
             Assert.Equal(1L, Convert.ToInt64(Cell("select IsAudit from Wygl_Equip_MaintainPlanPrimary where ID=67201")));
+            // FW-9: the call is logged with what was asked.
+            Assert.Contains("MaintainPlanPrimaryCheck", (string)Cell("select RequestData from BPM_EventBusinessOpLog where TaskID=67201 and HandleStatus=0"));
             GenNum.EventPublicServiceNet("PrideNex.Process.ChargeBackMoneyProcess", "BeforeAbort", 67202, 3, "6601", ref code, ref msg);
             Assert.Equal("9999", code);
             Assert.Contains("不能撤销", msg);
@@ -230,21 +247,42 @@ namespace Enterprise.Tests
 
         // PN-9
         [Fact]
-        public void ManagerMonthReportLogsEachPass()
+        public void ManagerMonthReportLinksTheReportAndSummaryToTheTask()
         {
-            string r = new ManagerMonthReport(66501).DoCustomBusiness("66501", "3", "Post", "0", null, "0");
-            Assert.Equal("", r);
+            Exec("insert into Sales_ManagerMonth(ID,UserID,ReportMonth) values(66511,6601,'2026-11')");
+            Exec("insert into Sales_WorkSum(ID,UserID,Title) values(66512,6601,'PN月总结')");
+            Exec("insert into BPM_管理者月报流程(TaskID,ManagerMonthID,WorkSumID) values(66501,66511,66512)");
+            ManagerMonthReport h = new ManagerMonthReport(66501);
+
+            Assert.Equal("", h.DoCustomBusiness("66501", "3", "Post", "0", null, "0"));
             Assert.Equal(6601L, Convert.ToInt64(Cell("select UserID from Sales_ManagerMonthOpLog where TaskID=66501")));
+            Assert.Equal(66501L, Convert.ToInt64(Cell("select TaskID from Sales_ManagerMonth where ID=66511")));
+            Assert.Equal(66501L, Convert.ToInt64(Cell("select TaskID from Sales_WorkSum where ID=66512")));
+
+            // The report filled in again for the task: the form points at the new one.
+            Exec("insert into Sales_ManagerMonth(ID,UserID,ReportMonth,TaskID) values(66513,6601,'2026-11',66501)");
+            Assert.Equal("", h.DoCustomBusiness("66501", "4", "Process", "0", null, "0"));
+            Assert.Equal(66513L, Convert.ToInt64(Cell("select ManagerMonthID from BPM_管理者月报流程 where TaskID=66501")));
+            Assert.Equal(66512L, Convert.ToInt64(Cell("select WorkSumID from BPM_管理者月报流程 where TaskID=66501")));
         }
 
         // PN-10
         [Fact]
-        public void ChangePhoneRunsItsProcedureWhenTheFlowEnds()
+        public void ChangePhoneTakesTheNewNumberWhenTheFlowEnds()
         {
+            Exec("insert into Wygl_Tenement_IndividualInfo(CustomerID,MobilePhone) values(66611,'13800006611')");
+            Exec("insert into BPM_changePhone(TaskID,CustomerID,NewMobilePhone) values(66601,66611,'13900006611')");
+            Func<object> phone = () => Cell("select MobilePhone from Wygl_Tenement_IndividualInfo where CustomerID=66611");
             changePhone h = new changePhone(66601);
             Assert.Equal("", h.DoCustomBusiness("66601", "2", "Post", "0", null, "0"));
-            NSBPMException e = Assert.Throws<NSBPMException>(() => h.Approved());
-            Assert.Contains("changePhone_BPM", e.Message);
+            Assert.Equal("13800006611", phone());
+            Assert.Equal("", h.DoCustomBusiness("66601", "5", "Post", "1", null, "0"));
+            Assert.Equal("13900006611", phone());
+            Assert.Equal(6601L, Convert.ToInt64(Cell("select UserID from Wygl_Tenement_CustomerChangeDetail where CustomerID=66611 and BusinessID='66601'")));
+
+            // A task without its change request stops the step with the procedure's message.
+            NSBPMException e = Assert.Throws<NSBPMException>(() => new changePhone(66602).Approved());
+            Assert.Contains("找不到", e.Message);
 
             System.Web.HttpContext.Current = null;
             e = Assert.Throws<NSBPMException>(() => h.DoCustomBusiness("66601", "2", "Post", "1", null, "0"));
@@ -253,12 +291,31 @@ namespace Enterprise.Tests
 
         // PN-11
         [Fact]
-        public void ChangeTombPassesTheProceduresAnswerOn()
+        public void ChangeTombMovesTheOwnerWhenTheFlowEnds()
         {
+            Exec("insert into Wygl_Tenement_CustomerInfo(ID,CustomerName,HouseID) values(66711,'PN换墓',66721)");
+            Exec("insert into Wygl_Tenement_Sales(CustomerID,HouseID,TenementStatus,IsMainHouse) values(66711,66721,'1','1')");
+            Exec("insert into Sales_ChangeTomb(TaskID,CustomerID,OldHouseID,NewHouseID,Status) values(66701,66711,66721,66722,0)");
+            Exec("insert into Sales_ChangeTomb(TaskID,CustomerID,OldHouseID,NewHouseID,Status) values(66702,66711,66721,66723,0)");
+            Func<int, object> status = t => Cell("select Status from Sales_ChangeTomb where NewHouseID=@0", t);
             ChangeTomb h = new ChangeTomb(66701);
-            Assert.Contains("Sales_ChangeTomb_BPM_Reject", h.Reject(true));
-            Assert.Contains("Sales_ChangeTomb_BPM_BeforeDelete", Assert.Throws<NSBPMException>(() => h.BeforeDelete(true)).Message);
+
             Assert.Equal("", h.DoCustomBusiness("66701", "", "Post", "0", null, "0"));
+            Assert.Equal(1L, Convert.ToInt64(status(66722)));
+            Assert.Equal("", h.Reject(true));
+            Assert.Equal(3L, Convert.ToInt64(status(66722)));
+            Assert.Equal("", h.RecedeRestart(true));
+            Assert.Equal(0L, Convert.ToInt64(status(66722)));
+            h.DoCustomBusiness("66701", "9", "Post", "1", null, "0");
+            Assert.Equal(2L, Convert.ToInt64(status(66722)));
+            Assert.Equal(66722L, Convert.ToInt64(Cell("select HouseID from Wygl_Tenement_Sales where CustomerID=66711 and TenementStatus='1'")));
+            Assert.Equal(66722L, Convert.ToInt64(Cell("select HouseID from Wygl_Tenement_CustomerInfo where ID=66711")));
+            // A finished change cannot be deleted; an open one goes back to a draft without its task.
+            Assert.Contains("不能删除", Assert.Throws<NSBPMException>(() => h.BeforeDelete(true)).Message);
+            ChangeTomb open = new ChangeTomb(66702);
+            Assert.True(open.BeforeDelete(true));
+            Assert.Equal("", open.TaskDelete(true));
+            Assert.True(Cell("select TaskID from Sales_ChangeTomb where NewHouseID=66723") is DBNull);
         }
 
         // PN-12
@@ -310,11 +367,25 @@ namespace Enterprise.Tests
 
         // PN-14
         [Fact]
-        public void ChargeBackMoneyRunsOnTheMainDatabaseAndRefusesTakeBackAndAbort()
+        public void ChargeBackMoneyDiscountsTheChargesWhenTheFlowEnds()
         {
+            Exec("insert into Wygl_Charge_CustomerChargeDetail(ID,ChargeSum,Discount) values(67011,300,0)");
+            Exec("insert into Wygl_BPM_ShouldChargeDiscountBack(TaskID,Title,IsSubmitCheck) values(67001,'PN减免',0)");
+            Exec("insert into Wygl_BPM_ShouldChargeDiscountBackInfo(TaskID,ChargeID,Amount) values(67001,67011,50)");
+            Exec("insert into Wygl_BPM_ShouldChargeDiscountBack(TaskID,Title,IsSubmitCheck) values(67002,'PN减免退回',0)");
+            Func<int, long> state = t => Convert.ToInt64(Cell("select IsSubmitCheck from Wygl_BPM_ShouldChargeDiscountBack where TaskID=@0", t));
             ChargeBackMoneyProcess h = new ChargeBackMoneyProcess(67001);
+
             Assert.Equal("", h.DoCustomBusiness("67001", "", "Post", "0", null, "0"));
-            Assert.Contains("Wygl_ChargeBackMoneyProcess_BPM_CustomBusiness", h.Reject(true));
+            Assert.Equal(1L, state(67001));
+            Assert.Equal("", h.DoCustomBusiness("67001", "5", "Post", "1", null, "0"));
+            Assert.Equal(2L, state(67001));
+            // A batch approval of the finished request does not discount it twice.
+            Assert.Equal("", h.StepBtachApproved(true, 5));
+            Assert.Equal(50m, Convert.ToDecimal(Cell("select Discount from Wygl_Charge_CustomerChargeDetail where ID=67011")));
+            Assert.Equal(50m, Convert.ToDecimal(Cell("select sum(Discount) from Wygl_Charge_DiscountDetail where ChargeDetailID=67011")));
+            Assert.Equal("", new ChargeBackMoneyProcess(67002).Reject(true));
+            Assert.Equal(3L, state(67002));
             Assert.Throws<NSBPMException>(() => h.BeforeRecedeBack(2, new[] { 1 }));
             Assert.Throws<NSBPMException>(() => h.BeforeAbort(true));
         }

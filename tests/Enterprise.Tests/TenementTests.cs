@@ -224,13 +224,24 @@ namespace Enterprise.Tests
 
         // TE-9
         [Fact]
-        public void AdvancedSearchReportsTheMissingProcedureAsItsCount()
+        public void AdvancedSearchPagesTheMatchingCustomersAndCountsThem()
         {
+            House(8107, "检索房1", "");
+            Exec("update CRM_HouseInfo set AncestorID='|0|8100|' where ID=8107");
+            Customer(8107, "高级检索甲", 8107);
+            Customer(8108, "高级检索乙", 8107);
+            Customer(8109, "高级检索丙", 0);
+            CustomerInfo ci = new CustomerInfo();
             int total;
-            DataTable dt = new CustomerInfo().GetCustomerByAdvanced(10, 1, "", "ID", "", out total, 0);
 
-            Assert.Equal(-2812, total);
-            Assert.Empty(dt.Rows);
+            DataTable first = ci.GetCustomerByAdvanced(2, 1, " and a.CustomerName like '高级检索%'", "ID", "", out total, 0);
+            Assert.Equal(3, total);
+            Assert.Equal(new[] { 8107L, 8108L }, first.Rows.Cast<DataRow>().Select(r => Convert.ToInt64(r["ID"])).ToArray());
+            Assert.Equal("检索房1", first.Rows[0]["HouseName"]);
+            Assert.Equal(8109L, Convert.ToInt64(One(ci.GetCustomerByAdvanced(2, 2, " and a.CustomerName like '高级检索%'", "ID", "", out total, 0))["ID"]));
+            // Only the customers of houses under house 8100.
+            Assert.Equal(2, ci.GetCustomerByAdvanced(10, 1, " and a.CustomerName like '高级检索%'", "ID", "", out total, 8100).Rows.Count);
+            Assert.Equal(2, total);
         }
 
         // ---- OwnerInfo ----
@@ -260,20 +271,39 @@ namespace Enterprise.Tests
 
         // TE-14, TE-16, TE-17
         [Fact]
-        public void OwnerProceduresThatFailRaiseTheServersMessageAndQueueNoMessage()
+        public void OwnersAreAddedStoppedAndCancelledWithAMessageForEach()
         {
+            House(8203, "1栋103", "1-1-103");
             Customer(8203, "新业主", 0);
-            int before = PublicFuction.CNullToInt(Rows("select count(*) from Wygl_MqJsonSend").Rows[0][0]);
+            Customer(8205, "前业主", 8203);
+            Exec("delete from Wygl_Tenement_Sales where HouseID=8203");
+            Exec("delete from Wygl_MqJsonSend where CustomerID in ('8203','8205')");
+            Sale(8205, 8203, "1");
+            OwnerInfo o = new OwnerInfo();
+            Func<string, DataTable> sales = c => Rows("select TenementStatus,IsMainHouse,ContractID,Remark from Wygl_Tenement_Sales where HouseID=8203 and CustomerID=" + c);
 
-            Exception add = Assert.ThrowsAny<Exception>(() => new OwnerInfo().AddOwner("8203", "8203", "1", "HT", "合同", "2024-01-01", "", "2024-01-01",
-                "2025-01-01", "", "", "", 1m, 1m, "", "", "", 0, 1, "0", 0));
-            Exception stop = Assert.ThrowsAny<Exception>(() => new OwnerInfo().StopOwner("8203", "8203", "迁出", 1));
-            Exception cancel = Assert.ThrowsAny<Exception>(() => new OwnerInfo().CancelSale("8203", "0", "1"));
+            // Bought from the former owner (IsTransfer 1): the former owner's sale becomes history.
+            o.AddOwner("8203", "8203", "1", "HT-8203", "合同", "2024-01-01", "", "2024-01-01", "2025-01-01", "", "", "", 1m, 100m, "", "", "", 0, 1, "0", 0,
+                "", 0, "", 1, "");
+            DataRow added = One(sales("8203"));
+            Assert.Equal("1", added["TenementStatus"].ToString());
+            Assert.Equal("HT-8203", added["ContractID"]);
+            Assert.Equal("0", One(sales("8205"))["TenementStatus"].ToString());
+            Assert.Equal(8203L, Convert.ToInt64(One(Rows("select HouseID from Wygl_Tenement_CustomerInfo where ID=8203"))[0]));
+            Assert.Contains("\"alterType\":\"CREATE\"", One(Rows("select Json from Wygl_MqJsonSend where CustomerID='8203'"))[0].ToString());
+            Assert.Contains("已是此房产的业主", Assert.ThrowsAny<Exception>(() => o.AddOwner("8203", "8203", "1", "HT-8203", "合同", "2024-01-01", "",
+                "2024-01-01", "2025-01-01", "", "", "", 1m, 100m, "", "", "", 0, 1, "0", 0, "", 0, "", 1, "")).Message);
 
-            Assert.Contains("Tenement_Owner_Add", add.Message);
-            Assert.Contains("Tenement_Owner_Stop", stop.Message);
-            Assert.Contains("Tenement_CancelSale", cancel.Message);
-            Assert.Equal(before, PublicFuction.CNullToInt(Rows("select count(*) from Wygl_MqJsonSend").Rows[0][0]));
+            o.StopOwner("8203", "8203", "迁出", 1);
+            DataRow stopped = One(sales("8203"));
+            Assert.Equal("0", stopped["TenementStatus"].ToString());
+            Assert.Equal("迁出", stopped["Remark"]);
+            Assert.Equal(2, Rows("select ID from Wygl_MqJsonSend where CustomerID='8203'").Rows.Count);
+            Assert.Contains("不是此房产的当前业主", Assert.ThrowsAny<Exception>(() => o.StopOwner("8203", "8203", "迁出", 1)).Message);
+
+            o.CancelSale("8203", "0", "1");
+            Assert.Empty(Rows("select ID from Wygl_Tenement_Sales where HouseID=8203").Rows);
+            Assert.Equal(2, Rows("select ID from Wygl_Tenement_CustomerChangeDetail where Business='注销' and Content like '%8203%' and CustomerID in (8203,8205)").Rows.Count);
         }
 
         // TE-12, TE-15: the owners of a house that the user looks after are listed; CONVERT(decimal, ...) and IF @@Error are
@@ -486,7 +516,7 @@ namespace Enterprise.Tests
 
         // ---- RoomInfo ----
 
-        // TE-27
+        // TE-27 (InsertUpdate: House_House_RoomInfoUpdateInsert)
         [Fact]
         public void RoomRecordsAreUpdatedReadAndDeleted()
         {
@@ -502,8 +532,14 @@ namespace Enterprise.Tests
             RoomInfoEntity back = rooms.GetEntity(room.ID);
             Assert.Equal(99.25m, back.ChargeArea);
             Assert.Equal("1", back.HouseType);
+            room.ChargeArea = 77m;
+            Assert.Equal(100, rooms.InsertUpdate(room, 1).Code);
+            Assert.Equal(77m, rooms.GetEntityByHouseID(8501).ChargeArea);
             Assert.True(rooms.Delete(room.ID + ",x").Code > 0);
             Assert.Null(rooms.GetEntityByHouseID(8501));
+            // A house without its room record gets one.
+            Assert.Equal(100, rooms.InsertUpdate(new RoomInfoEntity { HouseID = 8501, ChargeArea = 50m, HouseType = "2" }, 1).Code);
+            Assert.Equal(50m, rooms.GetEntityByHouseID(8501).ChargeArea);
         }
 
         // TE-29
@@ -524,27 +560,62 @@ namespace Enterprise.Tests
             Assert.Empty(rooms.GetHouseRelation(8511).Rows);
         }
 
-        // TE-28, TE-29: built on stored procedures
-        [Fact]
-        public void BatchEditsAndHouseBundlingReportTheMissingProcedure()
+        static void Room(long id, string ancestors, string status, long precinct)
         {
+            House(id, "房" + id, "");
+            Exec("update CRM_HouseInfo set AncestorID=@A where ID=" + id, "@A", ancestors);
+            Exec("update CRM_RoomInfo set RoomStatus=@S, PrecinctID=@P where HouseID=" + id, "@S", status, "@P", precinct);
+        }
+
+        // TE-28
+        [Fact]
+        public void BatchEditsChangeTheRoomsUnderAHouse()
+        {
+            Room(8514, "|0|8513|", "0", 85);
+            Room(8515, "|0|8513|", "0", 85);
+            Room(8516, "|0|", "0", 85);
             RoomInfo rooms = new RoomInfo();
 
-            Assert.Empty(rooms.GetBatchUpdateSalesArea(8513, 1).Rows);
-            Assert.Empty(rooms.GetBatchUpdateHouseShortName(8513, 1).Rows);
-            ReturnCode area = rooms.SaveBatchUpdateSalesArea(8513, 1, "8513,90");
-            ReturnCode name = rooms.SaveBatchUpdateHouseShortName(8513, 1, "8513,A");
-            ReturnCode validate = rooms.SalesRelationHouseValidte(8513, 0, 8514);
-            ReturnCode save = rooms.SalesRelationHouseSave(8513, 0, "8514");
-            ReturnCode order = rooms.UpdateOrderID(8513);
+            Assert.Equal(new[] { 8514L, 8515L }, rooms.GetBatchUpdateSalesArea(8513, 1).Rows.Cast<DataRow>().Select(r => Convert.ToInt64(r["HouseID"])).ToArray());
+            Assert.Equal(100, rooms.SaveBatchUpdateSalesArea(8513, 1, "8514,90.5;8515,60").Code);
+            Assert.Equal(90.5m, Convert.ToDecimal(One(Rows("select SalesArea from CRM_RoomInfo where HouseID=8514"))[0]));
+            Assert.Equal(60m, Convert.ToDecimal(One(Rows("select SalesArea from CRM_RoomInfo where HouseID=8515"))[0]));
+            ReturnCode outside = rooms.SaveBatchUpdateSalesArea(8513, 1, "8516,10");
+            Assert.Equal(-100, outside.Code);
+            Assert.Equal("房产不在所选范围内", outside.Summary);
+            Assert.Equal("保存内容格式有误", rooms.SaveBatchUpdateSalesArea(8513, 1, "8514,九十").Summary);
 
-            Assert.Equal(-2812, area.Code);
-            Assert.Contains("House_House_SaveBatchUpdateSalesArea", area.Message);
-            Assert.Contains("House_House_SaveBatchUpdateHouseShortName", name.Message);
-            Assert.Contains("CRM_RoomInfo_SalesRelationHouseValidte", validate.Message);
-            Assert.Contains("CRM_RoomInfo_SalesRelationHouseSave", save.Message);
-            Assert.Contains("Crm_houseInfo_UpdateOrderID", order.Message);
-            Assert.Empty(rooms.SalesRelationHouseGet(8513).Rows);
+            Assert.Equal(2, rooms.GetBatchUpdateHouseShortName(8513, 1).Rows.Count);
+            Assert.Equal(100, rooms.SaveBatchUpdateHouseShortName(8513, 1, "8514,A-1;8515,A-2").Code);
+            Assert.Equal("A-2", One(Rows("select HouseShortName from CRM_HouseInfo where ID=8515"))[0]);
+        }
+
+        // TE-29
+        [Fact]
+        public void HousesAreBundledForSaleAndNumberedUnderTheirParent()
+        {
+            Room(8517, "|0|", "0", 85);
+            Room(8518, "|0|", "0", 85);
+            Room(8519, "|0|", "0", 85);
+            Room(8520, "|0|", "1", 85);
+            Room(8523, "|0|", "0", 86);
+            Exec("delete from CRM_SalesRelationHouse where MainHouseID in (8517,8519)");
+            RoomInfo rooms = new RoomInfo();
+
+            Assert.Equal(100, rooms.SalesRelationHouseValidte(8517, 0, 8518).Code);
+            Assert.Equal(-9020, rooms.SalesRelationHouseValidte(8517, 0, 8520).Code);
+            Assert.Equal("与主房产所在项目不一致，不允许绑定房产", rooms.SalesRelationHouseValidte(8517, 0, 8523).Summary);
+            Assert.Equal(-9010, rooms.SalesRelationHouseSave(8517, 0, "").Code);
+            Assert.Equal(100, rooms.SalesRelationHouseSave(8517, 0, "8518").Code);
+            Assert.Equal(new[] { 8517L, 8518L }, rooms.SalesRelationHouseGet(8518).Rows.Cast<DataRow>().Select(r => Convert.ToInt64(r["HouseID"])).ToArray());
+            Assert.Equal(-9040, rooms.SalesRelationHouseValidte(8519, 0, 8518).Code);
+            Assert.Equal("该房产已经绑定，不允许多次绑定", rooms.SalesRelationHouseSave(8519, 0, "8518").Summary);
+
+            Exec("update CRM_HouseInfo set ParentID=8524, OrderStr='b' where ID=8517");
+            Exec("update CRM_HouseInfo set ParentID=8524, OrderStr='a' where ID=8518");
+            Assert.Equal(100, rooms.UpdateOrderID(8524).Code);
+            Assert.Equal(new[] { 8518L, 8517L }, Rows("select ID from CRM_HouseInfo where ParentID=8524 order by OrderID").Rows.Cast<DataRow>()
+                .Select(r => Convert.ToInt64(r[0])).ToArray());
         }
 
         // TE-31: the pending-row query uses DATEDIFF, which the stand-in does not run, so rows stay pending
@@ -600,11 +671,14 @@ namespace Enterprise.Tests
                 Exec("insert into CRM_HouseInfo (ID,HouseName,ResKind) values (8531,'项目甲',1)");
                 Exec("insert into CRM_HouseInfo (ID,HouseName,SubHouseID,DBID) values (8532,'项目甲(总部)',8531,2)");
                 Exec("delete from Wygl_MqJsonSend_Order");
-                Exec("insert into Wygl_MqJsonSend_Order (IsMQ) values (0)");
+                Exec("insert into Wygl_Charge_ChargePayment (ID,PrecinctID,ChargePaid,IsMQ) values (8533,8531,10,1)");
 
                 AsScheduler();
                 new RoomInfo().DjMonitor();
 
+                // The payment waiting for the order centre is queued again; while the queue is not sent the robot is told.
+                Assert.Equal(0L, Convert.ToInt64(One(Rows("select IsMQ from Wygl_MqJsonSend_Order where ChargePaymentID=8533"))[0]));
+                Assert.Equal(2L, Convert.ToInt64(One(Rows("select IsMQ from Wygl_Charge_ChargePayment where ID=8533"))[0]));
                 Assert.Contains(hook.Received, m => m.Contains("补推MQ失败") && m.Contains("分库ID:2"));
             }
             finally
@@ -612,6 +686,7 @@ namespace Enterprise.Tests
                 hook.Stop();
                 Exec("delete from System_ParamValue where ParamTypeID='90100585'");
                 Exec("delete from Wygl_MqJsonSend_Order");
+                Exec("delete from Wygl_Charge_ChargePayment where ID=8533");
             }
         }
 
@@ -705,6 +780,34 @@ namespace Enterprise.Tests
 
         // TE-34, TE-35
         [Fact]
+        public void PayrollAndPooledCostsAreBookedFromThePreparedVouchers()
+        {
+            Exec("delete from System_Department where DepartmentID='D-HR2'");
+            Exec("insert into System_Department (DepartmentID,DepartmentName,deptAbbreviation) values ('D-HR2','人事二部','HR2')");
+            Exec("delete from HR_SalaryVoucher where DepartmentID='D-HR2'");
+            Exec("insert into HR_SalaryVoucher (SalaryMonth,DepartmentID,IsAnnualBonus,AccountName,SalaryID,SalaryName,Amount) values ('2024-03','D-HR2','0','应付工资','S01','基本工资',1000)");
+            Exec("insert into HR_SalaryVoucher (SalaryMonth,DepartmentID,IsAnnualBonus,AccountName,SalaryID,SalaryName,Amount) values ('2024-03','D-HR2','0','应付工资','S02','绩效',500)");
+            Exec("insert into HR_SalaryVoucher (SalaryMonth,DepartmentID,IsAnnualBonus,AccountName,SalaryID,SalaryName,Amount) values ('2024-12','D-HR2','1','应付奖金','S09','年终奖',3000)");
+            Exec("delete from HR_OverallCost where OverallCostID in ('C01','C02')");
+            Exec("insert into HR_OverallCost (OverallCostID,OverallCostName) values ('C01','养老保险')");
+            Exec("insert into HR_OverallCost (OverallCostID,OverallCostName) values ('C02','医疗保险')");
+            Exec("delete from HR_SalaryVoucherCost where DepartmentID='D-HR2'");
+            Exec("insert into HR_SalaryVoucherCost (SalaryMonth,DepartmentID,OverallCostID,Amount) values ('2024-03','D-HR2','C01',300)");
+            Exec("insert into HR_SalaryVoucherCost (SalaryMonth,DepartmentID,OverallCostID,Amount) values ('2024-03','D-HR2','C02',120)");
+            SalarySync sync = new SalarySync();
+            Func<string, string> log = w => string.Join("|", Rows("select Summary from BCRM_Salary_Voucher_SyncLog where DepartmentID='D-HR2' and Summary like '%" + w + "%'")
+                .Rows.Cast<DataRow>().Select(r => r[0].ToString()));
+
+            Assert.Equal(100, sync.doSalarySync("2024-03-01", "D-HR2", "0", "").Code);
+            Assert.Contains("凭证2024-02-", log("2行，合计1500"));
+            Assert.Equal(100, sync.doSalarySync("2024-03-01", "D-HR2", "1", "").Code);
+            Assert.Contains("凭证2024-13-", log("1行，合计3000"));
+            Assert.Equal(100, sync.doCostSync("2024-03-01", "D-HR2", "").Code);
+            Assert.Contains("2行，合计420", log("第三方统筹同步返回结果"));
+        }
+
+        // TE-34, TE-35
+        [Fact]
         public void PayrollAndCostSyncFailWithTheirReasonWhenNoVoucherIsPrepared()
         {
             SalarySync sync = new SalarySync();
@@ -754,9 +857,12 @@ namespace Enterprise.Tests
 
         // TE-36
         [Fact]
-        public void ForeignVisitorRecordIsUpdatedWithItsEditorAndDeleted()
+        public void ForeignVisitorRecordIsUpdatedReadWithItsNamesAndDeleted()
         {
-            Exec("insert into Quality_QualityRecordForeign (PrecinctID,ForeignLinkMan) values (8603,'旧')");
+            Exec("insert into Quality_QualityRecordForeign (PrecinctID,ForeignLinkMan,CreateUserID) values (8603,'旧',1)");
+            House(8603, "质检项目", "");
+            Exec("delete from System_ParamValue where ParamTypeID='30551556' and ParamValue='2'");
+            Exec("insert into System_ParamValue (ParamTypeID,ParamValueID,ParamValue,ParamValueName) values ('30551556','2','2','安保')");
             long id = Convert.ToInt64(Rows("select max(ID) from Quality_QualityRecordForeign").Rows[0][0]);
             var e = new QualityRecordForeignEntity { ID = id, PrecinctID = 8603, ForeignLinkMan = "李四", ServeType = 2, BeginServeDate = new DateTime(2024, 1, 1), EndServeDate = new DateTime(2024, 2, 1) };
 
@@ -764,6 +870,13 @@ namespace Enterprise.Tests
             DataRow r = One(Rows("select * from Quality_QualityRecordForeign where ID=" + id));
             Assert.Equal("李四", r["ForeignLinkMan"]);
             Assert.Equal(1L, Convert.ToInt64(r["UpdateUserID"]));
+            QualityRecordForeignEntity got = new QualityRecordForeign().GetEntity(id);
+            Assert.Equal("李四", got.ForeignLinkMan);
+            Assert.Equal("质检项目", got.PrecinctName);
+            Assert.Equal("安保", got.ServeTypeName);
+            int total;
+            Assert.Equal(id, Assert.Single(new QualityRecordForeign().GetListByQuery(10, 0, " and a.PrecinctID=8603", "", out total)).ID);
+            Assert.Equal(1, total);
             Assert.True(new QualityRecordForeign().Delete(id).Code > 0);
             Assert.Empty(Rows("select * from Quality_QualityRecordForeign where ID=" + id).Rows);
         }

@@ -5,13 +5,13 @@ using System.Net;
 
 namespace BelleRia.Tools.OSS
 {
-    /// <summary>Reads objects from the object storage at the setting OssEndpoint (https://bucket.endpoint/key).</summary>
+    /// <summary>Reads objects from the object storage at the setting OssEndpoint (path-style: endpoint/bucket/key).</summary>
     public static partial class OssHelper
     {
         public static MemoryStream DownloadFS(string bucketName, string url)
         {
             string address = url.StartsWith("http", StringComparison.OrdinalIgnoreCase) ? url
-                : "https://" + bucketName + "." + ConfigurationManager.AppSettings["OssEndpoint"] + "/" + url.TrimStart('/');
+                : ConfigurationManager.AppSettings["OssEndpoint"].TrimEnd('/') + "/" + bucketName + "/" + url.TrimStart('/');
             using (WebClient client = new WebClient())
             {
                 return new MemoryStream(client.DownloadData(address));

@@ -1,0 +1,30 @@
+// Stand-in for the object storage that OssHelper.DownloadFS reads photos and files from (setting OssEndpoint): objects
+// kept by bucket and key, served on StubHttpHost at the path-style address {OssEndpoint}/{bucket}/{key}.
+using System.Collections.Generic;
+using System.Text;
+using StubListener;
+
+namespace ObjectStorage
+{
+    public static class ObjectStore
+    {
+        private static readonly Dictionary<string, byte[]> objects = new Dictionary<string, byte[]>();
+
+        /// <summary>Keeps the object and answers GET /bucket/key with it (404 for another method).</summary>
+        public static void Put(string bucket, string key, byte[] content)
+        {
+            string path = "/" + bucket + "/" + key.TrimStart('/');
+            lock (objects) objects[path] = content;
+            StubHttpHost.Map(path, Get);
+        }
+
+        private static string Get(StubRequest req)
+        {
+            byte[] content;
+            lock (objects) objects.TryGetValue(req.Path, out content);
+            if (req.Method != "GET" || content == null) throw new KeyNotFoundException("NoSuchKey: " + req.Path);
+            // StubHttpHost answers text (UTF-8), so an object is served as the text its bytes spell.
+            return Encoding.UTF8.GetString(content);
+        }
+    }
+}
