@@ -244,9 +244,9 @@ CREATE PROCEDURE Crm_houseInfo_UpdateOrderID
   @HouseID bigint
 AS
 BEGIN
-  UPDATE h SET OrderID = t.RowNum
-  FROM CRM_HouseInfo h
-  INNER JOIN (SELECT ID, ROW_NUMBER() OVER (ORDER BY OrderStr, ID) AS RowNum FROM CRM_HouseInfo WHERE ParentID = @HouseID) t ON h.ID = t.ID
+  UPDATE CRM_HouseInfo SET OrderID = (SELECT COUNT(*) FROM CRM_HouseInfo b WHERE b.ParentID = @HouseID
+    AND (ISNULL(b.OrderStr, '') < ISNULL(CRM_HouseInfo.OrderStr, '') OR (ISNULL(b.OrderStr, '') = ISNULL(CRM_HouseInfo.OrderStr, '') AND b.ID <= CRM_HouseInfo.ID)))
+  WHERE ParentID = @HouseID
   RETURN 0
 END
 GO

@@ -74,10 +74,10 @@ namespace Enterprise.Tests
         {
             var pl = new ParameterList();
             pl.addParameter("@UserID", SqlDbType.BigInt, 0, 1L);
-            ReturnCode rc = DataSource.RunProc("dbo.System_Users_UpdateAndLog", pl, new DataTable());
+            ReturnCode rc = DataSource.RunProc("dbo.System_NoSuchProcedure", pl, new DataTable());
 
             Assert.True(rc.Code < 0);
-            Assert.Contains("Could not find stored procedure 'dbo.System_Users_UpdateAndLog'", rc.Summary);
+            Assert.Contains("Could not find stored procedure 'dbo.System_NoSuchProcedure'", rc.Summary);
         }
 
         [Fact]

@@ -215,5 +215,53 @@ namespace Enterprise.Tests
             using (System.IO.MemoryStream ms = BelleRia.Tools.OSS.OssHelper.DownloadFS("fw-bucket", "docs/8831.txt"))
                 Assert.Equal("对象内容 8831", System.Text.Encoding.UTF8.GetString(ms.ToArray()));
         }
+
+        // FW-4, FW-5
+        [Fact]
+        public void NoticeAndServiceNumbersCountThisPeriodsRows()
+        {
+            string year = DateTime.Now.ToString("yyyy"), month = DateTime.Now.ToString("yyyyMM"), lastMonth = DateTime.Now.AddMonths(-1).ToString("yyyyMM");
+            Exec("delete from BPM_CompFW");
+            Exec("insert into BPM_CompFW (Number,NumYear) values (@N,@Y)", "@N", year + "-0001", "@Y", year);
+            Exec("insert into BPM_CompFW (Number,NumYear) values (@N,@Y)", "@N", year + "-0002", "@Y", year);
+            Exec("insert into BPM_CompFW (Number,NumYear) values (@N,@Y)", "@N", (DateTime.Now.Year - 1) + "-0009", "@Y", (DateTime.Now.Year - 1).ToString());
+            Assert.Equal(year + "-0003", GenNum.GetBPMCompFWNumber());
+            Assert.Equal("3", GenNum.GetBPMCompFWNum());
+
+            Exec("delete from BPM_投诉处理单 where ServicesID is not null");
+            foreach (string t in new[] { "BPM_CommentsHandle", "BPM_Consult", "BPM_AdviceForm", "BPM_OtherHandle" })
+            {
+                Exec("delete from " + t);
+                Exec("insert into " + t + " (ServicesID) values (@S)", "@S", month + "000001");
+                Exec("insert into " + t + " (ServicesID) values (@S)", "@S", lastMonth + "000007");
+            }
+            Exec("insert into BPM_投诉处理单 (ServicesID) values (@S)", "@S", month + "000001");
+            Exec("delete from BPM_ComplaintReport");
+            Exec("insert into BPM_ComplaintReport (Number) values (@S)", "@S", lastMonth + "000003");
+            Assert.Equal(month + "000002", GenNum.GetServicesID());
+            Assert.Equal(month + "000002", GenNum.GetCommentsID());
+            Assert.Equal(month + "000002", GenNum.GetConsultID());
+            Assert.Equal(month + "000002", GenNum.GetAdviceID());
+            Assert.Equal(month + "000002", GenNum.GetOtherID());
+            Assert.Equal(month + "000001", GenNum.GetReportID());
+        }
+
+        // FW-12
+        [Fact]
+        public void FailedLoginsAreCountedUntilTheUserIsUnlocked()
+        {
+            foreach (string t in new[] { "System_UserPermission", "System_UserAccount" })
+            {
+                Exec("delete from " + t + " where UserID=8812");
+                Exec("insert into " + t + " (UserID,LoginError) values (8812,1)");
+            }
+            SystemUsers u = new SystemUsers();
+            Assert.Equal(2, u.UserLoginError(8812));
+            Assert.Equal(3, u.UserLoginError(8812));
+            Assert.Equal(3L, Convert.ToInt64(Rows("select LoginError from System_UserAccount where UserID=8812").Rows[0][0]));
+            Assert.True(u.UserUNLOCK(8812).Code > 0);
+            Assert.Equal(0L, Convert.ToInt64(Rows("select LoginError from System_UserPermission where UserID=8812").Rows[0][0]));
+            Assert.Equal(0L, Convert.ToInt64(Rows("select LoginError from System_UserAccount where UserID=8812").Rows[0][0]));
+        }
     }
 }

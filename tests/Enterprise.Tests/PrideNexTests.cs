@@ -105,14 +105,23 @@ namespace Enterprise.Tests
 
         // PN-2
         [Fact]
-        public void MyTaskAddsTheThirdSystemsTasksOfTheSignedInUser()
+        public void MyTaskTakesTheEngineAndThirdSystemsTasksOfTheSignedInUser()
         {
             Exec("insert into BPM_ThirdSystemTask(SystemType,Account,TaskID,ProcessName,StepName,State,ReceiveAt) values(1,'pn.user',99001,'外部报修','处理','Running',@0),(1,'pn.user',99002,'外部报修','处理','Finished',@0)", DateTime.Now);
+            Task(66111, "PN报修", "Running", "pn.a", DateTime.Now);
+            Task(66112, "PN请假", "Running", "pn.a", DateTime.Now);
+            Exec("insert into BPMInstProcSteps(StepID,TaskID,NodeName,HumanStep,OwnerAccount,ExtYear) values(661111,66111,'处理',1,'pn.user',@0),(661121,66112,'审核',1,'pn.user',@0)", DateTime.Now.Year);
             NSBPMTaskListCollection coll = new NSTask().QueryMyTask("pn.user");
             NSTaskEntity third = coll.Find(t => t.TaskID == 99001);
             Assert.NotNull(third);
             Assert.Equal(1, third.SystemType);
             Assert.Null(coll.Find(t => t.TaskID == 99002));
+            Assert.Equal("处理", coll.Find(t => t.TaskID == 66111).StepName);
+            Assert.NotNull(coll.Find(t => t.TaskID == 66112));
+            // Only the named processes' steps.
+            NSBPMTaskListCollection repairs = new NSTask().QueryMyTask("pn.user", "PN报修");
+            Assert.NotNull(repairs.Find(t => t.TaskID == 66111));
+            Assert.Null(repairs.Find(t => t.TaskID == 66112));
         }
 
         // PN-3
@@ -348,17 +357,33 @@ namespace Enterprise.Tests
         [Fact]
         public void MaterialApplyLinksTheBillToTheTask()
         {
-            Exec("insert into SH_StoreHouseBill(ID,TaskCheckStatus) values(66901,0)");
-            Exec("insert into BPM_物品领用单的流程(TaskID,StoreHouseBillID) values(66901,66901)");
+            Exec("insert into SH_StoreHouseBill(ID,TaskCheckStatus,StoreHouseID) values(66901,0,669)");
+            Exec("insert into SH_StoreHouseBillDetail(ID,StoreHouseBillID,MaterialID,BatchNo) values(669001,66900,6691,'B669')");
+            Exec("insert into SH_StoreHouseBillDetail(ID,StoreHouseBillID,MaterialID,Amount,FromDetialID) values(669002,66901,6691,3.5,669001)");
+            Exec("insert into SH_MaterialBalance(MaterialID,StoreHouseID,BatchNo,Amount,FreezeAmount) values(6691,669,'B669',10,0)");
+            Exec("insert into BPM_物品领用单的流程(TaskID,StoreHouseBillID,DraftAccount,DepartmentFullName,CostDepartmentID,CreateDate) values(66901,66901,'pn.drawer','ObtelixOU://D669-领用部','ObtelixOU://C669-成本部',@0)",
+                new DateTime(2024, 5, 6));
+            Exec("delete from System_Users where UserID=66902");
+            Exec("insert into System_Users(UserID,Account,UserName) values(66902,'pn.drawer','领用人')");
             Step(669011, 66901, "开始");
             MaterialApplyUser h = new MaterialApplyUser(66901);
             Func<string> bill = () => { DataRow r = Rows("select TaskCheckStatus,TaskID,CheckUserID from SH_StoreHouseBill where ID=66901").Rows[0]; return r[0] + "|" + r[1] + "|" + r[2]; };
+            Func<decimal> frozen = () => Convert.ToDecimal(Cell("select FreezeAmount from SH_MaterialBalance where MaterialID=6691"));
 
-            // Back at the start node (StepName from the workflow database) the bill is linked again with status 1.
+            // Back at the start node (StepName from the workflow database) the bill is linked again with status 1, its stock
+            // frozen, and the drawer, departments and date taken from the form.
             h.DoCustomBusiness("66901", "669011", "Post", "0", null, "0");
             Assert.Equal("1|66901|", bill());
+            Assert.Equal(3.5m, frozen());
+            DataRow drawn = Rows("select DrawUserID,DrawUName,DrawDepartmentID,CostDeparmetID,InOutOpdate from SH_StoreHouseBill where ID=66901").Rows[0];
+            Assert.Equal(66902L, Convert.ToInt64(drawn["DrawUserID"]));
+            Assert.Equal("领用人", drawn["DrawUName"]);
+            Assert.Equal("D669", drawn["DrawDepartmentID"]);
+            Assert.Equal("C669", drawn["CostDeparmetID"]);
+            Assert.Equal(new DateTime(2024, 5, 6), Convert.ToDateTime(drawn["InOutOpdate"]));
             Assert.True(string.IsNullOrEmpty(h.Reject(true)));
             Assert.Equal("3|66901|6601", bill());
+            Assert.Equal(0m, frozen());
             Assert.True(string.IsNullOrEmpty(h.RecedeRestart(true)));
             Assert.StartsWith("4|", bill());
             Assert.True(string.IsNullOrEmpty(h.TaskDelete(true)));

@@ -174,52 +174,72 @@ namespace Enterprise.Tests
             Assert.Equal(enc, dt.Rows[0]["Name"]);
         }
 
-        // TE-1, TE-3: these create batches use IF, which the stand-in does not run; TE-2's plain DECLARE batch creates the customer
+        // TE-1, TE-2, TE-3
         [Fact]
-        public void IndividualCreationBatchesFailWithoutWritingACustomerOrQueueingAMessage()
+        public void IndividualCustomersAreCreatedWithTheirDetails()
         {
             Param("30250008", "1", "0");
-            int mq = PublicFuction.CNullToInt(Rows("select count(*) from Wygl_MqJsonSend").Rows[0][0]);
             CustomerInfo ci = new CustomerInfo();
 
-            Assert.Throws<IndexOutOfRangeException>(() => ci.InsertIndividual(new Hashtable { { "CustomerName", "新建甲" }, { "HouseID", "0" } }));
-            long added = ci.AddIndividual(new Hashtable { { "CustomerName", "新建乙" }, { "HouseID", "0" }, { "DepartmentID", "-1" } });
-            Assert.Equal("新建乙", One(Rows("select CustomerName from Wygl_Tenement_CustomerInfo where CustomerID='" + added + "'"))[0]);
-            Exception positional = Assert.ThrowsAny<Exception>(() => ci.AddIndividual("新建丙", "新", "丙", "", "1", "", "1", "", "", "", "", "", "", "", "", "",
-                "", "", "", "13900000000", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "D1", "", "", "", "1", "1", "", "", true, "", "", ""));
+            long a = ci.InsertIndividual(new Hashtable { { "CustomerName", "新建甲" }, { "HouseID", "0" }, { "MobilePhone", "13900000011" } });
+            DataRow ra = One(Rows("select a.CustomerID,a.UpdateUserID,b.MobilePhone from Wygl_Tenement_CustomerInfo a join Wygl_Tenement_IndividualInfo b on a.ID=b.CustomerID where a.ID=" + a));
+            Assert.Equal(a.ToString(), ra["CustomerID"].ToString());
+            Assert.Equal("13900000011", ra["MobilePhone"]);
+            One(Rows("select ID from CRM_CustomerInvestigate where CustomerID='" + a + "'"));
+            Assert.Contains("\"dataCode\":\"cust_dtl\"", One(Rows("select Json from Wygl_MqJsonSend where CustomerID='" + a + "'"))[0].ToString());
 
-            Assert.Contains("unrecognized token: \"@\"", positional.Message);
-            Assert.Empty(Rows("select ID from Wygl_Tenement_CustomerInfo where CustomerName in ('新建甲','新建丙')").Rows);
-            Assert.Equal(mq, PublicFuction.CNullToInt(Rows("select count(*) from Wygl_MqJsonSend").Rows[0][0]));
+            long b = ci.AddIndividual(new Hashtable { { "CustomerName", "新建乙" }, { "HouseID", "0" }, { "DepartmentID", "-1" } });
+            Assert.Equal("新建乙", One(Rows("select CustomerName from Wygl_Tenement_CustomerInfo where CustomerID='" + b + "'"))[0]);
+
+            long c = ci.AddIndividual("新建丙", "新", "丙", "", "1", "", "1", "", "", "", "", "", "", "", "", "",
+                "", "", "", "13900000000", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "D1", "", "", "", "1", "1", "", "", true, "新增", "B-1", "");
+            DataRow rc = One(Rows("select a.CustomerName,a.DepartmentID,b.MobilePhone from Wygl_Tenement_CustomerInfo a join Wygl_Tenement_IndividualInfo b on a.ID=b.CustomerID where a.ID=" + c));
+            Assert.Equal("新建丙", rc["CustomerName"]);
+            Assert.Equal("D1", rc["DepartmentID"]);
+            Assert.Equal("13900000000", rc["MobilePhone"]);
+            Assert.Contains("新建丙", One(Rows("select Content from Wygl_Tenement_CustomerChangeDetail where CustomerID=" + c))[0].ToString());
         }
 
-        // TE-5, TE-6: the company-edit batches use IF @@Error, which the stand-in does not run
+        // TE-5, TE-6
         [Fact]
-        public void CompanyEditsRaiseTheServersErrorAndLeaveTheCustomerAndQueueUnchanged()
+        public void CompanyEditsStoreTheNewDetailsAndTheMainHouse()
         {
             Customer(8105, "原公司", 0);
-            int mq = PublicFuction.CNullToInt(Rows("select count(*) from Wygl_MqJsonSend").Rows[0][0]);
+            Exec("delete from Wygl_Tenement_GroupInfo where CustomerID=8105");
+            Exec("insert into Wygl_Tenement_GroupInfo (CustomerID,Licence) values (8105,'L-1')");
+            Exec("delete from Wygl_Tenement_Sales where CustomerID=8105");
+            Sale(8105, 81051, "1");
+            Sale(8105, 81052, "1");
             CustomerInfo ci = new CustomerInfo();
 
-            Exception byArgs = Assert.ThrowsAny<Exception>(() => ci.EditGroupInfo("新公司", "1", 0m, "2024-01-01", "", "", "", "", "", "", "", "", "", "", "", "", "", "",
-                "0", "1", "0", "8105", "", "", "", "", "", "", "", "", "", "", "", "", "D1"));
-            Exception byTable = Assert.ThrowsAny<Exception>(() => ci.EditGroup(new Hashtable { { "sCustomerName", "新公司" }, { "sLicence", "L-2" } }, "8105"));
+            ci.EditGroupInfo("新公司", "1", 0m, "2024-01-01", "", "", "", "", "L-9", "", "", "", "", "", "", "", "", "",
+                "81052", "1", "0", "8105", "", "", "", "", "", "", "", "", "", "", "", "", "D1");
+            DataRow c = One(Rows("select a.CustomerName,a.HouseID,b.Licence from Wygl_Tenement_CustomerInfo a join Wygl_Tenement_GroupInfo b on a.ID=b.CustomerID where a.ID=8105"));
+            Assert.Equal("新公司", c["CustomerName"]);
+            Assert.Equal(81052L, Convert.ToInt64(c["HouseID"]));
+            Assert.Equal("L-9", c["Licence"]);
+            Assert.Equal(81052L, Convert.ToInt64(One(Rows("select HouseID from Wygl_Tenement_Sales where CustomerID=8105 and IsMainHouse='1'"))[0]));
 
-            Assert.Contains("near \"if\": syntax error", byArgs.Message);
-            Assert.Contains("near \"if\": syntax error", byTable.Message);
-            Assert.Equal("原公司", One(Rows("select CustomerName from Wygl_Tenement_CustomerInfo where ID=8105"))[0]);
-            Assert.Equal(mq, PublicFuction.CNullToInt(Rows("select count(*) from Wygl_MqJsonSend").Rows[0][0]));
+            ci.EditGroup(new Hashtable { { "sCustomerName", "再改公司" }, { "sLicence", "L-2" } }, "8105");
+            c = One(Rows("select a.CustomerName,b.Licence from Wygl_Tenement_CustomerInfo a join Wygl_Tenement_GroupInfo b on a.ID=b.CustomerID where a.ID=8105"));
+            Assert.Equal("再改公司", c["CustomerName"]);
+            Assert.Equal("L-2", c["Licence"]);
         }
 
-        // TE-8: the paged search builds a #temp table; the count runs on the stand-in
+        // TE-8
         [Fact]
-        public void CustomerSearchCountsMatchesAndThePagedListComesBackEmptyWhenItsBatchFails()
+        public void CustomerSearchCountsAndPagesTheMatches()
         {
             Customer(8106, "检索客户甲", 0);
+            Exec("delete from Wygl_Tenement_IndividualInfo where CustomerID=8106");
+            Exec("insert into Wygl_Tenement_IndividualInfo (CustomerID,Birthday) values (8106,@B)", "@B", DateTime.Today.AddDays(3).AddYears(-30));
             CustomerInfo ci = new CustomerInfo();
 
             Assert.Equal(1, ci.GetCustomerCount("txtCustomerName=检索客户甲§", "1"));
-            Assert.Empty(ci.GetCustomer(10, 0, "txtCustomerName=检索客户甲§", "1").Rows);
+            Assert.Equal("检索客户甲", One(ci.GetCustomer(10, 0, "txtCustomerName=检索客户甲§", "1"))["CustomerName"]);
+            // Birthdays within the next n days.
+            Assert.Equal(1, ci.GetCustomerCount("txtCustomerName=检索客户甲§BirthDayType=5§", "1"));
+            Assert.Equal(0, ci.GetCustomerCount("txtCustomerName=检索客户甲§BirthDayType=2§", "1"));
         }
 
         // TE-9
@@ -266,6 +286,8 @@ namespace Enterprise.Tests
             Assert.True(o.IsPreOwnerOfCurrOwner("8201", old.ToString()));
             Assert.False(o.IsPreOwnerOfCurrOwner("8201", cur.ToString()));
             Assert.Equal("1", o.FindTenementStatus("8201", "8201"));
+            Assert.Equal("1", o.TestContractID("HT8201"));
+            Assert.Equal("0", o.TestContractID("HT-NONE"));
             Assert.Equal("0", o.FindTenementStatus("8201", "8202"));
         }
 
@@ -306,10 +328,9 @@ namespace Enterprise.Tests
             Assert.Equal(2, Rows("select ID from Wygl_Tenement_CustomerChangeDetail where Business='注销' and Content like '%8203%' and CustomerID in (8203,8205)").Rows.Count);
         }
 
-        // TE-12, TE-15: the owners of a house that the user looks after are listed; CONVERT(decimal, ...) and IF @@Error are
-        // not run by the stand-in
+        // TE-12, TE-15
         [Fact]
-        public void TenementListsAndOwnerEditsRaiseTheServersError()
+        public void OwnersOfLookedAfterHousesAreListedAndEdited()
         {
             House(8204, "1栋104", "1-1-104");
             Exec("update CRM_HouseInfo set AncestorID='|' where ID=8204");
@@ -320,12 +341,17 @@ namespace Enterprise.Tests
             long sale = Sale(8204, 8204, "1");
             OwnerInfo o = new OwnerInfo();
 
-            Assert.Contains("no such function: decimal", Assert.ThrowsAny<Exception>(() => o.FindTenement("8204", "")).Message);
+            DataRow t = One(o.FindTenement("8204", ""));
+            Assert.Equal("业主丁", t["CustomerName"]);
+            Assert.Equal(88.5m, Convert.ToDecimal(t["ChargeArea"]));
+            Assert.Equal("当前业主", t["TenementStatusName"]);
             Assert.Equal("业主丁", One(o.FindCustomerTenement("8204", "", "", "1", "8204", ""))["CustomerName"]);
-            Exception edit = Assert.ThrowsAny<Exception>(() => o.EditOwner(sale.ToString(), "1", "HT-NEW", "新合同", "2024-01-01", "", "", "", "", "", 1m, 1m, "", "", "", 0));
 
-            Assert.Contains("near \"if\": syntax error", edit.Message);
-            Assert.Equal("HT8204", One(Rows("select ContractID from Wygl_Tenement_Sales where ID=" + sale))[0]);
+            o.EditOwner(sale.ToString(), "1", "HT-NEW", "新合同", "2024-01-01", "", "", "", "", "", 1m, 1m, "", "改合同", "", 0);
+            DataRow r = One(Rows("select ContractID,ContractName,Remark,OpUserID from Wygl_Tenement_Sales where ID=" + sale));
+            Assert.Equal("HT-NEW", r["ContractID"]);
+            Assert.Equal("改合同", r["Remark"]);
+            Assert.Equal(1L, Convert.ToInt64(r["OpUserID"]));
         }
 
         // TE-19
@@ -369,13 +395,17 @@ namespace Enterprise.Tests
 
         // TE-18
         [Fact]
-        public void OpenMeterReadingsOfAHouseAreListed()
+        public void OpenMeterReadingsOfAHouseAreListedAndThoseOfASaleRemoved()
         {
             Exec("insert into Wygl_Charge_HouseMeterDegrees (HouseID,SalesRecordID,IsClosing,flag) values (8220,1,0,0)");
             Exec("insert into Wygl_Charge_HouseMeterDegrees (HouseID,SalesRecordID,IsClosing,flag) values (8220,1,1,0)");
 
             One(new OwnerInfo().IsExistsNotClosingMeterDegreesOnHouse("8220"));
-            Assert.Contains("syntax error", Assert.ThrowsAny<Exception>(() => new OwnerInfo().DelMeterDegreesOnUpdate("1")).Message);
+            // The open readings of a sale are removed, the closed ones kept.
+            Exec("insert into Wygl_Charge_HouseMeterDegrees (HouseID,SalesRecordID,IsClosing,flag) values (8220,8221,0,0)");
+            Exec("insert into Wygl_Charge_HouseMeterDegrees (HouseID,SalesRecordID,IsClosing,flag) values (8220,8221,1,0)");
+            new OwnerInfo().DelMeterDegreesOnUpdate("8221");
+            Assert.Equal(1L, Convert.ToInt64(One(Rows("select IsClosing from Wygl_Charge_HouseMeterDegrees where SalesRecordID=8221"))[0]));
         }
 
         // ---- IBMS bridge ----
@@ -457,9 +487,9 @@ namespace Enterprise.Tests
             One(OwnerInfo.IBMS_QueryFixInfo("2024-05-01", "2024-05-02", "漏水", "8301"));
         }
 
-        // TE-22: the BA batch (IF NOT EXISTS ... BEGIN/END) is not run by the stand-in; the job swallows that and still reports success
+        // TE-22
         [Fact]
-        public void BuildingSystemPullsStoreRepairAlarmsAndSwallowTheFailedDeviceInsert()
+        public void BuildingSystemAlarmsBecomeServiceOrdersAndReminders()
         {
             Param("90100620", "1", "1");
             Param("90100625", "1", "1");
@@ -468,11 +498,17 @@ namespace Enterprise.Tests
 
             AsScheduler();
             Assert.True(OwnerInfo.IBMS_FixInfoToService());
+            Assert.True(OwnerInfo.IBMS_FixInfoToService());
             Assert.True(OwnerInfo.IBMS_BAToReminder());
             Assert.True(OwnerInfo.IBMS_FixInfoToReminder());
 
             Assert.Equal("报修:停电", One(Rows("select 报警主题 from IBMS_WarningLog where 报警ID='8311'"))[0]);
-            Assert.Empty(Rows("select * from IBMS_BAControlStatus where 设备描述='2号水泵'").Rows);
+            // Each repair alarm becomes one service order, however often it is pulled.
+            DataRow order = One(Rows("select Title,Content,Address from SR_Services where ServicesID='IBMS8311'"));
+            Assert.Equal("停电", order["Content"]);
+            Assert.Equal("9-1-411", order["Address"]);
+            Assert.Equal("故障", One(Rows("select 状态 from IBMS_BAControlStatus where 设备描述='2号水泵'"))[0]);
+            Assert.NotEmpty(Rows("select ID from System_TimeMessage where content='BA设备状态提醒'").Rows);
         }
 
         // ---- AutoRecord ----
@@ -496,6 +532,16 @@ namespace Enterprise.Tests
             Assert.Equal("粤B8401", One(a.FindAutoRecordByCustomer(8401, 4))["AutoID"]);
             Assert.Equal("2栋201", One(a.GetHouse("0", "1", "8401"))["HouseName"]);
             Assert.Equal("车主", One(a.FindAutoRecord("8401"))["CustomerName"]);
+            // The vehicles of the house's current owner (Flag 1) or of others (Flag 0), also paged, by card expiry.
+            Exec("update CRM_HouseInfo set AncestorID='|0|' where ID=8401");
+            Exec("update Wygl_Tenement_AutoRecord set ParkingExpiryBeginDate='2024-01-01', ParkingExpiryEndDate='2024-06-30' where ID=8401");
+            Assert.Equal("粤B8401", One(a.BindAutoRecord(8401, "1", "", "", "", "", "", "", ""))["AutoID"]);
+            Assert.Empty(a.BindAutoRecord(8401, "0", "", "", "", "", "", "", "").Rows);
+            int total;
+            DataRow paged = One(a.BindAutoRecord(10, 0, out total, 8401, "1", "", "", "", "", "", "", "", "2024-06-30"));
+            Assert.Equal(1, total);
+            Assert.Equal("2024-01-01~2024-06-30", paged["ParkingExpiryDate"]);
+            Assert.Empty(a.BindAutoRecord(10, 0, out total, 8401, "1", "", "", "", "", "", "", "", "2024-06-29").Rows);
             a.EditAutoRecord(8401, "S-1", "粤B8402", "", "", "1", "2", 8401, "换车牌");
             DataRow r = One(a.FindAutoRecord(8401L));
             Assert.Equal("粤B8402", r["AutoID"]);
@@ -551,6 +597,14 @@ namespace Enterprise.Tests
             Exec("delete from CRM_HouseInfo_Relation where MainHouseID=8511");
             Exec("insert into CRM_HouseInfo_Relation (MainHouseID,SubHouseID) values (8511,8512)");
             RoomInfo rooms = new RoomInfo();
+
+            House(8510, "另一主房", "");
+            long relationId;
+            Assert.Equal(100, rooms.SetHouseRelation(8511, 8509, out relationId).Code);
+            Assert.True(relationId > 0);
+            // A house bound to another main house cannot be bound again.
+            Assert.Equal(-100, rooms.SetHouseRelation(8510, 8509, out relationId).Code);
+            Exec("delete from CRM_HouseInfo_Relation where SubHouseID=8509");
 
             DataRow sub = One(rooms.GetHouseRelation(8511));
             Assert.Equal("附房", sub["HouseName"]);
@@ -618,21 +672,26 @@ namespace Enterprise.Tests
                 .Select(r => Convert.ToInt64(r[0])).ToArray());
         }
 
-        // TE-31: the pending-row query uses DATEDIFF, which the stand-in does not run, so rows stay pending
+        // TE-31
         [Fact]
-        public void OnTimeMqLeavesPendingRowsWhenItsQueryFails()
+        public void OnTimeMqCompletesPendingMessagesWithTheMainCentreIds()
         {
-            Param("303534196", "8", "0");
+            Param("303534196", "8", "-1");
             Param("90100585", "2", PublicFuction.Encrypt(DataSourceConnection()));
             try
             {
+                Customer(8526, "总部客户", 0);
+                Exec("update Wygl_Tenement_CustomerInfo set SubCustomerInfoID=8522, DBID=2 where ID=8526");
+                Exec("delete from CRM_HouseInfo where ID=8525");
+                Exec("insert into CRM_HouseInfo (ID,HouseName,SubHouseID,DBID) values (8525,'总部房间',8522,2)");
                 new RoomInfo().SetMq(8522, "tm-8522-1", "{\"masterDataId\":\"\",\"dataId\":\"8522\",\"custId\":\"\"}", 2, 0, "8522");
 
                 AsScheduler();
                 new RoomInfo().OnTimeMq();
 
-                Assert.Equal(2, Convert.ToInt32(One(Rows("select IsSend from Wygl_MqJsonSend where msgId='tm-8522-1'"))[0]));
-                Assert.NotEmpty(Rows("select ID from System_OperationLog where Summary like 'MQSQL%'").Rows);
+                DataRow r = One(Rows("select IsSend,Json from Wygl_MqJsonSend where msgId='tm-8522-1'"));
+                Assert.Equal(0, Convert.ToInt32(r["IsSend"]));
+                Assert.Equal("{\"masterDataId\":\"8525\",\"dataId\":\"8522\",\"custId\":\"8526\"}", r["Json"]);
             }
             finally
             {
@@ -945,9 +1004,9 @@ namespace Enterprise.Tests
 
         // ---- StartAppPicture (FW-19, FW-20) ----
 
-        // FW-19, FW-20 (GetListByQuery's procedure and Insert's DATEDIFF batch are not run by the stand-in: their error paths)
+        // FW-19, FW-20
         [Fact]
-        public void StartPagePicturesAreReadWithTheirAuthorAndDeleted()
+        public void StartPagePicturesAreAddedReadPagedAndDeleted()
         {
             Exec("insert into System_StartAppPicture (CreateUserID,StartDate,EndDate,Title,FileID,IsStop,Category) values (1,'2024-01-01','2024-12-31','春节',0,0,1)");
             long id = Convert.ToInt64(Rows("select max(ID) from System_StartAppPicture").Rows[0][0]);
@@ -962,13 +1021,19 @@ namespace Enterprise.Tests
             Assert.True(p.Update(e).Code > 0);
             Assert.Equal("元旦", p.GetEntity(id).Title);
             Assert.True(p.Delete(id.ToString()).Code > 0);
-            int total;
-            Assert.Throws<IndexOutOfRangeException>(() => p.GetListByQuery(10, 1, "", "", out total));
+
             long newId;
-            ReturnCode ins = p.Insert(new WyglClass.StartAppPictureEntity { CreateUserID = 1, StartDate = new DateTime(2024, 1, 1), EndDate = new DateTime(2024, 2, 1), Title = "新春", Category = 1 }, out newId);
-            Assert.True(ins.Code < 0);
-            Assert.Contains("no such column: DD", ins.Message);
-            Assert.Equal(0, newId);
+            Assert.True(p.Insert(new WyglClass.StartAppPictureEntity { CreateUserID = 1, StartDate = new DateTime(2024, 1, 1), EndDate = new DateTime(2024, 2, 1), Title = "新春", Category = 1 }, out newId).Code > 0);
+            long tableId;
+            Assert.True(p.Insert(new Hashtable { { "Title", "端午" }, { "CreateUserID", "1" }, { "Category", "2" } }, out tableId).Code > 0);
+            Assert.True(p.Update(new Hashtable { { "Title", "中秋" } }, tableId).Code > 0);
+            Assert.Equal("中秋", p.GetEntity(tableId).Title);
+            int total;
+            var page = p.GetListByQuery(1, 0, " and a.Title in ('新春','中秋')", "a.ID", out total);
+            Assert.Equal(2, total);
+            Assert.Equal(newId, Assert.Single(page).ID);
+            Assert.Equal("tester", page[0].CreateUserName);
+            Assert.Equal(tableId, Assert.Single(p.GetListByQuery(1, 1, " and a.Title in ('新春','中秋')", "a.ID", out total)).ID);
         }
     }
 }
