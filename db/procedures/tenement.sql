@@ -1,5 +1,13 @@
--- Procedures of tenants, houses, HR and quality (003_WyglClass/src/Tenement, House, HumanResource, Quality).
--- Loaded by the SQL Server stand-in after db/schema.sql; one CREATE PROCEDURE a batch.
+-- Functions and procedures of the tenants, houses, HR and quality area (see shared/PLAN.md, "The database's own objects").
+
+-- A house and the houses above it (its AncestorID lists their IDs between '|').
+CREATE FUNCTION dbo.F_House_GetFatherID (@HouseID bigint)
+RETURNS TABLE
+AS
+RETURN (SELECT h.ID FROM CRM_HouseInfo h, CRM_HouseInfo c
+        WHERE c.ID = @HouseID AND (h.ID = c.ID OR '|' + c.AncestorID + '|' LIKE '%|' + CONVERT(varchar(20), h.ID) + '|%'))
+GO
+
 -- A house's path is its AncestorID ('|0|root|...|') followed by its own ID and '|'.
 
 -- CustomerInfo.GetCustomerByAdvanced: a page (@PageIndex from 1) of customers with their house and phones; returns the number of
