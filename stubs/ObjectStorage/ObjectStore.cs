@@ -22,7 +22,11 @@ namespace ObjectStorage
         {
             byte[] content;
             lock (objects) objects.TryGetValue(req.Path, out content);
-            if (req.Method != "GET" || content == null) throw new KeyNotFoundException("NoSuchKey: " + req.Path);
+            if (req.Method != "GET" || content == null)
+            {
+                req.Status = 404;
+                return "NoSuchKey: " + req.Path;
+            }
             // StubHttpHost answers text (UTF-8), so an object is served as the text its bytes spell.
             return Encoding.UTF8.GetString(content);
         }

@@ -230,7 +230,7 @@ namespace Enterprise.Tests
 
         // ---- Handlers ----
 
-        // PN-12, PN-14, FW-9 (through GenNum.EventPublicServiceNet)
+        // PN-12, PN-14, FW-8, FW-9 (through GenNum.EventPublicServiceNet and EventPublicService)
         [Fact]
         public void EventSiteRunsTheNamedHandler()
         {
@@ -249,6 +249,10 @@ namespace Enterprise.Tests
             Assert.Equal(1L, Convert.ToInt64(Cell("select IsAudit from Wygl_Equip_MaintainPlanPrimary where ID=67201")));
             // FW-9: the call is logged with what was asked.
             Assert.Contains("MaintainPlanPrimaryCheck", (string)Cell("select RequestData from BPM_EventBusinessOpLog where TaskID=67201 and HandleStatus=0"));
+            // FW-8: an event for the Java service is acknowledged there and logged.
+            GenNum.EventPublicService("bpmEvent", "NW01", "TaskFinished", "67203", "3", "6601");
+            Assert.Contains("bpmEvent|NW01|TaskFinished|67203|3", eventSite.JavaEvents);
+            Assert.Equal("bpmEvent", Cell("select ServiceName from BPM_EventBusinessOpLog where TaskID=67203 and HandleStatus=0"));
             GenNum.EventPublicServiceNet("PrideNex.Process.ChargeBackMoneyProcess", "BeforeAbort", 67202, 3, "6601", ref code, ref msg);
             Assert.Equal("9999", code);
             Assert.Contains("不能撤销", msg);

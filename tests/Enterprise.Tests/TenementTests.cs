@@ -240,6 +240,19 @@ namespace Enterprise.Tests
             // Birthdays within the next n days.
             Assert.Equal(1, ci.GetCustomerCount("txtCustomerName=检索客户甲§BirthDayType=5§", "1"));
             Assert.Equal(0, ci.GetCustomerCount("txtCustomerName=检索客户甲§BirthDayType=2§", "1"));
+            // Another user sees the customers of the departments in his rights (param 30255020 = 0).
+            Param("30255020", "1", "0");
+            Exec("update Wygl_Tenement_CustomerInfo set DepartmentID='D81' where ID=8106");
+            foreach (long user in new[] { 81061L, 81062L })
+            {
+                Exec("delete from System_UserPermission where UserID=" + user);
+                Exec("delete from System_UserDepartmentRight where UserID=" + user);
+                Exec("insert into System_UserPermission (UserID,ManageDepartmentsID) values (" + user + ",@D)", "@D", user == 81061 ? "D81" : "D82");
+                Exec("insert into System_UserDepartmentRight (UserID,DepartmentID) values (" + user + ",@D)", "@D", user == 81061 ? "D81" : "D82");
+            }
+            Assert.Equal(1, ci.GetCustomerCount("txtCustomerName=检索客户甲§", "81061"));
+            Assert.Equal("检索客户甲", One(ci.GetCustomer(10, 0, "txtCustomerName=检索客户甲§", "81061"))["CustomerName"]);
+            Assert.Equal(0, ci.GetCustomerCount("txtCustomerName=检索客户甲§", "81062"));
         }
 
         // TE-9
