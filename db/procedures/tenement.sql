@@ -156,7 +156,7 @@ AS
 BEGIN
   DECLARE @Items TABLE (HouseID bigint, Value decimal(18,4))
   IF EXISTS (SELECT 1 FROM dbo.f_splitstr(@SaveStr, ';') WHERE F1 <> '' AND (CHARINDEX(',', F1) = 0
-      OR ISNUMERIC(LEFT(F1, CHARINDEX(',', F1) - 1)) = 0 OR ISNUMERIC(SUBSTRING(F1, CHARINDEX(',', F1) + 1, 100)) = 0))
+      OR ISNUMERIC(LEFT(F1, CHARINDEX(',', F1 + ',') - 1)) = 0 OR ISNUMERIC(SUBSTRING(F1, CHARINDEX(',', F1) + 1, 100)) = 0))
   BEGIN
     SELECT '保存内容格式有误'
     RETURN -100
@@ -196,7 +196,7 @@ AS
 BEGIN
   DECLARE @Items TABLE (HouseID bigint, Value nvarchar(200))
   IF EXISTS (SELECT 1 FROM dbo.f_splitstr(@SaveStr, ';') WHERE F1 <> '' AND (CHARINDEX(',', F1) = 0
-      OR ISNUMERIC(LEFT(F1, CHARINDEX(',', F1) - 1)) = 0))
+      OR ISNUMERIC(LEFT(F1, CHARINDEX(',', F1 + ',') - 1)) = 0))
   BEGIN
     SELECT '保存内容格式有误'
     RETURN -100
