@@ -26,6 +26,7 @@ namespace Enterprise.Tests
             return DataSource.Execute(sql, pl);
         }
 
+        // FW-10
         [Fact]
         public void CheckPassRules()
         {
@@ -54,6 +55,7 @@ namespace Enterprise.Tests
             }
         }
 
+        // FW-14, FW-22, FW-26, FW-27
         [Fact]
         public void UserFromTheAppIsAddedThenUpdatedThroughSubmit()
         {
@@ -79,6 +81,7 @@ namespace Enterprise.Tests
             Assert.Equal(1L, PublicFuction.CNullToInt64(log.Rows[0]["UserID"]));
         }
 
+        // FW-22
         [Fact]
         public void SubmitReportsAFailedStatementAsNegative()
         {
@@ -87,6 +90,7 @@ namespace Enterprise.Tests
             Assert.True(b.submit(OperatorType.Add) < 0);
         }
 
+        // FW-3
         [Fact]
         public void WorkOrderNumbersContinueThisMonth()
         {
@@ -97,6 +101,7 @@ namespace Enterprise.Tests
             Assert.Equal(month + "900042", new GenNum(true).GetWorkOrderID());
         }
 
+        // FW-11, FW-30
         [Fact]
         public void ForgottenPasswordIsResetWithTheCodeSentBySms()
         {
@@ -262,6 +267,69 @@ namespace Enterprise.Tests
             Assert.True(u.UserUNLOCK(8812).Code > 0);
             Assert.Equal(0L, Convert.ToInt64(Rows("select LoginError from System_UserPermission where UserID=8812").Rows[0][0]));
             Assert.Equal(0L, Convert.ToInt64(Rows("select LoginError from System_UserAccount where UserID=8812").Rows[0][0]));
+        }
+
+        // FW-2
+        [Fact]
+        public void LogLinesCarryTheSignedInUser()
+        {
+            string text = "fw2-" + Guid.NewGuid().ToString("N");
+            new Logger().LogMessage("select 1\nfrom " + text);
+            string path = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "logs", "wygl.log");
+            using (var f = new System.IO.FileStream(path, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite))
+            using (var r = new System.IO.StreamReader(f))
+                Assert.Contains("['UserName=tester'][SqlText=select 1 from " + text + "]", r.ReadToEnd());
+        }
+
+        // FW-13
+        [Fact]
+        public void OwnPasswordIsChangedOnlyWithTheRightOldOne()
+        {
+            Exec("delete from System_Users where UserID=8813");
+            Exec("insert into System_Users (UserID,Account,UserName,UserStatus,Password,PwdStatus) values (8813,'fw.pwd','Pwd',1,@P,0)", "@P", Util.Encode("Old7pass"));
+            WebHost.SignIn(8813, "Pwd", "fw.pwd");
+            SystemUsers u = new SystemUsers();
+
+            Assert.Equal("原密码和系统密码不一致", u.UpdatePassWord("Wrong7pass", "Hx7mP2kd").Summary);
+            Assert.True(u.UpdatePassWord("Old7pass", "Hx7mP2kd").Code > 0);
+            DataRow r = Rows("select Password,PwdStatus,UpdateUserID from System_Users where UserID=8813").Rows[0];
+            Assert.Equal(Util.Encode("Hx7mP2kd"), r["Password"]);
+            Assert.Equal(1L, Convert.ToInt64(r["PwdStatus"]));
+            Assert.Equal(8813L, Convert.ToInt64(r["UpdateUserID"]));
+        }
+
+        // FW-16
+        [Fact]
+        public void WorkNumbersAreUniqueAmongOtherUsers()
+        {
+            Exec("delete from System_Users where UserID in (8816,8817)");
+            Exec("insert into System_Users (UserID,Account,CertificateName) values (8816,'fw.w1','W-8816')");
+            Exec("insert into System_Users (UserID,Account,CertificateName) values (8817,'fw.w2','')");
+            SystemUsers u = new SystemUsers();
+
+            Assert.True(u.IsWorkNo("W-8816"));
+            Assert.False(u.IsWorkNo("W-8817"));
+            Assert.False(u.IsWorkNo(""));
+            Assert.True(u.IsExistsWorkNo("W-8816", "8817"));
+            Assert.False(u.IsExistsWorkNo("W-8816", "8816"));
+        }
+
+        // FW-17
+        [Fact]
+        public void SalaryChangeLogNamesTheEmployeeAndTheEditor()
+        {
+            Exec("delete from System_Users where UserID in (8819,8820)");
+            Exec("insert into System_Users (UserID,Account,UserName) values (8819,'fw.s1','员工甲')");
+            Exec("insert into System_Users (UserID,Account,UserName) values (8820,'fw.s2','人事乙')");
+            Exec("delete from HR_SalaryInfoLog where UserID=8819");
+            Exec("insert into HR_SalaryInfoLog (UserID,CreateUserID,CreateTime) values (8819,8820,@T)", "@T", new DateTime(2024, 2, 1));
+            Exec("insert into HR_SalaryInfoLog (UserID,CreateUserID,CreateTime) values (8819,8820,@T)", "@T", new DateTime(2024, 1, 1));
+
+            DataTable dt = new SystemUsers().QuerySalaryInofLog(" and A.UserID=8819");
+            Assert.Equal(2, dt.Rows.Count);
+            Assert.Equal("员工甲", dt.Rows[0]["UserName"]);
+            Assert.Equal("人事乙", dt.Rows[0]["CreateUserName"]);
+            Assert.Equal(new DateTime(2024, 1, 1), Convert.ToDateTime(dt.Rows[0]["CreateTime"]));
         }
     }
 }
