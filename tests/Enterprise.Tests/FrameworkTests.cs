@@ -331,5 +331,25 @@ namespace Enterprise.Tests
             Assert.Equal("人事乙", dt.Rows[0]["CreateUserName"]);
             Assert.Equal(new DateTime(2024, 1, 1), Convert.ToDateTime(dt.Rows[0]["CreateTime"]));
         }
+
+        // FW-23
+        [Fact]
+        public void PagedListsReadTheBoundConditionAndTakeAPageOfKeys()
+        {
+            PaginationQuery q = new PaginationQuery();
+            Hashtable ht;
+            q.GetStandardWhereSql("HouseID=12&BeginDate=2024-01-01&Name=%E5%BC%A0", out ht);
+            Assert.Equal("12", ht["HouseID"]);
+            Assert.Equal("2024-01-01", ht["BeginDate"]);
+            Assert.Equal("张", ht["Name"]);
+
+            DataTable keys = new DataTable();
+            keys.Columns.Add("ID");
+            for (int i = 1; i <= 5; i++) keys.Rows.Add(i * 10);
+            Assert.Equal("30,40", q.GetStringArray(keys, 3, 2, "ID"));
+            Assert.Equal("50", q.GetStringArray(keys, 5, 10, "ID"));
+            DataBuffer.Instance.SetData("fw23", keys);
+            Assert.Same(keys, DataBuffer.Instance.GetData("fw23"));
+        }
     }
 }
