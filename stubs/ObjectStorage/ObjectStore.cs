@@ -1,7 +1,6 @@
 // Stand-in for the object storage that OssHelper.DownloadFS reads photos and files from (setting OssEndpoint): objects
 // kept by bucket and key, served on StubHttpHost at the path-style address {OssEndpoint}/{bucket}/{key}.
 using System.Collections.Generic;
-using System.Text;
 using StubListener;
 
 namespace ObjectStorage
@@ -27,8 +26,9 @@ namespace ObjectStorage
                 req.Status = 404;
                 return "NoSuchKey: " + req.Path;
             }
-            // StubHttpHost answers text (UTF-8), so an object is served as the text its bytes spell.
-            return Encoding.UTF8.GetString(content);
+            req.ReplyType = "application/octet-stream";
+            req.ReplyBytes = content;
+            return "";
         }
     }
 }

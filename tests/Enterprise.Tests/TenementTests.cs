@@ -837,11 +837,20 @@ namespace Enterprise.Tests
                         "@T", i == 3 ? 2 : 1, "@C", i == 2 ? today : yesterday, "@F", photos[i]);
                 }
 
+                // A fifth photo is kept in the object storage (FW-31).
+                StubListener.StubHttpHost.Start(Port("PushStubPort"));
+                string png = System.IO.Path.Combine(dir, "88025.png");
+                Photo(png, 70, 185);
+                ObjectStorage.ObjectStore.Put("hr-photos", "punch/88025.png", System.IO.File.ReadAllBytes(png));
+                Exec("delete from System_File where FileID=88025");
+                Exec("insert into System_File (FileID,FileName,URL,IsOSS,BucketName) values (88025,'88025.png','punch/88025.png',1,'hr-photos')");
+                Exec("insert into HR_WorkCheckRecord (UserID,PhoneType,CheckTime,AttendanceFileID) values (8802,1,@C,'88025')", "@C", yesterday);
+
                 AsScheduler();
                 Assert.Equal("100", new RecordCheck().CheckIOS());
 
                 DataTable dt = Rows("select CheckResult from HR_WorkCheckRecord where UserID=8802 order by ID");
-                Assert.Equal(new[] { "1", "2", "", "" }, dt.Rows.Cast<DataRow>().Select(r => r[0].ToString()).ToArray());
+                Assert.Equal(new[] { "1", "2", "", "", "1" }, dt.Rows.Cast<DataRow>().Select(r => r[0].ToString()).ToArray());
             }
             finally
             {
