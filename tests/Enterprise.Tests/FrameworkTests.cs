@@ -253,14 +253,24 @@ namespace Enterprise.Tests
 
         // FW-12
         [Fact]
-        public void FailedLoginsAreCountedUntilTheUserIsUnlocked()
+        public void LoginReadsTheUserAndCountsFailuresUntilUnlocked()
         {
             foreach (string t in new[] { "System_UserPermission", "System_UserAccount" })
             {
                 Exec("delete from " + t + " where UserID=8812");
                 Exec("insert into " + t + " (UserID,LoginError) values (8812,1)");
             }
+            Exec("delete from System_Users where UserID=8812");
+            Exec("insert into System_Users (UserID,Account,UserName,UserStatus) values (8812,'fw.login','Login',1)");
+            Exec("delete from System_UserLoginSyslog where UserID=8812");
+            Exec("insert into System_UserLoginSyslog (UserID,LoginTime) values (8812,@T)", "@T", new DateTime(2024, 3, 1, 8, 0, 0));
+            Exec("insert into System_UserLoginSyslog (UserID,LoginTime) values (8812,@T)", "@T", new DateTime(2024, 3, 2, 8, 0, 0));
             SystemUsers u = new SystemUsers();
+            ParameterList pl = new ParameterList();
+            pl.addParameter("@Account", "fw.login");
+            Assert.Equal(8812L, Convert.ToInt64(Assert.Single(u.LoginGet(" and A.Account=@Account", pl).Rows.Cast<DataRow>())["UserID"]));
+            // The visit before the current one.
+            Assert.Equal(new DateTime(2024, 3, 1, 8, 0, 0), u.GetLastVisiteTime(8812));
             Assert.Equal(2, u.UserLoginError(8812));
             Assert.Equal(3, u.UserLoginError(8812));
             Assert.Equal(3L, Convert.ToInt64(Rows("select LoginError from System_UserAccount where UserID=8812").Rows[0][0]));

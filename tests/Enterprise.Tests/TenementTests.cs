@@ -335,6 +335,12 @@ namespace Enterprise.Tests
             Assert.Equal("迁出", stopped["Remark"]);
             Assert.Equal(2, Rows("select ID from Wygl_MqJsonSend where CustomerID='8203'").Rows.Count);
             Assert.Contains("不是此房产的当前业主", Assert.ThrowsAny<Exception>(() => o.StopOwner("8203", "8203", "迁出", 1)).Message);
+            // The stopped owner's moving details and the new owner's contract are corrected afterwards.
+            long stoppedSale = Convert.ToInt64(One(Rows("select ID from Wygl_Tenement_Sales where HouseID=8203 and CustomerID=8203"))[0]);
+            long formerSale = Convert.ToInt64(One(Rows("select ID from Wygl_Tenement_Sales where HouseID=8203 and CustomerID=8205"))[0]);
+            o.UpdateOwner(stoppedSale.ToString(), formerSale.ToString(), "HT-8205B", "补签合同", "2024-02-01", "新地址1号", "", "", "", "");
+            Assert.Equal("新地址1号", One(Rows("select NewAddress from Wygl_Tenement_Sales where ID=" + stoppedSale))[0]);
+            Assert.Equal("HT-8205B", One(Rows("select ContractID from Wygl_Tenement_Sales where ID=" + formerSale))[0]);
 
             o.CancelSale("8203", "0", "1");
             Assert.Empty(Rows("select ID from Wygl_Tenement_Sales where HouseID=8203").Rows);
