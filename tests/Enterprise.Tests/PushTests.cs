@@ -28,12 +28,20 @@ namespace Enterprise.Tests
             StubNcErp.NcCwInterface.Register("/nc");
             StubSettlement.SettlementSystem.Register("/settle/token", "/settle/saleOrder", "/settle/receipt");
             StubElralor.ElralorApi.Register("/elralor/token");
+            StubElralor.ElralorApi.RegisterBills("/elralor/receivable");
+            StubElralor.ElralorApi.RegisterBills("/elralor/receipt");
+            StubNcErp.NcReturnService.Register("/nc/return");
+            StubEas.EasVoucherImport.Register("/eas/voucher");
             StubImageCenter.ImageCenter.TicketKey = "img-key";
             Param("3035151040", "3", Url + "/image/upload");
             Param("3035151040", "4", "WYGL");
             Param("3035151040", "5", "XSC");
             Param("3035151040", "6", "img-key");
             Param("30320002", "1", Url + "/nc");
+            Param("30502007", "7", Url + "/nc/return");
+            Param("303534100", "1", Url + "/elralor/receivable");
+            Param("303534100", "3", Url + "/elralor/receipt");
+            Param("30320004", "1", Url + "/eas/voucher");
             Param("3035151070", "1", Url + "/settle/token");
             Param("3035151070", "2", Url + "/settle/saleOrder");
             Param("3035151070", "3", Url + "/settle/receipt");
@@ -206,17 +214,6 @@ namespace Enterprise.Tests
             Assert.Single(StubImageCenter.ImageCenter.Files, f => f.Barcode == guid);
         }
 
-        // PU-6
-        [Fact]
-        public void PushReceivableForElralor_StopsBeforeAnyBillWithoutAToken()
-        {
-            Param("303534100", "2", Url + "/elralor/token");
-            Assert.Equal("0", new PushBill().PushReceivableForElralor("1,2"));
-            // with a token it goes on to each id (whose bill data comes from procedure Charge_API_GetBillService)
-            Param("303534100", "2", Url + "/elralor/token?appid=wygl");
-            Assert.Equal("1", new PushBill().PushReceivableForElralor("1,2"));
-        }
-
         static DataTable SettlementRow(long idPost, string payType)
         {
             var dt = new DataTable();
@@ -227,22 +224,30 @@ namespace Enterprise.Tests
             return dt;
         }
 
-        // PU-10
+        // PU-10, PU-11: a settlement bill made from a project's payments is listed, then pushed as a sale order and its receipt
+        // (bearer token); the settlement number is written back
         [Fact]
         public void PushBillELROTIX_PushesTheSaleOrderThenTheReceipt_WithTheBearerToken()
         {
             foreach (var p in new[] { "4|client", "5|secret", "6|password", "7|wygl", "8|pwd", "9|SALE01", "10|RCPT01", "13|CO", "14|WY#" })
                 Param("3035151070", p.Split('|')[0], p.Split('|')[1]);
+            SquareTypes();
+            long house = NewProject();
+            DataSource.Execute("UPDATE CRM_HouseInfo SET IsDataSyncToCW=0 WHERE ID=" + house);
             var push = new PushBillELROTIX();
-            push.PushBill("");   // fills the pay types and the settlement header (company, source system) before any dispatch
-            long idPost = DateTime.Now.Ticks % 1000000;
+            Assert.Equal(-1, push.CreateBill("7", "1", house.ToString()));
+            Paid(house, 300, DateTime.Today.ToString("yyyy-MM-dd"));
+            Paid(house, 20.5m, DateTime.Today.ToString("yyyy-MM-dd"));
 
-            string state = push.PushBillBoth(SettlementRow(idPost, "现金"), "SALE01", "RCPT01");
+            Assert.Equal(100, push.CreateBill("7", "1", house.ToString()));
+            DataTable list = push.GetBillServiceList(house + "#2026-01-01#2099-12-31", "10", "1", "1").Tables[0];
+            long idPost = Convert.ToInt64(list.Rows.Cast<DataRow>().Single()["ID"]);
+            Assert.Equal("1", push.PushBill(idPost.ToString()));
 
-            Assert.Equal("1", state);
             var booked = StubSettlement.SettlementSystem.Booked.Where(b => b.SourceSystemNum.EndsWith("#" + idPost)).ToList();
             Assert.Equal(new[] { "sale", "receipt" }, booked.Select(b => b.Kind));
             Assert.All(booked, b => Assert.Equal(320.50m, b.Amount));
+            Assert.Equal("COWY#" + idPost, Query("SELECT ReceiveID FROM Wygl_Charge_CW_Interface_Main WHERE ID=@p0", idPost).Rows[0][0]);
         }
 
         [Fact]
@@ -318,6 +323,39 @@ namespace Enterprise.Tests
             ResultData del = export.DelGatherBill(bill.Pk, 4);
             Assert.Equal("0", del.result);
             Assert.DoesNotContain(StubNcErp.NcCwInterface.Bills, b => b.Pk == bill.Pk);
+        }
+
+        // PU-16: the payments of a cash-desk session become a receivable bill in the NC finance interface (E.4), booked under
+        // NC's key; the session then has nothing left to bill, and the tax tail is taken off the untaxed amounts
+        [Fact]
+        public void PostCWToInterface_OfASession_BooksItsPaymentsInNc()
+        {
+            long house = NewProject();
+            DataSource.Execute("UPDATE CRM_HouseInfo SET IsDataSyncToCW=0 WHERE ID=" + house);
+            string session = Batch(), guid = Batch(), voucherNo = "V" + Batch();
+            Paid(house, 212, "2026-12-09");
+            long payment = Convert.ToInt64(Query("SELECT MAX(ID) FROM Wygl_Charge_ChargePayment WHERE PrecinctID=@p0", house).Rows[0][0]);
+            Exec("UPDATE Wygl_Charge_ChargePayment SET TaxAmount=12 WHERE ID=@p0", payment);
+            Exec("INSERT INTO Wygl_Charge_PaymentHelp (SessionID,PaymentID) VALUES (@p0,@p1)", session, payment);
+            var export = new ExportUFIDAForWygl();
+            Assert.Equal(212m, export.GetVoucherAmount(session));
+
+            ResultData r = export.PostCWToInterface(4, session, house, voucherNo, 212m, guid, "ORG1", "WY", "2026-12-09");
+
+            Assert.Equal("0", r.result);
+            var bill = StubNcErp.NcCwInterface.Bills.Single(b => b.BatchNo == guid);
+            Assert.Equal("addRecBillInfo", bill.Kind);
+            Assert.Equal(bill.Pk, Query("SELECT ReceiveID FROM Wygl_Charge_CW_Interface_Main WHERE VoucherBatchGuid=@p0", guid).Rows[0][0]);
+            Assert.Equal(0m, export.GetVoucherAmount(session));
+            export.UpdateCWTax(voucherNo);
+            Assert.Equal(200m, Convert.ToDecimal(Query("SELECT NotTaxAmount FROM Wygl_Charge_CW_Interface_Detail WHERE VoucherBatchGuid=@p0", guid).Rows[0][0]));
+
+            // a session's bill made only (not sent): one bill
+            string session2 = Batch(), guid2 = Batch();
+            Paid(house, 30, "2026-12-09");
+            Exec("INSERT INTO Wygl_Charge_PaymentHelp (SessionID,PaymentID) SELECT @p0, MAX(ID) FROM Wygl_Charge_ChargePayment WHERE PrecinctID=@p1", session2, house);
+            Assert.Equal(1, export.CreateCWToInterface(1, session2, house, voucherNo, 30m, guid2, "ORG1", "WY"));
+            Assert.Equal(30m, Convert.ToDecimal(Query("SELECT VoucherAmount FROM Wygl_Charge_CW_Interface_Main WHERE VoucherBatchGuid=@p0", guid2).Rows[0][0]));
         }
 
         [Fact]
@@ -442,22 +480,54 @@ namespace Enterprise.Tests
             Assert.Null(System.Web.HttpContext.Current.Session["FileHandler"]);
         }
 
+        // PU-12: the same voucher rows in the other ledger's layout (ExportBoKe): one Voucher a voucher number, its company from
+        // the K3 interface settings of the project
+        [Fact]
+        public void ExportBoKe_WritesEachVoucherUnderTheProjectsCompany()
+        {
+            WebHost.SignIn(1, "张三", "zs");
+            Exec("DELETE FROM Wygl_Charge_K3Interface WHERE AttributeScope='100' AND AttributeKey='78'");
+            Exec("INSERT INTO Wygl_Charge_K3Interface (AttributeScope,AttributeKey,AttributeValue) VALUES ('100','78','CORP78')");
+            var dt = new DataTable();
+            foreach (var c in new[] { "VoucherNumber", "VoucherDate", "Remark", "PrecinctID", "DebitCode", "CreditCode", "Balance", "TotalBalance", "CreditTotalBalance", "NC_DepartmentCode", "NC_UserCode" })
+                dt.Columns.Add(c);
+            dt.Rows.Add("1", "2026-11-30", "物业费", "78", "1001", "", "106", "106", "106", "", "");
+            dt.Rows.Add("1", "2026-11-30", "物业费", "78", "", "6001", "106", "106", "106", "", "");
+            dt.Rows.Add("2", "2026-11-30", "停车费", "78", "1002", "", "50", "50", "50", "", "");
+            string file = Path.Combine(Path.GetTempPath(), Batch() + ".xml");
+
+            new ExportUFIDAForWygl(System.Web.HttpContext.Current.Session, "78", "0").ExportBoKe(dt, file);
+
+            var vouchers = System.Xml.Linq.XDocument.Load(file).Root.Elements("Voucher").ToList();
+            Assert.Equal(2, vouchers.Count);
+            Assert.All(vouchers, v => Assert.Equal("CORP78", (string)v.Element("VoucherHead").Attribute("corpid")));
+            Assert.Equal(new[] { "1001", "6001" }, vouchers[0].Descendants("VoucherDtl").Select(d => (string)d.Attribute("accountid")));
+        }
+
         // PU-18
         [Fact]
         public void GetQueryBrasaVioVoucher_AsksTheUfServicesLoadedByClassName()
         {
             string uuid = Guid.NewGuid().ToString();
-            Exec("INSERT INTO CRM_HouseInfo (ID,DepartmentID) VALUES (991,5)");
+            Exec("DELETE FROM Wygl_Charge_UfinterfaceForPrecinct WHERE PrecinctID=991 OR DepartmentID='5'");
+            Exec("INSERT INTO Wygl_Charge_UfinterfaceForPrecinct (PrecinctID,DepartmentID,AttributeKey,AttributeValue) VALUES (991,NULL,'company','ORG991'),(0,'5','company','ORG5')");
+            Exec("INSERT INTO CRM_HouseInfo (ID,PrecinctID,DepartmentID) VALUES (991,991,5)");
             Exec("INSERT INTO Wygl_Charge_VoucherBatch (UUID,PrecinctID) VALUES (@p0,991)", uuid);
             int batch = Convert.ToInt32(Query("SELECT ID FROM Wygl_Charge_VoucherBatch WHERE UUID=@p0", uuid).Rows[0][0]);
-            // the company code comes from procedure Wygl_Charge_GetCompanyCode, which the SQL stand-in has not: ""
-            StubUfMasterData.UfMasterData.Records.Add(new StubUfMasterData.UfRecord { Kind = "voucher", Org = "", Uuid = uuid, pk = "PKV1", code = "记-12" });
-            StubUfMasterData.UfMasterData.Records.Add(new StubUfMasterData.UfRecord { Kind = "dept", Org = "", pk = "PKD1", code = "D1", name = "客服部" });
+            // each query names the company of the project (or department) it asks for
+            StubUfMasterData.UfMasterData.Records.Add(new StubUfMasterData.UfRecord { Kind = "voucher", Org = "ORG5", Uuid = uuid, pk = "PKV1", code = "记-12" });
+            StubUfMasterData.UfMasterData.Records.Add(new StubUfMasterData.UfRecord { Kind = "dept", Org = "ORG5", pk = "PKD1", code = "D1", name = "客服部" });
+            StubUfMasterData.UfMasterData.Records.Add(new StubUfMasterData.UfRecord { Kind = "dept", Org = "ORG6", pk = "PKD6", code = "D6", name = "客服部" });
             var export = new ExportUFIDAForWygl();
 
             Assert.Equal("记-12", export.GetQueryBrasaVioVoucher(batch).code);
             Assert.Equal(new[] { "PKD1" }, export.GetQueryBrasaVioVoucher(2, "", "5", "").Select(d => d.pk));
             Assert.Null(export.GetQueryBrasaVioVoucher(7, "991", "", ""));
+            // a user's records are asked for under the company of the user's department
+            Exec("DELETE FROM System_Users WHERE UserID=991");
+            Exec("INSERT INTO System_Users (UserID,Account,UserName,DepartmentID) VALUES (991,'u991','赵六','5')");
+            StubUfMasterData.UfMasterData.Records.Add(new StubUfMasterData.UfRecord { Kind = "user", Org = "ORG5", pk = "PKU1", code = "u991", name = "赵六" });
+            Assert.Equal(new[] { "PKU1" }, export.GetQueryBrasaVioVoucher(8, "", "", "991").Select(d => d.pk));
         }
 
         // PU-17
@@ -473,120 +543,464 @@ namespace Enterprise.Tests
             Assert.Empty(ExportUFIDAForWygl.GetNCData(2, "ORG9", "财务"));
         }
 
-        static long NewProject()
+        // PU-17: a project's finance switches and NC interface settings are saved on it; the NC code of a house is its
+        // precinct's department company (nearest department up the tree with one), found from the house's ancestors
+        [Fact]
+        public void SaveNcInterface_SetsTheProjectsSwitches_AndGetNcCodeFindsTheHousesCompany()
         {
-            Exec("INSERT INTO CRM_HouseInfo (HouseName,ResKind,IsDataSyncToCW,IsSquareTypeID,IsPushBill) VALUES ('推送项目',1,1,0,1)");
-            return Convert.ToInt64(Query("SELECT MAX(ID) FROM CRM_HouseInfo WHERE HouseName='推送项目'").Rows[0][0]);
+            Exec("DELETE FROM System_Department WHERE DepartmentID IN ('9930','9931')");
+            Exec("DELETE FROM Wygl_Charge_UfinterfaceForPrecinct WHERE DepartmentID IN ('9930','9931')");
+            Exec("INSERT INTO System_Department (ID,DepartmentID,DepartmentName,FatherDepartmentID) VALUES ('9930','9930','南区公司',''),('9931','9931','南一片区','9930')");
+            Exec("INSERT INTO Wygl_Charge_UfinterfaceForPrecinct (PrecinctID,DepartmentID,AttributeKey,AttributeValue) VALUES (0,'9930','company','ORG-S')");
+            Exec("INSERT INTO CRM_HouseInfo (HouseName,ResKind,DepartmentID) VALUES ('南苑',1,'9931')");
+            long precinct = Convert.ToInt64(Query("SELECT MAX(ID) FROM CRM_HouseInfo WHERE HouseName='南苑'").Rows[0][0]);
+            Exec("INSERT INTO CRM_HouseInfo (HouseName,ResKind,AncestorID) VALUES ('南苑1栋',2,@p0)", "|0|" + precinct + "|");
+            long house = Convert.ToInt64(Query("SELECT MAX(ID) FROM CRM_HouseInfo WHERE HouseName='南苑1栋'").Rows[0][0]);
+
+            Assert.True(ExportUFIDAForWygl.SaveNcInterface(precinct, 1, 2, 1, 0).Code > 0);
+
+            DataRow p = Query("SELECT IsDataSyncToCW,ServiceType,IsInputBill,IsCompanyCode FROM CRM_HouseInfo WHERE ID=@p0", precinct).Rows[0];
+            Assert.Equal(new[] { 1L, 2L, 1L, 0L }, p.ItemArray.Select(Convert.ToInt64));
+            Assert.Equal("ORG-S", ExportUFIDAForWygl.GetNcCode(house));
+
+            // the NC interface settings form: kept once for the project, read back with it; the discount kinds it offers
+            var form = new System.Collections.Hashtable { { "HouseID", precinct }, { "OrgNumber", "ORG-S" }, { "OrgBankNumber", "6222001" }, { "IsPayByPos", 1 }, { "DepositSubMerId", "M01" } };
+            Assert.True(ExportUFIDAForWygl.SaveNcInterface(form, "", "", "1,2").Code > 0);
+            form["OrgBankNumber"] = "6222002";
+            Assert.True(ExportUFIDAForWygl.SaveNcInterface(form, "", "", "2").Code > 0);
+            DataRow nc = ExportUFIDAForWygl.GetNcInterface(precinct).Rows.Cast<DataRow>().Single();
+            Assert.Equal(new object[] { "ORG-S", "6222002", "M01" }, new[] { nc["OrgNumber"], nc["OrgBankNumber"], nc["DepositSubMerId"] });
+            Assert.Equal(1L, Convert.ToInt64(ExportUFIDAForWygl.GetNcInterface2(precinct).Rows[0]["IsPayByPos"]));
+            Assert.Equal(new[] { 2L }, new ExportUFIDAForWygl().GetDisCountInfo(precinct).Rows.Cast<DataRow>().Select(r => Convert.ToInt64(r["DisCountType"])));
         }
 
-        // PU-1, PU-2: the scheduler's run over every database of the partition list (90100585); each database's bills come
-        // from procedures Charge_API_Push{Collection,Payment,Receivable}BillService, which the stand-in has not: nothing is sent, 0
+        // PU-17: a project's NC company is its department's UF setting, else the nearest parent department's, else the
+        // project's own; a department's is found the same way
         [Fact]
-        public void ScheduledPushes_ReportFailure_WhenNoDatabaseCanBuildItsBills()
+        public void GetCompanyCode_WalksUpTheDepartmentsBeforeTheProjectsSetting()
+        {
+            Exec("DELETE FROM Wygl_Charge_UfinterfaceForPrecinct WHERE PrecinctID IN (9901,9902) OR DepartmentID IN ('9900','9910','9920')");
+            Exec("DELETE FROM System_Department WHERE DepartmentID IN ('9900','9910','9920')");
+            Exec("INSERT INTO System_Department (ID,DepartmentID,DepartmentName,FatherDepartmentID) VALUES ('9900','9900','北区公司',''),('9910','9910','一片区','9900'),('9920','9920','二片区','')");
+            Exec("INSERT INTO Wygl_Charge_UfinterfaceForPrecinct (PrecinctID,DepartmentID,AttributeKey,AttributeValue) VALUES (0,'9900','company','ORG-N'),(9901,'9910','company','ORG-P1'),(9902,'9920','company','ORG-P2')");
+
+            Assert.Equal("ORG-N", ExportUFIDAForWygl.GetCompanyCode(9901, 9910));
+            Assert.Equal("北区公司", ExportUFIDAForWygl.GetCompanyName(9901, 9910));
+            Assert.Equal("ORG-P2", ExportUFIDAForWygl.GetCompanyCode(9902, 9920));
+            Assert.Equal("ORG-N", ExportUFIDAForWygl.GetCompanyCode(9910));
+        }
+
+        /// <summary>A project flagged for finance sync (IsPushBill 1: SOAP), in a department of its own.</summary>
+        static long NewProject(int isSquareTypeID = 0)
+        {
+            string dept = "D" + Batch().Substring(0, 8);
+            Exec("INSERT INTO System_Department (DepartmentID,DepartmentName) VALUES (@p0,'推送片区')", dept);
+            Exec("INSERT INTO CRM_HouseInfo (HouseName,ResKind,IsDataSyncToCW,IsSquareTypeID,IsPushBill,DepartmentID) VALUES ('推送项目',1,1,@p0,1,@p1)", isSquareTypeID, dept);
+            long id = Convert.ToInt64(Query("SELECT MAX(ID) FROM CRM_HouseInfo WHERE DepartmentID=@p0", dept).Rows[0][0]);
+            Exec("UPDATE CRM_HouseInfo SET PrecinctID=@p0 WHERE ID=@p0", id);
+            return id;
+        }
+
+        static void SquareTypes()
+        {
+            DataSource.Execute("DELETE FROM System_ParamValue WHERE ParamTypeID='30350002'");
+            Exec("INSERT INTO System_ParamValue (ParamTypeID,ParamValueID,ParamValue,ParamValueName,OrderID) VALUES ('30350002','1','1','现金',1),('30350002','2','2','转账',2)");
+        }
+
+        static void Paid(long project, decimal amount, string day, string squareType = "1")
+        {
+            Exec("INSERT INTO Wygl_Charge_ChargePayment (PrecinctID,HouseID,ChargeItemID,SquareTypeID,ChargePaid,TaxRate,TaxAmount,NotTaxAmount,RealDoDate,BillNo) VALUES (@p0,@p0,1,@p1,@p2,6,0,@p2,@p3,'B1')",
+                project, squareType, amount, day);
+        }
+
+        static void Due(long project, decimal amount, string day)
+        {
+            Exec("INSERT INTO Wygl_Charge_CustomerChargeDetail (PrecinctID,HouseID,ChargeItemID,CustomerID,ChargeSum,TaxRate,TaxAmount,NotTaxAmount,ShouldChargeDate) VALUES (@p0,@p0,1,1,@p1,6,0,@p1,@p2)",
+                project, amount, day);
+        }
+
+        static DataTable Bills(long project)
+        {
+            return Query("SELECT ID,VoucherBatchGuid,VoucherType,VoucherAmount,ReceiveID,IsPush FROM Wygl_Charge_CW_Interface_Main WHERE PrecinctID=@p0 ORDER BY ID", project);
+        }
+
+        static StubNcErp.NcBooking Booked(DataRow bill)
+        {
+            return StubNcErp.NcLedger.Booked.Single(b => b.DocNo == (string)bill["ReceiveID"]);
+        }
+
+        // PU-1, PU-2: the scheduler's run over every database of the partition list (90100585): each project's money received,
+        // paid back and due becomes a collection, payment and receivable bill, booked in NC; NC's number is written back
+        [Fact]
+        public void ScheduledPushes_BookEachProjectsBillsInNc_AndWriteTheNumberBack()
         {
             long house = NewProject();
+            Paid(house, 106, "2026-12-01");
+            Paid(house, 50, "2026-12-02");
+            Paid(house, -30, "2026-12-02");
+            Due(house, 200, "2026-12-01");
             DataSource.Execute("DELETE FROM System_ParamValue WHERE ParamTypeID='90100585' AND ParamValueID <> 1");
             Param("90100585", "3", ConfigurationManager.AppSettings["ConnectionString"]);
             try
             {
                 var push = new PushBill();
+                Assert.Equal(1, push.PushCollectionlist());
+                Assert.Equal(1, push.PushPaymentlist());
+                Assert.Equal(1, push.PushReceivablelist());
+                // nothing is billed twice
                 Assert.Equal(0, push.PushCollectionlist());
-                Assert.Equal(0, push.PushPaymentlist());
-                Assert.Equal(0, push.PushReceivablelist());
             }
             finally
             {
                 DataSource.Execute("DELETE FROM System_ParamValue WHERE ParamTypeID='90100585' AND ParamValueID='3'");
-                DataSource.Execute("DELETE FROM CRM_HouseInfo WHERE ID=" + house);
+                DataSource.Execute("UPDATE CRM_HouseInfo SET IsDataSyncToCW=0 WHERE ID=" + house);
             }
+
+            DataRow[] bills = Bills(house).Rows.Cast<DataRow>().ToArray();
+            Assert.Equal(new[] { 2L, 3L, 1L }, bills.Select(b => Convert.ToInt64(b["VoucherType"])));
+            Assert.All(bills, b => Assert.Equal(1L, Convert.ToInt64(b["IsPush"])));
+            Assert.Equal(new[] { 156m, 30m, 200m }, bills.Select(b => Booked(b).Total));
+            Assert.Equal(new[] { "SK", "FK" }, bills.Take(2).Select(b => Booked(b).BillType));
+            Assert.All(bills, b => Assert.StartsWith("D", Booked(b).Corp));
+            Assert.Equal(3, Query("SELECT ID FROM Wygl_Charge_ChargePayment WHERE PrecinctID=@p0 AND VoucherBatchGuid IS NOT NULL", house).Rows.Count);
         }
 
-        // PU-3: one precinct, one day or a day range; the bill procedures are missing on the stand-in: "0" (nothing pushed)
+        // PU-2: a project pushing by JSON (IsPushBill 2) sends its receivable bill to the Elralor interface with a token; the
+        // bill number comes back onto the bill
         [Fact]
-        public void PushPerPrecinctAndDay_SendsNothingWithoutTheBillProcedures()
+        public void PushReceivable_OfAJsonProject_BooksTheBillThroughElralor()
         {
             long house = NewProject();
-            var push = new PushBill();
-            Assert.Equal("0", push.PushCollection(house, "2026-12-01"));
-            Assert.Equal("0", push.PushPayment(house, "2026-12-01", "2026-12-03"));
-            Assert.Equal("0", push.PushReceivable(house, "2026-12-01", "2026-12-02"));
-            DataSource.Execute("DELETE FROM CRM_HouseInfo WHERE ID=" + house);
+            DataSource.Execute("UPDATE CRM_HouseInfo SET IsPushBill=2 WHERE ID=" + house);
+            Due(house, 75, "2026-12-08");
+            Param("303534100", "2", Url + "/elralor/token?appid=wygl");
+            try { new PushBill().PushReceivable(PublicFuction.Decrypt(ConfigurationManager.AppSettings["ConnectionString"])); }
+            finally { DataSource.Execute("UPDATE CRM_HouseInfo SET IsDataSyncToCW=0 WHERE ID=" + house); }
+
+            DataRow bill = Bills(house).Rows[0];
+            var booked = StubElralor.ElralorApi.Bills.Single(b => b.ImageCode == (string)bill["VoucherBatchGuid"]);
+            Assert.Equal(new object[] { "receivable", 75m }, new object[] { booked.BillType, booked.Total });
+            Assert.Equal(booked.BillNo, bill["ReceiveID"]);
+            Assert.Equal(1L, Convert.ToInt64(bill["IsPush"]));
         }
 
-        // PU-4: data preparation only, through the same procedures: none answers a table, so "0" (nothing prepared)
+        // PU-3: one project and day, one bill per settlement type (IsSquareTypeID 1): only that day's payments of each type
         [Fact]
-        public void PreparePushData_ReportsNothingPrepared_WithoutTheProcedures()
+        public void PushPerPrecinctAndDay_BillsThatDaysPaymentsPerSettlementType()
+        {
+            long house = NewProject(1);
+            SquareTypes();
+            Paid(house, 100, "2026-12-01", "1");
+            Paid(house, 20, "2026-12-01", "2");
+            Paid(house, 7, "2026-12-02", "1");
+
+            Assert.Equal("1", new PushBill().PushCollection(house, "2026-12-01"));
+
+            DataRow[] bills = Bills(house).Rows.Cast<DataRow>().ToArray();
+            Assert.Equal(new[] { 100m, 20m }, bills.Select(b => Booked(b).Total));
+            Assert.Equal(new[] { "现金", "转账" }, Query("SELECT SquareTypeName FROM Wygl_Charge_CW_Interface_Main WHERE PrecinctID=@p0 ORDER BY ID", house).Rows.Cast<DataRow>().Select(r => (string)r[0]));
+            Assert.Equal(1, Query("SELECT ID FROM Wygl_Charge_ChargePayment WHERE PrecinctID=@p0 AND VoucherBatchGuid IS NULL", house).Rows.Count);
+            DataSource.Execute("UPDATE CRM_HouseInfo SET IsDataSyncToCW=0 WHERE ID=" + house);
+        }
+
+        // PU-4, PU-5: the day's bills are prepared (not sent), then the chosen ones pushed by id; a receivable and its
+        // discount bill each go to NC
+        [Fact]
+        public void PreparedBills_ArePushedByTheirIds()
         {
             long house = NewProject();
+            Paid(house, 88, "2026-12-03");
+            Paid(house, -40, "2026-12-03");
+            Due(house, 300, "2026-12-03");
+            long charge = Convert.ToInt64(Query("SELECT MAX(ID) FROM Wygl_Charge_CustomerChargeDetail WHERE PrecinctID=@p0", house).Rows[0][0]);
+            Exec("INSERT INTO Wygl_Charge_DiscountDetail (ChargeDetailID,Discount) VALUES (@p0,30)", charge);
             var push = new PushBill();
-            Assert.Equal("0", push.PreCollection(house, "2026-12-01"));
-            Assert.Equal("0", push.PrePayment(house, "2026-12-01"));
-            Assert.Equal("0", push.PreReceivable(house, "2026-12-01", "2026-12-02"));
-            Assert.Equal("0", push.PreDiscount(house, "2026-12-01"));
-            DataSource.Execute("DELETE FROM CRM_HouseInfo WHERE ID=" + house);
+
+            Assert.Equal("1", push.PreCollection(house, "2026-12-03"));
+            Assert.Equal("1", push.PrePayment(house, "2026-12-03"));
+            Assert.Equal("1", push.PreReceivable(house, "2026-12-03"));
+            Assert.Equal("1", push.PreDiscount(house, "2026-12-03"));
+            Assert.Equal("0", push.PreCollection(house, "2026-12-03"));
+            DataRow[] bills = Bills(house).Rows.Cast<DataRow>().ToArray();
+            Assert.Equal(new[] { 88m, 40m, 300m, -30m }, bills.Select(b => Convert.ToDecimal(b["VoucherAmount"])));
+            Assert.All(bills, b => Assert.Equal(0L, Convert.ToInt64(b["IsPush"])));
+            Assert.DoesNotContain(StubNcErp.NcLedger.Booked, b => bills.Any(x => b.DocNo == x["ReceiveID"] as string));
+
+            Assert.Equal("1", push.PushCollection2(bills[0]["ID"].ToString()));
+            Assert.Equal("1", push.PushPayment2(bills[1]["ID"].ToString()));
+            Assert.Equal("1", push.PushReceivable2(bills[2]["ID"] + "," + bills[3]["ID"]));
+
+            bills = Bills(house).Rows.Cast<DataRow>().ToArray();
+            Assert.Equal(new[] { "SK", "FK" }, bills.Take(2).Select(b => Booked(b).BillType));
+            Assert.Equal(new[] { 88m, 40m, 300m, -30m }, bills.Select(b => Booked(b).Total));
+            Assert.All(bills, b => Assert.Equal(1L, Convert.ToInt64(b["IsPush"])));
+            DataSource.Execute("UPDATE CRM_HouseInfo SET IsDataSyncToCW=0 WHERE ID=" + house);
         }
 
-        // PU-5: bills chosen by id: each is marked syncing, then procedure Charge_API_GetBillService (missing) gives no data;
-        // all three report "1" once the id loop has run, whatever each bill gave
+        // PU-7: a collection bill of a shared project (IsShare 1) is pushed, then written as the collection workbook (payments,
+        // deposits and prepayments received, with subtotals), uploaded to the image centre, and the bill marked
         [Fact]
-        public void PushByIdList_MarksTheBillSyncing_AndReportsTheRunDone()
+        public void PushCollection2_OfASharedProject_WritesAndUploadsTheCollectionWorkbook()
         {
-            string guid = Batch();
-            Exec("INSERT INTO Wygl_Charge_CW_Interface_Main (VoucherBatchGuid) VALUES (@p0)", guid);
-            string id = Query("SELECT ID FROM Wygl_Charge_CW_Interface_Main WHERE VoucherBatchGuid=@p0", guid).Rows[0][0].ToString();
+            long house = NewProject();
+            DataSource.Execute("UPDATE CRM_HouseInfo SET IsShare=1, IsDataSyncToCW=0 WHERE ID=" + house);
+            Paid(house, 106, "2026-12-07");
+            Exec("INSERT INTO Wygl_Charge_ChargeDepositDetail (PrecinctID,HouseID,ChargeID,SquareTypeID,OccurBalance,OperatorDate) VALUES (@p0,@p0,'1','1',500,'2026-12-07')", house);
+            Exec("INSERT INTO Wygl_Charge_PrePaymentDetail (PrecinctID,HouseID,SquareTypeID,OccurBalance,TaxRate,TaxAmount,NotTaxAmount,OperatorDate) VALUES (@p0,@p0,'1',60,0,0,60,'2026-12-07')", house);
             var push = new PushBill();
+            Assert.Equal("1", push.PreCollection(house, "2026-12-07"));
+            DataRow bill = Bills(house).Rows[0];
+            Assert.Equal(666m, Convert.ToDecimal(bill["VoucherAmount"]));
 
-            Assert.Equal("1", push.PushCollection2(id));
-            Assert.Equal("1", push.PushPayment2(id));
-            Assert.Equal("1", push.PushReceivable2(id));
-            Assert.Equal("同步中", Query("SELECT ReceiveID FROM Wygl_Charge_CW_Interface_Main WHERE ID=@p0", long.Parse(id)).Rows[0][0]);
+            Assert.Equal("1", push.PushCollection2(bill["ID"].ToString()));
+
+            string file = Path.Combine(Path.GetTempPath(), "push-upload", "NcFile", "收款单单据(" + bill["ID"] + ").xlsx");
+            using (var book = new ClosedXML.Excel.XLWorkbook(file))
+            {
+                var amounts = book.Worksheet("收款单单据").Column(8).CellsUsed().Skip(1).Select(c => decimal.Parse(c.GetString())).ToList();
+                Assert.Equal(new[] { 60m, 106m, 500m }, amounts.Take(3).OrderBy(a => a));
+            }
+            Assert.Single(StubImageCenter.ImageCenter.Files, f => f.Barcode == (string)bill["VoucherBatchGuid"]);
+            Assert.Equal(1L, Convert.ToInt64(Query("SELECT NcState FROM Wygl_Charge_CW_Interface_Main WHERE ID=@p0", bill["ID"]).Rows[0][0]));
+            Assert.Equal(666m, Booked(Bills(house).Rows[0]).Total);
+
+            // pushed again: the image centre already holds the checked workbook, so none is made or sent again
+            Exec("UPDATE Wygl_Charge_CW_Interface_Main SET NcState=0 WHERE ID=@p0", bill["ID"]);
+            Assert.Equal("1", push.PushCollection2(bill["ID"].ToString()));
+            Assert.Single(StubImageCenter.ImageCenter.Files, f => f.Barcode == (string)bill["VoucherBatchGuid"]);
+            Assert.Equal(1L, Convert.ToInt64(Query("SELECT NcState FROM Wygl_Charge_CW_Interface_Main WHERE ID=@p0", bill["ID"]).Rows[0][0]));
         }
 
-        // PU-8: a rollback waiting in System_NcReturnLog is never posted (the reply read is always ""): -100, the row stays unsent
+        // PU-6: a prepared receivable bill goes to the Elralor interface with its token; the bill number comes back
         [Fact]
-        public void SubmitReturnToNCCW_FailsForAWaitingRollback_AndLeavesItUnsent()
+        public void PushReceivableForElralor_BooksTheBill_AndStoresItsNumber()
+        {
+            long house = NewProject();
+            Due(house, 120, "2026-12-04");
+            Assert.Equal("1", new PushBill().PreReceivable(house, "2026-12-04"));
+            string id = Bills(house).Rows[0]["ID"].ToString();
+            Param("303534100", "2", Url + "/elralor/token?appid=wygl");
+
+            Assert.Equal("1", new PushBill().PushReceivableForElralor(id));
+
+            DataRow bill = Bills(house).Rows[0];
+            var booked = StubElralor.ElralorApi.Bills.Single(b => b.ImageCode == (string)bill["VoucherBatchGuid"]);
+            Assert.Equal(120m, booked.Total);
+            Assert.Equal(booked.BillNo, bill["ReceiveID"]);
+
+            // the money received, as a receipt
+            Paid(house, 80, "2026-12-04");
+            Assert.Equal("1", new PushBill().PreCollection(house, "2026-12-04"));
+            DataRow receipt = Bills(house).Rows[1];
+            Assert.Equal("1", new PushBill().PushReceiptForElralor(receipt["ID"].ToString()));
+            booked = StubElralor.ElralorApi.Bills.Single(b => b.ImageCode == (string)receipt["VoucherBatchGuid"]);
+            Assert.Equal(new object[] { "receipt", 80m }, new object[] { booked.BillType, booked.Total });
+            Assert.Equal(booked.BillNo, Bills(house).Rows[1]["ReceiveID"]);
+            DataSource.Execute("UPDATE CRM_HouseInfo SET IsDataSyncToCW=0 WHERE ID=" + house);
+        }
+
+        [Fact]
+        public void PushReceivableForElralor_StopsBeforeAnyBillWithoutAToken()
+        {
+            Param("303534100", "2", Url + "/elralor/token");
+            Assert.Equal("0", new PushBill().PushReceivableForElralor("1,2"));
+        }
+
+        // PU-8: the newest rollback waiting in System_NcReturnLog is posted to NC's return service (30502007/7), which keeps it;
+        // the row is marked sent, and a second call finds nothing left to send
+        [Fact]
+        public void SubmitReturnToNCCW_PostsTheWaitingRollback_AndMarksItSent()
         {
             string batch = Batch();
             var push = new PushBill();
-            Assert.Equal(100, push.SubmitReturnToNCCW(batch, "1").Code);
             Exec("INSERT INTO System_NcReturnLog (DocNo,BillType,ReDetails,RePerson,ReNature,ReTime,StepReason,IsPushed) VALUES (@p0,'1','退回','王五','驳回',@p1,'金额不符',0)", batch, DateTime.Now);
 
-            Assert.Equal(-100, push.SubmitReturnToNCCW(batch, "1").Code);
+            Assert.Equal(100, push.SubmitReturnToNCCW(batch, "1").Code);
+
+            var notice = StubNcErp.NcReturnService.Received.Single(n => n.DocNo == batch);
+            Assert.Equal(new[] { "3", "王五", "驳回", "金额不符" }, new[] { notice.BillType, notice.Person, notice.Nature, notice.Reason });
+            Assert.Equal(1L, Convert.ToInt64(Query("SELECT IsPushed FROM System_NcReturnLog WHERE DocNo=@p0", batch).Rows[0][0]));
+            Assert.Equal(100, push.SubmitReturnToNCCW(batch, "1").Code);
+            Assert.Single(StubNcErp.NcReturnService.Received, n => n.DocNo == batch);
+        }
+
+        [Fact]
+        public void SubmitReturnToNCCW_WithoutTheReturnService_LeavesTheRollbackUnsent()
+        {
+            string batch = Batch();
+            Exec("INSERT INTO System_NcReturnLog (DocNo,BillType,ReTime,IsPushed) VALUES (@p0,'1',@p1,0)", batch, DateTime.Now);
+            Param("30502007", "7", Url + "/no-such-service");
+            try { Assert.Equal(-100, new PushBill().SubmitReturnToNCCW(batch, "1").Code); }
+            finally { Param("30502007", "7", Url + "/nc/return"); }
             Assert.Equal(0L, Convert.ToInt64(Query("SELECT IsPushed FROM System_NcReturnLog WHERE DocNo=@p0", batch).Rows[0][0]));
         }
 
-        // PU-9: the bill-service log lives in procedure Charge_API_GetBillServiceLog (missing); GetParamValue reads the main database
+        // PU-15: the day's voucher rows go to EAS as one importVoucher request (after an EAS login); a copy of the request is
+        // kept under the site's InterfaceFile/Send/, and EAS books the voucher ("" = imported)
         [Fact]
-        public void BillServiceLog_ReportsTheMissingProcedure_AndGetParamValueReadsTheMainDatabase()
+        public void WSWSVoucher_ImportsTheVoucherIntoEas_AndKeepsACopyOfTheRequest()
         {
+            Param("30320004", "11", "记");
+            Exec("DELETE FROM Wygl_Charge_UfinterfaceForPrecinct WHERE PrecinctID=88");
+            Exec("INSERT INTO Wygl_Charge_UfinterfaceForPrecinct (PrecinctID,AttributeKey,AttributeValue) VALUES (88,'company','C88'),(88,'voucher_type','记')");
+            var dt = new DataTable();
+            foreach (var c in new[] { "VoucherDate", "VoucherNo", "Remark", "DebitCode", "CreditCode", "Balance", "NC_UserName", "PrecinctID", "AuxiliaryItem" })
+                dt.Columns.Add(c);
+            string no = "V" + Batch();
+            dt.Rows.Add("2026-12-01", no, "物业费收入", "1002", "", "106", "张三", "88", "");
+            dt.Rows.Add("2026-12-01", no, "物业费收入", "", "6001", "106", "张三", "88", "");
+            string sendDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "InterfaceFile", "Send");
+            int before = Directory.Exists(sendDir) ? Directory.GetFiles(sendDir).Length : 0;
+            WebHost.SignIn(1, "张三", "zs");
+
+            Assert.Equal("", new ExportUFIDAForWygl().WSWSVoucher(dt, 1));
+
+            Assert.Contains(no, StubEas.EasSystem.SourceBills);
+            Assert.True(Directory.GetFiles(sendDir).Length > before);
+        }
+
+        // PU-9: a bill sent back is logged with its reason and found in the project's log; GetParamValue reads the main database
+        [Fact]
+        public void BillServiceLog_KeepsTheReasonABillWasSentBack_AndGetParamValueReadsTheMainDatabase()
+        {
+            long house = NewProject();
+            DataSource.Execute("UPDATE CRM_HouseInfo SET IsDataSyncToCW=0 WHERE ID=" + house);
+            string guid = Batch();
+            Exec("INSERT INTO Wygl_Charge_CW_Interface_Main (VoucherBatchGuid,PrecinctID,VoucherNo) VALUES (@p0,@p1,'V9')", guid, house);
             var push = new PushBill();
-            Assert.True(push.AddLog(Batch(), 1, 7, "退回") < 0);
-            Assert.Empty(push.GetLog(1, "2026-12-01", "2026-12-31", 10, 1, 1).Tables);
+
+            Assert.Equal(100, push.AddLog(guid, 1, 7, "金额不符退回"));
+
+            string today = DateTime.Today.ToString("yyyy-MM-dd");
+            DataSet log = push.GetLog(house, today, today, 10, 1, 1);
+            Assert.Equal(new[] { "金额不符退回" }, log.Tables[0].Rows.Cast<DataRow>().Select(r => (string)r["Reason"]));
+            Assert.Equal(1L, Convert.ToInt64(log.Tables[1].Rows[0][0]));
+            Assert.Empty(push.GetLog(house, today, today, 10, 1, 2).Tables[0].Rows);
             Param("303534199", "1", " NC01 ");
             Assert.Equal("NC01", push.GetParamValue(303534199, 1));
             Assert.Equal("", push.GetParamValue(303534199, 2));
         }
 
-        // PU-13: voucher generation calls Charge_UFIDA_ChargePaid_HX, or _JW when param 30320004/6 is 1; the stand-in has neither
-        [Fact]
-        public void DoVoucher_HX_ReturnsTheFailureOfTheHxOrJwProcedure()
+        /// <summary>A project with two payments in December (cash to subject 1001, transfer to 1002; income subject 6001).</summary>
+        static long VoucherProject()
         {
-            var ht = new System.Collections.Hashtable { { "PrecinctID", 1 }, { "ChargeType", 1 }, { "PaidBeginDate", "2026-12-01" }, { "PaidEndDate", "2026-12-31" } };
-            var export = new ExportUFIDAForWygl();
-            try
-            {
-                Param("30320004", "6", "0");
-                ReturnCode rc = export.DoVoucher_HX(ht);
-                Assert.True(rc.Code < 0);
-                Assert.Contains("Could not find stored procedure 'Charge_UFIDA_ChargePaid_HX'", rc.Summary);
-                Param("30320004", "6", "1");
-                Assert.Contains("Could not find stored procedure 'Charge_UFIDA_ChargePaid_JW'", export.DoVoucher_HX(ht).Summary);
-            }
-            finally { DataSource.Execute("DELETE FROM System_ParamValue WHERE ParamTypeID='30320004' AND ParamValueID='6'"); }
+            DataSource.Execute("DELETE FROM System_ParamValue WHERE ParamTypeID='30350002'");
+            Exec("INSERT INTO System_ParamValue (ParamTypeID,ParamValueID,ParamValue,ParamValueName,ParamText,OrderID) VALUES ('30350002','1','1','现金','1001',1),('30350002','2','2','转账','1002',2)");
+            long house = NewProject();
+            DataSource.Execute("UPDATE CRM_HouseInfo SET IsDataSyncToCW=0 WHERE ID=" + house);
+            Exec("INSERT INTO Wygl_Charge_ChargePayment (PrecinctID,HouseID,ChargeItemID,SquareTypeID,SubjectCode,ChargePaid,RealDoDate,BillNo) VALUES (@p0,@p0,1,'1','6001',106,'2026-12-01','H1'),(@p0,@p0,1,'2','6001',50,'2026-12-02','H2'),(@p0,@p0,1,'1','6001',9,'2027-01-02','H3')", house);
+            return house;
         }
 
-        // PU-19: the discount kinds offered are params 30350016 with value 1 or 2, in OrderId order; the day-closing check
-        // (procedure Charge_DayClosing_CheckBill, missing) gives no message
+        // PU-13: the month's payments of a project become one voucher (a debit entry a settlement type, a credit entry an income
+        // subject), listed with its payments; the JW procedure (param 30320004/6 = 1) makes the same voucher
+        [Fact]
+        public void DoVoucher_HX_MakesTheVoucherOfThePaidCharges_AndListsIt()
+        {
+            long house = VoucherProject();
+            var ht = new System.Collections.Hashtable { { "PrecinctID", house }, { "ChargeType", 1 }, { "PaidBeginDate", "2026-12-01" }, { "PaidEndDate", "2026-12-31" } };
+            var export = new ExportUFIDAForWygl();
+            Param("30320004", "6", "1");
+            try { Assert.Equal(100, export.DoVoucher_HX(ht).Code); }
+            finally { DataSource.Execute("DELETE FROM System_ParamValue WHERE ParamTypeID='30320004' AND ParamValueID='6'"); }
+
+            int total;
+            DataTable list = export.GetVoucherList_ForHX(10, 1, new System.Collections.Hashtable { { "PrecinctID", house } }, out total);
+            Assert.Equal(1, total);
+            Assert.Equal(156m, Convert.ToDecimal(list.Rows[0]["VoucherAmount"]));
+            long id = Convert.ToInt64(list.Rows[0]["ID"]);
+            var entries = Query("SELECT DebitCode,CreditCode,Balance FROM Wygl_Charge_VoucherDetail_HX WHERE VoucherID=@p0 ORDER BY ID", id).Rows.Cast<DataRow>()
+                .Select(r => r["DebitCode"] + "/" + r["CreditCode"] + "/" + Convert.ToDecimal(r["Balance"]).ToString("0")).ToArray();
+            Assert.Equal(new[] { "1001//106", "1002//50", "/6001/156" }, entries);
+            DataTable paid = export.GetVoucherDetail_ForHX(10, 1, new System.Collections.Hashtable { { "VoucherID", id }, { "ChargeType", 1 } }, out total);
+            Assert.Equal(new[] { "H1", "H2" }, paid.Rows.Cast<DataRow>().Select(r => (string)r["BillNo"]));
+            // nothing left in December
+            Assert.True(export.DoVoucher_HX(ht).Code < 0);
+        }
+
+        // PU-13, PU-14: the income entries of the project's vouchers are recognized for a month in one recognition voucher,
+        // which is listed and approved; deleting it frees the entries again
+        [Fact]
+        public void DoVoucherRecognized_HX_RecognizesTheIncomeEntries_AndDeleteFreesThem()
+        {
+            long house = VoucherProject();
+            var export = new ExportUFIDAForWygl();
+            Assert.Equal(100, export.DoVoucher_HX(new System.Collections.Hashtable { { "PrecinctID", house }, { "ChargeType", 1 }, { "PaidBeginDate", "2026-12-01" }, { "PaidEndDate", "2026-12-31" } }).Code);
+            var month = new System.Collections.Hashtable { { "PrecinctID", house }, { "CaleMonth", "2026-12" } };
+
+            Assert.Equal(100, export.DoVoucherRecognized_HX(month).Code);
+
+            int total;
+            DataTable list = export.GetVoucherRecognizedList_ForHX(10, 1, new System.Collections.Hashtable { { "PrecinctID", house } }, out total);
+            Assert.Equal(1, total);
+            Assert.Equal(156m, Convert.ToDecimal(list.Rows[0]["VoucherAmount"]));
+            long id = Convert.ToInt64(list.Rows[0]["ID"]);
+            Assert.Equal(new[] { "6001" }, Query("SELECT SubjectCode FROM Wygl_Charge_VoucherRecognizedDetail_HX WHERE VoucherID=@p0", id).Rows.Cast<DataRow>().Select(r => (string)r[0]));
+            Assert.True(export.DoVoucherRecognized_HX(month).Code < 0);
+
+            Assert.True(export.CheckVoucherRecognized_HX(id, 1).Code > 0);
+            Assert.Equal(1L, Convert.ToInt64(Query("SELECT IsCheck FROM Wygl_Charge_VoucherRecognized_HX WHERE ID=@p0", id).Rows[0][0]));
+            Assert.True(export.CheckVoucherRecognized_HX(id, 0).Code > 0);
+            Assert.Empty(Query("SELECT ID FROM Wygl_Charge_VoucherRecognized_HX WHERE ID=@p0", id).Rows);
+            Assert.Equal(100, export.DoVoucherRecognized_HX(month).Code);
+        }
+
+        // PU-13, PU-14: a department's budget vouchers (JK) and expense-claim vouchers (BX) are listed by check date; a budget
+        // voucher is deleted with its lines
+        [Fact]
+        public void BudgetVouchers_AreListedByKind_AndDeletedWithTheirLines()
+        {
+            Exec("DELETE FROM Wygl_Charge_VoucherBudget WHERE DepartmentID=9950");
+            Exec("INSERT INTO Wygl_Charge_VoucherBudget (DepartmentID,VoucherNo,CheckDate,IsExport,Type) VALUES (9950,'JK1','2026-12-02',0,0),(9950,'JK2','2026-11-02',0,0),(9950,'BX1','2026-12-03',1,1)");
+            long jk1 = Convert.ToInt64(Query("SELECT ID FROM Wygl_Charge_VoucherBudget WHERE VoucherNo='JK1' AND DepartmentID=9950").Rows[0][0]);
+            Exec("INSERT INTO Wygl_Charge_VoucherBudgetDetail (VoucherID) VALUES (@p0),(@p0)", jk1);
+            var export = new ExportUFIDAForWygl();
+            var december = new System.Collections.Hashtable { { "hidDepartmentID", 9950 }, { "CheckBeginDate", "2026-12-01" }, { "CheckEndDate", "2026-12-31" } };
+            int total;
+
+            Assert.Equal(new[] { "JK1" }, export.GetVoucherList_ForJK(10, 1, december, out total).Rows.Cast<DataRow>().Select(r => (string)r["VoucherNo"]));
+            Assert.Equal(new[] { "BX1" }, export.GetVoucherList_ForBX(10, 1, december, out total).Rows.Cast<DataRow>().Select(r => (string)r["VoucherNo"]));
+
+            Assert.True(export.DelVoucher_JK(jk1).Code > 0);
+            Assert.Empty(Query("SELECT ID FROM Wygl_Charge_VoucherBudgetDetail WHERE VoucherID=@p0", jk1).Rows);
+            Assert.Equal(0, export.GetVoucherList_ForJK(10, 1, december, out total).Rows.Count);
+        }
+
+        // PU-14, PU-15: a voucher is approved (the checker's record code kept), sent to EAS and marked exported, taken back out
+        // of EAS; deleting it releases its payments for the next voucher
+        [Fact]
+        public void CheckVoucher_WH_ApprovesAndSendsTheVoucherToEas_AndDeleteReleasesItsPayments()
+        {
+            long house = VoucherProject();
+            long user = 7000 + DateTime.Now.Ticks % 1000;
+            Exec("DELETE FROM System_Users WHERE UserID=@p0", user);
+            Exec("INSERT INTO System_Users (UserID,Account,UserName,RecordCode) VALUES (@p0,'wh','王会计','K007')", user);
+            WebHost.SignIn(user, "王会计", "wh");
+            Param("30320004", "11", "记");
+            Exec("DELETE FROM Wygl_Charge_UfinterfaceForPrecinct WHERE PrecinctID=@p0", house);
+            Exec("INSERT INTO Wygl_Charge_UfinterfaceForPrecinct (PrecinctID,AttributeKey,AttributeValue) VALUES (@p0,'company','C1'),(@p0,'voucher_type','记')", house);
+            var export = new ExportUFIDAForWygl();
+            Assert.Equal(100, export.DoVoucher_HX(new System.Collections.Hashtable { { "PrecinctID", house }, { "ChargeType", 1 }, { "PaidBeginDate", "2026-12-01" }, { "PaidEndDate", "2026-12-31" } }).Code);
+            long id = Convert.ToInt64(Query("SELECT ID FROM Wygl_Charge_VoucherBatch_HX WHERE PrecinctID=@p0", house).Rows[0][0]);
+
+            Assert.True(export.CheckVoucher_WH(id, 1, 1).Code > 0);
+            Assert.True(export.CheckVoucher_WH(id, 3, 1).Code > 0);
+
+            DataRow v = Query("SELECT VoucherNo,IsCheck,CheckUserCode,IsExport,VoucherUserCode FROM Wygl_Charge_VoucherBatch_HX WHERE ID=@p0", id).Rows[0];
+            Assert.Equal(new object[] { 1L, "K007", 1L, "K007" }, new object[] { Convert.ToInt64(v["IsCheck"]), v["CheckUserCode"], Convert.ToInt64(v["IsExport"]), v["VoucherUserCode"] });
+            Assert.Contains((string)v["VoucherNo"], StubEas.EasSystem.SourceBills);
+
+            // taken back out of EAS (source function 2081: a voucher), it is no longer exported here either
+            Assert.Equal("删除成功", export.CancelVoucher_HX(id.ToString(), "2081"));
+            Assert.DoesNotContain(id.ToString(), StubEas.EasSystem.SourceBills);
+            Assert.Equal(0L, Convert.ToInt64(Query("SELECT IsExport FROM Wygl_Charge_VoucherBatch_HX WHERE ID=@p0", id).Rows[0][0]));
+
+            Assert.True(export.CheckVoucher_WH(id, 0, 1).Code > 0);
+            Assert.Empty(Query("SELECT ID FROM Wygl_Charge_VoucherBatch_HX WHERE ID=@p0", id).Rows);
+            Assert.Equal(2, Query("SELECT ID FROM Wygl_Charge_ChargePayment WHERE PrecinctID=@p0 AND VoucherBatchID=0", house).Rows.Count);
+        }
+
+        // PU-19: the discount kinds offered are params 30350016 with value 1 or 2, in OrderId order
         [Fact]
         public void GetDisCountSelect_OffersOnlyTheTwoDiscountKinds()
         {
@@ -597,7 +1011,33 @@ namespace Enterprise.Tests
             DataTable kinds = export.GetDisCountSelect();
 
             Assert.Equal(new[] { "按金额", "按比例" }, kinds.Rows.Cast<DataRow>().Select(r => (string)r["ParamValueName"]));
-            Assert.Equal("", export.DayClosingCheckBill("s1", 1));
+            Exec("DELETE FROM Wygl_Charge_NcDisCount WHERE HouseID=9940");
+            Exec("INSERT INTO Wygl_Charge_NcDisCount (HouseID,DisCountType) VALUES (9940,2)");
+            Assert.Equal(new[] { 2L }, export.GetDisCountInfo(9940).Rows.Cast<DataRow>().Select(r => Convert.ToInt64(r["DisCountType"])));
+        }
+
+        // PU-19: each run of the bill-status job is logged
+        [Fact]
+        public void TBillStatus_LogsTheRun()
+        {
+            int before = Convert.ToInt32(Query("SELECT COUNT(*) FROM Wygl_Charge_BillChargeInput_Log WHERE Type=2").Rows[0][0]);
+            Assert.True(ExportUFIDAForWygl.TBillStatus().Code > 0);
+            Assert.Equal(before + 1, Convert.ToInt32(Query("SELECT COUNT(*) FROM Wygl_Charge_BillChargeInput_Log WHERE Type=2").Rows[0][0]));
+        }
+
+        // PU-19: a bill holding a payment whose day is not closed is held back with a message naming it
+        [Fact]
+        public void DayClosingCheckBill_NamesThePaymentWhoseDayIsOpen()
+        {
+            string guid = Batch();
+            Exec("INSERT INTO Wygl_Charge_CW_Interface_Main (VoucherBatchGuid) VALUES (@p0)", guid);
+            long id = Convert.ToInt64(Query("SELECT ID FROM Wygl_Charge_CW_Interface_Main WHERE VoucherBatchGuid=@p0", guid).Rows[0][0]);
+            Exec("INSERT INTO Wygl_Charge_ChargePayment (VoucherBatchGuid,ChargePaid,RealDoDate,BillNo,IsDayClosing) VALUES (@p0,10,'2026-12-05','R-1',1),(@p0,20,'2026-12-06','R-2',0)", guid);
+            var export = new ExportUFIDAForWygl();
+
+            Assert.Contains("R-2", export.DayClosingCheckBill("s1", id));
+            Exec("UPDATE Wygl_Charge_ChargePayment SET IsDayClosing=1 WHERE VoucherBatchGuid=@p0", guid);
+            Assert.Equal("", export.DayClosingCheckBill("s1", id));
         }
     }
 }
