@@ -174,63 +174,107 @@ namespace Enterprise.Tests
             Assert.Equal(enc, dt.Rows[0]["Name"]);
         }
 
-        // TE-1, TE-3: these create batches use IF, which the stand-in does not run; TE-2's plain DECLARE batch creates the customer
+        // TE-1, TE-2, TE-3
         [Fact]
-        public void IndividualCreationBatchesFailWithoutWritingACustomerOrQueueingAMessage()
+        public void IndividualCustomersAreCreatedWithTheirDetails()
         {
             Param("30250008", "1", "0");
-            int mq = PublicFuction.CNullToInt(Rows("select count(*) from Wygl_MqJsonSend").Rows[0][0]);
             CustomerInfo ci = new CustomerInfo();
 
-            Assert.Throws<IndexOutOfRangeException>(() => ci.InsertIndividual(new Hashtable { { "CustomerName", "新建甲" }, { "HouseID", "0" } }));
-            long added = ci.AddIndividual(new Hashtable { { "CustomerName", "新建乙" }, { "HouseID", "0" }, { "DepartmentID", "-1" } });
-            Assert.Equal("新建乙", One(Rows("select CustomerName from Wygl_Tenement_CustomerInfo where CustomerID='" + added + "'"))[0]);
-            Exception positional = Assert.ThrowsAny<Exception>(() => ci.AddIndividual("新建丙", "新", "丙", "", "1", "", "1", "", "", "", "", "", "", "", "", "",
-                "", "", "", "13900000000", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "D1", "", "", "", "1", "1", "", "", true, "", "", ""));
+            long a = ci.InsertIndividual(new Hashtable { { "CustomerName", "新建甲" }, { "HouseID", "0" }, { "MobilePhone", "13900000011" } });
+            DataRow ra = One(Rows("select a.CustomerID,a.UpdateUserID,b.MobilePhone from Wygl_Tenement_CustomerInfo a join Wygl_Tenement_IndividualInfo b on a.ID=b.CustomerID where a.ID=" + a));
+            Assert.Equal(a.ToString(), ra["CustomerID"].ToString());
+            Assert.Equal("13900000011", ra["MobilePhone"]);
+            One(Rows("select ID from CRM_CustomerInvestigate where CustomerID='" + a + "'"));
+            Assert.Contains("\"dataCode\":\"cust_dtl\"", One(Rows("select Json from Wygl_MqJsonSend where CustomerID='" + a + "'"))[0].ToString());
 
-            Assert.Contains("unrecognized token: \"@\"", positional.Message);
-            Assert.Empty(Rows("select ID from Wygl_Tenement_CustomerInfo where CustomerName in ('新建甲','新建丙')").Rows);
-            Assert.Equal(mq, PublicFuction.CNullToInt(Rows("select count(*) from Wygl_MqJsonSend").Rows[0][0]));
+            long b = ci.AddIndividual(new Hashtable { { "CustomerName", "新建乙" }, { "HouseID", "0" }, { "DepartmentID", "-1" } });
+            Assert.Equal("新建乙", One(Rows("select CustomerName from Wygl_Tenement_CustomerInfo where CustomerID='" + b + "'"))[0]);
+
+            long c = ci.AddIndividual("新建丙", "新", "丙", "", "1", "", "1", "", "", "", "", "", "", "", "", "",
+                "", "", "", "13900000000", "", "", "", "", "", "", "", "", "", "", "", "", "", "", "D1", "", "", "", "1", "1", "", "", true, "新增", "B-1", "");
+            DataRow rc = One(Rows("select a.CustomerName,a.DepartmentID,b.MobilePhone from Wygl_Tenement_CustomerInfo a join Wygl_Tenement_IndividualInfo b on a.ID=b.CustomerID where a.ID=" + c));
+            Assert.Equal("新建丙", rc["CustomerName"]);
+            Assert.Equal("D1", rc["DepartmentID"]);
+            Assert.Equal("13900000000", rc["MobilePhone"]);
+            Assert.Contains("新建丙", One(Rows("select Content from Wygl_Tenement_CustomerChangeDetail where CustomerID=" + c))[0].ToString());
         }
 
-        // TE-5, TE-6: the company-edit batches use IF @@Error, which the stand-in does not run
+        // TE-5, TE-6
         [Fact]
-        public void CompanyEditsRaiseTheServersErrorAndLeaveTheCustomerAndQueueUnchanged()
+        public void CompanyEditsStoreTheNewDetailsAndTheMainHouse()
         {
             Customer(8105, "原公司", 0);
-            int mq = PublicFuction.CNullToInt(Rows("select count(*) from Wygl_MqJsonSend").Rows[0][0]);
+            Exec("delete from Wygl_Tenement_GroupInfo where CustomerID=8105");
+            Exec("insert into Wygl_Tenement_GroupInfo (CustomerID,Licence) values (8105,'L-1')");
+            Exec("delete from Wygl_Tenement_Sales where CustomerID=8105");
+            Sale(8105, 81051, "1");
+            Sale(8105, 81052, "1");
             CustomerInfo ci = new CustomerInfo();
 
-            Exception byArgs = Assert.ThrowsAny<Exception>(() => ci.EditGroupInfo("新公司", "1", 0m, "2024-01-01", "", "", "", "", "", "", "", "", "", "", "", "", "", "",
-                "0", "1", "0", "8105", "", "", "", "", "", "", "", "", "", "", "", "", "D1"));
-            Exception byTable = Assert.ThrowsAny<Exception>(() => ci.EditGroup(new Hashtable { { "sCustomerName", "新公司" }, { "sLicence", "L-2" } }, "8105"));
+            ci.EditGroupInfo("新公司", "1", 0m, "2024-01-01", "", "", "", "", "L-9", "", "", "", "", "", "", "", "", "",
+                "81052", "1", "0", "8105", "", "", "", "", "", "", "", "", "", "", "", "", "D1");
+            DataRow c = One(Rows("select a.CustomerName,a.HouseID,b.Licence from Wygl_Tenement_CustomerInfo a join Wygl_Tenement_GroupInfo b on a.ID=b.CustomerID where a.ID=8105"));
+            Assert.Equal("新公司", c["CustomerName"]);
+            Assert.Equal(81052L, Convert.ToInt64(c["HouseID"]));
+            Assert.Equal("L-9", c["Licence"]);
+            Assert.Equal(81052L, Convert.ToInt64(One(Rows("select HouseID from Wygl_Tenement_Sales where CustomerID=8105 and IsMainHouse='1'"))[0]));
 
-            Assert.Contains("near \"if\": syntax error", byArgs.Message);
-            Assert.Contains("near \"if\": syntax error", byTable.Message);
-            Assert.Equal("原公司", One(Rows("select CustomerName from Wygl_Tenement_CustomerInfo where ID=8105"))[0]);
-            Assert.Equal(mq, PublicFuction.CNullToInt(Rows("select count(*) from Wygl_MqJsonSend").Rows[0][0]));
+            ci.EditGroup(new Hashtable { { "sCustomerName", "再改公司" }, { "sLicence", "L-2" } }, "8105");
+            c = One(Rows("select a.CustomerName,b.Licence from Wygl_Tenement_CustomerInfo a join Wygl_Tenement_GroupInfo b on a.ID=b.CustomerID where a.ID=8105"));
+            Assert.Equal("再改公司", c["CustomerName"]);
+            Assert.Equal("L-2", c["Licence"]);
         }
 
-        // TE-8: the paged search builds a #temp table; the count runs on the stand-in
+        // TE-8
         [Fact]
-        public void CustomerSearchCountsMatchesAndThePagedListComesBackEmptyWhenItsBatchFails()
+        public void CustomerSearchCountsAndPagesTheMatches()
         {
             Customer(8106, "检索客户甲", 0);
+            Exec("delete from Wygl_Tenement_IndividualInfo where CustomerID=8106");
+            Exec("insert into Wygl_Tenement_IndividualInfo (CustomerID,Birthday) values (8106,@B)", "@B", DateTime.Today.AddDays(3).AddYears(-30));
             CustomerInfo ci = new CustomerInfo();
 
             Assert.Equal(1, ci.GetCustomerCount("txtCustomerName=检索客户甲§", "1"));
-            Assert.Empty(ci.GetCustomer(10, 0, "txtCustomerName=检索客户甲§", "1").Rows);
+            Assert.Equal("检索客户甲", One(ci.GetCustomer(10, 0, "txtCustomerName=检索客户甲§", "1"))["CustomerName"]);
+            // Birthdays within the next n days.
+            Assert.Equal(1, ci.GetCustomerCount("txtCustomerName=检索客户甲§BirthDayType=5§", "1"));
+            Assert.Equal(0, ci.GetCustomerCount("txtCustomerName=检索客户甲§BirthDayType=2§", "1"));
+            // Another user sees the customers of the departments in his rights (param 30255020 = 0).
+            Param("30255020", "1", "0");
+            Exec("update Wygl_Tenement_CustomerInfo set DepartmentID='D81' where ID=8106");
+            foreach (long user in new[] { 81061L, 81062L })
+            {
+                Exec("delete from System_UserPermission where UserID=" + user);
+                Exec("delete from System_UserDepartmentRight where UserID=" + user);
+                Exec("insert into System_UserPermission (UserID,ManageDepartmentsID) values (" + user + ",@D)", "@D", user == 81061 ? "D81" : "D82");
+                Exec("insert into System_UserDepartmentRight (UserID,DepartmentID) values (" + user + ",@D)", "@D", user == 81061 ? "D81" : "D82");
+            }
+            Assert.Equal(1, ci.GetCustomerCount("txtCustomerName=检索客户甲§", "81061"));
+            Assert.Equal("检索客户甲", One(ci.GetCustomer(10, 0, "txtCustomerName=检索客户甲§", "81061"))["CustomerName"]);
+            Assert.Equal(0, ci.GetCustomerCount("txtCustomerName=检索客户甲§", "81062"));
         }
 
         // TE-9
         [Fact]
-        public void AdvancedSearchReportsTheMissingProcedureAsItsCount()
+        public void AdvancedSearchPagesTheMatchingCustomersAndCountsThem()
         {
+            House(8107, "检索房1", "");
+            Exec("update CRM_HouseInfo set AncestorID='|0|8100|' where ID=8107");
+            Customer(8107, "高级检索甲", 8107);
+            Customer(8108, "高级检索乙", 8107);
+            Customer(8109, "高级检索丙", 0);
+            CustomerInfo ci = new CustomerInfo();
             int total;
-            DataTable dt = new CustomerInfo().GetCustomerByAdvanced(10, 1, "", "ID", "", out total, 0);
 
-            Assert.Equal(-2812, total);
-            Assert.Empty(dt.Rows);
+            DataTable first = ci.GetCustomerByAdvanced(2, 1, " and a.CustomerName like '高级检索%'", "ID", "", out total, 0);
+            Assert.Equal(3, total);
+            Assert.Equal(new[] { 8107L, 8108L }, first.Rows.Cast<DataRow>().Select(r => Convert.ToInt64(r["ID"])).ToArray());
+            Assert.Equal("检索房1", first.Rows[0]["HouseName"]);
+            Assert.Equal(8109L, Convert.ToInt64(One(ci.GetCustomerByAdvanced(2, 2, " and a.CustomerName like '高级检索%'", "ID", "", out total, 0))["ID"]));
+            // Only the customers of houses under house 8100.
+            Assert.Equal(2, ci.GetCustomerByAdvanced(10, 1, " and a.CustomerName like '高级检索%'", "ID", "", out total, 8100).Rows.Count);
+            Assert.Equal(2, total);
         }
 
         // ---- OwnerInfo ----
@@ -255,31 +299,57 @@ namespace Enterprise.Tests
             Assert.True(o.IsPreOwnerOfCurrOwner("8201", old.ToString()));
             Assert.False(o.IsPreOwnerOfCurrOwner("8201", cur.ToString()));
             Assert.Equal("1", o.FindTenementStatus("8201", "8201"));
+            Assert.Equal("1", o.TestContractID("HT8201"));
+            Assert.Equal("0", o.TestContractID("HT-NONE"));
             Assert.Equal("0", o.FindTenementStatus("8201", "8202"));
         }
 
         // TE-14, TE-16, TE-17
         [Fact]
-        public void OwnerProceduresThatFailRaiseTheServersMessageAndQueueNoMessage()
+        public void OwnersAreAddedStoppedAndCancelledWithAMessageForEach()
         {
+            House(8203, "1栋103", "1-1-103");
             Customer(8203, "新业主", 0);
-            int before = PublicFuction.CNullToInt(Rows("select count(*) from Wygl_MqJsonSend").Rows[0][0]);
+            Customer(8205, "前业主", 8203);
+            Exec("delete from Wygl_Tenement_Sales where HouseID=8203");
+            Exec("delete from Wygl_MqJsonSend where CustomerID in ('8203','8205')");
+            Sale(8205, 8203, "1");
+            OwnerInfo o = new OwnerInfo();
+            Func<string, DataTable> sales = c => Rows("select TenementStatus,IsMainHouse,ContractID,Remark from Wygl_Tenement_Sales where HouseID=8203 and CustomerID=" + c);
 
-            Exception add = Assert.ThrowsAny<Exception>(() => new OwnerInfo().AddOwner("8203", "8203", "1", "HT", "合同", "2024-01-01", "", "2024-01-01",
-                "2025-01-01", "", "", "", 1m, 1m, "", "", "", 0, 1, "0", 0));
-            Exception stop = Assert.ThrowsAny<Exception>(() => new OwnerInfo().StopOwner("8203", "8203", "迁出", 1));
-            Exception cancel = Assert.ThrowsAny<Exception>(() => new OwnerInfo().CancelSale("8203", "0", "1"));
+            // Bought from the former owner (IsTransfer 1): the former owner's sale becomes history.
+            o.AddOwner("8203", "8203", "1", "HT-8203", "合同", "2024-01-01", "", "2024-01-01", "2025-01-01", "", "", "", 1m, 100m, "", "", "", 0, 1, "0", 0,
+                "", 0, "", 1, "");
+            DataRow added = One(sales("8203"));
+            Assert.Equal("1", added["TenementStatus"].ToString());
+            Assert.Equal("HT-8203", added["ContractID"]);
+            Assert.Equal("0", One(sales("8205"))["TenementStatus"].ToString());
+            Assert.Equal(8203L, Convert.ToInt64(One(Rows("select HouseID from Wygl_Tenement_CustomerInfo where ID=8203"))[0]));
+            Assert.Contains("\"alterType\":\"CREATE\"", One(Rows("select Json from Wygl_MqJsonSend where CustomerID='8203'"))[0].ToString());
+            Assert.Contains("已是此房产的业主", Assert.ThrowsAny<Exception>(() => o.AddOwner("8203", "8203", "1", "HT-8203", "合同", "2024-01-01", "",
+                "2024-01-01", "2025-01-01", "", "", "", 1m, 100m, "", "", "", 0, 1, "0", 0, "", 0, "", 1, "")).Message);
 
-            Assert.Contains("Tenement_Owner_Add", add.Message);
-            Assert.Contains("Tenement_Owner_Stop", stop.Message);
-            Assert.Contains("Tenement_CancelSale", cancel.Message);
-            Assert.Equal(before, PublicFuction.CNullToInt(Rows("select count(*) from Wygl_MqJsonSend").Rows[0][0]));
+            o.StopOwner("8203", "8203", "迁出", 1);
+            DataRow stopped = One(sales("8203"));
+            Assert.Equal("0", stopped["TenementStatus"].ToString());
+            Assert.Equal("迁出", stopped["Remark"]);
+            Assert.Equal(2, Rows("select ID from Wygl_MqJsonSend where CustomerID='8203'").Rows.Count);
+            Assert.Contains("不是此房产的当前业主", Assert.ThrowsAny<Exception>(() => o.StopOwner("8203", "8203", "迁出", 1)).Message);
+            // The stopped owner's moving details and the new owner's contract are corrected afterwards.
+            long stoppedSale = Convert.ToInt64(One(Rows("select ID from Wygl_Tenement_Sales where HouseID=8203 and CustomerID=8203"))[0]);
+            long formerSale = Convert.ToInt64(One(Rows("select ID from Wygl_Tenement_Sales where HouseID=8203 and CustomerID=8205"))[0]);
+            o.UpdateOwner(stoppedSale.ToString(), formerSale.ToString(), "HT-8205B", "补签合同", "2024-02-01", "新地址1号", "", "", "", "");
+            Assert.Equal("新地址1号", One(Rows("select NewAddress from Wygl_Tenement_Sales where ID=" + stoppedSale))[0]);
+            Assert.Equal("HT-8205B", One(Rows("select ContractID from Wygl_Tenement_Sales where ID=" + formerSale))[0]);
+
+            o.CancelSale("8203", "0", "1");
+            Assert.Empty(Rows("select ID from Wygl_Tenement_Sales where HouseID=8203").Rows);
+            Assert.Equal(2, Rows("select ID from Wygl_Tenement_CustomerChangeDetail where Business='注销' and Content like '%8203%' and CustomerID in (8203,8205)").Rows.Count);
         }
 
-        // TE-12, TE-15: the owners of a house that the user looks after are listed; CONVERT(decimal, ...) and IF @@Error are
-        // not run by the stand-in
+        // TE-12, TE-15
         [Fact]
-        public void TenementListsAndOwnerEditsRaiseTheServersError()
+        public void OwnersOfLookedAfterHousesAreListedAndEdited()
         {
             House(8204, "1栋104", "1-1-104");
             Exec("update CRM_HouseInfo set AncestorID='|' where ID=8204");
@@ -290,12 +360,17 @@ namespace Enterprise.Tests
             long sale = Sale(8204, 8204, "1");
             OwnerInfo o = new OwnerInfo();
 
-            Assert.Contains("no such function: decimal", Assert.ThrowsAny<Exception>(() => o.FindTenement("8204", "")).Message);
+            DataRow t = One(o.FindTenement("8204", ""));
+            Assert.Equal("业主丁", t["CustomerName"]);
+            Assert.Equal(88.5m, Convert.ToDecimal(t["ChargeArea"]));
+            Assert.Equal("当前业主", t["TenementStatusName"]);
             Assert.Equal("业主丁", One(o.FindCustomerTenement("8204", "", "", "1", "8204", ""))["CustomerName"]);
-            Exception edit = Assert.ThrowsAny<Exception>(() => o.EditOwner(sale.ToString(), "1", "HT-NEW", "新合同", "2024-01-01", "", "", "", "", "", 1m, 1m, "", "", "", 0));
 
-            Assert.Contains("near \"if\": syntax error", edit.Message);
-            Assert.Equal("HT8204", One(Rows("select ContractID from Wygl_Tenement_Sales where ID=" + sale))[0]);
+            o.EditOwner(sale.ToString(), "1", "HT-NEW", "新合同", "2024-01-01", "", "", "", "", "", 1m, 1m, "", "改合同", "", 0);
+            DataRow r = One(Rows("select ContractID,ContractName,Remark,OpUserID from Wygl_Tenement_Sales where ID=" + sale));
+            Assert.Equal("HT-NEW", r["ContractID"]);
+            Assert.Equal("改合同", r["Remark"]);
+            Assert.Equal(1L, Convert.ToInt64(r["OpUserID"]));
         }
 
         // TE-19
@@ -339,13 +414,17 @@ namespace Enterprise.Tests
 
         // TE-18
         [Fact]
-        public void OpenMeterReadingsOfAHouseAreListed()
+        public void OpenMeterReadingsOfAHouseAreListedAndThoseOfASaleRemoved()
         {
             Exec("insert into Wygl_Charge_HouseMeterDegrees (HouseID,SalesRecordID,IsClosing,flag) values (8220,1,0,0)");
             Exec("insert into Wygl_Charge_HouseMeterDegrees (HouseID,SalesRecordID,IsClosing,flag) values (8220,1,1,0)");
 
             One(new OwnerInfo().IsExistsNotClosingMeterDegreesOnHouse("8220"));
-            Assert.Contains("syntax error", Assert.ThrowsAny<Exception>(() => new OwnerInfo().DelMeterDegreesOnUpdate("1")).Message);
+            // The open readings of a sale are removed, the closed ones kept.
+            Exec("insert into Wygl_Charge_HouseMeterDegrees (HouseID,SalesRecordID,IsClosing,flag) values (8220,8221,0,0)");
+            Exec("insert into Wygl_Charge_HouseMeterDegrees (HouseID,SalesRecordID,IsClosing,flag) values (8220,8221,1,0)");
+            new OwnerInfo().DelMeterDegreesOnUpdate("8221");
+            Assert.Equal(1L, Convert.ToInt64(One(Rows("select IsClosing from Wygl_Charge_HouseMeterDegrees where SalesRecordID=8221"))[0]));
         }
 
         // ---- IBMS bridge ----
@@ -427,9 +506,9 @@ namespace Enterprise.Tests
             One(OwnerInfo.IBMS_QueryFixInfo("2024-05-01", "2024-05-02", "漏水", "8301"));
         }
 
-        // TE-22: the BA batch (IF NOT EXISTS ... BEGIN/END) is not run by the stand-in; the job swallows that and still reports success
+        // TE-22
         [Fact]
-        public void BuildingSystemPullsStoreRepairAlarmsAndSwallowTheFailedDeviceInsert()
+        public void BuildingSystemAlarmsBecomeServiceOrdersAndReminders()
         {
             Param("90100620", "1", "1");
             Param("90100625", "1", "1");
@@ -438,11 +517,17 @@ namespace Enterprise.Tests
 
             AsScheduler();
             Assert.True(OwnerInfo.IBMS_FixInfoToService());
+            Assert.True(OwnerInfo.IBMS_FixInfoToService());
             Assert.True(OwnerInfo.IBMS_BAToReminder());
             Assert.True(OwnerInfo.IBMS_FixInfoToReminder());
 
             Assert.Equal("报修:停电", One(Rows("select 报警主题 from IBMS_WarningLog where 报警ID='8311'"))[0]);
-            Assert.Empty(Rows("select * from IBMS_BAControlStatus where 设备描述='2号水泵'").Rows);
+            // Each repair alarm becomes one service order, however often it is pulled.
+            DataRow order = One(Rows("select Title,Content,Address from SR_Services where ServicesID='IBMS8311'"));
+            Assert.Equal("停电", order["Content"]);
+            Assert.Equal("9-1-411", order["Address"]);
+            Assert.Equal("故障", One(Rows("select 状态 from IBMS_BAControlStatus where 设备描述='2号水泵'"))[0]);
+            Assert.NotEmpty(Rows("select ID from System_TimeMessage where content='BA设备状态提醒'").Rows);
         }
 
         // ---- AutoRecord ----
@@ -466,6 +551,16 @@ namespace Enterprise.Tests
             Assert.Equal("粤B8401", One(a.FindAutoRecordByCustomer(8401, 4))["AutoID"]);
             Assert.Equal("2栋201", One(a.GetHouse("0", "1", "8401"))["HouseName"]);
             Assert.Equal("车主", One(a.FindAutoRecord("8401"))["CustomerName"]);
+            // The vehicles of the house's current owner (Flag 1) or of others (Flag 0), also paged, by card expiry.
+            Exec("update CRM_HouseInfo set AncestorID='|0|' where ID=8401");
+            Exec("update Wygl_Tenement_AutoRecord set ParkingExpiryBeginDate='2024-01-01', ParkingExpiryEndDate='2024-06-30' where ID=8401");
+            Assert.Equal("粤B8401", One(a.BindAutoRecord(8401, "1", "", "", "", "", "", "", ""))["AutoID"]);
+            Assert.Empty(a.BindAutoRecord(8401, "0", "", "", "", "", "", "", "").Rows);
+            int total;
+            DataRow paged = One(a.BindAutoRecord(10, 0, out total, 8401, "1", "", "", "", "", "", "", "", "2024-06-30"));
+            Assert.Equal(1, total);
+            Assert.Equal("2024-01-01~2024-06-30", paged["ParkingExpiryDate"]);
+            Assert.Empty(a.BindAutoRecord(10, 0, out total, 8401, "1", "", "", "", "", "", "", "", "2024-06-29").Rows);
             a.EditAutoRecord(8401, "S-1", "粤B8402", "", "", "1", "2", 8401, "换车牌");
             DataRow r = One(a.FindAutoRecord(8401L));
             Assert.Equal("粤B8402", r["AutoID"]);
@@ -486,7 +581,7 @@ namespace Enterprise.Tests
 
         // ---- RoomInfo ----
 
-        // TE-27
+        // TE-27 (InsertUpdate: House_House_RoomInfoUpdateInsert)
         [Fact]
         public void RoomRecordsAreUpdatedReadAndDeleted()
         {
@@ -502,8 +597,14 @@ namespace Enterprise.Tests
             RoomInfoEntity back = rooms.GetEntity(room.ID);
             Assert.Equal(99.25m, back.ChargeArea);
             Assert.Equal("1", back.HouseType);
+            room.ChargeArea = 77m;
+            Assert.Equal(100, rooms.InsertUpdate(room, 1).Code);
+            Assert.Equal(77m, rooms.GetEntityByHouseID(8501).ChargeArea);
             Assert.True(rooms.Delete(room.ID + ",x").Code > 0);
             Assert.Null(rooms.GetEntityByHouseID(8501));
+            // A house without its room record gets one.
+            Assert.Equal(100, rooms.InsertUpdate(new RoomInfoEntity { HouseID = 8501, ChargeArea = 50m, HouseType = "2" }, 1).Code);
+            Assert.Equal(50m, rooms.GetEntityByHouseID(8501).ChargeArea);
         }
 
         // TE-29
@@ -516,6 +617,14 @@ namespace Enterprise.Tests
             Exec("insert into CRM_HouseInfo_Relation (MainHouseID,SubHouseID) values (8511,8512)");
             RoomInfo rooms = new RoomInfo();
 
+            House(8510, "另一主房", "");
+            long relationId;
+            Assert.Equal(100, rooms.SetHouseRelation(8511, 8509, out relationId).Code);
+            Assert.True(relationId > 0);
+            // A house bound to another main house cannot be bound again.
+            Assert.Equal(-100, rooms.SetHouseRelation(8510, 8509, out relationId).Code);
+            Exec("delete from CRM_HouseInfo_Relation where SubHouseID=8509");
+
             DataRow sub = One(rooms.GetHouseRelation(8511));
             Assert.Equal("附房", sub["HouseName"]);
             DataRow main = One(rooms.GetHouseRelation(8512));
@@ -524,44 +633,84 @@ namespace Enterprise.Tests
             Assert.Empty(rooms.GetHouseRelation(8511).Rows);
         }
 
-        // TE-28, TE-29: built on stored procedures
-        [Fact]
-        public void BatchEditsAndHouseBundlingReportTheMissingProcedure()
+        static void Room(long id, string ancestors, string status, long precinct)
         {
-            RoomInfo rooms = new RoomInfo();
-
-            Assert.Empty(rooms.GetBatchUpdateSalesArea(8513, 1).Rows);
-            Assert.Empty(rooms.GetBatchUpdateHouseShortName(8513, 1).Rows);
-            ReturnCode area = rooms.SaveBatchUpdateSalesArea(8513, 1, "8513,90");
-            ReturnCode name = rooms.SaveBatchUpdateHouseShortName(8513, 1, "8513,A");
-            ReturnCode validate = rooms.SalesRelationHouseValidte(8513, 0, 8514);
-            ReturnCode save = rooms.SalesRelationHouseSave(8513, 0, "8514");
-            ReturnCode order = rooms.UpdateOrderID(8513);
-
-            Assert.Equal(-2812, area.Code);
-            Assert.Contains("House_House_SaveBatchUpdateSalesArea", area.Message);
-            Assert.Contains("House_House_SaveBatchUpdateHouseShortName", name.Message);
-            Assert.Contains("CRM_RoomInfo_SalesRelationHouseValidte", validate.Message);
-            Assert.Contains("CRM_RoomInfo_SalesRelationHouseSave", save.Message);
-            Assert.Contains("Crm_houseInfo_UpdateOrderID", order.Message);
-            Assert.Empty(rooms.SalesRelationHouseGet(8513).Rows);
+            House(id, "房" + id, "");
+            Exec("update CRM_HouseInfo set AncestorID=@A where ID=" + id, "@A", ancestors);
+            Exec("update CRM_RoomInfo set RoomStatus=@S, PrecinctID=@P where HouseID=" + id, "@S", status, "@P", precinct);
         }
 
-        // TE-31: the pending-row query uses DATEDIFF, which the stand-in does not run, so rows stay pending
+        // TE-28
         [Fact]
-        public void OnTimeMqLeavesPendingRowsWhenItsQueryFails()
+        public void BatchEditsChangeTheRoomsUnderAHouse()
         {
-            Param("303534196", "8", "0");
+            Room(8514, "|0|8513|", "0", 85);
+            Room(8515, "|0|8513|", "0", 85);
+            Room(8516, "|0|", "0", 85);
+            RoomInfo rooms = new RoomInfo();
+
+            Assert.Equal(new[] { 8514L, 8515L }, rooms.GetBatchUpdateSalesArea(8513, 1).Rows.Cast<DataRow>().Select(r => Convert.ToInt64(r["HouseID"])).ToArray());
+            Assert.Equal(100, rooms.SaveBatchUpdateSalesArea(8513, 1, "8514,90.5;8515,60").Code);
+            Assert.Equal(90.5m, Convert.ToDecimal(One(Rows("select SalesArea from CRM_RoomInfo where HouseID=8514"))[0]));
+            Assert.Equal(60m, Convert.ToDecimal(One(Rows("select SalesArea from CRM_RoomInfo where HouseID=8515"))[0]));
+            ReturnCode outside = rooms.SaveBatchUpdateSalesArea(8513, 1, "8516,10");
+            Assert.Equal(-100, outside.Code);
+            Assert.Equal("房产不在所选范围内", outside.Summary);
+            Assert.Equal("保存内容格式有误", rooms.SaveBatchUpdateSalesArea(8513, 1, "8514,九十").Summary);
+
+            Assert.Equal(2, rooms.GetBatchUpdateHouseShortName(8513, 1).Rows.Count);
+            Assert.Equal(100, rooms.SaveBatchUpdateHouseShortName(8513, 1, "8514,A-1;8515,A-2").Code);
+            Assert.Equal("A-2", One(Rows("select HouseShortName from CRM_HouseInfo where ID=8515"))[0]);
+        }
+
+        // TE-29
+        [Fact]
+        public void HousesAreBundledForSaleAndNumberedUnderTheirParent()
+        {
+            Room(8517, "|0|", "0", 85);
+            Room(8518, "|0|", "0", 85);
+            Room(8519, "|0|", "0", 85);
+            Room(8520, "|0|", "1", 85);
+            Room(8523, "|0|", "0", 86);
+            Exec("delete from CRM_SalesRelationHouse where MainHouseID in (8517,8519)");
+            RoomInfo rooms = new RoomInfo();
+
+            Assert.Equal(100, rooms.SalesRelationHouseValidte(8517, 0, 8518).Code);
+            Assert.Equal(-9020, rooms.SalesRelationHouseValidte(8517, 0, 8520).Code);
+            Assert.Equal("与主房产所在项目不一致，不允许绑定房产", rooms.SalesRelationHouseValidte(8517, 0, 8523).Summary);
+            Assert.Equal(-9010, rooms.SalesRelationHouseSave(8517, 0, "").Code);
+            Assert.Equal(100, rooms.SalesRelationHouseSave(8517, 0, "8518").Code);
+            Assert.Equal(new[] { 8517L, 8518L }, rooms.SalesRelationHouseGet(8518).Rows.Cast<DataRow>().Select(r => Convert.ToInt64(r["HouseID"])).ToArray());
+            Assert.Equal(-9040, rooms.SalesRelationHouseValidte(8519, 0, 8518).Code);
+            Assert.Equal("该房产已经绑定，不允许多次绑定", rooms.SalesRelationHouseSave(8519, 0, "8518").Summary);
+
+            Exec("update CRM_HouseInfo set ParentID=8524, OrderStr='b' where ID=8517");
+            Exec("update CRM_HouseInfo set ParentID=8524, OrderStr='a' where ID=8518");
+            Assert.Equal(100, rooms.UpdateOrderID(8524).Code);
+            Assert.Equal(new[] { 8518L, 8517L }, Rows("select ID from CRM_HouseInfo where ParentID=8524 order by OrderID").Rows.Cast<DataRow>()
+                .Select(r => Convert.ToInt64(r[0])).ToArray());
+        }
+
+        // TE-31
+        [Fact]
+        public void OnTimeMqCompletesPendingMessagesWithTheMainCentreIds()
+        {
+            Param("303534196", "8", "-1");
             Param("90100585", "2", PublicFuction.Encrypt(DataSourceConnection()));
             try
             {
+                Customer(8526, "总部客户", 0);
+                Exec("update Wygl_Tenement_CustomerInfo set SubCustomerInfoID=8522, DBID=2 where ID=8526");
+                Exec("delete from CRM_HouseInfo where ID=8525");
+                Exec("insert into CRM_HouseInfo (ID,HouseName,SubHouseID,DBID) values (8525,'总部房间',8522,2)");
                 new RoomInfo().SetMq(8522, "tm-8522-1", "{\"masterDataId\":\"\",\"dataId\":\"8522\",\"custId\":\"\"}", 2, 0, "8522");
 
                 AsScheduler();
                 new RoomInfo().OnTimeMq();
 
-                Assert.Equal(2, Convert.ToInt32(One(Rows("select IsSend from Wygl_MqJsonSend where msgId='tm-8522-1'"))[0]));
-                Assert.NotEmpty(Rows("select ID from System_OperationLog where Summary like 'MQSQL%'").Rows);
+                DataRow r = One(Rows("select IsSend,Json from Wygl_MqJsonSend where msgId='tm-8522-1'"));
+                Assert.Equal(0, Convert.ToInt32(r["IsSend"]));
+                Assert.Equal("{\"masterDataId\":\"8525\",\"dataId\":\"8522\",\"custId\":\"8526\"}", r["Json"]);
             }
             finally
             {
@@ -600,11 +749,14 @@ namespace Enterprise.Tests
                 Exec("insert into CRM_HouseInfo (ID,HouseName,ResKind) values (8531,'项目甲',1)");
                 Exec("insert into CRM_HouseInfo (ID,HouseName,SubHouseID,DBID) values (8532,'项目甲(总部)',8531,2)");
                 Exec("delete from Wygl_MqJsonSend_Order");
-                Exec("insert into Wygl_MqJsonSend_Order (IsMQ) values (0)");
+                Exec("insert into Wygl_Charge_ChargePayment (ID,PrecinctID,ChargePaid,IsMQ) values (8533,8531,10,1)");
 
                 AsScheduler();
                 new RoomInfo().DjMonitor();
 
+                // The payment waiting for the order centre is queued again; while the queue is not sent the robot is told.
+                Assert.Equal(0L, Convert.ToInt64(One(Rows("select IsMQ from Wygl_MqJsonSend_Order where ChargePaymentID=8533"))[0]));
+                Assert.Equal(2L, Convert.ToInt64(One(Rows("select IsMQ from Wygl_Charge_ChargePayment where ID=8533"))[0]));
                 Assert.Contains(hook.Received, m => m.Contains("补推MQ失败") && m.Contains("分库ID:2"));
             }
             finally
@@ -612,6 +764,7 @@ namespace Enterprise.Tests
                 hook.Stop();
                 Exec("delete from System_ParamValue where ParamTypeID='90100585'");
                 Exec("delete from Wygl_MqJsonSend_Order");
+                Exec("delete from Wygl_Charge_ChargePayment where ID=8533");
             }
         }
 
@@ -690,17 +843,54 @@ namespace Enterprise.Tests
                         "@T", i == 3 ? 2 : 1, "@C", i == 2 ? today : yesterday, "@F", photos[i]);
                 }
 
+                // A fifth photo is kept in the object storage (FW-31).
+                StubListener.StubHttpHost.Start(Port("PushStubPort"));
+                string png = System.IO.Path.Combine(dir, "88025.png");
+                Photo(png, 70, 185);
+                ObjectStorage.ObjectStore.Put("hr-photos", "punch/88025.png", System.IO.File.ReadAllBytes(png));
+                Exec("delete from System_File where FileID=88025");
+                Exec("insert into System_File (FileID,FileName,URL,IsOSS,BucketName) values (88025,'88025.png','punch/88025.png',1,'hr-photos')");
+                Exec("insert into HR_WorkCheckRecord (UserID,PhoneType,CheckTime,AttendanceFileID) values (8802,1,@C,'88025')", "@C", yesterday);
+
                 AsScheduler();
                 Assert.Equal("100", new RecordCheck().CheckIOS());
 
                 DataTable dt = Rows("select CheckResult from HR_WorkCheckRecord where UserID=8802 order by ID");
-                Assert.Equal(new[] { "1", "2", "", "" }, dt.Rows.Cast<DataRow>().Select(r => r[0].ToString()).ToArray());
+                Assert.Equal(new[] { "1", "2", "", "", "1" }, dt.Rows.Cast<DataRow>().Select(r => r[0].ToString()).ToArray());
             }
             finally
             {
                 face.Stop();
                 System.IO.Directory.Delete(dir, true);
             }
+        }
+
+        // TE-34, TE-35
+        [Fact]
+        public void PayrollAndPooledCostsAreBookedFromThePreparedVouchers()
+        {
+            Exec("delete from System_Department where DepartmentID='D-HR2'");
+            Exec("insert into System_Department (DepartmentID,DepartmentName,deptAbbreviation) values ('D-HR2','人事二部','HR2')");
+            Exec("delete from HR_SalaryVoucher where DepartmentID='D-HR2'");
+            Exec("insert into HR_SalaryVoucher (SalaryMonth,DepartmentID,IsAnnualBonus,AccountName,SalaryID,SalaryName,Amount) values ('2024-03','D-HR2','0','应付工资','S01','基本工资',1000)");
+            Exec("insert into HR_SalaryVoucher (SalaryMonth,DepartmentID,IsAnnualBonus,AccountName,SalaryID,SalaryName,Amount) values ('2024-03','D-HR2','0','应付工资','S02','绩效',500)");
+            Exec("insert into HR_SalaryVoucher (SalaryMonth,DepartmentID,IsAnnualBonus,AccountName,SalaryID,SalaryName,Amount) values ('2024-12','D-HR2','1','应付奖金','S09','年终奖',3000)");
+            Exec("delete from HR_OverallCost where OverallCostID in ('C01','C02')");
+            Exec("insert into HR_OverallCost (OverallCostID,OverallCostName) values ('C01','养老保险')");
+            Exec("insert into HR_OverallCost (OverallCostID,OverallCostName) values ('C02','医疗保险')");
+            Exec("delete from HR_SalaryVoucherCost where DepartmentID='D-HR2'");
+            Exec("insert into HR_SalaryVoucherCost (SalaryMonth,DepartmentID,OverallCostID,Amount) values ('2024-03','D-HR2','C01',300)");
+            Exec("insert into HR_SalaryVoucherCost (SalaryMonth,DepartmentID,OverallCostID,Amount) values ('2024-03','D-HR2','C02',120)");
+            SalarySync sync = new SalarySync();
+            Func<string, string> log = w => string.Join("|", Rows("select Summary from BCRM_Salary_Voucher_SyncLog where DepartmentID='D-HR2' and Summary like '%" + w + "%'")
+                .Rows.Cast<DataRow>().Select(r => r[0].ToString()));
+
+            Assert.Equal(100, sync.doSalarySync("2024-03-01", "D-HR2", "0", "").Code);
+            Assert.Contains("凭证2024-02-", log("2行，合计1500"));
+            Assert.Equal(100, sync.doSalarySync("2024-03-01", "D-HR2", "1", "").Code);
+            Assert.Contains("凭证2024-13-", log("1行，合计3000"));
+            Assert.Equal(100, sync.doCostSync("2024-03-01", "D-HR2", "").Code);
+            Assert.Contains("2行，合计420", log("第三方统筹同步返回结果"));
         }
 
         // TE-34, TE-35
@@ -754,9 +944,12 @@ namespace Enterprise.Tests
 
         // TE-36
         [Fact]
-        public void ForeignVisitorRecordIsUpdatedWithItsEditorAndDeleted()
+        public void ForeignVisitorRecordIsUpdatedReadWithItsNamesAndDeleted()
         {
-            Exec("insert into Quality_QualityRecordForeign (PrecinctID,ForeignLinkMan) values (8603,'旧')");
+            Exec("insert into Quality_QualityRecordForeign (PrecinctID,ForeignLinkMan,CreateUserID) values (8603,'旧',1)");
+            House(8603, "质检项目", "");
+            Exec("delete from System_ParamValue where ParamTypeID='30551556' and ParamValue='2'");
+            Exec("insert into System_ParamValue (ParamTypeID,ParamValueID,ParamValue,ParamValueName) values ('30551556','2','2','安保')");
             long id = Convert.ToInt64(Rows("select max(ID) from Quality_QualityRecordForeign").Rows[0][0]);
             var e = new QualityRecordForeignEntity { ID = id, PrecinctID = 8603, ForeignLinkMan = "李四", ServeType = 2, BeginServeDate = new DateTime(2024, 1, 1), EndServeDate = new DateTime(2024, 2, 1) };
 
@@ -764,6 +957,13 @@ namespace Enterprise.Tests
             DataRow r = One(Rows("select * from Quality_QualityRecordForeign where ID=" + id));
             Assert.Equal("李四", r["ForeignLinkMan"]);
             Assert.Equal(1L, Convert.ToInt64(r["UpdateUserID"]));
+            QualityRecordForeignEntity got = new QualityRecordForeign().GetEntity(id);
+            Assert.Equal("李四", got.ForeignLinkMan);
+            Assert.Equal("质检项目", got.PrecinctName);
+            Assert.Equal("安保", got.ServeTypeName);
+            int total;
+            Assert.Equal(id, Assert.Single(new QualityRecordForeign().GetListByQuery(10, 0, " and a.PrecinctID=8603", "", out total)).ID);
+            Assert.Equal(1, total);
             Assert.True(new QualityRecordForeign().Delete(id).Code > 0);
             Assert.Empty(Rows("select * from Quality_QualityRecordForeign where ID=" + id).Rows);
         }
@@ -832,9 +1032,9 @@ namespace Enterprise.Tests
 
         // ---- StartAppPicture (FW-19, FW-20) ----
 
-        // FW-19, FW-20 (GetListByQuery's procedure and Insert's DATEDIFF batch are not run by the stand-in: their error paths)
+        // FW-19, FW-20
         [Fact]
-        public void StartPagePicturesAreReadWithTheirAuthorAndDeleted()
+        public void StartPagePicturesAreAddedReadPagedAndDeleted()
         {
             Exec("insert into System_StartAppPicture (CreateUserID,StartDate,EndDate,Title,FileID,IsStop,Category) values (1,'2024-01-01','2024-12-31','春节',0,0,1)");
             long id = Convert.ToInt64(Rows("select max(ID) from System_StartAppPicture").Rows[0][0]);
@@ -849,13 +1049,19 @@ namespace Enterprise.Tests
             Assert.True(p.Update(e).Code > 0);
             Assert.Equal("元旦", p.GetEntity(id).Title);
             Assert.True(p.Delete(id.ToString()).Code > 0);
-            int total;
-            Assert.Throws<IndexOutOfRangeException>(() => p.GetListByQuery(10, 1, "", "", out total));
+
             long newId;
-            ReturnCode ins = p.Insert(new WyglClass.StartAppPictureEntity { CreateUserID = 1, StartDate = new DateTime(2024, 1, 1), EndDate = new DateTime(2024, 2, 1), Title = "新春", Category = 1 }, out newId);
-            Assert.True(ins.Code < 0);
-            Assert.Contains("no such column: DD", ins.Message);
-            Assert.Equal(0, newId);
+            Assert.True(p.Insert(new WyglClass.StartAppPictureEntity { CreateUserID = 1, StartDate = new DateTime(2024, 1, 1), EndDate = new DateTime(2024, 2, 1), Title = "新春", Category = 1 }, out newId).Code > 0);
+            long tableId;
+            Assert.True(p.Insert(new Hashtable { { "Title", "端午" }, { "CreateUserID", "1" }, { "Category", "2" } }, out tableId).Code > 0);
+            Assert.True(p.Update(new Hashtable { { "Title", "中秋" } }, tableId).Code > 0);
+            Assert.Equal("中秋", p.GetEntity(tableId).Title);
+            int total;
+            var page = p.GetListByQuery(1, 0, " and a.Title in ('新春','中秋')", "a.ID", out total);
+            Assert.Equal(2, total);
+            Assert.Equal(newId, Assert.Single(page).ID);
+            Assert.Equal("tester", page[0].CreateUserName);
+            Assert.Equal(tableId, Assert.Single(p.GetListByQuery(1, 1, " and a.Title in ('新春','中秋')", "a.ID", out total)).ID);
         }
     }
 }
