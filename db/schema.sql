@@ -135,7 +135,7 @@ CREATE TABLE Wygl_Tenement_CustomerInfo (ID bigint IDENTITY(1,1) PRIMARY KEY, Cu
   WhoInput varchar(20), CustomerStatus int, CustomerType varchar(20), SpecialIdentity varchar(20), SomethingCareOf nvarchar(100), OwnershipType varchar(20),
   ReceiveDate datetime, TransferDate datetime, PropertyChargeStartDate datetime, PropertyChargeEndDate datetime, FileID bigint, IsIntrabranch int,
   UpdateUserID bigint, UpdateDate datetime, CustomerBank nvarchar(100), CustomerBankAccount varchar(50), CustomerAddress nvarchar(200),
-  CustomerAddressPhone varchar(50), SubCustomerInfoID bigint, DBID bigint);
+  CustomerAddressPhone varchar(50), SubCustomerInfoID bigint, DBID bigint, CustomerTaxCode varchar(100));
 CREATE TABLE Wygl_Tenement_IndividualInfo (ID bigint IDENTITY(1,1) PRIMARY KEY, CustomerID bigint, CustomerSurName nvarchar(50), CustomerFirstName nvarchar(50),
   Appellation nvarchar(20), IDType varchar(10), IDNumber varchar(30), Gender varchar(2), Birthday datetime, NativePlace nvarchar(50), CountryID varchar(10),
   ProvinceID varchar(10), CityID varchar(10), PostCode varchar(10), Address nvarchar(200), MailAddress nvarchar(200), IDAddress nvarchar(200),

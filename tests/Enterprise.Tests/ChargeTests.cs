@@ -477,7 +477,7 @@ namespace Enterprise.Tests
             long b = Charge(s, 80m, "2026-06-01");
             var dao = new ChargeDao();
             string bank;
-            Assert.Contains(Pay(dao, "", "", a + "," + b, 200m, "CT-T3", out bank), new[] { "100", "1000" });
+            Assert.Equal("1000", Pay(dao, "", "", a + "," + b, 200m, "CT-T3", out bank));
             DataTable pays = Rows("select ChargeDetailID,ChargePaid,SubjectCode,TransNo,CustomerID,IsCanceled,IsEnterAccount from Wygl_Charge_ChargePayment where BankBillNo='" + bank + "' order by ChargeDetailID");
             Assert.Equal(new[] { a, b }, pays.Rows.Cast<DataRow>().Select(r => PublicFuction.CNullToInt64(r["ChargeDetailID"])).ToArray());
             Assert.Equal(new[] { 120m, 80m }, pays.Rows.Cast<DataRow>().Select(r => PublicFuction.CNullToDec(r["ChargePaid"])).ToArray());
@@ -486,7 +486,7 @@ namespace Enterprise.Tests
             Assert.Equal(80m, PublicFuction.CNullToDec(Detail(b)["PaidChargeSum"]));
 
             string again;
-            Assert.Contains(Pay(dao, "", "", a + "," + b, 200m, "CT-T3", out again), new[] { "100", "2001" });
+            Assert.Equal("2001", Pay(dao, "", "", a + "," + b, 200m, "CT-T3", out again));
             Assert.Equal(2, Rows("select ID from Wygl_Charge_ChargePayment where TransNo='CT-T3'").Rows.Count);
 
             // Paid on top (PreAmount) goes into the house's general prepayment.
@@ -522,7 +522,7 @@ namespace Enterprise.Tests
             long a = Charge(s, 90m, "2026-05-01");
             string bank;
             string r = new ChargeDao().AlipayFrozen("", 0, "", "", 90m, "CT-T4", "2026-06-15", "TRADE_SUCCESS", 0m, "8", 0, "", a.ToString(), "", "", 1, 0, 0, "", 0m, 0, out bank);
-            Assert.Contains(r, new[] { "100", "1000" });
+            Assert.Equal("1000", r);
             DataRow pay = (DataRow)Assert.Single(Rows("select ChargePaid,IsEnterAccount from Wygl_Charge_ChargePayment where BankBillNo='" + bank + "'").Rows);
             Assert.Equal("0", pay["IsEnterAccount"].ToString());
             Assert.Equal("0", Detail(a)["IsPaid"].ToString());
@@ -548,7 +548,7 @@ namespace Enterprise.Tests
             Assert.Equal("0", listed["OrderStatus"].ToString());
 
             string bank;
-            Assert.Contains(Pay(dao, order, "", "", 150m, "CT-T9", out bank), new[] { "100", "1000" });
+            Assert.Equal("1000", Pay(dao, order, "", "", 150m, "CT-T9", out bank));
             Assert.Equal("1", Rows("select OrderStatus from Wygl_Charge_Orders where OrderNo='" + order + "'").Rows[0][0].ToString());
             long payment = PublicFuction.CNullToInt64(Rows("select ID from Wygl_Charge_ChargePayment where OrderNo='" + order + "'").Rows[0][0]);
             Assert.Equal(payment.ToString(), Rows("select r.ChargePaymentID from Wygl_Charge_AlipayRelation r inner join Wygl_Charge_Alipay a on a.ID=r.AlipayID where a.ContractNo='" + contract + "'").Rows[0][0].ToString());
@@ -1199,6 +1199,35 @@ namespace Enterprise.Tests
             Assert.Equal(moveIn.ToString(), Rows("select TenementSalesID from Wygl_Charge_CustomerChargeDetail_Backup where OldCustomerChargeDetailID=" + detail).Rows[0][0].ToString());
         }
 
+        /// <summary>The estate of the seeded house (its own precinct) gets a seller (tax setting) and its item a tax code; provider 13 issues.</summary>
+        static void Seller(Seeded s)
+        {
+            Exec("update CRM_HouseInfo set DepartmentID=@D where ID=@H", "@D", "D" + s.House, "@H", s.House);
+            Exec("insert into System_Department (DepartmentID,DepartmentName,ID) values (@T,'CT-销方',@D)", "@T", "T" + s.House, "@D", "D" + s.House);
+            Exec("insert into Wygl_System_TaxSetting (DepartmentID,CompanyName,TaxNo,AppID,AppKey) values (@T,'CT-销方','91440300MA5SELLER1','app-0001app-0001','abcdefghijklmnop')", "@T", "T" + s.House);
+            Exec("update Wygl_Charge_ChargeItem set GoodsTaxNo='3040502020200000000',GoodsTaxName='物业管理服务',PriceUnit='月' where ID=" + s.Item);
+            Param("3035200605", "8", "13");
+        }
+
+        // CH-3, CH-12: the payment of an order of an estate that invoices on payment (CRM_HouseInfo.IsInputBill) issues the order's e-invoice
+        // at once; the payment carries its number.
+        [Fact]
+        public void OrderPaymentIsInvoicedAtOnceWhereTheEstateAsks()
+        {
+            var s = Seed("CT-3I");
+            Seller(s);
+            Exec("update CRM_HouseInfo set IsInputBill=1 where ID=" + s.House);
+            long a = Charge(s, 106m, "2026-05-01");
+            var dao = new ChargeDao();
+            string order = "CT-O3I-" + a;
+            dao.AddOrder("acc", order, "CT-3I", "0-" + a + "-0", "物业费", "CT-3I", 106m, 1, 0);
+            string bank;
+            Assert.Equal("1000", dao.AlipayCharge(order, 0, "", "", 106m, "CT-T3I", "2026-06-15 10:00:00", "TRADE_SUCCESS", 0m, "8", 0, "CT-3I", "", "", "", "", 1, 0, 0, "", 0m, 0m, 0, "", "", "", out bank));
+            string number = Rows("select BillNo from Wygl_Charge_ChargePayment where OrderNo='" + order + "'").Rows[0][0].ToString();
+            Assert.NotEqual("", number);
+            Assert.Equal("CT-3I客户", Rows("select BillTitle from Bill_BillUsed where BillNum='" + number + "'").Rows[0][0]);
+        }
+
         // CH-12: an e-invoice for a paid order is issued for its payments under the order's number (provider of setting 3035200605/8, here
         // 13, the estate's seller): the payment carries the invoice number; asking again is refused. CH-13: invalidating it red-flushes
         // the payment.
@@ -1206,11 +1235,7 @@ namespace Enterprise.Tests
         public void PaidOrderIsInvoiced()
         {
             var s = Seed("CT-12");
-            Exec("update CRM_HouseInfo set DepartmentID=@D where ID=@H", "@D", "D" + s.House, "@H", s.House);
-            Exec("insert into System_Department (DepartmentID,DepartmentName,ID) values (@T,'CT-12公司',@D)", "@T", "T" + s.House, "@D", "D" + s.House);
-            Exec("insert into Wygl_System_TaxSetting (DepartmentID,CompanyName,TaxNo,AppID,AppKey) values (@T,'CT-12公司','91440300MA5SELLER1','app-0001app-0001','abcdefghijklmnop')", "@T", "T" + s.House);
-            Exec("update Wygl_Charge_ChargeItem set GoodsTaxNo='3040502020200000000',GoodsTaxName='物业管理服务',PriceUnit='月' where ID=" + s.Item);
-            Param("3035200605", "8", "13");
+            Seller(s);
             long a = Charge(s, 106m, "2026-05-01");
             var dao = new ChargeDao();
             string order = "CT-O12-" + a;
@@ -1248,7 +1273,7 @@ namespace Enterprise.Tests
                 "@O", orderId, "@H", s.House, "@C", s.Customer, "@S", s.Standard);
             Exec("insert into Wygl_Charge_AlipayRelation (AlipayID,PrecinctID,ChargeDetailID) values (@A,@H,0)", "@A", alipay, "@H", s.House);
             string bank;
-            Assert.Contains(Pay(new ChargeDao(), order, "", "", 40m, "CT-T3T", out bank), new[] { "100", "1000" });
+            Assert.Equal("1000", Pay(new ChargeDao(), order, "", "", 40m, "CT-T3T", out bank));
             long detail = PublicFuction.CNullToInt64(Rows("select ChargeDetailID from Wygl_Charge_AlipayRelation where AlipayID=" + alipay).Rows[0][0]);
             Assert.Equal(s.Standard, PublicFuction.CNullToInt64(Rows("select ChargeID from Wygl_Charge_CustomerChargeDetail where ID=" + detail).Rows[0][0]));
             Assert.Equal("1", Detail(detail)["IsPaid"].ToString());
