@@ -827,12 +827,13 @@ namespace Enterprise.Tests
             DataRow old = Detail(detail);
             Assert.Equal(100m, PublicFuction.CNullToDec(old["ChargeSum"]));
             Assert.Equal(new DateTime(2026, 6, 10), Convert.ToDateTime(old["CalcEndDate"]));
-            DataRow moved = Rows("select ChargeSum,CalcStartDate,CalcEndDate,ChargeItemID,IsPaid from Wygl_Charge_CustomerChargeDetail where CustomerID=" + newOwner).Rows[0];
+            DataRow moved = Rows("select ID,ChargeSum,CalcStartDate,CalcEndDate,ChargeItemID,IsPaid from Wygl_Charge_CustomerChargeDetail where CustomerID=" + newOwner).Rows[0];
             Assert.Equal(200m, PublicFuction.CNullToDec(moved["ChargeSum"]));
             Assert.Equal(new DateTime(2026, 6, 11), Convert.ToDateTime(moved["CalcStartDate"]));
             Assert.Equal(new DateTime(2026, 6, 30), Convert.ToDateTime(moved["CalcEndDate"]));
             Assert.Equal(s.Item, PublicFuction.CNullToInt64(moved["ChargeItemID"]));
             Assert.Single(Rows("select ID from Wygl_Charge_CustomerChargeDetail_Backup where OldCustomerChargeDetailID=" + detail).Rows);
+            Assert.Contains("老业主为:CT-26客户", Rows("select Remark from Wygl_Charge_ChargeDetailEdit where ChargeDetailID=" + moved["ID"]).Rows[0][0].ToString());
         }
 
         // CH-28: the old occupant's charge of a period from the house's standard (monthly price by months begun); a rent receivable split at
