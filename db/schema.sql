@@ -15,7 +15,7 @@ CREATE TABLE System_UserLoginSyslog (ID bigint IDENTITY(1,1), UserID bigint, Log
 CREATE TABLE System_Department (DepartmentID varchar(16), DepartmentName nvarchar(200), AncestorName nvarchar(2000), ID varchar(16));
 CREATE TABLE System_UserDepartmentRight (ID bigint IDENTITY(1,1), UserID bigint, DepartmentID varchar(16), CreateUserID bigint, CreateTime datetime);
 CREATE TABLE System_ParamValue (ParamTypeID varchar(50), ParamValueID varchar(50), ParamValue nvarchar(4000), ParamValueName nvarchar(200), ParamText nvarchar(4000), OrderID int,
-  BankCode varchar(50), ParamBankGY varchar(50));
+  BankCode varchar(50), ParamBankGY varchar(50), fatherParamTypeID varchar(50), PrecinctID bigint);
 CREATE TABLE System_OperationLog (ID bigint IDENTITY(1,1), UserID bigint, Summary ntext, IP varchar(50), OperationType varchar(50), ModuleCode varchar(50),
   Title nvarchar(200), LogType int, OpTime datetime, OperatorDate datetime, TypeID varchar(50));
 CREATE TABLE System_File (ID bigint IDENTITY(1,1), FileID bigint, FileName nvarchar(500), URL nvarchar(1000), SavePath nvarchar(1000), FileSize bigint,
@@ -126,7 +126,8 @@ CREATE TABLE Wygl_Tenement_IndividualInfo (ID bigint IDENTITY(1,1) PRIMARY KEY, 
   HttpAddress varchar(100), WorkPhone varchar(100), HomePhone varchar(100), MobilePhone varchar(100), Pas varchar(100), Email varchar(100), Msn varchar(100),
   QQ varchar(20), LinkMan nvarchar(50), HurryPhone varchar(50), UrgentLinkAddress nvarchar(200), AssociateType varchar(10), Fax varchar(100),
   Remark nvarchar(500), WorkUnit nvarchar(100), WorkPlace nvarchar(100), BankID varchar(20), BankCardNumber varchar(50), CollectionNo varchar(50),
-  CustomerClass varchar(10));
+  CustomerClass varchar(10), BankCardName nvarchar(100), BankCode varchar(50), BankAddress nvarchar(200), CardTypeID int, WithholdingUnitID varchar(20),
+  AgreementNo varchar(100), BankAccountKind varchar(20));
 CREATE TABLE Wygl_Tenement_GroupInfo (ID bigint IDENTITY(1,1) PRIMARY KEY, CustomerID bigint, GroupKind varchar(10), RegisteFund decimal(18,2),
   EstablishDate datetime, OperationRange nvarchar(200), Synopsis nvarchar(500), ArtificialPerson nvarchar(50), RegisteAddress nvarchar(200),
   Licence varchar(50), LinkMan nvarchar(50), LinkPhone varchar(200), LinkFax varchar(100), PostCode varchar(10), MailAddress nvarchar(200),
@@ -138,7 +139,10 @@ CREATE TABLE CRM_CustomerInvestigate (ID bigint IDENTITY(1,1) PRIMARY KEY, Custo
 CREATE TABLE CRM_CustomerRelation (ID bigint IDENTITY(1,1) PRIMARY KEY, CustomerID varchar(36), AnotherCustomerID varchar(36));
 CREATE TABLE Wygl_Tenement_CustomerChangeDetail (ID bigint IDENTITY(1,1) PRIMARY KEY, CustomerID bigint, Business nvarchar(50), Content nvarchar(1000),
   UserID bigint, BusinessID nvarchar(50), CreateDate datetime);
-CREATE TABLE Wygl_Tenement_CustomerBankInfo (ID bigint IDENTITY(1,1) PRIMARY KEY, HouseID bigint, CustomerID bigint, IsSigned int, SignedDate datetime);
+CREATE TABLE Wygl_Tenement_CustomerBankInfo (ID bigint IDENTITY(1,1) PRIMARY KEY, HouseID bigint, CustomerID bigint, IsSigned int, SignedDate datetime,
+  BankID varchar(20), BankCardName nvarchar(100), BankCode varchar(50), BankCardNumber varchar(50), BankCardType int, BankAddress nvarchar(200),
+  WithholdingUnitID varchar(20), CollectionNumber varchar(50), CollectionMobliePhone varchar(50), DBID bigint, UserID bigint, LastUpdateTime datetime,
+  SignType varchar(10), Agrmno varchar(100), BankNumber varchar(50), CalcBankNumber varchar(50), CustomerCode varchar(50));
 CREATE TABLE Wygl_Tenement_Sales (ID bigint IDENTITY(1,1) PRIMARY KEY, CustomerID bigint, HouseID bigint, TenementStatus varchar(2), IsMainHouse varchar(2),
   ContractID varchar(20), ContractName nvarchar(60), ContractDate datetime, NewContractDate datetime, FromDate datetime, ToDate datetime, BookDate datetime,
   UnitPrice decimal(18,2), Amount decimal(18,2), CurrencyID varchar(10), PayKind int, SalesTeam nvarchar(100), Remark nvarchar(250), ContractText text,
@@ -218,11 +222,28 @@ CREATE TABLE Bill_BillBookSerailRule (ID bigint IDENTITY(1,1) NOT NULL, BillType
 CREATE TABLE Wygl_Charge_ChargeRemittingBankFileSet (ID bigint IDENTITY(1,1), PrecinctID bigint, BankID int, DetailFileName nvarchar(100), DetailFileStyle nvarchar(200),
   TotalFileName nvarchar(100), TotalFileStyle nvarchar(200), FileType nvarchar(10), FieldNameList varchar(1000), FieldValueList varchar(1000), FieldTypeList varchar(1000),
   FieldLengthList varchar(1000), FieldDecimalList varchar(1000));
-CREATE TABLE Wygl_Charge_ChargeRemittingBank (ID bigint IDENTITY(1,1), KftID bigint, KftDetailID bigint, BankType int, IsPaid int, RemittingRemark nvarchar(500));
-CREATE TABLE Wygl_Charge_ChargeRemittingBankExcelSet (ID bigint IDENTITY(1,1), WithholdingUnitID bigint);
-CREATE TABLE Wygl_Charge_KftRemittingBank (ID bigint IDENTITY(1,1), BatNo varchar(50), KStatus int, DBID varchar(20), CreateUserID bigint, totalmoney decimal(18,2), totalNum int);
+CREATE TABLE Wygl_Charge_ChargeRemittingBank (ID bigint IDENTITY(1,1), KftID bigint DEFAULT 0, KftDetailID bigint DEFAULT 0, BankType int DEFAULT 0, IsPaid int DEFAULT 0,
+  RemittingRemark nvarchar(500), HouseID bigint, CustomerID bigint, ChargeItemID bigint, ChargeDetailID bigint, BankID int, BankCardID varchar(50),
+  CalcStartDate datetime, CalcEndDate datetime, RemittingBankDate datetime, ShouldPaidBalance decimal(18,2), PaidBalance decimal(18,2) DEFAULT 0,
+  BankBackBalance decimal(18,2), ReceiveMessage nvarchar(500), IsManualPaid int DEFAULT 0, IsLock int DEFAULT 0, CreateUserID bigint, CreateTime datetime,
+  RemittingUserID bigint, RemittingTime datetime);
+CREATE TABLE Wygl_Charge_ChargeRemittingBankExcelSet (ID bigint IDENTITY(1,1), WithholdingUnitID bigint, CellsName nvarchar(100), FieldName varchar(100), cellsorder int);
+CREATE TABLE Wygl_Charge_KftRemittingBank (ID bigint IDENTITY(1,1), BatNo varchar(50), KStatus int, DBID varchar(20), CreateUserID bigint, totalmoney decimal(18,2), totalNum int,
+  HouseID bigint, SubDate varchar(20), CorpNo varchar(50), FeeItem varchar(50), BankNo varchar(50), BankType int, CreateTime datetime, UpdateUserID bigint, fileName varchar(200));
 CREATE TABLE Wygl_Charge_KftRemittingBankDetail (ID bigint IDENTITY(1,1), KftID bigint, Lstno int, HouseID bigint, ContractNo varchar(100), PayMoney decimal(18,2), KStatus int,
-  Remark varchar(500), UpdateTime datetime, UpdateUserID bigint, IsPush int);
+  Remark varchar(500), UpdateTime datetime, UpdateUserID bigint, IsPush int, CustBankno varchar(100), CustaccNo varchar(50), CustaccName nvarchar(100),
+  CertificateNo varchar(50), RemittingID bigint, ChargeItemID bigint, CalcDate varchar(30), RemittingBankDate varchar(10), CreateUserID bigint, CreateTime datetime);
+CREATE TABLE Wygl_Charge_NCInterface (ID bigint IDENTITY(1,1), HouseID bigint, OrgBankNumber varchar(50), OrgNumber varchar(50), IsLogin int);
+GO
+-- An order with its house, customer and item names, its paid state as text and its customer's withholding unit (BankTypeNew).
+CREATE VIEW Wygl_Charge_ChargeRemittingBank_View AS
+SELECT r.*, h.HouseName, c.CustomerName, i.ChargeItemName, CASE WHEN r.IsPaid = 1 THEN '已缴' ELSE '未缴' END AS IsPaidName,
+  (SELECT MAX(cb.WithholdingUnitID) FROM Wygl_Tenement_CustomerBankInfo cb WHERE cb.CustomerID = r.CustomerID AND cb.HouseID = r.HouseID) AS BankTypeNew
+FROM Wygl_Charge_ChargeRemittingBank r
+LEFT JOIN CRM_HouseInfo h ON h.ID = r.HouseID
+LEFT JOIN Wygl_Tenement_CustomerInfo c ON c.ID = r.CustomerID
+LEFT JOIN Wygl_Charge_ChargeItem i ON i.ID = r.ChargeItemID
+GO
 CREATE TABLE Wygl_Charge_SignRecord (OrderNo varchar(50), HouseID varchar(50), JsonData nvarchar(4000), DBID varchar(20), CreateTime datetime, SendNo varchar(50));
 CREATE TABLE Charge_KftHttpRequestLog (ID bigint, KftID bigint, ReqUrl nvarchar(4000), ReqContent nvarchar(4000), RespContent nvarchar(4000), Remark nvarchar(500),
   RESPCODE nvarchar(50), RESPDESC nvarchar(500), CreatTime datetime, BATCHID nvarchar(50));

@@ -1,11 +1,15 @@
 using System;
 using System.Configuration;
 using System.Data;
+using System.Globalization;
+using System.Linq;
 using System.Threading;
+using Allinpay;
 using BankGateways;
 using BelleRia;
 using BelleRia.Base;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using WyglClass.Charge;
 using Xunit;
 
@@ -72,25 +76,35 @@ namespace Enterprise.Tests
             Assert.Equal("txt", item.FileType);
         }
 
-        // BK-19: a run is recorded for the precinct's merchant and day (status 1, started); with that day's statement
-        // already imported nothing is fetched again. query lists the runs of that precinct and day, newest first.
+        // BK-19: a precinct's day statement is fetched from allinpay (signed request, a zip of one CSV), its lines imported
+        // and reconciled against the precinct's orders: the run ends verified (3), naming the order whose amount differs.
+        // A second run of that day does not fetch it again; query lists the day's runs, newest first.
         [Fact]
-        public void VerifyRunIsRecordedAndListed()
+        public void VerifyImportsTheStatementAndReconciles()
         {
+            var allinpay = new AllinpayStatements(int.Parse(ConfigurationManager.AppSettings["PushStubPort"]));
+            allinpay.Merchants["M-77"] = new AllinpayStatements.Merchant { AppId = "APP-77", Key = "key77" };
+            allinpay.Book("M-77", "2026-03-04", "10:01:02", "T771", "O77-1", 100m, 0.30m);
+            allinpay.Book("M-77", "2026-03-04", "11:01:02", "T772", "O77-2", 50m, 0.15m);
+            allinpay.Book("M-77", "2026-03-05", "09:00:00", "T773", "O77-3", 10m, 0.03m);
+            DataSource.Execute("insert into Wygl_Charge_Orders (OrderNo, OrderAmount, PrecinctShortName) values ('O77-1', 100, 'P77')");
+            DataSource.Execute("insert into Wygl_Charge_Orders (OrderNo, OrderAmount, PrecinctShortName) values ('O77-2', 40, 'P77')");
             DataSource.Execute("insert into Wygl_System_ESetting (MerchantId, MallId, Remark) values ('M-77', 'APP-77', 'key77')");
             long eid = Scalar("select max(ID) from Wygl_System_ESetting");
             DataSource.Execute("insert into Wygl_System_SubPrecinctConfig (PrecinctShortName, eID) values ('P77', " + eid + ")");
-            DataSource.Execute("insert into Wygl_Charge_BankAccount (MerchantId, TransDate, OrderNo, TransAmount) values ('M-77', '2026-03-04', 'O1', 10)");
             var verify = new ChargeVerify();
             verify.start("P77", new DateTime(2026, 3, 4));
+            Assert.Equal(2, Scalar("select count(*) from Wygl_Charge_BankAccount where MerchantId = 'M-77'"));
+            Assert.Equal(99.70m, Dec("select SettlementAmount from Wygl_Charge_BankAccount where OrderNo = 'O77-1'"));
             verify.start("P77", new DateTime(2026, 3, 4));
+            Assert.Equal(2, Scalar("select count(*) from Wygl_Charge_BankAccount where MerchantId = 'M-77'"));
             DataTable runs = verify.query("P77", new DateTime(2026, 3, 4)).Tables[0];
             Assert.Equal(2, runs.Rows.Count);
             Assert.True(PublicFuction.CNullToInt64(runs.Rows[0]["ID"]) > PublicFuction.CNullToInt64(runs.Rows[1]["ID"]));
             Assert.Equal("M-77", runs.Rows[0]["MerchantId"]);
-            Assert.Equal(1, PublicFuction.CNullToInt(runs.Rows[0]["VerifyStatus"]));
-            Assert.Equal(1, Scalar("select count(*) from Wygl_Charge_BankAccount where MerchantId = 'M-77'"));
-            Assert.Empty(verify.query("P77", new DateTime(2026, 3, 5)).Tables[0].Rows);
+            Assert.Equal(3, PublicFuction.CNullToInt(runs.Rows[1]["VerifyStatus"]));
+            Assert.Equal("O77-2", runs.Rows[1]["AbnormalMsg"]);
+            Assert.Empty(verify.query("P77", new DateTime(2026, 3, 6)).Tables[0].Rows);
         }
 
         // BK-20: each call fetches a token with the app's credentials and carries it to the points API.
@@ -110,40 +124,101 @@ namespace Enterprise.Tests
             }
         }
 
-        // BK-7/13/12: two debits on a signed card are sent; the bank takes the one the card covers and refuses the other,
-        // the day's settlement statement marks the taken one settled, and the write-back counts one success, one failure.
-        [Fact]
-        public void AbcPayAndSettle()
+        // A precinct (partition DB 2) with house `house`, its customer, the customer's card and agreement (bank SignType,
+        // agreement number, withholding unit) and one open charge of January 2026 of `amount`.
+        static void Customer(long precinct, long house, string card, string signType, string agrmno, string unit, decimal amount)
         {
-            var sign = new com.abc.trustpay.client.ebus.QuickAgentSignContractRequest();
-            sign.dicRequest["OrderNo"] = "S8803"; sign.dicRequest["CardNo"] = "6228000055556666"; sign.dicRequest["MobileNo"] = "13700000000";
-            sign.dicRequest["AccName"] = "Wang"; sign.dicRequest["CertificateNo"] = "110101198003031234";
-            sign.postJSONRequest();
-            var confirm = new com.abc.trustpay.client.ebus.QuickAgentSignConfirm();
-            confirm.dicRequest["OrderNo"] = "S8803"; confirm.dicRequest["VerifyCode"] = abc.SentCodes["S8803"];
-            confirm.postJSONRequest();
-            string signNo = com.abc.trustpay.client.JSON.GetKeyValue("AgentSignNo");
-            abc.Ledger.Balances["6228000055556666"] = 150m;
-            DataSource.Execute("insert into Wygl_Charge_KftRemittingBank (BatNo, KStatus, DBID) values ('B8803', 0, '2')");
-            long kft = Scalar("select max(ID) from Wygl_Charge_KftRemittingBank");
-            for (int i = 1; i <= 2; i++)
-                DataSource.Execute("insert into Wygl_Charge_KftRemittingBankDetail (KftID, Lstno, HouseID, ContractNo, PayMoney, KStatus) values (" + kft + ", " + i + ", 8803, 'C8803-" + i + "', " + (i == 1 ? "120.50" : "80.00") + ", 0)");
-            DataTable rows = new DataTable();
-            DataSource.Query("select a.*, '" + signNo + "' CustBankno, '6228000055556666' CustaccNo, '' CertificateNo, '' CommodityType, 'H' HouseName, '物业费' ChargeItemName from Wygl_Charge_KftRemittingBankDetail a where KftID = " + kft + " order by Lstno", null, rows);
+            DataSource.Execute("insert into CRM_HouseInfo (ID, ParentID, HouseName, ResName, DBID) select " + precinct + ", 0, 'P" + precinct + "', 'P" + precinct + "', 2 where not exists (select 1 from CRM_HouseInfo where ID = " + precinct + ")");
+            DataSource.Execute("insert into CRM_HouseInfo (ID, ParentID, HouseName, PrecinctID, DBID) values (" + house + ", " + precinct + ", 'H" + house + "', " + precinct + ", 2)");
+            DataSource.Execute("insert into CRM_RoomInfo (HouseID, PrecinctID) values (" + house + ", " + precinct + ")");
+            DataSource.Execute("insert into Wygl_Tenement_CustomerInfo (ID, CustomerName, HouseID) values (" + house + ", 'C" + house + "', " + house + ")");
+            DataSource.Execute("insert into Wygl_Charge_ChargeItem (ID, ChargeItemName) values (" + house + ", '物业费')");
+            DataSource.Execute("insert into Wygl_Tenement_CustomerBankInfo (HouseID, CustomerID, BankID, BankCardName, BankCode, BankCardNumber, WithholdingUnitID, CollectionNumber, SignType, IsSigned, Agrmno) values ("
+                + house + ", " + house + ", '3', 'Owner" + house + "', '105', '" + card + "', '" + unit + "', '110101199001011234', '" + signType + "', 1, '" + agrmno + "')");
+            DataSource.Execute("insert into Wygl_Charge_CustomerChargeDetail (HouseID, CustomerID, ChargeItemID, PrecinctID, CalcStartDate, CalcEndDate, ActualChargeSum, PaidChargeSum, IsPaid) values ("
+                + house + ", " + house + ", " + house + ", " + precinct + ", '2026-01-01', '2026-01-31', " + amount.ToString(CultureInfo.InvariantCulture) + ", 0, 0)");
+        }
+
+        // The precinct's collection orders for January 2026, made by the signed-in user, then its withholding batch of bank `flag`.
+        static long Batch(long precinct, long house, int flag)
+        {
+            WebHost.SignIn(1, "tester", "tester");
             var bank = new ChargeRemittingBank();
-            foreach (DataRow dr in rows.Rows) bank.AgentPayment(dr, "B8803", Part2, 1);
-            Assert.Equal(1, Scalar("select KStatus from Wygl_Charge_KftRemittingBankDetail where ContractNo = 'C8803-1'"));
-            Assert.Equal(2, Scalar("select KStatus from Wygl_Charge_KftRemittingBankDetail where ContractNo = 'C8803-2'"));
-            Assert.Equal(29.50m, abc.Ledger.Balances["6228000055556666"]);
+            Assert.Equal(100, bank.BatchAdd(precinct.ToString(), "0", "2026-01-01", "2026-01-31", "2026-02-05", 0).Code);
+            Assert.Equal("托收单产生成功，请到回盘页面审核确认后发送托收单", bank.TrustPay("HouseID=" + precinct, flag));
+            return Scalar("select KftID from Wygl_Charge_ChargeRemittingBank where HouseID = " + house);
+        }
+
+        static decimal Dec(string sql)
+        {
+            DataTable dt = new DataTable();
+            DataSource.Query(sql, null, dt);
+            return PublicFuction.CNullToDec(dt.Rows[0][0]);
+        }
+
+        static string Text(string sql)
+        {
+            DataTable dt = new DataTable();
+            DataSource.Query(sql, null, dt);
+            return PublicFuction.CNullToStr(dt.Rows[0][0]);
+        }
+
+        // The senders work in the background: waits up to 10 s for the query to give `expected`.
+        static long WaitFor(string sql, long expected)
+        {
+            long v = Scalar(sql);
+            for (int i = 0; i < 100 && v != expected; i++) { Thread.Sleep(100); v = Scalar(sql); }
+            return v;
+        }
+
+        // BK-6/7/13/12: the open orders of two houses with ABC agreements go into one withholding batch (TrustPay, flag 1),
+        // a line a house; ABC debits the card that covers its line and refuses the other; the day's settlement marks the
+        // debited line settled, and the write-back books that order (its charge paid in full, a payment row of the amount)
+        // and leaves the refused one open, so BatchAdd collects its charge again.
+        [Fact]
+        public void AbcWithholdingIsSentSettledAndBooked()
+        {
+            string[] signNos = new string[2];
+            for (int i = 0; i < 2; i++)
+            {
+                string order = "S940" + (i + 1), card = "622800940" + (i + 1);
+                var sign = new com.abc.trustpay.client.ebus.QuickAgentSignContractRequest();
+                sign.dicRequest["OrderNo"] = order; sign.dicRequest["CardNo"] = card; sign.dicRequest["MobileNo"] = "13700000000";
+                sign.dicRequest["AccName"] = "Owner"; sign.dicRequest["CertificateNo"] = "110101199001011234";
+                sign.postJSONRequest();
+                var confirm = new com.abc.trustpay.client.ebus.QuickAgentSignConfirm();
+                confirm.dicRequest["OrderNo"] = order; confirm.dicRequest["VerifyCode"] = abc.SentCodes[order];
+                confirm.postJSONRequest();
+                signNos[i] = com.abc.trustpay.client.JSON.GetKeyValue("AgentSignNo");
+            }
+            abc.Ledger.Balances["6228009401"] = 500m;
+            abc.Ledger.Balances["6228009402"] = 10m;
+            Customer(9400, 9401, "6228009401", "1", signNos[0], "8", 120.50m);
+            Customer(9400, 9402, "6228009402", "1", signNos[1], "8", 80m);
+            long kft = Batch(9400, 9401, 1);
+            Assert.Equal(kft, Scalar("select KftID from Wygl_Charge_ChargeRemittingBank where HouseID = 9402"));
+            Assert.Equal(200.50m, Dec("select totalmoney from Wygl_Charge_KftRemittingBank where ID = " + kft));
+            var bank = new ChargeRemittingBank();
+            Assert.Equal("发送成功", bank.TrustPaySend(kft));
+            Assert.Equal(0, WaitFor("select count(*) from Wygl_Charge_KftRemittingBankDetail where KStatus = 0 and KftID = " + kft, 0));
+            Assert.Equal(379.50m, abc.Ledger.Balances["6228009401"]);
             Assert.Equal("", bank.SettleRequest(DateTime.Now.ToString("yyyy-MM-dd")));
-            Assert.Equal(3, Scalar("select KStatus from Wygl_Charge_KftRemittingBankDetail where ContractNo = 'C8803-1'"));
-            Assert.Equal(2, Scalar("select KStatus from Wygl_Charge_KftRemittingBankDetail where ContractNo = 'C8803-2'"));
-            DataSource.Execute("insert into Wygl_Charge_ChargeRemittingBank (KftID, KftDetailID) select KftID, ID from Wygl_Charge_KftRemittingBankDetail where KftID = " + kft);
+            Assert.Equal(3, Scalar("select KStatus from Wygl_Charge_KftRemittingBankDetail where HouseID = 9401 and KftID = " + kft));
+            Assert.Equal(2, Scalar("select KStatus from Wygl_Charge_KftRemittingBankDetail where HouseID = 9402 and KftID = " + kft));
             Assert.Equal("回盘完成:成功1,失败1,异常0", bank.TrustPayBack(kft, 1));
+            Assert.Equal(1, Scalar("select IsPaid from Wygl_Charge_ChargeRemittingBank where HouseID = 9401"));
+            Assert.Equal(1, Scalar("select IsPaid from Wygl_Charge_CustomerChargeDetail where HouseID = 9401"));
+            Assert.Equal(120.50m, Dec("select sum(ChargePaid) from Wygl_Charge_ChargePayment where HouseID = 9401"));
+            Assert.Equal(0, Scalar("select IsPaid from Wygl_Charge_CustomerChargeDetail where HouseID = 9402"));
+            Assert.Equal(0, Scalar("select count(*) from Wygl_Charge_ChargePayment where HouseID = 9402"));
+            Assert.Equal(100, bank.BatchAdd("9400", "0", "2026-01-01", "2026-01-31", "2026-02-06", 0).Code);
+            Assert.Equal(2, Scalar("select count(*) from Wygl_Charge_ChargeRemittingBank where HouseID = 9402"));
+            Assert.Equal(1, Scalar("select count(*) from Wygl_Charge_ChargeRemittingBank where HouseID = 9401"));
         }
 
         static void Param(string type, int id, string value)
         {
+            DataSource.Execute("delete from System_ParamValue where ParamTypeID = '" + type + "' and ParamValueID = '" + id + "'");
             DataSource.Execute("insert into System_ParamValue (ParamTypeID, ParamValueID, ParamValue) values ('" + type + "', " + id + ", '" + value + "')");
         }
 
@@ -173,15 +248,27 @@ namespace Enterprise.Tests
             Assert.Equal("S8801", resent.OrderNo);
         }
 
-        // BK-5: a KFT status query goes to the gateway under the batch number; a batch it never received is reported
-        // as not found and does not count as received.
+        // BK-5: a KFT batch (withholding unit 100) is made from the precinct's open order and sent to KFT, which receives it
+        // and debits the card; the status query under the batch number writes the answer back, booking the order paid.
+        // A batch KFT never received is reported as not found and does not count as received.
         [Fact]
-        public void KftQueryOfAnUnknownBatch()
+        public void KftBatchIsSentQueriedAndBooked()
         {
-            using (var kft = new KftGateway())
+            using (var gateway = new KftGateway())
             {
-                Param("30350065", 1, kft.Url); Param("30350065", 2, "CORP1");
+                Param("30350065", 1, gateway.Url); Param("30350065", 2, "CORP1");
+                gateway.Ledger.Balances["6214009801"] = 1000m;
+                Customer(9800, 9801, "6214009801", "", "", "100", 66m);
+                WebHost.SignIn(1, "tester", "tester");
                 var bank = new ChargeRemittingBank();
+                Assert.Equal(100, bank.BatchAdd("9800", "0", "2026-01-01", "2026-01-31", "2026-02-05", 0).Code);
+                Assert.Equal("已收妥", bank.Batchacp2("HouseID=9800"));
+                long id = Scalar("select KftID from Wygl_Charge_ChargeRemittingBank where HouseID = 9801");
+                Assert.Equal(934m, gateway.Ledger.Balances["6214009801"]);
+                Assert.Equal("查询成功", bank.BiztranSquery(Text("select BatNo from Wygl_Charge_KftRemittingBank where ID = " + id)));
+                Assert.Equal(3, Scalar("select KStatus from Wygl_Charge_KftRemittingBankDetail where KftID = " + id));
+                Assert.Equal(1, Scalar("select IsPaid from Wygl_Charge_CustomerChargeDetail where HouseID = 9801"));
+                Assert.Equal(66m, Dec("select sum(ChargePaid) from Wygl_Charge_ChargePayment where HouseID = 9801"));
                 Assert.Equal("批次不存在", bank.BiztranSquery("NOBATCH"));
                 Assert.Equal(0, bank.BiztranSquery2("NOBATCH"));
             }
@@ -214,76 +301,141 @@ namespace Enterprise.Tests
             }
         }
 
-        // BK-1: the paged list comes only from its procedure; without it (Msg 2812) the page is empty with a total of 0.
+        // BK-3/1/2: BatchAdd makes one order of a house's open charges of the period (both months of the item, not the
+        // paid one), linked to each charge; run again it makes none. The paged list gives the order and the total, the
+        // order list gives it with its outstanding amount. Without a signed-in user nothing is made (-999).
         [Fact]
-        public void OrderPageWithoutItsProcedureIsEmpty()
+        public void OrdersAreMadeAndListed()
         {
-            int total = -1;
-            DataTable dt = new ChargeRemittingBank().BindDataNew("", 20, 1, 0, out total);
-            Assert.Empty(dt.Rows);
-            Assert.Equal(0, total);
-        }
-
-        // BK-2: the order list is one query on view Wygl_Charge_ChargeRemittingBank_View (not in the schema); its failure is thrown.
-        [Fact]
-        public void OrderListThrowsTheQueryFailure()
-        {
-            Exception ex = Assert.ThrowsAny<Exception>(() => new ChargeRemittingBank().BindData(""));
-            Assert.Contains("Wygl_Charge_ChargeRemittingBank_View", ex.Message);
-        }
-
-        // BK-3: generating orders needs the session's user (-999 without it); the procedure's failure comes back as its code and message.
-        [Fact]
-        public void BatchAddReportsItsFailures()
-        {
+            Customer(9300, 9301, "6222009301", "1", "", "8", 100m);
+            DataSource.Execute("insert into Wygl_Charge_CustomerChargeDetail (HouseID, CustomerID, ChargeItemID, CalcStartDate, CalcEndDate, ActualChargeSum, PaidChargeSum, IsPaid) values (9301, 9301, 9301, '2026-02-01', '2026-02-28', 50, 20, 0)");
+            DataSource.Execute("insert into Wygl_Charge_CustomerChargeDetail (HouseID, CustomerID, ChargeItemID, CalcStartDate, CalcEndDate, ActualChargeSum, PaidChargeSum, IsPaid) values (9301, 9301, 9301, '2026-02-01', '2026-02-28', 70, 70, 1)");
             System.Web.HttpContext.Current = null;
-            Assert.Equal(-999, new ChargeRemittingBank().BatchAdd("12", "3", "2026-03-01", "2026-03-31", "2026-04-05", 0).Code);
+            Assert.Equal(-999, new ChargeRemittingBank().BatchAdd("9300", "0", "2026-01-01", "2026-02-28", "2026-03-05", 0).Code);
             WebHost.SignIn(1, "tester", "tester");
-            ReturnCode rc = new ChargeRemittingBank().BatchAdd("12", "3", "2026-03-01", "2026-03-31", "2026-04-05", 0);
-            Assert.Equal(-2812, rc.Code);
-            Assert.Contains("Charge_RemittingBankBatchAdd", rc.Summary);
+            var bank = new ChargeRemittingBank();
+            Assert.Equal(100, bank.BatchAdd("9300", "0", "2026-01-01", "2026-02-28", "2026-03-05", 0).Code);
+            Assert.Equal(100, bank.BatchAdd("9300", "0", "2026-01-01", "2026-02-28", "2026-03-05", 0).Code);
+            Assert.Equal(1, Scalar("select count(*) from Wygl_Charge_ChargeRemittingBank where HouseID = 9301"));
+            long id = Scalar("select ID from Wygl_Charge_ChargeRemittingBank where HouseID = 9301");
+            Assert.Equal(130m, Dec("select ShouldPaidBalance from Wygl_Charge_ChargeRemittingBank where ID = " + id));
+            Assert.Equal("6222009301", Text("select BankCardID from Wygl_Charge_ChargeRemittingBank where ID = " + id));
+            Assert.Equal(2, Scalar("select count(*) from Wygl_Charge_ChargeRemittingBankDetail where RemittingID = " + id));
+            int total;
+            DataTable page = bank.BindDataNew("HouseID=9300", 20, 1, 0, out total);
+            Assert.Equal(1, total);
+            Assert.Equal("H9301", page.Rows[0]["HouseName"]);
+            Assert.Equal("未缴", page.Rows[0]["IsPaidName"]);
+            DataTable list = bank.BindData("HouseName=H9301");
+            Assert.Single(list.Rows);
+            Assert.Equal(130m, PublicFuction.CNullToDec(list.Rows[0]["ActualChargeSum"]));
+            Assert.Equal("2026-01-01至2026-02-28", list.Rows[0]["CalcDate"]);
         }
 
-        // BK-4: the export first loads the house's layout (QueryFileSet, T-SQL with IF); where the database refuses
-        // it, the export stops with that failure.
+        // BK-8: a CCB agreement's order goes into a batch (flag 2); with the gateway set, each line goes to CCB's collection
+        // gateway, which debits the card, and the batch's lines take the answer. Without the setting nothing is sent.
         [Fact]
-        public void ExportStopsOnTheLayoutQueryFailure()
+        public void CcbBatchIsSentToTheGateway()
+        {
+            using (var ccb = new CcbCollectionGateway())
+            {
+                ccb.Ledger.Balances["6217009501"] = 100m;
+                Customer(9500, 9501, "6217009501", "2", "CCB9501", "9", 88m);
+                long kft = Batch(9500, 9501, 2);
+                var bank = new ChargeRemittingBank();
+                Assert.Equal("建行托收接口地址未配置，参数【30350068】", bank.TrustPaySend2(kft));
+                Param("30350068", 5, ccb.Url + "ccb/collect");
+                Assert.Equal("发送成功", bank.TrustPaySend2(kft));
+                Assert.Equal(1, WaitFor("select KStatus from Wygl_Charge_KftRemittingBankDetail where KftID = " + kft, 1));
+                Assert.Equal("扣款成功", Text("select Remark from Wygl_Charge_KftRemittingBankDetail where KftID = " + kft));
+                Assert.Equal(12m, ccb.Ledger.Balances["6217009501"]);
+            }
+        }
+
+        // BK-9: an ICBC agreement's order goes into a batch (flag 3); each line signs in to ICBC's gateway with the system
+        // number and key and is debited there; the lines take the answer. Without the system number nothing is sent.
+        [Fact]
+        public void IcbcBatchIsSentToTheGateway()
+        {
+            using (var icbc = new IcbcCollectionGateway())
+            {
+                icbc.SystemKeys["SYS96"] = "k96";
+                icbc.Ledger.Balances["6222009601"] = 300m;
+                Customer(9600, 9601, "6222009601", "3", "ICBC9601", "10", 75.25m);
+                long kft = Batch(9600, 9601, 3);
+                var bank = new ChargeRemittingBank();
+                Param("30350066", 1, icbc.Url);
+                Assert.Equal("工行托收系统号未配置，参数【30350066】", bank.TrustPaySend3(kft));
+                Param("30350066", 2, "SYS96"); Param("30350066", 3, "k96");
+                Assert.Equal("发送成功", bank.TrustPaySend3(kft));
+                Assert.Equal(1, WaitFor("select KStatus from Wygl_Charge_KftRemittingBankDetail where KftID = " + kft, 1));
+                Assert.Equal("扣款成功", Text("select Remark from Wygl_Charge_KftRemittingBankDetail where KftID = " + kft));
+                Assert.Equal(224.75m, icbc.Ledger.Balances["6222009601"]);
+            }
+        }
+
+        // BK-10: a GZ agreement's order goes into a batch (flag 4); TrustPaySend4 posts the batch to the GZ bank's
+        // withholding service, which debits the card under the line's record number; the lines and the batch take 5 (sent).
+        [Fact]
+        public void GzBatchIsSentToTheWithholdingService()
+        {
+            var gz = new GzBankHttp(int.Parse(ConfigurationManager.AppSettings["PushStubPort"]));
+            gz.Ledger.Balances["6229009901"] = 100m;
+            Customer(9900, 9901, "6229009901", "4", "GZ9901", "11", 45.60m);
+            long kft = Batch(9900, 9901, 4);
+            long line = Scalar("select ID from Wygl_Charge_KftRemittingBankDetail where KftID = " + kft);
+            Param("30350067", 3, gz.WithholdUrl); Param("30350067", 5, "gzkey");
+            Assert.Equal("发送成功", new ChargeRemittingBank().TrustPaySend4(kft));
+            Assert.Equal(5, WaitFor("select KStatus from Wygl_Charge_KftRemittingBankDetail where KftID = " + kft, 5));
+            Assert.Equal(5, WaitFor("select KStatus from Wygl_Charge_KftRemittingBank where ID = " + kft, 5));
+            Assert.Equal(54.40m, gz.Ledger.Balances["6229009901"]);
+            Assert.Equal(("102" + line).PadLeft(16, '0'), gz.Debits.Single().Key);
+        }
+
+        // BK-10: AgentPayment4 builds a line's fixed-width 100301 message (record number, the precinct's bank numbers and
+        // account, the card, the amount in fen) and queues it (GyCPLog) for the socket link; AgentPaymentInterface hands
+        // it, encrypted, to the payment relay.
+        [Fact]
+        public void GzPaymentMessageIsQueuedAndRelayed()
+        {
+            var gz = new GzBankHttp(int.Parse(ConfigurationManager.AppSettings["PushStubPort"]));
+            gz.Key = "0123456789abcdef";
+            Customer(9910, 9911, "6229009911", "4", "GZ9911", "11", 12.34m);
+            DataSource.Execute("update Wygl_Tenement_CustomerBankInfo set CustomerCode = 'CC9911', BankNumber = 'BN9911' where HouseID = 9911");
+            DataSource.Execute("insert into Wygl_Charge_NCInterface (HouseID, OrgBankNumber, OrgNumber, IsLogin) values (9910, 'OBN9910', 'ORG9910', 1)");
+            DataSource.Execute("insert into System_ParamValue (ParamTypeID, ParamValue, ParamValueName) values ('30350002', '77', '银行托收(广银)')");
+            DataSource.Execute("insert into System_ParamValue (ParamTypeID, ParamText, fatherParamTypeID, PrecinctID) values ('25051530', 'ACC9910', '77', 9910)");
+            long kft = Batch(9910, 9911, 4);
+            var bank = new ChargeRemittingBank();
+            DataRow line = bank.SearchBatchAcpDetail(kft).Tables[1].Rows[0];
+            bank.AgentPayment4(kft, line, "B9910", Part2, "", "", "gzkey", 1, "2");
+            string msg = Text("select EncodeMsg from GyCPLog where KftDetailID = " + line["ID"]);
+            Assert.StartsWith("1003011202" + ("102" + line["ID"]).PadLeft(16, '0') + DateTime.Now.ToString("yyyyMMdd") + "00000000" + "CC9911".PadRight(18)
+                + "ORG9910".PadRight(12) + "".PadRight(12) + "OBN9910".PadRight(12) + "ACC9910".PadRight(35), msg);
+            Assert.Contains("6229009911".PadRight(35) + "Owner9911", msg);
+            Assert.Contains("CNY" + "1234".PadLeft(15, '0'), msg);
+            Param("30350067", 7, gz.RelayUrl); Param("30350067", 11, gz.Key);
+            bank.AgentPaymentInterface(msg, "2", "RUN9911", "1", line);
+            JObject paid = gz.Payments.Single();
+            Assert.Equal(msg, (string)paid["Msg"]);
+            Assert.Equal("RUN9911", (string)paid["RunNo"]);
+            Assert.Equal(line["ID"].ToString(), (string)paid["ID"]);
+        }
+
+        // BK-17: a layout is stored for a precinct and bank, changed in place, and deleted.
+        [Fact]
+        public void FileSetIsAddedEditedAndDeleted()
         {
             WebHost.SignIn(1, "tester", "tester");
-            Exception ex = Assert.ThrowsAny<Exception>(() => new ChargeRemittingBank().Export(12, 3, "2026-03-01", "2026-03-31", ""));
-            Assert.Contains("near \"if\"", ex.Message);
-        }
-
-        // BK-6: flags other than 5 hand the batch to Wygl_Charge_BindDataGroupByTrustPayList and report success whatever it
-        // answers; flag 5 groups the orders itself and returns that query's failure; neither creates a batch.
-        [Fact]
-        public void TrustPayBatches()
-        {
-            long before = Scalar("select count(*) from Wygl_Charge_KftRemittingBank");
-            var bank = new ChargeRemittingBank();
-            Assert.Equal("托收单产生成功，请到回盘页面审核确认后发送托收单", bank.TrustPay("", 1));
-            Assert.Contains("Wygl_Charge_ChargeRemittingBank_View", bank.TrustPay("", 5));
-            Assert.Equal(before, Scalar("select count(*) from Wygl_Charge_KftRemittingBank"));
-        }
-
-        // BK-8/9/11: CCB and ICBC refuse to send without their gateway settings; once set, and for 光大, a batch whose detail
-        // procedure is missing is reported sent at once and its status is left as it was.
-        [Fact]
-        public void BankSendsCheckSettingsThenDispatch()
-        {
-            DataSource.Execute("insert into Wygl_Charge_KftRemittingBank (BatNo, KStatus, DBID) values ('B8809', 0, '2')");
-            long id = Scalar("select max(ID) from Wygl_Charge_KftRemittingBank");
-            var bank = new ChargeRemittingBank();
-            Assert.Equal("建行托收接口地址未配置，参数【30350068】", bank.TrustPaySend2(id));
-            Assert.Equal("工行托收接口地址未配置，参数【30350066】", bank.TrustPaySend3(id));
-            Param("30350066", 1, "http://127.0.0.1/icbc");
-            Assert.Equal("工行托收系统号未配置，参数【30350066】", bank.TrustPaySend3(id));
-            Param("30350066", 2, "SYS1"); Param("30350066", 3, "k3y");
-            Param("30350068", 5, "http://127.0.0.1/ccb");
-            Assert.Equal("发送成功", bank.TrustPaySend2(id));
-            Assert.Equal("发送成功", bank.TrustPaySend3(id));
-            Assert.Equal("发送成功", bank.TrustPaySend5(id));
-            Assert.Equal(0, Scalar("select KStatus from Wygl_Charge_KftRemittingBank where ID = " + id));
+            var set = new ChargeRemittingBankFileSet();
+            Assert.Equal(100, set.FileSetAdd("9701", "4", "d.dat", "{银行卡号}|{应收金额}", "d.tot", "{汇总记录}|{汇总金额}", "txt", "A|", "B|", "C|", "19|", "0|").Code);
+            long id = Scalar("select max(ID) from Wygl_Charge_ChargeRemittingBankFileSet where PrecinctID = 9701");
+            Assert.Equal(100, set.FileSetEdit(id.ToString(), "9701", "4", "e.dat", "{银行卡号}", "e.tot", "{汇总金额}", "txt", "A|", "B|", "C|", "19|", "0|").Code);
+            DataTable dt = set.GetFileSetInfo(id.ToString());
+            Assert.Equal("e.dat", dt.Rows[0]["DetailFileName"]);
+            Assert.Equal("{汇总金额}", dt.Rows[0]["TotalFileStyle"]);
+            Assert.True(set.FileSetDel(id.ToString()) > 0);
+            Assert.Equal(0, Scalar("select count(*) from Wygl_Charge_ChargeRemittingBankFileSet where PrecinctID = 9701"));
         }
     }
 }

@@ -568,10 +568,11 @@ namespace WyglClass.Charge
 
                             //连续两次初始化建立交易 为了是第一次建立完成后活动第二次才发送
                             if (i == 0) nIndex = 1; else nIndex = 0;
+                            int k = i; string rowUrl = url;
                             Action a = () =>
                             {
                                 HttpHelper h = new HttpHelper();
-                                url = url + "?ACCNO=" + PublicFuction.CNullToStr(dr["PaymentBankAccount"])
+                                rowUrl = rowUrl + "?ACCNO=" + PublicFuction.CNullToStr(dr["PaymentBankAccount"])
                                                            + "&PaymentBankName=" + PublicFuction.CNullToStr(dr["PaymentBankName"])
                                                            + "&PaymentLinkNumber=" + PublicFuction.CNullToStr(dr["PaymentLinkNumber"])
                                                            + "&PaymentAccountName=" + PublicFuction.CNullToStr(dr["PaymentAccountName"])
@@ -589,15 +590,15 @@ namespace WyglClass.Charge
                                                            + "&ContractNo=" + PublicFuction.CNullToStr(dr["ContractNo"])
                                                            + "&ChargeItem=" + PublicFuction.CNullToStr(dr["ChargeItem"])
                                                            + "&ID=" + PublicFuction.CNullToStr(dr["ID"]) + "&batno=" + bst+"&dbid="+dbid;
-                                if (i == 0)
+                                if (k == 0)
                                 {
                                     // This path swaps the configured withhold endpoint for the
                                     // Pay2 endpoint, so the URL must contain
                                     // "dstnormalcharge/startWithhold" for the swap to take effect.
-                                    url = url.Replace("dstnormalcharge/startWithhold", "wygl_mobilePayment/Pay2/startWithhold"); //地址建行模式发送
-                                    dbLog.LogMessage("广银托收请求[" + bst + "]序号[" + PublicFuction.CNullToStr(dtMaster.Rows[0]["Lstno"]) + "]:" + url + ",dbid:" + dbid);
-                                    addLog(conn, "广银托收请求[" + bst + "]序号[" + PublicFuction.CNullToStr(dtMaster.Rows[0]["Lstno"]) + "]:" + url + ",dbid:" + dbid, SystemUsers.UserID);
-                                    HttpWebResponse response = h.Post(url, null, "application/json;charset=utf-8", null);
+                                    rowUrl = rowUrl.Replace("dstnormalcharge/startWithhold", "wygl_mobilePayment/Pay2/startWithhold"); //地址建行模式发送
+                                    dbLog.LogMessage("广银托收请求[" + bst + "]序号[" + PublicFuction.CNullToStr(dtMaster.Rows[0]["Lstno"]) + "]:" + rowUrl + ",dbid:" + dbid);
+                                    addLog(conn, "广银托收请求[" + bst + "]序号[" + PublicFuction.CNullToStr(dtMaster.Rows[0]["Lstno"]) + "]:" + rowUrl + ",dbid:" + dbid, SystemUsers.UserID);
+                                    HttpWebResponse response = h.Post(rowUrl, null, "application/json;charset=utf-8", null);
                                     System.IO.StreamReader sr = new System.IO.StreamReader(response.GetResponseStream(), Encoding.GetEncoding("utf-8"));
                                     string respost = sr.ReadToEnd();
                                     response.Close();
@@ -611,7 +612,7 @@ namespace WyglClass.Charge
                                     {
                                         BelleRia.Base.ParameterList pl = new BelleRia.Base.ParameterList();
                                         pl.addParameter("@ID", SqlDbType.BigInt, 0, ID);
-                                        pl.addParameter("@ReqUrl", SqlDbType.NVarChar, 0, url);
+                                        pl.addParameter("@ReqUrl", SqlDbType.NVarChar, 0, rowUrl);
                                         pl.addParameter("@Content", SqlDbType.NVarChar, 0, "");
                                         pl.addParameter("@RespContent", SqlDbType.NVarChar, 0, respost);
                                         pl.addParameter("@Remark", SqlDbType.NVarChar, 0, resp.respmsg);
@@ -641,15 +642,15 @@ namespace WyglClass.Charge
                                     }
                                     sr.Close();
                                 }
-                                if (nIndex == 1 && i == 1)
+                                if (nIndex == 1 && k == 1)
                                 {
                                     // This is the connection-setup request on the Pay1 endpoint.
                                     // It writes only a log row with ReqContent "连接" and changes no
                                     // status.
-                                    url = url.Replace("dstnormalcharge/startWithhold", "wygl_mobilePayment/Pay1/startWithhold"); //地址建行模式发送
-                                    dbLog.LogMessage("广银托收建立连接请求[" + bst + "]序号[" + PublicFuction.CNullToStr(dtMaster.Rows[0]["Lstno"]) + "]:" + url + ",dbid:" + dbid);
-                                    addLog(conn, "广银托收建立连接请求[" + bst + "]序号[" + PublicFuction.CNullToStr(dtMaster.Rows[0]["Lstno"]) + "]:" + url + ",dbid:" + dbid, SystemUsers.UserID);                                   
-                                    HttpWebResponse response1 = h.Post(url, null, "application/json;charset=utf-8", null);
+                                    rowUrl = rowUrl.Replace("dstnormalcharge/startWithhold", "wygl_mobilePayment/Pay1/startWithhold"); //地址建行模式发送
+                                    dbLog.LogMessage("广银托收建立连接请求[" + bst + "]序号[" + PublicFuction.CNullToStr(dtMaster.Rows[0]["Lstno"]) + "]:" + rowUrl + ",dbid:" + dbid);
+                                    addLog(conn, "广银托收建立连接请求[" + bst + "]序号[" + PublicFuction.CNullToStr(dtMaster.Rows[0]["Lstno"]) + "]:" + rowUrl + ",dbid:" + dbid, SystemUsers.UserID);                                   
+                                    HttpWebResponse response1 = h.Post(rowUrl, null, "application/json;charset=utf-8", null);
                                     System.IO.StreamReader sr1 = new System.IO.StreamReader(response1.GetResponseStream(), Encoding.GetEncoding("utf-8"));
                                     string respost1 = sr1.ReadToEnd();
                                     response1.Close();
@@ -663,7 +664,7 @@ namespace WyglClass.Charge
                                     {
                                         BelleRia.Base.ParameterList pl = new BelleRia.Base.ParameterList();
                                         pl.addParameter("@ID", SqlDbType.BigInt, 0, ID);
-                                        pl.addParameter("@ReqUrl", SqlDbType.NVarChar, 0, url);
+                                        pl.addParameter("@ReqUrl", SqlDbType.NVarChar, 0, rowUrl);
                                         pl.addParameter("@Content", SqlDbType.NVarChar, 0, "连接");
                                         pl.addParameter("@RespContent", SqlDbType.NVarChar, 0, respost1);
                                         pl.addParameter("@batchid", SqlDbType.NVarChar, 0, bst);

@@ -186,7 +186,7 @@ namespace WyglClass.Charge
 
             try
             {
-                HttpWebRequest req = (HttpWebRequest)WebRequest.Create("https://vsp.allinpay.com/apiweb/trxfile/get");
+                HttpWebRequest req = (HttpWebRequest)WebRequest.Create(System.Configuration.ConfigurationManager.AppSettings["AllinpayTrxFileUrl"] ?? "https://vsp.allinpay.com/apiweb/trxfile/get");
                 req.Method = "POST";
                 req.ContentType = "application/x-www-form-urlencoded";
                 byte[] payload = System.Text.Encoding.UTF8.GetBytes(parms);
