@@ -142,7 +142,8 @@ CREATE TABLE Wygl_Tenement_CustomerChangeDetail (ID bigint IDENTITY(1,1) PRIMARY
 CREATE TABLE Wygl_Tenement_CustomerBankInfo (ID bigint IDENTITY(1,1) PRIMARY KEY, HouseID bigint, CustomerID bigint, IsSigned int, SignedDate datetime,
   BankID varchar(20), BankCardName nvarchar(100), BankCode varchar(50), BankCardNumber varchar(50), BankCardType int, BankAddress nvarchar(200),
   WithholdingUnitID varchar(20), CollectionNumber varchar(50), CollectionMobliePhone varchar(50), DBID bigint, UserID bigint, LastUpdateTime datetime,
-  SignType varchar(10), Agrmno varchar(100), BankNumber varchar(50), CalcBankNumber varchar(50), CustomerCode varchar(50));
+  SignType varchar(10), Agrmno varchar(100), BankNumber varchar(50), CalcBankNumber varchar(50), CustomerCode varchar(50),
+  BankP nvarchar(50), BankC nvarchar(50));
 CREATE TABLE Wygl_Tenement_Sales (ID bigint IDENTITY(1,1) PRIMARY KEY, CustomerID bigint, HouseID bigint, TenementStatus varchar(2), IsMainHouse varchar(2),
   ContractID varchar(20), ContractName nvarchar(60), ContractDate datetime, NewContractDate datetime, FromDate datetime, ToDate datetime, BookDate datetime,
   UnitPrice decimal(18,2), Amount decimal(18,2), CurrencyID varchar(10), PayKind int, SalesTeam nvarchar(100), Remark nvarchar(250), ContractText text,
@@ -163,7 +164,7 @@ CREATE TABLE Wygl_Tenement_AutoReservation (ID bigint IDENTITY(1,1) PRIMARY KEY,
   AutoColorID varchar(20), AutoTypeID varchar(20), AutoDescription nvarchar(200), ReservationTime datetime);
 CREATE TABLE CRM_HouseInfo (ID bigint IDENTITY(1,1) PRIMARY KEY, ParentID bigint, AncestorID varchar(500), HouseName nvarchar(200), ResID varchar(50),
   ResName nvarchar(100), ResKind int, IsDelete int, OrderStr varchar(200), PrecinctID bigint, DepartmentID varchar(20), SubHouseID bigint, DBID bigint, HouseShortName nvarchar(200), OrderID int,
-  IsDataSyncToCW int, IsSquareTypeID int, IsPushBill int, IsArea int);
+  IsDataSyncToCW int, IsSquareTypeID int, IsPushBill int, IsArea int, PreSaleNo varchar(100));
 CREATE TABLE CRM_RoomInfo (ID bigint IDENTITY(1,1) PRIMARY KEY, HouseID bigint, BelongFloor varchar(3), RoomDetailID bigint, HouseType varchar(2),
   OwnerType varchar(2), HelpInput varchar(50), RoomStatus char(10), ChargeArea decimal(18,4), FloorSpace decimal(18,4), HouseKind varchar(2),
   PrecinctID bigint, DoupBeginDate datetime, DoupEndDate datetime, ChargeAreaSecond decimal(18,4), RentStatus int, HouseStatus char(10),

@@ -422,6 +422,57 @@ namespace Enterprise.Tests
             Assert.Equal(line["ID"].ToString(), (string)paid["ID"]);
         }
 
+        // BK-4/18: the precinct's stored txt layout is found through the house's ancestor path, and the bank file is written
+        // under its names: a detail line per card of the open orders of the remitting dates, then the total file.
+        [Fact]
+        public void ExportWritesTheStoredLayoutsFiles()
+        {
+            Customer(9200, 9201, "6222009201", "1", "", "8", 300m);
+            Customer(9200, 9202, "6222009202", "1", "", "8", 20.5m);
+            DataSource.Execute("update CRM_HouseInfo set AncestorID = '|1|9200|' where ID = 9200");
+            WebHost.SignIn(1, "tester", "tester");
+            new ChargeRemittingBankFileSet().FileSetAdd("9200", "6", "b9200.dat", "{银行卡号}|{开户姓名}|{应收金额}", "b9200.tot", "{汇总记录}|{汇总金额}", "txt", "A|", "B|", "C|", "19|", "0|");
+            var item = new ChargeRemittingBankFileSetItem(9200, 6);
+            Assert.Equal("b9200.dat", item.DetailFileName);
+            var bank = new ChargeRemittingBank();
+            Assert.Equal(100, bank.BatchAdd("9200", "0", "2026-01-01", "2026-01-31", "2026-02-05", 0).Code);
+            bank.Export(9200, 6, "2026-02-05", "2026-02-05", "RemittingBankBeginDate=2026-02-05&RemittingBankEndDate=2026-02-05&HouseName=H920");
+            string[] lines = System.IO.File.ReadAllLines(item.GetRemittingFile((int)ChargeRemittingBankFileSetItem.RemittingFileStyle.Detail, 6, 9200, "2026-02-05~2026-02-05"));
+            Assert.Equal(new[] { "6222009201|Owner9201|300", "6222009202|Owner9202|20.5" }, lines.Select(l => l.Split('|')).OrderBy(f => f[0])
+                .Select(f => f[0] + "|" + f[1] + "|" + decimal.Parse(f[2], CultureInfo.InvariantCulture).ToString("0.##", CultureInfo.InvariantCulture)).ToArray());
+            string[] total = System.IO.File.ReadAllText(item.GetRemittingFile((int)ChargeRemittingBankFileSetItem.RemittingFileStyle.Total, 6, 9200, "2026-02-05~2026-02-05")).Trim().Split('|');
+            Assert.Equal("2", total[0]);
+            Assert.Equal(320.5m, decimal.Parse(total[1], CultureInfo.InvariantCulture));
+        }
+
+        // BK-2: the card, house and item-file groupings of the open orders sum each card's outstanding amount; the item-file
+        // grouping (unit 999 or 8) locks the orders it lists; the house filter keeps a house's orders only for an operator
+        // linked to the house or one of its ancestors.
+        [Fact]
+        public void OrderGroupings()
+        {
+            Customer(9100, 9101, "6222009101", "1", "", "8", 40m);
+            DataSource.Execute("insert into Wygl_Charge_CustomerChargeDetail (HouseID, CustomerID, ChargeItemID, CalcStartDate, CalcEndDate, ActualChargeSum, PaidChargeSum, IsPaid) values (9101, 9101, 9101, '2026-01-01', '2026-01-31', 15, 0, 0)");
+            DataSource.Execute("insert into Wygl_Charge_ChargeItem (ID, ChargeItemName) values (9102, '水费')");
+            DataSource.Execute("insert into Wygl_Charge_CustomerChargeDetail (HouseID, CustomerID, ChargeItemID, CalcStartDate, CalcEndDate, ActualChargeSum, PaidChargeSum, IsPaid) values (9101, 9101, 9102, '2026-01-01', '2026-01-31', 7.5, 0, 0)");
+            WebHost.SignIn(1, "tester", "tester");
+            var bank = new ChargeRemittingBank();
+            Assert.Equal(100, bank.BatchAdd("9100", "0", "2026-01-01", "2026-01-31", "2026-02-05", 0).Code);
+            Assert.Equal(2, Scalar("select count(*) from Wygl_Charge_ChargeRemittingBank where HouseID = 9101"));
+            DataTable byCard = bank.BindDataGroupByBankCardID("BankCardID=6222009101");
+            Assert.Single(byCard.Rows);
+            Assert.Equal(62.5m, PublicFuction.CNullToDec(byCard.Rows[0]["ShouldPaidBalance"]));
+            DataTable byHouse = bank.BindDataGroupByHouse("BankCardID=6222009101");
+            Assert.Equal("H9101", byHouse.Rows[0]["HouseName"]);
+            Assert.Equal(62.5m, PublicFuction.CNullToDec(byHouse.Rows[0]["ShouldPaidBalance"]));
+            DataTable byItem = bank.BindDataGroupByChargeItem("BankCardID=6222009101");
+            Assert.Equal(62.5m, PublicFuction.CNullToDec(byItem.Rows[0]["ShouldPaidBalance"]));
+            Assert.Equal(2, Scalar("select count(*) from Wygl_Charge_ChargeRemittingBank where IsLock = 1 and HouseID = 9101"));
+            Assert.Empty(bank.BindData("HouseID=9100").Rows);
+            DataSource.Execute("insert into CRM_OperatorHouse (OperatorCode, HouseID) values ('1', 9100)");
+            Assert.Equal(2, bank.BindData("HouseID=9100").Rows.Count);
+        }
+
         // BK-17: a layout is stored for a precinct and bank, changed in place, and deleted.
         [Fact]
         public void FileSetIsAddedEditedAndDeleted()
