@@ -222,10 +222,46 @@ namespace Enterprise.Tests
             DataSource.Execute("insert into System_ParamValue (ParamTypeID, ParamValueID, ParamValue) values ('" + type + "', " + id + ", '" + value + "')");
         }
 
+        // BK-14/15: ABC and ICBC sign-ups the bank takes are recorded under their orders (with the house's DBID); confirming
+        // each with the bank stores the agreement on the house's customer in the house's database: card, name, agreement
+        // number, SignType, signed. A second house signed with the same card, name and phone takes the stored agreement
+        // without going to the bank.
+        [Fact]
+        public void SignUpsAreConfirmedAndStored()
+        {
+            for (long h = 8811; h <= 8813; h++)
+            {
+                DataSource.Execute("insert into CRM_HouseInfo (ID, HouseName, SubHouseID, DBID) values (" + h + ", 'H" + h + "', " + h + ", 2)");
+                DataSource.Execute("insert into Wygl_Tenement_Sales (CustomerID, HouseID, TenementStatus) values (" + h + ", " + h + ", '1')");
+            }
+            var bank = new ChargeRemittingBank();
+            var abcApply = new AuthApplyEntity { HouseID = "8811", SignType = "1", CardNo = "6228000088118811", MobileNo = "13800008811", AccName = "Zhao", CertificateNo = "110101199001018811", CardType = "0", IsSign = "Y" };
+            AuthApplyEntityRet applied = bank.AuthApply(JsonConvert.SerializeObject(abcApply));
+            Assert.Equal("0000", applied.ReturnCode);
+            Assert.Equal(1, Scalar("select count(*) from Wygl_Charge_SignRecord where OrderNo = '" + applied.OrderNo + "' and HouseID = '8811' and DBID = '2'"));
+            AuthConfirmEntityRet confirmed = bank.AuthConfirm(JsonConvert.SerializeObject(new AuthConfirmEntity { OrderNo = applied.OrderNo, VerifyCode = abc.SentCodes[applied.OrderNo] }));
+            Assert.Equal("0000", confirmed.ReturnCode);
+            Assert.Equal(confirmed.AgentSignNo, Text("select Agrmno from Wygl_Tenement_CustomerBankInfo where HouseID = 8811 and CustomerID = 8811 and IsSigned = 1 and SignType = '1' and BankCardNumber = '6228000088118811'"));
+
+            Param("30350066", 5, "PRJ1"); Param("30350066", 7, "http://127.0.0.1/icbc/v1"); Param("30350066", 10, "APP1");
+            Param("30350066", 6, "icbc-key"); Param("30350066", 9, "http://127.0.0.1/icbc/v2");
+            var icbcApply = new AuthApplyEntity { HouseID = "8812", SignType = "3", CardNo = "6222000088128812", MobileNo = "13900008812", AccName = "Qian", CertificateNo = "110101199001018812", InvaidDate = "2030-12-31" };
+            applied = bank.AuthApply(JsonConvert.SerializeObject(icbcApply));
+            Assert.Equal("0000", applied.ReturnCode);
+            confirmed = bank.AuthConfirm(JsonConvert.SerializeObject(new AuthConfirmEntity { OrderNo = applied.OrderNo, VerifyCode = "123456" }));
+            Assert.Equal("0000", confirmed.ReturnCode);
+            Assert.Equal(confirmed.AgentSignNo, Text("select Agrmno from Wygl_Tenement_CustomerBankInfo where HouseID = 8812 and CustomerID = 8812 and IsSigned = 1 and SignType = '3'"));
+
+            icbcApply.HouseID = "8813";
+            applied = bank.AuthApply(JsonConvert.SerializeObject(icbcApply));
+            confirmed = bank.AuthConfirm(JsonConvert.SerializeObject(new AuthConfirmEntity { OrderNo = applied.OrderNo, VerifyCode = "" }));
+            Assert.Equal("0000", confirmed.ReturnCode);
+            Assert.Equal(Text("select Agrmno from Wygl_Tenement_CustomerBankInfo where HouseID = 8812"), confirmed.AgentSignNo);
+            Assert.Equal(confirmed.AgentSignNo, Text("select Agrmno from Wygl_Tenement_CustomerBankInfo where HouseID = 8813 and CustomerID = 8813 and IsSigned = 1"));
+        }
+
         // BK-14/15: a sign-up the bank refuses (ABC: data incomplete; ICBC: a mobile that is not 11 digits) keeps no
         // record; an order with no sign-up is refused before the bank; a recorded ABC order is resent through the bank.
-        // (A sign-up the bank takes, and its confirmation, find the house's DBID through ChargeDao.GetSubHouseID, whose
-        // dbo.f_splitstr the SQL Server stand-in lacks.)
         [Fact]
         public void SignUpRefusalsAndResend()
         {
