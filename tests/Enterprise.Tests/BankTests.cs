@@ -509,6 +509,42 @@ namespace Enterprise.Tests
             Assert.Equal(2, bank.BindData("HouseID=9100").Rows.Count);
         }
 
+        // BK-6: flag 5 (光大) groups the signed orders in the program itself: one batch with a line per card, house and item
+        // (its own contract number, the card, the amount, the remitting date), each order tied to its line, and the totals.
+        [Fact]
+        public void GdBatchIsGroupedByTheProgram()
+        {
+            Customer(9950, 9951, "6226009951", "5", "GD9951", "12", 33m);
+            Customer(9950, 9952, "6226009952", "5", "GD9952", "12", 44m);
+            long kft = Batch(9950, 9951, 5);
+            Assert.Equal(kft, Scalar("select KftID from Wygl_Charge_ChargeRemittingBank where HouseID = 9952"));
+            Assert.Equal(77m, Dec("select totalmoney from Wygl_Charge_KftRemittingBank where ID = " + kft));
+            Assert.Equal(2, Scalar("select totalNum from Wygl_Charge_KftRemittingBank where ID = " + kft));
+            Assert.Equal(5, Scalar("select BankType from Wygl_Charge_KftRemittingBank where ID = " + kft));
+            long line = Scalar("select ID from Wygl_Charge_KftRemittingBankDetail where HouseID = 9952 and KftID = " + kft);
+            Assert.Equal(line, Scalar("select KftDetailID from Wygl_Charge_ChargeRemittingBank where HouseID = 9952"));
+            Assert.Equal(44m, Dec("select PayMoney from Wygl_Charge_KftRemittingBankDetail where ID = " + line));
+            Assert.Equal("6226009952|GD9952|2026-02-05|9952", Text("select CustaccNo + '|' + CustBankno + '|' + RemittingBankDate + '|' + cast(ChargeItemID as varchar(20)) from Wygl_Charge_KftRemittingBankDetail where ID = " + line));
+            Assert.Equal(2, Scalar("select count(distinct ContractNo) from Wygl_Charge_KftRemittingBankDetail where ContractNo <> '' and KftID = " + kft));
+        }
+
+        // BK-5: a KFT batch not yet sent is cancelled: the batch is marked -1 and its orders are released to be collected again.
+        [Fact]
+        public void KftBatchIsCancelled()
+        {
+            Customer(9820, 9821, "6214009821", "", "", "100", 21m);
+            WebHost.SignIn(1, "tester", "tester");
+            var bank = new ChargeRemittingBank();
+            Assert.Equal(100, bank.BatchAdd("9820", "0", "2026-01-01", "2026-01-31", "2026-02-05", 0).Code);
+            Assert.Equal("托收单产生成功，请到快付通回盘页面确认后发送托收单", bank.Batchacp("HouseID=9820"));
+            long id = Scalar("select KftID from Wygl_Charge_ChargeRemittingBank where HouseID = 9821");
+            Assert.True(id > 0);
+            Assert.Equal(1, Scalar("select count(*) from Wygl_Charge_KftRemittingBankDetail where KftID = " + id));
+            Assert.Equal("", bank.BiztranDelete(id));
+            Assert.Equal(-1, Scalar("select KStatus from Wygl_Charge_KftRemittingBank where ID = " + id));
+            Assert.Equal(0, Scalar("select KftID from Wygl_Charge_ChargeRemittingBank where HouseID = 9821"));
+        }
+
         // BK-17: a layout is stored for a precinct and bank, changed in place, and deleted.
         [Fact]
         public void FileSetIsAddedEditedAndDeleted()
