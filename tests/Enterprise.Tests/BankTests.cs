@@ -8,6 +8,7 @@ using Allinpay;
 using BankGateways;
 using BelleRia;
 using BelleRia.Base;
+using Everbright;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using WyglClass.Charge;
@@ -526,6 +527,34 @@ namespace Enterprise.Tests
             Assert.Equal(44m, Dec("select PayMoney from Wygl_Charge_KftRemittingBankDetail where ID = " + line));
             Assert.Equal("6226009952|GD9952|2026-02-05|9952", Text("select CustaccNo + '|' + CustBankno + '|' + RemittingBankDate + '|' + cast(ChargeItemID as varchar(20)) from Wygl_Charge_KftRemittingBankDetail where ID = " + line));
             Assert.Equal(2, Scalar("select count(distinct ContractNo) from Wygl_Charge_KftRemittingBankDetail where ContractNo <> '' and KftID = " + kft));
+        }
+
+        // BK-11: a 光大 batch (flag 5) is written to its pipe-delimited collection file (the main database's customer, house
+        // and precinct of each line), dropped on 光大's SFTP server and started at its order centre; the lines and the
+        // batch take 5 (sent).
+        [Fact]
+        public void GdBatchIsDroppedAndStarted()
+        {
+            using (var sftp = new GdSftpServer("gd", "gdpw"))
+            {
+                var center = new GdOrderCenter(int.Parse(ConfigurationManager.AppSettings["PushStubPort"]), sftp, "/drop");
+                Customer(9960, 9961, "6226009961", "5", "GD9961", "12", 58m);
+                DataSource.Execute("update CRM_HouseInfo set SubHouseID = ID where ID in (9960, 9961)");
+                DataSource.Execute("update Wygl_Tenement_CustomerInfo set SubCustomerInfoID = ID, DBID = 2 where ID = 9961");
+                long kft = Batch(9960, 9961, 5);
+                string local = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "gd9960");
+                string[] settings = { "127.0.0.1", "gd", "gdpw", sftp.Port.ToString(), "/drop", "GDM01", center.BaseUrl, local };
+                for (int i = 0; i < settings.Length; i++) Param("3035006784", i + 1, settings[i]);
+                Assert.Equal("发送成功", new ChargeRemittingBank().TrustPaySend5(kft));
+                Assert.Equal(5, WaitFor("select KStatus from Wygl_Charge_KftRemittingBank where ID = " + kft, 5));
+                Assert.Equal(5, Scalar("select KStatus from Wygl_Charge_KftRemittingBankDetail where KftID = " + kft));
+                string batNo = Text("select BatNo from Wygl_Charge_KftRemittingBank where ID = " + kft);
+                string[] line = center.Batches[batNo].Single();
+                Assert.Equal(new[] { "GDM01", "物业费", Text("select ContractNo from Wygl_Charge_KftRemittingBankDetail where KftID = " + kft), batNo },
+                    line.Take(4).ToArray());
+                Assert.Equal(58m, decimal.Parse(line[4], CultureInfo.InvariantCulture));
+                Assert.Equal(new[] { "2026-02-05", "9961", "C9961", "9961", "H9961", "9960", "P9960" }, line.Skip(7).Take(7).ToArray());
+            }
         }
 
         // BK-5: a KFT batch not yet sent is cancelled: the batch is marked -1 and its orders are released to be collected again.
