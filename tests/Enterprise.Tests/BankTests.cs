@@ -47,12 +47,12 @@ namespace Enterprise.Tests
         [Fact]
         public void FileSetInfo()
         {
-            DataSource.Execute("insert into CRM_HouseInfo (ID, ResName) values (9101, 'Precinct 9101')");
-            DataSource.Execute("insert into Wygl_Charge_ChargeRemittingBankFileSet (PrecinctID, BankID, DetailFileName, FileType, FieldNameList) values (9101, 3, 'abc.dat', 'txt', 'A|B|')");
-            long id = Scalar("select max(ID) from Wygl_Charge_ChargeRemittingBankFileSet where PrecinctID = 9101");
+            DataSource.Execute("insert into CRM_HouseInfo (ID, ResName) values (79190, 'Precinct 79190')");
+            DataSource.Execute("insert into Wygl_Charge_ChargeRemittingBankFileSet (PrecinctID, BankID, DetailFileName, FileType, FieldNameList) values (79190, 3, 'abc.dat', 'txt', 'A|B|')");
+            long id = Scalar("select max(ID) from Wygl_Charge_ChargeRemittingBankFileSet where PrecinctID = 79190");
             DataTable dt = new ChargeRemittingBankFileSet().GetFileSetInfo(id.ToString());
             Assert.Equal("abc.dat", dt.Rows[0]["DetailFileName"]);
-            Assert.Equal("Precinct 9101", dt.Rows[0]["PrecinctName"]);
+            Assert.Equal("Precinct 79190", dt.Rows[0]["PrecinctName"]);
         }
 
         // BK-17: a layout whose house is not a number is refused as -999 before anything is stored.
@@ -194,27 +194,27 @@ namespace Enterprise.Tests
             }
             abc.Ledger.Balances["6228009401"] = 500m;
             abc.Ledger.Balances["6228009402"] = 10m;
-            Customer(9400, 9401, "6228009401", "1", signNos[0], "8", 120.50m);
-            Customer(9400, 9402, "6228009402", "1", signNos[1], "8", 80m);
-            long kft = Batch(9400, 9401, 1);
-            Assert.Equal(kft, Scalar("select KftID from Wygl_Charge_ChargeRemittingBank where HouseID = 9402"));
+            Customer(79400, 79401, "6228009401", "1", signNos[0], "8", 120.50m);
+            Customer(79400, 79402, "6228009402", "1", signNos[1], "8", 80m);
+            long kft = Batch(79400, 79401, 1);
+            Assert.Equal(kft, Scalar("select KftID from Wygl_Charge_ChargeRemittingBank where HouseID = 79402"));
             Assert.Equal(200.50m, Dec("select totalmoney from Wygl_Charge_KftRemittingBank where ID = " + kft));
             var bank = new ChargeRemittingBank();
             Assert.Equal("发送成功", bank.TrustPaySend(kft));
             Assert.Equal(0, WaitFor("select count(*) from Wygl_Charge_KftRemittingBankDetail where KStatus = 0 and KftID = " + kft, 0));
             Assert.Equal(379.50m, abc.Ledger.Balances["6228009401"]);
             Assert.Equal("", bank.SettleRequest(DateTime.Now.ToString("yyyy-MM-dd")));
-            Assert.Equal(3, Scalar("select KStatus from Wygl_Charge_KftRemittingBankDetail where HouseID = 9401 and KftID = " + kft));
-            Assert.Equal(2, Scalar("select KStatus from Wygl_Charge_KftRemittingBankDetail where HouseID = 9402 and KftID = " + kft));
+            Assert.Equal(3, Scalar("select KStatus from Wygl_Charge_KftRemittingBankDetail where HouseID = 79401 and KftID = " + kft));
+            Assert.Equal(2, Scalar("select KStatus from Wygl_Charge_KftRemittingBankDetail where HouseID = 79402 and KftID = " + kft));
             Assert.Equal("回盘完成:成功1,失败1,异常0", bank.TrustPayBack(kft, 1));
-            Assert.Equal(1, Scalar("select IsPaid from Wygl_Charge_ChargeRemittingBank where HouseID = 9401"));
-            Assert.Equal(1, Scalar("select IsPaid from Wygl_Charge_CustomerChargeDetail where HouseID = 9401"));
-            Assert.Equal(120.50m, Dec("select sum(ChargePaid) from Wygl_Charge_ChargePayment where HouseID = 9401"));
-            Assert.Equal(0, Scalar("select IsPaid from Wygl_Charge_CustomerChargeDetail where HouseID = 9402"));
-            Assert.Equal(0, Scalar("select count(*) from Wygl_Charge_ChargePayment where HouseID = 9402"));
-            Assert.Equal(100, bank.BatchAdd("9400", "0", "2026-01-01", "2026-01-31", "2026-02-06", 0).Code);
-            Assert.Equal(2, Scalar("select count(*) from Wygl_Charge_ChargeRemittingBank where HouseID = 9402"));
-            Assert.Equal(1, Scalar("select count(*) from Wygl_Charge_ChargeRemittingBank where HouseID = 9401"));
+            Assert.Equal(1, Scalar("select IsPaid from Wygl_Charge_ChargeRemittingBank where HouseID = 79401"));
+            Assert.Equal(1, Scalar("select IsPaid from Wygl_Charge_CustomerChargeDetail where HouseID = 79401"));
+            Assert.Equal(120.50m, Dec("select sum(ChargePaid) from Wygl_Charge_ChargePayment where HouseID = 79401"));
+            Assert.Equal(0, Scalar("select IsPaid from Wygl_Charge_CustomerChargeDetail where HouseID = 79402"));
+            Assert.Equal(0, Scalar("select count(*) from Wygl_Charge_ChargePayment where HouseID = 79402"));
+            Assert.Equal(100, bank.BatchAdd("79400", "0", "2026-01-01", "2026-01-31", "2026-02-06", 0).Code);
+            Assert.Equal(2, Scalar("select count(*) from Wygl_Charge_ChargeRemittingBank where HouseID = 79402"));
+            Assert.Equal(1, Scalar("select count(*) from Wygl_Charge_ChargeRemittingBank where HouseID = 79401"));
         }
 
         static void Param(string type, int id, string value)
@@ -230,35 +230,35 @@ namespace Enterprise.Tests
         [Fact]
         public void SignUpsAreConfirmedAndStored()
         {
-            for (long h = 8811; h <= 8813; h++)
+            for (long h = 78811; h <= 78813; h++)
             {
                 DataSource.Execute("insert into CRM_HouseInfo (ID, HouseName, SubHouseID, DBID) values (" + h + ", 'H" + h + "', " + h + ", 2)");
                 DataSource.Execute("insert into Wygl_Tenement_Sales (CustomerID, HouseID, TenementStatus) values (" + h + ", " + h + ", '1')");
             }
             var bank = new ChargeRemittingBank();
-            var abcApply = new AuthApplyEntity { HouseID = "8811", SignType = "1", CardNo = "6228000088118811", MobileNo = "13800008811", AccName = "Zhao", CertificateNo = "110101199001018811", CardType = "0", IsSign = "Y" };
+            var abcApply = new AuthApplyEntity { HouseID = "78811", SignType = "1", CardNo = "6228000088118811", MobileNo = "13800008811", AccName = "Zhao", CertificateNo = "110101199001018811", CardType = "0", IsSign = "Y" };
             AuthApplyEntityRet applied = bank.AuthApply(JsonConvert.SerializeObject(abcApply));
             Assert.Equal("0000", applied.ReturnCode);
-            Assert.Equal(1, Scalar("select count(*) from Wygl_Charge_SignRecord where OrderNo = '" + applied.OrderNo + "' and HouseID = '8811' and DBID = '2'"));
+            Assert.Equal(1, Scalar("select count(*) from Wygl_Charge_SignRecord where OrderNo = '" + applied.OrderNo + "' and HouseID = '78811' and DBID = '2'"));
             AuthConfirmEntityRet confirmed = bank.AuthConfirm(JsonConvert.SerializeObject(new AuthConfirmEntity { OrderNo = applied.OrderNo, VerifyCode = abc.SentCodes[applied.OrderNo] }));
             Assert.Equal("0000", confirmed.ReturnCode);
-            Assert.Equal(confirmed.AgentSignNo, Text("select Agrmno from Wygl_Tenement_CustomerBankInfo where HouseID = 8811 and CustomerID = 8811 and IsSigned = 1 and SignType = '1' and BankCardNumber = '6228000088118811'"));
+            Assert.Equal(confirmed.AgentSignNo, Text("select Agrmno from Wygl_Tenement_CustomerBankInfo where HouseID = 78811 and CustomerID = 78811 and IsSigned = 1 and SignType = '1' and BankCardNumber = '6228000088118811'"));
 
             Param("30350066", 5, "PRJ1"); Param("30350066", 7, "http://127.0.0.1/icbc/v1"); Param("30350066", 10, "APP1");
             Param("30350066", 6, "icbc-key"); Param("30350066", 9, "http://127.0.0.1/icbc/v2");
-            var icbcApply = new AuthApplyEntity { HouseID = "8812", SignType = "3", CardNo = "6222000088128812", MobileNo = "13900008812", AccName = "Qian", CertificateNo = "110101199001018812", InvaidDate = "2030-12-31" };
+            var icbcApply = new AuthApplyEntity { HouseID = "78812", SignType = "3", CardNo = "6222000088128812", MobileNo = "13900008812", AccName = "Qian", CertificateNo = "110101199001018812", InvaidDate = "2030-12-31" };
             applied = bank.AuthApply(JsonConvert.SerializeObject(icbcApply));
             Assert.Equal("0000", applied.ReturnCode);
             confirmed = bank.AuthConfirm(JsonConvert.SerializeObject(new AuthConfirmEntity { OrderNo = applied.OrderNo, VerifyCode = "123456" }));
             Assert.Equal("0000", confirmed.ReturnCode);
-            Assert.Equal(confirmed.AgentSignNo, Text("select Agrmno from Wygl_Tenement_CustomerBankInfo where HouseID = 8812 and CustomerID = 8812 and IsSigned = 1 and SignType = '3'"));
+            Assert.Equal(confirmed.AgentSignNo, Text("select Agrmno from Wygl_Tenement_CustomerBankInfo where HouseID = 78812 and CustomerID = 78812 and IsSigned = 1 and SignType = '3'"));
 
-            icbcApply.HouseID = "8813";
+            icbcApply.HouseID = "78813";
             applied = bank.AuthApply(JsonConvert.SerializeObject(icbcApply));
             confirmed = bank.AuthConfirm(JsonConvert.SerializeObject(new AuthConfirmEntity { OrderNo = applied.OrderNo, VerifyCode = "" }));
             Assert.Equal("0000", confirmed.ReturnCode);
-            Assert.Equal(Text("select Agrmno from Wygl_Tenement_CustomerBankInfo where HouseID = 8812"), confirmed.AgentSignNo);
-            Assert.Equal(confirmed.AgentSignNo, Text("select Agrmno from Wygl_Tenement_CustomerBankInfo where HouseID = 8813 and CustomerID = 8813 and IsSigned = 1"));
+            Assert.Equal(Text("select Agrmno from Wygl_Tenement_CustomerBankInfo where HouseID = 78812"), confirmed.AgentSignNo);
+            Assert.Equal(confirmed.AgentSignNo, Text("select Agrmno from Wygl_Tenement_CustomerBankInfo where HouseID = 78813 and CustomerID = 78813 and IsSigned = 1"));
         }
 
         // BK-14/15: a sign-up the bank refuses (ABC: data incomplete; ICBC: a mobile that is not 11 digits) keeps no
@@ -268,21 +268,21 @@ namespace Enterprise.Tests
         {
             Param("30350066", 5, "PRJ1"); Param("30350066", 7, "http://127.0.0.1/icbc/v1"); Param("30350066", 10, "APP1");
             var bank = new ChargeRemittingBank();
-            var apply = new AuthApplyEntity { HouseID = "8801", SignType = "1", CardNo = "6228000011112222", MobileNo = "", AccName = "Zhang", CertificateNo = "110101199001011234", CardType = "0", IsSign = "Y" };
+            var apply = new AuthApplyEntity { HouseID = "78801", SignType = "1", CardNo = "6228000011112222", MobileNo = "", AccName = "Zhang", CertificateNo = "110101199001011234", CardType = "0", IsSign = "Y" };
             Assert.Equal("2001", bank.AuthApply(JsonConvert.SerializeObject(apply)).ReturnCode);
-            var icbc = new AuthApplyEntity { HouseID = "8801", SignType = "3", CardNo = "6222000033334444", MobileNo = "1390000", AccName = "Li", CertificateNo = "110101199202021234" };
+            var icbc = new AuthApplyEntity { HouseID = "78801", SignType = "3", CardNo = "6222000033334444", MobileNo = "1390000", AccName = "Li", CertificateNo = "110101199202021234" };
             Assert.Equal("1002", bank.AuthApply(JsonConvert.SerializeObject(icbc)).ReturnCode);
-            Assert.Equal(0, Scalar("select count(*) from Wygl_Charge_SignRecord where HouseID = '8801'"));
-            Assert.Equal("9999", bank.AuthConfirm(JsonConvert.SerializeObject(new AuthConfirmEntity { OrderNo = "S8800", VerifyCode = "123456" })).ReturnCode);
-            Assert.Equal("9999", bank.AuthResend(JsonConvert.SerializeObject(new AuthResendEntity { OrderNo = "S8800" })).ReturnCode);
+            Assert.Equal(0, Scalar("select count(*) from Wygl_Charge_SignRecord where HouseID = '78801'"));
+            Assert.Equal("9999", bank.AuthConfirm(JsonConvert.SerializeObject(new AuthConfirmEntity { OrderNo = "S78800", VerifyCode = "123456" })).ReturnCode);
+            Assert.Equal("9999", bank.AuthResend(JsonConvert.SerializeObject(new AuthResendEntity { OrderNo = "S78800" })).ReturnCode);
             var sign = new com.abc.trustpay.client.ebus.QuickAgentSignContractRequest();
-            sign.dicRequest["OrderNo"] = "S8801"; sign.dicRequest["CardNo"] = apply.CardNo; sign.dicRequest["MobileNo"] = apply.MobileNo = "13800000000";
+            sign.dicRequest["OrderNo"] = "S78801"; sign.dicRequest["CardNo"] = apply.CardNo; sign.dicRequest["MobileNo"] = apply.MobileNo = "13800000000";
             sign.dicRequest["AccName"] = apply.AccName; sign.dicRequest["CertificateNo"] = apply.CertificateNo;
             sign.postJSONRequest();
-            DataSource.Execute("insert into Wygl_Charge_SignRecord (OrderNo, HouseID, JsonData, DBID) values ('S8801', '8801', '" + JsonConvert.SerializeObject(apply) + "', '2')");
-            AuthResendEntityRet resent = bank.AuthResend(JsonConvert.SerializeObject(new AuthResendEntity { OrderNo = "S8801" }));
+            DataSource.Execute("insert into Wygl_Charge_SignRecord (OrderNo, HouseID, JsonData, DBID) values ('S78801', '78801', '" + JsonConvert.SerializeObject(apply) + "', '2')");
+            AuthResendEntityRet resent = bank.AuthResend(JsonConvert.SerializeObject(new AuthResendEntity { OrderNo = "S78801" }));
             Assert.Equal("0000", resent.ReturnCode);
-            Assert.Equal("S8801", resent.OrderNo);
+            Assert.Equal("S78801", resent.OrderNo);
         }
 
         // BK-5: a KFT batch (withholding unit 100) is made from the precinct's open order and sent to KFT, which receives it
@@ -295,17 +295,17 @@ namespace Enterprise.Tests
             {
                 Param("30350065", 1, gateway.Url); Param("30350065", 2, "CORP1");
                 gateway.Ledger.Balances["6214009801"] = 1000m;
-                Customer(9800, 9801, "6214009801", "", "", "100", 66m);
+                Customer(79800, 79801, "6214009801", "", "", "100", 66m);
                 WebHost.SignIn(1, "tester", "tester");
                 var bank = new ChargeRemittingBank();
-                Assert.Equal(100, bank.BatchAdd("9800", "0", "2026-01-01", "2026-01-31", "2026-02-05", 0).Code);
-                Assert.Equal("已收妥", bank.Batchacp2("HouseID=9800"));
-                long id = Scalar("select KftID from Wygl_Charge_ChargeRemittingBank where HouseID = 9801");
+                Assert.Equal(100, bank.BatchAdd("79800", "0", "2026-01-01", "2026-01-31", "2026-02-05", 0).Code);
+                Assert.Equal("已收妥", bank.Batchacp2("HouseID=79800"));
+                long id = Scalar("select KftID from Wygl_Charge_ChargeRemittingBank where HouseID = 79801");
                 Assert.Equal(934m, gateway.Ledger.Balances["6214009801"]);
                 Assert.Equal("查询成功", bank.BiztranSquery(Text("select BatNo from Wygl_Charge_KftRemittingBank where ID = " + id)));
                 Assert.Equal(3, Scalar("select KStatus from Wygl_Charge_KftRemittingBankDetail where KftID = " + id));
-                Assert.Equal(1, Scalar("select IsPaid from Wygl_Charge_CustomerChargeDetail where HouseID = 9801"));
-                Assert.Equal(66m, Dec("select sum(ChargePaid) from Wygl_Charge_ChargePayment where HouseID = 9801"));
+                Assert.Equal(1, Scalar("select IsPaid from Wygl_Charge_CustomerChargeDetail where HouseID = 79801"));
+                Assert.Equal(66m, Dec("select sum(ChargePaid) from Wygl_Charge_ChargePayment where HouseID = 79801"));
                 Assert.Equal("批次不存在", bank.BiztranSquery("NOBATCH"));
                 Assert.Equal(0, bank.BiztranSquery2("NOBATCH"));
             }
@@ -344,26 +344,26 @@ namespace Enterprise.Tests
         [Fact]
         public void OrdersAreMadeAndListed()
         {
-            Customer(9300, 9301, "6222009301", "1", "", "8", 100m);
-            DataSource.Execute("insert into Wygl_Charge_CustomerChargeDetail (HouseID, CustomerID, ChargeItemID, CalcStartDate, CalcEndDate, ActualChargeSum, PaidChargeSum, IsPaid) values (9301, 9301, 9301, '2026-02-01', '2026-02-28', 50, 20, 0)");
-            DataSource.Execute("insert into Wygl_Charge_CustomerChargeDetail (HouseID, CustomerID, ChargeItemID, CalcStartDate, CalcEndDate, ActualChargeSum, PaidChargeSum, IsPaid) values (9301, 9301, 9301, '2026-02-01', '2026-02-28', 70, 70, 1)");
+            Customer(79300, 79301, "6222009301", "1", "", "8", 100m);
+            DataSource.Execute("insert into Wygl_Charge_CustomerChargeDetail (HouseID, CustomerID, ChargeItemID, CalcStartDate, CalcEndDate, ActualChargeSum, PaidChargeSum, IsPaid) values (79301, 79301, 79301, '2026-02-01', '2026-02-28', 50, 20, 0)");
+            DataSource.Execute("insert into Wygl_Charge_CustomerChargeDetail (HouseID, CustomerID, ChargeItemID, CalcStartDate, CalcEndDate, ActualChargeSum, PaidChargeSum, IsPaid) values (79301, 79301, 79301, '2026-02-01', '2026-02-28', 70, 70, 1)");
             System.Web.HttpContext.Current = null;
-            Assert.Equal(-999, new ChargeRemittingBank().BatchAdd("9300", "0", "2026-01-01", "2026-02-28", "2026-03-05", 0).Code);
+            Assert.Equal(-999, new ChargeRemittingBank().BatchAdd("79300", "0", "2026-01-01", "2026-02-28", "2026-03-05", 0).Code);
             WebHost.SignIn(1, "tester", "tester");
             var bank = new ChargeRemittingBank();
-            Assert.Equal(100, bank.BatchAdd("9300", "0", "2026-01-01", "2026-02-28", "2026-03-05", 0).Code);
-            Assert.Equal(100, bank.BatchAdd("9300", "0", "2026-01-01", "2026-02-28", "2026-03-05", 0).Code);
-            Assert.Equal(1, Scalar("select count(*) from Wygl_Charge_ChargeRemittingBank where HouseID = 9301"));
-            long id = Scalar("select ID from Wygl_Charge_ChargeRemittingBank where HouseID = 9301");
+            Assert.Equal(100, bank.BatchAdd("79300", "0", "2026-01-01", "2026-02-28", "2026-03-05", 0).Code);
+            Assert.Equal(100, bank.BatchAdd("79300", "0", "2026-01-01", "2026-02-28", "2026-03-05", 0).Code);
+            Assert.Equal(1, Scalar("select count(*) from Wygl_Charge_ChargeRemittingBank where HouseID = 79301"));
+            long id = Scalar("select ID from Wygl_Charge_ChargeRemittingBank where HouseID = 79301");
             Assert.Equal(130m, Dec("select ShouldPaidBalance from Wygl_Charge_ChargeRemittingBank where ID = " + id));
             Assert.Equal("6222009301", Text("select BankCardID from Wygl_Charge_ChargeRemittingBank where ID = " + id));
             Assert.Equal(2, Scalar("select count(*) from Wygl_Charge_ChargeRemittingBankDetail where RemittingID = " + id));
             int total;
-            DataTable page = bank.BindDataNew("HouseID=9300", 20, 1, 0, out total);
+            DataTable page = bank.BindDataNew("HouseID=79300", 20, 1, 0, out total);
             Assert.Equal(1, total);
-            Assert.Equal("H9301", page.Rows[0]["HouseName"]);
+            Assert.Equal("H79301", page.Rows[0]["HouseName"]);
             Assert.Equal("未缴", page.Rows[0]["IsPaidName"]);
-            DataTable list = bank.BindData("HouseName=H9301");
+            DataTable list = bank.BindData("HouseName=H79301");
             Assert.Single(list.Rows);
             Assert.Equal(130m, PublicFuction.CNullToDec(list.Rows[0]["ActualChargeSum"]));
             Assert.Equal("2026-01-01至2026-02-28", list.Rows[0]["CalcDate"]);
@@ -377,8 +377,8 @@ namespace Enterprise.Tests
             using (var ccb = new CcbCollectionGateway())
             {
                 ccb.Ledger.Balances["6217009501"] = 100m;
-                Customer(9500, 9501, "6217009501", "2", "CCB9501", "9", 88m);
-                long kft = Batch(9500, 9501, 2);
+                Customer(79500, 79501, "6217009501", "2", "CCB79501", "9", 88m);
+                long kft = Batch(79500, 79501, 2);
                 var bank = new ChargeRemittingBank();
                 Assert.Equal("建行托收接口地址未配置，参数【30350068】", bank.TrustPaySend2(kft));
                 Param("30350068", 5, ccb.Url + "ccb/collect");
@@ -398,8 +398,8 @@ namespace Enterprise.Tests
             {
                 icbc.SystemKeys["SYS96"] = "k96";
                 icbc.Ledger.Balances["6222009601"] = 300m;
-                Customer(9600, 9601, "6222009601", "3", "ICBC9601", "10", 75.25m);
-                long kft = Batch(9600, 9601, 3);
+                Customer(79600, 79601, "6222009601", "3", "ICBC79601", "10", 75.25m);
+                long kft = Batch(79600, 79601, 3);
                 var bank = new ChargeRemittingBank();
                 Param("30350066", 1, icbc.Url);
                 Assert.Equal("工行托收系统号未配置，参数【30350066】", bank.TrustPaySend3(kft));
@@ -418,8 +418,8 @@ namespace Enterprise.Tests
         {
             var gz = new GzBankHttp(int.Parse(ConfigurationManager.AppSettings["PushStubPort"]));
             gz.Ledger.Balances["6229009901"] = 100m;
-            Customer(9900, 9901, "6229009901", "4", "GZ9901", "11", 45.60m);
-            long kft = Batch(9900, 9901, 4);
+            Customer(79900, 79901, "6229009901", "4", "GZ79901", "11", 45.60m);
+            long kft = Batch(79900, 79901, 4);
             long line = Scalar("select ID from Wygl_Charge_KftRemittingBankDetail where KftID = " + kft);
             Param("30350067", 3, gz.WithholdUrl); Param("30350067", 5, "gzkey");
             Assert.Equal("发送成功", new ChargeRemittingBank().TrustPaySend4(kft));
@@ -437,25 +437,25 @@ namespace Enterprise.Tests
         {
             var gz = new GzBankHttp(int.Parse(ConfigurationManager.AppSettings["PushStubPort"]));
             gz.Key = "0123456789abcdef";
-            Customer(9910, 9911, "6229009911", "4", "GZ9911", "11", 12.34m);
-            DataSource.Execute("update Wygl_Tenement_CustomerBankInfo set CustomerCode = 'CC9911', BankNumber = 'BN9911' where HouseID = 9911");
-            DataSource.Execute("insert into Wygl_Charge_NCInterface (HouseID, OrgBankNumber, OrgNumber, IsLogin) values (9910, 'OBN9910', 'ORG9910', 1)");
+            Customer(79910, 79911, "6229009911", "4", "GZ79911", "11", 12.34m);
+            DataSource.Execute("update Wygl_Tenement_CustomerBankInfo set CustomerCode = 'CC79911', BankNumber = 'BN79911' where HouseID = 79911");
+            DataSource.Execute("insert into Wygl_Charge_NCInterface (HouseID, OrgBankNumber, OrgNumber, IsLogin) values (79910, 'OBN79910', 'ORG79910', 1)");
             DataSource.Execute("insert into System_ParamValue (ParamTypeID, ParamValue, ParamValueName) values ('30350002', '77', '银行托收(广银)')");
-            DataSource.Execute("insert into System_ParamValue (ParamTypeID, ParamText, fatherParamTypeID, PrecinctID) values ('25051530', 'ACC9910', '77', 9910)");
-            long kft = Batch(9910, 9911, 4);
+            DataSource.Execute("insert into System_ParamValue (ParamTypeID, ParamText, fatherParamTypeID, PrecinctID) values ('25051530', 'ACC79910', '77', 79910)");
+            long kft = Batch(79910, 79911, 4);
             var bank = new ChargeRemittingBank();
             DataRow line = bank.SearchBatchAcpDetail(kft).Tables[1].Rows[0];
-            bank.AgentPayment4(kft, line, "B9910", Part2, "", "", "gzkey", 1, "2");
+            bank.AgentPayment4(kft, line, "B79910", Part2, "", "", "gzkey", 1, "2");
             string msg = Text("select EncodeMsg from GyCPLog where KftDetailID = " + line["ID"]);
-            Assert.StartsWith("1003011202" + ("102" + line["ID"]).PadLeft(16, '0') + DateTime.Now.ToString("yyyyMMdd") + "00000000" + "CC9911".PadRight(18)
-                + "ORG9910".PadRight(12) + "".PadRight(12) + "OBN9910".PadRight(12) + "ACC9910".PadRight(35), msg);
-            Assert.Contains("6229009911".PadRight(35) + "Owner9911", msg);
+            Assert.StartsWith("1003011202" + ("102" + line["ID"]).PadLeft(16, '0') + DateTime.Now.ToString("yyyyMMdd") + "00000000" + "CC79911".PadRight(18)
+                + "ORG79910".PadRight(12) + "".PadRight(12) + "OBN79910".PadRight(12) + "ACC79910".PadRight(35), msg);
+            Assert.Contains("6229009911".PadRight(35) + "Owner79911", msg);
             Assert.Contains("CNY" + "1234".PadLeft(15, '0'), msg);
             Param("30350067", 7, gz.RelayUrl); Param("30350067", 11, gz.Key);
-            bank.AgentPaymentInterface(msg, "2", "RUN9911", "1", line);
+            bank.AgentPaymentInterface(msg, "2", "RUN79911", "1", line);
             JObject paid = gz.Payments.Single();
             Assert.Equal(msg, (string)paid["Msg"]);
-            Assert.Equal("RUN9911", (string)paid["RunNo"]);
+            Assert.Equal("RUN79911", (string)paid["RunNo"]);
             Assert.Equal(line["ID"].ToString(), (string)paid["ID"]);
         }
 
@@ -464,20 +464,20 @@ namespace Enterprise.Tests
         [Fact]
         public void ExportWritesTheStoredLayoutsFiles()
         {
-            Customer(9200, 9201, "6222009201", "1", "", "8", 300m);
-            Customer(9200, 9202, "6222009202", "1", "", "8", 20.5m);
-            DataSource.Execute("update CRM_HouseInfo set AncestorID = '|1|9200|' where ID = 9200");
+            Customer(79200, 79201, "6222009201", "1", "", "8", 300m);
+            Customer(79200, 79202, "6222009202", "1", "", "8", 20.5m);
+            DataSource.Execute("update CRM_HouseInfo set AncestorID = '|1|79200|' where ID = 79200");
             WebHost.SignIn(1, "tester", "tester");
-            new ChargeRemittingBankFileSet().FileSetAdd("9200", "6", "b9200.dat", "{银行卡号}|{开户姓名}|{应收金额}", "b9200.tot", "{汇总记录}|{汇总金额}", "txt", "A|", "B|", "C|", "19|", "0|");
-            var item = new ChargeRemittingBankFileSetItem(9200, 6);
-            Assert.Equal("b9200.dat", item.DetailFileName);
+            new ChargeRemittingBankFileSet().FileSetAdd("79200", "6", "b79200.dat", "{银行卡号}|{开户姓名}|{应收金额}", "b79200.tot", "{汇总记录}|{汇总金额}", "txt", "A|", "B|", "C|", "19|", "0|");
+            var item = new ChargeRemittingBankFileSetItem(79200, 6);
+            Assert.Equal("b79200.dat", item.DetailFileName);
             var bank = new ChargeRemittingBank();
-            Assert.Equal(100, bank.BatchAdd("9200", "0", "2026-01-01", "2026-01-31", "2026-02-05", 0).Code);
-            bank.Export(9200, 6, "2026-02-05", "2026-02-05", "RemittingBankBeginDate=2026-02-05&RemittingBankEndDate=2026-02-05&HouseName=H920");
-            string[] lines = System.IO.File.ReadAllLines(item.GetRemittingFile((int)ChargeRemittingBankFileSetItem.RemittingFileStyle.Detail, 6, 9200, "2026-02-05~2026-02-05"));
-            Assert.Equal(new[] { "6222009201|Owner9201|300", "6222009202|Owner9202|20.5" }, lines.Select(l => l.Split('|')).OrderBy(f => f[0])
+            Assert.Equal(100, bank.BatchAdd("79200", "0", "2026-01-01", "2026-01-31", "2026-02-05", 0).Code);
+            bank.Export(79200, 6, "2026-02-05", "2026-02-05", "RemittingBankBeginDate=2026-02-05&RemittingBankEndDate=2026-02-05&HouseName=H7920");
+            string[] lines = System.IO.File.ReadAllLines(item.GetRemittingFile((int)ChargeRemittingBankFileSetItem.RemittingFileStyle.Detail, 6, 79200, "2026-02-05~2026-02-05"));
+            Assert.Equal(new[] { "6222009201|Owner79201|300", "6222009202|Owner79202|20.5" }, lines.Select(l => l.Split('|')).OrderBy(f => f[0])
                 .Select(f => f[0] + "|" + f[1] + "|" + decimal.Parse(f[2], CultureInfo.InvariantCulture).ToString("0.##", CultureInfo.InvariantCulture)).ToArray());
-            string[] total = System.IO.File.ReadAllText(item.GetRemittingFile((int)ChargeRemittingBankFileSetItem.RemittingFileStyle.Total, 6, 9200, "2026-02-05~2026-02-05")).Trim().Split('|');
+            string[] total = System.IO.File.ReadAllText(item.GetRemittingFile((int)ChargeRemittingBankFileSetItem.RemittingFileStyle.Total, 6, 79200, "2026-02-05~2026-02-05")).Trim().Split('|');
             Assert.Equal("2", total[0]);
             Assert.Equal(320.5m, decimal.Parse(total[1], CultureInfo.InvariantCulture));
         }
@@ -488,26 +488,26 @@ namespace Enterprise.Tests
         [Fact]
         public void OrderGroupings()
         {
-            Customer(9100, 9101, "6222009101", "1", "", "8", 40m);
-            DataSource.Execute("insert into Wygl_Charge_CustomerChargeDetail (HouseID, CustomerID, ChargeItemID, CalcStartDate, CalcEndDate, ActualChargeSum, PaidChargeSum, IsPaid) values (9101, 9101, 9101, '2026-01-01', '2026-01-31', 15, 0, 0)");
-            DataSource.Execute("insert into Wygl_Charge_ChargeItem (ID, ChargeItemName) values (9102, '水费')");
-            DataSource.Execute("insert into Wygl_Charge_CustomerChargeDetail (HouseID, CustomerID, ChargeItemID, CalcStartDate, CalcEndDate, ActualChargeSum, PaidChargeSum, IsPaid) values (9101, 9101, 9102, '2026-01-01', '2026-01-31', 7.5, 0, 0)");
+            Customer(79100, 79101, "6222009101", "1", "", "8", 40m);
+            DataSource.Execute("insert into Wygl_Charge_CustomerChargeDetail (HouseID, CustomerID, ChargeItemID, CalcStartDate, CalcEndDate, ActualChargeSum, PaidChargeSum, IsPaid) values (79101, 79101, 79101, '2026-01-01', '2026-01-31', 15, 0, 0)");
+            DataSource.Execute("insert into Wygl_Charge_ChargeItem (ID, ChargeItemName) values (79102, '水费')");
+            DataSource.Execute("insert into Wygl_Charge_CustomerChargeDetail (HouseID, CustomerID, ChargeItemID, CalcStartDate, CalcEndDate, ActualChargeSum, PaidChargeSum, IsPaid) values (79101, 79101, 79102, '2026-01-01', '2026-01-31', 7.5, 0, 0)");
             WebHost.SignIn(1, "tester", "tester");
             var bank = new ChargeRemittingBank();
-            Assert.Equal(100, bank.BatchAdd("9100", "0", "2026-01-01", "2026-01-31", "2026-02-05", 0).Code);
-            Assert.Equal(2, Scalar("select count(*) from Wygl_Charge_ChargeRemittingBank where HouseID = 9101"));
+            Assert.Equal(100, bank.BatchAdd("79100", "0", "2026-01-01", "2026-01-31", "2026-02-05", 0).Code);
+            Assert.Equal(2, Scalar("select count(*) from Wygl_Charge_ChargeRemittingBank where HouseID = 79101"));
             DataTable byCard = bank.BindDataGroupByBankCardID("BankCardID=6222009101");
             Assert.Single(byCard.Rows);
             Assert.Equal(62.5m, PublicFuction.CNullToDec(byCard.Rows[0]["ShouldPaidBalance"]));
             DataTable byHouse = bank.BindDataGroupByHouse("BankCardID=6222009101");
-            Assert.Equal("H9101", byHouse.Rows[0]["HouseName"]);
+            Assert.Equal("H79101", byHouse.Rows[0]["HouseName"]);
             Assert.Equal(62.5m, PublicFuction.CNullToDec(byHouse.Rows[0]["ShouldPaidBalance"]));
             DataTable byItem = bank.BindDataGroupByChargeItem("BankCardID=6222009101");
             Assert.Equal(62.5m, PublicFuction.CNullToDec(byItem.Rows[0]["ShouldPaidBalance"]));
-            Assert.Equal(2, Scalar("select count(*) from Wygl_Charge_ChargeRemittingBank where IsLock = 1 and HouseID = 9101"));
-            Assert.Empty(bank.BindData("HouseID=9100").Rows);
-            DataSource.Execute("insert into CRM_OperatorHouse (OperatorCode, HouseID) values ('1', 9100)");
-            Assert.Equal(2, bank.BindData("HouseID=9100").Rows.Count);
+            Assert.Equal(2, Scalar("select count(*) from Wygl_Charge_ChargeRemittingBank where IsLock = 1 and HouseID = 79101"));
+            Assert.Empty(bank.BindData("HouseID=79100").Rows);
+            DataSource.Execute("insert into CRM_OperatorHouse (OperatorCode, HouseID) values ('1', 79100)");
+            Assert.Equal(2, bank.BindData("HouseID=79100").Rows.Count);
         }
 
         // BK-6: flag 5 (光大) groups the signed orders in the program itself: one batch with a line per card, house and item
@@ -515,17 +515,17 @@ namespace Enterprise.Tests
         [Fact]
         public void GdBatchIsGroupedByTheProgram()
         {
-            Customer(9950, 9951, "6226009951", "5", "GD9951", "12", 33m);
-            Customer(9950, 9952, "6226009952", "5", "GD9952", "12", 44m);
-            long kft = Batch(9950, 9951, 5);
-            Assert.Equal(kft, Scalar("select KftID from Wygl_Charge_ChargeRemittingBank where HouseID = 9952"));
+            Customer(79950, 79951, "6226009951", "5", "GD79951", "12", 33m);
+            Customer(79950, 79952, "6226009952", "5", "GD79952", "12", 44m);
+            long kft = Batch(79950, 79951, 5);
+            Assert.Equal(kft, Scalar("select KftID from Wygl_Charge_ChargeRemittingBank where HouseID = 79952"));
             Assert.Equal(77m, Dec("select totalmoney from Wygl_Charge_KftRemittingBank where ID = " + kft));
             Assert.Equal(2, Scalar("select totalNum from Wygl_Charge_KftRemittingBank where ID = " + kft));
             Assert.Equal(5, Scalar("select BankType from Wygl_Charge_KftRemittingBank where ID = " + kft));
-            long line = Scalar("select ID from Wygl_Charge_KftRemittingBankDetail where HouseID = 9952 and KftID = " + kft);
-            Assert.Equal(line, Scalar("select KftDetailID from Wygl_Charge_ChargeRemittingBank where HouseID = 9952"));
+            long line = Scalar("select ID from Wygl_Charge_KftRemittingBankDetail where HouseID = 79952 and KftID = " + kft);
+            Assert.Equal(line, Scalar("select KftDetailID from Wygl_Charge_ChargeRemittingBank where HouseID = 79952"));
             Assert.Equal(44m, Dec("select PayMoney from Wygl_Charge_KftRemittingBankDetail where ID = " + line));
-            Assert.Equal("6226009952|GD9952|2026-02-05|9952", Text("select CustaccNo + '|' + CustBankno + '|' + RemittingBankDate + '|' + cast(ChargeItemID as varchar(20)) from Wygl_Charge_KftRemittingBankDetail where ID = " + line));
+            Assert.Equal("6226009952|GD79952|2026-02-05|79952", Text("select CustaccNo + '|' + CustBankno + '|' + RemittingBankDate + '|' + cast(ChargeItemID as varchar(20)) from Wygl_Charge_KftRemittingBankDetail where ID = " + line));
             Assert.Equal(2, Scalar("select count(distinct ContractNo) from Wygl_Charge_KftRemittingBankDetail where ContractNo <> '' and KftID = " + kft));
         }
 
@@ -538,11 +538,11 @@ namespace Enterprise.Tests
             using (var sftp = new GdSftpServer("gd", "gdpw"))
             {
                 var center = new GdOrderCenter(int.Parse(ConfigurationManager.AppSettings["PushStubPort"]), sftp, "/drop");
-                Customer(9960, 9961, "6226009961", "5", "GD9961", "12", 58m);
-                DataSource.Execute("update CRM_HouseInfo set SubHouseID = ID where ID in (9960, 9961)");
-                DataSource.Execute("update Wygl_Tenement_CustomerInfo set SubCustomerInfoID = ID, DBID = 2 where ID = 9961");
-                long kft = Batch(9960, 9961, 5);
-                string local = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "gd9960");
+                Customer(79960, 79961, "6226009961", "5", "GD79961", "12", 58m);
+                DataSource.Execute("update CRM_HouseInfo set SubHouseID = ID where ID in (79960, 79961)");
+                DataSource.Execute("update Wygl_Tenement_CustomerInfo set SubCustomerInfoID = ID, DBID = 2 where ID = 79961");
+                long kft = Batch(79960, 79961, 5);
+                string local = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "gd79960");
                 string[] settings = { "127.0.0.1", "gd", "gdpw", sftp.Port.ToString(), "/drop", "GDM01", center.BaseUrl, local };
                 for (int i = 0; i < settings.Length; i++) Param("3035006784", i + 1, settings[i]);
                 Assert.Equal("发送成功", new ChargeRemittingBank().TrustPaySend5(kft));
@@ -553,7 +553,7 @@ namespace Enterprise.Tests
                 Assert.Equal(new[] { "GDM01", "物业费", Text("select ContractNo from Wygl_Charge_KftRemittingBankDetail where KftID = " + kft), batNo },
                     line.Take(4).ToArray());
                 Assert.Equal(58m, decimal.Parse(line[4], CultureInfo.InvariantCulture));
-                Assert.Equal(new[] { "2026-02-05", "9961", "C9961", "9961", "H9961", "9960", "P9960" }, line.Skip(7).Take(7).ToArray());
+                Assert.Equal(new[] { "2026-02-05", "79961", "C79961", "79961", "H79961", "79960", "P79960" }, line.Skip(7).Take(7).ToArray());
             }
         }
 
@@ -561,17 +561,17 @@ namespace Enterprise.Tests
         [Fact]
         public void KftBatchIsCancelled()
         {
-            Customer(9820, 9821, "6214009821", "", "", "100", 21m);
+            Customer(79820, 79821, "6214009821", "", "", "100", 21m);
             WebHost.SignIn(1, "tester", "tester");
             var bank = new ChargeRemittingBank();
-            Assert.Equal(100, bank.BatchAdd("9820", "0", "2026-01-01", "2026-01-31", "2026-02-05", 0).Code);
-            Assert.Equal("托收单产生成功，请到快付通回盘页面确认后发送托收单", bank.Batchacp("HouseID=9820"));
-            long id = Scalar("select KftID from Wygl_Charge_ChargeRemittingBank where HouseID = 9821");
+            Assert.Equal(100, bank.BatchAdd("79820", "0", "2026-01-01", "2026-01-31", "2026-02-05", 0).Code);
+            Assert.Equal("托收单产生成功，请到快付通回盘页面确认后发送托收单", bank.Batchacp("HouseID=79820"));
+            long id = Scalar("select KftID from Wygl_Charge_ChargeRemittingBank where HouseID = 79821");
             Assert.True(id > 0);
             Assert.Equal(1, Scalar("select count(*) from Wygl_Charge_KftRemittingBankDetail where KftID = " + id));
             Assert.Equal("", bank.BiztranDelete(id));
             Assert.Equal(-1, Scalar("select KStatus from Wygl_Charge_KftRemittingBank where ID = " + id));
-            Assert.Equal(0, Scalar("select KftID from Wygl_Charge_ChargeRemittingBank where HouseID = 9821"));
+            Assert.Equal(0, Scalar("select KftID from Wygl_Charge_ChargeRemittingBank where HouseID = 79821"));
         }
 
         // BK-17: a layout is stored for a precinct and bank, changed in place, and deleted.
@@ -580,14 +580,14 @@ namespace Enterprise.Tests
         {
             WebHost.SignIn(1, "tester", "tester");
             var set = new ChargeRemittingBankFileSet();
-            Assert.Equal(100, set.FileSetAdd("9701", "4", "d.dat", "{银行卡号}|{应收金额}", "d.tot", "{汇总记录}|{汇总金额}", "txt", "A|", "B|", "C|", "19|", "0|").Code);
-            long id = Scalar("select max(ID) from Wygl_Charge_ChargeRemittingBankFileSet where PrecinctID = 9701");
-            Assert.Equal(100, set.FileSetEdit(id.ToString(), "9701", "4", "e.dat", "{银行卡号}", "e.tot", "{汇总金额}", "txt", "A|", "B|", "C|", "19|", "0|").Code);
+            Assert.Equal(100, set.FileSetAdd("79701", "4", "d.dat", "{银行卡号}|{应收金额}", "d.tot", "{汇总记录}|{汇总金额}", "txt", "A|", "B|", "C|", "19|", "0|").Code);
+            long id = Scalar("select max(ID) from Wygl_Charge_ChargeRemittingBankFileSet where PrecinctID = 79701");
+            Assert.Equal(100, set.FileSetEdit(id.ToString(), "79701", "4", "e.dat", "{银行卡号}", "e.tot", "{汇总金额}", "txt", "A|", "B|", "C|", "19|", "0|").Code);
             DataTable dt = set.GetFileSetInfo(id.ToString());
             Assert.Equal("e.dat", dt.Rows[0]["DetailFileName"]);
             Assert.Equal("{汇总金额}", dt.Rows[0]["TotalFileStyle"]);
             Assert.True(set.FileSetDel(id.ToString()) > 0);
-            Assert.Equal(0, Scalar("select count(*) from Wygl_Charge_ChargeRemittingBankFileSet where PrecinctID = 9701"));
+            Assert.Equal(0, Scalar("select count(*) from Wygl_Charge_ChargeRemittingBankFileSet where PrecinctID = 79701"));
         }
     }
 }
