@@ -3,6 +3,7 @@ using System.Configuration;
 using System.Data;
 using System.Globalization;
 using System.Linq;
+using System.Security.Cryptography;
 using System.Threading;
 using Allinpay;
 using BankGateways;
@@ -11,6 +12,9 @@ using BelleRia.Base;
 using Everbright;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using Org.BouncyCastle.Pkcs;
+using Org.BouncyCastle.Security;
+using Org.BouncyCastle.X509;
 using WyglClass.Charge;
 using Xunit;
 
@@ -380,6 +384,7 @@ namespace Enterprise.Tests
                 Customer(79500, 79501, "6217009501", "2", "CCB79501", "9", 88m);
                 long kft = Batch(79500, 79501, 2);
                 var bank = new ChargeRemittingBank();
+                DataSource.Execute("delete from System_ParamValue where ParamTypeID = '30350068' and ParamValueID = '5'");
                 Assert.Equal("建行托收接口地址未配置，参数【30350068】", bank.TrustPaySend2(kft));
                 Param("30350068", 5, ccb.Url + "ccb/collect");
                 Assert.Equal("发送成功", bank.TrustPaySend2(kft));
@@ -387,6 +392,67 @@ namespace Enterprise.Tests
                 Assert.Equal("扣款成功", Text("select Remark from Wygl_Charge_KftRemittingBankDetail where KftID = " + kft));
                 Assert.Equal(12m, ccb.Ledger.Balances["6217009501"]);
             }
+        }
+
+        // CCB's P1 channel: the shared 3DES key, the channel's key pair (its private key as param 30350068/4) and the bank's
+        // (its public key as param 30350068/6), in the Java encodings that the code reads.
+        static CcbP1Gateway Ccb()
+        {
+            var ours = new RSACryptoServiceProvider(1024);
+            var bankKey = new RSACryptoServiceProvider(1024);
+            var ccb = new CcbP1Gateway(int.Parse(ConfigurationManager.AppSettings["PushStubPort"]))
+            {
+                ChannelKey = Convert.ToBase64String(TripleDES.Create().Key), ChannelPublicKey = ours.ExportParameters(false), BankKey = bankKey
+            };
+            string[] settings = { "127.0.0.1", "CHNL01", ccb.ChannelKey,
+                Convert.ToBase64String(PrivateKeyInfoFactory.CreatePrivateKeyInfo(DotNetUtilities.GetRsaKeyPair(ours).Private).GetEncoded()), ccb.Url,
+                Convert.ToBase64String(SubjectPublicKeyInfoFactory.CreateSubjectPublicKeyInfo(DotNetUtilities.GetRsaPublicKey(bankKey)).GetEncoded()),
+                "0", "PRJ01", "T001", "物业费" };
+            for (int i = 0; i < settings.Length; i++) Param("30350068", i + 1, settings[i]);
+            return ccb;
+        }
+
+        // BK-14/15: a CCB sign-up signs the channel in and applies for the agreement (the bank texts a code), and is recorded;
+        // confirming it with the code stores the agreement (numbered as the order) on the house's customer; the agreement
+        // query then finds it signed (03).
+        [Fact]
+        public void CcbSignUpIsConfirmedAndQueried()
+        {
+            CcbP1Gateway ccb = Ccb();
+            DataSource.Execute("insert into CRM_HouseInfo (ID, HouseName, SubHouseID, DBID) values (78821, 'H78821', 78821, 2)");
+            DataSource.Execute("insert into Wygl_Tenement_Sales (CustomerID, HouseID, TenementStatus) values (78821, 78821, '1')");
+            var apply = new AuthApplyEntity { HouseID = "78821", SignType = "2", CardNo = "6217000078821000", MobileNo = "13700078821", AccName = "Sun", CertificateNo = "110101199001078821", OrderDate = "2026-03-01" };
+            var bank = new ChargeRemittingBank();
+            AuthApplyEntityRet applied = bank.AuthApply(JsonConvert.SerializeObject(apply));
+            Assert.Equal("0000", applied.ReturnCode);
+            AuthConfirmEntityRet confirmed = bank.AuthConfirm(JsonConvert.SerializeObject(new AuthConfirmEntity { OrderNo = applied.OrderNo, VerifyCode = ccb.SentCodes["13700078821"] }));
+            Assert.Equal("0000", confirmed.ReturnCode);
+            Assert.Equal(applied.OrderNo, Text("select Agrmno from Wygl_Tenement_CustomerBankInfo where HouseID = 78821 and CustomerID = 78821 and SignType = '2' and IsSigned = 1"));
+            AuthQueryInfoRet info = bank.AuthQueryInfo(JsonConvert.SerializeObject(new AuthQueryInfoEntity { OrderNo = applied.OrderNo, TrdPCt_AccNo = apply.CardNo }));
+            Assert.Equal("0000", info.ReturnCode);
+            Assert.Equal("03", info.SRP_AR_StCd);
+        }
+
+        // BK-8/12: through CCB's P1 interface a batch line is debited (AgentPayment2: voucher state 700; the line takes 3 and
+        // the voucher number); the write-back asks CCB for that voucher's debits and books the order paid.
+        [Fact]
+        public void CcbDirectDebitIsWrittenBack()
+        {
+            CcbP1Gateway ccb = Ccb();
+            ccb.Ledger.Balances["6217079531"] = 200m;
+            Customer(79530, 79531, "6217079531", "2", "CCB79531", "9", 66m);
+            DataSource.Execute("insert into System_ParamValue (ParamTypeID, ParamValue, ParamValueName) values ('30350002', '78', '建行托收')");
+            DataSource.Execute("insert into System_ParamValue (ParamTypeID, ParamText, fatherParamTypeID, PrecinctID) values ('25051530', 'ACC79530', '78', 79530)");
+            long kft = Batch(79530, 79531, 2);
+            var bank = new ChargeRemittingBank();
+            DataRow line = bank.SearchBatchAcpDetail(kft).Tables[1].Rows[0];
+            bank.AgentPayment2(kft, line, "B79530", Part2, ccb.Url, "", "", "", 1);
+            Assert.Equal(3, Scalar("select KStatus from Wygl_Charge_KftRemittingBankDetail where KftID = " + kft));
+            Assert.StartsWith("V", Text("select ContractNo from Wygl_Charge_KftRemittingBankDetail where KftID = " + kft));
+            Assert.Equal(134m, ccb.Ledger.Balances["6217079531"]);
+            Assert.Equal("回盘完成:成功1,失败0,异常0", bank.TrustPayBack2(kft, 2));
+            Assert.Equal(1, Scalar("select IsPaid from Wygl_Charge_CustomerChargeDetail where HouseID = 79531"));
+            Assert.Equal(66m, Dec("select sum(ChargePaid) from Wygl_Charge_ChargePayment where HouseID = 79531"));
         }
 
         // BK-9: an ICBC agreement's order goes into a batch (flag 3); each line signs in to ICBC's gateway with the system

@@ -453,6 +453,7 @@ namespace WyglClass.Charge
                     entity.ReturnCode = "0000";
                     entity.ErrorMessage = "";
                     entity.OrderNo = app_guid;
+                    InsertSignData(req.HouseID, app_guid, entityString, "");
                 }
 
                 return entity;
