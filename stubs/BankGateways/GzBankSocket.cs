@@ -1,8 +1,12 @@
 // Stand-in for the GZ bank's (广银) CFBS socket front end: takes CFBS-framed messages on a TCP port, and answers
 // each on a new connection to the caller's own listening socket (ReplyHost:ReplyPort), as the bank does.
 // Sign-in (900101): the reply is the request with the answer code at 98..105, CT0I1000 when the request names
-// an organisation number (34..45), CT0I9999 otherwise.
+// an organisation number (34..45), CT0I9999 otherwise. Payment (100301, AgentPayment4's fixed-width message): debits the
+// card (155..189) by the amount in fen (the 15 digits 68 characters into the message's last 191) from the Ledger and keeps
+// the debit (record number 10..25, day 26..33, organisation 60..71) for the day's statement (GzBankFtp); the reply is the
+// message's first 26 characters with CT1I1000, or CT1I9999 when refused.
 using System;
+using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -16,6 +20,10 @@ namespace BankGateways
         private readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
         public string ReplyHost;
         public int ReplyPort;
+
+        public readonly Ledger Ledger = new Ledger();
+        public class Debit { public string RecordNo, Org, Date; public long AmountFen; }
+        public readonly List<Debit> Debits = new List<Debit>();
 
         public int Port { get { return ((IPEndPoint)listener.LocalEndpoint).Port; } }
 
@@ -61,8 +69,16 @@ namespace BankGateways
             return read == buffer.Length;
         }
 
-        private static string Answer(string msg)
+        private string Answer(string msg)
         {
+            if (msg.StartsWith("100301") && msg.Length >= 190 + 191)
+            {
+                long fen;
+                string error = long.TryParse(msg.Substring(msg.Length - 191 + 68, 15), out fen) ? Ledger.Debit(msg.Substring(155, 35).Trim(), fen / 100m) : "金额错误";
+                if (error == null)
+                    lock (Debits) Debits.Add(new Debit { RecordNo = msg.Substring(10, 16), Date = msg.Substring(26, 8), Org = msg.Substring(60, 12).Trim(), AmountFen = fen });
+                return msg.Substring(0, 26) + (error == null ? "CT1I1000" : "CT1I9999");
+            }
             if (msg.StartsWith("900101") && msg.Length >= 106)
             {
                 bool known = msg.Substring(34, 12).Trim().Length > 0;

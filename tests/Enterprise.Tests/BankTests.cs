@@ -640,6 +640,45 @@ namespace Enterprise.Tests
             Assert.Equal(0, Scalar("select KftID from Wygl_Charge_ChargeRemittingBank where HouseID = 79821"));
         }
 
+        // BK-10/12/16: a GZ line's 100301 message is queued (AgentPayment4) and sent over the socket link (AgentPaymentSocket)
+        // to the GZ bank, which debits the card; the day's statement on the bank's FTP server lists the line's record, so
+        // the write-back (TrustPayBack4) downloads and deciphers it and marks the line as being written back (4).
+        [Fact]
+        public void GzStatementMarksTheDebitedLine()
+        {
+            string org = "G" + DateTime.Now.ToString("HHmmssfff");
+            using (var gz = new GzBankSocket())
+            using (var ftp = new GzBankFtp(gz, "gzuser", "gzpw", "gzkey"))
+            {
+                gz.Ledger.Balances["6229079921"] = 100m;
+                Customer(79920, 79921, "6229079921", "4", "GZ79921", "11", 12.34m);
+                DataSource.Execute("update Wygl_Tenement_CustomerBankInfo set CustomerCode = 'CC79921' where HouseID = 79921");
+                DataSource.Execute("insert into Wygl_Charge_NCInterface (HouseID, OrgBankNumber, OrgNumber, IsLogin) values (79920, 'OBN79920', '" + org + "', 1)");
+                long kft = Batch(79920, 79921, 4);
+                var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+                probe.Start();
+                int ours = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+                probe.Stop();
+                gz.ReplyHost = "127.0.0.1"; gz.ReplyPort = ours;
+                string[] settings = { "127.0.0.1", ours.ToString(), "127.0.0.1", gz.Port.ToString(), "gzkey", null, null, ftp.Url, "gzuser", "gzpw" };
+                for (int i = 0; i < settings.Length; i++) if (settings[i] != null) Param("30350067", i + 1, settings[i]);
+                var server = new ChargeRemittingBank();
+                new Thread(() => server.OpenServer()) { IsBackground = true }.Start();
+                Thread.Sleep(1000);
+                var bank = new ChargeRemittingBank();
+                DataRow line = bank.SearchBatchAcpDetail(kft).Tables[1].Rows[0];
+                bank.AgentPayment4(kft, line, "B79920", Part2, "", "", "gzkey", 1, "2");
+                string msg = Text("select EncodeMsg from GyCPLog where KftDetailID = " + line["ID"]);
+                bank.AgentPaymentSocket(new AgentPaymentData { DBID = "2", Msg = msg, RunNo = "0000001779210001", ID = line["ID"].ToString(), RemittingID = "0" });
+                for (int i = 0; i < 50 && gz.Debits.Count == 0; i++) Thread.Sleep(100);
+                Assert.Equal(87.66m, gz.Ledger.Balances["6229079921"]);
+                Assert.Equal(1, Scalar("select IsPush from Wygl_Charge_KftRemittingBankDetail where ID = " + line["ID"]));
+                Assert.Equal("回盘完成:正在回盘1,失败0,异常0", bank.TrustPayBack4(kft, 4));
+                Assert.Equal(4, Scalar("select KStatus from Wygl_Charge_KftRemittingBankDetail where ID = " + line["ID"]));
+                server.CloseServer();
+            }
+        }
+
         // BK-17: a layout is stored for a precinct and bank, changed in place, and deleted.
         [Fact]
         public void FileSetIsAddedEditedAndDeleted()

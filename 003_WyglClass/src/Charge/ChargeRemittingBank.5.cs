@@ -424,9 +424,9 @@ namespace WyglClass.Charge
             string fileNameAfter = "DTLTYP1202100301" + orgNumber + dateAfter;
 
             //今天范围内的长度
-            List<string> smallerFiles = GetFileList("*.*").Where(cfa => int.Parse(cfa.ToString().Substring(18, 8)) == int.Parse(fileName)).ToList();
+            List<string> smallerFiles = GetFileList("*.*").Where(cfa => cfa.ToString().StartsWith(fileName)).ToList();
             //次日的长度
-            List<string> smallerFilesAfter = GetFileList("*.*").Where(cfb => int.Parse(cfb.ToString().Substring(18, 8)) == int.Parse(fileNameAfter)).ToList();
+            List<string> smallerFilesAfter = GetFileList("*.*").Where(cfb => cfb.ToString().StartsWith(fileNameAfter)).ToList();
             if (smallerFiles.Count > 0)
             {
                 foreach (string _fileName in smallerFiles)
