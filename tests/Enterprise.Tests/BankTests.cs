@@ -26,6 +26,7 @@ namespace Enterprise.Tests
         static readonly string Part2 = PublicFuction.Encrypt(PublicFuction.Decrypt(ConfigurationManager.AppSettings["ConnectionString"]).Replace("Database=Enterprise", "Database=Part2"));
         static readonly object gate = new object();
         static AbcTrustPayServer abc;
+        static GzBankSocket gzBank;
 
         public BankTests()
         {
@@ -38,6 +39,12 @@ namespace Enterprise.Tests
                 DataSource.Execute("insert into Wygl_System_SubConnConfig (DBID, ConnString) values ('2', '" + Part2 + "')");
                 abc = new AbcTrustPayServer(ConfigurationManager.AppSettings["TrustPayServerURL"]);
             }
+        }
+
+        // The GZ bank's socket front end, one for the run: the product keeps one link to the bank (a static socket).
+        static GzBankSocket GzBank()
+        {
+            lock (gate) return gzBank ?? (gzBank = new GzBankSocket());
         }
 
         static long Scalar(string sql)
@@ -320,26 +327,24 @@ namespace Enterprise.Tests
         [Fact]
         public void GzSignInOverTheSocketLink()
         {
-            using (var gz = new GzBankSocket())
-            {
-                var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-                probe.Start();
-                int ours = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
-                probe.Stop();
-                gz.ReplyHost = "127.0.0.1"; gz.ReplyPort = ours;
-                Param("30350067", 1, "127.0.0.1"); Param("30350067", 2, ours.ToString());
-                Param("30350067", 3, "127.0.0.1"); Param("30350067", 4, gz.Port.ToString()); Param("30350067", 5, "gzkey");
-                var server = new ChargeRemittingBank();
-                new Thread(() => server.OpenServer()) { IsBackground = true }.Start();
-                Thread.Sleep(1000);
-                Assert.True(server.IsServerOpen());
-                string runNo = "0000001700000001";
-                string msg = "900101" + "1202" + runNo + "20260304" + "ORG001".PadRight(12) + "CH01".PadRight(12) + "".PadRight(20, '0') + "".PadRight(20) + "".PadRight(8);
-                AgentPaymentDataReturn ret = new ChargeRemittingBank().LoginSocket(new AgentPaymentData { DBID = "2", Msg = msg, RunNo = runNo });
-                Assert.Equal("0000", ret.NWRespCode);
-                Assert.Equal(msg.Substring(0, 98) + "CT0I1000", ret.Record[0].Msg);
-                server.CloseServer();
-            }
+            GzBankSocket gz = GzBank();
+            var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            probe.Start();
+            int ours = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            gz.ReplyHost = "127.0.0.1"; gz.ReplyPort = ours;
+            Param("30350067", 1, "127.0.0.1"); Param("30350067", 2, ours.ToString());
+            Param("30350067", 3, "127.0.0.1"); Param("30350067", 4, gz.Port.ToString()); Param("30350067", 5, "gzkey");
+            var server = new ChargeRemittingBank();
+            new Thread(() => server.OpenServer()) { IsBackground = true }.Start();
+            Thread.Sleep(1000);
+            Assert.True(server.IsServerOpen());
+            string runNo = "0000001700000001";
+            string msg = "900101" + "1202" + runNo + "20260304" + "ORG001".PadRight(12) + "CH01".PadRight(12) + "".PadRight(20, '0') + "".PadRight(20) + "".PadRight(8);
+            AgentPaymentDataReturn ret = new ChargeRemittingBank().LoginSocket(new AgentPaymentData { DBID = "2", Msg = msg, RunNo = runNo });
+            Assert.Equal("0000", ret.NWRespCode);
+            Assert.Equal(msg.Substring(0, 98) + "CT0I1000", ret.Record[0].Msg);
+            server.CloseServer();
         }
 
         // BK-3/1/2: BatchAdd makes one order of a house's open charges of the period (both months of the item, not the
@@ -647,7 +652,7 @@ namespace Enterprise.Tests
         public void GzStatementMarksTheDebitedLine()
         {
             string org = "G" + DateTime.Now.ToString("HHmmssfff");
-            using (var gz = new GzBankSocket())
+            GzBankSocket gz = GzBank();
             using (var ftp = new GzBankFtp(gz, "gzuser", "gzpw", "gzkey"))
             {
                 gz.Ledger.Balances["6229079921"] = 100m;
