@@ -349,7 +349,8 @@ namespace Enterprise.Tests
 
         // BK-3/1/2: BatchAdd makes one order of a house's open charges of the period (both months of the item, not the
         // paid one), linked to each charge; run again it makes none. The paged list gives the order and the total, the
-        // order list gives it with its outstanding amount. Without a signed-in user nothing is made (-999).
+        // order list gives it with its outstanding amount; listed by remitting dates, a later copy of an open order is
+        // removed. Without a signed-in user nothing is made (-999).
         [Fact]
         public void OrdersAreMadeAndListed()
         {
@@ -376,6 +377,11 @@ namespace Enterprise.Tests
             Assert.Single(list.Rows);
             Assert.Equal(130m, PublicFuction.CNullToDec(list.Rows[0]["ActualChargeSum"]));
             Assert.Equal("2026-01-01至2026-02-28", list.Rows[0]["CalcDate"]);
+            DataSource.Execute("insert into Wygl_Charge_ChargeRemittingBank (HouseID, CustomerID, ChargeItemID, CalcStartDate, CalcEndDate, RemittingBankDate, ShouldPaidBalance, BankCardID) "
+                + "select HouseID, CustomerID, ChargeItemID, CalcStartDate, CalcEndDate, RemittingBankDate, ShouldPaidBalance, BankCardID from Wygl_Charge_ChargeRemittingBank where ID = " + id);
+            bank.BindDataNew("HouseID=79300&RemittingBankBeginDate=2026-03-05&RemittingBankEndDate=2026-03-05", 20, 1, 0, out total);
+            Assert.Equal(1, total);
+            Assert.Equal(id, Scalar("select ID from Wygl_Charge_ChargeRemittingBank where HouseID = 79301"));
         }
 
         // BK-8: a CCB agreement's order goes into a batch (flag 2); with the gateway set, each line goes to CCB's collection
