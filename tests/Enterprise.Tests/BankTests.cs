@@ -634,21 +634,34 @@ namespace Enterprise.Tests
             }
         }
 
-        // BK-5: a KFT batch not yet sent is cancelled: the batch is marked -1 and its orders are released to be collected again.
+        // BK-5: KFT batches made without sending (Batchacp): one is sent later with its stored lines (BiztranSend) and KFT
+        // takes it and debits the card; the other is cancelled, marked -1, its orders released to be collected again.
         [Fact]
-        public void KftBatchIsCancelled()
+        public void KftBatchIsSentLaterOrCancelled()
         {
-            Customer(79820, 79821, "6214009821", "", "", "100", 21m);
-            WebHost.SignIn(1, "tester", "tester");
-            var bank = new ChargeRemittingBank();
-            Assert.Equal(100, bank.BatchAdd("79820", "0", "2026-01-01", "2026-01-31", "2026-02-05", 0).Code);
-            Assert.Equal("托收单产生成功，请到快付通回盘页面确认后发送托收单", bank.Batchacp("HouseID=79820"));
-            long id = Scalar("select KftID from Wygl_Charge_ChargeRemittingBank where HouseID = 79821");
-            Assert.True(id > 0);
-            Assert.Equal(1, Scalar("select count(*) from Wygl_Charge_KftRemittingBankDetail where KftID = " + id));
-            Assert.Equal("", bank.BiztranDelete(id));
-            Assert.Equal(-1, Scalar("select KStatus from Wygl_Charge_KftRemittingBank where ID = " + id));
-            Assert.Equal(0, Scalar("select KftID from Wygl_Charge_ChargeRemittingBank where HouseID = 79821"));
+            using (var gateway = new KftGateway())
+            {
+                Param("30350065", 1, gateway.Url); Param("30350065", 2, "CORP1");
+                gateway.Ledger.Balances["6214079821"] = 100m;
+                Customer(79820, 79821, "6214079821", "", "", "100", 21m);
+                Customer(79830, 79831, "6214079831", "", "", "100", 9m);
+                WebHost.SignIn(1, "tester", "tester");
+                var bank = new ChargeRemittingBank();
+                long[] ids = new long[2];
+                for (int i = 0; i < 2; i++)
+                {
+                    string precinct = i == 0 ? "79820" : "79830";
+                    Assert.Equal(100, bank.BatchAdd(precinct, "0", "2026-01-01", "2026-01-31", "2026-02-05", 0).Code);
+                    Assert.Equal("托收单产生成功，请到快付通回盘页面确认后发送托收单", bank.Batchacp("HouseID=" + precinct));
+                    ids[i] = Scalar("select KftID from Wygl_Charge_ChargeRemittingBank where HouseID = " + (i == 0 ? 79821 : 79831));
+                    Assert.Equal(1, Scalar("select count(*) from Wygl_Charge_KftRemittingBankDetail where KftID = " + ids[i]));
+                }
+                Assert.Equal("已收妥", bank.BiztranSend(ids[0]));
+                Assert.Equal(79m, gateway.Ledger.Balances["6214079821"]);
+                Assert.Equal("", bank.BiztranDelete(ids[1]));
+                Assert.Equal(-1, Scalar("select KStatus from Wygl_Charge_KftRemittingBank where ID = " + ids[1]));
+                Assert.Equal(0, Scalar("select KftID from Wygl_Charge_ChargeRemittingBank where HouseID = 79831"));
+            }
         }
 
         // BK-10/12/16: a GZ line's 100301 message is queued (AgentPayment4) and sent over the socket link (AgentPaymentSocket)
