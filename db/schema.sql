@@ -246,7 +246,6 @@ CREATE TABLE Wygl_Charge_KftRemittingBank (ID bigint IDENTITY(1,1), BatNo varcha
 CREATE TABLE Wygl_Charge_KftRemittingBankDetail (ID bigint IDENTITY(1,1), KftID bigint, Lstno int, HouseID bigint, ContractNo varchar(100), PayMoney decimal(18,2), KStatus int,
   Remark varchar(500), UpdateTime datetime, UpdateUserID bigint, IsPush int, CustBankno varchar(100), CustaccNo varchar(50), CustaccName nvarchar(100),
   CertificateNo varchar(50), RemittingID bigint, ChargeItemID bigint, CalcDate varchar(30), RemittingBankDate varchar(10), CreateUserID bigint, CreateTime datetime);
-CREATE TABLE Wygl_Charge_NCInterface (ID bigint IDENTITY(1,1), HouseID bigint, OrgBankNumber varchar(50), OrgNumber varchar(50), IsLogin int);
 GO
 -- An order with its house, customer and item names, its paid state as text and its customer's withholding unit (BankTypeNew).
 CREATE VIEW Wygl_Charge_ChargeRemittingBank_View AS
