@@ -1035,8 +1035,8 @@ namespace Enterprise.Tests
             Assert.Equal(2, Rows("select ID from Wygl_Charge_HouseChargeStandard where HouseID=" + third).Rows.Count);
         }
 
-        // CH-42: a pre-receivable added for a house's item, paid in part by the latest prepayment entry (linked), the payment taken back;
-        // each change is logged.
+        // CH-42: a pre-receivable added for a house's item (then found by the check and listed for the house), paid in part by the latest
+        // prepayment entry (linked), the payment taken back; each change is logged.
         [Fact]
         public void PreReceivableIsAddedPaidAndTakenBack()
         {
@@ -1044,6 +1044,10 @@ namespace Enterprise.Tests
             var ps = new PreShouldPayment();
             Assert.True(ps.AddOrEdit(0, s.Customer, s.House, (int)s.Item, "2026-07-01", "2026-07-31", 100m, "新增") > 0);
             long id = PublicFuction.CNullToInt64(Rows("select ID from Wygl_Charge_PreShouldPayment where HouseID=" + s.House).Rows[0][0]);
+            Assert.Equal("1", ((DataRow)Assert.Single(ps.Check(0, s.Customer, s.House, (int)s.Item, "2026-07-01", "2026-07-31").Rows))[0].ToString());
+            DataRow listed = (DataRow)Assert.Single(ps.GetPreShouldPayment("", s.House.ToString()).Rows);
+            Assert.Equal(100m, PublicFuction.CNullToDec(listed["ShouldPay"]));
+            Assert.Equal("未缴清", listed["IsPaid"]);
             long entry = Insert("insert into Wygl_Charge_PrePaymentDetail (CustomerID,HouseID,ChargeItemID,SubjectCode,OccurBalance,OperatorDate,IsEnterAccount,IsCanceled) values (@C,@H,@I,'301001',40,'2026-07-02',1,0)", "@C", s.Customer, "@H", s.House, "@I", s.Item);
             Assert.True(ps.UpdateActualPaid(id, s.Customer, 40m) > 0);
             DataRow row = Rows("select PaidChargeSum,IsPaid from Wygl_Charge_PreShouldPayment where ID=" + id).Rows[0];
