@@ -1061,7 +1061,8 @@ namespace Enterprise.Tests
         }
 
         // CH-43: a maintenance record of a plan sets the plan's state (the equipment's condition, finished), links today's uploads of the
-        // user to its file and returns its ID; the review marks it rechecked; a plan item's completion is kept.
+        // user to its file and returns its ID; the review marks it rechecked; a plan item's completion is kept and listed with its schedule
+        // item; the record is copied to another plan of its batch with its man-hours.
         [Fact]
         public void MaintenanceRecordUpdatesItsPlan()
         {
@@ -1076,9 +1077,20 @@ namespace Enterprise.Tests
 
             Assert.Equal(100, m.update(id, plan.ToString(), "复核通过", "1", "2026-06-02", "0", "1"));
             Assert.Equal("1", Rows("select ReCheckStatus from Wygl_Equip_Maintenance where ID=" + id).Rows[0][0].ToString());
-            long item = Insert("insert into Wygl_Equip_MaintainPlanItem (MaintainPlanID,ClassSchduleItemID) values (@P,0)", "@P", plan);
+            long schedule = Insert("insert into Wygl_Equip_EquipClassSchduleItem (ItemName) values ('CT-43润滑')");
+            long item = Insert("insert into Wygl_Equip_MaintainPlanItem (MaintainPlanID,ClassSchduleItemID) values (@P,@S)", "@P", plan, "@S", schedule);
             Assert.Equal(100, m.SaveItem(item.ToString(), "tester", "2026-06-01 10:00"));
-            Assert.Equal("tester", Rows("select ProjectCompletor from Wygl_Equip_MaintainPlanItem where ID=" + item).Rows[0][0]);
+            DataRow planItem = (DataRow)Assert.Single(m.GetByClassScheduleID(plan.ToString()).Rows);
+            Assert.Equal("CT-43润滑", planItem["ItemName"]);
+            Assert.Equal("tester", planItem["ProjectCompletor"]);
+
+            // The record copied to another plan of the batch, with its man-hours.
+            long other = Insert("insert into Wygl_Equip_MaintainPlan (EquipID,EquipStatus,FinishStatus,Status) values (1,0,0,0)");
+            Exec("insert into Wygl_Equip_MaintainManHour (MaintainID,MaintianManID,MaintianManName,ManHour,ReMark,[Type]) values (@M,1,'tester','2','','2')", "@M", id);
+            Assert.True(m.BacthAdd("B43-" + plan, id, other.ToString()) > 0);
+            long copy = PublicFuction.CNullToInt64(Rows("select ID from Wygl_Equip_Maintenance where PlanID=" + other).Rows[0][0]);
+            Assert.Equal("更换轴承", Rows("select MaintainContent from Wygl_Equip_Maintenance where ID=" + copy).Rows[0][0]);
+            Assert.Single(Rows("select ID from Wygl_Equip_MaintainManHour where MaintainID=" + copy).Rows);
         }
 
         // CH-32: a standard set for a building's rooms gives each room its house standard with the price; set again with another standard
