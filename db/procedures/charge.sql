@@ -660,7 +660,7 @@ IF EXISTS (SELECT 1 FROM Wygl_Charge_ChargeDepositDetail WHERE ID = @RowID AND I
 IF EXISTS (SELECT 1 FROM Wygl_Charge_ChargeDepositDetail WHERE ID = @RowID AND ISNULL(IsCheck, 0) = 1) RETURN -3
 IF NOT EXISTS (SELECT 1 FROM Wygl_Charge_ChargeDepositDetail WHERE ID = @RowID AND ISNULL(IsCanceled, 0) = 0) RETURN -4
 SELECT @MainID = MainID FROM Wygl_Charge_ChargeDepositDetail WHERE ID = @RowID
-UPDATE Wygl_Charge_ChargeDepositDetail SET IsCanceled = 1, Remark2 = 'Cancel by ' + CONVERT(varchar(20), @UserID) WHERE ID = @RowID
+UPDATE Wygl_Charge_ChargeDepositDetail SET IsCanceled = 1 WHERE ID = @RowID
 UPDATE Wygl_Charge_ChargeDeposit
 SET AddSum = ISNULL((SELECT SUM(OccurBalance) FROM Wygl_Charge_ChargeDepositDetail WHERE MainID = @MainID AND OccurBalance > 0
     AND ISNULL(IsCanceled, 0) <> 1 AND ISNULL(IsEnterAccount, 1) = 1), 0),
