@@ -1175,8 +1175,8 @@ namespace Enterprise.Tests
             Assert.Equal("CT-37", owner["HouseName"]);
         }
 
-        // CH-40, CH-21: a house's deposit entries are listed (one page), all its prepayment entries too; a customer's houses through the
-        // operator's managed houses.
+        // CH-40, CH-21: a house's deposit entries are listed (one page) and summed by pay type for its precinct, all its prepayment entries
+        // are listed too; a customer's houses through the operator's managed houses.
         [Fact]
         public void DepositAndPrePaymentHistoriesOfAHouse()
         {
@@ -1190,6 +1190,12 @@ namespace Enterprise.Tests
             int total;
             DataRow deposit = (DataRow)Assert.Single(new DepositOccurDetailMultipleNew("ct40d", "1").BindDataNew(true, 1, 20, "HouseID=" + s.House, out total).Rows);
             Assert.Equal(100m, PublicFuction.CNullToDec(deposit["OccurBalance"]));
+            Exec("update CRM_HouseInfo set ResKind=1 where ID=" + s.House);
+            Exec("update Wygl_Charge_ChargeDepositDetail set PrecinctID=@H,SquareTypeID='8' where MainID=@M", "@H", s.House, "@M", main);
+            Exec("delete from System_ParamValue where ParamTypeID='30350002' and ParamValue='8'");
+            Exec("insert into System_ParamValue (ParamTypeID,ParamValueID,ParamValue,ParamValueName,OrderID) values ('30350002','8','8','微信',8)");
+            DataRow square = Assert.Single(new DepositOccurDetailMultipleNew("ct40s", "1").GetSquareBalanceList("HouseID=" + s.House).Rows.Cast<DataRow>(), r => r["HouseName"].ToString() == "CT-40");
+            Assert.Equal("微信:100", square["SquareBalance"].ToString().Replace(".00", ""));
             DataRow pre = (DataRow)Assert.Single(new PrePaymentOccurDetailMultipleNew("ct40p", "1").BindAllDataNew("HouseID=" + s.House).Rows);
             Assert.Equal(10m, PublicFuction.CNullToDec(pre["OccurBalance"]));
             DataRow house = (DataRow)Assert.Single(new ChargePrePaymentSingle().GetHouseByCustomer(s.Customer.ToString(), "1").Rows);
