@@ -81,7 +81,7 @@ namespace Stubs.SqlServer
                 || f is SelectScalarExpression || f is QueryParenthesisExpression || f is ScalarSubquery || f is StringLiteral
                 || f is BinaryExpression && (((BinaryExpression)f).BinaryExpressionType == BinaryExpressionType.Add || ((BinaryExpression)f).BinaryExpressionType == BinaryExpressionType.Subtract)
                 || f is BooleanComparisonExpression || f is InsertSpecification || f is UpdateSpecification || f is DeleteSpecification
-                || f is QueryDerivedTable || f is BinaryLiteral || f is OpenJsonTableReference || f is BinaryQueryExpression;
+                || f is QueryDerivedTable || f is BinaryLiteral || f is OpenJsonTableReference || f is BinaryQueryExpression || f is ExistsPredicate;
         }
 
         void Write(TSqlFragment f, StringBuilder sb)
@@ -172,6 +172,8 @@ namespace Stubs.SqlServer
                 Scratch.AddRange(body.Scratch);
                 return text + Alias(function.Alias ?? function.SchemaObject.BaseIdentifier);
             }
+            var exists = f as ExistsPredicate;
+            if (exists != null) return "EXISTS (" + Write(exists.Subquery.QueryExpression) + ")";
             var json = f as OpenJsonTableReference;
             if (json != null) return "json_each(" + Write(json.Variable) + ")" + Alias(json.Alias);
             var union = f as BinaryQueryExpression;
@@ -263,7 +265,9 @@ namespace Stubs.SqlServer
             string name = TypeName(type);
             string affinity = Regex.IsMatch(name, "char|text|date|time|uniqueidentifier") ? "TEXT" : Regex.IsMatch(name, "int|bit") ? "INTEGER"
                 : Regex.IsMatch(name, "decimal|numeric|money") ? "NUMERIC" : Regex.IsMatch(name, "float|real") ? "REAL" : null;
-            string call = "tsql_convert('" + name + "', " + Write(value) + (style != null ? ", " + Write(style) : "") + ")";
+            // Text of a decimal keeps the decimal's scale (CONVERT(varchar, SUM(Amount)) of a decimal(18,2) is '100.00').
+            int scale = IsText(name) ? Scale(Type(value, current)) : -1;
+            string call = "tsql_convert('" + name + "', " + Write(value) + (style != null ? ", " + Write(style) : scale >= 0 ? ", NULL" : "") + (scale >= 0 ? ", " + scale : "") + ")";
             return affinity == null ? call : "CAST(" + call + " AS " + affinity + ")";
         }
 
@@ -356,11 +360,24 @@ namespace Stubs.SqlServer
             return e is ColumnReferenceExpression || e is ScalarSubquery;
         }
 
+        QuerySpecification current;
+
         string Query(QuerySpecification q)
         {
-            var sb = new StringBuilder("SELECT ");
+            QuerySpecification outer = current;
+            current = q;
+            try { return Query(q, new StringBuilder("SELECT ")); }
+            finally { current = outer; }
+        }
+
+        // A column of the select list is named as its column, so that ORDER BY takes it before a column of that name in another table.
+        string Query(QuerySpecification q, StringBuilder sb)
+        {
             if (q.UniqueRowFilter == UniqueRowFilter.Distinct) sb.Append("DISTINCT ");
-            sb.Append(string.Join(", ", q.SelectElements.Select(e => e is SelectSetVariable ? Write(((SelectSetVariable)e).Expression) : Write(e))));
+            sb.Append(string.Join(", ", q.SelectElements.Select(e => e is SelectSetVariable ? Write(((SelectSetVariable)e).Expression)
+                : Write(e) + (e is SelectScalarExpression && ((SelectScalarExpression)e).ColumnName == null && ((SelectScalarExpression)e).Expression is ColumnReferenceExpression
+                    && ((ColumnReferenceExpression)((SelectScalarExpression)e).Expression).MultiPartIdentifier != null
+                    ? " AS " + Quote(((ColumnReferenceExpression)((SelectScalarExpression)e).Expression).MultiPartIdentifier.Identifiers.Last().Value) : ""))));
             if (q.FromClause != null) sb.Append(" ").Append(Write(q.FromClause));
             if (q.WhereClause != null) sb.Append(" ").Append(Write(q.WhereClause));
             if (q.GroupByClause != null) sb.Append(" ").Append(Write(q.GroupByClause));

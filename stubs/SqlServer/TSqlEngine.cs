@@ -823,6 +823,12 @@ namespace Stubs.SqlServer
                 TranCount = 0;
                 try { Exec("ROLLBACK"); } catch (SqliteException) { }
             }
+            var temps = new List<string>();
+            using (var cmd = new SqliteCommand("SELECT name FROM sqlite_temp_master WHERE type = 'table' AND name <> '~tempidentity'", db))
+            using (SqliteDataReader r = cmd.ExecuteReader())
+                while (r.Read()) temps.Add(r.GetString(0));
+            foreach (string table in temps) Exec("DROP TABLE " + SqliteText.Quote(table));
+            tempIdentities.Clear();
             noCount = false;
         }
 

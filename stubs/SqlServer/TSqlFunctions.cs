@@ -260,6 +260,8 @@ namespace Stubs.SqlServer
             int style = args.Length > 2 && !(args[2] is DBNull) ? I(args[2]) : -1;
             // varchar without a length is varchar(30) in CONVERT and CAST.
             if (Regex.IsMatch(type, @"^n?(var)?char$")) type += "(30)";
+            if (args.Length > 3 && !(args[1] is DBNull) && TSqlEngine.Number(args[1]) != null)
+                return TSqlEngine.Coerce(D(args[1]).ToString("F" + I(args[3]), Invariant), type);
             return TSqlEngine.Coerce(args[1], type, style);
         }
     }
