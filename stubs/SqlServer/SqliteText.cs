@@ -124,6 +124,7 @@ namespace Stubs.SqlServer
                         case TSqlTokenType.QuotedIdentifier: sb.Append(Quote(Unquote(t.Text))); break;
                         case TSqlTokenType.UnicodeStringLiteral: sb.Append(t.Text.Substring(1)); break;
                         case TSqlTokenType.Variable: sb.Append(Variable(t.Text)); break;
+                        case TSqlTokenType.Exists: break; // ExistsPredicate writes it (its fragment may start after it)
                         default: sb.Append(t.Text); break;
                     }
                 }
