@@ -361,7 +361,7 @@ CREATE TABLE Wygl_Charge_ChargeDepositDetail (ID bigint IDENTITY(1,1), VoucherBa
   IsDayClosing int, VoucherBatchID bigint,
   IsClosing int, IsCanceled int,
   MainID bigint, BeforeBalance decimal(18,2), AfterBalance decimal(18,2), BillType varchar(10), BillCode varchar(100), Remark nvarchar(1000),
-  Remark2 nvarchar(1000), IsCheck int, CheckDate datetime, LinkID bigint, IsBeginDeposit int, ChargeType int, DepartmentID varchar(20),
+  Remark2 nvarchar(1000), IsCheck int, CheckDate datetime, LinkID bigint, IsBeginDeposit int, ChargeType int DEFAULT 0, DepartmentID varchar(20),
   IsEnterAccount int, RefDetailID bigint, CW_Code varchar(50), CW_CompanyCode varchar(50), CW_CompanyName nvarchar(200), CW_Name nvarchar(200),
   DailyClosingDay varchar(10), euDepartmentID varchar(50), euTitle nvarchar(200), IsCharge int, PayBankName nvarchar(1000), PurveyCompanyID bigint,
   CheckUserID bigint, PrecinctID bigint);

@@ -919,7 +919,8 @@ namespace Enterprise.Tests
             Assert.Equal("CT-O39", new ChargePaymentByPosELRALOR().QueryRefundOrderBill("CT-S39"));
         }
 
-        // CH-17, CH-18, CH-20: a deposit taken with a receipt (the deposit, its entry and the receipt's line for it); part deducted; part
+        // CH-17, CH-18, CH-20, CH-16: a deposit taken with a receipt (the deposit, its entry and the receipt's line for it); part deducted
+        // (the entries listed with their balances); part
         // moved to the house's prepayment of an item (302005 out of the deposit, 301020 into the prepayment, linked to the entry).
         [Fact]
         public void DepositIsTakenDeductedAndMovedToPrePayment()
@@ -935,8 +936,12 @@ namespace Enterprise.Tests
             Assert.Equal("Wygl_Charge_ChargeDepositDetail", line["TableName"]);
             Assert.Equal("302001", Rows("select SubjectCode from Wygl_Charge_ChargeDepositDetail where ID=" + line["BusinessID"]).Rows[0][0]);
 
-            deposit.UpdateBalance(main.ToString(), "1", "302002", 30m, "", "", "1", "2026-06-01", "扣除", "");
+            deposit.UpdateBalance(main.ToString(), "1", "302002", 30m, "", "", "1", DateTime.Today.AddDays(1).ToString("yyyy-MM-dd"), "扣除", "");
             Assert.Equal(70m, deposit.GetTotalDepositByID(main));
+            // CH-16: the deposit's entries in order, with balances before and after and the receipt of the first.
+            DataTable entries = deposit.GetDetailBalance(main);
+            Assert.Equal(new[] { "0.00>100.00", "100.00>70.00" }, entries.Rows.Cast<DataRow>().Select(r => PublicFuction.CNullToDec(r["BeforeBalance"]).ToString("0.00") + ">" + PublicFuction.CNullToDec(r["AfterBalance"]).ToString("0.00")).ToArray());
+            Assert.Equal(receipt, entries.Rows[0]["BillNum"]);
             deposit.ToPreBalance(main.ToString(), "1", "302005", 20m, s.Item.ToString(), "1");
             Assert.Equal(50m, deposit.GetTotalDepositByID(main));
             long moved = PublicFuction.CNullToInt64(Rows("select ID from Wygl_Charge_ChargeDepositDetail where MainID=" + main + " and SubjectCode='302005' and OccurBalance=-20").Rows[0][0]);
@@ -1094,7 +1099,7 @@ namespace Enterprise.Tests
         }
 
         // CH-32: a standard set for a building's rooms gives each room its house standard with the price; set again with another standard
-        // of the same item it replaces it; the standards are deleted by ID and by building.
+        // of the same item it replaces it (and is what the room's list shows); the standards are deleted by ID and by building.
         [Fact]
         public void HouseStandardsAreSetForABuildingsRooms()
         {
@@ -1109,6 +1114,9 @@ namespace Enterprise.Tests
             Assert.Equal(s.Standard, PublicFuction.CNullToInt64(set["ChargeID"]));
             Assert.Equal(2.5m, PublicFuction.CNullToDec(set["Price"]));
             Assert.Equal("1|0", ch.add(s.Item + "︱" + std2 + "︱2026-02-01︱0︱︱︱3", (int)s.House));
+            DataRow found = (DataRow)Assert.Single(ch.findChargeHouse("", (int)room).Rows);
+            Assert.Equal("CT-32B", found["ChargeName"]);
+            Assert.Equal(set["ID"].ToString(), found["CID"].ToString());
             Assert.Equal(std2, PublicFuction.CNullToInt64(Rows("select ChargeID from Wygl_Charge_HouseChargeStandard where ID=" + set["ID"]).Rows[0][0]));
 
             Assert.Equal(1, ch.delAll(set["ID"].ToString()));
@@ -1195,7 +1203,7 @@ namespace Enterprise.Tests
             Exec("delete from System_ParamValue where ParamTypeID='30350002' and ParamValue='8'");
             Exec("insert into System_ParamValue (ParamTypeID,ParamValueID,ParamValue,ParamValueName,OrderID) values ('30350002','8','8','微信',8)");
             DataRow square = Assert.Single(new DepositOccurDetailMultipleNew("ct40s", "1").GetSquareBalanceList("HouseID=" + s.House).Rows.Cast<DataRow>(), r => r["HouseName"].ToString() == "CT-40");
-            Assert.Equal("微信:100", square["SquareBalance"].ToString().Replace(".00", ""));
+            Assert.Equal("微信:100.00", square["SquareBalance"].ToString());
             DataRow pre = (DataRow)Assert.Single(new PrePaymentOccurDetailMultipleNew("ct40p", "1").BindAllDataNew("HouseID=" + s.House).Rows);
             Assert.Equal(10m, PublicFuction.CNullToDec(pre["OccurBalance"]));
             DataRow house = (DataRow)Assert.Single(new ChargePrePaymentSingle().GetHouseByCustomer(s.Customer.ToString(), "1").Rows);
