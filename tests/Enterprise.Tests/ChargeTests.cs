@@ -1183,7 +1183,7 @@ namespace Enterprise.Tests
             Assert.Equal("CT-37", owner["HouseName"]);
         }
 
-        // CH-40, CH-21: a house's deposit entries are listed (one page) and summed by pay type for its precinct, all its prepayment entries
+        // CH-40, CH-21: a house's deposit entries are listed (one page, and all) and summed by pay type for its precinct, all its prepayment entries
         // are listed too; a customer's houses through the operator's managed houses.
         [Fact]
         public void DepositAndPrePaymentHistoriesOfAHouse()
@@ -1198,6 +1198,7 @@ namespace Enterprise.Tests
             int total;
             DataRow deposit = (DataRow)Assert.Single(new DepositOccurDetailMultipleNew("ct40d", "1").BindDataNew(true, 1, 20, "HouseID=" + s.House, out total).Rows);
             Assert.Equal(100m, PublicFuction.CNullToDec(deposit["OccurBalance"]));
+            Assert.Equal(100m, PublicFuction.CNullToDec(((DataRow)Assert.Single(new DepositOccurDetailMultipleNew("ct40a", "1").BindAllDataNew("HouseID=" + s.House).Rows))["OccurBalance"]));
             Exec("update CRM_HouseInfo set ResKind=1 where ID=" + s.House);
             Exec("update Wygl_Charge_ChargeDepositDetail set PrecinctID=@H,SquareTypeID='8' where MainID=@M", "@H", s.House, "@M", main);
             Exec("delete from System_ParamValue where ParamTypeID='30350002' and ParamValue='8'");

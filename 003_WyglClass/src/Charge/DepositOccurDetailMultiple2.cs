@@ -433,7 +433,8 @@ namespace WyglClass.Charge
         public DataTable BindAllDataNew(string BindCondition)
         {
             DataTable dataTable = new DataTable();
-            string strSql = SelectDataSql + FromAndJoinSql +
+            string strSql = ";with cte as (select ID from CRM_HouseInfo with (nolock) where ID in (select HouseID from CRM_OperatorHouse with (nolock) where OperatorCode = " + Convert.ToInt64(UserID) + ")\r\n" +
+                  "union all select b.ID from CRM_HouseInfo b with (nolock) inner join cte c on b.ParentID = c.ID)\r\n" + SelectDataSql + FromAndJoinSql +
                   "where a.ID in (\r\n" + GetBindAllSql(BindCondition) + ")\r\n" + OrderSql;
             // This always runs on the default connection, even when SubDBID points to a routed
             // database.
@@ -512,7 +513,7 @@ namespace WyglClass.Charge
         private string GetBindAllSql(string BindCondition)
         {
             // The returned SELECT joins to a cte named cte as z. Callers must prefix a matching
-            // cte definition; BindAllDataNew does not add one before using it.
+            // cte definition.
             SetWhereSql(BindCondition);
 
             string strSql2 =  "select distinct a.ID\r\n" +
