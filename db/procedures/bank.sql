@@ -213,10 +213,10 @@ BEGIN
     RETURN 0
   IF @KStatus = 3
   BEGIN
-    INSERT INTO Wygl_Charge_ChargePayment (HouseID, PrecinctID, ChargeItemID, ChargeDetailID, SquareTypeID, CustomerID, UserID, ChargePaid, DisCount,
-      TaxRate, RealDoDate, IsDayClosing, IsClosing, IsCanceled, IsEnterAccount)
-    SELECT d.HouseID, h.PrecinctID, d.ChargeItemID, d.ID, CAST(@BankType AS varchar(10)), d.CustomerID, @UserID,
-      ISNULL(d.ActualChargeSum, 0) - ISNULL(d.PaidChargeSum, 0), 0, d.TaxRate, GETDATE(), 0, 0, 0, 0
+    INSERT INTO Wygl_Charge_ChargePayment (HouseID, PrecinctID, ChargeItemID, ChargeDetailID, SquareTypeID, CustomerID, UserID, SubjectCode, ChargePaid,
+      DisCount, TaxRate, RealDoDate, IsDayClosing, IsClosing, IsCanceled, IsEnterAccount)
+    SELECT d.HouseID, h.PrecinctID, d.ChargeItemID, d.ID, CAST(@BankType AS varchar(10)), d.CustomerID, @UserID, '300100',
+      ISNULL(d.ActualChargeSum, 0) - ISNULL(d.PaidChargeSum, 0), 0, d.TaxRate, GETDATE(), 0, 0, 0, 1
     FROM Wygl_Charge_ChargeRemittingBankDetail b
     INNER JOIN Wygl_Charge_CustomerChargeDetail d ON d.ID = b.ChargeDetailID
     LEFT JOIN CRM_HouseInfo h ON h.ID = d.HouseID
