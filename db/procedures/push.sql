@@ -706,3 +706,86 @@ BEGIN
   SELECT @HouseID, CAST(F1 AS int) FROM dbo.f_splitstr(@DisCountList, ',') WHERE F1 <> ''
 END
 GO
+
+-- WH finance-analysis vouchers (ExportUFIDAForWygl.DoVoucher_WH by ChargeEnums.FinanceAnalyse: 1 cash flow is
+-- Charge_UFIDA_ChargePaid_WH; 2 charges due; 3 balance), kept and listed as the vouchers above with VoucherType = the kind.
+-- Their subjects are the project's UF interface settings 'receivable' and 'income' (its own row, else PrecinctID 0, as
+-- GetSetInfoForPrecinct reads them). The charges and payments they sum keep no mark: a charge's VoucherBatchID stays its
+-- receivable bill line, a payment's its cash-flow voucher.
+
+-- Makes the voucher of the project's charges due whose calc period falls in the dates: a debit entry (receivable) of the
+-- total, a credit entry (income) a charge item; -1 when there is none.
+CREATE PROCEDURE Charge_K3_ChargeSum_WH
+  @PrecinctID bigint, @UserID bigint = 0, @CalcStartDate varchar(10) = '', @CalcEndDate varchar(10) = ''
+AS
+BEGIN
+  CREATE TABLE #c (ChargeItemID bigint, Due decimal(18,2), CalcStartDate datetime, CalcEndDate datetime)
+  INSERT INTO #c
+  SELECT ChargeItemID, ChargeSum, CalcStartDate, CalcEndDate FROM Wygl_Charge_CustomerChargeDetail
+  WHERE PrecinctID = @PrecinctID AND ISNULL(ChargeSum, 0) <> 0
+    AND (ISNULL(@CalcStartDate, '') = '' OR CONVERT(varchar(10), CalcStartDate, 120) >= @CalcStartDate)
+    AND (ISNULL(@CalcEndDate, '') = '' OR CONVERT(varchar(10), CalcEndDate, 120) <= @CalcEndDate)
+  IF NOT EXISTS (SELECT 1 FROM #c)
+    RETURN -1
+  DECLARE @Receivable varchar(50), @Income varchar(50), @ID bigint
+  SELECT TOP 1 @Receivable = AttributeValue FROM Wygl_Charge_UfinterfaceForPrecinct
+  WHERE AttributeKey = 'receivable' AND (PrecinctID = @PrecinctID OR PrecinctID = 0) AND ISNULL(AttributeValue, '') <> '' ORDER BY PrecinctID DESC
+  SELECT TOP 1 @Income = AttributeValue FROM Wygl_Charge_UfinterfaceForPrecinct
+  WHERE AttributeKey = 'income' AND (PrecinctID = @PrecinctID OR PrecinctID = 0) AND ISNULL(AttributeValue, '') <> '' ORDER BY PrecinctID DESC
+  INSERT INTO Wygl_Charge_VoucherBatch_HX (UUID, PrecinctID, VoucherType, VoucherAmount, PaidBeginDate, PaidEndDate, CreateUserID, CreateDate, IsCheck, IsExport)
+  SELECT CAST(NEWID() AS varchar(50)), @PrecinctID, 2, SUM(Due), MIN(CalcStartDate), MAX(CalcEndDate), @UserID, GETDATE(), 0, 0 FROM #c
+  SET @ID = SCOPE_IDENTITY()
+  UPDATE Wygl_Charge_VoucherBatch_HX SET VoucherNo = CAST(@ID AS varchar(20)) WHERE ID = @ID
+  INSERT INTO Wygl_Charge_VoucherDetail_HX (VoucherID, DebitCode, SubjectCode, Balance, Remark)
+  SELECT @ID, ISNULL(@Receivable, ''), @Receivable, SUM(Due), N'应收款' FROM #c
+  INSERT INTO Wygl_Charge_VoucherDetail_HX (VoucherID, CreditCode, SubjectCode, Balance, Remark, ChargeItemID)
+  SELECT @ID, ISNULL(@Income, ''), @Income, SUM(c.Due), ISNULL(i.ChargeItemName, '') + N'应收', c.ChargeItemID
+  FROM #c c LEFT JOIN Wygl_Charge_ChargeItem i ON i.ID = c.ChargeItemID
+  GROUP BY c.ChargeItemID, i.ChargeItemName
+  RETURN 0
+END
+GO
+
+-- Makes the voucher of the difference, a charge item, between what the project was paid (payments of the closing days, as
+-- Charge_UFIDA_ChargePaid_WH takes them) and what fell due (charges of the calc dates, as Charge_K3_ChargeSum_WH): a debit
+-- entry (receivable) of the total, a credit entry (income) an item with a difference; -1 when no item has one.
+CREATE PROCEDURE Charge_K3_Imbalance_WH
+  @PrecinctID bigint, @UserID bigint = 0, @BeginClosingDay varchar(10) = '', @EndClosingDay varchar(10) = '',
+  @CalcStartDate varchar(10) = '', @CalcEndDate varchar(10) = ''
+AS
+BEGIN
+  CREATE TABLE #s (ChargeItemID bigint, Paid decimal(18,2), Due decimal(18,2))
+  INSERT INTO #s
+  SELECT ChargeItemID, ChargePaid, 0 FROM Wygl_Charge_ChargePayment
+  WHERE PrecinctID = @PrecinctID AND ISNULL(IsCanceled, 0) = 0
+    AND (ISNULL(@BeginClosingDay, '') = '' OR CONVERT(varchar(10), RealDoDate, 120) >= @BeginClosingDay)
+    AND (ISNULL(@EndClosingDay, '') = '' OR CONVERT(varchar(10), RealDoDate, 120) <= @EndClosingDay)
+  INSERT INTO #s
+  SELECT ChargeItemID, 0, ChargeSum FROM Wygl_Charge_CustomerChargeDetail
+  WHERE PrecinctID = @PrecinctID AND ISNULL(ChargeSum, 0) <> 0
+    AND (ISNULL(@CalcStartDate, '') = '' OR CONVERT(varchar(10), CalcStartDate, 120) >= @CalcStartDate)
+    AND (ISNULL(@CalcEndDate, '') = '' OR CONVERT(varchar(10), CalcEndDate, 120) <= @CalcEndDate)
+  CREATE TABLE #d (ChargeItemID bigint, Diff decimal(18,2))
+  INSERT INTO #d
+  SELECT ChargeItemID, SUM(Paid) - SUM(Due) FROM #s GROUP BY ChargeItemID HAVING SUM(Paid) - SUM(Due) <> 0
+  IF NOT EXISTS (SELECT 1 FROM #d)
+    RETURN -1
+  DECLARE @Receivable varchar(50), @Income varchar(50), @ID bigint
+  SELECT TOP 1 @Receivable = AttributeValue FROM Wygl_Charge_UfinterfaceForPrecinct
+  WHERE AttributeKey = 'receivable' AND (PrecinctID = @PrecinctID OR PrecinctID = 0) AND ISNULL(AttributeValue, '') <> '' ORDER BY PrecinctID DESC
+  SELECT TOP 1 @Income = AttributeValue FROM Wygl_Charge_UfinterfaceForPrecinct
+  WHERE AttributeKey = 'income' AND (PrecinctID = @PrecinctID OR PrecinctID = 0) AND ISNULL(AttributeValue, '') <> '' ORDER BY PrecinctID DESC
+  INSERT INTO Wygl_Charge_VoucherBatch_HX (UUID, PrecinctID, VoucherType, VoucherAmount, PaidBeginDate, PaidEndDate, CreateUserID, CreateDate, IsCheck, IsExport)
+  SELECT CAST(NEWID() AS varchar(50)), @PrecinctID, 3, SUM(Diff), CONVERT(datetime, NULLIF(@BeginClosingDay, '')),
+    CONVERT(datetime, NULLIF(@EndClosingDay, '')), @UserID, GETDATE(), 0, 0 FROM #d
+  SET @ID = SCOPE_IDENTITY()
+  UPDATE Wygl_Charge_VoucherBatch_HX SET VoucherNo = CAST(@ID AS varchar(20)) WHERE ID = @ID
+  INSERT INTO Wygl_Charge_VoucherDetail_HX (VoucherID, DebitCode, SubjectCode, Balance, Remark)
+  SELECT @ID, ISNULL(@Receivable, ''), @Receivable, SUM(Diff), N'实收与应收差额' FROM #d
+  INSERT INTO Wygl_Charge_VoucherDetail_HX (VoucherID, CreditCode, SubjectCode, Balance, Remark, ChargeItemID)
+  SELECT @ID, ISNULL(@Income, ''), @Income, d.Diff, ISNULL(i.ChargeItemName, '') + N'差额', d.ChargeItemID
+  FROM #d d LEFT JOIN Wygl_Charge_ChargeItem i ON i.ID = d.ChargeItemID
+  ORDER BY d.ChargeItemID
+  RETURN 0
+END
+GO

@@ -1039,5 +1039,57 @@ namespace Enterprise.Tests
             Exec("UPDATE Wygl_Charge_ChargePayment SET IsDayClosing=1 WHERE VoucherBatchGuid=@p0", guid);
             Assert.Equal("", export.DayClosingCheckBill("s1", id));
         }
+
+        /// <summary>The voucher project's December charges due: item 1 120, item 2 30 (and item 1 80 in January); its subjects
+        /// receivable 1122 and income 6001.</summary>
+        static long ChargeSumProject()
+        {
+            long house = VoucherProject();
+            Exec("INSERT INTO Wygl_Charge_CustomerChargeDetail (PrecinctID,HouseID,ChargeItemID,ChargeSum,CalcStartDate,CalcEndDate) VALUES (@p0,@p0,1,120,'2026-12-01','2026-12-31'),(@p0,@p0,2,30,'2026-12-01','2026-12-31'),(@p0,@p0,1,80,'2027-01-01','2027-01-31')", house);
+            Exec("INSERT INTO Wygl_Charge_UfinterfaceForPrecinct (PrecinctID,AttributeKey,AttributeValue) VALUES (@p0,'receivable','1122'),(@p0,'income','6001')", house);
+            return house;
+        }
+
+        static string[] VoucherEntries(long id)
+        {
+            return Query("SELECT DebitCode,CreditCode,Balance FROM Wygl_Charge_VoucherDetail_HX WHERE VoucherID=@p0 ORDER BY ID", id).Rows.Cast<DataRow>()
+                .Select(r => r["DebitCode"] + "/" + r["CreditCode"] + "/" + Convert.ToDecimal(r["Balance"]).ToString("0")).ToArray();
+        }
+
+        // PU-13: the WH charge-sum voucher (FinanceAnalyse.ChargeSum) of the charges due in the calc dates: receivable debited with
+        // their total, income credited a charge item; listed among the vouchers of its kind; the charges keep their bill line
+        [Fact]
+        public void DoVoucher_WH_ChargeSum_MakesTheVoucherOfTheChargesDue()
+        {
+            long house = ChargeSumProject();
+            var export = new ExportUFIDAForWygl();
+
+            Assert.Equal(100, export.DoVoucher_WH(new System.Collections.Hashtable { { "PrecinctID", house }, { "VoucherType", 2 }, { "CalcStartDate", "2026-12-01" }, { "CalcEndDate", "2026-12-31" } }).Code);
+
+            int total;
+            DataTable list = export.GetVoucherList_ForHX(10, 1, new System.Collections.Hashtable { { "PrecinctID", house }, { "VoucherType", 2 } }, out total);
+            Assert.Equal(1, total);
+            Assert.Equal(150m, Convert.ToDecimal(list.Rows[0]["VoucherAmount"]));
+            Assert.Equal(new[] { "1122//150", "/6001/120", "/6001/30" }, VoucherEntries(Convert.ToInt64(list.Rows[0]["ID"])));
+            Assert.Empty(Query("SELECT ID FROM Wygl_Charge_CustomerChargeDetail WHERE PrecinctID=@p0 AND VoucherBatchID IS NOT NULL", house).Rows);
+        }
+
+        // PU-13: the WH balance voucher (FinanceAnalyse.FinanceBalance): a charge item's December payments (156 of item 1) less its
+        // December charges due (120 of item 1, 30 of item 2), receivable debited with the total difference
+        [Fact]
+        public void DoVoucher_WH_FinanceBalance_MakesTheVoucherOfPaidLessDue()
+        {
+            long house = ChargeSumProject();
+            var export = new ExportUFIDAForWygl();
+
+            Assert.Equal(100, export.DoVoucher_WH(new System.Collections.Hashtable { { "PrecinctID", house }, { "VoucherType", 3 }, { "BeginClosingDay", "2026-12-01" }, { "EndClosingDay", "2026-12-31" },
+                { "CalcStartDate", "2026-12-01" }, { "CalcEndDate", "2026-12-31" } }).Code);
+
+            int total;
+            DataTable list = export.GetVoucherList_ForHX(10, 1, new System.Collections.Hashtable { { "PrecinctID", house }, { "VoucherType", 3 } }, out total);
+            Assert.Equal(1, total);
+            Assert.Equal(6m, Convert.ToDecimal(list.Rows[0]["VoucherAmount"]));
+            Assert.Equal(new[] { "1122//6", "/6001/36", "/6001/-30" }, VoucherEntries(Convert.ToInt64(list.Rows[0]["ID"])));
+        }
     }
 }
