@@ -431,6 +431,8 @@ BEGIN
   DECLARE @rc int
   IF ISNULL(@PaidBeginDate, '') = '' SET @PaidBeginDate = @BeginClosingDay
   IF ISNULL(@PaidEndDate, '') = '' SET @PaidEndDate = @EndClosingDay
+  -- the finance-analysis call (by closing days) makes a cash-flow voucher (FinanceAnalyse.CashFlow)
+  IF @ChargeType = 0 AND ISNULL(@BeginClosingDay, '') <> '' SET @ChargeType = 1
   EXEC @rc = Charge_UFIDA_ChargePaid_HX @PrecinctID = @PrecinctID, @PaidBeginDate = @PaidBeginDate, @PaidEndDate = @PaidEndDate,
     @ChargeType = @ChargeType, @SquareType = @SquareType, @PayBankNo = @PayBankNo, @ChargeItemID = @ChargeItemID,
     @ParamString = @ParamString, @UserID = @UserID
