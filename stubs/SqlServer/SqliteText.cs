@@ -593,6 +593,17 @@ namespace Stubs.SqlServer
             string column = parts.Last().Value, owner = parts.Count > 1 ? parts[parts.Count - 2].Value : null;
             foreach (TableReference r in Flatten(q.FromClause.TableReferences))
             {
+                var derived = r as QueryDerivedTable;
+                if (derived != null && (owner == null || string.Equals(owner, derived.Alias.Value, StringComparison.OrdinalIgnoreCase)))
+                {
+                    // A column of a derived table has the type of its select-list expression.
+                    QueryExpression inner = derived.QueryExpression;
+                    while (inner is BinaryQueryExpression) inner = ((BinaryQueryExpression)inner).FirstQueryExpression;
+                    var spec = inner as QuerySpecification;
+                    var element = spec == null ? null : spec.SelectElements.OfType<SelectScalarExpression>().FirstOrDefault(e => string.Equals(e.ColumnName != null
+                        ? e.ColumnName.Value : e.Expression is ColumnReferenceExpression ? ((ColumnReferenceExpression)e.Expression).MultiPartIdentifier.Identifiers.Last().Value : null, column, StringComparison.OrdinalIgnoreCase));
+                    if (element != null) return Type(element.Expression, spec);
+                }
                 string table = r is NamedTableReference ? ((NamedTableReference)r).SchemaObject.BaseIdentifier.Value
                     : r is VariableTableReference ? frame.TableName(((VariableTableReference)r).Variable.Name) : null;
                 if (table == null) continue;
