@@ -49,8 +49,10 @@ CREATE TABLE BPM_标准_物料申购审核 (TaskID INT, RecordID BIGINT, IsEditM
 -- Business tables the handlers change
 CREATE TABLE Sales_ManagerMonthOpLog (ID BIGINT IDENTITY(1,1), UserID BIGINT, TaskID INT, OpDate DATETIME);
 CREATE TABLE Wygl_Equip_MaintainPlanPrimary (ID BIGINT IDENTITY(1,1), IsAudit INT, CheckTaskID INT, AuditDate VARCHAR(50));
-CREATE TABLE SH_MaterialApplyBuyBill (ID BIGINT, TaskID INT, IsCheck INT, CheckDate DATETIME, CheckerID BIGINT, ApproveDate DATETIME, ApproveResult INT, ApproverID BIGINT, BudgetPlanID NVARCHAR(50), BudgetPlanName NVARCHAR(100), BudgetItemCode NVARCHAR(50), BudgetItemName NVARCHAR(100), BillNo NVARCHAR(50));
-CREATE TABLE SH_MaterialApplyBuyBillDetail (ID BIGINT, MaterialApplyBuyBillID BIGINT, Price DECIMAL(18,4), CheckPrice DECIMAL(18,4));
+CREATE TABLE SH_MaterialApplyBuyBill (ID BIGINT, TaskID INT, IsCheck INT, CheckDate DATETIME, CheckerID BIGINT, ApproveDate DATETIME, ApproveResult INT, ApproverID BIGINT, BudgetPlanID NVARCHAR(50), BudgetPlanName NVARCHAR(100), BudgetItemCode NVARCHAR(50), BudgetItemName NVARCHAR(100), BillNo NVARCHAR(50),
+  States int);
+CREATE TABLE SH_MaterialApplyBuyBillDetail (ID BIGINT, MaterialApplyBuyBillID BIGINT, Price DECIMAL(18,4), CheckPrice DECIMAL(18,4),
+  StoreHouseBillID bigint);
 CREATE TABLE Wygl_BPM_ShouldChargeDiscount (TaskID INT, DBID INT, Number NVARCHAR(50), IsCanceled INT, IsSubmitCheck INT);
 CREATE TABLE Wygl_BPM_ShouldChargeDiscountBack (TaskID INT, Title NVARCHAR(200), IsSubmitCheck INT, DBID INT);
 CREATE TABLE Wygl_BPM_ShouldChargeDiscountBackInfo (TaskID INT, ChargeID BIGINT, Amount DECIMAL(18,2));
@@ -65,7 +67,8 @@ CREATE TABLE Fin_ForeignBudgetFrozen (ForeignID NVARCHAR(50), PlanID NVARCHAR(50
 -- == StoreHouse ==
 CREATE TABLE SH_StoreHouse (ID bigint IDENTITY(1,1), StoreHouseCode varchar(50), StoreHouseName nvarchar(200), DepartmentID varchar(16),
   ManagerUserID bigint, SHManageUserID bigint, ServiceDepartmentID varchar(2000), IsAutoSyncNc int, NCProjectCode varchar(50), NCProjectName nvarchar(200),
-  FinanceCompany varchar(50), Status int, TaxpayerType int);
+  FinanceCompany varchar(50), Status int, TaxpayerType int,
+  ProjectCode varchar(50));
 CREATE TABLE System_MonthClosing (ID bigint IDENTITY(1,1), DepartmentID varchar(16), ClosingType varchar(10), ClosingYear int, ClosingMonth int,
   IsClosing int, UpdateUserID bigint, UpdateDate datetime);
 CREATE TABLE SH_MaterialClass (ID bigint IDENTITY(1,1), Code varchar(50), ClassName nvarchar(200), ParentID bigint, LayerID int, AncestorID varchar(1000),
@@ -87,15 +90,20 @@ CREATE TABLE SH_StoreHouseBill (ID bigint IDENTITY(1,1), BillNo varchar(50), Buy
   CreateDate datetime DEFAULT CURRENT_TIMESTAMP, UpdateDate datetime, NCSyncStatus int, FSUploadStatus int, PushNCBillNo varchar(50), FromBillId bigint,
   NCBusinessClassCode varchar(50), NCBusinessDetailCode varchar(50), NCService nvarchar(200), NCCostDeparmetName nvarchar(200), CostDeparmetID varchar(16),
   DrawUName nvarchar(100), DeliveryOrderCode varchar(100), ApplyBillID bigint, BalanceDate datetime, BillSource int, InvoiceDate datetime,
-  LossCheckUserID bigint, MaterialUsage nvarchar(200), ProcInstID varchar(50), ProcInstUrl nvarchar(500), RefID bigint, RepairOrderNo varchar(50), ShareDeptID varchar(16));
+  LossCheckUserID bigint, MaterialUsage nvarchar(200), ProcInstID varchar(50), ProcInstUrl nvarchar(500), RefID bigint, RepairOrderNo varchar(50), ShareDeptID varchar(16),
+  NCBillNo varchar(50), SettlementTaskID bigint, IsJCSettled int, NCReturnFlag int, RepushNCReturnFlag int, NCServiceClassCode varchar(50), NCServiceCode varchar(50), NCUsageCode varchar(50), ZALVADORFinanceCompany varchar(50), CloseAccountDate datetime, SSBFinanceCompany varchar(50), SSBNCProjectCode varchar(50), SSBNCProjectName nvarchar(200), IsFactor int, AllotType int, AdjustAllotReason varchar(20), AllotTaxRate varchar(20), OldNCSyncStatus int, NeedReGenerate int, IsConfirm int, MaterialApplyClassify int, FileName nvarchar(500), FUploadTimeF datetime, FUploadTimeL datetime, IsAutoSyncNc int);
 CREATE TABLE SH_StoreHouseBillDetail (ID bigint IDENTITY(1,1), StoreHouseBillID bigint, OrderID int, MaterialID bigint, BatchNo varchar(50),
   Price decimal(18,6), Amount decimal(18,4), Balance decimal(18,4), NoTaxAmount decimal(18,4), TaxRate varchar(20), NoTaxPrice decimal(18,6),
   MaterialCategory int, FromDetialID bigint, BackflushDetailId bigint, JCOrderNo varchar(50), AssetCode varchar(50), MaterialCategoryS int, MaterialRemark nvarchar(500),
-  Remark nvarchar(500), UpdateUserID bigint, DeliveryOrderDetailCode varchar(100));
+  Remark nvarchar(500), UpdateUserID bigint, DeliveryOrderDetailCode varchar(100),
+  PurveyID varchar(50), Purvey nvarchar(200), PurveyPhone varchar(50), ProductDate datetime, ValidDate datetime, CostCheckItemID bigint, DrawUserID bigint, DrawUserName nvarchar(100), InHouseStockLeft decimal(18,4), OutHouseStockLeft decimal(18,4), LossMaterialBuyDate datetime, LossMaterialOutDate datetime, LossCheckResult nvarchar(500), ActualUnit nvarchar(50), ActualAmount decimal(18,4), ActualPrice decimal(18,6), ActualNoTaxPrice decimal(18,6), ApplyBillDetailID bigint, NCUsage varchar(50), NCAssetCode varchar(50), Usage nvarchar(200), UseDepartment nvarchar(200), Application nvarchar(200), NCSyncStatus int, NCBillNo varchar(50), NCUniqueIdentifier varchar(100), NCUniqueIdentifier2 varchar(100), ConfirmUserName nvarchar(100), RedBackFlag int);
 CREATE TABLE SH_MaterialBalance (ID bigint IDENTITY(1,1), MaterialID bigint, StoreHouseID bigint, BatchNo varchar(50), Amount decimal(18,4),
-  FreezeAmount decimal(18,4) DEFAULT 0, Balance decimal(18,4), Price decimal(18,6), MaterialCategory int, UpdateUserID bigint, UpdateDate datetime);
-CREATE TABLE SH_Material_Returned (ID bigint IDENTITY(1,1), ReturnBillNo varchar(50), IsCheck int, NCSyncStatus int);
-CREATE TABLE SH_Material_Returned_Detail (ID bigint IDENTITY(1,1), ReturnedID bigint, StoreHouseBillDetailID bigint, Amount decimal(18,4));
+  FreezeAmount decimal(18,4) DEFAULT 0, Balance decimal(18,4), Price decimal(18,6), MaterialCategory int, UpdateUserID bigint, UpdateDate datetime,
+  ReturnAmount decimal(18,4) DEFAULT 0);
+CREATE TABLE SH_Material_Returned (ID bigint IDENTITY(1,1), ReturnBillNo varchar(50), IsCheck int, NCSyncStatus int,
+  BillNo varchar(50), BillType int, ReturnDate datetime, PushNCBillNo varchar(50), FSUploadStatus int, NeedReGenerate int, UpdateDate datetime, StoreHouseID bigint);
+CREATE TABLE SH_Material_Returned_Detail (ID bigint IDENTITY(1,1), ReturnedID bigint, StoreHouseBillDetailID bigint, Amount decimal(18,4),
+  NoTaxAmount decimal(18,4), ReduceType int);
 CREATE TABLE SH_InterfaceLog (ID bigint IDENTITY(1,1), BillID bigint, BillNo varchar(100), BillType int, BillTypeName varchar(100), InterfaceType int,
   InterfaceTypeName nvarchar(50), RequestURL varchar(500), RequestTime datetime, RequestMsg ntext, ResponseTime datetime, ResponseMsg ntext, IsSuccess int,
   IsRepushed int DEFAULT 0, CreateTime datetime DEFAULT CURRENT_TIMESTAMP);
@@ -104,13 +112,29 @@ CREATE TABLE SH_NCSyncLog (ID bigint IDENTITY(1,1), BillID bigint, BillDetailIDs
   CreateUserID bigint, CreateTime varchar(50));
 CREATE TABLE SH_GeneratePDF (ID bigint IDENTITY(1,1), NcFileID bigint, BillID bigint, BillNo varchar(50), BillType int, FileName nvarchar(200), AbsUrl nvarchar(1000));
 CREATE TABLE WF_Business (BusinessCode varchar(50), Status int);
-CREATE TABLE CRM_PurveyCompany (ID bigint IDENTITY(1,1), CompanyName nvarchar(200));
-CREATE TABLE SH_MaterialArrivalBill (ID bigint IDENTITY(1,1), BillNo varchar(50), StoreHouseID bigint, PurveyID bigint);
+CREATE TABLE CRM_PurveyCompany (ID bigint IDENTITY(1,1), CompanyName nvarchar(200),
+  GroupID bigint, Phone varchar(50), Lifnr varchar(50), SupplyRangeID varchar(2000));
+CREATE TABLE SH_MaterialArrivalBill (ID bigint IDENTITY(1,1), BillNo varchar(50), StoreHouseID bigint, PurveyID bigint,
+  IsReceive int);
 CREATE TABLE Wygl_Charge_Business_RefDetail (ID bigint IDENTITY(1,1), BusinessID bigint, BusinessTableName varchar(100), ReferID bigint, ReferTableName varchar(100));
 CREATE TABLE SR_Services (ID bigint IDENTITY(1,1), ServicesID varchar(50));
-CREATE TABLE SH_MaterialBuyBill (ID bigint IDENTITY(1,1), BillNo varchar(50), States int);
+CREATE TABLE SH_MaterialBuyBill (ID bigint IDENTITY(1,1), BillNo varchar(50), States int,
+  MaterialApplyBuyBillID bigint);
 CREATE TABLE System_MobileTokenKey (UserID varchar(50), UserIDMac varchar(100), NWExID varchar(500), KeyTime datetime);
 
+CREATE TABLE SH_MaterialArrivalBillDetail (ID bigint IDENTITY(1,1), MaterialArrivalBillID bigint, MaterialApplyBuyBillDetailID bigint, MaterialID bigint,
+  MaterialReceiveCount decimal(18,4), UpdateUserID bigint, UpdateDateTime datetime);
+CREATE TABLE SH_MaterialBuyBillDetail (ID bigint IDENTITY(1,1), MaterialBuyBillID bigint, MaterialApplyBuyBillID bigint, StoreHouseBillID bigint, MaterialID bigint,
+  Price decimal(18,6), Amount decimal(18,4), MaterialCategory int, CheckState int);
+CREATE TABLE SH_StoreHouseBill_ApplyBuyDetail (ID bigint IDENTITY(1,1), StoreHouseBillID bigint, MaterialApplyBuyDetailID bigint, Price decimal(18,6),
+  Amount decimal(18,4), Balance decimal(18,4));
+CREATE TABLE SH_StoreHouseBill_BuyDetail (ID bigint IDENTITY(1,1), StoreHouseBillID bigint, MaterialBuyDetailID bigint, Price decimal(18,6),
+  Amount decimal(18,4), Balance decimal(18,4));
+CREATE TABLE SH_CheckResult (ID bigint IDENTITY(1,1), StoreHouseBillID bigint);
+CREATE TABLE SH_MaterialPurveyCompany (ID bigint IDENTITY(1,1), PurveyID bigint, MaterialID bigint, Price decimal(18,4), ExpiryDate datetime);
+CREATE TABLE CRM_PurveyCompanyGroup (GroupID bigint, GroupName nvarchar(100));
+-- One row a generated asset-code prefix: its last number (Proc_SH_AssetCode_Create).
+CREATE TABLE SH_AssetCodeSequence (Prefix varchar(100), MaterialCategory int, CurrentNo int, CreateUserID bigint, UpdateDate datetime);
 
 -- == Tenement, House, HR, Quality, Survey ==
 CREATE TABLE Wygl_Tenement_CustomerInfo (ID bigint IDENTITY(1,1) PRIMARY KEY, CustomerID varchar(36), CustomerName nvarchar(100), CustomerKind varchar(10),
@@ -256,7 +280,8 @@ CREATE TABLE Wygl_Charge_BankAccount (ID bigint IDENTITY(1,1), MerchantId varcha
 CREATE TABLE System_NcFile (ID bigint IDENTITY(1,1), BatchNo nvarchar(100), BussinessType nvarchar(20), FileType nvarchar(20), FileName nvarchar(500),
   CreateUserID bigint, FileID bigint, AbsUrl nvarchar(1000), Attrflag nvarchar(200) DEFAULT '', CreateTime datetime DEFAULT CURRENT_TIMESTAMP);
 CREATE TABLE System_NcReturnLog (ID bigint IDENTITY(1,1), DocNo varchar(100), BillType varchar(20), ReDetails nvarchar(2000), RePerson nvarchar(100),
-  ReNature nvarchar(100), ReTime datetime, StepReason nvarchar(2000), IsPushed int, UpdateTime datetime);
+  ReNature nvarchar(100), ReTime datetime, StepReason nvarchar(2000), IsPushed int, UpdateTime datetime,
+  Type varchar(20));
 CREATE TABLE Wygl_Charge_CW_Interface_Main (ID bigint IDENTITY(1,1), VoucherBatchGuid varchar(50), VoucherNo varchar(50), VoucherDate datetime,
   SquareTypeName nvarchar(100), ReceiveID varchar(100), NcState int, VoucherType int, VoucherAmount decimal(18,2), VoucherBatchAmount decimal(18,2),
   BillCount int, Org_Code varchar(50), Org_Name nvarchar(200), Dep_Code varchar(50), Dept_Name nvarchar(200), ServiceType int, VoucherUserID bigint,
@@ -295,7 +320,8 @@ CREATE TABLE Wygl_Charge_ChargeDepositDetail (ID bigint IDENTITY(1,1), VoucherBa
   IsDayClosing int, VoucherBatchID bigint,
   IsClosing int, IsCanceled int,
   MainID bigint);
-CREATE TABLE Wygl_Charge_SysSubject (SubjectCode varchar(50), SubjectName nvarchar(200));
+CREATE TABLE Wygl_Charge_SysSubject (SubjectCode varchar(50), SubjectName nvarchar(200),
+  ParentID varchar(50), IsDebit int);
 CREATE TABLE Wygl_Charge_UfinterfaceForPrecinct (PrecinctID bigint, AttributeKey varchar(50), AttributeValue nvarchar(200));
 
 -- == Charging ==

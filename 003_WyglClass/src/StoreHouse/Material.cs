@@ -1345,7 +1345,7 @@ SELECT @Code+ @Prefix + CONVERT(varchar(10),(isnull(@MaxMaterialCodeID,0)+1)) as
             {
                 QR_PATH = "/upload/BarCode/Material/";
             }
-            string appDataPath = AppDomain.CurrentDomain.SetupInformation.ApplicationBase + QR_PATH.Replace("/", "\\");
+            string appDataPath = System.IO.Path.Combine(AppDomain.CurrentDomain.SetupInformation.ApplicationBase, QR_PATH.TrimStart('/'));
             DirectoryInfo picDir = new DirectoryInfo(appDataPath);
             if (!picDir.Exists)
             {
