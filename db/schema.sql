@@ -101,7 +101,7 @@ CREATE TABLE SH_MaterialBalance (ID bigint IDENTITY(1,1), MaterialID bigint, Sto
   FreezeAmount decimal(18,4) DEFAULT 0, Balance decimal(18,4), Price decimal(18,6), MaterialCategory int, UpdateUserID bigint, UpdateDate datetime,
   ReturnAmount decimal(18,4) DEFAULT 0);
 CREATE TABLE SH_Material_Returned (ID bigint IDENTITY(1,1), ReturnBillNo varchar(50), IsCheck int, NCSyncStatus int,
-  BillNo varchar(50), BillType int, ReturnDate datetime, PushNCBillNo varchar(50), FSUploadStatus int, NeedReGenerate int, UpdateDate datetime, StoreHouseID bigint);
+  BillNo varchar(50), BillType int, ReturnDate datetime, PushNCBillNo varchar(50), FSUploadStatus int, NeedReGenerate int, UpdateDate datetime, StoreHouseID bigint, RepushNCReturnFlag int);
 CREATE TABLE SH_Material_Returned_Detail (ID bigint IDENTITY(1,1), ReturnedID bigint, StoreHouseBillDetailID bigint, Amount decimal(18,4),
   NoTaxAmount decimal(18,4), ReduceType int);
 CREATE TABLE SH_InterfaceLog (ID bigint IDENTITY(1,1), BillID bigint, BillNo varchar(100), BillType int, BillTypeName varchar(100), InterfaceType int,

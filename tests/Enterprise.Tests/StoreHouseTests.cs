@@ -382,6 +382,13 @@ namespace Enterprise.Tests
             byte[] jpeg = System.IO.File.ReadAllBytes(qr);
             Assert.Equal(0xFF, jpeg[0]);
             Assert.Equal(0xD8, jpeg[1]);
+
+            // The bar code picture lands in upload/BarCode/Material under the application's folder, where the pages read it.
+            Assert.Equal("MAT-BAR-1", m.GenerateMaterialQRCode("MAT-BAR-1"));
+            string bar = System.IO.Path.Combine(AppDomain.CurrentDomain.SetupInformation.ApplicationBase, "upload", "BarCode", "Material", "MAT-BAR-1.jpg");
+            jpeg = System.IO.File.ReadAllBytes(bar);
+            Assert.Equal(0xFF, jpeg[0]);
+            Assert.Equal(0xD8, jpeg[1]);
         }
 
         // ST-30
@@ -521,11 +528,32 @@ namespace Enterprise.Tests
 
         // ST-34
         [Fact]
-        public void NCReturnLogNamesTheReturnNature()
+        public void NCReturnMessagesGoToNC()
         {
             Exec("insert into System_NcReturnLog (DocNo,BillType,ReNature,ReTime) values ('RK-RET-1','1','1','2026-11-01'),('RK-RET-1','1','2','2026-11-02')");
             DataTable dt = new StoreHouseNCSync().getNCReturnLog("1", "RK-RET-1");
             Assert.Equal(new[] { "非关键信息错误", "关键信息错误" }, dt.Rows.Cast<DataRow>().Select(r => r["ReNatureName"].ToString()).ToArray());
+
+            // The newest unpushed return message of a pushed bill goes to NC's return service, and is then marked pushed.
+            string url = StubListener.StubHttpHost.Start(int.Parse(System.Configuration.ConfigurationManager.AppSettings["PushStubPort"]));
+            StubNCReturnMessage.NcReturnMessageService.Register("/nc/return");
+            SetParam("30502007", "7", url + "/nc/return");
+            Exec("insert into SH_StoreHouseBill (BillNo,PushNCBillNo,RepushNCReturnFlag) values ('RK-RET-2','AP-RET-2',1)");
+            Exec("insert into System_NcReturnLog (DocNo,BillType,Type,ReDetails,RePerson,ReNature,ReTime,IsPushed) values " +
+                "('AP-RET-2','2','F1-Cxx-01','金额不符','审核员','2','2026-11-01',0),('AP-RET-2','2','F1-Cxx-01','附件缺失','审核员','1','2026-11-02',0)");
+            Assert.Equal(100, new StoreHouseNCSync().SubmitReturnToNC("AP-RET-2").Code);
+            StubNCReturnMessage.NcReturnMessageService.ReturnMessage sent = StubNCReturnMessage.NcReturnMessageService.Messages["AP-RET-2"].Single();
+            Assert.Equal("附件缺失", sent.Details);
+            Assert.Equal("F1-Cxx-01", sent.BillType);
+            Assert.Equal("1", Query("select IsPushed from System_NcReturnLog where DocNo='AP-RET-2' and ReDetails='附件缺失'").Rows[0][0].ToString());
+            Assert.Equal("0", Query("select RepushNCReturnFlag from SH_StoreHouseBill where BillNo='RK-RET-2'").Rows[0][0].ToString());
+
+            // A message NC refuses (no bill type) leaves the bill flagged for a re-push.
+            Exec("insert into SH_StoreHouseBill (BillNo,PushNCBillNo,RepushNCReturnFlag) values ('RK-RET-3','AP-RET-3',0)");
+            Exec("insert into System_NcReturnLog (DocNo,BillType,ReDetails,ReNature,ReTime,IsPushed) values ('AP-RET-3','2','税率错误','2','2026-11-01',0)");
+            Assert.Equal(-100, new StoreHouseNCSync().SubmitReturnToNC("AP-RET-3").Code);
+            Assert.Equal("1", Query("select RepushNCReturnFlag from SH_StoreHouseBill where BillNo='RK-RET-3'").Rows[0][0].ToString());
+            SetParam("30502007", "7", null);
         }
 
         // ST-37
