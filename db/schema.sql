@@ -85,26 +85,30 @@ CREATE TABLE SH_Material (ID bigint IDENTITY(1,1), MaterialCode varchar(50), Mat
   Remark nvarchar(500), CreateUserID bigint, UpdateUserID bigint, CreateDate datetime DEFAULT CURRENT_TIMESTAMP, UpdateDate datetime);
 CREATE TABLE SH_StoreHouseBill (ID bigint IDENTITY(1,1), BillNo varchar(50), BuyBillID bigint, MaterialBuyBillID bigint, StoreHouseID bigint,
   InStoreHouseID bigint, InOutOpdate datetime, BusinessFlag varchar(10), InOutUserID bigint, DrawUserID bigint, DrawDepartmentID varchar(16),
-  PurveyID bigint, PurveyCompanyName nvarchar(200), IsRed int, IsEstimated int, IsCheck int, CheckUserID bigint, CheckDate datetime,
+  PurveyID bigint, PurveyCompanyName nvarchar(200), IsRed int DEFAULT 0, IsEstimated int, IsCheck int DEFAULT 0, CheckUserID bigint, CheckDate datetime,
   TaskCheckStatus int, TaskID bigint, InvoiceNo varchar(50), BillType varchar(20), ManuBillNo varchar(50), ArrivalBillID bigint, FileID bigint,
   RelateDepartmentID varchar(16), BuyBillNo varchar(50), Remark nvarchar(500), CreateUserID bigint, UpdateUserID bigint,
-  CreateDate datetime DEFAULT CURRENT_TIMESTAMP, UpdateDate datetime, NCSyncStatus int, FSUploadStatus int, PushNCBillNo varchar(50), FromBillId bigint,
+  CreateDate datetime DEFAULT CURRENT_TIMESTAMP, UpdateDate datetime, NCSyncStatus int DEFAULT 0, FSUploadStatus int, PushNCBillNo varchar(50), FromBillId bigint,
   NCBusinessClassCode varchar(50), NCBusinessDetailCode varchar(50), NCService nvarchar(200), NCCostDeparmetName nvarchar(200), CostDeparmetID varchar(16),
   DrawUName nvarchar(100), DeliveryOrderCode varchar(100), ApplyBillID bigint, BalanceDate datetime, BillSource int, InvoiceDate datetime,
   LossCheckUserID bigint, MaterialUsage nvarchar(200), ProcInstID varchar(50), ProcInstUrl nvarchar(500), RefID bigint, RepairOrderNo varchar(50), ShareDeptID varchar(16),
-  NCBillNo varchar(50), SettlementTaskID bigint, IsJCSettled int, NCReturnFlag int, RepushNCReturnFlag int, NCServiceClassCode varchar(50), NCServiceCode varchar(50), NCUsageCode varchar(50), ZALVADORFinanceCompany varchar(50), CloseAccountDate datetime, SSBFinanceCompany varchar(50), SSBNCProjectCode varchar(50), SSBNCProjectName nvarchar(200), IsFactor int, AllotType int, AdjustAllotReason varchar(20), AllotTaxRate varchar(20), OldNCSyncStatus int, NeedReGenerate int, IsConfirm int, MaterialApplyClassify int, FileName nvarchar(500), FUploadTimeF datetime, FUploadTimeL datetime, IsAutoSyncNc int);
+  NCBillNo varchar(50), SettlementTaskID bigint, IsJCSettled int, NCReturnFlag int, RepushNCReturnFlag int, NCServiceClassCode varchar(50), NCServiceCode varchar(50), NCUsageCode varchar(50), ZALVADORFinanceCompany varchar(50), CloseAccountDate datetime, SSBFinanceCompany varchar(50), SSBNCProjectCode varchar(50), SSBNCProjectName nvarchar(200), IsFactor int, AllotType int, AdjustAllotReason varchar(20), AllotTaxRate varchar(20), OldNCSyncStatus int, NeedReGenerate int, IsConfirm int, MaterialApplyClassify int, FileName nvarchar(500), FUploadTimeF datetime, FUploadTimeL datetime, IsAutoSyncNc int,
+  FSFileID bigint, NCSyncTime datetime);
 CREATE TABLE SH_StoreHouseBillDetail (ID bigint IDENTITY(1,1), StoreHouseBillID bigint, OrderID int, MaterialID bigint, BatchNo varchar(50),
   Price decimal(18,6), Amount decimal(18,4), Balance decimal(18,4), NoTaxAmount decimal(18,4), TaxRate varchar(20), NoTaxPrice decimal(18,6),
   MaterialCategory int, FromDetialID bigint, BackflushDetailId bigint, JCOrderNo varchar(50), AssetCode varchar(50), MaterialCategoryS int, MaterialRemark nvarchar(500),
   Remark nvarchar(500), UpdateUserID bigint, DeliveryOrderDetailCode varchar(100),
-  PurveyID varchar(50), Purvey nvarchar(200), PurveyPhone varchar(50), ProductDate datetime, ValidDate datetime, CostCheckItemID bigint, DrawUserID bigint, DrawUserName nvarchar(100), InHouseStockLeft decimal(18,4), OutHouseStockLeft decimal(18,4), LossMaterialBuyDate datetime, LossMaterialOutDate datetime, LossCheckResult nvarchar(500), ActualUnit nvarchar(50), ActualAmount decimal(18,4), ActualPrice decimal(18,6), ActualNoTaxPrice decimal(18,6), ApplyBillDetailID bigint, NCUsage varchar(50), NCAssetCode varchar(50), Usage nvarchar(200), UseDepartment nvarchar(200), Application nvarchar(200), NCSyncStatus int, NCBillNo varchar(50), NCUniqueIdentifier varchar(100), NCUniqueIdentifier2 varchar(100), ConfirmUserName nvarchar(100), RedBackFlag int);
+  PurveyID varchar(50), Purvey nvarchar(200), PurveyPhone varchar(50), ProductDate datetime, ValidDate datetime, CostCheckItemID bigint, DrawUserID bigint, DrawUserName nvarchar(100), InHouseStockLeft decimal(18,4), OutHouseStockLeft decimal(18,4), LossMaterialBuyDate datetime, LossMaterialOutDate datetime, LossCheckResult nvarchar(500), ActualUnit nvarchar(50), ActualAmount decimal(18,4), ActualPrice decimal(18,6), ActualNoTaxPrice decimal(18,6), ApplyBillDetailID bigint, NCUsage varchar(50), NCAssetCode varchar(50), Usage nvarchar(200), UseDepartment nvarchar(200), Application nvarchar(200), NCSyncStatus int, NCBillNo varchar(50), NCUniqueIdentifier varchar(100), NCUniqueIdentifier2 varchar(100), ConfirmUserName nvarchar(100), RedBackFlag int,
+  NCSyncTime datetime);
 CREATE TABLE SH_MaterialBalance (ID bigint IDENTITY(1,1), MaterialID bigint, StoreHouseID bigint, BatchNo varchar(50), Amount decimal(18,4),
   FreezeAmount decimal(18,4) DEFAULT 0, Balance decimal(18,4), Price decimal(18,6), MaterialCategory int, UpdateUserID bigint, UpdateDate datetime,
   ReturnAmount decimal(18,4) DEFAULT 0);
 CREATE TABLE SH_Material_Returned (ID bigint IDENTITY(1,1), ReturnBillNo varchar(50), IsCheck int, NCSyncStatus int,
-  BillNo varchar(50), BillType int, ReturnDate datetime, PushNCBillNo varchar(50), FSUploadStatus int, NeedReGenerate int, UpdateDate datetime, StoreHouseID bigint, RepushNCReturnFlag int);
+  BillNo varchar(50), BillType int, ReturnDate datetime, PushNCBillNo varchar(50), FSUploadStatus int, NeedReGenerate int, UpdateDate datetime, StoreHouseID bigint, RepushNCReturnFlag int,
+  FSFileID bigint, NCSyncTime datetime);
 CREATE TABLE SH_Material_Returned_Detail (ID bigint IDENTITY(1,1), ReturnedID bigint, StoreHouseBillDetailID bigint, Amount decimal(18,4),
-  NoTaxAmount decimal(18,4), ReduceType int);
+  NoTaxAmount decimal(18,4), ReduceType int,
+  NCBillNo varchar(50), NCSyncStatus int, NCSyncTime datetime);
 CREATE TABLE SH_InterfaceLog (ID bigint IDENTITY(1,1), BillID bigint, BillNo varchar(100), BillType int, BillTypeName varchar(100), InterfaceType int,
   InterfaceTypeName nvarchar(50), RequestURL varchar(500), RequestTime datetime, RequestMsg ntext, ResponseTime datetime, ResponseMsg ntext, IsSuccess int,
   IsRepushed int DEFAULT 0, CreateTime datetime DEFAULT CURRENT_TIMESTAMP);
@@ -116,7 +120,8 @@ CREATE TABLE WF_Business (BusinessCode varchar(50), Status int);
 CREATE TABLE CRM_PurveyCompany (ID bigint IDENTITY(1,1), CompanyName nvarchar(200),
   GroupID bigint, Phone varchar(50), Lifnr varchar(50), SupplyRangeID varchar(2000));
 CREATE TABLE SH_MaterialArrivalBill (ID bigint IDENTITY(1,1), BillNo varchar(50), StoreHouseID bigint, PurveyID bigint,
-  IsReceive int);
+  IsReceive int,
+  CheckState int, MaterialCheckDate datetime, UpdateDateTime datetime, UpdateUserID bigint);
 CREATE TABLE Wygl_Charge_Business_RefDetail (ID bigint IDENTITY(1,1), BusinessID bigint, BusinessTableName varchar(100), ReferID bigint, ReferTableName varchar(100));
 CREATE TABLE SR_Services (ID bigint IDENTITY(1,1), ServicesID varchar(50));
 CREATE TABLE SH_MaterialBuyBill (ID bigint IDENTITY(1,1), BillNo varchar(50), States int,

@@ -14,16 +14,15 @@ AS
 BEGIN
     DECLARE @IsCheck INT, @Flag VARCHAR(10), @StoreHouseID BIGINT
     SELECT @IsCheck = ISNULL(IsCheck, 0), @Flag = BusinessFlag, @StoreHouseID = StoreHouseID FROM SH_StoreHouseBill WHERE ID = @OutBillID
-    IF @IsCheck = 1 RETURN -9010
     IF ISNULL(@Flag, '') NOT IN ('9005', '9006', '9007', '9016', '9017') RETURN -9020
+    IF @IsCheck = 1 RETURN -9010
 
     BEGIN TRANSACTION
-    UPDATE m SET m.Amount = m.Amount - t.Amount, m.FreezeAmount = ISNULL(m.FreezeAmount, 0) - t.Amount, m.Balance = m.Balance - t.Balance,
-        m.UpdateUserID = @UpdateUserID, m.UpdateDate = GETDATE()
-    FROM SH_MaterialBalance m
-    INNER JOIN (SELECT MaterialID, BatchNo, SUM(Amount) AS Amount, SUM(Balance) AS Balance FROM SH_StoreHouseBillDetail
+    UPDATE SH_MaterialBalance SET Amount = SH_MaterialBalance.Amount - t.Amount, FreezeAmount = ISNULL(SH_MaterialBalance.FreezeAmount, 0) - t.Amount, Balance = SH_MaterialBalance.Balance - t.Balance,
+        UpdateUserID = @UpdateUserID, UpdateDate = GETDATE()
+    FROM (SELECT MaterialID, BatchNo, SUM(Amount) AS Amount, SUM(Balance) AS Balance FROM SH_StoreHouseBillDetail
                 WHERE StoreHouseBillID = @OutBillID GROUP BY MaterialID, BatchNo) t
-        ON m.MaterialID = t.MaterialID AND m.BatchNo = t.BatchNo AND m.StoreHouseID = @StoreHouseID
+    WHERE SH_MaterialBalance.MaterialID = t.MaterialID AND SH_MaterialBalance.BatchNo = t.BatchNo AND SH_MaterialBalance.StoreHouseID = @StoreHouseID
     UPDATE SH_StoreHouseBill SET IsCheck = 1, TaskCheckStatus = 2, CheckUserID = @CheckUserID, CheckDate = GETDATE(),
         UpdateUserID = @UpdateUserID, UpdateDate = GETDATE()
     WHERE ID = @OutBillID
@@ -45,12 +44,11 @@ BEGIN
     IF @IsCheck <> 1 OR @NCSyncStatus IN (3, 4) RETURN -9010
 
     BEGIN TRANSACTION
-    UPDATE m SET m.Amount = m.Amount + t.Amount, m.FreezeAmount = ISNULL(m.FreezeAmount, 0) + t.Amount, m.Balance = m.Balance + t.Balance,
-        m.UpdateUserID = @UpdateUserID, m.UpdateDate = GETDATE()
-    FROM SH_MaterialBalance m
-    INNER JOIN (SELECT MaterialID, BatchNo, SUM(Amount) AS Amount, SUM(Balance) AS Balance FROM SH_StoreHouseBillDetail
+    UPDATE SH_MaterialBalance SET Amount = SH_MaterialBalance.Amount + t.Amount, FreezeAmount = ISNULL(SH_MaterialBalance.FreezeAmount, 0) + t.Amount, Balance = SH_MaterialBalance.Balance + t.Balance,
+        UpdateUserID = @UpdateUserID, UpdateDate = GETDATE()
+    FROM (SELECT MaterialID, BatchNo, SUM(Amount) AS Amount, SUM(Balance) AS Balance FROM SH_StoreHouseBillDetail
                 WHERE StoreHouseBillID = @OutBillID GROUP BY MaterialID, BatchNo) t
-        ON m.MaterialID = t.MaterialID AND m.BatchNo = t.BatchNo AND m.StoreHouseID = @StoreHouseID
+    WHERE SH_MaterialBalance.MaterialID = t.MaterialID AND SH_MaterialBalance.BatchNo = t.BatchNo AND SH_MaterialBalance.StoreHouseID = @StoreHouseID
     UPDATE SH_StoreHouseBill SET IsCheck = 0, TaskCheckStatus = 0, CheckUserID = NULL, CheckDate = NULL,
         UpdateUserID = @UpdateUserID, UpdateDate = GETDATE()
     WHERE ID = @OutBillID
@@ -146,13 +144,12 @@ BEGIN
     LEFT JOIN SH_Material m ON m.MaterialCode = t.MaterialCode
 
     BEGIN TRANSACTION
-    UPDATE m SET m.FreezeAmount = ISNULL(m.FreezeAmount, 0) - t.Amount
-    FROM SH_MaterialBalance m
-    INNER JOIN (SELECT a.MaterialID, a.BatchNo, SUM(a.Amount) AS Amount FROM SH_StoreHouseBillDetail a
+    UPDATE SH_MaterialBalance SET FreezeAmount = ISNULL(SH_MaterialBalance.FreezeAmount, 0) - t.Amount
+    FROM (SELECT a.MaterialID, a.BatchNo, SUM(a.Amount) AS Amount FROM SH_StoreHouseBillDetail a
                 INNER JOIN SH_StoreHouseBill b ON a.StoreHouseBillID = b.ID
                 WHERE b.ID = @OutBillID AND ISNULL(b.IsCheck, 0) <> 1 GROUP BY a.MaterialID, a.BatchNo) t
-        ON m.MaterialID = t.MaterialID AND m.BatchNo = t.BatchNo
-            AND m.StoreHouseID = (SELECT StoreHouseID FROM SH_StoreHouseBill WHERE ID = @OutBillID)
+    WHERE SH_MaterialBalance.MaterialID = t.MaterialID AND SH_MaterialBalance.BatchNo = t.BatchNo
+            AND SH_MaterialBalance.StoreHouseID = (SELECT StoreHouseID FROM SH_StoreHouseBill WHERE ID = @OutBillID)
 
     SELECT TOP 1 @Msg = N'物资:' + mat.MaterialName + N',批次:' + m.BatchNo + N'的可用库存为【'
         + CAST(m.Amount - ISNULL(m.FreezeAmount, 0) - ISNULL(m.ReturnAmount, 0) AS VARCHAR(100)) + N'】，请重新填写出库数量'
@@ -173,10 +170,9 @@ BEGIN
     SELECT @OutBillID, OrderID, MaterialID, BatchNo, Price, NoTaxPrice, Amount, Balance, NoTaxAmount, @UpdateUserID, Remark, CostCheckItemID,
         DrawUserID, FromDetialID, DrawUserName, MaterialRemark
     FROM @d
-    UPDATE m SET m.FreezeAmount = ISNULL(m.FreezeAmount, 0) + t.Amount
-    FROM SH_MaterialBalance m
-    INNER JOIN (SELECT MaterialID, BatchNo, SUM(Amount) AS Amount FROM @d GROUP BY MaterialID, BatchNo) t
-        ON m.MaterialID = t.MaterialID AND m.BatchNo = t.BatchNo AND m.StoreHouseID = @StoreHouseID
+    UPDATE SH_MaterialBalance SET FreezeAmount = ISNULL(SH_MaterialBalance.FreezeAmount, 0) + t.Amount
+    FROM (SELECT MaterialID, BatchNo, SUM(Amount) AS Amount FROM @d GROUP BY MaterialID, BatchNo) t
+    WHERE SH_MaterialBalance.MaterialID = t.MaterialID AND SH_MaterialBalance.BatchNo = t.BatchNo AND SH_MaterialBalance.StoreHouseID = @StoreHouseID
 
     UPDATE SH_StoreHouseBill SET BillNo = ISNULL(NULLIF(@NewBillNo, ''), BillNo), StoreHouseID = @StoreHouseID, InStoreHouseID = @StoreHouseID,
         InOutOpdate = @InOutOpDate, BusinessFlag = @BusinessFlag, InOutUserID = @InOutUserID, DrawUserID = @DrawUserID,
@@ -274,12 +270,11 @@ BEGIN
         a.ID, @OpUserID, a.Remark
     FROM SH_StoreHouseBillDetail a INNER JOIN @d d ON a.ID = d.DetailID
 
-    UPDATE m SET m.Balance = m.Balance + t.Diff, m.Price = t.Price, m.UpdateUserID = @OpUserID, m.UpdateDate = GETDATE()
-    FROM SH_MaterialBalance m
-    INNER JOIN (SELECT a.MaterialID, a.BatchNo, SUM(d.Balance - a.Balance) AS Diff, MAX(d.Price) AS Price
+    UPDATE SH_MaterialBalance SET Balance = SH_MaterialBalance.Balance + t.Diff, Price = t.Price, UpdateUserID = @OpUserID, UpdateDate = GETDATE()
+    FROM (SELECT a.MaterialID, a.BatchNo, SUM(d.Balance - a.Balance) AS Diff, MAX(d.Price) AS Price
                 FROM SH_StoreHouseBillDetail a INNER JOIN @d d ON a.ID = d.DetailID GROUP BY a.MaterialID, a.BatchNo) t
-        ON m.MaterialID = t.MaterialID AND m.BatchNo = t.BatchNo
-            AND m.StoreHouseID = (SELECT StoreHouseID FROM SH_StoreHouseBill WHERE ID = @InBillID)
+    WHERE SH_MaterialBalance.MaterialID = t.MaterialID AND SH_MaterialBalance.BatchNo = t.BatchNo
+            AND SH_MaterialBalance.StoreHouseID = (SELECT StoreHouseID FROM SH_StoreHouseBill WHERE ID = @InBillID)
     COMMIT TRANSACTION
     RETURN 1
 END
@@ -310,14 +305,13 @@ BEGIN
     END
 
     BEGIN TRANSACTION
-    UPDATE m SET m.Balance = m.Balance - t.Diff, m.Price = t.Price, m.UpdateUserID = @OpUserID, m.UpdateDate = GETDATE()
-    FROM SH_MaterialBalance m
-    INNER JOIN (SELECT a.MaterialID, a.BatchNo, SUM(a.Balance) AS Diff, MAX(o.Price) AS Price
+    UPDATE SH_MaterialBalance SET Balance = SH_MaterialBalance.Balance - t.Diff, Price = t.Price, UpdateUserID = @OpUserID, UpdateDate = GETDATE()
+    FROM (SELECT a.MaterialID, a.BatchNo, SUM(a.Balance) AS Diff, MAX(o.Price) AS Price
                 FROM SH_StoreHouseBillDetail a INNER JOIN @b b ON a.StoreHouseBillID = b.BillID
                 INNER JOIN SH_StoreHouseBillDetail o ON a.BackflushDetailId = o.ID
                 GROUP BY a.MaterialID, a.BatchNo) t
-        ON m.MaterialID = t.MaterialID AND m.BatchNo = t.BatchNo
-            AND m.StoreHouseID = (SELECT StoreHouseID FROM SH_StoreHouseBill WHERE ID = @InBillID)
+    WHERE SH_MaterialBalance.MaterialID = t.MaterialID AND SH_MaterialBalance.BatchNo = t.BatchNo
+            AND SH_MaterialBalance.StoreHouseID = (SELECT StoreHouseID FROM SH_StoreHouseBill WHERE ID = @InBillID)
     DELETE FROM SH_StoreHouseBillDetail WHERE StoreHouseBillID IN (SELECT BillID FROM @b)
     DELETE FROM SH_StoreHouseBill WHERE ID IN (SELECT BillID FROM @b)
     COMMIT TRANSACTION
@@ -421,11 +415,10 @@ BEGIN
         -ROUND(ISNULL(a.NoTaxAmount, 0) * d.Amount / CASE WHEN ISNULL(a.Amount, 0) = 0 THEN 1 ELSE a.Amount END, 2),
         a.TaxRate, a.MaterialCategory, a.ID, @OpUserID, a.Remark, a.DeliveryOrderDetailCode
     FROM SH_StoreHouseBillDetail a INNER JOIN @d d ON a.ID = d.DetailID
-    UPDATE m SET m.Amount = m.Amount - t.Amount, m.Balance = m.Balance - t.Balance, m.UpdateUserID = @OpUserID, m.UpdateDate = GETDATE()
-    FROM SH_MaterialBalance m
-    INNER JOIN (SELECT s.MaterialID, s.BatchNo, SUM(d.Amount) AS Amount, SUM(d.Balance) AS Balance FROM @d d
+    UPDATE SH_MaterialBalance SET Amount = SH_MaterialBalance.Amount - t.Amount, Balance = SH_MaterialBalance.Balance - t.Balance, UpdateUserID = @OpUserID, UpdateDate = GETDATE()
+    FROM (SELECT s.MaterialID, s.BatchNo, SUM(d.Amount) AS Amount, SUM(d.Balance) AS Balance FROM @d d
                 INNER JOIN SH_StoreHouseBillDetail s ON s.ID = d.DetailID GROUP BY s.MaterialID, s.BatchNo) t
-        ON m.MaterialID = t.MaterialID AND m.BatchNo = t.BatchNo AND m.StoreHouseID = @StoreHouseID
+    WHERE SH_MaterialBalance.MaterialID = t.MaterialID AND SH_MaterialBalance.BatchNo = t.BatchNo AND SH_MaterialBalance.StoreHouseID = @StoreHouseID
     COMMIT TRANSACTION
     RETURN @NewID
 END
@@ -495,11 +488,10 @@ BEGIN
         -ROUND(ISNULL(a.NoTaxAmount, 0) * d.Amount / CASE WHEN ISNULL(a.Amount, 0) = 0 THEN 1 ELSE a.Amount END, 2),
         a.MaterialCategory, a.ID, a.FromDetialID, a.CostCheckItemID, @OpUserID, a.Remark
     FROM SH_StoreHouseBillDetail a INNER JOIN @d d ON a.ID = d.DetailID
-    UPDATE m SET m.Amount = m.Amount + t.Amount, m.Balance = m.Balance + t.Balance, m.UpdateUserID = @OpUserID, m.UpdateDate = GETDATE()
-    FROM SH_MaterialBalance m
-    INNER JOIN (SELECT s.MaterialID, s.BatchNo, SUM(d.Amount) AS Amount, SUM(d.Balance) AS Balance FROM @d d
+    UPDATE SH_MaterialBalance SET Amount = SH_MaterialBalance.Amount + t.Amount, Balance = SH_MaterialBalance.Balance + t.Balance, UpdateUserID = @OpUserID, UpdateDate = GETDATE()
+    FROM (SELECT s.MaterialID, s.BatchNo, SUM(d.Amount) AS Amount, SUM(d.Balance) AS Balance FROM @d d
                 INNER JOIN SH_StoreHouseBillDetail s ON s.ID = d.DetailID GROUP BY s.MaterialID, s.BatchNo) t
-        ON m.MaterialID = t.MaterialID AND m.BatchNo = t.BatchNo AND m.StoreHouseID = @StoreHouseID
+    WHERE SH_MaterialBalance.MaterialID = t.MaterialID AND SH_MaterialBalance.BatchNo = t.BatchNo AND SH_MaterialBalance.StoreHouseID = @StoreHouseID
     COMMIT TRANSACTION
     RETURN @NewID
 END
@@ -522,11 +514,10 @@ BEGIN
     IF @FromBillNo LIKE 'JC%' RETURN -9130
 
     BEGIN TRANSACTION
-    UPDATE m SET m.Amount = m.Amount - t.Amount, m.Balance = m.Balance - t.Balance, m.UpdateUserID = @OpUserId, m.UpdateDate = GETDATE()
-    FROM SH_MaterialBalance m
-    INNER JOIN (SELECT MaterialID, BatchNo, SUM(Amount) AS Amount, SUM(Balance) AS Balance FROM SH_StoreHouseBillDetail
+    UPDATE SH_MaterialBalance SET Amount = SH_MaterialBalance.Amount - t.Amount, Balance = SH_MaterialBalance.Balance - t.Balance, UpdateUserID = @OpUserId, UpdateDate = GETDATE()
+    FROM (SELECT MaterialID, BatchNo, SUM(Amount) AS Amount, SUM(Balance) AS Balance FROM SH_StoreHouseBillDetail
                 WHERE StoreHouseBillID = @RedID GROUP BY MaterialID, BatchNo) t
-        ON m.MaterialID = t.MaterialID AND m.BatchNo = t.BatchNo AND m.StoreHouseID = @StoreHouseID
+    WHERE SH_MaterialBalance.MaterialID = t.MaterialID AND SH_MaterialBalance.BatchNo = t.BatchNo AND SH_MaterialBalance.StoreHouseID = @StoreHouseID
     DELETE FROM SH_StoreHouseBillDetail WHERE StoreHouseBillID = @RedID
     DELETE FROM SH_StoreHouseBill WHERE ID = @RedID
     COMMIT TRANSACTION
@@ -553,11 +544,10 @@ BEGIN
         RETURN -9400
 
     BEGIN TRANSACTION
-    UPDATE m SET m.Amount = m.Amount + t.Amount, m.Balance = m.Balance + t.Balance, m.UpdateUserID = @OpUserId, m.UpdateDate = GETDATE()
-    FROM SH_MaterialBalance m
-    INNER JOIN (SELECT MaterialID, BatchNo, SUM(Amount) AS Amount, SUM(Balance) AS Balance FROM SH_StoreHouseBillDetail
+    UPDATE SH_MaterialBalance SET Amount = SH_MaterialBalance.Amount + t.Amount, Balance = SH_MaterialBalance.Balance + t.Balance, UpdateUserID = @OpUserId, UpdateDate = GETDATE()
+    FROM (SELECT MaterialID, BatchNo, SUM(Amount) AS Amount, SUM(Balance) AS Balance FROM SH_StoreHouseBillDetail
                 WHERE StoreHouseBillID = @RedID GROUP BY MaterialID, BatchNo) t
-        ON m.MaterialID = t.MaterialID AND m.BatchNo = t.BatchNo AND m.StoreHouseID = @StoreHouseID
+    WHERE SH_MaterialBalance.MaterialID = t.MaterialID AND SH_MaterialBalance.BatchNo = t.BatchNo AND SH_MaterialBalance.StoreHouseID = @StoreHouseID
     DELETE FROM SH_StoreHouseBillDetail WHERE StoreHouseBillID = @RedID
     DELETE FROM SH_StoreHouseBill WHERE ID = @RedID
     COMMIT TRANSACTION

@@ -436,49 +436,6 @@ namespace Enterprise.Tests
             Assert.Equal("SHSHMAIN", dt.Rows[0]["StoreHouseName"].ToString());
         }
 
-        // ST-14
-        [Fact]
-        public void StockOutApprovalFailsWithoutItsProcedure()
-        {
-            long bill = NewBill("CK-CHK-1", 0);
-            StoreHouseBill sb = new StoreHouseBill();
-            Assert.True(sb.OutBillCheck(bill.ToString(), "1", "1") < 0);
-            Assert.False(sb.IsBillCheck(bill.ToString()));
-        }
-
-        // ST-15
-        [Fact]
-        public void TransferApprovalBatchRefusedLeavesBillUnapproved()
-        {
-            long bill = NewBill("DB-CHK-1", 0);
-            Exec("update SH_StoreHouseBill set BusinessFlag='9008' where ID=@b", "@b", bill);
-            StoreHouseBill sb = new StoreHouseBill();
-            Assert.True(sb.MoveBillCheck(bill.ToString(), "1", "1") < 0);
-            Assert.False(sb.IsBillCheck(bill.ToString()));
-        }
-
-        // ST-17
-        [Fact]
-        public void BackflushFailsNamingItsProcedure()
-        {
-            StoreHouseBill sb = new StoreHouseBill();
-            ReturnCode rc = sb.Backflush("1", "1", "2026-11-01", "", "", "", "", "1", "");
-            Assert.True(rc.Code < 0);
-            Assert.Contains("Could not find stored procedure 'SH_Backflush'", rc.Summary);
-            rc = sb.UnBackflush("1", "1");
-            Assert.True(rc.Code < 0);
-            Assert.Contains("Could not find stored procedure 'SH_UnBackflush'", rc.Summary);
-        }
-
-        // ST-19
-        [Fact]
-        public void PrintQueriesGiveNoRowsWithoutTheirProcedures()
-        {
-            StoreHouseBill sb = new StoreHouseBill();
-            Assert.Equal(0, sb.ApplyStoreHouseBillPrintQuery("BillIDs=1").Rows.Count);
-            Assert.Equal(0, sb.OutStoreHouseBillPrintQuery("BillIDs=1").Rows.Count);
-        }
-
         // ST-20
         [Fact]
         public void WorkflowOnlyWhenBusinessStatusIsOne()
@@ -502,13 +459,6 @@ namespace Enterprise.Tests
             Assert.Contains("id=\"BuyType_11\"><Label for=\"BuyType_11\">集采</Label>", html);
             Assert.Contains("id=\"BuyType_12\"><Label for=\"BuyType_12\">自采</Label>", html);
             Exec("delete from System_ParamValue where ParamTypeID='30502001'");
-        }
-
-        // ST-24
-        [Fact]
-        public void MaterialsByIdsEmptyWithoutTheirProcedure()
-        {
-            Assert.Equal(0, new Material().QueryMaterialByIDs("1,2").Rows.Count);
         }
 
         // ST-28
@@ -567,40 +517,6 @@ namespace Enterprise.Tests
             Exec("insert into SH_StoreHouseBill (BillNo,StoreHouseID,BusinessFlag,NCSyncStatus,InOutOpdate) values ('ROLL-1',@r,'9001',0,@d)", "@r", roll, "@d", last);
             Assert.True(new StoreHouseNCUpdateTimeSync().AutoUpdateTime("sdcf") < 0);
             Assert.Equal(last, Convert.ToDateTime(Query("select InOutOpdate from SH_StoreHouseBill where BillNo='ROLL-1'").Rows[0][0]).Date);
-        }
-
-        // ST-9
-        [Fact]
-        public void LossApprovalBatchRefusedLeavesStockAndBill()
-        {
-            // The approval is one batch of statements joined without separators, which the SQL stand-in does not run.
-            long sh = NewStoreHouse("SHLOSS");
-            Exec("insert into SH_MaterialBalance (MaterialID,StoreHouseID,BatchNo,Amount,FreezeAmount,Balance,Price) values (9901,@s,'BL1',10,2,100,10)", "@s", sh);
-            Exec("insert into SH_StoreHouseBill (BillNo,StoreHouseID,BusinessFlag,IsCheck) values ('BS-1',@s,'9007',0)", "@s", sh);
-            long loss = Convert.ToInt64(Query("select ID from SH_StoreHouseBill where BillNo='BS-1'").Rows[0][0]);
-            Exec("insert into SH_StoreHouseBillDetail (StoreHouseBillID,MaterialID,BatchNo,Amount,Price) values (@b,9901,'BL1',2,10)", "@b", loss);
-            Assert.True(new StoreHouseBill().LossCheck(loss.ToString(), "1", "1") < 0);
-            Assert.Equal(10m, Convert.ToDecimal(Query("select Amount from SH_MaterialBalance where MaterialID=9901").Rows[0][0]));
-            Assert.False(new StoreHouseBill().IsBillCheck(loss.ToString()));
-        }
-
-        // ST-11
-        [Fact]
-        public void StockOutEditFailsWithoutItsProcedure()
-        {
-            SetParam("30502010", "1", null);
-            long bill = NewBill("CK-UPD-1", 0);
-            Assert.True(new StoreHouseBill().UpdateOutBill(bill.ToString(), "2026-11-01", "9005", "1", "1", "1", "1", "1", "", "", new[] { "1&B1&2" }, "", "") < 0);
-        }
-
-        // ST-13
-        [Fact]
-        public void StockInApprovalBatchRefusedLeavesBillUnapproved()
-        {
-            long bill = NewBill("RK-CHK-1", 0);
-            StoreHouseBill sb = new StoreHouseBill();
-            Assert.True(sb.InBillCheck(bill.ToString(), "1", "1") < 0);
-            Assert.False(sb.IsBillCheck(bill.ToString()));
         }
 
         // ST-18
@@ -682,19 +598,6 @@ namespace Enterprise.Tests
             Assert.Equal("SHSHLIST", dt.Rows[0]["StoreHouseName"].ToString());
         }
 
-        // ST-6: the stock-in insert is a DECLARE batch, which the stand-in does not run: its failure comes back in the result, no bill is written
-        [Fact]
-        public void StockInFromArrivalReceiptReportsTheInsertFailure()
-        {
-            long sh = NewStoreHouse("SHRECV");
-            Exec("insert into SH_MaterialArrivalBill (BillNo,StoreHouseID,PurveyID) values ('DH-1',@s,0)", "@s", sh);
-            long arrival = Convert.ToInt64(Query("select ID from SH_MaterialArrivalBill where BillNo='DH-1'").Rows[0][0]);
-            ArrivalReceiveAddResultEntity r = new StoreHouseBill().AddByReceive(new ArrivalReceiveEntity { ArrivalBillID = arrival, ReceiveUserID = 1, Remark = "到货入库" });
-            Assert.Equal(arrival, r.ArrivalBillID);
-            Assert.True(r.Result.Code < 0, r.Result.Message);
-            Assert.Equal(0, Count("select count(*) from SH_StoreHouseBill where ArrivalBillID=" + arrival));
-        }
-
         // ST-32
         [Fact]
         public void AutoSubmitOnListedDayLeavesUnpushableBillsAlone()
@@ -707,6 +610,471 @@ namespace Enterprise.Tests
             new StoreHouseNCSync().AutoSubmit();
             Assert.Equal("0", Query("select NCSyncStatus from SH_StoreHouseBill where BillNo='AUTO-1'").Rows[0][0].ToString());
             SetParam("30502007", "4", null);
+        }
+    
+
+        /// <summary>A material of its own; returns its ID.</summary>
+        static long NewMaterial(string code)
+        {
+            Exec("insert into SH_Material (MaterialCode,MaterialName,Spec,Unit,MaterialCategory) values (@c,@c,'规格','个',0)", "@c", code);
+            return Convert.ToInt64(Query("select ID from SH_Material where MaterialCode=@c", "@c", code).Rows[0][0]);
+        }
+
+        /// <summary>An approved stock-in bill (BillNo = batch) of one line and the stock it booked; returns the line's ID.</summary>
+        static long StockIn(long storeHouse, long material, string batch, decimal amount, decimal price, int isEstimated = 0)
+        {
+            Exec("insert into SH_StoreHouseBill (BillNo,StoreHouseID,InStoreHouseID,BusinessFlag,IsCheck,IsEstimated,IsRed,InOutOpdate) values (@b,@s,@s,'9001',1,@e,0,'2026-11-02')",
+                "@b", batch, "@s", storeHouse, "@e", isEstimated);
+            long bill = Convert.ToInt64(Query("select ID from SH_StoreHouseBill where BillNo=@b", "@b", batch).Rows[0][0]);
+            Exec("insert into SH_StoreHouseBillDetail (StoreHouseBillID,OrderID,MaterialID,BatchNo,Price,Amount,Balance,NoTaxPrice,NoTaxAmount,TaxRate) " +
+                "values (@id,1,@m,@b,@p,@a,@v,@p,@v,'0')", "@id", bill, "@m", material, "@b", batch, "@p", price, "@a", amount, "@v", amount * price);
+            Exec("insert into SH_MaterialBalance (MaterialID,StoreHouseID,BatchNo,Amount,FreezeAmount,Balance,Price,MaterialCategory) values (@m,@s,@b,@a,0,@v,@p,0)",
+                "@m", material, "@s", storeHouse, "@b", batch, "@a", amount, "@v", amount * price, "@p", price);
+            return Convert.ToInt64(Query("select ID from SH_StoreHouseBillDetail where StoreHouseBillID=@b", "@b", bill).Rows[0][0]);
+        }
+
+        /// <summary>An unapproved draw (stock-out 9005) of one line from a stock-in line, its units frozen; returns the bill's ID.</summary>
+        static long DrawOut(long storeHouse, long material, string batch, long fromDetail, decimal amount, decimal price, string billNo)
+        {
+            Exec("insert into SH_StoreHouseBill (BillNo,StoreHouseID,InStoreHouseID,BusinessFlag,IsCheck,IsRed,InOutOpdate) values (@b,@s,@s,'9005',0,0,'2026-11-03')",
+                "@b", billNo, "@s", storeHouse);
+            long bill = Convert.ToInt64(Query("select ID from SH_StoreHouseBill where BillNo=@b", "@b", billNo).Rows[0][0]);
+            Exec("insert into SH_StoreHouseBillDetail (StoreHouseBillID,OrderID,MaterialID,BatchNo,Price,Amount,Balance,NoTaxAmount,FromDetialID) values (@id,1,@m,@bt,@p,@a,@v,@v,@f)",
+                "@id", bill, "@m", material, "@bt", batch, "@p", price, "@a", amount, "@v", amount * price, "@f", fromDetail);
+            Exec("update SH_MaterialBalance set FreezeAmount=FreezeAmount+@a where MaterialID=@m and StoreHouseID=@s and BatchNo=@b", "@a", amount, "@m", material, "@s", storeHouse, "@b", batch);
+            return bill;
+        }
+
+        /// <summary>Amount, FreezeAmount, Balance and Price of a batch.</summary>
+        static decimal[] Stock(long storeHouse, long material, string batch)
+        {
+            DataTable dt = Query("select Amount,FreezeAmount,Balance,Price from SH_MaterialBalance where MaterialID=@m and StoreHouseID=@s and BatchNo=@b",
+                "@m", material, "@s", storeHouse, "@b", batch);
+            if (dt.Rows.Count == 0) return null;
+            return dt.Rows[0].ItemArray.Select(v => v is DBNull ? 0m : Convert.ToDecimal(v)).ToArray();
+        }
+
+        static long BillId(string billNo)
+        {
+            return Convert.ToInt64(Query("select ID from SH_StoreHouseBill where BillNo=@b", "@b", billNo).Rows[0][0]);
+        }
+
+        // ST-5
+        [Fact]
+        public void StockInBillIsWrittenWithItsStock()
+        {
+            SetParam("30502010", "1", "0");
+            long sh = NewStoreHouse("SHADD");
+            NewMaterial("MAT-ADD-1");
+            // With approval at once (30502010/1 = 0) the bill is written approved and its lines booked into stock under the bill's number.
+            string[] lines = { "0&MAT-ADD-1&&2.5&4&10&门锁&&0&&2026-11-01&2027-11-01&8.85&13" };
+            Assert.Equal(100, new StoreHouseBill().add("RK-ADD-1", true, "0", "2026-11-04", "9001", sh.ToString(), "0", "五金店", "0", "1", "1", "1", "备注", "FP-1",
+                lines, "", "1", 0, "", ""));
+            DataTable bill = Query("select ID,IsCheck,BusinessFlag,PurveyCompanyName from SH_StoreHouseBill where BillNo='RK-ADD-1'");
+            Assert.Equal("1", bill.Rows[0]["IsCheck"].ToString());
+            Assert.Equal("五金店", bill.Rows[0]["PurveyCompanyName"].ToString());
+            DataTable line = Query("select BatchNo,Amount,Balance,TaxRate from SH_StoreHouseBillDetail where StoreHouseBillID=@b", "@b", bill.Rows[0]["ID"]);
+            Assert.Equal("RK-ADD-1", line.Rows[0]["BatchNo"].ToString());
+            Assert.Equal(4m, Convert.ToDecimal(line.Rows[0]["Amount"]));
+            Assert.Equal(new[] { 4m, 0m, 10m, 2.5m }, Stock(sh, NewMaterialId("MAT-ADD-1"), "RK-ADD-1"));
+            SetParam("30502010", "1", null);
+        }
+
+        static long NewMaterialId(string code)
+        {
+            return Convert.ToInt64(Query("select ID from SH_Material where MaterialCode=@c", "@c", code).Rows[0][0]);
+        }
+
+        // ST-13
+        [Fact]
+        public void StockInApprovedThenReversed()
+        {
+            SetParam("30502010", "1", "1");
+            long sh = NewStoreHouse("SHCHK");
+            long mat = NewMaterial("MAT-CHK-1");
+            string[] lines = { "0&MAT-CHK-1&&3&5&15&&&0&&&&13.27&13" };
+            Assert.Equal(100, new StoreHouseBill().add("RK-CHK-2", true, "0", "2026-11-04", "9001", sh.ToString(), "0", "", "0", "1", "1", "1", "", "", lines, "", "1", 0, "", ""));
+            string id = BillId("RK-CHK-2").ToString();
+            StoreHouseBill sb = new StoreHouseBill();
+            Assert.False(sb.IsBillCheck(id));
+            Assert.Null(Stock(sh, mat, "RK-CHK-2"));
+
+            // Approval books the lines into stock; its reversal takes them out again (an emptied batch goes).
+            Assert.Equal(100, sb.InBillCheck(id, "1", "1"));
+            Assert.True(sb.IsBillCheck(id));
+            Assert.Equal(new[] { 5m, 0m, 15m, 3m }, Stock(sh, mat, "RK-CHK-2"));
+            Assert.Equal(100, sb.InBillUnCheck(id, "1"));
+            Assert.False(sb.IsBillCheck(id));
+            Assert.Null(Stock(sh, mat, "RK-CHK-2"));
+
+            // Stock already drawn on cannot be reversed.
+            Assert.Equal(100, sb.InBillCheck(id, "1", "1"));
+            Exec("update SH_MaterialBalance set FreezeAmount=2 where MaterialID=@m", "@m", mat);
+            Assert.Equal(-5, sb.InBillUnCheck(id, "1"));
+            Assert.True(sb.IsBillCheck(id));
+            SetParam("30502010", "1", null);
+        }
+
+        // ST-6
+        [Fact]
+        public void StockInFromArrivalReceipt()
+        {
+            SetParam("30502010", "1", "0");
+            Exec("insert into System_CodeRole (CodeTypeID,Prefix,DateFormat,Length,CurrentNo) values ('30502060','DHRK','',4,0)");
+            long sh = NewStoreHouse("SHRECV");
+            long mat = NewMaterial("MAT-RECV-1");
+            Exec("insert into CRM_PurveyCompany (CompanyName) values ('到货供应商')");
+            long purvey = Convert.ToInt64(Query("select max(ID) from CRM_PurveyCompany").Rows[0][0]);
+            Exec("insert into SH_MaterialArrivalBill (BillNo,StoreHouseID,PurveyID) values ('DH-1',@s,@p)", "@s", sh, "@p", purvey);
+            long arrival = Convert.ToInt64(Query("select ID from SH_MaterialArrivalBill where BillNo='DH-1'").Rows[0][0]);
+            Exec("insert into SH_MaterialApplyBuyBillDetail (ID,MaterialApplyBuyBillID,Price) values (96001,0,6)");
+            Exec("insert into SH_MaterialArrivalBillDetail (MaterialArrivalBillID,MaterialApplyBuyBillDetailID,MaterialID) values (@a,96001,@m)", "@a", arrival, "@m", mat);
+            long arrivalLine = Convert.ToInt64(Query("select ID from SH_MaterialArrivalBillDetail where MaterialArrivalBillID=@a", "@a", arrival).Rows[0][0]);
+
+            ArrivalReceiveAddResultEntity r = new StoreHouseBill().AddByReceive(new ArrivalReceiveEntity { ArrivalBillID = arrival, ReceiveUserID = 1, Remark = "到货入库",
+                DetailList = new System.Collections.Generic.List<ArrivalReceiveDetailEntity> { new ArrivalReceiveDetailEntity { BillDetailID = arrivalLine, MaterialID = mat, MaterialReceiveCount = 3 } } });
+            Assert.Equal(100, r.Result.Code);
+            // A receipt bill 9020 at the purchase price, booked into stock; the arrival line and bill are marked received.
+            DataTable bill = Query("select BillNo,BusinessFlag,PurveyCompanyName from SH_StoreHouseBill where ArrivalBillID=@a", "@a", arrival);
+            Assert.Equal("9020", bill.Rows[0]["BusinessFlag"].ToString());
+            Assert.Equal("到货供应商", bill.Rows[0]["PurveyCompanyName"].ToString());
+            string billNo = bill.Rows[0]["BillNo"].ToString();
+            Assert.StartsWith("DHRK", billNo);
+            Assert.Equal(new[] { 3m, 0m, 18m, 6m }, Stock(sh, mat, billNo));
+            Assert.Equal(3m, Convert.ToDecimal(Query("select MaterialReceiveCount from SH_MaterialArrivalBillDetail where ID=@i", "@i", arrivalLine).Rows[0][0]));
+            Assert.Equal("1", Query("select CheckState from SH_MaterialArrivalBill where ID=@a", "@a", arrival).Rows[0][0].ToString());
+            SetParam("30502010", "1", null);
+        }
+
+        // ST-7
+        [Fact]
+        public void DrawOutFreezesItsStock()
+        {
+            SetParam("30502010", "1", "1");
+            SetParam("30502020", "22", null);
+            long sh = NewStoreHouse("SHDRAW");
+            long mat = NewMaterial("MAT-DRAW-1");
+            long inLine = StockIn(sh, mat, "RK-DRAW-1", 10, 2);
+            string summary;
+            string[] lines = { mat + "&MAT-DRAW-1&RK-DRAW-1&2&4&8&8&领用&0&0&" + inLine + "&张三" };
+            Assert.Equal(100, new StoreHouseBill().addDrawOut("CK-DRAW-1", true, "2026-11-05", "9005", sh.ToString(), "0", "1", "0", "D01", "1", "1", "维修领用", lines,
+                "", "", "", "", "", "张三", "", "", "", null, out summary));
+            // The draw is written unapproved; its units stay in stock, frozen.
+            DataTable line = Query("select d.Amount,d.Balance,d.FromDetialID,b.IsCheck from SH_StoreHouseBillDetail d join SH_StoreHouseBill b on d.StoreHouseBillID=b.ID where b.BillNo='CK-DRAW-1'");
+            Assert.Equal(4m, Convert.ToDecimal(line.Rows[0]["Amount"]));
+            Assert.Equal(inLine.ToString(), line.Rows[0]["FromDetialID"].ToString());
+            Assert.NotEqual("1", line.Rows[0]["IsCheck"].ToString());
+            Assert.Equal(new[] { 10m, 4m, 20m, 2m }, Stock(sh, mat, "RK-DRAW-1"));
+
+            SetParam("30502010", "1", null);
+        }
+
+        // ST-14
+        [Fact]
+        public void StockOutApprovedThenReversed()
+        {
+            long sh = NewStoreHouse("SHOCHK");
+            long mat = NewMaterial("MAT-OCHK-1");
+            long inLine = StockIn(sh, mat, "RK-OCHK-1", 10, 2);
+            string bill = DrawOut(sh, mat, "RK-OCHK-1", inLine, 4, 2, "CK-OCHK-1").ToString();
+            StoreHouseBill sb = new StoreHouseBill();
+
+            // Approval takes the frozen units out of stock; its reversal puts them back, frozen again.
+            Assert.Equal(100, sb.OutBillCheck(bill, "1", "1"));
+            Assert.True(sb.IsBillCheck(bill));
+            Assert.Equal(new[] { 6m, 0m, 12m, 2m }, Stock(sh, mat, "RK-OCHK-1"));
+            Assert.Equal(-9010, sb.OutBillCheck(bill, "1", "1"));
+            Assert.Equal(new[] { 6m, 0m, 12m, 2m }, Stock(sh, mat, "RK-OCHK-1"));
+
+            Assert.Equal(100, sb.OutBillUnCheck(bill, "1"));
+            Assert.False(sb.IsBillCheck(bill));
+            Assert.Equal(new[] { 10m, 4m, 20m, 2m }, Stock(sh, mat, "RK-OCHK-1"));
+            Assert.Equal(-9010, sb.OutBillUnCheck(bill, "1"));
+            // A stock-in bill is not approved as a stock-out.
+            Assert.Equal(-9020, sb.OutBillCheck(BillId("RK-OCHK-1").ToString(), "1", "1"));
+        }
+
+        // ST-11
+        [Fact]
+        public void StockOutEditRewritesLinesAndFreeze()
+        {
+            SetParam("30502010", "1", "1");
+            long sh = NewStoreHouse("SHOUPD");
+            long mat = NewMaterial("MAT-OUPD-1");
+            long inLine = StockIn(sh, mat, "RK-OUPD-1", 10, 2);
+            string bill = DrawOut(sh, mat, "RK-OUPD-1", inLine, 4, 2, "CK-OUPD-1").ToString();
+
+            string[] lines = { mat + "&MAT-OUPD-1&RK-OUPD-1&2&3&6&6&改为3件&0&0&" + inLine + "&李四" };
+            Assert.Equal(100, new StoreHouseBill().UpdateOutBill(bill, "2026-11-06", "9005", sh.ToString(), "1", "0", "2", "1", "", "改单", lines, "1", "SG-1"));
+            DataTable line = Query("select Amount,Remark,DrawUserName,FromDetialID from SH_StoreHouseBillDetail where StoreHouseBillID=" + bill);
+            Assert.Single(line.Rows);
+            Assert.Equal(3m, Convert.ToDecimal(line.Rows[0]["Amount"]));
+            Assert.Equal("改为3件", line.Rows[0]["Remark"].ToString());
+            Assert.Equal("李四", line.Rows[0]["DrawUserName"].ToString());
+            Assert.Equal("改单", Query("select Remark from SH_StoreHouseBill where ID=" + bill).Rows[0][0].ToString());
+            Assert.Equal(new[] { 10m, 3m, 20m, 2m }, Stock(sh, mat, "RK-OUPD-1"));
+
+            // More than the batch holds is refused and leaves the bill as it was.
+            lines = new[] { mat + "&MAT-OUPD-1&RK-OUPD-1&2&11&22&22&&0&0&" + inLine + "&李四" };
+            Assert.Equal(-902, new StoreHouseBill().UpdateOutBill(bill, "2026-11-06", "9005", sh.ToString(), "1", "0", "2", "1", "", "", lines, "1", ""));
+            Assert.Equal(new[] { 10m, 3m, 20m, 2m }, Stock(sh, mat, "RK-OUPD-1"));
+            Assert.Equal(3m, Convert.ToDecimal(Query("select Amount from SH_StoreHouseBillDetail where StoreHouseBillID=" + bill).Rows[0][0]));
+            SetParam("30502010", "1", null);
+        }
+
+        // ST-8, ST-15
+        [Fact]
+        public void TransferWrittenApprovedAndReversed()
+        {
+            long from = NewStoreHouse("SHMVA");
+            long to = NewStoreHouse("SHMVB");
+            long mat = NewMaterial("MAT-MV-1");
+            long inLine = StockIn(from, mat, "RK-MV-1", 10, 2);
+            string[] lines = { mat + "&MAT-MV-1&RK-MV-1&2&4&8&调拨&" + inLine + "&2&8&10&0" };
+            Assert.Equal(100, new StoreHouseBill().addMoveBill("DB-MV-2", true, "2026-11-07", from.ToString(), to.ToString(), "1", "1", "1", "", lines, "0", "", "", ""));
+            // A pair of bills, out (9008) and in (9009), pointing at each other; the units are frozen in the sending store.
+            long outBill = BillId("DB-MV-2"), inBill = BillId("DB-MV-2_1");
+            Assert.Equal(inBill.ToString(), Query("select RefID from SH_StoreHouseBill where ID=" + outBill).Rows[0][0].ToString());
+            Assert.Equal(outBill.ToString(), Query("select RefID from SH_StoreHouseBill where ID=" + inBill).Rows[0][0].ToString());
+            Assert.Equal(new[] { 10m, 4m, 20m, 2m }, Stock(from, mat, "RK-MV-1"));
+
+            StoreHouseBill sb = new StoreHouseBill();
+            Assert.Equal(100, sb.MoveBillCheck(outBill.ToString(), "1", "1"));
+            Assert.True(sb.IsBillCheck(outBill.ToString()));
+            Assert.True(sb.IsBillCheck(inBill.ToString()));
+            Assert.Equal(new[] { 6m, 0m, 12m, 2m }, Stock(from, mat, "RK-MV-1"));
+            Assert.Equal(new[] { 4m, 0m, 8m, 2m }, Stock(to, mat, "RK-MV-1"));
+
+            Assert.Equal(100, sb.MoveUnCheck(inBill.ToString()));
+            Assert.False(sb.IsBillCheck(outBill.ToString()));
+            Assert.Equal(new[] { 10m, 4m, 20m, 2m }, Stock(from, mat, "RK-MV-1"));
+            Assert.Equal(new[] { 0m, 0m, 0m, 2m }, Stock(to, mat, "RK-MV-1"));
+        }
+
+        // ST-9
+        [Fact]
+        public void LossWrittenApprovedAndReversed()
+        {
+            long sh = NewStoreHouse("SHLOSS");
+            long mat = NewMaterial("MAT-LOSS-1");
+            long inLine = StockIn(sh, mat, "RK-LOSS-1", 10, 2);
+            string[] lines = { "0&MAT-LOSS-1&RK-LOSS-1&2&3&6&2026-01-01&2026-10-01&损坏&报损&" + inLine + "&2&6" };
+            Assert.Equal(100, new StoreHouseBill().addLoss("BS-LOSS-1", true, "2026-11-08", "9007", sh.ToString(), "1", "1", "1", "报损", lines, "1"));
+            string bill = BillId("BS-LOSS-1").ToString();
+            Assert.Equal("损坏", Query("select LossCheckResult from SH_StoreHouseBillDetail where StoreHouseBillID=" + bill).Rows[0][0].ToString());
+            Assert.Equal(new[] { 10m, 3m, 20m, 2m }, Stock(sh, mat, "RK-LOSS-1"));
+
+            StoreHouseBill sb = new StoreHouseBill();
+            Assert.Equal(100, sb.LossCheck(bill, "1", "1"));
+            Assert.True(sb.IsBillCheck(bill));
+            Assert.Equal(new[] { 7m, 0m, 14m, 2m }, Stock(sh, mat, "RK-LOSS-1"));
+            Assert.Equal(100, sb.uncheck(bill));
+            Assert.False(sb.IsBillCheck(bill));
+            Assert.Equal(new[] { 10m, 3m, 20m, 2m }, Stock(sh, mat, "RK-LOSS-1"));
+        }
+
+        // ST-16
+        [Fact]
+        public void UnapprovedBillsAreDeleted()
+        {
+            SetParam("30502010", "1", "1");
+            SetParam("30502020", "4", null);
+            long sh = NewStoreHouse("SHDELB");
+            long mat = NewMaterial("MAT-DEL-1");
+            long inLine = StockIn(sh, mat, "RK-DEL-1", 10, 2);
+            long draw = DrawOut(sh, mat, "RK-DEL-1", inLine, 4, 2, "CK-DEL-1");
+            // Deleting a draw releases its frozen units; the count of deleted bills comes back.
+            Assert.Equal(1, new StoreHouseBill().deleteDrawOut(draw.ToString()));
+            Assert.Equal(0, Count("select count(*) from SH_StoreHouseBill where BillNo='CK-DEL-1'"));
+            Assert.Equal(0, Count("select count(*) from SH_StoreHouseBillDetail where StoreHouseBillID=" + draw));
+            Assert.Equal(new[] { 10m, 0m, 20m, 2m }, Stock(sh, mat, "RK-DEL-1"));
+
+            // An unapproved stock-in bill goes with its lines; an approved one stays (-3).
+            Exec("insert into SH_StoreHouseBill (BillNo,StoreHouseID,InStoreHouseID,BusinessFlag,IsCheck,InOutOpdate) values ('RK-DEL-2',@s,@s,'9001',0,'2026-11-03')", "@s", sh);
+            long rk = BillId("RK-DEL-2");
+            Exec("insert into SH_StoreHouseBillDetail (StoreHouseBillID,MaterialID,BatchNo,Amount) values (@b,@m,'RK-DEL-2',1)", "@b", rk, "@m", mat);
+            Assert.Equal(1, new StoreHouseBill().delete(rk.ToString()));
+            Assert.Equal(0, Count("select count(*) from SH_StoreHouseBillDetail where StoreHouseBillID=" + rk));
+            Assert.Equal(-3, new StoreHouseBill().delete(BillId("RK-DEL-1").ToString()));
+            Assert.Equal(1, Count("select count(*) from SH_StoreHouseBill where BillNo='RK-DEL-1'"));
+            SetParam("30502010", "1", null);
+        }
+
+        // ST-17
+        [Fact]
+        public void BackflushRebooksAnEstimatedStockInAtItsInvoicePrice()
+        {
+            long sh = NewStoreHouse("SHBF");
+            long mat = NewMaterial("MAT-BF-1");
+            long inLine = StockIn(sh, mat, "RK-BF-1", 10, 2, 1);
+            string bill = BillId("RK-BF-1").ToString();
+            StoreHouseBill sb = new StoreHouseBill();
+            ReturnCode rc = sb.Backflush(bill, "1", "2026-11-09", "FP-BF-1", "", "回冲", inLine + ":3", "1", "");
+            Assert.Equal(100, rc.Code);
+            // A red bill takes the estimate out and a blue one books the invoice price: the batch's money and price follow.
+            Assert.Equal(new[] { 10m, 0m, 30m, 3m }, Stock(sh, mat, "RK-BF-1"));
+            Assert.Equal(new[] { "RK-BF-1_HR", "RK-BF-1_HB" }, sb.QueryBackflush(bill).Rows.Cast<DataRow>().Select(r => r["BillNo"].ToString()).ToArray());
+            Assert.Equal(new[] { -20m, 30m }, sb.QueryBackflushDetail(bill).Rows.Cast<DataRow>().Select(r => Convert.ToDecimal(r["Balance"])).ToArray());
+            Assert.True(sb.IsBackflushOrRedOffset(bill));
+            Assert.Equal(-9004, sb.Backflush(bill, "1", "2026-11-09", "", "", "", inLine + ":4", "1", "").Code);
+
+            rc = sb.UnBackflush(bill, "1");
+            Assert.Equal(100, rc.Code);
+            Assert.Equal(new[] { 10m, 0m, 20m, 2m }, Stock(sh, mat, "RK-BF-1"));
+            Assert.Equal(0, sb.QueryBackflush(bill).Rows.Count);
+
+            // Only an estimated bill is backflushed.
+            long plain = StockIn(sh, mat, "RK-BF-2", 1, 2);
+            Assert.Equal("不是估价入库不能回冲", sb.Backflush(BillId("RK-BF-2").ToString(), "1", "2026-11-09", "", "", "", plain + ":3", "1", "").Summary);
+        }
+
+        // ST-17
+        [Fact]
+        public void RedOffsetsTakeStockOutAndBackIn()
+        {
+            long sh = NewStoreHouse("SHHC");
+            long mat = NewMaterial("MAT-HC-1");
+            long inLine = StockIn(sh, mat, "RK-HC-1", 10, 2);
+            string inBill = BillId("RK-HC-1").ToString();
+            StoreHouseBill sb = new StoreHouseBill();
+
+            // A whole stock-in bill red-offset: a bill 9011 of the negated lines, its units out of stock.
+            Assert.Equal(100, sb.InBillOffset(inBill, "1", "2026-11-10", "", "", "红冲", "1").Code);
+            DataTable red = Query("select d.ID,d.Amount,d.Balance,b.IsCheck from SH_StoreHouseBill b join SH_StoreHouseBillDetail d on d.StoreHouseBillID=b.ID where b.BusinessFlag='9011' and b.FromBillId=" + inBill);
+            Assert.Equal(-10m, Convert.ToDecimal(red.Rows[0]["Amount"]));
+            Assert.Equal("1", red.Rows[0]["IsCheck"].ToString());
+            Assert.Equal(new[] { 0m, 0m, 0m, 2m }, Stock(sh, mat, "RK-HC-1"));
+            Assert.Equal(-9500, sb.InBillOffset(inBill, "1", "2026-11-10", "", "", "", "1").Code);
+            // Undoing it puts the units back.
+            Assert.Equal(100, sb.InBillUnOffset(red.Rows[0]["ID"].ToString(), "1").Code);
+            Assert.Equal(new[] { 10m, 0m, 20m, 2m }, Stock(sh, mat, "RK-HC-1"));
+            Assert.False(sb.IsBackflushOrRedOffset(inBill));
+
+            // A stock-out bill red-offset brings its units back into stock; undone, they leave again.
+            string outBill = DrawOut(sh, mat, "RK-HC-1", inLine, 4, 2, "CK-HC-1").ToString();
+            Assert.Equal(100, sb.OutBillCheck(outBill, "1", "1"));
+            Assert.Equal(100, sb.OutBillOffset(outBill, "1", "2026-11-10", "", "", "退回", "", "1").Code);
+            Assert.Equal(new[] { 10m, 0m, 20m, 2m }, Stock(sh, mat, "RK-HC-1"));
+            string redOutLine = Query("select d.ID from SH_StoreHouseBill b join SH_StoreHouseBillDetail d on d.StoreHouseBillID=b.ID where b.IsRed=1 and b.FromBillId=" + outBill).Rows[0][0].ToString();
+            Assert.Equal(100, sb.OutBillUnOffset(redOutLine, "1").Code);
+            Assert.Equal(new[] { 6m, 0m, 12m, 2m }, Stock(sh, mat, "RK-HC-1"));
+            Assert.Equal("不是出库单", sb.OutBillOffset(inBill, "1", "2026-11-10", "", "", "", "", "1").Summary);
+        }
+
+        // ST-18
+        [Fact]
+        public void ShopReturnBecomesARedOffset()
+        {
+            long sh = NewStoreHouse("SHEC");
+            long mat = NewMaterial("MAT-EC-1");
+            long inLine = StockIn(sh, mat, "RK-EC-1", 10, 2);
+            Exec("update SH_StoreHouseBill set DeliveryOrderCode='DO-EC-1' where BillNo='RK-EC-1'");
+            Exec("update SH_StoreHouseBillDetail set DeliveryOrderDetailCode='L1' where ID=" + inLine);
+            Exec("insert into System_ParamValue (ParamTypeID,ParamValueID,ParamValue,ParamValueName) values ('3050202005','1','1','质量问题')");
+            ReturnCode rc = new StoreHouseBill().InsertEStoreHouseReturnBill(new Model.ECommerceReturnBillEntity
+            {
+                reverseOrderCode = "REV-EC-1", deliveryOrderCode = "DO-EC-1", reverseReason = "质量问题", reverseDate = "2026-11-11", reverseRemark = "退货",
+                details = new System.Collections.Generic.List<Model.ECommerceBillReturnDetailEntity> { new Model.ECommerceBillReturnDetailEntity { deliveryOrderLineCode = "L1", reverseCount = "-3" } }
+            });
+            // The returned units leave stock on a red bill 9011 carrying the return order, whose number comes back.
+            Assert.Equal(100, rc.Code);
+            DataTable red = Query("select b.BillNo,b.AdjustAllotReason,d.Amount,d.Balance from SH_StoreHouseBill b join SH_StoreHouseBillDetail d on d.StoreHouseBillID=b.ID where b.DeliveryOrderCode='REV-EC-1'");
+            Assert.Equal(red.Rows[0]["BillNo"].ToString(), rc.ReturnData);
+            Assert.Equal(-3m, Convert.ToDecimal(red.Rows[0]["Amount"]));
+            Assert.Equal(-6m, Convert.ToDecimal(red.Rows[0]["Balance"]));
+            Assert.Equal("1", red.Rows[0]["AdjustAllotReason"].ToString());
+            Assert.Equal(new[] { 7m, 0m, 14m, 2m }, Stock(sh, mat, "RK-EC-1"));
+        }
+
+        // ST-19
+        [Fact]
+        public void PrintQueriesGiveTheBillsLines()
+        {
+            long sh = NewStoreHouse("SHPRT");
+            long mat = NewMaterial("MAT-PRT-1");
+            long inLine = StockIn(sh, mat, "RK-PRT-1", 10, 2);
+            long other = StockIn(sh, mat, "RK-PRT-2", 1, 2);
+            long draw = DrawOut(sh, mat, "RK-PRT-1", inLine, 4, 2, "CK-PRT-1");
+            StoreHouseBill sb = new StoreHouseBill();
+            DataTable inRows = sb.ApplyStoreHouseBillPrintQuery("BillIDs=" + BillId("RK-PRT-1") + "," + BillId("RK-PRT-2"));
+            Assert.Equal(new[] { "RK-PRT-1", "RK-PRT-2" }, inRows.Rows.Cast<DataRow>().Select(r => r["BillNo"].ToString()).ToArray());
+            Assert.Equal("MAT-PRT-1", inRows.Rows[0]["MaterialCode"].ToString());
+            DataTable outRows = sb.OutStoreHouseBillPrintQuery("BillIDs=" + draw);
+            Assert.Single(outRows.Rows);
+            Assert.Equal(4m, Convert.ToDecimal(outRows.Rows[0]["Amount"]));
+        }
+
+        // ST-3
+        [Fact]
+        public void BatchesWithFreeStock()
+        {
+            long sh = NewStoreHouse("SHBAT");
+            long mat = NewMaterial("MAT-BAT-1");
+            long first = StockIn(sh, mat, "RK-BAT-1", 10, 2);
+            StockIn(sh, mat, "RK-BAT-2", 3, 2);
+            long draw = DrawOut(sh, mat, "RK-BAT-2", first, 3, 2, "CK-BAT-1");
+            DataTable dt = new StoreHouseBill().QueryMaterialBatch2("MAT-BAT-1", sh.ToString());
+            // The wholly drawn batch is not offered, except to the bill that drew it.
+            Assert.Equal(new[] { "RK-BAT-1" }, dt.Rows.Cast<DataRow>().Select(r => r["BatchNo"].ToString()).ToArray());
+            Assert.Equal(10m, Convert.ToDecimal(dt.Rows[0]["AvailableAmount"]));
+            dt = new StoreHouseBill().QueryMaterialBatch2("MAT-BAT-1", sh.ToString(), "0", draw);
+            Assert.Equal(new[] { 10m, 3m }, dt.Rows.Cast<DataRow>().Select(r => Convert.ToDecimal(r["AvailableAmount"])).ToArray());
+        }
+
+        // ST-24
+        [Fact]
+        public void MaterialsByIds()
+        {
+            long a = NewMaterial("MAT-IDS-1"), b = NewMaterial("MAT-IDS-2");
+            NewMaterial("MAT-IDS-3");
+            DataTable dt = new Material().QueryMaterialByIDs(a + "," + b);
+            Assert.Equal(new[] { "MAT-IDS-1", "MAT-IDS-2" }, dt.Rows.Cast<DataRow>().Select(r => r["MaterialCode"].ToString()).ToArray());
+        }
+
+        // ST-23
+        [Fact]
+        public void AssetLinesSplitOneUnitEachWithNewCodes()
+        {
+            long sh = NewStoreHouse("SHASSET");
+            Exec("update SH_StoreHouse set ProjectCode='P01' where ID=@s", "@s", sh);
+            long mat = NewMaterial("MAT-ASSET-1");
+            long draw = DrawOut(sh, mat, "RK-ASSET-1", 0, 3, 33.34m, "CK-ASSET-1");
+            Exec("update SH_StoreHouseBillDetail set MaterialCategory=4,MaterialCategoryS='9',Balance=100,NoTaxAmount=100 where StoreHouseBillID=" + draw);
+            Exec("insert into System_ParamValue (ParamTypeID,ParamValueID,ParamValue,ParamValueName,ParamText) values ('3050520601','9','9','电脑','02')");
+            ReturnCode rc = new StoreHouseBillNew().SplitOutBillAsset(draw);
+            Assert.Equal(100, rc.Code);
+            DataTable lines = Query("select Amount,Balance,AssetCode from SH_StoreHouseBillDetail where StoreHouseBillID=" + draw + " order by OrderID");
+            Assert.Equal(new[] { 1m, 1m, 1m }, lines.Rows.Cast<DataRow>().Select(r => Convert.ToDecimal(r["Amount"])).ToArray());
+            Assert.Equal(new[] { 33.33m, 33.33m, 33.34m }, lines.Rows.Cast<DataRow>().Select(r => Convert.ToDecimal(r["Balance"])).ToArray());
+            Assert.Equal(new[] { "YP01-01-020001", "YP01-01-020002", "YP01-01-020003" }, lines.Rows.Cast<DataRow>().Select(r => r["AssetCode"].ToString()).ToArray());
+            Assert.Equal("YP01-01-020004", new StoreHouseBillNew().GenerateAssetCode("YP01-01-02", 4));
+        }
+
+        // ST-30
+        [Fact]
+        public void FlaggedBillsGetTheirPdfAttachments()
+        {
+            string folder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "shpdf" + Guid.NewGuid().ToString("N"));
+            SetParam("90100511", "1", folder);
+            Exec("insert into Wygl_Charge_SysSubject (SubjectCode,SubjectName,ParentID,IsDebit) values ('9001','采购入库','90',0),('9005','领料出库','90',1)");
+            long sh = NewStoreHouse("SHPDF");
+            Exec("update SH_StoreHouse set IsAutoSyncNc=2 where ID=@s", "@s", sh);
+            long mat = NewMaterial("MAT-PDF-1");
+            long inLine = StockIn(sh, mat, "RK-PDF-2", 10, 2);
+            long draw = DrawOut(sh, mat, "RK-PDF-2", inLine, 4, 2, "CK-PDF-2");
+            long inBill = BillId("RK-PDF-2");
+            Exec("update SH_StoreHouseBill set IsCheck=1,NeedReGenerate=1 where ID in (@a,@b)", "@a", inBill, "@b", draw);
+
+            // The scheduled run makes the PDF of each approved bill flagged for it, files it and clears the flag.
+            new GeneratePDF().batchGenerate();
+            foreach (string name in new[] { "物料入库单RK-PDF-2.pdf", "物料出库单CK-PDF-2.pdf" })
+            {
+                byte[] pdf = System.IO.File.ReadAllBytes(System.IO.Path.Combine(folder, "NcFile", name));
+                Assert.Equal("%PDF", System.Text.Encoding.ASCII.GetString(pdf, 0, 4));
+            }
+            Assert.Equal(0, Count("select count(*) from SH_StoreHouseBill where NeedReGenerate=1 and ID in (" + inBill + "," + draw + ")"));
+            Assert.Single(new GeneratePDF().QueryGeneratePDF(draw, 2).Rows);
+            SetParam("90100511", "1", null);
         }
     }
 }
