@@ -12,10 +12,12 @@ CREATE TABLE System_UserPermission (UserID bigint, ManageDepartmentsID nvarchar(
   LoginError int, CheckCode varchar(20), CheckCodeTime datetime, CheckCodeRun int);
 CREATE TABLE System_UserAccount (UserID bigint, LoginError int);
 CREATE TABLE System_UserLoginSyslog (ID bigint IDENTITY(1,1), UserID bigint, LoginTime datetime);
-CREATE TABLE System_Department (DepartmentID varchar(16), DepartmentName nvarchar(200), AncestorName nvarchar(2000), ID varchar(16));
+CREATE TABLE System_Department (DepartmentID varchar(16), DepartmentName nvarchar(200), AncestorName nvarchar(2000), ID varchar(16),
+  BelongsCityID varchar(20));
 CREATE TABLE System_UserDepartmentRight (ID bigint IDENTITY(1,1), UserID bigint, DepartmentID varchar(16), CreateUserID bigint, CreateTime datetime);
 CREATE TABLE System_ParamValue (ParamTypeID varchar(50), ParamValueID varchar(50), ParamValue nvarchar(4000), ParamValueName nvarchar(200), ParamText nvarchar(4000), OrderID int,
-  BankCode varchar(50), ParamBankGY varchar(50));
+  BankCode varchar(50), ParamBankGY varchar(50),
+  FatherParamValueID varchar(50));
 CREATE TABLE System_OperationLog (ID bigint IDENTITY(1,1), UserID bigint, Summary ntext, IP varchar(50), OperationType varchar(50), ModuleCode varchar(50),
   Title nvarchar(200), LogType int, OpTime datetime, OperatorDate datetime, TypeID varchar(50));
 CREATE TABLE System_File (ID bigint IDENTITY(1,1), FileID bigint, FileName nvarchar(500), URL nvarchar(1000), SavePath nvarchar(1000), FileSize bigint,
@@ -108,7 +110,8 @@ CREATE TABLE SH_Material_Returned (ID bigint IDENTITY(1,1), ReturnBillNo varchar
   FSFileID bigint, NCSyncTime datetime);
 CREATE TABLE SH_Material_Returned_Detail (ID bigint IDENTITY(1,1), ReturnedID bigint, StoreHouseBillDetailID bigint, Amount decimal(18,4),
   NoTaxAmount decimal(18,4), ReduceType int,
-  NCBillNo varchar(50), NCSyncStatus int, NCSyncTime datetime);
+  NCBillNo varchar(50), NCSyncStatus int, NCSyncTime datetime,
+  Balance decimal(18,4));
 CREATE TABLE SH_InterfaceLog (ID bigint IDENTITY(1,1), BillID bigint, BillNo varchar(100), BillType int, BillTypeName varchar(100), InterfaceType int,
   InterfaceTypeName nvarchar(50), RequestURL varchar(500), RequestTime datetime, RequestMsg ntext, ResponseTime datetime, ResponseMsg ntext, IsSuccess int,
   IsRepushed int DEFAULT 0, CreateTime datetime DEFAULT CURRENT_TIMESTAMP);
@@ -138,6 +141,7 @@ CREATE TABLE SH_StoreHouseBill_BuyDetail (ID bigint IDENTITY(1,1), StoreHouseBil
   Amount decimal(18,4), Balance decimal(18,4));
 CREATE TABLE SH_CheckResult (ID bigint IDENTITY(1,1), StoreHouseBillID bigint);
 CREATE TABLE SH_MaterialPurveyCompany (ID bigint IDENTITY(1,1), PurveyID bigint, MaterialID bigint, Price decimal(18,4), ExpiryDate datetime);
+CREATE TABLE System_Area (AreaCode varchar(20), AreaName nvarchar(100), ParentAreaCode varchar(20));
 CREATE TABLE CRM_PurveyCompanyGroup (GroupID bigint, GroupName nvarchar(100));
 -- One row a generated asset-code prefix: its last number (Proc_SH_AssetCode_Create).
 CREATE TABLE SH_AssetCodeSequence (Prefix varchar(100), MaterialCategory int, CurrentNo int, CreateUserID bigint, UpdateDate datetime);
