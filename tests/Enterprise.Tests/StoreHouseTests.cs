@@ -766,6 +766,12 @@ namespace Enterprise.Tests
             Assert.NotEqual("1", line.Rows[0]["IsCheck"].ToString());
             Assert.Equal(new[] { 10m, 4m, 20m, 2m }, Stock(sh, mat, "RK-DRAW-1"));
 
+            // More than the free stock is refused with the batch's free amount.
+            lines = new[] { mat + "&MAT-DRAW-1&RK-DRAW-1&2&7&14&14&领用&0&0&" + inLine + "&张三" };
+            Assert.Equal(-902, new StoreHouseBill().addDrawOut("CK-DRAW-2", true, "2026-11-05", "9005", sh.ToString(), "0", "1", "0", "D01", "1", "1", "", lines,
+                "", "", "", "", "", "张三", "", "", "", null, out summary));
+            Assert.Contains("【6", summary);
+            Assert.Equal(0, Count("select count(*) from SH_StoreHouseBill where BillNo='CK-DRAW-2'"));
             SetParam("30502010", "1", null);
         }
 
@@ -1075,6 +1081,123 @@ namespace Enterprise.Tests
             Assert.Equal(0, Count("select count(*) from SH_StoreHouseBill where NeedReGenerate=1 and ID in (" + inBill + "," + draw + ")"));
             Assert.Single(new GeneratePDF().QueryGeneratePDF(draw, 2).Rows);
             SetParam("90100511", "1", null);
+        }
+    
+
+        // ST-10
+        [Fact]
+        public void StockInEditRewritesHeaderAndLines()
+        {
+            SetParam("30502010", "1", "1");
+            SetParam("30502020", "4", null);
+            long sh = NewStoreHouse("SHEDIT");
+            long mat = NewMaterial("MAT-EDIT-1");
+            Exec("insert into SH_StoreHouseBill (BillNo,StoreHouseID,InStoreHouseID,BusinessFlag,IsCheck,InOutOpdate,UpdateDate,Remark) values ('RK-EDIT-1',@s,@s,'9001',0,'2026-11-02','2026-11-02 10:00:00','old')", "@s", sh);
+            long bill = BillId("RK-EDIT-1");
+            Exec("insert into SH_StoreHouseBillDetail (StoreHouseBillID,OrderID,MaterialID,BatchNo,Price,Amount,Balance) values (@b,1,@m,'RK-EDIT-1',2,10,20)", "@b", bill, "@m", mat);
+            string line = "BuyBillDetailID⊙0∴MaterialCode⊙MAT-EDIT-1∴Price⊙2.5∴Mount⊙8∴TotalPrice⊙20∴NoTaxPrice⊙2.21∴NoTaxAmount⊙17.7∴TaxRate⊙13∴Application⊙∴Remark⊙改价∴" +
+                "Brand⊙∴PurveyCompany⊙∴Phone⊙∴ProductDate⊙∴ValidDate⊙∴ActualUnit⊙∴ActualMount⊙0∴ActualPrice⊙0∴ActualNoTaxPrice⊙0∴Usage⊙∴UseDepartment⊙∴MaterialCategory⊙0";
+            Assert.Equal(100, new StoreHouseBill().update(bill.ToString(), "RK-EDIT-1", "2026-11-03", "", "", "1", "9001", sh.ToString(), "0", "五金店", "0", "1", "1",
+                "2026-11-03 09:00:00", "new", new[] { line }, "FP-2", "", 0, "0", "", "", "2026-11-02 10:00:00"));
+            DataTable head = Query("select Remark,PurveyCompanyName,InvoiceNo from SH_StoreHouseBill where ID=" + bill);
+            Assert.Equal("new", head.Rows[0]["Remark"].ToString());
+            Assert.Equal("FP-2", head.Rows[0]["InvoiceNo"].ToString());
+            DataTable lines = Query("select Price,Amount,Balance,Remark from SH_StoreHouseBillDetail where StoreHouseBillID=" + bill);
+            Assert.Single(lines.Rows);
+            Assert.Equal(8m, Convert.ToDecimal(lines.Rows[0]["Amount"]));
+            Assert.Equal(2.5m, Convert.ToDecimal(lines.Rows[0]["Price"]));
+            Assert.Equal("改价", lines.Rows[0]["Remark"].ToString());
+
+            // An edit made on a bill someone changed since it was read is refused.
+            Assert.Equal(-3, new StoreHouseBill().update(bill.ToString(), "RK-EDIT-1", "2026-11-03", "", "", "1", "9001", sh.ToString(), "0", "", "0", "1", "1",
+                "2026-11-04 09:00:00", "stale", new[] { line }, "", "", 0, "0", "", "", "2026-11-02 10:00:00"));
+            Assert.Equal("new", Query("select Remark from SH_StoreHouseBill where ID=" + bill).Rows[0][0].ToString());
+            SetParam("30502010", "1", null);
+        }
+
+        // ST-12
+        [Fact]
+        public void LossEditMovesTheFrozenUnits()
+        {
+            SetParam("30502020", "4", null);
+            long sh = NewStoreHouse("SHLEDIT");
+            long mat = NewMaterial("MAT-LEDIT-1");
+            long inLine = StockIn(sh, mat, "RK-LEDIT-1", 10, 2);
+            string[] lines = { "0&MAT-LEDIT-1&RK-LEDIT-1&2&3&6&&&损坏&报损&" + inLine };
+            Assert.Equal(100, new StoreHouseBill().addLoss("BS-LEDIT-1", true, "2026-11-08", "9007", sh.ToString(), "1", "1", "1", "", lines, "1"));
+            string bill = BillId("BS-LEDIT-1").ToString();
+            lines = new[] { "0&MAT-LEDIT-1&RK-LEDIT-1&2&5&10&&&丢失&改为5件&" + inLine };
+            Assert.Equal(100, new StoreHouseBill().updateLoss(bill, "BS-LEDIT-1", "2026-11-09", sh.ToString(), "1", "1", "", "改", lines, "1"));
+            DataTable line = Query("select Amount,LossCheckResult from SH_StoreHouseBillDetail where StoreHouseBillID=" + bill);
+            Assert.Single(line.Rows);
+            Assert.Equal(5m, Convert.ToDecimal(line.Rows[0]["Amount"]));
+            Assert.Equal("丢失", line.Rows[0]["LossCheckResult"].ToString());
+            Assert.Equal(new[] { 10m, 5m, 20m, 2m }, Stock(sh, mat, "RK-LEDIT-1"));
+        }
+
+        // ST-15
+        [Fact]
+        public void BillApprovedAndReversedByItsFlagsOnly()
+        {
+            long sh = NewStoreHouse("SHFLAG");
+            Exec("insert into SH_StoreHouseBill (BillNo,StoreHouseID,BusinessFlag,IsCheck,TaskCheckStatus) values ('SQ-FLAG-1',@s,'9025',0,0)", "@s", sh);
+            string bill = BillId("SQ-FLAG-1").ToString();
+            StoreHouseBill sb = new StoreHouseBill();
+            Assert.Equal(1, sb.CheckApplyBill(bill, "7").Code);
+            DataTable dt = Query("select IsCheck,TaskCheckStatus,CheckUserID from SH_StoreHouseBill where ID=" + bill);
+            Assert.Equal("1", dt.Rows[0]["IsCheck"].ToString());
+            Assert.Equal("2", dt.Rows[0]["TaskCheckStatus"].ToString());
+            Assert.Equal("7", dt.Rows[0]["CheckUserID"].ToString());
+            Assert.Equal(-1, sb.CheckApplyBill(bill, "7").Code);
+
+            // A bill another bill was drawn from keeps its approval.
+            Exec("insert into SH_StoreHouseBill (BillNo,StoreHouseID,BusinessFlag,ApplyBillID) values ('CK-FLAG-1',@s,'9005',@a)", "@s", sh, "@a", bill);
+            Assert.Equal(-2, sb.UnCheckApplyBill(bill).Code);
+            Exec("delete from SH_StoreHouseBill where BillNo='CK-FLAG-1'");
+            Assert.Equal(1, sb.UnCheckApplyBill(bill).Code);
+            Assert.False(sb.IsBillCheck(bill));
+        }
+
+        // ST-16
+        [Fact]
+        public void DrawClosedAndTransferRejectedReleaseTheirStock()
+        {
+            SetParam("30502020", "23", null);
+            SetParam("30502020", "4", null);
+            long sh = NewStoreHouse("SHREJ");
+            long to = NewStoreHouse("SHREJ2");
+            long mat = NewMaterial("MAT-REJ-1");
+            long inLine = StockIn(sh, mat, "RK-REJ-1", 10, 2);
+            long draw = DrawOut(sh, mat, "RK-REJ-1", inLine, 4, 2, "CK-REJ-1");
+            Assert.Equal(1, new StoreHouseBill().DelDrawBill(draw.ToString()).Code);
+            Assert.Equal(0, Count("select count(*) from SH_StoreHouseBill where BillNo='CK-REJ-1'"));
+            Assert.Equal(new[] { 10m, 0m, 20m, 2m }, Stock(sh, mat, "RK-REJ-1"));
+
+            // A rejected transfer releases its frozen units and both halves are marked rejected (3).
+            string[] lines = { mat + "&MAT-REJ-1&RK-REJ-1&2&3&6&&" + inLine + "&2&6&10&0" };
+            Assert.Equal(100, new StoreHouseBill().addMoveBill("DB-REJ-1", true, "2026-11-07", sh.ToString(), to.ToString(), "1", "1", "1", "", lines, "0", "", "", ""));
+            Assert.Equal(new[] { 10m, 3m, 20m, 2m }, Stock(sh, mat, "RK-REJ-1"));
+            Assert.Equal(1, new StoreHouseBill().RejectMove(BillId("DB-REJ-1").ToString()));
+            Assert.Equal(new[] { 10m, 0m, 20m, 2m }, Stock(sh, mat, "RK-REJ-1"));
+            Assert.Equal(2, Count("select count(*) from SH_StoreHouseBill where BillNo like 'DB-REJ-1%' and IsCheck=3"));
+        }
+
+        // ST-17
+        [Fact]
+        public void SettledBillsAreNeitherSettledAgainNorReversed()
+        {
+            long sh = NewStoreHouse("SHSET");
+            long mat = NewMaterial("MAT-SET-1");
+            StockIn(sh, mat, "RK-SET-1", 1, 2);
+            StockIn(sh, mat, "RK-SET-2", 1, 2);
+            long a = BillId("RK-SET-1"), b = BillId("RK-SET-2");
+            Exec("update SH_StoreHouseBill set SettlementTaskID=5 where ID=" + a);
+            StoreHouseBill sb = new StoreHouseBill();
+            Assert.True(sb.IsBillSettle(a.ToString()));
+            Assert.False(sb.IsBillSettle(b.ToString()));
+            Assert.Equal(1, sb.CheckIsCanSettlement(a + "," + b));
+            Assert.Equal(0, sb.CheckIsCanSettlement(b.ToString()));
+            Assert.Equal(-9040, sb.InBillUnCheck(a.ToString(), "1"));
         }
     }
 }
