@@ -1199,5 +1199,102 @@ namespace Enterprise.Tests
             Assert.Equal(0, sb.CheckIsCanSettlement(b.ToString()));
             Assert.Equal(-9040, sb.InBillUnCheck(a.ToString(), "1"));
         }
+    
+
+        // ST-25
+        [Fact]
+        public void MaterialWithSupplierPricesAddedEditedAndDeleted()
+        {
+            Exec("insert into CRM_PurveyCompany (CompanyName) values ('管材供应商')");
+            long purvey = Convert.ToInt64(Query("select max(ID) from CRM_PurveyCompany").Rows[0][0]);
+            long id;
+            Assert.Equal(100, new Material().add("MAT-PV-1", true, "水管", "1", "DN20", "米", "1", "3.5", "1", "1", "1", "", "", "BAR-PV-1", "", "", "", "",
+                new[] { purvey + "&2027-12-31&3.2" }, "100", "0", "0", "", "", out id));
+            Assert.Equal(id, NewMaterialId("MAT-PV-1"));
+            DataTable price = Query("select PurveyID,Price from SH_MaterialPurveyCompany where MaterialID=" + id);
+            Assert.Equal(purvey.ToString(), price.Rows[0]["PurveyID"].ToString());
+            Assert.Equal(3.2m, Convert.ToDecimal(price.Rows[0]["Price"]));
+
+            // Editing rewrites the record and replaces its supplier prices.
+            Assert.Equal(100, new Material().Update(id.ToString(), "MAT-PV-1", true, "PPR水管", "1", "DN25", "米", "1", "3.8", "1", "1", "1", "", "", "BAR-PV-1", "", "", "", "",
+                new[] { purvey + "&2027-12-31&3.6" }, "100", "0", "0", ""));
+            Assert.Equal("PPR水管", Query("select MaterialName from SH_Material where ID=" + id).Rows[0][0].ToString());
+            price = Query("select Price from SH_MaterialPurveyCompany where MaterialID=" + id);
+            Assert.Single(price.Rows);
+            Assert.Equal(3.6m, Convert.ToDecimal(price.Rows[0]["Price"]));
+            Assert.Equal("3.6", new Material().QueryMaterialPurveyPrice("MAT-PV-1", "管材供应商", "0").TrimEnd('0').TrimEnd('.'));
+
+            // Deleting answers how many records went.
+            long other = NewMaterial("MAT-PV-2");
+            Assert.Equal(2, new Material().delete(id + "," + other));
+            Assert.Equal(0, Count("select count(*) from SH_Material where MaterialCode like 'MAT-PV-%'"));
+        }
+
+        // ST-26
+        [Fact]
+        public void NewMaterialCodesFollowTheClassAndItsHighestNumber()
+        {
+            Exec("delete from System_CodeRole where CodeTypeID in ('305015','30501505')");
+            Exec("insert into System_CodeRole (CodeTypeID,Prefix,Length) values ('305015','.',4),('30501505','DS{MaterialClassID}.',4)");
+            Exec("insert into SH_MaterialClass (Code,ClassName,ParentID,LayerID) values ('MC26','五金',0,1),('MC27','电商',0,1)");
+            string cls = Query("select ID from SH_MaterialClass where Code='MC26'").Rows[0][0].ToString();
+            string shop = Query("select ID from SH_MaterialClass where Code='MC27'").Rows[0][0].ToString();
+            Exec("insert into SH_Material (MaterialCode,MaterialName,MaterialClassID) values ('MC26.0007','a',@c),('MC26.0003','b',@c),('DSMC27.0012','c',@s)", "@c", cls, "@s", shop);
+            Assert.Equal("MC26.0008", Material.GetNewMaterialCode(cls));
+            Assert.Equal("DSMC27.0013", Material.GetECommerceMaterialCode(shop));
+            // A class without materials starts at 1.
+            Exec("insert into SH_MaterialClass (Code,ClassName,ParentID,LayerID) values ('MC28','空',0,1)");
+            Assert.Equal("MC28.0001", Material.GetNewMaterialCode(Query("select ID from SH_MaterialClass where Code='MC28'").Rows[0][0].ToString()));
+            Exec("delete from System_CodeRole where CodeTypeID in ('305015','30501505')");
+        }
+
+        // ST-27
+        [Fact]
+        public void MaterialClassDeletedWithItsChildrenAndTreeOfStockedClasses()
+        {
+            Assert.Equal(100, new MaterialClass().add("MCD1", "灯具", "0", "1", "1", "1", null, "1", ""));
+            string root = new MaterialClass().GetMaterialClass(" AND Code='MCD1'").Rows[0]["ID"].ToString();
+            Assert.Equal(100, new MaterialClass().add("MCD2", "灯泡", root, "1", "1", "1", null, "1", ""));
+            new MaterialClass().delete(long.Parse(root));
+            Assert.Equal(0, Count("select count(*) from SH_MaterialClass where Code in ('MCD1','MCD2')"));
+
+            // A class holding materials is kept; the tree of one store house shows only the classes of materials in its stock.
+            Assert.Equal(100, new MaterialClass().add("MCS1", "工具", "0", "1", "1", "1", null, "1", ""));
+            string tools = new MaterialClass().GetMaterialClass(" AND Code='MCS1'").Rows[0]["ID"].ToString();
+            Assert.Equal(100, new MaterialClass().add("MCS2", "扳手类", tools, "1", "1", "1", null, "1", ""));
+            Assert.Equal(100, new MaterialClass().add("MCS3", "钳子类", tools, "1", "1", "1", null, "1", ""));
+            string wrenches = new MaterialClass().GetMaterialClass(" AND Code='MCS2'").Rows[0]["ID"].ToString();
+            long sh = NewStoreHouse("SHTREE");
+            long mat = NewMaterial("MAT-TREE-1");
+            Exec("update SH_Material set MaterialClassID=@c where ID=@m", "@c", wrenches, "@m", mat);
+            StockIn(sh, mat, "RK-TREE-1", 2, 5);
+            new MaterialClass().delete(long.Parse(tools));
+            Assert.Equal(3, Count("select count(*) from SH_MaterialClass where Code in ('MCS1','MCS2','MCS3')"));
+            MaterialClassTree tree = new MaterialClassTree(1, sh, "MCS1");
+            Assert.Single(tree.Root.Childs);
+            Assert.Equal(new[] { "扳手类" }, tree.Root.Childs[0].Childs.Select(c => c.ClassName).ToArray());
+        }
+
+        // ST-28
+        [Fact]
+        public void FinanceShareFileIdIsKeptOnceGiven()
+        {
+            long sh = NewStoreHouse("SHFS");
+            long mat = NewMaterial("MAT-FS-1");
+            StockIn(sh, mat, "RK-FS-1", 1, 2);
+            long bill = BillId("RK-FS-1");
+            CommonHandler h = new CommonHandler();
+            ReturnCode rc = h.CreateFSFileID(bill, 1);
+            long first = Convert.ToInt64(rc.ReturnData);
+            Assert.True(first > 0);
+            Assert.Equal(first.ToString(), Query("select FSFileID from SH_StoreHouseBill where ID=" + bill).Rows[0][0].ToString());
+            Assert.Equal(first, Convert.ToInt64(h.CreateFSFileID(bill, 1).ReturnData));
+            Exec("insert into SH_Material_Returned (ReturnBillNo,IsCheck) values ('TL-FS-1',1)");
+            long ret = Convert.ToInt64(Query("select ID from SH_Material_Returned where ReturnBillNo='TL-FS-1'").Rows[0][0]);
+            long second = Convert.ToInt64(h.CreateFSFileID(ret, 2).ReturnData);
+            Assert.True(second > 0);
+            Assert.Equal(second.ToString(), Query("select FSFileID from SH_Material_Returned where ID=" + ret).Rows[0][0].ToString());
+            Assert.Equal(-100, h.CreateFSFileID(bill, 3).Code);
+        }
     }
 }
