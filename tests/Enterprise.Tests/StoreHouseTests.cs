@@ -164,6 +164,12 @@ namespace Enterprise.Tests
             SetParam("30502020", "37", null);
             Assert.Equal(new DateTime(2026, 3, 26), DateTime.Parse(bill.formartBusinessDate("2026-03-26")));
             Assert.Equal(next.ToString("yyyy-MM-dd"), bill.formartBusinessDate("2026-03-27"));
+
+            // The names and accounts of a store house's managers, joined.
+            Exec("insert into System_Users (UserID,UserName,Account) values (2201,'张三','zs'),(2202,'李四','ls')");
+            DataTable managers = bill.GetSHManagerAccountName("2201,2202");
+            Assert.Equal("张三,李四", managers.Rows[0]["Username"].ToString());
+            Assert.Equal("zs,ls", managers.Rows[0]["Account"].ToString());
         }
 
         // ST-5, ST-36 (WyglClass.MonthClosing)
@@ -422,6 +428,15 @@ namespace Enterprise.Tests
             NewStoreHouse("SHPICK");
             DataTable dt = new StoreHouseBill().QueryStoreHouseName();
             Assert.Contains(dt.Rows.Cast<DataRow>(), r => r["StoreHouseName"].ToString() == "SHSHPICK");
+            // Business kinds of the store house (subjects under 90), all or by direction.
+            Exec("insert into Wygl_Charge_SysSubject (SubjectCode,SubjectName,ParentID,IsDebit) values ('9401','测试入库','90',0),('9402','测试出库','90',1),('9403','其他','91',1)");
+            string[] codes = new StoreHouseBill().QueryBusnissFlag().Rows.Cast<DataRow>().Select(r => r["SubjectCode"].ToString()).ToArray();
+            Assert.Contains("9401", codes);
+            Assert.Contains("9402", codes);
+            Assert.DoesNotContain("9403", codes);
+            codes = new StoreHouseBill().QueryBusnissFlag("1").Rows.Cast<DataRow>().Select(r => r["SubjectCode"].ToString()).ToArray();
+            Assert.Contains("9402", codes);
+            Assert.DoesNotContain("9401", codes);
         }
 
         // ST-2
@@ -434,6 +449,14 @@ namespace Enterprise.Tests
             DataTable dt = new StoreHouseBill().QueryInBillMain(id);
             Assert.Equal("MAIN-1", dt.Rows[0]["BillNo"].ToString());
             Assert.Equal("SHSHMAIN", dt.Rows[0]["StoreHouseName"].ToString());
+            long mat = NewMaterial("MAT-MAIN-1");
+            Exec("insert into SH_StoreHouseBillDetail (StoreHouseBillID,OrderID,MaterialID,BatchNo,Price,Amount,Balance,NoTaxPrice,NoTaxAmount) values (@b,1,@m,'MAIN-1',2,3,6,1.77,5.31)", "@b", id, "@m", mat);
+            DataTable lines = new StoreHouseBill().QueryDetail(" AND a.StoreHouseBillID=" + id);
+            Assert.Equal("MAT-MAIN-1", lines.Rows[0]["MaterialCode"].ToString());
+            Assert.Equal(3m, Convert.ToDecimal(lines.Rows[0]["Amount"]));
+            DataTable excel = new StoreHouseBill().QueryOutListForExcel(id.ToString());
+            Assert.Equal("MAIN-1", excel.Rows[0]["BillNo"].ToString());
+            Assert.Equal(5.31m, Convert.ToDecimal(excel.Rows[0]["NoTaxAmount"]));
         }
 
         // ST-20
@@ -596,6 +619,19 @@ namespace Enterprise.Tests
             Assert.Single(dt.Rows);
             Assert.Equal("QG-LIST-1", dt.Rows[0]["BuyBillNo"].ToString());
             Assert.Equal("SHSHLIST", dt.Rows[0]["StoreHouseName"].ToString());
+            // The full list, its paged forms (rows and count), and transfers of the store houses the user manages.
+            Assert.Equal("QG-LIST-1", new StoreHouseBill().Query(" AND a.BillNo='LIST-1'").Rows[0]["ApplyBuyBillNo"].ToString());
+            DataSet page = new StoreHouseBill().QueryBillByPage(" AND a.BillNo='LIST-1'", 1, 1, 10);
+            Assert.Equal("LIST-1", page.Tables[0].Rows[0]["BillNo"].ToString());
+            Assert.Equal(1, Convert.ToInt32(page.Tables[1].Rows[0][0]));
+            Exec("delete from System_UserPermission where UserID=1");
+            Exec("insert into System_UserPermission (UserID,ManageDepartmentsID) values (1,'''SHLIST''')");
+            long to = NewStoreHouse("SHLIST2");
+            Exec("insert into SH_StoreHouseBill (BillNo,StoreHouseID,InStoreHouseID,BusinessFlag) values ('DB-LIST-1',@s,@t,'9008'),('DB-LIST-1_1',@t,@s,'9009')", "@s", sh, "@t", to);
+            DataTable moves = new StoreHouseBill().QueryMoveBill(" AND a.BillNo LIKE 'DB-LIST-%'", " AND a.BillNo LIKE 'DB-LIST-%'");
+            Assert.Equal(new[] { "DB-LIST-1", "DB-LIST-1_1" }, moves.Rows.Cast<DataRow>().Select(r => r["BillNo"].ToString()).OrderBy(b => b).ToArray());
+            Assert.Equal("SHSHLIST", moves.Rows.Cast<DataRow>().First(r => r["BillNo"].ToString() == "DB-LIST-1")["MoveOutStoreHouseName"].ToString());
+            Exec("delete from System_UserPermission where UserID=1");
         }
 
         // ST-32
