@@ -1071,6 +1071,18 @@ namespace Enterprise.Tests
             NewMaterial("MAT-IDS-3");
             DataTable dt = new Material().QueryMaterialByIDs(a + "," + b);
             Assert.Equal(new[] { "MAT-IDS-1", "MAT-IDS-2" }, dt.Rows.Cast<DataRow>().Select(r => r["MaterialCode"].ToString()).ToArray());
+
+            // Supplier prices offered to a department: only suppliers whose supply range covers the department's city or a region above it.
+            Exec("insert into System_Department (DepartmentID,DepartmentName,BelongsCityID) values ('D24','维修部','440100')");
+            Exec("insert into System_Area (AreaCode,AreaName,ParentAreaCode) values ('440100','广州','440000'),('440000','广东','0')");
+            Exec("insert into CRM_PurveyCompany (CompanyName,SupplyRangeID) values ('省内供应商','440000'),('外省供应商','310000')");
+            long near = Convert.ToInt64(Query("select ID from CRM_PurveyCompany where CompanyName='省内供应商'").Rows[0][0]);
+            long far = Convert.ToInt64(Query("select ID from CRM_PurveyCompany where CompanyName='外省供应商'").Rows[0][0]);
+            Exec("insert into SH_MaterialPurveyCompany (PurveyID,MaterialID,Price) values (@n,@m,3),(@f,@m,2)", "@n", near, "@f", far, "@m", a);
+            dt = new Material().QueryMaterialPurveyPrice(" AND a.MaterialCode='MAT-IDS-1'", "D24");
+            Assert.Single(dt.Rows);
+            Assert.Equal("省内供应商", dt.Rows[0]["CompanyName"].ToString());
+            Assert.Equal(3m, Convert.ToDecimal(dt.Rows[0]["PurveyPrice"]));
         }
 
         // ST-23
