@@ -744,3 +744,69 @@ BEGIN
     ORDER BY a.ID
 END
 GO
+
+-- The lines of approved bills to push to NC (StoreHouseNCSync.submitCombine/submitSplit, BillSubmit), one row a bill and
+-- tax rate: the bills of @StoreHouseIDs ("1,2") or the bills @BillIDs ("1,2") of NC kind @BillType (Enums.NCBillType:
+-- 1 stock-in, 2 stock-out, 3 stock-in red offset, 4 material returns, 5 transfer in, 6 transfer out) not yet pushed
+-- (NCSyncStatus 0 or 6). BillDetailIDs lists the row's lines (for returns, the return lines).
+CREATE PROCEDURE SH_NCSyncQuery
+    @BillType INT,
+    @StoreHouseIDs VARCHAR(MAX) = NULL,
+    @BillIDs VARCHAR(MAX) = NULL
+AS
+BEGIN
+    IF @BillType = 4
+    BEGIN
+        SELECT r.ID AS BillID, r.ReturnBillNo AS BillNo, r.ReturnBillNo AS PushBillNo, b.StoreHouseID, sh.StoreHouseName, sh.IsAutoSyncNc,
+            sh.FinanceCompany, sh.NCProjectName, ISNULL(r.ReturnDate, r.UpdateDate) AS InOutOpdate, ISNULL(d.TaxRate, '') AS TaxRate,
+            SUM(ISNULL(rd.Balance, ROUND(rd.Amount * d.Price, 2))) AS Balance, SUM(ISNULL(rd.NoTaxAmount, ROUND(rd.Amount * d.NoTaxPrice, 2))) AS NoTaxAmount,
+            STUFF((SELECT ',' + CAST(x.ID AS VARCHAR(20)) FROM SH_Material_Returned_Detail x
+                   INNER JOIN SH_StoreHouseBillDetail y ON x.StoreHouseBillDetailID = y.ID
+                   WHERE x.ReturnedID = r.ID AND ISNULL(y.TaxRate, '') = ISNULL(d.TaxRate, '') FOR XML PATH('')), 1, 1, '') AS BillDetailIDs,
+            MAX(d.MaterialCategory) AS MaterialCategory, MAX(d.AssetCode) AS AssetCode, b.PurveyCompanyName AS Supplier, b.CostDeparmetID,
+            b.NCCostDeparmetName AS CostDeparmetName, b.NCBusinessClassCode AS NCBusinessClass, b.NCBusinessDetailCode AS NCBusinessDetail,
+            b.NCService, b.NCServiceClassCode AS NCServiceClass, b.NCUsageCode AS NCUsage, '' AS MoveInFinanceCompany, '' AS MoveInNCProjectName,
+            b.AdjustAllotReason, b.AdjustAllotReason AS AdjustAllotReasonCode, b.BillNo AS Zdy12
+        FROM SH_Material_Returned r
+        INNER JOIN SH_Material_Returned_Detail rd ON rd.ReturnedID = r.ID
+        INNER JOIN SH_StoreHouseBillDetail d ON rd.StoreHouseBillDetailID = d.ID
+        INNER JOIN SH_StoreHouseBill b ON d.StoreHouseBillID = b.ID
+        INNER JOIN SH_StoreHouse sh ON b.StoreHouseID = sh.ID
+        WHERE r.IsCheck = 1 AND ISNULL(r.NCSyncStatus, 0) IN (0, 6) AND ISNULL(d.MaterialCategory, 0) NOT IN (1, 4, 5)
+            AND (CHARINDEX(',' + CAST(r.ID AS VARCHAR(20)) + ',', ',' + ISNULL(@BillIDs, '') + ',') > 0
+                OR CHARINDEX(',' + CAST(b.StoreHouseID AS VARCHAR(20)) + ',', ',' + ISNULL(@StoreHouseIDs, '') + ',') > 0)
+        GROUP BY r.ID, r.ReturnBillNo, b.StoreHouseID, sh.StoreHouseName, sh.IsAutoSyncNc, sh.FinanceCompany, sh.NCProjectName, r.ReturnDate, r.UpdateDate,
+            d.TaxRate, b.PurveyCompanyName, b.CostDeparmetID, b.NCCostDeparmetName, b.NCBusinessClassCode, b.NCBusinessDetailCode, b.NCService,
+            b.NCServiceClassCode, b.NCUsageCode, b.AdjustAllotReason, b.BillNo
+        ORDER BY r.ID
+        RETURN 1
+    END
+
+    SELECT b.ID AS BillID, b.BillNo, b.BillNo AS PushBillNo, b.StoreHouseID, sh.StoreHouseName, sh.IsAutoSyncNc, sh.FinanceCompany, sh.NCProjectName,
+        b.InOutOpdate, ISNULL(d.TaxRate, '') AS TaxRate, SUM(d.Balance) AS Balance, SUM(d.NoTaxAmount) AS NoTaxAmount,
+        STUFF((SELECT ',' + CAST(x.ID AS VARCHAR(20)) FROM SH_StoreHouseBillDetail x
+               WHERE x.StoreHouseBillID = b.ID AND ISNULL(x.TaxRate, '') = ISNULL(d.TaxRate, '')
+                   AND (@BillType <> 2 OR ISNULL(x.MaterialCategory, 0) NOT IN (1, 4, 5)) FOR XML PATH('')), 1, 1, '') AS BillDetailIDs,
+        MAX(d.MaterialCategory) AS MaterialCategory, MAX(d.AssetCode) AS AssetCode, b.PurveyCompanyName AS Supplier, b.CostDeparmetID,
+        b.NCCostDeparmetName AS CostDeparmetName, b.NCBusinessClassCode AS NCBusinessClass, b.NCBusinessDetailCode AS NCBusinessDetail, b.NCService,
+        b.NCServiceClassCode AS NCServiceClass, b.NCUsageCode AS NCUsage, ish.FinanceCompany AS MoveInFinanceCompany, ish.NCProjectName AS MoveInNCProjectName,
+        b.AdjustAllotReason, b.AdjustAllotReason AS AdjustAllotReasonCode, b.InvoiceNo AS Zdy12
+    FROM SH_StoreHouseBill b
+    INNER JOIN SH_StoreHouseBillDetail d ON d.StoreHouseBillID = b.ID
+    INNER JOIN SH_StoreHouse sh ON b.StoreHouseID = sh.ID
+    LEFT JOIN SH_StoreHouse ish ON b.InStoreHouseID = ish.ID
+    WHERE b.IsCheck = 1 AND ISNULL(b.NCSyncStatus, 0) IN (0, 6)
+        AND ((@BillType = 1 AND b.BusinessFlag IN ('9001', '9003', '9004', '9020', '9021', '9025', '9027'))
+            OR (@BillType = 3 AND b.BusinessFlag = '9011')
+            OR (@BillType = 2 AND b.BusinessFlag IN ('9005', '9006', '9007', '9016', '9017') AND ISNULL(d.MaterialCategory, 0) NOT IN (1, 4, 5))
+            OR (@BillType = 5 AND b.BusinessFlag = '9009')
+            OR (@BillType = 6 AND b.BusinessFlag = '9008'))
+        AND (CHARINDEX(',' + CAST(b.ID AS VARCHAR(20)) + ',', ',' + ISNULL(@BillIDs, '') + ',') > 0
+            OR CHARINDEX(',' + CAST(b.StoreHouseID AS VARCHAR(20)) + ',', ',' + ISNULL(@StoreHouseIDs, '') + ',') > 0)
+    GROUP BY b.ID, b.BillNo, b.StoreHouseID, sh.StoreHouseName, sh.IsAutoSyncNc, sh.FinanceCompany, sh.NCProjectName, b.InOutOpdate, d.TaxRate,
+        b.PurveyCompanyName, b.CostDeparmetID, b.NCCostDeparmetName, b.NCBusinessClassCode, b.NCBusinessDetailCode, b.NCService, b.NCServiceClassCode,
+        b.NCUsageCode, ish.FinanceCompany, ish.NCProjectName, b.AdjustAllotReason, b.InvoiceNo
+    ORDER BY b.ID
+    RETURN 1
+END
+GO

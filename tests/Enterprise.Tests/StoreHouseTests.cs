@@ -634,18 +634,36 @@ namespace Enterprise.Tests
             Exec("delete from System_UserPermission where UserID=1");
         }
 
-        // ST-32
+        // ST-32, ST-33
         [Fact]
-        public void AutoSubmitOnListedDayLeavesUnpushableBillsAlone()
+        public void AutoSubmitOnAListedDayPushesApprovedStockInToNC()
         {
+            string url = StubListener.StubHttpHost.Start(int.Parse(System.Configuration.ConfigurationManager.AppSettings["PushStubPort"]));
+            StubNCPayable.NcPayableService.Register("/nc/payable");
+            SetParam("30502007", "5", url + "/nc/payable");
+            SetParam("30502007", "6", null);
             long sh = NewStoreHouse("SHAUTO");
-            Exec("update SH_StoreHouse set IsAutoSyncNc=1 where ID=@s", "@s", sh);
-            Exec("insert into SH_StoreHouseBill (BillNo,StoreHouseID,BusinessFlag,IsCheck,NCSyncStatus) values ('AUTO-1',@s,'9001',1,0)", "@s", sh);
+            Exec("update SH_StoreHouse set IsAutoSyncNc=3,FinanceCompany='F01',NCProjectName='项目A' where ID=@s", "@s", sh);
+            long mat = NewMaterial("MAT-AUTO-1");
+            long line = StockIn(sh, mat, "AUTO-RK-1", 10, 11.3m);
+            Exec("update SH_StoreHouseBillDetail set TaxRate='13%',NoTaxAmount=100 where ID=" + line);
+            Exec("update SH_StoreHouseBill set PurveyCompanyName='五金店',InOutOpdate=@d where BillNo='AUTO-RK-1'", "@d", DateTime.Today);
             SetParam("30502007", "4", "x," + DateTime.Now.Day);
-            // The run's failures (no SH_NCSyncQuery procedure, no NC address) end in its own catch: nothing thrown, nothing marked pushed.
+
+            // On a listed day the approved stock-in of a store pushing bill by bill goes to NC as one payable bill under its own number.
             new StoreHouseNCSync().AutoSubmit();
-            Assert.Equal("0", Query("select NCSyncStatus from SH_StoreHouseBill where BillNo='AUTO-1'").Rows[0][0].ToString());
+            Assert.True(StubNCPayable.NcPayableService.Bills.ContainsKey("AUTO-RK-1"));
+            DataTable log = Query("select IsSuccess,ReturnMessage from SH_NCSyncLog where PushBillNo='AUTO-RK-1'");
+            Assert.Equal("1", log.Rows[0]["IsSuccess"].ToString());
+            Assert.Equal(StubNCPayable.NcPayableService.Bills["AUTO-RK-1"], log.Rows[0]["ReturnMessage"].ToString());
+            // The bill is marked pushed (4) with NC's number on the bill and its lines.
+            DataTable bill = Query("select NCSyncStatus,PushNCBillNo,NCBillNo from SH_StoreHouseBill where BillNo='AUTO-RK-1'");
+            Assert.Equal("4", bill.Rows[0]["NCSyncStatus"].ToString());
+            Assert.Equal("AUTO-RK-1", bill.Rows[0]["PushNCBillNo"].ToString());
+            Assert.Equal(StubNCPayable.NcPayableService.Bills["AUTO-RK-1"], bill.Rows[0]["NCBillNo"].ToString());
+            Assert.Equal("1", Query("select NCSyncStatus from SH_StoreHouseBillDetail where ID=" + line).Rows[0][0].ToString());
             SetParam("30502007", "4", null);
+            SetParam("30502007", "5", null);
         }
     
 
