@@ -531,15 +531,24 @@ namespace Enterprise.Tests
 
         // ST-37
         [Fact]
-        public void NCDateRollFailsOnTheStandInAndMovesNothing()
+        public void NCDateRollMovesLastMonthsUnpushedBillsToToday()
         {
-            // The roll is one UPDATE ... FROM batch, which the SQL stand-in does not run: the job returns its failing code.
             long roll = NewStoreHouse("SHROLL");
+            long keep = NewStoreHouse("SHROLL2");
             Exec("update SH_StoreHouse set IsAutoSyncNc=2 where ID=@s", "@s", roll);
+            Exec("update SH_StoreHouse set IsAutoSyncNc=1 where ID=@s", "@s", keep);
             DateTime last = DateTime.Today.AddDays(1 - DateTime.Today.Day).AddMonths(-1).AddDays(4);
-            Exec("insert into SH_StoreHouseBill (BillNo,StoreHouseID,BusinessFlag,NCSyncStatus,InOutOpdate) values ('ROLL-1',@r,'9001',0,@d)", "@r", roll, "@d", last);
-            Assert.True(new StoreHouseNCUpdateTimeSync().AutoUpdateTime("sdcf") < 0);
-            Assert.Equal(last, Convert.ToDateTime(Query("select InOutOpdate from SH_StoreHouseBill where BillNo='ROLL-1'").Rows[0][0]).Date);
+            Exec("insert into SH_StoreHouseBill (BillNo,StoreHouseID,BusinessFlag,NCSyncStatus,InOutOpdate) values ('ROLL-1',@r,'9001',0,@d),('ROLL-2',@r,'9001',4,@d),('ROLL-3',@k,'9001',0,@d)",
+                "@r", roll, "@k", keep, "@d", last);
+            Exec("insert into SH_Material_Returned (ReturnBillNo,BillNo,NCSyncStatus,ReturnDate) values ('TL-ROLL-1','ROLL-1',6,@d)", "@d", last);
+
+            // A store house whose bills go to NC with an image: last month's unpushed bills and returns move to today; pushed ones and other stores' stay.
+            Assert.Equal(100, new StoreHouseNCUpdateTimeSync().AutoUpdateTime("sdcf"));
+            Func<string, DateTime> date = no => Convert.ToDateTime(Query("select InOutOpdate from SH_StoreHouseBill where BillNo=@b", "@b", no).Rows[0][0]).Date;
+            Assert.Equal(DateTime.Today, date("ROLL-1"));
+            Assert.Equal(last, date("ROLL-2"));
+            Assert.Equal(last, date("ROLL-3"));
+            Assert.Equal(DateTime.Today, Convert.ToDateTime(Query("select ReturnDate from SH_Material_Returned where ReturnBillNo='TL-ROLL-1'").Rows[0][0]).Date);
         }
 
         // ST-18
