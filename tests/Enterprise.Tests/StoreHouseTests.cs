@@ -350,12 +350,28 @@ namespace Enterprise.Tests
             Assert.Equal("1", o.SuccessCode);
             Assert.Equal("CK-AS-9", StubNCAsset.NcAssetService.Cards["ZC-9002"]);
             Assert.Equal("1", Query("select IsSuccess from SH_NCSyncLog where PushBillNo='CK-AS-9'").Rows[0][0].ToString());
+            DataTable pushed = Query("select NCSyncStatus,FSUploadStatus,PushNCBillNo from SH_StoreHouseBill where ID=" + bill);
+            Assert.Equal("3", pushed.Rows[0]["NCSyncStatus"].ToString());
+            Assert.Equal("2", pushed.Rows[0]["FSUploadStatus"].ToString());
+            Assert.Equal("CK-AS-9", pushed.Rows[0]["PushNCBillNo"].ToString());
 
             // Pushed again, NC answers that the cards exist; the push is logged as done, not failed.
             o = new StoreHouseNCAssetSync().OutBillSubmit(bill, true);
             Assert.Equal("资产编码ZC-9001已存在", o.Message);
             Assert.Equal(0, Count("select count(*) from SH_NCSyncLog where PushBillNo='CK-AS-9' and IsSuccess=0"));
             Assert.Equal("没有需要推送NC的资产信息", new StoreHouseNCAssetSync().OutBillSubmit(-1, true).Message);
+
+            // A returned asset is written off in NC (param 30502007/10) and the return marked pushed.
+            SetParam("30502007", "10", url + "/nc/asset/del");
+            Exec("insert into System_ParamValue (ParamTypeID,ParamValueID,ParamValue,ParamValueName) values ('3050202015','1','1','报废')");
+            Exec("insert into SH_Material_Returned (ReturnBillNo,IsCheck,ReturnDate) values ('TL-AS-9',1,'2026-11-20')");
+            long ret = Convert.ToInt64(Query("select ID from SH_Material_Returned where ReturnBillNo='TL-AS-9'").Rows[0][0]);
+            Exec("insert into SH_Material_Returned_Detail (ReturnedID,StoreHouseBillDetailID,Amount,ReduceType) select @r,ID,1,1 from SH_StoreHouseBillDetail where AssetCode='ZC-9001'", "@r", ret);
+            o = new StoreHouseNCAssetSync().ReturnBillSubmit(ret, true);
+            Assert.Equal("1", o.SuccessCode);
+            Assert.False(StubNCAsset.NcAssetService.Cards.ContainsKey("ZC-9001"));
+            Assert.True(StubNCAsset.NcAssetService.Cards.ContainsKey("ZC-9002"));
+            Assert.Equal("3", Query("select NCSyncStatus from SH_Material_Returned where ID=" + ret).Rows[0][0].ToString());
         }
 
         // ST-3
