@@ -108,7 +108,8 @@ CREATE TABLE SH_MaterialBalance (ID bigint IDENTITY(1,1), MaterialID bigint, Sto
 CREATE TABLE SH_Material_Returned (ID bigint IDENTITY(1,1), ReturnBillNo varchar(50), IsCheck int, NCSyncStatus int,
   BillNo varchar(50), BillType int, ReturnDate datetime, PushNCBillNo varchar(50), FSUploadStatus int, NeedReGenerate int, UpdateDate datetime, StoreHouseID bigint, RepushNCReturnFlag int,
   FSFileID bigint, NCSyncTime datetime,
-  OldNCSyncStatus int, NCBillNo varchar(50));
+  OldNCSyncStatus int, NCBillNo varchar(50),
+  FUploadTimeF datetime, FUploadTimeL datetime);
 CREATE TABLE SH_Material_Returned_Detail (ID bigint IDENTITY(1,1), ReturnedID bigint, StoreHouseBillDetailID bigint, Amount decimal(18,4),
   NoTaxAmount decimal(18,4), ReduceType int,
   NCBillNo varchar(50), NCSyncStatus int, NCSyncTime datetime,

@@ -1387,5 +1387,26 @@ namespace Enterprise.Tests
             Assert.Equal(second.ToString(), Query("select FSFileID from SH_Material_Returned where ID=" + ret).Rows[0][0].ToString());
             Assert.Equal(-100, h.CreateFSFileID(bill, 3).Code);
         }
+    
+
+        // ST-34
+        [Fact]
+        public void ImageUploadMarksOfAPushedBill()
+        {
+            long sh = NewStoreHouse("SHURL");
+            long mat = NewMaterial("MAT-URL-1");
+            long line = StockIn(sh, mat, "RK-URL-1", 1, 2);
+            long bill = BillId("RK-URL-1");
+            Exec("update SH_StoreHouseBill set NCSyncStatus=5,PushNCBillNo='RK-URL-1' where ID=" + bill);
+
+            // An uploaded image puts a bill waiting for it (5) back in the push queue (6); NC's upload answer marks it uploaded.
+            StoreHouseNCSync sync = new StoreHouseNCSync();
+            sync.UpdateFileUploadTime("RK-URL-1");
+            DataTable dt = Query("select NCSyncStatus,FUploadTimeF from SH_StoreHouseBill where ID=" + bill);
+            Assert.Equal("6", dt.Rows[0]["NCSyncStatus"].ToString());
+            Assert.False(dt.Rows[0]["FUploadTimeF"] is DBNull);
+            Assert.Equal(100, sync.uploadSuccess("RK-URL-1").Code);
+            Assert.Equal("1", Query("select FSUploadStatus from SH_StoreHouseBill where ID=" + bill).Rows[0][0].ToString());
+        }
     }
 }
