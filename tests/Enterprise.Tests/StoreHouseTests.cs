@@ -1408,5 +1408,30 @@ namespace Enterprise.Tests
             Assert.Equal(100, sync.uploadSuccess("RK-URL-1").Code);
             Assert.Equal("1", Query("select FSUploadStatus from SH_StoreHouseBill where ID=" + bill).Rows[0][0].ToString());
         }
+    
+
+        // ST-5
+        [Fact]
+        public void StockInWithBalanceDateAndDeliveryOrderIsWritten()
+        {
+            SetParam("30502010", "1", "0");
+            long sh = NewStoreHouse("SHADD2");
+            long mat = NewMaterial("MAT-ADD-2");
+            string[] lines = { "0&MAT-ADD-2&&4&5&20&电商入库&&0&&2026-11-01&2027-11-01&17.7&13&3.54" };
+            Assert.Equal(100, new StoreHouseBill().add("RK-ADD-2", true, "0", "2026-11-04", "2026-11-30", "2026-11-05", "1", "9001", sh.ToString(), "0", "电商平台", "0",
+                "1", "1", "1", "电商", "FP-3", lines, "", 0, "", "", 1, "", "0", "DO-ADD-2"));
+            DataTable bill = Query("select ID,IsCheck,DeliveryOrderCode,BalanceDate from SH_StoreHouseBill where BillNo='RK-ADD-2'");
+            Assert.Equal("1", bill.Rows[0]["IsCheck"].ToString());
+            Assert.Equal("DO-ADD-2", bill.Rows[0]["DeliveryOrderCode"].ToString());
+            Assert.Equal(new DateTime(2026, 11, 30), Convert.ToDateTime(bill.Rows[0]["BalanceDate"]).Date);
+            Assert.Equal(new[] { 5m, 0m, 20m, 4m }, Stock(sh, mat, "RK-ADD-2"));
+
+            // The same delivery order is not booked twice (the batch rolls back).
+            new StoreHouseBill().add("RK-ADD-3", true, "0", "2026-11-04", "2026-11-30", "2026-11-05", "1", "9001", sh.ToString(), "0", "电商平台", "0",
+                "1", "1", "1", "电商", "FP-3", lines, "", 0, "", "", 1, "", "0", "DO-ADD-2");
+            Assert.Equal(0, Count("select count(*) from SH_StoreHouseBill where BillNo='RK-ADD-3'"));
+            Assert.Equal(new[] { 5m, 0m, 20m, 4m }, Stock(sh, mat, "RK-ADD-2"));
+            SetParam("30502010", "1", null);
+        }
     }
 }
