@@ -1433,5 +1433,30 @@ namespace Enterprise.Tests
             Assert.Equal(new[] { 5m, 0m, 20m, 4m }, Stock(sh, mat, "RK-ADD-2"));
             SetParam("30502010", "1", null);
         }
+    
+
+        // ST-5
+        [Fact]
+        public void StockInWithNCProjectFieldsIsWritten()
+        {
+            SetParam("30502010", "1", "0");
+            long sh = NewStoreHouse("SHELR");
+            long mat = NewMaterial("MAT-ELR-1");
+            long file = 0;
+            System.Collections.Generic.List<StoreHouseBillDetailEntity> lines = new System.Collections.Generic.List<StoreHouseBillDetailEntity>
+            {
+                new StoreHouseBillDetailEntity { MaterialCode = "MAT-ELR-1", Price = 6, Amount = 2, Balance = 12, NoTaxPrice = 5.31m, NoTaxAmount = 10.62m, TaxRate = "13" }
+            };
+            ReturnCode rc = new StoreHouseBill().addBillForElralor("RK-ELR-1", true, "0", 0, "2026-11-04", "2026-11-25", "", "", "1", "9001", sh.ToString(), "0", "项目供应商", "0",
+                "1", "1", "1", "", "FP-ELR", lines, "", 0, ref file, "", "", 0, "", "", "F02", "二期", "P02");
+            Assert.Equal(100, rc.Code);
+            DataTable bill = Query("select IsCheck,SSBNCProjectName,SSBNCProjectCode,CloseAccountDate from SH_StoreHouseBill where BillNo='RK-ELR-1'");
+            Assert.Equal("1", bill.Rows[0]["IsCheck"].ToString());
+            Assert.Equal("二期", bill.Rows[0]["SSBNCProjectName"].ToString());
+            Assert.Equal("P02", bill.Rows[0]["SSBNCProjectCode"].ToString());
+            Assert.Equal(new DateTime(2026, 11, 25), Convert.ToDateTime(bill.Rows[0]["CloseAccountDate"]).Date);
+            Assert.Equal(new[] { 2m, 0m, 12m, 6m }, Stock(sh, mat, "RK-ELR-1"));
+            SetParam("30502010", "1", null);
+        }
     }
 }
