@@ -1458,5 +1458,33 @@ namespace Enterprise.Tests
             Assert.Equal(new[] { 2m, 0m, 12m, 6m }, Stock(sh, mat, "RK-ELR-1"));
             SetParam("30502010", "1", null);
         }
+    
+
+        // ST-12, ST-16
+        [Fact]
+        public void TransferEditedThenDeleted()
+        {
+            SetParam("30502020", "4", null);
+            long from = NewStoreHouse("SHMVE1");
+            long to = NewStoreHouse("SHMVE2");
+            long mat = NewMaterial("MAT-MVE-1");
+            long inLine = StockIn(from, mat, "RK-MVE-1", 10, 2);
+            string[] lines = { mat + "&MAT-MVE-1&RK-MVE-1&2&4&8&调拨&" + inLine + "&2&8&10&0" };
+            Assert.Equal(100, new StoreHouseBill().addMoveBill("DB-MVE-1", true, "2026-11-07", from.ToString(), to.ToString(), "1", "1", "1", "", lines, "0", "", "", ""));
+            string outBill = BillId("DB-MVE-1").ToString(), inBill = BillId("DB-MVE-1_1").ToString();
+
+            // Both halves take the new lines; the frozen units follow.
+            lines = new[] { mat + "&MAT-MVE-1&RK-MVE-1&2&6&12&改为6件&" + inLine + "&2&12&10&0" };
+            Assert.Equal(100, new StoreHouseBill().updateMove(outBill, "DB-MVE-1", "2026-11-08", from.ToString(), to.ToString(), "1", "1", "2026-11-08", "改", lines, "0", "", "", ""));
+            Assert.Equal(new[] { 6m, 6m }, Query("select Amount from SH_StoreHouseBillDetail where StoreHouseBillID in (" + outBill + "," + inBill + ") order by StoreHouseBillID")
+                .Rows.Cast<DataRow>().Select(r => Convert.ToDecimal(r[0])).ToArray());
+            Assert.Equal("改", Query("select Remark from SH_StoreHouseBill where ID=" + inBill).Rows[0][0].ToString());
+            Assert.Equal(new[] { 10m, 6m, 20m, 2m }, Stock(from, mat, "RK-MVE-1"));
+
+            // Deleting the transfer takes both halves and releases the units.
+            Assert.Equal(1, new StoreHouseBill().deleteMove(outBill));
+            Assert.Equal(0, Count("select count(*) from SH_StoreHouseBill where BillNo like 'DB-MVE-1%'"));
+            Assert.Equal(new[] { 10m, 0m, 20m, 2m }, Stock(from, mat, "RK-MVE-1"));
+        }
     }
 }
