@@ -904,6 +904,21 @@ namespace Enterprise.Tests
             Assert.Equal(-902, new StoreHouseBill().UpdateOutBill(bill, "2026-11-06", "9005", sh.ToString(), "1", "0", "2", "1", "", "", lines, "1", ""));
             Assert.Equal(new[] { 10m, 3m, 20m, 2m }, Stock(sh, mat, "RK-OUPD-1"));
             Assert.Equal(3m, Convert.ToDecimal(Query("select Amount from SH_StoreHouseBillDetail where StoreHouseBillID=" + bill).Rows[0][0]));
+
+            // The draw form's own edit does the same.
+            lines = new[] { mat + "&MAT-OUPD-1&RK-OUPD-1&2&2&4&再改&0&0&" + inLine };
+            Assert.Equal(100, new StoreHouseBill().updateDrawOut(bill, "CK-OUPD-1", "2026-11-06", "9005", sh.ToString(), "0", "1", "0", "2", "1", "2026-11-06", "再改", lines, "1", ""));
+            Assert.Equal(2m, Convert.ToDecimal(Query("select Amount from SH_StoreHouseBillDetail where StoreHouseBillID=" + bill).Rows[0][0]));
+            Assert.Equal(new[] { 10m, 2m, 20m, 2m }, Stock(sh, mat, "RK-OUPD-1"));
+
+            // With approval at once (30502010/1 = 0) an approved draw is reversed, rewritten and approved again: the new units leave stock.
+            SetParam("30502010", "1", "0");
+            Assert.Equal(100, new StoreHouseBill().OutBillCheck(bill, "1", "1"));
+            Assert.Equal(new[] { 8m, 0m, 16m, 2m }, Stock(sh, mat, "RK-OUPD-1"));
+            lines = new[] { mat + "&MAT-OUPD-1&RK-OUPD-1&2&3&6&6&&0&0&" + inLine + "&李四" };
+            Assert.Equal(100, new StoreHouseBill().UpdateOutBill(bill, "2026-11-06", "9005", sh.ToString(), "1", "0", "2", "1", "", "审核后改", lines, "1", ""));
+            Assert.True(new StoreHouseBill().IsBillCheck(bill));
+            Assert.Equal(new[] { 7m, 0m, 14m, 2m }, Stock(sh, mat, "RK-OUPD-1"));
             SetParam("30502010", "1", null);
         }
 
