@@ -1501,5 +1501,39 @@ namespace Enterprise.Tests
             Assert.Equal(0, Count("select count(*) from SH_StoreHouseBill where BillNo like 'DB-MVE-1%'"));
             Assert.Equal(new[] { 10m, 0m, 20m, 2m }, Stock(from, mat, "RK-MVE-1"));
         }
+    
+
+        // ST-12
+        [Fact]
+        public void ReceiptLineMovedToAnotherMaterial()
+        {
+            long sh = NewStoreHouse("SHADJ");
+            long wrong = NewMaterial("MAT-ADJ-1");
+            long right = NewMaterial("MAT-ADJ-2");
+            long line = StockIn(sh, wrong, "RK-ADJ-1", 5, 2);
+            // The line and its batch's stock move to the right material; the change is logged.
+            string[] lines = { line + "&MAT-ADJ-2&RK-ADJ-1&&5&2" };
+            Assert.Equal(1, new StoreHouseBill().AdjustMaterial(BillId("RK-ADJ-1").ToString(), "RK-ADJ-1", "2026-11-02", "9001", sh.ToString(), "0", "", "0", "1", "1", "", "", lines, "", ""));
+            Assert.Equal(right.ToString(), Query("select MaterialID from SH_StoreHouseBillDetail where ID=" + line).Rows[0][0].ToString());
+            Assert.Null(Stock(sh, wrong, "RK-ADJ-1"));
+            Assert.Equal(new[] { 5m, 0m, 10m, 2m }, Stock(sh, right, "RK-ADJ-1"));
+            Assert.Equal(1, Count("select count(*) from System_OperationLog where Summary like '%RK-ADJ-1%MAT-ADJ-1%修改为%MAT-ADJ-2%'"));
+        }
+
+        // ST-16
+        [Fact]
+        public void UnapprovedLossDeletedReleasesItsStock()
+        {
+            SetParam("30502020", "4", null);
+            long sh = NewStoreHouse("SHLDEL");
+            long mat = NewMaterial("MAT-LDEL-1");
+            long inLine = StockIn(sh, mat, "RK-LDEL-1", 10, 2);
+            string[] lines = { "0&MAT-LDEL-1&RK-LDEL-1&2&3&6&&&损坏&&" + inLine };
+            Assert.Equal(100, new StoreHouseBill().addLoss("BS-LDEL-1", true, "2026-11-08", "9007", sh.ToString(), "1", "1", "1", "", lines, "1"));
+            Assert.Equal(new[] { 10m, 3m, 20m, 2m }, Stock(sh, mat, "RK-LDEL-1"));
+            Assert.Equal(1, new StoreHouseBill().deleteLoss(BillId("BS-LDEL-1").ToString()));
+            Assert.Equal(0, Count("select count(*) from SH_StoreHouseBill where BillNo='BS-LDEL-1'"));
+            Assert.Equal(new[] { 10m, 0m, 20m, 2m }, Stock(sh, mat, "RK-LDEL-1"));
+        }
     }
 }
