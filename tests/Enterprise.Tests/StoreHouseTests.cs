@@ -1535,5 +1535,49 @@ namespace Enterprise.Tests
             Assert.Equal(0, Count("select count(*) from SH_StoreHouseBill where BillNo='BS-LDEL-1'"));
             Assert.Equal(new[] { 10m, 0m, 20m, 2m }, Stock(sh, mat, "RK-LDEL-1"));
         }
+    
+
+        // ST-28
+        [Fact]
+        public void BillImagesGoToTheFinanceShare()
+        {
+            string url = StubListener.StubHttpHost.Start(int.Parse(System.Configuration.ConfigurationManager.AppSettings["PushStubPort"]));
+            StubImageCenter.ImageCenter.Register("/image/upload");
+            StubImageCenter.ImageCenter.TicketKey = "img-key";
+            SetParam("3035151040", "3", url + "/image/upload");
+            SetParam("3035151040", "4", "WYGL");
+            SetParam("3035151040", "5", "XSC");
+            SetParam("3035151040", "6", "img-key");
+            long sh = NewStoreHouse("SHFSU");
+            Exec("insert into System_Users (UserID,UserName,Account) values (2801,'库管员','kgy')");
+            Exec("update SH_StoreHouse set IsAutoSyncNc=2,ManagerUserID=2801,NCProjectCode='P28' where ID=@s", "@s", sh);
+            long mat = NewMaterial("MAT-FSU-1");
+            long line = StockIn(sh, mat, "RK-FSU-1", 1, 2);
+            long bill = BillId("RK-FSU-1");
+            Exec("update SH_StoreHouseBill set NCSyncStatus=3,FSUploadStatus=2,PushNCBillNo='AP-FSU-1' where ID=" + bill);
+            Exec("insert into SH_Material_Returned (ReturnBillNo,IsCheck,NCSyncStatus,FSUploadStatus,PushNCBillNo) values ('TL-FSU-1',1,3,2,'AP-FSU-2')");
+            long ret = Convert.ToInt64(Query("select ID from SH_Material_Returned where ReturnBillNo='TL-FSU-1'").Rows[0][0]);
+            Exec("insert into SH_Material_Returned_Detail (ReturnedID,StoreHouseBillDetailID,Amount) values (@r,@d,1)", "@r", ret, "@d", line);
+            foreach (string batch in new[] { "RK-FSU-1", "TL-FSU-1" })
+            {
+                string path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), batch + ".pdf");
+                System.IO.File.WriteAllText(path, "%PDF " + batch);
+                long fileId = new BelleRia.Ado.SystemFile().getFileId();
+                new BelleRia.Ado.SystemFile().add(fileId.ToString(), batch + ".pdf", "upload/" + batch + ".pdf", 10);
+                Assert.True(new WyglClass.Charge.NcFileUpload().InsertFile(batch + ".pdf", fileId, batch, "1", "1", path));
+            }
+
+            // A pushed bill's images (and a pushed return's) reach the image centre under NC's number; each is marked uploaded.
+            CommonHandler h = new CommonHandler();
+            Assert.Equal(100, h.UploadFileToFinanceShare(bill.ToString(), 1).Code);
+            Assert.Contains(StubImageCenter.ImageCenter.Files, f => f.Barcode == "AP-FSU-1" && f.UserAccount == "kgy" && f.BranchCode == "P28");
+            Assert.Equal("1", Query("select FSUploadStatus from SH_StoreHouseBill where ID=" + bill).Rows[0][0].ToString());
+            Assert.Equal(100, h.UploadFileToFinanceShare(ret.ToString(), 4).Code);
+            Assert.Contains(StubImageCenter.ImageCenter.Files, f => f.Barcode == "AP-FSU-2");
+            Assert.Equal("1", Query("select FSUploadStatus from SH_Material_Returned where ID=" + ret).Rows[0][0].ToString());
+
+            // Uploaded once, a bill is refused a second time.
+            Assert.Equal("附件已推送成功的单据无法再次推送，单据号：RK-FSU-1", h.UploadFileToFinanceShare(bill.ToString(), 1).Summary);
+        }
     }
 }
