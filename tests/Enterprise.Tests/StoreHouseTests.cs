@@ -1176,16 +1176,22 @@ namespace Enterprise.Tests
             long draw = DrawOut(sh, mat, "RK-PDF-2", inLine, 4, 2, "CK-PDF-2");
             long inBill = BillId("RK-PDF-2");
             Exec("update SH_StoreHouseBill set IsCheck=1,NeedReGenerate=1 where ID in (@a,@b)", "@a", inBill, "@b", draw);
+            Exec("insert into SH_StoreHouseBill (BillNo,StoreHouseID,InStoreHouseID,BusinessFlag,IsCheck,NeedReGenerate) values ('DB-PDF-2',@s,@s,'9008',1,1)", "@s", sh);
+            Exec("insert into SH_StoreHouseBillDetail (StoreHouseBillID,MaterialID,BatchNo,Price,Amount,Balance) values (@b,@m,'RK-PDF-2',2,1,2)", "@b", BillId("DB-PDF-2"), "@m", mat);
+            Exec("insert into SH_Material_Returned (ReturnBillNo,IsCheck,NeedReGenerate) values ('TL-PDF-2',1,1)");
+            long ret = Convert.ToInt64(Query("select ID from SH_Material_Returned where ReturnBillNo='TL-PDF-2'").Rows[0][0]);
+            Exec("insert into SH_Material_Returned_Detail (ReturnedID,StoreHouseBillDetailID,Amount) select @r,ID,1 from SH_StoreHouseBillDetail where StoreHouseBillID=@d", "@r", ret, "@d", draw);
 
             // The scheduled run makes the PDF of each approved bill flagged for it, files it and clears the flag.
             new GeneratePDF().batchGenerate();
-            foreach (string name in new[] { "物料入库单RK-PDF-2.pdf", "物料出库单CK-PDF-2.pdf" })
+            foreach (string name in new[] { "物料入库单RK-PDF-2.pdf", "物料出库单CK-PDF-2.pdf", "调拨出库单DB-PDF-2.pdf", "物料退货单TL-PDF-2.pdf" })
             {
                 byte[] pdf = System.IO.File.ReadAllBytes(System.IO.Path.Combine(folder, "NcFile", name));
                 Assert.Equal("%PDF", System.Text.Encoding.ASCII.GetString(pdf, 0, 4));
             }
             Assert.Equal(0, Count("select count(*) from SH_StoreHouseBill where NeedReGenerate=1 and ID in (" + inBill + "," + draw + ")"));
             Assert.Single(new GeneratePDF().QueryGeneratePDF(draw, 2).Rows);
+            Assert.Equal("0", Query("select NeedReGenerate from SH_Material_Returned where ID=" + ret).Rows[0][0].ToString());
             SetParam("90100511", "1", null);
         }
     
