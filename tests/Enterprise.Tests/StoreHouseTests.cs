@@ -1585,5 +1585,25 @@ namespace Enterprise.Tests
             // Uploaded once, a bill is refused a second time.
             Assert.Equal("附件已推送成功的单据无法再次推送，单据号：RK-FSU-1", h.UploadFileToFinanceShare(bill.ToString(), 1).Summary);
         }
+    
+
+        // ST-34
+        [Fact]
+        public void BillsWaitForTheirSourceBillInNC()
+        {
+            long sh = NewStoreHouse("SHSYNC");
+            long mat = NewMaterial("MAT-SYNC-1");
+            long inLine = StockIn(sh, mat, "RK-SYNC-1", 10, 2);
+            long draw = DrawOut(sh, mat, "RK-SYNC-1", inLine, 4, 2, "CK-SYNC-1");
+            Exec("insert into SH_Material_Returned (ReturnBillNo,BillNo) values ('TL-SYNC-1','CK-SYNC-1')");
+            long ret = Convert.ToInt64(Query("select ID from SH_Material_Returned where ReturnBillNo='TL-SYNC-1'").Rows[0][0]);
+            StoreHouseNCSync sync = new StoreHouseNCSync();
+            // A draw waits until the stock-in of its batch is in NC (1 or 4); a return until its draw is.
+            Assert.False(sync.IsCanSync(draw, 2));
+            Assert.False(sync.IsCanSync(ret, 4));
+            Exec("update SH_StoreHouseBill set NCSyncStatus=4 where BillNo in ('RK-SYNC-1','CK-SYNC-1')");
+            Assert.True(sync.IsCanSync(draw, 2));
+            Assert.True(sync.IsCanSync(ret, 4));
+        }
     }
 }
