@@ -282,6 +282,14 @@ namespace Enterprise.Tests
             long unknownKind = Convert.ToInt64(logs.Select("InterfaceType=9")[0]["ID"]);
             Assert.Equal("未找到相应的业务", new InterfaceRepush().RepushInterface(unknownKind).Summary);
             Assert.Equal("未找到数据", new InterfaceRepush().RepushInterface(-1).Summary);
+
+            // The scheduled job (switched on by 30502011/2) re-sends the failed calls too.
+            long later = NewBill("JC-RK-91", 0, 9101L, "PO-91");
+            Exec("insert into SH_InterfaceLog (BillID,BillNo,BillType,InterfaceType,IsSuccess,IsRepushed) values (@b,'JC-RK-91',1,1,0,0)", "@b", later);
+            SetParam("30502011", "2", "1");
+            new InterfaceRepush().autobatchRepushFailed();
+            Assert.True(StubJCPlatform.JcPlatform.Receipts.ContainsKey("JC-RK-91"));
+            SetParam("30502011", "2", null);
             SetParam("30502009", "1", null);
         }
 
