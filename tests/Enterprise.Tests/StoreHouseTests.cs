@@ -665,6 +665,16 @@ namespace Enterprise.Tests
             Assert.Equal(new[] { "DB-LIST-1", "DB-LIST-1_1" }, moves.Rows.Cast<DataRow>().Select(r => r["BillNo"].ToString()).OrderBy(b => b).ToArray());
             Assert.Equal("SHSHLIST", moves.Rows.Cast<DataRow>().First(r => r["BillNo"].ToString() == "DB-LIST-1")["MoveOutStoreHouseName"].ToString());
             Exec("delete from System_UserPermission where UserID=1");
+
+            // A user managing departments sees only the bills of store houses of the departments granted to him.
+            Exec("insert into SH_StoreHouseBill (BillNo,StoreHouseID,BusinessFlag,InOutOpdate) values ('LIST-2',@t,'9001','2026-11-05')", "@t", to);
+            Exec("insert into System_UserDepartmentRight (UserID,DepartmentID) values (1,'SHLIST')");
+            System.Web.HttpContext.Current.Session["ManageDepartmentsID"] = "SHLIST";
+            page = new StoreHouseBill().QueryBillByPage(" AND a.BillNo IN ('LIST-1','LIST-2')", 0, 1, 10);
+            Assert.Equal(new[] { "LIST-1" }, page.Tables[0].Rows.Cast<DataRow>().Select(r => r["BillNo"].ToString()).ToArray());
+            Assert.Equal(new[] { "LIST-1" }, new StoreHouseBill().Query(" AND a.BillNo IN ('LIST-1','LIST-2')").Rows.Cast<DataRow>().Select(r => r["BillNo"].ToString()).ToArray());
+            System.Web.HttpContext.Current.Session["ManageDepartmentsID"] = null;
+            Exec("delete from System_UserDepartmentRight where UserID=1 and DepartmentID='SHLIST'");
         }
 
         // ST-32, ST-33
