@@ -1623,5 +1623,39 @@ namespace Enterprise.Tests
             Assert.True(sync.IsCanSync(draw, 2));
             Assert.True(sync.IsCanSync(ret, 4));
         }
+    
+
+        // ST-10, ST-16
+        [Fact]
+        public void PurchaseStockInEditedThenDeleted()
+        {
+            SetParam("30502020", "5", null);
+            SetParam("30502010", "1", "1");
+            long sh = NewStoreHouse("SHBUY");
+            long mat = NewMaterial("MAT-BUY-1");
+            Exec("insert into SH_MaterialBuyBill (BillNo,States) values ('CG-BUY-1',0)");
+            long buy = Convert.ToInt64(Query("select ID from SH_MaterialBuyBill where BillNo='CG-BUY-1'").Rows[0][0]);
+            Exec("insert into SH_MaterialBuyBillDetail (MaterialBuyBillID,MaterialID,Price,Amount) values (@b,@m,3,5)", "@b", buy, "@m", mat);
+            long buyLine = Convert.ToInt64(Query("select ID from SH_MaterialBuyBillDetail where MaterialBuyBillID=" + buy).Rows[0][0]);
+            Exec("insert into SH_StoreHouseBill (BillNo,StoreHouseID,InStoreHouseID,BusinessFlag,IsCheck,InOutOpdate,MaterialBuyBillID) values ('RK-BUY-1',@s,@s,'9021',0,'2026-11-02',@b)", "@s", sh, "@b", buy);
+            long bill = BillId("RK-BUY-1");
+
+            // The purchase receipt takes its lines, linked to the purchase lines they receive.
+            string line = buyLine + "&MAT-BUY-1&&3&5&15&采购&&0&&&&13.27&13&2.65&个&5&3&2.65&&&2";
+            Assert.Equal(100, new StoreHouseBill().updateBuyBill(bill.ToString(), "RK-BUY-1", buy.ToString(), "2026-11-03", sh.ToString(), "0", "供应商", "0", "FP-BUY",
+                "1", "1", "2026-11-03 08:00:00", "采购入库", new[] { line }, "", "", "CG-BUY-1"));
+            DataTable lines = Query("select Amount,Balance,MaterialCategory from SH_StoreHouseBillDetail where StoreHouseBillID=" + bill);
+            Assert.Equal(5m, Convert.ToDecimal(lines.Rows[0]["Amount"]));
+            Assert.Equal("2", lines.Rows[0]["MaterialCategory"].ToString());
+            Assert.Equal(bill.ToString(), Query("select StoreHouseBillID from SH_MaterialBuyBillDetail where ID=" + buyLine).Rows[0][0].ToString());
+            Assert.Equal(1, Count("select count(*) from SH_StoreHouseBill_BuyDetail where StoreHouseBillID=" + bill));
+
+            // Deleted, it frees the purchase lines for another receipt.
+            Assert.Equal(1, new StoreHouseBill().deleteBuyBill(bill.ToString()));
+            Assert.Equal(0, Count("select count(*) from SH_StoreHouseBill where ID=" + bill));
+            Assert.Equal("0", Query("select StoreHouseBillID from SH_MaterialBuyBillDetail where ID=" + buyLine).Rows[0][0].ToString());
+            Assert.Equal(0, Count("select count(*) from SH_StoreHouseBill_BuyDetail where StoreHouseBillID=" + bill));
+            SetParam("30502010", "1", null);
+        }
     }
 }
