@@ -1358,6 +1358,17 @@ namespace Enterprise.Tests
             long other = NewMaterial("MAT-PV-2");
             Assert.Equal(2, new Material().delete(id + "," + other));
             Assert.Equal(0, Count("select count(*) from SH_Material where MaterialCode like 'MAT-PV-%'"));
+
+            // A material taken from the online mall: its unit by name, its supplier by the mall's supplier number.
+            Exec("insert into System_ParamValue (ParamTypeID,ParamValueID,ParamValue,ParamValueName) values ('1060','25','25','盒')");
+            Exec("insert into CRM_PurveyCompany (CompanyName,Lifnr) values ('商城供应商','JD-0025')");
+            long mall = Convert.ToInt64(Query("select ID from CRM_PurveyCompany where Lifnr='JD-0025'").Rows[0][0]);
+            Assert.Equal(100, new Material().addForJD("MAT-JD-1", "打印纸", "1", "A4", "盒", "25.5", "1", "1", "", "得力", "JD-0025", "JD", "100012", "http://img/1.jpg"));
+            DataTable jd = Query("select ID,Unit,SupplierFlag,OtherMaterialCode from SH_Material where MaterialCode='MAT-JD-1'");
+            Assert.Equal("25", jd.Rows[0]["Unit"].ToString());
+            Assert.Equal("100012", jd.Rows[0]["OtherMaterialCode"].ToString());
+            DataTable jdPrice = Query("select Price from SH_MaterialPurveyCompany where PurveyID=" + mall + " and MaterialID=" + jd.Rows[0]["ID"]);
+            Assert.Equal(25.5m, Convert.ToDecimal(jdPrice.Rows[0]["Price"]));
         }
 
         // ST-26
