@@ -1161,7 +1161,7 @@ namespace Enterprise.Tests
             Assert.Equal(3m, Convert.ToDecimal(dt.Rows[0]["PurveyPrice"]));
         }
 
-        // ST-23
+        // ST-23, ST-2
         [Fact]
         public void AssetLinesSplitOneUnitEachWithNewCodes()
         {
@@ -1178,6 +1178,9 @@ namespace Enterprise.Tests
             Assert.Equal(new[] { 33.33m, 33.33m, 33.34m }, lines.Rows.Cast<DataRow>().Select(r => Convert.ToDecimal(r["Balance"])).ToArray());
             Assert.Equal(new[] { "YP01-01-020001", "YP01-01-020002", "YP01-01-020003" }, lines.Rows.Cast<DataRow>().Select(r => r["AssetCode"].ToString()).ToArray());
             Assert.Equal("YP01-01-020004", new StoreHouseBillNew().GenerateAssetCode("YP01-01-02", 4));
+            // The asset list of the bill (ST-2) shows one line an asset.
+            Assert.Equal(new[] { "YP01-01-020001", "YP01-01-020002", "YP01-01-020003" },
+                new StoreHouseBill().QueryOutAssestList(draw.ToString()).Rows.Cast<DataRow>().Select(r => r["AssetCode"].ToString()).OrderBy(c => c).ToArray());
         }
 
         // ST-30
