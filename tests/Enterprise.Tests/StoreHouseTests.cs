@@ -869,6 +869,14 @@ namespace Enterprise.Tests
                 "", "", "", "", "", "张三", "", "", "", null, out summary));
             Assert.Contains("【6", summary);
             Assert.Equal(0, Count("select count(*) from SH_StoreHouseBill where BillNo='CK-DRAW-2'"));
+
+            // A draw for a service order is linked to it; the order's materials are listed from its draws (ST-2).
+            lines = new[] { mat + "&MAT-DRAW-1&RK-DRAW-1&2&1&2&2&维修&0&0&" + inLine + "&张三" };
+            Assert.Equal(100, new StoreHouseBill().addDrawOut("CK-DRAW-3", true, "2026-11-05", "9005", sh.ToString(), "0", "1", "0", "D01", "1", "1", "", lines,
+                "SR_Services", "5501", "", "", "", "张三", "", "", "", null, out summary));
+            Assert.Equal(BillId("CK-DRAW-3").ToString(), Query("select ReferID from Wygl_Charge_Business_RefDetail where BusinessTableName='SR_Services' and BusinessID=5501").Rows[0][0].ToString());
+            DataTable used = new StoreHouseBill().QueryDetailByService(" AND cb.BusinessID=5501");
+            Assert.Equal(new[] { "MAT-DRAW-1" }, used.Rows.Cast<DataRow>().Select(r => r["MaterialCode"].ToString()).ToArray());
             SetParam("30502010", "1", null);
         }
 
