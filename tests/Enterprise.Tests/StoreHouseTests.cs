@@ -1143,6 +1143,8 @@ namespace Enterprise.Tests
             // The wholly drawn batch is not offered, except to the bill that drew it.
             Assert.Equal(new[] { "RK-BAT-1" }, dt.Rows.Cast<DataRow>().Select(r => r["BatchNo"].ToString()).ToArray());
             Assert.Equal(10m, Convert.ToDecimal(dt.Rows[0]["AvailableAmount"]));
+            Assert.Equal(10m, new StoreHouseBill().QueryMaterialAmount(sh.ToString(), "MAT-BAT-1", "RK-BAT-1"));
+            Assert.Equal(0m, new StoreHouseBill().QueryMaterialAmount(sh.ToString(), "MAT-BAT-1", "RK-BAT-2"));
             dt = new StoreHouseBill().QueryMaterialBatch2("MAT-BAT-1", sh.ToString(), "0", draw);
             Assert.Equal(new[] { 10m, 3m }, dt.Rows.Cast<DataRow>().Select(r => Convert.ToDecimal(r["AvailableAmount"])).ToArray());
         }
@@ -1167,6 +1169,14 @@ namespace Enterprise.Tests
             Assert.Single(dt.Rows);
             Assert.Equal("省内供应商", dt.Rows[0]["CompanyName"].ToString());
             Assert.Equal(3m, Convert.ToDecimal(dt.Rows[0]["PurveyPrice"]));
+
+            // The material list names the departments a material may be used by.
+            Exec("insert into System_Department (DepartmentID,DepartmentName) values ('D25','工程部')");
+            Exec("update SH_Material set ApplyRange='D24,D25' where ID=" + a);
+            dt = new Material().QueryMaterial(" AND a.MaterialCode='MAT-IDS-1'");
+            Assert.Equal("维修部,工程部", dt.Rows[0]["ApplyRangeName"].ToString());
+            DataSet page = new Material().QueryMaterialByPage(" AND a.MaterialCode LIKE 'MAT-IDS-%'", 1, 10);
+            Assert.Equal("MAT-IDS-1", page.Tables[0].Rows[0]["MaterialCode"].ToString());
         }
 
         // ST-23, ST-2
@@ -1452,7 +1462,7 @@ namespace Enterprise.Tests
 
         // ST-34
         [Fact]
-        public void ImageUploadMarksOfAPushedBill()
+        public void ImageUploadMarksAndNCViewLinkOfAPushedBill()
         {
             long sh = NewStoreHouse("SHURL");
             long mat = NewMaterial("MAT-URL-1");
@@ -1468,6 +1478,20 @@ namespace Enterprise.Tests
             Assert.False(dt.Rows[0]["FUploadTimeF"] is DBNull);
             Assert.Equal(100, sync.uploadSuccess("RK-URL-1").Code);
             Assert.Equal("1", Query("select FSUploadStatus from SH_StoreHouseBill where ID=" + bill).Rows[0][0].ToString());
+
+            // NC's link to a pushed bill opens its page signed in as the NC viewing account, with a token kept for that account.
+            Exec("insert into System_Users (UserID,UserName,Account) values (3401,'NC查看','ncviewer')");
+            SetParam("30502007", "8", "ncviewer");
+            SetParam("10000000", "143", "http://wygl.local");
+            Exec("insert into SH_NCSyncLog (BillID,BillDetailIDs,PushBillNo,BillType) values (0,@d,'RK-URL-1','物料入库单')", "@d", line.ToString());
+            ReturnCode rc = sync.NCGetBillURL("RK-URL-1");
+            Assert.Equal(100, rc.Code);
+            Assert.StartsWith("http://wygl.local/StoreHouseManagement/MaterialStoreHouseBillDetail.aspx?func=view&ID=" + bill + "&NWExID=", rc.ReturnData.ToString());
+            string token = Query("select NWExID from System_MobileTokenKey where UserIDMac='3401_mac'").Rows[0][0].ToString();
+            Assert.EndsWith("&NWExID=" + System.Web.HttpUtility.UrlEncode(token), rc.ReturnData.ToString());
+            Assert.Equal("未找到相应单据!", sync.NCGetBillURL("RK-URL-X").Summary);
+            SetParam("30502007", "8", null);
+            SetParam("10000000", "143", null);
         }
     
 
