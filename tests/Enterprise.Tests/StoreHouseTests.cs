@@ -931,6 +931,19 @@ namespace Enterprise.Tests
             Assert.Equal(new[] { 10m, 3m, 20m, 2m }, Stock(sh, mat, "RK-OUPD-1"));
             Assert.Equal(3m, Convert.ToDecimal(Query("select Amount from SH_StoreHouseBillDetail where StoreHouseBillID=" + bill).Rows[0][0]));
 
+            // The program's own edit (lines without their no-tax amount) rewrites the bill and its frozen units too.
+            lines = new[] { mat + "&MAT-OUPD-1&RK-OUPD-1&2&5&10&程序改&0&0&" + inLine + "&王五&备注" };
+            Assert.Equal(100, new StoreHouseBill().UpdateOutBill(bill, "2026-11-06", "9005", sh.ToString(), "1", "0", "2", "1", "", "程序改", lines, "1", "", "WX-1", "王五", "", "", ""));
+            DataTable edited = Query("select Amount,DrawUserName,MaterialRemark from SH_StoreHouseBillDetail where StoreHouseBillID=" + bill);
+            Assert.Equal(5m, Convert.ToDecimal(edited.Rows[0]["Amount"]));
+            Assert.Equal("王五", edited.Rows[0]["DrawUserName"].ToString());
+            Assert.Equal("WX-1", Query("select RepairOrderNo from SH_StoreHouseBill where ID=" + bill).Rows[0][0].ToString());
+            Assert.Equal(new[] { 10m, 5m, 20m, 2m }, Stock(sh, mat, "RK-OUPD-1"));
+            string summary;
+            lines = new[] { mat + "&MAT-OUPD-1&RK-OUPD-1&2&12&24&&0&0&" + inLine + "&王五&" };
+            Assert.Equal(-902, new StoreHouseBill().UpdateOutBill(bill, "2026-11-06", "9005", sh.ToString(), "1", "0", "2", "1", "", "", lines, "1", "", "", "王五", "", "", "", out summary));
+            Assert.Contains("MAT-OUPD-1", summary);
+
             // The draw form's own edit does the same.
             lines = new[] { mat + "&MAT-OUPD-1&RK-OUPD-1&2&2&4&再改&0&0&" + inLine };
             Assert.Equal(100, new StoreHouseBill().updateDrawOut(bill, "CK-OUPD-1", "2026-11-06", "9005", sh.ToString(), "0", "1", "0", "2", "1", "2026-11-06", "再改", lines, "1", ""));
