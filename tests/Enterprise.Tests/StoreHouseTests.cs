@@ -1529,6 +1529,13 @@ namespace Enterprise.Tests
                 "1", "1", "1", "电商", "FP-3", lines, "", 0, "", "", 1, "", "0", "DO-ADD-2");
             Assert.Equal(0, Count("select count(*) from SH_StoreHouseBill where BillNo='RK-ADD-3'"));
             Assert.Equal(new[] { 5m, 0m, 20m, 4m }, Stock(sh, mat, "RK-ADD-2"));
+
+            // A receipt of goods already issued (9027) is approved as it is written, even when bills wait for approval.
+            SetParam("30502010", "1", "1");
+            Assert.Equal(100, new StoreHouseBill().add("RK-ADD-4", true, "0", "2026-11-04", "", "", "1", "9027", sh.ToString(), "0", "电商平台", "0",
+                "1", "1", "1", "", "", lines, "", 0, "", "", 1, "", "0", ""));
+            Assert.True(new StoreHouseBill().IsBillCheck(BillId("RK-ADD-4").ToString()));
+            Assert.Equal(new[] { 5m, 0m, 20m, 4m }, Stock(sh, mat, "RK-ADD-4"));
             SetParam("30502010", "1", null);
         }
     
