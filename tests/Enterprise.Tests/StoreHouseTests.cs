@@ -1276,6 +1276,15 @@ namespace Enterprise.Tests
             Assert.Equal(-3, new StoreHouseBill().update(bill.ToString(), "RK-EDIT-1", "2026-11-03", "", "", "1", "9001", sh.ToString(), "0", "", "0", "1", "1",
                 "2026-11-04 09:00:00", "stale", new[] { line }, "", "", 0, "0", "", "", "2026-11-02 10:00:00"));
             Assert.Equal("new", Query("select Remark from SH_StoreHouseBill where ID=" + bill).Rows[0][0].ToString());
+
+            // The form with NC project fields edits it again, from the version just written.
+            Assert.Equal(100, new StoreHouseBill().updateForElralor(bill.ToString(), "RK-EDIT-1", "2026-11-03", "2026-11-25", "", "", "1", "9001", sh.ToString(), "0", "五金店",
+                "0", "1", "1", "2026-11-04 09:00:00", "项目", new[] { line.Replace("Mount⊙8", "Mount⊙6").Replace("TotalPrice⊙20", "TotalPrice⊙15") }, "FP-2", "", 0, "0", "", "",
+                "2026-11-03 09:00:00", "F03", "三期", "P03"));
+            head = Query("select Remark,SSBNCProjectName,SSBNCProjectCode from SH_StoreHouseBill where ID=" + bill);
+            Assert.Equal("三期", head.Rows[0]["SSBNCProjectName"].ToString());
+            Assert.Equal("P03", head.Rows[0]["SSBNCProjectCode"].ToString());
+            Assert.Equal(6m, Convert.ToDecimal(Query("select Amount from SH_StoreHouseBillDetail where StoreHouseBillID=" + bill).Rows[0][0]));
             SetParam("30502010", "1", null);
         }
 
