@@ -380,6 +380,13 @@ namespace Enterprise.Tests
             Assert.False(StubNCAsset.NcAssetService.Cards.ContainsKey("ZC-9001"));
             Assert.True(StubNCAsset.NcAssetService.Cards.ContainsKey("ZC-9002"));
             Assert.Equal("3", Query("select NCSyncStatus from SH_Material_Returned where ID=" + ret).Rows[0][0].ToString());
+
+            // The scheduled asset push sends every approved stock-out with asset lines not yet pushed.
+            Exec("insert into SH_StoreHouseBill (BillNo,StoreHouseID,BusinessFlag,IsCheck,DrawDepartmentID,NCBusinessClassCode,NCBusinessDetailCode,InOutOpdate) values ('CK-AS-10',@s,'9005',1,'ASD1','AB1','AD1','2026-11-06')", "@s", sh);
+            Exec("insert into SH_StoreHouseBillDetail (StoreHouseBillID,MaterialID,MaterialCategory,AssetCode,Balance,NoTaxAmount) values (@b,@m,5,'ZC-9010',113,100)", "@b", BillId("CK-AS-10"), "@m", material);
+            new StoreHouseNCAssetSync().batchSubmit(true);
+            Assert.Equal("CK-AS-10", StubNCAsset.NcAssetService.Cards["ZC-9010"]);
+            Assert.Equal("3", Query("select NCSyncStatus from SH_StoreHouseBill where BillNo='CK-AS-10'").Rows[0][0].ToString());
         }
 
         // ST-3
