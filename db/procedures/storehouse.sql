@@ -27,7 +27,7 @@ BEGIN
         UpdateUserID = @UpdateUserID, UpdateDate = GETDATE()
     WHERE ID = @OutBillID
     COMMIT TRANSACTION
-    RETURN 1
+    RETURN 0
 END
 GO
 
@@ -53,7 +53,7 @@ BEGIN
         UpdateUserID = @UpdateUserID, UpdateDate = GETDATE()
     WHERE ID = @OutBillID
     COMMIT TRANSACTION
-    RETURN 1
+    RETURN 0
 END
 GO
 
@@ -185,7 +185,7 @@ BEGIN
         NCCostDeparmetName = ISNULL(@CostDeparmetName, NCCostDeparmetName), UpdateUserID = @UpdateUserID, UpdateDate = GETDATE()
     WHERE ID = @OutBillID
     COMMIT TRANSACTION
-    RETURN 1
+    RETURN 0
 END
 GO
 
@@ -276,7 +276,7 @@ BEGIN
     WHERE SH_MaterialBalance.MaterialID = t.MaterialID AND SH_MaterialBalance.BatchNo = t.BatchNo
             AND SH_MaterialBalance.StoreHouseID = (SELECT StoreHouseID FROM SH_StoreHouseBill WHERE ID = @InBillID)
     COMMIT TRANSACTION
-    RETURN 1
+    RETURN 0
 END
 GO
 
@@ -315,7 +315,7 @@ BEGIN
     DELETE FROM SH_StoreHouseBillDetail WHERE StoreHouseBillID IN (SELECT BillID FROM @b)
     DELETE FROM SH_StoreHouseBill WHERE ID IN (SELECT BillID FROM @b)
     COMMIT TRANSACTION
-    RETURN 1
+    RETURN 0
 END
 GO
 
@@ -425,7 +425,8 @@ END
 GO
 
 -- Red-offsets an approved stock-out bill (StoreHouseBill.OutBillOffset): a red bill of the same kind, approved at once,
--- puts the lines' units and money back into stock. @DetailInfo as for SH_InBillOffset; empty: the whole bill.
+-- puts the lines' units and money back into stock. @DetailInfo as for SH_InBillOffset; empty: the whole bill. Returns the
+-- red bill's ID.
 CREATE PROCEDURE SH_OutBillOffset
     @OutBillID BIGINT,
     @InOutUserID BIGINT,
@@ -521,7 +522,7 @@ BEGIN
     DELETE FROM SH_StoreHouseBillDetail WHERE StoreHouseBillID = @RedID
     DELETE FROM SH_StoreHouseBill WHERE ID = @RedID
     COMMIT TRANSACTION
-    RETURN 1
+    RETURN 0
 END
 GO
 
@@ -551,7 +552,7 @@ BEGIN
     DELETE FROM SH_StoreHouseBillDetail WHERE StoreHouseBillID = @RedID
     DELETE FROM SH_StoreHouseBill WHERE ID = @RedID
     COMMIT TRANSACTION
-    RETURN 1
+    RETURN 0
 END
 GO
 
@@ -779,7 +780,7 @@ BEGIN
             d.TaxRate, b.PurveyCompanyName, b.CostDeparmetID, b.NCCostDeparmetName, b.NCBusinessClassCode, b.NCBusinessDetailCode, b.NCService,
             b.NCServiceClassCode, b.NCUsageCode, b.AdjustAllotReason, b.BillNo
         ORDER BY r.ID
-        RETURN 1
+        RETURN 0
     END
 
     SELECT b.ID AS BillID, b.BillNo, b.BillNo AS PushBillNo, b.StoreHouseID, sh.StoreHouseName, sh.IsAutoSyncNc, sh.FinanceCompany, sh.NCProjectName,
@@ -807,6 +808,6 @@ BEGIN
         b.PurveyCompanyName, b.CostDeparmetID, b.NCCostDeparmetName, b.NCBusinessClassCode, b.NCBusinessDetailCode, b.NCService, b.NCServiceClassCode,
         b.NCUsageCode, ish.FinanceCompany, ish.NCProjectName, b.AdjustAllotReason, b.InvoiceNo
     ORDER BY b.ID
-    RETURN 1
+    RETURN 0
 END
 GO

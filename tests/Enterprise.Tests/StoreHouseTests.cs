@@ -1085,8 +1085,9 @@ namespace Enterprise.Tests
             StoreHouseBill sb = new StoreHouseBill();
 
             // A whole stock-in bill red-offset: a bill 9011 of the negated lines, its units out of stock.
-            Assert.Equal(100, sb.InBillOffset(inBill, "1", "2026-11-10", "", "", "红冲", "1").Code);
-            DataTable red = Query("select d.ID,d.Amount,d.Balance,b.IsCheck from SH_StoreHouseBill b join SH_StoreHouseBillDetail d on d.StoreHouseBillID=b.ID where b.BusinessFlag='9011' and b.FromBillId=" + inBill);
+            ReturnCode rc = sb.InBillOffset(inBill, "1", "2026-11-10", "", "", "红冲", "1");
+            DataTable red = Query("select d.ID,d.Amount,d.Balance,b.IsCheck,b.ID as BillID from SH_StoreHouseBill b join SH_StoreHouseBillDetail d on d.StoreHouseBillID=b.ID where b.BusinessFlag='9011' and b.FromBillId=" + inBill);
+            Assert.Equal(red.Rows[0]["BillID"].ToString(), rc.Code.ToString());
             Assert.Equal(-10m, Convert.ToDecimal(red.Rows[0]["Amount"]));
             Assert.Equal("1", red.Rows[0]["IsCheck"].ToString());
             Assert.Equal(new[] { 0m, 0m, 0m, 2m }, Stock(sh, mat, "RK-HC-1"));
@@ -1099,7 +1100,8 @@ namespace Enterprise.Tests
             // A stock-out bill red-offset brings its units back into stock; undone, they leave again.
             string outBill = DrawOut(sh, mat, "RK-HC-1", inLine, 4, 2, "CK-HC-1").ToString();
             Assert.Equal(100, sb.OutBillCheck(outBill, "1", "1"));
-            Assert.Equal(100, sb.OutBillOffset(outBill, "1", "2026-11-10", "", "", "退回", "", "1").Code);
+            rc = sb.OutBillOffset(outBill, "1", "2026-11-10", "", "", "退回", "", "1");
+            Assert.Equal(Query("select ID from SH_StoreHouseBill where IsRed=1 and FromBillId=" + outBill).Rows[0][0].ToString(), rc.Code.ToString());
             Assert.Equal(new[] { 10m, 0m, 20m, 2m }, Stock(sh, mat, "RK-HC-1"));
             string redOutLine = Query("select d.ID from SH_StoreHouseBill b join SH_StoreHouseBillDetail d on d.StoreHouseBillID=b.ID where b.IsRed=1 and b.FromBillId=" + outBill).Rows[0][0].ToString();
             Assert.Equal(100, sb.OutBillUnOffset(redOutLine, "1").Code);
@@ -1122,9 +1124,9 @@ namespace Enterprise.Tests
                 reverseOrderCode = "REV-EC-1", deliveryOrderCode = "DO-EC-1", reverseReason = "质量问题", reverseDate = "2026-11-11", reverseRemark = "退货",
                 details = new System.Collections.Generic.List<Model.ECommerceBillReturnDetailEntity> { new Model.ECommerceBillReturnDetailEntity { deliveryOrderLineCode = "L1", reverseCount = "-3" } }
             });
-            // The returned units leave stock on a red bill 9011 carrying the return order, whose number comes back.
-            Assert.Equal(100, rc.Code);
-            DataTable red = Query("select b.BillNo,b.AdjustAllotReason,d.Amount,d.Balance from SH_StoreHouseBill b join SH_StoreHouseBillDetail d on d.StoreHouseBillID=b.ID where b.DeliveryOrderCode='REV-EC-1'");
+            // The returned units leave stock on a red bill 9011 carrying the return order, whose ID and number come back.
+            DataTable red = Query("select b.ID,b.BillNo,b.AdjustAllotReason,d.Amount,d.Balance from SH_StoreHouseBill b join SH_StoreHouseBillDetail d on d.StoreHouseBillID=b.ID where b.DeliveryOrderCode='REV-EC-1'");
+            Assert.Equal(red.Rows[0]["ID"].ToString(), rc.Code.ToString());
             Assert.Equal(red.Rows[0]["BillNo"].ToString(), rc.ReturnData);
             Assert.Equal(-3m, Convert.ToDecimal(red.Rows[0]["Amount"]));
             Assert.Equal(-6m, Convert.ToDecimal(red.Rows[0]["Balance"]));
