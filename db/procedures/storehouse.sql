@@ -18,10 +18,10 @@ BEGIN
     IF @IsCheck = 1 RETURN -9010
 
     BEGIN TRANSACTION
-    UPDATE SH_MaterialBalance SET Amount = SH_MaterialBalance.Amount - t.Amount, FreezeAmount = ISNULL(SH_MaterialBalance.FreezeAmount, 0) - t.Amount, Balance = SH_MaterialBalance.Balance - t.Balance,
-        UpdateUserID = @UpdateUserID, UpdateDate = GETDATE()
+    UPDATE SH_MaterialBalance SET Amount = SH_MaterialBalance.Amount - t.Amount, FreezeAmount = ISNULL(SH_MaterialBalance.FreezeAmount, 0) - t.Amount,
+        Balance = SH_MaterialBalance.Balance - t.Balance, UpdateUserID = @UpdateUserID, UpdateDate = GETDATE()
     FROM (SELECT MaterialID, BatchNo, SUM(Amount) AS Amount, SUM(Balance) AS Balance FROM SH_StoreHouseBillDetail
-                WHERE StoreHouseBillID = @OutBillID GROUP BY MaterialID, BatchNo) t
+          WHERE StoreHouseBillID = @OutBillID GROUP BY MaterialID, BatchNo) t
     WHERE SH_MaterialBalance.MaterialID = t.MaterialID AND SH_MaterialBalance.BatchNo = t.BatchNo AND SH_MaterialBalance.StoreHouseID = @StoreHouseID
     UPDATE SH_StoreHouseBill SET IsCheck = 1, TaskCheckStatus = 2, CheckUserID = @CheckUserID, CheckDate = GETDATE(),
         UpdateUserID = @UpdateUserID, UpdateDate = GETDATE()
@@ -44,10 +44,10 @@ BEGIN
     IF @IsCheck <> 1 OR @NCSyncStatus IN (3, 4) RETURN -9010
 
     BEGIN TRANSACTION
-    UPDATE SH_MaterialBalance SET Amount = SH_MaterialBalance.Amount + t.Amount, FreezeAmount = ISNULL(SH_MaterialBalance.FreezeAmount, 0) + t.Amount, Balance = SH_MaterialBalance.Balance + t.Balance,
-        UpdateUserID = @UpdateUserID, UpdateDate = GETDATE()
+    UPDATE SH_MaterialBalance SET Amount = SH_MaterialBalance.Amount + t.Amount, FreezeAmount = ISNULL(SH_MaterialBalance.FreezeAmount, 0) + t.Amount,
+        Balance = SH_MaterialBalance.Balance + t.Balance, UpdateUserID = @UpdateUserID, UpdateDate = GETDATE()
     FROM (SELECT MaterialID, BatchNo, SUM(Amount) AS Amount, SUM(Balance) AS Balance FROM SH_StoreHouseBillDetail
-                WHERE StoreHouseBillID = @OutBillID GROUP BY MaterialID, BatchNo) t
+          WHERE StoreHouseBillID = @OutBillID GROUP BY MaterialID, BatchNo) t
     WHERE SH_MaterialBalance.MaterialID = t.MaterialID AND SH_MaterialBalance.BatchNo = t.BatchNo AND SH_MaterialBalance.StoreHouseID = @StoreHouseID
     UPDATE SH_StoreHouseBill SET IsCheck = 0, TaskCheckStatus = 0, CheckUserID = NULL, CheckDate = NULL,
         UpdateUserID = @UpdateUserID, UpdateDate = GETDATE()
@@ -146,10 +146,10 @@ BEGIN
     BEGIN TRANSACTION
     UPDATE SH_MaterialBalance SET FreezeAmount = ISNULL(SH_MaterialBalance.FreezeAmount, 0) - t.Amount
     FROM (SELECT a.MaterialID, a.BatchNo, SUM(a.Amount) AS Amount FROM SH_StoreHouseBillDetail a
-                INNER JOIN SH_StoreHouseBill b ON a.StoreHouseBillID = b.ID
-                WHERE b.ID = @OutBillID AND ISNULL(b.IsCheck, 0) <> 1 GROUP BY a.MaterialID, a.BatchNo) t
+          INNER JOIN SH_StoreHouseBill b ON a.StoreHouseBillID = b.ID
+          WHERE b.ID = @OutBillID AND ISNULL(b.IsCheck, 0) <> 1 GROUP BY a.MaterialID, a.BatchNo) t
     WHERE SH_MaterialBalance.MaterialID = t.MaterialID AND SH_MaterialBalance.BatchNo = t.BatchNo
-            AND SH_MaterialBalance.StoreHouseID = (SELECT StoreHouseID FROM SH_StoreHouseBill WHERE ID = @OutBillID)
+        AND SH_MaterialBalance.StoreHouseID = (SELECT StoreHouseID FROM SH_StoreHouseBill WHERE ID = @OutBillID)
 
     SELECT TOP 1 @Msg = N'物资:' + mat.MaterialName + N',批次:' + m.BatchNo + N'的可用库存为【'
         + CAST(m.Amount - ISNULL(m.FreezeAmount, 0) - ISNULL(m.ReturnAmount, 0) AS VARCHAR(100)) + N'】，请重新填写出库数量'
@@ -272,9 +272,9 @@ BEGIN
 
     UPDATE SH_MaterialBalance SET Balance = SH_MaterialBalance.Balance + t.Diff, Price = t.Price, UpdateUserID = @OpUserID, UpdateDate = GETDATE()
     FROM (SELECT a.MaterialID, a.BatchNo, SUM(d.Balance - a.Balance) AS Diff, MAX(d.Price) AS Price
-                FROM SH_StoreHouseBillDetail a INNER JOIN @d d ON a.ID = d.DetailID GROUP BY a.MaterialID, a.BatchNo) t
+          FROM SH_StoreHouseBillDetail a INNER JOIN @d d ON a.ID = d.DetailID GROUP BY a.MaterialID, a.BatchNo) t
     WHERE SH_MaterialBalance.MaterialID = t.MaterialID AND SH_MaterialBalance.BatchNo = t.BatchNo
-            AND SH_MaterialBalance.StoreHouseID = (SELECT StoreHouseID FROM SH_StoreHouseBill WHERE ID = @InBillID)
+        AND SH_MaterialBalance.StoreHouseID = (SELECT StoreHouseID FROM SH_StoreHouseBill WHERE ID = @InBillID)
     COMMIT TRANSACTION
     RETURN 0
 END
@@ -307,11 +307,11 @@ BEGIN
     BEGIN TRANSACTION
     UPDATE SH_MaterialBalance SET Balance = SH_MaterialBalance.Balance - t.Diff, Price = t.Price, UpdateUserID = @OpUserID, UpdateDate = GETDATE()
     FROM (SELECT a.MaterialID, a.BatchNo, SUM(a.Balance) AS Diff, MAX(o.Price) AS Price
-                FROM SH_StoreHouseBillDetail a INNER JOIN @b b ON a.StoreHouseBillID = b.BillID
-                INNER JOIN SH_StoreHouseBillDetail o ON a.BackflushDetailId = o.ID
-                GROUP BY a.MaterialID, a.BatchNo) t
+          FROM SH_StoreHouseBillDetail a INNER JOIN @b b ON a.StoreHouseBillID = b.BillID
+          INNER JOIN SH_StoreHouseBillDetail o ON a.BackflushDetailId = o.ID
+          GROUP BY a.MaterialID, a.BatchNo) t
     WHERE SH_MaterialBalance.MaterialID = t.MaterialID AND SH_MaterialBalance.BatchNo = t.BatchNo
-            AND SH_MaterialBalance.StoreHouseID = (SELECT StoreHouseID FROM SH_StoreHouseBill WHERE ID = @InBillID)
+        AND SH_MaterialBalance.StoreHouseID = (SELECT StoreHouseID FROM SH_StoreHouseBill WHERE ID = @InBillID)
     DELETE FROM SH_StoreHouseBillDetail WHERE StoreHouseBillID IN (SELECT BillID FROM @b)
     DELETE FROM SH_StoreHouseBill WHERE ID IN (SELECT BillID FROM @b)
     COMMIT TRANSACTION
@@ -415,9 +415,10 @@ BEGIN
         -ROUND(ISNULL(a.NoTaxAmount, 0) * d.Amount / CASE WHEN ISNULL(a.Amount, 0) = 0 THEN 1 ELSE a.Amount END, 2),
         a.TaxRate, a.MaterialCategory, a.ID, @OpUserID, a.Remark, a.DeliveryOrderDetailCode
     FROM SH_StoreHouseBillDetail a INNER JOIN @d d ON a.ID = d.DetailID
-    UPDATE SH_MaterialBalance SET Amount = SH_MaterialBalance.Amount - t.Amount, Balance = SH_MaterialBalance.Balance - t.Balance, UpdateUserID = @OpUserID, UpdateDate = GETDATE()
+    UPDATE SH_MaterialBalance SET Amount = SH_MaterialBalance.Amount - t.Amount, Balance = SH_MaterialBalance.Balance - t.Balance,
+        UpdateUserID = @OpUserID, UpdateDate = GETDATE()
     FROM (SELECT s.MaterialID, s.BatchNo, SUM(d.Amount) AS Amount, SUM(d.Balance) AS Balance FROM @d d
-                INNER JOIN SH_StoreHouseBillDetail s ON s.ID = d.DetailID GROUP BY s.MaterialID, s.BatchNo) t
+          INNER JOIN SH_StoreHouseBillDetail s ON s.ID = d.DetailID GROUP BY s.MaterialID, s.BatchNo) t
     WHERE SH_MaterialBalance.MaterialID = t.MaterialID AND SH_MaterialBalance.BatchNo = t.BatchNo AND SH_MaterialBalance.StoreHouseID = @StoreHouseID
     COMMIT TRANSACTION
     RETURN @NewID
@@ -489,9 +490,10 @@ BEGIN
         -ROUND(ISNULL(a.NoTaxAmount, 0) * d.Amount / CASE WHEN ISNULL(a.Amount, 0) = 0 THEN 1 ELSE a.Amount END, 2),
         a.MaterialCategory, a.ID, a.FromDetialID, a.CostCheckItemID, @OpUserID, a.Remark
     FROM SH_StoreHouseBillDetail a INNER JOIN @d d ON a.ID = d.DetailID
-    UPDATE SH_MaterialBalance SET Amount = SH_MaterialBalance.Amount + t.Amount, Balance = SH_MaterialBalance.Balance + t.Balance, UpdateUserID = @OpUserID, UpdateDate = GETDATE()
+    UPDATE SH_MaterialBalance SET Amount = SH_MaterialBalance.Amount + t.Amount, Balance = SH_MaterialBalance.Balance + t.Balance,
+        UpdateUserID = @OpUserID, UpdateDate = GETDATE()
     FROM (SELECT s.MaterialID, s.BatchNo, SUM(d.Amount) AS Amount, SUM(d.Balance) AS Balance FROM @d d
-                INNER JOIN SH_StoreHouseBillDetail s ON s.ID = d.DetailID GROUP BY s.MaterialID, s.BatchNo) t
+          INNER JOIN SH_StoreHouseBillDetail s ON s.ID = d.DetailID GROUP BY s.MaterialID, s.BatchNo) t
     WHERE SH_MaterialBalance.MaterialID = t.MaterialID AND SH_MaterialBalance.BatchNo = t.BatchNo AND SH_MaterialBalance.StoreHouseID = @StoreHouseID
     COMMIT TRANSACTION
     RETURN @NewID
@@ -515,9 +517,10 @@ BEGIN
     IF @FromBillNo LIKE 'JC%' RETURN -9130
 
     BEGIN TRANSACTION
-    UPDATE SH_MaterialBalance SET Amount = SH_MaterialBalance.Amount - t.Amount, Balance = SH_MaterialBalance.Balance - t.Balance, UpdateUserID = @OpUserId, UpdateDate = GETDATE()
+    UPDATE SH_MaterialBalance SET Amount = SH_MaterialBalance.Amount - t.Amount, Balance = SH_MaterialBalance.Balance - t.Balance,
+        UpdateUserID = @OpUserId, UpdateDate = GETDATE()
     FROM (SELECT MaterialID, BatchNo, SUM(Amount) AS Amount, SUM(Balance) AS Balance FROM SH_StoreHouseBillDetail
-                WHERE StoreHouseBillID = @RedID GROUP BY MaterialID, BatchNo) t
+          WHERE StoreHouseBillID = @RedID GROUP BY MaterialID, BatchNo) t
     WHERE SH_MaterialBalance.MaterialID = t.MaterialID AND SH_MaterialBalance.BatchNo = t.BatchNo AND SH_MaterialBalance.StoreHouseID = @StoreHouseID
     DELETE FROM SH_StoreHouseBillDetail WHERE StoreHouseBillID = @RedID
     DELETE FROM SH_StoreHouseBill WHERE ID = @RedID
@@ -545,9 +548,10 @@ BEGIN
         RETURN -9400
 
     BEGIN TRANSACTION
-    UPDATE SH_MaterialBalance SET Amount = SH_MaterialBalance.Amount + t.Amount, Balance = SH_MaterialBalance.Balance + t.Balance, UpdateUserID = @OpUserId, UpdateDate = GETDATE()
+    UPDATE SH_MaterialBalance SET Amount = SH_MaterialBalance.Amount + t.Amount, Balance = SH_MaterialBalance.Balance + t.Balance,
+        UpdateUserID = @OpUserId, UpdateDate = GETDATE()
     FROM (SELECT MaterialID, BatchNo, SUM(Amount) AS Amount, SUM(Balance) AS Balance FROM SH_StoreHouseBillDetail
-                WHERE StoreHouseBillID = @RedID GROUP BY MaterialID, BatchNo) t
+          WHERE StoreHouseBillID = @RedID GROUP BY MaterialID, BatchNo) t
     WHERE SH_MaterialBalance.MaterialID = t.MaterialID AND SH_MaterialBalance.BatchNo = t.BatchNo AND SH_MaterialBalance.StoreHouseID = @StoreHouseID
     DELETE FROM SH_StoreHouseBillDetail WHERE StoreHouseBillID = @RedID
     DELETE FROM SH_StoreHouseBill WHERE ID = @RedID
