@@ -61,8 +61,9 @@ GO
 -- "select 'f1','f2',...,'n' union all select ...", one select a line, its fields those of a stock-out line
 -- (MaterialID, MaterialCode, BatchNo, Price, Amount, Balance, NoTaxAmount, Remark, CostCheckItemID, DrawUserID,
 -- FromDetialID, DrawUserName, MaterialRemark, NoTaxPrice, ...) and last the line's number.
--- The old lines' frozen units are released and the new lines' frozen; a line with too little free stock refuses the
--- whole edit with -902 and the message as the first result.
+-- The old lines' frozen units are released and the new lines' frozen (an approved bill's lines come back into stock and
+-- the new ones leave it); a line with too little free stock refuses the whole edit with -902 and the message as the
+-- first result.
 CREATE PROCEDURE SH_InBillUpdate
     @OutBillID BIGINT,
     @StoreHouseID BIGINT,
@@ -91,7 +92,7 @@ CREATE PROCEDURE SH_InBillUpdate
     @CostDeparmetName VARCHAR(200) = NULL
 AS
 BEGIN
-    DECLARE @s VARCHAR(MAX), @row VARCHAR(4000), @p INT, @q INT, @r INT, @c INT, @Msg NVARCHAR(500)
+    DECLARE @s VARCHAR(MAX), @row VARCHAR(4000), @p INT, @q INT, @r INT, @c INT, @Msg NVARCHAR(500), @Checked INT
     DECLARE @f TABLE (RowNo INT, ColNo INT, Value NVARCHAR(4000))
     DECLARE @d TABLE (OrderID INT, MaterialID BIGINT, BatchNo VARCHAR(50), Price DECIMAL(18, 6), Amount DECIMAL(18, 4), Balance DECIMAL(18, 4),
         NoTaxAmount DECIMAL(18, 4), Remark NVARCHAR(500), CostCheckItemID BIGINT, DrawUserID BIGINT, FromDetialID BIGINT, DrawUserName NVARCHAR(100),
@@ -143,11 +144,13 @@ BEGIN
           FROM @f GROUP BY RowNo) t
     LEFT JOIN SH_Material m ON m.MaterialCode = t.MaterialCode
 
+    SELECT @Checked = ISNULL(IsCheck, 0) FROM SH_StoreHouseBill WHERE ID = @OutBillID
     BEGIN TRANSACTION
-    UPDATE SH_MaterialBalance SET FreezeAmount = ISNULL(SH_MaterialBalance.FreezeAmount, 0) - t.Amount
-    FROM (SELECT a.MaterialID, a.BatchNo, SUM(a.Amount) AS Amount FROM SH_StoreHouseBillDetail a
-          INNER JOIN SH_StoreHouseBill b ON a.StoreHouseBillID = b.ID
-          WHERE b.ID = @OutBillID AND ISNULL(b.IsCheck, 0) <> 1 GROUP BY a.MaterialID, a.BatchNo) t
+    UPDATE SH_MaterialBalance SET FreezeAmount = ISNULL(SH_MaterialBalance.FreezeAmount, 0) - CASE WHEN @Checked = 1 THEN 0 ELSE t.Amount END,
+        Amount = SH_MaterialBalance.Amount + CASE WHEN @Checked = 1 THEN t.Amount ELSE 0 END,
+        Balance = SH_MaterialBalance.Balance + CASE WHEN @Checked = 1 THEN t.Balance ELSE 0 END
+    FROM (SELECT MaterialID, BatchNo, SUM(Amount) AS Amount, SUM(Balance) AS Balance FROM SH_StoreHouseBillDetail
+          WHERE StoreHouseBillID = @OutBillID GROUP BY MaterialID, BatchNo) t
     WHERE SH_MaterialBalance.MaterialID = t.MaterialID AND SH_MaterialBalance.BatchNo = t.BatchNo
         AND SH_MaterialBalance.StoreHouseID = (SELECT StoreHouseID FROM SH_StoreHouseBill WHERE ID = @OutBillID)
 
@@ -170,8 +173,10 @@ BEGIN
     SELECT @OutBillID, OrderID, MaterialID, BatchNo, Price, NoTaxPrice, Amount, Balance, NoTaxAmount, @UpdateUserID, Remark, CostCheckItemID,
         DrawUserID, FromDetialID, DrawUserName, MaterialRemark
     FROM @d
-    UPDATE SH_MaterialBalance SET FreezeAmount = ISNULL(SH_MaterialBalance.FreezeAmount, 0) + t.Amount
-    FROM (SELECT MaterialID, BatchNo, SUM(Amount) AS Amount FROM @d GROUP BY MaterialID, BatchNo) t
+    UPDATE SH_MaterialBalance SET FreezeAmount = ISNULL(SH_MaterialBalance.FreezeAmount, 0) + CASE WHEN @Checked = 1 THEN 0 ELSE t.Amount END,
+        Amount = SH_MaterialBalance.Amount - CASE WHEN @Checked = 1 THEN t.Amount ELSE 0 END,
+        Balance = SH_MaterialBalance.Balance - CASE WHEN @Checked = 1 THEN t.Balance ELSE 0 END
+    FROM (SELECT MaterialID, BatchNo, SUM(Amount) AS Amount, SUM(Balance) AS Balance FROM @d GROUP BY MaterialID, BatchNo) t
     WHERE SH_MaterialBalance.MaterialID = t.MaterialID AND SH_MaterialBalance.BatchNo = t.BatchNo AND SH_MaterialBalance.StoreHouseID = @StoreHouseID
 
     UPDATE SH_StoreHouseBill SET BillNo = ISNULL(NULLIF(@NewBillNo, ''), BillNo), StoreHouseID = @StoreHouseID, InStoreHouseID = @StoreHouseID,

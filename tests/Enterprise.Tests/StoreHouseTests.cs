@@ -965,6 +965,13 @@ namespace Enterprise.Tests
             Assert.Equal(100, new StoreHouseBill().UpdateOutBill(bill, "2026-11-06", "9005", sh.ToString(), "1", "0", "2", "1", "", "审核后改", lines, "1", ""));
             Assert.True(new StoreHouseBill().IsBillCheck(bill));
             Assert.Equal(new[] { 7m, 0m, 14m, 2m }, Stock(sh, mat, "RK-OUPD-1"));
+
+            // Edited while approved (no reversal first), the stock follows the new lines directly.
+            SetParam("30502010", "1", "1");
+            lines = new[] { mat + "&MAT-OUPD-1&RK-OUPD-1&2&4&8&8&&0&0&" + inLine + "&李四" };
+            Assert.Equal(100, new StoreHouseBill().UpdateOutBill(bill, "2026-11-06", "9005", sh.ToString(), "1", "0", "2", "1", "", "", lines, "1", ""));
+            Assert.True(new StoreHouseBill().IsBillCheck(bill));
+            Assert.Equal(new[] { 6m, 0m, 12m, 2m }, Stock(sh, mat, "RK-OUPD-1"));
             SetParam("30502010", "1", null);
         }
 
