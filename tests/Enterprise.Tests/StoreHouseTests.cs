@@ -698,9 +698,18 @@ namespace Enterprise.Tests
             long line = StockIn(sh, mat, "AUTO-RK-1", 10, 11.3m);
             Exec("update SH_StoreHouseBillDetail set TaxRate='13%',NoTaxAmount=100 where ID=" + line);
             Exec("update SH_StoreHouseBill set PurveyCompanyName='五金店',InOutOpdate=@d where BillNo='AUTO-RK-1'", "@d", DateTime.Today);
+            // A draw of it and a return of that draw, both approved.
+            long draw = DrawOut(sh, mat, "AUTO-RK-1", line, 4, 11.3m, "AUTO-CK-1");
+            Exec("update SH_StoreHouseBill set IsCheck=1,InOutOpdate=@d where ID=@b", "@d", DateTime.Today, "@b", draw);
+            Exec("update SH_StoreHouseBillDetail set TaxRate='13%',NoTaxAmount=40 where StoreHouseBillID=" + draw);
+            Exec("insert into SH_Material_Returned (ReturnBillNo,BillNo,BillType,IsCheck,ReturnDate) values ('AUTO-TL-1','AUTO-CK-1',1,1,@d)", "@d", DateTime.Today);
+            long ret = Convert.ToInt64(Query("select ID from SH_Material_Returned where ReturnBillNo='AUTO-TL-1'").Rows[0][0]);
+            Exec("insert into SH_Material_Returned_Detail (ReturnedID,StoreHouseBillDetailID,Amount,Balance,NoTaxAmount) select @r,ID,1,11.3,10 from SH_StoreHouseBillDetail where StoreHouseBillID=@b",
+                "@r", ret, "@b", draw);
             SetParam("30502007", "4", "x," + DateTime.Now.Day);
 
-            // On a listed day the approved stock-in of a store pushing bill by bill goes to NC as one payable bill under its own number.
+            // On a listed day the approved stock-in of a store pushing bill by bill goes to NC as one payable bill under its own number;
+            // the draw follows once its stock-in is in NC, and the return once its draw is.
             new StoreHouseNCSync().AutoSubmit();
             Assert.True(StubNCPayable.NcPayableService.Bills.ContainsKey("AUTO-RK-1"));
             DataTable log = Query("select IsSuccess,ReturnMessage from SH_NCSyncLog where PushBillNo='AUTO-RK-1'");
@@ -712,6 +721,11 @@ namespace Enterprise.Tests
             Assert.Equal("AUTO-RK-1", bill.Rows[0]["PushNCBillNo"].ToString());
             Assert.Equal(StubNCPayable.NcPayableService.Bills["AUTO-RK-1"], bill.Rows[0]["NCBillNo"].ToString());
             Assert.Equal("1", Query("select NCSyncStatus from SH_StoreHouseBillDetail where ID=" + line).Rows[0][0].ToString());
+            DataTable drawn = Query("select NCSyncStatus,PushNCBillNo from SH_StoreHouseBill where ID=" + draw);
+            Assert.Equal("4", drawn.Rows[0]["NCSyncStatus"].ToString());
+            Assert.Equal("AUTO-CK-1", drawn.Rows[0]["PushNCBillNo"].ToString());
+            Assert.True(StubNCPayable.NcPayableService.Bills.ContainsKey("AUTO-TL-1"));
+            Assert.Equal("4", Query("select NCSyncStatus from SH_Material_Returned where ID=" + ret).Rows[0][0].ToString());
             SetParam("30502007", "4", null);
             SetParam("30502007", "5", null);
         }
