@@ -706,6 +706,15 @@ namespace Enterprise.Tests
             long ret = Convert.ToInt64(Query("select ID from SH_Material_Returned where ReturnBillNo='AUTO-TL-1'").Rows[0][0]);
             Exec("insert into SH_Material_Returned_Detail (ReturnedID,StoreHouseBillDetailID,Amount,Balance,NoTaxAmount) select @r,ID,1,11.3,10 from SH_StoreHouseBillDetail where StoreHouseBillID=@b",
                 "@r", ret, "@b", draw);
+            // A transfer of it to another such store (out 9008, in 9009) and a red offset of it (9011), all approved.
+            long sh2 = NewStoreHouse("SHAUTO2");
+            Exec("update SH_StoreHouse set IsAutoSyncNc=3,FinanceCompany='F02',NCProjectName='项目B' where ID=@s", "@s", sh2);
+            Exec("insert into SH_StoreHouseBill (BillNo,StoreHouseID,InStoreHouseID,BusinessFlag,IsCheck,InOutOpdate,AdjustAllotReason) values ('DB-AUTO-1',@a,@b,'9008',1,@d,'2'),('DB-AUTO-1_1',@b,@a,'9009',1,@d,'2')",
+                "@a", sh, "@b", sh2, "@d", DateTime.Today);
+            Exec("insert into SH_StoreHouseBill (BillNo,StoreHouseID,InStoreHouseID,BusinessFlag,IsCheck,IsRed,InOutOpdate) values ('HC-AUTO-1',@a,@a,'9011',1,1,@d)", "@a", sh, "@d", DateTime.Today);
+            foreach (string no in new[] { "DB-AUTO-1", "DB-AUTO-1_1", "HC-AUTO-1" })
+                Exec("insert into SH_StoreHouseBillDetail (StoreHouseBillID,MaterialID,BatchNo,Price,Amount,Balance,NoTaxAmount,TaxRate) values (@b,@m,'AUTO-RK-1',11.3,@a,@v,@n,'13%')",
+                    "@b", BillId(no), "@m", mat, "@a", no.StartsWith("HC") ? -1 : 2, "@v", no.StartsWith("HC") ? -11.3m : 22.6m, "@n", no.StartsWith("HC") ? -10 : 20);
             SetParam("30502007", "4", "x," + DateTime.Now.Day);
 
             // On a listed day the approved stock-in of a store pushing bill by bill goes to NC as one payable bill under its own number;
@@ -725,6 +734,8 @@ namespace Enterprise.Tests
             Assert.Equal("4", drawn.Rows[0]["NCSyncStatus"].ToString());
             Assert.Equal("AUTO-CK-1", drawn.Rows[0]["PushNCBillNo"].ToString());
             Assert.True(StubNCPayable.NcPayableService.Bills.ContainsKey("AUTO-TL-1"));
+            Assert.Equal(new[] { "4", "4", "4" }, Query("select NCSyncStatus from SH_StoreHouseBill where BillNo in ('DB-AUTO-1','DB-AUTO-1_1','HC-AUTO-1') order by BillNo")
+                .Rows.Cast<DataRow>().Select(r => r[0].ToString()).ToArray());
             Assert.Equal("4", Query("select NCSyncStatus from SH_Material_Returned where ID=" + ret).Rows[0][0].ToString());
             SetParam("30502007", "4", null);
             SetParam("30502007", "5", null);
