@@ -1552,6 +1552,7 @@ namespace Enterprise.Tests
             Assert.StartsWith("http://wygl.local/StoreHouseManagement/MaterialStoreHouseBillDetail.aspx?func=view&ID=" + bill + "&NWExID=", rc.ReturnData.ToString());
             string token = Query("select NWExID from System_MobileTokenKey where UserIDMac='3401_mac'").Rows[0][0].ToString();
             Assert.EndsWith("&NWExID=" + System.Web.HttpUtility.UrlEncode(token), rc.ReturnData.ToString());
+            Assert.Equal(rc.ReturnData, sync.NCGetBillURL("RK-URL-1").ReturnData);
             Assert.Equal("未找到相应单据!", sync.NCGetBillURL("RK-URL-X").Summary);
             SetParam("30502007", "8", null);
             SetParam("10000000", "143", null);
