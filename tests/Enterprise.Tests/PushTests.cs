@@ -30,7 +30,7 @@ namespace Enterprise.Tests
             StubElralor.ElralorApi.Register("/elralor/token");
             StubElralor.ElralorApi.RegisterBills("/elralor/receivable");
             StubElralor.ElralorApi.RegisterBills("/elralor/receipt");
-            StubNcErp.NcReturnService.Register("/nc/return");
+            StubNCReturnMessage.NcReturnMessageService.Register("/nc/return");
             StubEas.EasVoucherImport.Register("/eas/voucher");
             StubImageCenter.ImageCenter.TicketKey = "img-key";
             Param("3035151040", "3", Url + "/image/upload");
@@ -817,11 +817,11 @@ namespace Enterprise.Tests
 
             Assert.Equal(100, push.SubmitReturnToNCCW(batch, "1").Code);
 
-            var notice = StubNcErp.NcReturnService.Received.Single(n => n.DocNo == batch);
+            var notice = StubNCReturnMessage.NcReturnMessageService.Messages[batch].Single();
             Assert.Equal(new[] { "3", "王五", "驳回", "金额不符" }, new[] { notice.BillType, notice.Person, notice.Nature, notice.Reason });
             Assert.Equal(1L, Convert.ToInt64(Query("SELECT IsPushed FROM System_NcReturnLog WHERE DocNo=@p0", batch).Rows[0][0]));
             Assert.Equal(100, push.SubmitReturnToNCCW(batch, "1").Code);
-            Assert.Single(StubNcErp.NcReturnService.Received, n => n.DocNo == batch);
+            Assert.Single(StubNCReturnMessage.NcReturnMessageService.Messages[batch]);
         }
 
         [Fact]
