@@ -434,9 +434,9 @@ namespace Stubs.SqlServer
             TableReference source = u.FromClause == null ? null : Find(u.FromClause.TableReferences, u.Target);
             string table = Target(source ?? u.Target);
             if (u.FromClause == null)
-                return "UPDATE " + table + " SET " + string.Join(", ", u.SetClauses.Cast<AssignmentSetClause>().Where(s => s.Column != null).Select(s => Set(s, null))) + (u.WhereClause == null ? "" : " " + Write(u.WhereClause));
+                return "UPDATE " + table + " SET " + string.Join(", ", u.SetClauses.Cast<AssignmentSetClause>().Where(s => s.Column != null).Select(Set)) + (u.WhereClause == null ? "" : " " + Write(u.WhereClause));
             if (source == null)
-                return "UPDATE " + table + " SET " + string.Join(", ", u.SetClauses.Cast<AssignmentSetClause>().Where(s => s.Column != null).Select(s => Set(s, null))) + " " + Write(u.FromClause) + (u.WhereClause == null ? "" : " " + Write(u.WhereClause));
+                return "UPDATE " + table + " SET " + string.Join(", ", u.SetClauses.Cast<AssignmentSetClause>().Where(s => s.Column != null).Select(Set)) + " " + Write(u.FromClause) + (u.WhereClause == null ? "" : " " + Write(u.WhereClause));
             var sets = u.SetClauses.Cast<AssignmentSetClause>().Where(s => s.Column != null).ToList();
             string rowid = Quote(Name(source)) + ".rowid";
             var sb = new StringBuilder("UPDATE ").Append(table).Append(" SET ");
@@ -457,7 +457,7 @@ namespace Stubs.SqlServer
             return "SELECT " + string.Join(", ", assigned.Select(s => Value(s))) + " " + from + (u.WhereClause == null ? "" : " " + Write(u.WhereClause));
         }
 
-        string Set(AssignmentSetClause s, string unused)
+        string Set(AssignmentSetClause s)
         {
             return Quote(s.Column.MultiPartIdentifier.Identifiers.Last().Value) + " = " + Value(s);
         }

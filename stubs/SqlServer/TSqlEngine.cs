@@ -363,7 +363,7 @@ namespace Stubs.SqlServer
                 using (SqliteCommand cmd = Command(sql, text, frame))
                 using (SqliteDataReader r = cmd.ExecuteReader())
                 {
-                    object value = r.Read() ? Normalize(r.GetValue(0)) : DBNull.Value;
+                    object value = r.Read() ? ToSqlite(r.GetValue(0)) : DBNull.Value;
                     Check();
                     return value;
                 }
@@ -433,8 +433,6 @@ namespace Stubs.SqlServer
             if (v is TimeSpan) return v.ToString();
             return v;
         }
-
-        static object Normalize(object v) { return ToSqlite(v); }
 
         /// <summary>A value converted to a declared T-SQL type (null type: kept as it is).</summary>
         public static object Coerce(object value, string type, int style = -1)
@@ -603,7 +601,7 @@ namespace Stubs.SqlServer
                             for (int i = 0; i < variables.Count; i++)
                             {
                                 string name = variables[i].Variable.Name.ToLowerInvariant();
-                                object value = Normalize(r.GetValue(i));
+                                object value = ToSqlite(r.GetValue(i));
                                 if (variables[i].AssignmentKind == AssignmentKind.AddEquals) value = TSqlFunctions.Add(frame.Variables[name].Value, value);
                                 Assign(frame, name, value);
                             }
@@ -705,7 +703,7 @@ namespace Stubs.SqlServer
                 using (SqliteCommand cmd = Command(With(s.WithCtesAndXmlNamespaces, text) + assignments, text, frame))
                 using (SqliteDataReader r = cmd.ExecuteReader())
                     while (r.Read())
-                        for (int i = 0; i < variables.Count; i++) Assign(frame, variables[i], Normalize(r.GetValue(i)));
+                        for (int i = 0; i < variables.Count; i++) Assign(frame, variables[i], ToSqlite(r.GetValue(i)));
                 if (!spec.SetClauses.OfType<AssignmentSetClause>().Any(c => c.Column != null)) return;
             }
             Changes(text, With(s.WithCtesAndXmlNamespaces, text) + text.Write(spec), frame, 0xC5, null);
@@ -732,7 +730,7 @@ namespace Stubs.SqlServer
             KeyValuePair<string, long> column;
             if (!tempIdentities.TryGetValue(table, out column) && !server.Identities.TryGetValue(table, out column)) return;
             using (var cmd = new SqliteCommand("SELECT " + SqliteText.Quote(column.Key) + " FROM " + quotedTable + " WHERE rowid = last_insert_rowid()", db))
-                identity = Normalize(cmd.ExecuteScalar() ?? DBNull.Value);
+                identity = ToSqlite(cmd.ExecuteScalar() ?? DBNull.Value);
         }
 
         void CreateTable(CreateTableStatement s, Frame frame)
