@@ -365,7 +365,6 @@ CREATE PROCEDURE SH_InBillOffset
 AS
 BEGIN
     DECLARE @BillNo VARCHAR(50), @IsCheck INT, @StoreHouseID BIGINT, @NewID BIGINT, @n INT
-    DECLARE @s VARCHAR(8000), @row VARCHAR(1000), @p INT, @q INT, @DetailID BIGINT, @Amount VARCHAR(50)
     DECLARE @d TABLE (DetailID BIGINT, Amount DECIMAL(18, 4), Balance DECIMAL(18, 4))
     SELECT @BillNo = BillNo, @IsCheck = ISNULL(IsCheck, 0), @StoreHouseID = StoreHouseID FROM SH_StoreHouseBill WHERE ID = @InBillID
     IF @BillNo IS NULL RETURN -9100
@@ -374,26 +373,12 @@ BEGIN
     IF ISNULL(@DetailInfo, '') = ''
         INSERT INTO @d (DetailID, Amount, Balance) SELECT ID, Amount, Balance FROM SH_StoreHouseBillDetail WHERE StoreHouseBillID = @InBillID
     ELSE
-    BEGIN
-        SET @s = REPLACE(@DetailInfo, ':', ',')
-        WHILE LEN(@s) > 0
-        BEGIN
-            SET @p = CHARINDEX('|', @s)
-            IF @p = 0 SET @p = LEN(@s) + 1
-            SET @row = LEFT(@s, @p - 1) + ',,,'
-            SET @s = SUBSTRING(@s, @p + 1, 8000)
-            SET @q = CHARINDEX(',', @row)
-            SET @DetailID = CAST(LEFT(@row, @q - 1) AS BIGINT)
-            SET @row = SUBSTRING(@row, @q + 1, 1000)
-            SET @q = CHARINDEX(',', @row)
-            SET @Amount = LEFT(@row, @q - 1)
-            SET @row = SUBSTRING(@row, @q + 1, 1000)
-            SET @q = CHARINDEX(',', @row)
-            INSERT INTO @d (DetailID, Amount, Balance)
-            SELECT ID, CAST(@Amount AS DECIMAL(18, 4)), CAST(ISNULL(NULLIF(LEFT(@row, @q - 1), ''), '0') AS DECIMAL(18, 4))
-            FROM SH_StoreHouseBillDetail WHERE ID = @DetailID AND StoreHouseBillID = @InBillID
-        END
-    END
+        -- DetailInfo: 'DetailID:Amount[:Balance]|...' (':' or ',' between the fields)
+        INSERT INTO @d (DetailID, Amount, Balance)
+        SELECT a.ID, CAST(dbo.Get_StrArrayStrOfIndex(r.Line, ',', 2) AS DECIMAL(18, 4)),
+            CAST(ISNULL(NULLIF(dbo.Get_StrArrayStrOfIndex(r.Line, ',', 3), ''), '0') AS DECIMAL(18, 4))
+        FROM (SELECT REPLACE(F1, ':', ',') + ',,' AS Line FROM dbo.f_splitstr(@DetailInfo, '|') WHERE F1 <> '') r
+        INNER JOIN SH_StoreHouseBillDetail a ON a.ID = CAST(dbo.Get_StrArrayStrOfIndex(r.Line, ',', 1) AS BIGINT) AND a.StoreHouseBillID = @InBillID
     IF NOT EXISTS (SELECT 1 FROM @d) RETURN -9100
     IF EXISTS (SELECT 1 FROM SH_StoreHouseBillDetail a INNER JOIN @d d ON a.BackflushDetailId = d.DetailID) RETURN -9500
     IF ISNULL(@DetailInfo, '') = ''
@@ -445,7 +430,6 @@ CREATE PROCEDURE SH_OutBillOffset
 AS
 BEGIN
     DECLARE @BillNo VARCHAR(50), @IsCheck INT, @Flag VARCHAR(10), @IsRed INT, @StoreHouseID BIGINT, @NewID BIGINT, @n INT
-    DECLARE @s VARCHAR(8000), @row VARCHAR(1000), @p INT, @q INT, @DetailID BIGINT, @Amount VARCHAR(50)
     DECLARE @d TABLE (DetailID BIGINT, Amount DECIMAL(18, 4), Balance DECIMAL(18, 4))
     SELECT @BillNo = BillNo, @IsCheck = ISNULL(IsCheck, 0), @Flag = BusinessFlag, @IsRed = ISNULL(IsRed, 0), @StoreHouseID = StoreHouseID
     FROM SH_StoreHouseBill WHERE ID = @OutBillID
@@ -456,26 +440,12 @@ BEGIN
     IF ISNULL(@DetailInfo, '') = ''
         INSERT INTO @d (DetailID, Amount, Balance) SELECT ID, Amount, Balance FROM SH_StoreHouseBillDetail WHERE StoreHouseBillID = @OutBillID
     ELSE
-    BEGIN
-        SET @s = REPLACE(@DetailInfo, ':', ',')
-        WHILE LEN(@s) > 0
-        BEGIN
-            SET @p = CHARINDEX('|', @s)
-            IF @p = 0 SET @p = LEN(@s) + 1
-            SET @row = LEFT(@s, @p - 1) + ',,,'
-            SET @s = SUBSTRING(@s, @p + 1, 8000)
-            SET @q = CHARINDEX(',', @row)
-            SET @DetailID = CAST(LEFT(@row, @q - 1) AS BIGINT)
-            SET @row = SUBSTRING(@row, @q + 1, 1000)
-            SET @q = CHARINDEX(',', @row)
-            SET @Amount = LEFT(@row, @q - 1)
-            SET @row = SUBSTRING(@row, @q + 1, 1000)
-            SET @q = CHARINDEX(',', @row)
-            INSERT INTO @d (DetailID, Amount, Balance)
-            SELECT ID, CAST(@Amount AS DECIMAL(18, 4)), CAST(ISNULL(NULLIF(LEFT(@row, @q - 1), ''), '0') AS DECIMAL(18, 4))
-            FROM SH_StoreHouseBillDetail WHERE ID = @DetailID AND StoreHouseBillID = @OutBillID
-        END
-    END
+        -- DetailInfo: 'DetailID:Amount[:Balance]|...' (':' or ',' between the fields)
+        INSERT INTO @d (DetailID, Amount, Balance)
+        SELECT a.ID, CAST(dbo.Get_StrArrayStrOfIndex(r.Line, ',', 2) AS DECIMAL(18, 4)),
+            CAST(ISNULL(NULLIF(dbo.Get_StrArrayStrOfIndex(r.Line, ',', 3), ''), '0') AS DECIMAL(18, 4))
+        FROM (SELECT REPLACE(F1, ':', ',') + ',,' AS Line FROM dbo.f_splitstr(@DetailInfo, '|') WHERE F1 <> '') r
+        INNER JOIN SH_StoreHouseBillDetail a ON a.ID = CAST(dbo.Get_StrArrayStrOfIndex(r.Line, ',', 1) AS BIGINT) AND a.StoreHouseBillID = @OutBillID
     IF NOT EXISTS (SELECT 1 FROM @d) RETURN -9100
     IF EXISTS (SELECT 1 FROM SH_StoreHouseBillDetail a INNER JOIN @d d ON a.BackflushDetailId = d.DetailID) RETURN -9500
 
