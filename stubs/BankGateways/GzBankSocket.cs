@@ -5,6 +5,8 @@
 // card (155..189) by the amount in fen (the 15 digits 68 characters into the message's last 191) from the Ledger and keeps
 // the debit (record number 10..25, day 26..33, organisation 60..71) for the day's statement (GzBankFtp); the reply is the
 // message's first 26 characters with CT1I1000, or CT1I9999 when refused.
+// Sign-up (400101, AuthApplyGZBC's fixed-width message, GBK widths): the reply is the request with the answer code at
+// 77..84, CP0I1000 when the Ledger has the card's account (bytes 391..422), CP0I9999 otherwise.
 using System;
 using System.Collections.Generic;
 using System.Net;
@@ -78,6 +80,13 @@ namespace BankGateways
                 if (error == null)
                     lock (Debits) Debits.Add(new Debit { RecordNo = msg.Substring(10, 16), Date = msg.Substring(26, 8), Org = msg.Substring(60, 12).Trim(), AmountFen = fen });
                 return msg.Substring(0, 26) + (error == null ? "CT1I1000" : "CT1I9999");
+            }
+            if (msg.StartsWith("400101") && msg.Length >= 85)
+            {
+                Encoding gbk = Encoding.GetEncoding(936);
+                byte[] fixedWidth = gbk.GetBytes(msg);
+                string card = fixedWidth.Length >= 423 ? gbk.GetString(fixedWidth, 391, 32).Trim() : "";
+                return msg.Substring(0, 77) + (Ledger.Balances.ContainsKey(card) ? "CP0I1000" : "CP0I9999") + msg.Substring(85);
             }
             if (msg.StartsWith("900101") && msg.Length >= 106)
             {

@@ -347,6 +347,37 @@ namespace Enterprise.Tests
             server.CloseServer();
         }
 
+        // BK-14 (GZ): with the listening socket open, a sign-up first signs the organisation in (900101, then marked signed
+        // in), then goes to the GZ bank as a 400101 message; each answer comes back on the listening socket, and the
+        // agreement is recorded and stored on the house's customer.
+        [Fact]
+        public void GzSignUpIsAnsweredOnTheListeningSocket()
+        {
+            GzBankSocket gz = GzBank();
+            var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            probe.Start();
+            int ours = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            gz.ReplyHost = "127.0.0.1"; gz.ReplyPort = ours;
+            gz.Ledger.Balances["6230007883"] = 10m;
+            Param("30350067", 1, "127.0.0.1"); Param("30350067", 2, ours.ToString());
+            Param("30350067", 3, "127.0.0.1"); Param("30350067", 4, gz.Port.ToString()); Param("30350067", 5, "gzkey");
+            DataSource.Execute("insert into CRM_HouseInfo (ID, HouseName, SubHouseID, PrecinctID, DBID) values (78831, 'H78831', 78831, 78830, 2)");
+            DataSource.Execute("insert into Wygl_Tenement_Sales (CustomerID, HouseID, TenementStatus) values (78831, 78831, '1')");
+            DataSource.Execute("insert into Wygl_Charge_NCInterface (HouseID, OrgBankNumber, OrgNumber, IsLogin) values (78830, 'OBN78830', 'ORG78830', 0)");
+            var server = new ChargeRemittingBank();
+            new Thread(() => server.OpenServer()) { IsBackground = true }.Start();
+            Thread.Sleep(1000);
+            var apply = new AuthApplyEntity { HouseID = "78831", SignType = "4", BankNo = "313581003284", CardNo = "6230007883", MobileNo = "13600078831", AccName = "周八", CertificateNo = "110101199001078831", OrderDate = "2026/03/01", BankID = "9" };
+            AuthApplyEntityRet applied = new ChargeRemittingBank().AuthApply(JsonConvert.SerializeObject(apply));
+            Assert.Equal("签约成功", applied.ErrorMessage);
+            Assert.Equal("015810ORG7883000100313" + "6230007883", applied.OrderNo);
+            Assert.Equal(applied.OrderNo, Text("select Agrmno from Wygl_Tenement_CustomerBankInfo where HouseID = 78831 and CustomerID = 78831 and SignType = '4' and BankID = '9'"));
+            Assert.Equal(1, Scalar("select count(*) from Wygl_Charge_SignRecord where OrderNo = '" + applied.OrderNo + "'"));
+            Assert.Equal(1, Scalar("select IsLogin from Wygl_Charge_NCInterface where HouseID = 78830"));
+            server.CloseServer();
+        }
+
         // BK-3/1/2: BatchAdd makes one order of a house's open charges of the period (both months of the item, not the
         // paid one), linked to each charge; run again it makes none. The paged list gives the order and the total, the
         // order list gives it with its outstanding amount; listed by remitting dates, a later copy of an open order is
@@ -606,15 +637,16 @@ namespace Enterprise.Tests
             Assert.Equal(2, Scalar("select count(distinct ContractNo) from Wygl_Charge_KftRemittingBankDetail where ContractNo <> '' and KftID = " + kft));
         }
 
-        // BK-11: a 光大 batch (flag 5) is written to its pipe-delimited collection file (the main database's customer, house
+        // BK-11/12: a 光大 batch (flag 5) is written to its pipe-delimited collection file (the main database's customer, house
         // and precinct of each line), dropped on 光大's SFTP server and started at its order centre; the lines and the
-        // batch take 5 (sent).
+        // batch take 5 (sent), and no write-back is made until the bank has withheld. Once it has, the write-back fetches
+        // the result file from the drop and books the order paid.
         [Fact]
-        public void GdBatchIsDroppedAndStarted()
+        public void GdBatchIsDroppedStartedAndWrittenBack()
         {
             using (var sftp = new GdSftpServer("gd", "gdpw"))
             {
-                var center = new GdOrderCenter(int.Parse(ConfigurationManager.AppSettings["PushStubPort"]), sftp, "/drop");
+                var center = new GdOrderCenter(int.Parse(ConfigurationManager.AppSettings["PushStubPort"]), sftp, "/drop", PublicFuction.Decrypt(Part2));
                 Customer(79960, 79961, "6226009961", "5", "GD79961", "12", 58m);
                 DataSource.Execute("update CRM_HouseInfo set SubHouseID = ID where ID in (79960, 79961)");
                 DataSource.Execute("update Wygl_Tenement_CustomerInfo set SubCustomerInfoID = ID, DBID = 2 where ID = 79961");
@@ -631,6 +663,13 @@ namespace Enterprise.Tests
                     line.Take(4).ToArray());
                 Assert.Equal(58m, decimal.Parse(line[4], CultureInfo.InvariantCulture));
                 Assert.Equal(new[] { "2026-02-05", "79961", "C79961", "79961", "H79961", "79960", "P79960" }, line.Skip(7).Take(7).ToArray());
+                var bank = new ChargeRemittingBank();
+                Assert.Equal("银行未完成代扣，请稍后待银行代扣完成后，再操作回盘!", bank.TrustPayBack5(kft, 5));
+                center.Ledger.Balances[line[2]] = 100m;
+                center.Withhold(batNo);
+                Assert.Equal("回盘完成:成功1,失败0,异常0", bank.TrustPayBack5(kft, 5));
+                Assert.Equal(1, Scalar("select IsPaid from Wygl_Charge_CustomerChargeDetail where HouseID = 79961"));
+                Assert.Equal(58m, Dec("select sum(ChargePaid) from Wygl_Charge_ChargePayment where HouseID = 79961"));
             }
         }
 

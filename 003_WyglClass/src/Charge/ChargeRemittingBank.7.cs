@@ -257,6 +257,7 @@ namespace WyglClass.Charge
                                     CFBSMsgUtil.DEBUG = false;
                                     string res = CFBSMsgUtil.unpackCfbsRspMsg(bt);
                                     addLog(conn, "广银SocketReceiveDatanew接收数据解密" + res, 1);
+                                    LogReceived(res);
                                     string receiveCode = res.Substring(0, 6);//返回码
                                     addLog(conn, "广银receiveCode:" + receiveCode, 1);
                                     if (receiveCode == "100301") receiveListPay.Add(res);
@@ -292,6 +293,7 @@ namespace WyglClass.Charge
                             CFBSMsgUtil.DEBUG = false;
                             string res = CFBSMsgUtil.unpackCfbsRspMsg(bt);
                             addLog(conn, "广银SocketReceiveDatanew接收数据解密" + res, 1);
+                            LogReceived(res);
                             string receiveCode = res.Substring(0, 6);//返回码
                             addLog(conn, "广银receiveCode:" + receiveCode, 1);
                             if (receiveCode == "100301") receiveListPay.Add(res);
@@ -419,6 +421,7 @@ namespace WyglClass.Charge
                             CFBSMsgUtil.KEY = key;
                             CFBSMsgUtil.DEBUG = false;
                             string res = CFBSMsgUtil.unpackCfbsRspMsg(bt);
+                            LogReceived(res);
                             string receiveCode = res.Substring(0, 6);//返回码
                             addLog(conn, "广银receiveCode:" + receiveCode, 1);
                             if (receiveCode == "100301") receiveListPay.Add(res);
@@ -433,6 +436,14 @@ namespace WyglClass.Charge
                 }
             }
 
+        }
+
+        // Each reply the listening socket receives is kept in GYTSLog2, where SocketGkb waits for the answer to a sign-in or sign-up.
+        private void LogReceived(string res)
+        {
+            ParameterList parameter = new ParameterList();
+            parameter.addParameter("@ReturnMsg", SqlDbType.NVarChar, 0, res);
+            DataSource.Execute(conn, "insert into GYTSLog2(ReturnMsg,AddTime) values(@ReturnMsg,getdate())", parameter);
         }
 
         public bool LoginGzBank(AuthApplyEntity entity)
@@ -722,12 +733,12 @@ namespace WyglClass.Charge
 
                 ClientSocket.Send(bytes);
                 Thread.Sleep(2000);
-                if (type == 2)
+                if (type == 1 || type == 2)
                 {
                     int fdSign = 1;
                     while (true)
                     {
-                        string react = "select ReturnMsg from GYTSLog2 where ReturnMsg like '900101%' and AddTime>=DATEADD(MINUTE,-2,GETDATE()) ";
+                        string react = "select ReturnMsg from GYTSLog2 where ReturnMsg like '" + (type == 1 ? "900101" : "400101") + "%' and AddTime>=DATEADD(MINUTE,-2,GETDATE()) ";
                         DataTable dtReact = new DataTable();
                         DataSource.Query(conn, react, null, dtReact);
                         if (dtReact != null && dtReact.Rows.Count > 0)
