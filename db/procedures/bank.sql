@@ -3,6 +3,16 @@
 -- charges are listed in Wygl_Charge_ChargeRemittingBankDetail. A batch (Wygl_Charge_KftRemittingBank) sends orders to a
 -- bank, one line (Wygl_Charge_KftRemittingBankDetail) a card and house; the orders of a line carry KftID and KftDetailID.
 
+-- Adds to the caller's #H (ID), which holds the houses asked for, every house below them.
+CREATE PROCEDURE Wygl_Charge_HouseSubtree
+AS
+WHILE 1 = 1
+BEGIN
+  INSERT INTO #H (ID) SELECT h.ID FROM CRM_HouseInfo h WHERE h.ParentID IN (SELECT ID FROM #H) AND h.ID NOT IN (SELECT ID FROM #H)
+  IF @@ROWCOUNT = 0 BREAK
+END
+GO
+
 -- BK-1: one page of orders (newest first) and the total count.
 CREATE PROCEDURE Wygl_Charge_ChargeRemittingBankList
   @HouseID bigint = 0, @HouseName varchar(1000) = NULL, @CalcStartDate varchar(10) = NULL, @CalcEndDate varchar(10) = NULL,
@@ -16,11 +26,7 @@ BEGIN
   IF ISNULL(@HouseID, 0) > 0
   BEGIN
     INSERT INTO #H (ID) VALUES (@HouseID)
-    WHILE 1 = 1
-    BEGIN
-      INSERT INTO #H (ID) SELECT h.ID FROM CRM_HouseInfo h WHERE h.ParentID IN (SELECT ID FROM #H) AND h.ID NOT IN (SELECT ID FROM #H)
-      IF @@ROWCOUNT = 0 BREAK
-    END
+    EXEC Wygl_Charge_HouseSubtree
   END
   SELECT a.* INTO #R FROM Wygl_Charge_ChargeRemittingBank_View a
   WHERE (ISNULL(@HouseID, 0) = 0 OR a.HouseID IN (SELECT ID FROM #H))
@@ -75,11 +81,7 @@ BEGIN
   DECLARE @MaxID bigint
   CREATE TABLE #H (ID bigint)
   INSERT INTO #H (ID) SELECT CAST(F1 AS bigint) FROM dbo.f_splitstr(@HouseID, ',') WHERE ISNULL(F1, '') <> ''
-  WHILE 1 = 1
-  BEGIN
-    INSERT INTO #H (ID) SELECT h.ID FROM CRM_HouseInfo h WHERE h.ParentID IN (SELECT ID FROM #H) AND h.ID NOT IN (SELECT ID FROM #H)
-    IF @@ROWCOUNT = 0 BREAK
-  END
+  EXEC Wygl_Charge_HouseSubtree
   SELECT d.ID, d.HouseID, d.CustomerID, d.ChargeItemID, d.CalcStartDate, d.CalcEndDate,
     ISNULL(d.ActualChargeSum, 0) - ISNULL(d.PaidChargeSum, 0) + CASE WHEN @IsDelaySum = '1' THEN ISNULL(d.DelaySum, 0) ELSE 0 END AS Balance
   INTO #D
@@ -303,11 +305,7 @@ BEGIN
   IF ISNULL(@HouseID, 0) > 0
   BEGIN
     INSERT INTO #H (ID) VALUES (@HouseID)
-    WHILE 1 = 1
-    BEGIN
-      INSERT INTO #H (ID) SELECT h.ID FROM CRM_HouseInfo h WHERE h.ParentID IN (SELECT ID FROM #H) AND h.ID NOT IN (SELECT ID FROM #H)
-      IF @@ROWCOUNT = 0 BREAK
-    END
+    EXEC Wygl_Charge_HouseSubtree
   END
   SELECT a.ID, a.HouseID, a.BankCardID, a.RemittingBankDate, a.ShouldPaidBalance, a.CalcStartDate, a.CalcEndDate, r.PrecinctID,
     cb.BankCardName, cb.Agrmno, cb.CollectionNumber
