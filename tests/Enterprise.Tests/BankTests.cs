@@ -47,6 +47,23 @@ namespace Enterprise.Tests
             lock (gate) return gzBank ?? (gzBank = new GzBankSocket());
         }
 
+        // Points the GZ settings (30350067/1-5) at the bank's socket and at a free port of ours, where the bank answers,
+        // and opens the product's listening socket there.
+        static ChargeRemittingBank OpenGzLink(GzBankSocket gz)
+        {
+            var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            probe.Start();
+            int ours = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            gz.ReplyHost = "127.0.0.1"; gz.ReplyPort = ours;
+            Param("30350067", 1, "127.0.0.1"); Param("30350067", 2, ours.ToString());
+            Param("30350067", 3, "127.0.0.1"); Param("30350067", 4, gz.Port.ToString()); Param("30350067", 5, "gzkey");
+            var server = new ChargeRemittingBank();
+            new Thread(() => server.OpenServer()) { IsBackground = true }.Start();
+            Thread.Sleep(1000);
+            return server;
+        }
+
         static long Scalar(string sql)
         {
             DataTable dt = new DataTable();
@@ -328,16 +345,7 @@ namespace Enterprise.Tests
         public void GzSignInOverTheSocketLink()
         {
             GzBankSocket gz = GzBank();
-            var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-            probe.Start();
-            int ours = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            gz.ReplyHost = "127.0.0.1"; gz.ReplyPort = ours;
-            Param("30350067", 1, "127.0.0.1"); Param("30350067", 2, ours.ToString());
-            Param("30350067", 3, "127.0.0.1"); Param("30350067", 4, gz.Port.ToString()); Param("30350067", 5, "gzkey");
-            var server = new ChargeRemittingBank();
-            new Thread(() => server.OpenServer()) { IsBackground = true }.Start();
-            Thread.Sleep(1000);
+            var server = OpenGzLink(gz);
             Assert.True(server.IsServerOpen());
             string runNo = "0000001700000001";
             string msg = "900101" + "1202" + runNo + "20260304" + "ORG001".PadRight(12) + "CH01".PadRight(12) + "".PadRight(20, '0') + "".PadRight(20) + "".PadRight(8);
@@ -354,20 +362,11 @@ namespace Enterprise.Tests
         public void GzSignUpIsAnsweredOnTheListeningSocket()
         {
             GzBankSocket gz = GzBank();
-            var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-            probe.Start();
-            int ours = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            gz.ReplyHost = "127.0.0.1"; gz.ReplyPort = ours;
             gz.Ledger.Balances["6230007883"] = 10m;
-            Param("30350067", 1, "127.0.0.1"); Param("30350067", 2, ours.ToString());
-            Param("30350067", 3, "127.0.0.1"); Param("30350067", 4, gz.Port.ToString()); Param("30350067", 5, "gzkey");
             DataSource.Execute("insert into CRM_HouseInfo (ID, HouseName, SubHouseID, PrecinctID, DBID) values (78831, 'H78831', 78831, 78830, 2)");
             DataSource.Execute("insert into Wygl_Tenement_Sales (CustomerID, HouseID, TenementStatus) values (78831, 78831, '1')");
             DataSource.Execute("insert into Wygl_Charge_NCInterface (HouseID, OrgBankNumber, OrgNumber, IsLogin) values (78830, 'OBN78830', 'ORG78830', 0)");
-            var server = new ChargeRemittingBank();
-            new Thread(() => server.OpenServer()) { IsBackground = true }.Start();
-            Thread.Sleep(1000);
+            var server = OpenGzLink(gz);
             var apply = new AuthApplyEntity { HouseID = "78831", SignType = "4", BankNo = "313581003284", CardNo = "6230007883", MobileNo = "13600078831", AccName = "周八", CertificateNo = "110101199001078831", OrderDate = "2026/03/01", BankID = "9" };
             AuthApplyEntityRet applied = new ChargeRemittingBank().AuthApply(JsonConvert.SerializeObject(apply));
             Assert.Equal("签约成功", applied.ErrorMessage);
@@ -718,16 +717,8 @@ namespace Enterprise.Tests
                 DataSource.Execute("update Wygl_Tenement_CustomerBankInfo set CustomerCode = 'CC79921' where HouseID = 79921");
                 DataSource.Execute("insert into Wygl_Charge_NCInterface (HouseID, OrgBankNumber, OrgNumber, IsLogin) values (79920, 'OBN79920', '" + org + "', 1)");
                 long kft = Batch(79920, 79921, 4);
-                var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-                probe.Start();
-                int ours = ((System.Net.IPEndPoint)probe.LocalEndpoint).Port;
-                probe.Stop();
-                gz.ReplyHost = "127.0.0.1"; gz.ReplyPort = ours;
-                string[] settings = { "127.0.0.1", ours.ToString(), "127.0.0.1", gz.Port.ToString(), "gzkey", null, null, ftp.Url, "gzuser", "gzpw" };
-                for (int i = 0; i < settings.Length; i++) if (settings[i] != null) Param("30350067", i + 1, settings[i]);
-                var server = new ChargeRemittingBank();
-                new Thread(() => server.OpenServer()) { IsBackground = true }.Start();
-                Thread.Sleep(1000);
+                Param("30350067", 8, ftp.Url); Param("30350067", 9, "gzuser"); Param("30350067", 10, "gzpw");
+                var server = OpenGzLink(gz);
                 var bank = new ChargeRemittingBank();
                 DataRow line = bank.SearchBatchAcpDetail(kft).Tables[1].Rows[0];
                 bank.AgentPayment4(kft, line, "B79920", Part2, "", "", "gzkey", 1, "2");
