@@ -270,7 +270,7 @@ CREATE TABLE Bill_DzBillInfo (ID bigint IDENTITY(1,1) NOT NULL, PrecinctID bigin
   Remark nvarchar(1000), IsBill int, InvType int, RefOrderNo varchar(100), Xml1 ntext, Xml2 ntext, Xml3 ntext, CreateUserID bigint, CreateDate datetime);
 CREATE TABLE Bill_DzBillInfoDetail (ID bigint IDENTITY(1,1) NOT NULL, DzID bigint, GoodsTaxNo varchar(50), SPMC nvarchar(500), XMDJ decimal(18,6),
   XMSL decimal(18,6), TaxRate decimal(18,2), NotTaxAmount decimal(18,2), TaxAmount decimal(18,2), CreateUserID bigint, CreateDate datetime);
-CREATE TABLE Wygl_System_TaxSetting (ID bigint IDENTITY(1,1) NOT NULL, DepartmentID bigint, CompanyName nvarchar(200), TaxNo varchar(100), Address nvarchar(200),
+CREATE TABLE Wygl_System_TaxSetting (ID bigint IDENTITY(1,1) NOT NULL, DepartmentID varchar(16), CompanyName nvarchar(200), TaxNo varchar(100), Address nvarchar(200),
   LinkPhone varchar(100), BankName nvarchar(200), BankNo varchar(100), AppIPAddress varchar(500), AppID varchar(200), AppKey varchar(200), AppDepartment varchar(200),
   Quota decimal(18,2), InvoiceTerminalCode varchar(100), DzfpType varchar(10));
 CREATE TABLE Wygl_Charge_PaymentHelp (ID bigint IDENTITY(1,1) NOT NULL, SessionID varchar(1000), PaymentID bigint);

@@ -315,6 +315,9 @@ namespace Stubs.SqlServer
                 return "tsql_udf('" + name + "'" + string.Concat(args.Select(a => ", " + Write(a))) + ")";
             }
             string upper = name.ToUpperInvariant();
+            // ISNULL has its first argument's type: the replacement is converted to it ('' is 0 for a number).
+            string first = upper == "ISNULL" && args.Count == 2 ? Type(args[0], current) : null;
+            if (first != null && !IsText(first)) return "ifnull(" + Write(args[0]) + ", tsql_convert('" + first + "', " + Write(args[1]) + "))";
             if (DateParts.Contains(upper))
                 return "tsql_" + upper.ToLowerInvariant() + "('" + Part(args[0]) + "'" + string.Concat(args.Skip(1).Select(a => ", " + Write(a))) + ")";
             if (upper == "YEAR" || upper == "MONTH" || upper == "DAY") return "tsql_datepart('" + upper.ToLowerInvariant() + "', " + Write(args[0]) + ")";
@@ -371,11 +374,20 @@ namespace Stubs.SqlServer
             finally { current = outer; }
         }
 
+        // SELECT @v = x: x, or, where the select list reads its own variables (as tsql_var), the call that sets @v as SQLite reads each row.
+        string SetVariable(SelectSetVariable e)
+        {
+            string value = Write(e.Expression), name = e.Variable.Name.ToLowerInvariant();
+            if (Substitutes == null || !Substitutes.ContainsKey(name)) return value;
+            if (e.AssignmentKind == AssignmentKind.AddEquals) value = "tsql_add(" + Substitutes[name] + ", " + value + ")";
+            return "tsql_set('" + name + "', " + value + ")";
+        }
+
         // A column of the select list is named as its column, so that ORDER BY takes it before a column of that name in another table.
         string Query(QuerySpecification q, StringBuilder sb)
         {
             if (q.UniqueRowFilter == UniqueRowFilter.Distinct) sb.Append("DISTINCT ");
-            sb.Append(string.Join(", ", q.SelectElements.Select(e => e is SelectSetVariable ? Write(((SelectSetVariable)e).Expression)
+            sb.Append(string.Join(", ", q.SelectElements.Select(e => e is SelectSetVariable ? SetVariable((SelectSetVariable)e)
                 : Write(e) + (e is SelectScalarExpression && ((SelectScalarExpression)e).ColumnName == null && ((SelectScalarExpression)e).Expression is ColumnReferenceExpression
                     && ((ColumnReferenceExpression)((SelectScalarExpression)e).Expression).MultiPartIdentifier != null
                     ? " AS " + Quote(((ColumnReferenceExpression)((SelectScalarExpression)e).Expression).MultiPartIdentifier.Identifiers.Last().Value) : ""))));

@@ -88,6 +88,7 @@ namespace Stubs.SqlServer
         string bulkTable;
         List<List<object[]>> capture;
         SqlError pending;
+        Frame rowFrame;
 
         public TSqlEngine(TdsServer server, SqliteConnection db)
         {
@@ -575,8 +576,14 @@ namespace Stubs.SqlServer
         void Select(SelectStatement s, Frame frame)
         {
             var text = new SqliteText(this, frame);
-            string sql = With(s.WithCtesAndXmlNamespaces, text) + text.Write(s.QueryExpression);
             var spec = s.QueryExpression as QuerySpecification;
+            var variables = spec == null ? new List<SelectSetVariable>() : spec.SelectElements.OfType<SelectSetVariable>().ToList();
+            var read = new VariableNames();
+            foreach (SelectSetVariable v in variables) v.Expression.Accept(read);
+            // SELECT @v = @v + x FROM ...: each row sees what the row before it left, so SQLite reads and sets the variables row by row.
+            bool rowByRow = variables.Any(v => read.Names.Contains(v.Variable.Name.ToLowerInvariant()));
+            if (rowByRow) text.Substitutes = variables.Select(v => v.Variable.Name.ToLowerInvariant()).Distinct().ToDictionary(n => n, n => "tsql_var('" + n + "')");
+            string sql = With(s.WithCtesAndXmlNamespaces, text) + text.Write(s.QueryExpression);
             try
             {
                 if (s.Into != null)
@@ -588,17 +595,17 @@ namespace Stubs.SqlServer
                     Done(0xC1, rowCount);
                     return;
                 }
-                if (spec != null && spec.SelectElements.Any(e => e is SelectSetVariable))
+                if (variables.Count > 0)
                 {
                     // SELECT @a = x, @b = y ...: the variables take the last row's values, and keep theirs when there is no row.
-                    var variables = spec.SelectElements.Cast<SelectSetVariable>().ToList();
                     int rows = 0;
+                    rowFrame = frame;
                     using (SqliteCommand cmd = Command(sql, text, frame))
                     using (SqliteDataReader r = cmd.ExecuteReader())
                         while (r.Read())
                         {
                             rows++;
-                            for (int i = 0; i < variables.Count; i++)
+                            for (int i = 0; i < variables.Count && !rowByRow; i++)
                             {
                                 string name = variables[i].Variable.Name.ToLowerInvariant();
                                 object value = ToSqlite(r.GetValue(i));
@@ -639,6 +646,21 @@ namespace Stubs.SqlServer
                 }
             }
             finally { DropScratch(text); }
+        }
+
+        /// <summary>tsql_var and tsql_set: a variable that a SELECT @v = ... reads and sets as SQLite reads each row.</summary>
+        public object RowVariable(string name) { return rowFrame.Variables[name].Value; }
+
+        public object SetRowVariable(string name, object value)
+        {
+            Assign(rowFrame, name, value);
+            return rowFrame.Variables[name].Value;
+        }
+
+        class VariableNames : TSqlFragmentVisitor
+        {
+            public readonly HashSet<string> Names = new HashSet<string>();
+            public override void Visit(VariableReference node) { Names.Add(node.Name.ToLowerInvariant()); }
         }
 
         static QuerySpecification First(QueryExpression q)
@@ -781,6 +803,13 @@ namespace Stubs.SqlServer
             foreach (string when in dates.Count == 0 ? new string[0] : new[] { "INSERT", "UPDATE" })
                 Exec("CREATE " + (temp ? "TEMP " : "") + "TRIGGER " + SqliteText.Quote(table + "~" + when) + " AFTER " + when + " ON " + quoted + " FOR EACH ROW BEGIN UPDATE "
                     + quoted + " SET " + string.Join(", ", dates) + " WHERE rowid = NEW.rowid; END");
+            // Text written to a whole-number column is converted as SQL Server converts it ('' is 0); SQLite would keep text that is no number.
+            var numbers = definition.ColumnDefinitions.Where(c => c.ComputedColumnExpression == null && Regex.IsMatch(SqliteText.TypeName(c.DataType), "^((big|small|tiny)?int|bit)$"))
+                .ToDictionary(c => SqliteText.Quote(c.ColumnIdentifier.Value), c => SqliteText.TypeName(c.DataType));
+            foreach (string when in numbers.Count == 0 ? new string[0] : new[] { "INSERT", "UPDATE" })
+                Exec("CREATE " + (temp ? "TEMP " : "") + "TRIGGER " + SqliteText.Quote(table + "~" + when + "~number") + " AFTER " + when + " ON " + quoted + " FOR EACH ROW WHEN "
+                    + string.Join(" OR ", numbers.Keys.Select(n => "typeof(NEW." + n + ") = 'text'")) + " BEGIN UPDATE " + quoted + " SET "
+                    + string.Join(", ", numbers.Select(n => n.Key + " = tsql_convert('" + n.Value + "', " + n.Key + ")")) + " WHERE rowid = NEW.rowid; END");
             if (identityColumn == null) return;
             // The last value given is kept (in [~identity] of the table's database), so a value is never given twice.
             string id = SqliteText.Quote(identityColumn), counter = temp ? "[~tempidentity]" : "[~identity]", key = Literal(table);

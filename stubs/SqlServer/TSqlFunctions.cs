@@ -378,6 +378,19 @@ namespace Stubs.SqlServer
         protected internal override object Run(object[] args) { return TSqlEngine.Current.CallFunction(S(args[0]), args.Skip(1).ToArray()); }
     }
 
+    /// <summary>tsql_var(name) and tsql_set(name, value): the variables of a SELECT @v = @v + x, read and set row by row.</summary>
+    [SqliteFunction(Name = "tsql_var", Arguments = 1, FuncType = FunctionType.Scalar)]
+    class VariableFunction : TSqlFunction
+    {
+        protected internal override object Run(object[] args) { return TSqlEngine.Current.RowVariable(S(args[0])); }
+    }
+
+    [SqliteFunction(Name = "tsql_set", Arguments = 2, FuncType = FunctionType.Scalar)]
+    class SetVariableFunction : TSqlFunction
+    {
+        protected internal override object Run(object[] args) { return TSqlEngine.Current.SetRowVariable(S(args[0]), args[1]); }
+    }
+
     [SqliteFunction(Name = "tsql_object_id", Arguments = -1, FuncType = FunctionType.Scalar)]
     class ObjectIdFunction : TSqlFunction
     {

@@ -54,10 +54,11 @@ namespace Stubs.SqlServer
                         default: throw new NotSupportedException("The SQL Server stand-in does not serve TDS packet type " + type + ".");
                     }
                 }
-                catch (NotSupportedException e)
+                catch (Exception e) when (!(e is IOException))
                 {
+                    // What the stand-in cannot run is answered as a SQL error; the session goes on.
                     reply = new TdsWriter();
-                    reply.Error(8016, 16, e.Message, null);
+                    reply.Error(e is NotSupportedException ? 8016 : e is FormatException ? 245 : 50000, 16, e.Message, null);
                     reply.Done(0xFD, 0x02, 0, 0);
                 }
                 Send(reply.Finish());

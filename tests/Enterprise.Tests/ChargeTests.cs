@@ -494,6 +494,14 @@ namespace Enterprise.Tests
             dao.AlipayCharge("", 0, "", "", 80m, "CT-T3C", "2026-07-15", "TRADE_SUCCESS", 30m, "8", 0, "", c.ToString(), "", "", "", 1, 0, 0, "", 0m, 0m, 0, "", "", "", out bank);
             Assert.Equal("1", Detail(c)["IsPaid"].ToString());
             Assert.Equal(30m, PublicFuction.CNullToDec(Rows("select Balance from Wygl_Charge_PrePayment where CustomerID=" + s.Customer + " and HouseID=" + s.House + " and ChargeItemID=0").Rows[0][0]));
+
+            // An order over two contracts settles both receivables, each with its payment.
+            long d = Charge(s, 70m, "2026-08-01"), e = Charge(s, 30m, "2026-09-01");
+            string order = "CT-O3-" + d;
+            dao.AddOrder("acc", order, "", "0-" + d + "-0,0-" + e + "-0", "物业费", "CT-3", 100m, 1, 0);
+            Assert.Equal("1000", Pay(dao, order, "", "", 100m, "CT-T3O", out bank));
+            Assert.Equal(new[] { 70m, 30m }, new[] { d, e }.Select(x => PublicFuction.CNullToDec(Detail(x)["PaidChargeSum"])).ToArray());
+            Assert.Equal(2, Rows("select ID from Wygl_Charge_ChargePayment where OrderNo='" + order + "' and SubjectCode='300100'").Rows.Count);
         }
 
         // CH-3, CH-15: too little paid is refused with the procedure's code and nothing is written; the failure alert goes to the "xsc"
@@ -1118,6 +1126,13 @@ namespace Enterprise.Tests
             Assert.Equal("CT-32B", found["ChargeName"]);
             Assert.Equal(set["ID"].ToString(), found["CID"].ToString());
             Assert.Equal(std2, PublicFuction.CNullToInt64(Rows("select ChargeID from Wygl_Charge_HouseChargeStandard where ID=" + set["ID"]).Rows[0][0]));
+            // The room has no owner or tenant: its standard is edited all the same.
+            long std3 = Insert("insert into Wygl_Charge_ChargeStandard (ChargeItemID,ChargeName,Price) values (@I,'CT-32C',2.2)", "@I", s.Item);
+            Assert.Equal("1_", ch.edit(s.Item + "︱" + std3 + "︱2026-03-01︱0︱︱︱2.2", set["ID"].ToString()));
+            DataRow edited = Rows("select ChargeID,Price,BeginDate from Wygl_Charge_HouseChargeStandard where ID=" + set["ID"]).Rows[0];
+            Assert.Equal(std3, PublicFuction.CNullToInt64(edited["ChargeID"]));
+            Assert.Equal(2.2m, PublicFuction.CNullToDec(edited["Price"]));
+            Assert.Equal(new DateTime(2026, 3, 1), Convert.ToDateTime(edited["BeginDate"]));
 
             Assert.Equal(1, ch.delAll(set["ID"].ToString()));
             Assert.Empty(Rows("select ID from Wygl_Charge_HouseChargeStandard where HouseID=" + room).Rows);

@@ -894,6 +894,10 @@ namespace Enterprise.Tests
             Assert.Equal(inLine.ToString(), line.Rows[0]["FromDetialID"].ToString());
             Assert.NotEqual("1", line.Rows[0]["IsCheck"].ToString());
             Assert.Equal(new[] { 10m, 4m, 20m, 2m }, Stock(sh, mat, "RK-DRAW-1"));
+            // Its lines are listed with their material (ST-2).
+            DataRow listed = (DataRow)Assert.Single(new StoreHouseBill().QueryOutStoreHouseBillDetail(BillId("CK-DRAW-1")).Rows);
+            Assert.Equal("MAT-DRAW-1", listed["MaterialCode"].ToString());
+            Assert.Equal(4m, Convert.ToDecimal(listed["Amount"]));
 
             // More than the free stock is refused with the batch's free amount.
             lines = new[] { mat + "&MAT-DRAW-1&RK-DRAW-1&2&7&14&14&领用&0&0&" + inLine + "&张三" };
