@@ -867,11 +867,23 @@ namespace Enterprise.Tests
             DataTable bill = Query("select BillNo,BusinessFlag,PurveyCompanyName from SH_StoreHouseBill where ArrivalBillID=@a", "@a", arrival);
             Assert.Equal("9020", bill.Rows[0]["BusinessFlag"].ToString());
             Assert.Equal("到货供应商", bill.Rows[0]["PurveyCompanyName"].ToString());
-            string billNo = bill.Rows[0]["BillNo"].ToString();
-            Assert.StartsWith("DHRK", billNo);
-            Assert.Equal(new[] { 3m, 0m, 18m, 6m }, Stock(sh, mat, billNo));
+            Assert.Equal(new[] { 3m, 0m, 18m, 6m }, Stock(sh, mat, bill.Rows[0]["BillNo"].ToString()));
             Assert.Equal(3m, Convert.ToDecimal(Query("select MaterialReceiveCount from SH_MaterialArrivalBillDetail where ID=@i", "@i", arrivalLine).Rows[0][0]));
             Assert.Equal("1", Query("select CheckState from SH_MaterialArrivalBill where ID=@a", "@a", arrival).Rows[0][0].ToString());
+
+            // Two more arrivals received in one call: each bill takes the next number of the rule.
+            System.Collections.Generic.List<ArrivalReceiveEntity> more = new System.Collections.Generic.List<ArrivalReceiveEntity>();
+            foreach (string no in new[] { "DH-2", "DH-3" })
+            {
+                Exec("insert into SH_MaterialArrivalBill (BillNo,StoreHouseID,PurveyID) values (@n,@s,@p)", "@n", no, "@s", sh, "@p", purvey);
+                long a = Convert.ToInt64(Query("select ID from SH_MaterialArrivalBill where BillNo=@n", "@n", no).Rows[0][0]);
+                Exec("insert into SH_MaterialArrivalBillDetail (MaterialArrivalBillID,MaterialApplyBuyBillDetailID,MaterialID) values (@a,96001,@m)", "@a", a, "@m", mat);
+                more.Add(new ArrivalReceiveEntity { ArrivalBillID = a, ReceiveUserID = 1, DetailList = new System.Collections.Generic.List<ArrivalReceiveDetailEntity> { new ArrivalReceiveDetailEntity {
+                    BillDetailID = Convert.ToInt64(Query("select ID from SH_MaterialArrivalBillDetail where MaterialArrivalBillID=@a", "@a", a).Rows[0][0]), MaterialID = mat, MaterialReceiveCount = 2 } } });
+            }
+            Assert.Equal(new[] { 100, 100 }, new StoreHouseBill().BatchAddByReceive(more).Select(x => x.Result.Code).ToArray());
+            Assert.Equal(new[] { "DHRK0001", "DHRK0002", "DHRK0003" }, Query("select BillNo from SH_StoreHouseBill where StoreHouseID=@s order by ID", "@s", sh).Rows.Cast<DataRow>().Select(x => x["BillNo"].ToString()).ToArray());
+            Assert.Equal(new[] { 2m, 0m, 12m, 6m }, Stock(sh, mat, "DHRK0003"));
             SetParam("30502010", "1", null);
         }
 

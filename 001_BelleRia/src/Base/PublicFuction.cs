@@ -94,20 +94,26 @@ namespace BelleRia.Base
         }
 
         /// <summary>
-        /// Next number of rule CodeTypeID (System_CodeRole) as "prefix&amp;date&amp;serial", not yet taken.
+        /// Next number of rule CodeTypeID (System_CodeRole) as "prefix&amp;date&amp;serial", not yet taken (ConfirmRoleCode takes it).
         /// </summary>
         public static string GetRoleCode(string codeTypeID)
         {
-            return GetRoleCode(null, codeTypeID);
+            DataRow rule = CodeRule(null, codeTypeID);
+            if (rule == null) return "&&";
+            string date = DatePart(rule);
+            long next = CNullToStr(rule["CurrentDate"]) == date ? CNullToInt64(rule["CurrentNo"]) + 1 : 1;
+            return CNullToStr(rule["Prefix"]) + "&" + date + "&" + next.ToString().PadLeft(CNullToInt(rule["Length"]), '0');
         }
 
+        /// <summary>
+        /// Takes the next number of rule CodeTypeID on conn (the default connection when null), as "prefix&amp;date&amp;serial".
+        /// </summary>
         public static string GetRoleCode(SqlConnection conn, string codeTypeID)
         {
             DataRow rule = CodeRule(conn, codeTypeID);
             if (rule == null) return "&&";
             string date = DatePart(rule);
-            long next = CNullToStr(rule["CurrentDate"]) == date ? CNullToInt64(rule["CurrentNo"]) + 1 : 1;
-            return CNullToStr(rule["Prefix"]) + "&" + date + "&" + next.ToString().PadLeft(CNullToInt(rule["Length"]), '0');
+            return CNullToStr(rule["Prefix"]) + "&" + date + "&" + TakeNo(conn, codeTypeID, date).ToString().PadLeft(CNullToInt(rule["Length"]), '0');
         }
 
         /// <summary>
@@ -118,13 +124,7 @@ namespace BelleRia.Base
             DataRow rule = CodeRule(null, codeTypeID);
             if (rule == null) return prefix + date + serial;
             string today = DatePart(rule);
-            ParameterList pl = new ParameterList();
-            pl.addParameter("@CodeTypeID", SqlDbType.VarChar, 50, codeTypeID);
-            pl.addParameter("@CurrentDate", SqlDbType.VarChar, 20, today);
-            DataTable dt = new DataTable();
-            DataSource.Query("Update System_CodeRole Set CurrentNo=Case When CurrentDate=@CurrentDate Then IsNull(CurrentNo,0)+1 Else 1 End,CurrentDate=@CurrentDate Where CodeTypeID=@CodeTypeID;\n"
-                + "Select CurrentNo From System_CodeRole Where CodeTypeID=@CodeTypeID", pl, dt);
-            long no = dt.Rows.Count > 0 ? CNullToInt64(dt.Rows[0][0]) : 1;
+            long no = TakeNo(null, codeTypeID, today);
             if (string.IsNullOrEmpty(prefix) && string.IsNullOrEmpty(date))
             {
                 prefix = CNullToStr(rule["Prefix"]);
@@ -132,6 +132,18 @@ namespace BelleRia.Base
             }
             int len = Math.Max(CNullToInt(rule["Length"]), (serial ?? "").Length);
             return prefix + date + no.ToString().PadLeft(len, '0');
+        }
+
+        private static long TakeNo(SqlConnection conn, string codeTypeID, string today)
+        {
+            ParameterList pl = new ParameterList();
+            pl.addParameter("@CodeTypeID", SqlDbType.VarChar, 50, codeTypeID);
+            pl.addParameter("@CurrentDate", SqlDbType.VarChar, 20, today);
+            DataTable dt = new DataTable();
+            string sql = "Update System_CodeRole Set CurrentNo=Case When CurrentDate=@CurrentDate Then IsNull(CurrentNo,0)+1 Else 1 End,CurrentDate=@CurrentDate Where CodeTypeID=@CodeTypeID;\n"
+                + "Select CurrentNo From System_CodeRole Where CodeTypeID=@CodeTypeID";
+            if (conn == null) DataSource.Query(sql, pl, dt); else DataSource.Query(conn, sql, pl, dt);
+            return dt.Rows.Count > 0 ? CNullToInt64(dt.Rows[0][0]) : 1;
         }
 
         private static DataRow CodeRule(SqlConnection conn, string codeTypeID)
