@@ -103,7 +103,7 @@ CREATE TABLE SH_StoreHouseBill (ID bigint IDENTITY(1,1), BillNo varchar(50), Buy
   PurveyID bigint, PurveyCompanyName nvarchar(200), IsRed int DEFAULT 0, IsEstimated int, IsCheck int DEFAULT 0, CheckUserID bigint, CheckDate datetime,
   TaskCheckStatus int, TaskID bigint, InvoiceNo varchar(50), BillType varchar(20), ManuBillNo varchar(50), ArrivalBillID bigint, FileID bigint,
   RelateDepartmentID varchar(16), BuyBillNo varchar(50), Remark nvarchar(500), CreateUserID bigint, UpdateUserID bigint,
-  CreateDate datetime DEFAULT CURRENT_TIMESTAMP, UpdateDate datetime, NCSyncStatus int DEFAULT 0, FSUploadStatus int, PushNCBillNo varchar(50), FromBillId bigint,
+  CreateDate datetime DEFAULT CURRENT_TIMESTAMP, UpdateDate datetime DEFAULT CURRENT_TIMESTAMP, NCSyncStatus int DEFAULT 0, FSUploadStatus int, PushNCBillNo varchar(50), FromBillId bigint,
   NCBusinessClassCode varchar(50), NCBusinessDetailCode varchar(50), NCService nvarchar(200), NCCostDeparmetName nvarchar(200), CostDeparmetID varchar(16),
   DrawUName nvarchar(100), DeliveryOrderCode varchar(100), ApplyBillID bigint, BalanceDate datetime, BillSource int, InvoiceDate datetime,
   LossCheckUserID bigint, MaterialUsage nvarchar(200), ProcInstID varchar(50), ProcInstUrl nvarchar(500), RefID bigint, RepairOrderNo varchar(50), ShareDeptID varchar(16),

@@ -637,15 +637,20 @@ namespace Enterprise.Tests
         [Fact]
         public void StockInEditRefusedWhenLastMonthOpen()
         {
-            SetParam("30502020", "4", "1");
+            SetParam("30502020", "4", null);
+            SetParam("30502010", "1", "1");
             long sh = NewStoreHouse("SHINUPD");
+            NewMaterial("MAT-UPD-1");
+            Assert.Equal(100, new StoreHouseBill().add("RK-UPD-1", true, "0", "2026-10-10", "9001", sh.ToString(), "0", "", "0", "1", "1", "1", "old", "",
+                new[] { "0&MAT-UPD-1&&2&1&2&&&0&&&&1.77&13" }, "", "1", 0, "", ""));
+            long bill = BillId("RK-UPD-1");
+            SetParam("30502020", "4", "1");
             Closing("SHINUPD", new DateTime(2026, 9, 1), 0);
-            Exec("insert into SH_StoreHouseBill (BillNo,StoreHouseID,BusinessFlag,IsCheck,Remark) values ('RK-UPD-1',@s,'9001',0,'old')", "@s", sh);
-            long bill = Convert.ToInt64(Query("select ID from SH_StoreHouseBill where BillNo='RK-UPD-1'").Rows[0][0]);
             Assert.Equal(-2, new StoreHouseBill().update(bill.ToString(), "RK-UPD-1", "2026-10-10", "", "", "1", "9001", sh.ToString(), "0", "", "0", "1", "1", "", "new",
                 new string[0], "", "", 1, "0", "", "", ""));
             Assert.Equal("old", Query("select Remark from SH_StoreHouseBill where ID=@i", "@i", bill).Rows[0][0].ToString());
             SetParam("30502020", "4", null);
+            SetParam("30502010", "1", null);
         }
 
         // ST-1
@@ -1309,13 +1314,15 @@ namespace Enterprise.Tests
             SetParam("30502020", "4", null);
             long sh = NewStoreHouse("SHEDIT");
             long mat = NewMaterial("MAT-EDIT-1");
-            Exec("insert into SH_StoreHouseBill (BillNo,StoreHouseID,InStoreHouseID,BusinessFlag,IsCheck,InOutOpdate,UpdateDate,Remark) values ('RK-EDIT-1',@s,@s,'9001',0,'2026-11-02','2026-11-02 10:00:00','old')", "@s", sh);
+            Assert.Equal(100, new StoreHouseBill().add("RK-EDIT-1", true, "0", "2026-11-02", "9001", sh.ToString(), "0", "", "0", "1", "1", "1", "old", "",
+                new[] { "0&MAT-EDIT-1&&2&10&20&&&0&&&&17.7&13" }, "", "1", 0, "", ""));
             long bill = BillId("RK-EDIT-1");
-            Exec("insert into SH_StoreHouseBillDetail (StoreHouseBillID,OrderID,MaterialID,BatchNo,Price,Amount,Balance) values (@b,1,@m,'RK-EDIT-1',2,10,20)", "@b", bill, "@m", mat);
+            // The form sends back the time the bill was last written, as it read it.
+            string read = Convert.ToDateTime(new StoreHouseBill().QueryInBillMain(bill).Rows[0]["UpdateDate"]).ToString("yyyy-MM-dd HH:mm:ss");
             string line = "BuyBillDetailID⊙0∴MaterialCode⊙MAT-EDIT-1∴Price⊙2.5∴Mount⊙8∴TotalPrice⊙20∴NoTaxPrice⊙2.21∴NoTaxAmount⊙17.7∴TaxRate⊙13∴Application⊙∴Remark⊙改价∴" +
                 "Brand⊙∴PurveyCompany⊙∴Phone⊙∴ProductDate⊙∴ValidDate⊙∴ActualUnit⊙∴ActualMount⊙0∴ActualPrice⊙0∴ActualNoTaxPrice⊙0∴Usage⊙∴UseDepartment⊙∴MaterialCategory⊙0";
             Assert.Equal(100, new StoreHouseBill().update(bill.ToString(), "RK-EDIT-1", "2026-11-03", "", "", "1", "9001", sh.ToString(), "0", "五金店", "0", "1", "1",
-                "2026-11-03 09:00:00", "new", new[] { line }, "FP-2", "", 0, "0", "", "", "2026-11-02 10:00:00"));
+                "2026-11-03 09:00:00", "new", new[] { line }, "FP-2", "", 0, "0", "", "", read));
             DataTable head = Query("select Remark,PurveyCompanyName,InvoiceNo from SH_StoreHouseBill where ID=" + bill);
             Assert.Equal("new", head.Rows[0]["Remark"].ToString());
             Assert.Equal("FP-2", head.Rows[0]["InvoiceNo"].ToString());
@@ -1327,7 +1334,7 @@ namespace Enterprise.Tests
 
             // An edit made on a bill someone changed since it was read is refused.
             Assert.Equal(-3, new StoreHouseBill().update(bill.ToString(), "RK-EDIT-1", "2026-11-03", "", "", "1", "9001", sh.ToString(), "0", "", "0", "1", "1",
-                "2026-11-04 09:00:00", "stale", new[] { line }, "", "", 0, "0", "", "", "2026-11-02 10:00:00"));
+                "2026-11-04 09:00:00", "stale", new[] { line }, "", "", 0, "0", "", "", read));
             Assert.Equal("new", Query("select Remark from SH_StoreHouseBill where ID=" + bill).Rows[0][0].ToString());
 
             // The form with NC project fields edits it again, from the version just written.
