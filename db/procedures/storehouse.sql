@@ -71,7 +71,7 @@ CREATE PROCEDURE SH_InBillUpdate
     @BusinessFlag VARCHAR(50),
     @InOutUserID BIGINT,
     @DrawUserID BIGINT,
-    @DrawDepartmentID BIGINT,
+    @DrawDepartmentID VARCHAR(16),
     @UpdateUserID BIGINT,
     @Remark VARCHAR(500),
     @MaterialUsage BIGINT,

@@ -958,14 +958,24 @@ namespace Enterprise.Tests
         [Fact]
         public void StockOutEditRewritesLinesAndFreeze()
         {
-            SetParam("30502010", "1", "1");
+            SetParam("30502010", "1", "0");
+            SetParam("30502020", "22", null);
             long sh = NewStoreHouse("SHOUPD");
             long mat = NewMaterial("MAT-OUPD-1");
-            long inLine = StockIn(sh, mat, "RK-OUPD-1", 10, 2);
-            string bill = DrawOut(sh, mat, "RK-OUPD-1", inLine, 4, 2, "CK-OUPD-1").ToString();
+            Assert.Equal(100, new StoreHouseBill().add("RK-OUPD-1", true, "0", "2026-11-02", "9001", sh.ToString(), "0", "", "0", "1", "1", "1", "", "",
+                new[] { "0&MAT-OUPD-1&&2&10&20&&&0&&&&17.7&13" }, "", "1", 0, "", ""));
+            long inLine = Convert.ToInt64(Query("select ID from SH_StoreHouseBillDetail where StoreHouseBillID=" + BillId("RK-OUPD-1")).Rows[0][0]);
+            SetParam("30502010", "1", "1");
+            string summary;
+            string[] lines = { mat + "&MAT-OUPD-1&RK-OUPD-1&2&4&8&8&领用&0&0&" + inLine + "&张三" };
+            Assert.Equal(100, new StoreHouseBill().addDrawOut("CK-OUPD-1", true, "2026-11-05", "9005", sh.ToString(), "0", "1", "0", "DPY", "1", "1", "", lines,
+                "", "", "", "", "", "张三", "", "", "", null, out summary));
+            string bill = BillId("CK-OUPD-1").ToString();
 
-            string[] lines = { mat + "&MAT-OUPD-1&RK-OUPD-1&2&3&6&6&改为3件&0&0&" + inLine + "&李四" };
-            Assert.Equal(100, new StoreHouseBill().UpdateOutBill(bill, "2026-11-06", "9005", sh.ToString(), "1", "0", "2", "1", "", "改单", lines, "1", "SG-1"));
+            // The drawing department is an ID as text.
+            lines = new[] { mat + "&MAT-OUPD-1&RK-OUPD-1&2&3&6&6&改为3件&0&0&" + inLine + "&李四" };
+            Assert.Equal(100, new StoreHouseBill().UpdateOutBill(bill, "2026-11-06", "9005", sh.ToString(), "1", "0", "DPZ", "1", "", "改单", lines, "1", "SG-1"));
+            Assert.Equal("DPZ", Query("select DrawDepartmentID from SH_StoreHouseBill where ID=" + bill).Rows[0][0].ToString());
             DataTable line = Query("select Amount,Remark,DrawUserName,FromDetialID from SH_StoreHouseBillDetail where StoreHouseBillID=" + bill);
             Assert.Single(line.Rows);
             Assert.Equal(3m, Convert.ToDecimal(line.Rows[0]["Amount"]));
@@ -982,13 +992,12 @@ namespace Enterprise.Tests
 
             // The program's own edit (lines without their no-tax amount) rewrites the bill and its frozen units too.
             lines = new[] { mat + "&MAT-OUPD-1&RK-OUPD-1&2&5&10&程序改&0&0&" + inLine + "&王五&备注" };
-            Assert.Equal(100, new StoreHouseBill().UpdateOutBill(bill, "2026-11-06", "9005", sh.ToString(), "1", "0", "2", "1", "", "程序改", lines, "1", "", "WX-1", "王五", "", "", ""));
+            Assert.Equal(100, new StoreHouseBill().UpdateOutBill(bill, "2026-11-06", "9005", sh.ToString(), "1", "0", "DPW", "1", "", "程序改", lines, "1", "", "WX-1", "王五", "", "", ""));
             DataTable edited = Query("select Amount,DrawUserName,MaterialRemark from SH_StoreHouseBillDetail where StoreHouseBillID=" + bill);
             Assert.Equal(5m, Convert.ToDecimal(edited.Rows[0]["Amount"]));
             Assert.Equal("王五", edited.Rows[0]["DrawUserName"].ToString());
-            Assert.Equal("WX-1", Query("select RepairOrderNo from SH_StoreHouseBill where ID=" + bill).Rows[0][0].ToString());
+            Assert.Equal(new object[] { "WX-1", "DPW" }, Query("select RepairOrderNo,DrawDepartmentID from SH_StoreHouseBill where ID=" + bill).Rows[0].ItemArray);
             Assert.Equal(new[] { 10m, 5m, 20m, 2m }, Stock(sh, mat, "RK-OUPD-1"));
-            string summary;
             lines = new[] { mat + "&MAT-OUPD-1&RK-OUPD-1&2&12&24&&0&0&" + inLine + "&王五&" };
             Assert.Equal(-902, new StoreHouseBill().UpdateOutBill(bill, "2026-11-06", "9005", sh.ToString(), "1", "0", "2", "1", "", "", lines, "1", "", "", "王五", "", "", "", out summary));
             Assert.Contains("MAT-OUPD-1", summary);

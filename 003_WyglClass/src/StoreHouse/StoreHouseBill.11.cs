@@ -381,7 +381,7 @@ namespace WyglClass.StoreHouse
             pl.addParameter("@BusinessFlag", System.Data.SqlDbType.VarChar, 50, Flag);
             pl.addParameter("@InOutUserID", System.Data.SqlDbType.BigInt, 8, InOutUserID);
             pl.addParameter("@DrawUserID", System.Data.SqlDbType.BigInt, 8, DrawUserID);
-            pl.addParameter("@DrawDepartmentID", System.Data.SqlDbType.BigInt, 8, DrawDepartmentID);
+            pl.addParameter("@DrawDepartmentID", System.Data.SqlDbType.VarChar, 16, DrawDepartmentID);
             pl.addParameter("@UpdateUserID", System.Data.SqlDbType.BigInt, 8, UpdateUserID);
             pl.addParameter("@Remark", System.Data.SqlDbType.VarChar, 500, Remark);
             pl.addParameter("@MaterialUsage", System.Data.SqlDbType.BigInt, 8, Usage);

@@ -230,7 +230,7 @@ namespace WyglClass.StoreHouse
 
             par.addParameter("@DrawUserID", System.Data.SqlDbType.BigInt, 8, DrawUserID.CNullToInt64());
 
-            par.addParameter("@DrawDepartmentID", System.Data.SqlDbType.BigInt, 8, DrawDepartmentID);
+            par.addParameter("@DrawDepartmentID", System.Data.SqlDbType.VarChar, 16, DrawDepartmentID);
 
             par.addParameter("@UpdateUserID", System.Data.SqlDbType.BigInt, 8, UpdateUserID);
 
