@@ -285,8 +285,9 @@ BEGIN
 END
 GO
 
--- Undoes the backflush of a stock-in bill (StoreHouseBill.UnBackflush): its red and blue bills go and the batch gets
--- back its estimated money and price. Refused while the blue bill's lines have been issued out.
+-- Undoes the backflush of a stock-in bill (StoreHouseBill.UnBackflush), of all its lines or of line @DetailID only: the red
+-- and blue lines of those lines go (a backflush bill left without lines goes too) and their batches get back the estimated
+-- money and price. Refused while those blue lines have been issued out.
 CREATE PROCEDURE SH_UnBackflush
     @InBillID BIGINT,
     @OpUserID BIGINT,
@@ -295,15 +296,14 @@ CREATE PROCEDURE SH_UnBackflush
     @Open VARCHAR(100) = NULL
 AS
 BEGIN
-    DECLARE @b TABLE (BillID BIGINT)
-    INSERT INTO @b (BillID)
-    SELECT DISTINCT a.StoreHouseBillID FROM SH_StoreHouseBillDetail a
+    DECLARE @l TABLE (ID BIGINT, BillID BIGINT)
+    INSERT INTO @l (ID, BillID)
+    SELECT a.ID, a.StoreHouseBillID FROM SH_StoreHouseBillDetail a
     INNER JOIN SH_StoreHouseBillDetail o ON a.BackflushDetailId = o.ID
     INNER JOIN SH_StoreHouseBill b ON a.StoreHouseBillID = b.ID
     WHERE o.StoreHouseBillID = @InBillID AND b.BusinessFlag <> '9011' AND (@DetailID IS NULL OR @DetailID = 0 OR o.ID = @DetailID)
-    IF NOT EXISTS (SELECT 1 FROM @b) RETURN -9010
-    IF EXISTS (SELECT 1 FROM SH_StoreHouseBillDetail x INNER JOIN SH_StoreHouseBillDetail a ON x.FromDetialID = a.ID
-               INNER JOIN @b b ON a.StoreHouseBillID = b.BillID)
+    IF NOT EXISTS (SELECT 1 FROM @l) RETURN -9010
+    IF EXISTS (SELECT 1 FROM SH_StoreHouseBillDetail x INNER JOIN @l l ON x.FromDetialID = l.ID)
     BEGIN
         IF @OpType IS NULL RETURN -9001
         RETURN -9000
@@ -312,13 +312,14 @@ BEGIN
     BEGIN TRANSACTION
     UPDATE SH_MaterialBalance SET Balance = SH_MaterialBalance.Balance - t.Diff, Price = t.Price, UpdateUserID = @OpUserID, UpdateDate = GETDATE()
     FROM (SELECT a.MaterialID, a.BatchNo, SUM(a.Balance) AS Diff, MAX(o.Price) AS Price
-          FROM SH_StoreHouseBillDetail a INNER JOIN @b b ON a.StoreHouseBillID = b.BillID
+          FROM SH_StoreHouseBillDetail a INNER JOIN @l l ON a.ID = l.ID
           INNER JOIN SH_StoreHouseBillDetail o ON a.BackflushDetailId = o.ID
           GROUP BY a.MaterialID, a.BatchNo) t
     WHERE SH_MaterialBalance.MaterialID = t.MaterialID AND SH_MaterialBalance.BatchNo = t.BatchNo
         AND SH_MaterialBalance.StoreHouseID = (SELECT StoreHouseID FROM SH_StoreHouseBill WHERE ID = @InBillID)
-    DELETE FROM SH_StoreHouseBillDetail WHERE StoreHouseBillID IN (SELECT BillID FROM @b)
-    DELETE FROM SH_StoreHouseBill WHERE ID IN (SELECT BillID FROM @b)
+    DELETE FROM SH_StoreHouseBillDetail WHERE ID IN (SELECT ID FROM @l)
+    DELETE FROM SH_StoreHouseBill WHERE ID IN (SELECT BillID FROM @l)
+        AND NOT EXISTS (SELECT 1 FROM SH_StoreHouseBillDetail d WHERE d.StoreHouseBillID = SH_StoreHouseBill.ID)
     COMMIT TRANSACTION
     RETURN 0
 END

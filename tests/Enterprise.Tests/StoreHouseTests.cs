@@ -1108,19 +1108,30 @@ namespace Enterprise.Tests
         [Fact]
         public void BackflushRebooksAnEstimatedStockInAtItsInvoicePrice()
         {
+            SetParam("30502010", "1", "0");
             long sh = NewStoreHouse("SHBF");
-            long mat = NewMaterial("MAT-BF-1");
-            long inLine = StockIn(sh, mat, "RK-BF-1", 10, 2, 1);
+            long mat = NewMaterial("MAT-BF-1"), mat2 = NewMaterial("MAT-BF-2");
+            Assert.Equal(100, new StoreHouseBill().add("RK-BF-1", true, "0", "2026-11-02", "9001", sh.ToString(), "0", "", "1", "1", "1", "1", "暂估", "",
+                new[] { "0&MAT-BF-1&&2&10&20&&&0&&&&17.7&13", "0&MAT-BF-2&&2.5&4&10&&&0&&&&8.85&13" }, "", "1", 0, "", ""));
+            SetParam("30502010", "1", null);
             string bill = BillId("RK-BF-1").ToString();
+            long[] inLines = Query("select ID from SH_StoreHouseBillDetail where StoreHouseBillID=" + bill + " order by OrderID").Rows.Cast<DataRow>().Select(r => Convert.ToInt64(r[0])).ToArray();
             StoreHouseBill sb = new StoreHouseBill();
-            ReturnCode rc = sb.Backflush(bill, "1", "2026-11-09", "FP-BF-1", "", "回冲", inLine + ":3", "1", "");
+            ReturnCode rc = sb.Backflush(bill, "1", "2026-11-09", "FP-BF-1", "", "回冲", inLines[0] + ":3|" + inLines[1] + ":4", "1", "");
             Assert.Equal(100, rc.Code);
             // A red bill takes the estimate out and a blue one books the invoice price: the batch's money and price follow.
             Assert.Equal(new[] { 10m, 0m, 30m, 3m }, Stock(sh, mat, "RK-BF-1"));
+            Assert.Equal(new[] { 4m, 0m, 16m, 4m }, Stock(sh, mat2, "RK-BF-1"));
             Assert.Equal(new[] { "RK-BF-1_HR", "RK-BF-1_HB" }, sb.QueryBackflush(bill).Rows.Cast<DataRow>().Select(r => r["BillNo"].ToString()).ToArray());
-            Assert.Equal(new[] { -20m, 30m }, sb.QueryBackflushDetail(bill).Rows.Cast<DataRow>().Select(r => Convert.ToDecimal(r["Balance"])).ToArray());
+            Assert.Equal(new[] { -20m, -10m, 30m, 16m }, sb.QueryBackflushDetail(bill).Rows.Cast<DataRow>().Select(r => Convert.ToDecimal(r["Balance"])).ToArray());
             Assert.True(sb.IsBackflushOrRedOffset(bill));
-            Assert.Equal(-9004, sb.Backflush(bill, "1", "2026-11-09", "", "", "", inLine + ":4", "1", "").Code);
+            Assert.Equal(-9004, sb.Backflush(bill, "1", "2026-11-09", "", "", "", inLines[0] + ":4", "1", "").Code);
+
+            // One line's backflush undone: that line's batch is back at its estimate, the other line stays backflushed.
+            Assert.Equal(100, sb.UnBackflush(bill, inLines[1].ToString(), "1", "").Code);
+            Assert.Equal(new[] { 4m, 0m, 10m, 2.5m }, Stock(sh, mat2, "RK-BF-1"));
+            Assert.Equal(new[] { 10m, 0m, 30m, 3m }, Stock(sh, mat, "RK-BF-1"));
+            Assert.Equal(new[] { -20m, 30m }, sb.QueryBackflushDetail(bill).Rows.Cast<DataRow>().Select(r => Convert.ToDecimal(r["Balance"])).ToArray());
 
             rc = sb.UnBackflush(bill, "1");
             Assert.Equal(100, rc.Code);
