@@ -1268,6 +1268,18 @@ namespace Enterprise.Tests
             Assert.Equal("维修部,工程部", dt.Rows[0]["ApplyRangeName"].ToString());
             DataSet page = new Material().QueryMaterialByPage(" AND a.MaterialCode LIKE 'MAT-IDS-%'", 1, 10);
             Assert.Equal("MAT-IDS-1", page.Tables[0].Rows[0]["MaterialCode"].ToString());
+
+            // The materials with their free stock in one store: all of them (0 where none), or only those in stock.
+            SetParam("30502010", "1", "0");
+            long sh = NewStoreHouse("SHIDS");
+            Assert.Equal(100, new StoreHouseBill().add("RK-IDS-1", true, "0", "2026-11-02", "9001", sh.ToString(), "0", "", "0", "1", "1", "1", "", "",
+                new[] { "0&MAT-IDS-2&&3&7&21&&&0&&&&18.58&13" }, "", "1", 0, "", ""));
+            SetParam("30502010", "1", null);
+            page = new Material().NewQueryMaterialByPage(" AND a.MaterialCode LIKE 'MAT-IDS-%'", sh.ToString(), 1, 10, 0);
+            Assert.Equal(new[] { "MAT-IDS-1:[0]", "MAT-IDS-2:[7]", "MAT-IDS-3:[0]" }, page.Tables[0].Rows.Cast<DataRow>().Select(r => r["MaterialCode"] + ":" + r["MaterialLeftAmount"]).ToArray());
+            Assert.Equal(3, Convert.ToInt32(page.Tables[1].Rows[0][0]));
+            page = new Material().NewQueryMaterialByPage(" AND a.MaterialCode LIKE 'MAT-IDS-%'", sh.ToString(), 1, 10, 1);
+            Assert.Equal(new[] { "MAT-IDS-2:[7]" }, page.Tables[0].Rows.Cast<DataRow>().Select(r => r["MaterialCode"] + ":" + r["MaterialLeftAmount"]).ToArray());
         }
 
         // ST-23, ST-2

@@ -1504,10 +1504,7 @@ SELECT @Code+ @Prefix + CONVERT(varchar(10),(isnull(@MaxMaterialCodeID,0)+1)) as
                      FROM SH_Material a WITH(NOLOCK) 
                      LEFT JOIN System_ParamValue a1 WITH(NOLOCK) on a.Unit=a1.ParamValue and A1.ParamTypeID = '1060' ";
 
-            if (showExist == 1)
-            {
-                strSql += " INNER JOIN (SELECT SUM(Amount-FreezeAmount) AS MaterialLeftAmount,MaterialID,StoreHouseID FROM SH_MaterialBalance WITH(NOLOCK) WHERE StoreHouseID=" + BelleRia.Base.PublicFuction.CNullToInt64(StoreHouseID) + " AND Amount-FreezeAmount > 0 GROUP BY MaterialID,StoreHouseID) c on a.ID = c.MaterialID ";
-            }
+            strSql += (showExist == 1 ? " INNER" : " LEFT") + " JOIN (SELECT SUM(Amount-FreezeAmount) AS MaterialLeftAmount,MaterialID,StoreHouseID FROM SH_MaterialBalance WITH(NOLOCK) WHERE StoreHouseID=" + BelleRia.Base.PublicFuction.CNullToInt64(StoreHouseID) + " AND Amount-FreezeAmount > 0 GROUP BY MaterialID,StoreHouseID) c on a.ID = c.MaterialID ";
             strSql += " WHERE 1=1 " + strWhere;
 
             string sqlCustomer = string.Format(@" SELECT * FROM (SELECT ROW_NUMBER() OVER(ORDER BY tt.MaterialCode) AS RowIndex, tt.* from({0})tt)t WHERE t.RowIndex BETWEEN {1} and {2} " +
