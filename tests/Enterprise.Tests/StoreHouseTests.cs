@@ -637,15 +637,20 @@ namespace Enterprise.Tests
         [Fact]
         public void StockInEditRefusedWhenLastMonthOpen()
         {
-            SetParam("30502020", "4", "1");
+            SetParam("30502020", "4", null);
+            SetParam("30502010", "1", "1");
             long sh = NewStoreHouse("SHINUPD");
+            NewMaterial("MAT-UPD-1");
+            Assert.Equal(100, new StoreHouseBill().add("RK-UPD-1", true, "0", "2026-10-10", "9001", sh.ToString(), "0", "", "0", "1", "1", "1", "old", "",
+                new[] { "0&MAT-UPD-1&&2&1&2&&&0&&&&1.77&13" }, "", "1", 0, "", ""));
+            long bill = BillId("RK-UPD-1");
+            SetParam("30502020", "4", "1");
             Closing("SHINUPD", new DateTime(2026, 9, 1), 0);
-            Exec("insert into SH_StoreHouseBill (BillNo,StoreHouseID,BusinessFlag,IsCheck,Remark) values ('RK-UPD-1',@s,'9001',0,'old')", "@s", sh);
-            long bill = Convert.ToInt64(Query("select ID from SH_StoreHouseBill where BillNo='RK-UPD-1'").Rows[0][0]);
             Assert.Equal(-2, new StoreHouseBill().update(bill.ToString(), "RK-UPD-1", "2026-10-10", "", "", "1", "9001", sh.ToString(), "0", "", "0", "1", "1", "", "new",
                 new string[0], "", "", 1, "0", "", "", ""));
             Assert.Equal("old", Query("select Remark from SH_StoreHouseBill where ID=@i", "@i", bill).Rows[0][0].ToString());
             SetParam("30502020", "4", null);
+            SetParam("30502010", "1", null);
         }
 
         // ST-1
@@ -867,11 +872,23 @@ namespace Enterprise.Tests
             DataTable bill = Query("select BillNo,BusinessFlag,PurveyCompanyName from SH_StoreHouseBill where ArrivalBillID=@a", "@a", arrival);
             Assert.Equal("9020", bill.Rows[0]["BusinessFlag"].ToString());
             Assert.Equal("到货供应商", bill.Rows[0]["PurveyCompanyName"].ToString());
-            string billNo = bill.Rows[0]["BillNo"].ToString();
-            Assert.StartsWith("DHRK", billNo);
-            Assert.Equal(new[] { 3m, 0m, 18m, 6m }, Stock(sh, mat, billNo));
+            Assert.Equal(new[] { 3m, 0m, 18m, 6m }, Stock(sh, mat, bill.Rows[0]["BillNo"].ToString()));
             Assert.Equal(3m, Convert.ToDecimal(Query("select MaterialReceiveCount from SH_MaterialArrivalBillDetail where ID=@i", "@i", arrivalLine).Rows[0][0]));
             Assert.Equal("1", Query("select CheckState from SH_MaterialArrivalBill where ID=@a", "@a", arrival).Rows[0][0].ToString());
+
+            // Two more arrivals received in one call: each bill takes the next number of the rule.
+            System.Collections.Generic.List<ArrivalReceiveEntity> more = new System.Collections.Generic.List<ArrivalReceiveEntity>();
+            foreach (string no in new[] { "DH-2", "DH-3" })
+            {
+                Exec("insert into SH_MaterialArrivalBill (BillNo,StoreHouseID,PurveyID) values (@n,@s,@p)", "@n", no, "@s", sh, "@p", purvey);
+                long a = Convert.ToInt64(Query("select ID from SH_MaterialArrivalBill where BillNo=@n", "@n", no).Rows[0][0]);
+                Exec("insert into SH_MaterialArrivalBillDetail (MaterialArrivalBillID,MaterialApplyBuyBillDetailID,MaterialID) values (@a,96001,@m)", "@a", a, "@m", mat);
+                more.Add(new ArrivalReceiveEntity { ArrivalBillID = a, ReceiveUserID = 1, DetailList = new System.Collections.Generic.List<ArrivalReceiveDetailEntity> { new ArrivalReceiveDetailEntity {
+                    BillDetailID = Convert.ToInt64(Query("select ID from SH_MaterialArrivalBillDetail where MaterialArrivalBillID=@a", "@a", a).Rows[0][0]), MaterialID = mat, MaterialReceiveCount = 2 } } });
+            }
+            Assert.Equal(new[] { 100, 100 }, new StoreHouseBill().BatchAddByReceive(more).Select(x => x.Result.Code).ToArray());
+            Assert.Equal(new[] { "DHRK0001", "DHRK0002", "DHRK0003" }, Query("select BillNo from SH_StoreHouseBill where StoreHouseID=@s order by ID", "@s", sh).Rows.Cast<DataRow>().Select(x => x["BillNo"].ToString()).ToArray());
+            Assert.Equal(new[] { 2m, 0m, 12m, 6m }, Stock(sh, mat, "DHRK0003"));
             SetParam("30502010", "1", null);
         }
 
@@ -945,14 +962,24 @@ namespace Enterprise.Tests
         [Fact]
         public void StockOutEditRewritesLinesAndFreeze()
         {
-            SetParam("30502010", "1", "1");
+            SetParam("30502010", "1", "0");
+            SetParam("30502020", "22", null);
             long sh = NewStoreHouse("SHOUPD");
             long mat = NewMaterial("MAT-OUPD-1");
-            long inLine = StockIn(sh, mat, "RK-OUPD-1", 10, 2);
-            string bill = DrawOut(sh, mat, "RK-OUPD-1", inLine, 4, 2, "CK-OUPD-1").ToString();
+            Assert.Equal(100, new StoreHouseBill().add("RK-OUPD-1", true, "0", "2026-11-02", "9001", sh.ToString(), "0", "", "0", "1", "1", "1", "", "",
+                new[] { "0&MAT-OUPD-1&&2&10&20&&&0&&&&17.7&13" }, "", "1", 0, "", ""));
+            long inLine = Convert.ToInt64(Query("select ID from SH_StoreHouseBillDetail where StoreHouseBillID=" + BillId("RK-OUPD-1")).Rows[0][0]);
+            SetParam("30502010", "1", "1");
+            string summary;
+            string[] lines = { mat + "&MAT-OUPD-1&RK-OUPD-1&2&4&8&8&领用&0&0&" + inLine + "&张三" };
+            Assert.Equal(100, new StoreHouseBill().addDrawOut("CK-OUPD-1", true, "2026-11-05", "9005", sh.ToString(), "0", "1", "0", "DPY", "1", "1", "", lines,
+                "", "", "", "", "", "张三", "", "", "", null, out summary));
+            string bill = BillId("CK-OUPD-1").ToString();
 
-            string[] lines = { mat + "&MAT-OUPD-1&RK-OUPD-1&2&3&6&6&改为3件&0&0&" + inLine + "&李四" };
-            Assert.Equal(100, new StoreHouseBill().UpdateOutBill(bill, "2026-11-06", "9005", sh.ToString(), "1", "0", "2", "1", "", "改单", lines, "1", "SG-1"));
+            // The drawing department is an ID as text.
+            lines = new[] { mat + "&MAT-OUPD-1&RK-OUPD-1&2&3&6&6&改为3件&0&0&" + inLine + "&李四" };
+            Assert.Equal(100, new StoreHouseBill().UpdateOutBill(bill, "2026-11-06", "9005", sh.ToString(), "1", "0", "DPZ", "1", "", "改单", lines, "1", "SG-1"));
+            Assert.Equal("DPZ", Query("select DrawDepartmentID from SH_StoreHouseBill where ID=" + bill).Rows[0][0].ToString());
             DataTable line = Query("select Amount,Remark,DrawUserName,FromDetialID from SH_StoreHouseBillDetail where StoreHouseBillID=" + bill);
             Assert.Single(line.Rows);
             Assert.Equal(3m, Convert.ToDecimal(line.Rows[0]["Amount"]));
@@ -969,13 +996,12 @@ namespace Enterprise.Tests
 
             // The program's own edit (lines without their no-tax amount) rewrites the bill and its frozen units too.
             lines = new[] { mat + "&MAT-OUPD-1&RK-OUPD-1&2&5&10&程序改&0&0&" + inLine + "&王五&备注" };
-            Assert.Equal(100, new StoreHouseBill().UpdateOutBill(bill, "2026-11-06", "9005", sh.ToString(), "1", "0", "2", "1", "", "程序改", lines, "1", "", "WX-1", "王五", "", "", ""));
+            Assert.Equal(100, new StoreHouseBill().UpdateOutBill(bill, "2026-11-06", "9005", sh.ToString(), "1", "0", "DPW", "1", "", "程序改", lines, "1", "", "WX-1", "王五", "", "", ""));
             DataTable edited = Query("select Amount,DrawUserName,MaterialRemark from SH_StoreHouseBillDetail where StoreHouseBillID=" + bill);
             Assert.Equal(5m, Convert.ToDecimal(edited.Rows[0]["Amount"]));
             Assert.Equal("王五", edited.Rows[0]["DrawUserName"].ToString());
-            Assert.Equal("WX-1", Query("select RepairOrderNo from SH_StoreHouseBill where ID=" + bill).Rows[0][0].ToString());
+            Assert.Equal(new object[] { "WX-1", "DPW" }, Query("select RepairOrderNo,DrawDepartmentID from SH_StoreHouseBill where ID=" + bill).Rows[0].ItemArray);
             Assert.Equal(new[] { 10m, 5m, 20m, 2m }, Stock(sh, mat, "RK-OUPD-1"));
-            string summary;
             lines = new[] { mat + "&MAT-OUPD-1&RK-OUPD-1&2&12&24&&0&0&" + inLine + "&王五&" };
             Assert.Equal(-902, new StoreHouseBill().UpdateOutBill(bill, "2026-11-06", "9005", sh.ToString(), "1", "0", "2", "1", "", "", lines, "1", "", "", "王五", "", "", "", out summary));
             Assert.Contains("MAT-OUPD-1", summary);
@@ -1086,19 +1112,30 @@ namespace Enterprise.Tests
         [Fact]
         public void BackflushRebooksAnEstimatedStockInAtItsInvoicePrice()
         {
+            SetParam("30502010", "1", "0");
             long sh = NewStoreHouse("SHBF");
-            long mat = NewMaterial("MAT-BF-1");
-            long inLine = StockIn(sh, mat, "RK-BF-1", 10, 2, 1);
+            long mat = NewMaterial("MAT-BF-1"), mat2 = NewMaterial("MAT-BF-2");
+            Assert.Equal(100, new StoreHouseBill().add("RK-BF-1", true, "0", "2026-11-02", "9001", sh.ToString(), "0", "", "1", "1", "1", "1", "暂估", "",
+                new[] { "0&MAT-BF-1&&2&10&20&&&0&&&&17.7&13", "0&MAT-BF-2&&2.5&4&10&&&0&&&&8.85&13" }, "", "1", 0, "", ""));
+            SetParam("30502010", "1", null);
             string bill = BillId("RK-BF-1").ToString();
+            long[] inLines = Query("select ID from SH_StoreHouseBillDetail where StoreHouseBillID=" + bill + " order by OrderID").Rows.Cast<DataRow>().Select(r => Convert.ToInt64(r[0])).ToArray();
             StoreHouseBill sb = new StoreHouseBill();
-            ReturnCode rc = sb.Backflush(bill, "1", "2026-11-09", "FP-BF-1", "", "回冲", inLine + ":3", "1", "");
+            ReturnCode rc = sb.Backflush(bill, "1", "2026-11-09", "FP-BF-1", "", "回冲", inLines[0] + ":3|" + inLines[1] + ":4", "1", "");
             Assert.Equal(100, rc.Code);
             // A red bill takes the estimate out and a blue one books the invoice price: the batch's money and price follow.
             Assert.Equal(new[] { 10m, 0m, 30m, 3m }, Stock(sh, mat, "RK-BF-1"));
+            Assert.Equal(new[] { 4m, 0m, 16m, 4m }, Stock(sh, mat2, "RK-BF-1"));
             Assert.Equal(new[] { "RK-BF-1_HR", "RK-BF-1_HB" }, sb.QueryBackflush(bill).Rows.Cast<DataRow>().Select(r => r["BillNo"].ToString()).ToArray());
-            Assert.Equal(new[] { -20m, 30m }, sb.QueryBackflushDetail(bill).Rows.Cast<DataRow>().Select(r => Convert.ToDecimal(r["Balance"])).ToArray());
+            Assert.Equal(new[] { -20m, -10m, 30m, 16m }, sb.QueryBackflushDetail(bill).Rows.Cast<DataRow>().Select(r => Convert.ToDecimal(r["Balance"])).ToArray());
             Assert.True(sb.IsBackflushOrRedOffset(bill));
-            Assert.Equal(-9004, sb.Backflush(bill, "1", "2026-11-09", "", "", "", inLine + ":4", "1", "").Code);
+            Assert.Equal(-9004, sb.Backflush(bill, "1", "2026-11-09", "", "", "", inLines[0] + ":4", "1", "").Code);
+
+            // One line's backflush undone: that line's batch is back at its estimate, the other line stays backflushed.
+            Assert.Equal(100, sb.UnBackflush(bill, inLines[1].ToString(), "1", "").Code);
+            Assert.Equal(new[] { 4m, 0m, 10m, 2.5m }, Stock(sh, mat2, "RK-BF-1"));
+            Assert.Equal(new[] { 10m, 0m, 30m, 3m }, Stock(sh, mat, "RK-BF-1"));
+            Assert.Equal(new[] { -20m, 30m }, sb.QueryBackflushDetail(bill).Rows.Cast<DataRow>().Select(r => Convert.ToDecimal(r["Balance"])).ToArray());
 
             rc = sb.UnBackflush(bill, "1");
             Assert.Equal(100, rc.Code);
@@ -1235,6 +1272,18 @@ namespace Enterprise.Tests
             Assert.Equal("维修部,工程部", dt.Rows[0]["ApplyRangeName"].ToString());
             DataSet page = new Material().QueryMaterialByPage(" AND a.MaterialCode LIKE 'MAT-IDS-%'", 1, 10);
             Assert.Equal("MAT-IDS-1", page.Tables[0].Rows[0]["MaterialCode"].ToString());
+
+            // The materials with their free stock in one store: all of them (0 where none), or only those in stock.
+            SetParam("30502010", "1", "0");
+            long sh = NewStoreHouse("SHIDS");
+            Assert.Equal(100, new StoreHouseBill().add("RK-IDS-1", true, "0", "2026-11-02", "9001", sh.ToString(), "0", "", "0", "1", "1", "1", "", "",
+                new[] { "0&MAT-IDS-2&&3&7&21&&&0&&&&18.58&13" }, "", "1", 0, "", ""));
+            SetParam("30502010", "1", null);
+            page = new Material().NewQueryMaterialByPage(" AND a.MaterialCode LIKE 'MAT-IDS-%'", sh.ToString(), 1, 10, 0);
+            Assert.Equal(new[] { "MAT-IDS-1:[0]", "MAT-IDS-2:[7]", "MAT-IDS-3:[0]" }, page.Tables[0].Rows.Cast<DataRow>().Select(r => r["MaterialCode"] + ":" + r["MaterialLeftAmount"]).ToArray());
+            Assert.Equal(3, Convert.ToInt32(page.Tables[1].Rows[0][0]));
+            page = new Material().NewQueryMaterialByPage(" AND a.MaterialCode LIKE 'MAT-IDS-%'", sh.ToString(), 1, 10, 1);
+            Assert.Equal(new[] { "MAT-IDS-2:[7]" }, page.Tables[0].Rows.Cast<DataRow>().Select(r => r["MaterialCode"] + ":" + r["MaterialLeftAmount"]).ToArray());
         }
 
         // ST-23, ST-2
@@ -1301,13 +1350,15 @@ namespace Enterprise.Tests
             SetParam("30502020", "4", null);
             long sh = NewStoreHouse("SHEDIT");
             long mat = NewMaterial("MAT-EDIT-1");
-            Exec("insert into SH_StoreHouseBill (BillNo,StoreHouseID,InStoreHouseID,BusinessFlag,IsCheck,InOutOpdate,UpdateDate,Remark) values ('RK-EDIT-1',@s,@s,'9001',0,'2026-11-02','2026-11-02 10:00:00','old')", "@s", sh);
+            Assert.Equal(100, new StoreHouseBill().add("RK-EDIT-1", true, "0", "2026-11-02", "9001", sh.ToString(), "0", "", "0", "1", "1", "1", "old", "",
+                new[] { "0&MAT-EDIT-1&&2&10&20&&&0&&&&17.7&13" }, "", "1", 0, "", ""));
             long bill = BillId("RK-EDIT-1");
-            Exec("insert into SH_StoreHouseBillDetail (StoreHouseBillID,OrderID,MaterialID,BatchNo,Price,Amount,Balance) values (@b,1,@m,'RK-EDIT-1',2,10,20)", "@b", bill, "@m", mat);
+            // The form sends back the time the bill was last written, as it read it.
+            string read = Convert.ToDateTime(new StoreHouseBill().QueryInBillMain(bill).Rows[0]["UpdateDate"]).ToString("yyyy-MM-dd HH:mm:ss");
             string line = "BuyBillDetailID⊙0∴MaterialCode⊙MAT-EDIT-1∴Price⊙2.5∴Mount⊙8∴TotalPrice⊙20∴NoTaxPrice⊙2.21∴NoTaxAmount⊙17.7∴TaxRate⊙13∴Application⊙∴Remark⊙改价∴" +
                 "Brand⊙∴PurveyCompany⊙∴Phone⊙∴ProductDate⊙∴ValidDate⊙∴ActualUnit⊙∴ActualMount⊙0∴ActualPrice⊙0∴ActualNoTaxPrice⊙0∴Usage⊙∴UseDepartment⊙∴MaterialCategory⊙0";
             Assert.Equal(100, new StoreHouseBill().update(bill.ToString(), "RK-EDIT-1", "2026-11-03", "", "", "1", "9001", sh.ToString(), "0", "五金店", "0", "1", "1",
-                "2026-11-03 09:00:00", "new", new[] { line }, "FP-2", "", 0, "0", "", "", "2026-11-02 10:00:00"));
+                "2026-11-03 09:00:00", "new", new[] { line }, "FP-2", "", 0, "0", "", "", read));
             DataTable head = Query("select Remark,PurveyCompanyName,InvoiceNo from SH_StoreHouseBill where ID=" + bill);
             Assert.Equal("new", head.Rows[0]["Remark"].ToString());
             Assert.Equal("FP-2", head.Rows[0]["InvoiceNo"].ToString());
@@ -1319,7 +1370,7 @@ namespace Enterprise.Tests
 
             // An edit made on a bill someone changed since it was read is refused.
             Assert.Equal(-3, new StoreHouseBill().update(bill.ToString(), "RK-EDIT-1", "2026-11-03", "", "", "1", "9001", sh.ToString(), "0", "", "0", "1", "1",
-                "2026-11-04 09:00:00", "stale", new[] { line }, "", "", 0, "0", "", "", "2026-11-02 10:00:00"));
+                "2026-11-04 09:00:00", "stale", new[] { line }, "", "", 0, "0", "", "", read));
             Assert.Equal("new", Query("select Remark from SH_StoreHouseBill where ID=" + bill).Rows[0][0].ToString());
 
             // The form with NC project fields edits it again, from the version just written.
