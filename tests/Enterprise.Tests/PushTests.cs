@@ -665,23 +665,30 @@ namespace Enterprise.Tests
             Assert.Equal(3, Query("SELECT ID FROM Wygl_Charge_ChargePayment WHERE PrecinctID=@p0 AND VoucherBatchGuid IS NOT NULL", house).Rows.Count);
         }
 
-        // PU-2: a project pushing by JSON (IsPushBill 2) sends its receivable bill to the Elralor interface with a token; the
-        // bill number comes back onto the bill
+        // PU-2: a project pushing by JSON (IsPushBill 2) sends its receipt and receivable bills to the Elralor interface with a
+        // token; each bill number comes back onto its bill, and each run reports success
         [Fact]
-        public void PushReceivable_OfAJsonProject_BooksTheBillThroughElralor()
+        public void PushCollectionAndReceivable_OfAJsonProject_BookTheBillsThroughElralor()
         {
             long house = NewProject();
             DataSource.Execute("UPDATE CRM_HouseInfo SET IsPushBill=2 WHERE ID=" + house);
+            Paid(house, 58, "2026-12-08");
             Due(house, 75, "2026-12-08");
             Param("303534100", "2", Url + "/elralor/token?appid=wygl");
-            try { new PushBill().PushReceivable(PublicFuction.Decrypt(ConfigurationManager.AppSettings["ConnectionString"])); }
+            string conn = PublicFuction.Decrypt(ConfigurationManager.AppSettings["ConnectionString"]);
+            try
+            {
+                Assert.Equal(1, new PushBill().PushCollection(conn));
+                Assert.Equal(1, new PushBill().PushReceivable(conn));
+            }
             finally { DataSource.Execute("UPDATE CRM_HouseInfo SET IsDataSyncToCW=0 WHERE ID=" + house); }
 
-            DataRow bill = Bills(house).Rows[0];
-            var booked = StubElralor.ElralorApi.Bills.Single(b => b.ImageCode == (string)bill["VoucherBatchGuid"]);
-            Assert.Equal(new object[] { "receivable", 75m }, new object[] { booked.BillType, booked.Total });
-            Assert.Equal(booked.BillNo, bill["ReceiveID"]);
-            Assert.Equal(1L, Convert.ToInt64(bill["IsPush"]));
+            DataRow[] bills = Bills(house).Rows.Cast<DataRow>().ToArray();
+            var booked = bills.Select(b => StubElralor.ElralorApi.Bills.Single(e => e.ImageCode == (string)b["VoucherBatchGuid"])).ToArray();
+            Assert.Equal(new[] { "receipt", "receivable" }, booked.Select(b => b.BillType));
+            Assert.Equal(new[] { 58m, 75m }, booked.Select(b => b.Total));
+            Assert.Equal(booked.Select(b => b.BillNo), bills.Select(b => (string)b["ReceiveID"]));
+            Assert.All(bills, b => Assert.Equal(1L, Convert.ToInt64(b["IsPush"])));
         }
 
         // PU-3: one project and day, one bill per settlement type (IsSquareTypeID 1): only that day's payments of each type

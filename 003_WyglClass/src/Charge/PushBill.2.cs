@@ -472,6 +472,7 @@ namespace WyglClass.Charge
                                     DataSource.RunProc("Charge_API_PushReceivableBillService", Pl1, ds1);
                                     InsertSystemLog("推送销售应收单到财务接口成功:" + BillParm);
                                     DBLog.LogDebugTime("推送销售应收单到财务接口成功:" + BillParm);
+                                    Result = 1;
                                     // The file step and the return call each check NeedCreateFile
                                     // on their own. An Excel file is made only when IsPushExcel
                                     // also agrees.

@@ -13,8 +13,7 @@ namespace WyglClass.Charge
         /// <returns></returns>
         public int PushCollection(string ConnStr)
         {
-            // Returns 1 once any SOAP push in this run succeeds, otherwise 0. The JSON path never
-            // changes it, so callers get 0 from that mode even when every push succeeds.
+            // Returns 1 once any push in this run succeeds (SOAP or JSON), otherwise 0.
             int no = 0;
             try
             {
@@ -150,6 +149,7 @@ namespace WyglClass.Charge
                                         BelleRia.DataSource.RunProc("Charge_API_PushReceivableBillService", parm, ds);
                                         InsertSystemLog("推送销售收款单到财务接口成功:" + paramter);
                                         DBLog.LogDebugTime("推送销售收款单到财务接口成功:" + paramter);
+                                        no = 1;
 
                                         // The Excel file is created only when both NeedCreateFile
                                         // and IsPushExcel agree for this header ID. It runs before
@@ -422,7 +422,7 @@ namespace WyglClass.Charge
                 // back keep their results, and only the message is logged.
                 DBLog.LogDebugTime("推送销售收款单到财务接口失败,postUrl:" + err.Message);
             }
-            // The return value reflects only the SOAP successes reached before any exception.
+            // The return value reflects only the successes reached before any exception.
             return no;
         }
 
