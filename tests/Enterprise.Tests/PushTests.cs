@@ -26,6 +26,7 @@ namespace Enterprise.Tests
             Url = StubHttpHost.Start(int.Parse(ConfigurationManager.AppSettings["PushStubPort"]));
             StubImageCenter.ImageCenter.Register("/image/upload");
             StubNcErp.NcCwInterface.Register("/nc");
+            StubNcErp.NcJsonInterface.Register("/nc");
             StubSettlement.SettlementSystem.Register("/settle/token", "/settle/saleOrder", "/settle/receipt");
             StubElralor.ElralorApi.Register("/elralor/token");
             StubElralor.ElralorApi.RegisterBills("/elralor/receivable");
@@ -740,6 +741,31 @@ namespace Enterprise.Tests
             bills = Bills(house).Rows.Cast<DataRow>().ToArray();
             Assert.Equal(new[] { "SK", "FK" }, bills.Take(2).Select(b => Booked(b).BillType));
             Assert.Equal(new[] { 88m, 40m, 300m, -30m }, bills.Select(b => Booked(b).Total));
+            Assert.All(bills, b => Assert.Equal(1L, Convert.ToInt64(b["IsPush"])));
+
+            // with an NC account set (303534100/4, its organisation key /5 and secret /6) the next day's bills go to NC's signed
+            // JSON interface instead, and are booked there the same way
+            Paid(house, 66, "2026-12-04");
+            Paid(house, -20, "2026-12-04");
+            Due(house, 150, "2026-12-04");
+            Assert.Equal("1", push.PreCollection(house, "2026-12-04"));
+            Assert.Equal("1", push.PrePayment(house, "2026-12-04"));
+            Assert.Equal("1", push.PreReceivable(house, "2026-12-04"));
+            StubNcErp.NcJsonInterface.Accounts["LS01"] = new[] { "PK-ORG-LS", "ls-secret" };
+            Param("303534100", "4", "LS01"); Param("303534100", "5", "PK-ORG-LS"); Param("303534100", "6", "ls-secret");
+            bills = Bills(house).Rows.Cast<DataRow>().Skip(4).ToArray();
+            try
+            {
+                Assert.Equal("1", push.PushCollection2(bills[0]["ID"].ToString()));
+                Assert.Equal("1", push.PushPayment2(bills[1]["ID"].ToString()));
+                Assert.Equal("1", push.PushReceivable2(bills[2]["ID"].ToString()));
+            }
+            finally { DataSource.Execute("DELETE FROM System_ParamValue WHERE ParamTypeID='303534100' AND ParamValueID IN ('4','5','6')"); }
+
+            bills = Bills(house).Rows.Cast<DataRow>().Skip(4).ToArray();
+            Assert.Equal(new[] { "SK", "FK", "YS" }, bills.Select(b => Booked(b).BillType));
+            Assert.Equal(new[] { 66m, 20m, 150m }, bills.Select(b => Booked(b).Total));
+            Assert.All(bills, b => Assert.Equal("lswy", Booked(b).Source));
             Assert.All(bills, b => Assert.Equal(1L, Convert.ToInt64(b["IsPush"])));
             DataSource.Execute("UPDATE CRM_HouseInfo SET IsDataSyncToCW=0 WHERE ID=" + house);
         }

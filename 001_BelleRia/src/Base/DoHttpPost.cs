@@ -42,12 +42,12 @@ namespace BelleRia.Base
         }
 
         /// <summary>
-        /// JSON to the finance interface (URL: param 303534100/3), identified by the sending system, the
+        /// JSON to NC's finance interface (URL: param 30320002/1), identified by the sending system, the
         /// account key, the method and the MD5 sign, each in a header.
         /// </summary>
         public static string DoPostJsonForYJLLS(string json, string fromsys, string key, string method, string sign)
         {
-            string url = new BelleRia.Ado.SystemParamValue().getParamValue("303534100", "3");
+            string url = new BelleRia.Ado.SystemParamValue().getParamValue("30320002", "1");
             return Post(url, json, "application/json", Encoding.UTF8, new Dictionary<string, string>
             {
                 { "fromsys", fromsys }, { "key", key }, { "method", method }, { "sign", sign }
