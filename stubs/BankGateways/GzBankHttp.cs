@@ -1,11 +1,15 @@
 // Stand-in for the GZ bank's (广银) HTTP side, on StubHttpHost. The withholding service that TrustPaySend4 posts a batch
-// to (param 30350067/3, its path .../dstnormalcharge/startWithhold rewritten): .../wygl_mobilePayment/Pay2/startWithhold
-// debits ACCNO by RemittingBankMoney from the Ledger and answers {respid, respmsg} ("00" when debited), keeping the
-// record number of each debit ("1", dbid in two digits, line ID, 16 digits); .../Pay1/startWithhold opens the link.
+// to, once (param 30350067/3, its path .../dstnormalcharge/startWithhold rewritten): .../wygl_mobilePayment/Pay2/startWithhold
+// takes the batch by its number (batno) from the property database of dbid (Databases), debits each line not yet collected
+// (its card, its amount) from the Ledger, keeping the record number of each debit ("1", dbid in two digits, line ID, 16
+// digits), and answers {respid, respmsg} ("00" when the batch was taken); .../Pay1/startWithhold opens the link.
 // The payment relay (code 5304) that AgentPaymentInterface posts to (param 30350067/7): the body is the request JSON
 // AES-encrypted with the channel's key (param 30350067/11); the relay takes the payment message it carries.
+using System;
 using System.Collections.Generic;
-using System.Globalization;
+using System.Data;
+using System.Data.SqlClient;
+using System.Linq;
 using BelleRia;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -22,6 +26,8 @@ namespace BankGateways
         public readonly List<JObject> Payments = new List<JObject>();
         /// <summary>The AES key the relay shares with the channel.</summary>
         public string Key;
+        /// <summary>The connection strings of the property databases the withholding service reads batches from, by dbid.</summary>
+        public readonly Dictionary<string, string> Databases = new Dictionary<string, string>();
 
         public GzBankHttp(int port)
         {
@@ -38,18 +44,30 @@ namespace BankGateways
 
         private string Withhold(StubRequest r)
         {
-            decimal amount;
+            string database;
             int dbid;
-            string error;
-            if (!decimal.TryParse(r.Query["RemittingBankMoney"], NumberStyles.Number, CultureInfo.InvariantCulture, out amount)) error = "金额错误";
-            else if (!int.TryParse(r.Query["dbid"], out dbid) || string.IsNullOrEmpty(r.Query["ID"])) error = "记录号错误";
-            else
+            lock (Databases) Databases.TryGetValue(r.Query["dbid"] ?? "", out database);
+            if (database == null || !int.TryParse(r.Query["dbid"], out dbid)) return JsonConvert.SerializeObject(new { respid = "E002", respmsg = "数据库不存在" });
+            var lines = new DataTable();
+            using (var read = new SqlDataAdapter("select d.ID, d.CustaccNo, d.PayMoney from Wygl_Charge_KftRemittingBankDetail d join Wygl_Charge_KftRemittingBank k on k.ID = d.KftID where k.BatNo = @batno", database))
             {
-                lock (Ledger) error = Ledger.Debit(r.Query["ACCNO"], amount);
-                if (error == null)
-                    lock (Debits) Debits.Add(new KeyValuePair<string, decimal>(("1" + dbid.ToString("00") + r.Query["ID"]).PadLeft(16, '0'), amount));
+                read.SelectCommand.Parameters.AddWithValue("@batno", r.Query["batno"] ?? "");
+                read.Fill(lines);
             }
-            return JsonConvert.SerializeObject(new { respid = error == null ? "00" : "E001", respmsg = error ?? "代扣成功" });
+            if (lines.Rows.Count == 0) return JsonConvert.SerializeObject(new { respid = "E002", respmsg = "批次不存在" });
+            int paid = 0, refused = 0;
+            lock (Debits)
+                foreach (DataRow line in lines.Rows)
+                {
+                    string no = ("1" + dbid.ToString("00") + line["ID"]).PadLeft(16, '0');
+                    if (Debits.Any(d => d.Key == no)) continue;
+                    decimal amount = Convert.ToDecimal(line["PayMoney"]);
+                    string error;
+                    lock (Ledger) error = Ledger.Debit((string)line["CustaccNo"], amount);
+                    if (error == null) { Debits.Add(new KeyValuePair<string, decimal>(no, amount)); paid++; }
+                    else refused++;
+                }
+            return JsonConvert.SerializeObject(new { respid = "00", respmsg = "代扣完成:成功" + paid + ",失败" + refused });
         }
 
         private string Relay(StubRequest r)

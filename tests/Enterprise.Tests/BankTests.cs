@@ -518,22 +518,28 @@ namespace Enterprise.Tests
             }
         }
 
-        // BK-10: a GZ agreement's order goes into a batch (flag 4); TrustPaySend4 posts the batch to the GZ bank's
-        // withholding service, which debits the card under the line's record number; the lines and the batch take 5 (sent).
+        // BK-10: two GZ agreements' orders go into one batch (flag 4); TrustPaySend4 posts the batch, by its number and
+        // database, to the GZ bank's withholding service, which debits each line's card once under the line's record number;
+        // the lines and the batch take 5 (sent).
         [Fact]
         public void GzBatchIsSentToTheWithholdingService()
         {
             var gz = new GzBankHttp(int.Parse(ConfigurationManager.AppSettings["PushStubPort"]));
+            gz.Databases["2"] = PublicFuction.Decrypt(Part2);
             gz.Ledger.Balances["6229009901"] = 100m;
+            gz.Ledger.Balances["6229009902"] = 50m;
             Customer(79900, 79901, "6229009901", "4", "GZ79901", "11", 45.60m);
+            Customer(79900, 79902, "6229009902", "4", "GZ79902", "11", 20m);
             long kft = Batch(79900, 79901, 4);
-            long line = Scalar("select ID from Wygl_Charge_KftRemittingBankDetail where KftID = " + kft);
+            DataTable lines = new DataTable();
+            DataSource.Query("select ID from Wygl_Charge_KftRemittingBankDetail where KftID = " + kft, null, lines);
             Param("30350067", 3, gz.WithholdUrl); Param("30350067", 5, "gzkey");
             Assert.Equal("发送成功", new ChargeRemittingBank().TrustPaySend4(kft));
-            Assert.Equal(5, WaitFor("select KStatus from Wygl_Charge_KftRemittingBankDetail where KftID = " + kft, 5));
             Assert.Equal(5, WaitFor("select KStatus from Wygl_Charge_KftRemittingBank where ID = " + kft, 5));
+            Assert.Equal(5, WaitFor("select min(KStatus) from Wygl_Charge_KftRemittingBankDetail where KftID = " + kft, 5));
             Assert.Equal(54.40m, gz.Ledger.Balances["6229009901"]);
-            Assert.Equal(("102" + line).PadLeft(16, '0'), gz.Debits.Single().Key);
+            Assert.Equal(30m, gz.Ledger.Balances["6229009902"]);
+            Assert.Equal(lines.Rows.Cast<DataRow>().Select(l => ("102" + l["ID"]).PadLeft(16, '0')).OrderBy(n => n), gz.Debits.Select(d => d.Key).OrderBy(n => n));
         }
 
         // BK-10: AgentPayment4 builds a line's fixed-width 100301 message (record number, the precinct's bank numbers and
