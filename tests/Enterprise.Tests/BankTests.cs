@@ -340,7 +340,8 @@ namespace Enterprise.Tests
         }
 
         // BK-16/BK-10: with the listening socket open, a sign-in message goes to the GZ bank over the client socket; the
-        // bank answers on a connection of its own, and the answer is routed by its code to the sign-in reply.
+        // bank answers on a connection of its own, and the answer is routed by its code to the sign-in reply. Closing the
+        // server frees the port.
         [Fact]
         public void GzSignInOverTheSocketLink()
         {
@@ -353,6 +354,7 @@ namespace Enterprise.Tests
             Assert.Equal("0000", ret.NWRespCode);
             Assert.Equal(msg.Substring(0, 98) + "CT0I1000", ret.Record[0].Msg);
             server.CloseServer();
+            Assert.False(server.IsServerOpen());
         }
 
         // BK-14 (GZ): with the listening socket open, a sign-up first signs the organisation in (900101, then marked signed

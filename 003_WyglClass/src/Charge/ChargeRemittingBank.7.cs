@@ -280,6 +280,7 @@ namespace WyglClass.Charge
                     int r = -1;
                     byte[] buffer = new byte[1024 * 1024 * 2]; //定义一个2M的缓存区
                     r = client.Receive(buffer);
+                    client.Close();
                     if (r > 0)//接受到字节
                     {
                         byte[] bt = new byte[r];
