@@ -26,6 +26,7 @@ namespace Enterprise.Tests
             Url = StubHttpHost.Start(int.Parse(ConfigurationManager.AppSettings["PushStubPort"]));
             StubImageCenter.ImageCenter.Register("/image/upload");
             StubNcErp.NcCwInterface.Register("/nc");
+            StubNcErp.NcJsonInterface.Register("/nc");
             StubSettlement.SettlementSystem.Register("/settle/token", "/settle/saleOrder", "/settle/receipt");
             StubElralor.ElralorApi.Register("/elralor/token");
             StubElralor.ElralorApi.RegisterBills("/elralor/receivable");
@@ -665,23 +666,30 @@ namespace Enterprise.Tests
             Assert.Equal(3, Query("SELECT ID FROM Wygl_Charge_ChargePayment WHERE PrecinctID=@p0 AND VoucherBatchGuid IS NOT NULL", house).Rows.Count);
         }
 
-        // PU-2: a project pushing by JSON (IsPushBill 2) sends its receivable bill to the Elralor interface with a token; the
-        // bill number comes back onto the bill
+        // PU-2: a project pushing by JSON (IsPushBill 2) sends its receipt and receivable bills to the Elralor interface with a
+        // token; each bill number comes back onto its bill, and each run reports success
         [Fact]
-        public void PushReceivable_OfAJsonProject_BooksTheBillThroughElralor()
+        public void PushCollectionAndReceivable_OfAJsonProject_BookTheBillsThroughElralor()
         {
             long house = NewProject();
             DataSource.Execute("UPDATE CRM_HouseInfo SET IsPushBill=2 WHERE ID=" + house);
+            Paid(house, 58, "2026-12-08");
             Due(house, 75, "2026-12-08");
             Param("303534100", "2", Url + "/elralor/token?appid=wygl");
-            try { new PushBill().PushReceivable(PublicFuction.Decrypt(ConfigurationManager.AppSettings["ConnectionString"])); }
+            string conn = PublicFuction.Decrypt(ConfigurationManager.AppSettings["ConnectionString"]);
+            try
+            {
+                Assert.Equal(1, new PushBill().PushCollection(conn));
+                Assert.Equal(1, new PushBill().PushReceivable(conn));
+            }
             finally { DataSource.Execute("UPDATE CRM_HouseInfo SET IsDataSyncToCW=0 WHERE ID=" + house); }
 
-            DataRow bill = Bills(house).Rows[0];
-            var booked = StubElralor.ElralorApi.Bills.Single(b => b.ImageCode == (string)bill["VoucherBatchGuid"]);
-            Assert.Equal(new object[] { "receivable", 75m }, new object[] { booked.BillType, booked.Total });
-            Assert.Equal(booked.BillNo, bill["ReceiveID"]);
-            Assert.Equal(1L, Convert.ToInt64(bill["IsPush"]));
+            DataRow[] bills = Bills(house).Rows.Cast<DataRow>().ToArray();
+            var booked = bills.Select(b => StubElralor.ElralorApi.Bills.Single(e => e.ImageCode == (string)b["VoucherBatchGuid"])).ToArray();
+            Assert.Equal(new[] { "receipt", "receivable" }, booked.Select(b => b.BillType));
+            Assert.Equal(new[] { 58m, 75m }, booked.Select(b => b.Total));
+            Assert.Equal(booked.Select(b => b.BillNo), bills.Select(b => (string)b["ReceiveID"]));
+            Assert.All(bills, b => Assert.Equal(1L, Convert.ToInt64(b["IsPush"])));
         }
 
         // PU-3: one project and day, one bill per settlement type (IsSquareTypeID 1): only that day's payments of each type
@@ -733,6 +741,31 @@ namespace Enterprise.Tests
             bills = Bills(house).Rows.Cast<DataRow>().ToArray();
             Assert.Equal(new[] { "SK", "FK" }, bills.Take(2).Select(b => Booked(b).BillType));
             Assert.Equal(new[] { 88m, 40m, 300m, -30m }, bills.Select(b => Booked(b).Total));
+            Assert.All(bills, b => Assert.Equal(1L, Convert.ToInt64(b["IsPush"])));
+
+            // with an NC account set (303534100/4, its organisation key /5 and secret /6) the next day's bills go to NC's signed
+            // JSON interface instead, and are booked there the same way
+            Paid(house, 66, "2026-12-04");
+            Paid(house, -20, "2026-12-04");
+            Due(house, 150, "2026-12-04");
+            Assert.Equal("1", push.PreCollection(house, "2026-12-04"));
+            Assert.Equal("1", push.PrePayment(house, "2026-12-04"));
+            Assert.Equal("1", push.PreReceivable(house, "2026-12-04"));
+            StubNcErp.NcJsonInterface.Accounts["LS01"] = new[] { "PK-ORG-LS", "ls-secret" };
+            Param("303534100", "4", "LS01"); Param("303534100", "5", "PK-ORG-LS"); Param("303534100", "6", "ls-secret");
+            bills = Bills(house).Rows.Cast<DataRow>().Skip(4).ToArray();
+            try
+            {
+                Assert.Equal("1", push.PushCollection2(bills[0]["ID"].ToString()));
+                Assert.Equal("1", push.PushPayment2(bills[1]["ID"].ToString()));
+                Assert.Equal("1", push.PushReceivable2(bills[2]["ID"].ToString()));
+            }
+            finally { DataSource.Execute("DELETE FROM System_ParamValue WHERE ParamTypeID='303534100' AND ParamValueID IN ('4','5','6')"); }
+
+            bills = Bills(house).Rows.Cast<DataRow>().Skip(4).ToArray();
+            Assert.Equal(new[] { "SK", "FK", "YS" }, bills.Select(b => Booked(b).BillType));
+            Assert.Equal(new[] { 66m, 20m, 150m }, bills.Select(b => Booked(b).Total));
+            Assert.All(bills, b => Assert.Equal("lswy", Booked(b).Source));
             Assert.All(bills, b => Assert.Equal(1L, Convert.ToInt64(b["IsPush"])));
             DataSource.Execute("UPDATE CRM_HouseInfo SET IsDataSyncToCW=0 WHERE ID=" + house);
         }
