@@ -438,7 +438,7 @@ CREATE TABLE Wygl_Equip_HouseMeter (ID bigint IDENTITY(1,1), MeterID varchar(100
 CREATE TABLE Bill_BillInfo (ID bigint IDENTITY(1,1), BatchName nvarchar(200), BuyDate datetime, FromCompany nvarchar(200), UserID bigint, IsCalcTax int,
   BillCode varchar(100), BranCompanyID bigint);
 CREATE TABLE Bill_BillInfoDetail (ID bigint IDENTITY(1,1), BillID bigint, BillDetailName nvarchar(200), BillType varchar(10), FromNum varchar(40),
-  ToNum varchar(40), PreNum int, BillCode varchar(100), CheckedNum int, CNPrefix varchar(20), IsDraw int, UserID bigint, PageBalance int);
+  ToNum varchar(40), PreNum int, BillCode varchar(100), CheckedNum int, CNPrefix varchar(20), IsDraw int DEFAULT 0, UserID bigint, PageBalance int);
 CREATE TABLE Bill_BillUsed (ID bigint IDENTITY(1,1), BillDetailID bigint, BillType varchar(10), BillNum varchar(100), BillCode varchar(100),
   BillTitle nvarchar(1000), UsedDate datetime, BillFund decimal(18,2), Remark nvarchar(1000), IsUsed int, IsCheck int, CheckUserID bigint, CheckDate datetime,
   DealUserID bigint, OpDate datetime, IsDestroy int, DestroyDate datetime, DestroyUserID varchar(100), BatchDestoryId int, CustomerID bigint,
@@ -450,7 +450,7 @@ CREATE TABLE Bill_BillUsed (ID bigint IDENTITY(1,1), BillDetailID bigint, BillTy
 CREATE TABLE Bill_BillUsedDetail (ID bigint IDENTITY(1,1), BillUsedID bigint, Content nvarchar(1000), Amount varchar(100), Price varchar(100),
   BillFund decimal(18,2), HouseID bigint);
 CREATE TABLE Bill_BillDetailBusiness (ID bigint IDENTITY(1,1), BillDetailID bigint, TableName varchar(100), BusinessID bigint);
-CREATE TABLE Wygl_Charge_ChargeDeposit (ID bigint IDENTITY(1,1), CustomerID bigint, ChargeID bigint, ChargeType int, Balance decimal(18,2), AddDate datetime, AddSum decimal(18,2), ContractID bigint, DepartmentID varchar(20), FrozenHangSum decimal(18,2), HouseID bigint,
+CREATE TABLE Wygl_Charge_ChargeDeposit (ID bigint IDENTITY(1,1), CustomerID bigint, ChargeID bigint, ChargeType int DEFAULT 0, Balance decimal(18,2), AddDate datetime, AddSum decimal(18,2), ContractID bigint, DepartmentID varchar(20), FrozenHangSum decimal(18,2), HouseID bigint,
   SubtractDate datetime, SubtractSum decimal(18,2));
 CREATE TABLE Wygl_Charge_SubOrders (OrderNo varchar(200), DBID int);
 CREATE TABLE Card_CustomerCardDetail (ID bigint IDENTITY(1,1), IsClosing int, IsDayClosing int, IsCanceled int, SubjectCode varchar(20), SquareTypeID varchar(50), IsCheck int, CheckDate datetime, CheckUserID bigint);

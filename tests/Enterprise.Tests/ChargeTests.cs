@@ -278,9 +278,9 @@ namespace Enterprise.Tests
         public void ReceiptBookBatchRules()
         {
             var bb = new BillBuy();
-            Exec("delete from Bill_BillInfo where BatchName='CT-批次1'");
-            long info = Insert("insert into Bill_BillInfo (BatchName,BuyDate,FromCompany,UserID,IsCalcTax) values ('CT-批次1','2026-01-05','税务局',1,0)");
-            Insert("insert into Bill_BillInfoDetail (BillID,BillDetailName,BillType,FromNum,ToNum,PreNum,IsDraw,UserID,BillCode) values (@B,'本1','1','0001','0050',50,0,7,'C-77')", "@B", info);
+            // A batch of one book of 50 (code C-77) bought by user 7.
+            bb.InsertNewData("CT-批次1§2026-01-05§§税务局§1§本" + DateTime.Today.Year + "001§1§50§50§C-77§0001§0050§0", "7", "");
+            long info = PublicFuction.CNullToInt64(Rows("select ID from Bill_BillInfo where BatchName='CT-批次1'").Rows[0][0]);
             Assert.True(bb.IsBatchNameExist("CT-批次1", ""));
             Assert.False(bb.IsBatchNameExist("CT-批次1", info.ToString()));
             Assert.False(bb.IsBatchNameExist("CT-批次2", ""));
@@ -390,23 +390,27 @@ namespace Enterprise.Tests
             Assert.False(dao.CheckChargeItem(item + 1000));
         }
 
-        // CH-16: a customer's deposit balances (ordinary ones only, not another customer's), their total, one deposit's
+        // CH-16: a customer's deposit balances (ordinary ones only, not a department's or another customer's), their total, one deposit's
         // balance, and the latest transfer-to-prepayment (302006) row of that deposit.
         [Fact]
         public void DepositBalancesOfACustomer()
         {
-            long main = Insert("insert into Wygl_Charge_ChargeDeposit (CustomerID,ChargeID,ChargeType,Balance) values (7801,31,0,500)");
-            Exec("insert into Wygl_Charge_ChargeDeposit (CustomerID,ChargeID,ChargeType,Balance) values (7801,32,0,200)");
-            Exec("insert into Wygl_Charge_ChargeDeposit (CustomerID,ChargeID,ChargeType,Balance) values (7801,33,1,90)");
-            Exec("insert into Wygl_Charge_ChargeDeposit (CustomerID,ChargeID,ChargeType,Balance) values (7802,31,0,40)");
-            Insert("insert into Wygl_Charge_ChargeDepositDetail (MainID,SubjectCode) values (@M,'302006')", "@M", main);
-            long last = Insert("insert into Wygl_Charge_ChargeDepositDetail (MainID,SubjectCode) values (@M,'302006')", "@M", main);
-            Exec("insert into Wygl_Charge_ChargeDepositDetail (MainID,SubjectCode) values (@M,'302001')", "@M", main);
-            var deposit = new ChargeDepositSingle("7801");
+            var s = Seed("CT-16");
+            string house = s.House.ToString(), today = DateTime.Today.ToString("yyyy-MM-dd");
+            var deposit = new ChargeDepositSingle(s.Customer.ToString());
+            deposit.AddBalance(house, "31", "1", "302001", 500m, "", "", "1", 0, "押金");
+            deposit.AddBalance(house, "32", "1", "302001", 200m, "", "", "1", 0, "押金");
+            deposit.AddBalanceOdd("33", "1", "302001", 90m, "", "", "1", "77", today, "1", "", "", 0, "押金", "", "", "", 0, "", "", "", "", "", "");
+            new ChargeDepositSingle(NewCustomer("CT-16B").ToString()).AddBalance(house, "31", "1", "302001", 40m, "", "", "1", 0, "押金");
+            long main = PublicFuction.CNullToInt64(Rows("select ID from Wygl_Charge_ChargeDeposit where ChargeID=31 and CustomerID=" + s.Customer).Rows[0][0]);
+            deposit.ToTempBalance(main.ToString(), "1", "302006", 50m, s.Item.ToString(), "", "", "", "", "", "", "", "", "", "1");
+            deposit.ToTempBalance(main.ToString(), "1", "302006", 30m, s.Item.ToString(), "", "", "", "", "", "", "", "", "", "1");
+            deposit.UpdateBalance(main.ToString(), "1", "302002", 20m, "", "", "1", DateTime.Today.AddDays(1).ToString("yyyy-MM-dd"), "扣除", "");
+            long last = PublicFuction.CNullToInt64(Rows("select ID from Wygl_Charge_ChargeDepositDetail where SubjectCode='302006' and OccurBalance=-30 and MainID=" + main).Rows[0][0]);
             DataTable balances = deposit.GetCollectivityBalance();
             Assert.Equal(new[] { 31L, 32L }, balances.Rows.Cast<DataRow>().Select(r => PublicFuction.CNullToInt64(r["ChargeID"])).ToArray());
-            Assert.Equal(700m, deposit.GetCustomerTotalDeposit(7801));
-            Assert.Equal(500m, deposit.GetTotalDepositByID(main));
+            Assert.Equal(600m, deposit.GetCustomerTotalDeposit(s.Customer));
+            Assert.Equal(400m, deposit.GetTotalDepositByID(main));
             Assert.Equal(last, deposit.GetDepositDetailID(main));
         }
 
