@@ -956,8 +956,8 @@ namespace Enterprise.Tests
             Assert.Equal(20m, PublicFuction.CNullToDec(Rows("select Balance from Wygl_Charge_PrePayment where CustomerID=" + s.Customer + " and HouseID=" + s.House).Rows[0][0]));
         }
 
-        // CH-22, CH-23: money paid into prepayment with a receipt (entry 301001, balance, the receipt's line); part transferred to another
-        // customer (301007 out, 301006 in, each naming the other by TransID); a transfer to the same customer, house and item is refused.
+        // CH-22, CH-23: money paid into prepayment with a receipt (entry 301001, balance, the receipt's line); parts transferred to two other
+        // customers at once (301007 out, 301006 in, each naming the other by TransID); a transfer to the same customer, house and item is refused.
         [Fact]
         public void PrePaymentIsPaidInAndTransferred()
         {
@@ -972,10 +972,12 @@ namespace Enterprise.Tests
 
             long other = NewCustomer("CT-22B");
             Assert.Equal("相同客户房产收费项目不需划转", Assert.ThrowsAny<Exception>(() => pre.SaveData(s.Customer.ToString(), s.House.ToString(), s.Item.ToString(), s.Customer + "￡" + s.House + "￡" + s.Item + "￡10", "1")).Message);
-            pre.SaveData(s.Customer.ToString(), s.House.ToString(), s.Item.ToString(), other + "￡" + s.House + "￡" + s.Item + "￡10", "1");
-            Assert.Equal(40m, PublicFuction.CNullToDec(Rows(string.Format(balance, s.Customer, s.House, s.Item)).Rows[0][0]));
+            long third = NewCustomer("CT-22C");
+            pre.SaveData(s.Customer.ToString(), s.House.ToString(), s.Item.ToString(), other + "￡" + s.House + "￡" + s.Item + "￡10§" + third + "￡" + s.House + "￡" + s.Item + "￡5", "1");
+            Assert.Equal(35m, PublicFuction.CNullToDec(Rows(string.Format(balance, s.Customer, s.House, s.Item)).Rows[0][0]));
             Assert.Equal(10m, PublicFuction.CNullToDec(Rows(string.Format(balance, other, s.House, s.Item)).Rows[0][0]));
-            DataRow outRow = Rows("select ID,TransID from Wygl_Charge_PrePaymentDetail where CustomerID=" + s.Customer + " and SubjectCode='301007'").Rows[0];
+            Assert.Equal(5m, PublicFuction.CNullToDec(Rows(string.Format(balance, third, s.House, s.Item)).Rows[0][0]));
+            DataRow outRow = Rows("select ID,TransID from Wygl_Charge_PrePaymentDetail where CustomerID=" + s.Customer + " and SubjectCode='301007' and OccurBalance=-10").Rows[0];
             DataRow inRow = Rows("select ID,TransID from Wygl_Charge_PrePaymentDetail where CustomerID=" + other + " and SubjectCode='301006'").Rows[0];
             Assert.Equal(inRow["ID"].ToString(), outRow["TransID"].ToString());
             Assert.Equal(outRow["ID"].ToString(), inRow["TransID"].ToString());

@@ -780,6 +780,7 @@ namespace WyglClass.Charge
             StringBuilder _strBuild = new StringBuilder();
 
             _strBuild.Append(GetPrefix());
+            _strBuild.Append(" begin transaction ");
             //第一个参数：客户+房产+收费项目+金额
             string[] _strSubArray = ParamInfo.Split('§');
             foreach (string subParam in _strSubArray)
@@ -804,7 +805,6 @@ namespace WyglClass.Charge
                     throw new Exception("相同客户房产收费项目不需划转");
                 }
                 //转出
-                _strBuild.Append(" begin transaction ");
                 // Resets the shared variables, so totals from one leg do not carry into the next.
                 _strBuild.Append(GetClear());
                 _strBuild.Append(GetPrePaymentSql(CustomerID, HouseID, ChargeItemID, "301007", InSquareTypeID, BalanceAmount, "0", UserID, false, string.Empty, string.Empty, BillCode, "0", IsDevelopers));
@@ -813,11 +813,11 @@ namespace WyglClass.Charge
                 // Cross-links the two legs: each detail row's TransID points to the other one, so
                 // reversing one side can find its partner.
                 _strBuild.Append(GetPostfixNew());
-                _strBuild.Append(" commit transaction");
-                _strBuild.Append(" return ");
-                _strBuild.Append(" ERROR_HANDLER:");
-                _strBuild.Append("\tROLLBACK TRANSACTION ");
             }
+            _strBuild.Append(" commit transaction");
+            _strBuild.Append(" return ");
+            _strBuild.Append(" ERROR_HANDLER:");
+            _strBuild.Append("\tROLLBACK TRANSACTION ");
             // Execute reports failure only with negative codes. The -1 row from the
             // negative-balance guard is not read here.
             ReturnCode _r = DataSource.Execute(_strBuild.ToString(), null);
