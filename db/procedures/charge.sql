@@ -712,14 +712,14 @@ IF @OpType = 3 UPDATE Bill_BillUsed SET IsDayClosing = 0 WHERE ID IN (SELECT ID 
 RETURN 1
 GO
 
--- Reverses one prepayment entry (@RowID) and the other side of its transfer (same TransID): -3 closed or checked, -4 already reversed,
+-- Reverses one prepayment entry (@RowID) and the other side of its transfer (the entry its TransID names): -3 closed or checked, -4 already reversed,
 -- -2 when a balance would go negative; the prepayment's sums and balance are counted again from the entries left.
 CREATE PROCEDURE Charge_Calc_ChargePrePaymentCancel2 @RowID bigint, @BillFlag varchar(2) = '1', @ByBill int = 0, @UserID int = 0
 AS
 DECLARE @Rows TABLE (ID bigint, CustomerID bigint, HouseID bigint, ChargeItemID bigint, OccurBalance decimal(18,2))
 INSERT INTO @Rows (ID, CustomerID, HouseID, ChargeItemID, OccurBalance)
 SELECT ID, CustomerID, HouseID, ChargeItemID, OccurBalance FROM Wygl_Charge_PrePaymentDetail
-WHERE ID = @RowID OR ISNULL(TransID, 0) > 0 AND TransID = (SELECT TransID FROM Wygl_Charge_PrePaymentDetail WHERE ID = @RowID)
+WHERE ID = @RowID OR ID = (SELECT TransID FROM Wygl_Charge_PrePaymentDetail WHERE ID = @RowID)
 IF EXISTS (SELECT 1 FROM Wygl_Charge_PrePaymentDetail d INNER JOIN @Rows r ON r.ID = d.ID WHERE ISNULL(d.IsClosing, 0) = 1 OR ISNULL(d.IsDayClosing, 0) = 1)
   RETURN -3
 IF NOT EXISTS (SELECT 1 FROM Wygl_Charge_PrePaymentDetail WHERE ID = @RowID AND ISNULL(IsCanceled, 0) = 0) RETURN -4

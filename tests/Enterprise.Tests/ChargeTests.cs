@@ -799,20 +799,18 @@ namespace Enterprise.Tests
         {
             var s = Seed("CT-24");
             long other = NewCustomer("CT-24B");
-            const string pre = "insert into Wygl_Charge_PrePayment (CustomerID,HouseID,ChargeItemID,Balance) values (@C,@H,@I,@B)";
-            Exec(pre, "@C", s.Customer, "@H", s.House, "@I", s.Item, "@B", 70);
-            Exec(pre, "@C", other, "@H", s.House, "@I", s.Item, "@B", 30);
-            const string entry = "insert into Wygl_Charge_PrePaymentDetail (CustomerID,HouseID,ChargeItemID,SubjectCode,OccurBalance,IsEnterAccount,IsCanceled,TransID) values (@C,@H,@I,@S,@B,1,0,@T)";
-            Insert(entry, "@C", s.Customer, "@H", s.House, "@I", s.Item, "@S", "301001", "@B", 100, "@T", 0);
-            long outRow = Insert(entry, "@C", s.Customer, "@H", s.House, "@I", s.Item, "@S", "301007", "@B", -30, "@T", 9000 + s.House);
-            long inRow = Insert(entry, "@C", other, "@H", s.House, "@I", s.Item, "@S", "301006", "@B", 30, "@T", 9000 + s.House);
-            Exec("insert into Wygl_Charge_PrePaymentDetail (CustomerID,HouseID,ChargeItemID,SubjectCode,OccurBalance,IsEnterAccount,IsCanceled) values (@C,@H,@I,'301002',-30,1,0)", "@C", other, "@H", s.House, "@I", s.Item);
-            Exec("update Wygl_Charge_PrePayment set Balance=0 where CustomerID=@C and HouseID=@H", "@C", other, "@H", s.House);
+            string house = s.House.ToString(), item = s.Item.ToString();
             var single = new ChargePrePaymentSingle(s.Customer.ToString());
+            single.SaveBalance(house, item, "1", "301001", 100m, "0", "1");
+            single.SaveData(s.Customer.ToString(), house, item, other + "￡" + house + "￡" + item + "￡30", "1");
+            long outRow = PublicFuction.CNullToInt64(Rows("select ID from Wygl_Charge_PrePaymentDetail where SubjectCode='301007' and CustomerID=" + s.Customer).Rows[0][0]);
+            long inRow = PublicFuction.CNullToInt64(Rows("select ID from Wygl_Charge_PrePaymentDetail where SubjectCode='301006' and CustomerID=" + other).Rows[0][0]);
+            // The receiver has spent what it got: reversing the transfer would leave its balance negative.
+            new ChargePrePaymentSingle(other.ToString()).SaveBalance(house, item, "1", "301002", 30m, "0", "1");
+            long spent = PublicFuction.CNullToInt64(Rows("select ID from Wygl_Charge_PrePaymentDetail where SubjectCode='301002' and CustomerID=" + other).Rows[0][0]);
             Assert.Equal("冲销此笔流水将导致预收款余额为负！", Assert.ThrowsAny<Exception>(() => single.Cancel(outRow.ToString(), "1", "1")).Message);
 
-            Exec("update Wygl_Charge_PrePaymentDetail set IsCanceled=1 where CustomerID=@C and HouseID=@H and SubjectCode='301002'", "@C", other, "@H", s.House);
-            Exec("update Wygl_Charge_PrePayment set Balance=30 where CustomerID=@C and HouseID=@H", "@C", other, "@H", s.House);
+            single.Cancel(spent.ToString(), "1", "1");
             single.Cancel(outRow.ToString(), "1", "1");
             Assert.Equal(2, Rows("select ID from Wygl_Charge_PrePaymentDetail where IsCanceled=1 and ID in (" + outRow + "," + inRow + ")").Rows.Count);
             Assert.Equal(100m, PublicFuction.CNullToDec(Rows("select Balance from Wygl_Charge_PrePayment where CustomerID=" + s.Customer + " and HouseID=" + s.House).Rows[0][0]));
