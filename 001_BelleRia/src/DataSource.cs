@@ -98,13 +98,15 @@ namespace BelleRia
                         rc.Code = 100;
                         rc.Summary = rc.Message = "成功";
                         // A procedure that returns a negative value reports that value as its failure code,
-                        // a positive one (a count, as Wygl_Tenement_GetCustomerByAdvanced returns) as its code.
+                        // a positive one (a count, as Wygl_Tenement_GetCustomerByAdvanced returns) as its code;
+                        // 0 stays 100 (done), unless it answered a table with no rows (a search that found nothing): then 0.
                         if (ret != null && ret.Value is int && (int)ret.Value < 0)
                         {
                             rc.Code = (int)ret.Value;
                             rc.Summary = rc.Message = "失败";
                         }
-                        else if (ret != null && ret.Value is int && (int)ret.Value > 0)
+                        else if (ret != null && ret.Value is int && ((int)ret.Value > 0
+                            || target is DataTable && ((DataTable)target).Columns.Count > 0 && ((DataTable)target).Rows.Count == 0))
                         {
                             rc.Code = (int)ret.Value;
                         }

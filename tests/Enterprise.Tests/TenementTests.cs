@@ -275,6 +275,9 @@ namespace Enterprise.Tests
             // Only the customers of houses under house 8100.
             Assert.Equal(2, ci.GetCustomerByAdvanced(10, 1, " and a.CustomerName like '高级检索%'", "ID", "", out total, 8100).Rows.Count);
             Assert.Equal(2, total);
+            // A search that finds nothing counts 0.
+            Assert.Empty(ci.GetCustomerByAdvanced(2, 1, " and a.CustomerName like '无此客户%'", "ID", "", out total, 0).Rows);
+            Assert.Equal(0, total);
         }
 
         // ---- OwnerInfo ----
