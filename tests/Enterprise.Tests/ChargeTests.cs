@@ -278,9 +278,9 @@ namespace Enterprise.Tests
         public void ReceiptBookBatchRules()
         {
             var bb = new BillBuy();
-            Exec("delete from Bill_BillInfo where BatchName='CT-批次1'");
-            long info = Insert("insert into Bill_BillInfo (BatchName,BuyDate,FromCompany,UserID,IsCalcTax) values ('CT-批次1','2026-01-05','税务局',1,0)");
-            Insert("insert into Bill_BillInfoDetail (BillID,BillDetailName,BillType,FromNum,ToNum,PreNum,IsDraw,UserID,BillCode) values (@B,'本1','1','0001','0050',50,0,7,'C-77')", "@B", info);
+            // A batch of one book of 50 (code C-77) bought by user 7.
+            bb.InsertNewData("CT-批次1§2026-01-05§§税务局§1§本" + DateTime.Today.Year + "001§1§50§50§C-77§0001§0050§0", "7", "");
+            long info = PublicFuction.CNullToInt64(Rows("select ID from Bill_BillInfo where BatchName='CT-批次1'").Rows[0][0]);
             Assert.True(bb.IsBatchNameExist("CT-批次1", ""));
             Assert.False(bb.IsBatchNameExist("CT-批次1", info.ToString()));
             Assert.False(bb.IsBatchNameExist("CT-批次2", ""));
@@ -390,23 +390,27 @@ namespace Enterprise.Tests
             Assert.False(dao.CheckChargeItem(item + 1000));
         }
 
-        // CH-16: a customer's deposit balances (ordinary ones only, not another customer's), their total, one deposit's
+        // CH-16: a customer's deposit balances (ordinary ones only, not a department's or another customer's), their total, one deposit's
         // balance, and the latest transfer-to-prepayment (302006) row of that deposit.
         [Fact]
         public void DepositBalancesOfACustomer()
         {
-            long main = Insert("insert into Wygl_Charge_ChargeDeposit (CustomerID,ChargeID,ChargeType,Balance) values (7801,31,0,500)");
-            Exec("insert into Wygl_Charge_ChargeDeposit (CustomerID,ChargeID,ChargeType,Balance) values (7801,32,0,200)");
-            Exec("insert into Wygl_Charge_ChargeDeposit (CustomerID,ChargeID,ChargeType,Balance) values (7801,33,1,90)");
-            Exec("insert into Wygl_Charge_ChargeDeposit (CustomerID,ChargeID,ChargeType,Balance) values (7802,31,0,40)");
-            Insert("insert into Wygl_Charge_ChargeDepositDetail (MainID,SubjectCode) values (@M,'302006')", "@M", main);
-            long last = Insert("insert into Wygl_Charge_ChargeDepositDetail (MainID,SubjectCode) values (@M,'302006')", "@M", main);
-            Exec("insert into Wygl_Charge_ChargeDepositDetail (MainID,SubjectCode) values (@M,'302001')", "@M", main);
-            var deposit = new ChargeDepositSingle("7801");
+            var s = Seed("CT-16");
+            string house = s.House.ToString(), today = DateTime.Today.ToString("yyyy-MM-dd");
+            var deposit = new ChargeDepositSingle(s.Customer.ToString());
+            deposit.AddBalance(house, "31", "1", "302001", 500m, "", "", "1", 0, "押金");
+            deposit.AddBalance(house, "32", "1", "302001", 200m, "", "", "1", 0, "押金");
+            deposit.AddBalanceOdd("33", "1", "302001", 90m, "", "", "1", "77", today, "1", "", "", 0, "押金", "", "", "", 0, "", "", "", "", "", "");
+            new ChargeDepositSingle(NewCustomer("CT-16B").ToString()).AddBalance(house, "31", "1", "302001", 40m, "", "", "1", 0, "押金");
+            long main = PublicFuction.CNullToInt64(Rows("select ID from Wygl_Charge_ChargeDeposit where ChargeID=31 and CustomerID=" + s.Customer).Rows[0][0]);
+            deposit.ToTempBalance(main.ToString(), "1", "302006", 50m, s.Item.ToString(), "", "", "", "", "", "", "", "", "", "1");
+            deposit.ToTempBalance(main.ToString(), "1", "302006", 30m, s.Item.ToString(), "", "", "", "", "", "", "", "", "", "1");
+            deposit.UpdateBalance(main.ToString(), "1", "302002", 20m, "", "", "1", DateTime.Today.AddDays(1).ToString("yyyy-MM-dd"), "扣除", "");
+            long last = PublicFuction.CNullToInt64(Rows("select ID from Wygl_Charge_ChargeDepositDetail where SubjectCode='302006' and OccurBalance=-30 and MainID=" + main).Rows[0][0]);
             DataTable balances = deposit.GetCollectivityBalance();
             Assert.Equal(new[] { 31L, 32L }, balances.Rows.Cast<DataRow>().Select(r => PublicFuction.CNullToInt64(r["ChargeID"])).ToArray());
-            Assert.Equal(700m, deposit.GetCustomerTotalDeposit(7801));
-            Assert.Equal(500m, deposit.GetTotalDepositByID(main));
+            Assert.Equal(600m, deposit.GetCustomerTotalDeposit(s.Customer));
+            Assert.Equal(400m, deposit.GetTotalDepositByID(main));
             Assert.Equal(last, deposit.GetDepositDetailID(main));
         }
 
@@ -803,20 +807,18 @@ namespace Enterprise.Tests
         {
             var s = Seed("CT-24");
             long other = NewCustomer("CT-24B");
-            const string pre = "insert into Wygl_Charge_PrePayment (CustomerID,HouseID,ChargeItemID,Balance) values (@C,@H,@I,@B)";
-            Exec(pre, "@C", s.Customer, "@H", s.House, "@I", s.Item, "@B", 70);
-            Exec(pre, "@C", other, "@H", s.House, "@I", s.Item, "@B", 30);
-            const string entry = "insert into Wygl_Charge_PrePaymentDetail (CustomerID,HouseID,ChargeItemID,SubjectCode,OccurBalance,IsEnterAccount,IsCanceled,TransID) values (@C,@H,@I,@S,@B,1,0,@T)";
-            Insert(entry, "@C", s.Customer, "@H", s.House, "@I", s.Item, "@S", "301001", "@B", 100, "@T", 0);
-            long outRow = Insert(entry, "@C", s.Customer, "@H", s.House, "@I", s.Item, "@S", "301007", "@B", -30, "@T", 9000 + s.House);
-            long inRow = Insert(entry, "@C", other, "@H", s.House, "@I", s.Item, "@S", "301006", "@B", 30, "@T", 9000 + s.House);
-            Exec("insert into Wygl_Charge_PrePaymentDetail (CustomerID,HouseID,ChargeItemID,SubjectCode,OccurBalance,IsEnterAccount,IsCanceled) values (@C,@H,@I,'301002',-30,1,0)", "@C", other, "@H", s.House, "@I", s.Item);
-            Exec("update Wygl_Charge_PrePayment set Balance=0 where CustomerID=@C and HouseID=@H", "@C", other, "@H", s.House);
+            string house = s.House.ToString(), item = s.Item.ToString();
             var single = new ChargePrePaymentSingle(s.Customer.ToString());
+            single.SaveBalance(house, item, "1", "301001", 100m, "0", "1");
+            single.SaveData(s.Customer.ToString(), house, item, other + "￡" + house + "￡" + item + "￡30", "1");
+            long outRow = PublicFuction.CNullToInt64(Rows("select ID from Wygl_Charge_PrePaymentDetail where SubjectCode='301007' and CustomerID=" + s.Customer).Rows[0][0]);
+            long inRow = PublicFuction.CNullToInt64(Rows("select ID from Wygl_Charge_PrePaymentDetail where SubjectCode='301006' and CustomerID=" + other).Rows[0][0]);
+            // The receiver has spent what it got: reversing the transfer would leave its balance negative.
+            new ChargePrePaymentSingle(other.ToString()).SaveBalance(house, item, "1", "301002", 30m, "0", "1");
+            long spent = PublicFuction.CNullToInt64(Rows("select ID from Wygl_Charge_PrePaymentDetail where SubjectCode='301002' and CustomerID=" + other).Rows[0][0]);
             Assert.Equal("冲销此笔流水将导致预收款余额为负！", Assert.ThrowsAny<Exception>(() => single.Cancel(outRow.ToString(), "1", "1")).Message);
 
-            Exec("update Wygl_Charge_PrePaymentDetail set IsCanceled=1 where CustomerID=@C and HouseID=@H and SubjectCode='301002'", "@C", other, "@H", s.House);
-            Exec("update Wygl_Charge_PrePayment set Balance=30 where CustomerID=@C and HouseID=@H", "@C", other, "@H", s.House);
+            single.Cancel(spent.ToString(), "1", "1");
             single.Cancel(outRow.ToString(), "1", "1");
             Assert.Equal(2, Rows("select ID from Wygl_Charge_PrePaymentDetail where IsCanceled=1 and ID in (" + outRow + "," + inRow + ")").Rows.Count);
             Assert.Equal(100m, PublicFuction.CNullToDec(Rows("select Balance from Wygl_Charge_PrePayment where CustomerID=" + s.Customer + " and HouseID=" + s.House).Rows[0][0]));
@@ -960,8 +962,8 @@ namespace Enterprise.Tests
             Assert.Equal(20m, PublicFuction.CNullToDec(Rows("select Balance from Wygl_Charge_PrePayment where CustomerID=" + s.Customer + " and HouseID=" + s.House).Rows[0][0]));
         }
 
-        // CH-22, CH-23: money paid into prepayment with a receipt (entry 301001, balance, the receipt's line); part transferred to another
-        // customer (301007 out, 301006 in, each naming the other by TransID); a transfer to the same customer, house and item is refused.
+        // CH-22, CH-23: money paid into prepayment with a receipt (entry 301001, balance, the receipt's line); parts transferred to two other
+        // customers at once (301007 out, 301006 in, each naming the other by TransID); a transfer to the same customer, house and item is refused.
         [Fact]
         public void PrePaymentIsPaidInAndTransferred()
         {
@@ -976,10 +978,12 @@ namespace Enterprise.Tests
 
             long other = NewCustomer("CT-22B");
             Assert.Equal("相同客户房产收费项目不需划转", Assert.ThrowsAny<Exception>(() => pre.SaveData(s.Customer.ToString(), s.House.ToString(), s.Item.ToString(), s.Customer + "￡" + s.House + "￡" + s.Item + "￡10", "1")).Message);
-            pre.SaveData(s.Customer.ToString(), s.House.ToString(), s.Item.ToString(), other + "￡" + s.House + "￡" + s.Item + "￡10", "1");
-            Assert.Equal(40m, PublicFuction.CNullToDec(Rows(string.Format(balance, s.Customer, s.House, s.Item)).Rows[0][0]));
+            long third = NewCustomer("CT-22C");
+            pre.SaveData(s.Customer.ToString(), s.House.ToString(), s.Item.ToString(), other + "￡" + s.House + "￡" + s.Item + "￡10§" + third + "￡" + s.House + "￡" + s.Item + "￡5", "1");
+            Assert.Equal(35m, PublicFuction.CNullToDec(Rows(string.Format(balance, s.Customer, s.House, s.Item)).Rows[0][0]));
             Assert.Equal(10m, PublicFuction.CNullToDec(Rows(string.Format(balance, other, s.House, s.Item)).Rows[0][0]));
-            DataRow outRow = Rows("select ID,TransID from Wygl_Charge_PrePaymentDetail where CustomerID=" + s.Customer + " and SubjectCode='301007'").Rows[0];
+            Assert.Equal(5m, PublicFuction.CNullToDec(Rows(string.Format(balance, third, s.House, s.Item)).Rows[0][0]));
+            DataRow outRow = Rows("select ID,TransID from Wygl_Charge_PrePaymentDetail where CustomerID=" + s.Customer + " and SubjectCode='301007' and OccurBalance=-10").Rows[0];
             DataRow inRow = Rows("select ID,TransID from Wygl_Charge_PrePaymentDetail where CustomerID=" + other + " and SubjectCode='301006'").Rows[0];
             Assert.Equal(inRow["ID"].ToString(), outRow["TransID"].ToString());
             Assert.Equal(outRow["ID"].ToString(), inRow["TransID"].ToString());
