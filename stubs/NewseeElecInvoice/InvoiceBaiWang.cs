@@ -23,7 +23,7 @@ namespace Newsee.ElecInvoice
         {
             try
             {
-                var inv = Issue(FPQQLSH, billTitle);
+                var inv = Issue(FPQQLSH, billTitle, paymentIDs, preIDs, DBID);
                 return new InvoiceOpenResponse { code = "0", message = "开票成功", requestId = FPQQLSH, invoiceNo = inv.InvoiceNo, invoiceCode = inv.InvoiceCode };
             }
             catch (ArgumentException ex) { return new InvoiceOpenResponse { code = "-1", message = ex.Message, requestId = FPQQLSH }; }

@@ -17,7 +17,7 @@ namespace Newsee.ElecInvoice
         {
             try
             {
-                var inv = Issue(FPQQLSH, billTitle);
+                var inv = Issue(FPQQLSH, billTitle, paymentIDs, preIDs, DBID);
                 return new DZFPResponse { ReturnCode = 0, ReturnMsg = "开票成功", BillCode = inv.InvoiceCode, BillNum = inv.InvoiceNo,
                     BillType = "026", BillDate = inv.InvoiceDate, BillPDFUrl = inv.PdfUrl, BillJPGUrl = inv.JpgUrl };
             }

@@ -22,7 +22,7 @@ namespace Newsee.ElecInvoice
         {
             try
             {
-                var inv = Issue(FPQQLSH, billTitle);
+                var inv = Issue(FPQQLSH, billTitle, paymentIDs, preIDs, DBID);
                 return new GxDZFPResponse { ReturnCode = 0, ReturnMsg = "开票成功", BillCode = inv.InvoiceCode, BillNum = inv.InvoiceNo,
                     BillType = invType > 1 ? invType.ToString() : "026", BillPDFUrl = inv.PdfUrl, BillJPGUrl = inv.JpgUrl };
             }

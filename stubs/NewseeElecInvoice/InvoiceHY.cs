@@ -17,7 +17,7 @@ namespace Newsee.ElecInvoice
         {
             try
             {
-                var inv = Issue(FPQQLSH, billTitle);
+                var inv = Issue(FPQQLSH, billTitle, paymentIDs, preIDs, DBID);
                 return new BussResult { result = "SUCCESS", msg = "开票成功", fp_hm = inv.InvoiceNo, fp_dm = inv.InvoiceCode, url = inv.PdfUrl };
             }
             catch (ArgumentException ex) { return new BussResult { result = "FAIL", msg = ex.Message }; }

@@ -22,7 +22,7 @@ namespace Newsee.ElecInvoice
 
         public InvoicePdfResult PostDZFPBillInfoSL(string FPQQLSH, string billTitle, string paymentIDs, string preIDs, string SessionID, string unitValue, int DBID, string email, string uid, int kind)
         {
-            try { return Result(Issue(FPQQLSH, billTitle)); }
+            try { return Result(Issue(FPQQLSH, billTitle, paymentIDs, preIDs, DBID)); }
             catch (ArgumentException ex) { return new InvoicePdfResult { code = "500", msg = ex.Message }; }
         }
 

@@ -78,7 +78,7 @@ namespace Enterprise.Tests
         static BillTax Buyer() { return new BillTax("91350100MA0000001X", "福州市鼓楼区 0591-1234567", "建设银行 3500123", "", "", "", "", "13800000000"); }
 
         // TX-3: the cash desk issues a payment's invoice through the provider library that the setting names and books it:
-        // the bill with title and amount, the payment carrying its number, the request marked issued.
+        // the invoice for the seller of the payment's estate and its amount, the bill with title and amount, the payment carrying its number, the request marked issued.
         [Theory]
         [InlineData(8)]
         [InlineData(9)]
@@ -97,6 +97,8 @@ namespace Enterprise.Tests
 
             IssuedInvoice inv = Platform.FindBySerial(serial);
             Assert.Equal("张三", inv.BuyerName);
+            Assert.Equal("91440300MA5SELLER1", inv.SellerTaxNo);
+            Assert.Equal(106m, inv.Amount);
             DataRow bill = Query("select BillTitle, BillFund, BillOrderNo from Bill_BillUsed where BillNum=@p0 and BillCode=@p1", inv.InvoiceNo, inv.InvoiceCode).Rows[0];
             Assert.Equal("张三", bill["BillTitle"]);
             Assert.Equal(106m, PublicFuction.CNullToDec(bill["BillFund"]));
@@ -191,12 +193,15 @@ namespace Enterprise.Tests
             finally { SetParam("303534094", "1", "0"); }
         }
 
-        // TX-5: an invoiced payment is red-flushed: the provider reverses the original invoice, the payment is reversed by a
-        // negative copy carrying the red invoice, and the cashier gets "" back.
-        [Fact]
-        public void InvoicedBillIsRedFlushed()
+        // TX-5: an invoiced payment is red-flushed: the provider reverses the original invoice (Nuonuo, 13, knows it from the
+        // payment, which carries it), the payment is reversed by a negative copy carrying the red invoice, and the cashier
+        // gets "" back.
+        [Theory]
+        [InlineData(8)]
+        [InlineData(13)]
+        public void InvoicedBillIsRedFlushed(int provider)
         {
-            SetParam("3035200605", "8", "8");
+            SetParam("3035200605", "8", provider.ToString());
             string serial = Serial(), pay = SellerPayment();
             Buyer().PostDZFPBillInfo(serial, "郑一", "", "", "", "", pay, "", "", "", "", "", "");
             IssuedInvoice blue = Platform.FindBySerial(serial);
@@ -207,35 +212,42 @@ namespace Enterprise.Tests
             Assert.True(blue.Reversed);
             Assert.Equal(1, PublicFuction.CNullToInt(Query("select IsCanceled from Wygl_Charge_ChargePayment where ID=@p0", pay).Rows[0][0]));
             DataRow back = Query("select BillNo, BillCode, ChargePaid, Remark from Wygl_Charge_ChargePayment where RefPaymentID=@p0", pay).Rows[0];
-            Assert.True(Platform.FindByNumber((string)back["BillCode"], (string)back["BillNo"]).Red);
+            IssuedInvoice red = Platform.FindByNumber((string)back["BillCode"], (string)back["BillNo"]);
+            Assert.True(red.Red);
+            Assert.Equal(-106m, red.Amount);
+            Assert.Equal("91440300MA5SELLER1", red.SellerTaxNo);
             Assert.Equal(-106m, PublicFuction.CNullToDec(back["ChargePaid"]));
             Assert.Equal("冲红", back["Remark"]);
         }
 
-        // TX-6: a source bill is exchanged for an invoice with reversal: the reversing and the new invoice are issued under two
-        // serials, the new bill is booked with the source's amount, the source is marked changed and charged back by the
-        // reversing invoice, its payment moves to the new bill, and the exchange is kept.
+        // TX-6: a source bill is exchanged for an invoice with reversal: the reversing invoice (Nuonuo knows the source from
+        // the payment, which carries it) and the new invoice are issued under two serials, the new bill is booked with the
+        // source's amount, the source is marked changed and charged back by the reversing invoice, its payment moves to the
+        // new bill, and the exchange is kept.
         [Fact]
         public void BillWithReversalIssuesTwoInvoices()
         {
             SetParam("3035200605", "8", "13");
-            string serial = Serial(), source = serial.Substring(0, 8), pay = SellerPayment();
-            Exec("insert into Bill_BillUsed (BillType, BillNum, BillCode, BillTitle, BillFund) values ('DZ', @p0, '2', '冯二', 106)", source);
-            Exec("update Wygl_Charge_ChargePayment set BillType='DZ', BillNo=@p0, BillCode='2' where ID=@p1", source, pay);
-            int before = Platform.CountIssued("");
+            string serial = Serial(), pay = SellerPayment();
+            IssuedInvoice source = Platform.Issue(Serial(), "91440300MA5SELLER1", "冯二", null, null, 106m);
+            Exec("insert into Bill_BillUsed (BillType, BillNum, BillCode, BillTitle, BillFund) values ('DZ', @p0, @p1, '冯二', 106)", source.InvoiceNo, source.InvoiceCode);
+            Exec("update Wygl_Charge_ChargePayment set BillType='DZ', BillNo=@p0, BillCode=@p1 where ID=@p2", source.InvoiceNo, source.InvoiceCode, pay);
+            int before = Platform.CountIssued("91440300MA5SELLER1");
 
-            Buyer().ChargeDzBill(serial, "冯二", "", "", "", "", pay, "", "", "", "", "DZ", source, "2", "", "DZ", "",
+            Buyer().ChargeDzBill(serial, "冯二", "", "", "", "", pay, "", "", "", "", "DZ", source.InvoiceNo, source.InvoiceCode, "", "DZ", "",
                 "1", "DZ", "", "", "1", "0", 0, 1, "", 1, "");
 
-            Assert.Equal(before + 2, Platform.CountIssued(""));
+            Assert.Equal(before + 2, Platform.CountIssued("91440300MA5SELLER1"));
+            Assert.True(source.Reversed);
             IssuedInvoice dest = Platform.FindBySerial(serial);
+            Assert.Equal(106m, dest.Amount);
             DataRow bill = Query("select BillTitle, BillFund, BillPDFUrl from Bill_BillUsed where BillType='DZ' and BillNum=@p0 and BillCode=@p1", dest.InvoiceNo, dest.InvoiceCode).Rows[0];
             Assert.Equal("冯二", bill["BillTitle"]);
             Assert.Equal(106m, PublicFuction.CNullToDec(bill["BillFund"]));
             Assert.Equal(dest.PdfUrl, bill["BillPDFUrl"]);
-            DataRow sour = Query("select IsChange, ChargeBackBillNum, ChargeBackBillCode from Bill_BillUsed where BillNum=@p0 and BillCode='2'", source).Rows[0];
+            DataRow sour = Query("select IsChange, ChargeBackBillNum, ChargeBackBillCode from Bill_BillUsed where BillNum=@p0 and BillCode=@p1", source.InvoiceNo, source.InvoiceCode).Rows[0];
             Assert.Equal(1, PublicFuction.CNullToInt(sour["IsChange"]));
-            Assert.NotNull(Platform.FindByNumber((string)sour["ChargeBackBillCode"], (string)sour["ChargeBackBillNum"]));
+            Assert.True(Platform.FindByNumber((string)sour["ChargeBackBillCode"], (string)sour["ChargeBackBillNum"]).Red);
             Assert.Equal(dest.InvoiceNo, Query("select BillNo from Wygl_Charge_ChargePayment where ID=@p0", pay).Rows[0][0]);
             Assert.Equal(1, Query("select ID from Bill_BillProcess where Fpqqlsh=@p0 and DestBillNum=@p1", serial, dest.InvoiceNo).Rows.Count);
         }
