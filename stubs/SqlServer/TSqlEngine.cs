@@ -797,19 +797,21 @@ namespace Stubs.SqlServer
             }
             string quoted = SqliteText.Quote(table);
             Exec("CREATE " + (temp ? "TEMP " : "") + "TABLE " + quoted + " (" + string.Join(", ", columns) + ")");
+            // After each INSERT and UPDATE (when the condition holds), the row's columns are set to their converted values.
+            void ConvertOnWrite(string suffix, string condition, List<string> sets)
+            {
+                foreach (string when in sets.Count == 0 ? new string[0] : new[] { "INSERT", "UPDATE" })
+                    Exec("CREATE " + (temp ? "TEMP " : "") + "TRIGGER " + SqliteText.Quote(table + "~" + when + suffix) + " AFTER " + when + " ON " + quoted + " FOR EACH ROW "
+                        + condition + "BEGIN UPDATE " + quoted + " SET " + string.Join(", ", sets) + " WHERE rowid = NEW.rowid; END");
+            }
+            var plain = definition.ColumnDefinitions.Where(c => c.ComputedColumnExpression == null).ToList();
             // A date written as other text ('2026-12-01', '2026/12/1 8:00') is kept as SQL Server keeps it: a date and time.
-            var dates = definition.ColumnDefinitions.Where(c => c.ComputedColumnExpression == null && Regex.IsMatch(SqliteText.TypeName(c.DataType), "^(small)?date(time2?)?$"))
-                .Select(c => SqliteText.Quote(c.ColumnIdentifier.Value) + " = tsql_convert('datetime', " + SqliteText.Quote(c.ColumnIdentifier.Value) + ")").ToList();
-            foreach (string when in dates.Count == 0 ? new string[0] : new[] { "INSERT", "UPDATE" })
-                Exec("CREATE " + (temp ? "TEMP " : "") + "TRIGGER " + SqliteText.Quote(table + "~" + when) + " AFTER " + when + " ON " + quoted + " FOR EACH ROW BEGIN UPDATE "
-                    + quoted + " SET " + string.Join(", ", dates) + " WHERE rowid = NEW.rowid; END");
+            ConvertOnWrite("", "", plain.Where(c => Regex.IsMatch(SqliteText.TypeName(c.DataType), "^(small)?date(time2?)?$"))
+                .Select(c => SqliteText.Quote(c.ColumnIdentifier.Value) + " = tsql_convert('datetime', " + SqliteText.Quote(c.ColumnIdentifier.Value) + ")").ToList());
             // Text written to a whole-number column is converted as SQL Server converts it ('' is 0); SQLite would keep text that is no number.
-            var numbers = definition.ColumnDefinitions.Where(c => c.ComputedColumnExpression == null && Regex.IsMatch(SqliteText.TypeName(c.DataType), "^((big|small|tiny)?int|bit)$"))
-                .ToDictionary(c => SqliteText.Quote(c.ColumnIdentifier.Value), c => SqliteText.TypeName(c.DataType));
-            foreach (string when in numbers.Count == 0 ? new string[0] : new[] { "INSERT", "UPDATE" })
-                Exec("CREATE " + (temp ? "TEMP " : "") + "TRIGGER " + SqliteText.Quote(table + "~" + when + "~number") + " AFTER " + when + " ON " + quoted + " FOR EACH ROW WHEN "
-                    + string.Join(" OR ", numbers.Keys.Select(n => "typeof(NEW." + n + ") = 'text'")) + " BEGIN UPDATE " + quoted + " SET "
-                    + string.Join(", ", numbers.Select(n => n.Key + " = tsql_convert('" + n.Value + "', " + n.Key + ")")) + " WHERE rowid = NEW.rowid; END");
+            var numbers = plain.Where(c => Regex.IsMatch(SqliteText.TypeName(c.DataType), "^((big|small|tiny)?int|bit)$")).ToList();
+            ConvertOnWrite("~number", "WHEN " + string.Join(" OR ", numbers.Select(c => "typeof(NEW." + SqliteText.Quote(c.ColumnIdentifier.Value) + ") = 'text'")) + " ",
+                numbers.Select(c => SqliteText.Quote(c.ColumnIdentifier.Value) + " = tsql_convert('" + SqliteText.TypeName(c.DataType) + "', " + SqliteText.Quote(c.ColumnIdentifier.Value) + ")").ToList());
             if (identityColumn == null) return;
             // The last value given is kept (in [~identity] of the table's database), so a value is never given twice.
             string id = SqliteText.Quote(identityColumn), counter = temp ? "[~tempidentity]" : "[~identity]", key = Literal(table);
