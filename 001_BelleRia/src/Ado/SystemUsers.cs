@@ -221,12 +221,12 @@ namespace BelleRia.Ado
             {
                 return rc;
             }
-            rc = CheckPass(Pass);
+            string NewPWD = (string.IsNullOrEmpty(Util.Decode(Pass))) ? Pass : Util.Decode(Pass);
+            rc = CheckPass(NewPWD);
             if (rc.Code < 0)
             {
                 return rc;
             }
-            string NewPWD = (string.IsNullOrEmpty(Util.Decode(Pass))) ? Pass : Util.Decode(Pass);
             long UserID = PublicFuction.CNullToInt64(User["UserID"]);
             rc = UpdatePassword(UserID, NewPWD, DateTime.Now, 1, UserID);
             //日志
@@ -535,6 +535,7 @@ namespace BelleRia.Ado
         public ReturnCode UpdatePassWord(string OldPWD, string NewPWD)
         {
             ReturnCode rc = new ReturnCode();
+            NewPWD = !string.IsNullOrEmpty(Util.Decode(NewPWD)) ? Util.Decode(NewPWD) : NewPWD;
             if (NewPWD.Length < 8)
             {
                 rc.Code = -100;
@@ -677,8 +678,7 @@ namespace BelleRia.Ado
                 return new ReturnCode { Code = -100, Summary = "不得设置连续的键盘字符" };
             }
 
-            string decode = !string.IsNullOrEmpty(Util.Decode(NewPWD)) ? Util.Decode(NewPWD) : NewPWD;
-            rc = UpdatePassword(UserID, decode, DateTime.Now, 1, UserID);
+            rc = UpdatePassword(UserID, NewPWD, DateTime.Now, 1, UserID);
             return rc;
         }
 
