@@ -177,8 +177,8 @@ namespace PrideNex.Process
 
 #region Utility
 		/// <summary>
-		/// The procedure's result is parsed, but this method always returns "". A failure, even
-		/// code -999 from an exception, never stops the step.
+		/// The procedure's result is parsed. Any code other than 100, including -999 from an
+		/// exception, returns the summary to the workflow and stops the step.
 		/// </summary>
 		public override string DoCustomBusiness(string TaskID, string StepID, string Method, string IsFinished, XmlDocument doc, string isSaved)
 		{
@@ -212,7 +212,10 @@ namespace PrideNex.Process
                 rtc.Code = -999;
             }
 
-			return "";
+            if (rtc.Code == 100)//100是正常，负数是错误
+                return "";//业务结束
+            else
+                return rtc.Summary;
         }
 #endregion
 		#endregion
