@@ -211,8 +211,12 @@ namespace PrideNex.Process
                         // The header table is copied before the detail table. The DBID is then
                         // stamped on the main record, so later steps can find this partition
                         // through GetBllServer.
-                        AddDataToSubServer("Wygl_BPM_ShouldChargeDiscountBack", mainConn, subConn);
-                        AddDataToSubServer("Wygl_BPM_ShouldChargeDiscountBackInfo", mainConn, subConn);
+                        ReturnCode copyRtc = AddDataToSubServer("Wygl_BPM_ShouldChargeDiscountBack", mainConn, subConn);
+                        if (copyRtc.Code < 0)
+                            return copyRtc.Summary;
+                        copyRtc = AddDataToSubServer("Wygl_BPM_ShouldChargeDiscountBackInfo", mainConn, subConn);
+                        if (copyRtc.Code < 0)
+                            return copyRtc.Summary;
                         sql = @"UPDATE Wygl_BPM_ShouldChargeDiscountBack SET IsSubmitCheck = 1,DBID = " + dbAccess.DBAccessID + @" WHERE TaskID = " + taskID;
                         string msg3 = string.Format("更新分区编号sql={0} TaskID={1}", sql, taskID);
                         AddLog(msg3);
@@ -263,8 +267,10 @@ namespace PrideNex.Process
                 string msg2 = string.Format("收费减免流程TaskID={0} DoCustomBusiness异常[{1}]",TaskID, rtc.Summary);
                 AddLog(msg2);
             }
-            // Errors are only logged. The step always returns "", so a failed copy or procedure
-            // never blocks approval.
+            // Errors are logged, and a failed copy or procedure returns its message so the
+            // step is not approved.
+            if (rtc.Code < 0)
+                return rtc.Summary;
             return string.Empty;
         }
 
@@ -394,6 +400,8 @@ namespace PrideNex.Process
                 string msg2 = string.Format("收费减免流程批量同意TaskID={0} DoCustomBusiness异常[{1}]", TaskID, rtc.Summary);
                 AddLog(msg2);
             }
+            if (rtc.Code < 0)
+                return rtc.Summary;
             return string.Empty;
         }
 
