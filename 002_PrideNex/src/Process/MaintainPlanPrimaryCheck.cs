@@ -100,6 +100,7 @@ namespace PrideNex.Process
             {
                 returnCode.Summary = new PublicFrame().GetReplacedMessage(e.Message);
                 returnCode.Code = -999;
+                return returnCode.Summary;
             }
             return "";
         }
@@ -129,6 +130,7 @@ namespace PrideNex.Process
             {
                 ret.Summary = new PublicFrame().GetReplacedMessage(e.Message);
                 ret.Code = -999;
+                return ret.Summary;
             }
             return "";
         }
@@ -158,6 +160,7 @@ namespace PrideNex.Process
             {
                 ret.Summary = new PublicFrame().GetReplacedMessage(e.Message);
                 ret.Code = -999;
+                return ret.Summary;
             }
             return "";
         }
@@ -206,6 +209,7 @@ namespace PrideNex.Process
             {
                 ret.Summary = new PublicFrame().GetReplacedMessage(e.Message);
                 ret.Code = -999;
+                return ret.Summary;
             }
             return "";
         }
@@ -255,6 +259,7 @@ namespace PrideNex.Process
             {
                 ret.Summary = new PublicFrame().GetReplacedMessage(e.Message);
                 ret.Code = -999;
+                return ret.Summary;
             }
             return "";
         }
