@@ -82,6 +82,7 @@ namespace PrideNex.Process
                 {
                     ret1.Summary = new PublicFrame().GetReplacedMessage(ee.Message);
                     ret1.Code = -999;
+                    return ret1.Summary;
                 }
             }
 
@@ -103,10 +104,11 @@ namespace PrideNex.Process
                 {
                     ret1.Summary = new PublicFrame().GetReplacedMessage(ee.Message);
                     ret1.Code = -999;
+                    return ret1.Summary;
                 }
             }
-            // The log and procedure results are not passed back. An empty string is returned on
-            // every path.
+            // The log result is not passed back. An empty string is returned unless a procedure
+            // call throws, in which case its message is returned.
             return string.Empty;
         }
 
