@@ -195,10 +195,10 @@ namespace PrideNex.Process
                 string detail = "[{";
                 detail += "\"PlanID\":\"" + PublicFuction.CNullToStr(dtb.Rows[0]["BudgetPlanID"]) + "\",";
                 detail += "\"ItemCode\":\"" + PublicFuction.CNullToStr(dtb.Rows[0]["BudgetItemCode"]) + "\",";
-                detail += "\"ItemName\":\"" + PublicFuction.CNullToStr(dtb.Rows[0]["BudgetItemName"]) + "\",";
+                detail += "\"ItemName\":\"" + HttpUtility.JavaScriptStringEncode(PublicFuction.CNullToStr(dtb.Rows[0]["BudgetItemName"])) + "\",";
                 detail += "\"Money\":\"" + PublicFuction.CNullToStr(dtb.Rows[0]["Money"]) + "\",";
                 detail += "\"ForeignID\":\"" + TaskID + "\",";
-                detail += "\"Detail\":\"" + PublicFuction.CNullToStr(dtb.Rows[0]["Remarks"]) + "\"";
+                detail += "\"Detail\":\"" + HttpUtility.JavaScriptStringEncode(PublicFuction.CNullToStr(dtb.Rows[0]["Remarks"])) + "\"";
                 detail += "}]";
 
                 Hashtable ht = new Hashtable();
