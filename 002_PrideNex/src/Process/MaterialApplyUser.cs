@@ -93,7 +93,7 @@ namespace PrideNex.Process
                 ret.Summary = new PublicFrame().GetReplacedMessage(e.Message);
                 ret.Code = -999;
             }
-            return string.Empty;
+            return ret.Code < 0 ? ret.Summary : string.Empty;
         }
 
         /// <summary>
