@@ -249,12 +249,16 @@ where a.ParamTypeID = '30350005' AND a.Status = 1";
             // start falls inside, or the stored end falls inside. The numbers are compared as
             // strings, so the LEN filters keep the comparison to stored numbers of the same width,
             // where string order matches numeric order.
-            sb.AppendFormat("AND (({0} >= CAST(FromNum AS varchar(40)) AND {0} <= CAST(ToNum AS varchar(40)) AND LEN(FromNum) = {1})\r\n", SqlNumber(BeginNumber), BeginNumber.Length);
-            sb.AppendFormat("OR ({0}  >= CAST(FromNum AS varchar(40)) AND {0}  <= CAST(ToNum AS varchar(40)) AND LEN(ToNum) = {1} )\r\n", SqlNumber(EndNumber), EndNumber.Length);
-            sb.AppendFormat("OR (CAST(FromNum AS varchar(40)) >= {0} AND CAST(FromNum AS varchar(40)) <= {1} AND LEN(FromNum) = {2} AND LEN(ToNum) = {3})\r\n", SqlNumber(BeginNumber), SqlNumber(EndNumber), BeginNumber.Length, EndNumber.Length);
-            sb.AppendFormat("OR (CAST(ToNum AS varchar(40)) >= {0} AND CAST(ToNum AS varchar(40)) <= {1} AND LEN(FromNum) = {2} AND LEN(ToNum) = {3}))\r\n", SqlNumber(BeginNumber), SqlNumber(EndNumber), BeginNumber.Length, EndNumber.Length);
+            sb.AppendFormat("AND (('{0}' >= CAST(FromNum AS varchar(40)) AND '{0}' <= CAST(ToNum AS varchar(40)) AND LEN(FromNum) = {1})\r\n", SqlNumber(BeginNumber), BeginNumber.Length);
+            sb.AppendFormat("OR ('{0}'  >= CAST(FromNum AS varchar(40)) AND '{0}'  <= CAST(ToNum AS varchar(40)) AND LEN(ToNum) = {1} )\r\n", SqlNumber(EndNumber), EndNumber.Length);
+            sb.AppendFormat("OR (CAST(FromNum AS varchar(40)) >= '{0}' AND CAST(FromNum AS varchar(40)) <= '{1}' AND LEN(FromNum) = {2} AND LEN(ToNum) = {3})\r\n", SqlNumber(BeginNumber), SqlNumber(EndNumber), BeginNumber.Length, EndNumber.Length);
+            sb.AppendFormat("OR (CAST(ToNum AS varchar(40)) >= '{0}' AND CAST(ToNum AS varchar(40)) <= '{1}' AND LEN(FromNum) = {2} AND LEN(ToNum) = {3}))\r\n", SqlNumber(BeginNumber), SqlNumber(EndNumber), BeginNumber.Length, EndNumber.Length);
             DataTable dt = new DataTable();
-            DataSource.Query(sb.ToString(), null, dt);
+            ReturnCode qret = DataSource.Query(sb.ToString(), null, dt);
+            if (qret.Code < 0)
+            {
+                throw (new Exception(qret.Summary));
+            }
             if (dt != null && dt.Rows.Count > 0)
             {
                 ret = "1";
@@ -276,16 +280,19 @@ where a.ParamTypeID = '30350005' AND a.Status = 1";
             string ret = "0";
 
             StringBuilder sb = new StringBuilder();
-            // Begin and End are inserted unquoted after digit validation. A begin number with
-            // leading zeros reaches the server as a literal without them, and that value is then
-            // compared with the varchar column.
+            // Begin and End are validated as digits and inserted as quoted strings, so leading
+            // zeros are kept and the values are compared as strings with the varchar columns.
             sb.AppendFormat("SELECT * FROM Bill_BillInfoDetail with(nolock) WHERE 1=1 AND BillType = {0}\r\n", SqlNumber(BillType));
-            sb.AppendFormat("AND (({0} >= CAST(FromNum AS varchar(40)) AND {0} <= CAST(ToNum AS varchar(40)) AND LEN(FromNum) = {1})\r\n", SqlNumber(BeginNumber), BeginNumber.Length);
-            sb.AppendFormat("OR ({0}  >= CAST(FromNum AS varchar(40)) AND {0}  <= CAST(ToNum AS varchar(40)) AND LEN(ToNum) = {1} )\r\n", SqlNumber(EndNumber), EndNumber.Length);
-            sb.AppendFormat("OR (CAST(FromNum AS varchar(40)) >= {0} AND CAST(FromNum AS varchar(40)) <= {1} AND LEN(FromNum) = {2} AND LEN(ToNum) = {3})\r\n", SqlNumber(BeginNumber), SqlNumber(EndNumber),BeginNumber.Length,EndNumber.Length);
-            sb.AppendFormat("OR (CAST(ToNum AS varchar(40)) >= {0} AND CAST(ToNum AS varchar(40)) <= {1} AND LEN(FromNum) = {2} AND LEN(ToNum) = {3}))\r\n", SqlNumber(BeginNumber), SqlNumber(EndNumber), BeginNumber.Length, EndNumber.Length);
+            sb.AppendFormat("AND (('{0}' >= CAST(FromNum AS varchar(40)) AND '{0}' <= CAST(ToNum AS varchar(40)) AND LEN(FromNum) = {1})\r\n", SqlNumber(BeginNumber), BeginNumber.Length);
+            sb.AppendFormat("OR ('{0}'  >= CAST(FromNum AS varchar(40)) AND '{0}'  <= CAST(ToNum AS varchar(40)) AND LEN(ToNum) = {1} )\r\n", SqlNumber(EndNumber), EndNumber.Length);
+            sb.AppendFormat("OR (CAST(FromNum AS varchar(40)) >= '{0}' AND CAST(FromNum AS varchar(40)) <= '{1}' AND LEN(FromNum) = {2} AND LEN(ToNum) = {3})\r\n", SqlNumber(BeginNumber), SqlNumber(EndNumber),BeginNumber.Length,EndNumber.Length);
+            sb.AppendFormat("OR (CAST(ToNum AS varchar(40)) >= '{0}' AND CAST(ToNum AS varchar(40)) <= '{1}' AND LEN(FromNum) = {2} AND LEN(ToNum) = {3}))\r\n", SqlNumber(BeginNumber), SqlNumber(EndNumber), BeginNumber.Length, EndNumber.Length);
             DataTable dt = new DataTable();
-            DataSource.Query(sb.ToString(), null, dt);
+            ReturnCode qret = DataSource.Query(sb.ToString(), null, dt);
+            if (qret.Code < 0)
+            {
+                throw (new Exception(qret.Summary));
+            }
             if (dt != null && dt.Rows.Count >0) {
                 ret = "1";
             }
@@ -308,12 +315,16 @@ where a.ParamTypeID = '30350005' AND a.Status = 1";
             sb.AppendFormat("SELECT * FROM Bill_BillInfoDetail WHERE 1=1 AND BillType = {0}\r\n", SqlNumber(BillType));
             // Same overlap test, but only books with the same CNPrefix are compared, so the same
             // numbers under another prefix do not count as a clash.
-            sb.AppendFormat("AND (({0} >= CAST(FromNum AS varchar(40)) AND {0} <= CAST(ToNum AS varchar(40)) AND LEN(FromNum) = {1} and CNPrefix = '{2}' )\r\n", SqlNumber(BeginNumber), BeginNumber.Length, SqlText(CNPrefix));
-            sb.AppendFormat("OR ({0}  >= CAST(FromNum AS varchar(40)) AND {0}  <= CAST(ToNum AS varchar(40)) AND LEN(ToNum) = {1} and CNPrefix = '{2}')\r\n", SqlNumber(EndNumber), EndNumber.Length, SqlText(CNPrefix));
-            sb.AppendFormat("OR (CAST(FromNum AS varchar(40)) >= {0} AND CAST(FromNum AS varchar(40)) <= {1} AND LEN(FromNum) = {2} AND LEN(ToNum) = {3} and CNPrefix = '{4}' )\r\n", SqlNumber(BeginNumber), SqlNumber(EndNumber), BeginNumber.Length, EndNumber.Length, SqlText(CNPrefix));
-            sb.AppendFormat("OR (CAST(ToNum AS varchar(40)) >= {0} AND CAST(ToNum AS varchar(40)) <= {1} AND LEN(FromNum) = {2} AND LEN(ToNum) = {3} and CNPrefix = '{4}'))\r\n", SqlNumber(BeginNumber), SqlNumber(EndNumber), BeginNumber.Length, EndNumber.Length, SqlText(CNPrefix));
+            sb.AppendFormat("AND (('{0}' >= CAST(FromNum AS varchar(40)) AND '{0}' <= CAST(ToNum AS varchar(40)) AND LEN(FromNum) = {1} and CNPrefix = '{2}' )\r\n", SqlNumber(BeginNumber), BeginNumber.Length, SqlText(CNPrefix));
+            sb.AppendFormat("OR ('{0}'  >= CAST(FromNum AS varchar(40)) AND '{0}'  <= CAST(ToNum AS varchar(40)) AND LEN(ToNum) = {1} and CNPrefix = '{2}')\r\n", SqlNumber(EndNumber), EndNumber.Length, SqlText(CNPrefix));
+            sb.AppendFormat("OR (CAST(FromNum AS varchar(40)) >= '{0}' AND CAST(FromNum AS varchar(40)) <= '{1}' AND LEN(FromNum) = {2} AND LEN(ToNum) = {3} and CNPrefix = '{4}' )\r\n", SqlNumber(BeginNumber), SqlNumber(EndNumber), BeginNumber.Length, EndNumber.Length, SqlText(CNPrefix));
+            sb.AppendFormat("OR (CAST(ToNum AS varchar(40)) >= '{0}' AND CAST(ToNum AS varchar(40)) <= '{1}' AND LEN(FromNum) = {2} AND LEN(ToNum) = {3} and CNPrefix = '{4}'))\r\n", SqlNumber(BeginNumber), SqlNumber(EndNumber), BeginNumber.Length, EndNumber.Length, SqlText(CNPrefix));
             DataTable dt = new DataTable();
-            DataSource.Query(sb.ToString(), null, dt);
+            ReturnCode qret = DataSource.Query(sb.ToString(), null, dt);
+            if (qret.Code < 0)
+            {
+                throw (new Exception(qret.Summary));
+            }
             if (dt != null && dt.Rows.Count > 0)
             {
                 ret = "1";
