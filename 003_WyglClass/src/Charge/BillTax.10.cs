@@ -73,7 +73,7 @@ namespace WyglClass.Charge
                     {
                         // Once the provider has issued the invoice, a failure in the local updates
                         // is caught here. DoFailDzBillInfo is then called with 0 rather than DBID,
-                        // and the method goes on without returning an error.
+                        // and the error message is returned.
                         try
                         {
                             // The issued invoice number and code are written against each payment
@@ -99,7 +99,7 @@ namespace WyglClass.Charge
                             // generated serial is also kept, in the OrderNo position.
                             UpdateCodeJPG(Response.list[0].c_fphm, Response.list[0].c_fpdm, BillType, "", PublicFuction.CNullToStr(Response.list[0].c_jpg_url), PublicFuction.CNullToStr(Response.list[0].c_url), BillTitle, NewBillTitle, Response.list[0].c_fpqqlsh, Fpqqlsh, Response.taxNo, Response.identity, DBID);
                         }
-                        catch { DoFailDzBillInfo(Fpqqlsh, 0); }
+                        catch (Exception ex) { DoFailDzBillInfo(Fpqqlsh, 0); return ex.Message; }
 
                         // The red-invoice sync check reads its parameter through its own
                         // connection, built from the decrypted connection string in the app
@@ -165,7 +165,7 @@ namespace WyglClass.Charge
                             // image link and the PDF link.
                             UpdateCodeJPG(Response.@object.fphm, Response.@object.fpdm, BillType, "", PublicFuction.CNullToStr(Response.url), PublicFuction.CNullToStr(Response.url), BillTitle, NewBillTitle, Response.@object.fpjym, Fpqqlsh, "", Response.@object.fpjym, DBID);
                         }
-                        catch { DoFailDzBillInfo(Fpqqlsh, 0); }
+                        catch (Exception ex) { DoFailDzBillInfo(Fpqqlsh, 0); return ex.Message; }
                     }
                     else
                     {
@@ -199,7 +199,7 @@ namespace WyglClass.Charge
                             // arguments.
                             UpdateCodeJPG(Response.FP_HM, Response.FP_DM, BillType, "", PublicFuction.CNullToStr(Response.PDF_URL), PublicFuction.CNullToStr(Response.PDF_URL), BillTitle, NewBillTitle, Fpqqlsh, Fpqqlsh, "", "", DBID);
                         }
-                        catch { DoFailDzBillInfo(Fpqqlsh, 0); }
+                        catch (Exception ex) { DoFailDzBillInfo(Fpqqlsh, 0); return ex.Message; }
                     }
                     else
                     {
@@ -231,7 +231,7 @@ namespace WyglClass.Charge
                             }
                             UpdateCodeJPG(Response.FP_HM, Response.FP_DM, BillType, "", PublicFuction.CNullToStr(Response.PDF_URL), PublicFuction.CNullToStr(Response.PDF_URL), BillTitle, NewBillTitle, Fpqqlsh, Fpqqlsh, "", "", DBID);
                         }
-                        catch { DoFailDzBillInfo(Fpqqlsh, 0); }
+                        catch (Exception ex) { DoFailDzBillInfo(Fpqqlsh, 0); return ex.Message; }
                     }
                     else
                     {
@@ -264,7 +264,7 @@ namespace WyglClass.Charge
                             // The trailing 0 is passed where the other branches pass DBID.
                             UpdateCodeJPG(Response.BillNum, Response.BillCode, Response.BillType, "", PublicFuction.CNullToStr(Response.BillJPGUrl), PublicFuction.CNullToStr(Response.BillPDFUrl), BillTitle, NewBillTitle, Fpqqlsh, Fpqqlsh, "", "",0);
                         }
-                        catch { DoFailDzBillInfo(Fpqqlsh, 0); }
+                        catch (Exception ex) { DoFailDzBillInfo(Fpqqlsh, 0); return ex.Message; }
                     }
                     else
                     {
@@ -295,7 +295,7 @@ namespace WyglClass.Charge
                             }
                             UpdateCodeJPG(szResponse.FPHM, szResponse.FPDM, BillType, "", PublicFuction.CNullToStr(szResponse.PDFURL), PublicFuction.CNullToStr(szResponse.PDFURL), BillTitle, NewBillTitle, Fpqqlsh, Fpqqlsh, "", "", DBID);
                         }
-                        catch { DoFailDzBillInfo(Fpqqlsh, 0); }
+                        catch (Exception ex) { DoFailDzBillInfo(Fpqqlsh, 0); return ex.Message; }
                     }
                     else
                     {
@@ -327,7 +327,7 @@ namespace WyglClass.Charge
                             }
                             UpdateCodeJPG(Response.BillNum, Response.BillCode, Response.BillType, "", PublicFuction.CNullToStr(Response.BillJPGUrl), PublicFuction.CNullToStr(Response.BillPDFUrl), BillTitle, NewBillTitle, Fpqqlsh, Fpqqlsh, "", "", DBID);
                         }
-                        catch { DoFailDzBillInfo(Fpqqlsh, 0); }
+                        catch (Exception ex) { DoFailDzBillInfo(Fpqqlsh, 0); return ex.Message; }
                     }
                     else
                     {
@@ -361,7 +361,7 @@ namespace WyglClass.Charge
                             }
                             UpdateCodeJPG(Response.BillNum, Response.BillCode, Response.BillType, "", PublicFuction.CNullToStr(Response.BillJPGUrl), PublicFuction.CNullToStr(Response.BillPDFUrl), BillTitle, NewBillTitle, Fpqqlsh, Fpqqlsh, "", "", DBID);
                         }
-                        catch { DoFailDzBillInfo(Fpqqlsh, 0); }
+                        catch (Exception ex) { DoFailDzBillInfo(Fpqqlsh, 0); return ex.Message; }
                     }
                     else
                     {
@@ -395,7 +395,7 @@ namespace WyglClass.Charge
                             }
                             UpdateCodeJPG(PublicFuction.CNullToStr(resultBuss.fp_hm), PublicFuction.CNullToStr(resultBuss.fp_dm), BillType, "", PublicFuction.CNullToStr(resultBuss.url), PublicFuction.CNullToStr(resultBuss.url), BillTitle, NewBillTitle, Fpqqlsh, Fpqqlsh, "", "", DBID);
                         }
-                        catch { DoFailDzBillInfo(Fpqqlsh, 0); }
+                        catch (Exception ex) { DoFailDzBillInfo(Fpqqlsh, 0); return ex.Message; }
                     }
                     else
                     {
@@ -405,8 +405,8 @@ namespace WyglClass.Charge
                 else if (ElecInvoiceType == 10)
                 {
 
-                    // Success is decided only by a non-empty invoiceNo. This branch has no else,
-                    // so a failed issue returns the empty returnMsg.
+                    // Success is decided only by a non-empty invoiceNo. A failed issue returns
+                    // the response message.
                     Newsee.ElecInvoice.InvoiceBaiWang BWFPKJ = new Newsee.ElecInvoice.InvoiceBaiWang(BillNum, BillCode, CustomerTaxCode, CustomerAddressPhone, CustomerBankAccount);
 
                     com.baiwang.bop.response.entity.InvoiceOpenResponse resultFPKJ = BWFPKJ.PostDZFPBillInfoBw(Fpqqlsh, NewBillTitle, ChargePaymentID, ChargePreID, "", DBID, "");
@@ -430,7 +430,11 @@ namespace WyglClass.Charge
                             // The response message field is stored in both link positions.
                             UpdateCodeJPG(PublicFuction.CNullToStr(resultFPKJ.invoiceNo), PublicFuction.CNullToStr(resultFPKJ.invoiceCode), BillType, "", PublicFuction.CNullToStr(resultFPKJ.message), PublicFuction.CNullToStr(resultFPKJ.message), BillTitle, NewBillTitle, Fpqqlsh, Fpqqlsh, "", "", DBID);
                         }
-                        catch { DoFailDzBillInfo(Fpqqlsh, 0); }
+                        catch (Exception ex) { DoFailDzBillInfo(Fpqqlsh, 0); return ex.Message; }
+                    }
+                    else
+                    {
+                        return PublicFuction.CNullToStr(resultFPKJ.message) + "[" + resultFPKJ.code + "]" + skMessage;
                     }
                 }
                 else if (ElecInvoiceType == 11)//航宇乐税
@@ -461,7 +465,7 @@ namespace WyglClass.Charge
                             // local serial is stored as the order number.
                             UpdateCodeJPG(PublicFuction.CNullToStr(resultFPKJ.objects.invNo), PublicFuction.CNullToStr(resultFPKJ.objects.invCode), BillType, "", PublicFuction.CNullToStr(resultFPKJ.objects.pdfUrl), PublicFuction.CNullToStr(resultFPKJ.objects.pdfUrl), BillTitle, NewBillTitle, PublicFuction.CNullToStr(resultFPKJ.objects.billGuid), Fpqqlsh, "", "", DBID);
                         }
-                        catch { DoFailDzBillInfo(Fpqqlsh, 0); }
+                        catch (Exception ex) { DoFailDzBillInfo(Fpqqlsh, 0); return ex.Message; }
                     }
                     else
                     {
@@ -493,7 +497,7 @@ namespace WyglClass.Charge
                             }
                             UpdateCodeJPG(Response.BillNum, Response.BillCode, Response.BillType, "", PublicFuction.CNullToStr(Response.BillJPGUrl), PublicFuction.CNullToStr(Response.BillPDFUrl), BillTitle, NewBillTitle, Fpqqlsh, Fpqqlsh, "", "", 0);
                         }
-                        catch { DoFailDzBillInfo(Fpqqlsh, 0); }
+                        catch (Exception ex) { DoFailDzBillInfo(Fpqqlsh, 0); return ex.Message; }
                     }
                     else
                     {
@@ -527,7 +531,7 @@ namespace WyglClass.Charge
                             }
                             UpdateCodeJPG(PublicFuction.CNullToStr(Response.list[0].c_fphm), PublicFuction.CNullToStr(Response.list[0].c_fpdm), GetBillType(1), "", PublicFuction.CNullToStr(Response.list[0].c_jpg_url), PublicFuction.CNullToStr(Response.list[0].c_url), BillTitle, NewBillTitle, Fpqqlsh, Fpqqlsh, "", "", DBID);
                         }
-                        catch { DoFailDzBillInfo(Fpqqlsh, 0); }
+                        catch (Exception ex) { DoFailDzBillInfo(Fpqqlsh, 0); return ex.Message; }
                     }
                     else
                     {
