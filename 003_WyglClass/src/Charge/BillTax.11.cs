@@ -524,8 +524,9 @@ namespace WyglClass.Charge
             {
                 rc = DataSource.RunProc("Charge_Calc_PrePaymentCorrect", ParamList, dt);
             }
-            // Unlike CheckCorrect, the result row is read only when the return code is negative.
-            // When the code is zero or positive, any message in the row is ignored. When the code
+            // When the return code is negative, a message in the result row is thrown, or the
+            // summary when there is no row. When the code is zero or positive, the row is checked
+            // as in CheckCorrect. When the code
             // is negative and the row's first cell is empty, nothing is thrown.
             if (rc.Code < 0)
             {
@@ -541,6 +542,18 @@ namespace WyglClass.Charge
                 else
                 {
                     throw new Exception("电子发票无法红冲：" + rc.Summary);
+                }
+            }
+            else
+            {
+                if (dt.Rows.Count > 0)
+                {
+                    DataRow row = dt.Rows[0];
+                    if (row[0].ToString().Length > 0)
+                    {
+                        if (row[0].ToString() != "该挂账业务存在销账，不允许红冲！")
+                            throw new Exception("电子发票无法红冲：" + row[0].ToString());
+                    }
                 }
             }
         }
