@@ -203,6 +203,8 @@ namespace WyglClass.Charge
         #endregion
 
         #region 暂存待开电子发票 无紧急锁
+        [ThreadStatic]
+        private static bool saveDzBillRetrying;
         /// <summary>
         /// 电子发票缓存
         /// </summary>
@@ -267,10 +269,20 @@ namespace WyglClass.Charge
             catch (System.Exception ex)
             {
                 dbLog.LogMessage("电子发票保持待开票信息异常:Fpqqlsh=" + Fpqqlsh + "?Message=" + ex.Message);
-                // On any exception this calls itself again with the same arguments and no retry
-                // limit, so a failure that keeps repeating, such as a missing procedure or bad
-                // connection string, recurses until the stack overflows instead of returning 0.
-                ID = SaveDzBillInfo(PrecinctID, ChargePaymentID, ChargePreID, SessionID, CustomerName, CustomerTaxCode, CustomerAddressPhone, CustomerBankAccount, Fpqqlsh, OrderNo, TaxNo, BillIdentity, Remark, IsBill, DBID);
+                // On an exception this calls itself again once with the same arguments; if that
+                // attempt also fails, 0 is returned.
+                if (!saveDzBillRetrying)
+                {
+                    saveDzBillRetrying = true;
+                    try
+                    {
+                        ID = SaveDzBillInfo(PrecinctID, ChargePaymentID, ChargePreID, SessionID, CustomerName, CustomerTaxCode, CustomerAddressPhone, CustomerBankAccount, Fpqqlsh, OrderNo, TaxNo, BillIdentity, Remark, IsBill, DBID);
+                    }
+                    finally
+                    {
+                        saveDzBillRetrying = false;
+                    }
+                }
             }
             return ID;
         }
@@ -339,9 +351,20 @@ namespace WyglClass.Charge
             catch (System.Exception ex)
             {
                 dbLog.LogMessage("电子发票保持待开票信息异常:Fpqqlsh=" + Fpqqlsh + "?Message=" + ex.Message);
-                // Same unbounded self-retry as the other overload: a persistent database error
-                // recurses until the stack overflows, and each attempt writes another log line.
-                ID = SaveDzBillInfo(PrecinctID, ChargePaymentID, ChargePreID, SessionID, CustomerName, CustomerTaxCode, CustomerAddressPhone, CustomerBankAccount, Fpqqlsh, OrderNo, TaxNo, BillIdentity, Remark, Xml1, Xml2, Xml3, IsBill, DBID);
+                // Same single self-retry as the other overload; each attempt writes another log
+                // line, and 0 is returned if the retry also fails.
+                if (!saveDzBillRetrying)
+                {
+                    saveDzBillRetrying = true;
+                    try
+                    {
+                        ID = SaveDzBillInfo(PrecinctID, ChargePaymentID, ChargePreID, SessionID, CustomerName, CustomerTaxCode, CustomerAddressPhone, CustomerBankAccount, Fpqqlsh, OrderNo, TaxNo, BillIdentity, Remark, Xml1, Xml2, Xml3, IsBill, DBID);
+                    }
+                    finally
+                    {
+                        saveDzBillRetrying = false;
+                    }
+                }
             }
             return ID;
         }
