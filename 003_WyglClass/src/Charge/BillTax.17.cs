@@ -101,6 +101,13 @@ namespace WyglClass.Charge
             if (rc.Code > 0)
             {
                 int IsShowPrice = IsShowCalc2();
+                // The sign is settled over all rows first, so a credit invoice carries every line
+                // negative, whatever the row order.
+                for (int k = 0; k < dtMoney.Rows.Count; k++)
+                {
+                    decimal scanMoney = PublicFuction.CNullToDec(dtMoney.Rows[k]["BillFund"]);
+                    if (scanMoney < 0 || (scanMoney > 0 && PublicFuction.CNullToStr(YFPHM) != "")) { billtype = -1; billothers = "2"; }
+                }
                 for (int i = 0; i < dtMoney.Rows.Count; i++)
                 {
                     DataRow dr = dtMoney.Rows[i];
@@ -113,8 +120,7 @@ namespace WyglClass.Charge
                         TotalMoney = 0 - TotalMoney;
                     }
                     // One negative row turns the whole invoice into a credit invoice: billtype
-                    // becomes -1 and KPLX becomes "2". Later rows are multiplied by -1 after this,
-                    // so row order matters if amounts have mixed signs.
+                    // becomes -1 and KPLX becomes "2", already set for every row by the scan above.
                     if (TotalMoney < 0) { billtype = -1; billothers = "2"; }
 
                     // The quantity stays 1 unless calcType is 1. In that case the period count and
@@ -233,13 +239,13 @@ namespace WyglClass.Charge
                 {
                     remark = remark.Substring(0, remark.Length - 1);
                 }
-                billDeatils = billDeatils.Replace("[房产全称],", GetHouseList(paymentIDs, DBID) + ";");
+                billDeatils = remark.Replace("[房产全称],", GetHouseList(paymentIDs, DBID) + ";");
             }
             else
             {
                 billDeatils = PublicFuction.CNullToStr(BillRemark);
             }
-            billDeatils = BillRemark;
+            billDeatils = PublicFuction.CNullToStr(billDeatils);
             // A credit invoice's note always names the original invoice code and number, replacing
             // any other remark.
             if (billtype == -1)
@@ -330,6 +336,7 @@ namespace WyglClass.Charge
             // code starts as "9999", so a failure before any response still skips the
             // pending-state handling in the catch block.
             string code = "9999"; string fpqqlsh = "";
+            bool pendingSaved = false;
             try
             {
                 var dicParam = new Dictionary<string, string> { { "RequestParam", HttpUtility.UrlEncode(ToBase64String(txtReq), Encoding.UTF8) }, { "Signature", sign } };
@@ -423,9 +430,10 @@ namespace WyglClass.Charge
                     if (DZBillID > 0)
                         SaveBillDetail(lstBillDetail, DZBillID, DBID);
                     DeleteSessionID(SessionID);
+                    pendingSaved = true;
                 }
                 // A non-zero code is turned into an exception here, so the catch block below
-                // handles the pending case again and overwrites ReturnMsg with the raw response.
+                // overwrites ReturnMsg with the raw response.
                 if (response.ReturnCode != 0)
                 {
                     throw new Exception(response.ReturnMsg);
@@ -433,9 +441,8 @@ namespace WyglClass.Charge
             }
             catch (Exception)
             {
-                // If the same pending code reaches this point after being saved above,
-                // SaveDzBillInfo runs a second time.
-                if (code == "0001" || code == "0002" || code == "1003" || code == "2003" || code == "1002")
+                // A pending code that was not already saved above is saved here.
+                if (!pendingSaved && (code == "0001" || code == "0002" || code == "1003" || code == "2003" || code == "1002"))
                 {
                     //  2E发票已生成，但打印状态未知。
                     long DZBillID = SaveDzBillInfo(FirstHouse.PrecinctID, paymentIDs, preIDs, SessionID,
