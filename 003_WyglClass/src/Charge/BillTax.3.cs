@@ -50,6 +50,7 @@ namespace WyglClass.Charge
             BillTax bill;
             ParameterList p;
             DataTable dt;
+            bool keepPayments = false;
             // Every exception thrown inside this block reaches the catch at the end, including the
             // provider errors the branches throw on purpose. Callers therefore always see the
             // "获取电子发票失败：" prefix followed by the branch's own message.
@@ -127,6 +128,7 @@ namespace WyglClass.Charge
                         {
                             // Cancellation runs only when the provider call itself failed. A
                             // "success" result without an invoice number keeps the payments.
+                            keepPayments = result.result.ToString() == "success";
                             if (result.result.ToString() != "success")
                             {
                                 // ChargePaymentID is a comma-separated list. Each entry is
@@ -333,11 +335,15 @@ namespace WyglClass.Charge
                         p.addParameter("@OrderNo", SqlDbType.VarChar, 1000, FPQQLSH);
                         p.addParameter("@UserID", SqlDbType.BigInt, 8, SystemUsers.UserID);
                         rsb = DataSource.RunProc("Wygl_APP_Bill_InputSave", p, dt);
-                        // This branch has no else. When the save fails, DoFailDzBillInfo is not
-                        // called and the session stays as it is.
+                        // When the save fails, DoFailDzBillInfo is called and the session stays
+                        // as it is.
                         if (rsb.Code > 0)
                         {
                             DeleteSessionID(SessionID);
+                        }
+                        else
+                        {
+                            DoFailDzBillInfo(FPQQLSH, 0);
                         }
                     }
                     else
@@ -509,7 +515,7 @@ namespace WyglClass.Charge
                     //将发票流水号CustomerCode与返回的Pdfurl
                     ReturnCode rsb = new ReturnCode();
                     // Provider 7 follows the same ReturnCode 0 rule and response shape as provider
-                    // 1, but a failed save does call DoFailDzBillInfo.
+                    // 1, and a failed save also calls DoFailDzBillInfo.
                     DZFPResponse result = bill.PostDZFPBillInfo51(FPQQLSH, CustomerName, ChargePaymentID, ChargePreID, SessionID, 0);
                     if (result.ReturnCode == 0)
                     {
@@ -735,9 +741,8 @@ namespace WyglClass.Charge
                     }
                     else
                     {
-                        // On failure this branch throws nothing. With IsAlipayCharge 0 it cancels
-                        // and clears the session, then returns normally. With IsAlipayCharge 1 it
-                        // returns with no action at all.
+                        // On failure this branch throws. With IsAlipayCharge 0 it cancels and
+                        // clears the session first. With IsAlipayCharge 1 it only throws.
                         if (IsAlipayCharge == 0)
                         {
                             string[] payIDs = ChargePaymentID.Split(',');
@@ -755,6 +760,7 @@ namespace WyglClass.Charge
                             }
                             DeleteSessionID(SessionID);
                         }
+                        throw new Exception(PublicFuction.CNullToStr(response.message) + "[" + response.code + "]" + skMessage);
                     }
                 }
                 else if (payIntnofaceType == 11)
@@ -938,6 +944,7 @@ namespace WyglClass.Charge
                     {
                         if (IsAlipayCharge == 0)
                         {
+                            keepPayments = result.result.ToString() == "success";
                             if (result.result.ToString() != "success")
                             {
                                 string[] payIDs = ChargePaymentID.Split(',');
@@ -981,12 +988,13 @@ namespace WyglClass.Charge
             }
             catch (Exception ex)
             {
-                // Rollback in the catch applies only when IsAlipayCharge is 0 and the provider is
-                // not 11. Provider 11 depends solely on its own code check above, so a "200"
-                // response is never cancelled here.
+                // Rollback in the catch applies only when IsAlipayCharge is 0, the provider is
+                // not 11, and providers 3 and 13 did not keep the payments on purpose. Provider
+                // 11 depends solely on its own code check above, so a "200" response is never
+                // cancelled here.
                 if (IsAlipayCharge == 0)
                 {
-                    if (payIntnofaceType != 11)
+                    if (payIntnofaceType != 11 && !keepPayments)
                     {
                         // Branches that already cancelled before throwing reach this block as
                         // well, so the same payments and prepayments go through cancellation a
