@@ -48,7 +48,7 @@ namespace WyglClass.Charge
             string fHRUserName, string sKRUserName, string MobilePhone, string SessionID, int IsAlipayCharge, int DBID, string Email, string UID, out string Message)
         {
             // Message starts empty so success can be told apart from failure. Every failure branch
-            // except BaiWang overwrites it.
+            // overwrites it.
             Message = "";
             // TTable is filled only by Wygl_APP_Bill_InputSave after a provider reports success.
             // On failure it comes back with no rows and Message holds the reason. A caller must
@@ -507,7 +507,7 @@ namespace WyglClass.Charge
 
 
                     // Success is judged only by a non-empty invoice number. When it is empty,
-                    // nothing is saved and Message is left empty.
+                    // nothing is saved and Message carries the response's message.
                     if (PublicFuction.CNullToStr(RES.invoiceNo) != "")
                     {
                         TParaList.addParameter("@BillNum", SqlDbType.VarChar, 1000, PublicFuction.CNullToStr(RES.invoiceNo));
@@ -532,6 +532,7 @@ namespace WyglClass.Charge
                     }
                     else
                     {
+                        Message = PublicFuction.CNullToStr(RES.message) + "[" + RES.code + "]" + skMessage;
                     }
                 }
                 else if (ToOpenInvoice == (int)EnumElectronicInvoice.LeShui)//乐税电子发票
