@@ -292,6 +292,8 @@ namespace WyglClass.Charge
                             }
                         }
                         InsertSystemLog("url:" + queryResultUrl + ",发票抬头:" + billTitle + ",缴款明细ID:" + paymentIDs + ",预收款明细ID:" + preIDs + ",电子发票[查询开票结果]返回报文:" + strLog);
+                        if (responseNsrmodel.@object != null)
+                        {
                         Dictionary<string, string> getFpRequest = new Dictionary<string, string>();
                         getFpRequest.Add("fpdm", responseNsrmodel.@object.fpdm);
                         getFpRequest.Add("fphm", responseNsrmodel.@object.fphm);
@@ -317,6 +319,7 @@ namespace WyglClass.Charge
                         if (responseGetFp.code == "1")
                         {
                             responseNsrmodel.url = responseGetFp.@object.url;
+                        }
                         }
 
                         // Only code "3" is saved as issued (status 1). Any other final code,
@@ -382,12 +385,15 @@ namespace WyglClass.Charge
                     {
                         BillFund = 0 - BillFund;
                     }
-                    // flag is never reset inside the loop. Once a row is negative, every later row
-                    // has its quantity, tax and totals multiplied by -1, while earlier rows keep
-                    // their sign.
+                    // flag is set for each row. A row's quantity, tax and totals are multiplied by
+                    // -1 only when that row's own amount is negative.
                     if (BillFund < 0)
                     {
                         flag = -1;
+                    }
+                    else
+                    {
+                        flag = 1;
                     }
                     // TaxRate is stored as a percentage, for example 6 becomes "0.06".
                     string taxRate = (item["TaxRate"].CNullToDec() / 100).ToString("0.00");
