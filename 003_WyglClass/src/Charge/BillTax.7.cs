@@ -89,6 +89,17 @@ namespace WyglClass.Charge
             // the totals stay zero.
             if (ret.Code > 0)
             {
+                // The sign is settled over all rows first, so a negative row makes every line of
+                // the negative invoice negative, whatever the row order.
+                for (int k = 0; k < detailBillDataSet.Rows.Count; k++)
+                {
+                    decimal scanFund = PublicFuction.CNullToDec(detailBillDataSet.Rows[k]["BillFund"]);
+                    if (scanFund < 0 || (scanFund > 0 && PublicFuction.CNullToStr(YFPHM) != ""))
+                    {
+                        flag = -1;
+                        FPKPLX = "1";
+                    }
+                }
                 for (int i = 0; i < detailBillDataSet.Rows.Count; i++) //一张发票可能有多个收费项目
                 {
                     DataRow dataRow = detailBillDataSet.Rows[i];
@@ -102,8 +113,8 @@ namespace WyglClass.Charge
                     //假如在创建账单的时候对费用进行扣减 
                     if (billFund < 0)
                     {
-                        // Once any row is negative, flag stays -1 for the rest of the loop. It
-                        // also switches the remark text and the save in the catch block.
+                        // flag is -1 for every row of the invoice. It also switches the remark
+                        // text and the save in the catch block.
                         flag = -1;
                         FPKPLX = "1";
                     }
