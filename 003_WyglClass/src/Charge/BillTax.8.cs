@@ -175,6 +175,7 @@ namespace WyglClass.Charge
             }
             catch (Exception ex)
             {
+                InsertSystemLog("电子发票签章异常:" + ex.ToString());
             }
 
 
@@ -428,6 +429,14 @@ namespace WyglClass.Charge
             // zero totals.
             if (rtn.Code > 0)
             {
+                for (int k = 0; k < taxOriginalRecv.Rows.Count; k++)
+                {
+                    if (PublicFuction.CNullToDec(taxOriginalRecv.Rows[k]["BillFund"]) < 0)
+                    {
+                        flag = -1;
+                        KPLX = "2";
+                    }
+                }
                 for (int i = 0; i < taxOriginalRecv.Rows.Count; i++)
                 {
                     //一个详情
@@ -443,8 +452,8 @@ namespace WyglClass.Charge
 
                     }
                     // Once any line comes out negative, flag stays -1 for every later row and KPLX
-                    // becomes "2" for the whole invoice. Flag never returns to 1. Rows read before
-                    // that switch were already added with flag 1.
+                    // becomes "2" for the whole invoice. Flag never returns to 1. A negative row
+                    // anywhere in the set is found before any row is added.
                     if (unitprice < 0)//作废发票填为负数
                     {
                         flag = -1;
