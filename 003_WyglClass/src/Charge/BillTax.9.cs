@@ -100,6 +100,17 @@ namespace WyglClass.Charge
                 if (retCode.Code > 0)
                 {
                     int ISShowCalcNum = IsShowCalc2();
+                    // The same sign check as in the loop below runs over all rows first, so the
+                    // sign multiplier is settled before any row is built.
+                    foreach (DataRow scanRow in dtbl.Rows)
+                    {
+                        decimal scanFund = BelleRia.Base.PublicFuction.CNullToDec(scanRow["BillFund"]);
+                        if ((scanFund < 0) || ((scanFund > 0) && (BelleRia.Base.PublicFuction.CNullToStr(this.YFPHM) != "")))
+                        {
+                            num = -1;
+                            invType = "2";
+                        }
+                    }
                     for (int j = 0; j < dtbl.Rows.Count; j++)
                     {
                         DataRow row = dtbl.Rows[j];
@@ -113,8 +124,8 @@ namespace WyglClass.Charge
                             num4 = 0 - num4;
                         }
                         // One negative row switches the whole request to kind "2" and sets the
-                        // sign multiplier num to -1. Every later row is then multiplied by -1 as
-                        // well, and num never goes back to 1 for the rest of the loop.
+                        // sign multiplier num to -1. Every row, earlier or later, is then
+                        // multiplied by -1, and num never goes back to 1 for the rest of the loop.
                         if (num4 < 0)
                         {
                             num = -1;
