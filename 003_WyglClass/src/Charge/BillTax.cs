@@ -143,6 +143,10 @@ namespace WyglClass.Charge
             strarray = condition_string.Split(char1);
             for (int i = 0; i < strarray.Length; i++)
             {
+                if (strarray[i].Length == 0)
+                {
+                    continue;
+                }
                 string str = strarray[i].Split(char2)[0];
                 string str2 = strarray[i].Split(char2)[1];
                 // Decoding happens after splitting, so encoded separator characters inside a value
@@ -520,9 +524,8 @@ namespace WyglClass.Charge
         {
             string contentXml = string.Empty;
             string commonXml = string.Empty;//明细报文
-            // One sign for the whole invoice. Once any line is negative, positive stays -1 and
-            // kplx stays "1" for every later line, including lines already added, whose amounts
-            // were multiplied by 1.
+            // One sign for the whole invoice. When any line is negative, positive is -1 and kplx
+            // is "1" for every line.
             int positive = 1;
             string note = "";
             decimal hjje = 0;//合计金额
@@ -539,6 +542,17 @@ namespace WyglClass.Charge
             R = DataSource.RunProc("Charge_Bill_DisplayForDZFP", List, DT);
             if (R.Code > 0)
             {
+                // The sign is settled over all rows first, so a red invoice carries every line
+                // negative, whatever the row order.
+                for (int k = 0; k < DT.Rows.Count; k++)
+                {
+                    decimal scanAmt = PublicFuction.CNullToDec(DT.Rows[k]["BillFund"]);
+                    if (scanAmt < 0 || (scanAmt > 0 && PublicFuction.CNullToStr(YFPHM) != ""))
+                    {
+                        positive = -1;
+                        kplx = "1";//红字发票
+                    }
+                }
                 for (int i = 0; i < DT.Rows.Count; i++)
                 {
                     DataRow DR = DT.Rows[i];
