@@ -181,7 +181,11 @@ namespace WyglClass.Charge
             {
                 for (int j = 0; j < dtResult.Rows.Count; j++)
                 {
-                    DataSource.Execute(dtResult.Rows[j]["ExecSql"].ToString(), null);
+                    ReturnCode execResult = DataSource.Execute(dtResult.Rows[j]["ExecSql"].ToString(), null);
+                    if (execResult.Code < 0)
+                    {
+                        throw new Exception(execResult.Summary);
+                    }
                 }
             }
         }
@@ -225,7 +229,11 @@ namespace WyglClass.Charge
             {
                 for (int j = 0; j < dtResult.Rows.Count; j++)
                 {
-                    DataSource.Execute(dtResult.Rows[j]["ExecSql"].ToString(), null);
+                    ReturnCode execResult = DataSource.Execute(dtResult.Rows[j]["ExecSql"].ToString(), null);
+                    if (execResult.Code < 0)
+                    {
+                        throw new Exception(execResult.Summary);
+                    }
                 }
             }
         }
@@ -493,9 +501,13 @@ namespace WyglClass.Charge
             {
                 throw new Exception(result.Summary);
             }
-            if (dt.Rows.Count > 0 && int.Parse(dt.Rows[0]["IsClosing"].ToString()) > 0)
+            foreach (DataRow dr in dt.Rows)
             {
-                blnResult = true;
+                if (int.Parse(dr["IsClosing"].ToString()) > 0)
+                {
+                    blnResult = true;
+                    break;
+                }
             }
             return blnResult;
         }
