@@ -403,9 +403,8 @@ namespace WyglClass.Charge
                     if (string.IsNullOrEmpty(PrecinctShortName))
                     {
                         rc = DataSource.RunProc(zfsj, pl, dt1);
-                        return Math.Abs(rc.Code).ToString();
                     }//Web缴费可以拿到小区简称
-                    if (HttpRuntime.Cache[PrecinctShortName] == null)
+                    else if (HttpRuntime.Cache[PrecinctShortName] == null)
                     {
                         dbConnStr = SubConnStringRoute(PrecinctShortName);
                     }
@@ -413,10 +412,13 @@ namespace WyglClass.Charge
                     {
                         dbConnStr = HttpRuntime.Cache[PrecinctShortName].ToString();
                     }
-                    if (dbConnStr == "") throw new Exception("参数[项目简称]未找到对应的分区数据库链接");
+                    if (dbConnStr == "" && !string.IsNullOrEmpty(PrecinctShortName)) throw new Exception("参数[项目简称]未找到对应的分区数据库链接");
                 }
-                SqlConnection conn = new SqlConnection(BelleRia.Base.PublicFuction.Decrypt(dbConnStr));
-                rc = DataSource.RunProc(conn, zfsj, pl, dt1);
+                if (dbConnStr != "")
+                {
+                    SqlConnection conn = new SqlConnection(BelleRia.Base.PublicFuction.Decrypt(dbConnStr));
+                    rc = DataSource.RunProc(conn, zfsj, pl, dt1);
+                }
 
             }
             // A negative code is a failed write-off. For anything other than TRADE_FINISHED, an
@@ -580,9 +582,8 @@ namespace WyglClass.Charge
             string zfsj = string.Empty;
             if (string.IsNullOrEmpty(OutTradeNo))
             {
-                // Discount goes in as SqlDbType.Int, so any fractional part is lost on the way to
-                // the procedure. The full AlipayCharge overload sends it as Decimal.
-                pl.addParameter("@ChargeDiscount", SqlDbType.Int, 8, Discount);
+                // Discount goes in as SqlDbType.Decimal, as the full AlipayCharge overload sends it.
+                pl.addParameter("@ChargeDiscount", SqlDbType.Decimal, 8, Discount);
                 pl.addParameter("@ChargeDiscountType", SqlDbType.Int, 8, DiscountType);
                 zfsj = "Charge_API_AlipayCharge";
             }
@@ -615,9 +616,8 @@ namespace WyglClass.Charge
                     if (string.IsNullOrEmpty(PrecinctShortName))
                     {
                         rc = DataSource.RunProc(zfsj, pl, dt1);
-                        return Math.Abs(rc.Code).ToString();
                     }//Web缴费可以拿到小区简称
-                    if (HttpRuntime.Cache[PrecinctShortName] == null)
+                    else if (HttpRuntime.Cache[PrecinctShortName] == null)
                     {
                         dbConnStr = SubConnStringRoute(PrecinctShortName);
                     }
@@ -625,10 +625,13 @@ namespace WyglClass.Charge
                     {
                         dbConnStr = HttpRuntime.Cache[PrecinctShortName].ToString();
                     }
-                    if (dbConnStr == "") throw new Exception("参数[项目简称]未找到对应的分区数据库链接");
+                    if (dbConnStr == "" && !string.IsNullOrEmpty(PrecinctShortName)) throw new Exception("参数[项目简称]未找到对应的分区数据库链接");
                 }
-                SqlConnection conn = new SqlConnection(BelleRia.Base.PublicFuction.Decrypt(dbConnStr));
-                rc = DataSource.RunProc(conn, zfsj, pl, dt1);
+                if (dbConnStr != "")
+                {
+                    SqlConnection conn = new SqlConnection(BelleRia.Base.PublicFuction.Decrypt(dbConnStr));
+                    rc = DataSource.RunProc(conn, zfsj, pl, dt1);
+                }
             }
             if (rc.Code < 0)
             {
@@ -738,7 +741,7 @@ namespace WyglClass.Charge
             string zfsj = string.Empty;
             if (string.IsNullOrEmpty(OutTradeNo))
             {
-                pl.addParameter("@ChargeDiscount", SqlDbType.Int, 8, Discount);
+                pl.addParameter("@ChargeDiscount", SqlDbType.Decimal, 8, Discount);
                 pl.addParameter("@ChargeDiscountType", SqlDbType.Int, 8, DiscountType);
                 zfsj = "Charge_API_AlipayCharge";
             }
@@ -764,9 +767,8 @@ namespace WyglClass.Charge
                     if (string.IsNullOrEmpty(PrecinctShortName))
                     {
                         rc = DataSource.RunProc(zfsj, pl, dt1);
-                        return Math.Abs(rc.Code).ToString();
                     }//Web缴费可以拿到小区简称
-                    if (HttpRuntime.Cache[PrecinctShortName] == null)
+                    else if (HttpRuntime.Cache[PrecinctShortName] == null)
                     {
                         dbConnStr = SubConnStringRoute(PrecinctShortName);
                     }
@@ -774,10 +776,13 @@ namespace WyglClass.Charge
                     {
                         dbConnStr = HttpRuntime.Cache[PrecinctShortName].ToString();
                     }
-                    if (dbConnStr == "") throw new Exception("参数[项目简称]未找到对应的分区数据库链接");
+                    if (dbConnStr == "" && !string.IsNullOrEmpty(PrecinctShortName)) throw new Exception("参数[项目简称]未找到对应的分区数据库链接");
                 }
-                SqlConnection conn = new SqlConnection(BelleRia.Base.PublicFuction.Decrypt(dbConnStr));
-                rc = DataSource.RunProc(conn, zfsj, pl, dt1);
+                if (dbConnStr != "")
+                {
+                    SqlConnection conn = new SqlConnection(BelleRia.Base.PublicFuction.Decrypt(dbConnStr));
+                    rc = DataSource.RunProc(conn, zfsj, pl, dt1);
+                }
             }
             if (rc.Code < 0)
             {
@@ -857,7 +862,7 @@ namespace WyglClass.Charge
             string zfsj = string.Empty;
             if (string.IsNullOrEmpty(OutTradeNo))
             {
-                pl.addParameter("@ChargeDiscount", SqlDbType.Int, 8, Discount);
+                pl.addParameter("@ChargeDiscount", SqlDbType.Decimal, 8, Discount);
                 pl.addParameter("@ChargeDiscountType", SqlDbType.Int, 8, DiscountType);
                 zfsj = "Charge_API_AlipayCharge";
             }
@@ -884,9 +889,8 @@ namespace WyglClass.Charge
                     if (string.IsNullOrEmpty(PrecinctShortName))
                     {
                         rc = DataSource.RunProc(zfsj, pl, dt1);
-                        return Math.Abs(rc.Code).ToString();
                     }//Web缴费可以拿到小区简称
-                    if (HttpRuntime.Cache[PrecinctShortName] == null)
+                    else if (HttpRuntime.Cache[PrecinctShortName] == null)
                     {
                         dbConnStr = SubConnStringRoute(PrecinctShortName);
                     }
@@ -894,10 +898,13 @@ namespace WyglClass.Charge
                     {
                         dbConnStr = HttpRuntime.Cache[PrecinctShortName].ToString();
                     }
-                    if (dbConnStr == "") throw new Exception("参数[项目简称]未找到对应的分区数据库链接");
+                    if (dbConnStr == "" && !string.IsNullOrEmpty(PrecinctShortName)) throw new Exception("参数[项目简称]未找到对应的分区数据库链接");
                 }
-                SqlConnection conn = new SqlConnection(BelleRia.Base.PublicFuction.Decrypt(dbConnStr));
-                rc = DataSource.RunProc(conn, zfsj, pl, dt1);
+                if (dbConnStr != "")
+                {
+                    SqlConnection conn = new SqlConnection(BelleRia.Base.PublicFuction.Decrypt(dbConnStr));
+                    rc = DataSource.RunProc(conn, zfsj, pl, dt1);
+                }
             }
             if (rc.Code < 0)
             {
@@ -1375,7 +1382,7 @@ namespace WyglClass.Charge
             DataTable dt1;
             if (UsingDBAccess > 0 && BelleRia.Base.PublicFuction.CNullToInt(DBID) == 0)
             {
-                if (BelleRia.Base.PublicFuction.CNullToStr(HouseID).Length > 0)
+                if (HouseID > 0)
                 {
                     dt1 = GetSubHouseID(HouseID.ToString());
                     if (dt1.Rows.Count > 0)
@@ -2646,7 +2653,6 @@ namespace WyglClass.Charge
                         else
                         {
                             rc = DataSource.RunProc(zfsj, pl, dt1);
-                            return Math.Abs(rc.Code).ToString();
                         }
                     }
                     else if (HttpRuntime.Cache[PrecinctShortName] == null) //Web缴费可以拿到小区简称
@@ -2657,10 +2663,13 @@ namespace WyglClass.Charge
                     {
                         dbConnStr = HttpRuntime.Cache[PrecinctShortName].ToString();
                     }
-                    if (dbConnStr == "") throw new Exception("参数[项目简称]未找到对应的分区数据库链接");
+                    if (dbConnStr == "" && !string.IsNullOrEmpty(PrecinctShortName)) throw new Exception("参数[项目简称]未找到对应的分区数据库链接");
                 }
-                SqlConnection conn = new SqlConnection(BelleRia.Base.PublicFuction.Decrypt(dbConnStr));
-                rc = DataSource.RunProc(conn, zfsj, pl, dt1);
+                if (dbConnStr != "")
+                {
+                    SqlConnection conn = new SqlConnection(BelleRia.Base.PublicFuction.Decrypt(dbConnStr));
+                    rc = DataSource.RunProc(conn, zfsj, pl, dt1);
+                }
             }
 
 
