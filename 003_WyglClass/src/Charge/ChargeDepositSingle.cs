@@ -470,8 +470,8 @@ where isnull(a.IsCanceled,0) <> 1 and a.ChargeType=1 and a.CustomerID = " + Cust
                 //付款行名称
                 string txtSQL = @"DECLARE @PayBankName VARCHAR(1000),@PayBankNo VARCHAR(1000) 
 ";
-                txtSQL += @"set @PayBankName ='" + PayBankName + @"'  
-set @PayBankNo ='" + PayBankValueID + @"'  
+                txtSQL += @"set @PayBankName ='" + SqlText(PayBankName) + @"'  
+set @PayBankNo ='" + SqlText(PayBankValueID) + @"'  
 ";
                 txtSQL += " begin transaction " + "\r\n";
                 txtSQL += @"--插入
@@ -498,7 +498,7 @@ begin
 end ";
 
                 txtSQL += "insert into Wygl_Charge_ChargeDepositDetail (CW_CompanyCode,CW_CompanyName,CW_Code,CW_Name,euTitle,euDepartmentID,ChargeType,CustomerID, ChargeID, SubjectCode, SquareTypeID, BeforeBalance, OccurBalance, AfterBalance, UserID, MainID, HouseID,DepartmentID, OperatorDate,DailyClosingDay,Remark,IsEnterAccount,BillNum,BillType,BillCode,PayBankName,PayBankNo,IsBeginDeposit)" +
-                    "values ('" + CWCompanyCode + "','" + CWCompanyName + "','" + CWCode + "','" + CWName + "','" + euTitle + "','" + euDepartmentID + "',1," + CustomerID + ", " + ChargeID + ", '" + SubjectCode + "', '" + SquareTypeID + "', 0, " + OccurBalance + ", " + OccurBalance + ", " + UserID + ", @MainID, " + -1 + "," + DepartmentID + ", '" + OperatorDate + "',@DailyClosingDay,'" + Remark + "', '" + isEnterAccount + "', '" + BillNum + "', '" + BillType + "', '" + BillCode + "',@PayBankName,@PayBankNo,'" + isBeginDeposit + "')\r\n";
+                    "values ('" + SqlText(CWCompanyCode) + "','" + SqlText(CWCompanyName) + "','" + SqlText(CWCode) + "','" + SqlText(CWName) + "','" + SqlText(euTitle) + "','" + SqlText(euDepartmentID) + "',1," + CustomerID + ", " + ChargeID + ", '" + SubjectCode + "', '" + SquareTypeID + "', 0, " + OccurBalance + ", " + OccurBalance + ", " + UserID + ", @MainID, " + -1 + "," + DepartmentID + ", '" + OperatorDate + "',@DailyClosingDay,'" + SqlText(Remark) + "', '" + isEnterAccount + "', '" + SqlText(BillNum) + "', '" + SqlText(BillType) + "', '" + SqlText(BillCode) + "',@PayBankName,@PayBankNo,'" + isBeginDeposit + "')\r\n";
                 txtSQL += " if @@error <> 0 goto ERROR_HANDLER " + "\r\n";
 
                 txtSQL += @"declare @ID bigint
@@ -541,11 +541,11 @@ update Wygl_Charge_ChargeDeposit set AddSum = @AddSum, SubtractSum = @SubtractSu
                     {
                         content = content + "[" + subjectdt.Rows[0][0].ToString() + "]";
                     }
-                    sqlBill = " exec Charge_Bill_AddUsedDetail @BillType='" + BillType + "',@BillNum='" + BillNum + "',@BillCode='" + BillCode + "',@CustomerID='" + CustomerID + "'";
+                    sqlBill = " exec Charge_Bill_AddUsedDetail @BillType='" + SqlText(BillType) + "',@BillNum='" + SqlText(BillNum) + "',@BillCode='" + SqlText(BillCode) + "',@CustomerID='" + CustomerID + "'";
                     sqlBill += ",@HouseID=0,@ChargeItemID=" + ChargeID + ",@ChargeID=" + ChargeID + ",@SubjectCode='" + SubjectCode + "',@Amount=1,@Price=" + OccurBalance + "";
-                    sqlBill += ",@BillFund=" + OccurBalance + ",@Content='" + content + "',@Remark='" + Remark + "',@TotalRemark='" + Remark + "',@UserID=" + UserID + "";
+                    sqlBill += ",@BillFund=" + OccurBalance + ",@Content='" + content + "',@Remark='" + SqlText(Remark) + "',@TotalRemark='" + SqlText(Remark) + "',@UserID=" + UserID + "";
                     sqlBill += ",@OpUserID=" + DealUserID + ",@OperatorDate='" + OperatorDate + "',@TableName='Wygl_Charge_ChargeDepositDetail',@BusinessID=@ID";
-                    sqlBill += " EXEC Wygl_Charge_BillOperatorLog @BillNum='" + BillNum + "',@BillType='" + BillType + "',@BillCode='" + BillCode + "',@OpUserID=" + UserID + ",@OpDetail='零星收费收取' ";
+                    sqlBill += " EXEC Wygl_Charge_BillOperatorLog @BillNum='" + SqlText(BillNum) + "',@BillType='" + SqlText(BillType) + "',@BillCode='" + SqlText(BillCode) + "',@OpUserID=" + UserID + ",@OpDetail='零星收费收取' ";
                 }
                 txtSQL += sqlBill;
                 //执行语句
@@ -639,7 +639,7 @@ begin
 end ";
 
                 txtSQL += "insert into Wygl_Charge_ChargeDepositDetail (CustomerID, ChargeID, SubjectCode, SquareTypeID, BeforeBalance, OccurBalance, AfterBalance, UserID, MainID, HouseID, OperatorDate,DailyClosingDay,Remark,IsEnterAccount,BillNum,BillType,BillCode,PayBankName,PayBankNo,IsBeginDeposit,CW_Code,CW_Name)" +
-                    "values (" + CustomerID + ", " + ChargeID + ", '" + SubjectCode + "', '" + SquareTypeID + "', 0, " + OccurBalance + ", " + OccurBalance + ", " + UserID + ", @MainID, " + HouseID + ", '" + OperatorDate + "',@DailyClosingDay,'" + Remark + "', '" + isEnterAccount + "', '" + BillNum + "', '" + BillType + "', '" + BillCode + "',@PayBankName,@PayBankNo,'" + isBeginDeposit + "',@CW_Code,@CW_CodeName)\r\n";
+                    "values (" + CustomerID + ", " + ChargeID + ", '" + SubjectCode + "', '" + SquareTypeID + "', 0, " + OccurBalance + ", " + OccurBalance + ", " + UserID + ", @MainID, " + HouseID + ", '" + OperatorDate + "',@DailyClosingDay,'" + SqlText(Remark) + "', '" + isEnterAccount + "', '" + SqlText(BillNum) + "', '" + SqlText(BillType) + "', '" + SqlText(BillCode) + "',@PayBankName,@PayBankNo,'" + isBeginDeposit + "',@CW_Code,@CW_CodeName)\r\n";
                 txtSQL += " if @@error <> 0 goto ERROR_HANDLER " + "\r\n";
 
                 txtSQL += @"declare @ID bigint
@@ -692,11 +692,11 @@ update Wygl_Charge_ChargeDeposit set AddSum = @AddSum, SubtractSum = @SubtractSu
                     {
                         content = content + "[" + subjectdt.Rows[0][0].ToString() + "]";
                     }
-                    sqlBill = " exec Charge_Bill_AddUsedDetail @BillType='" + BillType + "',@BillNum='" + BillNum + "',@BillCode='" + BillCode + "',@CustomerID='" + CustomerID + "'";
+                    sqlBill = " exec Charge_Bill_AddUsedDetail @BillType='" + SqlText(BillType) + "',@BillNum='" + SqlText(BillNum) + "',@BillCode='" + SqlText(BillCode) + "',@CustomerID='" + CustomerID + "'";
                     sqlBill += ",@HouseID=" + HouseID + ",@ChargeItemID=" + ChargeID + ",@ChargeID=" + ChargeID + ",@SubjectCode='" + SubjectCode + "',@Amount=1,@Price=" + OccurBalance + "";
-                    sqlBill += ",@BillFund=" + OccurBalance + ",@Content='" + content + "',@Remark='" + Remark + "',@TotalRemark='" + Remark + "',@UserID=" + UserID + "";
+                    sqlBill += ",@BillFund=" + OccurBalance + ",@Content='" + content + "',@Remark='" + SqlText(Remark) + "',@TotalRemark='" + SqlText(Remark) + "',@UserID=" + UserID + "";
                     sqlBill += ",@OpUserID=" + DealUserID + ",@OperatorDate='" + OperatorDate + "',@TableName='Wygl_Charge_ChargeDepositDetail',@BusinessID=@ID";
-                    sqlBill += " EXEC Wygl_Charge_BillOperatorLog @BillNum='" + BillNum + "',@BillType='" + BillType + "',@BillCode='" + BillCode + "',@OpUserID=" + UserID + ",@OpDetail='押金收取' ";
+                    sqlBill += " EXEC Wygl_Charge_BillOperatorLog @BillNum='" + SqlText(BillNum) + "',@BillType='" + SqlText(BillType) + "',@BillCode='" + SqlText(BillCode) + "',@OpUserID=" + UserID + ",@OpDetail='押金收取' ";
                 }
                 txtSQL += sqlBill;
                 //执行语句
@@ -815,7 +815,7 @@ select @HouseID = HouseID,@CustomerID = CustomerID, @ChargeID = ChargeID, @Befor
                 if (SubjectCode.Equals("302002"))
                 {
                     //扣除金额不小于0
-                    txtSQL += " IF EXISTS(SELECT 1 FROM Wygl_Charge_ChargeDeposit  with (nolock) WHERE ID = " + RowID + " AND Balance" + OccurBalance + "<0)\r\nBEGIN\r\n    RETURN\r\nEND\r\n";
+                    txtSQL += " IF EXISTS(SELECT 1 FROM Wygl_Charge_ChargeDeposit  with (nolock) WHERE ID = " + RowID + " AND Balance" + OccurBalance + "<0)\r\nBEGIN\r\n    ROLLBACK TRANSACTION\r\n    select -1 BusinessID,-1 CustomerID,-1 HouseID,-1 ChargeID\r\n    RETURN\r\nEND\r\n";
                 }
                 //更新金额
                 txtSQL += @"--更新
@@ -826,7 +826,7 @@ update Wygl_Charge_ChargeDeposit set Balance = Balance + " + OccurBalance + " wh
 declare @AfterBalance decimal(9,2)
 select @AfterBalance = Balance from Wygl_Charge_ChargeDeposit with (nolock)  where ID = " + RowID + @"
 insert into Wygl_Charge_ChargeDepositDetail (CustomerID, ChargeID, SubjectCode, SquareTypeID,OperatorDate, BeforeBalance, OccurBalance, AfterBalance, UserID, MainID,DailyClosingDay,Remark,BillNum,BillType,BillCode)
-values (@CustomerID, @ChargeID, '" + SubjectCode + "', '" + SquareTypeID + "','" + OperatorDate + "', @BeforeBalance, " + OccurBalance + ", @AfterBalance, " + UserID + "," + RowID + ",@DailyClosingDay,'" + Remark + "', '" + BillNum + "', '" + BillType + "', '" + BillCode + "')\r\n";
+values (@CustomerID, @ChargeID, '" + SubjectCode + "', '" + SquareTypeID + "','" + OperatorDate + "', @BeforeBalance, " + OccurBalance + ", @AfterBalance, " + UserID + "," + RowID + ",@DailyClosingDay,'" + SqlText(Remark) + "', '" + SqlText(BillNum) + "', '" + SqlText(BillType) + "', '" + SqlText(BillCode) + "')\r\n";
                 txtSQL += " if @@error <> 0 goto ERROR_HANDLER " + "\r\n";
                 txtSQL += " select @BusinessID = SCOPE_IDENTITY() \r\n";
 
@@ -1001,7 +1001,7 @@ select @HouseID = HouseID,@CustomerID = CustomerID,@CustomerID2=CustomerID, @Cha
                 if (SubjectCode.Equals("302002")|| SubjectCode.Equals("302101"))
                 {
                     //扣除金额不小于0
-                    txtSQL += " IF EXISTS(SELECT 1 FROM Wygl_Charge_ChargeDeposit   with (nolock) WHERE ID = " + RowID + " AND Balance" + OccurBalance + "<0)\r\nBEGIN\r\n    RETURN\r\nEND\r\n";
+                    txtSQL += " IF EXISTS(SELECT 1 FROM Wygl_Charge_ChargeDeposit   with (nolock) WHERE ID = " + RowID + " AND Balance" + OccurBalance + "<0)\r\nBEGIN\r\n    ROLLBACK TRANSACTION\r\n    select -1 BusinessID,-1 CustomerID,-1 HouseID,-1 ChargeID\r\n    RETURN\r\nEND\r\n";
                 }
                 //更新金额
                 txtSQL += @"--更新
@@ -1012,9 +1012,9 @@ update Wygl_Charge_ChargeDeposit set Balance = Balance + " + OccurBalance + " wh
 declare @AfterBalance decimal(9,2)
 select @AfterBalance = Balance from Wygl_Charge_ChargeDeposit   with (nolock) where ID = " + RowID + @"
 declare @payBankName varchar(500)
-select @payBankName=isnull(ParamValueName,'') from System_ParamValue  with (nolock)  where ParamTypeID=25051530 and CONVERT(varchar(200),ParamText)='" + PayBankNo + @"'";
+select @payBankName=isnull(ParamValueName,'') from System_ParamValue  with (nolock)  where ParamTypeID=25051530 and CONVERT(varchar(200),ParamText)='" + SqlText(PayBankNo) + @"'";
                 txtSQL += @"insert into Wygl_Charge_ChargeDepositDetail (CustomerID, ChargeID, SubjectCode, SquareTypeID,OperatorDate, BeforeBalance, OccurBalance, AfterBalance, UserID, MainID,DailyClosingDay,Remark,BillNum,BillType,BillCode,PayBankNo,IsCharge,PurveyCompanyID,PayBankName)
-values (@CustomerID, @ChargeID, '" + SubjectCode + "', '" + SquareTypeID + "','" + OperatorDate + "', @BeforeBalance, " + OccurBalance + ", @AfterBalance, " + UserID + "," + RowID + ",@DailyClosingDay,'" + Remark + "', '" + BillNum + "', '" + BillType + "', '" + BillCode + "','" + PayBankNo + "'," + PublicFuction.CNullToInt(isCharge) + ",@CustomerID2,@payBankName)\r\n";
+values (@CustomerID, @ChargeID, '" + SubjectCode + "', '" + SquareTypeID + "','" + OperatorDate + "', @BeforeBalance, " + OccurBalance + ", @AfterBalance, " + UserID + "," + RowID + ",@DailyClosingDay,'" + SqlText(Remark) + "', '" + SqlText(BillNum) + "', '" + SqlText(BillType) + "', '" + SqlText(BillCode) + "','" + SqlText(PayBankNo) + "'," + PublicFuction.CNullToInt(isCharge) + ",@CustomerID2,@payBankName)\r\n";
                 txtSQL += " if @@error <> 0 goto ERROR_HANDLER " + "\r\n";
                 txtSQL += " select @BusinessID = SCOPE_IDENTITY() \r\n";
 
@@ -1192,7 +1192,7 @@ select @HouseID = HouseID,@DepartmentID=DepartmentID,@CustomerID = CustomerID,@C
                 if (SubjectCode.Equals("302002") || SubjectCode.Equals("302101"))
                 {
                     //扣除金额不小于0
-                    txtSQL += " IF EXISTS(SELECT 1 FROM Wygl_Charge_ChargeDeposit with (nolock)  WHERE ID = " + RowID + " AND Balance" + OccurBalance + "<0)\r\nBEGIN\r\n    RETURN\r\nEND\r\n";
+                    txtSQL += " IF EXISTS(SELECT 1 FROM Wygl_Charge_ChargeDeposit with (nolock)  WHERE ID = " + RowID + " AND Balance" + OccurBalance + "<0)\r\nBEGIN\r\n    ROLLBACK TRANSACTION\r\n    select -1 BusinessID,-1 CustomerID,-1 HouseID,-1 ChargeID\r\n    RETURN\r\nEND\r\n";
                 }
                 //更新金额
                 txtSQL += @"--更新
@@ -1203,9 +1203,9 @@ update Wygl_Charge_ChargeDeposit set Balance = Balance + " + OccurBalance + " wh
 declare @AfterBalance decimal(9,2)
 select @AfterBalance = Balance from Wygl_Charge_ChargeDeposit with (nolock)  where ID = " + RowID + @"
 declare @payBankName varchar(500)
-select @payBankName=isnull(ParamValueName,'') from System_ParamValue with (nolock)  where ParamTypeID=25051530 and CONVERT(varchar(200),ParamText)='" + PayBankNo + @"'";
+select @payBankName=isnull(ParamValueName,'') from System_ParamValue with (nolock)  where ParamTypeID=25051530 and CONVERT(varchar(200),ParamText)='" + SqlText(PayBankNo) + @"'";
                 txtSQL += @"insert into Wygl_Charge_ChargeDepositDetail (HouseID,ChargeType,DepartmentID,CustomerID, ChargeID, SubjectCode, SquareTypeID,OperatorDate, BeforeBalance, OccurBalance, AfterBalance, UserID, MainID,DailyClosingDay,Remark,BillNum,BillType,BillCode,PayBankNo,IsCharge,PurveyCompanyID,PayBankName)
-values (-1,1,@DepartmentID,@CustomerID, @ChargeID, '" + SubjectCode + "', '" + SquareTypeID + "','" + OperatorDate + "', @BeforeBalance, " + OccurBalance + ", @AfterBalance, " + UserID + "," + RowID + ",@DailyClosingDay,'" + Remark + "', '" + BillNum + "', '" + BillType + "', '" + BillCode + "','" + PayBankNo + "'," + PublicFuction.CNullToInt(isCharge) + ",@CustomerID2,@payBankName)\r\n";
+values (-1,1,@DepartmentID,@CustomerID, @ChargeID, '" + SubjectCode + "', '" + SquareTypeID + "','" + OperatorDate + "', @BeforeBalance, " + OccurBalance + ", @AfterBalance, " + UserID + "," + RowID + ",@DailyClosingDay,'" + SqlText(Remark) + "', '" + SqlText(BillNum) + "', '" + SqlText(BillType) + "', '" + SqlText(BillCode) + "','" + SqlText(PayBankNo) + "'," + PublicFuction.CNullToInt(isCharge) + ",@CustomerID2,@payBankName)\r\n";
                 txtSQL += " if @@error <> 0 goto ERROR_HANDLER " + "\r\n";
                 txtSQL += " select @BusinessID = SCOPE_IDENTITY() \r\n";
 
@@ -1572,9 +1572,9 @@ select @AddSum = isnull(sum(OccurBalance),0) from Wygl_Charge_ChargeDepositDetai
             if (BillType.Length > 0 && BillNum.Length > 0)
             {
                 decimal price = OccurBalance*-1;
-                sqlBill = " exec Charge_Bill_AddUsedDetail @BillType='" + BillType + "',@BillNum='" + BillNum + "',@BillCode='" + BillCode + "',@CustomerID='" + CustomerID;
+                sqlBill = " exec Charge_Bill_AddUsedDetail @BillType='" + SqlText(BillType) + "',@BillNum='" + SqlText(BillNum) + "',@BillCode='" + SqlText(BillCode) + "',@CustomerID='" + CustomerID;
                 sqlBill += "',@HouseID=" + HouseID + ",@ChargeItemID=" + ChargeItemID + ",@ChargeID=0,@SubjectCode='" + SubjectCode + "',@Amount=1,@Price=" + price;
-                sqlBill += ",@BillFund=" + price + ",@Content='',@TotalRemark='" + Remark + "',@UserID=" + UserID + ",@OperatorDate='" + OperatorDate ;
+                sqlBill += ",@BillFund=" + price + ",@Content='',@TotalRemark='" + SqlText(Remark) + "',@UserID=" + UserID + ",@OperatorDate='" + OperatorDate ;
                 sqlBill += "',@TableName='Wygl_Charge_PrePaymentDetail',@BusinessID=@preBusinessID";
             }
             txtSQL += sqlBill;
@@ -1587,8 +1587,12 @@ select @AddSum = isnull(sum(OccurBalance),0) from Wygl_Charge_ChargeDepositDetai
 
             //执行语句
             rc = DataSource.Query(txtSQL, null, dt);
+            if (rc.Code <= 0)
+            {
+                throw new Exception(rc.Summary);
+            }
             //是否需要开发票
-            if (DzTaxType > 0)
+            if (DzTaxType > 0 && dt.Rows.Count > 0)
             {
                 string orderCode_diaozhao7 = GuidTo16String();
                 BillTax billtax = new BillTax(CustomerTaxCode, CustomerAddressPhone, CustomerBankAccount, Remark, "", "", "", "");
@@ -1642,6 +1646,11 @@ select @AddSum = isnull(sum(OccurBalance),0) from Wygl_Charge_ChargeDepositDetai
             foreach (byte b in Guid.NewGuid().ToByteArray())
                 i *= ((int)b + 1);
             return string.Format("{0:x}", i - DateTime.Now.Ticks);
+        }
+
+        private static string SqlText(string s)
+        {
+            return s == null ? s : s.Replace("'", "''");
         }
 
         /// <summary>
