@@ -442,17 +442,19 @@ namespace WyglClass.Charge
             if (!string.IsNullOrEmpty(cids))
                 cids = cids.Substring(0, cids.Length - 1);
             StringBuilder sb = new StringBuilder();
-            sb.AppendFormat(" SELECT OrderStatus FROM dbo.Wygl_Charge_Orders WITH(NOLOCK) WHERE OrderNo IN ({0}) ", cids);
+            sb.AppendFormat(" SELECT OrderStatus, OrderNo FROM dbo.Wygl_Charge_Orders WITH(NOLOCK) WHERE OrderNo IN ({0}) ", cids);
             DataTable dt = new DataTable();
             DataSource.Query(sb.ToString(), parm, dt);
-            // The result is true only if every returned row has OrderStatus "1". If no order
-            // number matches any row, the loop never runs and true is returned.
-            bool isOrder = true;
+            // The result is true only if every returned row has OrderStatus "1" and every given
+            // order number matches at least one row.
+            bool isOrder = dt.Rows.Count > 0;
+            HashSet<string> matched = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             for (int i = 0; i < dt.Rows.Count; i++)
             {
                 isOrder = isOrder && (dt.Rows[i][0].ToString() == "1");
+                matched.Add(dt.Rows[i][1].ToString());
             }
-            return isOrder;
+            return isOrder && arrays.All(a => matched.Contains(a));
         }
     }
 
