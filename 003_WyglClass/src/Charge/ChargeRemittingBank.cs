@@ -104,6 +104,7 @@ namespace WyglClass.Charge
             sql += "group by a.ID \r\n";
             sql += ") a0 on a.ID = a0.ID \r\n";
             sql += "left join Wygl_Tenement_IndividualInfo b  with (nolock) on b.CustomerID = a.CustomerID \r\n";
+            sql += "left join Wygl_Tenement_CustomerBankInfo cb with (nolock) on cb.CustomerID=a.CustomerID and cb.HouseID=a.HouseID \r\n";
             sql += "left join System_ParamValue p1  with (nolock) on p1.ParamTypeID = '30250021' and p1.ParamValue = convert(varchar,isnull(b.WithholdingUnitID,0)) \r\n";
             sql += "left join System_ParamValue p2  with (nolock) on p2.ParamTypeID = '30250020' and p2.ParamValue = convert(varchar,isnull(b.CardTypeID,0)) \r\n";
             // Each condition in sWhere starts with "and", so it can follow the constant "1 = 1".
@@ -411,7 +412,7 @@ namespace WyglClass.Charge
                 else
                 {
                     // With nType 1 the filter uses the view's BankTypeNew. Otherwise it refers to
-                    // alias cb, which the card and house grouping queries join.
+                    // alias cb, which the room list and the card and house grouping queries join.
                     sWhere += "and isnull(cb.WithholdingUnitID,'')=" + PublicFuction.CNullToInt64(KeyValuePair["WithholdingUnitID"]) + "\r\n";
                 }
             }
