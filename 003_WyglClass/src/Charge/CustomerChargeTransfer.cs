@@ -256,7 +256,7 @@ namespace WyglClass.Charge
                 // branches and are left untouched.
                 if (dtTransferDate > dtCalcStartDate && dtTransferDate < dtCalcEndDate && FrozenChargeSum<=0) //退租日期在账单日期范围内,且不是挂帐的
                 {
-                    returnCode = SaveOldChargeDetail(chargeDetailID, out backUpID);
+                    returnCode = KeepFailure(returnCode, SaveOldChargeDetail(chargeDetailID, out backUpID));
                     if (IsPaid == "0")//应收
                     {
                         //为所有人计算账单金额计算应退金额和租房业主欠款金额
@@ -282,8 +282,8 @@ namespace WyglClass.Charge
                         // The original row is cut off at the day before the transfer date. The new
                         // row added next starts on the transfer date itself, so the two periods do
                         // not overlap.
-                        returnCode = CustomerChargeDetailUpdate(chargeDetailID,ChargeID,"",dtTransferDate.AddDays(-1).ToString("yyyy-MM-dd"),ShouldChargeDate,decChargeSum.ToString(),IsCheck,CheckUserID,CheckDate);
-                        returnCode = CustomerChargeDetailAdd(HouseID,CustomerName,  NewCustomerID,ChargeID,TransferDate,CalcEndDate,ShouldChargeDate,OldCustomerCharge.ToString(), ChargeSource, Price, Amount,chargeDetailID);   //租房费用
+                        returnCode = KeepFailure(returnCode, CustomerChargeDetailUpdate(chargeDetailID,ChargeID,"",dtTransferDate.AddDays(-1).ToString("yyyy-MM-dd"),ShouldChargeDate,decChargeSum.ToString(),IsCheck,CheckUserID,CheckDate));
+                        returnCode = KeepFailure(returnCode, CustomerChargeDetailAdd(HouseID,CustomerName,  NewCustomerID,ChargeID,TransferDate,CalcEndDate,ShouldChargeDate,OldCustomerCharge.ToString(), ChargeSource, Price, Amount,chargeDetailID));   //租房费用
                     }
                     else if (IsPaid == "1")//部分收清
                     {
@@ -307,8 +307,8 @@ namespace WyglClass.Charge
                         if (decHadPaid < decChargeSum-decimal.Parse(Discount)) //租客收取的费用小于业主应收金额
                         {
 
-                            returnCode = CustomerChargeDetailUpdate(chargeDetailID,ChargeID,"",dtTransferDate.AddDays(-1).ToString("yyyy-MM-dd"),ShouldChargeDate,decChargeSum.ToString(),IsCheck,CheckUserID,CheckDate);
-                            returnCode = CustomerChargeDetailAdd(HouseID,CustomerName,  NewCustomerID,ChargeID,TransferDate,CalcEndDate,ShouldChargeDate,OldCustomerCharge.ToString(), ChargeSource, Price, Amount,chargeDetailID);   //租房费用
+                            returnCode = KeepFailure(returnCode, CustomerChargeDetailUpdate(chargeDetailID,ChargeID,"",dtTransferDate.AddDays(-1).ToString("yyyy-MM-dd"),ShouldChargeDate,decChargeSum.ToString(),IsCheck,CheckUserID,CheckDate));
+                            returnCode = KeepFailure(returnCode, CustomerChargeDetailAdd(HouseID,CustomerName,  NewCustomerID,ChargeID,TransferDate,CalcEndDate,ShouldChargeDate,OldCustomerCharge.ToString(), ChargeSource, Price, Amount,chargeDetailID));   //租房费用
                         }
                         else
                         {
@@ -319,15 +319,15 @@ namespace WyglClass.Charge
                             OldCustomerCharge = decimal.Parse(ActualChargeSum) - decChargeSum;   //退租费用
                             decChargeSum = decChargeSum + decimal.Parse(Discount);
                        
-                            returnCode = CustomerChargeDetailUpdate(chargeDetailID,ChargeID,"",dtTransferDate.AddDays(-1).ToString("yyyy-MM-dd"),ShouldChargeDate,decChargeSum.ToString(),IsCheck,CheckUserID,CheckDate);
-                            returnCode = CustomerChargeDetailAdd(HouseID,CustomerName,  NewCustomerID,ChargeID,TransferDate,CalcEndDate,ShouldChargeDate,OldCustomerCharge.ToString(), ChargeSource, Price, Amount,chargeDetailID);   //租房费用
+                            returnCode = KeepFailure(returnCode, CustomerChargeDetailUpdate(chargeDetailID,ChargeID,"",dtTransferDate.AddDays(-1).ToString("yyyy-MM-dd"),ShouldChargeDate,decChargeSum.ToString(),IsCheck,CheckUserID,CheckDate));
+                            returnCode = KeepFailure(returnCode, CustomerChargeDetailAdd(HouseID,CustomerName,  NewCustomerID,ChargeID,TransferDate,CalcEndDate,ShouldChargeDate,OldCustomerCharge.ToString(), ChargeSource, Price, Amount,chargeDetailID));   //租房费用
                         }
                     }
                     // These records run after the add. UpdateNewChargeDetailID takes the highest
                     // bill ID for the house as the new row, so the add must come first. It also
                     // assumes no other row was inserted for the house in between.
-                    returnCode = UpdateNewChargeDetailID(HouseID, backUpID);
-                    returnCode = UpdateTenementSalesID(Mode, HouseID, backUpID);
+                    returnCode = KeepFailure(returnCode, UpdateNewChargeDetailID(HouseID, backUpID));
+                    returnCode = KeepFailure(returnCode, UpdateTenementSalesID(Mode, HouseID, backUpID));
 
                 }
                 else if (dtTransferDate <= dtCalcStartDate && FrozenChargeSum<=0) //退租日期在账单开始日期之前,且不是挂帐的
@@ -335,23 +335,23 @@ namespace WyglClass.Charge
                     // With a transfer on or before the start date, the whole period belongs to the
                     // new occupant. An unpaid bill is simply reassigned. A partly paid bill is
                     // reduced to the paid sum, and the unpaid remainder goes to the new occupant.
-                    returnCode = SaveOldChargeDetail(chargeDetailID, out backUpID);
+                    returnCode = KeepFailure(returnCode, SaveOldChargeDetail(chargeDetailID, out backUpID));
                     if (IsPaid == "1")//部分收清
                     {
                         decimal decHadPaid = decimal.Parse(PaidChargeSum);
-                        returnCode = CustomerChargeDetailUpdate(chargeDetailID, ChargeID,"","","",decHadPaid.ToString(),IsCheck,CheckUserID,CheckDate);
+                        returnCode = KeepFailure(returnCode, CustomerChargeDetailUpdate(chargeDetailID, ChargeID,"","","",decHadPaid.ToString(),IsCheck,CheckUserID,CheckDate));
                         decimal OldCustomerCharge = decimal.Parse(ActualChargeSum) - decimal.Parse(PaidChargeSum);
-                        returnCode = CustomerChargeDetailAdd(HouseID, CustomerName, NewCustomerID, ChargeID, CalcStartDate, CalcEndDate, ShouldChargeDate, OldCustomerCharge.ToString(), ChargeSource, Price, Amount, chargeDetailID);
-                        returnCode = UpdateNewChargeDetailID(HouseID, backUpID);
+                        returnCode = KeepFailure(returnCode, CustomerChargeDetailAdd(HouseID, CustomerName, NewCustomerID, ChargeID, CalcStartDate, CalcEndDate, ShouldChargeDate, OldCustomerCharge.ToString(), ChargeSource, Price, Amount, chargeDetailID));
+                        returnCode = KeepFailure(returnCode, UpdateNewChargeDetailID(HouseID, backUpID));
                     }
                     else
                     {
                        // The ID comes from the queried row and is joined straight into the SQL
                        // text. Only the customer ID is passed as a parameter.
                        sql = " UPDATE Wygl_Charge_CustomerChargeDetail SET CustomerID=@CustomerID WHERE ID=" + chargeDetailID;
-                       returnCode = ExecuteWithCustomerID(sql, NewCustomerID);
+                       returnCode = KeepFailure(returnCode, ExecuteWithCustomerID(sql, NewCustomerID));
                     }
-                       returnCode = UpdateTenementSalesID(Mode, HouseID, backUpID);
+                       returnCode = KeepFailure(returnCode, UpdateTenementSalesID(Mode, HouseID, backUpID));
                  }
                 else if (dtTransferDate >= dtCalcEndDate && FrozenChargeSum<=0) //退租日期在账单终止日之后,且不是挂帐的
                 {
@@ -360,21 +360,21 @@ namespace WyglClass.Charge
                     // occupant.
                     if (IsClosing == "1")//自动结转金额
                     {
-                        returnCode = SaveOldChargeDetail(chargeDetailID, out backUpID);
+                        returnCode = KeepFailure(returnCode, SaveOldChargeDetail(chargeDetailID, out backUpID));
                         //为所有人计算账单金额计算应退金额和租房业主欠款金额
                         decimal decChargeSum;
                         decChargeSum = decimal.Parse(_IsClosing);
                         decimal OldCustomerCharge = decimal.Parse(ActualChargeSum) - decChargeSum;   //退租费用
                         decChargeSum = decChargeSum + decimal.Parse(Discount);
-                        returnCode = CustomerChargeDetailUpdate(chargeDetailID, ChargeID, "", "", ShouldChargeDate, decChargeSum.ToString(), IsCheck, CheckUserID, CheckDate);
-                        returnCode = CustomerChargeDetailAdd(HouseID, CustomerName,NewCustomerID, ChargeID, CalcStartDate, CalcEndDate, ShouldChargeDate, OldCustomerCharge.ToString(), ChargeSource, Price, Amount,chargeDetailID);
-                        returnCode = UpdateNewChargeDetailID(HouseID, backUpID);
-                        returnCode = UpdateTenementSalesID(Mode, HouseID, backUpID);
+                        returnCode = KeepFailure(returnCode, CustomerChargeDetailUpdate(chargeDetailID, ChargeID, "", "", ShouldChargeDate, decChargeSum.ToString(), IsCheck, CheckUserID, CheckDate));
+                        returnCode = KeepFailure(returnCode, CustomerChargeDetailAdd(HouseID, CustomerName,NewCustomerID, ChargeID, CalcStartDate, CalcEndDate, ShouldChargeDate, OldCustomerCharge.ToString(), ChargeSource, Price, Amount,chargeDetailID));
+                        returnCode = KeepFailure(returnCode, UpdateNewChargeDetailID(HouseID, backUpID));
+                        returnCode = KeepFailure(returnCode, UpdateTenementSalesID(Mode, HouseID, backUpID));
                     }
                 }
             }
-            // Only the return code of the last call is checked. A failure in an earlier bill or
-            // step is overwritten by later successful calls.
+            // The first failing call's return code is kept, so a failure in an earlier bill or
+            // step is not hidden by later successful calls.
             if (returnCode.Code < 0)
             {
                 return false;
@@ -545,7 +545,7 @@ namespace WyglClass.Charge
                 // share of (days − 1) / days.
                 if (dtTransferDate > dtCalcStartDate && dtTransferDate <= dtCalcEndDate && FrozenChargeSum<=0) //退租日期在账单日期范围内,并且不是挂帐的
                 {
-                    returnCode = SaveOldChargeDetail(chargeDetailID, out backUpID);
+                    returnCode = KeepFailure(returnCode, SaveOldChargeDetail(chargeDetailID, out backUpID));
                     if (IsPaid == "0")//应收
                     {
                         //为所有人计算账单金额计算应退金额和租房业主欠款金额
@@ -568,8 +568,8 @@ namespace WyglClass.Charge
                         decChargeSum = decChargeSum + decimal.Parse(Discount);
                         // The late-fee part is taken back out of the sum passed to the update. The
                         // stored procedure is given the base sum only.
-                        returnCode = CustomerChargeDetailUpdate(chargeDetailID, ChargeID, "", dtTransferDate.AddDays(-1).ToString("yyyy-MM-dd"), ShouldChargeDate, (decChargeSum - (DelaySum - DelayDiscount - DelayPaidSum)).ToString(), IsCheck, CheckUserID, CheckDate);
-                        returnCode = CustomerChargeDetailAdd(HouseID, CustomerName, NewCustomerID, ChargeID, TransferDate, CalcEndDate, ShouldChargeDate, OldCustomerCharge.ToString(), ChargeSource, Price, Amount, chargeDetailID);   //租房费用
+                        returnCode = KeepFailure(returnCode, CustomerChargeDetailUpdate(chargeDetailID, ChargeID, "", dtTransferDate.AddDays(-1).ToString("yyyy-MM-dd"), ShouldChargeDate, (decChargeSum - (DelaySum - DelayDiscount - DelayPaidSum)).ToString(), IsCheck, CheckUserID, CheckDate));
+                        returnCode = KeepFailure(returnCode, CustomerChargeDetailAdd(HouseID, CustomerName, NewCustomerID, ChargeID, TransferDate, CalcEndDate, ShouldChargeDate, OldCustomerCharge.ToString(), ChargeSource, Price, Amount, chargeDetailID));   //租房费用
                     }
                     else if (IsPaid == "1")//部分收清
                     {
@@ -591,56 +591,56 @@ namespace WyglClass.Charge
                         if (decHadPaid < decChargeSum - decimal.Parse(Discount)) //租客收取的费用小于业主应收金额
                         {
 
-                            returnCode = CustomerChargeDetailUpdate(chargeDetailID, ChargeID, "", dtTransferDate.AddDays(-1).ToString("yyyy-MM-dd"), ShouldChargeDate, (decChargeSum - (DelaySum - DelayDiscount - DelayPaidSum)).ToString(), IsCheck, CheckUserID, CheckDate);
-                            returnCode = CustomerChargeDetailAdd(HouseID, CustomerName, NewCustomerID, ChargeID, TransferDate, CalcEndDate, ShouldChargeDate, OldCustomerCharge.ToString(), ChargeSource, Price, Amount, chargeDetailID);   //租房费用
+                            returnCode = KeepFailure(returnCode, CustomerChargeDetailUpdate(chargeDetailID, ChargeID, "", dtTransferDate.AddDays(-1).ToString("yyyy-MM-dd"), ShouldChargeDate, (decChargeSum - (DelaySum - DelayDiscount - DelayPaidSum)).ToString(), IsCheck, CheckUserID, CheckDate));
+                            returnCode = KeepFailure(returnCode, CustomerChargeDetailAdd(HouseID, CustomerName, NewCustomerID, ChargeID, TransferDate, CalcEndDate, ShouldChargeDate, OldCustomerCharge.ToString(), ChargeSource, Price, Amount, chargeDetailID));   //租房费用
                         }
                         else
                         {
                             decChargeSum = decHadPaid;
                             OldCustomerCharge = ActualChargeSum - decChargeSum;   //退租费用
                             decChargeSum = decChargeSum + decimal.Parse(Discount);
-                            returnCode = CustomerChargeDetailUpdate(chargeDetailID, ChargeID, "", dtTransferDate.AddDays(-1).ToString("yyyy-MM-dd"), ShouldChargeDate, (decChargeSum - (DelaySum - DelayDiscount - DelayPaidSum)).ToString(), IsCheck, CheckUserID, CheckDate);
-                            returnCode = CustomerChargeDetailAdd(HouseID, CustomerName, NewCustomerID, ChargeID, TransferDate, CalcEndDate, ShouldChargeDate, OldCustomerCharge.ToString(), ChargeSource, Price, Amount, chargeDetailID);   //租房费用
+                            returnCode = KeepFailure(returnCode, CustomerChargeDetailUpdate(chargeDetailID, ChargeID, "", dtTransferDate.AddDays(-1).ToString("yyyy-MM-dd"), ShouldChargeDate, (decChargeSum - (DelaySum - DelayDiscount - DelayPaidSum)).ToString(), IsCheck, CheckUserID, CheckDate));
+                            returnCode = KeepFailure(returnCode, CustomerChargeDetailAdd(HouseID, CustomerName, NewCustomerID, ChargeID, TransferDate, CalcEndDate, ShouldChargeDate, OldCustomerCharge.ToString(), ChargeSource, Price, Amount, chargeDetailID));   //租房费用
                         }
                     }
-                    returnCode = UpdateNewChargeDetailID(HouseID, backUpID);
-                    returnCode = UpdateTenementSalesID(Mode, HouseID, backUpID);
+                    returnCode = KeepFailure(returnCode, UpdateNewChargeDetailID(HouseID, backUpID));
+                    returnCode = KeepFailure(returnCode, UpdateTenementSalesID(Mode, HouseID, backUpID));
 
                 }
                 else if (dtTransferDate <= dtCalcStartDate && FrozenChargeSum<=0) //退租日期在账单开始日期之前,并且不是挂帐的
                 {
-                    returnCode = SaveOldChargeDetail(chargeDetailID, out backUpID);
+                    returnCode = KeepFailure(returnCode, SaveOldChargeDetail(chargeDetailID, out backUpID));
                     if (IsPaid == "1")//部分收清
                     {
                         decimal decHadPaid = decimal.Parse(PaidChargeSum);
-                        returnCode = CustomerChargeDetailUpdate(chargeDetailID, ChargeID, "", "", "", decHadPaid.ToString(), IsCheck, CheckUserID, CheckDate);
+                        returnCode = KeepFailure(returnCode, CustomerChargeDetailUpdate(chargeDetailID, ChargeID, "", "", "", decHadPaid.ToString(), IsCheck, CheckUserID, CheckDate));
                         // The new occupant's part leaves out both the paid sum and the outstanding
                         // late fees. Those remain on the old occupant's bill.
                         decimal OldCustomerCharge = ActualChargeSum - decimal.Parse(PaidChargeSum) - (DelaySum - DelayDiscount - DelayPaidSum);
-                        returnCode = CustomerChargeDetailAdd(HouseID, CustomerName, NewCustomerID, ChargeID, CalcStartDate, CalcEndDate, ShouldChargeDate, OldCustomerCharge.ToString(), ChargeSource, Price, Amount, chargeDetailID);
-                        returnCode = UpdateNewChargeDetailID(HouseID, backUpID);
+                        returnCode = KeepFailure(returnCode, CustomerChargeDetailAdd(HouseID, CustomerName, NewCustomerID, ChargeID, CalcStartDate, CalcEndDate, ShouldChargeDate, OldCustomerCharge.ToString(), ChargeSource, Price, Amount, chargeDetailID));
+                        returnCode = KeepFailure(returnCode, UpdateNewChargeDetailID(HouseID, backUpID));
                     }
                     else
                     {
                         sql = " UPDATE Wygl_Charge_CustomerChargeDetail SET CustomerID=@CustomerID WHERE ID=" + chargeDetailID;
-                        returnCode = ExecuteWithCustomerID(sql, NewCustomerID);
+                        returnCode = KeepFailure(returnCode, ExecuteWithCustomerID(sql, NewCustomerID));
                     }
-                    returnCode = UpdateTenementSalesID(Mode, HouseID, backUpID);
+                    returnCode = KeepFailure(returnCode, UpdateTenementSalesID(Mode, HouseID, backUpID));
                 }
                 else if (dtTransferDate > dtCalcEndDate && FrozenChargeSum<=0) //退租日期在账单终止日之后,并且不是挂帐的
                 {
                     if (IsClosing == "1")//自动结转金额
                     {
-                        returnCode = SaveOldChargeDetail(chargeDetailID, out backUpID);
+                        returnCode = KeepFailure(returnCode, SaveOldChargeDetail(chargeDetailID, out backUpID));
                         //为所有人计算账单金额计算应退金额和租房业主欠款金额
                         decimal decChargeSum;
                         decChargeSum = decimal.Parse(_IsClosing);
                         decimal OldCustomerCharge = ActualChargeSum - decChargeSum;   //退租费用
                         decChargeSum = decChargeSum + decimal.Parse(Discount);
-                        returnCode = CustomerChargeDetailUpdate(chargeDetailID, ChargeID, "", "", ShouldChargeDate, decChargeSum.ToString(), IsCheck, CheckUserID, CheckDate);
-                        returnCode = CustomerChargeDetailAdd(HouseID, CustomerName, NewCustomerID, ChargeID, CalcStartDate, CalcEndDate, ShouldChargeDate, OldCustomerCharge.ToString(), ChargeSource, Price, Amount, chargeDetailID);
-                        returnCode = UpdateNewChargeDetailID(HouseID, backUpID);
-                        returnCode = UpdateTenementSalesID(Mode, HouseID, backUpID);
+                        returnCode = KeepFailure(returnCode, CustomerChargeDetailUpdate(chargeDetailID, ChargeID, "", "", ShouldChargeDate, decChargeSum.ToString(), IsCheck, CheckUserID, CheckDate));
+                        returnCode = KeepFailure(returnCode, CustomerChargeDetailAdd(HouseID, CustomerName, NewCustomerID, ChargeID, CalcStartDate, CalcEndDate, ShouldChargeDate, OldCustomerCharge.ToString(), ChargeSource, Price, Amount, chargeDetailID));
+                        returnCode = KeepFailure(returnCode, UpdateNewChargeDetailID(HouseID, backUpID));
+                        returnCode = KeepFailure(returnCode, UpdateTenementSalesID(Mode, HouseID, backUpID));
                     }
                 }
             }
@@ -763,11 +763,9 @@ namespace WyglClass.Charge
                 string PaidChargeSum = dataRow["PaidChargeSum"].ToString();
                 string IsClosing = "0";
                 dotCount += 1;
-                // The entry is picked by the row's position, not by the dictionary entry for this
-                // ID. A row skipped by a continue above still advances the count only if it got
-                // this far, so the position can drift from the entry order.
-                IsClosing = tranInfo[dotCount].Split('&')[0];
-                string _IsClosing = tranInfo[dotCount].Split('&')[1];
+                // The entry is picked from the dictionary entry for this bill ID.
+                IsClosing = dict[chargeDetailID].Split('&')[0];
+                string _IsClosing = dict[chargeDetailID].Split('&')[1];
 
                 // The base amount with outstanding late fees taken out. Both the proration and the
                 // new occupant's remainder are worked from this.
@@ -786,7 +784,7 @@ namespace WyglClass.Charge
 
                 if (dtActiveDate > dtCalcStartDate && dtActiveDate <= dtCalcEndDate && TransferDate != "") //退租日期在账单日期范围内
                 {
-                    returnCode = SaveOldChargeDetail(chargeDetailID, out backUpID);
+                    returnCode = KeepFailure(returnCode, SaveOldChargeDetail(chargeDetailID, out backUpID));
                     if (IsPaid == "0" && !isFrozen)//应收
                     {
                         //为所有人计算账单金额计算应退金额和租房业主欠款金额
@@ -807,8 +805,8 @@ namespace WyglClass.Charge
                         {
                             OldCustomerCharge += decimal.Parse(Discount);
                         }
-                        returnCode = CustomerChargeDetailUpdate(chargeDetailID, ChargeID, "", dtActiveDate.AddDays(-1).ToString("yyyy-MM-dd"), ShouldChargeDate, decChargeSum.ToString(), IsCheck, CheckUserID, CheckDate);
-                        returnCode = CustomerChargeDetailAdd(HouseID, CustomerName, NewCustomerID, ChargeID, TransferDate, CalcEndDate, ShouldChargeDate, OldCustomerCharge.ToString(), ChargeSource, Price, Amount, chargeDetailID);   //租房费用
+                        returnCode = KeepFailure(returnCode, CustomerChargeDetailUpdate(chargeDetailID, ChargeID, "", dtActiveDate.AddDays(-1).ToString("yyyy-MM-dd"), ShouldChargeDate, decChargeSum.ToString(), IsCheck, CheckUserID, CheckDate));
+                        returnCode = KeepFailure(returnCode, CustomerChargeDetailAdd(HouseID, CustomerName, NewCustomerID, ChargeID, TransferDate, CalcEndDate, ShouldChargeDate, OldCustomerCharge.ToString(), ChargeSource, Price, Amount, chargeDetailID));   //租房费用
                     }
                     else if (IsPaid == "1" || isFrozen)//部分收清或挂帐
                     {
@@ -837,8 +835,8 @@ namespace WyglClass.Charge
                             // The stored sum for the old row adds the frozen amount and the
                             // payments already made on top of the share, so those stay on the
                             // original bill.
-                            returnCode = CustomerChargeDetailUpdate(chargeDetailID, ChargeID, "", dtActiveDate.AddDays(-1).ToString("yyyy-MM-dd"), ShouldChargeDate, (decChargeSum + FrozenChargeSum + decHadPaid).ToString(), IsCheck, CheckUserID, CheckDate);
-                            returnCode = CustomerChargeDetailAdd(HouseID, CustomerName, NewCustomerID, ChargeID, TransferDate, CalcEndDate, ShouldChargeDate, OldCustomerCharge.ToString(), ChargeSource, Price, Amount, chargeDetailID);   //租房费用
+                            returnCode = KeepFailure(returnCode, CustomerChargeDetailUpdate(chargeDetailID, ChargeID, "", dtActiveDate.AddDays(-1).ToString("yyyy-MM-dd"), ShouldChargeDate, (decChargeSum + FrozenChargeSum + decHadPaid).ToString(), IsCheck, CheckUserID, CheckDate));
+                            returnCode = KeepFailure(returnCode, CustomerChargeDetailAdd(HouseID, CustomerName, NewCustomerID, ChargeID, TransferDate, CalcEndDate, ShouldChargeDate, OldCustomerCharge.ToString(), ChargeSource, Price, Amount, chargeDetailID));   //租房费用
                         }
                         else
                         {
@@ -846,18 +844,18 @@ namespace WyglClass.Charge
                             {
                                 OldCustomerCharge += decimal.Parse(Discount);
                             }
-                            returnCode = CustomerChargeDetailUpdate(chargeDetailID, ChargeID, "", dtActiveDate.AddDays(-1).ToString("yyyy-MM-dd"), ShouldChargeDate, (decChargeSum + decimal.Parse(PaidChargeSum) - DelayPaidSum + FrozenChargeSum + decimal.Parse(Discount)).ToString(), IsCheck, CheckUserID, CheckDate);
-                            returnCode = CustomerChargeDetailAdd(HouseID, CustomerName, NewCustomerID, ChargeID, TransferDate, CalcEndDate, ShouldChargeDate, OldCustomerCharge.ToString(), ChargeSource, Price, Amount, chargeDetailID);   //租房费用
+                            returnCode = KeepFailure(returnCode, CustomerChargeDetailUpdate(chargeDetailID, ChargeID, "", dtActiveDate.AddDays(-1).ToString("yyyy-MM-dd"), ShouldChargeDate, (decChargeSum + decimal.Parse(PaidChargeSum) - DelayPaidSum + FrozenChargeSum).ToString(), IsCheck, CheckUserID, CheckDate));
+                            returnCode = KeepFailure(returnCode, CustomerChargeDetailAdd(HouseID, CustomerName, NewCustomerID, ChargeID, TransferDate, CalcEndDate, ShouldChargeDate, OldCustomerCharge.ToString(), ChargeSource, Price, Amount, chargeDetailID));   //租房费用
                         }
                     }
-                    returnCode = UpdateNewChargeDetailID(HouseID, backUpID);
-                    returnCode = UpdateTenementSalesID(Mode, HouseID, backUpID);
+                    returnCode = KeepFailure(returnCode, UpdateNewChargeDetailID(HouseID, backUpID));
+                    returnCode = KeepFailure(returnCode, UpdateTenementSalesID(Mode, HouseID, backUpID));
                 }
                 else if (dtActiveDate <= dtCalcStartDate && TransferDate != "") //退租日期在账单开始日期之前
                 {
                     // This branch uses the backup variant whose SQL has no line break before
                     // SELECT SCOPE_IDENTITY().
-                    returnCode = SaveOldChargeDetailNew(chargeDetailID, out backUpID);
+                    returnCode = KeepFailure(returnCode, SaveOldChargeDetailNew(chargeDetailID, out backUpID));
                     if (IsPaid == "1" || isFrozen || hasDiscount)//部分收清 或者 挂帐 或者 有减免
                     {
                         if (IsPaid == "0" && hasDiscount && IsSameIndex2 == 1)
@@ -867,9 +865,9 @@ namespace WyglClass.Charge
                             {
                                 // The value "-1.00" is passed as ChargeSum, the same placeholder
                                 // the update helper uses for "no change" on Discount.
-                                returnCode = CustomerChargeDetailUpdate(chargeDetailID, ChargeID, "", "", "", "-1.00", IsCheck, CheckUserID, CheckDate);
+                                returnCode = KeepFailure(returnCode, CustomerChargeDetailUpdate(chargeDetailID, ChargeID, "", "", "", "-1.00", IsCheck, CheckUserID, CheckDate));
                             }
-                            returnCode = ExecuteWithCustomerID(sql, NewCustomerID);
+                            returnCode = KeepFailure(returnCode, ExecuteWithCustomerID(sql, NewCustomerID));
                         }
                         else if (IsPaid == "0" && hasDiscount && IsSameIndex1 == 1)
                         {
@@ -879,8 +877,8 @@ namespace WyglClass.Charge
                             // and Discount is cleared, so the new occupant takes on the full
                             // undiscounted amount.
                             sql = " UPDATE Wygl_Charge_CustomerChargeDetail SET CustomerID=@CustomerID,ActualChargeSum = ActualChargeSum + Discount,Discount = 0 WHERE ID=" + chargeDetailID;
-                            returnCode = CustomerChargeDetailUpdate(chargeDetailID, ChargeID, "", "", "", OldCustomerCharge.ToString(), IsCheck, CheckUserID, CheckDate,"0");
-                            returnCode = ExecuteWithCustomerID(sql, NewCustomerID);
+                            returnCode = KeepFailure(returnCode, CustomerChargeDetailUpdate(chargeDetailID, ChargeID, "", "", "", OldCustomerCharge.ToString(), IsCheck, CheckUserID, CheckDate,"0"));
+                            returnCode = KeepFailure(returnCode, ExecuteWithCustomerID(sql, NewCustomerID));
                         }
                         else
                         {
@@ -890,18 +888,18 @@ namespace WyglClass.Charge
                             if (decHadPaid < 0) decHadPaid = 0;
                             if(decimal.Parse(Discount) > 0)
                             {
-                               returnCode = CustomerChargeDetailUpdate(chargeDetailID,ChargeID,"","","",decHadPaid.ToString(),IsCheck,CheckUserID, CheckDate,Discount);
+                               returnCode = KeepFailure(returnCode, CustomerChargeDetailUpdate(chargeDetailID,ChargeID,"","","",decHadPaid.ToString(),IsCheck,CheckUserID, CheckDate,Discount));
                             }
                             else
                             {
-                               returnCode = CustomerChargeDetailUpdate(chargeDetailID, ChargeID, "", "", "", decHadPaid.ToString(), IsCheck, CheckUserID, CheckDate);
+                               returnCode = KeepFailure(returnCode, CustomerChargeDetailUpdate(chargeDetailID, ChargeID, "", "", "", decHadPaid.ToString(), IsCheck, CheckUserID, CheckDate));
                             }
                             decimal OldCustomerCharge = RentArrearsAmount;
                             if (IsSameIndex1 == 1)
                             {
                                OldCustomerCharge += decimal.Parse(Discount);
                             }
-                            returnCode = CustomerChargeDetailAdd(HouseID, CustomerName, NewCustomerID, ChargeID, CalcStartDate, CalcEndDate, ShouldChargeDate, OldCustomerCharge.ToString(), ChargeSource, Price, Amount, chargeDetailID);
+                            returnCode = KeepFailure(returnCode, CustomerChargeDetailAdd(HouseID, CustomerName, NewCustomerID, ChargeID, CalcStartDate, CalcEndDate, ShouldChargeDate, OldCustomerCharge.ToString(), ChargeSource, Price, Amount, chargeDetailID));
                         }
                     }
                     else
@@ -911,22 +909,22 @@ namespace WyglClass.Charge
                             decimal OldCustomerCharge = RentArrearsAmount;
                             OldCustomerCharge += decimal.Parse(Discount);
                             sql = " UPDATE Wygl_Charge_CustomerChargeDetail SET CustomerID=@CustomerID,ActualChargeSum = ActualChargeSum + Discount,Discount = 0 WHERE ID=" + chargeDetailID;
-                            returnCode = CustomerChargeDetailUpdate(chargeDetailID, ChargeID, "", "", "", OldCustomerCharge.ToString(), IsCheck, CheckUserID, CheckDate,"0");
+                            returnCode = KeepFailure(returnCode, CustomerChargeDetailUpdate(chargeDetailID, ChargeID, "", "", "", OldCustomerCharge.ToString(), IsCheck, CheckUserID, CheckDate,"0"));
                         }
                         else
                         {
                             sql = " UPDATE Wygl_Charge_CustomerChargeDetail SET CustomerID=@CustomerID  WHERE ID=" + chargeDetailID;
-                            returnCode = CustomerChargeDetailUpdate(chargeDetailID, ChargeID, "", "", "", "-1.00", IsCheck, CheckUserID, CheckDate);
+                            returnCode = KeepFailure(returnCode, CustomerChargeDetailUpdate(chargeDetailID, ChargeID, "", "", "", "-1.00", IsCheck, CheckUserID, CheckDate));
                         }
-                        returnCode = ExecuteWithCustomerID(sql, NewCustomerID);
+                        returnCode = KeepFailure(returnCode, ExecuteWithCustomerID(sql, NewCustomerID));
                     }
-                    returnCode = UpdateTenementSalesID(Mode, HouseID, backUpID);
+                    returnCode = KeepFailure(returnCode, UpdateTenementSalesID(Mode, HouseID, backUpID));
                 }
                 else if (dtActiveDate > dtCalcEndDate || TransferDate == "") //退租日期在账单终止日之后
                 {
                     if (IsClosing == "1")//自动结转金额 
                     {
-                        returnCode = SaveOldChargeDetail(chargeDetailID, out backUpID);
+                        returnCode = KeepFailure(returnCode, SaveOldChargeDetail(chargeDetailID, out backUpID));
                         //为所有人计算账单金额计算应退金额和租房业主欠款金额
                         decimal decChargeSum;
                         decChargeSum = decimal.Parse(_IsClosing);
@@ -937,11 +935,11 @@ namespace WyglClass.Charge
                             OldCustomerCharge += decimal.Parse(Discount);
                         }
 
-                        returnCode = CustomerChargeDetailUpdate(chargeDetailID, ChargeID, "", "", ShouldChargeDate, decChargeSum.ToString(), IsCheck, CheckUserID, CheckDate);
-                        returnCode = CustomerChargeDetailAdd(HouseID, CustomerName, NewCustomerID, ChargeID, CalcStartDate, CalcEndDate, ShouldChargeDate, OldCustomerCharge.ToString(), ChargeSource, Price, Amount, chargeDetailID);
+                        returnCode = KeepFailure(returnCode, CustomerChargeDetailUpdate(chargeDetailID, ChargeID, "", "", ShouldChargeDate, decChargeSum.ToString(), IsCheck, CheckUserID, CheckDate));
+                        returnCode = KeepFailure(returnCode, CustomerChargeDetailAdd(HouseID, CustomerName, NewCustomerID, ChargeID, CalcStartDate, CalcEndDate, ShouldChargeDate, OldCustomerCharge.ToString(), ChargeSource, Price, Amount, chargeDetailID));
 
-                        returnCode = UpdateNewChargeDetailID(HouseID, backUpID);
-                        returnCode = UpdateTenementSalesID(Mode, HouseID, backUpID);
+                        returnCode = KeepFailure(returnCode, UpdateNewChargeDetailID(HouseID, backUpID));
+                        returnCode = KeepFailure(returnCode, UpdateTenementSalesID(Mode, HouseID, backUpID));
                     }
                 }
             }
@@ -1011,7 +1009,7 @@ namespace WyglClass.Charge
                 long backUpID = 0;
                 if (dtMoveInDate > dtCalcStartDate && dtMoveInDate < dtCalcEndDate) //入住日期在账单日期范围内
                 {
-                    returnCode = SaveOldChargeDetail(chargeDetailID, out backUpID);
+                    returnCode = KeepFailure(returnCode, SaveOldChargeDetail(chargeDetailID, out backUpID));
                     if (IsPaid == "0")//应收
                     {
                         //为所有人计算账单金额计算应退金额和租房业主欠款金额
@@ -1028,8 +1026,8 @@ namespace WyglClass.Charge
                         decChargeSum = decChargeSum + decimal.Parse(Discount);
                         // Here the original row keeps the later part (move-in date to end), and
                         // the old customer gets the earlier part as a new row.
-                        returnCode = CustomerChargeDetailUpdate(chargeDetailID, ChargeID, dtMoveInDate.ToString("yyyy-MM-dd"), CalcEndDate, ShouldChargeDate, OldCustomerCharge.ToString(), IsCheck, CheckUserID, CheckDate);
-                        returnCode = CustomerChargeDetailAdd(HouseID, CustomerName, OldCustomerID, ChargeID, CalcStartDate, dtMoveInDate.AddDays(-1).ToString("yyyy-MM-dd"), ShouldChargeDate, decChargeSum.ToString(), ChargeSource, Price, Amount, chargeDetailID);   //退租费用
+                        returnCode = KeepFailure(returnCode, CustomerChargeDetailUpdate(chargeDetailID, ChargeID, dtMoveInDate.ToString("yyyy-MM-dd"), CalcEndDate, ShouldChargeDate, OldCustomerCharge.ToString(), IsCheck, CheckUserID, CheckDate));
+                        returnCode = KeepFailure(returnCode, CustomerChargeDetailAdd(HouseID, CustomerName, OldCustomerID, ChargeID, CalcStartDate, dtMoveInDate.AddDays(-1).ToString("yyyy-MM-dd"), ShouldChargeDate, decChargeSum.ToString(), ChargeSource, Price, Amount, chargeDetailID));   //退租费用
                     }
                     else if (IsPaid == "1")//部分收清
                     {
@@ -1050,46 +1048,46 @@ namespace WyglClass.Charge
                         if (decHadPaid < decChargeSum) //租客收取的费用小于业主应收金额
                         {
 
-                            returnCode = CustomerChargeDetailUpdate(chargeDetailID, ChargeID, dtMoveInDate.ToString("yyyy-MM-dd"), CalcEndDate, ShouldChargeDate, OldCustomerCharge.ToString(), IsCheck, CheckUserID, CheckDate);
-                            returnCode = CustomerChargeDetailAdd(HouseID, CustomerName, OldCustomerID, ChargeID, CalcStartDate, dtMoveInDate.AddDays(-1).ToString("yyyy-MM-dd"), ShouldChargeDate, decChargeSum.ToString(), ChargeSource, Price, Amount, chargeDetailID);   //租房费用
+                            returnCode = KeepFailure(returnCode, CustomerChargeDetailUpdate(chargeDetailID, ChargeID, dtMoveInDate.ToString("yyyy-MM-dd"), CalcEndDate, ShouldChargeDate, OldCustomerCharge.ToString(), IsCheck, CheckUserID, CheckDate));
+                            returnCode = KeepFailure(returnCode, CustomerChargeDetailAdd(HouseID, CustomerName, OldCustomerID, ChargeID, CalcStartDate, dtMoveInDate.AddDays(-1).ToString("yyyy-MM-dd"), ShouldChargeDate, decChargeSum.ToString(), ChargeSource, Price, Amount, chargeDetailID));   //租房费用
                         }
                         else
                         {
                             decChargeSum = decHadPaid;
                             OldCustomerCharge = decimal.Parse(ActualChargeSum) - decChargeSum;
 
-                            returnCode = CustomerChargeDetailUpdate(chargeDetailID, ChargeID, dtMoveInDate.ToString("yyyy-MM-dd"), "", "", decChargeSum.ToString(), IsCheck, CheckUserID, CheckDate);
-                            returnCode = CustomerChargeDetailAdd(HouseID, CustomerName, OldCustomerID, ChargeID, CalcStartDate, dtMoveInDate.AddDays(-1).ToString("yyyy-MM-dd"), ShouldChargeDate, OldCustomerCharge.ToString(), ChargeSource, Price, Amount, chargeDetailID);   //租房费用
+                            returnCode = KeepFailure(returnCode, CustomerChargeDetailUpdate(chargeDetailID, ChargeID, dtMoveInDate.ToString("yyyy-MM-dd"), "", "", decChargeSum.ToString(), IsCheck, CheckUserID, CheckDate));
+                            returnCode = KeepFailure(returnCode, CustomerChargeDetailAdd(HouseID, CustomerName, OldCustomerID, ChargeID, CalcStartDate, dtMoveInDate.AddDays(-1).ToString("yyyy-MM-dd"), ShouldChargeDate, OldCustomerCharge.ToString(), ChargeSource, Price, Amount, chargeDetailID));   //租房费用
                         }
                     }
-                    returnCode = UpdateNewChargeDetailID(HouseID, backUpID);
+                    returnCode = KeepFailure(returnCode, UpdateNewChargeDetailID(HouseID, backUpID));
                     // The backup is tied to the open move-in record (MoveInFlag 0) of the new
                     // customer. More than one such record makes the subquery fail.
-                    returnCode = UpdateMoveInID(HouseID,NewCustomerID,backUpID);
+                    returnCode = KeepFailure(returnCode, UpdateMoveInID(HouseID,NewCustomerID,backUpID));
 
                 }
                 else if (dtMoveInDate <= dtCalcStartDate)
                 {
                     if (IsClosing == "1")//结转
                     {
-                        returnCode = SaveOldChargeDetail(chargeDetailID, out backUpID);
+                        returnCode = KeepFailure(returnCode, SaveOldChargeDetail(chargeDetailID, out backUpID));
                         decimal decChargeSum = decimal.Parse(_IsClosing);
                         decimal OldCustomerCharge = decimal.Parse(ActualChargeSum) - decChargeSum;
-                        returnCode = CustomerChargeDetailUpdate(chargeDetailID, ChargeID, "", "", ShouldChargeDate, OldCustomerCharge.ToString(), IsCheck, CheckUserID, CheckDate);
-                        returnCode = CustomerChargeDetailAdd(HouseID, CustomerName, OldCustomerID, ChargeID, CalcStartDate, CalcEndDate, ShouldChargeDate, decChargeSum.ToString(), ChargeSource, Price, Amount, chargeDetailID);
-                        returnCode = UpdateNewChargeDetailID(HouseID, backUpID);
-                        returnCode = UpdateMoveInID(HouseID, NewCustomerID, backUpID);
+                        returnCode = KeepFailure(returnCode, CustomerChargeDetailUpdate(chargeDetailID, ChargeID, "", "", ShouldChargeDate, OldCustomerCharge.ToString(), IsCheck, CheckUserID, CheckDate));
+                        returnCode = KeepFailure(returnCode, CustomerChargeDetailAdd(HouseID, CustomerName, OldCustomerID, ChargeID, CalcStartDate, CalcEndDate, ShouldChargeDate, decChargeSum.ToString(), ChargeSource, Price, Amount, chargeDetailID));
+                        returnCode = KeepFailure(returnCode, UpdateNewChargeDetailID(HouseID, backUpID));
+                        returnCode = KeepFailure(returnCode, UpdateMoveInID(HouseID, NewCustomerID, backUpID));
                     }
                 }
                 else if (dtMoveInDate >= dtCalcEndDate) //入住日期在账单日期范围之后
                 {
-                    returnCode = SaveOldChargeDetail(chargeDetailID, out backUpID);
+                    returnCode = KeepFailure(returnCode, SaveOldChargeDetail(chargeDetailID, out backUpID));
                     if (IsClosing == "0")//不结转
                     {
                         // A bill ending on or before the move-in date is handed back to the old
                         // customer in full.
                         sql = " UPDATE Wygl_Charge_CustomerChargeDetail SET CustomerID=@CustomerID WHERE ID=" + chargeDetailID;
-                        returnCode = ExecuteWithCustomerID(sql, OldCustomerID);
+                        returnCode = KeepFailure(returnCode, ExecuteWithCustomerID(sql, OldCustomerID));
                     }
                     else
                     {
@@ -1098,11 +1096,11 @@ namespace WyglClass.Charge
                         decimal OldCustomerCharge = decimal.Parse(ActualChargeSum) - decChargeSum;
                         decChargeSum = decChargeSum + decimal.Parse(Discount);
 
-                        returnCode = CustomerChargeDetailUpdate(chargeDetailID, ChargeID, "", "", ShouldChargeDate, OldCustomerCharge.ToString(), IsCheck, CheckUserID, CheckDate);
-                        returnCode = CustomerChargeDetailAdd(HouseID, CustomerName, OldCustomerID, ChargeID, CalcStartDate, CalcEndDate, ShouldChargeDate, decChargeSum.ToString(), ChargeSource, Price, Amount, chargeDetailID);
+                        returnCode = KeepFailure(returnCode, CustomerChargeDetailUpdate(chargeDetailID, ChargeID, "", "", ShouldChargeDate, OldCustomerCharge.ToString(), IsCheck, CheckUserID, CheckDate));
+                        returnCode = KeepFailure(returnCode, CustomerChargeDetailAdd(HouseID, CustomerName, OldCustomerID, ChargeID, CalcStartDate, CalcEndDate, ShouldChargeDate, decChargeSum.ToString(), ChargeSource, Price, Amount, chargeDetailID));
                     }
-                    returnCode = UpdateNewChargeDetailID(HouseID, backUpID);
-                    returnCode = UpdateMoveInID(HouseID, NewCustomerID, backUpID);
+                    returnCode = KeepFailure(returnCode, UpdateNewChargeDetailID(HouseID, backUpID));
+                    returnCode = KeepFailure(returnCode, UpdateMoveInID(HouseID, NewCustomerID, backUpID));
 
                 }
             }
@@ -1222,6 +1220,11 @@ namespace WyglClass.Charge
             parameterList.addParameter("@CustomerID", SqlDbType.VarChar, 0, CustomerID);
             ReturnCode returnCode = DataSource.Execute(sql, parameterList);
             return returnCode;
+        }
+
+        private static ReturnCode KeepFailure(ReturnCode previous, ReturnCode current)
+        {
+            return (previous != null && previous.Code < 0) ? previous : current;
         }
 
         private ReturnCode ExecuteWithCustomerID(string sql, string CustomerID)
