@@ -50,7 +50,7 @@ namespace WyglClass.Charge
             // and the loop goes on.
             sbSQL.AppendLine("     SELECT @NCCode=AttributeValue from Wygl_Charge_UfinterfaceForPrecinct WITH(NOLOCK)");
             sbSQL.AppendLine("     WHERE AttributeKey='company' and DepartmentID = @FatherDepartmentID AND PrecinctID=0");
-            sbSQL.AppendLine("     SELECT @FatherDepartmentID=FatherDepartmentID FROM dbo.System_Department WITH(NOLOCK) WHERE DepartmentID=@FatherDepartmentID");
+            sbSQL.AppendLine("     SET @FatherDepartmentID=(SELECT TOP 1 FatherDepartmentID FROM dbo.System_Department WITH(NOLOCK) WHERE DepartmentID=@FatherDepartmentID)");
             sbSQL.AppendLine("END");
             // Second choice is a mapping tied to this precinct, used only when the department
             // chain gave nothing.
@@ -320,7 +320,7 @@ namespace WyglClass.Charge
             hash.addParameter("@PrecinctID", SqlDbType.BigInt, 0, PublicFuction.CNullToInt64(ht["PrecinctID"]));
             hash.addParameter("@PaidBeginDate", SqlDbType.VarChar, 10, PublicFuction.CNullToStr(ht["PaidBeginDate"]));
             hash.addParameter("@PaidEndDate", SqlDbType.VarChar, 10, PublicFuction.CNullToStr(ht["PaidEndDate"]));
-            hash.addParameter("@ChargeType", SqlDbType.Int, 0, PublicFuction.CNullToStr(ht["ChargeType"]));
+            hash.addParameter("@ChargeType", SqlDbType.Int, 0, PublicFuction.CNullToInt(ht["ChargeType"]));
             hash.addParameter("@ItemClassID", SqlDbType.Int, 0, PublicFuction.CNullToInt(ht["ItemClassID"]));
             // Detail queries read the keys "SquareType" and "ChargeType", while the voucher list
             // reads "SquareTypeID". Callers must fill the key each method expects.
@@ -436,7 +436,7 @@ namespace WyglClass.Charge
             hash.addParameter("@PrecinctID", SqlDbType.BigInt, 0, PublicFuction.CNullToInt64(ht["PrecinctID"]));
             hash.addParameter("@PaidBeginDate", SqlDbType.VarChar, 10, PublicFuction.CNullToStr(ht["PaidBeginDate"]));
             hash.addParameter("@PaidEndDate", SqlDbType.VarChar, 10, PublicFuction.CNullToStr(ht["PaidEndDate"]));
-            hash.addParameter("@ChargeType", SqlDbType.Int, 0, PublicFuction.CNullToStr(ht["ChargeType"]));
+            hash.addParameter("@ChargeType", SqlDbType.Int, 0, PublicFuction.CNullToInt(ht["ChargeType"]));
             hash.addParameter("@ItemClassID", SqlDbType.Int, 0, PublicFuction.CNullToInt(ht["ItemClassID"]));
             hash.addParameter("@SquareType", SqlDbType.VarChar, 0, PublicFuction.CNullToStr(ht["SquareType"]));
             hash.addParameter("@PayBankNo", SqlDbType.VarChar, 0, PublicFuction.CNullToStr(ht["PayBankNo"]));
@@ -479,7 +479,7 @@ namespace WyglClass.Charge
             hash.addParameter("@PrecinctID", SqlDbType.BigInt, 0, PublicFuction.CNullToInt64(ht["PrecinctID"]));
             hash.addParameter("@PaidBeginDate", SqlDbType.VarChar, 10, PublicFuction.CNullToStr(ht["PaidBeginDate"]));
             hash.addParameter("@PaidEndDate", SqlDbType.VarChar, 10, PublicFuction.CNullToStr(ht["PaidEndDate"]));
-            hash.addParameter("@ChargeType", SqlDbType.Int, 0, PublicFuction.CNullToStr(ht["ChargeType"]));
+            hash.addParameter("@ChargeType", SqlDbType.Int, 0, PublicFuction.CNullToInt(ht["ChargeType"]));
             hash.addParameter("@ItemClassID", SqlDbType.Int, 0, PublicFuction.CNullToInt(ht["ItemClassID"]));
             hash.addParameter("@SquareType", SqlDbType.VarChar, 0, PublicFuction.CNullToStr(ht["SquareType"]));
             hash.addParameter("@PayBankNo", SqlDbType.VarChar, 0, PublicFuction.CNullToStr(ht["PayBankNo"]));
