@@ -62,6 +62,7 @@ namespace WyglClass.Charge
                 XmlTextWriter xtr=null;
                 string voucherNumber = "";
                 int index=1;
+                try {
                 for (int i=0;i<dt.Rows.Count;i++){
                     // Only the first row creates the file, so an empty table writes nothing and
                     // leaves no file. The writer stays stored in the session under FileHandler
@@ -106,6 +107,16 @@ namespace WyglClass.Charge
                         CloseFile(xtr);
                         Session.Remove("FileHandler");
                     }
+                }
+                }
+                catch
+                {
+                    if (xtr != null)
+                    {
+                        xtr.Close();
+                        Session.Remove("FileHandler");
+                    }
+                    throw;
                 }
             }
         }
@@ -397,7 +408,7 @@ namespace WyglClass.Charge
             pList.addParameter("@PrecinctID", SqlDbType.BigInt, 0, PublicFuction.CNullToInt64(ht["PrecinctID"]));
             pList.addParameter("@PaidBeginDate", SqlDbType.VarChar, 10, PublicFuction.CNullToStr(ht["PaidBeginDate"]));
             pList.addParameter("@PaidEndDate", SqlDbType.VarChar, 10, PublicFuction.CNullToStr(ht["PaidEndDate"]));
-            pList.addParameter("@ChargeType", SqlDbType.Int, 0, PublicFuction.CNullToStr(ht["ChargeType"]));
+            pList.addParameter("@ChargeType", SqlDbType.Int, 0, PublicFuction.CNullToInt(ht["ChargeType"]));
             pList.addParameter("@ItemClassID", SqlDbType.Int, 0, PublicFuction.CNullToInt(ht["ItemClassID"]));
             pList.addParameter("@SquareType", SqlDbType.VarChar, 0, PublicFuction.CNullToStr(ht["SquareType"]));
             pList.addParameter("@PayBankNo", SqlDbType.VarChar, 0, PublicFuction.CNullToStr(ht["PayBankNo"]));
@@ -432,7 +443,7 @@ namespace WyglClass.Charge
             pList.addParameter("@PrecinctID", SqlDbType.BigInt, 0, PublicFuction.CNullToInt64(ht["PrecinctID"]));
             pList.addParameter("@PaidBeginDate", SqlDbType.VarChar, 10, PublicFuction.CNullToStr(ht["PaidBeginDate"]));
             pList.addParameter("@PaidEndDate", SqlDbType.VarChar, 10, PublicFuction.CNullToStr(ht["PaidEndDate"]));
-            pList.addParameter("@ChargeType", SqlDbType.Int, 0, PublicFuction.CNullToStr(ht["ChargeType"]));
+            pList.addParameter("@ChargeType", SqlDbType.Int, 0, PublicFuction.CNullToInt(ht["ChargeType"]));
             pList.addParameter("@ItemClassID", SqlDbType.Int, 0, PublicFuction.CNullToInt(ht["ItemClassID"]));
             pList.addParameter("@SquareType", SqlDbType.VarChar, 0, PublicFuction.CNullToStr(ht["SquareType"]));
             pList.addParameter("@PayBankNo", SqlDbType.VarChar, 0, PublicFuction.CNullToStr(ht["PayBankNo"]));
@@ -459,7 +470,7 @@ namespace WyglClass.Charge
             pList.addParameter("@PrecinctID", SqlDbType.BigInt, 0, PublicFuction.CNullToInt64(ht["PrecinctID"]));
             pList.addParameter("@PaidBeginDate", SqlDbType.VarChar, 10, PublicFuction.CNullToStr(ht["PaidBeginDate"]));
             pList.addParameter("@PaidEndDate", SqlDbType.VarChar, 10, PublicFuction.CNullToStr(ht["PaidEndDate"]));
-            pList.addParameter("@ChargeType", SqlDbType.Int, 0, PublicFuction.CNullToStr(ht["ChargeType"]));
+            pList.addParameter("@ChargeType", SqlDbType.Int, 0, PublicFuction.CNullToInt(ht["ChargeType"]));
             pList.addParameter("@ItemClassID", SqlDbType.Int, 0, PublicFuction.CNullToInt(ht["ItemClassID"]));
             pList.addParameter("@SquareType", SqlDbType.VarChar, 0, PublicFuction.CNullToStr(ht["SquareType"]));
             pList.addParameter("@PayBankNo", SqlDbType.VarChar, 0, PublicFuction.CNullToStr(ht["PayBankNo"]));
