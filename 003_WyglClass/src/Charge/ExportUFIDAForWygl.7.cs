@@ -319,7 +319,7 @@ namespace WyglClass.Charge
                     // namespace.
                     string qi = "q" + (i + 3);
                     header = header + "<" + qi + ":WSWSVoucher xmlns:" + qi + "=\"urn:client.wsvoucher\" id=\"id" + (i + 2) + "\" xsi:type=\"" + qi + ":WSWSVoucher\">\n";
-                    header = header + "<accountNumber>" + dw.accountNumber + "</accountNumber>\n";//科目编码                 
+                    header = header + "<accountNumber>" + System.Security.SecurityElement.Escape(dw.accountNumber) + "</accountNumber>\n";//科目编码                 
                     header = header + asstActNames + "\n";//辅助核算项_名称
                     header = header + asstActNumbers + "\n";//辅助核算项_编码
                     header = header + asstActTypes + "\n";//辅助核算项_类型
@@ -332,9 +332,9 @@ namespace WyglClass.Charge
                     header = header + "<cashflowAmountLocal xsi:type=\"xsd:double\">0</cashflowAmountLocal>\n";
                     header = header + "<cashflowAmountOriginal xsi:type=\"xsd:double\">0</cashflowAmountOriginal>\n";
                     header = header + "<cashflowAmountRpt xsi:type=\"xsd:double\">0</cashflowAmountRpt>\n";
-                    header = header + "<companyNumber xsi:type=\"xsd:string\">" + dw.companyNumber + "</companyNumber>\n"; //公司编码
-                    header = header + "<creator xsi:type=\"xsd:string\">" + dw.creator + "</creator>\n"; //制单人
-                    header = header + "<creditAmount xsi:type=\"xsd:double\">0</creditAmount>\n";
+                    header = header + "<companyNumber xsi:type=\"xsd:string\">" + System.Security.SecurityElement.Escape(dw.companyNumber) + "</companyNumber>\n"; //公司编码
+                    header = header + "<creator xsi:type=\"xsd:string\">" + System.Security.SecurityElement.Escape(dw.creator) + "</creator>\n"; //制单人
+                    header = header + "<creditAmount xsi:type=\"xsd:double\">" + dw.creditAmount + "</creditAmount>\n";
                     header = header + "<currencyNumber xsi:type=\"xsd:string\">" + dw.currencyNumber + "</currencyNumber>\n";
                     header = header + "<cussent xsi:type=\"xsd:int\">0</cussent>\n<customerNumber xsi:nil=\"true\"/>\n";
                     header = header + "<debitAmount xsi:type=\"xsd:double\">" + dw.debitAmount + "</debitAmount>\n";//借方金额
@@ -345,8 +345,8 @@ namespace WyglClass.Charge
                     header = header + "<periodNumber xsi:type=\"xsd:int\">" + dw.periodNumber + "</periodNumber>\n";//会计期间（月）
                     header = header + "<periodYear xsi:type=\"xsd:int\">" + dw.periodYear + "</periodYear>\n"; //会计期间（年度）
                     header = header + "<poster xsi:nil=\"true\"/>\n<price xsi:type=\"xsd:double\">0</price>\n<primaryCoef xsi:type=\"xsd:double\">0</primaryCoef>\n<primaryItem xsi:nil=\"true\"/>\n<qty xsi:type=\"xsd:double\">0</qty>\n<settlementNumber xsi:nil=\"true\"/>\n<settlementType xsi:nil=\"true\"/>\n<supplyCoef xsi:type=\"xsd:double\">0</supplyCoef>\n<supplyItem xsi:nil=\"true\"/>\n<tempNumber xsi:nil=\"true\"/>\n<type xsi:nil=\"true\"/>\n";
-                    header = header + "<voucherAbstract xsi:nil=\"true\">" + dw.voucherAbstract + "</voucherAbstract>\n";//凭证摘要（备注）
-                    header = header + "<voucherNumber xsi:type=\"xsd:string\">" + dw.voucherNumber + "</voucherNumber>\n<voucherType xsi:type=\"xsd:string\">" + voucher_type + "</voucherType>\n";
+                    header = header + "<voucherAbstract xsi:nil=\"true\">" + System.Security.SecurityElement.Escape(dw.voucherAbstract) + "</voucherAbstract>\n";//凭证摘要（备注）
+                    header = header + "<voucherNumber xsi:type=\"xsd:string\">" + System.Security.SecurityElement.Escape(dw.voucherNumber) + "</voucherNumber>\n<voucherType xsi:type=\"xsd:string\">" + System.Security.SecurityElement.Escape(voucher_type) + "</voucherType>\n";
                     header = header + "</" + qi + ":WSWSVoucher>\n";
                 }
 
@@ -603,7 +603,7 @@ namespace WyglClass.Charge
             paramList.addParameter("@PrecinctID", SqlDbType.BigInt, 0, PublicFuction.CNullToInt64(ht["PrecinctID"]));
             paramList.addParameter("@PaidBeginDate", SqlDbType.VarChar, 10, PublicFuction.CNullToStr(ht["PaidBeginDate"]));
             paramList.addParameter("@PaidEndDate", SqlDbType.VarChar, 10, PublicFuction.CNullToStr(ht["PaidEndDate"]));
-            paramList.addParameter("@ChargeType", SqlDbType.Int, 0, PublicFuction.CNullToStr(ht["ChargeType"]));
+            paramList.addParameter("@ChargeType", SqlDbType.Int, 0, PublicFuction.CNullToInt(ht["ChargeType"]));
             paramList.addParameter("@ItemClassID", SqlDbType.Int, 0, PublicFuction.CNullToInt(ht["ItemClassID"]));
             paramList.addParameter("@SquareType", SqlDbType.VarChar, 0, PublicFuction.CNullToStr(ht["SquareType"]));
             paramList.addParameter("@PayBankNo", SqlDbType.VarChar, 0, PublicFuction.CNullToStr(ht["PayBankNo"]));
