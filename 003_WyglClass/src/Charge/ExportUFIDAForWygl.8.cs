@@ -88,7 +88,7 @@ namespace WyglClass.Charge
             {
                 // Any other Type gives a type element with no placeholder, and the label itself is
                 // its value.
-                text = ("<asstActType" + (i + 1) + " xsi:type=\"xsd:string\" >" + AuxiliaryItem + "</asstActType" + (i + 1) + ">");
+                text = ("<asstActType" + (i + 1) + " xsi:type=\"xsd:string\" >" + System.Security.SecurityElement.Escape(AuxiliaryItem) + "</asstActType" + (i + 1) + ">");
             }
 
             // Name and Number elements hold a {0} placeholder that is filled from the row. If
@@ -99,55 +99,55 @@ namespace WyglClass.Charge
             {
                 if (Type == "asstActName")
                 {
-                    text = string.Format(text, BelleRia.Base.PublicFuction.CNullToStr(dt.Rows[j]["NC_DepartmentName"]));
+                    text = string.Format(text, System.Security.SecurityElement.Escape(BelleRia.Base.PublicFuction.CNullToStr(dt.Rows[j]["NC_DepartmentName"])));
                 }
                 else if (Type == "asstActNumber")
                 {
-                    text = string.Format(text, BelleRia.Base.PublicFuction.CNullToStr(dt.Rows[j]["NC_DepartmentCode"]));
+                    text = string.Format(text, System.Security.SecurityElement.Escape(BelleRia.Base.PublicFuction.CNullToStr(dt.Rows[j]["NC_DepartmentCode"])));
                 }
             }
             if (AuxiliaryItem == "分类")
             {
                 if (Type == "asstActName")
                 {
-                    text = string.Format(text, BelleRia.Base.PublicFuction.CNullToStr(dt.Rows[j]["XJLLName"]));
+                    text = string.Format(text, System.Security.SecurityElement.Escape(BelleRia.Base.PublicFuction.CNullToStr(dt.Rows[j]["XJLLName"])));
                 }
                 else if (Type == "asstActNumber")
                 {
-                    text = string.Format(text, BelleRia.Base.PublicFuction.CNullToStr(dt.Rows[j]["XJLLCode"]));
+                    text = string.Format(text, System.Security.SecurityElement.Escape(BelleRia.Base.PublicFuction.CNullToStr(dt.Rows[j]["XJLLCode"])));
                 }
             }
             if (AuxiliaryItem == "银行")
             {
                 if (Type == "asstActName")
                 {
-                    text = string.Format(text, BelleRia.Base.PublicFuction.CNullToStr(dt.Rows[j]["BankName"]));
+                    text = string.Format(text, System.Security.SecurityElement.Escape(BelleRia.Base.PublicFuction.CNullToStr(dt.Rows[j]["BankName"])));
                 }
                 else if (Type == "asstActNumber")
                 {
-                    text = string.Format(text, BelleRia.Base.PublicFuction.CNullToStr(dt.Rows[j]["BankCode"]));
+                    text = string.Format(text, System.Security.SecurityElement.Escape(BelleRia.Base.PublicFuction.CNullToStr(dt.Rows[j]["BankCode"])));
                 }
             }
             if (AuxiliaryItem == "银行账户")
             {
                 if (Type == "asstActName")
                 {
-                    text = string.Format(text, BelleRia.Base.PublicFuction.CNullToStr(dt.Rows[j]["BankAccount"]));
+                    text = string.Format(text, System.Security.SecurityElement.Escape(BelleRia.Base.PublicFuction.CNullToStr(dt.Rows[j]["BankAccount"])));
                 }
                 else if (Type == "asstActNumber")
                 {
-                    text = string.Format(text, BelleRia.Base.PublicFuction.CNullToStr(dt.Rows[j]["BankAccountCode"]));
+                    text = string.Format(text, System.Security.SecurityElement.Escape(BelleRia.Base.PublicFuction.CNullToStr(dt.Rows[j]["BankAccountCode"])));
                 }
             }
             if (AuxiliaryItem == "客户")
             {
                 if (Type == "asstActName")
                 {
-                    text = string.Format(text, BelleRia.Base.PublicFuction.CNullToStr(dt.Rows[j]["NC_CustomerName"]));
+                    text = string.Format(text, System.Security.SecurityElement.Escape(BelleRia.Base.PublicFuction.CNullToStr(dt.Rows[j]["NC_CustomerName"])));
                 }
                 else if (Type == "asstActNumber")
                 {
-                    text = string.Format(text, BelleRia.Base.PublicFuction.CNullToStr(dt.Rows[j]["NC_CustomerCode"]));
+                    text = string.Format(text, System.Security.SecurityElement.Escape(BelleRia.Base.PublicFuction.CNullToStr(dt.Rows[j]["NC_CustomerCode"])));
                 }
             }
             return text;
