@@ -350,7 +350,7 @@ namespace WyglClass.Charge
                 string Id;
                 foreach (string ids in IdList)
                 {
-                    Id = ids;
+                    Id = PublicFuction.CNullToInt64(ids).ToString();
                     strId += Id + ",";
                 }
                 if (strId.Length > 0)
@@ -502,7 +502,7 @@ namespace WyglClass.Charge
 
                     if (flag && PublicFuction.CStrToInt(tempstr5) >= 0)
                     {
-                        tempstr += tempstr5 + ",";
+                        tempstr += PublicFuction.CNullToInt64(tempstr5).ToString() + ",";
                     }
                     else
                     {
@@ -780,6 +780,7 @@ namespace WyglClass.Charge
             sqlTemp += " DECLARE @NewMeterID BIGINT \n" +
                         " declare @Count1 bigint \n" +
                         " declare @Index1 bigint \n" +
+                        " select @Count1=Max(ID) from Wygl_Charge_HouseMeter where ID>@MaxID \n" +
                         strUpdateMeter2Sql + " \n" +
                         strUpdateMeter3Sql + " \n" +
                         " Drop Table #HouseMeter \n"+
@@ -1156,12 +1157,12 @@ namespace WyglClass.Charge
                     string maxorderID = GetMaxOrderIDByMeterType(tempstr15);
                     if (radioOrderID.Equals("1"))
                     {
-                        updateOrderID = " update Wygl_Charge_HouseMeter set OrderID=" + maxorderID + " where MeterTypeID=" + tempstr15 + " and OrderID=" + tempstrOrder;
+                        updateOrderID = " update Wygl_Charge_HouseMeter set OrderID=" + maxorderID + " where MeterTypeID=" + tempstr15 + " and OrderID='" + PublicFuction.CStrToSqlStr(tempstrOrder) + "'";
                         DataSource.Execute(updateOrderID);
                     }
                     else if (radioOrderID.Equals("0"))
                     {
-                        updateOrderID = " update Wygl_Charge_HouseMeter set OrderID=OrderID+1 where MeterTypeID=" + tempstr15 + " and OrderID>=" + tempstrOrder;
+                        updateOrderID = " update Wygl_Charge_HouseMeter set OrderID=OrderID+1 where MeterTypeID=" + tempstr15 + " and OrderID>='" + PublicFuction.CStrToSqlStr(tempstrOrder) + "'";
                         DataSource.Execute(updateOrderID);
                     }
               
@@ -1517,12 +1518,12 @@ namespace WyglClass.Charge
                     if (radioOrderID.Equals("1"))
                     {
                         updateOrderID = "declare @CurrentOrderID int\r\n select @CurrentOrderID=OrderID from Wygl_Charge_HouseMeter WITH(NOLOCK) where ID=" + tempstr75 + "\r\n" +
-                                        " update Wygl_Charge_HouseMeter set OrderID=@CurrentOrderID where 1=1  and MeterTypeID=" + tempstr15 + " and OrderID=" + tempstrOrder;
+                                        " update Wygl_Charge_HouseMeter set OrderID=@CurrentOrderID where 1=1  and MeterTypeID=" + tempstr15 + " and OrderID='" + PublicFuction.CStrToSqlStr(tempstrOrder) + "'";
                         DataSource.Execute(updateOrderID);
                     }
                     else if (radioOrderID.Equals("0"))
                     {
-                        updateOrderID = " update Wygl_Charge_HouseMeter set OrderID=OrderID+1 where MeterTypeID=" + tempstr15 + " and OrderID>=" + tempstrOrder;
+                        updateOrderID = " update Wygl_Charge_HouseMeter set OrderID=OrderID+1 where MeterTypeID=" + tempstr15 + " and OrderID>='" + PublicFuction.CStrToSqlStr(tempstrOrder) + "'";
                         DataSource.Execute(updateOrderID);
                     }
 
@@ -1585,6 +1586,8 @@ namespace WyglClass.Charge
         /// <returns></returns>
         public int UpdatePaidCustomerAndHouseIDOfMeter(string MeterID, string HouseID)
         {
+            MeterID = PublicFuction.CNullToInt64(MeterID).ToString();
+            HouseID = PublicFuction.CNullToInt64(HouseID).ToString();
             string sql = " DECLARE @TempID TABLE(MeterID BIGINT) \n";
             sql += " INSERT INTO @TempID(MeterID) \n";
             sql += " SELECT " + MeterID;
@@ -1602,7 +1605,7 @@ namespace WyglClass.Charge
         /// <returns></returns>
         public int delete(string ID)
         {
-            Parameters.addConditions("AND", "ID=" + ID);
+            Parameters.addConditions("AND", "ID=" + PublicFuction.CNullToInt64(ID).ToString());
 
             return submit(OperatorType.Delete);
         }
@@ -1638,7 +1641,7 @@ namespace WyglClass.Charge
         // 根据表类型查找最大值
         public string GetMaxOrderIDByMeterType(string MeterTypeID)
         {
-            string strSQL = "select Max(OrderID)+1 as OrderID from Wygl_Charge_HouseMeter WITH(NOLOCK) where MeterTypeID='" + PublicFuction.CStrToSqlStr(MeterTypeID) + "'";
+            string strSQL = "select IsNull(Max(OrderID),0)+1 as OrderID from Wygl_Charge_HouseMeter WITH(NOLOCK) where MeterTypeID='" + PublicFuction.CStrToSqlStr(MeterTypeID) + "'";
             DataTable dt = new DataTable();
             try
             {
@@ -1660,7 +1663,7 @@ namespace WyglClass.Charge
         //根据表类型和序列号，测试数据库里面有没有相等的数据，没有则返回0
         public string TestIsExistsOrderID(string MeterTypeID, string OrderID)
         {
-            string strSQL = "select top 1 1 from Wygl_Charge_HouseMeter WITH(NOLOCK) where MeterTypeID='" + PublicFuction.CStrToSqlStr(MeterTypeID) + "' and OrderID=" + OrderID;
+            string strSQL = "select top 1 1 from Wygl_Charge_HouseMeter WITH(NOLOCK) where MeterTypeID='" + PublicFuction.CStrToSqlStr(MeterTypeID) + "' and OrderID='" + PublicFuction.CStrToSqlStr(OrderID) + "'";
             DataTable dt = new DataTable();
             try
             {
