@@ -44,8 +44,15 @@ namespace WyglClass.Charge
         /// </summary>
         public void Close()
         {
-            // Only shuts down both directions; the socket itself is not closed or released here.
-            TcpSocket.Shutdown(SocketShutdown.Both);
+            // Shuts down both directions, then closes and releases the socket.
+            try
+            {
+                TcpSocket.Shutdown(SocketShutdown.Both);
+            }
+            finally
+            {
+                TcpSocket.Close();
+            }
         }
        
         #region AysSocket
