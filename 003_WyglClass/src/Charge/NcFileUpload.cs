@@ -176,7 +176,7 @@ namespace WyglClass.Charge
                 }
                 catch (WebException e)
                 {
-                    return e.ToString();
+                    return JsonConvert.SerializeObject(new { code = -1, msg = e.Message });
                 }
                 finally
                 {
@@ -375,7 +375,7 @@ namespace WyglClass.Charge
                 }
                 catch (WebException e)
                 {
-                    return e.ToString();
+                    return JsonConvert.SerializeObject(new { code = -1, msg = e.Message });
                 }
                 finally
                 {
