@@ -187,7 +187,7 @@ inner join cte c on b.ParentID = c.ID)
                 else
                 {
                     //用户有没有管辖的客户数据
-                    WithSql += ";WITH cte AS(SELECT h.ID FROM dbo.CRM_HouseInfo h with (nolock) \r\ninner join CRM_OperatorHouse o with (nolock) on h.ID=o.HouseID where OperatorCode =" +SystemUsers.UserID + @"
+                    WithSql += ";WITH cte AS(SELECT h.ID FROM dbo.CRM_HouseInfo h with (nolock) \r\ninner join CRM_OperatorHouse o with (nolock) on h.ID=o.HouseID where OperatorCode ='" + UserID.Replace("'", "''") + @"'
 UNION ALL 
 SELECT b.ID FROM dbo.CRM_HouseInfo b with (nolock) 
 INNER JOIN cte c ON b.ParentID = c.ID) 
@@ -225,10 +225,11 @@ INNER JOIN cte c ON b.ParentID = c.ID)
 
                 DataBuffer.Instance.SetData(BusinessKey, dt);
                 DataBuffer.Instance.SetData(BusinessKey + "_CONDITION", SelectKeySql + FromAndJoinSql + WhereSql);
+                DataBuffer.Instance.SetData(BusinessKey + "_BINDCONDITION", BindCondition);
             }
             else
             {
-                dt = DataBuffer.Instance.GetData(BusinessKey) as DataTable;
+                return GetBufferKeyNew(true, PublicFuction.CNullToStr(DataBuffer.Instance.GetData(BusinessKey + "_BINDCONDITION")), CurrPage, PageRows, out TotalCount);
             }
 
             return dt;
@@ -271,7 +272,7 @@ INNER JOIN cte c ON b.ParentID = c.ID)
             {
                 //用户有没有管辖的客户数据
                 s += " ;WITH cte AS\t( SELECT h.ID FROM dbo.CRM_HouseInfo h with (nolock) inner join" +
-                    "    CRM_OperatorHouse o with (nolock) on h.ID=o.HouseID where OperatorCode =" + SystemUsers.UserID +
+                    "    CRM_OperatorHouse o with (nolock) on h.ID=o.HouseID where OperatorCode ='" + UserID.Replace("'", "''") + "'" +
                     "\tUNION ALL\tSELECT b.ID FROM dbo.CRM_HouseInfo b with (nolock) " +
                     " INNER JOIN cte c ON b.ParentID = c.ID\t)    ";
             }
