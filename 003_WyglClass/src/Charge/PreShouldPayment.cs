@@ -195,7 +195,7 @@ namespace WyglClass.Charge
             strSql.AppendFormat(" IsPaid = (CASE WHEN PaidChargeSum + {0} >= ShouldPaid THEN 2 WHEN PaidChargeSum + {0} > 0 THEN 1 ELSE 0 END),UpdateTime = GETDATE() ", actualPaid);
             strSql.AppendFormat(" WHERE ID = {0} AND CustomerID = {1} AND IsPaid != 2 AND IsUse = 1; ",preShouldPayId,customerId);
             strSql.AppendFormat(" DECLARE @houseid BIGINT,@chargeitemid INT; SELECT @houseid = HouseID,@chargeitemid = ChargeItemID FROM Wygl_Charge_PreShouldPayment WHERE ID = {0} AND CustomerID = {1};",preShouldPayId,customerId);
-            strSql.AppendFormat(" SELECT TOP 1 @prePay = ID FROM Wygl_Charge_PrePaymentDetail with (nolock) WHERE HouseID = @houseid AND @chargeitemid = @chargeitemid AND CustomerID = {0} ORDER BY OperatorDate DESC; ",customerId);
+            strSql.AppendFormat(" SELECT TOP 1 @prePay = ID FROM Wygl_Charge_PrePaymentDetail with (nolock) WHERE HouseID = @houseid AND ChargeItemID = @chargeitemid AND CustomerID = {0} ORDER BY OperatorDate DESC; ",customerId);
             strSql.Append(" INSERT INTO Wygl_Charge_PrePaymentToPreShouldPay VALUES(@preShouldPay,@prePay); ");
             return DataSource.Execute(strSql.ToString(), null).Code;
         }
