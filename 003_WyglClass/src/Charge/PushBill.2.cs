@@ -382,7 +382,7 @@ namespace WyglClass.Charge
                         // uses the SOAP client above. The two conditions exclude each other, so a
                         // project goes down at most one path, and both need at least two result
                         // tables.
-                        if (ds.Tables.Count > 1 && PublicFuction.CNullToInt64(dt.Rows[i]["IsPushBill"]) == 2)
+                        if (ds.Tables.Count > 1 && PublicFuction.CNullToInt64(dt.Rows[i]["IsPushBill"]) == 2 && ds.Tables[0].Rows.Count > 0 && ds.Tables[1].Rows.Count > 0)
                         {
                             // The endpoint URL comes from system parameter 303534100 and is read
                             // again for each project.
@@ -401,7 +401,7 @@ namespace WyglClass.Charge
                             // The batch guid from the header row is sent as the image code.
                             rh.imageCode = PublicFuction.CNullToStr(dtReceivableBillHeader.Rows[0]["VoucherBatchGuid"]);
                             rh.totalAmount = PublicFuction.CNullToStr(dtReceivableBillHeader.Rows[0]["VoucherAmount"]);
-                            // This reads body row 0 before the body row count is checked below.
+                            // Body row 0 exists here: the condition above needs header and body rows.
                             rh.isSharedDocument = PublicFuction.CNullToStr(dtReceivableBillBody.Rows[0]["IsShare"]) == "1" ?"Y":"N";
 
                             if (dtReceivableBillBody.Rows.Count > 0)
@@ -418,9 +418,8 @@ namespace WyglClass.Charge
                                     d.amountws = PublicFuction.CNullToStr(dtReceivableBillBody.Rows[j]["NotTaxAmount"]);
                                     // TaxRate is read as a percentage and sent as a fraction with
                                     // two decimals, for example 13 becomes "0.13" and 6 becomes
-                                    // "0.06". Convert.ToDecimal throws on DBNull, and the outer
-                                    // catch then ends the whole run.
-                                    d.taxRate = PublicFuction.CNullToStr((Convert.ToDecimal(dtReceivableBillBody.Rows[j]["TaxRate"]) / 100).ToString("#0.00"));
+                                    // "0.06". A null TaxRate is sent as 0.
+                                    d.taxRate = PublicFuction.CNullToStr(((dtReceivableBillBody.Rows[j]["TaxRate"] == DBNull.Value ? 0m : Convert.ToDecimal(dtReceivableBillBody.Rows[j]["TaxRate"])) / 100).ToString("#0.00"));
                                     // The customer code is sent as the counterparty only when
                                     // CustomerType is "2". Otherwise the fixed owner label is
                                     // used.
@@ -466,10 +465,10 @@ namespace WyglClass.Charge
                                     Pl1.addParameter("@IsPush", SqlDbType.Int, 0, 1);
 
                                     DataSet ds1 = new DataSet();
-                                    // This RunProc overload is passed no connection, unlike the
-                                    // calls that use conn. The row is also identified by header
-                                    // @ID rather than by batch guid and stamp.
-                                    DataSource.RunProc("Charge_API_PushReceivableBillService", Pl1, ds1);
+                                    // This RunProc call also runs on conn. The row is
+                                    // identified by header @ID rather than by batch guid and
+                                    // stamp.
+                                    DataSource.RunProc(conn, "Charge_API_PushReceivableBillService", Pl1, ds1);
                                     InsertSystemLog("推送销售应收单到财务接口成功:" + BillParm);
                                     DBLog.LogDebugTime("推送销售应收单到财务接口成功:" + BillParm);
                                     Result = 1;
@@ -506,7 +505,7 @@ namespace WyglClass.Charge
                                     Pl1.addParameter("@NcBillNo", SqlDbType.VarChar, 0, errorDetailInfo);
                                     Pl1.addParameter("@IsPush", SqlDbType.Int, 0, 0);
                                     DataSet ds1 = new DataSet();
-                                    DataSource.RunProc("Charge_API_PushReceivableBillService", Pl1, ds1);
+                                    DataSource.RunProc(conn, "Charge_API_PushReceivableBillService", Pl1, ds1);
                                     InsertSystemLog("推送销售应收单到财务接口失败[" + PublicFuction.CNullToStr(dtReceivableBillBody.Rows[0]["HouseName"]) + "]：" + o.errorDetailInfos + "");
                                     DBLog.LogDebugTime("推送销售应收单到财务接口失败[" + PublicFuction.CNullToStr(dtReceivableBillBody.Rows[0]["HouseName"]) + "]：" + o.errorDetailInfos + "");
                                 }
