@@ -415,7 +415,7 @@ namespace WyglClass.Charge
 
                                                 InsertSystemLog("推送销售收款单到财务接口成功[" + cDocumentCode + "]:" + JsonConvert.SerializeObject(BillReturn));
                                                 DBLog.LogDebugTime("推送销售收款单到财务接口成功[" + cDocumentCode + "]:" + JsonConvert.SerializeObject(BillReturn));
-                                                result = "1";
+                                                if (result == "0") result = "1";
                                                 //生成导出记录
                                                 if (NeedCreateFile(ID))
                                                     if (IsPushExcel(ID))
@@ -474,7 +474,7 @@ namespace WyglClass.Charge
 
                                                 InsertSystemLog("推送远航销售收款单到财务接口成功[" + cDocumentCode + "]:" + JsonConvert.SerializeObject(resultMessage));
                                                 DBLog.LogDebugTime("推送远航销售收款单到财务接口成功[" + cDocumentCode + "]:" + JsonConvert.SerializeObject(resultMessage));
-                                                result = "1";
+                                                if (result == "0") result = "1";
                                                 //生成导出记录
                                                 if (NeedCreateFile(ID))
                                                     if (IsPushExcel(ID))
@@ -528,7 +528,7 @@ namespace WyglClass.Charge
                         result = ex.Message;
                     }
                 }
-                result = "1";
+                if (result == "0") result = "1";
 
             }
             return result;
