@@ -127,7 +127,7 @@ namespace WyglClass.Charge
                                             //添加到日志系统
                                             InsertSystemLog("推送付款结算单到财务接口成功[" + guid + "]:" + Newtonsoft.Json.JsonConvert.SerializeObject(ret_filedate));
                                             DBLog.LogDebugTime("推送付款结算单到财务接口成功[" + guid + "]:" + Newtonsoft.Json.JsonConvert.SerializeObject(ret_filedate));
-                                            ret = "1";
+                                            if (ret == "0") ret = "1";
                                             //生成凭证文件
                                             if (NeedCreateFile(id) && IsPushExcel(id)) ToExcelPayment(id);
                                             // NeedCreateFile queries the database again, so the
@@ -195,7 +195,7 @@ namespace WyglClass.Charge
                                             //添加到日志系统
                                             InsertSystemLog("推送付款结算单到财务接口成功[" + guid + "]:" + Newtonsoft.Json.JsonConvert.SerializeObject(entity4));
                                             DBLog.LogDebugTime("推送付款结算单到财务接口成功[" + guid + "]:" + Newtonsoft.Json.JsonConvert.SerializeObject(entity4));
-                                            ret = "1";
+                                            if (ret == "0") ret = "1";
                                             //生成凭证文件
                                             if (NeedCreateFile(id) && IsPushExcel(id)) ToExcelPayment(id);
                                             // Order matters here. NeedCreateFile is checked first,
@@ -250,7 +250,7 @@ namespace WyglClass.Charge
                         ret = xe.Message; continue;
                     }
                 }
-                ret = "1";
+                if (ret == "0") ret = "1";
                 #endregion
             }
             return ret;
@@ -364,7 +364,7 @@ namespace WyglClass.Charge
                                             //添加到日志系统
                                             InsertSystemLog("推送销售应收单到财务接口成功[" + guid + "]:" + Newtonsoft.Json.JsonConvert.SerializeObject(ret_filedate));
                                             DBLog.LogDebugTime("推送销售应收单到财务接口成功[" + guid + "]:" + Newtonsoft.Json.JsonConvert.SerializeObject(ret_filedate));
-                                            ret = "1";
+                                            if (ret == "0") ret = "1";
                                             //生成凭证文件
                                             if (NeedCreateFile(id) && IsPushExcel(id)) ToExcelReceivable(id);
                                             if (NeedCreateFile(id))
@@ -438,7 +438,7 @@ namespace WyglClass.Charge
                                             //添加到日志系统
                                             InsertSystemLog("推送兰石销售应收单到财务接口成功[" + guid + "]:" + Newtonsoft.Json.JsonConvert.SerializeObject(entity4));
                                             DBLog.LogDebugTime("推送兰石销售应收单到财务接口成功[" + guid + "]:" + Newtonsoft.Json.JsonConvert.SerializeObject(entity4));
-                                            ret = "1";
+                                            if (ret == "0") ret = "1";
                                             //生成凭证文件
                                             if (NeedCreateFile(id) && IsPushExcel(id)) ToExcelReceivable(id);
                                             if (NeedCreateFile(id))
@@ -497,7 +497,7 @@ namespace WyglClass.Charge
                         ret = xe.Message; continue;
                     }
                 }
-                ret = "1";
+                if (ret == "0") ret = "1";
                 #endregion
             }
             return ret;
