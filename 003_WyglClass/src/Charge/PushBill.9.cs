@@ -75,13 +75,11 @@ namespace WyglClass.Charge
                     DataSet dst = new DataSet();
                     DataSource.RunProc("Charge_API_GetBillService", parms, dst); //获取账单信息
                     // The procedure must return a header table and a detail table; IDs that return
-                    // fewer tables are skipped silently.
-                    if (dst.Tables.Count > 1)
+                    // fewer tables or no header row are skipped silently.
+                    if (dst.Tables.Count > 1 && dst.Tables[0].Rows.Count > 0)
                     {
                         DataTable dtBillMain = dst.Tables[0];
                         DataTable dtBillList = dst.Tables[1];
-                        // Row 0 of the header table is read without a row check, so an empty
-                        // header table throws here.
                         string VoucherBatchGuid = PublicFuction.CNullToStr(dtBillMain.Rows[0]["VoucherBatchGuid"]);
                         ReceivableBill pushBill = new ReceivableBill();//推送对象
                         PushReceivable msg = new PushReceivable();//推送单据类型对象
@@ -90,9 +88,9 @@ namespace WyglClass.Charge
                         msg.billDate = PublicFuction.CNullToDate(dtBillMain.Rows[0]["VoucherDate"]).ToString("yyyy-MM-dd"); //单据日期
                         msg.imageCode = PublicFuction.CNullToStr(dtBillMain.Rows[0]["VoucherBatchGuid"]); //影像流水号
                         msg.totalAmount = PublicFuction.CNullToStr(dtBillMain.Rows[0]["VoucherAmount"]); //凭证金额
-                        // Row 0 of the detail table is read before the row-count check below, so
-                        // an empty detail table throws here rather than being skipped.
-                        msg.isSharedDocument = PublicFuction.CNullToStr(dtBillList.Rows[0]["IsShare"]) == "1" ? "Y" : "N"; //是否共享单据
+                        // Row 0 of the detail table is read only when it exists, so an empty
+                        // detail table is skipped by the row-count check below.
+                        msg.isSharedDocument = dtBillList.Rows.Count > 0 && PublicFuction.CNullToStr(dtBillList.Rows[0]["IsShare"]) == "1" ? "Y" : "N"; //是否共享单据
                         // With no detail rows nothing is pushed and nothing is written back for
                         // this ID.
                         if (dtBillList.Rows.Count > 0)
@@ -109,8 +107,8 @@ namespace WyglClass.Charge
                                 detail.amountws = PublicFuction.CNullToStr(dtBillList.Rows[j]["NotTaxAmount"]);//金额不含税
                                 // TaxRate is stored as a percentage and sent as a fraction with
                                 // two decimals, e.g. 9 becomes "0.09" and 13 becomes "0.13"; a
-                                // null TaxRate makes Convert.ToDecimal return 0.
-                                detail.taxRate = PublicFuction.CNullToStr((Convert.ToDecimal(dtBillList.Rows[j]["TaxRate"]) / 100).ToString("#0.00"));//税率
+                                // null TaxRate is sent as 0.
+                                detail.taxRate = PublicFuction.CNullToStr(((dtBillList.Rows[j]["TaxRate"] == DBNull.Value ? 0m : Convert.ToDecimal(dtBillList.Rows[j]["TaxRate"])) / 100).ToString("#0.00"));//税率
                                 // Only CustomerType "2" sends the customer code; every other type
                                 // is sent as the owner label.
                                 detail.transactionObject = PublicFuction.CNullToStr(dtBillList.Rows[j]["CustomerType"]) == "2" ? PublicFuction.CNullToStr(dtBillList.Rows[j]["CustomerCode"]) : "业主";//客户名称
@@ -246,7 +244,7 @@ namespace WyglClass.Charge
                     parms.addParameter("@VoucherType", SqlDbType.Int, 0, 2);
                     DataSet dst = new DataSet();
                     DataSource.RunProc("Charge_API_GetBillService", parms, dst); //获取账单信息
-                    if (dst.Tables.Count > 1)
+                    if (dst.Tables.Count > 1 && dst.Tables[0].Rows.Count > 0)
                     {
                         DataTable dtBillMain = dst.Tables[0];
                         DataTable dtBillList = dst.Tables[1];
@@ -261,9 +259,9 @@ namespace WyglClass.Charge
                         // makes the two amounts equal.
                         msg.ybje = PublicFuction.CNullToStr(dtBillMain.Rows[0]["VoucherAmount"]); //凭证金额
                         msg.bbje= PublicFuction.CNullToStr(dtBillMain.Rows[0]["VoucherAmount"]); //凭证金额
-                        // As in the receivable push, detail row 0 is read before the row-count
-                        // check, so an empty detail table throws here.
-                        msg.isSharedDocument = PublicFuction.CNullToStr(dtBillList.Rows[0]["IsShare"]) == "1" ? "Y" : "N"; //是否共享单据
+                        // As in the receivable push, detail row 0 is read only when it exists,
+                        // so an empty detail table is skipped by the row-count check.
+                        msg.isSharedDocument = dtBillList.Rows.Count > 0 && PublicFuction.CNullToStr(dtBillList.Rows[0]["IsShare"]) == "1" ? "Y" : "N"; //是否共享单据
                         if (dtBillList.Rows.Count > 0)
                         {
                             List<PushReceiptDetailList> list = new List<PushReceiptDetailList>();
@@ -286,7 +284,7 @@ namespace WyglClass.Charge
                                 detail.dfybwsje = PublicFuction.CNullToStr(dtBillList.Rows[j]["NotTaxAmount"]);//贷方原币税前金额
                                 detail.accnum = PublicFuction.CNullToStr(dtBillList.Rows[j]["BankAccount"]);//客账收款银行账户
                                 detail.zy = PublicFuction.CNullToStr(dtBillList.Rows[j]["PayBillNo"]);//摘要（暂用支付流水号）
-                                detail.taxRate = PublicFuction.CNullToStr((Convert.ToDecimal(dtBillList.Rows[j]["TaxRate"]) / 100).ToString("#0.00"));//税率
+                                detail.taxRate = PublicFuction.CNullToStr(((dtBillList.Rows[j]["TaxRate"] == DBNull.Value ? 0m : Convert.ToDecimal(dtBillList.Rows[j]["TaxRate"])) / 100).ToString("#0.00"));//税率
                                 detail.transactionObject = PublicFuction.CNullToStr(dtBillList.Rows[j]["CustomerType"]) == "2" ? PublicFuction.CNullToStr(dtBillList.Rows[j]["CustomerCode"]) : "业主";//客户名称
                                 // Lines with ChargeItemID "0" are sent with "Y"; every other
                                 // charge item is sent with "N".
