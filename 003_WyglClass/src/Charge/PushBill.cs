@@ -55,7 +55,7 @@ namespace WyglClass.Charge
                             // The procedure must return at least two result sets: table 0 is the
                             // voucher header and table 1 is the detail lines. With fewer, the
                             // project is skipped and nothing is written back.
-                            if (DS.Tables.Count > 1)
+                            if (DS.Tables.Count > 1 && DS.Tables[0].Rows.Count > 0)
                             {
                                 System.Data.DataTable headerTable = DS.Tables[0];
                                 System.Data.DataTable bodyTable = DS.Tables[1];
@@ -70,7 +70,7 @@ namespace WyglClass.Charge
                                 pushReceipt.bbje = BelleRia.Base.PublicFuction.CNullToStr(headerTable.Rows[0]["VoucherAmount"]);
                                 // The shared-document flag for the whole bill comes from the first
                                 // detail row's IsShare.
-                                pushReceipt.isSharedDocument = BelleRia.Base.PublicFuction.CNullToStr(bodyTable.Rows[0]["IsShare"]) == "1" ? "Y" : "N";
+                                pushReceipt.isSharedDocument = bodyTable.Rows.Count > 0 && BelleRia.Base.PublicFuction.CNullToStr(bodyTable.Rows[0]["IsShare"]) == "1" ? "Y" : "N";
                                 if (bodyTable.Rows.Count > 0)
                                 {
                                     List<PushReceiptDetailList> modelList = new List<PushReceiptDetailList>();
@@ -94,8 +94,8 @@ namespace WyglClass.Charge
                                         pushReceiptDetailList.accnum = BelleRia.Base.PublicFuction.CNullToStr(bodyTable.Rows[j]["BankAccount"]);
                                         // TaxRate is stored as a percentage and sent as a fraction
                                         // with two decimals. For example, 9 becomes "0.09" and 13
-                                        // becomes "0.13".
-                                        pushReceiptDetailList.taxRate = BelleRia.Base.PublicFuction.CNullToStr(( Convert.ToDecimal( bodyTable.Rows[j]["TaxRate"])/100).ToString("#0.00"));
+                                        // becomes "0.13"; a null TaxRate is sent as 0.
+                                        pushReceiptDetailList.taxRate = BelleRia.Base.PublicFuction.CNullToStr(( (bodyTable.Rows[j]["TaxRate"] == DBNull.Value ? 0m : Convert.ToDecimal( bodyTable.Rows[j]["TaxRate"]))/100).ToString("#0.00"));
                                         // Only customer type "2" sends its CustomerCode as the
                                         // counterparty. Every other type sends the fixed owner
                                         // label.
@@ -144,9 +144,9 @@ namespace WyglClass.Charge
                                         parm.addParameter("@NcBillNo", System.Data.SqlDbType.VarChar, 0, returnXDmodel.billNo);
                                         parm.addParameter("@IsPush", System.Data.SqlDbType.Int, 0, 1);
                                         System.Data.DataSet ds = new System.Data.DataSet();
-                                        // This write-back uses the RunProc overload without the
-                                        // Conn argument, unlike the voucher-building calls.
-                                        BelleRia.DataSource.RunProc("Charge_API_PushReceivableBillService", parm, ds);
+                                        // This write-back runs on Conn, like the voucher-building
+                                        // calls.
+                                        BelleRia.DataSource.RunProc(Conn, "Charge_API_PushReceivableBillService", parm, ds);
                                         InsertSystemLog("推送销售收款单到财务接口成功:" + paramter);
                                         DBLog.LogDebugTime("推送销售收款单到财务接口成功:" + paramter);
                                         no = 1;
@@ -185,7 +185,7 @@ namespace WyglClass.Charge
                                         parm.addParameter("@NcBillNo", System.Data.SqlDbType.VarChar, 0, errorMsg);
                                         parm.addParameter("@IsPush", System.Data.SqlDbType.Int, 0, 0);
                                         System.Data.DataSet ds = new System.Data.DataSet();
-                                        BelleRia.DataSource.RunProc("Charge_API_PushReceivableBillService", parm, ds);
+                                        BelleRia.DataSource.RunProc(Conn, "Charge_API_PushReceivableBillService", parm, ds);
                                         // The failure log names only the first detail row's
                                         // HouseName, so it shows which project failed.
                                         InsertSystemLog("推送销售收款单到财务接口失败[" + BelleRia.Base.PublicFuction.CNullToStr(bodyTable.Rows[0]["HouseName"]) + "]：" + returnXDmodel.errorDetailInfos);
