@@ -29,14 +29,17 @@ namespace WyglClass.Charge
         {
             //支付宝，A02；银行卡交易、POS，Q02
             //现金，CASH；预收款，ADVANCES；其他，OTH02
+            PayType.Clear();
             PayType.Add("现金", "CASH");
             PayType.Add("支付宝", "A02");
             PayType.Add("其他", "OTH02");
             PayType.Add("转账", "TRANSFER");
+            PayType.Add("转帐", "TRANSFER");
             PayType.Add("预收款", "ADVANCES");
             PayType.Add("银联", "Q02");
         }
         //结算系统推送对象
+        private static readonly object _pushLock = new object();
         private static string _requestId;
         private static string _targetId;
         private static string _sourceSystem;
@@ -66,10 +69,12 @@ namespace WyglClass.Charge
         {
             // Any exception thrown while handling one id ends the whole batch here, so the ids
             // after it in the list are not pushed in this call.
+            // Calls are serialized because the static fields below are shared by every instance.
+            lock (_pushLock)
             try
             {
-                // PushType entries are added with Dictionary.Add, which throws on a key that is
-                // already present. The dictionary must be empty when this runs.
+                // InitDictionary clears PayType before adding its entries with Dictionary.Add,
+                // so each call starts from the same entries.
                 InitDictionary();
                 // paramString is a comma-separated list of push-bill ids. Each id is looked up and
                 // dispatched on its own.
@@ -92,6 +97,9 @@ namespace WyglClass.Charge
                 _storeName = systemParamValue.getParamValue(NEWSEEAPPID, "21");
                 for (int i = 0; i < idArr.Count(); i++)
                 {
+                    // Each id starts from the default store, which types 3 and 4 may change.
+                    _storeId = systemParamValue.getParamValue(NEWSEEAPPID, "22");
+                    _storeName = systemParamValue.getParamValue(NEWSEEAPPID, "21");
                     ParameterList paras = new ParameterList();
                     paras.addParameter("@ID", System.Data.SqlDbType.BigInt, 0, idArr[i]);
                     System.Data.DataTable dt = new System.Data.DataTable();
@@ -425,9 +433,9 @@ namespace WyglClass.Charge
             // All other types send "".
             pObj.receiptMethodMeaning = ds.Rows[0]["VoucherType"].ToString() == "5" || ds.Rows[0]["VoucherType"].ToString() == "6" ? ds.Rows[0]["ChargeItemName"] + "预付款" : "";
             pObj.paymentOrderNum = "";
-            // A bank account number is sent only when the pay-way name equals this exact string.
+            // A bank account number is sent only when the pay-way name equals one of these strings.
             // Otherwise it is empty.
-            pObj.bankAccountNumber = ds.Rows[0]["SquareTypeName"].ToString() == "转帐" ? ds.Rows[0]["PayBankNo"].ToString() : "";
+            pObj.bankAccountNumber = ds.Rows[0]["SquareTypeName"].ToString() == "转帐" || ds.Rows[0]["SquareTypeName"].ToString() == "转账" ? ds.Rows[0]["PayBankNo"].ToString() : "";
             pObj.receiptAmount = Math.Round(Math.Abs(PublicFuction.CNullToDec(ds.Rows[0]["VoucherBatchAmount"].ToString())), 2).ToString();
             rObj.arReceiptLinesList = new List<arReceiptLinesList>();
             rObj.arReceiptLinesList.Add(lObj);
@@ -519,9 +527,8 @@ namespace WyglClass.Charge
                 ReceiptEntity receiptOrder = GetReceiptEntity(ds, receiptServiceId);
                 data = ReceiptImport(receiptOrder);
                 returnObj = JsonConvert.DeserializeObject<returnList>(data);
-                // Only "999999" counts as a receipt failure. Any other code is recorded as
-                // success.
-                if (returnObj.shead.retCode == "999999")
+                // Any code other than "000000" counts as a receipt failure.
+                if (returnObj.shead.retCode != "000000")
                 {
                     retState = 0;
                     if (returnObj.shead.ret.Count > 0)
@@ -541,7 +548,7 @@ namespace WyglClass.Charge
                     paras.addParameter("@AfterPush", System.Data.SqlDbType.BigInt, 0, 1);
                     paras.addParameter("@InterfaceID", System.Data.SqlDbType.BigInt, 0, ds.Rows[0]["IDPost"]);
 
-                    if (returnObj.shead.retCode == "999999")
+                    if (returnObj.shead.retCode != "000000")
                         paras.addParameter("@ReceiveID", System.Data.SqlDbType.VarChar, 1000, "失败：" + _companyCode + _sourceSystem + ds.Rows[0]["IDPost"]);
                     else
                         paras.addParameter("@ReceiveID", System.Data.SqlDbType.VarChar, 1000, _companyCode + _sourceSystem + ds.Rows[0]["IDPost"]);
@@ -585,8 +592,7 @@ namespace WyglClass.Charge
         public string PushReceipt(DataTable ds, string receiptServiceId)
         {
             // Same write-back as PushBillBoth, but only a receipt is sent. Any code other than
-            // "000000" counts as a failure here, whereas PushBillBoth treats only "999999" as a
-            // receipt failure.
+            // "000000" counts as a failure here, as it does for the receipt in PushBillBoth.
             ParameterList paras = new ParameterList();
             int retState = 1;//推送状态正常
             ReceiptEntity receiptOrder = GetReceiptEntity(ds, receiptServiceId);
@@ -669,8 +675,7 @@ namespace WyglClass.Charge
             if (ds.Rows.Count > 0)
             {
                 // The store depends on MeterTypeID: 1, 2, or anything else. These writes stay in
-                // the static fields and are used by later ids in the same PushBill batch until the
-                // next call reloads them.
+                // the static fields until PushBill reloads the default store for the next id.
                 if (ds.Rows[0]["MeterTypeID"].ToString() == "1")
                 {
                     _storeId = systemParamValue.getParamValue(NEWSEEAPPID, "61"); 
