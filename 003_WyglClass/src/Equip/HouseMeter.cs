@@ -712,6 +712,7 @@ Where 1=1
  DECLARE @NewMeterID BIGINT 
  declare @Count1 bigint 
  declare @Index1 bigint 
+ select @Count1=Max(ID) from Wygl_Equip_HouseMeter where ID>@MaxID 
 " + renewMeter + @" 
 " + renewMeter2 + @" 
  Drop Table #HouseMeter 
