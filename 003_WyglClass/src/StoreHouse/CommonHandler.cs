@@ -201,9 +201,14 @@ namespace WyglClass.StoreHouse
                             SELECT @ErrMsg";
                 }
                 DataTable dt = new DataTable();
-                // The ReturnCode of this query is not checked. Only a non-empty message in the
-                // first cell stops the push.
-                DataSource.Query(str_SQL, null, dt);
+                // A failed query stops the push, as does a non-empty message in the first cell.
+                ReturnCode qr = DataSource.Query(str_SQL, null, dt);
+                if (qr.Code != 100)
+                {
+                    ret.Code = -100;
+                    ret.Summary = qr.Summary;
+                    return ret;
+                }
                 if (dt != null && dt.Rows.Count > 0)
                 {
                     if (PublicFuction.CNullToStr(dt.Rows[0][0]).Length > 0)
@@ -241,11 +246,19 @@ namespace WyglClass.StoreHouse
                                 WHERE sh.IsAutoSyncNc IN (2,4) AND b.NCSyncStatus = 3 AND b.FSUploadStatus != 1 AND b.ID IN(" + BillIDs + ")";
                 }
                 DataTable dt2 = new DataTable();
-                DataSource.Query(str_SQL, null, dt2);
+                qr = DataSource.Query(str_SQL, null, dt2);
+                if (qr.Code != 100)
+                {
+                    ret.Code = -100;
+                    ret.Summary = qr.Summary;
+                    return ret;
+                }
                 if (dt2 != null && dt2.Rows.Count > 0)
                 {
                     string strSQL = "";
                     // Each bill is pushed separately. A failed bill does not stop the loop.
+                    try
+                    {
                     foreach (DataRow dr in dt2.Rows)
                     {
                         WyglClass.Charge.NcFileUpload ncFileUpload = new WyglClass.Charge.NcFileUpload();
@@ -273,11 +286,15 @@ namespace WyglClass.StoreHouse
                         }
                      
                     }
-                    // FSUploadStatus is written in one batch after the loop. If an exception
-                    // occurs partway through, bills pushed before it keep their old status.
+                    }
+                    finally
+                    {
+                    // FSUploadStatus is written in one batch after the loop, also when an
+                    // exception occurs partway through.
                     if (strSQL.Length > 0)
                     {
                         DataSource.Execute(strSQL, null);
+                    }
                     }
                 }
 
