@@ -29,6 +29,27 @@ namespace WyglClass.StoreHouse
         }
 
         /// <summary>
+        /// 文本值转为SQL字符串内容
+        /// </summary>
+        private static string SqlText(string value)
+        {
+            return (value ?? "").Replace("'", "''");
+        }
+
+        /// <summary>
+        /// 数值转为SQL数值文本
+        /// </summary>
+        private static string SqlNumber(string value)
+        {
+            decimal number;
+            if (decimal.TryParse(value, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out number))
+            {
+                return number.ToString(System.Globalization.CultureInfo.InvariantCulture);
+            }
+            return string.Equals(value, "NULL", StringComparison.OrdinalIgnoreCase) ? "NULL" : "'" + SqlText(value) + "'";
+        }
+
+        /// <summary>
         /// 查询简洁版物料信息
         /// </summary>
         /// <param name="strWhere"></param>
@@ -207,7 +228,7 @@ inner join CRM_PurveyCompany c   with (nolock) on c.ID=A.PurveyID  Where a.Mater
             string strSql =
                 " DECLARE @BelongsCityID VARCHAR(20)='' \n " +
                 " DECLARE @MPurveyCompany TABLE(ID BIGINT) \n " +
-                " SELECT @BelongsCityID=ISNULL(BelongsCityID,'') FROM  System_Department WHERE DepartmentID='" + DepartmentID + "' \n " +
+                " SELECT @BelongsCityID=ISNULL(BelongsCityID,'') FROM  System_Department WHERE DepartmentID='" + SqlText(DepartmentID) + "' \n " +
                 " IF @BelongsCityID<>'' BEGIN     WITH DEPTS AS(SELECT a.AreaCode,a.AreaName,a.ParentAreaCode FROM System_Area a   with (nolock) WHERE a.AreaCode = @BelongsCityID     UNION ALL SELECT b.AreaCode,b.AreaName,b.ParentAreaCode FROM System_Area b   with (nolock) , DEPTS c   WHERE b.AreaCode = c.ParentAreaCode)     INSERT INTO @MPurveyCompany(ID) " +
                 " " +
                 " select DISTINCT a.ID " +
@@ -266,7 +287,7 @@ SELECT * FROM ( "+
                 @" 				LEFT JOIN DEPTS B ON 1=1     left join SH_MaterialPurveyCompany sh on sh.PurveyID=A.ID " +
                 @" 				WHERE (CHARINDEX(','+ B.AreaCode +',',','+ A.SupplyRangeID +',') > 0 OR ISNULL(A.SupplyRangeID,'')='') AND sh.ID IS NOT NULL " +
                 @" 			 END
-                ", DepartmentID);
+                ", SqlText(DepartmentID));
             string strlists =
                @" ;with tmpTable as (select id,ApplyRange=cast(left(ApplyRange,charindex(',',ApplyRange+',')-1) as nvarchar(100)),Split=cast(stuff(ApplyRange+',',1,charindex(',',ApplyRange+','),'') as nvarchar(100)) from SH_Material " +
                 " " +
@@ -337,7 +358,7 @@ INNER JOIN @MPurveyCompany D   ON A.PurveyID=D.ID   " +
                  Left join System_ParamValue a1   with (nolock) on a.Unit=a1.ParamValue and A1.ParamTypeID = 1060
                  Left Join SH_MaterialClass b   with (nolock) on a.MaterialClassID=b.ID 
  inner join tmpTable tmp on tmp.id=a.id 
- left join (SELECT SUM(Amount-FreezeAmount) AS MaterialLeftAmount,MaterialID,StoreHouseID FROM [SH_MaterialBalance]   with (nolock) WHERE StoreHouseID=" + StoreHouseID + " GROUP BY [MaterialID],StoreHouseID) c on a.ID = c.MaterialID \r\n" +
+ left join (SELECT SUM(Amount-FreezeAmount) AS MaterialLeftAmount,MaterialID,StoreHouseID FROM [SH_MaterialBalance]   with (nolock) WHERE StoreHouseID=" + PublicFuction.CNullToInt64(StoreHouseID) + " GROUP BY [MaterialID],StoreHouseID) c on a.ID = c.MaterialID \r\n" +
  @"";
 
             strSql += @" Where 1=1 
@@ -384,7 +405,7 @@ INNER JOIN @MPurveyCompany D   ON A.PurveyID=D.ID   " +
                      GROUP BY [MaterialID],StoreHouseID) c on a.ID = c.MaterialID 
                     LEFT join tmpTable tmp on tmp.id=a.id
                      Where 1=1 {1} 
-                     ", StoreHouseID, strWhere);
+                     ", PublicFuction.CNullToInt64(StoreHouseID), strWhere);
             if (showExist == 1)
             {
                 strSql += " and c.MaterialLeftAmount>0 \r\n";
@@ -421,7 +442,7 @@ INNER JOIN @MPurveyCompany D   ON A.PurveyID=D.ID   " +
                  Left Join SH_MaterialClass b  with (nolock)  on a.MaterialClassID=b.ID 
                  left join SH_MaterialPurveyCompany sh   with (nolock) on sh.MaterialID=A.ID 
                  left join CRM_PurveyCompany cp   with (nolock) on cp.ID=sh.PurveyID  
-                 left join (SELECT SUM(Amount-FreezeAmount) AS MaterialLeftAmount,MaterialID,StoreHouseID FROM [SH_MaterialBalance]   with (nolock) WHERE StoreHouseID=" + StoreHouseID + " GROUP BY [MaterialID],StoreHouseID) c on a.ID = c.MaterialID \r\n" +
+                 left join (SELECT SUM(Amount-FreezeAmount) AS MaterialLeftAmount,MaterialID,StoreHouseID FROM [SH_MaterialBalance]   with (nolock) WHERE StoreHouseID=" + PublicFuction.CNullToInt64(StoreHouseID) + " GROUP BY [MaterialID],StoreHouseID) c on a.ID = c.MaterialID \r\n" +
                 @"";
 
 
@@ -457,7 +478,7 @@ INNER JOIN @MPurveyCompany D   ON A.PurveyID=D.ID   " +
                         Left Join SH_MaterialClass b   with(nolock) on a.MaterialClassID = b.ID
                         left join(SELECT SUM(Amount - FreezeAmount) AS MaterialLeftAmount, MaterialID, mb.StoreHouseID FROM SH_MaterialBalance  mb with(nolock)
                         LEFT JOIN dbo.SH_StoreHouseBill shb WITH(NOLOCK) ON shb.BillNo = mb.BatchNo
-                         WHERE mb.StoreHouseID = " + StoreHouseID + @" AND shb.BusinessFlag <> '9023'
+                         WHERE mb.StoreHouseID = " + PublicFuction.CNullToInt64(StoreHouseID) + @" AND shb.BusinessFlag <> '9023'
                         GROUP BY[MaterialID], mb.StoreHouseID) c on a.ID = c.MaterialID ";
 
 
@@ -496,7 +517,7 @@ Left Join SH_MaterialClass b   with (nolock) on a.MaterialClassID=b.ID
 left join (SELECT SUM(Amount-FreezeAmount) AS MaterialLeftAmount,MaterialID,mb.StoreHouseID FROM [SH_MaterialBalance] mb   with (nolock) 
 LEFT JOIN dbo.SH_StoreHouseBill shb WITH(NOLOCK) ON shb.BillNo=mb.BatchNo
 WHERE mb.StoreHouseID={0} AND shb.BusinessFlag='9023'
-GROUP BY [MaterialID],mb.StoreHouseID) c on a.ID = c.MaterialID", StoreHouseID);
+GROUP BY [MaterialID],mb.StoreHouseID) c on a.ID = c.MaterialID", PublicFuction.CNullToInt64(StoreHouseID));
             strSql += " Where 1=1 \r\n";
             if (strWhere != null)
             {
@@ -522,7 +543,7 @@ GROUP BY [MaterialID],mb.StoreHouseID) c on a.ID = c.MaterialID", StoreHouseID);
                 " b.ClassName,ISNULL(c.MaterialLeftAmount,0) as MaterialLeftAmount \n " +
                 " From SH_Material a   with (nolock) \n " +
                 " Left Join SH_MaterialClass b   with (nolock) on a.MaterialClassID=b.ID \n " +
-                " left join (SELECT SUM(Amount-FreezeAmount) AS MaterialLeftAmount,MaterialID,StoreHouseID FROM [SH_MaterialBalance]   with (nolock) WHERE StoreHouseID=" + StoreHouseID + " AND BatchNo='" + BatchNo + "' GROUP BY [MaterialID],StoreHouseID,BatchNo) c on a.ID = c.MaterialID \r\n";
+                " left join (SELECT SUM(Amount-FreezeAmount) AS MaterialLeftAmount,MaterialID,StoreHouseID FROM [SH_MaterialBalance]   with (nolock) WHERE StoreHouseID=" + PublicFuction.CNullToInt64(StoreHouseID) + " AND BatchNo='" + SqlText(BatchNo) + "' GROUP BY [MaterialID],StoreHouseID,BatchNo) c on a.ID = c.MaterialID \r\n";
 
             strSql += " Where 1=1 \r\n";
             if (strWhere != null)
@@ -1007,7 +1028,7 @@ SELECT @Code+ @Prefix + CONVERT(varchar(10),(isnull(@MaxMaterialCodeID,0)+1)) as
             this.Parameters.addParameter("@FileID", FileID);
             this.Parameters.addParameter("@Brand", Brand);
             if (Remark != null) this.Parameters.addParameter("@Remark", Remark);
-            this.Parameters.addConditions("AND", "ID=" + ID);
+            this.Parameters.addConditions("AND", "ID=" + PublicFuction.CNullToInt64(ID));
             return this.submit(OperatorType.UPDATE, LoggerType.add);
         }
 
@@ -1017,6 +1038,7 @@ SELECT @Code+ @Prefix + CONVERT(varchar(10),(isnull(@MaxMaterialCodeID,0)+1)) as
         /// <returns></returns>
         public int delete(string ID)
         {
+            ID = string.Join(",", (ID ?? "").Split(',').Select(s => PublicFuction.CNullToInt64(s.Trim(' ', '\'')).ToString()).ToArray());
             string sqlString = " declare @count int " +
            " Select @count= Count(*) From SH_Material   with (nolock) Where ID IN( " + ID + ") \n" +
                               " Delete SH_Material Where  ID IN( " + ID + ") \n ";
@@ -1035,6 +1057,7 @@ SELECT @Code+ @Prefix + CONVERT(varchar(10),(isnull(@MaxMaterialCodeID,0)+1)) as
         /// <returns>物料余额</returns>
         public string QueryMaterialLeftAmountByApply(string strWhere, string deparmentID)
         {
+            deparmentID = string.Join("','", (deparmentID ?? "").Split(new[] { "','" }, StringSplitOptions.None).Select(s => SqlText(s)).ToArray());
             string strSql =
                 " Select a.*,\r\n " +
                 " b.ClassName,CAST(ISNULL(c.MaterialLeftAmount,0) AS FLOAT) as MaterialLeftAmount \r\n" +
@@ -1111,35 +1134,36 @@ SELECT @Code+ @Prefix + CONVERT(varchar(10),(isnull(@MaxMaterialCodeID,0)+1)) as
             string strsql = @"INSERT INTO dbo.SH_Material( MaterialCode ,MaterialName ,MaterialClassID ,Spec ,Unit ,CostArithmetic ,RefPrice ,
                       CreateUserID ,UpdateUserID ,Remark ,AmountLow ,MaterialType ,
                       MaterialBarCode ,FileID ,Brand ,Package ,MinOrder,AmountHigh,IsDisable,ischeck,MaterialCategory,ApplyRange,ECommerceID) 
-                    VALUES('" + MaterialCode + "','" + MaterialName + "','" + MaterialClassID + "','" + Spec + "','" + Unit + "','" + CostArithmetic + "','" + RefPrice + "','" + CreateUserID + "','" + UpdateUserID + "','" + Remark + "'," + (string.IsNullOrEmpty(AmountLow) ? "0" : AmountLow) + ",'" + MaterialType + "','" + MaterialBarCode + "','" + FileID + "','" + brand + "','" + package + "','" + minorder + "'," + (string.IsNullOrEmpty(AmountHigh) ? "0" : AmountHigh) + "," + IsDisable + "," + materialCheck + "," + MaterialCategory + ",";
+                    VALUES('" + SqlText(MaterialCode) + "','" + SqlText(MaterialName) + "','" + SqlText(MaterialClassID) + "','" + SqlText(Spec) + "','" + SqlText(Unit) + "','" + SqlText(CostArithmetic) + "','" + SqlText(RefPrice) + "','" + SqlText(CreateUserID) + "','" + SqlText(UpdateUserID) + "','" + SqlText(Remark) + "'," + (string.IsNullOrEmpty(AmountLow) ? "0" : SqlNumber(AmountLow)) + ",'" + SqlText(MaterialType) + "','" + SqlText(MaterialBarCode) + "','" + SqlText(FileID) + "','" + SqlText(brand) + "','" + SqlText(package) + "','" + SqlText(minorder) + "'," + (string.IsNullOrEmpty(AmountHigh) ? "0" : SqlNumber(AmountHigh)) + "," + SqlNumber(IsDisable) + "," + materialCheck + "," + SqlNumber(MaterialCategory) + ",";
 
             if (string.IsNullOrEmpty(ApplyRange))
             {
-                strsql += "NULL,'" + ECommerceID + "')";
+                strsql += "NULL,'" + SqlText(ECommerceID) + "')";
             }
             else
             {
-                strsql += "'" + ApplyRange + "','" + ECommerceID + "')";
+                strsql += "'" + SqlText(ApplyRange) + "','" + SqlText(ECommerceID) + "')";
             }
 
             strsql += "declare @MaterialID bigint \r\n";
             string strsqls = "";
             if (PurveyPrice != null)
             {
-                strsqls = strsqls + " SELECT @MaterialID=ID FROM Sh_Material WHERE MaterialCode='" + MaterialCode + "'";
+                strsqls = strsqls + " SELECT @MaterialID=ID FROM Sh_Material WHERE MaterialCode='" + SqlText(MaterialCode) + "'";
                 foreach (string price in PurveyPrice)
                 {
                     string purveyId = price.Split('&')[0];
                     string expiryDate = PublicFuction.CNullToDate(price.Split('&')[1], "yyyy-MM-dd");
                     string strprice = price.Split('&')[2];
                     strsqls = strsqls + " INSERT INTO SH_MaterialPurveyCompany(PurveyID,MaterialID,Price,ExpiryDate) " +
-                    " VALUES('" + purveyId + "',@MaterialID," + strprice + ",'" + expiryDate + "')";
+                    " VALUES('" + SqlText(purveyId) + "',@MaterialID," + SqlNumber(strprice) + ",'" + SqlText(expiryDate) + "')";
                 }
             }
             strsql += strsqls;
-            strsql += " SELECT ID FROM Sh_Material WITH(NOLOCK) WHERE MaterialCode='" + MaterialCode + "'";
+            strsql += " SELECT ID FROM Sh_Material WITH(NOLOCK) WHERE MaterialCode='" + SqlText(MaterialCode) + "'";
             strsql = "BEGIN TRANSACTION \r\n" + strsql + @" 
                 COMMIT TRANSACTION";
+            strsql = "BEGIN TRY \r\n" + strsql + " \r\nEND TRY BEGIN CATCH IF @@TRANCOUNT > 0 ROLLBACK TRANSACTION DECLARE @ErrorMessage NVARCHAR(4000) SET @ErrorMessage = ERROR_MESSAGE() RAISERROR(@ErrorMessage, 16, 1) END CATCH";
             DataTable dt = new DataTable();
             BelleRia.Base.ReturnCode result = DataSource.Query(strsql, null, dt);
             retVal = result.Code;
@@ -1182,20 +1206,20 @@ SELECT @Code+ @Prefix + CONVERT(varchar(10),(isnull(@MaxMaterialCodeID,0)+1)) as
             {
                 IsCheck = "ischeck = 0,";
             }
-            sqlString += "Update SH_Material set MaterialCode='" + MaterialCode + "',MaterialName='" + MaterialName + "',MaterialClassID='" + MaterialClassID + "',Spec='" + Spec +
-                    "',Unit='" + Unit + "',CostArithmetic='" + CostArithmetic + "',RefPrice='" + RefPrice + "',CreateUserID='" + CreateUserID + "',UpdateUserID='" +
-                    UpdateUserID + "',UpdateDate='" + System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "',Remark='" + Remark + "',AmountLow=" + (string.IsNullOrEmpty(AmountLow) ? "0" : AmountLow) + ",MaterialType='" + MaterialType + "',MaterialBarCode='" + MaterialBarCode +
-                    "',FileID='" + FileID + "',Brand='" + brand + "',Package='" + package + "',MinOrder='" + minorder + "',MaterialCategory='" + MaterialCategory + "'";
+            sqlString += "Update SH_Material set MaterialCode='" + SqlText(MaterialCode) + "',MaterialName='" + MaterialName + "',MaterialClassID='" + SqlText(MaterialClassID) + "',Spec='" + Spec +
+                    "',Unit='" + SqlText(Unit) + "',CostArithmetic='" + SqlText(CostArithmetic) + "',RefPrice='" + SqlText(RefPrice) + "',CreateUserID='" + SqlText(CreateUserID) + "',UpdateUserID='" +
+                    SqlText(UpdateUserID) + "',UpdateDate='" + System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "',Remark='" + Remark + "',AmountLow=" + (string.IsNullOrEmpty(AmountLow) ? "0" : SqlNumber(AmountLow)) + ",MaterialType='" + SqlText(MaterialType) + "',MaterialBarCode='" + SqlText(MaterialBarCode) +
+                    "',FileID='" + SqlText(FileID) + "',Brand='" + SqlText(brand) + "',Package='" + SqlText(package) + "',MinOrder='" + SqlText(minorder) + "',MaterialCategory='" + SqlText(MaterialCategory) + "'";
             if (string.IsNullOrEmpty(ApplyRange))
             {
                 sqlString += ",ApplyRange=null";
             }
             else
             {
-                sqlString += ",ApplyRange='" + ApplyRange + "'";
+                sqlString += ",ApplyRange='" + SqlText(ApplyRange) + "'";
             }
-            sqlString += "," + IsCheck + "AmountHigh=" + (string.IsNullOrEmpty(AmountHigh) ? "0" : AmountHigh) + ", IsDisable=" + IsDisable + "  where ID='" + ID + "'";
-            sqlString += " DELETE FROM SH_MaterialPurveyCompany WHERE MaterialID = '" + ID + "' \r\n";
+            sqlString += "," + IsCheck + "AmountHigh=" + (string.IsNullOrEmpty(AmountHigh) ? "0" : SqlNumber(AmountHigh)) + ", IsDisable=" + SqlNumber(IsDisable) + "  where ID='" + SqlText(ID) + "'";
+            sqlString += " DELETE FROM SH_MaterialPurveyCompany WHERE MaterialID = '" + SqlText(ID) + "' \r\n";
             string strsqls = "";
             if (PurveyPrice != null)
             {
@@ -1205,12 +1229,13 @@ SELECT @Code+ @Prefix + CONVERT(varchar(10),(isnull(@MaxMaterialCodeID,0)+1)) as
                     string expiryDate = PublicFuction.CNullToDate(price.Split('&')[1], "yyyy-MM-dd");
                     string strprice = price.Split('&')[2];
                     strsqls = strsqls + " INSERT INTO SH_MaterialPurveyCompany(PurveyID,MaterialID,Price,ExpiryDate) " +
-                    " VALUES('" + purveyId + "'," + ID + "," + strprice + ",'" + expiryDate + "')";
+                    " VALUES('" + SqlText(purveyId) + "'," + SqlNumber(ID) + "," + SqlNumber(strprice) + ",'" + SqlText(expiryDate) + "')";
                 }
             }
             sqlString += strsqls;
             sqlString = "BEGIN TRANSACTION \r\n" + sqlString + @" 
                 COMMIT TRANSACTION";
+            sqlString = "BEGIN TRY \r\n" + sqlString + " \r\nEND TRY BEGIN CATCH IF @@TRANCOUNT > 0 ROLLBACK TRANSACTION DECLARE @ErrorMessage NVARCHAR(4000) SET @ErrorMessage = ERROR_MESSAGE() RAISERROR(@ErrorMessage, 16, 1) END CATCH";
             retVal = DataSource.Execute(sqlString, null).Code;
             return retVal;
         }
@@ -1472,23 +1497,24 @@ SELECT @Code+ @Prefix + CONVERT(varchar(10),(isnull(@MaxMaterialCodeID,0)+1)) as
             int materialCheck = 1;
             string strsql = "";
             strsql += " declare @UnitName varchar(50),@Unit varchar(50),@PurveyCompanyID bigint \r\n";
-            strsql = strsql + " select @UnitName='" + Unit + "'";
+            strsql = strsql + " select @UnitName='" + SqlText(Unit) + "'";
             strsql += " select @Unit=ParamValue from System_ParamValue WITH(NOLOCK) where ParamTypeID = '1060' and paramValueName=@UnitName";
             strsql += @" INSERT INTO dbo.SH_Material( MaterialCode ,MaterialName ,MaterialClassID ,Spec ,Unit ,CostArithmetic ,RefPrice ,
                       CreateUserID ,UpdateUserID ,Remark ,AmountLow ,MaterialType ,
                       MaterialBarCode ,FileID ,Brand ,Package ,MinOrder,AmountHigh,IsDisable,ischeck,OtherMaterialCode,SupplierFlag,FileURL) 
-                    VALUES('" + MaterialCode + "','" + MaterialName + "','" + MaterialClassID + "','" + Spec + "',@Unit,1,'" + RefPrice + "','" + CreateUserID + "','" + UpdateUserID + "',NULL,0,0,'" + MaterialBarCode + "',NULL,'" + brand + "','0.00','0.00',0,0," + materialCheck + ",'" + OtherMaterialCode + "','" + SupplierFlag + "','" + imgURL + "')";
+                    VALUES('" + SqlText(MaterialCode) + "','" + SqlText(MaterialName) + "','" + SqlText(MaterialClassID) + "','" + SqlText(Spec) + "',@Unit,1,'" + SqlText(RefPrice) + "','" + SqlText(CreateUserID) + "','" + SqlText(UpdateUserID) + "',NULL,0,0,'" + SqlText(MaterialBarCode) + "',NULL,'" + SqlText(brand) + "','0.00','0.00',0,0," + materialCheck + ",'" + SqlText(OtherMaterialCode) + "','" + SqlText(SupplierFlag) + "','" + SqlText(imgURL) + "')";
             strsql += "declare @MaterialID bigint \r\n";
             string strsqls = "";
 
-            strsqls = strsqls + " SELECT @MaterialID=ID FROM Sh_Material WHERE MaterialCode='" + MaterialCode + "'";
-            strsqls = strsqls + " SELECT @PurveyCompanyID=ID FROM dbo.CRM_PurveyCompany WITH(NOLOCK) WHERE Lifnr='" + Lifnr + "'";
-            strsqls = strsqls + " INSERT INTO SH_MaterialPurveyCompany(PurveyID,MaterialID,Price,ExpiryDate) " + " VALUES(@PurveyCompanyID,@MaterialID," + RefPrice + ",'')";
+            strsqls = strsqls + " SELECT @MaterialID=ID FROM Sh_Material WHERE MaterialCode='" + SqlText(MaterialCode) + "'";
+            strsqls = strsqls + " SELECT @PurveyCompanyID=ID FROM dbo.CRM_PurveyCompany WITH(NOLOCK) WHERE Lifnr='" + SqlText(Lifnr) + "'";
+            strsqls = strsqls + " INSERT INTO SH_MaterialPurveyCompany(PurveyID,MaterialID,Price,ExpiryDate) " + " VALUES(@PurveyCompanyID,@MaterialID," + SqlNumber(RefPrice) + ",'')";
 
 
             strsql += strsqls;
             strsql = "BEGIN TRANSACTION \r\n" + strsql + @" 
                 COMMIT TRANSACTION";
+            strsql = "BEGIN TRY \r\n" + strsql + " \r\nEND TRY BEGIN CATCH IF @@TRANCOUNT > 0 ROLLBACK TRANSACTION DECLARE @ErrorMessage NVARCHAR(4000) SET @ErrorMessage = ERROR_MESSAGE() RAISERROR(@ErrorMessage, 16, 1) END CATCH";
             retVal = DataSource.Execute(strsql, null).Code;
             return retVal;
         }
