@@ -51,7 +51,7 @@ namespace WyglClass.StoreHouse
 		public string GetMaxOrderID(string ParentID)
 		{
             string strSql = @" declare @MaxOrderID int 
- select @MaxOrderID = OrderID from SH_MaterialCostCheckItemClass   with (nolock) where ParentID=@ParentID 
+ select @MaxOrderID = max(OrderID) from SH_MaterialCostCheckItemClass   with (nolock) where ParentID=@ParentID 
  select @MaxOrderID = isnull(@MaxOrderID,0)+1 
  select @MaxOrderID as MaxOrderID 
 ";
