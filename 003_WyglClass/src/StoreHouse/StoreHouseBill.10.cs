@@ -85,6 +85,10 @@ namespace WyglClass.StoreHouse
             BelleRia.DataSource.Query(filterGroup, null, dt);
             if (dt != null && BelleRia.Base.PublicFuction.CNullToInt(dt.Rows[0][0]) != 1)
             {
+                if (stringParam_Check == "0")
+                {
+                    new StoreHouseBill().InBillCheck(ID, SystemUsers.UserID.ToString(), SystemUsers.UserID.ToString());
+                }
                 return -3;
             }
             // A sync status of 5 is moved to 6, and every other status is kept as it is.
@@ -179,6 +183,10 @@ namespace WyglClass.StoreHouse
                     // any write.
                     if (dtresult != null && dtresult.Rows.Count > 1)
                     {
+                        if (stringParam_Check == "0")
+                        {
+                            new StoreHouseBill().InBillCheck(ID, SystemUsers.UserID.ToString(), SystemUsers.UserID.ToString());
+                        }
                         return -101;
                     }
                 }
@@ -187,7 +195,7 @@ namespace WyglClass.StoreHouse
 
             // The header update, detail delete, inserts and price logging run as one batch inside
             // a single transaction, so the header and its lines change together.
-            sql = "BEGIN TRANSACTION \r\n" + sql + " \r\nCOMMIT TRANSACTION";
+            sql = "SET XACT_ABORT ON \r\nBEGIN TRANSACTION \r\n" + sql + " \r\nCOMMIT TRANSACTION";
             int num = BelleRia.DataSource.Execute(sql, null).Code;
             #region 入库自动审核
             // The bill is re-audited only after the transaction has run, so automatic approval
