@@ -83,6 +83,8 @@ namespace WyglClass.StoreHouse
                 {
                     if (BelleRia.Base.PublicFuction.CNullToInt(dtOldStoreHouseBill.Rows[0][0]) != 1)
                     {
+                        if (sCanInBill == "0")
+                            new WyglClass.StoreHouse.StoreHouseBill().InBillCheck(ID, SystemUsers.UserID.ToString(), SystemUsers.UserID.ToString());
                         return -3;
                     }
                 }
@@ -176,7 +178,7 @@ namespace WyglClass.StoreHouse
                 #region 入库单新增物资编码检查
                 //添加效验卡片物资是否会出现一张单据物资不一样
                 string sCheckCard = new SystemParamValue().getParamValue("30502020", "30");
-                if (PublicFuction.CNullToStr(sCheckCard) == "1")
+                if (PublicFuction.CNullToStr(sCheckCard) == "1" && sMaterialCodes.Length > 0)
                 {
                    sMaterialCodes = sMaterialCodes.Substring(0, sMaterialCodes.Length - 1);
                    string sqlCheckCard = @"DECLARE @strAssets VARCHAR(50)
@@ -190,6 +192,8 @@ namespace WyglClass.StoreHouse
                     if (dtCheckCard != null && dtCheckCard.Rows.Count > 1)
                     {
                         //判断入库单中明细中的物资是否同时有固定资产管理和与常规管理的物资
+                        if (sCanInBill == "0")
+                            new WyglClass.StoreHouse.StoreHouseBill().InBillCheck(ID, SystemUsers.UserID.ToString(), SystemUsers.UserID.ToString());
                         return -101;
                     }
                 }
@@ -198,7 +202,7 @@ namespace WyglClass.StoreHouse
             o = strTemp;
             o += strSQL;
             //开启事务
-            o = "BEGIN TRANSACTION \r\n" + o +" \r\nCOMMIT TRANSACTION";
+            o = "SET XACT_ABORT ON \r\nBEGIN TRANSACTION \r\n" + o +" \r\nCOMMIT TRANSACTION";
 
             int iTem = DataSource.Execute(o, null).Code;
             //处理的时候判断如果使用审核的话，审核单据,如果不基用审核的，不处理
@@ -310,7 +314,7 @@ namespace WyglClass.StoreHouse
                 }
                 strSQL += strSQL2;
                 //开启事务
-                strSQL = "BEGIN TRANSACTION \r\n" + strSQL + " \r\nCOMMIT TRANSACTION";
+                strSQL = "SET XACT_ABORT ON \r\nBEGIN TRANSACTION \r\n" + strSQL + " \r\nCOMMIT TRANSACTION";
                 return DataSource.Execute(strSQL, null).Code;
             }
         }
@@ -393,6 +397,7 @@ namespace WyglClass.StoreHouse
             {
                 int iOutBillCheck = new
                     WyglClass.StoreHouse.StoreHouseBill().OutBillCheck(ID, SystemUsers.UserID.ToString(), SystemUsers.UserID.ToString());
+                if (iOutBillCheck < 0) return iOutBillCheck;
             }
 
             return rc.Code;
