@@ -275,6 +275,7 @@ namespace WyglClass.StoreHouse
 
 
                 int Code = new WyglClass.StoreHouse.StoreHouseBill().OutBillCheck(ID, BelleRia.Ado.SystemUsers.UserID.ToString(), BelleRia.Ado.SystemUsers.UserID.ToString());
+                if (Code < 0) return Code;
            }
             if (res.Code == -901 || res.Code == -902)
             {
