@@ -363,11 +363,11 @@ namespace WyglClass.StoreHouse
                             // any exist, code -1 is logged and nothing changes. Otherwise the
                             // detail rows of that batch and the matching balance row are moved to
                             // the new material, and code 1 is logged.
-                            Temp = Temp + " SELECT @MaterialID=ID FROM Sh_Material   with (nolock) WHERE MaterialCode=@MaterialCode" + n + " "
+                            Temp = Temp + " SET @MaterialID=NULL SELECT @MaterialID=ID FROM Sh_Material   with (nolock) WHERE MaterialCode=@MaterialCode" + n + " "
                                                                                               + " SELECT @BillID=ID FROM SH_StoreHouseBill  with (nolock)  where BillNo=@BillNo "
                                                + " SELECT @count=COUNT(*) FROM SH_StoreHouseBillDetail   with (nolock) WHERE StoreHouseBillID=@BillID AND (MaterialID=@OldMaterialID" + n +
                                                " OR MaterialID=@MaterialID) AND ID<>@DetailID" + n + " "
-                                              + " IF @count>0 insert into #tempMaterialLog(OldMC,NewMC,Code) SELECT @OldMC" + n
+                                              + " IF @count>0 OR @MaterialID IS NULL insert into #tempMaterialLog(OldMC,NewMC,Code) SELECT @OldMC" + n
                 + " as OldMC,@MaterialCode" + n + " as NewMC, -1 AS code "
                                                      + "ELSE "
                                                      + " BEGIN "
@@ -513,13 +513,13 @@ namespace WyglClass.StoreHouse
                     billDate = dt.Rows[0]["InOutOpDate"].ToString();
                     check = dt.Rows[0]["IsCheck"].ToString();
                 }
-                if (MonthClosing.IsThisMonthClosing(billDate, storeHouseID, storeHouseID))//判断是否当月月结
+                if (MonthClosing.IsThisMonthClosing(billDate, storeHouseID, inStoreHouseID))//判断是否当月月结
                 {
                     // Warning keeps only the latest rejection code. It is returned only when no
                     // bill at all was accepted; otherwise the accepted count is returned.
                     Warning = -1;
                 }
-                else if (!MonthClosing.IsLastMonthClosing(billDate, storeHouseID, storeHouseID))//是否上月已月结
+                else if (!MonthClosing.IsLastMonthClosing(billDate, storeHouseID, inStoreHouseID))//是否上月已月结
                 {
                     Warning = -2;
                 }
