@@ -63,7 +63,7 @@ namespace WyglClass.StoreHouse
                     LEFT JOIN System_ParamValue sp3 ON B.NCServiceClassCode = sp3.ParamValue And sp3.ParamTypeID='3050202010'
                     LEFT JOIN System_ParamValue sp4 ON A.NCUsage = sp4.ParamValue And sp4.ParamTypeID='3050202007'
                     LEFT JOIN System_ParamValue sp5 ON A.MaterialCategory = sp5.ParamValue And sp5.ParamTypeID='3050200525'
-                    WHERE a.MaterialCategory IN (1,4,5) AND b.ID IN (" + BillIDs + ")";
+                    WHERE a.MaterialCategory IN (1,4,5) AND b.ID IN (" + ToSqlIdList(BillIDs) + ")";
 
             DataTable outtable = new DataTable();
             BelleRia.DataSource.Query(sql,null,outtable);
@@ -112,7 +112,7 @@ namespace WyglClass.StoreHouse
                     LEFT JOIN System_ParamValue sp3 ON B.NCServiceClassCode = sp3.ParamValue And sp3.ParamTypeID='3050202010'
                     LEFT JOIN System_ParamValue sp4 ON A.NCUsage = sp4.ParamValue And sp4.ParamTypeID='3050202007'
                     LEFT JOIN System_ParamValue sp5 ON A.MaterialCategory = sp5.ParamValue And sp5.ParamTypeID='3050200525'
-                    WHERE b.ID IN (" + BillIDs + ")";
+                    WHERE b.ID IN (" + ToSqlIdList(BillIDs) + ")";
 
             DataTable outtable = new DataTable();
             BelleRia.DataSource.Query(sql, null, outtable);
