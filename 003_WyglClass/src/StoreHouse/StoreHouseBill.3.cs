@@ -213,7 +213,9 @@ LEFT JOIN Wygl_Charge_Business_RefDetail cb   with (nolock) ON cb.ReferID = A.St
                 pl.addParameter(name, System.Data.SqlDbType.VarChar, 50, item);
             }
 
-            string sql = string.Format("SELECT * FROM Wygl_Charge_SysSubject A  with (nolock)  WHERE  A.ParentID=90 AND A.IsDebit IN ({0})", string.Join(",", names.ToArray()));
+            string sql = "SELECT * FROM Wygl_Charge_SysSubject A  with (nolock)  WHERE  A.ParentID=90";
+            if (names.Count > 0)
+                sql += string.Format(" AND A.IsDebit IN ({0})", string.Join(",", names.ToArray()));
 
             sql += " Order By A.SubjectCode ";
             DataTable dt = new DataTable();
@@ -261,11 +263,11 @@ LEFT JOIN Wygl_Charge_Business_RefDetail cb   with (nolock) ON cb.ReferID = A.St
         {
             string sql = @"DECLARE @TotalAmount DECIMAL(18,4)=0,@ThisBatchAmount DECIMAL(18,4)=0,@ThisBillAmount DECIMAL(18,4)=0,@ThisBatchThisBillAmount DECIMAL(18,4)=0
 
-                            SELECT @TotalAmount=ISNULL(SUM(Amount-FreezeAmount),0)  FROM SH_MaterialBalance A WITH(NOLOCK) 
+                            SELECT @TotalAmount=ISNULL(SUM(Amount-ISNULL(FreezeAmount,0)),0)  FROM SH_MaterialBalance A WITH(NOLOCK) 
                             LEFT JOIN SH_Material B  with (nolock) ON A.MaterialID=B.ID 
                             WHERE A.StoreHouseID=" + PublicFuction.CNullToInt64(StoreHouseID) + @" AND B.MaterialCode=@MaterialCode
 
-                            SELECT @ThisBatchAmount=ISNULL(Amount-FreezeAmount,0)  FROM SH_MaterialBalance A WITH(NOLOCK) 
+                            SELECT @ThisBatchAmount=ISNULL(Amount-ISNULL(FreezeAmount,0),0)  FROM SH_MaterialBalance A WITH(NOLOCK) 
                             LEFT JOIN SH_Material B  with (nolock) ON A.MaterialID=B.ID 
                             WHERE A.StoreHouseID=" + PublicFuction.CNullToInt64(StoreHouseID) + @" AND B.MaterialCode= @MaterialCode AND BatchNo=@BatchNo
 
