@@ -51,7 +51,7 @@ namespace WyglClass.StoreHouse
                     cnt++;
                     string BuyBillDetailID = item.Split('&')[0];
                     string MaterialCode = item.Split('&')[1];
-                    string BatchNo = BillNo;
+                    string BatchNo = IsManuCode ? BillNo : "";
                     string Price = item.Split('&')[3];
                     string Amount = item.Split('&')[4];
                     string Balance = item.Split('&')[5];
@@ -361,7 +361,7 @@ namespace WyglClass.StoreHouse
                     }
                     else
                     {
-                        sb.AppendLine(@" SELECT @MaterialCategory=MaterialCategory FROM SH_Material WHERE ID='" + item.MaterialID + "'");
+                        sb.AppendLine(@" SELECT @MaterialCategory=MaterialCategory FROM SH_Material WHERE " + (item.MaterialID > 0 ? "ID='" + item.MaterialID + "'" : "MaterialCode='" + SqlText(item.MaterialCode) + "'"));
                     }
                     sb.AppendLine(@" SELECT @NoTaxPrice=" + PublicFuction.CNullToDec(item.NoTaxPrice));
 
@@ -418,7 +418,7 @@ namespace WyglClass.StoreHouse
                 }
             }
             sql += sb.ToString();
-            sql = "BEGIN TRANSACTION \r\n" + sql + " \r\nCOMMIT TRANSACTION";
+            sql = "SET XACT_ABORT ON \r\nBEGIN TRANSACTION \r\n" + sql + " \r\nCOMMIT TRANSACTION";
             return BelleRia.DataSource.Execute(sql, null);
             }
         public ReturnCode addBill(
