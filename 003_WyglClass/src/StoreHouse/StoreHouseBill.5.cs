@@ -30,6 +30,7 @@ namespace WyglClass.StoreHouse
         {
             ReturnCode flag = new ReturnCode();
             flag.Code = 100;
+            string inBillNo = BillNo;
             //编码规则设置
             if (!IsManuCode)
             {
@@ -165,14 +166,14 @@ namespace WyglClass.StoreHouse
                               '" + EscapeSqlText(PurveyCompanyName) + @"'," + ToSqlNumber(CreateUserID) + @"," + ToSqlNumber(UpdateUserID) + @",'" + EscapeSqlText(Remark) + @"','" + EscapeSqlText(InvoiceNo) + @"'," + ToSqlNumber(IsEstimated) + @",'" + EscapeSqlText(ManuBillNo) + @"',"
                              + ArrivalBillID + "," + FileID + ",'" + BillSource + "','" + EscapeSqlText(RelateDepartmentID) + "','" + EscapeSqlText(BuyBillNo) + @"','" + EscapeSqlText(DeliveryOrderCode) + @"') ";
             }
-            // Only the header insert is followed by an @@Error check. A failing statement in the
-            // detail batch does not jump to Err on its own.
+            // The header insert and each detail, arrival, price and balance statement are followed
+            // by an @@Error check that jumps to Err.
             strSql = strSql + @" if @@Error<>0  goto Err ";
 
 
             if (inStoreHouseType == 2)
             {
-                strSql = strSql + @" update SH_MaterialArrivalBill set MaterialCheckDate = getdate(),CheckState=1,UpdateUserID=" + ToSqlNumber(UpdateUserID) + @",UpdateDateTime=getdate() where ID=" + ArrivalBillID;
+                strSql = strSql + @" update SH_MaterialArrivalBill set MaterialCheckDate = getdate(),CheckState=1,UpdateUserID=" + ToSqlNumber(UpdateUserID) + @",UpdateDateTime=getdate() where ID=" + ArrivalBillID + @" if @@Error<>0  goto Err ";
             }
 
             StringBuilder strSqlList = new StringBuilder(@"declare @MaterialID bigint 
@@ -192,9 +193,9 @@ declare @MaterialCategory int
                 foreach (StoreHouseBillDetailEntity detailItem in BillDetails)
                 {
                     orderID = orderID + 1;
-                    // Lines with no batch fall back to the bill number as their batch. That keeps
-                    // the balance key below non-empty.
-                    if (string.IsNullOrEmpty(detailItem.BatchNo))
+                    // Lines with no batch, or with the number passed in before it was drawn, take
+                    // the bill number as their batch. That keeps the balance key below non-empty.
+                    if (string.IsNullOrEmpty(detailItem.BatchNo) || detailItem.BatchNo == inBillNo)
                     {
                         detailItem.BatchNo = BillNo;
                     }
@@ -234,29 +235,28 @@ declare @MaterialCategory int
                     strSqlList.AppendLine(@" INSERT INTO Sh_StoreHouseBillDetail(StoreHouseBillID,OrderID,MaterialID,BatchNo,
 Price,Amount,Balance,NoTaxPrice,NoTaxAmount,TaxRate,Application,UpdateUserID,Remark,Purvey,PurveyPhone,ProductDate,ValidDate,PurveyID,
 ActualUnit,ActualAmount,ActualPrice,ActualNoTaxPrice,MaterialCategory,Usage,UseDepartment,DeliveryOrderDetailCode)");
-                    // The detail BatchNo column is always written as the bill number. The balance
-                    // ledger below uses detailItem.BatchNo instead, which can differ when a batch
-                    // was supplied.
-                    strSqlList.AppendLine("Values(@BillID," + orderID + @",@MaterialID,'" + EscapeSqlText(BillNo) + @"',@Price,@Amount,@Balance,"
+                    // The detail BatchNo column is written from detailItem.BatchNo, the same value
+                    // the balance ledger below uses.
+                    strSqlList.AppendLine("Values(@BillID," + orderID + @",@MaterialID,'" + EscapeSqlText(detailItem.BatchNo) + @"',@Price,@Amount,@Balance,"
 + ToSqlNumber(detailItem.NoTaxPrice) + @",'" + EscapeSqlText(detailItem.NoTaxAmount) + @"','" + EscapeSqlText(detailItem.TaxRate)
 + @"','" + EscapeSqlText(detailItem.Application) + @"'," + ToSqlNumber(UpdateUserID) + @",'" + EscapeSqlText(detailItem.Remark)
 + @"','" + EscapeSqlText(detailItem.Purvey) + @"','" + EscapeSqlText(detailItem.PurveyPhone) + @"','" + DateTimeExtend.ToDateTimeString(
 DateTimeExtend.ToSqlDateTime(detailItem.ProductDate)) + @"','" + DateTimeExtend.ToDateTimeString(DateTimeExtend.ToSqlDateTime(detailItem.ValidDate)) + @"','" + EscapeSqlText(detailItem.PurveyID) + @"','"
 + EscapeSqlText(detailItem.ActualUnit) + "'," + ToSqlNumber(detailItem.ActualAmount) + "," + ToSqlNumber(detailItem.ActualPrice) + "," + ToSqlNumber(detailItem.ActualNoTaxPrice)
-+ @",@MaterialCategory,'" + EscapeSqlText(detailItem.Usage) + "','" + EscapeSqlText(detailItem.UseDepartment) + "','" + EscapeSqlText(detailItem.DeliveryOrderDetailCode) + @"') ");
++ @",@MaterialCategory,'" + EscapeSqlText(detailItem.Usage) + "','" + EscapeSqlText(detailItem.UseDepartment) + "','" + EscapeSqlText(detailItem.DeliveryOrderDetailCode) + @"') if @@Error<>0  goto Err ");
                     if (inStoreHouseType == 1)
                     {
                        
                         strSqlList.AppendLine(@"INSERT INTO SH_StoreHouseBill_ApplyBuyDetail(StoreHouseBillID,MaterialApplyBuyDetailID
 ,Price,Amount,Balance) ");
-                        strSqlList.AppendLine(" VALUES(@BillID," + ToSqlNumber(detailItem.ApplyBuyBillDetailID) + ",@Price,@Amount,@Balance)");
-                        strSqlList.AppendLine(" Update SH_MaterialApplyBuyBillDetail SET StoreHouseBillID=@BillID WHERE ID=" + ToSqlNumber(detailItem.ApplyBuyBillDetailID));
+                        strSqlList.AppendLine(" VALUES(@BillID," + ToSqlNumber(detailItem.ApplyBuyBillDetailID) + ",@Price,@Amount,@Balance) if @@Error<>0  goto Err ");
+                        strSqlList.AppendLine(" Update SH_MaterialApplyBuyBillDetail SET StoreHouseBillID=@BillID WHERE ID=" + ToSqlNumber(detailItem.ApplyBuyBillDetailID) + " if @@Error<>0  goto Err ");
                         
                     }
                     else if (inStoreHouseType == 2)
                     {
                        
-                        strSqlList.AppendLine(" update SH_MaterialArrivalBillDetail set MaterialReceiveCount=@Amount,UpdateUserID=" + ToSqlNumber(UpdateUserID) + @",UpdateDateTime = getdate() where ID=" + ToSqlNumber(detailItem.ArrivalBillDetailID));
+                        strSqlList.AppendLine(" update SH_MaterialArrivalBillDetail set MaterialReceiveCount=@Amount,UpdateUserID=" + ToSqlNumber(UpdateUserID) + @",UpdateDateTime = getdate() where ID=" + ToSqlNumber(detailItem.ArrivalBillDetailID) + " if @@Error<>0  goto Err ");
                     }
 
                     //当物资的价格发生变化的时候，保存修改后的价格
@@ -268,7 +268,7 @@ DateTimeExtend.ToSqlDateTime(detailItem.ProductDate)) + @"','" + DateTimeExtend.
                             // price. When RefPrice is NULL, the comparison at the IF line is not
                             // true, so the change is applied but not logged.
                             strSqlList.AppendLine("  select @RefPrice = RefPrice from Sh_Material WHERE MaterialCode=@MaterialCode ");
-                            strSqlList.AppendLine("  Update Sh_Material set RefPrice=@Price WHERE MaterialCode=@MaterialCode And isnull(RefPrice,0)<>@Price");
+                            strSqlList.AppendLine("  Update Sh_Material set RefPrice=@Price WHERE MaterialCode=@MaterialCode And isnull(RefPrice,0)<>@Price if @@Error<>0  goto Err ");
                             strSqlList.AppendLine("  IF (@RefPrice<>@Price) BEGIN ");
                             strSqlList.AppendLine("  INSERT INTO System_OperationLog(UserID,Summary,OperatorDate,IP,TypeID) SELECT " + SystemUsers.UserID.ToString() + ",'员工['+A.UserName+']修改物资编号['+@MaterialCode+']的单价，从['+CONVERT(VARCHAR(50),@RefPrice)+']修改为['+convert(varchar,@Price) +']',getdate(),'" + HttpContext.Current.Request.UserHostAddress + "',null FROM SYSTEM_USERS A WHERE USERID =" + SystemUsers.UserID.ToString() + "  ");
                             strSqlList.AppendLine("  END ");
@@ -286,7 +286,7 @@ DateTimeExtend.ToSqlDateTime(detailItem.ProductDate)) + @"','" + DateTimeExtend.
 ToSqlNumber(StoreHouseID) + @" AND BatchNo='" + EscapeSqlText(detailItem.BatchNo) + @"' IF @count>0 UPDATE SH_MaterialBalance SET Amount=Amount+(@Amount),Balance=Balance+(@Balance),
 Price=@Price,UpdateUserID=" + ToSqlNumber(UpdateUserID) + @",UpdateDate='" + DateTime.Now.ToString() + @"' WHERE MaterialID=@MaterialID AND StoreHouseID=" + ToSqlNumber(StoreHouseID) + @" 
 AND BatchNo='" + EscapeSqlText(detailItem.BatchNo) + @"' ELSE INSERT INTO SH_MaterialBalance(MaterialID,BatchNo,StoreHouseID,Amount,Balance,Price,UpdateUserID)
- VALUES(@MaterialID,'" + EscapeSqlText(detailItem.BatchNo) + "'," + ToSqlNumber(StoreHouseID) + @",@Amount,@Balance,@Price," + ToSqlNumber(UpdateUserID) + @") 
+ VALUES(@MaterialID,'" + EscapeSqlText(detailItem.BatchNo) + "'," + ToSqlNumber(StoreHouseID) + @",@Amount,@Balance,@Price," + ToSqlNumber(UpdateUserID) + @") if @@Error<>0  goto Err 
 ");
                     }
                 }
@@ -299,7 +299,7 @@ AND BatchNo='" + EscapeSqlText(detailItem.BatchNo) + @"' ELSE INSERT INTO SH_Mat
             {
                 //绑定单据到工单去
 
-                strSql = strSql + @" INSERT INTO Wygl_Charge_Business_RefDetail(BusinessTableName,BusinessID,ReferTableName,ReferID) VALUES('" + TableName1 + @"'," + ToSqlNumber(BusinessID) + @",'SH_StoreHouseBill',@BillID) ";
+                strSql = strSql + @" INSERT INTO Wygl_Charge_Business_RefDetail(BusinessTableName,BusinessID,ReferTableName,ReferID) VALUES('" + TableName1 + @"'," + ToSqlNumber(BusinessID) + @",'SH_StoreHouseBill',@BillID) if @@Error<>0  goto Err ";
 
             }
             // The whole batch runs as one transaction. Any "goto Err" jumps past COMMIT to
