@@ -149,7 +149,7 @@ namespace WyglClass.StoreHouse
                
                 if (!string.IsNullOrEmpty(InvoiceDate))
                 {
-                    EffectSentence += "'" + InvoiceDate + "',";
+                    EffectSentence += "'" + SqlLiteral(InvoiceDate) + "',";
                 }
                 else
                 {
@@ -181,7 +181,7 @@ namespace WyglClass.StoreHouse
                
                 if (!string.IsNullOrEmpty(InvoiceDate))
                 {
-                    EffectSentence += "'" + InvoiceDate + "',";
+                    EffectSentence += "'" + SqlLiteral(InvoiceDate) + "',";
                 }
                 else
                 {
@@ -251,7 +251,7 @@ namespace WyglClass.StoreHouse
                     OrderSentence.AppendLine(@" INSERT INTO Sh_StoreHouseBillDetail(StoreHouseBillID,OrderID,MaterialID,BatchNo,Price,Amount"
                           + @",Balance,NoTaxPrice,NoTaxAmount,TaxRate,Application,UpdateUserID,Remark,Purvey,PurveyPhone,ProductDate,ValidDate,PurveyID,"+
                           "ActualUnit,ActualAmount,ActualPrice,ActualNoTaxPrice,MaterialCategory,Usage,UseDepartment)"
-                         + "Values(@BillID," + i + ",@MaterialID,'" + SqlLiteral(BillNo) + "',"
+                         + "Values(@BillID," + i + ",@MaterialID,'" + SqlLiteral(de.BatchNo) + "',"
                          + "@Price" + "," + "@Amount" + "," + "@Balance," + de.NoTaxPrice + ",'" + SqlLiteral(de.NoTaxAmount) + "','" + SqlLiteral(de.TaxRate)
                          + "','" + SqlLiteral(de.Application) + "'," + UpdateUserID + ",'" + SqlLiteral(de.Remark) + "','" + SqlLiteral(de.Purvey) + "','" + SqlLiteral(de.PurveyPhone) + "','"
                          + BelleRia.Base.DateTimeExtend.ToDateTimeString(BelleRia.Base.DateTimeExtend.ToSqlDateTime(de.ProductDate)) + "','" + BelleRia.Base.DateTimeExtend.ToDateTimeString(BelleRia.Base.DateTimeExtend.ToSqlDateTime(de.ValidDate)) + "','" +
