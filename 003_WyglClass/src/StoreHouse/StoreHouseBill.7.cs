@@ -79,10 +79,10 @@ namespace WyglClass.StoreHouse
 
 
             string returnSQL = "INSERT INTO SH_StoreHouseBill(BillNo,StoreHouseID,InStoreHouseID,InOutOpdate,BusinessFlag,InOutUserID,DrawUserID,DrawDepartmentID,IsRed,CreateUserID,UpdateUserID,Remark,MaterialUsage,ManuBillNo,RepairOrderNo,DrawUName,ShareDeptID,CostDeparmetID,ApplyBillID,NCBusinessClassCode,NCBusinessDetailCode,NCServiceClassCode,NCService,NCServiceCode,NCUsageCode,NCCostDeparmetName) " +
-                            "VALUES('" + BillNo + "'," + StoreHouseID + "," + StoreHouseID + ",'" +
-                            InOutOpDate + "','" + Flag + "'," + InOutUserID + "," + PublicFuction.CNullToInt64(DrawUserID) + ",'" + DrawDepartmentID + "'," + IsRed + "," + CreateUserID +
-                            "," + UpdateUserID + ",'" + Remark + "','" + Usage + "','" + ManuBillNo + "','" + RepairOrderNo + "','" + DrawUName + "','" + ShareDeptID + "','" + CostDeparmetID + "','" + ApplyBillID + "','" +
-                            NCBusinessClassCode + "','" + NCBusinessDetailCode + "','" + NCServiceClassCode + "','"+ NCService + "','" + NCServiceCode + "','" + NCUsageCode + "','" + NCCostDeparmetName + "') ";
+                            "VALUES('" + EscapeSqlText(BillNo) + "'," + StoreHouseID + "," + StoreHouseID + ",'" +
+                            EscapeSqlText(InOutOpDate) + "','" + EscapeSqlText(Flag) + "'," + InOutUserID + "," + PublicFuction.CNullToInt64(DrawUserID) + ",'" + EscapeSqlText(DrawDepartmentID) + "'," + IsRed + "," + CreateUserID +
+                            "," + UpdateUserID + ",'" + EscapeSqlText(Remark) + "','" + EscapeSqlText(Usage) + "','" + EscapeSqlText(ManuBillNo) + "','" + EscapeSqlText(RepairOrderNo) + "','" + EscapeSqlText(DrawUName) + "','" + EscapeSqlText(ShareDeptID) + "','" + EscapeSqlText(CostDeparmetID) + "','" + EscapeSqlText(ApplyBillID) + "','" +
+                            EscapeSqlText(NCBusinessClassCode) + "','" + EscapeSqlText(NCBusinessDetailCode) + "','" + EscapeSqlText(NCServiceClassCode) + "','"+ EscapeSqlText(NCService) + "','" + EscapeSqlText(NCServiceCode) + "','" + EscapeSqlText(NCUsageCode) + "','" + EscapeSqlText(NCCostDeparmetName) + "') ";
 
 
             string strSqlDet = "declare @MaterialID bigint \r\ndeclare @BillID bigint \r\ndeclare @count int \r\n";
@@ -166,23 +166,23 @@ namespace WyglClass.StoreHouse
                         DetailDrawUserID = PublicFuction.CNullToStr(UpdateDrawUserID(DrawUserName));
                     }
 
-                    strSqlDet = strSqlDet + @" SELECT @MaterialID=ID FROM Sh_Material   with (nolock) WHERE MaterialCode='" + MaterialCode +
-                                              "' SELECT @BillID=ID FROM SH_StoreHouseBill   with (nolock) where BillNo='" + BillNo + "'" +
+                    strSqlDet = strSqlDet + @" SELECT @MaterialID=ID FROM Sh_Material   with (nolock) WHERE MaterialCode='" + EscapeSqlText(MaterialCode) +
+                                              "' SELECT @BillID=ID FROM SH_StoreHouseBill   with (nolock) where BillNo='" + EscapeSqlText(BillNo) + "'" +
                                               " INSERT INTO Sh_StoreHouseBillDetail(StoreHouseBillID,OrderID,MaterialID,BatchNo,Price,NoTaxPrice,Amount,Balance,NoTaxAmount,UpdateUserID,Remark,CostCheckItemID,DrawUserID,FromDetialID,DrawUserName,MaterialRemark,ApplyBillDetailID,MaterialCategory,AssetCode,NCUsage,MaterialCategoryS)" +
-                                              "Values(@BillID," + OrderID + ",@MaterialID,'" + BatchNo +
-                                              "'," + Price + "," + NoTaxPrice + "," + Amount + "," + Balance + "," + NoTaxAmount + "," + UpdateUserID + ",'" + DetailRemark + "'," + CostCheckItemID + "," + PublicFuction.CNullToInt64(DetailDrawUserID) + "," + DetailId + ",'" + DrawUserName + "','" + MaterialRemark + "','" + ApplyBillDetailID + "','" + MaterialCategory + "','" + AssetCode + "','" + NCUsage + "','" + MaterialCategoryS + "' ) ";
+                                              "Values(@BillID," + OrderID + ",@MaterialID,'" + EscapeSqlText(BatchNo) +
+                                              "'," + SqlNumberOrText(Price) + "," + SqlNumberOrText(NoTaxPrice) + "," + SqlNumberOrText(Amount) + "," + SqlNumberOrText(Balance) + "," + SqlNumberOrText(NoTaxAmount) + "," + UpdateUserID + ",'" + EscapeSqlText(DetailRemark) + "'," + SqlNumberOrText(CostCheckItemID) + "," + PublicFuction.CNullToInt64(DetailDrawUserID) + "," + SqlNumberOrText(DetailId) + ",'" + EscapeSqlText(DrawUserName) + "','" + EscapeSqlText(MaterialRemark) + "','" + EscapeSqlText(ApplyBillDetailID) + "','" + EscapeSqlText(MaterialCategory) + "','" + EscapeSqlText(AssetCode) + "','" + EscapeSqlText(NCUsage) + "','" + EscapeSqlText(MaterialCategoryS) + "' ) ";
 
 
                     if (IsRed != "1" && CheckIsSL(BatchNo) == 0)
                     {
-                        InsSQL += @" SELECT @MaterialID=ID FROM Sh_Material   with (nolock) WHERE MaterialCode='" + MaterialCode + @"' 
+                        InsSQL += @" SELECT @MaterialID=ID FROM Sh_Material   with (nolock) WHERE MaterialCode='" + EscapeSqlText(MaterialCode) + @"' 
                                                SELECT '物资:' + b.MaterialName + '('+ b.Spec +'),批次:' + a.BatchNo + '的可用库存为【' + CAST(a.Amount-a.FreezeAmount-a.ReturnAmount  AS varchar(100) )+ '】，请重新填写出库数量' FROM SH_MaterialBalance a WITH(NOLOCK)
                                                 LEFT JOIN SH_Material b WITH(NOLOCK) ON a.MaterialID = b.ID 
-                                                WHERE a.Amount - a.FreezeAmount - a.ReturnAmount < " + Amount + @"
-                                                    AND MaterialID=@MaterialID AND StoreHouseID=" + StoreHouseID + " AND BatchNo='" + BatchNo + "' \r\n";
+                                                WHERE a.Amount - a.FreezeAmount - a.ReturnAmount < " + SqlNumberOrText(Amount) + @"
+                                                    AND MaterialID=@MaterialID AND StoreHouseID=" + StoreHouseID + " AND BatchNo='" + EscapeSqlText(BatchNo) + "' \r\n";
 
                         //冻结库存
-                        strSqlDet += "UPDATE SH_MaterialBalance SET FreezeAmount=FreezeAmount+" + Amount + " WHERE MaterialID=@MaterialID AND StoreHouseID=" + StoreHouseID + " AND BatchNo='" + BatchNo + "' \r\n";
+                        strSqlDet += "UPDATE SH_MaterialBalance SET FreezeAmount=FreezeAmount+" + SqlNumberOrText(Amount) + " WHERE MaterialID=@MaterialID AND StoreHouseID=" + StoreHouseID + " AND BatchNo='" + EscapeSqlText(BatchNo) + "' \r\n";
                     }
 
                 }
@@ -202,7 +202,7 @@ namespace WyglClass.StoreHouse
                 return -902; //创建数据失败
             }
 
-            returnSQL = "BEGIN TRANSACTION \r\n" +
+            returnSQL = "SET XACT_ABORT ON \r\nBEGIN TRANSACTION \r\n" +
                         returnSQL +
                         " \r\nCOMMIT TRANSACTION";
             rt = DataSource.Execute(returnSQL, null);
@@ -259,7 +259,7 @@ IF @CurrentOutMount = (@Amount-@OutStoreHouseAmount)
 	SELECT @NoTaxAmount-@OutStoreHouseNoTaxAmount
 ELSE
 	SELECT @CurrentNoTaxAmount";
-            strSql = string.Format(strSql, fromDetailID, CurrentOutMount, CurrentNoTaxAmount, ID);
+            strSql = string.Format(strSql, SqlNumberOrText(fromDetailID), SqlNumberOrText(CurrentOutMount), SqlNumberOrText(CurrentNoTaxAmount), SqlNumberOrText(ID));
 
             if (BillID > 0)
             {
@@ -273,7 +273,7 @@ ELSE
 	                    SELECT @NoTaxAmount-@OutStoreHouseNoTaxAmount
                     ELSE
 	                    SELECT @CurrentNoTaxAmount";
-                strSql = string.Format(strSql, fromDetailID, CurrentOutMount, CurrentNoTaxAmount, ID, BillID);
+                strSql = string.Format(strSql, SqlNumberOrText(fromDetailID), SqlNumberOrText(CurrentOutMount), SqlNumberOrText(CurrentNoTaxAmount), SqlNumberOrText(ID), BillID);
             }
 
             DataTable dt = new DataTable();
@@ -323,16 +323,16 @@ ELSE
             InOutOpDate = formartBusinessDate(InOutOpDate);
 
             string returnSQL = "INSERT INTO SH_StoreHouseBill(BillNo,StoreHouseID,InStoreHouseID,InOutOpdate,BusinessFlag,InOutUserID,CreateUserID,UpdateUserID,Remark,IsFactor,AllotType,AdjustAllotReason,AllotTaxRate) " +
-                "VALUES('" + BillNo + "'," + MoveOutStoreHouseID + "," + MoveInStoreHouseID + ",'" + InOutOpDate + "','9008'," + InOutUserID + "," + CreateUserID + "," +
-                UpdateUserID + ",'" + Remark + "','" + IsFactor + "','" + AllotType + "','" + AdjustAllotReason + "','" + AllotTaxRate + "') ";
+                "VALUES('" + EscapeSqlText(BillNo) + "'," + MoveOutStoreHouseID + "," + MoveInStoreHouseID + ",'" + EscapeSqlText(InOutOpDate) + "','9008'," + InOutUserID + "," + CreateUserID + "," +
+                UpdateUserID + ",'" + EscapeSqlText(Remark) + "','" + EscapeSqlText(IsFactor) + "','" + EscapeSqlText(AllotType) + "','" + EscapeSqlText(AdjustAllotReason) + "','" + EscapeSqlText(AllotTaxRate) + "') ";
             returnSQL = returnSQL + " declare @ID bigint \r\n";
-            returnSQL = returnSQL + " SELECT  @ID=ID FROM SH_StoreHouseBill WHERE BillNo='" + BillNo + "'";
+            returnSQL = returnSQL + " SELECT  @ID=ID FROM SH_StoreHouseBill WHERE BillNo='" + EscapeSqlText(BillNo) + "'";
 
             returnSQL = returnSQL + "INSERT INTO SH_StoreHouseBill(BillNo,StoreHouseID,InStoreHouseID,InOutOpdate,BusinessFlag,InOutUserID,RefID,CreateUserID,UpdateUserID,Remark,IsFactor,AllotType,AdjustAllotReason,AllotTaxRate) " +
-                "VALUES('" + BillNo + "_1'," + MoveInStoreHouseID + "," + MoveOutStoreHouseID + ",'" + InOutOpDate + "','9009'," + InOutUserID + ",@ID," + CreateUserID + "," +
-                UpdateUserID + ",'" + Remark + "','" + IsFactor + "','" + AllotType + "','" + AdjustAllotReason + "','" + AllotTaxRate + "') ";
-            returnSQL = returnSQL + " SELECT  @ID=ID FROM SH_StoreHouseBill WHERE BillNo='" + BillNo + "_1'";
-            returnSQL = returnSQL + " UPDATE SH_StoreHouseBill SET RefID=@ID WHERE BillNo='" + BillNo + "'";
+                "VALUES('" + EscapeSqlText(BillNo) + "_1'," + MoveInStoreHouseID + "," + MoveOutStoreHouseID + ",'" + EscapeSqlText(InOutOpDate) + "','9009'," + InOutUserID + ",@ID," + CreateUserID + "," +
+                UpdateUserID + ",'" + EscapeSqlText(Remark) + "','" + EscapeSqlText(IsFactor) + "','" + EscapeSqlText(AllotType) + "','" + EscapeSqlText(AdjustAllotReason) + "','" + EscapeSqlText(AllotTaxRate) + "') ";
+            returnSQL = returnSQL + " SELECT  @ID=ID FROM SH_StoreHouseBill WHERE BillNo='" + EscapeSqlText(BillNo) + "_1'";
+            returnSQL = returnSQL + " UPDATE SH_StoreHouseBill SET RefID=@ID WHERE BillNo='" + EscapeSqlText(BillNo) + "'";
 
             string strSqlDet = "declare @MaterialID bigint \r\ndeclare @BillID bigint \r\ndeclare @BillID_I bigint \r\ndeclare @count int \r\ndeclare @TaxRate varchar(20) \r\ndeclare @AllotTaxRateName DECIMAL(6,2) \r\ndeclare @leftBalance money \r\n"; //声明参数
             // 处理单据明细 
@@ -363,19 +363,19 @@ ELSE
                     //计算不含税金额
                     NoTaxAmount = GetResidueNoTaxAmount(MaterialID, FromDetial, Amount, NoTaxAmount);
                     
-                    strSqlDet = strSqlDet + " SELECT @MaterialID=ID FROM Sh_Material WHERE MaterialCode='" + MaterialCode +
-                                       "' SELECT @BillID=ID FROM SH_StoreHouseBill WHERE BillNo='" + BillNo + "' SELECT @BIllID_I=ID FROM SH_StoreHouseBill WHERE BillNo='" + BillNo + "_1'";
-                    strSqlDet = strSqlDet + @" SELECT @count=COUNT(*) FROM SH_MaterialBalance WHERE MaterialID=@MaterialID AND StoreHouseID=" + MoveOutStoreHouseID + " AND BatchNo='" + BatchNo + @"' SELECT @TaxRate='' " +
-                                       @" IF @count>0 UPDATE SH_MaterialBalance SET FreezeAmount=FreezeAmount+(" + Amount + @") WHERE MaterialID=@MaterialID AND StoreHouseID=" + MoveOutStoreHouseID + @" AND BatchNo='" + BatchNo + @"'" +
-                                       @" ELSE INSERT INTO SH_MaterialBalance(MaterialID,BatchNo,StoreHouseID,Amount,Price,Balance,UpdateUserID,FreezeAmount) VALUES(@MaterialID,'" + BatchNo + "'," + MoveOutStoreHouseID + ",0," + Price + ",0," + UpdateUserID + "," + decimal.Parse(Amount) + @") " + "\r\n";
+                    strSqlDet = strSqlDet + " SELECT @MaterialID=ID FROM Sh_Material WHERE MaterialCode='" + EscapeSqlText(MaterialCode) +
+                                       "' SELECT @BillID=ID FROM SH_StoreHouseBill WHERE BillNo='" + EscapeSqlText(BillNo) + "' SELECT @BIllID_I=ID FROM SH_StoreHouseBill WHERE BillNo='" + EscapeSqlText(BillNo) + "_1'";
+                    strSqlDet = strSqlDet + @" SELECT @count=COUNT(*) FROM SH_MaterialBalance WHERE MaterialID=@MaterialID AND StoreHouseID=" + MoveOutStoreHouseID + " AND BatchNo='" + EscapeSqlText(BatchNo) + @"' SELECT @TaxRate='' " +
+                                       @" IF @count>0 UPDATE SH_MaterialBalance SET FreezeAmount=FreezeAmount+(" + SqlNumberOrText(Amount) + @") WHERE MaterialID=@MaterialID AND StoreHouseID=" + MoveOutStoreHouseID + @" AND BatchNo='" + EscapeSqlText(BatchNo) + @"'" +
+                                       @" ELSE INSERT INTO SH_MaterialBalance(MaterialID,BatchNo,StoreHouseID,Amount,Price,Balance,UpdateUserID,FreezeAmount) VALUES(@MaterialID,'" + EscapeSqlText(BatchNo) + "'," + MoveOutStoreHouseID + ",0," + SqlNumberOrText(Price) + ",0," + UpdateUserID + "," + decimal.Parse(Amount) + @") " + "\r\n";
                     strSqlDet = strSqlDet + @"    INSERT INTO Sh_StoreHouseBillDetail(StoreHouseBillID,OrderID,MaterialID,BatchNo,Price,Amount,Balance,UpdateUserID,Remark,fromDetialID,NoTaxAmount,NoTaxPrice,TaxRate,OutHouseStockLeft,InHouseStockLeft) 
-     Values(@BillID," + OrderID + ",@MaterialID,'" + BatchNo + "'," + Price + "," + Amount + "," + Balance + "," + UpdateUserID + ",'" + DetailRemark + "','"+ FromDetial + "'," + NoTaxAmount + "," + NoTaxPrice + ",@TaxRate," + OutHouseStockLeft + "," + InHouseStockLeft + @")
+     Values(@BillID," + OrderID + ",@MaterialID,'" + EscapeSqlText(BatchNo) + "'," + SqlNumberOrText(Price) + "," + SqlNumberOrText(Amount) + "," + SqlNumberOrText(Balance) + "," + UpdateUserID + ",'" + EscapeSqlText(DetailRemark) + "','"+ EscapeSqlText(FromDetial) + "'," + SqlNumberOrText(NoTaxAmount) + "," + SqlNumberOrText(NoTaxPrice) + ",@TaxRate," + OutHouseStockLeft + "," + InHouseStockLeft + @")
       INSERT INTO Sh_StoreHouseBillDetail(StoreHouseBillID,OrderID,MaterialID,BatchNo,Price,Amount,Balance,UpdateUserID,Remark,NoTaxAmount,NoTaxPrice,TaxRate,OutHouseStockLeft,InHouseStockLeft)
-     Values(@BillID_I," + OrderID + ",@MaterialID,'" + BatchNo + "'," + Price + "," + Amount + "," + Balance + "," + UpdateUserID + ",'" + DetailRemark + "'," + NoTaxAmount + "," + NoTaxPrice + ",@TaxRate," + OutHouseStockLeft + "," + InHouseStockLeft + @") 
+     Values(@BillID_I," + OrderID + ",@MaterialID,'" + EscapeSqlText(BatchNo) + "'," + SqlNumberOrText(Price) + "," + SqlNumberOrText(Amount) + "," + SqlNumberOrText(Balance) + "," + UpdateUserID + ",'" + EscapeSqlText(DetailRemark) + "'," + SqlNumberOrText(NoTaxAmount) + "," + SqlNumberOrText(NoTaxPrice) + ",@TaxRate," + OutHouseStockLeft + "," + InHouseStockLeft + @") 
  ";
                 }
 
-                strSqlDet = strSqlDet + @" Update Sh_StoreHouseBillDetail set fromDetialId =0,TaxRate='" + AllotTaxRate + @"' --更新调拨入库的FromDetialID为 0  
+                strSqlDet = strSqlDet + @" Update Sh_StoreHouseBillDetail set fromDetialId =0,TaxRate='" + EscapeSqlText(AllotTaxRate) + @"' --更新调拨入库的FromDetialID为 0  
  where StoreHouseBillID IN ( select ID from SH_StoreHouseBill where (ID=@BillID or ID =@BillID_I) and BusinessFlag='9009') 
 ";
             }
