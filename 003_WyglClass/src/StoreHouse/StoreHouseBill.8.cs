@@ -27,7 +27,7 @@ namespace WyglClass.StoreHouse
 
             string sqlDet = "SELECT a.*,b.StoreHouseID,b.InStoreHouseID,b.BusinessFlag,b.RefID FROM Sh_StoreHouseBillDetail a   with (nolock) " +
                 "left join SH_StoreHouseBill b  with (nolock)  on a.StoreHouseBillID= b.id " +
-                "WHERE a.StoreHouseBillID=" + BillID;
+                "WHERE a.StoreHouseBillID=" + PublicFuction.CStrToInt64(BillID);
             DataTable dtDet = new DataTable();
             DataSource.Query(sqlDet, null, dtDet);
             for (int i = 0; i <= dtDet.Rows.Count - 1; i++)
@@ -49,7 +49,7 @@ namespace WyglClass.StoreHouse
                     ",UpdateDate='" + System.DateTime.Now.ToString() + "' WHERE MaterialID='" + MaterialID + "' AND StoreHouseID='" + InHouseStoreID + "' AND BatchNo='" + BatchNo + "' " +
                     "\r\nelse insert into SH_MaterialBalance(MaterialID,BatchNo,StoreHouseID,Amount,Price,Balance,UpdateUserID) values('" + MaterialID + "','" + BatchNo + "'," + InHouseStoreID + "," + PublicFuction.CNullToDec(Amount) + "," + PublicFuction.CNullToDec(Price) + "," + (PublicFuction.CNullToDec(Amount) * PublicFuction.CNullToDec(Price)) + "," + UpdateUserID + ")";
             }
-            Sql += "update SH_StoreHouseBill set isCheck=1,TaskCheckStatus=2,CheckUserID='" + CheckUserID + "',CheckDate=getdate() where id in ('" + RefID + "','" + BillID + "') and businessFlag in('9008','9009') --更新调拨（出入）单为已审核 \r\n";
+            Sql += "update SH_StoreHouseBill set isCheck=1,TaskCheckStatus=2,CheckUserID='" + CheckUserID + "',CheckDate=getdate() where id in ('" + RefID + "','" + PublicFuction.CStrToInt64(BillID) + "') and businessFlag in('9008','9009') --更新调拨（出入）单为已审核 \r\n";
             Sql = "BEGIN TRANSACTION \r\n" + Sql + " \r\nCOMMIT TRANSACTION";
             ReturnCode reCode = DataSource.Execute(Sql, null);
 
@@ -82,7 +82,7 @@ namespace WyglClass.StoreHouse
             #region 调拨反审批基础信息筛选
             foreach (string j in str.Split(','))
             {
-                string BillID = j;
+                string BillID = PublicFuction.CStrToInt64(j).ToString();
                 Sqlb = " select a.*,b.NCSyncStatus AS BNCSyncStatus from Sh_StoreHouseBill a  with (nolock) LEFT JOIN Sh_StoreHouseBill b  with (nolock) ON a.RefID = b.ID  " +
                           " where a.ID  =" + BillID + " ";
                 DataTable dtb = new DataTable();
@@ -224,7 +224,7 @@ namespace WyglClass.StoreHouse
                 return -3;
             }
             string Sql = "INSERT INTO SH_StoreHouseBill(BillNo,StoreHouseID,InStoreHouseID,InOutOpdate,BusinessFlag,InOutUserID,CreateUserID,UpdateUserID,Remark,LossCheckUserID) " +
-                "VALUES('" + BillNo + "'," + StoreHouseID + "," + StoreHouseID + ",'" + InOutOpDate + "','" + Flag + "'," + InOutUserID + "," + CreateUserID + "," + UpdateUserID + ",'" + Remark + "'," + LossCheckUserID + ") ";
+                "VALUES('" + EscapeSqlText(BillNo) + "'," + StoreHouseID + "," + StoreHouseID + ",'" + EscapeSqlText(InOutOpDate) + "','" + EscapeSqlText(Flag) + "'," + InOutUserID + "," + CreateUserID + "," + UpdateUserID + ",'" + EscapeSqlText(Remark) + "'," + LossCheckUserID + ") ";
             string sqlDel = "declare @MaterialID bigint \r\ndeclare @BillID bigint \r\ndeclare @count int \r\n";
             if (BillDetails != null)
             {
@@ -254,14 +254,14 @@ namespace WyglClass.StoreHouse
                     }
                     //不含税金额重新计算
                     NoTaxAmount1 = GetResidueNoTaxAmount(BillDetailID, fromDetialID, Amount, NoTaxAmount1, 0L);
-                    sqlDel += " SELECT @MaterialID=ID FROM Sh_Material   with (nolock) WHERE MaterialCode='" + MaterialCode + "' SELECT @BillID=ID FROM SH_StoreHouseBill   with (nolock) where BillNo='" + BillNo + "'" +
+                    sqlDel += " SELECT @MaterialID=ID FROM Sh_Material   with (nolock) WHERE MaterialCode='" + EscapeSqlText(MaterialCode) + "' SELECT @BillID=ID FROM SH_StoreHouseBill   with (nolock) where BillNo='" + EscapeSqlText(BillNo) + "'" +
                     " INSERT INTO Sh_StoreHouseBillDetail(StoreHouseBillID,OrderID,MaterialID,BatchNo,Price,Amount,Balance,NoTaxPrice,NoTaxAmount,UpdateUserID,LossMaterialBuyDate,LossMaterialOutDate,LossCheckResult,Remark,fromDetialID)" +
-                    "Values(@BillID," + jj + ",@MaterialID,'" + BatchNo + "'," + Price + "," + Amount + "," + Balance + "," + NoTaxPrice + "," + NoTaxAmount1 + "," + UpdateUserID + ",'" + LossMaterialBuyDate + "','" + LossMaterialOutDate + "','" + LossCheckResult + "','" + LossRemark + "','" + fromDetialID + "') ";
-                    sqlDel += " SELECT @count=COUNT(*) FROM SH_MaterialBalance WHERE MaterialID=@MaterialID AND StoreHouseID=" + StoreHouseID + " AND BatchNo='" + BatchNo + "'" +
-                         " IF @count>0  UPDATE SH_MaterialBalance SET FreezeAmount=FreezeAmount+" + Amount +
-                         " WHERE MaterialID=@MaterialID AND StoreHouseID=" + StoreHouseID + " AND BatchNo='" + BatchNo + "'" +
-                         " \r\n ELSE INSERT INTO SH_MaterialBalance(MaterialID,BatchNo,StoreHouseID,Amount,Balance,UpdateUserID) " +
-                         "VALUES(@MaterialID,'" + BatchNo + "'," + StoreHouseID + "," + -1 * decimal.Parse(Amount) + "," + -1 * decimal.Parse(Price) * decimal.Parse(Amount) + "," + UpdateUserID + ") \r\n";
+                    "Values(@BillID," + jj + ",@MaterialID,'" + EscapeSqlText(BatchNo) + "'," + decimal.Parse(Price) + "," + decimal.Parse(Amount) + "," + SqlNumberOrText(Balance) + "," + SqlNumberOrText(NoTaxPrice) + "," + SqlNumberOrText(NoTaxAmount1) + "," + UpdateUserID + ",'" + EscapeSqlText(LossMaterialBuyDate) + "','" + EscapeSqlText(LossMaterialOutDate) + "','" + EscapeSqlText(LossCheckResult) + "','" + EscapeSqlText(LossRemark) + "','" + EscapeSqlText(fromDetialID) + "') ";
+                    sqlDel += " SELECT @count=COUNT(*) FROM SH_MaterialBalance WHERE MaterialID=@MaterialID AND StoreHouseID=" + StoreHouseID + " AND BatchNo='" + EscapeSqlText(BatchNo) + "'" +
+                         " IF @count>0  UPDATE SH_MaterialBalance SET FreezeAmount=FreezeAmount+" + decimal.Parse(Amount) +
+                         " WHERE MaterialID=@MaterialID AND StoreHouseID=" + StoreHouseID + " AND BatchNo='" + EscapeSqlText(BatchNo) + "'" +
+                         " \r\n ELSE INSERT INTO SH_MaterialBalance(MaterialID,BatchNo,StoreHouseID,Amount,Balance,FreezeAmount,UpdateUserID) " +
+                         "VALUES(@MaterialID,'" + EscapeSqlText(BatchNo) + "'," + StoreHouseID + ",0,0," + decimal.Parse(Amount) + "," + UpdateUserID + ") \r\n";
                 }
             }
             Sql += sqlDel;
@@ -281,7 +281,7 @@ namespace WyglClass.StoreHouse
         public int LossCheck(string LossID, string CheckUserID, string UpdateUserID)
         {
             string Sql = "";
-            string SqlDet = "select a.StoreHouseID,b.* from SH_StoreHouseBill a   with (nolock) left join SH_StoreHouseBillDetail b   with (nolock) on a.ID = b.StoreHouseBillID where a.isCheck=0 and a.ID=" + LossID + " ";
+            string SqlDet = "select a.StoreHouseID,b.* from SH_StoreHouseBill a   with (nolock) left join SH_StoreHouseBillDetail b   with (nolock) on a.ID = b.StoreHouseBillID where a.isCheck=0 and a.ID=" + PublicFuction.CStrToInt64(LossID) + " ";
             DataTable dtDet = new DataTable();
             DataSource.Query(SqlDet, null, dtDet);
             for (int i = 0; i < dtDet.Rows.Count; i++)
@@ -300,7 +300,7 @@ namespace WyglClass.StoreHouse
                      " AND StoreHouseID=" + StoreHouseID +
                      " AND BatchNo='" + BatchNo + "' ";
             }
-            Sql = Sql + "update SH_StoreHouseBill set isCheck=1,CheckUserID='" + CheckUserID + "',CheckDate=getdate() where ID=" + LossID + "  \r\n";
+            Sql = Sql + "update SH_StoreHouseBill set isCheck=1,CheckUserID='" + CheckUserID + "',CheckDate=getdate() where ID=" + PublicFuction.CStrToInt64(LossID) + "  \r\n";
             Sql = "BEGIN TRANSACTION \r\n" + Sql + " \r\nCOMMIT TRANSACTION";
             return DataSource.Execute(Sql, null).Code;
         }
@@ -318,7 +318,7 @@ namespace WyglClass.StoreHouse
             Sql = Sql + " ";
             foreach (string i in CID.Split(','))
             {
-                string LossID = i;
+                string LossID = PublicFuction.CStrToInt64(i).ToString();
                 string SqlDet = "select a.StoreHouseID,b.* from SH_StoreHouseBill a   with (nolock) left join SH_StoreHouseBillDetail b " +
                     "  with (nolock) on a.ID = b.StoreHouseBillID where a.isCheck=1 and a.ID=" + LossID + " ";
                 DataTable dtDet = new DataTable();
