@@ -94,6 +94,11 @@ namespace WyglClass.StoreHouse
                     // A reply that cannot be parsed throws and lands in the catch. That sets Code
                     // to -100 and makes the log entry a failure.
                     returnMsge = JsonConvert.DeserializeObject<ReturnMsgE>(ResponseMsg);
+                    if (!returnMsge.success)
+                    {
+                        retCode.Code = -100;
+                    }
+                    retCode.Summary = returnMsge.data;
                 }
 
                 #endregion
@@ -347,7 +352,7 @@ namespace WyglClass.StoreHouse
         }
 
         /// <summary>
-        /// Holds the service reply. success decides failure for reversals, and data carries the
+        /// Holds the service reply. success decides failure for both calls, and data carries the
         /// message text.
         /// </summary>
         public class ReturnMsgE
