@@ -154,6 +154,10 @@ namespace WyglClass.StoreHouse
                         WHERE sh.IsAutoSyncNc IN (1,2)  AND sh.Status!=1 AND shb.NCSyncStatus IN (0,6) AND shb.IsCheck=1 AND ISNULL(shb.NeedReGenerate,0)=0 AND shb.BusinessFlag='9009'";
                     sql += " SELECT STUFF((SELECT ','+ CAST(StoreHouseID AS VARCHAR(MAX)) FROM  ( " + sql + " ) A FOR xml path('')),1,1,'') ";
                 }
+                else
+                {
+                    continue;
+                }
 
                 DataSet ds = new DataSet();
                 BelleRia.DataSource.QueryDataSet(sql, null, ds);
@@ -324,6 +328,10 @@ namespace WyglClass.StoreHouse
                                 AND shb.InOutOpdate >= ISNULL(mc.LimitDay,shb.InOutOpdate)
                                 AND (CASE WHEN sh.IsAutoSyncNc IN (2,4) THEN ISNULL(sf.BatchNo,'') ELSE 'YES' END) != '' ";
                     sql += " SELECT STUFF((SELECT ','+ CAST(ID AS VARCHAR(MAX)) FROM  ( " + sql + " ) A FOR xml path('')),1,1,'') ";
+                }
+                else
+                {
+                    continue;
                 }
 
                 DataSet ds = new DataSet();
@@ -708,11 +716,13 @@ namespace WyglClass.StoreHouse
                     { 
                         TotalPrice += PublicFuction.CNullToDec(PublicFuction.CNullToDec(r["Balance"]).ToString("F2"));
                     }
-                    billDetailIDs += PublicFuction.CNullToStr(r["BillDetailIDs"]) + ",";
+                    if (PublicFuction.CNullToStr(r["BillDetailIDs"]).Length > 0)
+                    {
+                        billDetailIDs += PublicFuction.CNullToStr(r["BillDetailIDs"]) + ",";
+                    }
                 }
 
-                // Removes the trailing comma. Rows with empty BillDetailIDs still add a bare
-                // comma, which ends up inside the IN lists.
+                // Removes the trailing comma. Rows with empty BillDetailIDs add nothing.
                 if (billDetailIDs.Length > 0)
                 { 
                     billDetailIDs=billDetailIDs.Substring(0, billDetailIDs.Length - 1);
@@ -808,8 +818,8 @@ namespace WyglClass.StoreHouse
         {
             StringBuilder sb = new StringBuilder();
             sb.Append("<PayableBillBodyBz>");
-            sb.Append("<digest>" + digest + "</digest>");
-            sb.Append("<supplier>" + PublicFuction.CNullToStr(dr["Supplier"]) + "</supplier>");
+            sb.Append("<digest>" + XmlText(digest) + "</digest>");
+            sb.Append("<supplier>" + XmlText(dr["Supplier"]) + "</supplier>");
             sb.Append("<contractno></contractno>");
             sb.Append("<currency>CNY</currency>");
             sb.Append("<paytype></paytype>");
@@ -849,7 +859,7 @@ namespace WyglClass.StoreHouse
             sb.Append("<group></group>");
             sb.Append("<internalcustomers></internalcustomers>");
             sb.Append("<datatype></datatype>");
-            sb.Append("<project>" + PublicFuction.CNullToStr(dr["NCProjectName"]) + "</project>");
+            sb.Append("<project>" + XmlText(dr["NCProjectName"]) + "</project>");
             if (BillType == (int)NCBillType.出库 || BillType == (int)NCBillType.调整出库)
             {
                 if (PublicFuction.CNullToStr(dr["CostDeparmetID"]).Length > 0)
@@ -858,12 +868,12 @@ namespace WyglClass.StoreHouse
                 }
                 else
                 { 
-                    sb.Append("<dept>" + PublicFuction.CNullToStr(dr["CostDeparmetName"]) + "</dept>");
+                    sb.Append("<dept>" + XmlText(dr["CostDeparmetName"]) + "</dept>");
                 }
             }
             else
             { 
-                sb.Append("<dept>" + PublicFuction.CNullToStr(dr["CostDeparmetName"]) + "</dept>");
+                sb.Append("<dept>" + XmlText(dr["CostDeparmetName"]) + "</dept>");
             }          
             sb.Append("<subject></subject>");
             // The tax-exclusive amount is always NoTaxAmount, even when the line amount above
@@ -878,7 +888,7 @@ namespace WyglClass.StoreHouse
             sb.Append("<zdy2>" + PublicFuction.CNullToStr(dr["NCBusinessClass"]) + "</zdy2>");
             sb.Append("<zdy3>" + PublicFuction.CNullToStr(dr["NCBusinessDetail"]) + "</zdy3>");
             sb.Append("<zdy4>" + PublicFuction.CNullToStr(dr["NCUsage"]) + "</zdy4>");
-            sb.Append("<zdy5>" + PublicFuction.CNullToStr(dr["StoreHouseName"]) + "</zdy5>");
+            sb.Append("<zdy5>" + XmlText(dr["StoreHouseName"]) + "</zdy5>");
             sb.Append("<zdy6>" + PublicFuction.CNullToStr(dr["NCServiceClass"]) + "</zdy6>");
             sb.Append("<zdy7>" + PublicFuction.CNullToStr(dr["NCService"]) + "</zdy7>");
             sb.Append("<zdy8>" + PublicFuction.CNullToStr(dr["MaterialCategory"]) + "</zdy8>");
@@ -918,6 +928,11 @@ namespace WyglClass.StoreHouse
             sb.Append("<zdy20></zdy20>");
             sb.Append("</PayableBillBodyBz>");
             return sb.ToString();
+        }
+
+        private static string XmlText(object value)
+        {
+            return System.Security.SecurityElement.Escape(PublicFuction.CNullToStr(value));
         }
 
         private string FormatXmlData(string BillXml, string DetailXml)
@@ -1290,7 +1305,7 @@ namespace WyglClass.StoreHouse
                             SELECT TOP 1 @BillID=BillID,@DetailIDs=BillDetailIDs,@BillType=BillType FROM SH_NCSyncLog WITH(NOLOCK) WHERE PushBillNo=@dcno ORDER BY ID DESC
                             SELECT @UserID=UserID FROM System_Users WITH(NOLOCK) WHERE Account=@NCAccount
 
-                            IF @BillType='出库调整单'
+                            IF @BillType IN ('出库调整单','调整出库')
                             BEGIN
 	                            SELECT TOP 1 @UserID AS UserID,@BillType AS BillType,ReturnedID AS BillID FROM SH_Material_Returned_Detail WITH(NOLOCK) WHERE ID IN 
 	                            (SELECT F1 FROM dbo.f_splitstr(@DetailIDs,','))
@@ -1322,23 +1337,29 @@ namespace WyglClass.StoreHouse
                 // of NCBillType. Renaming an enum member breaks links for new logs.
                 switch (PublicFuction.CNullToStr(dt.Rows[0]["BillType"]))
                 {
+                    case "入库":
                     case "物料入库单":
                         //物料入库单
                         url = "/StoreHouseManagement/MaterialStoreHouseBillDetail.aspx?func=view&ID=" + PublicFuction.CNullToInt64(dt.Rows[0]["BillID"]);
                         break;
+                    case "调整入库":
                     case "入库调整单":
                         url = "/StoreHouseManagement/MaterialStoreHouseBillDetail.aspx?func=view&ID=" + PublicFuction.CNullToInt64(dt.Rows[0]["BillID"]);
                         break;
+                    case "出库":
                     case "物料出库单":
                         //物料出库单
                         url = "/StoreHouseManagement/OutStoreHouseBillDetail.aspx?func=view&ID=" + PublicFuction.CNullToInt64(dt.Rows[0]["BillID"]);
                         break;
+                    case "调整出库":
                     case "出库调整单":
                         url = "/StoreHouseManagement/MaterialBillReturnedDetail.aspx?func=view&ID=" + PublicFuction.CNullToInt64(dt.Rows[0]["BillID"]);
                         break;
+                    case "调拨入库":
                     case "调拨入库单":
                         url = "/StoreHouseManagement/MoveStoreHouseBillDetail.aspx?func=edit&ID=" + PublicFuction.CNullToInt64(dt.Rows[0]["BillID"]);
                         break;
+                    case "调拨出库":
                     case "调拨出库单":
                         url = "/StoreHouseManagement/MoveStoreHouseBillDetail.aspx?func=edit&ID=" + PublicFuction.CNullToInt64(dt.Rows[0]["BillID"]);
                         break;
