@@ -48,7 +48,7 @@ namespace WyglClass.Survey
             DataTable dt = new DataTable();
             ReturnCode rc = DataSource.Query(sb.ToString(), null, dt);
 
-            id = PublicFuction.CNullToInt64(dt.Rows[0][0]);
+            id = dt.Rows.Count > 0 ? PublicFuction.CNullToInt64(dt.Rows[0][0]) : 0;
             return rc;
         }
 
