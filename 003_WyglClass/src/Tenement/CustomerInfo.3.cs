@@ -196,10 +196,18 @@ namespace WyglClass.Tenement
                 if (PublicFuction.CNullToStr(ht["ckbIsCurOwner"]).Equals("1"))
                 {
                     meg += " and TenementStatus='1'";
+                    if (!PublicFuction.CNullToStr(ht["ckbIsCurRenter"]).Equals("1"))
+                    {
+                        meg1 = "(1=0";
+                    }
                 }
                 if (PublicFuction.CNullToStr(ht["ckbIsCurRenter"]).Equals("1"))
                 {
                     meg1 += " and IsCeased='1'";
+                    if (!PublicFuction.CNullToStr(ht["ckbIsCurOwner"]).Equals("1"))
+                    {
+                        meg = "(1=0";
+                    }
                 }
                 meg += ")";
                 meg1 += ")";
