@@ -214,6 +214,7 @@ namespace WyglClass.Tenement
         {
             StringBuilder sbSql = new StringBuilder();
             sbSql.AppendLine("declare @ID bigint,@MaxCustomerID varchar(100)");
+            sbSql.AppendLine("SET XACT_ABORT ON");
             sbSql.AppendLine("BEGIN TRANSACTION");
             ht["CustomerID"] = "0";
             ht["CustomerKind"] = "1";
@@ -240,7 +241,11 @@ namespace WyglClass.Tenement
                  sbSql.AppendLine("COMMIT TRANSACTION");
             sbSql.AppendLine(" Select isnull(@ID,-1) ");
             DataTable dataTable = new DataTable();
-            BelleRia.DataSource.Query(sbSql.ToString(), null, dataTable);
+            ReturnCode result = BelleRia.DataSource.Query(sbSql.ToString(), null, dataTable);
+            if (result.Code < 0)
+            {
+                throw new Exception(result.Message);
+            }
 
             BelleRia.Base.DBAccess dbAccess = dbHelper.GetDBAccess();
             if (dbAccess != null)
