@@ -792,7 +792,7 @@ and a.TenementStatus = 1 and x.OperatorCode = @UserID
             string TenementStatus = "0";
             if (!string.IsNullOrEmpty(ID))
             {
-                string sql = "select TenementStatus  from Wygl_Tenement_Sales where HouseID=@ID  \n";
+                string sql = "select TenementStatus  from Wygl_Tenement_Sales where ID=@ID  \n";
                 ParameterList pl = new ParameterList();
                 pl.addParameter("@ID", SqlDbType.VarChar, 0, ID);
                 rc = DataSource.Query(sql, pl, dt);
