@@ -119,6 +119,7 @@ namespace Enterprise.Tests
 
             Assert.Equal("校验码错误", u.SendResetPassWord("13900008801", code == "0000" ? "0001" : "0000").Summary);
             Assert.Equal("手机号码没有对应的员工", u.SendResetPassWord("13900000000", code).Summary);
+            Assert.Equal("密码长度不够", u.SendResetPassWord("13900008801", code, Util.Encode("Hx7mP2")).Summary);
             Assert.Equal(100, u.SendResetPassWord("13900008801", code, "Hx7mP2kd").Code);
             Assert.Equal(Util.Encode("Hx7mP2kd"), new SystemUsers().findUser("8801").Rows[0]["Password"]);
         }
@@ -301,6 +302,7 @@ namespace Enterprise.Tests
             SystemUsers u = new SystemUsers();
 
             Assert.Equal("原密码和系统密码不一致", u.UpdatePassWord("Wrong7pass", "Hx7mP2kd").Summary);
+            Assert.Equal("密码长度不够", u.UpdatePassWord("Old7pass", Util.Encode("Hx7mP2")).Summary);
             Assert.True(u.UpdatePassWord("Old7pass", "Hx7mP2kd").Code > 0);
             DataRow r = Rows("select Password,PwdStatus,UpdateUserID from System_Users where UserID=8813").Rows[0];
             Assert.Equal(Util.Encode("Hx7mP2kd"), r["Password"]);

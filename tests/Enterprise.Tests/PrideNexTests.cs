@@ -314,6 +314,7 @@ namespace Enterprise.Tests
             ChangeTomb h = new ChangeTomb(66701);
 
             Assert.Equal("", h.DoCustomBusiness("66701", "", "Post", "0", null, "0"));
+            Assert.Equal("找不到该流程的换墓申请", h.DoCustomBusiness("66799", "", "Post", "0", null, "0"));
             Assert.Equal(1L, Convert.ToInt64(status(66722)));
             Assert.Equal("", h.Reject(true));
             Assert.Equal(3L, Convert.ToInt64(status(66722)));
@@ -376,7 +377,7 @@ namespace Enterprise.Tests
 
             // Back at the start node (StepName from the workflow database) the bill is linked again with status 1, its stock
             // frozen, and the drawer, departments and date taken from the form.
-            h.DoCustomBusiness("66901", "669011", "Post", "0", null, "0");
+            Assert.Equal("", h.DoCustomBusiness("66901", "669011", "Post", "0", null, "0"));
             Assert.Equal("1|66901|", bill());
             Assert.Equal(3.5m, frozen());
             DataRow drawn = Rows("select DrawUserID,DrawUName,DrawDepartmentID,CostDeparmetID,InOutOpdate from SH_StoreHouseBill where ID=66901").Rows[0];
