@@ -211,6 +211,9 @@ namespace Enterprise.Tests
             {
                 var total = book.Worksheet("应收单单据").RowsUsed().Single(r => r.Cell(1).GetString() == "合计");
                 Assert.Equal(148.4m, decimal.Parse(total.Cell(6).GetString()));
+                // the discount line: 10.60 off at 6% is 10.00 before tax (G) and 0.60 tax (H)
+                var discount = book.Worksheet("应收单单据").RowsUsed().Single(r => r.Cell(6).GetString().StartsWith("-10.6"));
+                Assert.Equal(new[] { -10m, -0.6m }, new[] { decimal.Parse(discount.Cell(7).GetString()), decimal.Parse(discount.Cell(8).GetString()) });
             }
             Assert.Single(StubImageCenter.ImageCenter.Files, f => f.Barcode == guid);
         }
@@ -249,6 +252,14 @@ namespace Enterprise.Tests
             Assert.Equal(new[] { "sale", "receipt" }, booked.Select(b => b.Kind));
             Assert.All(booked, b => Assert.Equal(320.50m, b.Amount));
             Assert.Equal("COWY#" + idPost, Query("SELECT ReceiveID FROM Wygl_Charge_CW_Interface_Main WHERE ID=@p0", idPost).Rows[0][0]);
+
+            // the next batch, pushed by the same object, goes out as well
+            Paid(house, 45, DateTime.Today.ToString("yyyy-MM-dd"));
+            Assert.Equal(100, push.CreateBill("7", "1", house.ToString()));
+            list = push.GetBillServiceList(house + "#2026-01-01#2099-12-31", "10", "1", "1").Tables[0];
+            long idPost2 = list.Rows.Cast<DataRow>().Select(r => Convert.ToInt64(r["ID"])).Single(id => id != idPost);
+            Assert.Equal("1", push.PushBill(idPost2.ToString()));
+            Assert.Equal("COWY#" + idPost2, Query("SELECT ReceiveID FROM Wygl_Charge_CW_Interface_Main WHERE ID=@p0", idPost2).Rows[0][0]);
         }
 
         [Fact]
@@ -767,6 +778,17 @@ namespace Enterprise.Tests
             Assert.Equal(new[] { 66m, 20m, 150m }, bills.Select(b => Booked(b).Total));
             Assert.All(bills, b => Assert.Equal("lswy", Booked(b).Source));
             Assert.All(bills, b => Assert.Equal(1L, Convert.ToInt64(b["IsPush"])));
+
+            // bills NC refuses (no company code): the caller is told why, not "1"
+            Paid(house, 12, "2026-12-05");
+            Paid(house, -5, "2026-12-05");
+            Assert.Equal("1", push.PreCollection(house, "2026-12-05"));
+            Assert.Equal("1", push.PrePayment(house, "2026-12-05"));
+            bills = Bills(house).Rows.Cast<DataRow>().Skip(7).ToArray();
+            Exec("UPDATE Wygl_Charge_CW_Interface_Main SET Dep_Code=NULL WHERE PrecinctID=@p0 AND ID>=@p1", house, bills[0]["ID"]);
+            Assert.Contains("公司编码为空", push.PushCollection2(bills[0]["ID"].ToString()));
+            Assert.Contains("公司编码为空", push.PushPayment2(bills[1]["ID"].ToString()));
+            Assert.All(Bills(house).Rows.Cast<DataRow>().Skip(7), b => Assert.Equal(0L, Convert.ToInt64(b["IsPush"])));
             DataSource.Execute("UPDATE CRM_HouseInfo SET IsDataSyncToCW=0 WHERE ID=" + house);
         }
 
@@ -890,6 +912,14 @@ namespace Enterprise.Tests
 
             Assert.Contains(no, StubEas.EasSystem.SourceBills);
             Assert.True(Directory.GetFiles(sendDir).Length > before);
+
+            // a remark with an ampersand still makes a well-formed request
+            no = "V" + Batch();
+            dt.Rows.Clear();
+            dt.Rows.Add("2026-12-01", no, "水费&电费", "1002", "", "50", "张三", "88", "");
+            dt.Rows.Add("2026-12-01", no, "水费&电费", "", "6001", "50", "张三", "88", "");
+            Assert.Equal("", new ExportUFIDAForWygl().WSWSVoucher(dt, 1));
+            Assert.Contains(no, StubEas.EasSystem.SourceBills);
         }
 
         // PU-9: a bill sent back is logged with its reason and found in the project's log; GetParamValue reads the main database
