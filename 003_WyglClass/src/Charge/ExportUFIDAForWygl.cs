@@ -79,6 +79,7 @@ namespace WyglClass.Charge
                 System.Xml.XmlTextWriter tw = null;
                 string id = "";
                 int EntryID = 1;
+                try {
                 for (int i = 0; i < dt.Rows.Count; i++)
                 {
                     // The first row opens the file and writes the ufinterface root. The writer is
@@ -162,6 +163,16 @@ namespace WyglClass.Charge
                         //释放句柄
                         Session.Remove("FileHandler");
                     }
+                }
+                }
+                catch
+                {
+                    if (tw != null)
+                    {
+                        tw.Close();
+                        Session.Remove("FileHandler");
+                    }
+                    throw;
                 }
             }
 
