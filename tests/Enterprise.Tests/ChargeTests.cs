@@ -523,6 +523,11 @@ namespace Enterprise.Tests
             Assert.Single(Rows("select ID from System_MobileMsg where UserID=" + xsc + " and Title='移动支付销账失败预警' and Content like '%CT-T3B%错误码=-2003%'").Rows);
             Assert.Empty(Rows("select ID from Wygl_Charge_ChargePayment where ChargeDetailID=" + a).Rows);
             Assert.Equal("0", Detail(a)["IsPaid"].ToString());
+
+            // With partitions on but neither partition nor estate named, the payment runs on the main database and its failure is
+            // still reported to "xsc".
+            Assert.Equal("2003", new ChargeDao().AlipayCharge("", 0, "", "", 40m, "CT-T3P", "2026-06-15 10:00:00", "TRADE_SUCCESS", 0m, "8", 1, "", a.ToString(), "", "", "", 1, 0, 0, "", 0m, 0m, 0, "", "", "", out bank));
+            Assert.Single(Rows("select ID from System_MobileMsg where UserID=" + xsc + " and Title='移动支付销账失败预警' and Content like '%CT-T3P%错误码=-2003%'").Rows);
         }
 
         // CH-4: a pre-booked payment freezes what it pays: its rows stay off the accounts (IsEnterAccount 0) and the receivable stays open
@@ -960,6 +965,13 @@ namespace Enterprise.Tests
             Assert.Equal("301020", pre["SubjectCode"]);
             Assert.Equal(moved, PublicFuction.CNullToInt64(pre["DepositDetailID"]));
             Assert.Equal(20m, PublicFuction.CNullToDec(Rows("select Balance from Wygl_Charge_PrePayment where CustomerID=" + s.Customer + " and HouseID=" + s.House).Rows[0][0]));
+
+            // Deducting more than is left is refused and changes nothing.
+            Assert.Equal("该操作将导致押金余额为负,不允许操作", Assert.ThrowsAny<Exception>(() => deposit.UpdateBalance(main.ToString(), "1", "302002", 80m, "", "", "1", DateTime.Today.AddDays(1).ToString("yyyy-MM-dd"), "扣除", "")).Message);
+            Assert.Equal(50m, deposit.GetTotalDepositByID(main));
+            // A remark with an apostrophe is kept as typed.
+            deposit.AddBalance(s.House.ToString(), s.Item.ToString(), "1", "302001", 10m, "", "", "1", 0, "O'Neil押金");
+            Assert.Equal("O'Neil押金", Rows("select Remark from Wygl_Charge_ChargeDepositDetail where CustomerID=" + s.Customer + " and OccurBalance=10").Rows[0][0]);
         }
 
         // CH-22, CH-23: money paid into prepayment with a receipt (entry 301001, balance, the receipt's line); parts transferred to two other
@@ -1066,6 +1078,8 @@ namespace Enterprise.Tests
             Assert.Equal(100m, PublicFuction.CNullToDec(listed["ShouldPay"]));
             Assert.Equal("未缴清", listed["IsPaid"]);
             long entry = Insert("insert into Wygl_Charge_PrePaymentDetail (CustomerID,HouseID,ChargeItemID,SubjectCode,OccurBalance,OperatorDate,IsEnterAccount,IsCanceled) values (@C,@H,@I,'301001',40,'2026-07-02',1,0)", "@C", s.Customer, "@H", s.House, "@I", s.Item);
+            // A later entry of another item is not the one linked.
+            Insert("insert into Wygl_Charge_PrePaymentDetail (CustomerID,HouseID,ChargeItemID,SubjectCode,OccurBalance,OperatorDate,IsEnterAccount,IsCanceled) values (@C,@H,@I,'301001',15,'2026-07-03',1,0)", "@C", s.Customer, "@H", s.House, "@I", s.Item + 1000);
             Assert.True(ps.UpdateActualPaid(id, s.Customer, 40m) > 0);
             DataRow row = Rows("select PaidChargeSum,IsPaid from Wygl_Charge_PreShouldPayment where ID=" + id).Rows[0];
             Assert.Equal(40m, PublicFuction.CNullToDec(row["PaidChargeSum"]));
