@@ -109,10 +109,12 @@ namespace Enterprise.Tests
         // TX-3 error path: a refused request reverses the payment (out of the live rows, a live reversing row of subject
         // 300125 with the negative amount, the charge open again), clears the session's helper rows, marks the request
         // failed and reports the provider's message behind "获取电子发票失败：".
-        [Fact]
-        public void RefusedRequestIsReportedAndTheSessionCleared()
+        [Theory]
+        [InlineData(12)]
+        [InlineData(10)]
+        public void RefusedRequestIsReportedAndTheSessionCleared(int provider)
         {
-            SetParam("3035200605", "8", "12");
+            SetParam("3035200605", "8", provider.ToString());
             string serial = Serial();
             Exec("insert into Bill_DzBillInfo (OrderNo, Fpqqlsh, IsBill, Remark) values (@p0, @p0, 1, '')", serial);
             Exec("insert into Wygl_Charge_PaymentHelp (SessionID) values (@p0)", "S" + serial);
@@ -218,6 +220,20 @@ namespace Enterprise.Tests
             Assert.Equal("91440300MA5SELLER1", red.SellerTaxNo);
             Assert.Equal(-106m, PublicFuction.CNullToDec(back["ChargePaid"]));
             Assert.Equal("冲红", back["Remark"]);
+        }
+
+        // TX-5 error path: a red flush that the provider refuses (BaiWang, 10, knows no such original invoice) reaches the
+        // cashier as the provider's message, and the payment stays live.
+        [Fact]
+        public void RefusedRedFlushIsReported()
+        {
+            SetParam("3035200605", "8", "10");
+            string pay = SellerPayment();
+
+            string error = Buyer().PostDZFPBillInfo("99999999", "0000", "郑一", "冲红", pay, "", "郑一", "", "", "");
+
+            Assert.StartsWith("原发票不存在", error);
+            Assert.Equal(0, PublicFuction.CNullToInt(Query("select IsCanceled from Wygl_Charge_ChargePayment where ID=@p0", pay).Rows[0][0]));
         }
 
         // TX-6: a source bill is exchanged for an invoice with reversal: the reversing invoice (Nuonuo knows the source from
