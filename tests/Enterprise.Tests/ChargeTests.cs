@@ -1462,5 +1462,21 @@ namespace Enterprise.Tests
             dao.MsgInsert("缴费失败提醒", "CT-订单未入账", "2026-06-01", 1);
             Assert.Single(Rows("select ID from System_MobileMsg where UserID=1 and Content='CT-订单未入账'").Rows);
         }
+
+        // CH-34, CH-37: a receipt given for an open and a closed payment counts as closed, so it is not voided.
+        [Fact]
+        public void ReceiptWithAClosedSecondPaymentIsNotVoided()
+        {
+            var bu = new BillUse();
+            long used = Insert("insert into Bill_BillUsed (BillNum,BillType,IsUsed,IsDestroy) values ('CT-0003','1',1,0)");
+            long line = Insert("insert into Bill_BillUsedDetail (BillUsedID,Content,BillFund) values (@U,'物业费',80)", "@U", used);
+            long open = Insert("insert into Wygl_Charge_ChargePayment (IsClosing,IsDayClosing,IsCanceled,SubjectCode) values (0,0,0,'300101')");
+            long closed = Insert("insert into Wygl_Charge_ChargePayment (IsClosing,IsDayClosing,IsCanceled,SubjectCode) values (1,1,0,'300101')");
+            Exec("insert into Bill_BillDetailBusiness (BillDetailID,TableName,BusinessID) values (@D,'Wygl_Charge_ChargePayment',@P)", "@D", line, "@P", open);
+            Exec("insert into Bill_BillDetailBusiness (BillDetailID,TableName,BusinessID) values (@D,'Wygl_Charge_ChargePayment',@P)", "@D", line, "@P", closed);
+            Assert.True(bu.IsBusinessClosed(used.ToString()));
+            var ex = Assert.Throws<Exception>(() => bu.DoDestroy("", "", "", "", "", "1", used.ToString()));
+            Assert.Equal("业务已结账！禁止票据操作！", ex.Message);
+        }
     }
 }
