@@ -811,6 +811,16 @@ namespace Enterprise.Tests
             Assert.Equal("RK-ADD-1", line.Rows[0]["BatchNo"].ToString());
             Assert.Equal(4m, Convert.ToDecimal(line.Rows[0]["Amount"]));
             Assert.Equal(new[] { 4m, 0m, 10m, 2.5m }, Stock(sh, NewMaterialId("MAT-ADD-1"), "RK-ADD-1"));
+
+            // A drawn number ("prefix&date&serial" in, the number made from it out) is the batch of the lines and of the stock alike.
+            Assert.Equal(100, new StoreHouseBill().add("RKA&20261104&01", false, "0", "2026-11-04", "9001", sh.ToString(), "0", "", "0", "1", "1", "1", "", "",
+                lines, "", "1", 0, "", ""));
+            Assert.Equal("RKA2026110401", Query("select d.BatchNo from SH_StoreHouseBillDetail d join SH_StoreHouseBill b on d.StoreHouseBillID=b.ID where b.BillNo='RKA2026110401'").Rows[0][0].ToString());
+            Assert.Equal(new[] { 4m, 0m, 10m, 2.5m }, Stock(sh, NewMaterialId("MAT-ADD-1"), "RKA2026110401"));
+            Assert.Equal(100, new StoreHouseBill().add("RKB&20261104&01", false, "0", "2026-11-04", "", "", "0", "9001", sh.ToString(), "0", "", "0", "1", "1", "1", "", "",
+                lines, "", 0, "", ""));
+            Assert.Equal("RKB2026110401", Query("select d.BatchNo from SH_StoreHouseBillDetail d join SH_StoreHouseBill b on d.StoreHouseBillID=b.ID where b.BillNo='RKB2026110401'").Rows[0][0].ToString());
+            Assert.Equal(new[] { 4m, 0m, 10m, 2.5m }, Stock(sh, NewMaterialId("MAT-ADD-1"), "RKB2026110401"));
             SetParam("30502010", "1", null);
         }
 
@@ -930,6 +940,12 @@ namespace Enterprise.Tests
             Assert.Equal(BillId("CK-DRAW-3").ToString(), Query("select ReferID from Wygl_Charge_Business_RefDetail where BusinessTableName='SR_Services' and BusinessID=5501").Rows[0][0].ToString());
             DataTable used = new StoreHouseBill().QueryDetailByService(" AND cb.BusinessID=5501");
             Assert.Equal(new[] { "MAT-DRAW-1" }, used.Rows.Cast<DataRow>().Select(r => r["MaterialCode"].ToString()).ToArray());
+
+            // Remarks with an apostrophe are written as typed.
+            lines = new[] { mat + "&MAT-DRAW-1&RK-DRAW-1&2&1&2&2&O'Neil's&0&0&" + inLine + "&张三" };
+            Assert.Equal(100, new StoreHouseBill().addDrawOut("CK-DRAW-4", true, "2026-11-05", "9005", sh.ToString(), "0", "1", "0", "D01", "1", "1", "O'Neil", lines,
+                "", "", "", "", "", "张三", "", "", "", null, out summary));
+            Assert.Equal(new object[] { "O'Neil", "O'Neil's" }, Query("select b.Remark,d.Remark from SH_StoreHouseBill b join SH_StoreHouseBillDetail d on d.StoreHouseBillID=b.ID where b.BillNo='CK-DRAW-4'").Rows[0].ItemArray);
             SetParam("30502010", "1", null);
         }
 
@@ -1018,6 +1034,11 @@ namespace Enterprise.Tests
             Assert.Equal(new[] { 8m, 0m, 16m, 2m }, Stock(sh, mat, "RK-OUPD-1"));
             lines = new[] { mat + "&MAT-OUPD-1&RK-OUPD-1&2&3&6&6&&0&0&" + inLine + "&李四" };
             Assert.Equal(100, new StoreHouseBill().UpdateOutBill(bill, "2026-11-06", "9005", sh.ToString(), "1", "0", "2", "1", "", "审核后改", lines, "1", ""));
+            Assert.True(new StoreHouseBill().IsBillCheck(bill));
+            Assert.Equal(new[] { 7m, 0m, 14m, 2m }, Stock(sh, mat, "RK-OUPD-1"));
+            // An edit refused there (more than the batch holds) leaves the bill approved and its stock as it was.
+            lines = new[] { mat + "&MAT-OUPD-1&RK-OUPD-1&2&12&24&&0&0&" + inLine + "&李四&" };
+            Assert.Equal(-902, new StoreHouseBill().UpdateOutBill(bill, "2026-11-06", "9005", sh.ToString(), "1", "0", "2", "1", "", "", lines, "1", "", "", "李四", "", "", "", out summary));
             Assert.True(new StoreHouseBill().IsBillCheck(bill));
             Assert.Equal(new[] { 7m, 0m, 14m, 2m }, Stock(sh, mat, "RK-OUPD-1"));
 
