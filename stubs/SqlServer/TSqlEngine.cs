@@ -84,7 +84,7 @@ namespace Stubs.SqlServer
         TdsWriter reply;
         int done, error, rowCount;
         object identity = DBNull.Value;
-        bool noCount, fmtOnly;
+        bool noCount, fmtOnly, xactAbort;
         string bulkTable;
         List<List<object[]>> capture;
         SqlError pending;
@@ -224,7 +224,12 @@ namespace Stubs.SqlServer
 
         void Fail(SqlError e)
         {
-            if (e.Abort) throw e;
+            if (xactAbort && TranCount > 0)
+            {
+                TranCount = 0;
+                Exec("ROLLBACK");
+            }
+            if (e.Abort || xactAbort) throw e;
             Report(e);
             error = e.Number;
         }
@@ -270,6 +275,7 @@ namespace Stubs.SqlServer
                 var set = s as PredicateSetStatement;
                 if (set != null && (set.Options & SetOptions.NoCount) != 0) noCount = set.IsOn;
                 if (set != null && (set.Options & SetOptions.FmtOnly) != 0) fmtOnly = set.IsOn;
+                if (set != null && (set.Options & SetOptions.XactAbort) != 0) xactAbort = set.IsOn;
                 return null;
             }
             var declare = s as DeclareVariableStatement;
@@ -858,7 +864,7 @@ namespace Stubs.SqlServer
                 while (r.Read()) temps.Add(r.GetString(0));
             foreach (string table in temps) Exec("DROP TABLE " + SqliteText.Quote(table));
             tempIdentities.Clear();
-            noCount = false;
+            noCount = xactAbort = false;
         }
 
         void RaiseError(RaiseErrorStatement s, Frame frame)
