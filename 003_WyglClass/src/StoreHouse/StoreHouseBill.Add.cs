@@ -24,7 +24,7 @@ namespace WyglClass.StoreHouse
                 if (Flag == "9021") d.BuyBillDetailID = PublicFuction.CNullToInt64(f[0]);
                 else d.ApplyBuyBillDetailID = PublicFuction.CNullToInt64(f[0]);
                 d.MaterialCode = f[1];
-                d.BatchNo = BillNo;
+                d.BatchNo = IsManuCode ? BillNo : "";
                 d.Price = PublicFuction.CNullToDec(f[3]);
                 d.Amount = PublicFuction.CNullToDec(f[4]);
                 d.Balance = PublicFuction.CNullToDec(f[5]);
