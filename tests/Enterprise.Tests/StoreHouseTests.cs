@@ -323,6 +323,39 @@ namespace Enterprise.Tests
             Assert.Equal("无需要同步信息,请检查同步状态、同步信息、影像上传以及月结情况等", new StoreHouseNCSync().BillSubmit(new DataRow[0], 1, true).Message);
         }
 
+        // ST-33, ST-34
+        [Fact]
+        public void PayableBillOfASupplierWithAnAmpersandReachesNCAndLinksBack()
+        {
+            string url = StubListener.StubHttpHost.Start(int.Parse(System.Configuration.ConfigurationManager.AppSettings["PushStubPort"]));
+            StubNCPayable.NcPayableService.Register("/nc/payable");
+            SetParam("30502007", "5", url + "/nc/payable");
+            long sh = NewStoreHouse("SHAMP");
+            long line = StockIn(sh, NewMaterial("MAT-AMP-1"), "RK-AMP-1", 1, 113);
+            DataTable rows = new DataTable();
+            foreach (string c in ("AdjustAllotReason AdjustAllotReasonCode AssetCode Balance BillDetailIDs BillID BillNo CostDeparmetID CostDeparmetName FinanceCompany InOutOpdate " +
+                "IsAutoSyncNc MaterialCategory MoveInFinanceCompany MoveInNCProjectName NCBusinessClass NCBusinessDetail NCProjectName NCService NCServiceClass NCUsage NoTaxAmount " +
+                "PushBillNo StoreHouseID StoreHouseName Supplier TaxRate Zdy12").Split(' '))
+                rows.Columns.Add(c);
+            DataRow r = rows.NewRow();
+            r["BillNo"] = "RK-AMP-1"; r["IsAutoSyncNc"] = "3"; r["Balance"] = "113.00"; r["NoTaxAmount"] = "100.00"; r["TaxRate"] = "13%";
+            r["StoreHouseID"] = sh.ToString(); r["FinanceCompany"] = "F01"; r["InOutOpdate"] = "2026-11-03"; r["BillDetailIDs"] = line.ToString();
+            r["Supplier"] = "张&李建材"; r["CostDeparmetName"] = "工程部<二组>";
+            rows.Rows.Add(r);
+            Model.NCOutput o = new StoreHouseNCSync().BillSubmit(rows.Select(), 1, true);
+            Assert.Equal("1", o.SuccessCode);
+            Assert.Equal(StubNCPayable.NcPayableService.Bills["RK-AMP-1"], o.Message);
+
+            // NC's link to the pushed bill opens the stock-in bill's page.
+            Exec("insert into System_Users (UserID,UserName,Account) values (3402,'NC查看','ncviewer2')");
+            SetParam("30502007", "8", "ncviewer2");
+            ReturnCode rc = new StoreHouseNCSync().NCGetBillURL("RK-AMP-1");
+            Assert.Equal(100, rc.Code);
+            Assert.Contains("/StoreHouseManagement/MaterialStoreHouseBillDetail.aspx?func=view&ID=" + BillId("RK-AMP-1") + "&", rc.ReturnData.ToString());
+            SetParam("30502007", "8", null);
+            SetParam("30502007", "5", null);
+        }
+
         // ST-23
         [Fact]
         public void AssetCodesUsedOnOtherBills()
@@ -1531,6 +1564,19 @@ namespace Enterprise.Tests
             Assert.Equal(25.5m, Convert.ToDecimal(jdPrice.Rows[0]["Price"]));
         }
 
+        // ST-25
+        [Fact]
+        public void MaterialNamedWithAnApostropheIsAdded()
+        {
+            long id;
+            Assert.Equal(100, new Material().add("MAT-APO-1", true, "O'Neill扳手", "1", "3/4'", "把", "1", "9.5", "1", "1", "1", "", "", "BAR-APO-1", "", "", "", "",
+                null, "", "0", "0", "", "", out id));
+            Assert.Equal(id, NewMaterialId("MAT-APO-1"));
+            DataTable dt = Query("select MaterialName,Spec from SH_Material where ID=" + id);
+            Assert.Equal("O'Neill扳手", dt.Rows[0]["MaterialName"].ToString());
+            Assert.Equal("3/4'", dt.Rows[0]["Spec"].ToString());
+        }
+
         // ST-26
         [Fact]
         public void NewMaterialCodesFollowTheClassAndItsHighestNumber()
@@ -1795,6 +1841,14 @@ namespace Enterprise.Tests
 
             // Uploaded once, a bill is refused a second time.
             Assert.Equal("附件已推送成功的单据无法再次推送，单据号：RK-FSU-1", h.UploadFileToFinanceShare(bill.ToString(), 1).Summary);
+        }
+
+        // ST-28
+        [Fact]
+        public void FinanceShareUploadOfNoBillIsNotReportedAsDone()
+        {
+            // Nothing chosen: the lookup fails, so nothing is pushed and the caller is told so.
+            Assert.Equal(-100, new CommonHandler().UploadFileToFinanceShare("", 1).Code);
         }
     
 
