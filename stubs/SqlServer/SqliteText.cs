@@ -322,6 +322,7 @@ namespace Stubs.SqlServer
                 return "tsql_" + upper.ToLowerInvariant() + "('" + Part(args[0]) + "'" + string.Concat(args.Skip(1).Select(a => ", " + Write(a))) + ")";
             if (upper == "YEAR" || upper == "MONTH" || upper == "DAY") return "tsql_datepart('" + upper.ToLowerInvariant() + "', " + Write(args[0]) + ")";
             if (upper == "SCOPE_IDENTITY" || upper == "IDENT_CURRENT") return TSqlEngine.Literal(engine.Global("@@IDENTITY"));
+            if (upper == "ERROR_MESSAGE") return TSqlEngine.Literal(engine.Global(upper));
             if (upper == "DB_NAME") return "'Enterprise'";
             if (upper == "STR") return "tsql_convert('varchar(" + (args.Count > 1 ? Write(args[1]).Trim() : "10") + ")', " + Write(args[0]) + ")";
             string mapped;

@@ -13,7 +13,7 @@ using Mono.Data.Sqlite;
 
 namespace Stubs.SqlServer
 {
-    /// <summary>An error as SQL Server reports it; Abort ends the request, anything else only its statement (and sets @@ERROR).</summary>
+    /// <summary>An error as SQL Server reports it; Abort ends the request, anything else only its statement (and sets @@ERROR); inside TRY, any goes to CATCH.</summary>
     class SqlError : Exception
     {
         public readonly int Number, Severity;
@@ -85,6 +85,8 @@ namespace Stubs.SqlServer
         int done, error, rowCount;
         object identity = DBNull.Value;
         bool noCount, fmtOnly, xactAbort;
+        int tryDepth;
+        SqlError caught;
         string bulkTable;
         List<List<object[]>> capture;
         SqlError pending;
@@ -224,12 +226,12 @@ namespace Stubs.SqlServer
 
         void Fail(SqlError e)
         {
-            if (xactAbort && TranCount > 0)
+            if (xactAbort && TranCount > 0 && tryDepth == 0)
             {
                 TranCount = 0;
                 Exec("ROLLBACK");
             }
-            if (e.Abort || xactAbort) throw e;
+            if (e.Abort || xactAbort || tryDepth > 0) throw e;
             Report(e);
             error = e.Number;
         }
@@ -265,8 +267,11 @@ namespace Stubs.SqlServer
             var tryCatch = s as TryCatchStatement;
             if (tryCatch != null)
             {
+                tryDepth++;
                 try { return Block(tryCatch.TryStatements.Statements, frame); }
-                catch (SqlError) { return Block(tryCatch.CatchStatements.Statements, frame); }
+                catch (SqlError e) { caught = e; }
+                finally { tryDepth--; }
+                return Block(tryCatch.CatchStatements.Statements, frame);
             }
             if (s is LabelStatement || s is PrintStatement || s is UseStatement) return null;
             if (s is SetVariableStatement) { SetVariable((SetVariableStatement)s, frame); return null; }
@@ -414,6 +419,7 @@ namespace Stubs.SqlServer
                 case "@@FETCH_STATUS": return -1L;
                 case "@@SPID": return 55L;
                 case "@@DATEFIRST": return 7L;
+                case "ERROR_MESSAGE": return caught == null ? null : caught.Message;
                 default: return "Microsoft SQL Server (stand-in)";
             }
         }
