@@ -1575,6 +1575,10 @@ namespace Enterprise.Tests
             DataTable dt = Query("select MaterialName,Spec from SH_Material where ID=" + id);
             Assert.Equal("O'Neill扳手", dt.Rows[0]["MaterialName"].ToString());
             Assert.Equal("3/4'", dt.Rows[0]["Spec"].ToString());
+            // A supplier line that fails takes the material back with it.
+            Assert.True(new Material().add("MAT-APO-2", true, "扳手", "1", "", "把", "1", "9.5", "1", "1", "1", "", "", "BAR-APO-2", "", "", "", "",
+                new[] { "abc&2026-01-01&5" }, "", "0", "0", "", out id) < 0);
+            Assert.Equal(0, Query("select ID from SH_Material where MaterialCode='MAT-APO-2'").Rows.Count);
         }
 
         // ST-26
