@@ -5,7 +5,7 @@ namespace WyglClass.StoreHouse
 {
     public partial class StoreHouseBill
     {
-        /// <summary>The data source the deletes of StoreHouseBill.13 use as an object (objDs).</summary>
+        /// <summary>The data source the deletes of StoreHouseBill.LossUpdateAndDelete use as an object (objDs).</summary>
         private readonly InstanceDataSource objDs = new InstanceDataSource();
 
         /// <summary>BelleRia.DataSource's calls through an instance.</summary>
