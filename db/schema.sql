@@ -2,7 +2,7 @@
 -- The SQL Server stand-in (stubs/SqlServer) runs this file at start. One section an area.
 -- SQLite takes the types as written but only numbers in a type's brackets: nvarchar(4000) or ntext, not nvarchar(max).
 
--- == Framework (001_BelleRia) ==
+-- == Framework (BelleRia) ==
 CREATE TABLE System_Company (CompanyID int, CompanyName nvarchar(200), SysTitle nvarchar(200));
 CREATE TABLE System_Users (UserID bigint PRIMARY KEY, AgentID varchar(2000), CompanyID int, Account varchar(200), UserName nvarchar(100),
   Password varchar(100), ValidityDate datetime, DepartmentID varchar(16), CertificateName nvarchar(100), UserStatus int, ChargePwdDate datetime,
@@ -44,7 +44,7 @@ CREATE TABLE BPM_EventBusinessOpLog (ID bigint IDENTITY(1,1), TaskID int, StepID
   RequestData nvarchar(4000), HandleStatus tinyint, FailReason nvarchar(4000), CreateDate datetime, CreateUserID bigint);
 
 
--- == PrideNex (002_PrideNex) ==
+-- == PrideNex ==
 -- Workflow engine's tables (read by NSTask and the handlers through BPMDBSetting's prefix)
 CREATE TABLE BPMInstTasks (TaskID INT, ProcessName NVARCHAR(100), OwnerAccount NVARCHAR(50), AgentAccount NVARCHAR(50), CreateAt DATETIME, FinishAt DATETIME, Description NVARCHAR(500), SerialNum NVARCHAR(100), UrgentLevel INT, State NVARCHAR(20), ExtRecipient NVARCHAR(50), Context NVARCHAR(500));
 CREATE TABLE BPMInstProcSteps (StepID INT, TaskID INT, NodeName NVARCHAR(100), ReceiveAt DATETIME, FinishAt DATETIME, Share INT, TimeoutFirstNotifyDate DATETIME, TimeoutDeadline DATETIME, TimeoutNotifyCount INT, NodePath NVARCHAR(200), OwnerPositionID NVARCHAR(100), OwnerAccount NVARCHAR(50), AgentAccount NVARCHAR(50), HumanStep INT, ExtYear INT, Context NVARCHAR(500), SelAction NVARCHAR(50), Comments NVARCHAR(2000));

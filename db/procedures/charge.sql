@@ -1,4 +1,4 @@
--- Charging: the procedures and functions that the charging classes (003_WyglClass/src/Charge, src/Equip) call.
+-- Charging: the procedures and functions that the charging classes (WyglClass/src/Charge, src/Equip) call.
 -- One meaning of the payment tables, read by receipts, invoices, pushes and banks:
 --   Wygl_Charge_CustomerChargeDetail  a receivable (one period of one charge standard of a house and customer); PaidChargeSum grows as
 --                                     it is paid, IsPaid = 1 once nothing is owed; FrozenChargeSum holds pre-booked (frozen) payments.

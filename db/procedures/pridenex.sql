@@ -1,4 +1,4 @@
--- Procedures of the workflow handlers and the task client (002_PrideNex).
+-- Procedures of the workflow handlers and the task client (PrideNex).
 -- Loaded by the SQL Server stand-in after db/schema.sql; one CREATE PROCEDURE a batch.
 
 -- NSTask.QueryHistory: a page (@PageIndex from 1) of workflow tasks matching the filters (an empty filter is no filter),

@@ -1,4 +1,4 @@
--- Finance push (003_WyglClass/src/Charge: PushBill*, PushBillELROTIX, ExportUFIDAForWygl*).
+-- Finance push (WyglClass/src/Charge: PushBill*, PushBillELROTIX, ExportUFIDAForWygl*).
 -- A finance bill is one Wygl_Charge_CW_Interface_Main row (VoucherType 1 receivable, 2 collection, 3 payment, 4 discount;
 -- the settlement system's bills 1..9) with its lines in Wygl_Charge_CW_Interface_Detail (same VoucherBatchGuid).
 -- Its sources: the paid rows that charging writes (Wygl_Charge_ChargePayment, Wygl_Charge_PrePaymentDetail,

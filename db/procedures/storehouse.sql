@@ -1,4 +1,4 @@
--- Store house (003_WyglClass/src/StoreHouse): the procedures its classes call.
+-- Store house (WyglClass/src/StoreHouse): the procedures its classes call.
 -- Stock is kept per material, store house and batch in SH_MaterialBalance: Amount (units), FreezeAmount (units drawn on
 -- unapproved stock-out bills), Balance (money), Price. A stock-out bill freezes its units when written; approving it
 -- takes them out of stock, reversing the approval puts them back as frozen.
