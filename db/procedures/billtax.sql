@@ -1,4 +1,4 @@
--- Procedures of the tax-invoice area (see shared/PLAN.md, "The database's own objects").
+-- Procedures of the tax-invoice area.
 
 -- The invoice lines of the payments (@PaymentIDs) and prepayments (@PreIDs) being invoiced: one line a payment, a charge detail being one period.
 CREATE PROCEDURE Charge_Bill_DisplayForDZFP @PaymentIDs varchar(max), @SessionID varchar(1000), @PreIDs varchar(max), @UserID bigint, @ChargeBacklist varchar(max) = NULL

@@ -1,4 +1,4 @@
--- Functions and procedures of the framework area (see shared/PLAN.md, "The database's own objects").
+-- Functions and procedures of the framework area.
 
 -- The pieces of a list, one row a piece (column F1), trimmed: the list as a JSON array, so that a call may take a column of the
 -- query around it.

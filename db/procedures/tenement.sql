@@ -1,4 +1,4 @@
--- Functions and procedures of the tenants, houses, HR and quality area (see shared/PLAN.md, "The database's own objects").
+-- Functions and procedures of the tenants, houses, HR and quality area.
 
 -- A house and the houses above it (its AncestorID lists their IDs between '|').
 CREATE FUNCTION dbo.F_House_GetFatherID (@HouseID bigint)
