@@ -13,7 +13,7 @@ BEGIN
 END
 GO
 
--- BK-1: one page of orders (newest first) and the total count.
+-- One page of orders (newest first) and the total count.
 CREATE PROCEDURE Wygl_Charge_ChargeRemittingBankList
   @HouseID bigint = 0, @HouseName varchar(1000) = NULL, @CalcStartDate varchar(10) = NULL, @CalcEndDate varchar(10) = NULL,
   @RemittingBankBeginDate varchar(10) = NULL, @RemittingBankEndDate varchar(10) = NULL, @ChargeItemID bigint = 0, @BankID int = 0,
@@ -53,7 +53,7 @@ BEGIN
 END
 GO
 
--- BK-1: orders of the remitting dates that repeat an older open order (same house, customer, item and period) are
+-- Orders of the remitting dates that repeat an older open order (same house, customer, item and period) are
 -- removed with their charge links, so a charge is collected once.
 CREATE PROCEDURE Wygl_Charge_DeteleRepeatRemittingBank
   @RemittingBankBeginDate varchar(10), @RemittingBankEndDate varchar(10)
@@ -71,7 +71,7 @@ BEGIN
 END
 GO
 
--- BK-3: one order a house, customer and item from the open charges of the houses under @HouseID (a list of houses or
+-- One order a house, customer and item from the open charges of the houses under @HouseID (a list of houses or
 -- precincts) in the period, for customers with a bank card; charges already in an open order are left out.
 CREATE PROCEDURE Charge_RemittingBankBatchAdd
   @HouseID varchar(4000), @ChargeItemID varchar(4000), @CalcStartDate varchar(10), @CalcEndDate varchar(10),
@@ -113,7 +113,7 @@ BEGIN
 END
 GO
 
--- BK-5, BK-6: a new batch in status 0; its number is the given prefix and the batch ID. Answers ID and BatNo.
+-- A new batch in status 0; its number is the given prefix and the batch ID. Answers ID and BatNo.
 CREATE PROCEDURE Charge_InsertKftRemittingBank
   @HouseID bigint, @SubDate varchar(20), @BatNo varchar(50), @CorpNo varchar(50) = NULL, @FeeItem varchar(50) = NULL,
   @BankNo varchar(50) = NULL, @TotalNum int = 0, @TotalMoney decimal(18,2) = 0, @BankType int = 0, @UserID bigint
@@ -130,7 +130,7 @@ BEGIN
 END
 GO
 
--- BK-5, BK-6: one debit line of a batch; the open orders of its house and card (of the order @RemittingID's remitting
+-- One debit line of a batch; the open orders of its house and card (of the order @RemittingID's remitting
 -- date and item, or already given to the batch) are tied to the line. Answers the line's ID.
 CREATE PROCEDURE Charge_InsertKftRemittingBankDetail
   @ID bigint, @Lstno int, @ContractNo varchar(100), @CustBankno varchar(100) = NULL, @CustaccNo varchar(50) = NULL,
@@ -158,7 +158,7 @@ BEGIN
 END
 GO
 
--- BK-5, BK-7..BK-10: a batch to send: the batch, then its lines with what each bank's message needs. A batch that is
+-- A batch to send: the batch, then its lines with what each bank's message needs. A batch that is
 -- missing or cancelled answers its reason alone, with -1.
 CREATE PROCEDURE Charge_SearchKftRemittingBankDetail
   @ID bigint
@@ -193,7 +193,7 @@ BEGIN
 END
 GO
 
--- BK-11: the 光大 batch to send, as Charge_SearchKftRemittingBankDetail gives it.
+-- The 光大 batch to send, as Charge_SearchKftRemittingBankDetail gives it.
 CREATE PROCEDURE Charge_SearchKftRemittingBankDetail_GD
   @ID bigint
 AS
@@ -204,7 +204,7 @@ BEGIN
 END
 GO
 
--- BK-12: a bank's answer on an order. Failure (2) keeps the charges open and marks the order answered; success (3)
+-- A bank's answer on an order. Failure (2) keeps the charges open and marks the order answered; success (3)
 -- books the order paid: each of its charges paid in full, with a payment row. An order answered before is left alone.
 CREATE PROCEDURE Charge_RemittingBankBackByTrustPay
   @RemittingID bigint, @KftID bigint, @ReceiveMessage varchar(500), @KStatus int, @BankBackBalance decimal(18,2), @BankType int,
@@ -237,7 +237,7 @@ BEGIN
 END
 GO
 
--- BK-12 (光大): a bank's answer on a line: the line takes the status, and each of its orders is answered as above.
+-- 光大: a bank's answer on a line: the line takes the status, and each of its orders is answered as above.
 CREATE PROCEDURE Charge_RemittingBankBackByTrustPay5
   @KftDetailID bigint, @KftID bigint, @ReceiveMessage varchar(500), @KStatus int, @BankBackBalance decimal(18,2), @BankType int, @UserID bigint
 AS
@@ -257,7 +257,7 @@ BEGIN
 END
 GO
 
--- BK-5: KFT's answer on one line of batch @Oseqid (its number): the line takes success (3) or failure (2), and its
+-- KFT's answer on one line of batch @Oseqid (its number): the line takes success (3) or failure (2), and its
 -- orders are answered as in Charge_RemittingBankBackByTrustPay.
 CREATE PROCEDURE Charge_RemittingBankBack_KFT
   @BankCardID varchar(50), @RemittingBankDate varchar(20), @BankBackBalance varchar(30), @ReceiveMessage varchar(500),
@@ -288,7 +288,7 @@ BEGIN
 END
 GO
 
--- BK-6: withholding batches of bank @Flag (the agreements' SignType): the open orders of signed cards grouped a precinct,
+-- Withholding batches of bank @Flag (the agreements' SignType): the open orders of signed cards grouped a precinct,
 -- card, house and remitting date into lines of new batches of at most param 30350065/10 lines (2000 when unset).
 CREATE PROCEDURE Wygl_Charge_BindDataGroupByTrustPayList
   @HouseID bigint = 0, @HouseName varchar(1000) = NULL, @CalcStartDate varchar(10) = NULL, @CalcEndDate varchar(10) = NULL,
@@ -371,7 +371,7 @@ BEGIN
 END
 GO
 
--- BK-17: a bank file layout of a precinct and bank.
+-- A bank file layout of a precinct and bank.
 CREATE PROCEDURE Charge_RemittingBankFileSetAdd
   @PrecinctID bigint, @BankID int, @DetailFileName nvarchar(100), @DetailFileStyle nvarchar(200), @TotalFileName nvarchar(100),
   @TotalFileStyle nvarchar(200), @FileType nvarchar(10), @FieldNameList varchar(1000), @FieldValueList varchar(1000), @FieldTypeList varchar(1000),
@@ -386,7 +386,7 @@ BEGIN
 END
 GO
 
--- BK-17: a layout changed in place.
+-- A layout changed in place.
 CREATE PROCEDURE Charge_RemittingBankFileSetEdit
   @ID bigint, @PrecinctID bigint, @BankID int, @DetailFileName nvarchar(100), @DetailFileStyle nvarchar(200), @TotalFileName nvarchar(100),
   @TotalFileStyle nvarchar(200), @FileType nvarchar(10), @FieldNameList varchar(1000), @FieldValueList varchar(1000), @FieldTypeList varchar(1000),
@@ -402,7 +402,7 @@ BEGIN
 END
 GO
 
--- BK-19: the day's statement lines of the precinct's merchant against the precinct's orders: a line matches an order of
+-- The day's statement lines of the precinct's merchant against the precinct's orders: a line matches an order of
 -- its number and amount. The run ends with status 3 and the unmatched order numbers as its message; they are answered too.
 CREATE PROCEDURE Charge_API_VerifyWithBankAccount
   @PrecinctShortName varchar(50), @TransDate varchar(50), @VerifyResultID bigint

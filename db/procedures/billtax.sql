@@ -24,7 +24,7 @@ GO
 -- the payments (Wygl_Charge_ChargePayment) and prepayments (Wygl_Charge_PrePaymentDetail) it covers carry its
 -- number (BillNo/BillNum, BillCode, BillType) and their request (DzID).
 
--- TX-1: tax-invoice books by title, state, code, number range, operator and date.
+-- Tax-invoice books by title, state, code, number range, operator and date.
 CREATE PROCEDURE Charge_Bill_BillTaxSearch @Title varchar(500), @IsCanceled varchar(50), @BillCode varchar(100), @BeginBillNum varchar(100),
   @EndBillNum varchar(100), @OpUserID bigint, @BeginOpDate varchar(10), @EndOpDate varchar(10), @UserID int
 AS
@@ -41,7 +41,7 @@ WHERE (@Title = '' OR t.Title LIKE '%' + @Title + '%')
 ORDER BY t.ID
 GO
 
--- TX-1: the tax invoices of the books, by state, code, number range, drawer, date, book and class
+-- The tax invoices of the books, by state, code, number range, drawer, date, book and class
 -- (@EmptyBillCode = '1': only those with no code yet).
 CREATE PROCEDURE Charge_Bill_BillTaxDetailSearch @IsCanceled varchar(50), @BillCode varchar(100), @BeginBillNum varchar(100), @EndBillNum varchar(100),
   @DealUserID bigint, @BeginUsedDate varchar(10), @EndUsedDate varchar(10), @BillTaxID bigint, @EmptyBillCode varchar(100), @BillClass varchar(100),
@@ -63,7 +63,7 @@ WHERE (@IsCanceled = '' OR ISNULL(d.IsCanceled, 0) IN (SELECT F1 FROM dbo.f_spli
 ORDER BY d.BillNum
 GO
 
--- TX-2: a book is deleted with its invoices and their lines, unless it is submitted for checking ("code|message").
+-- A book is deleted with its invoices and their lines, unless it is submitted for checking ("code|message").
 CREATE PROCEDURE Charge_Bill_TaxDelete @BillTaxID bigint, @UserID int
 AS
 IF EXISTS (SELECT 1 FROM Bill_BillTax WHERE ID = @BillTaxID AND ISNULL(IsSubmitCheck, 0) = 1)
@@ -76,7 +76,7 @@ DELETE FROM Bill_BillTaxDetail WHERE BillTaxID = @BillTaxID
 DELETE FROM Bill_BillTax WHERE ID = @BillTaxID
 GO
 
--- TX-2: one tax invoice is deleted with its lines, unless its book is submitted for checking.
+-- One tax invoice is deleted with its lines, unless its book is submitted for checking.
 CREATE PROCEDURE Charge_Bill_TaxDetailDelete @BillTaxDetailID bigint, @UserID int
 AS
 IF EXISTS (SELECT 1 FROM Bill_BillTaxDetail d JOIN Bill_BillTax t ON t.ID = d.BillTaxID WHERE d.ID = @BillTaxDetailID AND ISNULL(t.IsSubmitCheck, 0) = 1)
@@ -88,13 +88,13 @@ DELETE FROM Bill_BillTaxDetail_BillDetail WHERE BillTaxDetailID = @BillTaxDetail
 DELETE FROM Bill_BillTaxDetail WHERE ID = @BillTaxDetailID
 GO
 
--- TX-2: a book is submitted for checking (1) or taken back (0).
+-- A book is submitted for checking (1) or taken back (0).
 CREATE PROCEDURE Charge_Bill_TaxSubmitCheck @BillTaxID bigint, @IsSubmitCheck tinyint, @UserID int
 AS
 UPDATE Bill_BillTax SET IsSubmitCheck = @IsSubmitCheck, SubmitCheckUserID = @UserID, SubmitCheckDate = GETDATE() WHERE ID = @BillTaxID
 GO
 
--- TX-8..TX-14, TX-21: the request of an invoice, kept by its order number: written before sending (IsBill 0) and again
+-- The request of an invoice, kept by its order number: written before sending (IsBill 0) and again
 -- with the provider's answer (1 issued, 0 failed); the payments and prepayments it covers point at it. Answers its ID.
 CREATE PROCEDURE Wygl_APP_DzBillInfo_Save @PrecinctID bigint, @ChargePaymentIDs varchar(max), @ChargePreIDs varchar(max), @SessionID varchar(1000),
   @CustomerName nvarchar(1000), @CustomerTaxCode varchar(1000), @CustomerAddressPhone nvarchar(1000), @CustomerBankAccount nvarchar(1000),
@@ -122,7 +122,7 @@ UPDATE Wygl_Charge_PrePaymentDetail SET DzID = @ID WHERE ID IN (SELECT F1 FROM d
 SELECT @ID AS ID
 GO
 
--- TX-8..TX-14, TX-21: one line of a request's invoice.
+-- One line of a request's invoice.
 CREATE PROCEDURE Wygl_APP_DzBillDetail_Save @DzID bigint, @GoodsTaxNo varchar(50), @SPMC nvarchar(500), @XMDJ decimal(18,6), @XMSL decimal(18,6),
   @TaxRate decimal(18,2), @NotTaxAmount decimal(18,2), @TaxAmount decimal(18,2), @UserID bigint
 AS
@@ -131,7 +131,7 @@ VALUES (@DzID, @GoodsTaxNo, @SPMC, @XMDJ, @XMSL, @TaxRate, @NotTaxAmount, @TaxAm
 SELECT SCOPE_IDENTITY() AS ID
 GO
 
--- TX-3, TX-4, TX-16, TX-17: an issued invoice is booked: its bill (Bill_BillUsed, one row a type, number and code) with
+-- An issued invoice is booked: its bill (Bill_BillUsed, one row a type, number and code) with
 -- title, buyer, links and the amount of what it covers; the payments and prepayments carry its number; its request
 -- (@DzID, else the one of @OrderNo) is marked issued, and gives the payments when the caller names none.
 -- Answers the bill's ID first.
@@ -175,7 +175,7 @@ WHERE ID IN (SELECT F1 FROM dbo.f_splitstr(@ChargePreIDs, ','))
 SELECT @BillUsedID AS BillUsedID, @BillType AS BillType, @BillNum AS BillNum, @BillCode AS BillCode, @Fund + @PreFund AS BillFund
 GO
 
--- TX-16, TX-17: the reversing invoice of an exchange's source bill (Charge_Bill_ChargeBillDetail), issued under a request of
+-- The reversing invoice of an exchange's source bill (Charge_Bill_ChargeBillDetail), issued under a request of
 -- its own that refers (@IsRef = 1) to the exchange's order @OrderNo, is booked: its bill carries the source's title and
 -- negative amount, the exchange and the source bill are charged back by it, and the retried request @DzID is marked
 -- issued. Answers the bill's ID.
@@ -206,7 +206,7 @@ IF ISNULL(@DzID, 0) > 0
 SELECT @BillUsedID AS BillUsedID
 GO
 
--- TX-3..TX-14 (when param 303534094/1 = 1): the seller of the charge items being invoiced (payments, prepayments, or those
+-- When param 303534094/1 = 1: the seller of the charge items being invoiced (payments, prepayments, or those
 -- of bill @BillUsedID), where an item has its own.
 CREATE PROCEDURE Charge_Bill_DisplayForTaxSetting @PaymentIDs varchar(max), @PreIDs varchar(max), @BillUsedID bigint, @UserID bigint
 AS
@@ -219,7 +219,7 @@ WHERE s.ChargeItemID IN (SELECT ChargeItemID FROM Wygl_Charge_ChargePayment WHER
 ORDER BY s.ID
 GO
 
--- TX-3 (refusal): a payment is reversed as charging reverses one: the row leaves the live ones (IsCanceled 1), a row of
+-- Refusal: a payment is reversed as charging reverses one: the row leaves the live ones (IsCanceled 1), a row of
 -- SubjectCode '300125' with the negative amounts refers to it (RefPaymentID), and its receivable owes the amount again
 -- (paid, or frozen while not entered, and the discount given with it). A missing or reversed payment answers -1.
 CREATE PROCEDURE Charge_Calc_PaymentCancel @RowID bigint, @BillFlag varchar(2) = '', @ByBill int = 0, @UserID int = 0
@@ -244,7 +244,7 @@ SET PaidChargeSum = ISNULL(PaidChargeSum, 0) - CASE WHEN @Entered = 1 THEN @Paid
 WHERE ID = @DetailID
 GO
 
--- TX-5, TX-16, TX-17, TX-19: a payment is red-flushed against the reversing invoice @BillType/@BillNum/@BillCode: reversed as
+-- A payment is red-flushed against the reversing invoice @BillType/@BillNum/@BillCode: reversed as
 -- Charge_Calc_PaymentCancel does, the reversing row carrying that invoice and the remark. @IsCheck = 1 only asks whether
 -- it may be. A refusal comes back as text in the first cell.
 CREATE PROCEDURE Charge_Calc_PaymentCorrect @RowID bigint, @Remark varchar(80) = '', @ChargePaid decimal(18,2) = 0, @BillType varchar(20) = '',
@@ -266,7 +266,7 @@ UPDATE Wygl_Charge_ChargePayment SET BillType = @BillType, BillNo = @BillNum, Bi
 SELECT '' AS Msg
 GO
 
--- TX-5, TX-16, TX-17, TX-19: a prepayment is red-flushed against the reversing invoice: a negative copy (SubjectCode '300125')
+-- A prepayment is red-flushed against the reversing invoice: a negative copy (SubjectCode '300125')
 -- carrying that invoice refers to it, both leave the live rows, and the balance (the sum of the live rows) goes down by it. @IsCheck = 1 only asks whether it may be.
 -- A refusal (missing or reversed row, a balance that would go below zero) answers its text and -1.
 CREATE PROCEDURE Charge_Calc_PrePaymentCorrect @RowID bigint, @Remark varchar(80) = '', @ChargePaid decimal(18,2) = 0, @BillType varchar(20) = '',
@@ -301,7 +301,7 @@ UPDATE Wygl_Charge_PrePayment SET Balance = Balance - @Occur WHERE ID = @PreID
 SELECT '' AS Msg
 GO
 
--- TX-6: a source bill is exchanged for the invoice just issued (@DestBillNum/@DestBillCode): the new bill is booked with the
+-- A source bill is exchanged for the invoice just issued (@DestBillNum/@DestBillCode): the new bill is booked with the
 -- title, buyer, links and amount of the source; the source is marked changed and, when a reversing invoice was
 -- issued for it, charged back by that one; with @IsSourToDest = '1' the payments and prepayments of the source move
 -- to the new bill. Answers '' (or a refusal's text) in the first cell.
@@ -347,7 +347,7 @@ VALUES (@SourBillType, @SourBillNum, @SourBillCode, @DestBillType, @DestBillNum,
 SELECT '' AS Msg
 GO
 
--- TX-6: an exchange whose new invoice the provider has accepted but not yet numbered: the exchange is kept under the
+-- An exchange whose new invoice the provider has accepted but not yet numbered: the exchange is kept under the
 -- request serial (state as given) for the retry and query jobs.
 CREATE PROCEDURE Charge_Bill_ChargeDzBillDetail @SourBillType varchar(20), @SourBillNum varchar(20), @SourBillCode varchar(50), @FPQQLSH varchar(100),
   @DestBillType varchar(20), @DestList varchar(max) = '', @BillProcessState int = 0, @OpposeBillType varchar(20) = '', @OpposeBillNum varchar(20) = '',

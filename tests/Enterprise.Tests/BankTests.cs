@@ -71,7 +71,7 @@ namespace Enterprise.Tests
             return PublicFuction.CNullToInt64(dt.Rows[0][0]);
         }
 
-        // BK-17: a bank file layout is read back by its own ID, with its precinct's name.
+        // A bank file layout is read back by its own ID, with its precinct's name.
         [Fact]
         public void FileSetInfo()
         {
@@ -83,7 +83,7 @@ namespace Enterprise.Tests
             Assert.Equal("Precinct 79190", dt.Rows[0]["PrecinctName"]);
         }
 
-        // BK-17: a layout whose house is not a number is refused as -999 before anything is stored.
+        // A layout whose house is not a number is refused as -999 before anything is stored.
         [Fact]
         public void FileSetAddRefusesNonNumericHouse()
         {
@@ -91,7 +91,7 @@ namespace Enterprise.Tests
             Assert.Equal(-999, rc.Code);
         }
 
-        // BK-18: without a stored layout the bank file is named after the built-in one, detail or total, in the
+        // Without a stored layout the bank file is named after the built-in one, detail or total, in the
         // export folder of the batch date and house.
         [Fact]
         public void RemittingFileOfTheDefaultLayout()
@@ -105,7 +105,7 @@ namespace Enterprise.Tests
             Assert.Equal("txt", item.FileType);
         }
 
-        // BK-19: a precinct's day statement is fetched from allinpay (signed request, a zip of one CSV), its lines imported
+        // A precinct's day statement is fetched from allinpay (signed request, a zip of one CSV), its lines imported
         // and reconciled against the precinct's orders: the run ends verified (3), naming the order whose amount differs.
         // A second run of that day does not fetch it again; query lists the day's runs, newest first.
         [Fact]
@@ -136,7 +136,7 @@ namespace Enterprise.Tests
             Assert.Empty(verify.query("P77", new DateTime(2026, 3, 6)).Tables[0].Rows);
         }
 
-        // BK-20: each call fetches a token with the app's credentials and carries it to the points API.
+        // Each call fetches a token with the app's credentials and carries it to the points API.
         [Fact]
         public void ScoreAgentCallsTheApiWithAToken()
         {
@@ -200,7 +200,7 @@ namespace Enterprise.Tests
             return v;
         }
 
-        // BK-6/7/13/12: the open orders of two houses with ABC agreements go into one withholding batch (TrustPay, flag 1),
+        // The open orders of two houses with ABC agreements go into one withholding batch (TrustPay, flag 1),
         // a line a house; ABC debits the card that covers its line and refuses the other; the day's settlement marks the
         // debited line settled, and the write-back books that order (its charge paid in full, a payment row of the amount)
         // and leaves the refused one open, so BatchAdd collects its charge again.
@@ -251,7 +251,7 @@ namespace Enterprise.Tests
             DataSource.Execute("insert into System_ParamValue (ParamTypeID, ParamValueID, ParamValue) values ('" + type + "', " + id + ", '" + value + "')");
         }
 
-        // BK-14/15: ABC and ICBC sign-ups the bank takes are recorded under their orders (with the house's DBID); confirming
+        // ABC and ICBC sign-ups the bank takes are recorded under their orders (with the house's DBID); confirming
         // each with the bank stores the agreement on the house's customer in the house's database: card, name, agreement
         // number, SignType, signed. A second house signed with the same card, name and phone takes the stored agreement
         // without going to the bank.
@@ -289,7 +289,7 @@ namespace Enterprise.Tests
             Assert.Equal(confirmed.AgentSignNo, Text("select Agrmno from Wygl_Tenement_CustomerBankInfo where HouseID = 78813 and CustomerID = 78813 and IsSigned = 1"));
         }
 
-        // BK-14/15: a sign-up the bank refuses (ABC: data incomplete; ICBC: a mobile that is not 11 digits) keeps no
+        // A sign-up the bank refuses (ABC: data incomplete; ICBC: a mobile that is not 11 digits) keeps no
         // record; an order with no sign-up is refused before the bank; a recorded ABC order is resent through the bank.
         [Fact]
         public void SignUpRefusalsAndResend()
@@ -313,7 +313,7 @@ namespace Enterprise.Tests
             Assert.Equal("S78801", resent.OrderNo);
         }
 
-        // BK-5: a KFT batch (withholding unit 100) is made from the precinct's open order and sent to KFT, which receives it
+        // A KFT batch (withholding unit 100) is made from the precinct's open order and sent to KFT, which receives it
         // and debits the card; the status query under the batch number writes the answer back, booking the order paid.
         // A batch KFT never received is reported as not found and does not count as received.
         [Fact]
@@ -339,7 +339,7 @@ namespace Enterprise.Tests
             }
         }
 
-        // BK-16/BK-10: with the listening socket open, a sign-in message goes to the GZ bank over the client socket; the
+        // With the listening socket open, a sign-in message goes to the GZ bank over the client socket; the
         // bank answers on a connection of its own, and the answer is routed by its code to the sign-in reply. Closing the
         // server frees the port.
         [Fact]
@@ -357,7 +357,7 @@ namespace Enterprise.Tests
             Assert.False(server.IsServerOpen());
         }
 
-        // BK-14 (GZ): with the listening socket open, a sign-up first signs the organisation in (900101, then marked signed
+        // GZ: with the listening socket open, a sign-up first signs the organisation in (900101, then marked signed
         // in), then goes to the GZ bank as a 400101 message; each answer comes back on the listening socket, and the
         // agreement is recorded and stored on the house's customer.
         [Fact]
@@ -379,7 +379,7 @@ namespace Enterprise.Tests
             server.CloseServer();
         }
 
-        // BK-3/1/2: BatchAdd makes one order of a house's open charges of the period (both months of the item, not the
+        // BatchAdd makes one order of a house's open charges of the period (both months of the item, not the
         // paid one), linked to each charge; run again it makes none. The paged list gives the order and the total, the
         // order list gives it with its outstanding amount; listed by remitting dates, a later copy of an open order is
         // removed. Without a signed-in user nothing is made (-999).
@@ -416,7 +416,7 @@ namespace Enterprise.Tests
             Assert.Equal(id, Scalar("select ID from Wygl_Charge_ChargeRemittingBank where HouseID = 79301"));
         }
 
-        // BK-8: a CCB agreement's order goes into a batch (flag 2); with the gateway set, each line goes to CCB's collection
+        // A CCB agreement's order goes into a batch (flag 2); with the gateway set, each line goes to CCB's collection
         // gateway, which debits the card, and the batch's lines take the answer. Without the setting nothing is sent.
         [Fact]
         public void CcbBatchIsSentToTheGateway()
@@ -455,7 +455,7 @@ namespace Enterprise.Tests
             return ccb;
         }
 
-        // BK-14/15: a CCB sign-up signs the channel in and applies for the agreement (the bank texts a code), and is recorded;
+        // A CCB sign-up signs the channel in and applies for the agreement (the bank texts a code), and is recorded;
         // confirming it with the code stores the agreement (numbered as the order) on the house's customer; the agreement
         // query then finds it signed (03).
         [Fact]
@@ -476,7 +476,7 @@ namespace Enterprise.Tests
             Assert.Equal("03", info.SRP_AR_StCd);
         }
 
-        // BK-8/12: through CCB's P1 interface a batch line is debited (AgentPayment2: voucher state 700; the line takes 3 and
+        // Through CCB's P1 interface a batch line is debited (AgentPayment2: voucher state 700; the line takes 3 and
         // the voucher number); the write-back asks CCB for that voucher's debits and books the order paid.
         [Fact]
         public void CcbDirectDebitIsWrittenBack()
@@ -498,7 +498,7 @@ namespace Enterprise.Tests
             Assert.Equal(66m, Dec("select sum(ChargePaid) from Wygl_Charge_ChargePayment where HouseID = 79531"));
         }
 
-        // BK-9: an ICBC agreement's order goes into a batch (flag 3); each line signs in to ICBC's gateway with the system
+        // An ICBC agreement's order goes into a batch (flag 3); each line signs in to ICBC's gateway with the system
         // number and key and is debited there; the lines take the answer. Without the system number nothing is sent.
         [Fact]
         public void IcbcBatchIsSentToTheGateway()
@@ -520,7 +520,7 @@ namespace Enterprise.Tests
             }
         }
 
-        // BK-10: two GZ agreements' orders go into one batch (flag 4); TrustPaySend4 posts the batch, by its number and
+        // Two GZ agreements' orders go into one batch (flag 4); TrustPaySend4 posts the batch, by its number and
         // database, to the GZ bank's withholding service, which debits each line's card once under the line's record number;
         // the lines and the batch take 5 (sent).
         [Fact]
@@ -544,7 +544,7 @@ namespace Enterprise.Tests
             Assert.Equal(lines.Rows.Cast<DataRow>().Select(l => ("102" + l["ID"]).PadLeft(16, '0')).OrderBy(n => n), gz.Debits.Select(d => d.Key).OrderBy(n => n));
         }
 
-        // BK-10: AgentPayment4 builds a line's fixed-width 100301 message (record number, the precinct's bank numbers and
+        // AgentPayment4 builds a line's fixed-width 100301 message (record number, the precinct's bank numbers and
         // account, the card, the amount in fen) and queues it (GyCPLog) for the socket link; AgentPaymentInterface hands
         // it, encrypted, to the payment relay.
         [Fact]
@@ -574,7 +574,7 @@ namespace Enterprise.Tests
             Assert.Equal(line["ID"].ToString(), (string)paid["ID"]);
         }
 
-        // BK-4/18: the precinct's stored txt layout is found through the house's ancestor path, and the bank file is written
+        // The precinct's stored txt layout is found through the house's ancestor path, and the bank file is written
         // under its names: a detail line per card of the open orders of the remitting dates, then the total file.
         [Fact]
         public void ExportWritesTheStoredLayoutsFiles()
@@ -597,7 +597,7 @@ namespace Enterprise.Tests
             Assert.Equal(320.5m, decimal.Parse(total[1], CultureInfo.InvariantCulture));
         }
 
-        // BK-2: the card, house and item-file groupings of the open orders sum each card's outstanding amount; the item-file
+        // The card, house and item-file groupings of the open orders sum each card's outstanding amount; the item-file
         // grouping (unit 999 or 8) locks the orders it lists; the house filter keeps a house's orders only for an operator
         // linked to the house or one of its ancestors.
         [Fact]
@@ -625,7 +625,7 @@ namespace Enterprise.Tests
             Assert.Equal(2, bank.BindData("HouseID=79100").Rows.Count);
         }
 
-        // BK-6: flag 5 (光大) groups the signed orders in the program itself: one batch with a line per card, house and item
+        // Flag 5 (光大) groups the signed orders in the program itself: one batch with a line per card, house and item
         // (its own contract number, the card, the amount, the remitting date), each order tied to its line, and the totals.
         [Fact]
         public void GdBatchIsGroupedByTheProgram()
@@ -644,7 +644,7 @@ namespace Enterprise.Tests
             Assert.Equal(2, Scalar("select count(distinct ContractNo) from Wygl_Charge_KftRemittingBankDetail where ContractNo <> '' and KftID = " + kft));
         }
 
-        // BK-11/12: a 光大 batch (flag 5) is written to its pipe-delimited collection file (the main database's customer, house
+        // A 光大 batch (flag 5) is written to its pipe-delimited collection file (the main database's customer, house
         // and precinct of each line), dropped on 光大's SFTP server and started at its order centre; the lines and the
         // batch take 5 (sent), and no write-back is made until the bank has withheld. Once it has, the write-back fetches
         // the result file from the drop and books the order paid.
@@ -680,7 +680,7 @@ namespace Enterprise.Tests
             }
         }
 
-        // BK-5: KFT batches made without sending (Batchacp): one is sent later with its stored lines (BiztranSend) and KFT
+        // KFT batches made without sending (Batchacp): one is sent later with its stored lines (BiztranSend) and KFT
         // takes it and debits the card; the other is cancelled, marked -1, its orders released to be collected again.
         [Fact]
         public void KftBatchIsSentLaterOrCancelled()
@@ -710,7 +710,7 @@ namespace Enterprise.Tests
             }
         }
 
-        // BK-10/12/16: a GZ line's 100301 message is queued (AgentPayment4) and sent over the socket link (AgentPaymentSocket)
+        // A GZ line's 100301 message is queued (AgentPayment4) and sent over the socket link (AgentPaymentSocket)
         // to the GZ bank, which debits the card; the day's statement on the bank's FTP server lists the line's record, so
         // the write-back (TrustPayBack4) downloads and deciphers it and marks the line as being written back (4).
         [Fact]
@@ -741,7 +741,7 @@ namespace Enterprise.Tests
             }
         }
 
-        // BK-17: a layout is stored for a precinct and bank, changed in place, and deleted.
+        // A layout is stored for a precinct and bank, changed in place, and deleted.
         [Fact]
         public void FileSetIsAddedEditedAndDeleted()
         {

@@ -77,7 +77,7 @@ namespace Enterprise.Tests
 
         static BillTax Buyer() { return new BillTax("91350100MA0000001X", "福州市鼓楼区 0591-1234567", "建设银行 3500123", "", "", "", "", "13800000000"); }
 
-        // TX-3: the cash desk issues a payment's invoice through the provider library that the setting names and books it:
+        // The cash desk issues a payment's invoice through the provider library that the setting names and books it:
         // the invoice for the seller of the payment's estate and its amount, the bill with title and amount, the payment carrying its number, the request marked issued.
         [Theory]
         [InlineData(8)]
@@ -106,7 +106,7 @@ namespace Enterprise.Tests
             Assert.Equal(inv.InvoiceNo, Query("select BillNo from Wygl_Charge_ChargePayment where ID=@p0", pay).Rows[0][0]);
             Assert.Equal(1, PublicFuction.CNullToInt(Query("select IsBill from Bill_DzBillInfo where OrderNo=@p0", serial).Rows[0][0]));
         }
-        // TX-3 error path: a refused request reverses the payment (out of the live rows, a live reversing row of subject
+        // Error path: a refused request reverses the payment (out of the live rows, a live reversing row of subject
         // 300125 with the negative amount, the charge open again), clears the session's helper rows, marks the request
         // failed and reports the provider's message behind "获取电子发票失败：".
         [Theory]
@@ -136,7 +136,7 @@ namespace Enterprise.Tests
             Assert.Equal(0, PublicFuction.CNullToInt(Query("select IsBill from Bill_DzBillInfo where OrderNo=@p0", serial).Rows[0][0]));
         }
 
-        // TX-7..TX-13: providers 1-7 (XML front service, A9, CxfServerKp, TCIS, WH, SZ Aisino, "51") issue the invoice of a
+        // Providers 1-7 (XML front service, A9, CxfServerKp, TCIS, WH, SZ Aisino, "51") issue the invoice of a
         // payment's lines (procedure Charge_Bill_DisplayForDZFP) for the seller that the tax setting of its estate names
         // (TCIS knows the seller by the application that asks); the bill is booked on the payment, and providers 2-7
         // record the request as issued (Bill_DzBillInfo), all but TCIS with its lines (Bill_DzBillInfoDetail).
@@ -175,7 +175,7 @@ namespace Enterprise.Tests
                 Assert.Equal(100m, PublicFuction.CNullToDec(Query("select sum(NotTaxAmount) from Bill_DzBillInfoDetail where DzID=@p0", dz).Rows[0][0]));
         }
 
-        // TX-3, TX-9 (setting 303534094/1 = 1): a charge item with a seller of its own (Wygl_System_ChargeItemTaxSetting) is
+        // Setting 303534094/1 = 1: a charge item with a seller of its own (Wygl_System_ChargeItemTaxSetting) is
         // invoiced for that seller instead of its estate's.
         [Fact]
         public void ChargeItemsOwnSellerIssuesItsInvoice()
@@ -195,7 +195,7 @@ namespace Enterprise.Tests
             finally { SetParam("303534094", "1", "0"); }
         }
 
-        // TX-5: an invoiced payment is red-flushed: the provider reverses the original invoice (Nuonuo, 13, knows it from the
+        // An invoiced payment is red-flushed: the provider reverses the original invoice (Nuonuo, 13, knows it from the
         // payment, which carries it), the payment is reversed by a negative copy carrying the red invoice, and the cashier
         // gets "" back.
         [Theory]
@@ -222,7 +222,7 @@ namespace Enterprise.Tests
             Assert.Equal("冲红", back["Remark"]);
         }
 
-        // TX-5 error path: a red flush that the provider refuses (BaiWang, 10, knows no such original invoice) reaches the
+        // Error path: a red flush that the provider refuses (BaiWang, 10, knows no such original invoice) reaches the
         // cashier as the provider's message, and the payment stays live.
         [Fact]
         public void RefusedRedFlushIsReported()
@@ -236,7 +236,7 @@ namespace Enterprise.Tests
             Assert.Equal(0, PublicFuction.CNullToInt(Query("select IsCanceled from Wygl_Charge_ChargePayment where ID=@p0", pay).Rows[0][0]));
         }
 
-        // TX-6: a source bill is exchanged for an invoice with reversal: the reversing invoice (Nuonuo knows the source from
+        // A source bill is exchanged for an invoice with reversal: the reversing invoice (Nuonuo knows the source from
         // the payment, which carries it) and the new invoice are issued under two serials, the new bill is booked with the
         // source's amount, the source is marked changed and charged back by the reversing invoice, its payment moves to the
         // new bill, and the exchange is kept.
@@ -268,7 +268,7 @@ namespace Enterprise.Tests
             Assert.Equal(1, Query("select ID from Bill_BillProcess where Fpqqlsh=@p0 and DestBillNum=@p1", serial, dest.InvoiceNo).Rows.Count);
         }
 
-        // TX-6: with a provider that only accepts the requests (LeShui, invoice kind 1), the source is reversed and the new
+        // With a provider that only accepts the requests (LeShui, invoice kind 1), the source is reversed and the new
         // invoice requested, and the exchange is kept under the new request's serial (state 3) for the retry to finish.
         [Fact]
         public void AcceptedExchangeIsKeptForTheRetry()
@@ -289,7 +289,7 @@ namespace Enterprise.Tests
             Assert.Equal(DBNull.Value, kept["DestBillNum"]);
         }
 
-        // TX-10: a TCIS reversal takes a token, files the red invoice, finds it in the red list and fetches its link.
+        // A TCIS reversal takes a token, files the red invoice, finds it in the red list and fetches its link.
         [Fact]
         public void TcisReversesAnInvoice()
         {
@@ -306,7 +306,7 @@ namespace Enterprise.Tests
             Assert.Equal(issued.PdfUrl, red.url);
         }
 
-        // TX-11, TX-15: the link of a WH invoice is signed anew: the stored draft answer is replayed, signed with the
+        // The link of a WH invoice is signed anew: the stored draft answer is replayed, signed with the
         // taxpayer's certificate (files under WHinterface, named by settings 3035200605/11-13) and sent to the signing
         // service, whose signed answer gives the link written to the bill.
         [Fact]
@@ -338,7 +338,7 @@ namespace Enterprise.Tests
             Assert.Equal(url, Query("select BillPDFUrl from Bill_BillUsed where ID=@p0", id).Rows[0][0]);
         }
 
-        // TX-11: the WH service tells how many blank invoices the taxpayer of setting 3035200605/6 has left; one issued
+        // The WH service tells how many blank invoices the taxpayer of setting 3035200605/6 has left; one issued
         // leaves one fewer.
         [Fact]
         public void WhRemainingInvoicesAreCounted()
@@ -358,7 +358,7 @@ namespace Enterprise.Tests
         const string WhCer = "-----BEGIN CERTIFICATE-----\nMIICLjCCAZegAwIBAgIUHOY5b+6Tv1HQNPvYoXoWIvatIuwwDQYJKoZIhvcNAQELBQAwKTEnMCUGA1UEAwweV0ggdGF4cGF5ZXIgOTE0MjAxMDAwMDAwV0gwMDAxMB4XDTI2MTIxNDAwMDgyOFoXDTM2MTIxMTAwMDgyOFowKTEnMCUGA1UEAwweV0ggdGF4cGF5ZXIgOTE0MjAxMDAwMDAwV0gwMDAxMIGfMA0GCSqGSIb3DQEBAQUAA4GNADCBiQKBgQDPImH0DxuAdxqDr7VT31mfcONXlzdN+HuanVvIQnM/kENnh+oHz8PuIhTH+BJCLObuVTaZkuxARBNnSS2DVcQYALwilT8iji3XKEdsbKLYbKtjZqGzIjbwjyzeucIQjY9Sw14iLSDF5otIsxOMvj033E118QDKf25dTJFFKRFMhwIDAQABo1MwUTAdBgNVHQ4EFgQUyoFZOeQVS+veZDkGXl1jGzB/z1wwHwYDVR0jBBgwFoAUyoFZOeQVS+veZDkGXl1jGzB/z1wwDwYDVR0TAQH/BAUwAwEB/zANBgkqhkiG9w0BAQsFAAOBgQAnBkqW2spaZH05IbZyT2yTN10AOqBKeju/EV2F0LV8o0Q0RTNBOMQYnOHbWVqvkHjAH+cePHHD6Zlif7LgRdtgRpJoyy2Atiq3amObNM/M+zvmlFXzFGfMuh5IkWjKOhxctXfuNa+qlHWKiSy5FWk6nMJ7YSVRyB1+7tHhm3P0UQ==\n-----END CERTIFICATE-----\n";
         const string WhPfx = "MIIGKQIBAzCCBe8GCSqGSIb3DQEHAaCCBeAEggXcMIIF2DCCAtcGCSqGSIb3DQEHBqCCAsgwggLEAgEAMIICvQYJKoZIhvcNAQcBMBwGCiqGSIb3DQEMAQMwDgQI8bwSu2zjXTECAggAgIICkOJJcpIwlK+e+oRkrGnGamNF/eZ6qYTCQvtst9aPa3Q1Au8afDzaFC32h8sAJeDCmJIjrnhoikLyhq7hVIV9jFk+vm0SqXgESBPJHyK2k4tu9S0QDF7uWF9VbzdTTtCa/h7mztrD89zT8W3CC7bQqakZNBBz5cFnxeN+CEqqiyVvIrRUFiCGLcm+FqEWeOj2rGq3yAOqMetiWb4taCXzFMpo/vx8oi+fSbhW3XWkJ/9Ogw8Gk9e800LNQe2sb2UZqxw+pyE4QaGOurlvD/tyKV6VIPj6S5aj4Q77Ce+AiwQOxP9KZBQorK40F/mvJeZMOSmrGfpQAERtz7mowIn6d6wJsEECDPLvctN7N4EsYY9xLPsVvDT7+3QTUr7yt5hIhdzH8868nUl5xe0tzXeE1VI4Ozt/OO3ijMKNPZmCUGmXxsYCsSAigWYA1TcBeeBiZxRWvoQUFQzqZiQjLspyCJ0vnUXMlNBPpN5yQ8PPM4j68ilA+g6n68POBcEt6zf9WX4oF1jKhBkuALQkdQtTIpze5+vWu62YElTQfWIBLPdlwO5PqN0tNOqiRFPHMBU671xvPC1rNlJCLgNjk1XCVOACElkcS58VHHBqCb+xPgEAeuaeABKIU5JhwKLcqzn+U+BPHTTcgz4fYPc3dbGLX5PJExsKGaIa5g4DRZwLm0tTLt/j6Be0dUqgiKpZ3LK6xmj0IeZc4xL3ZVDrRmRq7DlGHr3btZAY/VyhsehT3hOeXru1NlJjWmB+degQm0v1a+9COR5F05I6z6N2hTG893qsWUtiAVmbHNwe8+AvqJOreLRuPnBA6811T7edtut7zPXextDkTw2/+433eOZZZpOHj6Ikn8Y/zaRynzs6ldhLMIIC+QYJKoZIhvcNAQcBoIIC6gSCAuYwggLiMIIC3gYLKoZIhvcNAQwKAQKgggKmMIICojAcBgoqhkiG9w0BDAEDMA4ECONQN4szXvYTAgIIAASCAoAesskVfpBlLby5B9c6T0YrE7ms78MLSJUc9wCAFt3qCXDOH/gv15mmzy177XHiXONcXQJgp0tlFInD+ZmVwiRdEBeqFsqH2KO+MztI/Wb5+sCmpmmptforeJoUUlnlnyxkxDGStmLNlRXAQLw3NtpsUEaPCDl5IAQNucWiJQHE/0D1T5hW/MbHAIZTvJxAXbJkybFbHjJCNNmikrmFlZgmLOouBdPyCxqajPYnvm9YAJ2xulKP9N/pdhG4aNxLb+DMtc+THb3KSTmEbKVbRCmvMyXYnggQhI/Cv/zqpitBZGzkrAwaRX9gN4lgzUBGc36IWYXZ9Cy317q3nXAwOYvz47xkbvVaH8IsAYe0Wuozbcr0wMUCoibqQhyuq+Sy3geO/SvP9hZGMXCMowaahwguauBb3UwjADMbTxLZfIzKQOiJ466eNzpVVjYuGIng+pv3CsharYNwonwtU8oLTIMTPcwsz1nrwq8PXeiCrgeGKEZi0usq2EFMDHT4tOoOv07vAtqGrz1V1fNsUWfSbXYm/RjQgAFLnrT4aA5n9oTOUlfm0h2zyByNKJpSte/Z41ULOpif+VQ2z3uAcrpOEhFMnme2EScDgVZTdSPAQfOhX3OkcHZxJGN/8kk01v1A6+06Bnl1chmZgLOKovQ0alz7IIjBNTfahT8u5we3SZtKD4qQKYFqT8MQ32Boq+py85Tg6Not+4v3ZpmdfvmJz7eu0cGfTXCI2BCDE4bPrpsFe/UOnEbxKapHxyKMK39QJAnQXHTKh0JrmmQfrc0DIuutIPtMrFJm4zhD8EIeLa+USubo8CdYCF9y520JuCLt7UtPxtL6/5eke/ICaYXZQQ0+MSUwIwYJKoZIhvcNAQkVMRYEFDETGAQEpIjddclWSIgUi1uzbZ89MDEwITAJBgUrDgMCGgUABBTJEU/1rtkiO4gm37oJ2wKfHrfFBgQIRZUdJziz4BkCAggA";
 
-        // TX-16: the scheduled retry (company 45: its own database) asks TCIS for its failed requests: a reversal whose red
+        // The scheduled retry (company 45: its own database) asks TCIS for its failed requests: a reversal whose red
         // invoice it finds is booked on the bill (links, title, request marked issued); a blue invoice it finds is booked
         // on the payment of the request.
         [Fact]
@@ -398,7 +398,7 @@ namespace Enterprise.Tests
             Assert.Equal(order, bill["BillOrderNo"]);
         }
 
-        // TX-16: the retry on one partition's database (company 172 runs it for each) takes the failed requests of the last
+        // The retry on one partition's database (company 172 runs it for each) takes the failed requests of the last
         // ten days that are at least a minute old, and books the invoice the provider issued under each order on its payment.
         [Fact]
         public void PartitionRetryBooksTheInvoicesOfRecentFailedRequests()
@@ -422,7 +422,7 @@ namespace Enterprise.Tests
             Assert.Equal("", PublicFuction.CNullToStr(Query("select BillNo from Wygl_Charge_ChargePayment where ID=@p0", oldPay).Rows[0][0]));
         }
 
-        // TX-19: a payment and a prepayment are red-flushed against the reversing invoice: negative copies carry its number,
+        // A payment and a prepayment are red-flushed against the reversing invoice: negative copies carry its number,
         // the rows leave the live ones and the prepayment balance goes down; a payment already flushed, and a prepayment
         // whose flush would leave the balance below zero, are refused as "电子发票红冲失败"/"电子发票无法红冲".
         [Fact]
@@ -454,7 +454,7 @@ namespace Enterprise.Tests
             Assert.Equal("电子发票红冲失败：冲销此笔流水将导致预收款余额为负！", negative.Message);
         }
 
-        // TX-18: the CxfServerKp service is asked for an invoice by request serial, or by order number when no serial is known.
+        // The CxfServerKp service is asked for an invoice by request serial, or by order number when no serial is known.
         [Fact]
         public void StatusQueryFindsTheIssuedInvoice()
         {
@@ -472,7 +472,7 @@ namespace Enterprise.Tests
             Assert.Equal("failure", new BillTax().QueryElectricKp("abcdefghijklmnop", "", "X" + serial, 0).result);
         }
 
-        // TX-18: the "51" service is asked for an invoice by the estate's tax number and the request serial.
+        // The "51" service is asked for an invoice by the estate's tax number and the request serial.
         [Fact]
         public void Invoice51StatusQueryFindsTheIssuedInvoice()
         {
@@ -512,7 +512,7 @@ namespace Enterprise.Tests
             Assert.Equal(inv.InvoiceNo, Query("select BillNum from Wygl_Charge_PrePaymentDetail where ID=@p0", pre).Rows[0][0]);
         }
 
-        // TX-4: the variant used by ChargeDao issues with the drawer names it is given and returns the booked bill.
+        // The variant used by ChargeDao issues with the drawer names it is given and returns the booked bill.
         [Fact]
         public void InputSaveIssuesWithTheGivenDrawer()
         {
@@ -532,7 +532,7 @@ namespace Enterprise.Tests
             Assert.Equal(inv.InvoiceNo, Query("select BillNo from Wygl_Charge_ChargePayment where ID=@p0", pay).Rows[0][0]);
         }
 
-        // TX-4 error path: the reason comes back in Message instead of an exception.
+        // Error path: the reason comes back in Message instead of an exception.
         [Fact]
         public void InputSaveReportsTheProviderMessage()
         {
@@ -545,7 +545,7 @@ namespace Enterprise.Tests
             Assert.StartsWith("购方名称不能为空[failure]", message);
         }
 
-        // TX-15: the link of an invoice issued and booked on a payment is fetched again from its provider (a provider library;
+        // The link of an invoice issued and booked on a payment is fetched again from its provider (a provider library;
         // SZ Aisino's signing service, with the seller found through the bill's payment; the CxfServerKp query by order) and
         // written to the bill.
         [Theory]
@@ -568,7 +568,7 @@ namespace Enterprise.Tests
             Assert.Equal(url, Query("select BillPDFUrl from Bill_BillUsed where ID=@p0", id).Rows[0][0]);
         }
 
-        // TX-17: re-issuing a failed reversal finds the invoice the provider did issue and books it: links and
+        // Re-issuing a failed reversal finds the invoice the provider did issue and books it: links and
         // serial on the bill, the request marked issued.
         [Fact]
         public void ReissueBooksAnInvoiceTheProviderIssued()
@@ -592,7 +592,7 @@ namespace Enterprise.Tests
             Assert.Equal("王五", bill["BillTitle"]);
         }
 
-        // TX-17: re-issuing a failed blue invoice finds the invoice the provider did issue under its order and books it on
+        // Re-issuing a failed blue invoice finds the invoice the provider did issue under its order and books it on
         // the request's payment: bill with title, amount and link, payment carrying the number, request marked issued.
         [Fact]
         public void ReissueBooksAFailedInvoiceOnItsPayment()
@@ -620,7 +620,7 @@ namespace Enterprise.Tests
             Assert.Equal(serial, bill["BillOrderNo"]);
         }
 
-        // TX-17: re-issuing the failed reversal of an exchange's source bill (its request refers to the exchange's order)
+        // Re-issuing the failed reversal of an exchange's source bill (its request refers to the exchange's order)
         // books the red invoice the provider issued: its bill with the source's title and negative amount, the exchange and
         // the source bill charged back by it, the request marked issued.
         [Fact]
@@ -650,7 +650,7 @@ namespace Enterprise.Tests
             Assert.Equal(red.InvoiceNo, Query("select OpposeBillNum from Bill_BillProcess where Fpqqlsh=@p0", exchange).Rows[0][0]);
         }
 
-        // TX-1: tax-invoice books, their invoices and an invoice's lines are searched by the condition string
+        // Tax-invoice books, their invoices and an invoice's lines are searched by the condition string
         // "key￡value§key￡value" (values URL-encoded) of a signed-in user.
         [Fact]
         public void TaxBillLinesAreSearchedByCondition()
@@ -676,7 +676,7 @@ namespace Enterprise.Tests
             Assert.Equal(2, lines.Rows.Count);
         }
 
-        // TX-2: a tax-invoice book submitted for checking cannot be deleted ("code|message" in the ReturnCode); taken back,
+        // A tax-invoice book submitted for checking cannot be deleted ("code|message" in the ReturnCode); taken back,
         // an invoice of it and then the book with the rest are deleted.
         [Fact]
         public void TaxBookIsSubmittedThenDeletedWithItsInvoices()
@@ -706,7 +706,7 @@ namespace Enterprise.Tests
             Assert.Equal(0, Query("select ID from Bill_BillTaxDetail_BillDetail where BillTaxDetailID=@p0", two).Rows.Count);
         }
 
-        // TX-20: number, links and titles are written to the bill of that type, number and code only; a partition
+        // Number, links and titles are written to the bill of that type, number and code only; a partition
         // number with no connection configured stops the update with an error.
         [Fact]
         public void InvoiceLinksAreWrittenToTheMatchingBill()
@@ -736,7 +736,7 @@ namespace Enterprise.Tests
             SetParam("3035200625", "1", "1");
         }
 
-        // TX-14: the FJ XML path issues a payment's invoice (DZFPKJ), downloads it (DZFPXZ: link under the root of setting
+        // The FJ XML path issues a payment's invoice (DZFPKJ), downloads it (DZFPXZ: link under the root of setting
         // 3035200605/9) and records the request with its line as issued.
         [Fact]
         public void FjServiceIssuesAndRecordsTheInvoice()
@@ -757,7 +757,7 @@ namespace Enterprise.Tests
             Assert.Equal(106m, PublicFuction.CNullToDec(Query("select sum(NotTaxAmount + TaxAmount) from Bill_DzBillInfoDetail where DzID=@p0", dz["ID"]).Rows[0][0]));
         }
 
-        // TX-14 error path: the service refuses a request without lines; its reply comes back raw as -200, nothing saved.
+        // Error path: the service refuses a request without lines; its reply comes back raw as -200, nothing saved.
         [Fact]
         public void FjPathReportsTheRefusal()
         {
@@ -771,7 +771,7 @@ namespace Enterprise.Tests
             Assert.Equal(0, Query("select ID from Bill_DzBillInfo where OrderNo=@p0", serial).Rows.Count);
         }
 
-        // TX-21: an invoice request is recorded once per order number, first as sent, then with the provider's answer, and
+        // An invoice request is recorded once per order number, first as sent, then with the provider's answer, and
         // the payment points at it; its lines are written anew each time.
         [Fact]
         public void RequestIsRecordedOncePerOrderNumber()
@@ -796,7 +796,7 @@ namespace Enterprise.Tests
             Assert.Equal(6m, PublicFuction.CNullToDec(line["TaxAmount"]));
         }
 
-        // TX-21: a reversal's reference to its source order is saved and found again by order number.
+        // A reversal's reference to its source order is saved and found again by order number.
         [Fact]
         public void ReferenceOrderIsSavedAndFound()
         {
@@ -810,7 +810,7 @@ namespace Enterprise.Tests
             Assert.Equal("R" + serial, bt.IsRefOrderNo(serial));
         }
 
-        // TX-22: the cashier's BaiWang bill code (none gives ""); the invoices of payments and prepayments, and which of
+        // The cashier's BaiWang bill code (none gives ""); the invoices of payments and prepayments, and which of
         // them are live (reversed ones left out).
         [Fact]
         public void CashierBillCodeAndInvoicesOfPaymentsAreLookedUp()
@@ -834,7 +834,7 @@ namespace Enterprise.Tests
             Assert.Equal(pre, bt.GetChargePreID(pre + "," + preGone));
         }
 
-        // TX-21: a request never sent (no provider serial) is voided and its payments are free to be invoiced again; a
+        // A request never sent (no provider serial) is voided and its payments are free to be invoiced again; a
         // request the provider has a serial for keeps them.
         [Fact]
         public void UnsentRequestIsVoidedAndFreesItsPayment()
@@ -855,7 +855,7 @@ namespace Enterprise.Tests
             Assert.Equal(sent, PublicFuction.CNullToInt64(Query("select DzID from Wygl_Charge_ChargePayment where ID=@p0", sentPay).Rows[0][0]));
         }
 
-        // TX-23: the providers' AES-ECB (lower-case hex) and HMAC-SHA1 encodings.
+        // The providers' AES-ECB (lower-case hex) and HMAC-SHA1 encodings.
         [Fact]
         public void ProviderEncodingsMatchTheStandardAlgorithms()
         {

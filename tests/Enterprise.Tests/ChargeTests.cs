@@ -61,7 +61,7 @@ namespace Enterprise.Tests
             }
         }
 
-        // CH-39: refund = 5109ABC then 5109 for each order, amounts from Wygl_Charge_Orders.
+        // Refund = 5109ABC then 5109 for each order, amounts from Wygl_Charge_Orders.
         [Fact]
         public void ChargeRefundAppliesThenRefundsEachOrder()
         {
@@ -84,7 +84,7 @@ namespace Enterprise.Tests
             Assert.False(posPay.ChargeRefund("CT-NONE", ""));
         }
 
-        // CH-39: order lookup (5106, plain JSON) and the local order checks.
+        // Order lookup (5106, plain JSON) and the local order checks.
         [Fact]
         public void PosOrderQueriesAndChecks()
         {
@@ -122,7 +122,7 @@ namespace Enterprise.Tests
             return Convert.ToInt64(dt.Rows[0][0]);
         }
 
-        // CH-25: receivables of a house for a move-in: only the customer's unpaid, checked ordinary items.
+        // Receivables of a house for a move-in: only the customer's unpaid, checked ordinary items.
         [Fact]
         public void MoveInChargesAreTheCustomersOpenOrdinaryItems()
         {
@@ -145,7 +145,7 @@ namespace Enterprise.Tests
             Assert.Equal("物业费标准", dt.Rows[0]["ChargeName"]);
         }
 
-        // CH-28: the old occupant's share is prorated by whole days before the transfer date, over the inclusive period.
+        // The old occupant's share is prorated by whole days before the transfer date, over the inclusive period.
         [Fact]
         public void OldCustomerShareIsProratedByDays()
         {
@@ -153,7 +153,7 @@ namespace Enterprise.Tests
             Assert.Equal(33.3m, CustomerChargeTransfer.CalcOldCustomerCharge(100m, new DateTime(2026, 6, 1), new DateTime(2026, 6, 30), new DateTime(2026, 6, 11)));
         }
 
-        // CH-26: a change of owner before a receivable's period moves the whole receivable to the new owner and backs it up, linked to the
+        // A change of owner before a receivable's period moves the whole receivable to the new owner and backs it up, linked to the
         // house's latest sale; a receivable in a discount flow stays with the old owner.
         [Fact]
         public void OwnerChangeMovesOpenChargesUnlessLocked()
@@ -176,7 +176,7 @@ namespace Enterprise.Tests
             Assert.Equal(sale, PublicFuction.CNullToInt64(backup["TenementSalesID"]));
         }
 
-        // CH-27: receivables in an open discount, change or delay flow (not a cancelled one) or in an unpaid bank collection are found by ID
+        // Receivables in an open discount, change or delay flow (not a cancelled one) or in an unpaid bank collection are found by ID
         // list; the transfer check reports the first entry's discount flows.
         [Fact]
         public void LockedChargesAreFoundThroughTheirFlows()
@@ -206,7 +206,7 @@ namespace Enterprise.Tests
                 + "<MeterName>水表</MeterName><radioOrderID>" + radioOrderID + "</radioOrderID></Item></Root>";
         }
 
-        // CH-29..31: meters of the charge module: add from XML, duplicate and order checks, primary meter links, delete.
+        // Meters of the charge module: add from XML, duplicate and order checks, primary meter links, delete.
         [Fact]
         public void ChargeMeterIsAddedCheckedAndDeleted()
         {
@@ -238,7 +238,7 @@ namespace Enterprise.Tests
             Assert.False(meter.testMeterID("CT-W1", ""));
         }
 
-        // CH-29..31 for the equipment module's meters (parameterized order statements).
+        // The equipment module's meters (parameterized order statements).
         [Fact]
         public void EquipMeterIsAddedCheckedAndDeleted()
         {
@@ -255,7 +255,7 @@ namespace Enterprise.Tests
             Assert.False(meter.testMeterID("CT-E1", ""));
         }
 
-        // CH-32: a house's charge standard: add, change the begin date, close it, delete.
+        // A house's charge standard: add, change the begin date, close it, delete.
         [Fact]
         public void HouseChargeStandardIsAddedChangedAndDeleted()
         {
@@ -273,7 +273,7 @@ namespace Enterprise.Tests
             Assert.Empty(Rows("select ID from Wygl_Charge_HouseChargeStandard where ID=" + id).Rows);
         }
 
-        // CH-33: receipt books: batch names are unique, a duplicate batch is refused before anything is written; code changes reach the books.
+        // Receipt books: batch names are unique, a duplicate batch is refused before anything is written; code changes reach the books.
         [Fact]
         public void ReceiptBookBatchRules()
         {
@@ -297,7 +297,7 @@ namespace Enterprise.Tests
             finally { Exec("delete from System_ParamValue where ParamTypeID='303535'"); }
         }
 
-        // CH-34, CH-37: a receipt's amount by number, type and code; it is voided unless its business is closed.
+        // A receipt's amount by number, type and code; it is voided unless its business is closed.
         [Fact]
         public void ReceiptIsUsedThenVoidedUnlessClosed()
         {
@@ -318,7 +318,7 @@ namespace Enterprise.Tests
             Assert.Equal("业务已结账！禁止票据操作！", ex.Message);
         }
 
-        // CH-42: pre-receivables: edit logs and recalculates the paid state; existence check; delete retires the row.
+        // Pre-receivables: edit logs and recalculates the paid state; existence check; delete retires the row.
         [Fact]
         public void PreShouldPaymentEditCheckAndDelete()
         {
@@ -335,7 +335,7 @@ namespace Enterprise.Tests
             Assert.Equal("0", Rows("select IsUse from Wygl_Charge_PreShouldPayment where ID=" + id).Rows[0][0].ToString());
         }
 
-        // CH-43: a maintenance record of a plan, listed with the plan.
+        // A maintenance record of a plan, listed with the plan.
         [Fact]
         public void MaintenanceRecordIsListedWithItsPlan()
         {
@@ -351,7 +351,7 @@ namespace Enterprise.Tests
             Assert.Null(m.getMaintenanceByPlanID("1 or 1=1"));
         }
 
-        // CH-1: a precinct's short name and an order number lead to their partition (DBID, and its connection string as
+        // A precinct's short name and an order number lead to their partition (DBID, and its connection string as
         // stored); a short name with no mapping gives DBID 0 and no connection. A database holds a main-data code when a live house has it.
         // A customer leads to its partition's row.
         [Fact]
@@ -375,7 +375,7 @@ namespace Enterprise.Tests
             Assert.Equal(7L, PublicFuction.CNullToInt64(sub["DBID"]));
         }
 
-        // CH-10: a charge standard is found by its name; unknown standards and items are refused.
+        // A charge standard is found by its name; unknown standards and items are refused.
         [Fact]
         public void ChargeStandardAndItemAreCheckedById()
         {
@@ -390,7 +390,7 @@ namespace Enterprise.Tests
             Assert.False(dao.CheckChargeItem(item + 1000));
         }
 
-        // CH-16: a customer's deposit balances (ordinary ones only, not a department's or another customer's), their total, one deposit's
+        // A customer's deposit balances (ordinary ones only, not a department's or another customer's), their total, one deposit's
         // balance, and the latest transfer-to-prepayment (302006) row of that deposit.
         [Fact]
         public void DepositBalancesOfACustomer()
@@ -452,7 +452,7 @@ namespace Enterprise.Tests
             return Rows("select IsPaid,PaidChargeSum,FrozenChargeSum,CustomerID,ChargeSum,ActualChargeSum,CalcStartDate,CalcEndDate from Wygl_Charge_CustomerChargeDetail where ID=" + id).Rows[0];
         }
 
-        // CH-2: a customer's open receivables, each with its contract number and what it still owes; paid ones are left out.
+        // A customer's open receivables, each with its contract number and what it still owes; paid ones are left out.
         [Fact]
         public void UnpaidChargesOfACustomerAreListedWithWhatTheyOwe()
         {
@@ -470,7 +470,7 @@ namespace Enterprise.Tests
             Assert.EndsWith("-" + open + "-0", row["ContractNo"].ToString());
         }
 
-        // CH-3: a payment without order settles the listed receivables: one payment row each (subject 300100, the trade number, the new
+        // A payment without order settles the listed receivables: one payment row each (subject 300100, the trade number, the new
         // serial as BankBillNo), the receivables paid; a repeated notice of the same trade settles nothing more; an amount paid on top goes
         // into prepayment.
         [Fact]
@@ -508,7 +508,7 @@ namespace Enterprise.Tests
             Assert.Equal(2, Rows("select ID from Wygl_Charge_ChargePayment where OrderNo='" + order + "' and SubjectCode='300100'").Rows.Count);
         }
 
-        // CH-3, CH-15: too little paid is refused with the procedure's code and nothing is written; the failure alert goes to the "xsc"
+        // Too little paid is refused with the procedure's code and nothing is written; the failure alert goes to the "xsc"
         // account's mobile inbox.
         [Fact]
         public void MobilePaymentShortOfTheChargeIsRefused()
@@ -530,7 +530,7 @@ namespace Enterprise.Tests
             Assert.Single(Rows("select ID from System_MobileMsg where UserID=" + xsc + " and Title='移动支付销账失败预警' and Content like '%CT-T3P%错误码=-2003%'").Rows);
         }
 
-        // CH-4: a pre-booked payment freezes what it pays: its rows stay off the accounts (IsEnterAccount 0) and the receivable stays open
+        // A pre-booked payment freezes what it pays: its rows stay off the accounts (IsEnterAccount 0) and the receivable stays open
         // with the amount frozen.
         [Fact]
         public void FrozenPaymentHoldsTheAmountOnTheCharge()
@@ -546,7 +546,7 @@ namespace Enterprise.Tests
             Assert.Equal(90m, PublicFuction.CNullToDec(Detail(a)["FrozenChargeSum"]));
         }
 
-        // CH-9, CH-3, CH-8: an order over a receivable's contract is listed for the house; its payment settles the receivable and marks the
+        // An order over a receivable's contract is listed for the house; its payment settles the receivable and marks the
         // order, contract and relation paid; the order's payments are found; a paid order cannot be cancelled as open, but its payment is
         // reversed: a 300125 row, the payment cancelled, the receivable open again.
         [Fact]
@@ -584,7 +584,7 @@ namespace Enterprise.Tests
             Assert.Equal(0m, PublicFuction.CNullToDec(Detail(a)["PaidChargeSum"]));
         }
 
-        // CH-8, CH-9: a receivable on an open order is found within the order interval; an open order is cancelled; a payment with a
+        // A receivable on an open order is found within the order interval; an open order is cancelled; a payment with a
         // receipt number (invoiced) is not reversed.
         [Fact]
         public void OpenOrderIsCancelledAndAnInvoicedPaymentKept()
@@ -612,7 +612,7 @@ namespace Enterprise.Tests
             Assert.Equal("1", Detail(a)["IsPaid"].ToString());
         }
 
-        // CH-5: paid-bill print data: the payments of a trade number with their house, customer and item.
+        // Paid-bill print data: the payments of a trade number with their house, customer and item.
         [Fact]
         public void PaidBillPrintDataListsTheTradesPayments()
         {
@@ -629,7 +629,7 @@ namespace Enterprise.Tests
             Assert.Equal(70m, PublicFuction.CNullToDec(row["ChargePaid"]));
         }
 
-        // CH-6: a check-file line whose trade is not settled here settles its contract; the last check date moves on.
+        // A check-file line whose trade is not settled here settles its contract; the last check date moves on.
         [Fact]
         public void CheckFileSettlesAMissedTrade()
         {
@@ -643,7 +643,7 @@ namespace Enterprise.Tests
             Assert.Equal(new DateTime(2026, 3, 5), dao.GetLastCheckFileDate().Date);
         }
 
-        // CH-7: money paid into prepayment through the API is found as the house's balance of the item.
+        // Money paid into prepayment through the API is found as the house's balance of the item.
         [Fact]
         public void ApiPrePaymentIsSavedAndFound()
         {
@@ -657,7 +657,7 @@ namespace Enterprise.Tests
             Assert.Equal(2, Rows("select ID from Wygl_Charge_PrePaymentDetail where HouseID=" + s.House + " and SubjectCode='301001'").Rows.Count);
         }
 
-        // CH-10: a house's charge standards with item and price, on the web and from every database of the mobile bundles; the rules of an
+        // A house's charge standards with item and price, on the web and from every database of the mobile bundles; the rules of an
         // item are its standards.
         [Fact]
         public void HouseChargeItemsAndRulesAreListed()
@@ -684,7 +684,7 @@ namespace Enterprise.Tests
             finally { Exec("delete from System_ParamValue where ParamTypeID='90100585'"); }
         }
 
-        // CH-11: a temporary charge is written and paid at once, and found by the search; for an order it is written open and returned,
+        // A temporary charge is written and paid at once, and found by the search; for an order it is written open and returned,
         // one a month when split.
         [Fact]
         public void TemporaryChargeIsPaidOrLeftForAnOrder()
@@ -720,7 +720,7 @@ namespace Enterprise.Tests
             return used;
         }
 
-        // CH-34, CH-36: a receipt's number is changed (its payment follows); handed in with a voucher, its payment is checked and its
+        // A receipt's number is changed (its payment follows); handed in with a voucher, its payment is checked and its
         // account book found; handed back; hung, its payment is held off the accounts.
         [Fact]
         public void ReceiptIsRenumberedHandedInAndHung()
@@ -750,7 +750,7 @@ namespace Enterprise.Tests
             Assert.True(bu.IsBillHang(used.ToString()));
         }
 
-        // CH-35: reversing a receipt reverses its payment (300125 row, the receivable open again) and voids it; a handed-in one is refused.
+        // Reversing a receipt reverses its payment (300125 row, the receivable open again) and voids it; a handed-in one is refused.
         [Fact]
         public void ReceiptReversalReversesItsPayments()
         {
@@ -770,7 +770,7 @@ namespace Enterprise.Tests
             Assert.Equal("0", Detail(detail)["IsPaid"].ToString());
         }
 
-        // CH-19, CH-40: a deposit's entry is reversed (its balance counted again), its receipt operated on, part of it paid back; the
+        // A deposit's entry is reversed (its balance counted again), its receipt operated on, part of it paid back; the
         // deposit lists show the entries in a range and the balances.
         [Fact]
         public void DepositIsReversedPaidBackAndListed()
@@ -805,7 +805,7 @@ namespace Enterprise.Tests
             Assert.Equal(180m, PublicFuction.CNullToDec(bal["Balance"]));
         }
 
-        // CH-24: reversing one side of a prepayment transfer reverses both and counts both balances again; a reversal that would leave a
+        // Reversing one side of a prepayment transfer reverses both and counts both balances again; a reversal that would leave a
         // balance negative is refused.
         [Fact]
         public void PrePaymentTransferIsReversedOnBothSides()
@@ -830,7 +830,7 @@ namespace Enterprise.Tests
             Assert.Equal(0m, PublicFuction.CNullToDec(Rows("select Balance from Wygl_Charge_PrePayment where CustomerID=" + other + " and HouseID=" + s.House).Rows[0][0]));
         }
 
-        // CH-26: a change of owner inside a receivable's period splits it: the old owner keeps the days before the transfer, the new owner
+        // A change of owner inside a receivable's period splits it: the old owner keeps the days before the transfer, the new owner
         // gets the rest from the transfer date as a new receivable, logged as an edit.
         [Fact]
         public void OwnerChangeInsideAPeriodSplitsTheCharge()
@@ -851,7 +851,7 @@ namespace Enterprise.Tests
             Assert.Contains("老业主为:CT-26客户", Rows("select Remark from Wygl_Charge_ChargeDetailEdit where ChargeDetailID=" + moved["ID"]).Rows[0][0].ToString());
         }
 
-        // CH-28: the old occupant's charge of a period from the house's standard (monthly price by months begun); a rent receivable split at
+        // The old occupant's charge of a period from the house's standard (monthly price by months begun); a rent receivable split at
         // a transfer between the old and the new customer.
         [Fact]
         public void OldOccupantsChargeAndRentTransfer()
@@ -871,7 +871,7 @@ namespace Enterprise.Tests
             return MeterXml(house, meterId, "1", "", id).Replace("<ChargeID>0</ChargeID>", "<ChargeID>" + charge + "</ChargeID><ChargeID2>" + charge2 + "</ChargeID2>");
         }
 
-        // CH-30, CH-31: a meter added with a standard gets the house's charge standard, and a second standard a sub-meter (_2) with its own;
+        // A meter added with a standard gets the house's charge standard, and a second standard a sub-meter (_2) with its own;
         // a change of standard follows; several meters get a standard at once; deleting removes the meter, its sub-meter and standards.
         [Fact]
         public void ChargeMeterKeepsItsHouseStandards()
@@ -896,7 +896,7 @@ namespace Enterprise.Tests
             Assert.Empty(Rows("select ID from Wygl_Charge_HouseChargeStandard where MeterID in (" + id + "," + sub + ")").Rows);
         }
 
-        // CH-30, CH-31 for the equipment module's meters.
+        // The equipment module's meters.
         [Fact]
         public void EquipMeterKeepsItsHouseStandards()
         {
@@ -910,7 +910,7 @@ namespace Enterprise.Tests
             Assert.Empty(Rows("select ID from Wygl_Equip_HouseChargeStandard where MeterID=" + id).Rows);
         }
 
-        // CH-38: paying receivables by POS places an order per receivable at the gateway for what each owes; the order numbers come back.
+        // Paying receivables by POS places an order per receivable at the gateway for what each owes; the order numbers come back.
         [Fact]
         public void PosPaymentPlacesAnOrderPerCharge()
         {
@@ -926,7 +926,7 @@ namespace Enterprise.Tests
             Assert.Equal(s.Customer.ToString(), gw.Find(numbers[0]).CustomerID);
         }
 
-        // CH-39: the orders behind receipt or trade numbers.
+        // The orders behind receipt or trade numbers.
         [Fact]
         public void RefundOrdersAreFoundByTradeNumber()
         {
@@ -934,7 +934,7 @@ namespace Enterprise.Tests
             Assert.Equal("CT-O39", new ChargePaymentByPosELRALOR().QueryRefundOrderBill("CT-S39"));
         }
 
-        // CH-17, CH-18, CH-20, CH-16: a deposit taken with a receipt (the deposit, its entry and the receipt's line for it); part deducted
+        // A deposit taken with a receipt (the deposit, its entry and the receipt's line for it); part deducted
         // (the entries listed with their balances); part
         // moved to the house's prepayment of an item (302005 out of the deposit, 301020 into the prepayment, linked to the entry).
         [Fact]
@@ -953,7 +953,7 @@ namespace Enterprise.Tests
 
             deposit.UpdateBalance(main.ToString(), "1", "302002", 30m, "", "", "1", DateTime.Today.AddDays(1).ToString("yyyy-MM-dd"), "扣除", "");
             Assert.Equal(70m, deposit.GetTotalDepositByID(main));
-            // CH-16: the deposit's entries in order, with balances before and after and the receipt of the first.
+            // The deposit's entries in order, with balances before and after and the receipt of the first.
             DataTable entries = deposit.GetDetailBalance(main);
             Assert.Equal(new[] { "0.00>100.00", "100.00>70.00" }, entries.Rows.Cast<DataRow>().Select(r => PublicFuction.CNullToDec(r["BeforeBalance"]).ToString("0.00") + ">" + PublicFuction.CNullToDec(r["AfterBalance"]).ToString("0.00")).ToArray());
             Assert.Equal(receipt, entries.Rows[0]["BillNum"]);
@@ -974,7 +974,7 @@ namespace Enterprise.Tests
             Assert.Equal("O'Neil押金", Rows("select Remark from Wygl_Charge_ChargeDepositDetail where CustomerID=" + s.Customer + " and OccurBalance=10").Rows[0][0]);
         }
 
-        // CH-22, CH-23: money paid into prepayment with a receipt (entry 301001, balance, the receipt's line); parts transferred to two other
+        // Money paid into prepayment with a receipt (entry 301001, balance, the receipt's line); parts transferred to two other
         // customers at once (301007 out, 301006 in, each naming the other by TransID); a transfer to the same customer, house and item is refused.
         [Fact]
         public void PrePaymentIsPaidInAndTransferred()
@@ -1001,7 +1001,7 @@ namespace Enterprise.Tests
             Assert.Equal(outRow["ID"].ToString(), inRow["TransID"].ToString());
         }
 
-        // CH-14: a meter reading counts as billed when a receivable of its meter ends on its reading date.
+        // A meter reading counts as billed when a receivable of its meter ends on its reading date.
         [Fact]
         public void MeterReadingIsCheckedForItsBill()
         {
@@ -1021,7 +1021,7 @@ namespace Enterprise.Tests
             Assert.Equal(new[] { 1, 0 }, dt.Rows.Cast<DataRow>().Select(r => PublicFuction.CNullToInt(r["IsCreateBill"])).ToArray());
         }
 
-        // CH-21: the customers of a house (owners and tenants, current or past) and the one to charge by default (the current tenant).
+        // The customers of a house (owners and tenants, current or past) and the one to charge by default (the current tenant).
         [Fact]
         public void CustomersOfAHouseAndTheDefaultOne()
         {
@@ -1037,7 +1037,7 @@ namespace Enterprise.Tests
             Assert.Equal("租户", first["CustomerType"]);
         }
 
-        // CH-29..31: meters generated for houses from a template (house-resource-W), each with its house standard and, for a second
+        // Meters generated for houses from a template (house-resource-W), each with its house standard and, for a second
         // standard, a sub-meter with its own; a meter moved to another house takes its sub-meter and standards along.
         [Fact]
         public void MetersAreGeneratedForHousesWithTheirStandards()
@@ -1064,7 +1064,7 @@ namespace Enterprise.Tests
             Assert.Equal(2, Rows("select ID from Wygl_Charge_HouseChargeStandard where HouseID=" + third).Rows.Count);
         }
 
-        // CH-42: a pre-receivable added for a house's item (then found by the check and listed for the house), paid in part by the latest
+        // A pre-receivable added for a house's item (then found by the check and listed for the house), paid in part by the latest
         // prepayment entry (linked), the payment taken back; each change is logged.
         [Fact]
         public void PreReceivableIsAddedPaidAndTakenBack()
@@ -1091,7 +1091,7 @@ namespace Enterprise.Tests
             Assert.Equal(2, Rows("select ID from Wygl_Charge_PreShouldPayOpLog where PreShouldPayID=" + id).Rows.Count);
         }
 
-        // CH-43: a maintenance record of a plan sets the plan's state (the equipment's condition, finished), links today's uploads of the
+        // A maintenance record of a plan sets the plan's state (the equipment's condition, finished), links today's uploads of the
         // user to its file and returns its ID; the review marks it rechecked; a plan item's completion is kept and listed with its schedule
         // item; the record is copied to another plan of its batch with its man-hours.
         [Fact]
@@ -1124,7 +1124,7 @@ namespace Enterprise.Tests
             Assert.Single(Rows("select ID from Wygl_Equip_MaintainManHour where MaintainID=" + copy).Rows);
         }
 
-        // CH-32: a standard set for a building's rooms gives each room its house standard with the price; set again with another standard
+        // A standard set for a building's rooms gives each room its house standard with the price; set again with another standard
         // of the same item it replaces it (and is what the room's list shows); the standards are deleted by ID and by building.
         [Fact]
         public void HouseStandardsAreSetForABuildingsRooms()
@@ -1159,7 +1159,7 @@ namespace Enterprise.Tests
             Assert.Empty(Rows("select ID from Wygl_Charge_HouseChargeStandard where HouseID=" + room).Rows);
         }
 
-        // CH-33: a bought batch of receipts is split into books of the given size, numbered on from the first; an overlapping range is
+        // A bought batch of receipts is split into books of the given size, numbered on from the first; an overlapping range is
         // then found.
         [Fact]
         public void ReceiptBatchIsSplitIntoBooks()
@@ -1174,7 +1174,7 @@ namespace Enterprise.Tests
             Assert.Equal("0", bb.ExistsRepeatBillNew("1", "0051", "0060", code));
         }
 
-        // CH-34: confirming receipts marks them and the business rows they were given for as checked; undoing clears both.
+        // Confirming receipts marks them and the business rows they were given for as checked; undoing clears both.
         [Fact]
         public void ReceiptConfirmationReachesItsPayments()
         {
@@ -1190,7 +1190,7 @@ namespace Enterprise.Tests
             Assert.Equal("0", Rows("select IsCheck from Wygl_Charge_ChargePayment where ID=" + payment).Rows[0][0].ToString());
         }
 
-        // CH-37: a receipt issued today for an earlier payment is listed in the day's receipts with its pay type and amount, marked late;
+        // A receipt issued today for an earlier payment is listed in the day's receipts with its pay type and amount, marked late;
         // it is found among an owner's receipts, and its amounts by pay type are summed.
         [Fact]
         public void ReceiptIsListedForTheDayAndByPayType()
@@ -1216,7 +1216,7 @@ namespace Enterprise.Tests
             Assert.Equal("CT-37", owner["HouseName"]);
         }
 
-        // CH-40, CH-21: a house's deposit entries are listed (one page, and all) and summed by pay type for its precinct, all its prepayment entries
+        // A house's deposit entries are listed (one page, and all) and summed by pay type for its precinct, all its prepayment entries
         // are listed too; a customer's houses through the operator's managed houses.
         [Fact]
         public void DepositAndPrePaymentHistoriesOfAHouse()
@@ -1245,7 +1245,7 @@ namespace Enterprise.Tests
             Assert.Equal("当前业主", house["IsHistoryName"]);
         }
 
-        // CH-26: at a move-in inside a receivable's period, the mover keeps the days from the move-in date and the previous occupant
+        // At a move-in inside a receivable's period, the mover keeps the days from the move-in date and the previous occupant
         // gets the days before as a new receivable; the backup names the move-in.
         [Fact]
         public void MoveInInsideAPeriodSplitsTheCharge()
@@ -1274,7 +1274,7 @@ namespace Enterprise.Tests
             Param("3035200605", "8", "13");
         }
 
-        // CH-3, CH-12: the payment of an order of an estate that invoices on payment (CRM_HouseInfo.IsInputBill) issues the order's e-invoice
+        // The payment of an order of an estate that invoices on payment (CRM_HouseInfo.IsInputBill) issues the order's e-invoice
         // at once; the payment carries its number.
         [Fact]
         public void OrderPaymentIsInvoicedAtOnceWhereTheEstateAsks()
@@ -1293,8 +1293,8 @@ namespace Enterprise.Tests
             Assert.Equal("CT-3I客户", Rows("select BillTitle from Bill_BillUsed where BillNum='" + number + "'").Rows[0][0]);
         }
 
-        // CH-12: an e-invoice for a paid order is issued for its payments under the order's number (provider of setting 3035200605/8, here
-        // 13, the estate's seller): the payment carries the invoice number; asking again is refused. CH-13: invalidating it red-flushes
+        // An e-invoice for a paid order is issued for its payments under the order's number (provider of setting 3035200605/8, here
+        // 13, the estate's seller): the payment carries the invoice number; asking again is refused. Invalidating it red-flushes
         // the payment.
         [Fact]
         public void PaidOrderIsInvoiced()
@@ -1315,7 +1315,7 @@ namespace Enterprise.Tests
             Assert.Equal("CT-12客户", inv.BuyerName);
             Assert.Equal("该订单已开票，请勿重复开票", Assert.ThrowsAny<Exception>(() => dao.AppPrintBillNo(order, "", "", "CT-12客户", "", "", "", "", "", "", "", out code)).Message);
 
-            // CH-13: invalidating the invoice (provider 8) reverses it at the platform and red-flushes its payment (a 300125 row, the
+            // Invalidating the invoice (provider 8) reverses it at the platform and red-flushes its payment (a 300125 row, the
             // payment cancelled).
             string type = Rows("select BillType from Bill_BillUsed where BillNum='" + inv.InvoiceNo + "' and BillCode='" + inv.InvoiceCode + "'").Rows[0][0].ToString();
             Param("3035200605", "8", "8");
@@ -1326,7 +1326,7 @@ namespace Enterprise.Tests
             Assert.True(TaxPlatform.Platform.FindBySerial(order).Reversed);
         }
 
-        // CH-3: an order that carries a temporary charge (a contract with a standard and no receivable yet) gets the receivable written and
+        // An order that carries a temporary charge (a contract with a standard and no receivable yet) gets the receivable written and
         // linked when its payment arrives, and the payment settles it.
         [Fact]
         public void OrderWithATemporaryChargeIsSettled()
@@ -1345,7 +1345,7 @@ namespace Enterprise.Tests
             Assert.Equal("1", Rows("select OrderStatus from Wygl_Charge_Orders where ID=" + orderId).Rows[0][0].ToString());
         }
 
-        // CH-6: the check-file job resumes from the stored last check date.
+        // The check-file job resumes from the stored last check date.
         [Fact]
         public void LastCheckFileDateIsTheStoredOne()
         {
@@ -1354,7 +1354,7 @@ namespace Enterprise.Tests
             Assert.Equal(new DateTime(2026, 3, 4), new ChargeDao().GetLastCheckFileDate().Date);
         }
 
-        // CH-21: a customer's prepayment balances, one row per item ordered by item, with the item's name.
+        // A customer's prepayment balances, one row per item ordered by item, with the item's name.
         [Fact]
         public void PrePaymentBalancesOfACustomer()
         {
@@ -1368,7 +1368,7 @@ namespace Enterprise.Tests
             Assert.Equal(30m, PublicFuction.CNullToDec(dt.Rows[1]["Balance"]));
         }
 
-        // CH-41: a customer's prepayment balance of a house and item counts only houses the operator manages (here through the house's path)
+        // A customer's prepayment balance of a house and item counts only houses the operator manages (here through the house's path)
         // and only ordinary balances, not the developer's.
         [Fact]
         public void OperatorPrePaymentBalanceCountsManagedHousesOnly()
@@ -1385,7 +1385,7 @@ namespace Enterprise.Tests
             Assert.Equal(0m, balance.GetBalance(other.ToString(), "1"));
         }
 
-        // CH-40: one page of the prepayment history under a building (its rooms through ParentID) in a date range, without offline or
+        // One page of the prepayment history under a building (its rooms through ParentID) in a date range, without offline or
         // cancelled entries.
         [Fact]
         public void PrePaymentHistoryListsABuildingsEntriesInTheRange()
@@ -1406,7 +1406,7 @@ namespace Enterprise.Tests
             Assert.Equal("综合预收款", row["ChargeItemName"]);
         }
 
-        // CH-14: with partitioning, a reading whose main-data code has no partition stops the check with its message.
+        // With partitioning, a reading whose main-data code has no partition stops the check with its message.
         [Fact]
         public void MeterCheckStopsOnAnUnknownMainDataCode()
         {
@@ -1420,7 +1420,7 @@ namespace Enterprise.Tests
             Assert.Empty(dt.Rows);
         }
 
-        // CH-12: an e-invoice for an order that the order search does not find and whose contract has no payments is refused.
+        // An e-invoice for an order that the order search does not find and whose contract has no payments is refused.
         [Fact]
         public void InvoiceForAnOrderWithoutPaymentsIsRefused()
         {
@@ -1429,7 +1429,7 @@ namespace Enterprise.Tests
             Assert.Equal("该订单在系统中未关联明细缴款数据", e.Message);
         }
 
-        // CH-13: invalidating an e-invoice reverses it at the provider (setting 3035200605/8, here 8) under the bill's own title.
+        // Invalidating an e-invoice reverses it at the provider (setting 3035200605/8, here 8) under the bill's own title.
         [Fact]
         public void InvoiceIsInvalidatedByAReversalUnderTheBillsTitle()
         {
@@ -1440,7 +1440,7 @@ namespace Enterprise.Tests
             Assert.True(blue.Reversed);
         }
 
-        // CH-15: the payment API's helpers: the company, a fresh hex serial, the precinct of the first charge detail or payment of a list,
+        // The payment API's helpers: the company, a fresh hex serial, the precinct of the first charge detail or payment of a list,
         // the invoicing switch; a message push whose procedure fails does not stop the caller.
         [Fact]
         public void PaymentApiHelpers()
@@ -1463,7 +1463,7 @@ namespace Enterprise.Tests
             Assert.Single(Rows("select ID from System_MobileMsg where UserID=1 and Content='CT-订单未入账'").Rows);
         }
 
-        // CH-34, CH-37: a receipt given for an open and a closed payment counts as closed, so it is not voided.
+        // A receipt given for an open and a closed payment counts as closed, so it is not voided.
         [Fact]
         public void ReceiptWithAClosedSecondPaymentIsNotVoided()
         {

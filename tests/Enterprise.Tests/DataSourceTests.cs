@@ -15,7 +15,6 @@ namespace Enterprise.Tests
             TestHost.Start();
         }
 
-        // FW-21
         [Fact]
         public void ParameterisedInsertReadsBackTheSameTypedRows()
         {
@@ -54,7 +53,6 @@ namespace Enterprise.Tests
             Assert.Equal(1, rc.ReturnData);
         }
 
-        // FW-21
         [Fact]
         public void RolledBackTransactionLeavesNoRowAndCommittedOneStays()
         {
@@ -71,7 +69,6 @@ namespace Enterprise.Tests
             Assert.Equal("commit", Assert.Single(dt.Rows.Cast<DataRow>())["Name"]);
         }
 
-        // FW-21
         [Fact]
         public void UnknownProcedureFailsWithSqlServersMessage()
         {
@@ -83,7 +80,6 @@ namespace Enterprise.Tests
             Assert.Contains("Could not find stored procedure 'dbo.System_NoSuchProcedure'", rc.Summary);
         }
 
-        // FW-21
         [Fact]
         public void SqlErrorFailsAndTheNextCallStillRuns()
         {
@@ -97,7 +93,6 @@ namespace Enterprise.Tests
             Assert.Equal(1, dt.Rows[0]["One"]);
         }
 
-        // FW-6
         [Fact]
         public void GenNumCountsComplaintsOfARoomOnItsOwnConnection()
         {

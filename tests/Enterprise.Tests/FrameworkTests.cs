@@ -26,7 +26,6 @@ namespace Enterprise.Tests
             return DataSource.Execute(sql, pl);
         }
 
-        // FW-10
         [Fact]
         public void CheckPassRules()
         {
@@ -55,7 +54,6 @@ namespace Enterprise.Tests
             }
         }
 
-        // FW-14, FW-22, FW-26, FW-27
         [Fact]
         public void UserFromTheAppIsAddedThenUpdatedThroughSubmit()
         {
@@ -81,7 +79,6 @@ namespace Enterprise.Tests
             Assert.Equal(1L, PublicFuction.CNullToInt64(log.Rows[0]["UserID"]));
         }
 
-        // FW-22
         [Fact]
         public void SubmitReportsAFailedStatementAsNegative()
         {
@@ -90,7 +87,6 @@ namespace Enterprise.Tests
             Assert.True(b.submit(OperatorType.Add) < 0);
         }
 
-        // FW-3
         [Fact]
         public void WorkOrderNumbersContinueThisMonth()
         {
@@ -101,7 +97,6 @@ namespace Enterprise.Tests
             Assert.Equal(month + "900042", new GenNum(true).GetWorkOrderID());
         }
 
-        // FW-11, FW-30
         [Fact]
         public void ForgottenPasswordIsResetWithTheCodeSentBySms()
         {
@@ -134,7 +129,6 @@ namespace Enterprise.Tests
             return dt;
         }
 
-        // FW-15
         [Fact]
         public void FullUserUpdateChangesTheUserItsRolesAndRightsAndLogsIt()
         {
@@ -168,7 +162,6 @@ namespace Enterprise.Tests
             Assert.Equal("0101,0102", rights);
         }
 
-        // FW-18
         [Fact]
         public void FieldHistoryKeepsEachChangeOnce()
         {
@@ -188,7 +181,6 @@ namespace Enterprise.Tests
                 .Select(f => dt.Select("FieldName='" + f + "'").Last()["FieldValue"].ToString()).ToArray());
         }
 
-        // FW-7
         [Fact]
         public void AutoApprovalNeedsTheAgreedOpinionAtEveryListedNode()
         {
@@ -204,7 +196,6 @@ namespace Enterprise.Tests
             Assert.False(GenNum.JudgeAutoAudit(8808, "主管,经理,总监", "总监", "同意原文意见"));
         }
 
-        // FW-31
         [Fact]
         public void MailGoesToTheMailServerAndObjectsComeFromTheObjectStorage()
         {
@@ -222,7 +213,6 @@ namespace Enterprise.Tests
                 Assert.Equal("对象内容 8831", System.Text.Encoding.UTF8.GetString(ms.ToArray()));
         }
 
-        // FW-4, FW-5
         [Fact]
         public void NoticeAndServiceNumbersCountThisPeriodsRows()
         {
@@ -252,7 +242,6 @@ namespace Enterprise.Tests
             Assert.Equal(month + "000001", GenNum.GetReportID());
         }
 
-        // FW-12
         [Fact]
         public void LoginReadsTheUserAndCountsFailuresUntilUnlocked()
         {
@@ -280,7 +269,6 @@ namespace Enterprise.Tests
             Assert.Equal(0L, Convert.ToInt64(Rows("select LoginError from System_UserAccount where UserID=8812").Rows[0][0]));
         }
 
-        // FW-2
         [Fact]
         public void LogLinesCarryTheSignedInUser()
         {
@@ -292,7 +280,6 @@ namespace Enterprise.Tests
                 Assert.Contains("['UserName=tester'][SqlText=select 1 from " + text + "]", r.ReadToEnd());
         }
 
-        // FW-13
         [Fact]
         public void OwnPasswordIsChangedOnlyWithTheRightOldOne()
         {
@@ -310,7 +297,6 @@ namespace Enterprise.Tests
             Assert.Equal(8813L, Convert.ToInt64(r["UpdateUserID"]));
         }
 
-        // FW-16
         [Fact]
         public void WorkNumbersAreUniqueAmongOtherUsers()
         {
@@ -326,7 +312,6 @@ namespace Enterprise.Tests
             Assert.False(u.IsExistsWorkNo("W-8816", "8816"));
         }
 
-        // FW-17
         [Fact]
         public void SalaryChangeLogNamesTheEmployeeAndTheEditor()
         {
@@ -344,7 +329,6 @@ namespace Enterprise.Tests
             Assert.Equal(new DateTime(2024, 1, 1), Convert.ToDateTime(dt.Rows[0]["CreateTime"]));
         }
 
-        // FW-23
         [Fact]
         public void PagedListsReadTheBoundConditionAndTakeAPageOfKeys()
         {

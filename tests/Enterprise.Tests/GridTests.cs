@@ -5,7 +5,6 @@ namespace Enterprise.Tests
 {
     public class GridTests
     {
-        // FW-1
         [Fact]
         public void PageWindowAndHead()
         {
@@ -15,7 +14,6 @@ namespace Enterprise.Tests
             Assert.Equal("<TABLE><Count>45</Count><PageSize>20</PageSize><CurrentPage>1</CurrentPage>", g.GridHead.ToString());
         }
 
-        // FW-1
         [Fact]
         public void PastTheEndSnapsToLastBoundaryAndSizeFallsBack()
         {

@@ -78,7 +78,6 @@ namespace Enterprise.Tests
 
         // ---- NSTask: the mobile task client ----
 
-        // PN-1
         [Fact]
         public void MobileMapListsOnlyNewMobileProcesses()
         {
@@ -90,7 +89,6 @@ namespace Enterprise.Tests
             Assert.DoesNotContain("PN旧流程", names);
         }
 
-        // PN-2
         [Fact]
         public void MyTaskOnCallersConnectionTakesOwnerAndAgentSteps()
         {
@@ -103,7 +101,6 @@ namespace Enterprise.Tests
             Assert.Equal("复核", coll[0].StepName);
         }
 
-        // PN-2
         [Fact]
         public void MyTaskTakesTheEngineAndThirdSystemsTasksOfTheSignedInUser()
         {
@@ -124,7 +121,6 @@ namespace Enterprise.Tests
             Assert.Null(repairs.Find(t => t.TaskID == 66112));
         }
 
-        // PN-3
         [Fact]
         public void SharedTasksOfAnAccount()
         {
@@ -135,7 +131,6 @@ namespace Enterprise.Tests
             Assert.Equal(66201, Assert.Single(coll).TaskID);
         }
 
-        // PN-4
         [Fact]
         public void HistoryPagesTheMatchingTasksAndWarnsOfOverdueSteps()
         {
@@ -159,7 +154,6 @@ namespace Enterprise.Tests
             Assert.Equal(66212, Assert.Single(late).TaskID);
         }
 
-        // PN-5
         [Fact]
         public void TasksByIdListKeepsOnlyNumbers()
         {
@@ -169,7 +163,6 @@ namespace Enterprise.Tests
             Assert.Equal(new[] { 66301, 66302 }, list.ConvertAll(t => t.TaskID).ToArray());
         }
 
-        // PN-6
         [Fact]
         public void ReminderCheckTakesRecentRunningComplaints()
         {
@@ -181,7 +174,6 @@ namespace Enterprise.Tests
             Assert.Equal(66401, Convert.ToInt32(Assert.Single(dt.Select()).ItemArray[0]));
         }
 
-        // PN-7
         [Fact]
         public void TimelinessIsLateAfterSeventyTwoHours()
         {
@@ -198,7 +190,6 @@ namespace Enterprise.Tests
             Assert.Equal("1", nst.IsTimelinessYY("67402"));
         }
 
-        // PN-8
         [Fact]
         public void ProcessCatalogueOfBothEngines()
         {
@@ -219,7 +210,6 @@ namespace Enterprise.Tests
             Assert.Equal("PN用车", nst.GetFolderProcessNames("PN用车", "PN行政", "", "0"));
         }
 
-        // PN-8
         [Fact]
         public void NewEngineWalkEndsAtTheLeaves()
         {
@@ -230,7 +220,7 @@ namespace Enterprise.Tests
 
         // ---- Handlers ----
 
-        // PN-12, PN-14, FW-8, FW-9 (through GenNum.EventPublicServiceNet and EventPublicService)
+        // Through GenNum.EventPublicServiceNet and EventPublicService
         [Fact]
         public void EventSiteRunsTheNamedHandler()
         {
@@ -247,9 +237,9 @@ namespace Enterprise.Tests
             GenNum.EventPublicServiceNet("PrideNex.Process.MaintainPlanPrimaryCheck", "Approved", 67201, 3, "6601", ref code, ref msg);
             Assert.True(code == "0000", code + " " + msg);
             Assert.Equal(1L, Convert.ToInt64(Cell("select IsAudit from Wygl_Equip_MaintainPlanPrimary where ID=67201")));
-            // FW-9: the call is logged with what was asked.
+            // The call is logged with what was asked.
             Assert.Contains("MaintainPlanPrimaryCheck", (string)Cell("select RequestData from BPM_EventBusinessOpLog where TaskID=67201 and HandleStatus=0"));
-            // FW-8: an event for the Java service is acknowledged there and logged.
+            // An event for the Java service is acknowledged there and logged.
             GenNum.EventPublicService("bpmEvent", "NW01", "TaskFinished", "67203", "3", "6601");
             Assert.Contains("bpmEvent|NW01|TaskFinished|67203|3", eventSite.JavaEvents);
             Assert.Equal("bpmEvent", Cell("select ServiceName from BPM_EventBusinessOpLog where TaskID=67203 and HandleStatus=0"));
@@ -258,7 +248,6 @@ namespace Enterprise.Tests
             Assert.Contains("不能撤销", msg);
         }
 
-        // PN-9
         [Fact]
         public void ManagerMonthReportLinksTheReportAndSummaryToTheTask()
         {
@@ -279,7 +268,6 @@ namespace Enterprise.Tests
             Assert.Equal(66512L, Convert.ToInt64(Cell("select WorkSumID from BPM_管理者月报流程 where TaskID=66501")));
         }
 
-        // PN-10
         [Fact]
         public void ChangePhoneTakesTheNewNumberWhenTheFlowEnds()
         {
@@ -302,7 +290,6 @@ namespace Enterprise.Tests
             Assert.Contains("读取不到当前操作员信息", e.Message);
         }
 
-        // PN-11
         [Fact]
         public void ChangeTombMovesTheOwnerWhenTheFlowEnds()
         {
@@ -332,7 +319,6 @@ namespace Enterprise.Tests
             Assert.True(Cell("select TaskID from Sales_ChangeTomb where NewHouseID=66723") is DBNull);
         }
 
-        // PN-12
         [Fact]
         public void MaintainPlanAuditFollowsTheFlow()
         {
@@ -358,7 +344,6 @@ namespace Enterprise.Tests
             Assert.False(h.BeforeAbort(true));
         }
 
-        // PN-13
         [Fact]
         public void MaterialApplyLinksTheBillToTheTask()
         {
@@ -395,7 +380,6 @@ namespace Enterprise.Tests
             Assert.StartsWith("0|0|", bill());
         }
 
-        // PN-14
         [Fact]
         public void ChargeBackMoneyDiscountsTheChargesWhenTheFlowEnds()
         {
@@ -420,7 +404,6 @@ namespace Enterprise.Tests
             Assert.Throws<NSBPMException>(() => h.BeforeAbort(true));
         }
 
-        // PN-15
         [Fact]
         public void MaterialBuyFreezesAndReleasesBudget()
         {
@@ -446,7 +429,6 @@ namespace Enterprise.Tests
             Assert.Equal(0m, frozen());
         }
 
-        // PN-15
         [Fact]
         public void MaterialBuyReleasesOnRecedeToStartAndSpendsOnApproval()
         {

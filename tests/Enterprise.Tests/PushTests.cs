@@ -92,7 +92,6 @@ namespace Enterprise.Tests
             return fileId;
         }
 
-        // PU-20
         [Fact]
         public void FileUpload_SendsEveryQueuedFileOfTheBatch_AndStoresTheAttrflag()
         {
@@ -129,7 +128,6 @@ namespace Enterprise.Tests
             Assert.Equal(new[] { "", "" }, Query("SELECT Attrflag FROM System_NcFile WHERE BatchNo=@p0", batch).Rows.Cast<DataRow>().Select(x => (string)x[0]));
         }
 
-        // PU-21
         [Fact]
         public void QueryFile_AndFileDelete_AnswerFromTheImageCentre()
         {
@@ -166,7 +164,6 @@ namespace Enterprise.Tests
             finally { Param("3035151040", "6", "img-key"); }
         }
 
-        // PU-7
         [Fact]
         public void ToExcelPayment_WritesTheVoucherWorkbook_UploadsIt_AndMarksTheBatch()
         {
@@ -228,7 +225,7 @@ namespace Enterprise.Tests
             return dt;
         }
 
-        // PU-10, PU-11: a settlement bill made from a project's payments is listed, then pushed as a sale order and its receipt
+        // A settlement bill made from a project's payments is listed, then pushed as a sale order and its receipt
         // (bearer token); the settlement number is written back
         [Fact]
         public void PushBillELROTIX_PushesTheSaleOrderThenTheReceipt_WithTheBearerToken()
@@ -276,7 +273,6 @@ namespace Enterprise.Tests
             finally { Param("3035151070", "5", "secret"); }
         }
 
-        // PU-15
         [Fact]
         public void CancelVoucher_HX_DeletesTheSourceBillInEas()
         {
@@ -310,7 +306,6 @@ namespace Enterprise.Tests
             return dt;
         }
 
-        // PU-16
         [Fact]
         public void PostCWToInterface_BooksTheAdvanceReceiptInNc_AndStoresItsKey()
         {
@@ -337,7 +332,7 @@ namespace Enterprise.Tests
             Assert.DoesNotContain(StubNcErp.NcCwInterface.Bills, b => b.Pk == bill.Pk);
         }
 
-        // PU-16: the payments of a cash-desk session become a receivable bill in the NC finance interface (E.4), booked under
+        // The payments of a cash-desk session become a receivable bill in the NC finance interface (E.4), booked under
         // NC's key; the session then has nothing left to bill, and the tax tail is taken off the untaxed amounts
         [Fact]
         public void PostCWToInterface_OfASession_BooksItsPaymentsInNc()
@@ -391,7 +386,6 @@ namespace Enterprise.Tests
                     Assert.Empty(Query("SELECT ID FROM " + table + " WHERE VoucherBatchGuid=@p0", g).Rows);
         }
 
-        // PU-14
         [Fact]
         public void CheckVoucher_HX_UnapproveClearsTheChecker_AndDeleteReleasesThePayments()
         {
@@ -414,7 +408,6 @@ namespace Enterprise.Tests
                 Assert.Empty(Query("SELECT ID FROM " + table + " WHERE VoucherBatchID=@p0", id).Rows);
         }
 
-        // PU-11
         [Fact]
         public void DeleteBill_RemovesTheBatchFromTheInterfaceTables()
         {
@@ -458,7 +451,6 @@ namespace Enterprise.Tests
             Assert.Equal("1", (string)StubNcErp.NcCwInterface.Bills.Single(b => b.BatchNo == g2).Main["zyx18"]);
         }
 
-        // PU-12
         [Fact]
         public void Export_WritesOneUfidaVoucherPerVoucherNumber_WithItsEntries()
         {
@@ -492,7 +484,7 @@ namespace Enterprise.Tests
             Assert.Null(System.Web.HttpContext.Current.Session["FileHandler"]);
         }
 
-        // PU-12: the same voucher rows in the other ledger's layout (ExportBoKe): one Voucher a voucher number, its company from
+        // The same voucher rows in the other ledger's layout (ExportBoKe): one Voucher a voucher number, its company from
         // the K3 interface settings of the project
         [Fact]
         public void ExportBoKe_WritesEachVoucherUnderTheProjectsCompany()
@@ -516,7 +508,6 @@ namespace Enterprise.Tests
             Assert.Equal(new[] { "1001", "6001" }, vouchers[0].Descendants("VoucherDtl").Select(d => (string)d.Attribute("accountid")));
         }
 
-        // PU-18
         [Fact]
         public void GetQueryBrasaVioVoucher_AsksTheUfServicesLoadedByClassName()
         {
@@ -542,7 +533,6 @@ namespace Enterprise.Tests
             Assert.Equal(new[] { "PKU1" }, export.GetQueryBrasaVioVoucher(8, "", "", "991").Select(d => d.pk));
         }
 
-        // PU-17
         [Fact]
         public void GetNCData_ReturnsTheCompanysMappedRecords()
         {
@@ -555,7 +545,7 @@ namespace Enterprise.Tests
             Assert.Empty(ExportUFIDAForWygl.GetNCData(2, "ORG9", "财务"));
         }
 
-        // PU-17: a project's finance switches and NC interface settings are saved on it; the NC code of a house is its
+        // A project's finance switches and NC interface settings are saved on it; the NC code of a house is its
         // precinct's department company (nearest department up the tree with one), found from the house's ancestors
         [Fact]
         public void SaveNcInterface_SetsTheProjectsSwitches_AndGetNcCodeFindsTheHousesCompany()
@@ -586,7 +576,7 @@ namespace Enterprise.Tests
             Assert.Equal(new[] { 2L }, new ExportUFIDAForWygl().GetDisCountInfo(precinct).Rows.Cast<DataRow>().Select(r => Convert.ToInt64(r["DisCountType"])));
         }
 
-        // PU-17: a project's NC company is its department's UF setting, else the nearest parent department's, else the
+        // A project's NC company is its department's UF setting, else the nearest parent department's, else the
         // project's own; a department's is found the same way
         [Fact]
         public void GetCompanyCode_WalksUpTheDepartmentsBeforeTheProjectsSetting()
@@ -641,7 +631,7 @@ namespace Enterprise.Tests
             return StubNcErp.NcLedger.Booked.Single(b => b.DocNo == (string)bill["ReceiveID"]);
         }
 
-        // PU-1, PU-2: the scheduler's run over every database of the partition list (90100585): each project's money received,
+        // The scheduler's run over every database of the partition list (90100585): each project's money received,
         // paid back and due becomes a collection, payment and receivable bill, booked in NC; NC's number is written back
         [Fact]
         public void ScheduledPushes_BookEachProjectsBillsInNc_AndWriteTheNumberBack()
@@ -677,7 +667,7 @@ namespace Enterprise.Tests
             Assert.Equal(3, Query("SELECT ID FROM Wygl_Charge_ChargePayment WHERE PrecinctID=@p0 AND VoucherBatchGuid IS NOT NULL", house).Rows.Count);
         }
 
-        // PU-2: a project pushing by JSON (IsPushBill 2) sends its receipt and receivable bills to the Elralor interface with a
+        // A project pushing by JSON (IsPushBill 2) sends its receipt and receivable bills to the Elralor interface with a
         // token; each bill number comes back onto its bill, and each run reports success
         [Fact]
         public void PushCollectionAndReceivable_OfAJsonProject_BookTheBillsThroughElralor()
@@ -703,7 +693,7 @@ namespace Enterprise.Tests
             Assert.All(bills, b => Assert.Equal(1L, Convert.ToInt64(b["IsPush"])));
         }
 
-        // PU-3: one project and day, one bill per settlement type (IsSquareTypeID 1): only that day's payments of each type
+        // One project and day, one bill per settlement type (IsSquareTypeID 1): only that day's payments of each type
         [Fact]
         public void PushPerPrecinctAndDay_BillsThatDaysPaymentsPerSettlementType()
         {
@@ -722,7 +712,7 @@ namespace Enterprise.Tests
             DataSource.Execute("UPDATE CRM_HouseInfo SET IsDataSyncToCW=0 WHERE ID=" + house);
         }
 
-        // PU-4, PU-5: the day's bills are prepared (not sent), then the chosen ones pushed by id; a receivable and its
+        // The day's bills are prepared (not sent), then the chosen ones pushed by id; a receivable and its
         // discount bill each go to NC
         [Fact]
         public void PreparedBills_ArePushedByTheirIds()
@@ -792,7 +782,7 @@ namespace Enterprise.Tests
             DataSource.Execute("UPDATE CRM_HouseInfo SET IsDataSyncToCW=0 WHERE ID=" + house);
         }
 
-        // PU-7: a collection bill of a shared project (IsShare 1) is pushed, then written as the collection workbook (payments,
+        // A collection bill of a shared project (IsShare 1) is pushed, then written as the collection workbook (payments,
         // deposits and prepayments received, with subtotals), uploaded to the image centre, and the bill marked
         [Fact]
         public void PushCollection2_OfASharedProject_WritesAndUploadsTheCollectionWorkbook()
@@ -826,7 +816,7 @@ namespace Enterprise.Tests
             Assert.Equal(1L, Convert.ToInt64(Query("SELECT NcState FROM Wygl_Charge_CW_Interface_Main WHERE ID=@p0", bill["ID"]).Rows[0][0]));
         }
 
-        // PU-6: a prepared receivable bill goes to the Elralor interface with its token; the bill number comes back
+        // A prepared receivable bill goes to the Elralor interface with its token; the bill number comes back
         [Fact]
         public void PushReceivableForElralor_BooksTheBill_AndStoresItsNumber()
         {
@@ -861,7 +851,7 @@ namespace Enterprise.Tests
             Assert.Equal("0", new PushBill().PushReceivableForElralor("1,2"));
         }
 
-        // PU-8: the newest rollback waiting in System_NcReturnLog is posted to NC's return service (30502007/7), which keeps it;
+        // The newest rollback waiting in System_NcReturnLog is posted to NC's return service (30502007/7), which keeps it;
         // the row is marked sent, and a second call finds nothing left to send
         [Fact]
         public void SubmitReturnToNCCW_PostsTheWaitingRollback_AndMarksItSent()
@@ -890,7 +880,7 @@ namespace Enterprise.Tests
             Assert.Equal(0L, Convert.ToInt64(Query("SELECT IsPushed FROM System_NcReturnLog WHERE DocNo=@p0", batch).Rows[0][0]));
         }
 
-        // PU-15: the day's voucher rows go to EAS as one importVoucher request (after an EAS login); a copy of the request is
+        // The day's voucher rows go to EAS as one importVoucher request (after an EAS login); a copy of the request is
         // kept under the site's InterfaceFile/Send/, and EAS books the voucher ("" = imported)
         [Fact]
         public void WSWSVoucher_ImportsTheVoucherIntoEas_AndKeepsACopyOfTheRequest()
@@ -922,7 +912,7 @@ namespace Enterprise.Tests
             Assert.Contains(no, StubEas.EasSystem.SourceBills);
         }
 
-        // PU-9: a bill sent back is logged with its reason and found in the project's log; GetParamValue reads the main database
+        // A bill sent back is logged with its reason and found in the project's log; GetParamValue reads the main database
         [Fact]
         public void BillServiceLog_KeepsTheReasonABillWasSentBack_AndGetParamValueReadsTheMainDatabase()
         {
@@ -955,7 +945,7 @@ namespace Enterprise.Tests
             return house;
         }
 
-        // PU-13: the month's payments of a project become one voucher (a debit entry a settlement type, a credit entry an income
+        // The month's payments of a project become one voucher (a debit entry a settlement type, a credit entry an income
         // subject), listed with its payments; the JW procedure (param 30320004/6 = 1) makes the same voucher
         [Fact]
         public void DoVoucher_HX_MakesTheVoucherOfThePaidCharges_AndListsIt()
@@ -981,7 +971,7 @@ namespace Enterprise.Tests
             Assert.True(export.DoVoucher_HX(ht).Code < 0);
         }
 
-        // PU-13, PU-14: the income entries of the project's vouchers are recognized for a month in one recognition voucher,
+        // The income entries of the project's vouchers are recognized for a month in one recognition voucher,
         // which is listed and approved; deleting it frees the entries again
         [Fact]
         public void DoVoucherRecognized_HX_RecognizesTheIncomeEntries_AndDeleteFreesThem()
@@ -1008,7 +998,7 @@ namespace Enterprise.Tests
             Assert.Equal(100, export.DoVoucherRecognized_HX(month).Code);
         }
 
-        // PU-13, PU-14: a department's budget vouchers (JK) and expense-claim vouchers (BX) are listed by check date; a budget
+        // A department's budget vouchers (JK) and expense-claim vouchers (BX) are listed by check date; a budget
         // voucher is deleted with its lines
         [Fact]
         public void BudgetVouchers_AreListedByKind_AndDeletedWithTheirLines()
@@ -1029,7 +1019,7 @@ namespace Enterprise.Tests
             Assert.Equal(0, export.GetVoucherList_ForJK(10, 1, december, out total).Rows.Count);
         }
 
-        // PU-14, PU-15: a voucher is approved (the checker's record code kept), sent to EAS and marked exported, taken back out
+        // A voucher is approved (the checker's record code kept), sent to EAS and marked exported, taken back out
         // of EAS; deleting it releases its payments for the next voucher
         [Fact]
         public void CheckVoucher_WH_ApprovesAndSendsTheVoucherToEas_AndDeleteReleasesItsPayments()
@@ -1063,7 +1053,7 @@ namespace Enterprise.Tests
             Assert.Equal(2, Query("SELECT ID FROM Wygl_Charge_ChargePayment WHERE PrecinctID=@p0 AND VoucherBatchID=0", house).Rows.Count);
         }
 
-        // PU-19: the discount kinds offered are params 30350016 with value 1 or 2, in OrderId order
+        // The discount kinds offered are params 30350016 with value 1 or 2, in OrderId order
         [Fact]
         public void GetDisCountSelect_OffersOnlyTheTwoDiscountKinds()
         {
@@ -1079,7 +1069,7 @@ namespace Enterprise.Tests
             Assert.Equal(new[] { 2L }, export.GetDisCountInfo(9940).Rows.Cast<DataRow>().Select(r => Convert.ToInt64(r["DisCountType"])));
         }
 
-        // PU-19: each run of the bill-status job is logged
+        // Each run of the bill-status job is logged
         [Fact]
         public void TBillStatus_LogsTheRun()
         {
@@ -1088,7 +1078,7 @@ namespace Enterprise.Tests
             Assert.Equal(before + 1, Convert.ToInt32(Query("SELECT COUNT(*) FROM Wygl_Charge_BillChargeInput_Log WHERE Type=2").Rows[0][0]));
         }
 
-        // PU-19: a bill holding a payment whose day is not closed is held back with a message naming it
+        // A bill holding a payment whose day is not closed is held back with a message naming it
         [Fact]
         public void DayClosingCheckBill_NamesThePaymentWhoseDayIsOpen()
         {
@@ -1119,7 +1109,7 @@ namespace Enterprise.Tests
                 .Select(r => r["DebitCode"] + "/" + r["CreditCode"] + "/" + Convert.ToDecimal(r["Balance"]).ToString("0")).ToArray();
         }
 
-        // PU-13: the WH charge-sum voucher (FinanceAnalyse.ChargeSum) of the charges due in the calc dates: receivable debited with
+        // The WH charge-sum voucher (FinanceAnalyse.ChargeSum) of the charges due in the calc dates: receivable debited with
         // their total, income credited a charge item; listed among the vouchers of its kind; the charges keep their bill line
         [Fact]
         public void DoVoucher_WH_ChargeSum_MakesTheVoucherOfTheChargesDue()
@@ -1137,7 +1127,7 @@ namespace Enterprise.Tests
             Assert.Empty(Query("SELECT ID FROM Wygl_Charge_CustomerChargeDetail WHERE PrecinctID=@p0 AND VoucherBatchID IS NOT NULL", house).Rows);
         }
 
-        // PU-13: the WH balance voucher (FinanceAnalyse.FinanceBalance): a charge item's December payments (156 of item 1) less its
+        // The WH balance voucher (FinanceAnalyse.FinanceBalance): a charge item's December payments (156 of item 1) less its
         // December charges due (120 of item 1, 30 of item 2), receivable debited with the total difference
         [Fact]
         public void DoVoucher_WH_FinanceBalance_MakesTheVoucherOfPaidLessDue()

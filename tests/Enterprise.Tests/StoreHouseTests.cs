@@ -54,7 +54,6 @@ namespace Enterprise.Tests
                 "@d", department, "@y", month.Year, "@m", month.Month, "@c", isClosing);
         }
 
-        // ST-27
         [Fact]
         public void MaterialClassTree()
         {
@@ -76,7 +75,6 @@ namespace Enterprise.Tests
             Assert.Equal("MCT1", tree.findParentById(int.Parse(child["ID"].ToString())).Code);
         }
 
-        // ST-27
         [Fact]
         public void CostCheckClassesAndItems()
         {
@@ -92,7 +90,6 @@ namespace Enterprise.Tests
             Assert.Equal("维修费", new MaterialCostCheckItem().QueryMaterialCostCheckItem(" AND a.ItemCode='CI1'").Rows[0]["ClassName"].ToString());
         }
 
-        // ST-25
         [Fact]
         public void MaterialRecords()
         {
@@ -114,7 +111,6 @@ namespace Enterprise.Tests
             Assert.Equal(-1000, new Material().update(id, "MAT-A1", "活动扳手", "1", "", "", "", "13", "", "1", "2026-11-01", "", "", "BAR-A3", "", "", "", ""));
         }
 
-        // ST-5
         [Fact]
         public void StockInRefusedByMonthClosing()
         {
@@ -132,7 +128,6 @@ namespace Enterprise.Tests
             SetParam("30502020", "4", null);
         }
 
-        // ST-7
         [Fact]
         public void StockOutRefusals()
         {
@@ -152,7 +147,6 @@ namespace Enterprise.Tests
             Assert.Equal("单据号已存在", summary);
         }
 
-        // ST-22
         [Fact]
         public void BusinessDateCutOff()
         {
@@ -172,7 +166,7 @@ namespace Enterprise.Tests
             Assert.Equal("zs,ls", managers.Rows[0]["Account"].ToString());
         }
 
-        // ST-5, ST-36 (WyglClass.MonthClosing)
+        // WyglClass.MonthClosing
         [Fact]
         public void MonthClosingRules()
         {
@@ -197,7 +191,6 @@ namespace Enterprise.Tests
             Assert.True(WyglClass.MonthClosing.IsThisMonthClosing("2025-04-30", other.ToString(), sh.ToString()));
         }
 
-        // ST-36
         [Fact]
         public void AutoMonthClosingClosesLastMonth()
         {
@@ -237,7 +230,6 @@ namespace Enterprise.Tests
             SetParam("30502009", "3", url + "/jc/red");
         }
 
-        // ST-31
         [Fact]
         public void CentralProcurementSync()
         {
@@ -264,7 +256,6 @@ namespace Enterprise.Tests
             SetParam("30502009", "1", null);
         }
 
-        // ST-29
         [Fact]
         public void RepushFailedInterfaceCalls()
         {
@@ -293,7 +284,6 @@ namespace Enterprise.Tests
             SetParam("30502009", "1", null);
         }
 
-        // ST-33
         [Fact]
         public void PayableBillPushToNC()
         {
@@ -323,7 +313,6 @@ namespace Enterprise.Tests
             Assert.Equal("无需要同步信息,请检查同步状态、同步信息、影像上传以及月结情况等", new StoreHouseNCSync().BillSubmit(new DataRow[0], 1, true).Message);
         }
 
-        // ST-33, ST-34
         [Fact]
         public void PayableBillOfASupplierWithAnAmpersandReachesNCAndLinksBack()
         {
@@ -356,7 +345,6 @@ namespace Enterprise.Tests
             SetParam("30502007", "5", null);
         }
 
-        // ST-23
         [Fact]
         public void AssetCodesUsedOnOtherBills()
         {
@@ -368,7 +356,6 @@ namespace Enterprise.Tests
             Assert.False(split.CheckIsExistAssetCode("'ZC-0002','ZC-0001'", bill));
         }
 
-        // ST-35
         [Fact]
         public void AssetCardsPushToNC()
         {
@@ -422,7 +409,6 @@ namespace Enterprise.Tests
             Assert.Equal("3", Query("select NCSyncStatus from SH_StoreHouseBill where BillNo='CK-AS-10'").Rows[0][0].ToString());
         }
 
-        // ST-3
         [Fact]
         public void StockLookups()
         {
@@ -443,7 +429,6 @@ namespace Enterprise.Tests
             Assert.Equal(20m, Convert.ToDecimal(bill.GetMaterialByBatch(issue.ToString(), "MAT-ST-1", "B1").Rows[0]["Balance"]));
         }
 
-        // ST-26
         [Fact]
         public void MaterialQRCodePicture()
         {
@@ -461,7 +446,6 @@ namespace Enterprise.Tests
             Assert.Equal(0xD8, jpeg[1]);
         }
 
-        // ST-30
         [Fact]
         public void BillPdfFromWordTemplate()
         {
@@ -485,7 +469,6 @@ namespace Enterprise.Tests
             SetParam("90100511", "1", null);
         }
 
-        // ST-4
         [Fact]
         public void StoreHouseNamesForPickList()
         {
@@ -503,7 +486,6 @@ namespace Enterprise.Tests
             Assert.DoesNotContain("9401", codes);
         }
 
-        // ST-2
         [Fact]
         public void StockInBillHeaderWithStoreHouse()
         {
@@ -523,7 +505,6 @@ namespace Enterprise.Tests
             Assert.Equal(5.31m, Convert.ToDecimal(excel.Rows[0]["NoTaxAmount"]));
         }
 
-        // ST-20
         [Fact]
         public void WorkflowOnlyWhenBusinessStatusIsOne()
         {
@@ -534,7 +515,6 @@ namespace Enterprise.Tests
             Assert.False(sb.IsBPM("ST20-C"));
         }
 
-        // ST-21
         [Fact]
         public void BuyTypeCheckBoxesFromParams()
         {
@@ -548,7 +528,6 @@ namespace Enterprise.Tests
             Exec("delete from System_ParamValue where ParamTypeID='30502001'");
         }
 
-        // ST-28
         [Fact]
         public void InterfaceLogKeepsOnlyNewestCallUnrepushed()
         {
@@ -563,7 +542,6 @@ namespace Enterprise.Tests
             Assert.Equal("second", dt.Rows[1]["RequestMsg"].ToString());
         }
 
-        // ST-34
         [Fact]
         public void NCReturnMessagesGoToNC()
         {
@@ -593,7 +571,6 @@ namespace Enterprise.Tests
             SetParam("30502007", "7", null);
         }
 
-        // ST-37
         [Fact]
         public void NCDateRollMovesLastMonthsUnpushedBillsToToday()
         {
@@ -615,7 +592,6 @@ namespace Enterprise.Tests
             Assert.Equal(DateTime.Today, Convert.ToDateTime(Query("select ReturnDate from SH_Material_Returned where ReturnBillNo='TL-ROLL-1'").Rows[0][0]).Date);
         }
 
-        // ST-18
         [Fact]
         public void ShopReturnAlreadyBookedIsReturnedAsIs()
         {
@@ -627,7 +603,6 @@ namespace Enterprise.Tests
             Assert.Equal(1, Count("select count(*) from SH_StoreHouseBill where BusinessFlag='9011' and DeliveryOrderCode='REV-1'"));
         }
 
-        // ST-16
         [Fact]
         public void ApprovedLossBillIsNotDeleted()
         {
@@ -639,7 +614,6 @@ namespace Enterprise.Tests
             Assert.Equal(1, Count("select count(*) from SH_StoreHouseBill where BillNo='BS-DEL-1'"));
         }
 
-        // ST-8
         [Fact]
         public void TransferRefusedWhenReceivingStoreMonthClosed()
         {
@@ -652,7 +626,6 @@ namespace Enterprise.Tests
             SetParam("30502020", "4", null);
         }
 
-        // ST-12
         [Fact]
         public void LossEditRefusedInClosedMonth()
         {
@@ -666,7 +639,6 @@ namespace Enterprise.Tests
             SetParam("30502020", "4", null);
         }
 
-        // ST-10
         [Fact]
         public void StockInEditRefusedWhenLastMonthOpen()
         {
@@ -686,7 +658,6 @@ namespace Enterprise.Tests
             SetParam("30502010", "1", null);
         }
 
-        // ST-1
         [Fact]
         public void BillListShowsApplyBuyBillNo()
         {
@@ -722,7 +693,6 @@ namespace Enterprise.Tests
             Exec("delete from System_UserDepartmentRight where UserID=1 and DepartmentID='SHLIST'");
         }
 
-        // ST-32, ST-33
         [Fact]
         public void AutoSubmitOnAListedDayPushesApprovedStockInToNC()
         {
@@ -826,7 +796,6 @@ namespace Enterprise.Tests
             return Convert.ToInt64(Query("select ID from SH_StoreHouseBill where BillNo=@b", "@b", billNo).Rows[0][0]);
         }
 
-        // ST-5
         [Fact]
         public void StockInBillIsWrittenWithItsStock()
         {
@@ -862,7 +831,6 @@ namespace Enterprise.Tests
             return Convert.ToInt64(Query("select ID from SH_Material where MaterialCode=@c", "@c", code).Rows[0][0]);
         }
 
-        // ST-13
         [Fact]
         public void StockInApprovedThenReversed()
         {
@@ -892,7 +860,6 @@ namespace Enterprise.Tests
             SetParam("30502010", "1", null);
         }
 
-        // ST-6
         [Fact]
         public void StockInFromArrivalReceipt()
         {
@@ -935,7 +902,6 @@ namespace Enterprise.Tests
             SetParam("30502010", "1", null);
         }
 
-        // ST-7
         [Fact]
         public void DrawOutFreezesItsStock()
         {
@@ -954,7 +920,7 @@ namespace Enterprise.Tests
             Assert.Equal(inLine.ToString(), line.Rows[0]["FromDetialID"].ToString());
             Assert.NotEqual("1", line.Rows[0]["IsCheck"].ToString());
             Assert.Equal(new[] { 10m, 4m, 20m, 2m }, Stock(sh, mat, "RK-DRAW-1"));
-            // Its lines are listed with their material (ST-2).
+            // Its lines are listed with their material.
             DataRow listed = (DataRow)Assert.Single(new StoreHouseBill().QueryOutStoreHouseBillDetail(BillId("CK-DRAW-1")).Rows);
             Assert.Equal("MAT-DRAW-1", listed["MaterialCode"].ToString());
             Assert.Equal(4m, Convert.ToDecimal(listed["Amount"]));
@@ -966,7 +932,7 @@ namespace Enterprise.Tests
             Assert.Contains("【6", summary);
             Assert.Equal(0, Count("select count(*) from SH_StoreHouseBill where BillNo='CK-DRAW-2'"));
 
-            // A draw for a service order is linked to it; the order's materials are listed from its draws (ST-2).
+            // A draw for a service order is linked to it; the order's materials are listed from its draws.
             lines = new[] { mat + "&MAT-DRAW-1&RK-DRAW-1&2&1&2&2&维修&0&0&" + inLine + "&张三" };
             Assert.Equal(100, new StoreHouseBill().addDrawOut("CK-DRAW-3", true, "2026-11-05", "9005", sh.ToString(), "0", "1", "0", "D01", "1", "1", "", lines,
                 "SR_Services", "5501", "", "", "", "张三", "", "", "", null, out summary));
@@ -982,7 +948,6 @@ namespace Enterprise.Tests
             SetParam("30502010", "1", null);
         }
 
-        // ST-14
         [Fact]
         public void StockOutApprovedThenReversed()
         {
@@ -1007,7 +972,6 @@ namespace Enterprise.Tests
             Assert.Equal(-9020, sb.OutBillCheck(BillId("RK-OCHK-1").ToString(), "1", "1"));
         }
 
-        // ST-11
         [Fact]
         public void StockOutEditRewritesLinesAndFreeze()
         {
@@ -1084,7 +1048,6 @@ namespace Enterprise.Tests
             SetParam("30502010", "1", null);
         }
 
-        // ST-8, ST-15
         [Fact]
         public void TransferWrittenApprovedAndReversed()
         {
@@ -1113,7 +1076,6 @@ namespace Enterprise.Tests
             Assert.Equal(new[] { 0m, 0m, 0m, 2m }, Stock(to, mat, "RK-MV-1"));
         }
 
-        // ST-9
         [Fact]
         public void LossWrittenApprovedAndReversed()
         {
@@ -1135,7 +1097,6 @@ namespace Enterprise.Tests
             Assert.Equal(new[] { 10m, 3m, 20m, 2m }, Stock(sh, mat, "RK-LOSS-1"));
         }
 
-        // ST-16
         [Fact]
         public void UnapprovedBillsAreDeleted()
         {
@@ -1162,7 +1123,6 @@ namespace Enterprise.Tests
             SetParam("30502010", "1", null);
         }
 
-        // ST-17
         [Fact]
         public void BackflushRebooksAnEstimatedStockInAtItsInvoicePrice()
         {
@@ -1201,7 +1161,6 @@ namespace Enterprise.Tests
             Assert.Equal("不是估价入库不能回冲", sb.Backflush(BillId("RK-BF-2").ToString(), "1", "2026-11-09", "", "", "", plain + ":3", "1", "").Summary);
         }
 
-        // ST-17
         [Fact]
         public void RedOffsetsTakeStockOutAndBackIn()
         {
@@ -1236,7 +1195,6 @@ namespace Enterprise.Tests
             Assert.Equal("不是出库单", sb.OutBillOffset(inBill, "1", "2026-11-10", "", "", "", "", "1").Summary);
         }
 
-        // ST-18
         [Fact]
         public void ShopReturnBecomesARedOffset()
         {
@@ -1261,7 +1219,6 @@ namespace Enterprise.Tests
             Assert.Equal(new[] { 7m, 0m, 14m, 2m }, Stock(sh, mat, "RK-EC-1"));
         }
 
-        // ST-19
         [Fact]
         public void PrintQueriesGiveTheBillsLines()
         {
@@ -1279,7 +1236,6 @@ namespace Enterprise.Tests
             Assert.Equal(4m, Convert.ToDecimal(outRows.Rows[0]["Amount"]));
         }
 
-        // ST-3
         [Fact]
         public void BatchesWithFreeStock()
         {
@@ -1298,7 +1254,6 @@ namespace Enterprise.Tests
             Assert.Equal(new[] { 10m, 3m }, dt.Rows.Cast<DataRow>().Select(r => Convert.ToDecimal(r["AvailableAmount"])).ToArray());
         }
 
-        // ST-24
         [Fact]
         public void MaterialsByIds()
         {
@@ -1340,7 +1295,6 @@ namespace Enterprise.Tests
             Assert.Equal(new[] { "MAT-IDS-2:[7]" }, page.Tables[0].Rows.Cast<DataRow>().Select(r => r["MaterialCode"] + ":" + r["MaterialLeftAmount"]).ToArray());
         }
 
-        // ST-23, ST-2
         [Fact]
         public void AssetLinesSplitOneUnitEachWithNewCodes()
         {
@@ -1357,12 +1311,11 @@ namespace Enterprise.Tests
             Assert.Equal(new[] { 33.33m, 33.33m, 33.34m }, lines.Rows.Cast<DataRow>().Select(r => Convert.ToDecimal(r["Balance"])).ToArray());
             Assert.Equal(new[] { "YP01-01-020001", "YP01-01-020002", "YP01-01-020003" }, lines.Rows.Cast<DataRow>().Select(r => r["AssetCode"].ToString()).ToArray());
             Assert.Equal("YP01-01-020004", new StoreHouseBillNew().GenerateAssetCode("YP01-01-02", 4));
-            // The asset list of the bill (ST-2) shows one line an asset.
+            // The asset list of the bill shows one line an asset.
             Assert.Equal(new[] { "YP01-01-020001", "YP01-01-020002", "YP01-01-020003" },
                 new StoreHouseBill().QueryOutAssestList(draw.ToString()).Rows.Cast<DataRow>().Select(r => r["AssetCode"].ToString()).OrderBy(c => c).ToArray());
         }
 
-        // ST-30
         [Fact]
         public void FlaggedBillsGetTheirPdfAttachments()
         {
@@ -1396,7 +1349,6 @@ namespace Enterprise.Tests
         }
     
 
-        // ST-10
         [Fact]
         public void StockInEditRewritesHeaderAndLines()
         {
@@ -1438,7 +1390,6 @@ namespace Enterprise.Tests
             SetParam("30502010", "1", null);
         }
 
-        // ST-12
         [Fact]
         public void LossEditMovesTheFrozenUnits()
         {
@@ -1458,7 +1409,6 @@ namespace Enterprise.Tests
             Assert.Equal(new[] { 10m, 5m, 20m, 2m }, Stock(sh, mat, "RK-LEDIT-1"));
         }
 
-        // ST-15
         [Fact]
         public void BillApprovedAndReversedByItsFlagsOnly()
         {
@@ -1481,7 +1431,6 @@ namespace Enterprise.Tests
             Assert.False(sb.IsBillCheck(bill));
         }
 
-        // ST-16
         [Fact]
         public void DrawClosedAndTransferRejectedReleaseTheirStock()
         {
@@ -1505,7 +1454,6 @@ namespace Enterprise.Tests
             Assert.Equal(2, Count("select count(*) from SH_StoreHouseBill where BillNo like 'DB-REJ-1%' and IsCheck=3"));
         }
 
-        // ST-17
         [Fact]
         public void SettledBillsAreNeitherSettledAgainNorReversed()
         {
@@ -1524,7 +1472,6 @@ namespace Enterprise.Tests
         }
     
 
-        // ST-25
         [Fact]
         public void MaterialWithSupplierPricesAddedEditedAndDeleted()
         {
@@ -1564,7 +1511,6 @@ namespace Enterprise.Tests
             Assert.Equal(25.5m, Convert.ToDecimal(jdPrice.Rows[0]["Price"]));
         }
 
-        // ST-25
         [Fact]
         public void MaterialNamedWithAnApostropheIsAdded()
         {
@@ -1581,7 +1527,6 @@ namespace Enterprise.Tests
             Assert.Equal(0, Query("select ID from SH_Material where MaterialCode='MAT-APO-2'").Rows.Count);
         }
 
-        // ST-26
         [Fact]
         public void NewMaterialCodesFollowTheClassAndItsHighestNumber()
         {
@@ -1599,7 +1544,6 @@ namespace Enterprise.Tests
             Exec("delete from System_CodeRole where CodeTypeID in ('305015','30501505')");
         }
 
-        // ST-27
         [Fact]
         public void MaterialClassDeletedWithItsChildrenAndTreeOfStockedClasses()
         {
@@ -1626,7 +1570,6 @@ namespace Enterprise.Tests
             Assert.Equal(new[] { "扳手类" }, tree.Root.Childs[0].Childs.Select(c => c.ClassName).ToArray());
         }
 
-        // ST-28
         [Fact]
         public void FinanceShareFileIdIsKeptOnceGiven()
         {
@@ -1649,7 +1592,6 @@ namespace Enterprise.Tests
         }
     
 
-        // ST-34
         [Fact]
         public void ImageUploadMarksAndNCViewLinkOfAPushedBill()
         {
@@ -1685,7 +1627,6 @@ namespace Enterprise.Tests
         }
     
 
-        // ST-5
         [Fact]
         public void StockInWithBalanceDateAndDeliveryOrderIsWritten()
         {
@@ -1717,7 +1658,6 @@ namespace Enterprise.Tests
         }
     
 
-        // ST-5
         [Fact]
         public void StockInWithNCProjectFieldsIsWritten()
         {
@@ -1742,7 +1682,6 @@ namespace Enterprise.Tests
         }
     
 
-        // ST-12, ST-16
         [Fact]
         public void TransferEditedThenDeleted()
         {
@@ -1770,7 +1709,6 @@ namespace Enterprise.Tests
         }
     
 
-        // ST-12
         [Fact]
         public void ReceiptLineMovedToAnotherMaterial()
         {
@@ -1787,7 +1725,6 @@ namespace Enterprise.Tests
             Assert.Equal(1, Count("select count(*) from System_OperationLog where Summary like '%RK-ADJ-1%MAT-ADJ-1%修改为%MAT-ADJ-2%'"));
         }
 
-        // ST-16
         [Fact]
         public void UnapprovedLossDeletedReleasesItsStock()
         {
@@ -1804,7 +1741,6 @@ namespace Enterprise.Tests
         }
     
 
-        // ST-28
         [Fact]
         public void BillImagesGoToTheFinanceShare()
         {
@@ -1847,7 +1783,6 @@ namespace Enterprise.Tests
             Assert.Equal("附件已推送成功的单据无法再次推送，单据号：RK-FSU-1", h.UploadFileToFinanceShare(bill.ToString(), 1).Summary);
         }
 
-        // ST-28
         [Fact]
         public void FinanceShareUploadOfNoBillIsNotReportedAsDone()
         {
@@ -1856,7 +1791,6 @@ namespace Enterprise.Tests
         }
     
 
-        // ST-34
         [Fact]
         public void BillsWaitForTheirSourceBillInNC()
         {
@@ -1876,7 +1810,6 @@ namespace Enterprise.Tests
         }
     
 
-        // ST-10, ST-16
         [Fact]
         public void PurchaseStockInEditedThenDeleted()
         {

@@ -86,7 +86,6 @@ namespace Enterprise.Tests
 
         // ---- CustomerInfo ----
 
-        // TE-4
         [Fact]
         public void EditIndividualStoresTheNewDetailsWithEncryptedPhonesAndMovesTheMainHouse()
         {
@@ -109,7 +108,6 @@ namespace Enterprise.Tests
             Assert.Equal(81012L, Convert.ToInt64(One(main)[0]));
         }
 
-        // TE-7
         [Fact]
         public void FindGroupReturnsTheCompanyWithPhonesDecrypted()
         {
@@ -125,7 +123,6 @@ namespace Enterprise.Tests
             Assert.Equal("13700000000", g["LinkMobilePhone"]);
         }
 
-        // TE-10
         [Fact]
         public void SubDatabaseLookupsFallBackToTheOwnIdAndAnswerMinusOneForUnknownCustomers()
         {
@@ -142,7 +139,6 @@ namespace Enterprise.Tests
             Assert.Equal(-1, ci.GetSubDBID(999999));
         }
 
-        // TE-11
         [Fact]
         public void FormatAddQuotesValuesWritesEmptyAsNullAndKeepsVariables()
         {
@@ -153,7 +149,6 @@ namespace Enterprise.Tests
             Assert.Equal("(CustomerID,CustomerName,HouseID)\nValues\n(@ID,N'O''Neil',Null) \n", sql);
         }
 
-        // TE-11
         [Fact]
         public void ConditionStringsBecomeKeysAndPhonesAreEncryptedOnlyWhenSwitchedOn()
         {
@@ -174,7 +169,6 @@ namespace Enterprise.Tests
             Assert.Equal(enc, dt.Rows[0]["Name"]);
         }
 
-        // TE-1, TE-2, TE-3
         [Fact]
         public void IndividualCustomersAreCreatedWithTheirDetails()
         {
@@ -200,7 +194,6 @@ namespace Enterprise.Tests
             Assert.Contains("新建丙", One(Rows("select Content from Wygl_Tenement_CustomerChangeDetail where CustomerID=" + c))[0].ToString());
         }
 
-        // TE-5, TE-6
         [Fact]
         public void CompanyEditsStoreTheNewDetailsAndTheMainHouse()
         {
@@ -226,7 +219,6 @@ namespace Enterprise.Tests
             Assert.Equal("L-2", c["Licence"]);
         }
 
-        // TE-8
         [Fact]
         public void CustomerSearchCountsAndPagesTheMatches()
         {
@@ -255,7 +247,6 @@ namespace Enterprise.Tests
             Assert.Equal(0, ci.GetCustomerCount("txtCustomerName=检索客户甲§", "81062"));
         }
 
-        // TE-9
         [Fact]
         public void AdvancedSearchPagesTheMatchingCustomersAndCountsThem()
         {
@@ -282,7 +273,6 @@ namespace Enterprise.Tests
 
         // ---- OwnerInfo ----
 
-        // TE-13, TE-19
         [Fact]
         public void OwnerLookupsTellCurrentFromHistoricalOwners()
         {
@@ -307,7 +297,6 @@ namespace Enterprise.Tests
             Assert.Equal("0", o.FindTenementStatus("8201", "8202"));
         }
 
-        // TE-14, TE-16, TE-17
         [Fact]
         public void OwnersAreAddedStoppedAndCancelledWithAMessageForEach()
         {
@@ -350,7 +339,6 @@ namespace Enterprise.Tests
             Assert.Equal(2, Rows("select ID from Wygl_Tenement_CustomerChangeDetail where Business='注销' and Content like '%8203%' and CustomerID in (8203,8205)").Rows.Count);
         }
 
-        // TE-12, TE-15
         [Fact]
         public void OwnersOfLookedAfterHousesAreListedAndEdited()
         {
@@ -376,7 +364,6 @@ namespace Enterprise.Tests
             Assert.Equal(1L, Convert.ToInt64(r["OpUserID"]));
         }
 
-        // TE-19
         [Fact]
         public void MainCentreHouseIsFoundBySubHouseAndDatabase()
         {
@@ -388,7 +375,6 @@ namespace Enterprise.Tests
             Assert.Empty(new OwnerInfo().FindMasterHouseID("", 2).Rows);
         }
 
-        // TE-30
         [Fact]
         public void MainCentreCustomerIsFoundBySubCustomerAndDatabase()
         {
@@ -399,7 +385,7 @@ namespace Enterprise.Tests
             Assert.Empty(new RoomInfo().FindMasterCustomerID("8213", 5).Rows);
         }
 
-        // TE-14 (UpdateMq)
+        // UpdateMq
         [Fact]
         public void MessagesQueuedWithoutAHouseTakeTheCustomersHouse()
         {
@@ -415,7 +401,6 @@ namespace Enterprise.Tests
             Assert.All(dt.Rows.Cast<DataRow>(), r => Assert.Contains("\"dataId\":\"8215\"", r["Json"].ToString()));
         }
 
-        // TE-18
         [Fact]
         public void OpenMeterReadingsOfAHouseAreListedAndThoseOfASaleRemoved()
         {
@@ -432,7 +417,6 @@ namespace Enterprise.Tests
 
         // ---- IBMS bridge ----
 
-        // TE-20, TE-21
         [Fact]
         public void ResidentsAreSyncedToTheBuildingSystemOnlyWhenEnabled()
         {
@@ -454,7 +438,6 @@ namespace Enterprise.Tests
             Assert.False(OwnerInfo.IBMS_SendMessage("9-1-402", "停水通知", ref info));
         }
 
-        // TE-20
         [Fact]
         public void RelationsReplaceTheResidentsFormerRelationsInTheBuildingSystem()
         {
@@ -475,7 +458,6 @@ namespace Enterprise.Tests
             Assert.Equal(2, OwnerInfo.IBMS_QueryCardInfo("8303").Rows.Count);
         }
 
-        // TE-20, TE-21
         [Fact]
         public void VehiclesFollowTheirRecordIntoTheBuildingSystem()
         {
@@ -498,7 +480,6 @@ namespace Enterprise.Tests
             One(OwnerInfo.IBMS_QueryAutoInOutRecord("", "8302", "", "", "2024-05-01", "2024-05-02"));
         }
 
-        // TE-21
         [Fact]
         public void BuildingSystemReadsPassStraightThrough()
         {
@@ -509,7 +490,6 @@ namespace Enterprise.Tests
             One(OwnerInfo.IBMS_QueryFixInfo("2024-05-01", "2024-05-02", "漏水", "8301"));
         }
 
-        // TE-22
         [Fact]
         public void BuildingSystemAlarmsBecomeServiceOrdersAndReminders()
         {
@@ -535,7 +515,6 @@ namespace Enterprise.Tests
 
         // ---- AutoRecord ----
 
-        // TE-23, TE-24, TE-25, TE-26
         [Fact]
         public void VehicleRecordsAreReadEditedAndDeleted()
         {
@@ -574,7 +553,6 @@ namespace Enterprise.Tests
             Assert.Empty(a.FindAutoRecord(8401L).Rows);
         }
 
-        // TE-26
         [Fact]
         public void AReservationIsStored()
         {
@@ -584,7 +562,7 @@ namespace Enterprise.Tests
 
         // ---- RoomInfo ----
 
-        // TE-27 (InsertUpdate: House_House_RoomInfoUpdateInsert)
+        // InsertUpdate: House_House_RoomInfoUpdateInsert
         [Fact]
         public void RoomRecordsAreUpdatedReadAndDeleted()
         {
@@ -610,7 +588,6 @@ namespace Enterprise.Tests
             Assert.Equal(50m, rooms.GetEntityByHouseID(8501).ChargeArea);
         }
 
-        // TE-29
         [Fact]
         public void HouseRelationsAreListedBothWaysAndDeleted()
         {
@@ -643,7 +620,6 @@ namespace Enterprise.Tests
             Exec("update CRM_RoomInfo set RoomStatus=@S, PrecinctID=@P where HouseID=" + id, "@S", status, "@P", precinct);
         }
 
-        // TE-28
         [Fact]
         public void BatchEditsChangeTheRoomsUnderAHouse()
         {
@@ -666,7 +642,6 @@ namespace Enterprise.Tests
             Assert.Equal("A-2", One(Rows("select HouseShortName from CRM_HouseInfo where ID=8515"))[0]);
         }
 
-        // TE-29
         [Fact]
         public void HousesAreBundledForSaleAndNumberedUnderTheirParent()
         {
@@ -694,7 +669,6 @@ namespace Enterprise.Tests
                 .Select(r => Convert.ToInt64(r[0])).ToArray());
         }
 
-        // TE-31
         [Fact]
         public void OnTimeMqCompletesPendingMessagesWithTheMainCentreIds()
         {
@@ -721,7 +695,6 @@ namespace Enterprise.Tests
             }
         }
 
-        // TE-30
         [Fact]
         public void QueuedMessagesWaitWhileTheirMainCentreIdsAreMissing()
         {
@@ -739,7 +712,6 @@ namespace Enterprise.Tests
             Assert.Equal(2L, Convert.ToInt64(dt.Rows[0]["DBID"]));
         }
 
-        // TE-32
         [Fact]
         public void DocumentMonitorAlertsWhenAPartitionHasUnpushedOrders()
         {
@@ -778,7 +750,6 @@ namespace Enterprise.Tests
 
         // ---- HumanResource ----
 
-        // TE-33
         [Fact]
         public void LivenessCheckIsSkippedWhenOffAndFailsWhenTheFaceServiceRefusesTheClient()
         {
@@ -819,7 +790,6 @@ namespace Enterprise.Tests
             }
         }
 
-        // TE-33
         [Fact]
         public void YesterdaysPhonePunchesAreScoredByTheFaceService()
         {
@@ -846,7 +816,7 @@ namespace Enterprise.Tests
                         "@T", i == 3 ? 2 : 1, "@C", i == 2 ? today : yesterday, "@F", photos[i]);
                 }
 
-                // A fifth photo is kept in the object storage (FW-31).
+                // A fifth photo is kept in the object storage.
                 StubListener.StubHttpHost.Start(Port("PushStubPort"));
                 string png = System.IO.Path.Combine(dir, "88025.png");
                 Photo(png, 70, 185);
@@ -868,7 +838,6 @@ namespace Enterprise.Tests
             }
         }
 
-        // TE-34, TE-35
         [Fact]
         public void PayrollAndPooledCostsAreBookedFromThePreparedVouchers()
         {
@@ -896,7 +865,6 @@ namespace Enterprise.Tests
             Assert.Contains("2行，合计420", log("第三方统筹同步返回结果"));
         }
 
-        // TE-34, TE-35
         [Fact]
         public void PayrollAndCostSyncFailWithTheirReasonWhenNoVoucherIsPrepared()
         {
@@ -916,7 +884,6 @@ namespace Enterprise.Tests
 
         // ---- Quality, Survey ----
 
-        // TE-36
         [Fact]
         public void QualityAdviceIsUpdatedPagedCountedAndDeleted()
         {
@@ -934,7 +901,6 @@ namespace Enterprise.Tests
             Assert.Equal(1, q.GetByQueryCount(" and a.QualityRecordDetailID=8601"));
         }
 
-        // TE-36
         [Fact]
         public void QualityDetailUpdateRunsTheAppendedStatement()
         {
@@ -945,7 +911,6 @@ namespace Enterprise.Tests
             Assert.Equal("1", new QualityRecordDetail().Get(id).Rows[0]["Status"]);
         }
 
-        // TE-36
         [Fact]
         public void ForeignVisitorRecordIsUpdatedReadWithItsNamesAndDeleted()
         {
@@ -971,7 +936,6 @@ namespace Enterprise.Tests
             Assert.Empty(Rows("select * from Quality_QualityRecordForeign where ID=" + id).Rows);
         }
 
-        // TE-36
         [Fact]
         public void ServeTypesComeFromTheirParameterType()
         {
@@ -980,7 +944,6 @@ namespace Enterprise.Tests
             Assert.Contains(new QualityRecordForeign().GetServeType().Rows.Cast<DataRow>(), r => r["ParamValueName"].ToString() == "保洁");
         }
 
-        // TE-37
         [Fact]
         public void SurveyAnswersAreUpdatedCountedAndDeleted()
         {
@@ -998,7 +961,6 @@ namespace Enterprise.Tests
 
         // ---- ICBC signing requests ----
 
-        // TE-38
         [Fact]
         public void SigningCodeIsSentWithV1AndConfirmedWithV2()
         {
@@ -1033,9 +995,8 @@ namespace Enterprise.Tests
             Assert.NotEqual(0, ((sdk_cop.PersonalSignVersifyResponseV2)client.execute(confirm, "order-3")).getReturnCode());
         }
 
-        // ---- StartAppPicture (FW-19, FW-20) ----
+        // ---- StartAppPicture ----
 
-        // FW-19, FW-20
         [Fact]
         public void StartPagePicturesAreAddedReadPagedAndDeleted()
         {
