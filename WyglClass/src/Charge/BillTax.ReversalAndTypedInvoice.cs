@@ -9,7 +9,7 @@ using Newsee.ElecInvoice;
 namespace WyglClass.Charge
 {
     /// <summary>
-    /// Members of BillTax that the other parts call and no part of the first commit defines.
+    /// A reversal's request serial and write-back, and the issue of a typed (paper or special VAT) invoice.
     /// </summary>
     public partial class BillTax
     {
