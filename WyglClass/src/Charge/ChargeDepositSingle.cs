@@ -470,8 +470,8 @@ where isnull(a.IsCanceled,0) <> 1 and a.ChargeType=1 and a.CustomerID = " + Cust
                 //付款行名称
                 string txtSQL = @"DECLARE @PayBankName VARCHAR(1000),@PayBankNo VARCHAR(1000) 
 ";
-                txtSQL += @"set @PayBankName ='" + SqlText(PayBankName) + @"'  
-set @PayBankNo ='" + SqlText(PayBankValueID) + @"'  
+                txtSQL += @"set @PayBankName ='" + PublicFuction.CStrToSqlStr(PayBankName) + @"'  
+set @PayBankNo ='" + PublicFuction.CStrToSqlStr(PayBankValueID) + @"'  
 ";
                 txtSQL += " begin transaction " + "\r\n";
                 txtSQL += @"--插入
@@ -498,7 +498,7 @@ begin
 end ";
 
                 txtSQL += "insert into Wygl_Charge_ChargeDepositDetail (CW_CompanyCode,CW_CompanyName,CW_Code,CW_Name,euTitle,euDepartmentID,ChargeType,CustomerID, ChargeID, SubjectCode, SquareTypeID, BeforeBalance, OccurBalance, AfterBalance, UserID, MainID, HouseID,DepartmentID, OperatorDate,DailyClosingDay,Remark,IsEnterAccount,BillNum,BillType,BillCode,PayBankName,PayBankNo,IsBeginDeposit)" +
-                    "values ('" + SqlText(CWCompanyCode) + "','" + SqlText(CWCompanyName) + "','" + SqlText(CWCode) + "','" + SqlText(CWName) + "','" + SqlText(euTitle) + "','" + SqlText(euDepartmentID) + "',1," + CustomerID + ", " + ChargeID + ", '" + SubjectCode + "', '" + SquareTypeID + "', 0, " + OccurBalance + ", " + OccurBalance + ", " + UserID + ", @MainID, " + -1 + "," + DepartmentID + ", '" + OperatorDate + "',@DailyClosingDay,'" + SqlText(Remark) + "', '" + isEnterAccount + "', '" + SqlText(BillNum) + "', '" + SqlText(BillType) + "', '" + SqlText(BillCode) + "',@PayBankName,@PayBankNo,'" + isBeginDeposit + "')\r\n";
+                    "values ('" + PublicFuction.CStrToSqlStr(CWCompanyCode) + "','" + PublicFuction.CStrToSqlStr(CWCompanyName) + "','" + PublicFuction.CStrToSqlStr(CWCode) + "','" + PublicFuction.CStrToSqlStr(CWName) + "','" + PublicFuction.CStrToSqlStr(euTitle) + "','" + PublicFuction.CStrToSqlStr(euDepartmentID) + "',1," + CustomerID + ", " + ChargeID + ", '" + SubjectCode + "', '" + SquareTypeID + "', 0, " + OccurBalance + ", " + OccurBalance + ", " + UserID + ", @MainID, " + -1 + "," + DepartmentID + ", '" + OperatorDate + "',@DailyClosingDay,'" + PublicFuction.CStrToSqlStr(Remark) + "', '" + isEnterAccount + "', '" + PublicFuction.CStrToSqlStr(BillNum) + "', '" + PublicFuction.CStrToSqlStr(BillType) + "', '" + PublicFuction.CStrToSqlStr(BillCode) + "',@PayBankName,@PayBankNo,'" + isBeginDeposit + "')\r\n";
                 txtSQL += " if @@error <> 0 goto ERROR_HANDLER " + "\r\n";
 
                 txtSQL += @"declare @ID bigint
@@ -541,11 +541,11 @@ update Wygl_Charge_ChargeDeposit set AddSum = @AddSum, SubtractSum = @SubtractSu
                     {
                         content = content + "[" + subjectdt.Rows[0][0].ToString() + "]";
                     }
-                    sqlBill = " exec Charge_Bill_AddUsedDetail @BillType='" + SqlText(BillType) + "',@BillNum='" + SqlText(BillNum) + "',@BillCode='" + SqlText(BillCode) + "',@CustomerID='" + CustomerID + "'";
+                    sqlBill = " exec Charge_Bill_AddUsedDetail @BillType='" + PublicFuction.CStrToSqlStr(BillType) + "',@BillNum='" + PublicFuction.CStrToSqlStr(BillNum) + "',@BillCode='" + PublicFuction.CStrToSqlStr(BillCode) + "',@CustomerID='" + CustomerID + "'";
                     sqlBill += ",@HouseID=0,@ChargeItemID=" + ChargeID + ",@ChargeID=" + ChargeID + ",@SubjectCode='" + SubjectCode + "',@Amount=1,@Price=" + OccurBalance + "";
-                    sqlBill += ",@BillFund=" + OccurBalance + ",@Content='" + content + "',@Remark='" + SqlText(Remark) + "',@TotalRemark='" + SqlText(Remark) + "',@UserID=" + UserID + "";
+                    sqlBill += ",@BillFund=" + OccurBalance + ",@Content='" + content + "',@Remark='" + PublicFuction.CStrToSqlStr(Remark) + "',@TotalRemark='" + PublicFuction.CStrToSqlStr(Remark) + "',@UserID=" + UserID + "";
                     sqlBill += ",@OpUserID=" + DealUserID + ",@OperatorDate='" + OperatorDate + "',@TableName='Wygl_Charge_ChargeDepositDetail',@BusinessID=@ID";
-                    sqlBill += " EXEC Wygl_Charge_BillOperatorLog @BillNum='" + SqlText(BillNum) + "',@BillType='" + SqlText(BillType) + "',@BillCode='" + SqlText(BillCode) + "',@OpUserID=" + UserID + ",@OpDetail='零星收费收取' ";
+                    sqlBill += " EXEC Wygl_Charge_BillOperatorLog @BillNum='" + PublicFuction.CStrToSqlStr(BillNum) + "',@BillType='" + PublicFuction.CStrToSqlStr(BillType) + "',@BillCode='" + PublicFuction.CStrToSqlStr(BillCode) + "',@OpUserID=" + UserID + ",@OpDetail='零星收费收取' ";
                 }
                 txtSQL += sqlBill;
                 //执行语句
@@ -639,7 +639,7 @@ begin
 end ";
 
                 txtSQL += "insert into Wygl_Charge_ChargeDepositDetail (CustomerID, ChargeID, SubjectCode, SquareTypeID, BeforeBalance, OccurBalance, AfterBalance, UserID, MainID, HouseID, OperatorDate,DailyClosingDay,Remark,IsEnterAccount,BillNum,BillType,BillCode,PayBankName,PayBankNo,IsBeginDeposit,CW_Code,CW_Name)" +
-                    "values (" + CustomerID + ", " + ChargeID + ", '" + SubjectCode + "', '" + SquareTypeID + "', 0, " + OccurBalance + ", " + OccurBalance + ", " + UserID + ", @MainID, " + HouseID + ", '" + OperatorDate + "',@DailyClosingDay,'" + SqlText(Remark) + "', '" + isEnterAccount + "', '" + SqlText(BillNum) + "', '" + SqlText(BillType) + "', '" + SqlText(BillCode) + "',@PayBankName,@PayBankNo,'" + isBeginDeposit + "',@CW_Code,@CW_CodeName)\r\n";
+                    "values (" + CustomerID + ", " + ChargeID + ", '" + SubjectCode + "', '" + SquareTypeID + "', 0, " + OccurBalance + ", " + OccurBalance + ", " + UserID + ", @MainID, " + HouseID + ", '" + OperatorDate + "',@DailyClosingDay,'" + PublicFuction.CStrToSqlStr(Remark) + "', '" + isEnterAccount + "', '" + PublicFuction.CStrToSqlStr(BillNum) + "', '" + PublicFuction.CStrToSqlStr(BillType) + "', '" + PublicFuction.CStrToSqlStr(BillCode) + "',@PayBankName,@PayBankNo,'" + isBeginDeposit + "',@CW_Code,@CW_CodeName)\r\n";
                 txtSQL += " if @@error <> 0 goto ERROR_HANDLER " + "\r\n";
 
                 txtSQL += @"declare @ID bigint
@@ -692,11 +692,11 @@ update Wygl_Charge_ChargeDeposit set AddSum = @AddSum, SubtractSum = @SubtractSu
                     {
                         content = content + "[" + subjectdt.Rows[0][0].ToString() + "]";
                     }
-                    sqlBill = " exec Charge_Bill_AddUsedDetail @BillType='" + SqlText(BillType) + "',@BillNum='" + SqlText(BillNum) + "',@BillCode='" + SqlText(BillCode) + "',@CustomerID='" + CustomerID + "'";
+                    sqlBill = " exec Charge_Bill_AddUsedDetail @BillType='" + PublicFuction.CStrToSqlStr(BillType) + "',@BillNum='" + PublicFuction.CStrToSqlStr(BillNum) + "',@BillCode='" + PublicFuction.CStrToSqlStr(BillCode) + "',@CustomerID='" + CustomerID + "'";
                     sqlBill += ",@HouseID=" + HouseID + ",@ChargeItemID=" + ChargeID + ",@ChargeID=" + ChargeID + ",@SubjectCode='" + SubjectCode + "',@Amount=1,@Price=" + OccurBalance + "";
-                    sqlBill += ",@BillFund=" + OccurBalance + ",@Content='" + content + "',@Remark='" + SqlText(Remark) + "',@TotalRemark='" + SqlText(Remark) + "',@UserID=" + UserID + "";
+                    sqlBill += ",@BillFund=" + OccurBalance + ",@Content='" + content + "',@Remark='" + PublicFuction.CStrToSqlStr(Remark) + "',@TotalRemark='" + PublicFuction.CStrToSqlStr(Remark) + "',@UserID=" + UserID + "";
                     sqlBill += ",@OpUserID=" + DealUserID + ",@OperatorDate='" + OperatorDate + "',@TableName='Wygl_Charge_ChargeDepositDetail',@BusinessID=@ID";
-                    sqlBill += " EXEC Wygl_Charge_BillOperatorLog @BillNum='" + SqlText(BillNum) + "',@BillType='" + SqlText(BillType) + "',@BillCode='" + SqlText(BillCode) + "',@OpUserID=" + UserID + ",@OpDetail='押金收取' ";
+                    sqlBill += " EXEC Wygl_Charge_BillOperatorLog @BillNum='" + PublicFuction.CStrToSqlStr(BillNum) + "',@BillType='" + PublicFuction.CStrToSqlStr(BillType) + "',@BillCode='" + PublicFuction.CStrToSqlStr(BillCode) + "',@OpUserID=" + UserID + ",@OpDetail='押金收取' ";
                 }
                 txtSQL += sqlBill;
                 //执行语句
@@ -826,7 +826,7 @@ update Wygl_Charge_ChargeDeposit set Balance = Balance + " + OccurBalance + " wh
 declare @AfterBalance decimal(9,2)
 select @AfterBalance = Balance from Wygl_Charge_ChargeDeposit with (nolock)  where ID = " + RowID + @"
 insert into Wygl_Charge_ChargeDepositDetail (CustomerID, ChargeID, SubjectCode, SquareTypeID,OperatorDate, BeforeBalance, OccurBalance, AfterBalance, UserID, MainID,DailyClosingDay,Remark,BillNum,BillType,BillCode)
-values (@CustomerID, @ChargeID, '" + SubjectCode + "', '" + SquareTypeID + "','" + OperatorDate + "', @BeforeBalance, " + OccurBalance + ", @AfterBalance, " + UserID + "," + RowID + ",@DailyClosingDay,'" + SqlText(Remark) + "', '" + SqlText(BillNum) + "', '" + SqlText(BillType) + "', '" + SqlText(BillCode) + "')\r\n";
+values (@CustomerID, @ChargeID, '" + SubjectCode + "', '" + SquareTypeID + "','" + OperatorDate + "', @BeforeBalance, " + OccurBalance + ", @AfterBalance, " + UserID + "," + RowID + ",@DailyClosingDay,'" + PublicFuction.CStrToSqlStr(Remark) + "', '" + PublicFuction.CStrToSqlStr(BillNum) + "', '" + PublicFuction.CStrToSqlStr(BillType) + "', '" + PublicFuction.CStrToSqlStr(BillCode) + "')\r\n";
                 txtSQL += " if @@error <> 0 goto ERROR_HANDLER " + "\r\n";
                 txtSQL += " select @BusinessID = SCOPE_IDENTITY() \r\n";
 
@@ -1012,9 +1012,9 @@ update Wygl_Charge_ChargeDeposit set Balance = Balance + " + OccurBalance + " wh
 declare @AfterBalance decimal(9,2)
 select @AfterBalance = Balance from Wygl_Charge_ChargeDeposit   with (nolock) where ID = " + RowID + @"
 declare @payBankName varchar(500)
-select @payBankName=isnull(ParamValueName,'') from System_ParamValue  with (nolock)  where ParamTypeID=25051530 and CONVERT(varchar(200),ParamText)='" + SqlText(PayBankNo) + @"'";
+select @payBankName=isnull(ParamValueName,'') from System_ParamValue  with (nolock)  where ParamTypeID=25051530 and CONVERT(varchar(200),ParamText)='" + PublicFuction.CStrToSqlStr(PayBankNo) + @"'";
                 txtSQL += @"insert into Wygl_Charge_ChargeDepositDetail (CustomerID, ChargeID, SubjectCode, SquareTypeID,OperatorDate, BeforeBalance, OccurBalance, AfterBalance, UserID, MainID,DailyClosingDay,Remark,BillNum,BillType,BillCode,PayBankNo,IsCharge,PurveyCompanyID,PayBankName)
-values (@CustomerID, @ChargeID, '" + SubjectCode + "', '" + SquareTypeID + "','" + OperatorDate + "', @BeforeBalance, " + OccurBalance + ", @AfterBalance, " + UserID + "," + RowID + ",@DailyClosingDay,'" + SqlText(Remark) + "', '" + SqlText(BillNum) + "', '" + SqlText(BillType) + "', '" + SqlText(BillCode) + "','" + SqlText(PayBankNo) + "'," + PublicFuction.CNullToInt(isCharge) + ",@CustomerID2,@payBankName)\r\n";
+values (@CustomerID, @ChargeID, '" + SubjectCode + "', '" + SquareTypeID + "','" + OperatorDate + "', @BeforeBalance, " + OccurBalance + ", @AfterBalance, " + UserID + "," + RowID + ",@DailyClosingDay,'" + PublicFuction.CStrToSqlStr(Remark) + "', '" + PublicFuction.CStrToSqlStr(BillNum) + "', '" + PublicFuction.CStrToSqlStr(BillType) + "', '" + PublicFuction.CStrToSqlStr(BillCode) + "','" + PublicFuction.CStrToSqlStr(PayBankNo) + "'," + PublicFuction.CNullToInt(isCharge) + ",@CustomerID2,@payBankName)\r\n";
                 txtSQL += " if @@error <> 0 goto ERROR_HANDLER " + "\r\n";
                 txtSQL += " select @BusinessID = SCOPE_IDENTITY() \r\n";
 
@@ -1203,9 +1203,9 @@ update Wygl_Charge_ChargeDeposit set Balance = Balance + " + OccurBalance + " wh
 declare @AfterBalance decimal(9,2)
 select @AfterBalance = Balance from Wygl_Charge_ChargeDeposit with (nolock)  where ID = " + RowID + @"
 declare @payBankName varchar(500)
-select @payBankName=isnull(ParamValueName,'') from System_ParamValue with (nolock)  where ParamTypeID=25051530 and CONVERT(varchar(200),ParamText)='" + SqlText(PayBankNo) + @"'";
+select @payBankName=isnull(ParamValueName,'') from System_ParamValue with (nolock)  where ParamTypeID=25051530 and CONVERT(varchar(200),ParamText)='" + PublicFuction.CStrToSqlStr(PayBankNo) + @"'";
                 txtSQL += @"insert into Wygl_Charge_ChargeDepositDetail (HouseID,ChargeType,DepartmentID,CustomerID, ChargeID, SubjectCode, SquareTypeID,OperatorDate, BeforeBalance, OccurBalance, AfterBalance, UserID, MainID,DailyClosingDay,Remark,BillNum,BillType,BillCode,PayBankNo,IsCharge,PurveyCompanyID,PayBankName)
-values (-1,1,@DepartmentID,@CustomerID, @ChargeID, '" + SubjectCode + "', '" + SquareTypeID + "','" + OperatorDate + "', @BeforeBalance, " + OccurBalance + ", @AfterBalance, " + UserID + "," + RowID + ",@DailyClosingDay,'" + SqlText(Remark) + "', '" + SqlText(BillNum) + "', '" + SqlText(BillType) + "', '" + SqlText(BillCode) + "','" + SqlText(PayBankNo) + "'," + PublicFuction.CNullToInt(isCharge) + ",@CustomerID2,@payBankName)\r\n";
+values (-1,1,@DepartmentID,@CustomerID, @ChargeID, '" + SubjectCode + "', '" + SquareTypeID + "','" + OperatorDate + "', @BeforeBalance, " + OccurBalance + ", @AfterBalance, " + UserID + "," + RowID + ",@DailyClosingDay,'" + PublicFuction.CStrToSqlStr(Remark) + "', '" + PublicFuction.CStrToSqlStr(BillNum) + "', '" + PublicFuction.CStrToSqlStr(BillType) + "', '" + PublicFuction.CStrToSqlStr(BillCode) + "','" + PublicFuction.CStrToSqlStr(PayBankNo) + "'," + PublicFuction.CNullToInt(isCharge) + ",@CustomerID2,@payBankName)\r\n";
                 txtSQL += " if @@error <> 0 goto ERROR_HANDLER " + "\r\n";
                 txtSQL += " select @BusinessID = SCOPE_IDENTITY() \r\n";
 
@@ -1572,9 +1572,9 @@ select @AddSum = isnull(sum(OccurBalance),0) from Wygl_Charge_ChargeDepositDetai
             if (BillType.Length > 0 && BillNum.Length > 0)
             {
                 decimal price = OccurBalance*-1;
-                sqlBill = " exec Charge_Bill_AddUsedDetail @BillType='" + SqlText(BillType) + "',@BillNum='" + SqlText(BillNum) + "',@BillCode='" + SqlText(BillCode) + "',@CustomerID='" + CustomerID;
+                sqlBill = " exec Charge_Bill_AddUsedDetail @BillType='" + PublicFuction.CStrToSqlStr(BillType) + "',@BillNum='" + PublicFuction.CStrToSqlStr(BillNum) + "',@BillCode='" + PublicFuction.CStrToSqlStr(BillCode) + "',@CustomerID='" + CustomerID;
                 sqlBill += "',@HouseID=" + HouseID + ",@ChargeItemID=" + ChargeItemID + ",@ChargeID=0,@SubjectCode='" + SubjectCode + "',@Amount=1,@Price=" + price;
-                sqlBill += ",@BillFund=" + price + ",@Content='',@TotalRemark='" + SqlText(Remark) + "',@UserID=" + UserID + ",@OperatorDate='" + OperatorDate ;
+                sqlBill += ",@BillFund=" + price + ",@Content='',@TotalRemark='" + PublicFuction.CStrToSqlStr(Remark) + "',@UserID=" + UserID + ",@OperatorDate='" + OperatorDate ;
                 sqlBill += "',@TableName='Wygl_Charge_PrePaymentDetail',@BusinessID=@preBusinessID";
             }
             txtSQL += sqlBill;
@@ -1646,11 +1646,6 @@ select @AddSum = isnull(sum(OccurBalance),0) from Wygl_Charge_ChargeDepositDetai
             foreach (byte b in Guid.NewGuid().ToByteArray())
                 i *= ((int)b + 1);
             return string.Format("{0:x}", i - DateTime.Now.Ticks);
-        }
-
-        private static string SqlText(string s)
-        {
-            return s == null ? s : s.Replace("'", "''");
         }
 
         /// <summary>

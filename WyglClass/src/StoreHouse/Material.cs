@@ -29,14 +29,6 @@ namespace WyglClass.StoreHouse
         }
 
         /// <summary>
-        /// 文本值转为SQL字符串内容
-        /// </summary>
-        private static string SqlText(string value)
-        {
-            return (value ?? "").Replace("'", "''");
-        }
-
-        /// <summary>
         /// 数值转为SQL数值文本
         /// </summary>
         private static string SqlNumber(string value)
@@ -46,7 +38,7 @@ namespace WyglClass.StoreHouse
             {
                 return number.ToString(System.Globalization.CultureInfo.InvariantCulture);
             }
-            return string.Equals(value, "NULL", StringComparison.OrdinalIgnoreCase) ? "NULL" : "'" + SqlText(value) + "'";
+            return string.Equals(value, "NULL", StringComparison.OrdinalIgnoreCase) ? "NULL" : "'" + PublicFuction.CStrToSqlStr(value) + "'";
         }
 
         /// <summary>
@@ -228,7 +220,7 @@ inner join CRM_PurveyCompany c   with (nolock) on c.ID=A.PurveyID  Where a.Mater
             string strSql =
                 " DECLARE @BelongsCityID VARCHAR(20)='' \n " +
                 " DECLARE @MPurveyCompany TABLE(ID BIGINT) \n " +
-                " SELECT @BelongsCityID=ISNULL(BelongsCityID,'') FROM  System_Department WHERE DepartmentID='" + SqlText(DepartmentID) + "' \n " +
+                " SELECT @BelongsCityID=ISNULL(BelongsCityID,'') FROM  System_Department WHERE DepartmentID='" + PublicFuction.CStrToSqlStr(DepartmentID) + "' \n " +
                 " IF @BelongsCityID<>'' BEGIN     WITH DEPTS AS(SELECT a.AreaCode,a.AreaName,a.ParentAreaCode FROM System_Area a   with (nolock) WHERE a.AreaCode = @BelongsCityID     UNION ALL SELECT b.AreaCode,b.AreaName,b.ParentAreaCode FROM System_Area b   with (nolock) , DEPTS c   WHERE b.AreaCode = c.ParentAreaCode)     INSERT INTO @MPurveyCompany(ID) " +
                 " " +
                 " select DISTINCT a.ID " +
@@ -287,7 +279,7 @@ SELECT * FROM ( "+
                 @" 				LEFT JOIN DEPTS B ON 1=1     left join SH_MaterialPurveyCompany sh on sh.PurveyID=A.ID " +
                 @" 				WHERE (CHARINDEX(','+ B.AreaCode +',',','+ A.SupplyRangeID +',') > 0 OR ISNULL(A.SupplyRangeID,'')='') AND sh.ID IS NOT NULL " +
                 @" 			 END
-                ", SqlText(DepartmentID));
+                ", PublicFuction.CStrToSqlStr(DepartmentID));
             string strlists =
                @" ;with tmpTable as (select id,ApplyRange=cast(left(ApplyRange,charindex(',',ApplyRange+',')-1) as nvarchar(100)),Split=cast(stuff(ApplyRange+',',1,charindex(',',ApplyRange+','),'') as nvarchar(100)) from SH_Material " +
                 " " +
@@ -543,7 +535,7 @@ GROUP BY [MaterialID],mb.StoreHouseID) c on a.ID = c.MaterialID", PublicFuction.
                 " b.ClassName,ISNULL(c.MaterialLeftAmount,0) as MaterialLeftAmount \n " +
                 " From SH_Material a   with (nolock) \n " +
                 " Left Join SH_MaterialClass b   with (nolock) on a.MaterialClassID=b.ID \n " +
-                " left join (SELECT SUM(Amount-FreezeAmount) AS MaterialLeftAmount,MaterialID,StoreHouseID FROM [SH_MaterialBalance]   with (nolock) WHERE StoreHouseID=" + PublicFuction.CNullToInt64(StoreHouseID) + " AND BatchNo='" + SqlText(BatchNo) + "' GROUP BY [MaterialID],StoreHouseID,BatchNo) c on a.ID = c.MaterialID \r\n";
+                " left join (SELECT SUM(Amount-FreezeAmount) AS MaterialLeftAmount,MaterialID,StoreHouseID FROM [SH_MaterialBalance]   with (nolock) WHERE StoreHouseID=" + PublicFuction.CNullToInt64(StoreHouseID) + " AND BatchNo='" + PublicFuction.CStrToSqlStr(BatchNo) + "' GROUP BY [MaterialID],StoreHouseID,BatchNo) c on a.ID = c.MaterialID \r\n";
 
             strSql += " Where 1=1 \r\n";
             if (strWhere != null)
@@ -1057,7 +1049,7 @@ SELECT @Code+ @Prefix + CONVERT(varchar(10),(isnull(@MaxMaterialCodeID,0)+1)) as
         /// <returns>物料余额</returns>
         public string QueryMaterialLeftAmountByApply(string strWhere, string deparmentID)
         {
-            deparmentID = string.Join("','", (deparmentID ?? "").Split(new[] { "','" }, StringSplitOptions.None).Select(s => SqlText(s)).ToArray());
+            deparmentID = string.Join("','", (deparmentID ?? "").Split(new[] { "','" }, StringSplitOptions.None).Select(s => PublicFuction.CStrToSqlStr(s)).ToArray());
             string strSql =
                 " Select a.*,\r\n " +
                 " b.ClassName,CAST(ISNULL(c.MaterialLeftAmount,0) AS FLOAT) as MaterialLeftAmount \r\n" +
@@ -1134,33 +1126,33 @@ SELECT @Code+ @Prefix + CONVERT(varchar(10),(isnull(@MaxMaterialCodeID,0)+1)) as
             string strsql = @"INSERT INTO dbo.SH_Material( MaterialCode ,MaterialName ,MaterialClassID ,Spec ,Unit ,CostArithmetic ,RefPrice ,
                       CreateUserID ,UpdateUserID ,Remark ,AmountLow ,MaterialType ,
                       MaterialBarCode ,FileID ,Brand ,Package ,MinOrder,AmountHigh,IsDisable,ischeck,MaterialCategory,ApplyRange,ECommerceID) 
-                    VALUES('" + SqlText(MaterialCode) + "','" + SqlText(MaterialName) + "','" + SqlText(MaterialClassID) + "','" + SqlText(Spec) + "','" + SqlText(Unit) + "','" + SqlText(CostArithmetic) + "','" + SqlText(RefPrice) + "','" + SqlText(CreateUserID) + "','" + SqlText(UpdateUserID) + "','" + SqlText(Remark) + "'," + (string.IsNullOrEmpty(AmountLow) ? "0" : SqlNumber(AmountLow)) + ",'" + SqlText(MaterialType) + "','" + SqlText(MaterialBarCode) + "','" + SqlText(FileID) + "','" + SqlText(brand) + "','" + SqlText(package) + "','" + SqlText(minorder) + "'," + (string.IsNullOrEmpty(AmountHigh) ? "0" : SqlNumber(AmountHigh)) + "," + SqlNumber(IsDisable) + "," + materialCheck + "," + SqlNumber(MaterialCategory) + ",";
+                    VALUES('" + PublicFuction.CStrToSqlStr(MaterialCode) + "','" + PublicFuction.CStrToSqlStr(MaterialName) + "','" + PublicFuction.CStrToSqlStr(MaterialClassID) + "','" + PublicFuction.CStrToSqlStr(Spec) + "','" + PublicFuction.CStrToSqlStr(Unit) + "','" + PublicFuction.CStrToSqlStr(CostArithmetic) + "','" + PublicFuction.CStrToSqlStr(RefPrice) + "','" + PublicFuction.CStrToSqlStr(CreateUserID) + "','" + PublicFuction.CStrToSqlStr(UpdateUserID) + "','" + PublicFuction.CStrToSqlStr(Remark) + "'," + (string.IsNullOrEmpty(AmountLow) ? "0" : SqlNumber(AmountLow)) + ",'" + PublicFuction.CStrToSqlStr(MaterialType) + "','" + PublicFuction.CStrToSqlStr(MaterialBarCode) + "','" + PublicFuction.CStrToSqlStr(FileID) + "','" + PublicFuction.CStrToSqlStr(brand) + "','" + PublicFuction.CStrToSqlStr(package) + "','" + PublicFuction.CStrToSqlStr(minorder) + "'," + (string.IsNullOrEmpty(AmountHigh) ? "0" : SqlNumber(AmountHigh)) + "," + SqlNumber(IsDisable) + "," + materialCheck + "," + SqlNumber(MaterialCategory) + ",";
 
             if (string.IsNullOrEmpty(ApplyRange))
             {
-                strsql += "NULL,'" + SqlText(ECommerceID) + "')";
+                strsql += "NULL,'" + PublicFuction.CStrToSqlStr(ECommerceID) + "')";
             }
             else
             {
-                strsql += "'" + SqlText(ApplyRange) + "','" + SqlText(ECommerceID) + "')";
+                strsql += "'" + PublicFuction.CStrToSqlStr(ApplyRange) + "','" + PublicFuction.CStrToSqlStr(ECommerceID) + "')";
             }
 
             strsql += "declare @MaterialID bigint \r\n";
             string strsqls = "";
             if (PurveyPrice != null)
             {
-                strsqls = strsqls + " SELECT @MaterialID=ID FROM Sh_Material WHERE MaterialCode='" + SqlText(MaterialCode) + "'";
+                strsqls = strsqls + " SELECT @MaterialID=ID FROM Sh_Material WHERE MaterialCode='" + PublicFuction.CStrToSqlStr(MaterialCode) + "'";
                 foreach (string price in PurveyPrice)
                 {
                     string purveyId = price.Split('&')[0];
                     string expiryDate = PublicFuction.CNullToDate(price.Split('&')[1], "yyyy-MM-dd");
                     string strprice = price.Split('&')[2];
                     strsqls = strsqls + " INSERT INTO SH_MaterialPurveyCompany(PurveyID,MaterialID,Price,ExpiryDate) " +
-                    " VALUES('" + SqlText(purveyId) + "',@MaterialID," + SqlNumber(strprice) + ",'" + SqlText(expiryDate) + "')";
+                    " VALUES('" + PublicFuction.CStrToSqlStr(purveyId) + "',@MaterialID," + SqlNumber(strprice) + ",'" + PublicFuction.CStrToSqlStr(expiryDate) + "')";
                 }
             }
             strsql += strsqls;
-            strsql += " SELECT ID FROM Sh_Material WITH(NOLOCK) WHERE MaterialCode='" + SqlText(MaterialCode) + "'";
+            strsql += " SELECT ID FROM Sh_Material WITH(NOLOCK) WHERE MaterialCode='" + PublicFuction.CStrToSqlStr(MaterialCode) + "'";
             strsql = "BEGIN TRANSACTION \r\n" + strsql + @" 
                 COMMIT TRANSACTION";
             strsql = "BEGIN TRY \r\n" + strsql + " \r\nEND TRY BEGIN CATCH IF @@TRANCOUNT > 0 ROLLBACK TRANSACTION DECLARE @ErrorMessage NVARCHAR(4000) SET @ErrorMessage = ERROR_MESSAGE() RAISERROR(@ErrorMessage, 16, 1) END CATCH";
@@ -1206,20 +1198,20 @@ SELECT @Code+ @Prefix + CONVERT(varchar(10),(isnull(@MaxMaterialCodeID,0)+1)) as
             {
                 IsCheck = "ischeck = 0,";
             }
-            sqlString += "Update SH_Material set MaterialCode='" + SqlText(MaterialCode) + "',MaterialName='" + MaterialName + "',MaterialClassID='" + SqlText(MaterialClassID) + "',Spec='" + Spec +
-                    "',Unit='" + SqlText(Unit) + "',CostArithmetic='" + SqlText(CostArithmetic) + "',RefPrice='" + SqlText(RefPrice) + "',CreateUserID='" + SqlText(CreateUserID) + "',UpdateUserID='" +
-                    SqlText(UpdateUserID) + "',UpdateDate='" + System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "',Remark='" + Remark + "',AmountLow=" + (string.IsNullOrEmpty(AmountLow) ? "0" : SqlNumber(AmountLow)) + ",MaterialType='" + SqlText(MaterialType) + "',MaterialBarCode='" + SqlText(MaterialBarCode) +
-                    "',FileID='" + SqlText(FileID) + "',Brand='" + SqlText(brand) + "',Package='" + SqlText(package) + "',MinOrder='" + SqlText(minorder) + "',MaterialCategory='" + SqlText(MaterialCategory) + "'";
+            sqlString += "Update SH_Material set MaterialCode='" + PublicFuction.CStrToSqlStr(MaterialCode) + "',MaterialName='" + MaterialName + "',MaterialClassID='" + PublicFuction.CStrToSqlStr(MaterialClassID) + "',Spec='" + Spec +
+                    "',Unit='" + PublicFuction.CStrToSqlStr(Unit) + "',CostArithmetic='" + PublicFuction.CStrToSqlStr(CostArithmetic) + "',RefPrice='" + PublicFuction.CStrToSqlStr(RefPrice) + "',CreateUserID='" + PublicFuction.CStrToSqlStr(CreateUserID) + "',UpdateUserID='" +
+                    PublicFuction.CStrToSqlStr(UpdateUserID) + "',UpdateDate='" + System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "',Remark='" + Remark + "',AmountLow=" + (string.IsNullOrEmpty(AmountLow) ? "0" : SqlNumber(AmountLow)) + ",MaterialType='" + PublicFuction.CStrToSqlStr(MaterialType) + "',MaterialBarCode='" + PublicFuction.CStrToSqlStr(MaterialBarCode) +
+                    "',FileID='" + PublicFuction.CStrToSqlStr(FileID) + "',Brand='" + PublicFuction.CStrToSqlStr(brand) + "',Package='" + PublicFuction.CStrToSqlStr(package) + "',MinOrder='" + PublicFuction.CStrToSqlStr(minorder) + "',MaterialCategory='" + PublicFuction.CStrToSqlStr(MaterialCategory) + "'";
             if (string.IsNullOrEmpty(ApplyRange))
             {
                 sqlString += ",ApplyRange=null";
             }
             else
             {
-                sqlString += ",ApplyRange='" + SqlText(ApplyRange) + "'";
+                sqlString += ",ApplyRange='" + PublicFuction.CStrToSqlStr(ApplyRange) + "'";
             }
-            sqlString += "," + IsCheck + "AmountHigh=" + (string.IsNullOrEmpty(AmountHigh) ? "0" : SqlNumber(AmountHigh)) + ", IsDisable=" + SqlNumber(IsDisable) + "  where ID='" + SqlText(ID) + "'";
-            sqlString += " DELETE FROM SH_MaterialPurveyCompany WHERE MaterialID = '" + SqlText(ID) + "' \r\n";
+            sqlString += "," + IsCheck + "AmountHigh=" + (string.IsNullOrEmpty(AmountHigh) ? "0" : SqlNumber(AmountHigh)) + ", IsDisable=" + SqlNumber(IsDisable) + "  where ID='" + PublicFuction.CStrToSqlStr(ID) + "'";
+            sqlString += " DELETE FROM SH_MaterialPurveyCompany WHERE MaterialID = '" + PublicFuction.CStrToSqlStr(ID) + "' \r\n";
             string strsqls = "";
             if (PurveyPrice != null)
             {
@@ -1229,7 +1221,7 @@ SELECT @Code+ @Prefix + CONVERT(varchar(10),(isnull(@MaxMaterialCodeID,0)+1)) as
                     string expiryDate = PublicFuction.CNullToDate(price.Split('&')[1], "yyyy-MM-dd");
                     string strprice = price.Split('&')[2];
                     strsqls = strsqls + " INSERT INTO SH_MaterialPurveyCompany(PurveyID,MaterialID,Price,ExpiryDate) " +
-                    " VALUES('" + SqlText(purveyId) + "'," + SqlNumber(ID) + "," + SqlNumber(strprice) + ",'" + SqlText(expiryDate) + "')";
+                    " VALUES('" + PublicFuction.CStrToSqlStr(purveyId) + "'," + SqlNumber(ID) + "," + SqlNumber(strprice) + ",'" + PublicFuction.CStrToSqlStr(expiryDate) + "')";
                 }
             }
             sqlString += strsqls;
@@ -1497,17 +1489,17 @@ SELECT @Code+ @Prefix + CONVERT(varchar(10),(isnull(@MaxMaterialCodeID,0)+1)) as
             int materialCheck = 1;
             string strsql = "";
             strsql += " declare @UnitName varchar(50),@Unit varchar(50),@PurveyCompanyID bigint \r\n";
-            strsql = strsql + " select @UnitName='" + SqlText(Unit) + "'";
+            strsql = strsql + " select @UnitName='" + PublicFuction.CStrToSqlStr(Unit) + "'";
             strsql += " select @Unit=ParamValue from System_ParamValue WITH(NOLOCK) where ParamTypeID = '1060' and paramValueName=@UnitName";
             strsql += @" INSERT INTO dbo.SH_Material( MaterialCode ,MaterialName ,MaterialClassID ,Spec ,Unit ,CostArithmetic ,RefPrice ,
                       CreateUserID ,UpdateUserID ,Remark ,AmountLow ,MaterialType ,
                       MaterialBarCode ,FileID ,Brand ,Package ,MinOrder,AmountHigh,IsDisable,ischeck,OtherMaterialCode,SupplierFlag,FileURL) 
-                    VALUES('" + SqlText(MaterialCode) + "','" + SqlText(MaterialName) + "','" + SqlText(MaterialClassID) + "','" + SqlText(Spec) + "',@Unit,1,'" + SqlText(RefPrice) + "','" + SqlText(CreateUserID) + "','" + SqlText(UpdateUserID) + "',NULL,0,0,'" + SqlText(MaterialBarCode) + "',NULL,'" + SqlText(brand) + "','0.00','0.00',0,0," + materialCheck + ",'" + SqlText(OtherMaterialCode) + "','" + SqlText(SupplierFlag) + "','" + SqlText(imgURL) + "')";
+                    VALUES('" + PublicFuction.CStrToSqlStr(MaterialCode) + "','" + PublicFuction.CStrToSqlStr(MaterialName) + "','" + PublicFuction.CStrToSqlStr(MaterialClassID) + "','" + PublicFuction.CStrToSqlStr(Spec) + "',@Unit,1,'" + PublicFuction.CStrToSqlStr(RefPrice) + "','" + PublicFuction.CStrToSqlStr(CreateUserID) + "','" + PublicFuction.CStrToSqlStr(UpdateUserID) + "',NULL,0,0,'" + PublicFuction.CStrToSqlStr(MaterialBarCode) + "',NULL,'" + PublicFuction.CStrToSqlStr(brand) + "','0.00','0.00',0,0," + materialCheck + ",'" + PublicFuction.CStrToSqlStr(OtherMaterialCode) + "','" + PublicFuction.CStrToSqlStr(SupplierFlag) + "','" + PublicFuction.CStrToSqlStr(imgURL) + "')";
             strsql += "declare @MaterialID bigint \r\n";
             string strsqls = "";
 
-            strsqls = strsqls + " SELECT @MaterialID=ID FROM Sh_Material WHERE MaterialCode='" + SqlText(MaterialCode) + "'";
-            strsqls = strsqls + " SELECT @PurveyCompanyID=ID FROM dbo.CRM_PurveyCompany WITH(NOLOCK) WHERE Lifnr='" + SqlText(Lifnr) + "'";
+            strsqls = strsqls + " SELECT @MaterialID=ID FROM Sh_Material WHERE MaterialCode='" + PublicFuction.CStrToSqlStr(MaterialCode) + "'";
+            strsqls = strsqls + " SELECT @PurveyCompanyID=ID FROM dbo.CRM_PurveyCompany WITH(NOLOCK) WHERE Lifnr='" + PublicFuction.CStrToSqlStr(Lifnr) + "'";
             strsqls = strsqls + " INSERT INTO SH_MaterialPurveyCompany(PurveyID,MaterialID,Price,ExpiryDate) " + " VALUES(@PurveyCompanyID,@MaterialID," + SqlNumber(RefPrice) + ",'')";
 
 
