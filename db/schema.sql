@@ -9,7 +9,7 @@ CREATE TABLE System_Users (UserID bigint PRIMARY KEY, AgentID varchar(2000), Com
   UnderLings nvarchar(4000), SpecialFunction varchar(2000), MobilePhone varchar(200), Email varchar(200), AccountForThirdSystem varchar(200),
   PwdStatus int, UpdateUserID bigint, RecordCode varchar(50), DirectSupervisorUserID bigint);
 CREATE TABLE System_UserPermission (UserID bigint, ManageDepartmentsID nvarchar(4000), Skin varchar(50), LastSkin varchar(50), DBAccessID bigint,
-  LoginError int, CheckCode varchar(20), CheckCodeTime datetime, CheckCodeRun int, DepartmentsID nvarchar(4000),
+  LoginError int, CheckCode varchar(20), CheckCodeTime datetime, CheckCodeRun int, CheckCodeError int, DepartmentsID nvarchar(4000),
   DocDepartmentsID nvarchar(4000), TrainingClassIDs nvarchar(4000));
 CREATE TABLE System_UserAccount (UserID bigint, LoginError int);
 CREATE TABLE System_UserLoginSyslog (ID bigint IDENTITY(1,1), UserID bigint, LoginTime datetime);
@@ -483,7 +483,8 @@ CREATE TABLE System_RoleChargeDepositItem (RoleID bigint, ChargeItemID bigint);
 CREATE TABLE System_RoleChargeItem (RoleID bigint, ChargeItemID bigint);
 CREATE TABLE Wygl_Charge_ChargeDetailEdit (ID bigint IDENTITY(1,1), ChargeDetailID bigint, UserID bigint, OperatorDate datetime, Remark nvarchar(1000));
 CREATE TABLE Wygl_Tenement_MoveInMaster (ID bigint IDENTITY(1,1), HouseID bigint, CustomerID bigint, MoveInFlag int);
-CREATE TABLE Wygl_Charge_HouseChargeStandardCustomer (ID bigint IDENTITY(1,1), HouseChargeID bigint, CustomerID bigint, Rate decimal(18,4), PaidCustomerType int);
+CREATE TABLE Wygl_Charge_HouseChargeStandardCustomer (ID bigint IDENTITY(1,1), HouseChargeID bigint, CustomerID bigint, Rate decimal(18,4), PaidCustomerType int,
+  Remark nvarchar(500));
 CREATE TABLE Wygl_Equip_HouseChargeStandard (ID bigint IDENTITY(1,1), HouseID bigint, ChargeID bigint, MeterID bigint, BeginDate datetime, EndDate datetime, Price decimal(18,4));
 CREATE TABLE Wygl_Equip_HouseChargeStandardCustomer (ID bigint IDENTITY(1,1), HouseChargeID bigint, CustomerID bigint, Rate decimal(18,4), PaidCustomerType int);
 CREATE TABLE Wygl_Charge_PrePaymentToPreShouldPay (PreShouldPayID bigint, PrePaymentID bigint);

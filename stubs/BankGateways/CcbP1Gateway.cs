@@ -110,7 +110,7 @@ namespace BankGateways
                         decimal amount;
                         string error = decimal.TryParse(f("SRP_TxnAmt"), NumberStyles.Number, CultureInfo.InvariantCulture, out amount)
                             ? Ledger.Debit(f("CntprtAcc"), amount) : "金额错误";
-                        if (error != null) return "<RDsc>" + error + "</RDsc><response><Vchr_St>900</Vchr_St><VchID></VchID></response>";
+                        if (error != null) return "<response><Vchr_St>900</Vchr_St><VchID></VchID><RDsc>" + error + "</RDsc></response>";
                         string vch = "V" + DateTime.Now.ToString("yyyyMMddHHmmss") + vouchers.Count.ToString("D4");
                         vouchers[vch] = 1;
                         return "<response><Vchr_St>700</Vchr_St><VchID>" + vch + "</VchID></response>";

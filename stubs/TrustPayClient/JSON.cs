@@ -1,18 +1,18 @@
 // Stand-in for the ABC (农行) TrustPay client SDK com.abc.trustpay.client: only the members the bank code calls.
-// GetKeyValue reads the reply of the most recent postJSONRequest, as the SDK does.
+// postJSONRequest answers the reply as a JSON, whose GetKeyValue reads its keys.
 using Newtonsoft.Json.Linq;
 
 namespace com.abc.trustpay.client
 {
     public class JSON
     {
-        private static JObject last = new JObject();
+        private readonly JObject reply;
 
-        internal static void SetResponse(string json) { last = JObject.Parse(json); }
+        internal JSON(string json) { reply = JObject.Parse(json); }
 
-        public static string GetKeyValue(string key)
+        public string GetKeyValue(string key)
         {
-            JToken t = last[key];
+            JToken t = reply[key];
             return t == null ? "" : (t.Type == JTokenType.String ? (string)t : t.ToString(Newtonsoft.Json.Formatting.None));
         }
     }

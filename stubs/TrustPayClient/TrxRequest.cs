@@ -1,6 +1,6 @@
 // Stand-in for the ABC (农行) TrustPay client SDK com.abc.trustpay.client: only the members the bank code calls.
 // postJSONRequest posts {"TrxType", "Request", "OrderItems"} to the TrustPay server named by the appSetting
-// "TrustPayServerURL" and keeps the reply for JSON.GetKeyValue.
+// "TrustPayServerURL" and answers the reply as a JSON.
 using System.Collections.Generic;
 using System.Configuration;
 using System.Net;
@@ -17,14 +17,14 @@ namespace com.abc.trustpay.client
 
         protected virtual object Items { get { return null; } }
 
-        public void postJSONRequest()
+        public JSON postJSONRequest()
         {
             string body = JsonConvert.SerializeObject(new { TrxType, Request = dicRequest, OrderItems = Items });
             using (var wc = new WebClient())
             {
                 wc.Encoding = Encoding.UTF8;
                 wc.Headers[HttpRequestHeader.ContentType] = "application/json";
-                JSON.SetResponse(wc.UploadString(ConfigurationManager.AppSettings["TrustPayServerURL"], body));
+                return new JSON(wc.UploadString(ConfigurationManager.AppSettings["TrustPayServerURL"], body));
             }
         }
     }

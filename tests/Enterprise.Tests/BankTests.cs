@@ -134,6 +134,9 @@ namespace Enterprise.Tests
             Assert.Equal(3, PublicFuction.CNullToInt(runs.Rows[1]["VerifyStatus"]));
             Assert.Equal("O77-2", runs.Rows[1]["AbnormalMsg"]);
             Assert.Empty(verify.query("P77", new DateTime(2026, 3, 6)).Tables[0].Rows);
+            // A precinct with no configuration: the run is recorded as failed.
+            verify.start("P78", new DateTime(2026, 3, 4));
+            Assert.Equal(2, PublicFuction.CNullToInt(((DataRow)Assert.Single(verify.query("P78", new DateTime(2026, 3, 4)).Tables[0].Rows))["VerifyStatus"]));
         }
 
         // Each call fetches a token with the app's credentials and carries it to the points API.
@@ -217,8 +220,7 @@ namespace Enterprise.Tests
                 sign.postJSONRequest();
                 var confirm = new com.abc.trustpay.client.ebus.QuickAgentSignConfirm();
                 confirm.dicRequest["OrderNo"] = order; confirm.dicRequest["VerifyCode"] = abc.SentCodes[order];
-                confirm.postJSONRequest();
-                signNos[i] = com.abc.trustpay.client.JSON.GetKeyValue("AgentSignNo");
+                signNos[i] = confirm.postJSONRequest().GetKeyValue("AgentSignNo");
             }
             abc.Ledger.Balances["6228009401"] = 500m;
             abc.Ledger.Balances["6228009402"] = 10m;
@@ -496,6 +498,14 @@ namespace Enterprise.Tests
             Assert.Equal("回盘完成:成功1,失败0,异常0", bank.TrustPayBack2(kft, 2));
             Assert.Equal(1, Scalar("select IsPaid from Wygl_Charge_CustomerChargeDetail where HouseID = 79531"));
             Assert.Equal(66m, Dec("select sum(ChargePaid) from Wygl_Charge_ChargePayment where HouseID = 79531"));
+            // A debit the bank refuses: the line fails with the bank's reason.
+            ccb.Ledger.Balances["6217079541"] = 10m;
+            Customer(79540, 79541, "6217079541", "2", "CCB79541", "9", 66m);
+            DataSource.Execute("insert into System_ParamValue (ParamTypeID, ParamText, fatherParamTypeID, PrecinctID) values ('25051530', 'ACC79540', '78', 79540)");
+            long refused = Batch(79540, 79541, 2);
+            bank.AgentPayment2(refused, bank.SearchBatchAcpDetail(refused).Tables[1].Rows[0], "B79540", Part2, ccb.Url, "", "", "", 1);
+            Assert.Equal(2, Scalar("select KStatus from Wygl_Charge_KftRemittingBankDetail where KftID = " + refused));
+            Assert.Contains("余额不足[900]", Text("select Remark from Wygl_Charge_KftRemittingBankDetail where KftID = " + refused));
         }
 
         // An ICBC agreement's order goes into a batch (flag 3); each line signs in to ICBC's gateway with the system

@@ -236,6 +236,23 @@ namespace Enterprise.Tests
             Assert.Equal(0, PublicFuction.CNullToInt(Query("select IsCanceled from Wygl_Charge_ChargePayment where ID=@p0", pay).Rows[0][0]));
         }
 
+        // Error path: a new invoice that the provider refuses (no buyer name) is reported and nothing is booked, for LeShui
+        // (11, invoice kind 1) and BaiWang (10) alike.
+        [Theory]
+        [InlineData(11)]
+        [InlineData(10)]
+        public void RefusedExchangeIsReported(int provider)
+        {
+            SetParam("3035200605", "8", provider.ToString());
+            string serial = Serial();
+
+            var ex = Assert.Throws<Exception>(() => Buyer().ChargeDzBill(serial, "", "", "", "", "", SellerPayment(), "", "", "", "", "DZ", "", "", "", "DZ", "",
+                "1", "DZ", "", "", "1", "0", 0, 1, "", 0, ""));
+
+            Assert.StartsWith("购方名称不能为空", ex.Message);
+            Assert.Equal(0, Query("select ID from Bill_BillProcess where Fpqqlsh=@p0", serial).Rows.Count);
+        }
+
         // A source bill is exchanged for an invoice with reversal: the reversing invoice (Nuonuo knows the source from
         // the payment, which carries it) and the new invoice are issued under two serials, the new bill is booked with the
         // source's amount, the source is marked changed and charged back by the reversing invoice, its payment moves to the

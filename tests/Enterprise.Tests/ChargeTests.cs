@@ -1062,6 +1062,13 @@ namespace Enterprise.Tests
             Assert.Equal(100, meter.UpdatePaidCustomerAndHouseIDOfMeter(id.ToString(), third.ToString()));
             Assert.Equal(third, PublicFuction.CNullToInt64(Rows("select HouseID from Wygl_Charge_HouseMeter where ID=" + main["SubMeterID1"]).Rows[0][0]));
             Assert.Equal(2, Rows("select ID from Wygl_Charge_HouseChargeStandard where HouseID=" + third).Rows.Count);
+
+            // Two items at once, only the first with a second standard: each meter takes its own item's.
+            Func<string, long, string> item = (name, charge2) => xml.Substring(6, xml.Length - 13).Replace("-W<", "-" + name + "<").Replace("<ChargeID2>" + std2 + "<", "<ChargeID2>" + charge2 + "<");
+            long fourth = Insert("insert into CRM_HouseInfo (HouseName,ResID,IsDelete) values ('CT-29D','D29',0)");
+            Assert.Equal(2, meter.add(fourth.ToString(), "<Root>" + item("X", std2) + item("Y", 0) + "</Root>", 0));
+            Assert.Equal(std2, PublicFuction.CNullToInt64(Rows("select ChargeID2 from Wygl_Charge_HouseMeter where MeterID='" + fourth + "-D29-X'").Rows[0][0]));
+            Assert.Empty(Rows("select ID from Wygl_Charge_HouseMeter where MeterID='" + fourth + "-D29-Y_2'").Rows);
         }
 
         // A pre-receivable added for a house's item (then found by the check and listed for the house), paid in part by the latest
@@ -1105,6 +1112,13 @@ namespace Enterprise.Tests
             DataRow p = Rows("select EquipStatus,FinishStatus,Status from Wygl_Equip_MaintainPlan where ID=" + plan).Rows[0];
             Assert.Equal(new[] { "2", "1", "1" }, new[] { p["EquipStatus"].ToString(), p["FinishStatus"].ToString(), p["Status"].ToString() });
             Assert.Equal("4300", Rows("select FileID from System_File where ID=" + upload).Rows[0][0].ToString());
+            // With no equipment status and no upload, the plan is finished all the same, on add and on update.
+            long plain = Insert("insert into Wygl_Equip_MaintainPlan (EquipID,EquipStatus,FinishStatus,Status) values (1,0,0,0)");
+            string plainId = new WyglClass.Equip.Maintenance().add(plain.ToString(), "检查正常", "2026-06-01", "1", "tester", "", "", "", "", "", "", "", "1", "", "", "", "", "", "B43P-" + plain, "", "", "2", "停机");
+            Assert.Equal(Rows("select max(ID) from Wygl_Equip_Maintenance where PlanID=" + plain).Rows[0][0].ToString(), plainId);
+            Assert.Equal("2", Rows("select FinishStatus from Wygl_Equip_MaintainPlan where ID=" + plain).Rows[0][0].ToString());
+            Assert.Equal(100, new WyglClass.Equip.Maintenance().update(plainId, plain.ToString(), "检查正常", "2026-06-01", "1", "tester", "", "", "", "", "", "", "", "1", "", "", "", "", "", "B43P-" + plain, "", "", "1", ""));
+            Assert.Equal("1", Rows("select FinishStatus from Wygl_Equip_MaintainPlan where ID=" + plain).Rows[0][0].ToString());
 
             Assert.Equal(100, m.update(id, plan.ToString(), "复核通过", "1", "2026-06-02", "0", "1"));
             Assert.Equal("1", Rows("select ReCheckStatus from Wygl_Equip_Maintenance where ID=" + id).Rows[0][0].ToString());
@@ -1139,7 +1153,11 @@ namespace Enterprise.Tests
             DataRow set = Rows("select ID,ChargeID,Price from Wygl_Charge_HouseChargeStandard where HouseID=" + room).Rows[0];
             Assert.Equal(s.Standard, PublicFuction.CNullToInt64(set["ChargeID"]));
             Assert.Equal(2.5m, PublicFuction.CNullToDec(set["Price"]));
+            // A meter of another house, whose standard is not set here, keeps its own charge.
+            long otherMeter = Insert("insert into Wygl_Charge_HouseMeter (MeterID,ChargeID) values ('CT-32-M',111)");
+            Exec("insert into Wygl_Charge_HouseChargeStandard (HouseID,ChargeID,MeterID) values (0,222,@M)", "@M", otherMeter);
             Assert.Equal("1|0", ch.add(s.Item + "︱" + std2 + "︱2026-02-01︱0︱︱︱3", (int)s.House));
+            Assert.Equal("111", Rows("select ChargeID from Wygl_Charge_HouseMeter where ID=" + otherMeter).Rows[0][0].ToString());
             DataRow found = (DataRow)Assert.Single(ch.findChargeHouse("", (int)room).Rows);
             Assert.Equal("CT-32B", found["ChargeName"]);
             Assert.Equal(set["ID"].ToString(), found["CID"].ToString());
@@ -1151,6 +1169,13 @@ namespace Enterprise.Tests
             Assert.Equal(std3, PublicFuction.CNullToInt64(edited["ChargeID"]));
             Assert.Equal(2.2m, PublicFuction.CNullToDec(edited["Price"]));
             Assert.Equal(new DateTime(2026, 3, 1), Convert.ToDateTime(edited["BeginDate"]));
+            // Two rooms edited at once with the customer left empty: each keeps its own customer.
+            long setA = Insert("insert into Wygl_Charge_HouseChargeStandard (HouseID,ChargeID) values (@H,@C)", "@H", Insert("insert into CRM_HouseInfo (HouseName,IsDelete) values ('CT-32甲',0)"), "@C", s.Standard);
+            long setB = Insert("insert into Wygl_Charge_HouseChargeStandard (HouseID,ChargeID) values (@H,@C)", "@H", Insert("insert into CRM_HouseInfo (HouseName,IsDelete) values ('CT-32乙',0)"), "@C", s.Standard);
+            Exec("insert into Wygl_Charge_HouseChargeStandardCustomer (HouseChargeID,CustomerID,Rate,PaidCustomerType) values (@S,3201,1,3)", "@S", setA);
+            Exec("insert into Wygl_Charge_HouseChargeStandardCustomer (HouseChargeID,CustomerID,Rate,PaidCustomerType) values (@S,3202,1,3)", "@S", setB);
+            Assert.Equal("2_", ch.edit(s.Item + "︱" + std3 + "︱2026-03-01︱2︱︱︱2.2", setA + "," + setB));
+            Assert.Equal("3202", Rows("select CustomerID from Wygl_Charge_HouseChargeStandardCustomer where HouseChargeID=" + setB).Rows[0][0].ToString());
 
             Assert.Equal(1, ch.delAll(set["ID"].ToString()));
             Assert.Empty(Rows("select ID from Wygl_Charge_HouseChargeStandard where HouseID=" + room).Rows);

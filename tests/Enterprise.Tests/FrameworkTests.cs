@@ -117,6 +117,15 @@ namespace Enterprise.Tests
             Assert.Equal("密码长度不够", u.SendResetPassWord("13900008801", code, Util.Encode("Hx7mP2")).Summary);
             Assert.Equal(100, u.SendResetPassWord("13900008801", code, "Hx7mP2kd").Code);
             Assert.Equal(Util.Encode("Hx7mP2kd"), new SystemUsers().findUser("8801").Rows[0]["Password"]);
+
+            // A code guessed at five times is refused even when right; a new code works again.
+            u.SendResetPassWord("13900008801");
+            code = Rows("select CheckCode from System_UserPermission where UserID=8801").Rows[0][0].ToString();
+            for (int i = 0; i < 5; i++) u.SendResetPassWord("13900008801", code == "0000" ? "0001" : "0000");
+            Assert.Equal("校验码已经失效！", u.SendResetPassWord("13900008801", code).Summary);
+            u.SendResetPassWord("13900008801");
+            code = Rows("select CheckCode from System_UserPermission where UserID=8801").Rows[0][0].ToString();
+            Assert.Equal(100, u.SendResetPassWord("13900008801", code).Code);
         }
 
         static DataTable Rows(string sql, params object[] nameValues)

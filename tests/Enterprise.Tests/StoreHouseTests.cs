@@ -278,9 +278,16 @@ namespace Enterprise.Tests
             long later = NewBill("JC-RK-91", 0, 9101L, "PO-91");
             Exec("insert into SH_InterfaceLog (BillID,BillNo,BillType,InterfaceType,IsSuccess,IsRepushed) values (@b,'JC-RK-91',1,1,0,0)", "@b", later);
             SetParam("30502011", "2", "1");
+            SetParam("30502011", "3", "2026-01-01 00:00:00");
             new InterfaceRepush().autobatchRepushFailed();
             Assert.True(StubJCPlatform.JcPlatform.Receipts.ContainsKey("JC-RK-91"));
+            // Within the hour of that run (30502011/3) the job does not run again.
+            long again = NewBill("JC-RK-92", 0, 9201L, "PO-92");
+            Exec("insert into SH_InterfaceLog (BillID,BillNo,BillType,InterfaceType,IsSuccess,IsRepushed) values (@b,'JC-RK-92',1,1,0,0)", "@b", again);
+            new InterfaceRepush().autobatchRepushFailed();
+            Assert.False(StubJCPlatform.JcPlatform.Receipts.ContainsKey("JC-RK-92"));
             SetParam("30502011", "2", null);
+            SetParam("30502011", "3", null);
             SetParam("30502009", "1", null);
         }
 

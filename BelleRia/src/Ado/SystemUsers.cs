@@ -254,7 +254,7 @@ namespace BelleRia.Ado
                 return rc;
             }
 
-            string sql = "Select A.UserID,P.CheckCodeTime,P.CheckCodeRun From System_Users A  WITH(NOLOCK) \nInner Join System_UserPermission P  WITH(NOLOCK) On A.UserID=P.UserID \nWhere A.UserID=@UserID And P.CheckCode=@Code ";
+            string sql = "Select A.UserID,P.CheckCodeTime,P.CheckCodeRun,P.CheckCodeError From System_Users A  WITH(NOLOCK) \nInner Join System_UserPermission P  WITH(NOLOCK) On A.UserID=P.UserID \nWhere A.UserID=@UserID And P.CheckCode=@Code ";
             DataTable dt = new DataTable();
             ParameterList pl = new ParameterList();
             pl.addParameter("@UserID", System.Data.SqlDbType.BigInt, 0, PublicFuction.CNullToInt64(User["UserID"]));
@@ -276,9 +276,17 @@ namespace BelleRia.Ado
                     rc.Code = -999;
                     rc.Summary = "校验码已经失效！";
                 }
+                // A code that was guessed at five times no longer works; a new one has to be sent.
+                else if (PublicFuction.CNullToInt(dt.Rows[0]["CheckCodeError"]) >= 5)
+                {
+                    rc.Code = -999;
+                    rc.Summary = "校验码已经失效！";
+                }
             }
             else
             {
+                // Each wrong code counts against the code sent last.
+                DataSource.Execute("Update System_UserPermission Set CheckCodeError=IsNull(CheckCodeError,0)+1 Where UserID=@UserID", pl);
                 rc.Code = -100;
                 rc.Summary = "校验码错误";
             }
@@ -392,7 +400,7 @@ namespace BelleRia.Ado
         /// <returns></returns>
         public ReturnCode UserForget(DataRow User, string CheckCode)
         {
-            string sql = "Update System_UserPermission Set CheckCode=@CheckCode,CheckCodeTime=GetDate() Where UserID=@UserID";
+            string sql = "Update System_UserPermission Set CheckCode=@CheckCode,CheckCodeTime=GetDate(),CheckCodeError=0 Where UserID=@UserID";
             ParameterList pl = new ParameterList();
             pl.addParameter("@UserID", System.Data.SqlDbType.BigInt, 0, PublicFuction.CNullToInt64(User["UserID"]));
             pl.addParameter("@CheckCode", System.Data.SqlDbType.VarChar, 20, CheckCode);

@@ -55,8 +55,7 @@ namespace PrideNex.Process
         /// <returns></returns>
         public override string DoCustomBusiness(string TaskID, string StepID, string Method, string IsFinished, XmlDocument doc, string isSaved)
         {
-            // Failures are caught and kept in returnCode, but the method returns an empty string
-            // in every case.
+            // A failed update or an exception returns its message; success returns an empty string.
             ReturnCode returnCode = new ReturnCode();
             try
             {
@@ -95,6 +94,11 @@ namespace PrideNex.Process
                 }
 
                 returnCode = DataSource.Execute(sb.ToString(), null);
+                // A step that writes nothing sends no statement, so only a failed update is returned.
+                if (sb.Length > 0 && returnCode.Code < 0)
+                {
+                    return returnCode.Summary;
+                }
             }
             catch (Exception e)
             {
@@ -132,7 +136,7 @@ namespace PrideNex.Process
                 ret.Code = -999;
                 return ret.Summary;
             }
-            return "";
+            return ret.Code < 0 ? ret.Summary : "";
         }
 
         /// <summary>
@@ -162,7 +166,7 @@ namespace PrideNex.Process
                 ret.Code = -999;
                 return ret.Summary;
             }
-            return "";
+            return ret.Code < 0 ? ret.Summary : "";
         }
 
         /// <summary>
@@ -211,7 +215,7 @@ namespace PrideNex.Process
                 ret.Code = -999;
                 return ret.Summary;
             }
-            return "";
+            return ret.Code < 0 ? ret.Summary : "";
         }
 
         /// <summary>
@@ -261,7 +265,7 @@ namespace PrideNex.Process
                 ret.Code = -999;
                 return ret.Summary;
             }
-            return "";
+            return ret.Code < 0 ? ret.Summary : "";
         }
     }
 }

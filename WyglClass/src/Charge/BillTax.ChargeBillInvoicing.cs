@@ -214,6 +214,7 @@ namespace WyglClass.Charge
                             throw new Exception(returnCode.Summary);
                         };
                     }
+                    else { throw new Exception(kpemresults.msg + "[" + kpemresults.code + "]"); }
                 }
             }
             else
@@ -795,7 +796,7 @@ namespace WyglClass.Charge
                         }
                         else
                         {
-
+                            throw new Exception(dzResp.message + "[" + dzResp.code + "]");
                         }
                     }
                     Newsee.ElecInvoice.InvoiceBaiWang kpem = new Newsee.ElecInvoice.InvoiceBaiWang(CustomerTaxCode, CustomerAddressPhone, CustomerBankAccount, Remark, kPRUserName,
@@ -823,7 +824,7 @@ namespace WyglClass.Charge
                     }
                     else
                     {
-
+                        throw new Exception(resp.message + "[" + resp.code + "]");
                     }
 
                     #endregion

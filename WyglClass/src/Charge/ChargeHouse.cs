@@ -286,7 +286,7 @@ namespace WyglClass.Charge
                 + " Set ChargeID=B.ChargeID, BeginDate=B.BeginDate,EndDate=B.EndDate,Price=B.Price \n"
                 + " From Wygl_Charge_HouseChargeStandard A, #UpdateHouseChargeStandard B \n"
                 + " Where A.ID=B.ID \n"
-                + " Update Wygl_Charge_HouseMeter set ChargeID=B.ChargeID from Wygl_Charge_HouseMeter a inner join  Wygl_Charge_HouseChargeStandard b on a.ID=b.MeterID inner join Wygl_Charge_HouseChargeStandard c on c.ID=b.ID \n"
+                + " Update Wygl_Charge_HouseMeter set ChargeID=B.ChargeID from Wygl_Charge_HouseMeter a inner join  Wygl_Charge_HouseChargeStandard b on a.ID=b.MeterID inner join #UpdateHouseChargeStandard c on c.ID=b.ID \n"
                 + "  \n"
                 + " Delete Wygl_Charge_HouseChargeStandardCustomer Where HouseChargeID IN(Select ID From #UpdateHouseChargeCustomerStandard) \n"
                 + "  \n"
@@ -408,6 +408,8 @@ namespace WyglClass.Charge
             {
                 int count = 0;
                 ids = long.Parse(str2[splitid]).ToString();
+                // Each house starts from the customer field as given, so one house's resolved customer is not kept for the next.
+                CustomerId = arr[5].ToString();
 
                 //如果收费对象为空，则自动修改为租户或业主或房间收费对象
                 if (string.IsNullOrEmpty(CustomerId))

@@ -544,9 +544,9 @@ namespace WyglClass.Charge
                         }
                         else
                         {
-                            // Reads RDsc directly under the root element. If that node is absent,
-                            // this throws into the outer catch.
-                            string strs = dt.DocumentElement.SelectSingleNode("RDsc").InnerText;
+                            // Reads RDsc wherever it stands, as the other fields are read. If that
+                            // node is absent, this throws into the outer catch.
+                            string strs = dt.GetElementsByTagName("RDsc")[0].InnerText;
                             TrustPayFail(tempConn, PublicFuction.CNullToInt64(dr["ID"]), "[" + PublicFuction.CNullToStr(dr["Lstno"]) + "]" + strs + "[" + tt.InnerText + "]",
                                  2);
                             //托收失败回退业务逻辑

@@ -251,20 +251,19 @@ namespace WyglClass.Charge
                     returnData.WithholdingUnit = WithholdingUnit;
                     return returnData;
                 }
-                // GetKeyValue reads from the response of the most recent postJSONRequest, so these
-                // reads must follow the post.
-                reqDTO.postJSONRequest();
-                string returnCode = com.abc.trustpay.client.JSON.GetKeyValue("ReturnCode");
-                string ErrorMessage = com.abc.trustpay.client.JSON.GetKeyValue("ErrorMessage");
+                // GetKeyValue reads the response that this postJSONRequest answered.
+                com.abc.trustpay.client.JSON json = reqDTO.postJSONRequest();
+                string returnCode = json.GetKeyValue("ReturnCode");
+                string ErrorMessage = json.GetKeyValue("ErrorMessage");
 
 
                 if (returnCode.Equals("0000"))
                 {
                     returnData.ReturnCode = returnCode;
                     returnData.ErrorMessage = ErrorMessage;
-                    returnData.OrderNo = com.abc.trustpay.client.JSON.GetKeyValue("OrderNo");
-                    returnData.TrxType = com.abc.trustpay.client.JSON.GetKeyValue("TrxType");
-                    returnData.AgentSignNo = com.abc.trustpay.client.JSON.GetKeyValue("AgentSignNo");
+                    returnData.OrderNo = json.GetKeyValue("OrderNo");
+                    returnData.TrxType = json.GetKeyValue("TrxType");
+                    returnData.AgentSignNo = json.GetKeyValue("AgentSignNo");
 
                     // The agreement number returned by the bank is persisted only on ReturnCode
                     // "0000". Any other code is passed back unchanged and nothing is written.

@@ -189,9 +189,9 @@ namespace WyglClass.Charge
                     AuthApplyEntity authApplyEntity = JsonConvert.DeserializeObject<AuthApplyEntity>(jsonData);
                     req.dicRequest.Add("CardNo", authApplyEntity.CardNo);
                 }
-                req.postJSONRequest();
-                string ReturnCode = JSON.GetKeyValue("ReturnCode");
-                string ErrorMessage = JSON.GetKeyValue("ErrorMessage");
+                JSON json = req.postJSONRequest();
+                string ReturnCode = json.GetKeyValue("ReturnCode");
+                string ErrorMessage = json.GetKeyValue("ErrorMessage");
 
                 // Only "0000" counts as success. Only then are OrderNo, TrxType and CardNo copied
                 // from the response.
@@ -199,9 +199,9 @@ namespace WyglClass.Charge
                 {
                     ret.ReturnCode = ReturnCode;
                     ret.ErrorMessage = ErrorMessage;
-                    ret.OrderNo = JSON.GetKeyValue("OrderNo");
-                    ret.TrxType = JSON.GetKeyValue("TrxType");
-                    ret.CardNo = JSON.GetKeyValue("CardNo");
+                    ret.OrderNo = json.GetKeyValue("OrderNo");
+                    ret.TrxType = json.GetKeyValue("TrxType");
+                    ret.CardNo = json.GetKeyValue("CardNo");
                 }
                 else
                 {

@@ -503,16 +503,16 @@ namespace WyglClass.Charge
                 agentSignReq.dicRequest["CVV2"] = req.CVV2; //贷记卡CVV2码
 
 
-                agentSignReq.postJSONRequest();
-                string ReturnCode = JSON.GetKeyValue("ReturnCode");
-                string ErrorMessage = JSON.GetKeyValue("ErrorMessage");
+                JSON json = agentSignReq.postJSONRequest();
+                string ReturnCode = json.GetKeyValue("ReturnCode");
+                string ErrorMessage = json.GetKeyValue("ErrorMessage");
 
                 if (ReturnCode.Equals("0000"))
                 {
                     entity.ReturnCode = ReturnCode;
                     entity.ErrorMessage = ErrorMessage;
-                    entity.OrderNo = JSON.GetKeyValue("OrderNo");
-                    entity.TrxType = JSON.GetKeyValue("TrxType");
+                    entity.OrderNo = json.GetKeyValue("OrderNo");
+                    entity.TrxType = json.GetKeyValue("TrxType");
 
                     InsertSignData(req.HouseID, orderNo, entityString, "");
                 }

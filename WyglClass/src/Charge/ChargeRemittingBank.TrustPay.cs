@@ -98,6 +98,11 @@ namespace WyglClass.Charge
                             }
                             this.UpdateKftRemittingBank(ID);
                         }
+                        else
+                        {
+                            // No order came back, so no row was taken: stop rather than insert headers forever.
+                            throw new Exception("托收单产生失败");
+                        }
                     }
                 }
             }
@@ -370,10 +375,10 @@ namespace WyglClass.Charge
                 string jsonRequestData = Newtonsoft.Json.JsonConvert.SerializeObject(request, Newtonsoft.Json.Formatting.None);
                 dbLog.LogMessage("农行托收请求[" + batno + "]序号[" + PublicFuction.CNullToStr(dr["Lstno"]) + "]:" + jsonRequestData);
                 this.addLog(conn, "农行托收请求[" + batno + "]序号[" + PublicFuction.CNullToStr(dr["Lstno"]) + "]:" + jsonRequestData, UserID);
-                request.postJSONRequest();
+                JSON json = request.postJSONRequest();
                 StringBuilder sbRetAll = new StringBuilder("");
-                string ReturnCode = JSON.GetKeyValue("ReturnCode");
-                string ErrorMessage = JSON.GetKeyValue("ErrorMessage");
+                string ReturnCode = json.GetKeyValue("ReturnCode");
+                string ErrorMessage = json.GetKeyValue("ErrorMessage");
                 if (ReturnCode.Equals("0000"))
                 {
                     this.TrustPayFail(conn, PublicFuction.CNullToInt64(dr["ID"]), "[" + PublicFuction.CNullToStr(dr["Lstno"]) + "]" + ErrorMessage + "[" + ReturnCode + "]", 1);

@@ -617,13 +617,13 @@ namespace WyglClass.Charge
                 string jsonStr = JsonConvert.SerializeObject(SettleRequest);
                 dbLog.LogMessage("农行托收对账单查询:" + jsonStr);
                 InsertSystemLog("农行托收对账单查询:" + jsonStr);
-                SettleRequest.postJSONRequest();
+                com.abc.trustpay.client.JSON json = SettleRequest.postJSONRequest();
                 StringBuilder sb = new StringBuilder("");
-                String ReturnCode = com.abc.trustpay.client.JSON.GetKeyValue("ReturnCode");
-                String ErrorMessage = com.abc.trustpay.client.JSON.GetKeyValue("ErrorMessage");
+                String ReturnCode = json.GetKeyValue("ReturnCode");
+                String ErrorMessage = json.GetKeyValue("ErrorMessage");
                 if (ReturnCode.Equals("0000"))
                 {
-                    string DetailRecords = com.abc.trustpay.client.JSON.GetKeyValue("DetailRecords");
+                    string DetailRecords = json.GetKeyValue("DetailRecords");
                     dbLog.LogMessage("农行托收对账单返回:" + DetailRecords);
                     InsertSystemLog("农行托收对账单返回:" + DetailRecords);
 

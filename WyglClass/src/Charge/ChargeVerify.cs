@@ -80,7 +80,7 @@ namespace WyglClass.Charge
 
                 // The download and import run only when no row exists yet for this merchant and
                 // date. A rerun for the same day therefore goes straight to matching against the
-                // rows already stored, and a partially failed import is never fetched again.
+                // rows already stored; a failed import leaves no rows, so it is fetched again.
                 if (hasBankAccountImported(custId) != 1)
                 {
                     // 银行流水对账
@@ -93,7 +93,7 @@ namespace WyglClass.Charge
                     // 读取文件
                     DataTable ft = readFile(filePath);
                     // 导入文件到数据库
-                    importFile(ft);
+                    importFile(ft, custId);
                 }
                 // 启动对账
                 doVerify(id);
@@ -102,7 +102,12 @@ namespace WyglClass.Charge
             {
                 // Any failure from the lookup, download, unzip, read, import or matching marks the
                 // run with status 2 and keeps the message. Status 1, set on insert, means started.
-                // Exceptions are not rethrown to the caller.
+                // Exceptions are not rethrown to the caller. A failure before the run was recorded
+                // (no configuration for the precinct) records the run here, so that it shows.
+                if (id == 0)
+                {
+                    id = addVerifyRecoed(string.Empty);
+                }
                 sql = "update Wygl_Charge_BankAccount_VerifyRecord set EndTime = GETDATE(), VerifyStatus = 2, AbnormalMsg = @AbnormalMsg where ID = @ID";
                 pl.addParameter("@ID", System.Data.SqlDbType.BigInt, 10, id);
                 pl.addParameter("@AbnormalMsg", System.Data.SqlDbType.VarChar, 500, ex.Message);
@@ -390,13 +395,13 @@ namespace WyglClass.Charge
             return dt;
         }
 
-        private void importFile(DataTable dt)
+        private void importFile(DataTable dt, string cusid)
         {
             try
             {
                 // Rows are inserted one statement at a time with no transaction. If one row fails,
-                // the rows before it stay in the table, and the existence check in start then
-                // skips importing on the next run.
+                // the rows before it are deleted again below, so the existence check in start lets
+                // the next run import the whole statement.
                 foreach (DataRow dr in dt.Rows)
                 {
                     DataTable dttemp = new DataTable();
@@ -415,12 +420,19 @@ namespace WyglClass.Charge
                     pl.addParameter("@MerchantFee", System.Data.SqlDbType.Decimal, 10, PublicFuction.CNullToDec(dr["手续费"]));
                     pl.addParameter("@SettlementAmount", System.Data.SqlDbType.Decimal, 10, PublicFuction.CNullToDec(dr["结算金额"]));
                     pl.addParameter("@TransRemark", System.Data.SqlDbType.VarChar, 50, PublicFuction.CNullToStr(dr["商户备注"]));
-                    BelleRia.DataSource.Query(sql, pl, dttemp);
-
+                    ReturnCode rc = BelleRia.DataSource.Query(sql, pl, dttemp);
+                    if (rc.Code < 0)
+                    {
+                        throw new Exception(rc.Summary);
+                    }
                 }
             }
             catch (Exception ex)
             {
+                ParameterList pl = new ParameterList();
+                pl.addParameter("@MerchantId", System.Data.SqlDbType.VarChar, 50, cusid);
+                pl.addParameter("@TransDate", System.Data.SqlDbType.VarChar, 50, transDate);
+                BelleRia.DataSource.Execute("delete from Wygl_Charge_BankAccount where MerchantId = @MerchantId and TransDate = @TransDate", pl);
 
                 throw new Exception("导入到数据库失败：" + ex.Message);
             }

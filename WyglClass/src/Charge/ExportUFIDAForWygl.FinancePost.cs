@@ -377,8 +377,14 @@ namespace WyglClass.Charge
                     {
                         // A batch the finance system rejects has ReceiveID set to error, and its
                         // charge rows are then detached from the batch so the next daily closing
-                        // can pick them up again.
-                        for (int i = 0; i < resultData.fail.Count; i++)
+                        // can pick them up again. A reply that lists no failed batch does this for
+                        // every batch under the voucher, as no reply does.
+                        if (resultData.fail == null || resultData.fail.Count == 0)
+                        {
+                            UpdateReceivePK(VoucherNo);
+                            DeleteVoucherNo(VoucherNo);
+                        }
+                        for (int i = 0; resultData.fail != null && i < resultData.fail.Count; i++)
                         {
                             UpdateReceivePK(resultData.fail[i].batchno, "error");
 

@@ -381,6 +381,7 @@ namespace WyglClass.Charge
 
                     " Create Table #HouseMeterTemp( \n" +
                     "	CID int,\n"+
+                    "	ChargeID2	bigint		,	ChargeID3	bigint		,	--第二、第三收费标准\n" +
                     " 	MeterID		varchar(100)	,	--表号 \n" +
                     " --\tHouseID\t\tbigint\t\t,\t--房间编号\n" +
                     "	MeterTypeID	varchar(20)	,	--表类型，数据字典中匹配，水表、电表、气表、油表等 \n" +
@@ -450,6 +451,8 @@ namespace WyglClass.Charge
             
             int nChargeID2 = 0; //获得ChargeID2
             int nChargeID3 = 0;//获得ChargeID3
+            // Each item keeps its own second and third standards; the sub-meter loops run when any item has one.
+            bool AnyChargeID2 = false, AnyChargeID3 = false;
 
             try
             {
@@ -460,7 +463,7 @@ namespace WyglClass.Charge
                 for (int count = 0; count < xlist.Count; count++)
                 {
                     bool flag = true;
-                    string tempstr = @"Insert Into #HouseMeterTemp(CID,MeterID,MeterTypeID,ChargeID,InstallDate,Specification,Position,Dynameter,BaseDegree,MaxDegree,MeterKindID,IsUsing,Remark)values(" + count.ToString() + ",";
+                    string tempstr = @"Insert Into #HouseMeterTemp(CID,MeterID,MeterTypeID,ChargeID,ChargeID2,ChargeID3,InstallDate,Specification,Position,Dynameter,BaseDegree,MaxDegree,MeterKindID,IsUsing,Remark)values(" + count.ToString() + ",";
                    
                     //表号
                     string tempstr10 = xlist[count].SelectSingleNode("MeterID").InnerText;
@@ -499,10 +502,12 @@ namespace WyglClass.Charge
                     }catch{
                         nChargeID3 = 0;
                     }
+                    AnyChargeID2 = AnyChargeID2 || nChargeID2 > 0;
+                    AnyChargeID3 = AnyChargeID3 || nChargeID3 > 0;
 
                     if (flag && PublicFuction.CStrToInt(tempstr5) >= 0)
                     {
-                        tempstr += PublicFuction.CNullToInt64(tempstr5).ToString() + ",";
+                        tempstr += PublicFuction.CNullToInt64(tempstr5).ToString() + "," + nChargeID2 + "," + nChargeID3 + ",";
                     }
                     else
                     {
@@ -649,7 +654,7 @@ namespace WyglClass.Charge
             }
             //获得后台更新表计ChargeID2的sql语句
             string strUpdateMeter2Sql = "";
-            if (nChargeID2 > 0)
+            if (AnyChargeID2)
             {
                 strUpdateMeter2Sql = @"
         set @Index1=@MaxID
@@ -657,46 +662,53 @@ namespace WyglClass.Charge
         while(@Index1<@Count1)
         begin
             set @Index1=@Index1+1
+            --每块表取它那一项的第2收费标准
+            set @SubChargeID=(select top 1 t.ChargeID2 from Wygl_Charge_HouseMeter m, #HouseMeter h, #HouseMeterTemp t where m.ID=@Index1 and h.MeterID=m.MeterID and t.CID=h.CID)
+            if @SubChargeID>0
+            begin
             INSERT INTO dbo.Wygl_Charge_HouseMeter(MeterID,HouseID,MeterTypeID,ChargeID,InstallDate,Specification,Position,Dynameter,BaseDegree,MaxDegree,MeterKindID,IsUsing,
 		    Remark,OrderID,MeterName,LineName,HouseholdsNumber,LicenseNumber,MenuType,RefMeterID)
-		    SELECT MeterID+'_2',HouseID,MeterTypeID,{0},InstallDate,Specification,Position,Dynameter,BaseDegree,MaxDegree,MeterKindID,IsUsing,
+		    SELECT MeterID+'_2',HouseID,MeterTypeID,@SubChargeID,InstallDate,Specification,Position,Dynameter,BaseDegree,MaxDegree,MeterKindID,IsUsing,
 		    Remark,OrderID,MeterName,LineName,HouseholdsNumber,LicenseNumber,MenuType,ID
 		    FROM Wygl_Charge_HouseMeter WHERE ID=@Index1
 		
 		    SELECT @NewMeterID = SCOPE_IDENTITY()
 		
 		    --更新仪表收费标准房间对象
-		    EXEC Charge_Calc_UpdateHouseChargeStandardDetail @MeterID=@NewMeterID,@ChargeID={0}	
+		    EXEC Charge_Calc_UpdateHouseChargeStandardDetail @MeterID=@NewMeterID,@ChargeID=@SubChargeID	
 		
-		    UPDATE Wygl_Charge_HouseMeter SET SubMeterID1=@NewMeterID,ChargeID2={0} WHERE ID=@Index1
-            
+		    UPDATE Wygl_Charge_HouseMeter SET SubMeterID1=@NewMeterID,ChargeID2=@SubChargeID WHERE ID=@Index1
+            end
         end
         ";
-                strUpdateMeter2Sql = string.Format(strUpdateMeter2Sql, nChargeID2);
             }
             //后台更新表计ChargeID3的sql语句
             string strUpdateMeter3Sql = "";
-            if (nChargeID3 > 0)
+            if (AnyChargeID3)
             {
                 strUpdateMeter3Sql = @"
         set @Index1=@MaxID
         while(@Index1<@Count1)
         begin
             set @Index1=@Index1+1
+            --每块表取它那一项的第3收费标准
+            set @SubChargeID=(select top 1 t.ChargeID3 from Wygl_Charge_HouseMeter m, #HouseMeter h, #HouseMeterTemp t where m.ID=@Index1 and h.MeterID=m.MeterID and t.CID=h.CID)
+            if @SubChargeID>0
+            begin
             INSERT INTO dbo.Wygl_Charge_HouseMeter(MeterID,HouseID,MeterTypeID,ChargeID,InstallDate,Specification,Position,Dynameter,BaseDegree,MaxDegree,MeterKindID,IsUsing,
 		    Remark,OrderID,MeterName,LineName,HouseholdsNumber,LicenseNumber,MenuType,RefMeterID)
-		    SELECT MeterID+'_3',HouseID,MeterTypeID,{0},InstallDate,Specification,Position,Dynameter,BaseDegree,MaxDegree,MeterKindID,IsUsing,
+		    SELECT MeterID+'_3',HouseID,MeterTypeID,@SubChargeID,InstallDate,Specification,Position,Dynameter,BaseDegree,MaxDegree,MeterKindID,IsUsing,
 		    Remark,OrderID,MeterName,LineName,HouseholdsNumber,LicenseNumber,MenuType,ID
 		    FROM Wygl_Charge_HouseMeter WHERE ID=@Index1
 		
 		    SELECT @NewMeterID = SCOPE_IDENTITY()
 		
 		    --更新仪表收费标准房间对象
-		    EXEC Charge_Calc_UpdateHouseChargeStandardDetail @MeterID=@NewMeterID,@ChargeID={0}	
+		    EXEC Charge_Calc_UpdateHouseChargeStandardDetail @MeterID=@NewMeterID,@ChargeID=@SubChargeID	
 		
-		    UPDATE Wygl_Charge_HouseMeter SET SubMeterID2=@NewMeterID,ChargeID3={0} WHERE ID=@Index1
+		    UPDATE Wygl_Charge_HouseMeter SET SubMeterID2=@NewMeterID,ChargeID3=@SubChargeID WHERE ID=@Index1
+            end
         end";
-                strUpdateMeter3Sql = string.Format(strUpdateMeter3Sql, nChargeID3);
             }
 
             //获得表类型对应的最大OrderID
@@ -777,7 +789,7 @@ namespace WyglClass.Charge
                        "	  Left Join Wygl_Tenement_RentMaster C WITH(NOLOCK) On A.HouseID=C.HouseID And C.IsCeased IN (1) \n" +
                        "	 Where A.ID>@MaxHouseChargeID And B.CustomerID Is Not Null \n";
 
-            sqlTemp += " DECLARE @NewMeterID BIGINT \n" +
+            sqlTemp += " DECLARE @NewMeterID BIGINT,@SubChargeID BIGINT \n" +
                         " declare @Count1 bigint \n" +
                         " declare @Index1 bigint \n" +
                         " select @Count1=Max(ID) from Wygl_Charge_HouseMeter where ID>@MaxID \n" +

@@ -317,6 +317,7 @@ Where 1=1
  )
  Create Table #HouseMeterTemp( 
 	CID int,
+	ChargeID2	bigint		,	ChargeID3	bigint		,	--第二、第三收费标准
  	MeterID		varchar(100)	,	--表号 
 	--HouseID		bigint		,	--房间编号
 	MeterTypeID	varchar(20)	,	--表类型，数据字典中匹配，水表、电表、气表、油表等 
@@ -384,6 +385,8 @@ Where 1=1
             string MeterTypeID = "";
             int Price2 = 0;
             int Price3 = 0;
+            // Each item keeps its own second and third standards; the sub-meter loops run when any item has one.
+            bool AnyPrice2 = false, AnyPrice3 = false;
             try
             {
                 XmlDocument xmlDoc = new XmlDocument();
@@ -394,7 +397,7 @@ Where 1=1
                 for (int i = 0; i < xmlItem.Count; i++)
                 {
                     bool Flag = true;
-                    string MeterInsert = "Insert Into #HouseMeterTemp(CID,MeterID,MeterTypeID,ChargeID,InstallDate,Specification,Position,Dynameter,BaseDegree,MaxDegree,MeterKindID,IsUsing,Remark)values(" + i.ToString() + ",";
+                    string MeterInsert = "Insert Into #HouseMeterTemp(CID,MeterID,MeterTypeID,ChargeID,ChargeID2,ChargeID3,InstallDate,Specification,Position,Dynameter,BaseDegree,MaxDegree,MeterKindID,IsUsing,Remark)values(" + i.ToString() + ",";
                     string MeterID = xmlItem[i].SelectSingleNode("MeterID").InnerText;
                     //表号
                     if (Flag && MeterID.Length > 0)
@@ -433,9 +436,11 @@ Where 1=1
                     {
                         Price3 = 0;
                     }
+                    AnyPrice2 = AnyPrice2 || Price2 > 0;
+                    AnyPrice3 = AnyPrice3 || Price3 > 0;
                     if (Flag && PublicFuction.CStrToInt(strChargeID) >= 0)
                     {
-                        MeterInsert = MeterInsert + PublicFuction.CNullToInt64(strChargeID).ToString() + ",";
+                        MeterInsert = MeterInsert + PublicFuction.CNullToInt64(strChargeID).ToString() + "," + Price2 + "," + Price3 + ",";
                     }
                     else
                     {
@@ -581,7 +586,7 @@ Where 1=1
 
             //插入收费标准对象
             string renewMeter = "";
-            if (Price2 > 0)
+            if (AnyPrice2)
             {
                 renewMeter = @"
         set @Index1=@MaxID
@@ -589,46 +594,53 @@ Where 1=1
         while(@Index1<@Count1)
         begin
             set @Index1=@Index1+1
+            --每块表取它那一项的第2收费标准
+            set @SubChargeID=(select top 1 t.ChargeID2 from Wygl_Equip_HouseMeter m, #HouseMeter h, #HouseMeterTemp t where m.ID=@Index1 and h.MeterID=m.MeterID and t.CID=h.CID)
+            if @SubChargeID>0
+            begin
             INSERT INTO dbo.Wygl_Equip_HouseMeter(MeterID,HouseID,MeterTypeID,ChargeID,InstallDate,Specification,Position,Dynameter,BaseDegree,MaxDegree,MeterKindID,IsUsing,
 		    Remark,OrderID,MeterName,LineName,HouseholdsNumber,LicenseNumber,MenuType,RefMeterID)
-		    SELECT MeterID+'_2',HouseID,MeterTypeID,{0},InstallDate,Specification,Position,Dynameter,BaseDegree,MaxDegree,MeterKindID,IsUsing,
+		    SELECT MeterID+'_2',HouseID,MeterTypeID,@SubChargeID,InstallDate,Specification,Position,Dynameter,BaseDegree,MaxDegree,MeterKindID,IsUsing,
 		    Remark,OrderID,MeterName,LineName,HouseholdsNumber,LicenseNumber,MenuType,ID
 		    FROM Wygl_Equip_HouseMeter WHERE ID=@Index1
 		
 		    SELECT @NewMeterID = SCOPE_IDENTITY()
 		
 		    --更新仪表收费标准房间对象
-		    EXEC Equip_Calc_UpdateHouseEquipStandardDetail @MeterID=@NewMeterID,@ChargeID={0}	
+		    EXEC Equip_Calc_UpdateHouseEquipStandardDetail @MeterID=@NewMeterID,@ChargeID=@SubChargeID	
 		
-		    UPDATE Wygl_Equip_HouseMeter SET SubMeterID1=@NewMeterID,ChargeID2={0} WHERE ID=@Index1
-            
+		    UPDATE Wygl_Equip_HouseMeter SET SubMeterID1=@NewMeterID,ChargeID2=@SubChargeID WHERE ID=@Index1
+            end
         end
         ";
-                renewMeter = string.Format(renewMeter, Price2);
             }
 
             string renewMeter2 = "";
-            if (Price3 > 0)
+            if (AnyPrice3)
             {
                 renewMeter2 = @"
         set @Index1=@MaxID
         while(@Index1<@Count1)
         begin
             set @Index1=@Index1+1
+            --每块表取它那一项的第3收费标准
+            set @SubChargeID=(select top 1 t.ChargeID3 from Wygl_Equip_HouseMeter m, #HouseMeter h, #HouseMeterTemp t where m.ID=@Index1 and h.MeterID=m.MeterID and t.CID=h.CID)
+            if @SubChargeID>0
+            begin
             INSERT INTO dbo.Wygl_Equip_HouseMeter(MeterID,HouseID,MeterTypeID,ChargeID,InstallDate,Specification,Position,Dynameter,BaseDegree,MaxDegree,MeterKindID,IsUsing,
 		    Remark,OrderID,MeterName,LineName,HouseholdsNumber,LicenseNumber,MenuType,RefMeterID)
-		    SELECT MeterID+'_3',HouseID,MeterTypeID,{0},InstallDate,Specification,Position,Dynameter,BaseDegree,MaxDegree,MeterKindID,IsUsing,
+		    SELECT MeterID+'_3',HouseID,MeterTypeID,@SubChargeID,InstallDate,Specification,Position,Dynameter,BaseDegree,MaxDegree,MeterKindID,IsUsing,
 		    Remark,OrderID,MeterName,LineName,HouseholdsNumber,LicenseNumber,MenuType,ID
 		    FROM Wygl_Equip_HouseMeter WHERE ID=@Index1
 		
 		    SELECT @NewMeterID = SCOPE_IDENTITY()
 		
 		    --更新仪表收费标准房间对象
-		    EXEC Equip_Calc_UpdateHouseEquipStandardDetail @MeterID=@NewMeterID,@ChargeID={0}	
+		    EXEC Equip_Calc_UpdateHouseEquipStandardDetail @MeterID=@NewMeterID,@ChargeID=@SubChargeID	
 		
-		    UPDATE Wygl_Equip_HouseMeter SET SubMeterID2=@NewMeterID,ChargeID3={0} WHERE ID=@Index1
+		    UPDATE Wygl_Equip_HouseMeter SET SubMeterID2=@NewMeterID,ChargeID3=@SubChargeID WHERE ID=@Index1
+            end
         end";
-                renewMeter2 = string.Format(renewMeter2, Price3);
             }
             //获取最大序号
             string OrderID = GetMaxOrderIDByMeterType(MeterTypeID);
@@ -709,7 +721,7 @@ Where 1=1
 	  Left Join Wygl_Tenement_Sales B WITH(NOLOCK) On A.HouseID=B.HouseID And B.TenementStatus IN ('1') 
 	  Left Join Wygl_Tenement_RentMaster C WITH(NOLOCK) On A.HouseID=C.HouseID And C.IsCeased IN (1) 
 	 Where A.ID>@MaxHouseChargeID And B.CustomerID Is Not Null 
- DECLARE @NewMeterID BIGINT 
+ DECLARE @NewMeterID BIGINT,@SubChargeID BIGINT 
  declare @Count1 bigint 
  declare @Index1 bigint 
  select @Count1=Max(ID) from Wygl_Equip_HouseMeter where ID>@MaxID 

@@ -208,15 +208,16 @@ namespace WyglClass.Equip
                 DataTable dt = new DataTable();
                 try
                 {
-                    // A non-numeric EquipStatus or FileID throws here and is caught, so the method
-                    // returns "-1" after the insert has already been submitted.
-                    string equipStatus = SqlNumber(EquipStatus);
+                    // An empty EquipStatus or FileID counts as 0, as SetParamters stores it. A
+                    // non-numeric one throws here and is caught, so the method returns "-1" after the
+                    // insert has already been submitted.
+                    string equipStatus = SqlNumber(string.IsNullOrEmpty(EquipStatus) ? "0" : EquipStatus);
                     // This select comes first so that its result fills dt. It yields the highest
                     // record ID for this plan and batch, or 0 if none is found, and that value is
                     // the method's return.
                     string UpdSql = @"select isnull(Max(id),0) from Wygl_Equip_Maintenance with(nolock) where PlanID = " + planID + @" and BatchNo = '" + EscapeSql(BatchNo) + @"';
 "
-+ @"Update System_File Set FileID = " + SqlNumber(FileID) + " where FileID=0 and DATEDIFF(DD,GETDATE(),DateTime)=0 and CreateUserID=" + HttpContext.Current.Session["UserID"].ToString() + @";
++ @"Update System_File Set FileID = " + SqlNumber(string.IsNullOrEmpty(FileID) ? "0" : FileID) + " where FileID=0 and DATEDIFF(DD,GETDATE(),DateTime)=0 and CreateUserID=" + HttpContext.Current.Session["UserID"].ToString() + @";
 " 
 + @"Update a Set a.EquipStatus = " + equipStatus + " from Wygl_Equip_MaintainPlan a  where  ID= " + planID + " and not exists(select 1 from Wygl_Equip_MaintainPlan with(nolock) where ID= " + planID + " and EquipStatus = " + equipStatus + " ) " + FinishSql + ";";
 
@@ -282,7 +283,8 @@ namespace WyglClass.Equip
             SetParamters("ReMark", ReMark, 1);
 
             // Unlike add, this method runs no up-front check. A non-numeric PlanID, MaintenanceID,
-            // EquipStatus or FileID throws FormatException to the caller.
+            // EquipStatus or FileID throws FormatException to the caller; an empty EquipStatus or
+            // FileID counts as 0, as SetParamters stores it.
             string planID = SqlNumber(PlanID);
             string FinishSql = string.Empty;
             if (FinishStatus == "1")
@@ -300,10 +302,10 @@ namespace WyglClass.Equip
             Parameters.addConditions("AND", "ID=" + SqlNumber(MaintenanceID));
             int code = submit(OperatorType.Modify, LoggerType.None);
 
-            string equipStatus = SqlNumber(EquipStatus);
+            string equipStatus = SqlNumber(string.IsNullOrEmpty(EquipStatus) ? "0" : EquipStatus);
             // These follow-up statements run after the modify whatever code it returned, and they
             // use the same file-linking and status rules as add.
-            string UpdSql = @"Update System_File Set FileID = " + SqlNumber(FileID) + " where FileID=0 and DATEDIFF(DD,GETDATE(),DateTime)=0 and CreateUserID=" + HttpContext.Current.Session["UserID"].ToString() + @";
+            string UpdSql = @"Update System_File Set FileID = " + SqlNumber(string.IsNullOrEmpty(FileID) ? "0" : FileID) + " where FileID=0 and DATEDIFF(DD,GETDATE(),DateTime)=0 and CreateUserID=" + HttpContext.Current.Session["UserID"].ToString() + @";
 "
 + @"Update a Set a.EquipStatus = " + equipStatus + " from Wygl_Equip_MaintainPlan a  where  ID= " + planID + " and not exists(select 1 from Wygl_Equip_MaintainPlan with(nolock) where ID= " + planID + " and EquipStatus = " + equipStatus + " );" + FinishSql + ";";
             DataSource.Execute(UpdSql, null);

@@ -551,12 +551,13 @@ namespace WyglClass.StoreHouse
         {
             BelleRia.Base.ReturnCode rc = new BelleRia.Base.ReturnCode();
             rc.Code = 100;
+            string absolutePath = null;
             try
             {
                 // The base folder comes from system parameter 90100511, and every attachment lands
                 // in its NcFile subfolder.
                 string saveFilePosition = BelleRia.Tools.FileUoload.FormatPath(new BelleRia.Ado.SystemParamValue().getParamValue("90100511", "1"));
-                string absolutePath = saveFilePosition + "\\NcFile\\" + FileName;
+                absolutePath = saveFilePosition + "\\NcFile\\" + FileName;
                 string uploadFilePosition = saveFilePosition + "\\NcFile\\";
                 if (!Directory.Exists(uploadFilePosition))
                 {
@@ -570,8 +571,8 @@ namespace WyglClass.StoreHouse
                     rc.Summary = "存在相同名称的附件，请先删除。附件路径：" + absolutePath;
                     return rc;
                 }
-                // The file is written before any database row. If a later step throws, the PDF
-                // stays on disk and the next run for that bill returns -200.
+                // The file is written before any database row. If a later step fails, the catch
+                // deletes the PDF again, so the next run for that bill writes it and its rows anew.
                 doc.Save(absolutePath, Aspose.Words.SaveFormat.Pdf);//保存pdf到路径
                 long fileId = new BelleRia.Ado.SystemFile().getFileId();
                 // With no positive current user (e.g. a background run), 0 is recorded as the
@@ -585,11 +586,19 @@ namespace WyglClass.StoreHouse
                 // physical path.
                 pm1.addParameter("@URL", System.Data.SqlDbType.VarChar, 0, "upload\\file\\NcFile\\" + FileName);
                 pm1.addParameter("@UserID", System.Data.SqlDbType.BigInt, 0, userId);
-                BelleRia.DataSource.Execute(strSql, pm1);
+                BelleRia.Base.ReturnCode fileRc = BelleRia.DataSource.Execute(strSql, pm1);
+                if (fileRc.Code < 0)
+                {
+                    throw new Exception(fileRc.Summary);
+                }
                 NcFileUpload ncFileUpload = new NcFileUpload();
                 // The returned NcFileID keys the SH_GeneratePDF row so the attachment can later be
                 // found and deleted by it.
                 long NcFileID = ncFileUpload.InsertFile(FileName, fileId, BillNo, "2", "2", absolutePath, userId);
+                if (NcFileID == 0)
+                {
+                    throw new Exception("附件记录保存失败");
+                }
                 InsertGeneratePDF(NcFileID, BillID, BillNo, BillType, FileName, absolutePath);
                 StoreHouseNCSync shNcSync = new StoreHouseNCSync();
                 shNcSync.UpdateFileUploadTime(BillNo);
@@ -599,6 +608,10 @@ namespace WyglClass.StoreHouse
             {
                 rc.Code = -100;
                 rc.Summary = ex.Message;
+                if (absolutePath != null && File.Exists(absolutePath))
+                {
+                    File.Delete(absolutePath);
+                }
             }
             return rc;
         }

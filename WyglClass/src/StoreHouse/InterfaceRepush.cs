@@ -97,14 +97,16 @@ namespace WyglClass.StoreHouse
         public void autobatchRepushFailed()
         {
             try {
+                // 30502011/2 switches the job on; 30502011/3 keeps the time of the last run, so a run
+                // within 60 minutes of it is skipped.
                 if (PublicFuction.CNullToStr(new BelleRia.Ado.SystemParamValue().getParamValue("30502011", "2")) == "1") {
-                    string strSql = @"IF EXISTS (SELECT 1 FROM System_ParamValue WHERE ParamTypeID='30502011' and ParamValueID=2 AND DATEDIFF(mi,CONVERT(DATETIME,ParamValue),getdate()) < 60)
+                    string strSql = @"IF EXISTS (SELECT 1 FROM System_ParamValue WHERE ParamTypeID='30502011' and ParamValueID=3 AND DATEDIFF(mi,CONVERT(DATETIME,ParamValue),getdate()) < 60)
 	                        BEGIN
 		                        SELECT -1
 	                        END
                         ELSE 
 	                        BEGIN
-		                        UPDATE System_ParamValue SET ParamValue=CONVERT(VARCHAR(100), GETDATE(), 20) WHERE ParamTypeID='30502011' and ParamValueID=2
+		                        UPDATE System_ParamValue SET ParamValue=CONVERT(VARCHAR(100), GETDATE(), 20) WHERE ParamTypeID='30502011' and ParamValueID=3
 		                        SELECT 1
 	                        END";
                     System.Data.DataTable dt = new System.Data.DataTable();
