@@ -428,6 +428,17 @@ namespace Enterprise.Tests
             Platform.Issue(old, "", "蒋六", null, null, 106m);
             Exec("insert into Bill_DzBillInfo (OrderNo, Fpqqlsh, IsBill, InvType, Remark, CustomerName, ChargePaymentID, ChargePreID, CreateDate) values (@p0, @p0, 0, 1, '', '蒋六', @p1, '', DATEADD(minute, -5, GETDATE()))", recent, pay);
             Exec("insert into Bill_DzBillInfo (OrderNo, Fpqqlsh, IsBill, InvType, Remark, CustomerName, ChargePaymentID, ChargePreID, CreateDate) values (@p0, @p0, 0, 1, '', '蒋六', @p1, '', DATEADD(day, -11, GETDATE()))", old, oldPay);
+            // An earlier request whose estate keeps its own method (13) and that has no key fails alone: the next request
+            // is still retried, by the method the system sets.
+            string own = SellerPayment(), ownOrder = Serial();
+            Exec("delete from CRM_HouseInfo where ID = 9602");
+            Exec("insert into CRM_HouseInfo (ID, HouseName, DepartmentID) values (9602, '税务二区', 'D9602')");
+            Exec("delete from System_Department where ID = 'D9602'");
+            Exec("insert into System_Department (DepartmentID, DepartmentName, ID) values ('T9602', '税务二司', 'D9602')");
+            Exec("delete from Wygl_System_TaxSetting where DepartmentID = 'T9602'");
+            Exec("insert into Wygl_System_TaxSetting (DepartmentID, CompanyName, TaxNo, DzfpType) values ('T9602', '税务二司', '91440300MA5SELLER2', '13')");
+            Exec("update Wygl_Charge_ChargePayment set PrecinctID = 9602 where ID = @p0", own);
+            Exec("insert into Bill_DzBillInfo (OrderNo, Fpqqlsh, IsBill, InvType, Remark, CustomerName, ChargePaymentID, ChargePreID, CreateDate) values (@p0, @p0, 0, 1, '', '蒋七', @p1, '', DATEADD(minute, -6, GETDATE()))", ownOrder, own);
 
             using (var cnn = new SqlConnection(PublicFuction.Decrypt(ConfigurationManager.AppSettings["ConnectionString"])))
                 new BillTax().FailBillInput(cnn, 0);
@@ -436,6 +447,7 @@ namespace Enterprise.Tests
             Assert.Equal(inv.InvoiceNo, Query("select BillNo from Wygl_Charge_ChargePayment where ID=@p0", pay).Rows[0][0]);
             Assert.Equal("蒋六", Query("select BillTitle from Bill_BillUsed where BillNum=@p0 and BillCode=@p1", inv.InvoiceNo, inv.InvoiceCode).Rows[0][0]);
             Assert.Equal(0, PublicFuction.CNullToInt(Query("select IsBill from Bill_DzBillInfo where OrderNo=@p0", old).Rows[0][0]));
+            Assert.Equal(0, PublicFuction.CNullToInt(Query("select IsBill from Bill_DzBillInfo where OrderNo=@p0", ownOrder).Rows[0][0]));
             Assert.Equal("", PublicFuction.CNullToStr(Query("select BillNo from Wygl_Charge_ChargePayment where ID=@p0", oldPay).Rows[0][0]));
         }
 

@@ -264,10 +264,11 @@ namespace Enterprise.Tests
             DataTable dt = Rows("select ID,HouseID,ChargeID,Remark from Wygl_Charge_HouseChargeStandard where HouseID=21 order by ID desc");
             long id = Convert.ToInt64(dt.Rows[0]["ID"]);
             Assert.Equal("5", dt.Rows[0]["ChargeID"].ToString());
-            Assert.Equal(100, new ChargeHouse().update("21", "5", "2026-02-01", "改期", id.ToString()));
-            Assert.Equal(100, new ChargeHouse().update2("21", "5", "2026-12-31", "停用", id.ToString()));
-            dt = Rows("select BeginDate,EndDate,Remark from Wygl_Charge_HouseChargeStandard where ID=" + id);
+            Assert.Equal(100, new ChargeHouse().update("21", "6", "2026-02-01", "改期", id.ToString()));
+            Assert.Equal(100, new ChargeHouse().update2("21", "6", "2026-12-31", "停用", id.ToString()));
+            dt = Rows("select BeginDate,EndDate,Remark,ChargeID from Wygl_Charge_HouseChargeStandard where ID=" + id);
             Assert.Equal(new DateTime(2026, 2, 1), Convert.ToDateTime(dt.Rows[0]["BeginDate"]));
+            Assert.Equal("6", dt.Rows[0]["ChargeID"].ToString());
             Assert.Equal("停用", dt.Rows[0]["Remark"]);
             Assert.Equal(100, new ChargeHouse().delete(id.ToString()));
             Assert.Empty(Rows("select ID from Wygl_Charge_HouseChargeStandard where ID=" + id).Rows);
@@ -815,6 +816,9 @@ namespace Enterprise.Tests
             string house = s.House.ToString(), item = s.Item.ToString();
             var single = new ChargePrePaymentSingle(s.Customer.ToString());
             single.SaveBalance(house, item, "1", "301001", 100m, "0", "1");
+            // More than the balance can't be transferred: nothing is written.
+            Assert.Equal("该操作将导致预收款余额为负,不允许操作", Assert.ThrowsAny<Exception>(() => single.SaveData(s.Customer.ToString(), house, item, other + "￡" + house + "￡" + item + "￡130", "1")).Message);
+            Assert.Empty(Rows("select ID from Wygl_Charge_PrePaymentDetail where SubjectCode in ('301006','301007') and HouseID=" + house).Rows);
             single.SaveData(s.Customer.ToString(), house, item, other + "￡" + house + "￡" + item + "￡30", "1");
             long outRow = PublicFuction.CNullToInt64(Rows("select ID from Wygl_Charge_PrePaymentDetail where SubjectCode='301007' and CustomerID=" + s.Customer).Rows[0][0]);
             long inRow = PublicFuction.CNullToInt64(Rows("select ID from Wygl_Charge_PrePaymentDetail where SubjectCode='301006' and CustomerID=" + other).Rows[0][0]);
@@ -1120,7 +1124,7 @@ namespace Enterprise.Tests
             Assert.Equal(100, new WyglClass.Equip.Maintenance().update(plainId, plain.ToString(), "检查正常", "2026-06-01", "1", "tester", "", "", "", "", "", "", "", "1", "", "", "", "", "", "B43P-" + plain, "", "", "1", ""));
             Assert.Equal("1", Rows("select FinishStatus from Wygl_Equip_MaintainPlan where ID=" + plain).Rows[0][0].ToString());
 
-            Assert.Equal(100, m.update(id, plan.ToString(), "复核通过", "1", "2026-06-02", "0", "1"));
+            Assert.Equal(100, m.update(id, plan.ToString(), "复核通过", "1", "2026-06-02", "", "1"));
             Assert.Equal("1", Rows("select ReCheckStatus from Wygl_Equip_Maintenance where ID=" + id).Rows[0][0].ToString());
             long schedule = Insert("insert into Wygl_Equip_EquipClassSchduleItem (ItemName) values ('CT-43润滑')");
             long item = Insert("insert into Wygl_Equip_MaintainPlanItem (MaintainPlanID,ClassSchduleItemID) values (@P,@S)", "@P", plan, "@S", schedule);
@@ -1136,6 +1140,8 @@ namespace Enterprise.Tests
             long copy = PublicFuction.CNullToInt64(Rows("select ID from Wygl_Equip_Maintenance where PlanID=" + other).Rows[0][0]);
             Assert.Equal("更换轴承", Rows("select MaintainContent from Wygl_Equip_Maintenance where ID=" + copy).Rows[0][0]);
             Assert.Single(Rows("select ID from Wygl_Equip_MaintainManHour where MaintainID=" + copy).Rows);
+            // The record copied from, which carries the batch number too, keeps its own man-hours once.
+            Assert.Single(Rows("select ID from Wygl_Equip_MaintainManHour where MaintainID=" + id).Rows);
         }
 
         // A standard set for a building's rooms gives each room its house standard with the price; set again with another standard
@@ -1169,6 +1175,9 @@ namespace Enterprise.Tests
             Assert.Equal(std3, PublicFuction.CNullToInt64(edited["ChargeID"]));
             Assert.Equal(2.2m, PublicFuction.CNullToDec(edited["Price"]));
             Assert.Equal(new DateTime(2026, 3, 1), Convert.ToDateTime(edited["BeginDate"]));
+            // Only the price changes: the setting itself is no other setting holding that standard.
+            Assert.Equal("1_", ch.edit(s.Item + "︱" + std3 + "︱2026-03-01︱0︱︱︱2.4", set["ID"].ToString()));
+            Assert.Equal(2.4m, PublicFuction.CNullToDec(Rows("select Price from Wygl_Charge_HouseChargeStandard where ID=" + set["ID"]).Rows[0][0]));
             // Two rooms edited at once with the customer left empty: each keeps its own customer.
             long setA = Insert("insert into Wygl_Charge_HouseChargeStandard (HouseID,ChargeID) values (@H,@C)", "@H", Insert("insert into CRM_HouseInfo (HouseName,IsDelete) values ('CT-32甲',0)"), "@C", s.Standard);
             long setB = Insert("insert into Wygl_Charge_HouseChargeStandard (HouseID,ChargeID) values (@H,@C)", "@H", Insert("insert into CRM_HouseInfo (HouseName,IsDelete) values ('CT-32乙',0)"), "@C", s.Standard);
@@ -1257,6 +1266,15 @@ namespace Enterprise.Tests
             DataRow deposit = (DataRow)Assert.Single(new DepositOccurDetailMultipleNew("ct40d", "1").BindDataNew(true, 1, 20, "HouseID=" + s.House, out total).Rows);
             Assert.Equal(100m, PublicFuction.CNullToDec(deposit["OccurBalance"]));
             Assert.Equal(100m, PublicFuction.CNullToDec(((DataRow)Assert.Single(new DepositOccurDetailMultipleNew("ct40a", "1").BindAllDataNew("HouseID=" + s.House).Rows))["OccurBalance"]));
+            // Paged one row a page on one list: the count is of all matches, a new condition replaces the last, page 2 is the other row.
+            long later = Insert("insert into Wygl_Charge_ChargeDepositDetail (MainID,CustomerID,HouseID,ChargeID,SubjectCode,OccurBalance,OperatorDate,IsEnterAccount,IsCanceled,ChargeType) values (@M,@C,@H,'1','302001',5,'2026-06-10',1,0,0)", "@M", main, "@C", s.Customer, "@H", s.House);
+            var paged = new DepositOccurDetailMultipleNew("ct40g", "1");
+            Assert.Equal(later.ToString(), ((DataRow)Assert.Single(paged.BindDataNew(true, 1, 20, "HouseID=" + s.House + "&BeginDate=2026-06-06", out total).Rows))["ID"].ToString());
+            string first = ((DataRow)Assert.Single(paged.BindDataNew(true, 1, 1, "HouseID=" + s.House + "&BeginDate=2026-06-01", out total).Rows))["ID"].ToString();
+            Assert.Equal(2, total);
+            Assert.NotEqual(first, ((DataRow)Assert.Single(paged.BindDataNew(false, 2, 1, "", out total).Rows))["ID"].ToString());
+            Assert.Equal(2, total);
+            Exec("update Wygl_Charge_ChargeDepositDetail set IsCanceled=1 where ID=" + later);
             Exec("update CRM_HouseInfo set ResKind=1 where ID=" + s.House);
             Exec("update Wygl_Charge_ChargeDepositDetail set PrecinctID=@H,SquareTypeID='8' where MainID=@M", "@H", s.House, "@M", main);
             Exec("delete from System_ParamValue where ParamTypeID='30350002' and ParamValue='8'");

@@ -149,6 +149,8 @@ namespace Enterprise.Tests
             Assert.Equal(new[] { 66213, 66212 }, page.ConvertAll(t => t.TaskID).ToArray());
             // Only the tasks with a step that the account finished.
             Assert.Equal(66211, Assert.Single(nst.QueryHistory("PN历史", "", "", "", "", "", "", "", "", "", "", "pn.op", 0L, true, 0, 1, 20)).TaskID);
+            // The tasks that the excepted account owns are left out.
+            Assert.Equal(66213, Assert.Single(nst.QueryHistory("PN历史", "", "", "", "", "", "", "", "", "", "", "pn.op", 0L, false, "pn.h1", 1, 0, 1, 20)).TaskID);
             // Warnings: tasks with an open step past its deadline.
             NSList<NSTaskEntity> late = nst.WaringQueryHistory("PN历史", "", "", "", "", "", "", "", "", "", "", "", 1, 0, 1, 20);
             Assert.Equal(66212, Assert.Single(late).TaskID);

@@ -243,15 +243,12 @@ namespace PrideNex.Client
         /// <returns></returns>
         public NSList<NSTaskEntity> QueryHistory(string processName, string taskTitle, string taskState, string serialNum, string ownerAccount, string currHandlerAccount, string createDateBegin, string createDateEnd, string finishDateBegin, string finishDateEnd, string nodeName, string opAccount, long opUserID, bool isMyHistoryOnly, string exceptAccount, int BindType, int orderByType, int PageIndex, int PageSize)
         {
-            // The exceptAccount argument is dropped here and an empty string is passed in its
-            // place.
-            return QueryHistory(processName, taskTitle, taskState, serialNum, ownerAccount, currHandlerAccount, createDateBegin, createDateEnd, finishDateBegin, finishDateEnd, nodeName, opAccount, opUserID, isMyHistoryOnly, string.Empty, BindType, orderByType, PageIndex, PageSize, string.Empty, false);
+            return QueryHistory(processName, taskTitle, taskState, serialNum, ownerAccount, currHandlerAccount, createDateBegin, createDateEnd, finishDateBegin, finishDateEnd, nodeName, opAccount, opUserID, isMyHistoryOnly, exceptAccount, BindType, orderByType, PageIndex, PageSize, string.Empty, false);
         }
         public NSList<NSTaskEntity> QueryHistory(string processName, string taskTitle, string taskState, string serialNum, string ownerAccount, string currHandlerAccount, string createDateBegin, string createDateEnd, string finishDateBegin, string finishDateEnd, string nodeName, string opAccount, long opUserID, bool isMyHistoryOnly, string exceptAccount, int BindType, int orderByType, int PageIndex, int PageSize, System.Data.SqlClient.SqlConnection Conn)
         {
-            // This overload always passes BindType 1 whatever value the caller gives, along with
-            // empty department and user-name filters.
-            return this.QueryHistory(processName, taskTitle, taskState, serialNum, ownerAccount, currHandlerAccount, createDateBegin, createDateEnd, finishDateBegin, finishDateEnd, nodeName, opAccount, opUserID, isMyHistoryOnly, exceptAccount, 1, orderByType, PageIndex, PageSize, "", false, Conn,"","","");
+            // Passes empty department and user-name filters.
+            return this.QueryHistory(processName, taskTitle, taskState, serialNum, ownerAccount, currHandlerAccount, createDateBegin, createDateEnd, finishDateBegin, finishDateEnd, nodeName, opAccount, opUserID, isMyHistoryOnly, exceptAccount, BindType, orderByType, PageIndex, PageSize, "", false, Conn,"","","");
         }
         public NSList<NSTaskEntity> QueryHistory(string processName, string taskTitle, string taskState, string serialNum, string ownerAccount, string currHandlerAccount, string createDateBegin, string createDateEnd, string finishDateBegin, string finishDateEnd, string nodeName, string opAccount, long opUserID, bool isMyHistoryOnly, int orderByType, int PageIndex, int PageSize)
         {

@@ -160,6 +160,8 @@ namespace WyglClass.Charge
                             // the line total.
                             num6 = BelleRia.Base.PublicFuction.CNullToDec(row["PeriodCnt"]);
                             priceUnit = BelleRia.Base.PublicFuction.CNullToStr(row["PriceUnit"]);
+                            // A row with no period count stays one unit.
+                            if (num6 == 0) num6 = 1M;
                         }
                         item.num = (num6 * num).ToString();
                         // The unit price is the unsigned inclusive total divided by the quantity

@@ -131,6 +131,8 @@ namespace WyglClass.Charge
                     {
                         mumer = PublicFuction.CNullToDec(dr["PeriodCnt"]);
                         priceUnit = PublicFuction.CNullToStr(dr["PriceUnit"]);
+                        // A row with no period count stays one unit.
+                        if (mumer == 0) mumer = 1.0M;
                     }
                     itemsContent += "<FPKJXX_XMXX>";
 
@@ -142,7 +144,7 @@ namespace WyglClass.Charge
                     string xmje = ((PublicFuction.CNullToDec(dr["NotTaxAmount"]) + PublicFuction.CNullToDec(dr["TaxAmount"])) * billtype).ToString("0.00");
                     // The unit price stays unsigned and is rounded to 8 places. For example, net
                     // 100 over a quantity of 3 gives 33.33333333. Only the quantity (XMSL) carries
-                    // the sign. A PeriodCnt of 0 when calcType is 1 would divide by zero.
+                    // the sign.
                     string xmdj = System.Math.Round(PublicFuction.CNullToDec(dr["NotTaxAmount"]) / mumer, 8).ToString();
                     string nameStr = PublicFuction.CNullToStr(dr["ChargeItemName"]) + PublicFuction.CNullToStr(dr["CalcDate"]);
                     if (IsShowPrice == 0)

@@ -405,6 +405,8 @@ namespace WyglClass.Charge
                     {
                         count = item["PeriodCnt"].CNullToDec();
                         taxcode = item["PriceUnit"].CNullToStr();
+                        // A row with no period count stays one unit, as without formula calculation.
+                        if (count == 0) count = 1;
 
                     }
                     Spobj spobj = new Spobj();
@@ -423,8 +425,7 @@ namespace WyglClass.Charge
                     {
                         spobj.sl = (flag * count).CNullToInt().ToString();//数量;
                         // The unit price is the tax-inclusive amount divided by the quantity,
-                        // rounded to 8 places, for example 300 / 3 periods = 100. A PeriodCnt of 0
-                        // makes this decimal division throw.
+                        // rounded to 8 places, for example 300 / 3 periods = 100.
                         spobj.dj = Math.Round((item["NotTaxAmount"].CNullToDec() + item["TaxAmount"].CNullToDec()) / count, 8).ToString();//单价
                     }
                     spobj.je = BillFund.ToString("0.00");//金额

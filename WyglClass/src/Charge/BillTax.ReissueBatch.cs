@@ -31,9 +31,9 @@ namespace WyglClass.Charge
         {
             SystemParamValue systemParamValue = new SystemParamValue();
             // This is the system-wide invoicing method, read once before the loop. A row's own
-            // stored type can override it at line 89. Only the values 13, 3, 11 and 10 lead to any
-            // work; any other value leaves the row untouched.
-            int dzfpkjfs = PublicFuction.CNullToInt(systemParamValue.getParamValue("3035200605", "8"));
+            // stored type can override it for that row only. Only the values 13, 3, 11 and 10 lead
+            // to any work; any other value leaves the row untouched.
+            int dzfpkjfsSetting = PublicFuction.CNullToInt(systemParamValue.getParamValue("3035200605", "8"));
             HouseTaxInfo houseTaxInfo;
             try
             {
@@ -43,6 +43,10 @@ namespace WyglClass.Charge
                     houseTaxInfo = new HouseTaxInfo();  //单张发票的税务信息
                     for (int i = 0; i < dt.Rows.Count; i++)
                     {
+                        // A row that throws is left for the next run; the rows after it still run.
+                        try
+                        {
+                        int dzfpkjfs = dzfpkjfsSetting;
                         long DzID = PublicFuction.CNullToInt64(dt.Rows[i]["ID"]);
                         string CustomerName = PublicFuction.CNullToStr(dt.Rows[i]["CustomerName"]);
                         string CustomerTaxCode = PublicFuction.CNullToStr(dt.Rows[i]["CustomerTaxCode"]);
@@ -298,7 +302,7 @@ namespace WyglClass.Charge
                                             DataTable dt1 = new DataTable();
                                             SearchParam.addParameter("@BillNum", SqlDbType.VarChar, 1000, PublicFuction.CNullToStr(Str_KpInfo.objects.invNo));
                                             SearchParam.addParameter("@BillCode", SqlDbType.VarChar, 1000, PublicFuction.CNullToStr(Str_KpInfo.objects.invCode));
-                                            SearchParam.addParameter("@BillType", SqlDbType.VarChar, 10, GetDZBillType());
+                                            SearchParam.addParameter("@BillType", SqlDbType.VarChar, 10, GetDZBillType(cnn));
                                             SearchParam.addParameter("@PrecinctID", SqlDbType.BigInt, 8, precinctID);
                                             SearchParam.addParameter("@UserID", SqlDbType.BigInt, 8, UserID);
                                             SearchParam.addParameter("@IsRef", SqlDbType.Int, 8, 1);
@@ -313,7 +317,7 @@ namespace WyglClass.Charge
                                                 string[] strSplit = ChargePaymentID.Split(',');
                                                 for (int row = 0; row < strSplit.Length; row++)
                                                 {
-                                                    PaymentCorrect(UserID, strSplit[row], BillRemark, PublicFuction.CNullToStr(Str_KpInfo.objects.invNo), PublicFuction.CNullToStr(Str_KpInfo.objects.invCode), GetDZBillType(cnn));
+                                                    PaymentCorrect(UserID, strSplit[row], BillRemark, PublicFuction.CNullToStr(Str_KpInfo.objects.invNo), PublicFuction.CNullToStr(Str_KpInfo.objects.invCode), GetDZBillType(cnn), cnn);
                                                 }
                                             }
                                             if (ChargePreID.Length > 0)
@@ -321,7 +325,7 @@ namespace WyglClass.Charge
                                                 string[] strSplit = ChargePreID.Split(',');
                                                 for (int row = 0; row < strSplit.Length; row++)
                                                 {
-                                                    PrePaymentCorrect(UserID, strSplit[row], BillRemark, GetDZBillType(cnn), PublicFuction.CNullToStr(Str_KpInfo.objects.invNo), PublicFuction.CNullToStr(Str_KpInfo.objects.invCode));
+                                                    PrePaymentCorrect(UserID, strSplit[row], BillRemark, GetDZBillType(cnn), PublicFuction.CNullToStr(Str_KpInfo.objects.invNo), PublicFuction.CNullToStr(Str_KpInfo.objects.invCode), cnn);
                                                 }
                                             }
                                             // This provider returns only one link, so pdfUrl fills
@@ -460,7 +464,10 @@ namespace WyglClass.Charge
                                 }
                             }
                         }
-
+                        }
+                        catch (Exception ex)
+                        {
+                        }
                     }
                 }
             }

@@ -125,6 +125,8 @@ namespace WyglClass.Charge
                     {
                         months = PublicFuction.CNullToDec((object)dataRow["PeriodCnt"]);
                         polo = PublicFuction.CNullToStr((object)dataRow["PriceUnit"]);
+                        // A row with no period count stays one unit.
+                        if (months == 0) months = 1;
                     }
                     // The percentage becomes a fraction with two decimals. Example: 6 gives
                     // "0.06".
@@ -142,8 +144,7 @@ namespace WyglClass.Charge
                     double XMSL = double.Parse((flag * months).ToString());//项目数量
                     // The unit price is the net amount divided by the months, rounded to 8 places,
                     // and is not multiplied by flag. Only the quantity and the amount carry the
-                    // sign. Example: 100 / 3 gives 33.33333333. A PeriodCnt that converts to 0
-                    // makes this decimal division throw.
+                    // sign. Example: 100 / 3 gives 33.33333333.
                     double XMDJ = double.Parse(Math.Round(PublicFuction.CNullToDec(dataRow["NotTaxAmount"]) / months, 8).ToString());
                     double XMJE = double.Parse((PublicFuction.CNullToDec(dataRow["NotTaxAmount"]) * flag).ToString("0.00"));
                     string FPHXZ = "0";

@@ -460,7 +460,7 @@ namespace WyglClass.Charge
                                 left join Wygl_Charge_HouseChargeStandardCustomer b with(nolock) on a.ID=b.HouseChargeID 
                                 left join Wygl_Charge_ChargeStandard d with(nolock) on d.ID=a.ChargeID
                                 left join CRM_HouseInfo c with(nolock) on a.HouseID=c.ID
-                                where c.HouseName='" + currentHouseName.Replace("'", "''") + "' and a.ChargeID='" + ChargeID + "'";
+                                where c.HouseName='" + currentHouseName.Replace("'", "''") + "' and a.ChargeID='" + ChargeID + "' and a.ID<>" + ids;
 
                 DataSource.Query(EditSql2, null, dt1);
                 if (dt1.Rows.Count > 0)
@@ -549,6 +549,10 @@ namespace WyglClass.Charge
         }
         public int update(string HouseID, string ChargeID, string BeginDate, string Remark, string ID)
         {
+            if (HouseID != null)
+                Parameters.addParameter("@HouseID", HouseID);
+            if (ChargeID != null)
+                Parameters.addParameter("@ChargeID", ChargeID);
             if (Remark != null)
                 Parameters.addParameter("@Remark", Remark);
             if (BeginDate != null)

@@ -818,12 +818,17 @@ namespace WyglClass.Charge
             _strBuild.Append(" return ");
             _strBuild.Append(" ERROR_HANDLER:");
             _strBuild.Append("\tROLLBACK TRANSACTION ");
-            // Execute reports failure only with negative codes. The -1 row from the
-            // negative-balance guard is not read here.
-            ReturnCode _r = DataSource.Execute(_strBuild.ToString(), null);
+            // A negative code is a failure. The negative-balance guard rolls the batch back and
+            // ends it with a -1 row, so the last result set tells a refused transfer.
+            DataSet _ds = new DataSet();
+            ReturnCode _r = DataSource.Query(_strBuild.ToString(), null, _ds);
             if (_r.Code < 0)
             {
                 throw new Exception(_r.Summary);
+            }
+            if (_ds.Tables.Count > 0 && _ds.Tables[_ds.Tables.Count - 1].Rows.Count > 0 && PublicFuction.CNullToInt64(_ds.Tables[_ds.Tables.Count - 1].Rows[0][0]) == -1)
+            {
+                throw new Exception("该操作将导致预收款余额为负,不允许操作");
             }
         }
       

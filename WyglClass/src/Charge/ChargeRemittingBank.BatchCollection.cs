@@ -399,14 +399,19 @@ namespace WyglClass.Charge
                 parameter.addParameter("@CustaccName", SqlDbType.VarChar, 0, batchAcp.custaccname);
                 parameter.addParameter("@PayMoney", SqlDbType.Decimal, 0, batchAcp.money);
                 // outid is a string but is bound as BigInt, so a HouseID that is not numeric
-                // fails. That failure is swallowed here.
+                // fails. A failed insert throws, so the batch is not sent without its line.
                 parameter.addParameter("@HouseID", SqlDbType.BigInt, 0, batchAcp.outid);
                 parameter.addParameter("@UserID", SqlDbType.BigInt, 0, SystemUsers.UserID);
                 ReturnCode returnCode = DataSource.RunProc("Charge_InsertKftRemittingBankDetail", parameter);
                 parameter.clareParameters();
+                if (returnCode.Code < 0)
+                {
+                    throw new Exception(returnCode.Summary);
+                }
             }
             catch (Exception ex)
             {
+                throw new Exception(ex.Message);
             }
             // Always returns an empty table; callers get no result from the insert.
             return dt;
@@ -432,13 +437,18 @@ namespace WyglClass.Charge
                 parameter.addParameter("@TotalNum", SqlDbType.Int, 10, batchAcp.totalnum);
                 parameter.addParameter("@TotalMoney", SqlDbType.Decimal, 0, batchAcp.totalmoney);
                 parameter.addParameter("@UserID", SqlDbType.BigInt, 0, SystemUsers.UserID);
-                // Errors are swallowed, so a failed insert shows up only as an empty table.
-                // Batchacp2 treats that as a duplicate.
+                // A failed insert throws its error; an empty table is what Batchacp2 treats as a
+                // duplicate.
                 ReturnCode returnCode = DataSource.RunProc("Charge_InsertKftRemittingBank", parameter, dt);
                 parameter.clareParameters();
+                if (returnCode.Code < 0)
+                {
+                    throw new Exception(returnCode.Summary);
+                }
             }
             catch (Exception ex)
             {
+                throw new Exception(ex.Message);
             }
             return dt;
         }

@@ -430,6 +430,15 @@ namespace WyglClass.Charge
                             if (receiveCode == "400101") receiveListSign.Add(res);
                         }
                     }
+                    else if (r == 0)
+                    {
+                        // The client closed the connection: its session ends here.
+                        string key = connection.RemoteEndPoint.ToString();
+                        this.dic_ClientSocket.Remove(key);
+                        this.dic_ClientThread.Remove(key);
+                        connection.Close();
+                        break;
+                    }
                 }
                 catch (Exception Err)
                 {
@@ -660,8 +669,14 @@ namespace WyglClass.Charge
                 ClientSocket.Send(bytes);
                 Thread.Sleep(500);
                 bool flagForw = true;
+                int polls = 0;
                 while (flagForw)
                 {
+                    // With no matching reply within about ten seconds, the reply is empty, as in SocketGkb.
+                    if (++polls > 100)
+                    {
+                        return returnMessage;
+                    }
                     addLog(conn, "广银获取list开始:" + runNo, 1);
                     if (type == 1)
                     {

@@ -432,7 +432,12 @@ namespace WyglClass.Charge
                 foreach (string _fileName in smallerFiles)
                 {
                     fileName = _fileName;
-                    DownloadFile(fileName, date);
+                    // A file that can't be downloaded fails the check, so no payment is judged on a missing statement.
+                    string downloaded = DownloadFile(fileName, date);
+                    if (downloaded != string.Format("服务器文件{0}已成功下载", fileName))
+                    {
+                        throw new Exception(downloaded);
+                    }
                 }
             }
             if (smallerFilesAfter.Count > 0)
@@ -440,7 +445,11 @@ namespace WyglClass.Charge
                 foreach (string _fileName in smallerFilesAfter)
                 {
                     fileName = _fileName;
-                    DownloadFile(fileName, dateAfter);
+                    string downloaded = DownloadFile(fileName, dateAfter);
+                    if (downloaded != string.Format("服务器文件{0}已成功下载", fileName))
+                    {
+                        throw new Exception(downloaded);
+                    }
                 }
             }
             string filePath = System.AppDomain.CurrentDomain.BaseDirectory + "GZBankFile" + "\\" + date + "\\";

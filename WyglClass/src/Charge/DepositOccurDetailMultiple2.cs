@@ -238,10 +238,8 @@ namespace WyglClass.Charge
         {
             DataTable dataTable = new DataTable();
             DataTable tBufferKey = GetBufferKeyNew(Restart, BindCondition, CurrPage, PageRows, out TotalCount);
-            // The count from the buffer call is replaced by the number of key rows actually
-            // buffered. With paging, this is at most PageRows rather than the overall total.
-            TotalCount = tBufferKey.Rows.Count;
-            if (TotalCount > 0)
+            // TotalCount is the count of all matches; the buffered keys are the requested page.
+            if (tBufferKey.Rows.Count > 0)
             {
                 // GetStringArray is handed the buffered keys with start 1 and PageRows. The keys
                 // in the buffer are already limited to the requested page, so all of them are used
@@ -315,8 +313,8 @@ namespace WyglClass.Charge
             {
                 string strBaseWhereSql = string.Empty;
                 ChargeDepositMultipleNew db_Charge = new ChargeDepositMultipleNew();
-                // SetWhereSql appends to WhereSql rather than replacing it. Each restart on the
-                // same instance adds the conditions again on top of those from earlier calls.
+                // SetWhereSql appends to WhereSql, so each restart begins again from the base filter.
+                base.DefineWhereSql(GetWhereSql());
                 SetWhereSql(BindCondition);
                 string strPrecinctWhere = "";
                 string strWhereNoLimit = "";
@@ -410,17 +408,16 @@ namespace WyglClass.Charge
                 }
                 tBufferKey = ds.Tables[0];
 
-                // The page keys and the key SQL are cached under the session-based business key. A
-                // call with Restart false reads that cache and gets back whatever page was stored
-                // last, without looking at CurrPage or PageRows.
+                // The page keys, the key SQL and the condition are cached under the session-based
+                // business key. A call with Restart false runs the cached condition again for the
+                // requested page.
                 DataBuffer.Instance.SetData(this.BusinessKey, tBufferKey);
                 DataBuffer.Instance.SetData(this.BusinessKey + "_CONDITION", this.SelectKeySql + this.FromAndJoinSql + this.WhereSql);
+                DataBuffer.Instance.SetData(this.BusinessKey + "_BINDCONDITION", BindCondition);
             }
             else
             {
-                // If nothing was cached for this key, the cast yields null, and BindDataNew will
-                // then fail on Rows.
-                tBufferKey = DataBuffer.Instance.GetData(this.BusinessKey) as DataTable;
+                return GetBufferKeyNew(true, PublicFuction.CNullToStr(DataBuffer.Instance.GetData(this.BusinessKey + "_BINDCONDITION")), CurrPage, PageRows, out TotalCount);
             }
             return tBufferKey;
         }

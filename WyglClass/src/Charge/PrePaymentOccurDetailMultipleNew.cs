@@ -171,6 +171,8 @@ namespace WyglClass.Charge
 
             if (Restart)
             {
+                // SetWhereSql appends to WhereSql, so each restart begins again from the base filter.
+                DefineWhereSql(GetWhereSql());
                 SetWhereSql(BindCondition);
                 string WithSql = "";
                 string CountSqlPart = "";

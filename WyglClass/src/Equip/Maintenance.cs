@@ -383,13 +383,13 @@ namespace WyglClass.Equip
             str.Append(@" insert into Wygl_Charge_Business_RefDetail(BusinessTableName,BusinessID,ReferTableName,ReferID)
  select 'Wygl_Equip_Maintenance',a.id,'SH_StoreHouseBill',b.ReferID from 
  Wygl_Equip_Maintenance a with(nolock),Wygl_Charge_Business_RefDetail b with(nolock) 
-" + " where b.BusinessTableName='Wygl_Equip_Maintenance' and b.BusinessID="+ maintenanceID +" and a.BatchNo = '"+ EscapeSql(BatchNo) +@"'
+" + " where b.BusinessTableName='Wygl_Equip_Maintenance' and b.BusinessID="+ maintenanceID +" and a.BatchNo = '"+ EscapeSql(BatchNo) +"' and a.id <> " + maintenanceID + @"
 ");
             //复制工时
             str.Append(@" insert into Wygl_Equip_MaintainManHour(MaintainID,MaintianManID,MaintianManName,ManHour,ReMark,[Type])
  select b.id,a.MaintianManID,a.MaintianManName,a.ManHour,a.ReMark,a.[Type] 
  from Wygl_Equip_MaintainManHour a with(nolock) , Wygl_Equip_Maintenance b with(nolock) 
-" + @" where b.BatchNo ='" + EscapeSql(BatchNo) + "' and a.MaintainID='"+EscapeSql(MaintenanceID)+"' and a.type='2'");
+" + @" where b.BatchNo ='" + EscapeSql(BatchNo) + "' and b.id <> " + maintenanceID + " and a.MaintainID='"+EscapeSql(MaintenanceID)+"' and a.type='2'");
 
             //删除原来维护信息
             str.Append(@" delete  from Wygl_Equip_Maintenance  where ID<=" + maintenanceID + " and PlanID in ("+planIDs +@")");
@@ -428,8 +428,8 @@ namespace WyglClass.Equip
             int code = submit(OperatorType.Modify, LoggerType.None);
 
             // Links today's unlinked uploads by the current user to FileID2, in the same way as
-            // add.
-            string UpdSql = @"Update System_File Set FileID = " + SqlNumber(FileID2) + " where FileID=0 and DATEDIFF(DD,GETDATE(),DateTime)=0 and CreateUserID=" + HttpContext.Current.Session["UserID"].ToString();
+            // add; an empty FileID2 counts as 0.
+            string UpdSql = @"Update System_File Set FileID = " + SqlNumber(string.IsNullOrEmpty(FileID2) ? "0" : FileID2) + " where FileID=0 and DATEDIFF(DD,GETDATE(),DateTime)=0 and CreateUserID=" + HttpContext.Current.Session["UserID"].ToString();
             DataSource.Execute(UpdSql, null);
 
             return code;
