@@ -245,6 +245,9 @@ namespace Enterprise.Tests
             Assert.Equal(100, bank.BatchAdd("79400", "0", "2026-01-01", "2026-01-31", "2026-02-06", 0).Code);
             Assert.Equal(2, Scalar("select count(*) from Wygl_Charge_ChargeRemittingBank where HouseID = 79402"));
             Assert.Equal(1, Scalar("select count(*) from Wygl_Charge_ChargeRemittingBank where HouseID = 79401"));
+            // A collection date the list can't read is reported, and the order stays out of any batch.
+            Assert.NotEqual("托收单产生成功，请到回盘页面审核确认后发送托收单", bank.TrustPay("HouseID=79400&RemittingBankEndDate=2026-02-30", 1));
+            Assert.Equal(1, Scalar("select count(*) from Wygl_Charge_ChargeRemittingBank where HouseID = 79402 and isnull(KftID, 0) = 0"));
         }
 
         static void Param(string type, int id, string value)

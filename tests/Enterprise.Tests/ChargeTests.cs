@@ -706,6 +706,7 @@ namespace Enterprise.Tests
             Assert.Equal(new[] { 16m, 30m }, split.Rows.Cast<DataRow>().Select(r => PublicFuction.CNullToDec(r["ShouldPay"])).ToArray());
             Assert.Equal(new DateTime(2026, 8, 31), Convert.ToDateTime(Detail(PublicFuction.CNullToInt64(split.Rows[0]["ChargeDetailIDList"]))["CalcEndDate"]));
             Assert.True(dao.ChargePaymentTempAdd(s.House, s.Customer, s.Standard + 100000, "", "", 1m, "", "", 8, 1, 0, "", 0, "", "", "", 0, "", "", "").Code < 0);
+            Assert.Equal("该收费标准在系统中不存在，请联系客服", Assert.ThrowsAny<Exception>(() => dao.ChargePaymentTempAdd(s.House, s.Customer, s.Standard + 100000, "", "", 1m, "", "", 8, 1, 1, 0, "", 0, "", 0, "")).Message);
         }
 
         /// <summary>A receipt with one line for a payment of the receivable (the payment made through the API).</summary>

@@ -1821,8 +1821,10 @@ namespace WyglClass.Charge
                 rc.Summary = new BelleRia.PublicFrame().GetReplacedMessage(exp.Message);
                 rc.Code = -999;
             }
-            // The result table is returned even on failure. The error code and message are set in
-            // rc but never reach the caller, so an empty table is the only sign.
+            if (rc.Code < 0)
+            {
+                throw new Exception(rc.Summary);
+            }
             return dt1;
         }
 

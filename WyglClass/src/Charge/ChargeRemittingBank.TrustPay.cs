@@ -153,9 +153,14 @@ namespace WyglClass.Charge
                 parameterList.addParameter("@UserID", SqlDbType.BigInt, 0, SystemUsers.UserID);
                 ReturnCode code = DataSource.RunProc("Wygl_Charge_BindDataGroupByTrustPayList", parameterList);
                 parameterList.clareParameters();
+                if (code.Code < 0)
+                {
+                    throw new Exception(code.Summary);
+                }
             }
             catch (Exception)
             {
+                throw;
             }
         }
 
@@ -277,9 +282,14 @@ namespace WyglClass.Charge
                 parameterList.addParameter("@Remark", SqlDbType.VarChar, 0, Remark ?? string.Empty);
                 string condition = string.Concat(new object[] { "  update Wygl_Charge_KftRemittingBankDetail  set KStatus=", KStatus, ", UpdateTime=Getdate(),ContractNo=@ContractNo,UpdateUserID=", SystemUsers.UserID, ",Remark=@Remark  where ID=", ID });
                 ReturnCode code = DataSource.Execute(conn, condition, parameterList);
+                if (code.Code < 0)
+                {
+                    throw new Exception(code.Summary);
+                }
             }
             catch (Exception)
             {
+                throw;
             }
         }
 
@@ -409,9 +419,14 @@ namespace WyglClass.Charge
                 parameterList.addParameter("@UserID", SqlDbType.BigInt, 0, SystemUsers.UserID);
                 parameterList.addParameter("@KftDetailID", SqlDbType.BigInt, 0, KftDetailID);
                 ReturnCode code = DataSource.RunProc("Charge_RemittingBankBackByTrustPay", parameterList, dtSource);
+                if (code.Code < 0)
+                {
+                    throw new Exception(code.Summary);
+                }
             }
             catch (Exception)
             {
+                throw;
             }
         }
 
@@ -449,9 +464,14 @@ namespace WyglClass.Charge
                 parameterList.addParameter("@BankType", SqlDbType.Int, 0, BankType);
                 parameterList.addParameter("@UserID", SqlDbType.BigInt, 0, SystemUsers.UserID);
                 ReturnCode code = DataSource.RunProc("Charge_RemittingBankBackByTrustPay5", parameterList, dtSource);
+                if (code.Code < 0)
+                {
+                    throw new Exception(code.Summary);
+                }
             }
             catch (Exception)
             {
+                throw;
             }
         }
 
